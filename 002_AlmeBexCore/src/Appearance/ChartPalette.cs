@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+
+namespace AlmeBex.Core.Appearance;
+
+/// <summary>
+/// Reading history's own chart inks, resolved for the current reading background.
+/// </summary>
+public sealed record ChartInk(
+    string Background, string Text, string MutedText, string Axis, string Grid);
+
+/// <summary>
+/// The ids of the reading schemes that set the reading background.
+/// </summary>
+public static class ReadingSchemes
+{
+    /// <summary>
+    /// These are const, so their values are compiled into the assemblies that use them; changing
+    /// one needs those rebuilt.
+    /// </summary>
+    public const string Paper = "paper";
+    public const string Water = "water";
+    public const string Dusk = "dusk";
+    public const string Night = "night";
+    public const string Bubblegum = "bubblegum";
+    public const string Mint = "mint";
+    public const string Sea = "sea";
+    public const string Galaxy = "galaxy";
+    public const string Grey = "grey";
+
+    /// <summary>
+    /// Holds all nine ids above, in declared order.
+    /// </summary>
+    public static readonly IReadOnlyList<string> All =
+        [Paper, Water, Dusk, Night, Bubblegum, Mint, Sea, Galaxy, Grey];
+}

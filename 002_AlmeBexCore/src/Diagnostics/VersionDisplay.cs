@@ -1,0 +1,8 @@
+namespace AlmeBex.Core.Diagnostics;
+
+/// <summary>
+/// Display strings for version-gate verdicts.
+/// </summary>
+public static class VersionDisplay
+{
+}

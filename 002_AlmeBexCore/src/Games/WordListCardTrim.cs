@@ -1,0 +1,7 @@
+using AlmeBex.Core.Models;
+
+namespace AlmeBex.Core.Games;
+
+public static class WordListCardTrim
+{
+}

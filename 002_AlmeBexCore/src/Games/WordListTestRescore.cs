@@ -1,0 +1,8 @@
+using AlmeBex.Core.Models;
+using AlmeBex.Core.Text;
+
+namespace AlmeBex.Core.Games;
+
+public static class WordListTestRescore
+{
+}

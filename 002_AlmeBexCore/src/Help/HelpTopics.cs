@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace AlmeBex.Core.Help;
+
+/// <summary>
+/// The help action-to-page map and the packaged page catalogue.
+/// </summary>
+public static partial class HelpTopics
+{
+    /// <summary>The slug of the help hub page.</summary>
+    public const string Index = HelpActionMap.Index;
+
+    /// <summary>Every page name the action map points to.</summary>
+    public static IReadOnlyCollection<string> MappedPageNames => HelpActionMap.Destinations;
+
+    /// <summary>Every page slug the package carries.</summary>
+    public static IReadOnlyCollection<string> Slugs => Annotations();
+
+    /// <summary>The action-to-page map.</summary>
+    private static readonly IReadOnlyDictionary<string, string> MapGuard = HelpActionMap.Build();
+}

@@ -1,0 +1,5 @@
+namespace AlmeBex.Core.Listening;
+
+public static class PassageLanguageFilter
+{
+}

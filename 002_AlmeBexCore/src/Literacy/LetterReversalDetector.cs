@@ -1,0 +1,5 @@
+namespace AlmeBex.Core.Literacy;
+
+public static class LetterReversalDetector
+{
+}

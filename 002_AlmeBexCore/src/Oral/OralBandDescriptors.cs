@@ -1,0 +1,7 @@
+using AlmeBex.Core.Text;
+
+namespace AlmeBex.Core.Oral;
+
+public static class OralBandDescriptors
+{
+}

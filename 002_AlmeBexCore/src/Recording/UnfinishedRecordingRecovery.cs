@@ -1,0 +1,5 @@
+namespace AlmeBex.Core.Recording;
+
+public static class UnfinishedRecordingRecovery
+{
+}

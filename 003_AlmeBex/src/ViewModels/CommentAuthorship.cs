@@ -1,0 +1,43 @@
+using Microsoft.Extensions.Logging;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.Teaching;
+namespace AlmeBex.ViewModels;
+
+/// <summary>How a comment reads once the names stop doing the talking — the classroom lens.</summary>
+public static class CommentAuthorship
+{
+	/// <summary>null = show attribution; non-null = the lens the comments are read through.</summary>
+	public static async Task<CommentAuthorKind?> Resolve(
+		IAuthService auth,
+		IUserRepository users,
+		IReaderAccessGrantRepository grants,
+		ILogger logger)
+	{
+		// Any failure in the user or grant lookup ends up in the catch below, so errors fall back
+		// to attribution.
+		try
+		{
+			var self = await users.GetCurrentAsync();
+			if (self != null)
+			{
+				// A grant naming this account as the student puts it under the guardian lens.
+				var mine = await grants.GetMineAsync();
+				// Student ids compare ignoring case, and one matching grant is enough. With no
+				// grants, names stay shown.
+				return mine.Any(g => string.Equals(
+					g.StudentUserId, self.Id, StringComparison.OrdinalIgnoreCase))
+					? CommentAuthorKind.GuardianLens
+					: null;
+			}
+
+			// No bound profile: nothing marks this account as supervised.
+			return null;
+		}
+		catch (Exception ex)
+		{
+			logger.LogWarning(ex, "Comment lens: could not resolve this account — showing names, not pseudonyms");
+			return null;
+		}
+	}
+}

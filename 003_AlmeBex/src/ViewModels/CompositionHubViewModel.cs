@@ -1,0 +1,151 @@
+using System.Collections.ObjectModel;
+using System.Text.Json;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using AlmeBex.Core;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Data;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.Composition;
+using AlmeBex.Core.Teaching;
+using AlmeBex.Licensing.Contracts;
+
+namespace AlmeBex.ViewModels;
+
+/// <summary>
+/// Entrance to the writing exercises: the built-in prompts for the device's language and school year,
+/// and the student's past attempts.
+/// </summary>
+public partial class CompositionHubViewModel : ObservableObject
+{
+	private readonly ICompositionRepository _compositions;
+	private readonly IAuthService _auth;
+	private readonly ILogger<CompositionHubViewModel> _logger;
+	private readonly IReaderProfileRepository? _profiles;
+
+	private const int DefaultSchoolYear = 3;
+
+	/// <summary>The prompts offered for the current language.</summary>
+	public ObservableCollection<PromptOption> Prompts { get; } = [];
+
+	/// <summary>Past attempts, keyed by attempt id so a repeated prompt keeps its earlier attempts.</summary>
+	public ObservableCollection<CompositionAttempt> Past { get; } = [];
+
+	/// <summary>The device's language — what the surface draws its prompts in.</summary>
+	public string Language { get; private set; } = "de";
+
+	public int SchoolYear { get; private set; }
+
+	[ObservableProperty]
+	private bool _isBusy;
+
+	[ObservableProperty]
+	private bool _hasError;
+
+	[ObservableProperty]
+	private string? _errorMessage;
+
+	[ObservableProperty]
+	private PromptOption? _suggested;
+
+	[ObservableProperty]
+	private string _customTitle = string.Empty;
+
+	[ObservableProperty]
+	private bool _languageHasNoPrompts;
+
+	public CompositionHubViewModel(
+		ICompositionRepository compositions,
+		IAuthService auth,
+		ILogger<CompositionHubViewModel> logger,
+		IReaderProfileRepository? profiles = null)
+	{
+		_compositions = compositions;
+		_auth = auth;
+		_logger = logger;
+		_profiles = profiles;
+	}
+
+	/// <summary>Raised with the id of an attempt the student opens.</summary>
+	public event Action<Guid>? AttemptOpened;
+
+	[RelayCommand]
+	private void Open(CompositionAttempt? attempt)
+	{
+		// Record the very same id this click navigates to.
+		if (attempt != null) AttemptOpened?.Invoke(attempt.Id);
+		// A null attempt still navigates, with a null Id and no AttemptOpened event.
+		UiFacade.NavigationCommands.NavigateToPage.Execute(new { Route = "Composition", Id = attempt?.Id.ToString() });
+	}
+
+	/// <summary>The prompts in ladder order, as the curriculum engine defines it.</summary>
+	private static IReadOnlyList<CompositionPrompt> SortByLadder(IEnumerable<CompositionPrompt> prompts)
+		=> CompositionLadder.Sorted(prompts);
+
+	public bool HasNoHistory => Past.Count == 0;
+
+	/// <summary>A seat the student has opened but not yet completed.</summary>
+	private CompositionAttempt? _unconfirmedStart;
+
+	// Upserts the fetched attempts into the target list: the newest copy of each id wins, rows no longer
+	// fetched are removed, and rows already present are updated in place so bound views keep their instance.
+	// Ids compare case-insensitively through Guid, so a server id differing only by case is the same row.
+	internal void MergePast(ObservableCollection<CompositionAttempt> target, IEnumerable<CompositionAttempt> fetched)
+	{
+		// Copies sharing an id collapse to the one with the latest UpdatedAt. The result is then
+		// sorted descending with CompareIdsLikeDatabase, and that order decides where new rows are
+		// inserted.
+		var latest = fetched
+			.GroupBy(a => a.Id)
+			.Select(g => g.OrderByDescending(i => i.UpdatedAt).First())
+			.OrderByDescending(a => a.Id, System.Collections.Generic.Comparer<Guid>.Create(CompareIdsLikeDatabase))
+			.ToList();
+
+		var latestIds = latest.Select(a => a.Id).ToHashSet();
+		var incomingKeys = latest.Select(a => (a.Prompt, a.SchoolYear)).ToHashSet();
+
+		// Stale rows are removed before the insert loop, so insert positions count only surviving
+		// rows.
+		var gone = target.Where(o => !latestIds.Contains(o.Id)).ToList();
+		foreach (var row in gone) target.Remove(row);
+
+		// Matched by prompt and school year, not by id.
+		if (target == Past && _unconfirmedStart is { } s && incomingKeys.Contains((s.Prompt, s.SchoolYear)))
+			_unconfirmedStart = null;
+
+		// Rows already present keep their current position. Only new rows are placed, at their
+		// index in latest, clamped to the end when target is shorter.
+		for (var i = 0; i < latest.Count; i++)
+		{
+			var existing = target.FirstOrDefault(o => o.Id == latest[i].Id);
+			if (existing != null)
+				// Copy into the same instance the writing surface is bound to.
+				latest[i].CopyStateOnto(existing);
+			else
+				target.Insert(Math.Min(i, target.Count), latest[i]);
+		}
+	}
+
+	/// <summary>
+	/// Orders ids ordinally by their text, reversing the comparison when exactly one of the two ids
+	/// has a digit in the version position.
+	/// </summary>
+	private static int CompareIdsLikeDatabase(Guid a, Guid b)
+	{
+		var sa = a.ToString();
+		var sb = b.ToString();
+
+		var decided = string.CompareOrdinal(sa, sb);
+		// In Guid.ToString() output, index 14 is the first character of the third group. If a has
+		// '4' there and b has 'a', the ordinal result is reversed. Math.Sign then narrows the
+		// result to -1, 0 or 1.
+		if ((sa[14] <= '9') != (sb[14] <= '9'))
+			decided = string.CompareOrdinal(sb, sa);
+
+		return Math.Sign(decided);
+	}
+
+	public sealed record PromptOption(CompositionPrompt Prompt, int SchoolYear);
+}

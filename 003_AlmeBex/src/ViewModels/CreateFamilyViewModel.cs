@@ -1,0 +1,243 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Text.Json;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using Microsoft.UI.Xaml;
+using AlmeBex.Core.CloudBackend.Analytics;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Enrichment;
+using AlmeBex.Core.CloudBackend.Legal;
+using AlmeBex.Core.Tiering;
+using AlmeBex.Licensing.Contracts.Countries;
+using AlmeBex.Licensing.Contracts.Legal;
+using AlmeBex.Licensing.Contracts.ReferralSources;
+using AlmeBex.Services;
+
+namespace AlmeBex.ViewModels;
+
+/// <summary>
+/// Create-a-family onboarding card, shown when the signed-in account has no
+/// family yet. Pick a display name + country, give consent, and create the
+/// family.
+/// </summary>
+public partial class CreateFamilyViewModel : ObservableObject
+{
+    /// <summary>
+    /// Also appears in both variants of CreateButtonText, so changing it changes the button label
+    /// with or without a signed-in name.
+    /// </summary>
+    private const int NewFamilySeats = 6;
+
+    /// <summary>
+    /// SignedInAs reads this through ?., so a null service leaves the signed-in prefix off rather
+    /// than throwing.
+    /// </summary>
+    private readonly IAuthService _auth;
+    private readonly ITierService _tier;
+    private readonly IExampleLibrarySeeder _seeder;
+    private readonly IConsentAcceptanceService _consent;
+    private readonly IAnalyticsConsentService _analytics;
+    private readonly ILogger<CreateFamilyViewModel> _logger;
+    private readonly LocalOnboardingStore _onboarding;
+    private readonly FirstRunFastPathTracker _firstRun;
+
+    [ObservableProperty]
+    private string displayName;
+
+    /// <summary>
+    /// ReferralDetailVisibility depends on this index, so its change is re-raised alongside.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ReferralDetailVisibility))]
+    private int referralSourceIndex;
+
+    [ObservableProperty]
+    private string referralSourceDetail;
+
+    /// <summary>
+    /// CountryHintVisibility and CanCreate both derive from SelectedCountryCode, which derives from
+    /// this index, so both are re-raised when it changes.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CountryHintVisibility))]
+    [NotifyPropertyChangedFor(nameof(CanCreate))]
+    private int countryIndex;
+
+    [ObservableProperty]
+    private bool marketingConsent;
+
+    [ObservableProperty]
+    private bool analyticsConsent;
+
+    /// <summary>
+    /// Both the consent hint and CanCreate read this flag, so both are re-raised with it.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(GuardianConsentHintVisibility))]
+    [NotifyPropertyChangedFor(nameof(CanCreate))]
+    private bool guardianConsent;
+
+    [ObservableProperty]
+    private bool isBusy;
+
+    [ObservableProperty]
+    private string errorMessage;
+
+    private bool _registered;
+    private readonly ObservableCollection<string> _referralSourceOptions;
+    private readonly ObservableCollection<string> _countryOptions;
+    private readonly DuplicateAccountWarning _duplicate;
+
+    public bool IsNotBusy => !IsBusy;
+
+    /// <summary>
+    /// Both the placeholder and "Prefer not to say" give a null country code, so either keeps this
+    /// false. With 10 curated countries, index 0 and index 11 give null and indices 1 to 10 give a
+    /// code.
+    /// </summary>
+    public bool CanCreate =>
+        GuardianConsent
+        && !string.IsNullOrWhiteSpace(DisplayName)
+        && !string.IsNullOrWhiteSpace(SelectedCountryCode);
+
+    /// <summary>
+    /// The hint stays visible until guardian consent is ticked, in step with CanCreate.
+    /// </summary>
+    public Visibility GuardianConsentHintVisibility =>
+        GuardianConsent ? Visibility.Collapsed : Visibility.Visible;
+
+    // The country hint is the greyed placeholder; it hides once a real
+    // country is chosen.
+    public Visibility CountryHintVisibility =>
+        string.IsNullOrWhiteSpace(SelectedCountryCode)
+            ? Visibility.Visible
+            : Visibility.Collapsed;
+
+    public event EventHandler SessionExpired;
+
+    /// <summary>
+    /// Raised when the signed-in account is already registered as a family.
+    /// </summary>
+    public event EventHandler AlreadyRegistered;
+
+    /// <summary>
+    /// Referral-source picker contents.
+    /// </summary>
+    public ObservableCollection<string> ReferralSourceOptions =>
+        _referralSourceOptions;
+
+    public int ReferralDetailMaxLength => 280;
+
+    /// <summary>
+    /// Country picker contents. Index 0 is the placeholder; the final row is
+    /// "Prefer not to say"; the rows between are the curated countries.
+    /// </summary>
+    public ObservableCollection<string> CountryOptions =>
+        _countryOptions;
+
+    /// <summary>
+    /// <see langword="null"/> while the placeholder (index 0) or the
+    /// "Prefer not to say" row (last index) is selected; otherwise the code
+    /// of the selected curated country.
+    /// </summary>
+    private string SelectedCountryCode =>
+        CountryIndex <= 0 || CountryIndex > CuratedCountryCatalog.Countries.Count
+            ? null
+            : CuratedCountryCatalog.Countries[CountryIndex - 1].LanguageTag;
+
+    /// <summary>
+    /// Code of the selected referral source.
+    /// </summary>
+    private string SelectedReferralCode =>
+        ReferralSourceIndex >= 0 && ReferralSourceIndex < ReferralSourceCatalog.Sources.Count
+            ? ReferralSourceCatalog.Sources[ReferralSourceIndex].Code
+            : null;
+
+    /// <summary>
+    /// Visible only while the detail valve is selected.
+    /// </summary>
+    public Visibility ReferralDetailVisibility =>
+        ReferralSourceIndex > 0 && SelectedReferralCode == ReferralSourceCatalog.DetailValveCode
+            ? Visibility.Visible
+            : Visibility.Collapsed;
+
+    /// <summary>
+    /// "Create family — 6 seats", prefixed with the signed-in account when
+    /// one is known.
+    /// </summary>
+    public string CreateButtonText =>
+        SignedInAs is { Length: > 0 } who
+            ? $"You're signed in as {who} — Create family — {NewFamilySeats} seats"
+            : $"Create family — {NewFamilySeats} seats";
+
+    /// <summary>
+    /// The persisted sign-in identity, read from
+    /// <see cref="IAuthService.LastUsername"/>. Null when no username is
+    /// known, in which case the line is omitted.
+    /// </summary>
+    public string SignedInAs =>
+        _auth?.LastUsername is { Length: > 0 } who ? who : null;
+
+    /// <summary>
+    /// Duplicate-account warning panel: visible only when
+    /// <see cref="DuplicateWarning"/> is populated.
+    /// </summary>
+    public Visibility DuplicateAccountVisibility =>
+        DuplicateWarning is { Exists: true }
+            ? Visibility.Visible
+            : Visibility.Collapsed;
+
+    public string DuplicateAccountTitle =>
+        "You already started on this device.";
+
+    public string DuplicateAccountMessage =>
+        "You can set up another family, but if you continue you will have two local sets of families on this laptop.";
+
+    /// <summary>
+    /// The stored duplicate warning, or <see langword="null"/> when none.
+    /// </summary>
+    public DuplicateAccountWarning DuplicateWarning =>
+        _duplicate is { Exists: true }
+            ? _duplicate
+            : null;
+
+    private string DuplicateAccountBody =>
+        $"{_duplicate.FirstName} | {_duplicate.MaskedEmail}";
+
+    // ---------- wiring ----------
+
+    public CreateFamilyViewModel(
+        IAuthService auth,
+        ITierService tier,
+        IExampleLibrarySeeder seeder,
+        IConsentAcceptanceService consent,
+        IAnalyticsConsentService analytics,
+        ILogger<CreateFamilyViewModel> logger,
+        LocalOnboardingStore onboarding = null,
+        FirstRunFastPathTracker firstRun = null)
+    {
+        _auth = auth;
+        _tier = tier;
+        _seeder = seeder;
+        _consent = consent;
+        _analytics = analytics;
+        _logger = logger;
+        // Both of these parameters default to null, so this field and _firstRun may be null
+        // whenever the caller omits them.
+        _onboarding = onboarding;
+        _firstRun = firstRun;
+    }
+
+    /// <summary>
+    /// The exception is logged at Information level and is not rethrown. Raising the event with ?.
+    /// means nothing happens when no host is subscribed.
+    /// </summary>
+    private void OnAlreadyRegistered(Exception ex)
+    {
+        _logger.LogInformation(ex, "CreateFamily: account already registered as a family; offering Add subset users");
+        // The host switches to its own already-registered empty-state.
+        AlreadyRegistered?.Invoke(this, EventArgs.Empty);
+    }
+}

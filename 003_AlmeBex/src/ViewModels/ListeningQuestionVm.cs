@@ -1,0 +1,29 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using AlmeBex.Core.Comprehension;
+
+namespace AlmeBex.ViewModels;
+
+public partial class ListeningQuestionVm : ObservableObject
+{
+    private readonly ComprehensionItem _item;
+
+    public ListeningQuestionVm(ComprehensionItem item)
+    {
+        _item = item;
+        // A null question falls back to a generic prompt, so Prompt is never null.
+        Prompt = item.ComprehensionQuestion ?? "Listen to the recording and choose an answer.";
+        Options = new ObservableCollection<string>(item.Options);
+    }
+
+    public string Prompt { get; }
+
+    public ObservableCollection<string> Options { get; }
+
+    /// <summary>
+    /// -1 means no choice yet; IsAnswered relies on this sentinel.
+    /// </summary>
+    [ObservableProperty] private int selectedIndex = -1;
+
+    public bool IsAnswered => SelectedIndex >= 0;
+}

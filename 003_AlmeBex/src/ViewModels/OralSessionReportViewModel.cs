@@ -1,0 +1,192 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Cache;
+using AlmeBex.Core.CloudBackend.Data.Blob;
+using AlmeBex.Core.CloudBackend.Data.Reassign;
+using AlmeBex.Core.CloudBackend.Oral;
+using AlmeBex.Core.CloudBackend.Data;
+using AlmeBex.Core.CloudBackend.Data.Analysis;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.Localization;
+using AlmeBex.Core.Oral;
+using AlmeBex.Core.ValueObjects;
+using AlmeBex.Services;
+using AlmeBex.Strings;
+
+namespace AlmeBex.ViewModels;
+
+/// <summary>
+/// Shows one oral session as a readable report (what was read, the per-turn
+/// and overall feedback, the analysed areas) and, for the signed-in parent,
+/// offers Correct · Remove · Reassign. Driven by an <see cref="OralSessionReportRequest"/>;
+/// the feedback arrives asynchronously and appears when ready. "Gone" fires after a
+/// change so the list behind can refresh.
+/// </summary>
+public partial class OralSessionReportViewModel : ObservableObject
+{
+    private readonly IOralSessionRepository _oral;
+    private readonly ILogger<OralSessionReportViewModel> _logger;
+    private readonly IAuthService _auth;
+    private readonly IOralFeedbackService _feedback;
+    private readonly IActivityReassignService _reassign;
+    private readonly IUserRepository _users;
+    private readonly IPageRepository _pages;
+    private readonly IImageCache _images;
+    private readonly IAudioService _audio;
+    private readonly IBlobStorageService _blobs;
+    private readonly ILanguageService _language;
+    private readonly ISessionRepository _sessions;
+    private OralSessionReportRequest _request;
+    private OralSession? _session;
+    private IReadOnlyList<OralTurn>? _turns;
+    /// <summary>
+    /// Null means no page line is added to the facts.
+    /// </summary>
+    private string? _pageText = null;
+
+    /// <summary>
+    /// The instance never changes, only its contents, so binding to Turns needs no property-change
+    /// notice.
+    /// </summary>
+    private readonly ObservableCollection<OralTurnVm> _turnsList = [];
+    public ObservableCollection<OralTurnVm> Turns => _turnsList;
+
+    private readonly ObservableCollection<OralAreaVm> _areasList = [];
+    public ObservableCollection<OralAreaVm> Areas => _areasList;
+
+    /// <summary>
+    /// Whitespace-only text counts as no score, matching the other Has* flags.
+    /// </summary>
+    public bool HasReadingScore => !string.IsNullOrWhiteSpace(ReadingScoreText);
+
+    public bool HasVideo => !string.IsNullOrWhiteSpace(VideoText);
+
+    /// <summary>
+    /// The plain facts list, in reading order, built as each part resolves.
+    /// </summary>
+    public ObservableCollection<string> Facts { get; } = [];
+
+    /// <summary>True when the analysis or feedback errored — show a muted notice.</summary>
+    public bool HasError => !string.IsNullOrWhiteSpace(ErrorMessage);
+
+    public bool HasPicture => !string.IsNullOrWhiteSpace(PictureUri);
+
+    public bool HasBook => !string.IsNullOrWhiteSpace(BookTitle);
+
+    [ObservableProperty] private bool canCorrect;
+    [ObservableProperty] private bool canDelete;
+    [ObservableProperty] private bool canReassign;
+    [ObservableProperty] private bool canAnalyse;
+
+    [ObservableProperty] private bool isTeacherView;
+    /// <summary>
+    /// True when a session has no per-turn feedback at all (an old one-pill session,
+    /// pre per-turn), so its facts stand alone.
+    /// </summary>
+    [ObservableProperty] private bool hasNoFeedback;
+
+    /// <summary>True when the signed-in user is the kid's parent (so stuff is editable).</summary>
+    private bool IsParent => _auth.CurrentUser is not null
+        && !_auth.CurrentUser.IsAnonymous
+        && _auth.CurrentUser.IsParent
+        && _request.Activity?.UserId == _auth.CurrentUser.Id;
+
+    [ObservableProperty] private bool isLoading = false;
+    [ObservableProperty] private string? conversationCopyText;
+    [ObservableProperty] private bool isAnalysing;
+    [ObservableProperty] private string? errorMessage;
+    [ObservableProperty] private string? readerName;
+    [ObservableProperty] private string? bookTitle;
+    [ObservableProperty] private string? whenText;
+    [ObservableProperty] private string? rungText;
+    [ObservableProperty] private string? pictureUri;
+    [ObservableProperty] private string? readingScoreText;
+    [ObservableProperty] private string? readingHeading;
+    [ObservableProperty] private bool showDescriptors;
+    [ObservableProperty] private string? videoText;
+
+    public OralSessionReportViewModel(
+        IOralSessionRepository oral,
+        ILogger<OralSessionReportViewModel> logger,
+        IAuthService? auth = null,
+        IOralFeedbackService? feedback = null,
+        IActivityReassignService? reassign = null,
+        IUserRepository? users = null,
+        IPageRepository? pages = null,
+        IImageCache? images = null,
+        IAudioService? audio = null,
+        IBlobStorageService? blobs = null,
+        ILanguageService? language = null,
+        ISessionRepository? sessions = null)
+    {
+        _oral = oral;
+        _logger = logger;
+        // Each missing dependency falls back to a default, so every field is non-null after
+        // construction.
+        _auth = auth ?? new NoOpAuth();
+        _feedback = feedback ?? OralServices.Feedback;
+        _reassign = reassign ?? ReassignServices.Reassign;
+        _users = users ?? CloudServices.Users;
+        _pages = pages ?? PageServices.Pages;
+        _images = images ?? ImageCacheServices.Cache;
+        _audio = audio ?? new AudioServiceAdapter();
+        _blobs = blobs ?? CloudServices.Blobs;
+        _language = language ?? LanguageServiceFactory.CreateForCurrentPlatform();
+        _sessions = sessions ?? CloudServices.Sessions;
+        // A request always exists, so IsParent can read _request.Activity without checking
+        // _request for null.
+        _request = new OralSessionReportRequest { Date = new DateOnly(2024, 1, 7) };
+    }
+
+    /// <summary>Raised after a delete or reassign so the channel refreshes.</summary>
+    public event EventHandler? Gone;
+
+    private void RenderFacts(OralSession session)
+    {
+        // Cleared first so a second render replaces the list rather than appending to it.
+        Facts.Clear();
+        var lines = OralTurnDisplay.Facts(session, _language);
+
+        foreach (var item in lines)
+        {
+            // Only the second value of each pair becomes a fact line; the first is dropped.
+            Facts.Add(item.Item2);
+        }
+
+        // The check is against null, not whitespace, so an empty page text still adds a blank
+        // line. Page text follows the computed facts and comes before the book title.
+        if (_pageText != null)
+        {
+            Facts.Add(_pageText);
+        }
+        if (!string.IsNullOrWhiteSpace(BookTitle))
+        {
+            // The title is trimmed for the list, but HasBook is judged on the untrimmed value.
+            Facts.Add(BookTitle.Trim());
+        }
+        // Only an assessment session with no per-turn feedback gets the pending notice. A null or
+        // unrecognised type fails TryParse, so no notice is added; matching ignores case.
+        if (HasNoFeedback && Enum.TryParse<OralPracticeSessionType>(session.Type, ignoreCase: true, out OralPracticeSessionType type) && type == OralPracticeSessionType.Assessment)
+        {
+            Facts.Add(S.Get("AssessmentTbc"));
+        }
+    }
+
+    /// <summary>
+    /// HasError is derived from ErrorMessage, so it must be raised by hand or bindings to it never
+    /// update. The same holds for the four handlers below.
+    /// </summary>
+    partial void OnErrorMessageChanged(string? value) => OnPropertyChanged(nameof(HasError));
+
+    partial void OnBookTitleChanged(string? value) => OnPropertyChanged(nameof(HasBook));
+
+    partial void OnPictureUriChanged(string? value) => OnPropertyChanged(nameof(HasPicture));
+
+    partial void OnReadingScoreTextChanged(string? value) => OnPropertyChanged(nameof(HasReadingScore));
+
+    partial void OnVideoTextChanged(string? value) => OnPropertyChanged(nameof(HasVideo));
+}

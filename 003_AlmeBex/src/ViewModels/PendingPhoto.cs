@@ -1,0 +1,20 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.UI.Xaml.Media;
+
+namespace AlmeBex.ViewModels;
+
+/// <summary>One attached page photo, held until we analyse the page.</summary>
+public sealed partial class PendingPhoto : ObservableObject
+{
+    [ObservableProperty] private int _index;
+    [ObservableProperty] private ImageSource? _preview;
+
+    /// <summary>
+    /// Starts as null despite its non-nullable type, so callers must assign it.
+    /// </summary>
+    public byte[] Bytes
+    {
+        get;
+        set;
+    } = null!;
+}

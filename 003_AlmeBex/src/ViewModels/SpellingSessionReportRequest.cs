@@ -1,0 +1,25 @@
+using AlmeBex.Core.Spelling;
+
+namespace AlmeBex.ViewModels;
+
+/// <summary>
+/// Everything a completed session writes to the reports endpoint, gathered
+/// in one value.
+/// </summary>
+public sealed record SpellingSessionReportRequest(
+    Guid SessionId,
+    Guid? BookId,
+    int? SectionIndex,
+    SpellingMode Mode,
+    string ReaderName,
+    string? BookTitle,
+    string? LessonLabel,
+    string Language,
+    DateTimeOffset? CompletedAt,
+    double? OverallMark,
+    int WordsTotal,
+    int WordsCorrect,
+    DateTimeOffset? AnalysedAt = null,
+    string? AnalysisAppVersion = null,
+    Guid? ReaderId = null,
+    bool IsWordList = false);

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace AlmeBex.ViewModels;
+
+public partial class WordListPlayViewModel : ObservableObject
+{
+}

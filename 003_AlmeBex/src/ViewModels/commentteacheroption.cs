@@ -1,0 +1,19 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace AlmeBex.ViewModels
+{
+    /// <summary>
+    /// One teacher row for the comment dialog's picker. Observable: the dialog keeps the same
+    /// option instances and flips <c>IsSelected</c>.
+    /// </summary>
+    public sealed partial class CommentTeacherOption : ObservableObject
+    {
+        public required System.Guid TeacherId { get; init; }
+        public required string DisplayName { get; init; }
+        /// <summary>
+        /// The generated IsSelected raises PropertyChanged, so toggling it updates bound controls
+        /// in place.
+        /// </summary>
+        [ObservableProperty] private bool isSelected;
+    }
+}

@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
+
+namespace AlmeBex.Views;
+
+internal sealed class BackStackPageRelease
+{
+    internal const int KeptPages = 1;
+
+    /// <summary>
+    /// Compared by identity, so two entries for the same page stay distinct.
+    /// </summary>
+    private readonly HashSet<PageStackEntry> _released =
+        new(ReferenceEqualityComparer.Instance);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public BackStackPageRelease()
+    {
+    }
+}

@@ -1,0 +1,146 @@
+#pragma warning disable 0105
+using global::System;
+using global::System.Collections.Generic;
+using global::System.ComponentModel;
+using global::System.Runtime.CompilerServices;
+using global::System.Diagnostics.CodeAnalysis;
+using global::Microsoft.UI.Xaml;
+using global::Microsoft.UI.Xaml.Controls;
+using global::Microsoft.UI.Xaml.Controls.Primitives;
+using global::Microsoft.UI.Xaml.Data;
+using global::Microsoft.UI.Xaml.Input;
+using global::Microsoft.UI.Xaml.Media;
+using global::Microsoft.UI.Xaml.Media.Animation;
+using global::Microsoft.UI.Xaml.Navigation;
+using global::Microsoft.UI.Xaml.Shapes;
+
+using global::System;
+using global::Microsoft.Extensions.DependencyInjection;
+using global::Uno.Extensions.Navigation;
+using global::Uno.Extensions.Navigation.UI;
+using global::Windows.UI.Core;
+using global::Microsoft.UI.Xaml.Navigation;
+using global::Microsoft.Extensions.Logging;
+using global::Uno.UI.Toolkit;
+using global::Uno.Extensions;
+using global::Microsoft.UI.Xaml.Controls;
+using global::Microsoft.UI.Xaml.Media;
+using global::AlmeBex.ViewModels;
+using global::AlmeBex.Core.Assistant.Actions;
+using global::AlmeBex.Core.CloudBackend.Models;
+using global::AlmeBex.App.Feedback;
+using global::AlmeBex.App.Services;
+using global::AlmeBex.Views;
+namespace AlmeBex.Views
+{
+	public sealed partial class CloudLibraryPage : global::Microsoft.UI.Xaml.Controls.Page
+	{
+		private const double WideMinWidth = 1000d;
+		private readonly global::AlmeBex.ViewModels.CloudLibraryViewModel _vm;
+		private readonly global::Microsoft.Extensions.Logging.ILogger<CloudLibraryPage> _logger;
+		private readonly global::Microsoft.UI.Xaml.DataTemplate _listItemWideTemplate;
+		private readonly global::Microsoft.UI.Xaml.Controls.StackLayout _cardStackLayout;
+		private string _currentWidthState;
+
+		public CloudLibraryPage()
+		{
+			// The view model and logger are resolved before InitializeComponent so these fields
+			// are already set while it runs.
+			_vm = GetService<global::AlmeBex.ViewModels.CloudLibraryViewModel>();
+			_logger = GetService<global::Microsoft.Extensions.Logging.ILogger<CloudLibraryPage>>();
+			// Spacing of 8 goes between stacked cards. The layout is created once per page and
+			// kept for its lifetime.
+			_cardStackLayout = new global::Microsoft.UI.Xaml.Controls.StackLayout { Spacing = 8 };
+			InitializeComponent();
+			// OnPageLoaded is called directly here with a null sender and null args, so it must
+			// never dereference either one.
+			OnPageLoaded(null, null);
+		}
+		private void ApplyWidthState(double width)
+		{
+		}
+		private void OnFiltersToggleChanged(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private void OnToolsToggleChanged(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private void UpdateActionsPanelVisibility()
+		{
+		}
+		private void UpdateFiltersPanelVisibility()
+		{
+		}
+		protected override async void OnNavigatedTo(global::Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
+		{
+		}
+		private void OnEditClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private void OnTextGapClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private void OnReadClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private void OnCoverTapped(object sender, global::Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
+		{
+		}
+		private void OnBookDoubleTapped(object sender, global::Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e)
+		{
+		}
+		private void NavigateToBookAction(object sender)
+		{
+		}
+		private void OnImportPdfClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private void NavigateDeferred(System.Type pageType, object parameter)
+		{
+		}
+		private async void OnRestoreLibraryClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private async void OnProcessBooksClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private void OnDeleteClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private void OnShareWithStudentClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private void OnPageLoaded(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		{
+		}
+		private void OnPageSizeChanged(object sender, global::Microsoft.UI.Xaml.SizeChangedEventArgs e)
+		{
+		}
+		/// <summary>
+		/// Pairs a granted reader with the text shown when choosing a student to share a book with.
+		/// </summary>
+		private sealed class StudentChoice
+		{
+			public StudentChoice(global::AlmeBex.Core.CloudBackend.Models.GrantedReader reader)
+			{
+				Reader = reader;
+				// The null-conditional Trim keeps a missing email as null. IsNullOrWhiteSpace
+				// below then treats null, empty and whitespace-only emails alike.
+				var email = reader.ReaderEmail?.Trim();
+				// A blank email falls back to the bare user id, e.g. "42". Otherwise the trimmed
+				// email is followed by the id in parentheses, e.g. "<email> (42)", so readers with
+				// the same email stay distinguishable.
+				Label = string.IsNullOrWhiteSpace(email) ? reader.ReaderUserId.ToString() : $"{email} ({reader.ReaderUserId})";
+			}
+			public global::AlmeBex.Core.CloudBackend.Models.GrantedReader Reader
+			{
+				get;
+			}
+			public string Label
+			{
+				get;
+			}
+		}
+	}
+}
+#pragma warning restore 0105

@@ -1,0 +1,18 @@
+namespace AlmeBex.Views
+{
+    public sealed partial class ManageDevicesPage : global::Microsoft.UI.Xaml.Controls.Page
+    {
+        private AlmeBex.ViewModels.ManageDevicesViewModel Vm => (AlmeBex.ViewModels.ManageDevicesViewModel)this.DataContext;
+
+        public ManageDevicesPage()
+        {
+            this.InitializeComponent();
+            // Runs on every Loaded event, so the device list reloads each time the page re-enters
+            // the tree.
+            this.Loaded += async (a, b) =>
+            {
+                await Vm.LoadAsync();
+            };
+        }
+    }
+}

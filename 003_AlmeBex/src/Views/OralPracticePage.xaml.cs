@@ -1,0 +1,33 @@
+using AlmeBex.Services;
+using AlmeBex.Controls;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
+using AlmeBex.Core;
+using AlmeBex.ViewModels;
+
+namespace AlmeBex.Views;
+
+public sealed partial class OralPracticePage : Page
+{
+    private readonly OralPracticeViewModel _vm;
+
+    public OralPracticePage()
+    {
+        InitializeComponent();
+        using var scope = App.Current.Host.Services.CreateScope();
+        _vm = scope.ServiceProvider.GetRequiredService<OralPracticeViewModel>();
+    }
+
+    protected override void OnNavigatedTo(NavigationEventArgs e)
+    {
+        // Paired with the removal in OnNavigatedFrom, so each visit adds exactly one handler and
+        // reports are handled only while this page is shown.
+        _vm.SessionReportRequested += OnSessionReportRequested;
+    }
+
+    protected override void OnNavigatedFrom(NavigationEventArgs e)
+    {
+        _vm.SessionReportRequested -= OnSessionReportRequested;
+    }
+}

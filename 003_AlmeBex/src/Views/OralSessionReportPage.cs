@@ -1,0 +1,57 @@
+namespace AlmeBex.Views;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
+using AlmeBex.ViewModels;
+public sealed partial class OralSessionReportPage : Page
+{
+    private readonly OralSessionReportViewModel _vm;
+    public OralSessionReportPage()
+    {
+        _vm = new OralSessionReportViewModel();
+        InitializeComponent();
+        DataContext = _vm;
+    }
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
+    {
+    }
+    protected override void OnNavigatedFrom(NavigationEventArgs e)
+    {
+    }
+    private async void OnAnalyseClick(object sender, RoutedEventArgs e)
+    {
+    }
+    private async void OnDeleteClick(object sender, RoutedEventArgs e)
+    {
+    }
+    private async void OnReassignClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is Button button)
+        {
+            // Readers are fetched again on every click; an empty list still shows an empty flyout.
+            var options = await _vm.GetReaderOptionsAsync();
+            var flyout = new MenuFlyout();
+            foreach (var option in options)
+            {
+                var menuItem = new MenuFlyoutItem
+                {
+                    Text = $"{option.Name} ({option.Email})"
+                };
+                // Each click handler captures its own option, because foreach gives every
+                // iteration a fresh variable.
+                menuItem.Click += async (s, ev) =>
+                {
+                    var ok = await _vm.CommitReassignAsync(option);
+                    // The page closes only after a successful reassignment; a failed one leaves
+                    // the report open.
+                    if (ok && _vm.CloseCommand.CanExecute(null))
+                    {
+                        _vm.CloseCommand.Execute(null);
+                    }
+                };
+                flyout.Items.Add(menuItem);
+            }
+            flyout.ShowAt(button);
+        }
+    }
+}

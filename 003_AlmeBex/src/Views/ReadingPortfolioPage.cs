@@ -1,0 +1,178 @@
+using System;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Uno.Extensions.Navigation;
+
+namespace AlmeBex.Views;
+
+public sealed partial class ReadingPortfolioPage : Page
+{
+	readonly AlmeBex.ViewModels.ReadingPortfolioViewModel _vm;
+
+	const double WideMinWidth = 1000;
+	const double NarrowHeaderMaxWidth = 480;
+
+	string _currentWidthState;
+
+	readonly DataTemplate _historyWideTemplate;
+
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	public ReadingPortfolioPage()
+	{
+		// Must run first: the XAML creates the DataContext and the page resources read below.
+		this.InitializeComponent();
+
+		_historyWideTemplate = Resources["ReadingHistoryWideTemplate"] as DataTemplate;
+
+		if (DataContext is AlmeBex.ViewModels.ReadingPortfolioViewModel vm)
+		{
+			_vm = vm;
+			_vm.ReportReady += (_, sessionId) => OnSharePageClick(this, null!);
+		}
+
+		// ActualWidth is 0 before the first layout pass, so the declared Width is used instead.
+		Loaded += (_, _) =>
+			ApplyWidthState(ActualWidth > 0 ? ActualWidth : Width);
+
+		SizeChanged += (_, e) => ApplyWidthState(e.NewSize.Width);
+	}
+
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	void ApplyWidthState(double width)
+	{
+		// Thresholds are inclusive at both ends: 1000 and above is Wide, 480 and below is Narrow,
+		// so 700 is Medium.
+		var state =
+			width >= WideMinWidth ? "Wide" :
+			width <= NarrowHeaderMaxWidth ? "Narrow" :
+			"Medium";
+		// SizeChanged fires on every resize; only a state change swaps templates or notifies the
+		// VM.
+		if (state == _currentWidthState)
+		{
+			return;
+		}
+
+		var previousState = _currentWidthState;
+		_currentWidthState = state;
+
+		// Narrow and Medium share one template, so the template is swapped only when entering or
+		// leaving Wide.
+		if (state == "Wide")
+		{
+			ReadingHistoryList.ItemTemplate = _historyWideTemplate;
+		}
+		else if (previousState == "Wide")
+		{
+			// moving out of the wide layout — restore the portrait list template.
+			ReadingHistoryList.ItemTemplate = (DataTemplate)
+				Microsoft.UI.Xaml.Application.Current.Resources["ReadingHistoryRowTemplate"];
+		}
+
+		// Let the VM adapt to the width state.
+		_vm.UpdateWidthState(state);
+	}
+
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
+	{
+		base.OnNavigatedTo(e);
+		await _vm.LoadAsync();
+	}
+
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	async void OnSharePageClick(object sender, RoutedEventArgs e)
+	{
+		try
+		{
+			// The report-ready hook passes a null RoutedEventArgs, so it
+			// shares through the same path as the button.
+			var bytes = await _vm.EnsureSnapshotAsync();
+			// With no snapshot bytes, nothing is shared or saved.
+			if (bytes == null || bytes.Length == 0)
+			{
+				return;
+			}
+
+			// A missing session id becomes 0, giving "zr-report_0_yyyyMMdd-HHmmss.png" in local
+			// time.
+			var sessionId = _vm.ReportSessionId ?? 0;
+			var fileName = $"zr-report_{sessionId}_{DateTime.Now:yyyyMMdd-HHmmss}.png";
+
+			await AlmeBex.Services.ShareService.ShareBytesAsync(
+				bytes,
+				fileName,
+				$"AlmeBex reading portfolio ({_vm.CurrentPageRangeLabel})",
+				_vm.CurrentPageRangeLabel);
+
+			// Runs only after the share completes; a failure in either step is logged, not
+			// rethrown.
+			await _vm.SaveImageAsync();
+		}
+		catch (Exception ex)
+		{
+			Serilog.Log.Warning(ex, "Portfolio share failed.");
+		}
+	}
+
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	void OnViewOralClick(object sender, RoutedEventArgs e)
+	{
+		if (ViewPickerCombo != null)
+		{
+			// Index 1 is "Oral" and index 2 is "Reading", following the ComboBoxItem order in
+			// XAML.
+			ViewPickerCombo.SelectedIndex = 1;
+		}
+	}
+
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	void OnViewReadingClick(object sender, RoutedEventArgs e)
+	{
+		if (ViewPickerCombo != null)
+		{
+			ViewPickerCombo.SelectedIndex = 2;
+		}
+	}
+
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	void OnReadingDoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
+	{
+		if ((sender as FrameworkElement)?.DataContext is AlmeBex.ViewModels.ReadingPortfolioEntry entry
+			&& entry.ReadingSessionId > 0)
+		{
+			OpenReadingDetail(entry);
+		}
+	}
+
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+	void OpenReadingDetail(object dataContext)
+	{
+		if (dataContext is not AlmeBex.ViewModels.ReadingPortfolioEntry entry
+			|| entry.ReadingSessionId <= 0)
+		{
+			return;
+		}
+
+		try
+		{
+			var viewModels = Microsoft.UI.Xaml.Application.Current.Resources["ViewModels"];
+			var vmProp = viewModels?.GetType()
+				.GetProperty("ReadingDetailViewModel",
+					System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+			if (vmProp?.GetValue(viewModels) is AlmeBex.ViewModels.ReadingDetailViewModel vm)
+			{
+				// Not awaited, so navigation starts while the detail is loading.
+				vm.LoadFromHistoryAsync(entry.ReadingSessionId);
+			}
+
+			_ = this.Navigator()?.NavigateRouteAsync(this, "DetailPageRoute");
+		}
+		catch (Exception ex)
+		{
+			Serilog.Log.Debug(ex,
+				"Portfolio → detail navigation helper threw.");
+		}
+	}
+}

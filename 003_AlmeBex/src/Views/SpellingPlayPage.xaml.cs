@@ -1,0 +1,252 @@
+using System.ComponentModel;
+using Velbelor.Telemetry;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
+using AlmeBex.Controls;
+using AlmeBex.Helpers;
+using AlmeBex.Services;
+using AlmeBex.ViewModels;
+
+namespace AlmeBex.Views;
+
+/// <summary>
+/// Practice page that walks a student through a single word list. The page switches between a narrow and a wide
+/// layout on its width.
+/// </summary>
+[Foundation.Register]
+public sealed partial class SpellingPlayPage : Page
+{
+    private readonly SpellingPlayViewModel _vm;
+    private readonly ScreenWakeLockScope _wakeLock;
+
+    private const double WideMinWidth = 840;
+    private const double SplitMaxWidth = 1280;
+    private const double ColumnMaxWidth = 640;
+
+    private string _currentLayout = LayoutStates.Narrow;
+    private readonly Layout _narrowWordsLayout;
+    private readonly ColumnGridLayout _wideWordsLayout;
+
+    private double _repetitionsScrollOffset;
+
+    public SpellingPlayPage()
+    {
+        InitializeComponent();
+
+        _vm = new SpellingPlayViewModel();
+        _wakeLock = new ScreenWakeLockScope(_vm);
+        DataContext = _vm;
+
+        _narrowWordsLayout = WriteWordsRepeater.Layout;
+
+        _wideWordsLayout = new ColumnGridLayout();
+
+        _vm.PropertyChanged += OnViewModelPropertyChanged;
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        // Close is requested both through this property and through the CloseRequested event;
+        // either one navigates back.
+        if (e.PropertyName == nameof(SpellingPlayViewModel.IsCloseRequested) && _vm.IsCloseRequested)
+        {
+            Shell.TryNavigateTo("..");
+        }
+    }
+
+    private void ApplyLayout()
+    {
+        if (PageScroll is null)
+        {
+            return;
+        }
+
+        double width = ActualWidth;
+        bool wide = width >= WideMinWidth;
+
+        // Within the wide band, lead scales linearly from 360 at MinWidth to 500 at MaxWidth and holds at 500 beyond.
+        double lead = 360;
+        if (wide)
+        {
+            double denominator = SplitMaxWidth - WideMinWidth;
+            // The denominator guard keeps the ratio at 0 if the two width constants ever become
+            // equal.
+            double ratio = denominator > 0 ? Math.Clamp((width - WideMinWidth) / denominator, 0, 1) : 0;
+            // For example, a width of 1060 gives ratio (1060 - 840) / 440 = 0.5 and a lead of 430.
+            lead = 360 + (ratio * 140);
+        }
+
+        ApplySplit(wide, lead);
+    }
+
+    private void ApplySplit(bool wide, double lead)
+    {
+        if (wide)
+        {
+            // Visual states are set only when the layout actually changes, so repeated size
+            // changes within one band do nothing.
+            if (_currentLayout != LayoutStates.Wide)
+            {
+                LayoutStates.Set(this, LayoutStates.Wide);
+                _currentLayout = LayoutStates.Wide;
+            }
+        }
+        else if (_currentLayout != LayoutStates.Narrow)
+        {
+            LayoutStates.Set(this, LayoutStates.Narrow);
+            _currentLayout = LayoutStates.Narrow;
+        }
+    }
+
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
+    {
+        base.OnNavigatedTo(e);
+        Telemetry.Trace("Navigated to SpellingPlayPage");
+        // Acquired before the awaited initialization and released in OnNavigatedFrom.
+        _wakeLock.Acquire();
+
+        if (e.Parameter is SpellingPlayNavArgs parameters)
+        {
+            Telemetry.Trace($"Opening practice-play for ListId={parameters.ListId} Mode={parameters.Mode}");
+            await _vm.InitializeAsync(parameters);
+            // Subscribed only after initialization finishes and only for valid arguments; the
+            // unsubscribe in OnNavigatedFrom is harmless when this never ran.
+            _vm.CloseRequested += OnCloseRequested;
+        }
+
+        if (PageScroll is not null)
+        {
+            PageScroll.SizeChanged += (_, _) => ApplyLayout();
+            // Applied once now so the layout matches the current width without waiting for a size
+            // change.
+            ApplyLayout();
+        }
+    }
+
+    protected override void OnNavigatedFrom(NavigationEventArgs e)
+    {
+        base.OnNavigatedFrom(e);
+
+        _vm.CloseRequested -= OnCloseRequested;
+        _wakeLock.Dispose();
+    }
+
+    private void OnCloseRequested(object? sender, EventArgs e) => Shell.TryNavigateTo("..");
+
+    private async void OpenReportKey_Click(object sender, RoutedEventArgs e)
+    {
+        string key = "ZDSK-Q6NT-7VLC-4PBG";
+        await IosFeedbackSharer.ShareWithUniversialLink(CloudConstants.ZenDesk_Base_WithMode, key);
+    }
+
+    private void OnRepetitionsDropDownOpened(object? sender, object e)
+    {
+        // Remembered on open so the close handler can put the page back where it was; 0 when there
+        // is no scroll viewer.
+        _repetitionsScrollOffset = PageScroll?.VerticalOffset ?? 0;
+    }
+
+    private void OnRepetitionsDropDownClosed(object? sender, object e)
+    {
+        if (PageScroll is not null)
+        {
+            // Copied to a local so a later open, which overwrites the field, cannot change the
+            // offset this close restores.
+            double offset = _repetitionsScrollOffset;
+            // Queued twice so the scroll restore runs after any work the closing drop-down queues
+            // during this turn, not before it.
+            DispatcherQueue.TryEnqueue(() =>
+                DispatcherQueue.TryEnqueue(() => PageScroll.ChangeView(null, offset, null, true)));
+        }
+    }
+
+    private async void OnReportWordFeedbackClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: WordPracticeViewModel wordVm })
+        {
+            return;
+        }
+
+        // In test mode the flagged word is the expected word rather than the row's own text.
+        string targetWord = _vm.CurrentMode == SpellingMode.Test ? _vm.ExpectedWord : wordVm.OriginalText;
+        if (await FeedbackPrompts.ShowWordFeedbackDialogAsync(
+                "Share feedback on this word", targetWord, wordVm.UserEnteredText))
+        {
+            await _vm.ReportFeedbackAsync(_vm.ListId, targetWord, wordVm.UserEnteredText);
+        }
+    }
+
+    private async void OnReportOverallFeedbackClick(object sender, RoutedEventArgs e)
+    {
+        // Empty when there are no words; a list-level report sends no word or answer.
+        string pickedText = string.Join(" ", _vm.WordPractices.Select(w => w.UserEnteredText));
+        if (await FeedbackPrompts.ShowWordFeedbackDialogAsync(
+                "Share feedback on this dictation", _vm.ListName, pickedText))
+        {
+            await _vm.ReportFeedbackAsync(_vm.ListId, null, null);
+        }
+    }
+
+    private async void OnPhotoClick(object sender, RoutedEventArgs e)
+    {
+        await _vm.AttachPhotoAsync(windowHandle: null);
+    }
+
+    private async void OnPendingPhotoTapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: PendingPhoto photo })
+        {
+            return;
+        }
+
+        Services.MarkdownImageHelper.MarkdownImageReference reference = new()
+        {
+            Author = "",
+            Url = photo.Uri,
+            ImageFailedToLoad = false,
+            What = PhotoContext.Feedback,
+        };
+        await Services.ImagePreviewDialog.ShowAsync(reference);
+    }
+
+    private async void OnEditPendingPhotoClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: PendingPhoto photo })
+        {
+            return;
+        }
+
+        await _vm.EditPhotoAsync(photo, windowHandle: null);
+    }
+
+    private void OnRemovePendingPhotoClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: PendingPhoto photo })
+        {
+            _vm.RemovePhoto(photo);
+        }
+    }
+
+    private async void OnCancelClick(object sender, RoutedEventArgs e)
+    {
+        // Cancelling runs only once the student confirms discarding the session.
+        if (!await _vm.ConfirmDiscardAsync())
+        {
+            return;
+        }
+
+        _vm.CancelCommand.Execute(null);
+    }
+
+    private async void OnWordClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button btn || btn.DataContext is not WordPracticeViewModel wordVm)
+        {
+            return;
+        }
+
+        await _vm.PlayWordCommand.ExecuteAsync(wordVm);
+    }
+}

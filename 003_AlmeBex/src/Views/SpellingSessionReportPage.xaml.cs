@@ -1,0 +1,21 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
+using AlmeBex.Core.Models;
+using AlmeBex.ViewModels;
+
+namespace AlmeBex.Views;
+
+public sealed partial class SpellingSessionReportPage : Page
+{
+    private readonly SpellingSessionReportViewModel _vm;
+
+    /// <summary>
+    /// NarrowMaxWidth (900) stays below WideMinWidth (1000), so these width ranges never overlap.
+    /// </summary>
+    private const double WideMinWidth = 1000;
+    private const double WideMaxWidth = 1320;
+    private const double NarrowMaxWidth = 900;
+
+    private bool _capturing;
+}

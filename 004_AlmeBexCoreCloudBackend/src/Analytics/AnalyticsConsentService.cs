@@ -1,0 +1,90 @@
+using System;
+using Microsoft.Extensions.Logging;
+using Supabase;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Data;
+using AlmeBex.Core.Telemetry;
+
+namespace AlmeBex.Core.CloudBackend.Analytics;
+
+/// <summary>
+/// Gates identified analytics on the user's consent.
+/// </summary>
+public sealed class AnalyticsConsentService : IAnalyticsConsentService
+{
+    private readonly Client _supabase;
+    private readonly IAuthService _auth;
+    private readonly TelemetryIdentityAccessor _identity;
+    private readonly ILogger<AnalyticsConsentService> _logger;
+    private readonly AnalyticsConsentCacheStore _cache;
+
+    /// <summary>
+    /// Volatile so IdentifiedAnalyticsAllowed reads the latest value without taking the lock.
+    /// </summary>
+    private volatile bool _allowed;
+
+    private long _operationSequence;
+    private long _lastAppliedSequence;
+    private readonly object _applyGate = new();
+
+    public AnalyticsConsentService(
+        Client supabase,
+        IAuthService auth,
+        TelemetryIdentityAccessor identity,
+        ILogger<AnalyticsConsentService> logger,
+        AnalyticsConsentCacheStore? cache = null)
+    {
+        _supabase = supabase;
+        _auth = auth;
+        _identity = identity;
+        _logger = logger;
+        // The cached flag seeds _allowed before any server answer; the second value from Load is
+        // ignored.
+        _cache = cache ?? new AnalyticsConsentCacheStore();
+        (_allowed, _) = _cache.Load();
+    }
+
+    public bool IdentifiedAnalyticsAllowed => _allowed;
+
+    private void Apply(bool consent, long sequence, Guid? authUserId, Guid? familyId, Guid? userId)
+    {
+        lock (_applyGate)
+        {
+            // Sequences only move forward: a result from an older operation that arrives late is
+            // dropped.
+            if (sequence <= _lastAppliedSequence)
+            {
+                return;
+            }
+            _lastAppliedSequence = sequence;
+            // Consent alone is not enough; all three ids must be known to allow identified
+            // analytics.
+            var identified = consent && authUserId is not null && familyId is not null && userId is not null;
+            _allowed = identified;
+            // Consent with missing ids is cached as false; a refusal wipes the cache instead.
+            if (consent)
+            {
+                _cache.Save(identified);
+            }
+            else
+            {
+                _cache.Clear();
+            }
+        }
+    }
+
+    private void ApplyUnknown(long sequence)
+    {
+        lock (_applyGate)
+        {
+            if (sequence <= _lastAppliedSequence)
+            {
+                return;
+            }
+            _lastAppliedSequence = sequence;
+            // An unknown state counts as refusal and clears the cache.
+            _allowed = false;
+            _cache.Clear();
+        }
+    }
+}

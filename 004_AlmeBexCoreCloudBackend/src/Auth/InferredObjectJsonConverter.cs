@@ -1,0 +1,49 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+
+namespace AlmeBex.Core.CloudBackend.Auth;
+
+/// <summary>
+/// Lets the object-typed `data` / `options` / `payload` / `claims`
+/// pass-through members (de)serialise correctly. Without this the framework's
+/// default contract wraps JsonElement once more and we end up with the
+/// raw `{"ValueKind":2}` shape.
+/// </summary>
+internal sealed partial class InferredObjectJsonConverter : JsonConverter<object>
+{
+    public override void Write(
+        Utf8JsonWriter writer,
+        object value,
+        JsonSerializerOptions options)
+    {
+        // The serializer normally writes null without calling Write, so this branch covers direct
+        // calls.
+        if (value is null)
+        {
+            writer.WriteNullValue();
+            return;
+        }
+
+        // Writes the element verbatim instead of serializing the JsonElement struct's own members.
+        if (value is JsonElement element)
+        {
+            element.WriteTo(writer);
+            return;
+        }
+
+        // Uses the runtime type, not object, so the nested Serialize call does not re-enter this
+        // converter.
+        var contract = options.TypeInfoResolver?.GetTypeInfo(value.GetType(), options);
+        // Only converter-handled kinds such as strings or numbers are written. Objects, lists and
+        // dictionaries come out as null, and so does everything when no resolver is set.
+        if (contract?.Kind == JsonTypeInfoKind.None)
+        {
+            JsonSerializer.Serialize(writer, value, value.GetType(), options);
+        }
+        else
+        {
+            writer.WriteNullValue();
+        }
+    }
+}

@@ -1,0 +1,126 @@
+namespace AlmeBex.Core.CloudBackend.Data.Repositories;
+
+using System.Globalization;
+using Microsoft.Extensions.Logging;
+using Supabase.Postgrest;
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+using Supabase.Postgrest.Responses;
+using SupabaseClient = Supabase.Client;
+using AlmeBex.Core.CloudBackend.Data;
+using AlmeBex.Core.CloudBackend.Models;
+
+/// <summary>
+/// Supabase implementation of <see cref="IAssessmentMarkRepository"/>.
+///
+/// Backed by the <c>assessment_marks</c> table. One row per
+/// (user, report_month). Unconditional write — no "isDirty" gate.
+/// </summary>
+public sealed partial class SupabaseAssessmentMarkRepository : IAssessmentMarkRepository
+{
+    private readonly SupabaseClient _supabase;
+    private readonly ILogger<SupabaseAssessmentMarkRepository> _logger;
+
+    public SupabaseAssessmentMarkRepository(SupabaseClient supabase, ILogger<SupabaseAssessmentMarkRepository> logger)
+    {
+        _supabase = supabase ?? throw new ArgumentNullException(nameof(supabase));
+        _logger = logger ?? throw new ArgumentNullException(nameof(logger));
+    }
+
+    /// <summary>
+    /// Failures here are logged and rethrown as DataException rather than swallowed, so callers
+    /// must handle them. Cancellation is wrapped the same way.
+    /// </summary>
+    public async Task<AssessmentMark> UpsertAssessmentMarkAsync(
+        AssessmentMark mark,
+        CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(mark);
+
+        try
+        {
+            // A default CreatedAt is replaced with the current UTC time, so an unset timestamp is
+            // never sent as DateTimeOffset's minimum value.
+            var row = new SupabaseAssessmentMarkRow
+            {
+                Id = mark.Id,
+                UserId = mark.UserId,
+                ReportMonth = mark.ReportMonth,
+                SchoolId = mark.SchoolId,
+                MarkValue = mark.MarkValue,
+                FeedbackReason = mark.FeedbackReason,
+                CreatedAt = mark.CreatedAt == default ? DateTimeOffset.UtcNow : mark.CreatedAt,
+            };
+
+            // Representation asks the server to send back the stored row, so values the database
+            // sets appear in the result.
+            var response = await _supabase
+                .From<SupabaseAssessmentMarkRow>()
+                .Upsert(row, new QueryOptions { Returning = QueryOptions.ReturnType.Representation }, ct);
+
+            // Prefer server-returned row; fall back to the caller's value.
+            var returned = response.Models.FirstOrDefault();
+            // When no row comes back, the caller's mark is returned unchanged. That includes its
+            // original CreatedAt, even if a default was replaced above.
+            return returned is null ? mark : MapAssessmentMark(returned);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex,
+                "SupabaseAssessmentMarkRepository.UpsertAssessmentMarkAsync failed user={UserId} month={Month}",
+                mark.UserId, mark.ReportMonth);
+            throw new DataException(
+                $"Failed to upsert assessment mark for user {mark.UserId}, month {mark.ReportMonth}.", ex);
+        }
+    }
+
+    public async Task<IReadOnlyList<AssessmentMark>> GetAssessmentMarksByMonthAsync(
+        string language,
+        DateOnly reportMonth,
+        CancellationToken ct = default)
+    {
+        try
+        {
+            // The month is sent as yyyy-MM-dd and matched exactly. For example, 2024-03-01 does
+            // not match a row stored as 2024-03-15.
+            var response = await _supabase
+                .From<SupabaseAssessmentMarkRow>()
+                .Filter("report_month", Constants.Operator.Equals, reportMonth.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))
+                .Get(ct);
+
+            return response.Models.Select(MapAssessmentMark).ToList();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex,
+                "SupabaseAssessmentMarkRepository.GetAssessmentMarksByMonthAsync failed lang={Language} month={Month}",
+                language, reportMonth);
+            throw new DataException(
+                $"Failed to fetch assessment marks for month {reportMonth}.", ex);
+        }
+    }
+
+    public async Task<IReadOnlyList<AssessmentMark>> ListAssessmentMarksByUserAsync(
+        Guid userId,
+        CancellationToken ct = default)
+    {
+        try
+        {
+            // Newest report month first.
+            var response = await _supabase
+                .From<SupabaseAssessmentMarkRow>()
+                .Filter("user_id", Constants.Operator.Equals, userId.ToString())
+                .Order("report_month", Constants.Ordering.Descending)
+                .Get(ct);
+
+            return response.Models.Select(MapAssessmentMark).ToList();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex,
+                "SupabaseAssessmentMarkRepository.ListAssessmentMarksByUserAsync failed user={UserId}", userId);
+            throw new DataException(
+                $"Failed to list assessment marks for user {userId}.", ex);
+        }
+    }
+}

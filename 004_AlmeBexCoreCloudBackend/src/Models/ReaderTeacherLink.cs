@@ -1,0 +1,59 @@
+namespace AlmeBex.Core.CloudBackend.Models;
+
+/// <summary>
+/// One row from <c>list_reader_teacher_links</c> — the reader's side of
+/// a reader_access_grants link, across every teacher, with
+/// <see cref="EffectiveStatus"/> carrying the three-bucket status logic.
+/// </summary>
+public sealed class ReaderTeacherLink
+{
+    public Guid GrantId { get; init; }
+    public Guid? TeacherId { get; init; }
+    public string TeacherEmail { get; init; } = null!;
+    public string DisplayName { get; init; } = null!;
+    public ReaderAccessGrantStatus Status { get; init; }
+    public ReaderAccessGrantInitiator InitiatedBy { get; init; }
+    public DateTimeOffset CreatedAt { get; init; }
+    public DateTimeOffset? AcceptedAt { get; init; }
+    public DateTimeOffset ExpiresAt { get; init; }
+    /// <summary>
+    /// Always false for any status other than Active.
+    /// </summary>
+    public bool IsPaused { get => Status == ReaderAccessGrantStatus.Active && !IsEligible; }
+    /// <summary>
+    /// Defaults to false when not set at init, so an Active row then reads as paused.
+    /// </summary>
+    public bool IsEligible { get; init; }
+
+    /// <summary>
+    /// A paused Active row reports Revoked, which also makes IsActive false; every status other
+    /// than Pending or Active maps to Revoked.
+    /// </summary>
+    public ReaderAccessGrantStatus EffectiveStatus => Status switch
+    {
+        ReaderAccessGrantStatus.Pending => ReaderAccessGrantStatus.Pending,
+        ReaderAccessGrantStatus.Active => IsPaused
+            ? ReaderAccessGrantStatus.Revoked 
+            : ReaderAccessGrantStatus.Active,
+        _ => ReaderAccessGrantStatus.Revoked,
+    };
+
+    /// <summary>Live = currently grants access (accepted, not paused).</summary>
+    public bool IsActive => EffectiveStatus == ReaderAccessGrantStatus.Active;
+
+    /// <summary>Whether the reader can act on this row now.</summary>
+    public bool IsActionable => Status == ReaderAccessGrantStatus.Pending;
+}
+
+/// <summary>
+/// A reader granted to a teacher — one <c>list_teacher_grants</c> row, i.e.
+/// one <c>reader_access_grants</c> row seen from the teacher's side.
+/// </summary>
+public sealed class GrantedReader
+{
+    public Guid ReaderId { get; init; }
+    public string DisplayName { get; init; } = null!;
+    public Guid GrantId { get; init; }
+    public DateTimeOffset? AcceptedAt { get; init; }
+    public string? Caption { get; init; }
+}

@@ -1,0 +1,112 @@
+using System;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.Models;
+using AlmeBex.Core.Reading;
+using AlmeBex.Core.Services;
+
+namespace AlmeBex.Core.CloudBackend.Oral
+{
+    /// <summary>
+    /// Scores a read-aloud against its reference and saves it as a cloud session with its analysis.
+    /// </summary>
+    public sealed class OralReadAloudSaver
+    {
+        private ISessionRepository _sessions;
+
+        public OralReadAloudSaver(ISessionRepository sessions)
+        {
+            _sessions = sessions;
+        }
+
+        /// <summary>
+        /// Scores one read-aloud against its reference, saves the session, attaches the audio
+        /// recording when <paramref name="attachRecording"/> is provided, then saves the analysis.
+        /// A recording failure degrades to "score saves without a recording" rather than
+        /// blocking the save.
+        /// <paramref name="analysisAppVersion"/> is the scorer-specific version; when null the app version is used.
+        /// </summary>
+        public async Task<OralReadAloudResult> SaveReadAloudAsync(
+            string reference,
+            string transcript,
+            string language,
+            Guid userId,
+            Guid? bookId,
+            string? deviceName,
+            string? appVersion,
+            DateTimeOffset startedAt,
+            CancellationToken ct,
+            Func<Guid, CancellationToken, Task>? attachRecording = null,
+            string? analysisAppVersion = null)
+        {
+            // Scoring runs before any save, so an exception from the calculator leaves nothing
+            // stored.
+            var (score, alignment) = ReadingScoreCalculator.CalculateAnalyzed(reference, transcript, language);
+            // This serializes the transcript as a JSON string literal, e.g. hi "there" becomes "hi
+            // \"there\"" with the quotes included.
+            var transcriptJson = JsonSerializer.Serialize(transcript);
+
+            // The first save carries no analysis. Its only job is to obtain the server-minted id
+            // that the recording and the analysis are both keyed to.
+            var sessionId = await _sessions.SaveAsync(new SessionSaveRequest
+            {
+                Id = null,  // standalone -> server-minted
+                UserId = userId,
+                TrackId = null,
+                BookId = bookId,
+                Mode = SessionMode.ReadAloud,
+                Text = reference,
+                StartedAt = startedAt,
+                DeviceName = deviceName,
+                AppVersion = appVersion
+            }, ct);
+
+            // The recording can only attach once the session exists. Any exception it throws is
+            // swallowed here.
+            try
+            {
+                if (attachRecording != null)
+                    await attachRecording(sessionId, ct);
+            }
+            catch
+            {
+                // A recording-upload failure doesn't lose the already-scored read - score saves below regardless.
+            }
+
+            // This second save reuses the minted id and repeats every session field alongside the
+            // analysis, so these fields must stay identical to the first request.
+            await _sessions.SaveAsync(new SessionSaveRequest
+            {
+                Id = sessionId,
+                UserId = userId,
+                TrackId = null,
+                BookId = bookId,
+                Mode = SessionMode.ReadAloud,
+                Text = reference,
+                StartedAt = startedAt,
+                DeviceName = deviceName,
+                AppVersion = appVersion,
+                Analysis = new Analysis
+                {
+                    SessionId = sessionId,
+                    OverallScorePct = score.OverallPercentage,
+                    WordsExpected = score.CorrectWords + score.MissedWords + score.MispronouncedWords,
+                    WordsCorrect = score.CorrectWords,
+                    WordsMissed = score.MissedWords,
+                    WordsSubstituted = score.MispronouncedWords,
+                    WordsInserted = 0,
+                    TranscriptJson = transcriptJson,
+                    AlignmentJson = JsonSerializer.Serialize(alignment),
+                    GeneratedAt = DateTimeOffset.UtcNow,
+                    AnalysisAppVersion = analysisAppVersion ?? appVersion,
+                    ReferenceScope = "span"
+                }
+            }, ct);
+
+            return new OralReadAloudResult(sessionId, score);
+        }
+    }
+}
