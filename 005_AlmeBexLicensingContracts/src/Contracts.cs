@@ -159,19 +159,6 @@ public sealed record LocationEvidenceReviewRow
     [JsonPropertyName("payment_intent_id")] public string PaymentIntentId { get; init; }
 }
 
-/// <summary>Per-engine step status of the search sync (JR-234.02): ok is false
-/// when that engine's call failed, true when the engine's rows are stored.</summary>
-public sealed record SearchEngineSyncStatus
-{
-    [JsonPropertyName("ok")] public bool Ok { get; init; }
-    [JsonPropertyName("error")] public string Error { get; init; }
-    /// <summary>
-    /// Null means the key was absent or null, which is distinct from a stored count of 0.
-    /// </summary>
-    [JsonPropertyName("query_rows")] public int? QueryRows { get; init; }
-    [JsonPropertyName("daily_rows")] public int? DailyRows { get; init; }
-}
-
 /// <summary>
 /// Each engine reports on its own, so one can fail while the other's rows are stored.
 /// </summary>

@@ -5,6 +5,9 @@ namespace AlmeBex.Licensing.Contracts;
 /// <summary>DTO the reader ships to clients. Never carries a Stripe id.</summary>
 public sealed record LicenseInfo
 {
+    /// <summary>No licence: status None, so never valid.</summary>
+    public static LicenseInfo Free { get; } = new();
+
     [JsonPropertyName("family_id")]
     public Guid FamilyId { get; init; }
 

@@ -8,4 +8,7 @@ public static class LicenseStatuses
     public const string Active = "Active";
     public const string Suspended = "Suspended";
     public const string Revoked = "Revoked";
+    public const string Manual = "Manual";
+    public const string Trialing = "Trialing";
+    public const string None = "None";
 }

@@ -69,6 +69,25 @@ public sealed record EfficacyBehaviourRow
     [JsonPropertyName("baseline_mark_pct")] public decimal? BaselineMarkPct { get; init; }
     [JsonPropertyName("latest_mark_pct")] public decimal? LatestMarkPct { get; init; }
     [JsonPropertyName("mark_improvement_pct")] public decimal? MarkImprovementPct { get; init; }
+    [JsonPropertyName("login_count")] public long? LoginCount { get; init; }
+    [JsonPropertyName("lifetime_logins")] public long? LifetimeLogins { get; init; }
+    [JsonPropertyName("active_days_last_7")] public long? ActiveDaysInLast7 { get; init; }
+    [JsonPropertyName("active_days_last_30")] public long? ActiveDaysInLast30 { get; init; }
+    [JsonPropertyName("reads")] public EfficacyReads Reads { get; init; } = new();
+    [JsonPropertyName("articles_discovered")] public long? ArticlesDiscovered { get; init; }
+    [JsonPropertyName("logically_reach")] public long? LogicallyReach { get; init; }
+    [JsonPropertyName("subscribed_count")] public long? SubscribedCount { get; init; }
+    [JsonPropertyName("topics_created")] public long? TopicsCreated { get; init; }
+    [JsonPropertyName("topics_added")] public long? TopicsAdded { get; init; }
+    [JsonPropertyName("named_place_defined")] public bool NamedPlaceDefined { get; init; }
+    [JsonPropertyName("labels_created")] public long? LabelsCreated { get; init; }
+    [JsonPropertyName("own_labels_assigned")] public long? OwnLabelsAssigned { get; init; }
+}
+
+/// <summary>Read counts of one reader; null where not recorded.</summary>
+public sealed record EfficacyReads
+{
+    [JsonPropertyName("engaged_count")] public long? EngagedCount { get; init; }
 }
 
 /// <summary>
