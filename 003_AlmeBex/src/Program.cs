@@ -1,0 +1,15 @@
+using Uno.UI.Hosting;
+
+namespace AlmeBex;
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        UnoPlatformHostBuilder.Create()
+            .App(() => new App())
+            .UseX11()
+            .Build()
+            .Run();
+    }
+}

@@ -1,0 +1,55 @@
+// Stands in for Uno.Extensions.Navigation's region navigator, over a plain Frame.
+using System.Reflection;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
+
+namespace Uno.Extensions.Navigation;
+
+public sealed class FrameNavigator(Frame frame) : INavigator
+{
+    private const string RootQualifier = "_RootNavigator/";
+
+    public Task<bool> NavigateRouteAsync(object sender, string route, object? data = null)
+    {
+        var target = frame;
+        if (route.StartsWith(RootQualifier, StringComparison.Ordinal))
+        {
+            target = frame.XamlRoot?.Content as Frame ?? frame;
+            route = route[RootQualifier.Length..];
+        }
+        if (route == "-")
+        {
+            if (!target.CanGoBack)
+                return Task.FromResult(false);
+            target.GoBack();
+            return Task.FromResult(true);
+        }
+        return Task.FromResult(PageFor(route) is { } page && target.Navigate(page, data));
+    }
+
+    public async Task<NavigationResultResponse<TResult>> NavigateDataForResultAsync<TData, TResult>(object sender, TData data)
+        where TResult : struct
+    {
+        if (!await NavigateRouteAsync(sender, typeof(TData).Name, data))
+            return new();
+        var opened = frame.Content;
+        var left = new TaskCompletionSource();
+        void OnNavigated(object s, NavigationEventArgs e)
+        {
+            if (frame.Content == opened)
+                return;
+            frame.Navigated -= OnNavigated;
+            left.TrySetResult();
+        }
+        frame.Navigated += OnNavigated;
+        await left.Task;
+        return new();
+    }
+
+    /// <summary>The page type named <paramref name="route"/> or <paramref name="route"/>Page in the app's assembly.</summary>
+    private static Type? PageFor(string route)
+    {
+        var pages = Assembly.GetEntryAssembly()?.GetTypes().Where(t => typeof(Page).IsAssignableFrom(t)).ToList() ?? [];
+        return pages.FirstOrDefault(t => t.Name == route) ?? pages.FirstOrDefault(t => t.Name == route + "Page");
+    }
+}
