@@ -63,4 +63,39 @@ internal static partial class SharedTextFlyoutRelease
             Disable(ex, nameof(Schedule));
         }
     }
+
+    private static void Add(List<(string Source, TextCommandBarFlyout Flyout)> targets, string source, TextCommandBarFlyout flyout)
+    {
+        targets.Add((source, flyout));
+        if (!Seen.Exists(w => w.TryGetTarget(out var seen) && ReferenceEquals(seen, flyout)))
+            Seen.Add(new WeakReference<TextCommandBarFlyout>(flyout));
+    }
+
+    /// <summary>
+    /// Closes every live flyout seen so far and drops its built commands; the flyout fills them
+    /// again from the current resources when it next opens.
+    /// </summary>
+    private static void Run()
+    {
+        Seen.RemoveAll(w => !w.TryGetTarget(out _));
+        foreach (var weak in Seen)
+        {
+            if (!weak.TryGetTarget(out var flyout))
+                continue;
+            flyout.Hide();
+            flyout.PrimaryCommands.Clear();
+            flyout.SecondaryCommands.Clear();
+            if (_releaseLines < MaxReleaseLines)
+            {
+                _releaseLines++;
+                Serilog.Log.Debug("{Tag}: released a shared text flyout", LogTag);
+            }
+        }
+    }
+
+    private static void Disable(Exception ex, string where)
+    {
+        _disabled = true;
+        Serilog.Log.Warning(ex, "{Tag}: release disabled after a failure in {Where}", LogTag, where);
+    }
 }

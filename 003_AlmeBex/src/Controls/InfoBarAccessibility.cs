@@ -1,6 +1,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 
 namespace AlmeBex.Controls;
 
@@ -49,4 +50,20 @@ public static partial class InfoBarAccessibility
         }
         RestampActions(bar);
     }
+
+    /// <summary>The Buttons in the bar's tree: its action button and the close button.</summary>
+    private static IEnumerable<object> AllButtons(DependencyObject element)
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
+        {
+            var child = VisualTreeHelper.GetChild(element, i);
+            if (child is Button)
+                yield return child;
+            foreach (var nested in AllButtons(child))
+                yield return nested;
+        }
+    }
+
+    /// <summary>The button's own label (its text content), or null when it shows none.</summary>
+    private static string? Name(Button button) => button.Content as string is { Length: > 0 } text ? text : null;
 }

@@ -1,4 +1,6 @@
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 
@@ -72,6 +74,33 @@ public static partial class PageTextAccessibility
     public static void SetReadAsOne(DependencyObject obj, bool value)
     {
         obj.SetValue(ReadAsOneProperty, value);
+    }
+
+    /// <summary>
+    /// A text block marked NameText carries its text as its accessible name, kept in step with
+    /// later text changes.
+    /// </summary>
+    private static void OnNameTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        if (d is not TextBlock text || e.NewValue is not true)
+            return;
+
+        AutomationProperties.SetName(text, text.Text);
+        text.RegisterPropertyChangedCallback(TextBlock.TextProperty, (_, _) =>
+        {
+            if (text.GetValue(NameTextProperty) is true)
+                AutomationProperties.SetName(text, text.Text);
+        });
+    }
+
+    /// <summary>
+    /// The screen root is the page's main landmark, where a screen reader starts reading.
+    /// </summary>
+    private static void OnScreenRootChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        if (d is UIElement element)
+            AutomationProperties.SetLandmarkType(element,
+                e.NewValue is true ? AutomationLandmarkType.Main : AutomationLandmarkType.None);
     }
 }
 

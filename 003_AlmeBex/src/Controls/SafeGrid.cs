@@ -6,6 +6,7 @@ namespace AlmeBex.Controls;
 
 public partial class SafeGrid : Grid
 {
+#if __IOS__
 	/// <summary>
 	/// Null views are dropped before reaching the native view hierarchy. All others pass through.
 	/// </summary>
@@ -28,4 +29,5 @@ public partial class SafeGrid : Grid
 
 		base.InsertSubview(view, atIndex);
 	}
+#endif
 }

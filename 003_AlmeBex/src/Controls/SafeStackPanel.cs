@@ -5,6 +5,7 @@ namespace AlmeBex.Controls;
 
 public partial class SafeStackPanel : StackPanel
 {
+#if __IOS__
 	/// <summary>
 	/// Null views are dropped here. Any other view goes to the base unchanged.
 	/// </summary>
@@ -27,4 +28,5 @@ public partial class SafeStackPanel : StackPanel
 
 		base.InsertSubview(view, atIndex);
 	}
+#endif
 }

@@ -13,6 +13,7 @@ public partial class SegmentedPanel : Panel
 	private double _cellWidth;
 	private double _cellHeight;
 
+#if __IOS__
 	/// <summary>
 	/// Null views are ignored. Others reach the base hierarchy unchanged.
 	/// </summary>
@@ -38,4 +39,5 @@ public partial class SegmentedPanel : Panel
 
 		base.InsertSubview(view, atIndex);
 	}
+#endif
 }

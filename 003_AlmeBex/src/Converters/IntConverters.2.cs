@@ -204,6 +204,20 @@ public sealed partial class WaveformBarHeightConverter : IValueConverter
 	{
 		set => _minimum = value;
 	}
+
+	/// <summary>
+	/// Scales a level of 0 to 1 to the track height, never below the minimum.
+	/// </summary>
+	public object Convert(object value, Type targetType, object parameter, string language) =>
+		value switch
+		{
+			Double d => Math.Max(_minimum, Math.Clamp(d, 0, 1) * _trackHeight),
+			float f => Math.Max(_minimum, Math.Clamp(f, 0, 1) * _trackHeight),
+			_ => _minimum,
+		};
+
+	public object ConvertBack(object value, Type targetType, object parameter, string language) =>
+		throw new NotSupportedException();
 }
 
 public sealed partial class CutBarOpacityConverter : IValueConverter
@@ -226,6 +240,15 @@ public sealed partial class CutBarOpacityConverter : IValueConverter
 	{
 		set => _keepOpacity = value;
 	}
+
+	/// <summary>
+	/// A boxed true (the bar is cut) gives the cut opacity, anything else the keep opacity.
+	/// </summary>
+	public object Convert(object value, Type targetType, object parameter, string language) =>
+		value is true ? _cutOpacity : _keepOpacity;
+
+	public object ConvertBack(object value, Type targetType, object parameter, string language) =>
+		throw new NotSupportedException();
 }
 
 public sealed partial class TrimBarOpacityConverter : IValueConverter
@@ -248,4 +271,13 @@ public sealed partial class TrimBarOpacityConverter : IValueConverter
 	{
 		set => _unselectedOpacity = value;
 	}
+
+	/// <summary>
+	/// A boxed true (the bar is inside the trim selection) gives the selected opacity.
+	/// </summary>
+	public object Convert(object value, Type targetType, object parameter, string language) =>
+		value is true ? _selectedOpacity : _unselectedOpacity;
+
+	public object ConvertBack(object value, Type targetType, object parameter, string language) =>
+		throw new NotSupportedException();
 }

@@ -17,4 +17,7 @@ public sealed partial class ScriptFontConverter : IValueConverter
 			? new FontFamily(FontResources.ScriptFont(i)!)
 			: FontResources.ScriptFamily[0];
 	}
+
+	public object ConvertBack(object value, Type targetType, object? parameter, string language) =>
+		throw new NotSupportedException();
 }

@@ -118,5 +118,15 @@ public static partial class PdfExport
         /// this scope holds.
         /// </summary>
         public ChromeScope(List<UIElement> hidden) => _hidden = hidden;
+
+        /// <summary>Shows the stripped elements again; a second call does nothing.</summary>
+        public void Dispose()
+        {
+            if (_restored)
+                return;
+            _restored = true;
+            foreach (var element in _hidden)
+                element.Visibility = Visibility.Visible;
+        }
     }
 }
