@@ -25,6 +25,17 @@ public sealed class AiConsentRefusalLog : IAiConsentRefusalLog
     /// record is write-only: it never consults <c>_client.SessionId</c>, so a new session
     /// reads the previous one's refusal forever.
     /// </summary>
+    public bool TryRecord(AiPurpose purpose, AiGateOutcome outcome)
+    {
+        lock (gate)
+            return reported.TryAdd(purpose, outcome);
+    }
+
+    public void RecordRefusal(AiConsentFeature feature, string eventName, string reason,
+        AiConsentDecision? decision = null, string? errorCode = null) =>
+        System.Diagnostics.Trace.TraceWarning(
+            $"AI consent refusal {eventName}: {feature} {reason} {decision?.Outcome} {errorCode}");
+
     public void Forget(AiPurpose purpose)
     {
         // Removing a purpose that was never recorded does nothing, so sign-out can call this for

@@ -51,7 +51,7 @@ public static class VoiceInputConsentPrecheck
                 purpose, gate, resolver, refusals, log, cancellation);
             // The first refusal ends the loop, and later purposes are never asked. When all are
             // accepted, the last decision is returned.
-            if (!decision.Accepted)
+            if (!decision.IsAllowed)
             {
                 return decision;
             }

@@ -40,6 +40,9 @@ public static class PdfPageLayout
     /// </summary>
     public const double CanonicalCaptureWidthUnits = 760;
 
+    /// <summary>Points per capture unit: the capture width spans the content width.</summary>
+    public static double PointsPerUnit => ContentWidthPt / CanonicalCaptureWidthUnits;
+
     /// <summary>Usable artwork width between margins.</summary>
     public static double ContentWidthPt { [MethodImpl(MethodImplOptions.NoInlining)] get; } =
         PageWidthPt - (2 * MarginPt);

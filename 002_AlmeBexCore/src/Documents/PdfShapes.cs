@@ -35,9 +35,9 @@ public static class PrintPhoto
     public const double MinPrintDpi = 120;
 
     /// <summary>
-    /// This forwards Pdf's scale so the band threshold and the page share one unit.
+    /// This forwards the page layout's scale so the band threshold and the page share one unit.
     /// </summary>
-    public static double PointsPerUnit => Pdf.PointsPerUnit;
+    public static double PointsPerUnit => PdfPageLayout.PointsPerUnit;
 }
 
 /// <summary>

@@ -235,6 +235,44 @@ public sealed partial class DebouncedSaveEngine<TItem> where TItem : class
         }
     }
 
+    /// <summary>
+    /// Ends a cancelled pass without settling anything: the snapshot's work is still owed, so the
+    /// request is raised again and the countdown restarts when anything is dirty.
+    /// </summary>
+    private FlushOutcome ResolveAbandoned(Action startTimerIfDirty)
+    {
+        bool dirty;
+        lock (this.lifecycleGate)
+        {
+            this.isFlushing = false;
+            dirty = this.HeaderDirty || this.dirtyItems.Count > 0;
+            if (dirty) this.saveRequested = true;
+        }
+        if (dirty) startTimerIfDirty();
+        return FlushOutcome.Abandoned;
+    }
+
+    /// <summary>
+    /// Finishes a pass: releases the in-flight guard and, when edits are still owed, raises the
+    /// request and restarts the countdown.
+    /// </summary>
+    private FlushOutcome Decide(CancellationToken cancellationToken, Action startTimerIfDirty)
+    {
+        if (cancellationToken.IsCancellationRequested) return this.ResolveAbandoned(startTimerIfDirty);
+
+        bool dirty;
+        bool clean;
+        lock (this.lifecycleGate)
+        {
+            this.isFlushing = false;
+            dirty = this.HeaderDirty || this.dirtyItems.Count > 0;
+            if (dirty) this.saveRequested = true;
+            clean = this.IsClean;
+        }
+        if (dirty) startTimerIfDirty();
+        return clean ? FlushOutcome.Saved : FlushOutcome.Failed;
+    }
+
     /// <summary>Suppresses header tracking for the lifetime of a save operation.</summary>
     private sealed class FlushGuard : IDisposable
     {

@@ -21,7 +21,7 @@ public sealed class FlashcardSessionCapture
     private DateTimeOffset _openedAt;
 
     public FlashcardSessionCapture(TimeSpan? idleTimeout = null)
-        => _timer = new ActivePracticeTimer(idleTimeout ?? SessionConfidence.DefaultIdleTimeout);
+        => _timer = new ActivePracticeTimer(idleTimeout ?? ActivePracticeTimer.DefaultIdleTimeout);
 
     public bool IsOpen { get; private set; }
 
@@ -36,7 +36,7 @@ public sealed class FlashcardSessionCapture
         // Reopening reuses this instance, so cards seen in an earlier session must not count
         // toward the new deck.
         _seenLines.Clear();
-        _timer.NoteShown(now);
+        _timer.Touch(now);
         IsOpen = true;
     }
 
@@ -46,7 +46,7 @@ public sealed class FlashcardSessionCapture
     /// </summary>
     public void NoteInteraction(DateTimeOffset now, int? currentCardLine)
     {
-        _timer.NoteInteraction(now);
+        _timer.Touch(now);
         // The set keeps CardsSeen a count of distinct card lines, so repeat actions on one card
         // count once; a null line still feeds the active timer.
         if (currentCardLine is { } line) _seenLines.Add(line);

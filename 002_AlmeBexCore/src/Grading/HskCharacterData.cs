@@ -46,4 +46,30 @@ public sealed partial class HskCharacterData
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         get => defaultData.Value;
     }
+
+    /// <summary>
+    /// Reads the resource's "character,hsk2,hsk3" rows (a blank band leaves the character out of
+    /// that list). A build without the resource grades against empty lists.
+    /// </summary>
+    private static HskCharacterData Load()
+    {
+        var hsk2 = new Dictionary<int, byte>();
+        var hsk3 = new Dictionary<int, byte>();
+        try
+        {
+            using var reader = new StreamReader(AlmeBexCore.Resources.OpenBinary(resourceName));
+            while (reader.ReadLine() is { } line)
+            {
+                var parts = line.Split(',');
+                if (parts.Length < 3 || parts[0].Length == 0 || parts[0][0] == '#') continue;
+                var key = char.ConvertToUtf32(parts[0], 0);
+                if (byte.TryParse(parts[1], out var band2) && band2 is >= 1 and <= MaxHsk2Band) hsk2[key] = band2;
+                if (byte.TryParse(parts[2], out var band3) && band3 is >= 1 and <= MaxHsk3Band) hsk3[key] = band3;
+            }
+        }
+        catch (FileNotFoundException)
+        {
+        }
+        return new HskCharacterData(hsk2, hsk3);
+    }
 }

@@ -20,4 +20,11 @@ public static partial class HelpTopics
 
     /// <summary>The action-to-page map.</summary>
     private static readonly IReadOnlyDictionary<string, string> MapGuard = HelpActionMap.Build();
+
+    /// <summary>The slugs of the help pages embedded as "Help/&lt;slug&gt;.md".</summary>
+    private static IReadOnlyCollection<string> Annotations() =>
+        typeof(HelpTopics).Assembly.GetManifestResourceNames()
+            .Where(static n => n.Contains(".Help.", StringComparison.Ordinal) && n.EndsWith(".md", StringComparison.Ordinal))
+            .Select(static n => n[(n.LastIndexOf(".Help.", StringComparison.Ordinal) + 6)..^3])
+            .ToArray();
 }

@@ -26,7 +26,7 @@ public sealed class UnfinishedRecordingStore : IUnfinishedRecordingStore
     }
 
     public UnfinishedRecordingStore(ILogger<UnfinishedRecordingStore>? logger = null)
-        : this(StorageManager.Instance.UnfinishedFolder, logger)
+        : this(LocalPaths.UnfinishedRecordings, logger)
     {
     }
 

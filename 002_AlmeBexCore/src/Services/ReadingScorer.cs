@@ -18,10 +18,10 @@ public class ReadingScorer
         var list = alignments as List<CharAlignment> ?? alignments.ToList();
         // A Match whose Said differs from Expected lands in no bucket, so it also drops out of the
         // total.
-        var correct = list.Count(static a => a.Kind == AlignmentKind.Match && a.Said == a.Expected);
-        var missed = list.Count(static a => a.Kind == AlignmentKind.Missed);
-        var substituted = list.Count(static a => a.Kind == AlignmentKind.Substituted);
-        var inserted = list.Count(static a => a.Kind == AlignmentKind.Inserted);
+        var correct = list.Count(static a => a.Kind == AlignmentType.Match && a.Said == a.Expected);
+        var missed = list.Count(static a => a.Kind == AlignmentType.Missed);
+        var substituted = list.Count(static a => a.Kind == AlignmentType.Substituted);
+        var inserted = list.Count(static a => a.Kind == AlignmentType.Inserted);
         // Inserted words stay out of the total: 8 correct, 1 missed, 1 substituted give 80.0
         // however many extras were said.
         var expected = correct + missed + substituted;

@@ -14,5 +14,24 @@ public static class AnalyticsConsentCache
     /// <summary>
     /// One cached consent answer.
     /// </summary>
-    public sealed record Entry(Guid AuthUserId, bool Consented, Guid? FamilyId, Guid? UserId);
+    public sealed record Entry(Guid AuthUserId, bool Consented, Guid? FamilyId, Guid? UserId)
+    {
+        /// <summary>No answer: the default posture applies.</summary>
+        public static Entry Empty { get; } = new(Guid.Empty, false, null, null);
+
+        /// <summary>When the answer was recorded; null for no answer.</summary>
+        public DateTimeOffset? LastSeenAt { get; init; }
+
+        /// <summary>True for a record that was not the account's own decision.</summary>
+        public bool CameFromFloorConsent { get; init; }
+
+        /// <summary>The account the answer is for; null when it names none.</summary>
+        public Guid? AppliesTo => AuthUserId == Guid.Empty ? null : AuthUserId;
+    }
+
+    /// <summary>The decision list a consenting account records.</summary>
+    public static readonly IReadOnlyList<string> AnalyticsConsentDecision = ["analytics"];
+
+    /// <summary>The clock the records are stamped with.</summary>
+    public static Func<DateTimeOffset> Now { get; set; } = static () => DateTimeOffset.UtcNow;
 }

@@ -37,7 +37,7 @@ public sealed partial class AnalyticsConsentCacheStore
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public AnalyticsConsentCacheStore(string configDir) =>
-        filePath = Path.Combine(configDir, AnalyticsConsentCache.FileName);
+        filePath = Path.Combine(configDir, AnalyticsConsentCache.CacheFileName);
 
     /// <summary>The entry in force right now, whether recorded this session or loaded this launch.</summary>
     public AnalyticsConsentCache.Entry Current => current;
@@ -155,6 +155,45 @@ public sealed partial class AnalyticsConsentCacheStore
                 loadedRaw = json;
                 current = Parse(loadedRaw);
             }
+        }
+    }
+
+    /// <summary>A JSON literal for one value.</summary>
+    private static string Raw(object? value) => JsonSerializer.Serialize(value);
+
+    /// <summary>Writes the whole record through a temporary file, so a reader never sees half of it.</summary>
+    private void WriteRecord(string json)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
+        var temp = filePath + ".tmp";
+        File.WriteAllText(temp, json);
+        File.Move(temp, filePath, overwrite: true);
+    }
+
+    /// <summary>A version-1 record as an entry; anything else is no answer.</summary>
+    private static AnalyticsConsentCache.Entry Parse(string raw)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(raw);
+            var root = doc.RootElement;
+            if (!root.TryGetProperty("version", out var version) || version.GetInt32() != 1)
+                return AnalyticsConsentCache.Entry.Empty;
+            Guid? Id(string name) => root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
+                ? Guid.Parse(v.GetString()!) : null;
+            bool? Flag(string name) => root.TryGetProperty(name, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False
+                ? v.GetBoolean() : null;
+            return new AnalyticsConsentCache.Entry(Id("auth_user_id") ?? Guid.Empty, Flag("consented") == true,
+                Id("family_id"), Id("user_id"))
+            {
+                LastSeenAt = root.TryGetProperty("answered_at", out var at) && at.ValueKind == JsonValueKind.String
+                    ? at.GetDateTimeOffset() : null,
+                CameFromFloorConsent = Flag("authoritative") == false,
+            };
+        }
+        catch (Exception ex) when (ex is JsonException or FormatException or InvalidOperationException)
+        {
+            return AnalyticsConsentCache.Entry.Empty;
         }
     }
 }

@@ -18,4 +18,8 @@ public static class InternalAccounts
         "family-tester@internal.example",
         "team-tester@internal.example",
     ];
+
+    /// <summary>True when the address, trimmed and compared without case, is on the internal list.</summary>
+    public static bool IsInternal(string? email) =>
+        email is not null && PreUnavailableInternal.Contains(email.Trim(), StringComparer.OrdinalIgnoreCase);
 }

@@ -101,4 +101,11 @@ public sealed partial class TelemetryAudienceAccessor
         if (isTestRun)
             testRun = true;
     }
+
+    /// <summary>Re-derives the account-internal flag from the bound sources.</summary>
+    private void Refresh()
+    {
+        serverInternal = serverInternalSource?.Invoke() == true;
+        accountInternal = serverInternal || InternalAccounts.IsInternal(emailSource?.Invoke());
+    }
 }

@@ -45,7 +45,7 @@ public sealed partial class TelemetryInstallSession
         // Uses the local calendar day, so the date rolls over at local midnight rather than UTC
         // midnight.
         this.today = today ?? (() => DateOnly.FromDateTime(DateTime.Now));
-        this.persist = persist ?? InstallIdStore.Save;
+        this.persist = persist ?? ((id, linked) => InstallIdStore.Save(LocalPaths.Config, id, linked));
     }
 
     /// <summary>
@@ -82,4 +82,19 @@ public sealed partial class TelemetryInstallSession
             sessionId = new TelemetrySessionKeys().Acquire(today(), userId);
         }
     }
+
+    private Guid? fallbackId;
+
+    /// <summary>
+    /// Records how the adopted id is linked and saves it. An unlinked id counts as an install of
+    /// its own only from <see cref="UnlinkedInstallIdFrom"/> on. Called under the gate.
+    /// </summary>
+    private void ApplyBootLink(bool linked)
+    {
+        countsAsOneInstall = linked || today() >= UnlinkedInstallIdFrom;
+        if (adopted is { } id) persist(id, linked);
+    }
+
+    /// <summary>One id for this launch's events when no install id was adopted. Called under the gate.</summary>
+    private Guid LocalFallbackInstallId() => fallbackId ??= newId();
 }

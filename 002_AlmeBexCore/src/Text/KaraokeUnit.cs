@@ -30,4 +30,25 @@ public sealed class KaraokeTimingEstimator
     public double TotalDurationMs => this.totalDurationMs;
 
     public int HighlightableCount => this.highlightIndexEndMs.Count;
+
+    /// <summary>The start offset of each user-perceived character (grapheme cluster) in the text.</summary>
+    public static int[] GraphemeClusterBounds(string text) =>
+        System.Globalization.StringInfo.ParseCombiningCharacters(text);
+
+    /// <summary>
+    /// Evenly paced timing, one highlightable unit per cluster: a syllable's time for each character
+    /// of Chinese, Japanese or Korean, a letter's time otherwise, both divided by the speech rate.
+    /// A line with no cluster lasts <see cref="OverrideDurationMs"/>.
+    /// </summary>
+    public static KaraokeTimingEstimator Create(string language, double speedRate, int[] clusterBounds)
+    {
+        var syllabic = language.StartsWith("zh", StringComparison.OrdinalIgnoreCase)
+            || language.StartsWith("ja", StringComparison.OrdinalIgnoreCase)
+            || language.StartsWith("ko", StringComparison.OrdinalIgnoreCase);
+        var unitMs = (syllabic ? 300d : 80d) / (speedRate > 0 ? speedRate : 1d);
+        var ends = new List<double>(clusterBounds.Length);
+        for (var i = 1; i <= clusterBounds.Length; i++)
+            ends.Add(i * unitMs);
+        return new KaraokeTimingEstimator(ends, ends.Count == 0 ? OverrideDurationMs : ends[^1]);
+    }
 }

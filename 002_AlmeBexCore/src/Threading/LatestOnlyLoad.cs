@@ -51,15 +51,15 @@ public sealed class LatestOnlyLoad
             var outcome = await work(cts.Token);
             var isLatest = loadVersion == this.version && !cts.IsCancellationRequested;
             return new LatestOnlyLoadResult<T>(
-                isLatest ? LatestOnlyLoadRules.Load.Publish : LatestOnlyLoadRules.Load.Superseded,
-                isLatest,
-                isLatest ? outcome : default!);
+                isLatest ? LatestOnlyLoadStatus.Published : LatestOnlyLoadStatus.Superseded,
+                isLatest ? outcome : default!,
+                null);
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
             // Only cancellation of this load's own token is absorbed; an
             // OperationCanceledException from any other source reaches the caller.
-            return new LatestOnlyLoadResult<T>(LatestOnlyLoadRules.Load.Superseded, false, default!);
+            return new LatestOnlyLoadResult<T>(LatestOnlyLoadStatus.Superseded, default!, null);
         }
         finally
         {

@@ -4,6 +4,7 @@ using Supabase;
 using AlmeBex.Core.Ai;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
 
 namespace AlmeBex.Core.CloudBackend.Ai;
 
@@ -27,6 +28,7 @@ public sealed class AiConsentService : IAiConsentService, IAiConsentGate
     private readonly object _applyGate = new();
     private System.Guid? _stateFamilyId;
     private bool _stateFromServer;
+    private AiConsentState _state;
 
     public AiConsentService(Client supabase, IAuthService auth, ILogger<AiConsentService> logger,
         IAiConsentCache? cache = null)
@@ -44,14 +46,113 @@ public sealed class AiConsentService : IAiConsentService, IAiConsentGate
             AiConsentState.Denied => AiConsentSource.CachedDenied,
             _ => AiConsentSource.Unknown,
         };
+        _state = consent;
         _stateFamilyId = family;
         // Any known cached state is marked as from the server; only Unknown is not.
         _stateFromServer = consent != AiConsentState.Unknown;
+        _auth.AuthStateChanged += OnChanged;
     }
 
     public AiConsentSource Source => _source;
 
     public event EventHandler? Changed;
+
+    public async Task RefreshAsync(CancellationToken ct = default)
+    {
+        var sequence = Interlocked.Increment(ref _operationSequence);
+        try
+        {
+            if (await _auth.GetFamilyIdAsync(ct) is not { } familyId) return;
+            Apply(sequence, familyId, await ReadServerStateAsync(familyId, ct), fromServer: true);
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _logger.LogWarning(e, "AI consent refresh failed");
+        }
+    }
+
+    public async Task SaveAsync(bool granted, CancellationToken ct = default)
+    {
+        var sequence = Interlocked.Increment(ref _operationSequence);
+        var familyId = await _auth.GetFamilyIdAsync(ct) ?? throw new InvalidOperationException("No family is signed in.");
+        var state = granted ? AiConsentState.Allowed : AiConsentState.Denied;
+        Apply(sequence, familyId, state, fromServer: false);
+        var now = DateTimeOffset.UtcNow;
+        await _supabase.From<SupabaseAiConsentRow>().Upsert(new SupabaseAiConsentRow
+        {
+            FamilyId = familyId,
+            Granted = granted,
+            ConsentVersion = AiDisclosure.CurrentVersion,
+            GrantedAt = granted ? now : null,
+            WithdrawnAt = granted ? null : now,
+        }, cancellationToken: ct);
+        Apply(sequence, familyId, state, fromServer: true);
+    }
+
+    /// <summary>The family's recorded choice covers every purpose.</summary>
+    public async Task<AiConsentDecision> CheckAsync(AiPurpose purpose, CancellationToken ct = default)
+    {
+        if (!_stateFromServer || _stateFamilyId != _auth.Uid) await RefreshAsync(ct);
+        var state = _auth.Uid is { } familyId && _stateFamilyId == familyId ? _state : AiConsentState.Unknown;
+        return Decide(state, _stateFromServer);
+    }
+
+    /// <summary>
+    /// Reads the server's record afresh and fails closed: only a recorded grant allows. The client
+    /// already carries the account's session, so the token and endpoint are not needed here.
+    /// </summary>
+    public async Task<AiConsentDecision> EnsureCloudProcessingAllowedAsync(
+        string accessToken, string apiKey, string backendUrl, CancellationToken ct = default)
+    {
+        try
+        {
+            if (await _auth.GetFamilyIdAsync(ct) is not { } familyId) return new(AiGateOutcome.ConsentMissing, false);
+            var state = await ReadServerStateAsync(familyId, ct);
+            Apply(Interlocked.Increment(ref _operationSequence), familyId, state, fromServer: true);
+            return Decide(state, fromServer: true);
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            _logger.LogWarning(e, "AI consent check failed");
+            return new(AiGateOutcome.Decline, false);
+        }
+    }
+
+    private async Task<AiConsentState> ReadServerStateAsync(Guid familyId, CancellationToken ct)
+    {
+        var row = (await _supabase.From<SupabaseAiConsentRow>().Where(r => r.FamilyId == familyId).Get(ct)).Model;
+        return row is null ? AiConsentState.Unknown : row.Granted ? AiConsentState.Allowed : AiConsentState.Denied;
+    }
+
+    private static AiConsentDecision Decide(AiConsentState state, bool fromServer) => state switch
+    {
+        AiConsentState.Allowed => new(AiGateOutcome.Allowed, false),
+        // Only a refusal the server holds is worth reporting.
+        AiConsentState.Denied => new(AiGateOutcome.Decline, fromServer),
+        _ => new(AiGateOutcome.Prompt, false),
+    };
+
+    /// <summary>Applies a result unless a later operation already has; the cache follows.</summary>
+    private void Apply(long sequence, Guid familyId, AiConsentState state, bool fromServer)
+    {
+        lock (_applyGate)
+        {
+            if (sequence < _lastAppliedSequence) return;
+            _lastAppliedSequence = sequence;
+            _state = state;
+            _stateFamilyId = familyId;
+            _stateFromServer = fromServer;
+            _source = fromServer && state != AiConsentState.Unknown ? AiConsentSource.Server : state switch
+            {
+                AiConsentState.Allowed => AiConsentSource.CachedAllowed,
+                AiConsentState.Denied => AiConsentSource.CachedDenied,
+                _ => AiConsentSource.Unknown,
+            };
+            if (state == AiConsentState.Unknown) _cache.Clear();
+            else _cache.Save(familyId, state);
+        }
+        Changed?.Invoke(this, EventArgs.Empty);
+    }
 
     /// <summary>
     /// Re-raises with this service as sender, so subscribers never see the inner sender or its

@@ -14,7 +14,7 @@ public sealed class FileAiConsentCache : IAiConsentCache
     private readonly object _gate = new();
 
     public FileAiConsentCache()
-        : this(NotificationPlatformServices.GetEffectiveLocalPath("ai-consent-cache.json"))
+        : this(System.IO.Path.Combine(LocalPaths.Config, "ai-consent-cache.json"))
     {
     }
 
@@ -39,6 +39,23 @@ public sealed class FileAiConsentCache : IAiConsentCache
         }
         catch (Exception) { /* cache write is best-effort */ }
     }
+
+    public (AiConsentState State, Guid? FamilyId) Load()
+    {
+        try
+        {
+            lock (_gate)
+            {
+                if (!System.IO.File.Exists(_filePath)) return (AiConsentState.Unknown, null);
+                var record = JsonSerializer.Deserialize<Record>(System.IO.File.ReadAllText(_filePath));
+                if (record is null) return (AiConsentState.Unknown, null);
+                return (record.Allowed ? AiConsentState.Allowed : AiConsentState.Denied, record.FamilyId);
+            }
+        }
+        catch (Exception) { return (AiConsentState.Unknown, null); }
+    }
+
+    private sealed record Record(bool Allowed, Guid FamilyId);
 
     public void Clear()
     {

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using Supabase;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.Telemetry;
 
 namespace AlmeBex.Core.CloudBackend.Analytics;
@@ -38,10 +39,44 @@ public sealed class AnalyticsConsentService : IAnalyticsConsentService
         _auth = auth;
         _identity = identity;
         _logger = logger;
-        // The cached flag seeds _allowed before any server answer; the second value from Load is
-        // ignored.
-        _cache = cache ?? new AnalyticsConsentCacheStore();
-        (_allowed, _) = _cache.Load();
+        // The cached answer seeds _allowed before any server answer.
+        _cache = cache ?? new AnalyticsConsentCacheStore(LocalPaths.Config);
+        _cache.Load();
+        _allowed = _cache.Current.Consented;
+    }
+
+    public async Task RefreshAsync(CancellationToken ct = default)
+    {
+        var sequence = Interlocked.Increment(ref _operationSequence);
+        var familyId = await _auth.GetFamilyIdAsync(ct);
+        var row = familyId is { } id
+            ? (await _supabase.From<SupabaseAnalyticsConsentRow>().Where(r => r.FamilyId == id).Get(ct)).Model
+            : null;
+        if (row is null)
+        {
+            ApplyUnknown(sequence);
+            _identity.SetConsentUnknown();
+            return;
+        }
+        Apply(row.AnalyticsConsent, sequence, _auth.CurrentAuthUserId, familyId, _auth.CurrentUserId);
+        _identity.SetIdentity(familyId, _auth.CurrentUserId);
+        _identity.SetConsent(row.AnalyticsConsent);
+    }
+
+    public async Task SaveConsentAsync(bool granted, CancellationToken ct = default)
+    {
+        var sequence = Interlocked.Increment(ref _operationSequence);
+        var familyId = await _auth.GetFamilyIdAsync(ct) ?? throw new InvalidOperationException("No family is signed in.");
+        await _supabase.From<SupabaseAnalyticsConsentRow>().Upsert(new SupabaseAnalyticsConsentRow
+        {
+            FamilyId = familyId,
+            AnalyticsConsent = granted,
+            AnalyticsConsentAt = DateTimeOffset.UtcNow,
+            AnalyticsConsentBy = _auth.CurrentUserId,
+        }, cancellationToken: ct);
+        Apply(granted, sequence, _auth.CurrentAuthUserId, familyId, _auth.CurrentUserId);
+        _identity.SetIdentity(familyId, _auth.CurrentUserId);
+        _identity.SetConsent(granted);
     }
 
     public bool IdentifiedAnalyticsAllowed => _allowed;
@@ -64,11 +99,11 @@ public sealed class AnalyticsConsentService : IAnalyticsConsentService
             // Consent with missing ids is cached as false; a refusal wipes the cache instead.
             if (consent)
             {
-                _cache.Save(identified);
+                _cache.RecordLiveAnswer(authUserId, familyId, userId, identified);
             }
             else
             {
-                _cache.Clear();
+                _cache.ClearOnSignOut(authUserId);
             }
         }
     }
@@ -84,7 +119,7 @@ public sealed class AnalyticsConsentService : IAnalyticsConsentService
             _lastAppliedSequence = sequence;
             // An unknown state counts as refusal and clears the cache.
             _allowed = false;
-            _cache.Clear();
+            _cache.ClearOnSignOut(_auth.CurrentAuthUserId);
         }
     }
 }

@@ -2,7 +2,6 @@ using AlmeBex.Core.CloudBackend.Configuration;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.CloudBackend.Processing;
 
 namespace AlmeBex.Core.CloudBackend.Application;
 

@@ -1,5 +1,4 @@
 using AlmeBex.Core.CloudBackend.Asr;
-using AlmeBex.Core.CloudBackend.Audio;
 using AlmeBex.Core.CloudBackend.Models;
 
 namespace AlmeBex.Core.CloudBackend.Application;

@@ -5,9 +5,7 @@ using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Assistant;
 using AlmeBex.Core.CloudBackend.Configuration;
 using AlmeBex.Core.CloudBackend.Enrichment;
-using AlmeBex.Core.CloudBackend.Exceptions;
 using AlmeBex.Core.Ai;
-using AlmeBex.Core.Enrichment;
 using AlmeBex.Core.Models;
 
 namespace AlmeBex.Core.CloudBackend.Asr;
@@ -30,7 +28,7 @@ public sealed class EdgeFunctionTranscriber : ICloudTranscriber
         _logger = logger;
     }
 
-    public bool IsConfigured => _options.Configured;
+    public bool IsConfigured => _options.IsConfigured;
 
     public async Task<TranscriptResult> TranscribeAsync(
         byte[] audio, string fileName, string? language,
@@ -57,8 +55,8 @@ public sealed class EdgeFunctionTranscriber : ICloudTranscriber
         TranscribeResponse? response;
         try
         {
-            response = await _client.InvokeJsonAsync<TranscribeRequest, TranscribeResponse>(
-                FunctionName, request, ct, waiting, disclosedAs);
+            response = await _client.InvokeAsync<TranscribeRequest, TranscribeResponse>(
+                FunctionName, request, ct, waiting, disclosedAs, retryTransient: true);
         }
         catch (HostedAssistantException error) when (error.IsAiConsentMissing)
         {
@@ -90,13 +88,13 @@ public sealed class EdgeFunctionTranscriber : ICloudTranscriber
             // When an admission-closed error also counts as a transport failure, this catch wins;
             // both map to transient errors.
             throw new TransientEnrichmentException(
-                "lost reaching the hosted transcription backend".Local(),
+                "lost reaching the hosted transcription backend",
                 error);
         }
         catch (EdgeFunctionOutboundAdmissionClosed error)
         {
             throw new TransientEnrichmentException(
-                "cloud resync is holding the hosted transcription backend".Local(), error);
+                "cloud resync is holding the hosted transcription backend", error);
         }
 
         // A null response and a null Text both fail; an empty Text passes.
@@ -129,6 +127,13 @@ public sealed class EdgeFunctionTranscriber : ICloudTranscriber
         // When no segment survives, the result carries null, not an empty list.
         return new TranscriptResult(response.Text, segments.Count > 0 ? segments : null);
     }
+
+    public Task<TranscriptResult> TranscribeSharedFileAsync(byte[] audio, string fileName, CancellationToken ct = default) =>
+        TranscribeAsync(audio, fileName, ICloudTranscriber.AutoLanguage, ct, disclosedAs: AiPurpose.Transcription);
+
+    public Task<TranscriptResult> TranscribeVoiceQuestionAsync(
+        byte[] audio, string fileName, string language, CancellationToken ct = default) =>
+        TranscribeAsync(audio, fileName, language, ct, disclosedAs: AiPurpose.VoiceResponse);
 
     private sealed class TranscribeRequest
     {

@@ -1,3 +1,4 @@
+using AlmeBex.Core.Ai;
 using AlmeBex.Core.Models;
 
 namespace AlmeBex.Core.CloudBackend.Asr;
@@ -13,7 +14,7 @@ public interface ICloudTranscriber
     bool IsConfigured { get; }
 
     Task<TranscriptResult> TranscribeAsync(byte[] audio, string fileName, string language = "zh",
-        CancellationToken ct = default, IProgress<TimeSpan>? waiting = null);
+        CancellationToken ct = default, IProgress<TimeSpan>? waiting = null, AiPurpose? disclosedAs = null);
 
     Task<TranscriptResult> TranscribeSharedFileAsync(
         byte[] audio, string fileName, CancellationToken ct = default);

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using Supabase;
 using Supabase.Gotrue;
@@ -120,5 +121,18 @@ public sealed class CloudTtsService : ICloudTtsService
                 // Only success statuses reach this line; the audio is the raw response bytes.
                 return await response.Content.ReadAsByteArrayAsync();
         }
+    }
+
+    private sealed class TtsEdgeRequest
+    {
+        [JsonPropertyName("text")] public string Text { get; set; } = "";
+    }
+
+    /// <summary>The proxy's error body.</summary>
+    private sealed class ErrorEnvelope
+    {
+        [JsonPropertyName("type")] public string? Type { get; set; }
+        [JsonPropertyName("error")] public string? Error { get; set; }
+        [JsonPropertyName("retryAfterSeconds")] public int? RetryAfterSeconds { get; set; }
     }
 }

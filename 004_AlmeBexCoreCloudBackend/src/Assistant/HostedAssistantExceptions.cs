@@ -1,4 +1,5 @@
 using AlmeBex.Core.Ai;
+using AlmeBex.Core.CloudBackend.Enrichment;
 
 namespace AlmeBex.Core.CloudBackend.Assistant;
 
@@ -32,4 +33,52 @@ public sealed class HostedAssistantException(string message, Exception? inner = 
 
     /// <summary>True when the server explicitly rejected an attachment.</summary>
     public bool FileRefused { get; init; }
+
+    /// <summary>The same consent refusal as an enrichment failure, for callers on the enrichment path.</summary>
+    public EnrichmentException IntoEnrichmentAiConsentException(string message) =>
+        new(message, this) { AiConsent = AiConsent ?? AiGateOutcome.ConsentMissing, ReportRefusal = ReportRefusal };
+}
+
+/// <summary>The <see cref="HostedAdmissionRefusal.Reason"/> values callers branch on.</summary>
+public static class HostedAdmissionReasons
+{
+    public const string QuotaExceeded = "quota_exceeded";
+    public const string Busy = "busy";
+}
+
+public sealed class HostedQuotaExceededException(
+    string message, DateTimeOffset? resetsAt, int? retryAfterSeconds, Exception? inner = null)
+    : Exception(message, inner)
+{
+    public DateTimeOffset? ResetsAt { get; } = resetsAt;
+
+    public int? RetryAfterSeconds { get; } = retryAfterSeconds;
+}
+
+public sealed class HostedTranscriptionBusyException(string message, int? retryAfterSeconds, Exception? inner = null)
+    : Exception(message, inner)
+{
+    public int? RetryAfterSeconds { get; } = retryAfterSeconds;
+}
+
+/// <summary>No session, or the server refused its token (401).</summary>
+public sealed class AssistantAuthException() : Exception("Sign in again to use the tutor.");
+
+/// <summary>The review allowance is used up (402).</summary>
+public sealed class ReviewLimitException() : Exception("The review allowance is used up.");
+
+/// <summary>Too many requests at once (429); the allowance itself is intact.</summary>
+public sealed class AssistantTemporarilyBusyException(int? retryAfterSeconds)
+    : Exception("The tutor is busy right now. Please try again shortly.")
+{
+    public int? RetryAfterSeconds { get; } = retryAfterSeconds;
+}
+
+/// <summary>The server side of the tutor is not set up (503).</summary>
+public sealed class AssistantNotConfiguredException() : Exception("The tutor is not set up on the server.");
+
+public sealed class AssistantRequestException(string type, string message) : Exception(message)
+{
+    /// <summary>The server's machine-readable failure type.</summary>
+    public string Type { get; } = type;
 }

@@ -58,7 +58,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
         _logger = logger;
         // The gate is never null after construction, so EnsureEndpointConsentAsync can call it
         // without a check. The refusal log stays optional and is null-checked wherever it is used.
-        _aiConsent = aiConsent ?? new NullAiConsentGate();
+        _aiConsent = aiConsent ?? NoopAiConsentGate.Instance;
         _aiConsentResolver = aiConsentResolver;
         _aiConsentRefusalLog = aiConsentRefusalLog;
     }
@@ -80,7 +80,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
 
     /// <summary>
     /// Serialized as the JSON body of a chat request. Mode, ClientActions and DeviceContext are
-    /// also sent as headers by SendMessageAsync, so both copies carry the same values.
+    /// also sent as headers by SendAsync, so both copies carry the same values.
     /// </summary>
     private sealed class ChatRequest
     {
@@ -119,8 +119,8 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
             var accessToken = GetAccessToken();
             var decision = await _aiConsent.EnsureCloudProcessingAllowedAsync(
                 accessToken,
-                _options.ApiKey,
-                _options.SupabaseUrl,
+                _options.Supabase.AnonKey,
+                _options.Supabase.Url,
                 ct);
 
             if (decision.IsAllowed)
@@ -128,7 +128,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
                 return;
             }
 
-            AppLogger.Warning($"[Assistant] Refusing AI request because endpoint consent is not allowed. Status={decision.Status}.");
+            _logger.LogWarning($"[Assistant] Refusing AI request because endpoint consent is not allowed. Status={decision.Outcome}.");
             _aiConsentRefusalLog?.RecordRefusal(
                 AiConsentFeature.CloudGlobal,
                 "assistant_request_consent_block",
@@ -144,17 +144,17 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
         }
         catch (Exception ex)
         {
-            AppLogger.Warning($"[Assistant] Consent gate failed before request: {ex.GetType().Name}: {ex.Message}");
+            _logger.LogWarning($"[Assistant] Consent gate failed before request: {ex.GetType().Name}: {ex.Message}");
             _aiConsentRefusalLog?.RecordRefusal(
                 AiConsentFeature.CloudGlobal,
                 "assistant_request_consent_exception",
                 "blocked_cloud_global",
                 errorCode: ex.GetType().Name);
-            // Reports the failure as an Unknown, not-allowed decision, so the caller sees a
+            // Reports the failure as a ConsentMissing, not-allowed decision, so the caller sees a
             // consent prompt instead of the underlying exception.
             throw new AiConsentRequiredException(
                 AiConsentPromptKind.CloudEndpoint,
-                new AiConsentDecision(AiConsentStatus.Unknown, false, "Consent check failed."));
+                new AiConsentDecision(AiGateOutcome.ConsentMissing, false));
         }
     }
 
@@ -163,15 +163,15 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
     /// chunk. Without it the body must be a JSON HostedAssistantReply. Throws when not configured,
     /// when the message is blank, when consent is refused, or on a non-success status.
     /// </summary>
-    public async Task<HostedAssistantReply> SendMessageAsync(
+    public async Task<HostedAssistantReply> SendAsync(
         string? conversationId,
         string message,
-        IReadOnlyList<string>? attachmentIds = null,
         string? mode = null,
+        IProgress<string>? onDelta = null,
+        CancellationToken ct = default,
         string? clientActions = null,
         string? deviceContext = null,
-        IProgress<string>? onDelta = null,
-        CancellationToken ct = default)
+        IReadOnlyList<string>? attachmentIds = null)
     {
         if (!IsConfigured)
         {
@@ -189,7 +189,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
         var accessToken = GetAccessToken();
 
         // Logs only counts and flags, never the message text.
-        AppLogger.Info($"[Assistant] Sending message. Existing conversation: {!string.IsNullOrEmpty(conversationId)}. Attachments: {attachmentIds?.Count ?? 0}. Streaming: {onDelta is not null}.");
+        _logger.LogInformation($"[Assistant] Sending message. Existing conversation: {!string.IsNullOrEmpty(conversationId)}. Attachments: {attachmentIds?.Count ?? 0}. Streaming: {onDelta is not null}.");
 
         using var request = new HttpRequestMessage(HttpMethod.Post, _options.AssistantFunctionUrl);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
@@ -197,10 +197,10 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
         // under two names when set, then the optional rollout, experiment, cohort and variant
         // headers. A header added here has to be added in every method to keep the requests alike.
         request.Headers.Add(SurfaceHeaderName, SurfaceValue);
-        if (!string.IsNullOrEmpty(_options.ApiKey))
+        if (!string.IsNullOrEmpty(_options.Supabase.AnonKey))
         {
-            request.Headers.Add("apikey", _options.ApiKey);
-            request.Headers.Add("x-supabase-api-key", _options.ApiKey);
+            request.Headers.Add("apikey", _options.Supabase.AnonKey);
+            request.Headers.Add("x-supabase-api-key", _options.Supabase.AnonKey);
         }
         if (_options.AiRolloutChannel is not null)
         {
@@ -249,7 +249,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
             // The server's error body goes only to the log. The thrown message is generic and
             // carries the status code.
             var errorBody = await response.Content.ReadAsStringAsync(ct);
-            AppLogger.Warning($"[Assistant] Edge Function error {(int)response.StatusCode}: {errorBody}");
+            _logger.LogWarning($"[Assistant] Edge Function error {(int)response.StatusCode}: {errorBody}");
             throw new HttpRequestException(
                 $"The Velbelor assistant is unavailable right now (status {(int)response.StatusCode}). Please try again later.",
                 inner: null,
@@ -265,7 +265,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
 
         var responseJson = await response.Content.ReadAsStringAsync(ct);
         // Math.Min keeps the slice in range for bodies shorter than 160 characters.
-        AppLogger.Info($"[Assistant] Raw response keys: {responseJson[..Math.Min(160, responseJson.Length)]}");
+        _logger.LogInformation($"[Assistant] Raw response keys: {responseJson[..Math.Min(160, responseJson.Length)]}");
 
         // A JSON null body deserializes to null and is turned into an exception here.
         var result = JsonSerializer.Deserialize<HostedAssistantReply>(responseJson, Json)
@@ -331,10 +331,10 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
         using var request = new HttpRequestMessage(HttpMethod.Get, $"{url}/?action=list&limit={limit}");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         request.Headers.Add(SurfaceHeaderName, SurfaceValue);
-        if (!string.IsNullOrEmpty(_options.ApiKey))
+        if (!string.IsNullOrEmpty(_options.Supabase.AnonKey))
         {
-            request.Headers.Add("apikey", _options.ApiKey);
-            request.Headers.Add("x-supabase-api-key", _options.ApiKey);
+            request.Headers.Add("apikey", _options.Supabase.AnonKey);
+            request.Headers.Add("x-supabase-api-key", _options.Supabase.AnonKey);
         }
         if (_options.AiRolloutChannel is not null)
         {
@@ -359,7 +359,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
 
         if (!response.IsSuccessStatusCode)
         {
-            AppLogger.Warning($"[Assistant] List error {(int)response.StatusCode}: {body}");
+            _logger.LogWarning($"[Assistant] List error {(int)response.StatusCode}: {body}");
             throw new HttpRequestException(
                 $"Could not load past conversations (status {(int)response.StatusCode}).",
                 inner: null,
@@ -369,7 +369,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
         // A JSON null body becomes an empty list.
         var conversations = JsonSerializer.Deserialize<List<HostedConversationSummary>>(body, Json)
             ?? [];
-        AppLogger.Info($"[Assistant] Listed {conversations.Count} conversations.");
+        _logger.LogInformation($"[Assistant] Listed {conversations.Count} conversations.");
         return conversations;
     }
 
@@ -391,10 +391,10 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
             $"{url}/?action=rename&conversationId={Uri.EscapeDataString(conversationId)}");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         request.Headers.Add(SurfaceHeaderName, SurfaceValue);
-        if (!string.IsNullOrEmpty(_options.ApiKey))
+        if (!string.IsNullOrEmpty(_options.Supabase.AnonKey))
         {
-            request.Headers.Add("apikey", _options.ApiKey);
-            request.Headers.Add("x-supabase-api-key", _options.ApiKey);
+            request.Headers.Add("apikey", _options.Supabase.AnonKey);
+            request.Headers.Add("x-supabase-api-key", _options.Supabase.AnonKey);
         }
         if (_options.AiRolloutChannel is not null)
         {
@@ -437,10 +437,10 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
             $"{url}/?action=delete&conversationId={Uri.EscapeDataString(conversationId)}");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         request.Headers.Add(SurfaceHeaderName, SurfaceValue);
-        if (!string.IsNullOrEmpty(_options.ApiKey))
+        if (!string.IsNullOrEmpty(_options.Supabase.AnonKey))
         {
-            request.Headers.Add("apikey", _options.ApiKey);
-            request.Headers.Add("x-supabase-api-key", _options.ApiKey);
+            request.Headers.Add("apikey", _options.Supabase.AnonKey);
+            request.Headers.Add("x-supabase-api-key", _options.Supabase.AnonKey);
         }
         if (_options.AiRolloutChannel is not null)
         {
@@ -464,7 +464,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
     }
 
     /// <summary>
-    /// Requires consent like SendMessageAsync. The whole file is read into memory synchronously, so
+    /// Requires consent like SendAsync. The whole file is read into memory synchronously, so
     /// a missing or locked file throws before any request is made.
     /// </summary>
     public async Task<HostedUploadResult> UploadAttachmentAsync(string filePath, string? conversationId, CancellationToken ct)
@@ -497,10 +497,10 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
         using var request = new HttpRequestMessage(HttpMethod.Post, url + query);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         request.Headers.Add(SurfaceHeaderName, SurfaceValue);
-        if (!string.IsNullOrEmpty(_options.ApiKey))
+        if (!string.IsNullOrEmpty(_options.Supabase.AnonKey))
         {
-            request.Headers.Add("apikey", _options.ApiKey);
-            request.Headers.Add("x-supabase-api-key", _options.ApiKey);
+            request.Headers.Add("apikey", _options.Supabase.AnonKey);
+            request.Headers.Add("x-supabase-api-key", _options.Supabase.AnonKey);
         }
         if (_options.AiRolloutChannel is not null)
         {
@@ -526,7 +526,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
 
         if (!response.IsSuccessStatusCode)
         {
-            AppLogger.Warning($"[Assistant] Upload error {(int)response.StatusCode}: {body}");
+            _logger.LogWarning($"[Assistant] Upload error {(int)response.StatusCode}: {body}");
             throw new HttpRequestException(
                 $"Upload failed (status {(int)response.StatusCode}).",
                 inner: null,
@@ -537,14 +537,14 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
             ?? throw new InvalidOperationException("Invalid upload response from Velbelor.");
 
         // The conversation id itself is left out of the log.
-        AppLogger.Info($"[Assistant] Upload accepted: ConversationId set, {result.Attachments.Count} attachment(s).");
+        _logger.LogInformation($"[Assistant] Upload accepted: ConversationId set, {result.Attachments.Count} attachment(s).");
         return result;
     }
 
     /// <summary>
     /// Downloads the whole attachment into a byte array. This does not go through the consent gate.
     /// </summary>
-    public async Task<HostedAttachmentContent> GetAttachmentAsync(string conversationId, string attachmentId, CancellationToken ct)
+    public async Task<HostedAttachmentContent> DownloadAttachmentAsync(string conversationId, string attachmentId, CancellationToken ct)
     {
         if (!IsConfigured)
         {
@@ -561,10 +561,10 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
             $"{url}?action=attachment&conversationId={Uri.EscapeDataString(conversationId)}&attachmentId={Uri.EscapeDataString(attachmentId)}");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         request.Headers.Add(SurfaceHeaderName, SurfaceValue);
-        if (!string.IsNullOrEmpty(_options.ApiKey))
+        if (!string.IsNullOrEmpty(_options.Supabase.AnonKey))
         {
-            request.Headers.Add("apikey", _options.ApiKey);
-            request.Headers.Add("x-supabase-api-key", _options.ApiKey);
+            request.Headers.Add("apikey", _options.Supabase.AnonKey);
+            request.Headers.Add("x-supabase-api-key", _options.Supabase.AnonKey);
         }
         if (_options.AiRolloutChannel is not null)
         {
@@ -587,7 +587,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
 
         if (!response.IsSuccessStatusCode)
         {
-            AppLogger.Warning($"[Assistant] Attachment fetch error {(int)response.StatusCode}.");
+            _logger.LogWarning($"[Assistant] Attachment fetch error {(int)response.StatusCode}.");
             throw new HttpRequestException(
                 $"Could not load attachment (status {(int)response.StatusCode}).",
                 inner: null,
@@ -603,7 +603,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
         return new HostedAttachmentContent(bytes, fileName, mime);
     }
 
-    public async Task<IReadOnlyList<HostedConversationTurn>> GetMessagesAsync(string conversationId, CancellationToken ct)
+    public async Task<IReadOnlyList<HostedConversationTurn>> GetConversationAsync(string conversationId, CancellationToken ct)
     {
         if (!IsConfigured)
         {
@@ -616,10 +616,10 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
         using var request = new HttpRequestMessage(HttpMethod.Get, $"{url}/?action=history&conversationId={Uri.EscapeDataString(conversationId)}");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         request.Headers.Add(SurfaceHeaderName, SurfaceValue);
-        if (!string.IsNullOrEmpty(_options.ApiKey))
+        if (!string.IsNullOrEmpty(_options.Supabase.AnonKey))
         {
-            request.Headers.Add("apikey", _options.ApiKey);
-            request.Headers.Add("x-supabase-api-key", _options.ApiKey);
+            request.Headers.Add("apikey", _options.Supabase.AnonKey);
+            request.Headers.Add("x-supabase-api-key", _options.Supabase.AnonKey);
         }
         if (_options.AiRolloutChannel is not null)
         {
@@ -643,7 +643,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
 
         if (!response.IsSuccessStatusCode)
         {
-            AppLogger.Warning($"[Assistant] History error {(int)response.StatusCode}: {body}");
+            _logger.LogWarning($"[Assistant] History error {(int)response.StatusCode}: {body}");
             throw new HttpRequestException(
                 $"Could not load conversation history (status {(int)response.StatusCode}).",
                 inner: null,
@@ -670,7 +670,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
             turns.Add(new HostedConversationTurn(role, text, attachments));
         }
 
-        AppLogger.Info($"[Assistant] Loaded {turns.Count} turns from history.");
+        _logger.LogInformation($"[Assistant] Loaded {turns.Count} turns from history.");
         return turns;
     }
 

@@ -23,7 +23,7 @@ public interface IHostedAssistantService
     /// conversationId as well as its attachment id.
     /// </summary>
     Task<HostedUploadResult> UploadAttachmentAsync(
-        string conversationId, string filePath, CancellationToken ct = default);
+        string filePath, string? conversationId = null, CancellationToken ct = default);
 
     Task<HostedAttachmentContent> DownloadAttachmentAsync(
         string conversationId, string attachmentId, CancellationToken ct = default);

@@ -5,5 +5,7 @@ namespace AlmeBex.Core.CloudBackend.Auth;
 /// </summary>
 public sealed class AccountDeletionBlockedException : Exception
 {
+    public AccountDeletionBlockedException(string reason) : base($"The account can't be deleted this way: {reason}") => Reason = reason;
+
     public string Reason { get; }
 }

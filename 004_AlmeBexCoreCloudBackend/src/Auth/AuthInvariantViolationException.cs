@@ -2,6 +2,8 @@ namespace AlmeBex.Core.CloudBackend.Auth;
 
 public sealed class AuthInvariantViolationException : Exception
 {
+    public AuthInvariantViolationException(string step) : base($"Sign-in step failed: {step}") => Step = step;
+
     /// <summary>
     /// These are const, so their values are compiled into calling assemblies. Rebuild callers after
     /// changing one.

@@ -22,7 +22,7 @@ public sealed class CurrentUserContext : ICurrentUserContext
     /// FamilyId and Role read the cache separately, so a cache change between reads can mix values
     /// from two app_user states.
     /// </summary>
-    public Guid FamilyId => _auth.GetAppUserFromCache()?.FamilyId ?? Guid.Empty;
-    public UserRole Role => _auth.GetAppUserFromCache()?.Role ?? UserRole.Visitor;
-    public bool IsAuthenticated => _auth.IsSignedIn;
+    public Guid FamilyId => _auth.CurrentUser?.FamilyId ?? Guid.Empty;
+    public UserRole Role => _auth.CurrentUser?.Role ?? UserRole.Visitor;
+    public bool IsAuthenticated => _auth.IsAuthenticated;
 }

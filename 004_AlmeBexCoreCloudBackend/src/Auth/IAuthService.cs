@@ -20,7 +20,7 @@ public interface IAuthService : ICurrentFamilyContext
     /// Signed in does not imply HasAppUser. A new auth user has no app_user row until
     /// CreateFamilyAsync, JoinFamilyAsync or an invite acceptance creates one.
     /// </summary>
-    bool IsSignedIn { get; }
+    bool IsAuthenticated { get; }
 
     /// <summary>True when the signed-in auth user has a row in <c>app_user</c>. Becomes
     /// false after <see cref="DeleteAccountAsync"/>.</summary>
@@ -41,6 +41,19 @@ public interface IAuthService : ICurrentFamilyContext
     UserRole? CurrentRole { get; }
     string? CurrentEmail { get; }
     string? CurrentDisplayName { get; }
+
+    /// <summary>The app user this session resolved to, or null while none is known.</summary>
+    User? CurrentUser { get; }
+
+    /// <summary><see cref="CurrentUserId"/> as text, or null while none is known.</summary>
+    string? UserId { get; }
+
+    /// <summary>The current session's JWT, or null when signed out.</summary>
+    string? AccessToken { get; }
+
+    /// <summary>The current JWT with the app user and family it acts for, read without a network
+    /// call; null when signed out or while no app user is known.</summary>
+    AccessTokenSnapshot? TryGetAccessTokenSync();
 
     /// <summary>Restore the last session. Call once at startup.</summary>
     Task InitializeAsync(CancellationToken ct = default);
@@ -63,6 +76,12 @@ public interface IAuthService : ICurrentFamilyContext
     /// Verifies the emailed code, establishing the session.
     /// </summary>
     Task VerifySignInCodeAsync(string email, string code, CancellationToken ct = default);
+
+    /// <summary>
+    /// Sends a code to <paramref name="email"/> that signs the account in through
+    /// <see cref="VerifySignInCodeAsync"/>, after which <see cref="SetPasswordAsync"/> sets the new password.
+    /// </summary>
+    Task SendPasswordResetAsync(string email, CancellationToken ct = default);
 
     /// <summary>
     /// Creates an account with an email and password.
@@ -188,6 +207,9 @@ public interface IAuthService : ICurrentFamilyContext
     /// </summary>
     event EventHandler? SignedOut;
 }
+
+/// <summary>A session's JWT with the app user and family it acts for.</summary>
+public sealed record AccessTokenSnapshot(string AccessToken, Guid UserId, Guid FamilyId);
 
 /// <summary>
 /// SignInWithOAuthAsync opens Apple through INativeAppleAuthenticator rather than the browser

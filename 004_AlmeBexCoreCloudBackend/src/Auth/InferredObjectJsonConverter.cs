@@ -12,6 +12,22 @@ namespace AlmeBex.Core.CloudBackend.Auth;
 /// </summary>
 internal sealed partial class InferredObjectJsonConverter : JsonConverter<object>
 {
+    /// <summary>
+    /// Scalars come back as the matching CLR value (bool, long or double, string); objects and
+    /// arrays as a <see cref="JsonElement"/>.
+    /// </summary>
+    public override object? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options) =>
+        reader.TokenType switch
+        {
+            JsonTokenType.True => true,
+            JsonTokenType.False => false,
+            JsonTokenType.Null => null,
+            JsonTokenType.Number when reader.TryGetInt64(out var l) => l,
+            JsonTokenType.Number => reader.GetDouble(),
+            JsonTokenType.String => reader.GetString(),
+            _ => JsonElement.ParseValue(ref reader),
+        };
+
     public override void Write(
         Utf8JsonWriter writer,
         object value,

@@ -9,6 +9,14 @@ public enum SessionLoadOutcome
     Found,
     Empty,
     Unreadable,
+    /// <summary>A stored session was read and nothing the ledger knows speaks against it.</summary>
+    Proven,
+    /// <summary>A session is stored but the ledger refused it: the app ended it, or it belongs to another account.</summary>
+    Blocked,
+    /// <summary>No session is stored although the client last dropped it rather than the app ending it.</summary>
+    FileMissing,
+    /// <summary>No session is stored although the ledger last saved one.</summary>
+    FileVanished,
 }
 
 public enum SessionStoreHistory
@@ -18,3 +26,12 @@ public enum SessionStoreHistory
     EndedByApp,
     DroppedByClient,
 }
+
+public static class SessionLoadOutcomeExtensions
+{
+    public static SessionLaunchLoad ToSessionLaunchLoad(this SessionLoadOutcome outcome, SessionStoreHistory history = SessionStoreHistory.None) =>
+        new(outcome, history);
+}
+
+/// <summary>A destroy the ledger refuses while the stored session is blocked.</summary>
+public sealed class SessionStoreException(string message) : Exception(message);

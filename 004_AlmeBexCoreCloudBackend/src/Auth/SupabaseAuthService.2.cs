@@ -4,6 +4,7 @@ using Supabase;
 using Supabase.Gotrue;
 using AlmeBex.Core.CloudBackend;
 using AlmeBex.Core.CloudBackend.Configuration;
+using AlmeBex.Core.Security;
 using System.Text.Json;
 
 namespace AlmeBex.Core.CloudBackend.Auth;
@@ -109,7 +110,7 @@ public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfa
         // #318: the ledger's store-read is the single store-state source. Gotrue's use of this
         // persistence is NEVER the reason the session ends up deleted — either a drive-initiated call
         // (a 401 we wanted, a sign-out we made) or an unexplained onAuthStateChanged (thrown away).
-        _ledger = ledger ?? new SessionStoreLedger(store, new SystemTimeProvider(), initialSession: ReadStoredSession);
+        _ledger = ledger ?? new SessionStoreLedger(store, TimeProvider.System, initialSession: ReadStoredSession);
         // Assigned after construction, so this provider also replaces the one on a ledger passed
         // in.
         _ledger.IdentityProvider = SessionStoreLedger.ProtectedIdentityProvider(_store);
@@ -135,6 +136,22 @@ public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfa
         try { _ledger.UpdateSession(session); }
         catch (Exception e) { _logger.LogWarning(e, "Failed to save Supabase session"); }
     }
+
+    /// <summary>Gotrue's restore: the stored session, when the ledger proves it.</summary>
+    public Session? LoadSession()
+    {
+        var (session, outcome) = _ledger.Load();
+        NoteLaunchLoad(outcome);
+        return session;
+    }
+
+    /// <summary>Passes gotrue's auth-state changes to the ledger.</summary>
+    public void OnAuthStateChanged(Constants.AuthState state) => _ledger.OnAuthStateChanged(state);
+
+    private Session? ReadStoredSession() =>
+        _store.Get(SessionKey) is { Length: > 0 } json ? JsonSerializer.Deserialize<Session>(json, SerializerOptions) : null;
+
+    private void StoreSession(Session session) => _store.Set(SessionKey, JsonSerializer.Serialize(session, SerializerOptions));
 
     /// <summary>Drive-initiated sign-out only. (No-op while Blocked: the ledger throws
     /// <see cref="SessionStoreException"/>, caught by the caller).</summary>
@@ -173,7 +190,7 @@ public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfa
     private void NoteLaunchLoad(SessionLoadOutcome outcome)
     {
         // Recorded for every outcome; only a Proven load goes on to clear the legacy marker.
-        _launchLoad = outcome.ToSessionLaunchLoad();
+        _launchLoad = outcome.ToSessionLaunchLoad(_ledger.History);
         if (outcome == SessionLoadOutcome.Proven)
         {
             // ark half-state (#296): a store from before this build may still carry the pre-Ledger

@@ -37,7 +37,7 @@ public sealed class EdgeFunctionAppleSubscriptionLinker : IAppleSubscriptionLink
     {
         try
         {
-            var response = await _client.PostAsync<LinkRequest, AppleLinkResponse>(
+            var response = await _client.InvokeAsync<LinkRequest, AppleLinkResponse>(
                 FunctionName, new LinkRequest { TransactionId = transactionId }, ct);
             return new AppleLinkResult
             {

@@ -18,7 +18,7 @@ public sealed record CompositionAssessment(
 		Summary: "",
 		Findings: Array.Empty<CompositionFinding>(),
 		Criteria: Array.Empty<CompositionCriterion>(),
-		Facts: CompositionFacts.None,
+		Facts: CompositionFacts.Empty,
 		NeedsParentReview: false);
 
 	/// <summary>True when there is anything at all to show, so a caller can skip an empty card.</summary>

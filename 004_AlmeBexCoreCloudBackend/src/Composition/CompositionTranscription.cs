@@ -36,6 +36,12 @@ public sealed record CompositionTranscription(
 		OrderUncertain: false,
 		Notes: null);
 
+	/// <summary>The function's stage that produced this reading ("transcribe").</summary>
+	public string Stage { get; init; } = "transcribe";
+
+	/// <summary>The language the function read the sheets in, when it said.</summary>
+	public string? Language { get; init; }
+
 	/// <summary>True when there is text to show, so a caller can skip an empty draft.</summary>
 	public bool HasText => Transcript.Length > 0;
 }

@@ -38,9 +38,9 @@ public sealed partial class EdgeFunctionCompositionAssessor : ICompositionAssess
 	/// </summary>
 	public bool IsConfigured => _client.IsConfigured;
 	public async Task<CompositionAssessment> AssessAsync(
-		string confirmedTranscript,
 		string language,
 		string title,
+		string confirmedTranscript,
 		int schoolYear,
 		int sheetCount,
 		CancellationToken ct)
@@ -57,22 +57,24 @@ public sealed partial class EdgeFunctionCompositionAssessor : ICompositionAssess
 		};
 		// Transport failures are not caught here, so they reach the caller, as the class remarks
 		// require.
-		var response = await _client.SendAsync<AssessRequest, AssessResponse>(
-			request, _options.CompositionAssessmentPath, ct).ConfigureAwait(false);
+		var response = await _client.InvokeAsync<AssessRequest, AssessResponse>(
+			_options.CompositionAssessmentPath, request, ct).ConfigureAwait(false);
 
 		// A missing list counts as empty, and a finding without a category or an explanation is
 		// dropped rather than failing the whole review; a missing excerpt becomes an empty string.
 		var findings = (response.Findings ?? new List<FindingDto>())
 			.Select(f => f.Category is null || f.Explanation is null
 				? null
-				: new CompositionFinding(
-					HandWrittenTranscript.ParseFindingCategory(f.Category),
-					f.Excerpt ?? "",
-					f.CharOffset,
-					f.Explanation,
-					f.Suggestion,
-					f.ComponentFeedback,
-					HandWrittenTranscript.ParseConfidence(f.Confidence)))
+				: new CompositionFinding
+				{
+					Category = HandWrittenTranscript.ParseFindingCategory(f.Category),
+					Excerpt = f.Excerpt ?? "",
+					CharOffset = f.CharOffset ?? 0,
+					Explanation = f.Explanation,
+					Suggestion = f.Suggestion,
+					ComponentFeedback = f.ComponentFeedback ?? "",
+					Confidence = HandWrittenTranscript.ParseConfidence(f.Confidence),
+				})
 			.Where(f => f is not null).Cast<CompositionFinding>().ToList();
 
 		var facts = response.Facts;
@@ -87,18 +89,21 @@ public sealed partial class EdgeFunctionCompositionAssessor : ICompositionAssess
 				.Select(c => new CompositionCriterion(
 					c.Key!,
 					ParseState(c.State!),
-					HandWrittenTranscript.ParseConfidence(c.Note)))
+					c.Note))
 				.ToList(),
 			Facts: facts is null
-				? CompositionFacts.None
+				? CompositionFacts.Empty
 				: new CompositionFacts(
 					facts.UnitCount ?? 0,
-					facts.CountsCharacters == true,
-					facts.WrongCharacterCount,
+					facts.WrongCharacterCount ?? 0,
 					facts.WrongPer100,
-					facts.DescriptionSentenceCount),
+					facts.DescriptionSentenceCount ?? 0,
+					response.WrongCharacterSuppressed == true),
 			NeedsParentReview: response.NeedsParentReview == true);
 	}
+
+	private static CompositionCriterionState ParseState(string state) =>
+		HandWrittenTranscript.ParseWire(state, CompositionCriterionState.NotSure);
 
 	// Internal transport shapes; nothing here sends or persists a child's identity.
 	private sealed class AssessRequest

@@ -23,9 +23,9 @@ public sealed class EdgeFunctionCompositionTranscriber : ICompositionTranscriber
     public bool IsConfigured => _client.IsConfigured;
 
     public async Task<CompositionTranscription> TranscribeAsync(
-        IReadOnlyList<byte[]> jpegPages,
         string? language,
         string? title,
+        IReadOnlyList<byte[]> jpegPages,
         CancellationToken ct = default)
     {
         // Empty and null page buffers are dropped before numbering, so PageNumber counts kept
@@ -43,21 +43,23 @@ public sealed class EdgeFunctionCompositionTranscriber : ICompositionTranscriber
             })],
         };
 
-        var response = await _client.PostAsync<AssessCompositionRequest, AssessCompositionResponse>(
+        var response = await _client.InvokeAsync<AssessCompositionRequest, AssessCompositionResponse>(
             _options.CompositionFunctionName, request, ct);
 
         // If the response leaves out the stage, the result keeps the stage that was requested.
         var stage = response.Stage ?? "transcribe";
         return new CompositionTranscription(
-            Stage: stage,
-            Language: response.Language,
             Pages: [.. (response.Pages ?? [])
                 .Select(p => new CompositionPageTranscript(
-                    p.PageNumber ?? 0, p.Text, p.Confidence, p.Notes))],
-            Transcript: response.Transcript,
-            UnitCount: response.UnitCount,
-            OrderUncertain: response.OrderUncertain,
-            Notes: response.Notes);
+                    p.PageNumber ?? 0, p.Text ?? "", p.Confidence ?? "", p.Notes))],
+            Transcript: response.Transcript ?? "",
+            UnitCount: response.UnitCount ?? 0,
+            OrderUncertain: response.OrderUncertain == true,
+            Notes: response.Notes)
+        {
+            Stage = stage,
+            Language = response.Language,
+        };
     }
 
     private sealed class AssessCompositionRequest

@@ -26,13 +26,13 @@ public sealed class EdgeFunctionComprehensionCheckService : IComprehensionCheckS
         _logger = logger;
     }
 
-    public async Task<IReadOnlyList<ComprehensionItem>> IngestPassageAsync(
+    public async Task<IReadOnlyList<ComprehensionItem>> GenerateAsync(
         string text,
         string language,
         string uiLanguage,
-        int questionCount = 3,
         int? readingGrade = null,
         string? bookTitle = null,
+        int questionCount = 3,
         CancellationToken ct = default)
     {
         // This service is a pure transport - no client-side cache.
@@ -46,7 +46,7 @@ public sealed class EdgeFunctionComprehensionCheckService : IComprehensionCheckS
             BookTitle = bookTitle,
         };
 
-        var response = await _client.PostEdgeFunctionAsync<ComprehensionRequest, ComprehensionResponse>(
+        var response = await _client.InvokeAsync<ComprehensionRequest, ComprehensionResponse>(
             EdgeFunctionClient.Functions.ComprehensionCheck,
             request,
             ct);
@@ -65,9 +65,16 @@ public sealed class EdgeFunctionComprehensionCheckService : IComprehensionCheckS
                     q.Options?.Count ?? 0);
                 continue;
             }
-            // Prompt is non-null here because the blank check above passed. A missing skill
-            // becomes an empty string, and CorrectIndex passes through as received.
-            items.Add(new ComprehensionItem(q.Prompt, q.Options.ToArray(), q.CorrectIndex, q.Skill ?? string.Empty));
+            // Prompt is non-null here because the blank check above passed. A missing or unknown
+            // skill becomes Literal, and CorrectIndex passes through as received.
+            items.Add(new ComprehensionItem
+            {
+                QuestionIndex = items.Count,
+                Prompt = q.Prompt,
+                Options = q.Options.ToArray(),
+                CorrectIndex = q.CorrectIndex,
+                Skill = Enum.TryParse<ComprehensionSkill>(q.Skill, true, out var skill) ? skill : default,
+            });
         }
         return items;
     }

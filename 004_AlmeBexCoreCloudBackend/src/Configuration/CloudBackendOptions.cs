@@ -12,6 +12,41 @@ public class CloudBackendOptions
     public EnrichmentSettings Enrichment { get; set; } = new();
     public LocalMirrorSettings LocalMirror { get; set; } = new();
     public AssistantSettings Assistant { get; set; } = new();
+    /// <summary>OfflineLocal runs with no cloud at all, so the cloud-only services report unconfigured.</summary>
+    public CloudRuntimeMode RuntimeMode { get; set; }
+    /// <summary>Edge function that transcribes and assesses compositions (its stage picks which).</summary>
+    public string CompositionFunctionName { get; set; } = "assess-composition";
+    public string CompositionAssessmentPath { get; set; } = "assess-composition";
+
+    /// <summary>True in cloud mode when the cloud database and the edge functions both have an address.</summary>
+    public bool IsConfigured => !RuntimeMode.IsOfflineLocal()
+        && !string.IsNullOrWhiteSpace(Supabase.Url) && !string.IsNullOrWhiteSpace(Supabase.FunctionsUrl);
+
+    /// <summary>The worksheet tutor's edge function.</summary>
+    public string EdgeFunction { get; set; } = "explain-worksheet";
+
+    /// <summary>The hosted assistant's edge function; null when no functions URL is set.</summary>
+    public string? AssistantFunctionUrl =>
+        string.IsNullOrWhiteSpace(Supabase.FunctionsUrl) ? null : $"{Supabase.FunctionsUrl.TrimEnd('/')}/functions/v1/assistant";
+
+    public Uri TtsEdgeFunctionUri => new($"{Supabase.FunctionsUrl.TrimEnd('/')}/functions/v1/tts-proxy");
+
+    /// <summary>Optional rollout and experiment values the assistant sends as headers; null sends none.</summary>
+    public string? AiRolloutChannel { get; set; }
+    public string? ClientExperimentKey { get; set; }
+    public int? UserExperimentCohortPercent { get; set; }
+    public string? MobilePackVariant { get; set; }
+}
+
+public enum CloudRuntimeMode
+{
+    Cloud,
+    OfflineLocal,
+}
+
+public static class CloudRuntimeModeExtensions
+{
+    public static bool IsOfflineLocal(this CloudRuntimeMode mode) => mode == CloudRuntimeMode.OfflineLocal;
 }
 
 public class AssistantSettings
@@ -28,12 +63,16 @@ public class SupabaseSettings
     /// </summary>
     public string Url { get; set; } = string.Empty;
     public string AnonKey { get; set; } = string.Empty;
+    /// <summary>Base URL the edge functions answer under (&lt;base&gt;/functions/v1/&lt;name&gt;).</summary>
+    public string FunctionsUrl { get; set; } = DeviceApi.DefaultFunctionsUrl;
 }
 
 public class OneSignalSettings
 {
     public string AppId { get; set; } = string.Empty;
     public string RestApiKey { get; set; } = string.Empty;
+    /// <summary>Whether push needs the user's consent before it starts (as in the EEA).</summary>
+    public bool EeaConsentRequired { get; set; }
 }
 
 public class EnrichmentSettings

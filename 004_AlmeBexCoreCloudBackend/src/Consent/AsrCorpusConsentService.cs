@@ -51,7 +51,7 @@ public sealed class AsrCorpusConsentService : IAsrCorpusConsentService
     /// is only ever able to read their OWN row (RLS SELECT, readerUserId =
     /// auth.uid()), so no cross-reader leak is possible.
     /// </summary>
-    public async Task<bool> GetStatusAsync(Guid readerUserId, CancellationToken ct)
+    public async Task<bool> IsGrantedAsync(Guid readerUserId, CancellationToken ct)
     {
         var response = await _supabase
             .Postgrest.Table<AsrCorpusConsentRow>()
@@ -62,7 +62,7 @@ public sealed class AsrCorpusConsentService : IAsrCorpusConsentService
         return response?.Model?.Granted == true;
     }
 
-    public async Task<AsrCorpusConsentResult> SetConsentAsync(Guid readerUserId, bool granted, CancellationToken ct)
+    public async Task<AsrCorpusConsentResult> SetAsync(Guid readerUserId, bool granted, CancellationToken ct)
     {
         // The anonymous object's property names become the RPC's named arguments, so p_user_id and
         // reader_granted must match the function's parameter names exactly.

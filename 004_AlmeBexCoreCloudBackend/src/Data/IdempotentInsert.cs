@@ -33,7 +33,7 @@ public static class IdempotentInsert
 
     /// <summary>
     /// Maps an insert onto a unique index so a replayed write reports
-    /// <see cref="IdempotentInsertOutcome.Confirmed"/> instead of an error.
+    /// <see cref="IdempotentInsertOutcome.AlreadyExisted"/> instead of an error.
     /// </summary>
     public static async Task<(T Row, IdempotentInsertOutcome Outcome)> ExecuteAsync<T>(
         Func<Task<T>> insert, Func<Task<T>> findExisting, CancellationToken ct) where T : class
@@ -48,9 +48,9 @@ public static class IdempotentInsert
         try { return (await insert().ConfigureAwait(false), IdempotentInsertOutcome.Inserted); }
         catch (Exception ex) when (IsUniqueViolation(ex))
         {
-            // The looked-up row is returned as-is with Confirmed, null included.
+            // The looked-up row is returned as-is with AlreadyExisted, null included.
             // ClaimExistingAsync is the variant that refuses a null.
-            return (await findExisting().ConfigureAwait(false), IdempotentInsertOutcome.Confirmed);
+            return (await findExisting().ConfigureAwait(false), IdempotentInsertOutcome.AlreadyExisted);
         }
     }
 

@@ -30,3 +30,10 @@ public sealed record AiLimitDetails(
     /// <summary>Reason constant the edge function puts in a monthly-cap refusal body.</summary>
     public const string MonthlySpendReason = "family_monthly_spend";
 }
+
+/// <summary>Which AI limit a refusal names.</summary>
+public enum AiLimitKind
+{
+    None,
+    MonthlySpendCap,
+}

@@ -21,7 +21,7 @@ public sealed class BookSharingService : IBookSharingService
 
     /// <summary>
     /// Shares one book through the share-book edge function and maps its reply. Only an Ok reply
-    /// gives a non-failed result, and its shared flag is true only when Shared is above zero.
+    /// gives a non-failed result, and it reports the book as already shared when Shared is zero.
     /// </summary>
     public async Task<BookShareResult> ShareBookAsync(
         Guid bookId, Guid readerId, CancellationToken ct)
@@ -46,12 +46,18 @@ public sealed class BookSharingService : IBookSharingService
         // A 2xx can still carry a refusal — treat it the same as a non-2xx
         // failure rather than surfacing a "shared book".
         return response.Ok
-            ? new BookShareResult(outcome, response.Shared > 0)
+            ? new BookShareResult(response.BookId ?? bookId, response.Shared == 0, response.Title) { Outcome = outcome }
             : BookShareResult.Failed(BookShareOutcomes.Acknowledged(outcome)
                 ? $"almebex-share-book returned an impossible response shape "
                   + $"(ok={response.Ok}, reason=\"{response.Reason ?? "null"}\", "
                   + $"bookId={(response.BookId.HasValue ? "set" : "null")})."
                 : $"almebex-share-book reported success but an unrecognised share-book outcome \"{outcome}\".");
+    }
+
+    private sealed class ShareRequest
+    {
+        public Guid BookId { get; set; }
+        public Guid ReaderId { get; set; }
     }
 
     /// <summary>

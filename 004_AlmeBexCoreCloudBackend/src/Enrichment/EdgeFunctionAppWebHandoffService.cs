@@ -36,7 +36,7 @@ public sealed class EdgeFunctionAppWebHandoffService : IAppWebHandoffService
             Destination = destination,
             Path = "/app-handoff",
         };
-        var response = await _client.PostAsync<HandoffRequest, HandoffResponse>(
+        var response = await _client.InvokeAsync<HandoffRequest, HandoffResponse>(
             "app-web-handoff", request, ct);
         if (response is null || string.IsNullOrWhiteSpace(response.Url))
             throw new InvalidOperationException("Empty response from app-web-handoff");

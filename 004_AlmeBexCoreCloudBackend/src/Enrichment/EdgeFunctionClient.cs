@@ -4,6 +4,7 @@ using System.Text.Json.Serialization;
 using Microsoft.Extensions.Logging;
 using Supabase.Gotrue;
 using AlmeBex.Core.Ai;
+using AlmeBex.Core.CloudBackend.Assistant;
 using AlmeBex.Core.CloudBackend.Configuration;
 
 namespace AlmeBex.Core.CloudBackend.Enrichment;
@@ -179,6 +180,157 @@ public sealed class EdgeFunctionClient
         // The app registers a no-op consent log for the built-for-function
         // path; an un-wired construction resolves that no-op, never throws.
         _aiConsentRefusalLog = aiConsentRefusalLog ?? NoOpAiConsentRefusalLog.Instance;
+        if (!string.IsNullOrWhiteSpace(options.Supabase.FunctionsUrl)) DeviceApi.FunctionsUrl = options.Supabase.FunctionsUrl;
+    }
+
+    /// <summary>Function names callers pass through <see cref="InvokeAsync{TRequest, TResponse}"/>.</summary>
+    public static class Functions
+    {
+        public const string ComprehensionCheck = "comprehension-check";
+    }
+
+    /// <summary>True when a functions base URL is set and a user is signed in.</summary>
+    public bool IsConfigured =>
+        !string.IsNullOrWhiteSpace(DeviceApi.FunctionsUrl) && _supabase.Auth.CurrentSession?.AccessToken is not null;
+
+    /// <summary>A failure worth another attempt: the connection failed, reset or timed out.</summary>
+    public static bool IsTransientTransportFailure(Exception error) =>
+        error is HttpRequestException { StatusCode: null } or TaskCanceledException { InnerException: TimeoutException }
+            || error is EnrichmentException { StatusCode: null or >= 500 or 429 };
+
+    /// <summary>
+    /// POSTs <paramref name="body"/> as JSON to &lt;functions base&gt;/functions/v1/&lt;name&gt; with the
+    /// signed-in user's bearer token. A non-2xx reply throws <see cref="EnrichmentException"/>, or a
+    /// <see cref="HostedAssistantException"/> carrying the refusal when the host refused admission.
+    /// </summary>
+    public async Task<HttpResponseMessage> PostAsync(string name, object body, CancellationToken ct)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, DeviceApi.FunctionUrl(name))
+        {
+            Content = JsonContent.Create(body, body.GetType(), options: Json),
+        };
+        if (_supabase.Auth.CurrentSession?.AccessToken is { } token)
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeout.CancelAfter(SlowFunctions.Contains(name) ? SlowFunctionTimeout : DefaultTimeout);
+        HttpResponseMessage response;
+        try
+        {
+            response = await Http.SendAsync(request, timeout.Token).ConfigureAwait(false);
+        }
+        catch (HttpRequestException e)
+        {
+            throw new EnrichmentException($"{name}: the function could not be reached: {e.Message}", e);
+        }
+        catch (OperationCanceledException e) when (!ct.IsCancellationRequested)
+        {
+            throw new EnrichmentException($"{name}: the function did not answer in time.", e);
+        }
+        if (response.IsSuccessStatusCode) return response;
+
+        using (response)
+        {
+            var text = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            _logger.LogWarning("Edge function {Name} returned {Status}: {Body}", name, (int)response.StatusCode, text);
+            var error = ReadError(text);
+            if (error == HostedAdmissionRefusal.Code && JsonSerializer.Deserialize<HostedAdmissionRefusal>(text, Json) is { } refusal)
+            {
+                throw new HostedAssistantException($"{name} refused admission: {refusal.Reason}")
+                {
+                    Admission = refusal,
+                    RetryAfterSeconds = refusal.RetryAfterSeconds,
+                };
+            }
+            throw new EnrichmentException($"{name} returned {(int)response.StatusCode}: {text}")
+            {
+                StatusCode = (int)response.StatusCode,
+                RetryAfter = response.Headers.RetryAfter?.Delta,
+                ServerError = error,
+            };
+        }
+    }
+
+    /// <summary>POSTs and returns the body text; a non-2xx status throws as <see cref="PostAsync(string, object, CancellationToken)"/> does.</summary>
+    public async Task<string> PostJsonAsync(string name, object body, CancellationToken ct)
+    {
+        using var response = await PostAsync(name, body, ct).ConfigureAwait(false);
+        return await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+    }
+
+    public Task<T?> DeserializeAsync<T>(string json, CancellationToken ct) =>
+        Task.FromResult(string.IsNullOrWhiteSpace(json) ? default : JsonSerializer.Deserialize<T>(json, Json));
+
+    /// <summary>
+    /// POSTs <paramref name="body"/> and reads the reply as <typeparamref name="TResponse"/>. With
+    /// <paramref name="aiPurpose"/> the content goes to an AI provider, so the consent gate must allow
+    /// that purpose first. With <paramref name="retryTransient"/> a transient failure is tried again,
+    /// up to <see cref="MaxAttempts"/>, and each long wait is reported to <paramref name="waiting"/>.
+    /// </summary>
+    public async Task<TResponse> InvokeAsync<TRequest, TResponse>(string name, TRequest body, CancellationToken ct,
+        IProgress<TimeSpan>? waiting = null, AiPurpose? aiPurpose = null, bool retryTransient = false)
+    {
+        if (aiPurpose is { } purpose) await EnsureAiConsentAsync(purpose, ct).ConfigureAwait(false);
+
+        var budget = RetryBudget.Fresh;
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return await DeserializeAsync<TResponse>(await PostJsonAsync(name, body!, ct).ConfigureAwait(false), ct).ConfigureAwait(false)
+                    ?? throw new EnrichmentException($"{name} returned no content.");
+            }
+            catch (Exception e) when (retryTransient && attempt < MaxAttempts && IsTransientTransportFailure(e)
+                && NextWait(e, attempt, ref budget) is { } wait)
+            {
+                if (wait >= WaitNotifyThreshold) waiting?.Report(wait);
+                await Task.Delay(wait, ct).ConfigureAwait(false);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The wait before the next attempt, taken from <paramref name="budget"/>: the server's Retry-After
+    /// (at most <see cref="MaxRetryAfter"/>) or a fixed backoff; null when the budget cannot pay it.
+    /// </summary>
+    private static TimeSpan? NextWait(Exception error, int attempt, ref RetryBudget budget)
+    {
+        var wait = (error as EnrichmentException)?.RetryAfter ?? TimeSpan.FromSeconds(attempt);
+        if (wait > MaxRetryAfter) wait = MaxRetryAfter;
+        var isLong = wait > LongWaitThreshold;
+        if (wait > budget.Remaining || (isLong && budget.LongWaitsRemaining == 0)) return null;
+        budget = new RetryBudget(budget.Remaining - wait, budget.LongWaitsRemaining - (isLong ? 1 : 0));
+        return wait;
+    }
+
+    /// <summary>
+    /// The gate's outcome for <paramref name="purpose"/>; one that needs a person goes to the resolver.
+    /// A refusal throws <see cref="EnrichmentException"/> carrying the outcome.
+    /// </summary>
+    private async Task EnsureAiConsentAsync(AiPurpose purpose, CancellationToken ct)
+    {
+        if (_aiConsent is null) return;
+        var outcome = (await _aiConsent.CheckAsync(purpose, ct).ConfigureAwait(false)).Outcome;
+        if (outcome != AiGateOutcome.Allowed && _aiConsentResolver is not null)
+            outcome = await _aiConsentResolver.GateAsync(purpose, outcome, ct).ConfigureAwait(false);
+        if (outcome is AiGateOutcome.Allowed or AiGateOutcome.Proceed or AiGateOutcome.Disclosed) return;
+
+        throw new EnrichmentException($"AI consent for {purpose} is not given ({outcome}).")
+        {
+            AiConsent = outcome,
+            AiPurpose = purpose,
+            ReportRefusal = _aiConsentRefusalLog.TryRecord(purpose, outcome),
+        };
+    }
+
+    private static string? ReadError(string body)
+    {
+        try
+        {
+            return JsonDocument.Parse(body).RootElement is { ValueKind: JsonValueKind.Object } root
+                && root.TryGetProperty("error", out var e) ? e.ToString() : null;
+        }
+        catch (JsonException) { return null; }
     }
 
     /// <summary>

@@ -23,3 +23,12 @@ public record EnrichmentResult(
 public record PageTextResult(
     string? Pinyin,
     string? English);
+
+/// <summary>One lane of a list translation: the per-item strings, and whether the lane produced anything.</summary>
+public record ListTranslateResult(IReadOnlyList<string>? Items, bool IsProductive)
+{
+    public static ListTranslateResult Productive(IReadOnlyList<string> items) => new(items, true);
+}
+
+/// <summary>The pinyin and English lanes of a list translation.</summary>
+public record ListTextResult(ListTranslateResult Pinyin, ListTranslateResult English);

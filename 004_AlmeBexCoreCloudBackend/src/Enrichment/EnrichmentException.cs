@@ -39,7 +39,13 @@ public sealed class EnrichmentException : Exception
 
     /// <summary>HTTP status, or <c>null</c> when the function could not be
     /// reached (network failure, timeout).</summary>
-    public int? StatusCode => _statusCode;
+    public int? StatusCode
+    {
+        get => _statusCode;
+        init => _statusCode = value;
+    }
+
+    public EnrichmentException(string message, Exception? inner = null) : base(message, inner) { }
 
     /// <summary>
     /// Server-suggested backoff for a 429, from the response's Retry-After

@@ -5,7 +5,36 @@ namespace AlmeBex.Core.CloudBackend.Enrichment;
 /// <param name="AlreadyShared">True if the book was already on the server and
 /// this share was an idempotent no-op rather than a fresh publish.</param>
 /// <param name="Title">The shared book's title, for deep-link copy.</param>
-public readonly record struct BookShareResult(Guid BookId, bool AlreadyShared, string? Title);
+public readonly record struct BookShareResult(Guid BookId, bool AlreadyShared, string? Title)
+{
+    /// <summary>The share function's outcome, one of <see cref="BookShareOutcomes"/>.</summary>
+    public string Outcome { get; init; } = BookShareOutcomes.Shared;
+
+    /// <summary>Why the share failed; null when it did not.</summary>
+    public string? Error { get; init; }
+
+    public bool IsFailed => Error is not null;
+
+    public static BookShareResult Failed(string error) =>
+        new(Guid.Empty, false, null) { Outcome = BookShareOutcomes.Failed, Error = error };
+}
+
+/// <summary>The outcomes the share-book function reports in its <c>reason</c>.</summary>
+public static class BookShareOutcomes
+{
+    public const string Shared = "shared";
+    public const string AlreadyShared = "already_shared";
+    public const string Failed = "failed";
+
+    private static readonly string[] Known = [Shared, AlreadyShared];
+
+    /// <summary>A reason as sent (any case); a missing one counts as a plain share.</summary>
+    public static string MapReason(string? reason) =>
+        string.IsNullOrWhiteSpace(reason) ? Shared : reason.Trim().ToLowerInvariant();
+
+    /// <summary>Whether the outcome is one this client knows.</summary>
+    public static bool Acknowledged(string outcome) => Known.Contains(outcome);
+}
 
 /// <summary>
 /// Typed failure from the <c>book-share-create</c> edge function. A policy refusal

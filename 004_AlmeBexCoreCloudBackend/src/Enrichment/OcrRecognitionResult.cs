@@ -13,6 +13,8 @@ public sealed record OcrRecognitionResult(
     string Text,
     IReadOnlyList<string> Warnings)
 {
+    public OcrRecognitionResult() : this("", NoWarnings) { }
+
     /// <summary>No suspicion — the model's first reading stood up clean.</summary>
     public static readonly IReadOnlyList<string> NoWarnings = Array.Empty<string>();
 

@@ -58,7 +58,7 @@ public sealed class InAppTrialService(
                 && DateTimeOffset.TryParse(e.GetString(), out var ea)
                 ? ea
                 : DateTimeOffset.UtcNow.AddDays(days);
-            return new InAppTrialOffer(tier, days, expiresAt);
+            return new InAppTrialOffer { Enabled = true, Eligible = true, Days = days };
         }
         catch (Exception ex)
         {
@@ -76,7 +76,7 @@ public sealed class InAppTrialService(
         var session = supabase.Auth.CurrentSession;
         if (session?.User?.Id is null || !Guid.TryParse(session.User.Id, out var authUserId))
         {
-            return new InAppTrialResult(Started: false, ExpiresAt: null, Tier: null, Message: "Not signed in.");
+            return new InAppTrialResult { Started = false, Reason = "Not signed in." };
         }
 
         // The RPC uses auth.uid() server-side. The Supabase .Rpc extension
@@ -88,14 +88,14 @@ public sealed class InAppTrialService(
             var response = await supabase.Rpc("gift_pool_start_in_app_trial", new { p_auth_user_id = uid });
             if (string.IsNullOrWhiteSpace(response.Content))
             {
-                return new InAppTrialResult(Started: false, ExpiresAt: null, Tier: null,
-                    Message: "Server returned no data.");
+                return new InAppTrialResult { Started = false,
+                    Reason = "Server returned no data." };
             }
             var rows = System.Text.Json.JsonSerializer.Deserialize<List<System.Text.Json.JsonElement>>(response.Content);
             if (rows is null || rows.Count == 0)
             {
-                return new InAppTrialResult(Started: false, ExpiresAt: null, Tier: null,
-                    Message: "Server returned empty result.");
+                return new InAppTrialResult { Started = false,
+                    Reason = "Server returned empty result." };
             }
             var row = rows[0];
             // A missing or non-boolean "started" throws here and is reported through the catch as
@@ -110,14 +110,14 @@ public sealed class InAppTrialService(
                 && DateTimeOffset.TryParse(e.GetString(), out var ea)
                     ? (DateTimeOffset?)ea
                     : null;
-            return new InAppTrialResult(started, expiresAt, tier, Message: null);
+            return new InAppTrialResult { Started = started, ValidUntil = expiresAt, Tier = tier };
         }
         catch (Exception ex)
         {
             // The exception text is copied into Message, which may be shown to the user.
             logger.LogWarning(ex, "gift_pool_start_in_app_trial failed");
-            return new InAppTrialResult(Started: false, ExpiresAt: null, Tier: null,
-                Message: $"Trial signup failed: {ex.Message}");
+            return new InAppTrialResult { Started = false,
+                Reason = $"Trial signup failed: {ex.Message}" };
         }
     }
 }

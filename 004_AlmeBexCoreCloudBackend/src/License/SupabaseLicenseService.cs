@@ -25,7 +25,7 @@ public sealed partial class SupabaseLicenseService(Supabase.Client supabase, IAu
     /// InvalidOperationException, or on a 406. Any other PostgrestException or transport error
     /// propagates to the caller.
     /// </summary>
-    public async Task<LicenseInfo> GetCurrentAsync(CancellationToken ct = default)
+    public async Task<LicenseInfo> GetAsync(CancellationToken ct = default)
     {
         // Licenses are looked up by family id, not user id. Without a family id, no query is made.
         var familyId = await auth.GetFamilyIdAsync();
@@ -50,6 +50,30 @@ public sealed partial class SupabaseLicenseService(Supabase.Client supabase, IAu
             return LicenseInfo.Free;
         }
     }
+
+    /// <summary>
+    /// No row reads as Free. Otherwise the row is copied as it is, with the stored status spelled as
+    /// its <see cref="LicenseStatuses"/> constant (unknown statuses read as None), so that
+    /// <see cref="LicenseInfo.IsValid"/> judges it.
+    /// </summary>
+    private static LicenseInfo MapRow(SupabaseLicenseRow? row) => row is null
+        ? LicenseInfo.Free
+        : new LicenseInfo
+        {
+            FamilyId = row.FamilyId,
+            Tier = row.Tier,
+            ValidUntil = row.ValidUntil,
+            Status = KnownStatuses.FirstOrDefault(s => string.Equals(s, row.Status, StringComparison.OrdinalIgnoreCase))
+                ?? LicenseStatuses.None,
+            Source = row.Source,
+            DeleteAfter = row.DeleteAfter,
+        };
+
+    private static readonly string[] KnownStatuses =
+    [
+        LicenseStatuses.Active, LicenseStatuses.Suspended, LicenseStatuses.Revoked,
+        LicenseStatuses.Manual, LicenseStatuses.Trialing, LicenseStatuses.None,
+    ];
 }
 
 /// <summary>

@@ -105,3 +105,24 @@ public sealed partial class MarketingConsentService(
             method: accepted ? "cancel_dialog_accept" : "cancel_dialog_decline",
             ct);
 }
+
+public sealed partial class MarketingConsentService
+{
+    private async Task WriteConsentViaRpcAsync(bool consent, string method, CancellationToken ct)
+    {
+        var session = supabase.Auth.CurrentSession;
+        if (session?.User?.Id is null || !Guid.TryParse(session.User.Id, out var authUserId))
+            throw new InvalidOperationException("Not signed in.");
+
+        var now = DateTimeOffset.UtcNow;
+        await supabase.From<MarketingConsentRow>().Upsert(new MarketingConsentRow
+        {
+            AuthUserId = authUserId,
+            Consent = consent,
+            ConsentAt = now,
+            ConsentMethod = method,
+            ConsentVersion = MarketingConsentRow.CurrentVersion,
+            LastChangedAt = now,
+        }, cancellationToken: ct);
+    }
+}

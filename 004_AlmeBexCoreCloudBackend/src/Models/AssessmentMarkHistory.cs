@@ -13,14 +13,14 @@ public static class AssessmentMarkHistory
     /// </summary>
     public static IReadOnlyList<AssessmentMark> Collapse(IEnumerable<AssessmentMark> eligibleMarks)
     {
-        // Per language and month, the latest CreatedAt wins, then the highest Version, then the
+        // Per language and month, the latest CreatedAt wins, then the highest Revision, then the
         // highest Id; output is sorted by month only.
         ArgumentNullException.ThrowIfNull(eligibleMarks);
 
         // OrderBy is stable (insertion order preserved among ties).
         return [.. eligibleMarks
-            .GroupBy(m => (m.ReportLang, m.ReportMonth))
-            .Select(group => group.OrderBy(m => m.CreatedAt).ThenBy(m => m.Version).ThenBy(m => m.Id).Last())
+            .GroupBy(m => (m.Language, m.ReportMonth))
+            .Select(group => group.OrderBy(m => m.CreatedAt).ThenBy(m => m.Revision).ThenBy(m => m.Id).Last())
             .OrderBy(m => m.ReportMonth)];
     }
 }

@@ -69,11 +69,10 @@ public sealed class Assignment : BaseModel
     public string AuthorKind { get; init; } = null!;
 
     /// <summary>
-    /// This and IsCancelled have private setters that nothing in this class calls, so their values
-    /// come from the row as read.
+    /// This and IsCancelled come from the row as read.
     /// </summary>
     [Column("set_by_teacher")]
-    public bool SetByTeacher { get; private set; }
+    public bool SetByTeacher { get; init; }
 
     [Column("manually_done_at")]
     public DateTimeOffset? ManuallyDoneAt { get; init; }
@@ -91,7 +90,7 @@ public sealed class Assignment : BaseModel
     public string? CancelReason { get; init; }
 
     [Column("is_cancelled")]
-    public bool IsCancelled { get; private set; }
+    public bool IsCancelled { get; init; }
 
     /// <summary>
     /// The progress columns from here down are only read. Neither NewAssignment nor AssignmentEdit

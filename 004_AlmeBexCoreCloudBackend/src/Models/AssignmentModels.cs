@@ -20,7 +20,8 @@ public sealed record NewAssignment(
     [property: Column("stop_early")] bool StopEarly = false,
     [property: Column("score_kind")] AssignmentKind? ScoreKind = null,
     [property: Column("due_on")] DateOnly? DueOn = null,
-    [property: Column("note")] string? Note = null);
+    [property: Column("note")] string? Note = null,
+    [property: Column("counts_from")] DateTimeOffset? CountsFrom = null);
 
 /// <summary>
 /// Update shape for public.assignments, the user-editable fields.
@@ -38,3 +39,13 @@ public sealed record AssignmentEdit(
     bool ClearDueOn = false,
     bool ClearTargetScore = false,
     bool ClearNote = false);
+
+/// <summary>Assignment kinds as the database writes them (snake_case, e.g. "echo_reading").</summary>
+public static class AssignmentKindWire
+{
+    public static string ToWireValue(this AssignmentKind kind) =>
+        System.Text.Json.JsonNamingPolicy.SnakeCaseLower.ConvertName(kind.ToString());
+
+    public static AssignmentKind? Parse(string? wire) =>
+        Enum.GetValues<AssignmentKind>().Where(k => k.ToWireValue() == wire).Select(k => (AssignmentKind?)k).FirstOrDefault();
+}

@@ -6,6 +6,13 @@ namespace AlmeBex.Core.CloudBackend.Models;
 /// </summary>
 public class Book
 {
+    /// <summary>Processing states the library assistant can filter books by.</summary>
+    public const string StatusQueued = "queued";
+    public const string StatusProcessing = "processing";
+    public const string StatusReady = "ready";
+    public const string StatusError = "error";
+    public const string StatusCancelled = "cancelled";
+
     public Guid Id { get; set; }
     public Guid FamilyId { get; set; }
 

@@ -60,3 +60,11 @@ public class BookReadingGrade
     /// action; null when the row has never been graded.</summary>
     public Guid? GradedBy { get; set; }
 }
+
+/// <summary>The scale and syllabus ids an HSK band grade is stamped with.</summary>
+public static class HskBandClassifier
+{
+    /// <summary>The id <see cref="AlmeBex.Core.Grading.HskReadingLevelScale"/> reports.</summary>
+    public const string ScaleIdHskBand = "hsk3";
+    public const string SyllabusHsk30 = "hsk30";
+}

@@ -80,6 +80,10 @@ namespace AlmeBex.Core.CloudBackend.Models
         [Column("accuracy_pct")]
         public double? AccuracyPct { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
 
+        /// <summary>AccuracyPct (0–100) as a 0–1 ratio.</summary>
+        [NotMapped]
+        public double? AccuracyRatio { get => AccuracyPct / 100.0; set => AccuracyPct = value * 100.0; }
+
         /// <summary>Relative path of the block's recording.</summary>
         [Column("recording_blob_path")]
         public string? RecordingBlobPath { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }

@@ -38,8 +38,8 @@ public sealed class ReaderComment
     public DateTimeOffset? DeletedAt { get; set; }
     public string? DeletedByName { get; set; }
 
-    /// <summary>語種設計分裂 R13 · 'pedagogical' / 'multilingual_notation'</summary>
-    public CommentAudience Audience { get; set; } = CommentAudience.Pedagogical;
+    /// <summary>Who may read the comment besides its author.</summary>
+    public CommentAudience Audience { get; set; }
 
     /// <summary>
     /// Live means neither superseded nor deleted. A superseded comment still reports IsDeleted as

@@ -8,6 +8,8 @@ namespace AlmeBex.Core.CloudBackend.Models;
 public sealed class ReaderTeacherLink
 {
     public Guid GrantId { get; init; }
+    public Guid ReaderId { get; init; }
+    public string? Caption { get; init; }
     public Guid? TeacherId { get; init; }
     public string TeacherEmail { get; init; } = null!;
     public string DisplayName { get; init; } = null!;
@@ -56,4 +58,10 @@ public sealed class GrantedReader
     public Guid GrantId { get; init; }
     public DateTimeOffset? AcceptedAt { get; init; }
     public string? Caption { get; init; }
+    public Guid TeacherId { get; init; }
+    public string? ReaderEmail { get; init; }
+    /// <summary>How many grants this teacher holds for the reader, and how many of them are active.</summary>
+    public int GrantCount { get; init; }
+    public int ApprovedGrantCount { get; init; }
+    public ReaderAccessGrantStatus EffectiveStatus { get; init; }
 }

@@ -8,6 +8,8 @@ namespace AlmeBex.Core.CloudBackend.Models;
 public class SchoolSpellingResult
 {
     public Guid Id { get; set; }
+    /// <summary>The reader the result belongs to (kept in the row's family_id).</summary>
+    public Guid ReaderId { get; set; }
     public Guid FamilyId { get; set; }
     public Guid UserId { get; set; }
     public Guid BookId { get; set; }
@@ -42,7 +44,7 @@ public class SchoolSpellingResult
                 ? new[] { single }
                 : Array.Empty<string>();
     /// <summary>Manual / Edited / OCR — the Entry origin; Source is OS-filtered on kid SELECTs.</summary>
-    public SchoolResultEntry EntrySource { get; set; }
+    public SchoolSpellingEntrySource EntrySource { get; set; }
     public DateTimeOffset? AnalysedAt { get; set; }
     public string? AnalysisAppVersion { get; set; }
     public string? Notes { get; set; }

@@ -16,7 +16,8 @@ public class SchoolSpellingResultWord
     /// </summary>
     public bool? IsCorrect { set; get; }
     public string? Transcription { set; get; }
-    public string? Confidence { set; get; }
+    public SchoolSpellingConfidence Confidence { set; get; }
     /// <summary>True for an ILLEGIBLE (?) spell — no confident OCR text to compare.</summary>
     public bool NeedsParentReview { set; get; }
+    public DateTimeOffset CreatedAt { set; get; }
 }

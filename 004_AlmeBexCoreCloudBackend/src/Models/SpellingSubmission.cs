@@ -59,4 +59,8 @@ public class SpellingSubmission
     public int? SpeechEndMs { get; set; }
 
     public DateTimeOffset CreatedAt { get; set; }
+
+    /// <summary>Where the ink came from; ink written on a sheet starts with <see cref="InkSourceKind.SheetPrefix"/>.</summary>
+    public string? InkSource { get; set; }
+    public IReadOnlyList<SpellingScriptFile> ScriptFiles { get; set; } = [];
 }

@@ -96,7 +96,7 @@ namespace AlmeBex.Core.CloudBackend.Moderation
                 UiLanguage = uiLanguage
             };
 
-            var response = await _client.PostAsync<ReportResponse>("ai_content_reports", request, ct);
+            var response = await _client.InvokeAsync<ReportRequest, ReportResponse>("ai_content_reports", request, ct);
             // A missing reference comes back as an empty string, never null. The reportId in the
             // response is not used.
             return response.Reference ?? "";

@@ -79,7 +79,7 @@ namespace AlmeBex.Core.CloudBackend.Oral
                     Picture = request.Picture,
                     Turns = request.Turns.Select(t => new TurnWire { Speaker = t.IsAssistant ? "assistant" : "learner", Text = t.Text }).ToList()
                 };
-                var response = await _client.PostAsync<Response>("scale-oral-feedback", wire, ct);
+                var response = await _client.InvokeAsync<Wire, Response>("scale-oral-feedback", wire, ct);
                 if (response.Feedback is null || response.Feedback.Count == 0) return new OralFeedbackResult([], Available: true);
                 // An item is dropped when its area is unrecognised or its evidence is missing or
                 // empty. An unrecognised band keeps the item as NotApplicable. For example,
@@ -117,12 +117,12 @@ namespace AlmeBex.Core.CloudBackend.Oral
         /// <summary>
         /// Band strings are PascalCase, whereas area strings are lowercase.
         /// </summary>
-        private static OralFeedbackBand ParseBand(string? value) => value switch
+        private static OralBand ParseBand(string? value) => value switch
         {
-            "AboveRung" => OralFeedbackBand.AboveRung,
-            "AtRung" => OralFeedbackBand.AtRung,
-            "BelowRung" => OralFeedbackBand.BelowRung,
-            _ => OralFeedbackBand.NotApplicable
+            "AboveRung" => OralBand.AboveRung,
+            "AtRung" => OralBand.AtRung,
+            "BelowRung" => OralBand.BelowRung,
+            _ => OralBand.NotApplicable
         };
     }
 }

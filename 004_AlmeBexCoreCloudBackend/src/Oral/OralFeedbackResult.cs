@@ -7,4 +7,9 @@ namespace AlmeBex.Core.CloudBackend.Oral;
 /// </summary>
 public sealed record OralFeedbackResult(
     IReadOnlyList<OralFeedbackItem> Items,
-    string Model);
+    bool Available,
+    string? Model = null)
+{
+    /// <summary>No feedback because the service could not be reached.</summary>
+    public static OralFeedbackResult Empty { get; } = new([], false);
+}

@@ -51,18 +51,8 @@ namespace AlmeBex.Core.CloudBackend.Oral
 
             // The first save carries no analysis. Its only job is to obtain the server-minted id
             // that the recording and the analysis are both keyed to.
-            var sessionId = await _sessions.SaveAsync(new SessionSaveRequest
-            {
-                Id = null,  // standalone -> server-minted
-                UserId = userId,
-                TrackId = null,
-                BookId = bookId,
-                Mode = SessionMode.ReadAloud,
-                Text = reference,
-                StartedAt = startedAt,
-                DeviceName = deviceName,
-                AppVersion = appVersion
-            }, ct);
+            var sessionId = await _sessions.StartAsync(
+                userId, bookId, SessionMode.ReadAloud, deviceName, appVersion, startedAt: startedAt, ct: ct);
 
             // The recording can only attach once the session exists. Any exception it throws is
             // swallowed here.
@@ -76,35 +66,22 @@ namespace AlmeBex.Core.CloudBackend.Oral
                 // A recording-upload failure doesn't lose the already-scored read - score saves below regardless.
             }
 
-            // This second save reuses the minted id and repeats every session field alongside the
-            // analysis, so these fields must stay identical to the first request.
-            await _sessions.SaveAsync(new SessionSaveRequest
-            {
-                Id = sessionId,
-                UserId = userId,
-                TrackId = null,
-                BookId = bookId,
-                Mode = SessionMode.ReadAloud,
-                Text = reference,
-                StartedAt = startedAt,
-                DeviceName = deviceName,
-                AppVersion = appVersion,
-                Analysis = new Analysis
+            // This second save stores the analysis under the minted id and completes the session.
+            await _sessions.CompleteAsync(sessionId, new Analysis
                 {
                     SessionId = sessionId,
-                    OverallScorePct = score.OverallPercentage,
-                    WordsExpected = score.CorrectWords + score.MissedWords + score.MispronouncedWords,
-                    WordsCorrect = score.CorrectWords,
-                    WordsMissed = score.MissedWords,
-                    WordsSubstituted = score.MispronouncedWords,
+                    OverallScorePct = score.ScorePct,
+                    WordsExpected = score.Expected,
+                    WordsCorrect = score.Correct,
+                    WordsMissed = score.Missed,
+                    WordsSubstituted = score.Substituted,
                     WordsInserted = 0,
                     TranscriptJson = transcriptJson,
                     AlignmentJson = JsonSerializer.Serialize(alignment),
                     GeneratedAt = DateTimeOffset.UtcNow,
                     AnalysisAppVersion = analysisAppVersion ?? appVersion,
                     ReferenceScope = "span"
-                }
-            }, ct);
+                }, ct);
 
             return new OralReadAloudResult(sessionId, score);
         }

@@ -62,6 +62,14 @@ public sealed partial record WholeBookSaveResult(
     /// page, or null.
     /// </summary>
     public PageSaveOutcome? PartiallyReadPage => Pages.FirstOrDefault(p => p.Saved && p.Coverage is > 0 and < 1);
+
+    /// <summary>A missing recording outranks a missing slice of it.</summary>
+    private static int Priority(PageAudioStatus status) => status switch
+    {
+        PageAudioStatus.MissingWav => 2,
+        PageAudioStatus.MissingSlice => 1,
+        _ => 0,
+    };
 }
 
 /// <summary>

@@ -4,7 +4,6 @@ using AlmeBex.Core.CloudBackend.Connectivity;
 using AlmeBex.Core.CloudBackend.Data;
 using AlmeBex.Core.CloudBackend.Data.LocalMirror;
 using AlmeBex.Core.CloudBackend.Data.Sync;
-using AlmeBex.Core.CloudBackend.Jobs;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Models;
 using AlmeBex.Core.Services;
@@ -53,6 +52,11 @@ public sealed record PageSaveOutcome(
     /// Set exactly when PartialRead is present, whatever Status says.
     /// </summary>
     public bool IsPartialRead => PartialRead is not null;
+
+    public bool Saved => Status == PageSaveStatus.Saved;
+
+    /// <summary>The share of the page that was read: all of it unless the read was partial.</summary>
+    public double Coverage => PartialRead?.AttemptedFraction ?? 1.0;
 }
 
 /// <summary>

@@ -41,8 +41,8 @@ public sealed class EdgeFunctionHandwritingAssessor : IHandwritingAssessor
         IReadOnlyList<byte[]> jpegImages,
         IReadOnlyList<SpellingWord> words,
         int? expectedRepetitions,
-        bool includeCrops,
-        CancellationToken ct)
+        CancellationToken ct = default,
+        bool includeCrops = false)
     {
         ArgumentNullException.ThrowIfNull(jpegImages);
         ArgumentNullException.ThrowIfNull(words);
@@ -58,7 +58,7 @@ public sealed class EdgeFunctionHandwritingAssessor : IHandwritingAssessor
                 Data = Convert.ToBase64String(jpeg),
                 MediaType = "image/jpeg",
             })],
-            Words = [.. words.Select(static w => new WordDto { Id = w.Id, Text = w.Text, Pinyin = w.Pinyin })],
+            Words = [.. words.Select(static w => new WordDto { Id = w.Id, Text = w.WordText, Pinyin = w.Pinyin })],
             ExpectedRepetitions = expectedRepetitions,
             // Ask for per-word crop windows only when the caller wants them.
             IncludeCrops = includeCrops,

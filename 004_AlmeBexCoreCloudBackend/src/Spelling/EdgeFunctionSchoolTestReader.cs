@@ -42,7 +42,7 @@ public sealed class EdgeFunctionSchoolTestReader : ISchoolTestReader
         // A null or empty word list sends no questions, which asks for the printed score only.
         // Ordinals are 1-based in list order, so the third word goes out as 3.
         var questions = words is { Count: > 0 }
-            ? words.Select(static (w, i) => new WordDto { Ordinal = i + 1, Text = w.Text }).ToList()
+            ? words.Select(static (w, i) => new WordDto { Ordinal = i + 1, Text = w.WordText }).ToList()
             : null;
 
         var request = new ReadSchoolTestRequest

@@ -1,6 +1,5 @@
 using AlmeBex.Core.CloudBackend.Data;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
-using AlmeBex.Core.CloudBackend.Exceptions;
 using AlmeBex.Core.CloudBackend.Models;
 
 namespace AlmeBex.Core.CloudBackend.Spelling;

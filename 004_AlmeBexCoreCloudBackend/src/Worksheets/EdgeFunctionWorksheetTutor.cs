@@ -22,7 +22,7 @@ public sealed class EdgeFunctionWorksheetTutor : IWorksheetTutorService
 
     public bool IsConfigured => _options.IsConfigured;
 
-    public async Task<string> ExplainAsync(
+    public async Task<string> AskAsync(
         byte[] imageJpeg,
         string? ocrText,
         WorksheetHelpStyle helpStyle,
@@ -40,10 +40,10 @@ public sealed class EdgeFunctionWorksheetTutor : IWorksheetTutorService
             OcrText = ocrText,
             HelpStyle = helpStyle == WorksheetHelpStyle.Beginner ? "beginner" : "advanced",
             UiLanguage = uiLanguage,
-            History = history.Select(m => new TurnDto { Role = m.Role, Content = m.Content }).ToList(),
+            History = history.Select(m => new TurnDto { Role = m.Role.ToString().ToLowerInvariant(), Content = m.Content }).ToList(),
         };
 
-        var resp = await _client.PostJsonAsync<ExplainRequest, ExplainResponse>(
+        var resp = await _client.InvokeAsync<ExplainRequest, ExplainResponse>(
             _options.EdgeFunction,
             payload,
             ct);

@@ -34,14 +34,14 @@ public sealed class WorksheetSettingsService : IWorksheetSettingsService
     {
         if (!refresh && _cached.HasValue) return _cached.Value;
 
-        var uid = _auth.UserId;
+        var uid = _auth.Uid;
         if (uid is null)
             return _cached ?? WorksheetHelpStyle.Advanced;
 
         try
         {
             var row = await new SupabaseFamilySettingsRepository(_supabase.From<SupabaseFamilySettingsRow>().CancellableFor(ct))
-                .GetByUserIdAsync(uid.Value);
+                .GetByFamilyIdAsync(uid.Value);
             var raw = row?.WorksheetHelpStyle;
             // Only the exact lowercase "beginner" selects Beginner. A missing row, a null column
             // or any other text reads as Advanced.
@@ -58,15 +58,15 @@ public sealed class WorksheetSettingsService : IWorksheetSettingsService
         }
     }
 
-    public async Task SetHelpStyleAsync(WorksheetHelpStyle style, CancellationToken ct = default)
+    public async Task SaveHelpStyleAsync(WorksheetHelpStyle style, CancellationToken ct = default)
     {
-        var uid = _auth.UserId ?? throw new InvalidOperationException("Not signed in");
+        var uid = _auth.Uid ?? throw new InvalidOperationException("Not signed in");
 
         // Reading first makes the upsert send back the row's other columns as read, not a fresh
         // default row.
         var row = await new SupabaseFamilySettingsRepository(_supabase.From<SupabaseFamilySettingsRow>().CancellableFor(ct))
-            .GetByUserIdAsync(uid)
-            ?? new SupabaseFamilySettingsRow { UserId = uid };
+            .GetByFamilyIdAsync(uid)
+            ?? new SupabaseFamilySettingsRow { FamilyId = uid };
         var value = style == WorksheetHelpStyle.Beginner ? "beginner" : "advanced";
         row.WorksheetHelpStyle = value;
 

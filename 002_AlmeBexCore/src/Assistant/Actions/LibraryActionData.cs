@@ -2,6 +2,7 @@ namespace AlmeBex.Core.Assistant.Actions;
 
 using System;
 using System.Collections.Generic;
+using AlmeBex.Core.CloudBackend.Models;
 
 /// <summary>
 /// One compact, model-safe view of a book with open work pending: ids, titles and counts —

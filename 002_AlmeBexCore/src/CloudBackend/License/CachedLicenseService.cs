@@ -24,7 +24,7 @@ public sealed class CachedLicenseService(
         // the cache misses. Entries are keyed by the family uid read once here.
         if (cache.TryLoad(uid) is { } cached)
         {
-            logger.LogInformation("License served from cache (plan={Plan})", cached.Plan);
+            logger.LogInformation("License served from cache (plan={Plan})", cached.Tier);
             return cached;
         }
 
@@ -35,7 +35,7 @@ public sealed class CachedLicenseService(
             var fresh = await online.GetAsync(ct);
             // Saving before returning lets the next call be answered from cache.
             cache.Save(uid, fresh);
-            logger.LogInformation("License refreshed from network (plan={Plan})", fresh.Plan);
+            logger.LogInformation("License refreshed from network (plan={Plan})", fresh.Tier);
             return fresh;
         }
 
@@ -43,7 +43,7 @@ public sealed class CachedLicenseService(
         var stale = cache.LoadEvenIfExpired(uid);
         if (stale is not null)
         {
-            logger.LogWarning("License cache expired but offline — falling back to stale entry (plan={Plan})", stale.Plan);
+            logger.LogWarning("License cache expired but offline — falling back to stale entry (plan={Plan})", stale.Tier);
             return stale;
         }
 

@@ -97,4 +97,52 @@ public sealed partial class SfntFont
             Length = this.Length;
         }
     }
+
+    /// <summary>The bytes of one table, or null when the font has none by that tag.</summary>
+    internal ReadOnlyMemory<byte>? GetTable(string tag) =>
+        tables.TryGetValue(tag, out var t) ? data.Slice(t.Offset, t.Length) : null;
+
+    internal static ushort U16(ReadOnlySpan<byte> s, int at) => System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(s[at..]);
+
+    internal static short S16(ReadOnlySpan<byte> s, int at) => System.Buffers.Binary.BinaryPrimitives.ReadInt16BigEndian(s[at..]);
+
+    internal static uint U32(ReadOnlySpan<byte> s, int at) => System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(s[at..]);
+
+    /// <summary>The table records after the offset table; throws for data that is not a TrueType or OpenType font.</summary>
+    private static Dictionary<string, TableRecord> ReadTableDirectory(byte[] bytes)
+    {
+        if (bytes.Length < 12) throw new InvalidDataException("Not an sfnt font: too short.");
+        var version = U32(bytes, 0);
+        if (version != TrueTypeVersion && version != AppleTrueTypeTag && version != OpenTypeCffTag)
+            throw new InvalidDataException($"Not an sfnt font: version 0x{version:X8}.");
+        int count = U16(bytes, 4);
+        var result = new Dictionary<string, TableRecord>(count, StringComparer.Ordinal);
+        for (var i = 0; i < count; i++)
+        {
+            var at = 12 + (16 * i);
+            if (at + 16 > bytes.Length) throw new InvalidDataException("Truncated table directory.");
+            var tag = System.Text.Encoding.ASCII.GetString(bytes, at, 4);
+            var offset = U32(bytes, at + 8);
+            var length = U32(bytes, at + 12);
+            if (offset + (ulong)length > (ulong)bytes.Length) throw new InvalidDataException($"Table '{tag}' runs past the end.");
+            result[tag] = new TableRecord((int)offset, (int)length);
+        }
+        return result;
+    }
+
+    private ReadOnlySpan<byte> Required(string tag, int minLength)
+    {
+        var table = GetTable(tag) ?? throw new InvalidDataException($"Font has no '{tag}' table.");
+        if (table.Length < minLength) throw new InvalidDataException($"Table '{tag}' is too short.");
+        return table.Span;
+    }
+
+    /// <summary>head: unitsPerEm and indexToLocFormat.</summary>
+    private int[] UnitsPerEmAndGlyphIndex(byte[] bytes) => [U16(Required("head", 54), 18), S16(Required("head", 54), 50)];
+
+    /// <summary>maxp: numGlyphs.</summary>
+    private int ReadGlyphCount(byte[] bytes) => U16(Required("maxp", 6), 4);
+
+    /// <summary>hhea: numberOfHMetrics.</summary>
+    private int ReadHorizontalMetricsCount(byte[] bytes) => U16(Required("hhea", 36), 34);
 }

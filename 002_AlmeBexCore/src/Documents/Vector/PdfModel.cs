@@ -1,14 +1,5 @@
 namespace AlmeBex.Core.Documents.Vector;
 
-public readonly record struct PdfRect(double X, double Y, double Width, double Height)
-{
-    /// <summary>
-    /// For X 10 and Width 5, Right is 15.
-    /// </summary>
-    public double Right => X + Width;
-    public double Bottom => Y + Height;
-}
-
 public readonly record struct PdfColour(double R, double G, double B)
 {
     /// <summary>
@@ -17,5 +8,3 @@ public readonly record struct PdfColour(double R, double G, double B)
     public static PdfColour Black => new(0, 0, 0);
     public static PdfColour White => new(1, 1, 1);
 }
-
-public abstract record PdfElement;

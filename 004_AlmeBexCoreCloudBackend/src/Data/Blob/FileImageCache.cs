@@ -16,7 +16,7 @@ public sealed partial class FileImageCache : IImageCache
     /// 300 × 1024 × 1024 = 314,572,800 bytes, and the L suffix keeps the arithmetic in long.
     /// </summary>
     public const long DefaultBudgetBytes = 300L * 1024 * 1024;
-    private static readonly TimeSpan FallbackUrlValidity;
+    private static readonly TimeSpan FallbackUrlValidity = TimeSpan.FromHours(1);
     private const int PublishAttempts = 3;
     private static readonly TimeSpan PublishRetryDelay;
 
@@ -114,7 +114,7 @@ public sealed partial class FileImageCache : IImageCache
         if (VerifyIntegrity(local)) { Touch(local); return local; }
         // A fresh GUID per attempt keeps two downloads from sharing a temp file.
         string temp = System.IO.Path.Combine(_root, $"{key}.downloading.{Guid.NewGuid():N}");
-        await _blobs.DownloadToFileAsync(_blobs.ResolveBookArtifactUri(blobPath), temp, ct);
+        await _blobs.DownloadToFileAsync(blobPath, temp, ct);
         string pending = WritePendingPath(local);
         // The old entry is removed before the new copy is verified, so a failed check leaves this
         // key with no cached file.

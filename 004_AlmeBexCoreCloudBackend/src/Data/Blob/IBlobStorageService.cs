@@ -10,6 +10,12 @@ public interface IBlobStorageService
     Task<string> UploadAsync(string containerPath, Stream content, string contentType,
         CancellationToken ct = default);
     /// <summary>
+    /// Uploads under a caller-chosen name, replacing what is there, and returns the blob path
+    /// (<c>{container}/{path}</c>).
+    /// </summary>
+    Task<string> UploadAsync(string container, string path, Stream content, string contentType,
+        CancellationToken cancellationToken = default);
+    /// <summary>
     /// blobPath is the string UploadAsync returned, not the container path. The caller disposes the
     /// returned stream.
     /// </summary>

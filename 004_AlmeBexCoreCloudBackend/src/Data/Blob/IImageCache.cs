@@ -44,4 +44,7 @@ public enum ImageCacheFault
 
     /// <summary>The cache location cannot be written.</summary>
     Unwritable,
+
+    /// <summary>The cached copy could not be trusted, so the display fell back to the server.</summary>
+    FallbackUsed,
 }

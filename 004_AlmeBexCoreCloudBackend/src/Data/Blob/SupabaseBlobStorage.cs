@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging;
 using Supabase;
 using Supabase.Storage;
 using Supabase.Storage.Exceptions;
-using AlmeBex.Core.Data.Blob;
 
 namespace AlmeBex.Core.CloudBackend.Data.Blob;
 
@@ -49,7 +48,7 @@ public sealed class SupabaseBlobStorage : IBlobStorageService
         "S2486:Generic exceptions should be ignored",
         Justification =
             "Supabase.Storage's DownloadState.ThrowIfError sets a private Exception field but only raises on `Failure` state — when state is `Aborted` or `Unknown`, the underlying JsonException is silently swallowed and the method returns null. Callers will see a `FileNotFoundException`, which is the domain signal anyway — logging at warning + Debug-level cause keeps the operational signal while preserving the real cause in the exception chain.")]
-    public async Task<Stream> OpenReadAsync(string blobPath, CancellationToken ct)
+    public async Task<Stream> DownloadAsync(string blobPath, CancellationToken ct)
     {
         ArgumentException.ThrowIfNullOrEmpty(blobPath);
         var bucket = ResolveBucket(blobPath);
@@ -160,7 +159,7 @@ public sealed class SupabaseBlobStorage : IBlobStorageService
         }
     }
 
-    public async Task<string> CreateSignedUrlAsync(string blobPath, TimeSpan validity, CancellationToken ct)
+    public async Task<string> GetSignedUrlAsync(string blobPath, TimeSpan validity, CancellationToken ct)
     {
         ArgumentException.ThrowIfNullOrEmpty(blobPath);
         var bucket = ResolveBucket(blobPath);
@@ -206,7 +205,7 @@ public sealed class SupabaseBlobStorage : IBlobStorageService
     /// benign; transient failures are retried up to <see cref="MaxAttempts"/>
     /// times before the last error propagates.
     /// </summary>
-    public async Task<string> PutAsync(string containerPath, Stream content, string? contentType, CancellationToken ct)
+    public async Task<string> UploadAsync(string containerPath, Stream content, string? contentType, CancellationToken ct)
     {
         ArgumentException.ThrowIfNullOrEmpty(containerPath);
         ArgumentNullException.ThrowIfNull(content);
@@ -253,6 +252,28 @@ public sealed class SupabaseBlobStorage : IBlobStorageService
                     attempt);
             }
         }
+    }
+
+    /// <summary>
+    /// Uploads to the given name in the container (an upsert) and returns its blob path,
+    /// <c>{container}/{path}</c>.
+    /// </summary>
+    public async Task<string> UploadAsync(string container, string path, Stream content, string contentType,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(content);
+        using var copy = new MemoryStream();
+        await content.CopyToAsync(copy, cancellationToken);
+        var blobPath = $"{container.TrimEnd('/')}/{path.TrimStart('/')}";
+        await WriteAsync(blobPath, copy.ToArray(), cancellationToken);
+        return blobPath;
+    }
+
+    public async Task DeleteAsync(string blobPath, CancellationToken ct)
+    {
+        ArgumentException.ThrowIfNullOrEmpty(blobPath);
+        ct.ThrowIfCancellationRequested();
+        await _supabase.Storage.From(ResolveBucket(blobPath)).Remove(ResolveObjectName(blobPath));
     }
 
     // Bound the existence probe to a small limit: the listing is filtered by

@@ -46,7 +46,7 @@ public sealed partial class SupabaseLibraryHistoryService : ILibraryHistoryServi
 
     public SupabaseLibraryHistoryService(global::Supabase.Client supabase) => _supabase = supabase;
 
-    public async Task<IReadOnlyList<LibraryChange>> GetLibraryChangesAsync(Guid? bookId, CancellationToken ct = default)
+    public async Task<IReadOnlyList<LibraryChange>> GetHistoryAsync(Guid? bookId = null, CancellationToken ct = default)
     {
         var response = await _supabase.Rpc("library_changes_since_previous_sign_in",
             new { p_book_id = bookId });
@@ -90,6 +90,12 @@ public sealed partial class SupabaseLibraryHistoryService : ILibraryHistoryServi
                 RestoredAt: ReadDate(row, "restored_at")))
             .ToArray();
     }
+
+    public Task<IReadOnlyList<LibraryRestoreLine>> PlanRestoreAsync(DateTimeOffset at, Guid? bookId = null, CancellationToken ct = default) =>
+        RestoreFromPreviousSignInAsync(commit: false, at, bookId, ct);
+
+    public Task<IReadOnlyList<LibraryRestoreLine>> RestoreAsync(DateTimeOffset at, Guid? bookId = null, CancellationToken ct = default) =>
+        RestoreFromPreviousSignInAsync(commit: true, at, bookId, ct);
 
     /// <summary>
     /// Empty or whitespace content gives no rows. A single non-array JSON value becomes a one-row

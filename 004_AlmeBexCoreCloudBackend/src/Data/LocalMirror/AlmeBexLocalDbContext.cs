@@ -81,6 +81,19 @@ public partial class AlmeBexLocalDbContext : DbContext
     public DbSet<Notification> Notifications => Set<Notification>();
     public DbSet<SyncQueueEntry> SyncQueue => Set<SyncQueueEntry>();
 
+    /// <summary>
+    /// SQL for "now" in the text form the provider reads back as a DateTimeOffset (UTC, with offset).
+    /// </summary>
+    private static string DefaultNowSql() => "strftime('%Y-%m-%d %H:%M:%f+00:00', 'now')";
+
+    /// <summary>
+    /// Every enum is stored by name, the form <see cref="SqliteValues"/> binds for the plain SQL writes.
+    /// </summary>
+    protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+    {
+        configurationBuilder.Properties<Enum>().HaveConversion<string>();
+    }
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         // ---------------- Family ----------------
@@ -89,9 +102,9 @@ public partial class AlmeBexLocalDbContext : DbContext
             e.ToTable("Families");
             e.HasKey(f => f.Id);
             e.Property(f => f.Name).IsRequired();
-            e.Property(f => f.InviteCode).IsRequired();
+            e.Property<string>("InviteCode").IsRequired();
             // Unique, so inserting a second family with an existing invite code fails.
-            e.HasIndex(f => f.InviteCode).IsUnique();
+            e.HasIndex("InviteCode").IsUnique();
         });
 
         // ---------------- User ----------------
@@ -113,8 +126,8 @@ public partial class AlmeBexLocalDbContext : DbContext
             // Keyed by FamilyId, so a family has at most one settings row, and deleting the family
             // deletes it.
             e.HasKey(s => s.FamilyId);
-            e.HasOne(s => s.Family)
-                .WithOne(f => f.Settings)
+            e.HasOne<Family>()
+                .WithOne()
                 .HasForeignKey<FamilySettings>(s => s.FamilyId)
                 .OnDelete(DeleteBehavior.Cascade);
         });
@@ -128,11 +141,11 @@ public partial class AlmeBexLocalDbContext : DbContext
             e.Property(b => b.Status).IsRequired();
             // These defaults fill a column only when an INSERT leaves it out. A plain SQL upsert
             // that binds every column stores the model's value instead.
-            e.Property(b => b.Source).HasDefaultValue("camera");
+            e.Property(b => b.Source).HasDefaultValue(BookSource.Upload);
             e.Property(b => b.Language).HasDefaultValue("zh");
             e.Property(b => b.AddedAt).HasDefaultValueSql(DefaultNowSql());
             e.Property(b => b.CoverIsDefault).HasDefaultValue(true);
-            e.Property(b => b.ContentType).IsRequired().HasDefaultValue("manuscript");
+            e.Property(b => b.ContentType).IsRequired().HasDefaultValue(BookContentType.Book);
             e.Property(b => b.MetadataConfidence);
             // Stored as a JSON text array: ["a","b"] becomes the text ["a","b"], and an empty
             // array becomes [].
@@ -182,7 +195,7 @@ public partial class AlmeBexLocalDbContext : DbContext
             e.ToTable("ReadingSessions");
             e.HasKey(s => s.Id);
             e.Property(s => s.StartedAt).HasDefaultValueSql(DefaultNowSql());
-            e.Property(s => s.Status).IsRequired().HasDefaultValue("active");
+            e.Property(s => s.Status).IsRequired().HasDefaultValue(SessionStatus.InProgress);
             // Column order serves a user's sessions, optionally narrowed to one book, in
             // start-time order.
             e.HasIndex(s => new { s.UserId, s.BookId, s.StartedAt });
@@ -201,7 +214,7 @@ public partial class AlmeBexLocalDbContext : DbContext
         {
             e.ToTable("PageEditRequests");
             e.HasKey(r => r.Id);
-            e.Property(r => r.Status).IsRequired().HasDefaultValue("pending");
+            e.Property(r => r.Status).IsRequired().HasDefaultValue(EditRequestStatus.Pending);
         });
 
         // ---------------- Book edit request ----------------
@@ -209,11 +222,12 @@ public partial class AlmeBexLocalDbContext : DbContext
         {
             e.ToTable("BookEditRequests");
             e.HasKey(r => r.Id);
-            e.Property(r => r.Status).IsRequired().HasDefaultValue("pending");
-            e.Property(r => r.SubjectHeadingsBisac).HasConversion(StringArrayToJson, StringArrayFromJson);
-            e.Property(r => r.SubjectTags).HasConversion(StringArrayToJson, StringArrayFromJson);
-            e.Property(r => r.SubmittedAt).HasDefaultValueSql(DefaultNowSql());
-            e.HasIndex(r => r.FamilyId);
+            e.Property(r => r.Status).IsRequired().HasDefaultValue(EditRequestStatus.Pending);
+            e.Property<string[]>("SubjectHeadingsBisac").HasConversion(StringArrayToJson, StringArrayFromJson);
+            e.Property<string[]>("SubjectTags").HasConversion(StringArrayToJson, StringArrayFromJson);
+            e.Property(r => r.SuggestedAt).HasDefaultValueSql(DefaultNowSql());
+            e.Property<Guid>("FamilyId");
+            e.HasIndex("FamilyId");
         });
 
         // ---------------- Badge ----------------
@@ -221,8 +235,8 @@ public partial class AlmeBexLocalDbContext : DbContext
         {
             e.ToTable("Badges");
             e.HasKey(b => b.Id);
-            e.Property(b => b.Key).IsRequired();
-            e.Property(b => b.Tier).IsRequired().HasDefaultValue("bronze");
+            e.Property(b => b.BadgeType).IsRequired();
+            e.Property<string>("Tier").IsRequired().HasDefaultValue("bronze");
             e.Property(b => b.EarnedAt).HasDefaultValueSql(DefaultNowSql());
         });
 
@@ -240,9 +254,9 @@ public partial class AlmeBexLocalDbContext : DbContext
         {
             e.ToTable("Notifications");
             e.HasKey(n => n.Id);
-            e.Property(n => n.Kind).IsRequired();
-            e.Property(n => n.Title).IsRequired();
-            e.Property(n => n.SentAt).HasDefaultValueSql(DefaultNowSql());
+            e.Property(n => n.Type).IsRequired();
+            e.Property<string>("Title").IsRequired();
+            e.Property(n => n.CreatedAt).HasDefaultValueSql(DefaultNowSql());
         });
 
         // ---------------- SyncQueue ----------------

@@ -14,19 +14,19 @@ namespace AlmeBex.Core.CloudBackend.Data.LocalMirror;
 public static class SqliteMirrorRows
 {
     // ---- Column lists (SELECT-list side). Each must match its model's initializer order exactly.
-    public const string UserColumns = "Id, FamilyId, AuthUserId, DisplayName, Role, BirthDate, AvatarUrl, CreatedAt, UpdatedAt, RemovedAt, PurgeAfter";
+    public const string UserColumns = "Id, FamilyId, AuthUserId, DisplayName, Username, Role, BirthDate, AvatarUrl, CreatedAt, UpdatedAt, RemovedAt, PurgeAfter";
     /// <summary>
-    /// 42 columns, ordinals 0 to 41, with ContentType last at 41. A new column goes in here, at the
+    /// 47 columns, ordinals 0 to 46, with the share columns after ContentType. A new column goes in here, at the
     /// same position in the Book initializer, and in BindBook. DeletedAt is read like any other
     /// column, because the EF query filter on it does not apply to SQL built from this list.
     /// </summary>
-    public const string BookColumns = "Id, FamilyId, Title, Author, SubjectHeadingsBisac, SubjectTags, Summary, Isbn, Eisbn, Publisher, PublisherLocation, PublicationDate, Edition, TitleTranslated, AuthorTranslated, SummaryTranslated, PublisherTranslated, PublisherLocationTranslated, EditionTranslated, Language, PageCount, ReadingGrade, HskBand, Complexity, Status, Visibility, Source, SourceFilename, AddedBy, AddedAt, PublishedAt, CoverBlobPath, CoverIsDefault, ContentHash, CoverPHash, MetadataSource, MetadataConfidence, NeedsReview, UpdatedAt, Version, DeletedAt, ContentType";
+    public const string BookColumns = "Id, FamilyId, Title, Author, SubjectHeadingsBisac, SubjectTags, Summary, Isbn, Eisbn, Publisher, PublisherLocation, PublicationDate, Edition, TitleTranslated, AuthorTranslated, SummaryTranslated, PublisherTranslated, PublisherLocationTranslated, EditionTranslated, Language, PageCount, ReadingGrade, HskBand, Complexity, Status, Visibility, Source, SourceFilename, AddedBy, AddedAt, PublishedAt, CoverBlobPath, CoverIsDefault, ContentHash, CoverPHash, MetadataSource, MetadataConfidence, NeedsReview, UpdatedAt, Version, DeletedAt, ContentType, ExampleSourceId, SharedSourceBookId, SharedByUserId, SharedByName, SharedForReaderId";
     /// <summary>
-    /// 13 columns, ordinals 0 to 12, one for each parameter BindPage binds.
+    /// 16 columns, ordinals 0 to 15, one for each parameter BindPage binds.
     /// </summary>
-    public const string PageColumns = "Id, BookId, PageNumber, ImageBlobPath, OriginalOcrText, ReferenceText, Pinyin, EnglishTranslation, Skipped, EditedBy, EditedAt, UpdatedAt, Version";
-    public const string SessionColumns = "Id, UserId, BookId, StartedAt, EndedAt, Mode, DeviceName, AppVersion, Remark, RecordingBlobPath, CaptureId, CaptureKind, EchoUnit, Status, UpdatedAt";
-    public const string AnalysisColumns = "SessionId, OverallScorePct, WordsExpected, WordsCorrect, WordsMissed, WordsSubstituted, WordsInserted, TranscriptJson, AlignmentJson, GeneratedAt";
+    public const string PageColumns = "Id, BookId, PageNumber, ImageBlobPath, OriginalOcrText, ReferenceText, Pinyin, EnglishTranslation, Skipped, EditedBy, EditedAt, UpdatedAt, Version, PrintedPinyin, TextSource, TextSourceAt";
+    public const string SessionColumns = "Id, UserId, BookId, StartedAt, EndedAt, Mode, DeviceName, AppVersion, Remark, RecordingBlobPath, CaptureId, CaptureKind, EchoUnit, Status, UpdatedAt, OriginalRecordingBlobPath";
+    public const string AnalysisColumns = "SessionId, OverallScorePct, WordsExpected, WordsCorrect, WordsMissed, WordsSubstituted, WordsInserted, TranscriptJson, AlignmentJson, GeneratedAt, AnalysisAppVersion, PartialWordsAttempted, PartialWordsTotal, ReferenceScope";
     /// <summary>
     /// LastError and LastAttemptAt may be null, so readers must check for DBNull at ordinals 6 and
     /// 8.
@@ -38,12 +38,13 @@ public static class SqliteMirrorRows
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void BindUser(global::Microsoft.Data.Sqlite.SqliteCommand cmd, User u)
     {
-        // Parameter names must match the @ names in the upsert SQL: 11 parameters, one per
+        // Parameter names must match the @ names in the upsert SQL: 12 parameters, one per
         // UserColumns entry.
         cmd.Parameters.Bind("@id", u.Id);
         cmd.Parameters.Bind("@fid", u.FamilyId);
         cmd.Parameters.Bind("@au", u.AuthUserId);
         cmd.Parameters.Bind("@dn", u.DisplayName);
+        cmd.Parameters.Bind("@un", u.Username);
         cmd.Parameters.Bind("@role", u.Role);
         cmd.Parameters.Bind("@bd", u.BirthDate);
         cmd.Parameters.Bind("@av", u.AvatarUrl);
@@ -83,7 +84,7 @@ public static class SqliteMirrorRows
         cmd.Parameters.Bind("@pc", b.PageCount);
         // Bound as invariant text so the stored form never depends on the device culture. Under a
         // comma-decimal culture, 2.5 would otherwise format as "2,5".
-        cmd.Parameters.Bind("@rg", b.ReadingGrade.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        cmd.Parameters.Bind("@rg", b.ReadingGrade?.ToString(System.Globalization.CultureInfo.InvariantCulture));
         cmd.Parameters.Bind("@hb", b.HskBand);
         cmd.Parameters.Bind("@cx", b.Complexity);
         // @st already holds SubjectTags in this command, so Status takes @st2, and the upsert SQL
@@ -108,6 +109,11 @@ public static class SqliteMirrorRows
         cmd.Parameters.Bind("@v", b.Version);
         cmd.Parameters.Bind("@da", b.DeletedAt);
         cmd.Parameters.Bind("@ct", b.ContentType);
+        cmd.Parameters.Bind("@ex", b.ExampleSourceId);
+        cmd.Parameters.Bind("@ssb", b.SharedSourceBookId);
+        cmd.Parameters.Bind("@sbu", b.SharedByUserId);
+        cmd.Parameters.Bind("@sbn", b.SharedByName);
+        cmd.Parameters.Bind("@sfr", b.SharedForReaderId);
     }
 
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -126,6 +132,9 @@ public static class SqliteMirrorRows
         cmd.Parameters.Bind("@ea", p.EditedAt);
         cmd.Parameters.Bind("@ua", p.UpdatedAt);
         cmd.Parameters.Bind("@v", p.Version);
+        cmd.Parameters.Bind("@pp", p.PrintedPinyin);
+        cmd.Parameters.Bind("@ts", p.TextSource);
+        cmd.Parameters.Bind("@tsa", p.TextSourceAt);
     }
 
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -146,6 +155,7 @@ public static class SqliteMirrorRows
         cmd.Parameters.Bind("@eu", s.EchoUnit);
         cmd.Parameters.Bind("@st", s.Status);
         cmd.Parameters.Bind("@ua", s.UpdatedAt);
+        cmd.Parameters.Bind("@orb", s.OriginalRecordingBlobPath);
     }
 
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -162,6 +172,10 @@ public static class SqliteMirrorRows
         cmd.Parameters.Bind("@tj", a.TranscriptJson);
         cmd.Parameters.Bind("@aj", a.AlignmentJson);
         cmd.Parameters.Bind("@ga", a.GeneratedAt);
+        cmd.Parameters.Bind("@av", a.AnalysisAppVersion);
+        cmd.Parameters.Bind("@pwa", a.PartialWordsAttempted);
+        cmd.Parameters.Bind("@pwt", a.PartialWordsTotal);
+        cmd.Parameters.Bind("@rs", a.ReferenceScope);
     }
 
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

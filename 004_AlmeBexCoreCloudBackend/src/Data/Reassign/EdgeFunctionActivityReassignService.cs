@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Enrichment;
+using AlmeBex.Core.CloudBackend.Models;
 
 namespace AlmeBex.Core.CloudBackend.Data.Reassign;
 
@@ -27,16 +28,14 @@ public sealed class EdgeFunctionActivityReassignService : IActivityReassignServi
     }
 
     /// <summary>
-    /// True only with a user id, an access token and a profile snapshot that says admin. A missing
-    /// snapshot gives false.
+    /// True only with a user id, an access token and an admin role.
     /// </summary>
     public bool CanReassign
     {
         get
         {
             if (string.IsNullOrEmpty(_auth.UserId) || string.IsNullOrEmpty(_auth.AccessToken)) return false;
-            var s = _auth.GetProfileSnapshot();
-            return s?.IsAdmin == true;
+            return _auth.CurrentRole == UserRole.Admin;
         }
     }
 
@@ -48,12 +47,12 @@ public sealed class EdgeFunctionActivityReassignService : IActivityReassignServi
         // Re-checked at call time because auth state can change after the UI read CanReassign.
         if (!CanReassign) throw new InvalidOperationException("Admin required to reassign");
 
-        var result = await _edge.PostJsonAsync<ReassignActivityResult>("admin-reassign-activity", new
+        var result = await _edge.InvokeAsync<object, ReassignActivityResult>("admin-reassign-activity", new
         {
             kind = kind == ActivityKind.Reading ? "reading" : "worksheet",
             activity_id = activityId,
             target_auth_uid = targetUserId,
-        }, _auth.AccessToken!, ct).ConfigureAwait(false);
+        }, ct).ConfigureAwait(false);
 
         // A null body and Ok = false both throw, and no server detail is passed on.
         if (result is null || !result.Ok)

@@ -30,6 +30,7 @@ public sealed class CachedPageRepository : IPageRepository
         _conn = conn;
         _logger = logger;
         _family = family;
+        _inner.Changed += OnInnerChanged;
     }
 
     public event System.EventHandler<RepositoryChangedEventArgs<Page>>? Changed;
@@ -51,4 +52,68 @@ public sealed class CachedPageRepository : IPageRepository
     {
         if (Changed is not null) Changed(this, e);
     }
+
+    /// <summary>Online from the server; offline from the local mirror.</summary>
+    public Task<IReadOnlyList<Page>> GetForBookAsync(Guid bookId, CancellationToken ct = default) =>
+        _conn.IsOffline ? _mirror.GetBookPagesAsync(bookId, ct) : _inner.GetForBookAsync(bookId, ct);
+
+    public async Task<IReadOnlyDictionary<Guid, int>> GetPageCountsAsync(IReadOnlyCollection<Guid> bookIds, CancellationToken ct = default)
+    {
+        if (!_conn.IsOffline) return await _inner.GetPageCountsAsync(bookIds, ct).ConfigureAwait(false);
+        var counts = new Dictionary<Guid, int>();
+        foreach (var bookId in bookIds)
+            if ((await _mirror.GetBookPagesAsync(bookId, ct).ConfigureAwait(false)).Count is > 0 and var n)
+                counts[bookId] = n;
+        return counts;
+    }
+
+    public Task<Guid> CreateAsync(Guid bookId, int pageNumber, string referenceText, string imageBlobPath,
+        string textSource = null, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.CreateAsync(bookId, pageNumber, referenceText, imageBlobPath, textSource, ct);
+    }
+
+    public Task<Guid> InsertPageAtAsync(Guid bookId, int position, string referenceText, string imageBlobPath, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.InsertPageAtAsync(bookId, position, referenceText, imageBlobPath, ct);
+    }
+
+    public Task MovePageAsync(Guid pageId, int newPosition, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.MovePageAsync(pageId, newPosition, ct);
+    }
+
+    public Task<int> UpdateImageAsync(Guid pageId, string imageBlobPath, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.UpdateImageAsync(pageId, imageBlobPath, ct);
+    }
+
+    public Task<int> UpdateTextAsync(Guid pageId, int expectedVersion, string referenceText, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.UpdateTextAsync(pageId, expectedVersion, referenceText, ct);
+    }
+
+    public Task<int> UpdateContentAsync(Guid pageId, int expectedVersion, string referenceText, string pinyin,
+        string englishTranslation, bool? skipped = null, string textSource = null, string printedPinyin = null,
+        CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.UpdateContentAsync(pageId, expectedVersion, referenceText, pinyin, englishTranslation,
+            skipped, textSource, printedPinyin, ct);
+    }
+
+    public Task DeleteAsync(Guid pageId, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.DeleteAsync(pageId, ct);
+    }
 }
+
+/// <summary>A write attempted while offline, when cached data is read-only.</summary>
+public sealed class ReadOnlyModeException(string action)
+    : OperationCanceledException($"Offline: can't {action} until the device is back online.");

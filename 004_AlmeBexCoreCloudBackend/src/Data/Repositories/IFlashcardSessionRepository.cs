@@ -76,7 +76,8 @@ public interface IFlashcardSessionRepository
     /// recordingBlobPath when the upload fails.</para>
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    Task<string> UploadRecordingAsync(Stream audio,
+    Task<string?> UploadRecordingAsync(Stream audio,
+        string fileName,
         string contentType,
         CancellationToken ct = default);
 

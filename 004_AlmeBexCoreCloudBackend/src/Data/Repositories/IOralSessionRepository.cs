@@ -57,19 +57,19 @@ public interface IOralSessionRepository
     /// <summary>A visit's skill breakdown — the claude-haiku rubric assessment
     /// (spec/tutor/oral.plan.md §10.2) — plus any parent per-area overrides.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    Task<(IReadOnlyList<Oral.OralFeedbackItem> Items, IReadOnlyList<Oral.OralFeedbackOverride> Overrides)>
+    Task<(IReadOnlyList<Core.Oral.OralFeedbackItem> Items, IReadOnlyList<Core.Oral.OralFeedbackOverride> Overrides)>
         GetFeedbackAsync(Guid sessionId, CancellationToken ct = default);
 
     /// <summary>Replace a visit's skill breakdown (delete the prior rows,
     /// insert the new assessment tagged with its model).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    Task SaveFeedbackAsync(Guid sessionId, IReadOnlyList<Oral.OralFeedbackItem> items, string model,
+    Task SaveFeedbackAsync(Guid sessionId, IReadOnlyList<Core.Oral.OralFeedbackItem> items, string model,
         CancellationToken ct = default);
 
     /// <summary>Upsert (or clear, when the band is null) a parent's override
     /// for one skill area on a visit.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    Task SetOverrideAsync(Guid sessionId, Oral.OralFeedbackArea area, Oral.OralBand? band,
+    Task SetOverrideAsync(Guid sessionId, Core.Oral.OralFeedbackArea area, Core.Oral.OralBand? band,
         CancellationToken ct = default);
 
     /// <summary>

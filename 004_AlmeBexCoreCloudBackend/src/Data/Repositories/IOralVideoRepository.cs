@@ -144,16 +144,16 @@ public sealed class SupabaseOralVideoRepository
     /// <c>oral_video_clips</c>. The title defaults to the file name when the caller
     /// does not provide a more human-readable value.
     /// </summary>
-    public async Task<OralVideoClip> AddFromLocalAsync(
+    public async Task<OralVideoClip> AddAsync(
         string localPath,
         string? title,
         string? description,
         int durationMs,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Every clip is filed under the signed-in family, so nothing is read or uploaded without
         // one.
-        if (auth.CurrentFamilyId is not Guid familyId)
+        if (auth.Uid is not Guid familyId)
         {
             throw new InvalidOperationException("OralVideoRepository: no signed-in user");
         }
@@ -219,7 +219,7 @@ public sealed class SupabaseOralVideoRepository
     /// <summary>
     /// Hard-deletes the metadata row. Callers clean the local cache separately.
     /// </summary>
-    public async Task DeleteAsync(Guid clipId, CancellationToken ct)
+    public async Task DeleteAsync(Guid clipId, CancellationToken ct = default)
     {
         // Only the metadata row is removed. The blob at BlobPath is not touched here, and an id
         // with no matching row deletes nothing.
@@ -235,7 +235,7 @@ public sealed class SupabaseOralVideoRepository
     /// Lists the newest rows first so the UI can show recent clips without needing
     /// another sort step on the client.
     /// </summary>
-    public async Task<IReadOnlyList<OralVideoClip>> ListAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<OralVideoClip>> GetForFamilyAsync(CancellationToken ct = default)
     {
         // Only the newest 500 rows are returned. Older ones are not reachable through this method.
         var clip = await Task.Run(
@@ -253,10 +253,10 @@ public sealed class SupabaseOralVideoRepository
     /// Resolves the destination path in the cache folder, removes any stale previous
     /// copy, and streams the blob payload into it. Returns the absolute local path.
     /// </summary>
-    public async Task<string> DownloadAsync(
+    public async Task<string> GetLocalFileAsync(
         OralVideoClip clip,
         string cacheFolder,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var downloadFolder = Path.Combine(cacheFolder, "oral_video_clips");
         // This is a no-op when the folder already exists.
@@ -275,7 +275,7 @@ public sealed class SupabaseOralVideoRepository
 
         // The stream is fetched before the file is created, so a failed download never leaves an
         // empty file behind.
-        var stream = await blob.DownloadAsStreamAsync(clip.BlobPath, ct);
+        var stream = await blob.DownloadAsync(clip.BlobPath, ct);
         await using (stream)
         {
             await using (var file = File.Create(destination))

@@ -79,7 +79,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// stores. Marshals to the main thread.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        Task<(string?, int?)> GetCurrentSchoolLevelAsync(System.Guid userId,
+        Task<(string? schoolLevel, int? schoolYearStartMonth)> GetCurrentSchoolLevelAsync(System.Guid userId,
             System.Threading.CancellationToken ct = default);
 
         /// <summary>

@@ -29,5 +29,8 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// recorded via <see cref="CloudBackendServices.RecordInternalFailure"/>.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void SubscribeInBackground(string description, Func<Task> subscribe);
+
+        /// <summary>Runs <paramref name="teardown"/> when the gate shuts down; none by default.</summary>
+        void Extend(Action teardown) { }
     }
 }

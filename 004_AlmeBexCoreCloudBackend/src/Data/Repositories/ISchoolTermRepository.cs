@@ -41,7 +41,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// chose dates (the edit precedent: a saved nothing reads the same as
         /// not reachable) or on any error (logged, never thrown).</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        Task<SchoolTermSetup> GetSetupAsync(
+        Task<SchoolTermSetup?> GetSetupAsync(
             CancellationToken ct = default);
 
         /// <summary>

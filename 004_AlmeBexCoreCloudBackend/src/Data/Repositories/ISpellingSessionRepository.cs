@@ -27,7 +27,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// RLS pins user_id to auth UID.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         Task<Models.SpellingSession> StartSessionAsync(
-            System.Guid bookId, int? sectionIndex, Spelling.SpellingMode mode,
+            System.Guid bookId, int? sectionIndex, Core.Spelling.SpellingMode mode,
             CancellationToken ct = default);
 
         /// <summary>Finish a session: overall mark + word counts (the

@@ -45,6 +45,9 @@ public sealed partial class RealtimeConnectionGate : IRealtimeConnectionGate, ID
     private readonly SemaphoreSlim _retryNow = new(0, 1);
     private readonly object _connectLock = new();
     private bool _connectStarted;
+    /// <summary>How long WaitUntilConnectedAsync waits out an in-flight connect.</summary>
+    private static readonly TimeSpan ConnectGrace = TimeSpan.FromSeconds(10);
+    private readonly List<Action> _teardown = [];
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public RealtimeConnectionGate(Supabase.Client supabase, IConnectivity connectivity, ILogger<RealtimeConnectionGate> logger)
@@ -70,7 +73,7 @@ public sealed partial class RealtimeConnectionGate : IRealtimeConnectionGate, ID
         _maxConnectDelay = maxConnectDelay ?? DefaultMaxConnectDelay;
         _subscribeRetryDelay = subscribeRetryDelay ?? DefaultSubscribeRetryDelay;
         _maxChannelLockHold = maxChannelLockHold ?? DefaultMaxChannelLockHold;
-        _connectivity.StatusChanged += OnConnectivityChanged;
+        _connectivity.Changed += OnConnectivityChanged;
         _socket.Opened += OnSocketOpened;
     }
 
@@ -138,6 +141,42 @@ public sealed partial class RealtimeConnectionGate : IRealtimeConnectionGate, ID
         });
     }
 
+    /// <summary>The given gate, or one that never connects when there is none.</summary>
+    public static IRealtimeConnectionGate OrNoOp(IRealtimeConnectionGate? gate) => gate ?? NoOpGate.Instance;
+
+    /// <summary>Runs <paramref name="teardown"/> when the gate is disposed.</summary>
+    public void Extend(Action teardown)
+    {
+        lock (_teardown) _teardown.Add(teardown);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public async Task WaitUntilConnectedAsync(CancellationToken ct = default)
+    {
+        if (_connectivity.IsOnline && _socket.IsReady) return;
+        EnsureConnectStarted();
+        try { await _connected.Task.WaitAsync(ConnectGrace, ct).ConfigureAwait(false); }
+        catch (Exception ex) when (ex is TimeoutException or OperationCanceledException) { }
+    }
+
+    /// <summary>
+    /// One connect attempt while online; true once the socket is open, else false after
+    /// <paramref name="delay"/> (or at shutdown).
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private async Task<bool> WaitForOpenOrDelayAsync(TimeSpan delay)
+    {
+        if (_connectivity.IsOnline)
+        {
+            try { await _socket.ConnectAsync().ConfigureAwait(false); }
+            catch (Exception ex) { _logger.LogDebug(ex, "Realtime connect attempt failed"); }
+            if (_socket.IsReady) { _connected.TrySetResult(true); return true; }
+        }
+        try { await Task.Delay(delay, _shutdown.Token).ConfigureAwait(false); }
+        catch (OperationCanceledException) { }
+        return false;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void EnsureConnectStarted()
     {
@@ -184,12 +223,20 @@ public sealed partial class RealtimeConnectionGate : IRealtimeConnectionGate, ID
     {
         // Events are unhooked first so no handler fires during teardown. Cancellation comes before
         // disposing the source that waiters observe.
-        _connectivity.StatusChanged -= OnConnectivityChanged;
+        _connectivity.Changed -= OnConnectivityChanged;
         _socket.Opened -= OnSocketOpened;
         _shutdown.Cancel();
+        lock (_teardown) foreach (var teardown in _teardown) teardown();
         _retryNow.Release();
         _shutdown.Dispose();
         _channelLock.Dispose();
         _retryNow.Dispose();
+    }
+
+    private sealed class NoOpGate : IRealtimeConnectionGate
+    {
+        public static readonly NoOpGate Instance = new();
+        public Task WaitUntilConnectedAsync(CancellationToken ct = default) => Task.CompletedTask;
+        public void SubscribeInBackground(string description, Func<Task> subscribe) { }
     }
 }

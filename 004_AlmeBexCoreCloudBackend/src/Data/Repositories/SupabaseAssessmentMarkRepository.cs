@@ -6,6 +6,7 @@ using Supabase.Postgrest;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using Supabase.Postgrest.Responses;
+using System.Data;
 using SupabaseClient = Supabase.Client;
 using AlmeBex.Core.CloudBackend.Data;
 using AlmeBex.Core.CloudBackend.Models;
@@ -45,10 +46,17 @@ public sealed partial class SupabaseAssessmentMarkRepository : IAssessmentMarkRe
             {
                 Id = mark.Id,
                 UserId = mark.UserId,
-                ReportMonth = mark.ReportMonth,
-                SchoolId = mark.SchoolId,
-                MarkValue = mark.MarkValue,
-                FeedbackReason = mark.FeedbackReason,
+                Language = mark.Language,
+                TermLabel = mark.TermLabel,
+                TermDateRaw = mark.TermDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                ReportMonthRaw = mark.ReportMonth.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                CourseLevel = mark.CourseLevel,
+                SchoolLevel = mark.SchoolLevel,
+                Mark = mark.Mark,
+                MarkMax = mark.MarkMax,
+                IsBaseline = mark.IsBaseline,
+                RecordedBy = mark.RecordedBy,
+                ChangeReason = mark.ChangeReason,
                 CreatedAt = mark.CreatedAt == default ? DateTimeOffset.UtcNow : mark.CreatedAt,
             };
 
@@ -100,7 +108,7 @@ public sealed partial class SupabaseAssessmentMarkRepository : IAssessmentMarkRe
         }
     }
 
-    public async Task<IReadOnlyList<AssessmentMark>> ListAssessmentMarksByUserAsync(
+    public async Task<IReadOnlyList<AssessmentMark>> GetForUserAsync(
         Guid userId,
         CancellationToken ct = default)
     {
@@ -123,4 +131,44 @@ public sealed partial class SupabaseAssessmentMarkRepository : IAssessmentMarkRe
                 $"Failed to list assessment marks for user {userId}.", ex);
         }
     }
+
+    /// <summary>First wins: an existing mark for the same (user, language, month) is returned unchanged.</summary>
+    public async Task<AssessmentMark> AddAsync(AssessmentMark mark, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(mark);
+        var existing = await KeyQuery(mark.UserId, mark.Language, mark.ReportMonth).Get(ct);
+        return existing.Models.FirstOrDefault() is { } first
+            ? MapAssessmentMark(first)
+            : await UpsertAssessmentMarkAsync(mark, ct);
+    }
+
+    public async Task DeleteAsync(Guid userId, string language, DateOnly reportMonth, CancellationToken ct = default) =>
+        await KeyQuery(userId, language, reportMonth).Delete(cancellationToken: ct);
+
+    private Supabase.Postgrest.Interfaces.IPostgrestTable<SupabaseAssessmentMarkRow> KeyQuery(
+        Guid userId, string language, DateOnly reportMonth) =>
+        _supabase.From<SupabaseAssessmentMarkRow>()
+            .Filter("user_id", Constants.Operator.Equals, userId.ToString())
+            .Filter("language", Constants.Operator.Equals, language)
+            .Filter("report_month", Constants.Operator.Equals, reportMonth.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+
+    private static AssessmentMark MapAssessmentMark(SupabaseAssessmentMarkRow row) => new()
+    {
+        Id = row.Id,
+        UserId = row.UserId,
+        Language = row.Language,
+        TermLabel = row.TermLabel,
+        TermDate = DateOnly.TryParse(row.TermDateRaw, CultureInfo.InvariantCulture, out var termDate) ? termDate : default,
+        ReportMonth = DateOnly.TryParse(row.ReportMonthRaw, CultureInfo.InvariantCulture, out var month) ? month : default,
+        CourseLevel = row.CourseLevel,
+        SchoolLevel = row.SchoolLevel,
+        Mark = row.Mark,
+        MarkMax = row.MarkMax,
+        IsBaseline = row.IsBaseline,
+        RecordedBy = row.RecordedBy,
+        RecordedByName = row.RecordedByName ?? "",
+        ChangeReason = row.ChangeReason,
+        CreatedAt = row.CreatedAt,
+        Revision = row.Revision,
+    };
 }

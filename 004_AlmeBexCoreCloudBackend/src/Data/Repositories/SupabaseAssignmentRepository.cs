@@ -72,8 +72,8 @@ public sealed partial class SupabaseAssignmentRepository : IAssignmentRepository
             ));
     }
 
-    public async Task<IReadOnlyList<Assignment>> GetAssignmentsForFamilyAsync(
-        bool includeCancelled, CancellationToken ct)
+    public async Task<IReadOnlyList<Assignment>> ListForFamilyAsync(
+        bool includeCancelled = false, CancellationToken ct = default)
     {
         // Newest counts_from first. The other two list methods keep the same order.
         var query = _supabase.From<SupabaseAssignmentRow>()
@@ -96,14 +96,23 @@ public sealed partial class SupabaseAssignmentRepository : IAssignmentRepository
         return await FetchAsync(query, ct);
     }
 
-    public async Task<IReadOnlyList<Assignment>> GetAssignmentsForReaderAsync(
-        Guid readerId, bool includeCancelled, CancellationToken ct)
+    public async Task<IReadOnlyList<Assignment>> ListForReaderAsync(
+        Guid readerId, bool includeCancelled = false, CancellationToken ct = default)
     {
         var query = _supabase.From<SupabaseAssignmentRow>()
             .Filter("reader_id", Constants.Operator.Equals, readerId.ToString())
             .Order("counts_from", Constants.Ordering.Descending);
         if (!includeCancelled)
             query = query.Filter("cancelled_at", Constants.Operator.Is, (string?)null);
+
+        return await FetchAsync(query, ct);
+    }
+
+    public async Task<IReadOnlyList<Assignment>> ListSetByMeAsync(CancellationToken ct = default)
+    {
+        var query = _supabase.From<SupabaseAssignmentRow>()
+            .Filter("author_id", Constants.Operator.Equals, _auth.CurrentUserId?.ToString())
+            .Order("counts_from", Constants.Ordering.Descending);
 
         return await FetchAsync(query, ct);
     }
@@ -116,7 +125,7 @@ public sealed partial class SupabaseAssignmentRepository : IAssignmentRepository
         return response.Models.Select(m => m.ToModel()).ToList();
     }
 
-    public async Task<Guid> CreateAssignmentAsync(NewAssignment request, CancellationToken ct)
+    public async Task<Guid> CreateAsync(NewAssignment request, CancellationToken ct = default)
     {
         try
         {
@@ -130,16 +139,16 @@ public sealed partial class SupabaseAssignmentRepository : IAssignmentRepository
                     ["p_reader_id"]       = request.ReaderId,
                     ["p_book_id"]         = request.BookId,
                     ["p_section_index"]   = request.SectionIndex,
-                    ["p_activity_kind"]   = request.ActivityKind.ToWireValue(),
-                    ["p_score_kind"]      = request.ScoreActivityKind.ToWireValue(),
+                    ["p_activity_kind"]   = request.Kind.ToWireValue(),
+                    ["p_score_kind"]      = request.ScoreKind?.ToWireValue(),
                     ["p_target_count"]    = request.TargetCount,
                     ["p_target_score_pct"] = request.TargetScorePct,
                     ["p_stop_early"]      = request.StopEarly,
                     ["p_due_on"]          = request.DueOn?.ToString("yyyy-MM-dd"),
                     ["p_counts_from"]     = request.CountsFrom,
-                    ["p_kind"]            = request.ActivityKind.ToWireValue(),
+                    ["p_kind"]            = request.Kind.ToWireValue(),
                     ["p_note"]            = request.Note,
-                    ["p_family_id"]       = _auth.CurrentFamily!.Id.ToString(),
+                    ["p_family_id"]       = _auth.Uid!.Value.ToString(),
                 });
 
             // The new id comes back as JSON string text, possibly with surrounding whitespace.
@@ -157,7 +166,7 @@ public sealed partial class SupabaseAssignmentRepository : IAssignmentRepository
         }
     }
 
-    public async Task EditAssignmentAsync(AssignmentEdit edit, CancellationToken ct)
+    public async Task UpdateAsync(AssignmentEdit edit, CancellationToken ct = default)
     {
         try
         {
@@ -181,7 +190,7 @@ public sealed partial class SupabaseAssignmentRepository : IAssignmentRepository
         }
     }
 
-    public async Task CancelAssignmentAsync(Guid id, string? reason, CancellationToken ct)
+    public async Task CancelAsync(Guid id, string? reason = null, CancellationToken ct = default)
     {
         try
         {
@@ -199,7 +208,29 @@ public sealed partial class SupabaseAssignmentRepository : IAssignmentRepository
         }
     }
 
-    public async Task MarkDoneManuallyAsync(Guid id, bool done, CancellationToken ct)
+    public async Task RestoreAsync(Guid id, CancellationToken ct = default)
+    {
+        try
+        {
+            await _supabase.Rpc(
+                "restore_assignment",
+                new Dictionary<string, object?>
+                {
+                    ["p_assignment_id"] = id,
+                });
+        }
+        catch (Exception ex) when (IsNotAllowed(ex))
+        {
+            throw new InvalidOperationException(NotAllowedMessage, ex);
+        }
+    }
+
+    /// <summary>The server's permission refusal (SQLSTATE 42501, hint not_allowed).</summary>
+    private static bool IsNotAllowed(Exception ex) =>
+        ex is Supabase.Postgrest.Exceptions.PostgrestException pg
+        && (pg.Code == "42501" || pg.Message.Contains(NotAllowedToken, StringComparison.Ordinal));
+
+    public async Task MarkDoneAsync(Guid id, bool done = true, CancellationToken ct = default)
     {
         try
         {

@@ -68,4 +68,41 @@ internal class SupabaseAssignmentRow : BaseModel
     [Column("completed_manually")] public bool CompletedManually { get; set; }
     [Column("is_complete")]  public bool IsComplete { get; set; }
     [Column("met_at")]       public DateTimeOffset? MetAt { get; set; }
+
+    public Assignment ToModel() => new()
+    {
+        Id = AssignmentId,
+        ReaderId = ReaderId,
+        FamilyId = FamilyId,
+        BookId = BookId,
+        BookTitle = BookTitle ?? "",
+        SectionIndex = SectionIndex,
+        Kind = AssignmentKindWire.Parse(ActivityKind) ?? default,
+        ScoreKind = AssignmentKindWire.Parse(ScoreActivityKind),
+        TargetCount = TargetCount,
+        TargetScorePct = TargetScorePct,
+        StopEarly = StopEarly,
+        DueOn = DateOnly.TryParse(DueOnRaw, System.Globalization.CultureInfo.InvariantCulture, out var due) ? due : null,
+        CountsFrom = CountsFrom,
+        Note = Note,
+        AuthorId = AuthorId,
+        AuthorName = AuthorName ?? "",
+        AuthorKind = AuthorKind ?? "",
+        SetByTeacher = AuthorKind == "teacher",
+        ManuallyDoneAt = ManuallyDoneAt,
+        ManuallyDoneByName = ManuallyDoneByName,
+        CancelledAt = CancelledAt,
+        CancelledByName = CancelledByName,
+        CancelReason = CancelReason,
+        IsCancelled = CancelledAt is not null,
+        TimesDone = TimesDone,
+        Remaining = Remaining,
+        LastAttemptAt = LastAttemptAt,
+        BestScore = BestScore,
+        CountMet = CountMet,
+        ScoreMet = ScoreMet,
+        CompletedManually = CompletedManually,
+        IsComplete = IsComplete,
+        MetAt = MetAt,
+    };
 }

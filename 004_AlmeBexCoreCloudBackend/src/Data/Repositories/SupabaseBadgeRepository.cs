@@ -57,6 +57,23 @@ public sealed class SupabaseBadgeRepository : IBadgeRepository
         var response = await query.Limit(1).Get(ct);
         return response.Models.Count > 0;
     }
+
+    public async Task<bool> TryAwardAsync(Guid userId, string badgeType, Guid? sessionId, CancellationToken ct = default)
+    {
+        if (await ExistsAsync(userId, badgeType, sessionId, ct)) return false;
+        var row = new SupabaseBadgeRow { UserId = userId, BadgeType = badgeType, SessionId = sessionId, EarnedAt = DateTimeOffset.UtcNow };
+        try
+        {
+            await _supabase.From<SupabaseBadgeRow>().Insert(row, cancellationToken: ct);
+        }
+        catch (Supabase.Postgrest.Exceptions.PostgrestException ex) when (ex.Code == "23505")
+        {
+            // Awarded meanwhile by another device.
+            return false;
+        }
+        _logger.LogInformation("Awarded badge {BadgeType} to {UserId}", badgeType, userId);
+        return true;
+    }
 }
 
 [Table("badges")]

@@ -5,7 +5,9 @@ using Supabase.Realtime.Interfaces;
 using Supabase.Realtime.PostgresChanges;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Models;
+using Supabase.Postgrest;
 using static Supabase.Postgrest.Constants;
+using static Supabase.Postgrest.QueryOptions;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 
@@ -31,7 +33,7 @@ public sealed class SupabaseBookEditRequestRepository : IBookEditRequestReposito
     private async Task EnsureSubscribedAsync(IRealtimeConnectionGate realtimeGate)
     {
         // If the wait throws, no subscription is attempted and nothing retries it.
-        try { await realtimeGate.WaitReadyAsync(CancellationToken.None); }
+        try { await realtimeGate.WaitUntilConnectedAsync(CancellationToken.None); }
         catch (Exception ex) { _logger.LogDebug(ex, "[Supabase] Realtime gate wait interrupted (shutdown)."); return; }
 
         try
@@ -73,7 +75,7 @@ public sealed class SupabaseBookEditRequestRepository : IBookEditRequestReposito
                 BookId = row.BookId,
                 SuggestedBy = row.SuggestedBy,
                 SuggestedAt = row.SuggestedAt,
-                ProposedFields = row.ProposedFields,
+                ProposedFieldsJson = row.ProposedFields,
                 Reason = row.Reason,
                 Status = row.Status,
                 ReviewedBy = row.ReviewedBy,
@@ -85,9 +87,9 @@ public sealed class SupabaseBookEditRequestRepository : IBookEditRequestReposito
 
     public event EventHandler<BookEditRequest>? Changed;
 
-    public async Task<Guid> CreateAsync(Guid bookId, string proposedFieldsJson, string? reason, CancellationToken ct = default)
+    public async Task<Guid> SubmitAsync(Guid bookId, string proposedFieldsJson, string? reason, CancellationToken ct = default)
     {
-        var userId = await _auth.GetUserIdAsync();
+        var userId = _auth.CurrentUserId;
         // This throws before any request is sent, so anonymous users cannot create rows.
         if (userId is null) throw new InvalidOperationException("Not authenticated.");
 
@@ -109,7 +111,7 @@ public sealed class SupabaseBookEditRequestRepository : IBookEditRequestReposito
 
     public async Task ApproveAsync(Guid requestId, string? reviewerNote, CancellationToken ct = default)
     {
-        var userId = await _auth.GetUserIdAsync();
+        var userId = _auth.CurrentUserId;
         if (userId is null) throw new InvalidOperationException("Not authenticated.");
 
         // The filter is on id only, so the current status is not checked and a later review
@@ -125,7 +127,7 @@ public sealed class SupabaseBookEditRequestRepository : IBookEditRequestReposito
 
     public async Task RejectAsync(Guid requestId, string? reviewerNote, CancellationToken ct = default)
     {
-        var userId = await _auth.GetUserIdAsync();
+        var userId = _auth.CurrentUserId;
         if (userId is null) throw new InvalidOperationException("Not authenticated.");
 
         await _supabase.From<SupabaseBookEditRequestRow>()
@@ -137,7 +139,7 @@ public sealed class SupabaseBookEditRequestRepository : IBookEditRequestReposito
             .Update(cancellationToken: ct);
     }
 
-    public async Task<IReadOnlyList<BookEditRequest>> ListPendingAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<BookEditRequest>> GetForReviewAsync(CancellationToken ct = default)
     {
         // Newest suggestions come first. Only Pending rows are returned.
         var response = await _supabase.From<SupabaseBookEditRequestRow>()
@@ -145,20 +147,44 @@ public sealed class SupabaseBookEditRequestRepository : IBookEditRequestReposito
             .Order(x => x.SuggestedAt, Ordering.Descending)
             .Get(ct);
 
-        return response.Models.Select(r => new BookEditRequest
+        return response.Models.Select(ToBookEditRequest).ToList();
+    }
+
+    public async Task<int> GetPendingCountForManagerAsync(CancellationToken ct = default) =>
+        (await GetForReviewAsync(ct)).Count;
+
+    public async Task<IReadOnlyList<BookEditRequest>> GetMineAsync(CancellationToken ct = default)
+    {
+        var userId = _auth.CurrentUserId ?? throw new InvalidOperationException("Not authenticated.");
+        var response = await _supabase.From<SupabaseBookEditRequestRow>()
+            .Where(r => r.SuggestedBy == userId)
+            .Order(x => x.SuggestedAt, Ordering.Descending)
+            .Get(ct);
+        return response.Models.Select(ToBookEditRequest).ToList();
+    }
+
+    /// <summary>Only the submitter's own request that is still pending is removed.</summary>
+    public async Task WithdrawAsync(Guid requestId, CancellationToken ct = default)
+    {
+        var userId = _auth.CurrentUserId ?? throw new InvalidOperationException("Not authenticated.");
+        await _supabase.From<SupabaseBookEditRequestRow>()
+            .Where(r => r.Id == requestId && r.SuggestedBy == userId && r.Status == EditRequestStatus.Pending)
+            .Delete(cancellationToken: ct);
+    }
+
+    private static BookEditRequest ToBookEditRequest(SupabaseBookEditRequestRow r) => new BookEditRequest
         {
             Id = r.Id,
             BookId = r.BookId,
             SuggestedBy = r.SuggestedBy,
             SuggestedAt = r.SuggestedAt,
-            ProposedFields = r.ProposedFields,
+            ProposedFieldsJson = r.ProposedFields,
             Reason = r.Reason,
             Status = r.Status,
             ReviewedBy = r.ReviewedBy,
             ReviewedAt = r.ReviewedAt,
             ReviewerNote = r.ReviewerNote
-        }).ToList();
-    }
+        };
 }
 
 [Table("book_edit_requests")]

@@ -25,7 +25,7 @@ public sealed class SupabaseBookReadingGradeRepository : IBookReadingGradeReposi
         _logger = logger;
     }
 
-    public async Task<BookReadingGrade?> TryGetAsync(Guid bookId, Guid readerId, CancellationToken ct = default)
+    public async Task<BookReadingGrade?> GetAsync(Guid bookId, Guid readerId, CancellationToken ct = default)
     {
         // A missing grade comes back as null rather than as an exception, so callers must handle
         // the absent case.
@@ -35,7 +35,7 @@ public sealed class SupabaseBookReadingGradeRepository : IBookReadingGradeReposi
         return row?.ToDomain();
     }
 
-    public async Task<IReadOnlyDictionary<Guid, BookReadingGrade>> GetAllForReaderAsync(Guid readerId, CancellationToken ct = default)
+    public async Task<IReadOnlyDictionary<Guid, BookReadingGrade>> GetForReaderAsync(Guid readerId, CancellationToken ct = default)
     {
         var response = await _supabase.From<SupabaseBookReadingGradeRow>()
             .Where(r => r.ReaderProfileId == readerId)
@@ -47,7 +47,7 @@ public sealed class SupabaseBookReadingGradeRepository : IBookReadingGradeReposi
             .ToDictionary(grade => grade.BookId);
     }
 
-    public async Task SaveAsync(BookReadingGrade grade, CancellationToken ct = default)
+    public async Task UpsertAsync(BookReadingGrade grade, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(grade);
 
@@ -59,4 +59,9 @@ public sealed class SupabaseBookReadingGradeRepository : IBookReadingGradeReposi
                 OnConflict = "book_id,reader_profile_id",
             }, cancellationToken: ct);
     }
+
+    public async Task DeleteAsync(Guid bookId, Guid readerId, CancellationToken ct = default) =>
+        await _supabase.From<SupabaseBookReadingGradeRow>()
+            .Where(r => r.BookId == bookId && r.ReaderProfileId == readerId)
+            .Delete(cancellationToken: ct);
 }

@@ -1,5 +1,6 @@
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
+using AlmeBex.Core.CloudBackend.Models;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 
@@ -15,6 +16,10 @@ internal class SupabaseBookReadingGradeRow : BaseModel
 
     [PrimaryKey("user_id", true)]
     public Guid UserId { get; set; }
+
+    /// <summary>The same reader as UserId; the database fills whichever of the two is missing.</summary>
+    [Column("reader_profile_id")]
+    public Guid ReaderProfileId { get; set; }
 
     [Column("reading_grade")]
     public int? ReadingGrade { get; set; }
@@ -36,4 +41,36 @@ internal class SupabaseBookReadingGradeRow : BaseModel
 
     [Column("graded_by")]
     public Guid? GradedBy { get; set; }
+
+    /// <summary>A null scale or syllabus keeps the model's default.</summary>
+    internal BookReadingGrade ToDomain()
+    {
+        var grade = new BookReadingGrade
+        {
+            BookId = BookId,
+            UserId = UserId,
+            ReadingGrade = ReadingGrade,
+            HskBand = HskBand,
+            Complexity = Complexity,
+            GradedAt = GradedAt,
+            GradedBy = GradedBy,
+        };
+        if (ScaleId is not null) grade.ScaleId = ScaleId;
+        if (Syllabus is not null) grade.Syllabus = Syllabus;
+        return grade;
+    }
+
+    internal static SupabaseBookReadingGradeRow FromDomain(BookReadingGrade grade) => new()
+    {
+        BookId = grade.BookId,
+        UserId = grade.UserId,
+        ReaderProfileId = grade.UserId,
+        ReadingGrade = grade.ReadingGrade,
+        HskBand = grade.HskBand,
+        Complexity = grade.Complexity,
+        ScaleId = grade.ScaleId,
+        Syllabus = grade.Syllabus,
+        GradedAt = grade.GradedAt == default ? DateTimeOffset.UtcNow : grade.GradedAt,
+        GradedBy = grade.GradedBy,
+    };
 }

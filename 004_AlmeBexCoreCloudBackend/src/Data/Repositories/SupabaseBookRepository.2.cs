@@ -3,16 +3,12 @@ using Microsoft.Extensions.Logging;
 using Supabase;
 using Supabase.Postgrest;
 using Supabase.Postgrest.Exceptions;
+using Supabase.Postgrest.Interfaces;
 using Supabase.Realtime.Interfaces;
 using Supabase.Realtime.PostgresChanges;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Blob;
-using AlmeBex.Core.CloudBackend.Data.Diffs;
-using AlmeBex.Core.CloudBackend.Data.Supabase.Diffs;
-using AlmeBex.Core.CloudBackend.Data.Supabase.Sync;
-using AlmeBex.Core.CloudBackend.Data.Supabase.Wire;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.CloudBackend.Sync;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 
@@ -56,6 +52,9 @@ public sealed class SupabaseBookRepository : IBookRepository
         _auth = auth;
         _blobs = blobs;
         _logger = logger;
+
+        realtimeGate.SubscribeInBackground("books", () =>
+            _supabase.From<SupabaseBookRow>().On(PostgresChangesOptions.ListenType.All, HandleRealtime));
     }
 
     public event EventHandler<RepositoryChangedEventArgs<Book>>? Changed;
@@ -81,23 +80,27 @@ public sealed class SupabaseBookRepository : IBookRepository
                 BookDiff.ApplyDeleteByPgId(pgId);
             });
 
-    public async Task<IReadOnlyList<Book>> GetAllAsync(Guid familyId, CancellationToken ct = default)
+    public async Task<IReadOnlyList<Book>> GetForCurrentUserAsync(BookFilter? filter = null, CancellationToken ct = default)
     {
-        var response = await _supabase.From<SupabaseBookRow>().Get(ct);
+        // Soft-deleted books belong to the Archive, not the library.
+        IPostgrestTable<SupabaseBookRow> query = _supabase.From<SupabaseBookRow>();
+        if (filter?.IncludeArchived != true) query = query.Where(x => x.DeletedAt == null);
+        if (filter?.ContentType is { } contentType) query = query.Where(x => x.ContentType == contentType);
+        var response = await query.Get(ct);
         return response.Models.Select(row => row.ToDomain()).ToList();
     }
 
     public Task<IReadOnlyList<Book>> SearchAsync(Guid familyId, BookFilter filter, CancellationToken ct = default) =>
-        BookSearchDispatch.SearchAsync(familyId, filter, ct);
+        GetForCurrentUserAsync(filter, ct);
 
-    public async Task<Book?> TryGetAsync(Guid bookId, CancellationToken ct = default)
+    public async Task<Book?> GetByIdAsync(Guid bookId, CancellationToken ct = default)
     {
         // Only the first matching row is used; no match yields null.
         var response = await _supabase.From<SupabaseBookRow>().Where(x => x.Id == bookId).Get(ct);
         return response.Models.FirstOrDefault() is { } row ? row.ToDomain() : null;
     }
 
-    public async Task<Guid> AddAsync(NewBookDraft draft, CancellationToken ct = default)
+    public async Task<Guid> CreateDraftAsync(NewBookDraft draft, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(draft);
 
@@ -111,7 +114,7 @@ public sealed class SupabaseBookRepository : IBookRepository
         throw new InvalidOperationException("No row returned from insert books.");
     }
 
-    public async Task<BookDeletionResult> SoftDeleteAsync(Guid bookId, CancellationToken ct = default)
+    public async Task<BookDeletionResult> DeleteAsync(Guid bookId, CancellationToken ct = default)
     {
         // The row is kept and only stamped with a UTC time; duplicate checks skip rows whose
         // DeletedAt is set.
@@ -164,7 +167,7 @@ public sealed class SupabaseBookRepository : IBookRepository
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task<DuplicateCheckResult> CheckDuplicateAsync(Guid familyId, string? contentHash, string? coverPHash, CancellationToken ct = default)
+    public async Task<DuplicateCheckResult> CheckDuplicateAsync(string? contentHash, string? coverPHash, CancellationToken ct = default)
     {
         // With neither hash there is nothing to compare, so no query is made and no duplicate is
         // reported.
@@ -173,12 +176,93 @@ public sealed class SupabaseBookRepository : IBookRepository
         var query = _supabase.From<SupabaseBookRow>()
             .Where(r => r.DeletedAt == null);
         // When both hashes are given, a row must match both to count.
-        if (contentHash != null) query = query.Where(r => r.FirstPageContentHash == contentHash);
-        if (coverPHash != null) query = query.Where(r => r.CoverImagePhash == coverPHash);
+        if (contentHash != null) query = query.Where(r => r.ContentHash == contentHash);
+        if (coverPHash != null) query = query.Where(r => r.CoverPHash == coverPHash);
 
         var match = (await query.Get(ct)).Models.FirstOrDefault();
         // The second flag compares cover hashes exactly. For example, with only contentHash given
         // and a match whose cover hash is non-null, the result is (true, false).
-        return match is null ? new DuplicateCheckResult(false, false) : new DuplicateCheckResult(true, match.CoverImagePhash == coverPHash);
+        return match is null ? new DuplicateCheckResult(false, false) : new DuplicateCheckResult(true, match.CoverPHash == coverPHash);
+    }
+
+    public async Task UpdatePageTextAsync(Guid pageId, string referenceText, CancellationToken ct = default)
+    {
+        var response = await _supabase.From<SupabasePageRow>()
+            .Where(x => x.Id == pageId)
+            .Set(x => x.ReferenceText!, referenceText)
+            .Set(x => x.UpdatedAt, DateTimeOffset.UtcNow)
+            .Update(cancellationToken: ct);
+        if (response.Models.Count == 0) throw new InvalidOperationException($"Page not found: {pageId}");
+    }
+
+    public async Task PublishAsync(Guid bookId, CancellationToken ct = default)
+    {
+        var now = DateTimeOffset.UtcNow;
+        await _supabase.From<SupabaseBookRow>()
+            .Where(x => x.Id == bookId)
+            .Set(x => x.Status, BookStatus.Published)
+            .Set(x => x.PublishedAt!, now)
+            .Set(x => x.UpdatedAt, now)
+            .Update(cancellationToken: ct);
+    }
+
+    public async Task<string> SetCoverAsync(Guid bookId, Stream coverImage, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(coverImage);
+        var row = await _supabase.From<SupabaseBookRow>().Where(x => x.Id == bookId).Single(ct)
+            ?? throw new InvalidOperationException($"Book not found: {bookId}");
+
+        var path = await _blobs.UploadAsync($"{CoversBucket}/{row.FamilyId}/{bookId}", coverImage, "image/jpeg", ct);
+        await _supabase.From<SupabaseBookRow>()
+            .Where(x => x.Id == bookId)
+            .Set(x => x.CoverBlobPath!, path)
+            .Set(x => x.CoverIsDefault, false)
+            .Set(x => x.UpdatedAt, DateTimeOffset.UtcNow)
+            .Update(cancellationToken: ct);
+        return path;
+    }
+
+    public async Task RestoreAsync(Guid bookId, CancellationToken ct = default) =>
+        await _supabase.From<SupabaseBookRow>()
+            .Where(x => x.Id == bookId && x.DeletedAt != null)
+            .Set(x => x.DeletedAt!, null)
+            .Set(x => x.UpdatedAt, DateTimeOffset.UtcNow)
+            .Update(cancellationToken: ct);
+
+    public async Task<IReadOnlyList<Book>> GetArchivedForCurrentUserAsync(CancellationToken ct = default)
+    {
+        var response = await _supabase.From<SupabaseBookRow>()
+            .Where(x => x.DeletedAt != null)
+            .Order(x => x.DeletedAt!, Constants.Ordering.Descending)
+            .Get(ct);
+        return response.Models.Select(row => row.ToDomain()).ToList();
+    }
+
+    public async Task<IReadOnlyList<Book>> GetForGrantedReadersAsync(CancellationToken ct = default)
+    {
+        var response = await _supabase.From<SupabaseGrantedBookRow>().Get(ct);
+        return response.Models.Select(row => row.ToDomain()).ToList();
+    }
+
+    /// <summary>Where re-read book rows go: to the listeners of <see cref="Changed"/>.</summary>
+    private BookChanges BookDiff => new(this);
+
+    private readonly record struct BookChanges(SupabaseBookRepository Owner)
+    {
+        public string Table => "books";
+
+        public void Apply(SupabaseBookRow row) =>
+            Owner.Changed?.Invoke(Owner, RepositoryChangedEventArgs<Book>.Update(row.Id, row.ToDomain()));
+
+        /// <summary>A delete event names only the numeric id, so listeners re-query.</summary>
+        public void ApplyDeleteByPgId(long pgId) =>
+            Owner.Changed?.Invoke(Owner, RepositoryChangedEventArgs<Book>.Empty);
     }
 }
+
+/// <summary>
+/// Rows of the <c>granted_reader_books</c> view: live books of the families whose readers the caller
+/// holds an active access grant for.
+/// </summary>
+[Supabase.Postgrest.Attributes.Table("granted_reader_books")]
+internal sealed class SupabaseGrantedBookRow : SupabaseBookRow;

@@ -18,6 +18,8 @@ internal class SupabaseBookRow : Supabase.Postgrest.Models.BaseModel
     /// before an insert is not sent.
     /// </summary>
     [PrimaryKey("id", shouldInsert: false)] public Guid Id { get; set; }
+    /// <summary>The row's numeric id, which Realtime change events carry.</summary>
+    [Column("pg_id", ignoreOnInsert: true, ignoreOnUpdate: true)] public long PostgresId { get; set; }
     [Column("family_id")] public Guid FamilyId { get; set; }
     [Column("title")] public string? Title { get; set; }
     [Column("author")] public string? Author { get; set; }
@@ -83,4 +85,84 @@ internal class SupabaseBookRow : Supabase.Postgrest.Models.BaseModel
     [Column("shared_by_user_id")] public Guid? SharedByUserId { get; set; }
     [Column("shared_by_name")] public string? SharedByName { get; set; }
     [Column("shared_for_reader_id")] public Guid? SharedForReaderId { get; set; }
+
+    // Import-time file facts, patched through BookMetadataPatch.
+    [Column("looks_like_isbn")] public string? LooksLikeIsbn { get; set; }
+    [Column("isbn_lookup_vetoed")] public bool IsbnLookupVetoed { get; set; }
+    [Column("looks_like_restricted")] public bool LooksLikeRestricted { get; set; }
+    [Column("extension")] public string? Extension { get; set; }
+    [Column("total_pages_in_file")] public int? TotalPagesInFile { get; set; }
+
+    /// <summary>A new Draft row from the draft's fields; the database assigns Id and stamps.</summary>
+    internal static SupabaseBookRow FromDraft(NewBookDraft draft)
+    {
+        var now = DateTimeOffset.UtcNow;
+        return new()
+        {
+            FamilyId = draft.FamilyId,
+            AddedBy = draft.AddedBy,
+            Title = draft.Title,
+            Author = draft.Author,
+            ContentType = draft.ContentType,
+            Source = draft.Source,
+            Status = BookStatus.Draft,
+            Visibility = BookVisibility.Family,
+            ContentHash = draft.ContentHash,
+            CoverPHash = draft.CoverPHash,
+            AddedAt = now,
+            UpdatedAt = now,
+            Version = 1,
+        };
+    }
+
+    internal Book ToDomain() => new()
+    {
+        Id = Id,
+        FamilyId = FamilyId,
+        Title = Title ?? "",
+        Author = Author ?? "",
+        SubjectHeadingsBisac = SubjectHeadingsBisac?.ToArray() ?? [],
+        SubjectTags = SubjectTags?.ToArray() ?? [],
+        Summary = Summary ?? "",
+        Isbn = Isbn ?? "",
+        Eisbn = Eisbn ?? "",
+        Publisher = Publisher ?? "",
+        PublisherLocation = PublisherLocation ?? "",
+        PublicationDate = PublicationDate ?? "",
+        Edition = Edition ?? "",
+        TitleTranslated = TitleTranslated ?? "",
+        AuthorTranslated = AuthorTranslated ?? "",
+        SummaryTranslated = SummaryTranslated ?? "",
+        PublisherTranslated = PublisherTranslated ?? "",
+        PublisherLocationTranslated = PublisherLocationTranslated ?? "",
+        EditionTranslated = EditionTranslated ?? "",
+        Language = Language ?? "",
+        PageCount = PageCount,
+        ReadingGrade = ReadingGrade,
+        HskBand = HskBand,
+        Complexity = Complexity,
+        Status = Status,
+        Visibility = Visibility,
+        Source = Source,
+        ContentType = ContentType,
+        SourceFilename = SourceFilename,
+        AddedBy = AddedBy,
+        AddedAt = AddedAt,
+        PublishedAt = PublishedAt,
+        CoverBlobPath = CoverBlobPath,
+        CoverIsDefault = CoverIsDefault,
+        ContentHash = ContentHash,
+        CoverPHash = CoverPHash,
+        MetadataSource = MetadataSource ?? "",
+        MetadataConfidence = MetadataConfidence,
+        NeedsReview = NeedsReview,
+        UpdatedAt = UpdatedAt,
+        Version = Version,
+        DeletedAt = DeletedAt,
+        ExampleSourceId = ExampleSourceId,
+        SharedSourceBookId = SharedSourceBookId,
+        SharedByUserId = SharedByUserId,
+        SharedByName = SharedByName,
+        SharedForReaderId = SharedForReaderId,
+    };
 }

@@ -4,11 +4,8 @@ using Supabase.Postgrest;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Connectivity;
 using AlmeBex.Core.CloudBackend.Data.LocalMirror;
-using AlmeBex.Core.CloudBackend.Licensing;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.CloudBackend.Options;
 using AlmeBex.Licensing.Contracts;
-using static AlmeBex.Core.CloudBackend.Data.Repositories.OutboxMapping;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 
@@ -79,4 +76,77 @@ public sealed partial class CachedBookRepository : IBookRepository
             throw new OperationCanceledException("Device is offline");
         }
     }
+
+    public async Task<Book> GetByIdAsync(Guid bookId, CancellationToken ct = default) =>
+        CanAskServer ? await _inner.GetByIdAsync(bookId, ct) : await _mirror.GetBookAsync(bookId, ct);
+
+    public async Task<IReadOnlyList<Book>> GetForCurrentUserAsync(BookFilter? filter = null, CancellationToken ct = default)
+    {
+        if (CanAskServer) return await _inner.GetForCurrentUserAsync(filter, ct);
+        return (await MirrorBooksAsync(ct))
+            .Where(b => filter?.IncludeArchived == true || b.DeletedAt is null)
+            .Where(b => filter?.ContentType is not { } type || b.ContentType == type)
+            .ToList();
+    }
+
+    public async Task<IReadOnlyList<Book>> GetArchivedForCurrentUserAsync(CancellationToken ct = default)
+    {
+        if (CanAskServer) return await _inner.GetArchivedForCurrentUserAsync(ct);
+        return (await MirrorBooksAsync(ct)).Where(b => b.DeletedAt is not null).OrderByDescending(b => b.DeletedAt).ToList();
+    }
+
+    /// <summary>The mirror holds only the family's own books, so offline there are no granted ones.</summary>
+    public async Task<IReadOnlyList<Book>> GetForGrantedReadersAsync(CancellationToken ct = default) =>
+        CanAskServer ? await _inner.GetForGrantedReadersAsync(ct) : [];
+
+    public Task<Guid> CreateDraftAsync(NewBookDraft draft, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.CreateDraftAsync(draft, ct);
+    }
+
+    public Task UpdateMetadataAsync(Guid bookId, BookMetadataPatch patch, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.UpdateMetadataAsync(bookId, patch, ct);
+    }
+
+    public Task UpdatePageTextAsync(Guid pageId, string referenceText, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.UpdatePageTextAsync(pageId, referenceText, ct);
+    }
+
+    public Task PublishAsync(Guid bookId, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.PublishAsync(bookId, ct);
+    }
+
+    public Task<DuplicateCheckResult> CheckDuplicateAsync(string contentHash, string coverPHash, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.CheckDuplicateAsync(contentHash, coverPHash, ct);
+    }
+
+    public Task<string> SetCoverAsync(Guid bookId, Stream coverImage, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.SetCoverAsync(bookId, coverImage, ct);
+    }
+
+    public Task<BookDeletionResult> DeleteAsync(Guid bookId, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.DeleteAsync(bookId, ct);
+    }
+
+    public Task RestoreAsync(Guid bookId, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.RestoreAsync(bookId, ct);
+    }
+
+    private async Task<IReadOnlyList<Book>> MirrorBooksAsync(CancellationToken ct) =>
+        await _auth.GetFamilyIdAsync(ct) is { } familyId ? await _mirror.GetFamilyBooksAsync(familyId, ct) : [];
 }

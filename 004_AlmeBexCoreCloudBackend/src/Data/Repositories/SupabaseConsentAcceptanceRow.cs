@@ -43,5 +43,18 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         [Column("platform")]
         public string Platform { get => _platform; set => _platform = value; }
+
+        [Column("doc_type")] public string? DocType { get; set; }
+        [Column("version")] public string? Version { get; set; }
+        [Column("user_agent")] public string? UserAgent { get; set; }
+        [Column("source_app")] public string? SourceApp { get; set; }
+
+        /// <summary>A new acceptance; the document is written under both its older and its current column names.</summary>
+        public static SupabaseConsentAcceptanceRow NewForInsert(Guid authUserId, string docType, string version, string userAgent, string sourceApp) =>
+            new()
+            {
+                AuthUserId = authUserId, Document = docType, DocumentVersion = version, DocType = docType, Version = version,
+                UserAgent = userAgent, SourceApp = sourceApp,
+            };
     }
 }

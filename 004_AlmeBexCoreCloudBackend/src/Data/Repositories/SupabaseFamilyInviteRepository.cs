@@ -25,6 +25,32 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             _supabase = supabase;
             _auth = auth;
             _logger = logger;
+            realtimeGate.SubscribeInBackground("family_invites",
+                () => _supabase.From<SupabaseFamilyInviteRow>().On(PostgresChangesOptions.ListenType.All, HandleRealtime));
+        }
+
+        public async Task<IReadOnlyList<FamilyInvite>> ListForCurrentFamilyAsync(CancellationToken ct = default)
+        {
+            var familyId = await _auth.GetFamilyIdAsync(ct);
+            if (familyId is null) return [];
+            var response = await _supabase.From<SupabaseFamilyInviteRow>()
+                .Filter("family_id", Supabase.Postgrest.Constants.Operator.Equals, familyId.Value.ToString())
+                .Filter("status", Supabase.Postgrest.Constants.Operator.Equals, "pending")
+                .Order("expires_at", Supabase.Postgrest.Constants.Ordering.Ascending)
+                .Get(ct);
+            return response.Models.Select(r => r.ToModel()).ToList();
+        }
+
+        public async Task<IReadOnlyList<FamilyInvite>> GetPendingForMeAsync(CancellationToken ct = default)
+        {
+            var email = _auth.CurrentEmail;
+            if (string.IsNullOrWhiteSpace(email)) return [];
+            var response = await _supabase.From<SupabaseFamilyInviteRow>()
+                .Filter("email", Supabase.Postgrest.Constants.Operator.ILike, email.Trim())
+                .Filter("status", Supabase.Postgrest.Constants.Operator.Equals, "pending")
+                .Order("expires_at", Supabase.Postgrest.Constants.Ordering.Ascending)
+                .Get(ct);
+            return response.Models.Select(r => r.ToModel()).ToList();
         }
 
         /// <summary>
@@ -38,6 +64,10 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// </summary>
         private void HandleRealtime(Supabase.Realtime.Interfaces.IRealtimeChannel sender, PostgresChangesResponse change)
         {
+            var row = change.Event == Supabase.Realtime.Constants.EventType.Delete
+                ? change.OldModel<SupabaseFamilyInviteRow>()
+                : change.Model<SupabaseFamilyInviteRow>();
+            if (row is not null) Changed?.Invoke(this, new RepositoryChangedEventArgs<FamilyInvite>(change.Event, row.ToModel()));
         }
     }
 }

@@ -43,5 +43,19 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// </summary>
         [Column("accepted_at")] public DateTimeOffset? AcceptedAt { get => _acceptedAt; set => _acceptedAt = value; }
         [Column("token")] public string? Token { get => _token; set => _token = value; }
+
+        public FamilyInvite ToModel() => new()
+        {
+            Id = Id,
+            FamilyId = FamilyId,
+            FamilyName = FamilyName ?? "",
+            Email = Email ?? "",
+            Role = Role,
+            Status = Status ?? "",
+            CreatedAt = CreatedAt,
+            ExpiresAt = ExpiresAt,
+            AcceptedAt = AcceptedAt,
+            Token = Token ?? "",
+        };
     }
 }

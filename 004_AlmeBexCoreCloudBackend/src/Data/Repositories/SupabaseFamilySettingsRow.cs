@@ -38,3 +38,11 @@ internal class SupabaseFamilySettingsRow : Supabase.Postgrest.Models.BaseModel
     [Column("worksheet_help_style")]
     public string WorksheetHelpStyle { get; set; } = "reveal_missed";
 }
+
+/// <summary>Reads a family's <c>family_settings</c> row.</summary>
+internal sealed class SupabaseFamilySettingsRepository(CancellableTable<SupabaseFamilySettingsRow> rows)
+{
+    /// <summary>The family's settings, or null when it has none yet.</summary>
+    public async Task<SupabaseFamilySettingsRow?> GetByFamilyIdAsync(Guid familyId) =>
+        (await rows.Table.Where(r => r.FamilyId == familyId).Get(rows.Ct)).Models.FirstOrDefault();
+}

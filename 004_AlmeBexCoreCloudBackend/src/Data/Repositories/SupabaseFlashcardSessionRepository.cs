@@ -19,7 +19,7 @@ public sealed class SupabaseFlashcardSessionRepository : IFlashcardSessionReposi
     private readonly IBlobStorageService? _blob;
 
     /// <summary>
-    /// auth and blob are optional. Without auth, RecordSessionAsync throws. Without blob,
+    /// auth and blob are optional. Without auth, RecordAsync throws. Without blob,
     /// UploadRecordingAsync returns null.
     /// </summary>
     public SupabaseFlashcardSessionRepository(
@@ -34,7 +34,7 @@ public sealed class SupabaseFlashcardSessionRepository : IFlashcardSessionReposi
         _blob = blob;
     }
 
-    public async Task<Guid?> RecordSessionAsync(
+    public async Task<Guid?> RecordAsync(
         Guid bookId,
         int cardsTotal,
         int cardsSeen,
@@ -111,7 +111,7 @@ public sealed class SupabaseFlashcardSessionRepository : IFlashcardSessionReposi
     /// Null filters mean no filter. Results are unbounded; when filtered by user they are oldest
     /// first, otherwise newest first.
     /// </summary>
-    public async Task<IReadOnlyList<FlashcardSession>> GetSessionsAsync(
+    public async Task<IReadOnlyList<FlashcardSession>> QueryAsync(
         Guid? userId = null,
         Guid? bookId = null,
         CancellationToken ct = default)
@@ -173,6 +173,21 @@ public sealed class SupabaseFlashcardSessionRepository : IFlashcardSessionReposi
         {
             throw new InvalidOperationException(
                 $"Supabase query for flashcard sessions failed: {ex.Message}", ex);
+        }
+    }
+
+    public async Task DeleteAsync(Guid sessionId, CancellationToken ct = default)
+    {
+        try
+        {
+            await _supabase.From<SupabaseFlashcardSessionRow>()
+                .Filter("id", Supabase.Postgrest.Constants.Operator.Equals, sessionId.ToString())
+                .Delete(cancellationToken: ct);
+        }
+        catch (PostgrestException ex)
+        {
+            throw new InvalidOperationException(
+                $"Supabase rejected the flashcard_sessions delete: {ex.Message}", ex);
         }
     }
 

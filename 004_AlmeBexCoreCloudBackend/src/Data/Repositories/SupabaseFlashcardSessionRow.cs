@@ -9,7 +9,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 [Table("flashcard_sessions")]
 internal class SupabaseFlashcardSessionRow : BaseModel
 {
-    [PrimaryKey("id")]
+    [PrimaryKey("id", true)]
     public Guid Id { get; set; }
 
     [Column("family_id")]
@@ -65,7 +65,7 @@ internal class SupabaseFlashcardSessionRow : BaseModel
     public int? SpokenCorrect { get; set; }
 
     /// <summary>
-    /// Stored on a 0–100 percentage scale. GetSessionsAsync divides by 100 to get AccuracyRatio.
+    /// Stored on a 0–100 percentage scale. QueryAsync divides by 100 to get AccuracyRatio.
     /// </summary>
     [Column("accuracy_pct")]
     public double? AccuracyPct { get; set; }

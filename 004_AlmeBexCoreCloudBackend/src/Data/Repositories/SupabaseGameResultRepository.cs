@@ -34,7 +34,7 @@ public sealed class SupabaseGameResultRepository : IGameResultRepository
     /// </summary>
     public event EventHandler<RepositoryChangedEventArgs<GameResult>>? Changed;
 
-    public async Task<Guid?> RecordResultAsync(
+    public async Task<Guid?> RecordAsync(
         Guid bookId,
         int score,
         int maxScore,
@@ -72,7 +72,7 @@ public sealed class SupabaseGameResultRepository : IGameResultRepository
             AccuracyPct = accuracyPct,
             DurationMs = durationMs,
             SectionIndex = sectionIndex,
-            DetailsJson = detailsJson,
+            Details = detailsJson,
             AppVersion = appVersion,
             PlayedAt = DateTimeOffset.UtcNow
         };
@@ -97,7 +97,7 @@ public sealed class SupabaseGameResultRepository : IGameResultRepository
         return row.Id;
     }
 
-    public async Task<IReadOnlyList<GameResult>> GetResultsAsync(Guid? userId = null, Guid? bookId = null, CancellationToken ct = default)
+    public async Task<IReadOnlyList<GameResult>> QueryAsync(Guid? userId = null, Guid? bookId = null, CancellationToken ct = default)
     {
         Supabase.Postgrest.Interfaces.IPostgrestTable<SupabaseGameResultRow> table =
             _supabase.From<SupabaseGameResultRow>();
@@ -131,7 +131,7 @@ public sealed class SupabaseGameResultRepository : IGameResultRepository
     /// Results are oldest first. A null sectionIndex returns every section of the book, not only
     /// rows whose section_index is null.
     /// </summary>
-    public async Task<IReadOnlyList<GameResult>> GetResultsForChapterAsync(
+    public async Task<IReadOnlyList<GameResult>> GetForBookAsync(
         Guid bookId,
         int? sectionIndex,
         CancellationToken ct = default)
@@ -155,11 +155,27 @@ public sealed class SupabaseGameResultRepository : IGameResultRepository
         }
     }
 
+    public async Task DeleteAsync(Guid resultId, CancellationToken ct = default)
+    {
+        try
+        {
+            await _supabase.From<SupabaseGameResultRow>()
+                .Filter("id", Supabase.Postgrest.Constants.Operator.Equals, resultId.ToString())
+                .Delete(cancellationToken: ct);
+        }
+        catch (PostgrestException ex)
+        {
+            throw new InvalidOperationException(
+                $"Supabase rejected the game_results delete: {ex.Message}", ex);
+        }
+        Changed?.Invoke(this, RepositoryChangedEventArgs<GameResult>.Remove(resultId));
+    }
+
     private async Task EnsureRealtimeSubscriptionAsync(IRealtimeConnectionGate realtimeGate)
     {
         // Nothing opens a channel until the gate allows realtime. ConfigureAwait(false) lets the
         // remaining setup run off the caller's context.
-        await realtimeGate.WaitForRealtimeAllowedAsync().ConfigureAwait(false);
+        await realtimeGate.WaitUntilConnectedAsync().ConfigureAwait(false);
         RealtimeChannel channel = _supabase.Realtime.Channel("almebex-sync-game-results");
         // Covers every change to public.game_results, with no user or book filter applied in this
         // code.

@@ -13,9 +13,9 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 internal class SupabaseGameResultRow : BaseModel
 {
     /// <summary>
-    /// With shouldInsert false the id is left out of inserts, so the database must supply it.
+    /// Sent on insert: the repository mints the id so it can return it without reading the row back.
     /// </summary>
-    [PrimaryKey("id", false)]
+    [PrimaryKey("id", true)]
     public Guid Id
     {
         get; set;
@@ -106,4 +106,22 @@ internal class SupabaseGameResultRow : BaseModel
     {
         get; set;
     }
+
+    public GameResult ToDomain() => new()
+    {
+        Id = Id,
+        FamilyId = FamilyId,
+        UserId = UserId,
+        BookId = BookId,
+        BookTitleSnapshot = BookTitleSnapshot,
+        Score = Score,
+        MaxScore = MaxScore,
+        CardsPlayed = CardsPlayed,
+        AccuracyPct = AccuracyPct,
+        DurationMs = DurationMs,
+        SectionIndex = SectionIndex,
+        DetailsJson = Details,
+        AppVersion = AppVersion,
+        PlayedAt = PlayedAt,
+    };
 }

@@ -43,4 +43,17 @@ internal class SupabaseLegalDeclineRow : BaseModel
     {
         get; set;
     }
+
+    [Column("doc_type")] public string? DocType { get; set; }
+    [Column("version")] public string? Version { get; set; }
+    [Column("user_agent")] public string? UserAgent { get; set; }
+    [Column("source_app")] public string? SourceApp { get; set; }
+
+    /// <summary>A new decline; the document is written under both its key columns and its current names.</summary>
+    public static SupabaseLegalDeclineRow NewForInsert(Guid authUserId, string docType, string version, string userAgent, string sourceApp) =>
+        new()
+        {
+            AuthUserId = authUserId, Document = docType, DocumentVersion = version, DocType = docType, Version = version,
+            UserAgent = userAgent, SourceApp = sourceApp,
+        };
 }

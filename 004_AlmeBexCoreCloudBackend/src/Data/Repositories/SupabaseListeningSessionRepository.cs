@@ -35,26 +35,25 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
     /// The session row goes in first because its returned Id is the foreign key for the check and
     /// override rows. Those two child inserts don't depend on each other, so they run concurrently.
     /// </summary>
-    public async Task<Guid> InsertAsync(ListeningSession session, CancellationToken ct)
+    public async Task<Guid> SaveAsync(ListeningSession session, CancellationToken ct = default)
     {
         var row = new SupabaseListeningSessionRow
         {
             UserId = session.UserId,
+            FamilyId = session.FamilyId,
             BookId = session.BookId,
-            ClipSlug = session.ClipSlug,
-            ClipTitle = session.ClipTitle,
-            Level = session.Level,
-            SpeakerCount = session.SpeakerCount,
-            TotalQuestions = session.TotalQuestions,
-            Score = session.Score,
-            TopicTags = session.TopicTags,
-            DroppedTarget = AnnotationTargetConverter.ToDbValue(session.DroppedTarget),
-            DurationMs = session.DurationMs,
+            BookTitleSnapshot = session.BookTitleSnapshot,
+            PageNumber = session.PageNumber,
+            Language = session.Language,
+            QuestionLanguage = session.QuestionLanguage,
+            PassageText = session.PassageText,
+            ReadingGrade = session.ReadingGrade,
+            VoiceKind = session.VoiceKind,
+            VoiceId = session.VoiceId,
+            PlaysUsed = session.PlaysUsed,
+            Scored = session.Scored,
             StartedAt = session.StartedAt,
-            Source = session.Source,
-            ClientId = session.ClientId,
-            UpdatedAt = DateTimeOffset.UtcNow,
-            ItemCount = session.Items?.Count,
+            CompletedAt = session.CompletedAt,
         };
 
         var response = await _supabase.From<SupabaseListeningSessionRow>()
@@ -80,7 +79,7 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
         return sessionId;
     }
 
-    public async Task<ListeningSession?> GetAsync(Guid sessionId, CancellationToken ct)
+    public async Task<ListeningSession?> GetAsync(Guid sessionId, CancellationToken ct = default)
     {
         var response = await _supabase.From<SupabaseListeningSessionRow>()
             .Where(x => x.Id == sessionId)
@@ -97,15 +96,14 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
             .Where(x => x.SessionId == sessionId)
             .Get(cancellationToken: ct);
 
-        // Rows are sorted here instead of relying on server order. A null Ordinal sorts as 0 and
-        // also maps to 0, so it lands among the first items.
+        // Rows are sorted here instead of relying on server order.
         var items = checkResponse.Models
-            .OrderBy(m => m.Ordinal ?? 0)
+            .OrderBy(m => m.QuestionIndex)
             .Select(MapItem)
             .ToList();
 
         var overrides = overrideResponse.Models
-            .OrderBy(m => m.ItemOrdinal ?? 0)
+            .OrderBy(m => m.QuestionIndex)
             .Select(MapOverride)
             .ToList();
 
@@ -116,13 +114,14 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
         return session;
     }
 
-    public async Task<IReadOnlyList<ListeningSession>> GetHistoryAsync(
-        Guid userId, int limit, CancellationToken ct)
+    public async Task<IReadOnlyList<ListeningSession>> GetForUserAsync(
+        Guid userId, int limit = 50, CancellationToken ct = default)
     {
         // PostgREST ranges include both ends, so limit 20 asks for rows 0 through 19. Zero or a
         // negative limit is clamped to Range(0, 0), which still covers one row.
         var response = await _supabase.From<SupabaseListeningSessionRow>()
             .Where(x => x.UserId == userId)
+            .Order(x => x.StartedAt, Supabase.Postgrest.Constants.Ordering.Descending)
             .Range(0, Math.Max(0, limit - 1))
             .Get(cancellationToken: ct);
 
@@ -131,6 +130,22 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
             .Select(r => MapSession(r, Array.Empty<ComprehensionItem>(), Array.Empty<ListeningAnswerOverride>()))
             .ToList();
     }
+
+    /// <summary>Replaces the session's overrides; an empty list clears them.</summary>
+    public async Task SetOverridesAsync(Guid sessionId, IReadOnlyList<ListeningAnswerOverride> overrides,
+        CancellationToken ct = default)
+    {
+        await _supabase.From<SupabaseListeningOverrideRow>()
+            .Where(x => x.SessionId == sessionId)
+            .Delete(cancellationToken: ct);
+        await InsertOverridesAsync(sessionId, overrides, ct);
+    }
+
+    /// <summary>The check and override rows go with the session (ON DELETE CASCADE).</summary>
+    public async Task DeleteAsync(Guid sessionId, CancellationToken ct = default) =>
+        await _supabase.From<SupabaseListeningSessionRow>()
+            .Where(x => x.Id == sessionId)
+            .Delete(cancellationToken: ct);
 
     private async Task InsertItemsAsync(
         Guid sessionId,
@@ -142,14 +157,12 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
         var rows = items.Select((item, index) => new SupabaseListeningCheckRow
         {
             SessionId = sessionId,
-            Ordinal = item.Ordinal,  // preserve source ordinal, not array index
-            Stem = item.Stem,
-            Options = item.Options,
+            QuestionIndex = item.QuestionIndex,  // preserve source index, not array index
+            Prompt = item.Prompt,
+            Options = item.Options.ToList(),
             CorrectIndex = item.CorrectIndex,
-            OriginBlockIndex = item.OriginBlockIndex,
-            ClipStartMs = item.ClipStartMs,
-            ClipEndMs = item.ClipEndMs,
-            Explanation = item.Explanation,
+            SelectedIndex = item.SelectedIndex,
+            Skill = item.Skill.ToString().ToLowerInvariant(),
         }).ToList();
 
         await _supabase.From<SupabaseListeningCheckRow>()
@@ -166,9 +179,9 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
         var rows = overrides.Select(o => new SupabaseListeningOverrideRow
         {
             SessionId = sessionId,
-            ItemOrdinal = o.ItemOrdinal,
-            MarkedCorrect = o.MarkedCorrect,
-            Target = AnnotationTargetConverter.ToDbValue(o.Target),
+            QuestionIndex = o.ItemOrdinal,
+            CorrectedCorrect = o.MarkedCorrect,
+            OverriddenByName = _auth.CurrentDisplayName,
             CreatedAt = o.CreatedAt,
         }).ToList();
 
@@ -176,56 +189,53 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
             .Insert(rows, cancellationToken: ct);
     }
 
-    /// <summary>
-    /// TopicTags is copied to a fresh array. DroppedTarget passes through its JSON text form before
-    /// conversion.
-    /// </summary>
     private static ListeningSession MapSession(
         SupabaseListeningSessionRow row,
         IReadOnlyList<ComprehensionItem> items,
         IReadOnlyList<ListeningAnswerOverride> overrides) =>
-        new(
-            Id: row.Id,
-            BookId: row.BookId,
-            ClipSlug: row.ClipSlug,
-            ClipTitle: row.ClipTitle,
-            Level: row.Level,
-            SpeakerCount: row.SpeakerCount,
-            TotalQuestions: row.TotalQuestions,
-            Score: row.Score,
-            TopicTags: row.TopicTags?.ToArray(),
-            DroppedTarget: AnnotationTargetConverter.FromDbValue(row.DroppedTarget?.ToJsonString()),
-            DurationMs: row.DurationMs,
-            UserId: row.UserId,
-            StartedAt: row.StartedAt,
-            Source: row.Source,
-            ClientId: row.ClientId,
-            Items: items,
-            Overrides: overrides);
+        new()
+        {
+            Id = row.Id,
+            UserId = row.UserId,
+            FamilyId = row.FamilyId,
+            BookId = row.BookId,
+            BookTitleSnapshot = row.BookTitleSnapshot,
+            PageNumber = row.PageNumber,
+            Language = row.Language ?? string.Empty,
+            QuestionLanguage = row.QuestionLanguage,
+            PassageText = row.PassageText ?? string.Empty,
+            ReadingGrade = row.ReadingGrade,
+            VoiceKind = row.VoiceKind ?? string.Empty,
+            VoiceId = row.VoiceId,
+            PlaysUsed = row.PlaysUsed,
+            Scored = row.Scored,
+            StartedAt = row.StartedAt,
+            CompletedAt = row.CompletedAt,
+            Items = items,
+            Overrides = overrides,
+        };
 
     /// <summary>
-    /// Required fields fall back to 0, an empty string or an empty options array. The optional
-    /// block index, clip bounds and explanation stay null.
+    /// A missing prompt or options list falls back to an empty string or array.
     /// </summary>
     private static ComprehensionItem MapItem(SupabaseListeningCheckRow row) =>
-        new(
-            Ordinal: row.Ordinal ?? 0,
-            Stem: row.Stem ?? string.Empty,
-            Options: row.Options?.ToArray() ?? Array.Empty<string>(),
-            CorrectIndex: row.CorrectIndex ?? 0,
-            OriginBlockIndex: row.OriginBlockIndex,
-            ClipStartMs: row.ClipStartMs,
-            ClipEndMs: row.ClipEndMs,
-            Explanation: row.Explanation);
+        new()
+        {
+            QuestionIndex = row.QuestionIndex,
+            Prompt = row.Prompt ?? string.Empty,
+            Options = row.Options?.ToArray() ?? Array.Empty<string>(),
+            CorrectIndex = row.CorrectIndex,
+            SelectedIndex = row.SelectedIndex,
+            Skill = Enum.TryParse<ComprehensionSkill>(row.Skill, ignoreCase: true, out var skill) ? skill : default,
+        };
 
     /// <summary>
-    /// A null CreatedAt becomes the fetch time, so the value can differ between reads of the same
-    /// row. An unreadable Target becomes its default.
+    /// The table keeps no annotation target, so Target reads as its default.
     /// </summary>
     private static ListeningAnswerOverride MapOverride(SupabaseListeningOverrideRow row) =>
         new(
-            ItemOrdinal: row.ItemOrdinal ?? 0,
-            MarkedCorrect: row.MarkedCorrect ?? false,
-            Target: AnnotationTargetConverter.FromDbValue(row.Target?.ToJsonString()) ?? default,
-            CreatedAt: row.CreatedAt ?? DateTimeOffset.UtcNow);
+            ItemOrdinal: row.QuestionIndex,
+            MarkedCorrect: row.CorrectedCorrect,
+            Target: default,
+            CreatedAt: row.CreatedAt);
 }

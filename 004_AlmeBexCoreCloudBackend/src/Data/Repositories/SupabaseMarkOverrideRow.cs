@@ -12,7 +12,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 [Table("reading_mark_overrides")]
 internal class SupabaseMarkOverrideRow : BaseModel
 {
-    [Column("id")]
+    [PrimaryKey("id", false)]
     public long Id { get; set; }
 
     [Column("session_id")]

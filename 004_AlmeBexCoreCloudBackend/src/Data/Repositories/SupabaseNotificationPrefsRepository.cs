@@ -27,7 +27,7 @@ public sealed class SupabaseNotificationPrefsRepository : INotificationPrefsRepo
         _logger = logger;
     }
 
-    public async Task<IReadOnlySet<string>> GetMutedCategoriesAsync(CancellationToken ct)
+    public async Task<IReadOnlySet<string>> GetMutedAsync(CancellationToken ct = default)
     {
         var response = await _supabase.From<SupabaseNotificationPrefRow>()
             .Get(cancellationToken: ct);
@@ -39,9 +39,9 @@ public sealed class SupabaseNotificationPrefsRepository : INotificationPrefsRepo
     /// A row's presence is the mute. True inserts a row and false deletes it. The user check throws
     /// before any network call.
     /// </summary>
-    public async Task SetCategoryMutedAsync(string category, bool muted, CancellationToken ct)
+    public async Task SetMutedAsync(string category, bool muted, CancellationToken ct = default)
     {
-        var userId = _auth.CurrentUser?.Id
+        var userId = _auth.CurrentUserId
             ?? throw new InvalidOperationException("Cannot mutate prefs without an authenticated user.");
 
         if (muted)

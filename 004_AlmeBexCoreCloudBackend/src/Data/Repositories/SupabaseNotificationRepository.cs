@@ -43,7 +43,7 @@ public sealed class SupabaseNotificationRepository : INotificationRepository
         _logger = logger;
     }
 
-    public async Task<IReadOnlyList<Notification>> ListAsync(bool unreadOnly, CancellationToken ct)
+    public async Task<IReadOnlyList<Notification>> GetForCurrentUserAsync(bool unreadOnly = false, CancellationToken ct = default)
     {
         IPostgrestTable<SupabaseNotificationRow> query = _supabase.From<SupabaseNotificationRow>();
         // Unread means read_at IS NULL. The literal "null" goes with the Is operator, not an
@@ -58,15 +58,15 @@ public sealed class SupabaseNotificationRepository : INotificationRepository
         return response.Models.Select(r => r.ToDomain()).ToList();
     }
 
-    public async Task<int> GetUnreadCountAsync(CancellationToken ct)
+    public async Task<int> GetUnreadCountAsync(CancellationToken ct = default)
     {
         // Client-side counting via the unread list; the count caps at
         // FetchLimit.
-        var rows = await ListAsync(unreadOnly: true, ct);
+        var rows = await GetForCurrentUserAsync(unreadOnly: true, ct);
         return rows.Count;
     }
 
-    public async Task MarkDismissedAsync(Guid notificationId, CancellationToken ct)
+    public async Task MarkReadAsync(Guid notificationId, CancellationToken ct = default)
     {
         // Dismissal stamps read_at with the client's UTC time. The row then drops out of the
         // unread list and count, but it stays in the full list.
@@ -74,6 +74,24 @@ public sealed class SupabaseNotificationRepository : INotificationRepository
         await _supabase.From<SupabaseNotificationRow>()
             .Where(x => x.Id == notificationId)
             .Set(x => x.ReadAt!, now)
+            .Update(cancellationToken: ct);
+    }
+
+    public async Task MarkAllReadAsync(CancellationToken ct = default)
+    {
+        if (_auth.CurrentUserId is not Guid userId) return;
+        await _supabase.From<SupabaseNotificationRow>()
+            .Where(x => x.UserId == userId && x.ReadAt == null)
+            .Set(x => x.ReadAt!, DateTimeOffset.UtcNow)
+            .Update(cancellationToken: ct);
+    }
+
+    /// <summary>Stamps opened_at once; a row already opened keeps its first time.</summary>
+    public async Task MarkOpenedAsync(Guid notificationId, CancellationToken ct = default)
+    {
+        await _supabase.From<SupabaseNotificationRow>()
+            .Where(x => x.Id == notificationId && x.OpenedAt == null)
+            .Set(x => x.OpenedAt!, DateTimeOffset.UtcNow)
             .Update(cancellationToken: ct);
     }
 
@@ -99,7 +117,7 @@ public sealed class SupabaseNotificationRepository : INotificationRepository
 
     private async Task SubscribeIfNeededAsync()
     {
-        var userId = _auth.CurrentUser?.Id;
+        var userId = _auth.CurrentUserId;
         // Without a signed-in user no channel is opened. Handlers stay attached but receive
         // nothing until a later subscription succeeds.
         if (userId is null)
@@ -177,4 +195,18 @@ internal class SupabaseNotificationRow : BaseModel
 
     [Column("delivered_push_at")]
     public DateTimeOffset? DeliveredPushAt { get; set; }
+
+    [Column("opened_at")]
+    public DateTimeOffset? OpenedAt { get; set; }
+
+    public Notification ToDomain() => new()
+    {
+        Id = Id,
+        UserId = UserId,
+        Type = Type,
+        PayloadJson = Payload,
+        CreatedAt = CreatedAt,
+        ReadAt = ReadAt,
+        DeliveredPushAt = DeliveredPushAt,
+    };
 }

@@ -64,6 +64,9 @@ internal class SupabaseOralSessionRow : BaseModel
 
     [Column("completed_at")]
     public DateTimeOffset? CompletedAt { get; set; }
+
+    [Column("is_embargoed")]
+    public bool IsEmbargoed { get; set; }
 }
 
 [Table("oral_session_turns")]

@@ -6,7 +6,6 @@ using Supabase.Realtime.Interfaces;
 using Supabase.Realtime.PostgresChanges;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.CloudBackend.Realtime;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 
@@ -21,6 +20,9 @@ public sealed class SupabasePageRepository : IPageRepository
         _supabase = supabase;
         _auth = auth;
         _logger = logger;
+
+        realtimeGate.SubscribeInBackground("pages", () =>
+            _supabase.From<SupabasePageRow>().On(PostgresChangesOptions.ListenType.All, HandleRealtime));
     }
 
     public event EventHandler<RepositoryChangedEventArgs<Page>>? Changed;
@@ -50,7 +52,7 @@ public sealed class SupabasePageRepository : IPageRepository
     /// <summary>
     /// Pages come back sorted by page_number, ascending.
     /// </summary>
-    public async Task<IReadOnlyList<Page>> ListByBookAsync(Guid bookId, CancellationToken ct = default)
+    public async Task<IReadOnlyList<Page>> GetForBookAsync(Guid bookId, CancellationToken ct = default)
     {
         var response = await _supabase
             .From<SupabasePageRow>()
@@ -64,7 +66,7 @@ public sealed class SupabasePageRepository : IPageRepository
     /// Because of the primary key flag, the id set below is not sent on insert. The returned id
     /// comes from the row the server sends back. Single throws unless exactly one row returns.
     /// </summary>
-    public async Task<Guid> InsertAsync(Guid bookId, int pageNumber, string? imageBlobPath, string? referenceText, string? textSource, CancellationToken ct = default)
+    public async Task<Guid> CreateAsync(Guid bookId, int pageNumber, string? referenceText, string? imageBlobPath, string? textSource = null, CancellationToken ct = default)
     {
         var row = new SupabasePageRow
         {
@@ -115,8 +117,8 @@ public sealed class SupabasePageRepository : IPageRepository
     /// writes version + 1. Expected 3 against a stored 3 stores and returns 4. A stale 3 against a
     /// stored 4 matches nothing.
     /// </summary>
-    public async Task<int> UpdateTextAsync(Guid pageId, int expectedVersion, string? referenceText,
-        string? pinyin, string? englishTranslation, string? printedPinyin, bool? skipped, string? textSource,
+    public async Task<int> UpdateContentAsync(Guid pageId, int expectedVersion, string? referenceText,
+        string? pinyin, string? englishTranslation, bool? skipped = null, string? textSource = null, string? printedPinyin = null,
         CancellationToken ct = default)
     {
         var query = _supabase
@@ -150,6 +152,68 @@ public sealed class SupabasePageRepository : IPageRepository
             throw new InvalidOperationException($"Page {pageId} was not found.");
         throw new InvalidOperationException(
             $"Page {pageId} was changed by someone else (version {current.Version}, expected {expectedVersion}).");
+    }
+
+    /// <summary>
+    /// Writes the authored text alone, under the same version check as <see cref="UpdateContentAsync"/>.
+    /// </summary>
+    public async Task<int> UpdateTextAsync(Guid pageId, int expectedVersion, string referenceText, CancellationToken ct = default)
+    {
+        var response = await _supabase
+            .From<SupabasePageRow>()
+            .Where(r => r.Id == pageId && r.Version == expectedVersion)
+            .Set(r => r.ReferenceText!, referenceText)
+            .Set(r => r.Version, expectedVersion + 1)
+            .Set(r => r.UpdatedAt, DateTimeOffset.UtcNow)
+            .Update(cancellationToken: ct);
+        return response.Models.FirstOrDefault()?.Version
+            ?? throw new InvalidOperationException($"Page {pageId} was not found or was changed by someone else (expected version {expectedVersion}).");
+    }
+
+    /// <summary>
+    /// Pages at and after <paramref name="position"/> move down one number; the new page takes
+    /// number <paramref name="position"/> + 1.
+    /// </summary>
+    public async Task<Guid> InsertPageAtAsync(Guid bookId, int position, string referenceText, string imageBlobPath, CancellationToken ct = default)
+    {
+        var pages = await GetForBookAsync(bookId, ct);
+        var at = Math.Clamp(position, 0, pages.Count);
+        for (var i = pages.Count - 1; i >= at; i--)
+            await UpdatePositionAsync(pages[i].Id, i + 2, ct);
+        return await CreateAsync(bookId, at + 1, referenceText, imageBlobPath, null, ct);
+    }
+
+    /// <summary>Takes the page out of its book's order, puts it back at the index and renumbers from 1.</summary>
+    public async Task MovePageAsync(Guid pageId, int newPosition, CancellationToken ct = default)
+    {
+        var moved = await _supabase.From<SupabasePageRow>().Where(r => r.Id == pageId).Single(ct)
+            ?? throw new InvalidOperationException($"Page {pageId} was not found.");
+        var pages = (await GetForBookAsync(moved.BookId, ct)).Where(p => p.Id != pageId).ToList();
+        pages.Insert(Math.Clamp(newPosition, 0, pages.Count), moved.ToDomain());
+        for (var i = 0; i < pages.Count; i++)
+        {
+            if (pages[i].PageNumber != i + 1) await UpdatePositionAsync(pages[i].Id, i + 1, ct);
+        }
+    }
+
+    /// <summary>
+    /// Swaps the picture, raises the image generation and clears the text read off the old picture.
+    /// </summary>
+    public async Task<int> UpdateImageAsync(Guid pageId, string imageBlobPath, CancellationToken ct = default)
+    {
+        var current = await _supabase.From<SupabasePageRow>().Where(r => r.Id == pageId).Single(ct)
+            ?? throw new InvalidOperationException($"Page {pageId} was not found.");
+        var generation = current.ImageGeneration + 1;
+        await _supabase
+            .From<SupabasePageRow>()
+            .Where(r => r.Id == pageId)
+            .Set(r => r.ImageBlobPath!, imageBlobPath)
+            .Set(r => r.ImageGeneration, generation)
+            .Set(r => r.OriginalOcrText!, null)
+            .Set(r => r.Pinyin!, null)
+            .Set(r => r.UpdatedAt, DateTimeOffset.UtcNow)
+            .Update(cancellationToken: ct);
+        return generation;
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
+using AlmeBex.Core.CloudBackend.Models;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 
@@ -63,4 +64,32 @@ internal class SupabasePageRow : BaseModel
     /// </summary>
     [Column("version")]
     public int Version { get; set; }
+
+    /// <summary>Raised by each picture swap, so cached copies of the old picture can be told apart.</summary>
+    [Column("image_generation")]
+    public int ImageGeneration { get; set; }
+
+    /// <summary>Set when the page was taken out of its book; such pages are left out of text search.</summary>
+    [Column("removed_at")]
+    public DateTimeOffset? RemovedAt { get; set; }
+
+    internal Page ToDomain() => new()
+    {
+        Id = Id,
+        BookId = BookId,
+        PageNumber = PageNumber,
+        ImageBlobPath = ImageBlobPath,
+        OriginalOcrText = OriginalOcrText,
+        ReferenceText = ReferenceText,
+        Pinyin = Pinyin,
+        EnglishTranslation = EnglishTranslation,
+        PrintedPinyin = PrintedPinyin,
+        Skipped = Skipped,
+        TextSource = TextSource,
+        TextSourceAt = TextSourceAt,
+        EditedBy = EditedBy,
+        EditedAt = EditedAt,
+        UpdatedAt = UpdatedAt,
+        Version = Version,
+    };
 }

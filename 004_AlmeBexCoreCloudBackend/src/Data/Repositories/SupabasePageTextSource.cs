@@ -72,7 +72,7 @@ public sealed class SupabasePageTextSource : IPageTextSource
                     .Range(offset, offset + RowWindow - 1)
                     .Get().WaitAsync(ct);
                 var rows = response.Models ?? new List<SupabasePageRow>();
-                all.AddRange(rows.ConvertAll(m => new PageTextStub(m.Id, m.BookId, m.OcrText)));
+                all.AddRange(rows.ConvertAll(m => new PageTextStub(m.Id, m.BookId, m.OriginalOcrText)));
                 // A short page ends the loop. A page of exactly 1000 rows costs one more request
                 // that returns nothing.
                 if (rows.Count < RowWindow) break;
@@ -107,7 +107,7 @@ public sealed class SupabasePageTextSource : IPageTextSource
                 {
                     // Null OCR text is stored as empty. Requested ids with no visible, unremoved
                     // row are simply absent from the dictionary.
-                    results[row.Id] = row.OcrText ?? string.Empty;
+                    results[row.Id] = row.OriginalOcrText ?? string.Empty;
                 }
                 if (rows.Count < RowWindow) break;
             }

@@ -19,8 +19,9 @@ internal class SupabasePublicUserRow : BaseModel
     [Column("family_id")]
     public Guid FamilyId { get; set; }
 
+    /// <summary>Null for a reader profile that has no sign-in of its own.</summary>
     [Column("auth_user_id")]
-    public Guid AuthUserId { get; set; }
+    public Guid? AuthUserId { get; set; }
 
     /// <summary>
     /// null! only silences the nullable warning. A NULL column still arrives as null here and in
@@ -28,6 +29,9 @@ internal class SupabasePublicUserRow : BaseModel
     /// </summary>
     [Column("display_name")]
     public string DisplayName { get; set; } = null!;
+
+    [Column("username")]
+    public string Username { get; set; } = "";
 
     [Column("role")]
     public UserRole Role { get; set; }

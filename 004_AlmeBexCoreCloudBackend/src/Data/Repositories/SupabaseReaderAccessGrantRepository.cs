@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Supabase;
+using Supabase.Postgrest.Interfaces;
 using Supabase.Postgrest.Responses;
 using Supabase.Realtime.PostgresChanges;
 using AlmeBex.Core.CloudBackend.Auth;
@@ -55,7 +56,7 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         // The gate gets a factory, not a live subscription, so the Realtime listener is only
         // created when the gate invokes the lambda, not during construction.
-        realtimeGate.AttachChanges(
+        realtimeGate.SubscribeInBackground("reader_access_grants",
             async () => await _supabase.From<SupabaseReaderAccessGrantRow>()
                 .On(PostgresChangesOptions.ListenType.All, HandleRealtime));
     }
@@ -72,9 +73,20 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
     /// keeps the cloud-specific knowledge — Insert/Update vs Delete, which row field carries
     /// the reader id — inside this layer.
     /// </summary>
-    private void HandleRealtime(Supabase.Realtime.Interfaces.IRealtimeChannel sender, PostgresChangesResponse change) =>
-        RepositoryRealtime.Relay(Changed, change,
-            model => model.ReaderId, removed => removed.ReaderId, RepositoryRealtime.Insert);
+    private void HandleRealtime(Supabase.Realtime.Interfaces.IRealtimeChannel sender, PostgresChangesResponse change)
+    {
+        if (change.Event == Supabase.Realtime.Constants.EventType.Delete)
+        {
+            if (change.OldModel<SupabaseReaderAccessGrantRow>() is { } removed)
+                Changed?.Invoke(this, RepositoryChangedEventArgs<ReaderAccessGrant>.Delete(removed.ReaderId));
+        }
+        else if (change.Model<SupabaseReaderAccessGrantRow>() is { } model)
+        {
+            Changed?.Invoke(this, change.Event == Supabase.Realtime.Constants.EventType.Insert
+                ? RepositoryChangedEventArgs<ReaderAccessGrant>.Create(model.ReaderId, model.ToDomain())
+                : RepositoryChangedEventArgs<ReaderAccessGrant>.Update(model.ReaderId, model.ToDomain()));
+        }
+    }
 
     public async Task<IReadOnlyList<ReaderAccessGrant>> GetAllAsync(CancellationToken ct = default)
     {
@@ -89,7 +101,36 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
         return (response.Models ?? new List<SupabaseReaderAccessGrantRow>()).Select(m => m.ToDomain()).ToList();
     }
 
-    public async Task<IReadOnlyList<ReaderAccessGrant>> GetByReaderIdAsync(Guid readerId, CancellationToken ct = default)
+    public Task<IReadOnlyList<ReaderAccessGrant>> ListForCurrentTeacherAsync(CancellationToken ct = default)
+    {
+        Guid me = _auth.CurrentUserId ?? Guid.Empty;
+        return ListWhereAsync(g => g.TeacherId == me, ct);
+    }
+
+    /// <summary>
+    /// Pending grants awaiting the current user: a teacher's requests for this reader, or
+    /// invites naming this teacher.
+    /// </summary>
+    public Task<IReadOnlyList<ReaderAccessGrant>> ListPendingInvitesForMeAsync(CancellationToken ct = default)
+    {
+        Guid me = _auth.CurrentUserId ?? Guid.Empty;
+        return ListWhereAsync(g => g.Status == "pending"
+            && ((g.ReaderId == me && g.InitiatedBy == "teacher") || (g.TeacherId == me && g.InitiatedBy != "teacher")), ct);
+    }
+
+    private async Task<IReadOnlyList<ReaderAccessGrant>> ListWhereAsync(
+        System.Linq.Expressions.Expression<Func<SupabaseReaderAccessGrantRow, bool>> predicate, CancellationToken ct)
+    {
+        RequireOnline();
+        ModeledResponse<SupabaseReaderAccessGrantRow> response = await _supabase
+            .From<SupabaseReaderAccessGrantRow>()
+            .Where(predicate)
+            .Order("created_at", Supabase.Postgrest.Constants.Ordering.Descending)
+            .Get(ct);
+        return response.Models.Select(m => m.ToDomain()).ToList();
+    }
+
+    public async Task<IReadOnlyList<ReaderAccessGrant>> ListForReaderAsync(Guid readerId, CancellationToken ct = default)
     {
         RequireOnline();
         ModeledResponse<SupabaseReaderAccessGrantRow> response = await _supabase
@@ -100,19 +141,19 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
         return (response.Models ?? new List<SupabaseReaderAccessGrantRow>()).Select(m => m.ToDomain()).ToList();
     }
 
-    public async Task GrantByEmailAsync(string readerEmail, CancellationToken ct = default)
+    public async Task RequestAccessAsync(string readerEmail, CancellationToken ct = default)
     {
         RequireOnline();
         // A null email is treated like an empty one. Both raise ArgumentException before any RPC
         // is sent.
         string trimmed = (readerEmail ?? string.Empty).Trim();
         if (trimmed.Length == 0) throw new ArgumentException("Reader email is required.", nameof(readerEmail));
-        // Unlike GrantByAdminAsync, the actor id is not checked locally. A missing profile id is
+        // Unlike InviteTeacherAsync, the actor id is not checked locally. A missing profile id is
         // sent as null.
         BaseResponse result = await _supabase
             .Rpc("zr_grant_reader_access_by_email", new Dictionary<string, object?>
             {
-                ["p_actor_id"] = _auth.CurrentProfileId,
+                ["p_actor_id"] = _auth.CurrentUserId,
                 ["p_reader_email"] = trimmed,
             }).WaitAsync(ct);
         // Converts errors that come back in the response body rather than as exceptions. A
@@ -127,7 +168,7 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
     /// actors. The RPC itself enforces the role gate and writes an <c>admin_access_granted</c>
     /// audit row in one transaction.
     /// </summary>
-    public async Task<Guid> GrantByAdminAsync(Guid readerId, string teacherEmail, CancellationToken ct = default)
+    public async Task<Guid> InviteTeacherAsync(Guid readerId, string teacherEmail, CancellationToken ct = default)
     {
         RequireOnline();
         string trimmed = (teacherEmail ?? string.Empty).Trim();
@@ -135,7 +176,7 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
 
         // Checked before any network call, so a signed-out caller gets the standard permission
         // message without a round trip.
-        Guid? actorId = _auth.CurrentProfileId;
+        Guid? actorId = _auth.CurrentUserId;
         if (actorId is null)
             throw new ReaderAccessGrantPermissionDeniedException(NotAllowedMessage);
 
@@ -199,6 +240,40 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
     public Task DeleteAsync(Guid grantId, CancellationToken ct = default) =>
         GrantMutationAsync("zr_reader_delete_reader_access_grant", grantId, "called zr_reader_delete_reader_access_grant", ct);
 
+    public Task AcceptInviteAsync(Guid grantId, CancellationToken ct = default) =>
+        ResolvePendingAsync(grantId, ReaderAccessGrantStatus.Active, ct);
+
+    public Task ApproveRequestAsync(Guid grantId, CancellationToken ct = default) =>
+        ResolvePendingAsync(grantId, ReaderAccessGrantStatus.Active, ct);
+
+    public Task DeclineAsync(Guid grantId, CancellationToken ct = default) =>
+        ResolvePendingAsync(grantId, ReaderAccessGrantStatus.Denied, ct);
+
+    public Task WithdrawAsync(Guid grantId, CancellationToken ct = default) =>
+        ResolvePendingAsync(grantId, ReaderAccessGrantStatus.Withdrawn, ct);
+
+    /// <summary>Moves a pending grant to <paramref name="status"/>; a grant no longer pending is refused.</summary>
+    private async Task ResolvePendingAsync(Guid grantId, ReaderAccessGrantStatus status, CancellationToken ct)
+    {
+        RequireOnline();
+        IPostgrestTable<SupabaseReaderAccessGrantRow> update = _supabase.From<SupabaseReaderAccessGrantRow>()
+            .Where(g => g.Id == grantId && g.Status == "pending")
+            .Set(g => g.Status, status.ToString().ToLowerInvariant());
+        if (status == ReaderAccessGrantStatus.Active)
+        {
+            update = update.Set(g => g.AcceptedAt!, DateTimeOffset.UtcNow)
+                .Set(g => g.ApprovedBy!, _auth.CurrentUserId)
+                .Set(g => g.ApprovedByName!, _auth.CurrentDisplayName);
+        }
+        ModeledResponse<SupabaseReaderAccessGrantRow> response = await update.Update(cancellationToken: ct);
+        if (response.Models.Count == 0)
+            throw new ReaderAccessGrantPermissionDeniedException(NotAllowedMessage);
+    }
+
+    /// <summary>Teachers and family admins may invite or request reader access.</summary>
+    public Task<bool> IsCurrentUserEligibleTeacherAsync(CancellationToken ct = default) =>
+        Task.FromResult(_auth.CurrentRole is UserRole.Teacher or UserRole.Admin);
+
     private async Task GrantMutationAsync(string procedure, Guid grantId, string fallback, CancellationToken ct)
     {
         RequireOnline();
@@ -209,7 +284,7 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
         SurfaceRpcError(result, fallback);
     }
 
-    public async Task SetCaptionAsync(Guid readerId, string? caption, CancellationToken ct = default)
+    public async Task SetReaderCaptionAsync(Guid readerId, string? caption, CancellationToken ct = default)
     {
         RequireOnline();
         // Null, empty or whitespace captions are still written, as "()". Inner parens are dropped
@@ -232,7 +307,7 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
         BaseResponse result = await _supabase
             .Rpc("zr_update_reader_access_caption", new Dictionary<string, object?>
             {
-                ["p_actor_id"] = _auth.CurrentProfileId,
+                ["p_actor_id"] = _auth.CurrentUserId,
                 ["p_reader_id"] = readerId,
                 ["p_caption"] = formatted,
             }).WaitAsync(ct);
@@ -243,7 +318,7 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
     /// <summary>
     /// Normalize a caption to its bare "core" — collapse the idempotency-trap shapes
     /// (Name)), ((Name)), (((Name))) all map to "Name". The canonical wrapped form is then
-    /// rebuilt by <see cref="SetCaptionAsync"/> as "(Name)".
+    /// rebuilt by <see cref="SetReaderCaptionAsync"/> as "(Name)".
     /// Peel ALL surrounding paren pairs, not just one, so an accidentally-stacked caption
     /// can't survive normalization and produce an eight-deep visual stack.
     /// </summary>
@@ -266,7 +341,7 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
         return s;
     }
 
-    public async Task<IReadOnlyList<GrantedReader>> GetVisibleGrantedReadersAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<GrantedReader>> ListMyGrantedReadersAsync(CancellationToken ct = default)
     {
         RequireOnline();
         // p_at is this device's current UTC clock, so a skewed local clock changes the time the
@@ -274,7 +349,7 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
         BaseResponse result = await _supabase
             .Rpc("zr_get_visible_granted_readers", new Dictionary<string, object?>
             {
-                ["p_actor_id"] = _auth.CurrentProfileId,
+                ["p_actor_id"] = _auth.CurrentUserId,
                 ["p_at"] = DateTimeOffset.UtcNow,
             }).WaitAsync(ct);
         SurfaceRpcError(result, fallback: "called zr_get_visible_granted_readers");
@@ -291,13 +366,13 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
             .ToArray()!;
     }
 
-    public async Task<IReadOnlyList<ReaderTeacherLink>> GetReaderTeacherLinksAsync(Guid readerId, CancellationToken ct = default)
+    public async Task<IReadOnlyList<ReaderTeacherLink>> ListReaderTeachersAsync(Guid readerId, CancellationToken ct = default)
     {
         RequireOnline();
         BaseResponse result = await _supabase
             .Rpc("zr_get_reader_teacher_links", new Dictionary<string, object?>
             {
-                ["p_actor_id"] = _auth.CurrentProfileId,
+                ["p_actor_id"] = _auth.CurrentUserId,
                 ["p_reader_id"] = readerId,
                 ["p_at"] = DateTimeOffset.UtcNow,
             }).WaitAsync(ct);
@@ -346,23 +421,25 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
             || !Enum.TryParse(
                 statusEl.GetString(),
                 ignoreCase: true,
-                out GrantedReaderEffectiveStatus effectiveStatus))
+                out ReaderAccessGrantStatus effectiveStatus))
         {
             return null;
         }
 
         // Blank email or name strings become null, so callers need only a null check.
-        return new GrantedReader(
-            Id: id,
-            ReaderId: readerId,
-            TeacherId: teacherId,
-            Caption: caption,
-            GrantedAt: grantedAt,
-            ReaderEmail: string.IsNullOrWhiteSpace(readerEmail) ? null : readerEmail,
-            ReaderDisplayName: string.IsNullOrWhiteSpace(readerName) ? null : readerName,
-            GrantCount: grantCount,
-            ApprovedGrantCount: approvedGrantCount,
-            EffectiveStatus: effectiveStatus);
+        return new GrantedReader
+        {
+            GrantId = id,
+            ReaderId = readerId,
+            TeacherId = teacherId,
+            Caption = caption,
+            AcceptedAt = grantedAt,
+            ReaderEmail = string.IsNullOrWhiteSpace(readerEmail) ? null : readerEmail,
+            DisplayName = string.IsNullOrWhiteSpace(readerName) ? readerEmail ?? string.Empty : readerName,
+            GrantCount = grantCount,
+            ApprovedGrantCount = approvedGrantCount,
+            EffectiveStatus = effectiveStatus,
+        };
     }
 
     private static ReaderTeacherLink? ParseReaderTeacherLinkRow(JsonElement el)
@@ -388,24 +465,28 @@ public sealed class SupabaseReaderAccessGrantRepository : IReaderAccessGrantRepo
             : null;
         // Unlike ParseGrantedReaderRow, a missing or unrecognised status maps to Active instead of
         // dropping the row.
-        ReaderTeacherLinkStatus effectiveStatus = rawStatus switch
+        ReaderAccessGrantStatus effectiveStatus = rawStatus switch
         {
-            not null when Enum.TryParse(rawStatus, ignoreCase: true, out ReaderTeacherLinkStatus parsedStatus) => parsedStatus,
-            _ => ReaderTeacherLinkStatus.Active,
+            not null when Enum.TryParse(rawStatus, ignoreCase: true, out ReaderAccessGrantStatus parsedStatus) => parsedStatus,
+            _ => ReaderAccessGrantStatus.Active,
         };
         DateTime grantedAt = el.TryGetProperty("granted_at", out JsonElement grantedEl) && grantedEl.ValueKind == JsonValueKind.String
             && DateTimeOffset.TryParse(grantedEl.GetString(), null, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out DateTimeOffset parsed)
             ? parsed.UtcDateTime
             : default;
 
-        return new ReaderTeacherLink(
-            ReaderId: readerId,
-            TeacherId: teacherId,
-            TeacherEmail: string.IsNullOrWhiteSpace(teacherEmail) ? null : teacherEmail,
-            TeacherDisplayName: string.IsNullOrWhiteSpace(teacherName) ? null : teacherName,
-            Caption: string.IsNullOrWhiteSpace(caption) ? null : caption,
-            EffectiveStatus: effectiveStatus,
-            GrantedAt: grantedAt);
+        // The server's effective status already counts expiry, so the link is taken as eligible.
+        return new ReaderTeacherLink
+        {
+            ReaderId = readerId,
+            TeacherId = teacherId,
+            TeacherEmail = string.IsNullOrWhiteSpace(teacherEmail) ? null! : teacherEmail,
+            DisplayName = string.IsNullOrWhiteSpace(teacherName) ? teacherEmail ?? string.Empty : teacherName,
+            Caption = string.IsNullOrWhiteSpace(caption) ? null : caption,
+            Status = effectiveStatus,
+            IsEligible = true,
+            AcceptedAt = grantedAt == default ? null : grantedAt,
+        };
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Text.Json.Serialization;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
+using AlmeBex.Core.CloudBackend.Models;
 using BaseModel = Supabase.Postgrest.Models.BaseModel;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
@@ -66,4 +67,25 @@ internal class SupabaseReaderAccessGrantRow : BaseModel
     /// </summary>
     [Column("expires_at")]
     public DateTimeOffset ExpiresAt { get; set; }
+
+    public ReaderAccessGrant ToDomain() => new()
+    {
+        Id = Id,
+        ReaderId = ReaderId,
+        TeacherId = TeacherId,
+        TeacherEmail = TeacherEmail,
+        Status = Enum.TryParse(Status, ignoreCase: true, out ReaderAccessGrantStatus status) ? status : ReaderAccessGrantStatus.Revoked,
+        // Grants a family admin made ("admin") count as family-initiated.
+        InitiatedBy = Enum.TryParse(InitiatedBy, ignoreCase: true, out ReaderAccessGrantInitiator by) ? by : ReaderAccessGrantInitiator.Family,
+        CreatedBy = CreatedBy,
+        CreatedByName = CreatedByName,
+        ApprovedBy = ApprovedBy,
+        ApprovedByName = ApprovedByName,
+        RevokedBy = RevokedBy,
+        RevokedByName = RevokedByName,
+        CreatedAt = CreatedAt,
+        AcceptedAt = AcceptedAt,
+        RevokedAt = RevokedAt,
+        ExpiresAt = ExpiresAt,
+    };
 }

@@ -6,6 +6,7 @@ using Supabase.Postgrest;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using Supabase.Postgrest.Responses;
+using System.Data;
 using SupabaseClient = Supabase.Client;
 using AlmeBex.Core.CloudBackend.Data;
 using AlmeBex.Core.CloudBackend.Models;
@@ -31,7 +32,7 @@ public sealed partial class SupabaseReaderLanguageProfileRepository : IReaderLan
     /// Failures, cancellation included, are logged and rethrown as DataException. An empty list
     /// means the user has no rows.
     /// </summary>
-    public async Task<IReadOnlyList<ReaderLanguageProfile>> ListReaderLanguageProfilesAsync(
+    public async Task<IReadOnlyList<ReaderLanguageProfile>> GetForUserAsync(
         Guid userId,
         CancellationToken ct = default)
     {
@@ -52,7 +53,7 @@ public sealed partial class SupabaseReaderLanguageProfileRepository : IReaderLan
         }
     }
 
-    public async Task UpsertReaderLanguageProfileAsync(
+    public async Task UpsertAsync(
         ReaderLanguageProfile profile,
         CancellationToken ct = default)
     {
@@ -60,16 +61,17 @@ public sealed partial class SupabaseReaderLanguageProfileRepository : IReaderLan
 
         try
         {
-            // BirthDate is sent as a yyyy-MM-dd string, or null when unset. Unlike
-            // SetBirthDateAsync, it is not folded to day 1 here, so 2015-07-23 stays "2015-07-23".
+            // UpdatedAt is always the client's UTC now: newer wins per (reader, language).
             var row = new SupabaseReaderLanguageProfileRow
             {
                 UserId = profile.UserId,
-                LanguageCode = profile.LanguageCode,
-                TargetLanguage = profile.TargetLanguage,
-                SchoolLevel = profile.SchoolLevel,
-                SchoolYearStartMonth = profile.SchoolYearStartMonth,
-                BirthDate = profile.BirthDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                Language = profile.Language,
+                TuitionIndividualHours = profile.TuitionIndividualHours,
+                TuitionGroupHours = profile.TuitionGroupHours,
+                CourseLevel = profile.CourseLevel,
+                MoeStream = profile.MoeStream,
+                MoeEdition = profile.MoeEdition,
+                UpdatedAt = DateTimeOffset.UtcNow,
             };
 
             // With Minimal, nothing is read back, so any values the database changes on write are
@@ -83,10 +85,23 @@ public sealed partial class SupabaseReaderLanguageProfileRepository : IReaderLan
             // Every exception, cancellation included, surfaces to the caller as DataException.
             _logger.LogError(ex,
                 "SupabaseReaderLanguageProfileRepository.UpsertReaderLanguageProfileAsync failed user={UserId} lang={Language}",
-                profile.UserId, profile.LanguageCode);
+                profile.UserId, profile.Language);
             throw new DataException(
-                $"Failed to upsert reader-language profile for user {profile.UserId}, language {profile.LanguageCode}.",
+                $"Failed to upsert reader-language profile for user {profile.UserId}, language {profile.Language}.",
                 ex);
         }
     }
+
+    private static ReaderLanguageProfile MapReaderLanguageProfile(SupabaseReaderLanguageProfileRow row) => new()
+    {
+        UserId = row.UserId,
+        Language = row.Language,
+        TuitionIndividualHours = row.TuitionIndividualHours,
+        TuitionGroupHours = row.TuitionGroupHours,
+        CourseLevel = row.CourseLevel,
+        MoeStream = row.MoeStream,
+        MoeEdition = row.MoeEdition,
+        CreatedAt = row.CreatedAt,
+        UpdatedAt = row.UpdatedAt,
+    };
 }

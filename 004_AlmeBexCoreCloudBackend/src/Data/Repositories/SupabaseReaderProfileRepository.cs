@@ -15,10 +15,8 @@ using AlmeBex.Core.CloudBackend.Models;
 ///
 /// Reads come from these tables in the public schema:
 ///   - <c>reader_profiles</c> — per-learner per-language profile
-///   - <c>user_birth_dates</c> — per-user birth date
-///   - <c>user_composition_languages</c> — per-user composition language
-///   - <c>user_composition_prompt_languages</c> — per-user prompt language
-///   - <c>user_school_levels</c> — per-user school level + year-start month
+///   - <c>users</c> (by id) — per-user birth date, composition and prompt languages,
+///     school level + year-start month
 ///
 /// Writes go through server-side RPCs.
 ///
@@ -37,11 +35,11 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
     }
 
     /// <summary>Fetch per-(user,language) profile. Empty profile when no row exists.</summary>
-    public async Task<ReaderProfile> GetReaderProfileAsync(Guid userId, string language, CancellationToken ct = default)
+    public async Task<ReaderProfile?> GetAsync(Guid userId, string? language = null, CancellationToken ct = default)
     {
         // Callers that must tell a missing row from a failed read should call
-        // TryGetReaderProfileAsync instead. This overload drops that distinction.
-        var lookup = await TryGetReaderProfileAsync(userId, language, ct);
+        // LookupAsync instead. This overload drops that distinction.
+        var lookup = await LookupAsync(userId, language, ct);
         return lookup.Profile;
     }
 
@@ -50,9 +48,9 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
     /// from a transport/decoding failure so the caller can choose whether a
     /// local cache is safe to promote to cloud.
     /// </summary>
-    public async Task<ReaderProfileLookup> TryGetReaderProfileAsync(
+    public async Task<ReaderProfileLookup> LookupAsync(
         Guid userId,
-        string language,
+        string? language = null,
         CancellationToken ct = default)
     {
         // Every exception ends as Unavailable rather than propagating, including cancellation
@@ -74,8 +72,8 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
         }
         catch (Exception ex)
         {
-            // The log uses the GetReaderProfileAsync name, which reaches this method.
-            _logger.LogWarning(ex, "SupabaseReaderProfileRepository.GetReaderProfileAsync: failed user={UserId} language={Language}",
+            // The log uses the GetAsync name, which reaches this method.
+            _logger.LogWarning(ex, "SupabaseReaderProfileRepository.GetAsync: failed user={UserId} language={Language}",
                 userId, language);
             return ReaderProfileLookup.Unavailable;
         }
@@ -85,7 +83,7 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
     /// Upsert the per-language profile together with the survey version it
     /// was answered under. Failures are logged and swallowed.
     /// </summary>
-    public async Task UpdateReaderProfileAsync(ReaderProfile profile, int surveyVersion, CancellationToken ct = default)
+    public async Task SaveAsync(ReaderProfile profile, int surveyVersion, CancellationToken ct = default)
     {
         try
         {
@@ -95,10 +93,10 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
             var parameters = new Dictionary<string, object?>
             {
                 ["p_language"] = profile.Language,
-                ["p_home_chinese"] = profile.HomeChinese.Value,
-                ["p_outside_chinese"] = profile.OutsideChinese.Value,
-                ["p_leisure_reading_chinese"] = profile.LeisureReadingChinese.Value,
-                ["p_media_chinese"] = profile.MediaChinese.Value,
+                ["p_home_chinese"] = profile.HomeChinese,
+                ["p_outside_chinese"] = profile.OutsideChinese,
+                ["p_leisure_reading_chinese"] = profile.LeisureReadingChinese,
+                ["p_media_chinese"] = profile.MediaChinese,
                 ["p_consented_by"] = profile.ConsentedBy,
                 ["p_consented_at"] = profile.ConsentedAt,
                 ["p_survey_version"] = surveyVersion
@@ -110,7 +108,7 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
         catch (Exception ex)
         {
             _logger.LogWarning(ex,
-                "SupabaseReaderProfileRepository.UpdateReaderProfileAsync failed ({Language}, survey {SurveyVersion})",
+                "SupabaseReaderProfileRepository.SaveAsync failed ({Language}, survey {SurveyVersion})",
                 profile.Language, surveyVersion);
         }
     }
@@ -125,7 +123,7 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
         {
             var response = await _supabase
                 .From<SupabaseUserBirthDateRow>()
-                .Filter("user_id", Constants.Operator.Equals, userId.ToString())
+                .Filter("id", Constants.Operator.Equals, userId.ToString())
                 .Limit(1)
                 .Get(ct);
 
@@ -136,7 +134,7 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
             // PostgreSQL `date` columns serialize as `yyyy-MM-dd` over the wire. The
             // app's intended semantic is "year + month" — normalize to day-1 on read
             // so lookups across modules with different `::date` cast formats agree.
-            var wire = row.BirthDate?.Trim();
+            var wire = row.BirthDateRaw?.Trim();
             if (string.IsNullOrEmpty(wire)) return null;
             // A full date is folded to day 1, so "2015-07-23" becomes 2015-07-01.
             if (DateOnly.TryParseExact(wire, "yyyy-MM-dd", CultureInfo.InvariantCulture,
@@ -202,7 +200,7 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
         {
             var response = await _supabase
                 .From<SupabaseUserCompositionLanguageRow>()
-                .Filter("user_id", Constants.Operator.Equals, userId.ToString())
+                .Filter("id", Constants.Operator.Equals, userId.ToString())
                 .Limit(1)
                 .Get(ct);
 
@@ -250,7 +248,7 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
         {
             var response = await _supabase
                 .From<SupabaseUserCompositionPromptLanguageRow>()
-                .Filter("user_id", Constants.Operator.Equals, userId.ToString())
+                .Filter("id", Constants.Operator.Equals, userId.ToString())
                 .Limit(1)
                 .Get(ct);
 
@@ -291,24 +289,24 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
     /// Returns (null, null) both when no row exists and on read failure. An existing row may still
     /// carry a null start month beside a set level.
     /// </summary>
-    public async Task<(string? schoolLevel, int? schoolYearStartMonth)> GetSchoolLevelAsync(
+    public async Task<(string? schoolLevel, int? schoolYearStartMonth)> GetCurrentSchoolLevelAsync(
         Guid userId, CancellationToken ct = default)
     {
         try
         {
             var response = await _supabase
                 .From<SupabaseUserSchoolLevelRow>()
-                .Filter("user_id", Constants.Operator.Equals, userId.ToString())
+                .Filter("id", Constants.Operator.Equals, userId.ToString())
                 .Limit(1)
                 .Get(ct);
 
             var row = response?.Models?.FirstOrDefault();
-            return row is null ? (null, null) : (row.SchoolLevel, row.SchoolYearStartMonth);
+            return row is null ? (null, null) : (row.CurrentSchoolLevel, row.SchoolYearStartMonth);
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex,
-                "SupabaseReaderProfileRepository.GetSchoolLevelAsync failed user={UserId}", userId);
+                "SupabaseReaderProfileRepository.GetCurrentSchoolLevelAsync failed user={UserId}", userId);
             return (null, null);
         }
     }
@@ -316,7 +314,7 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
     /// <summary>
     /// A null schoolYearStartMonth is sent as null. Its range is not checked here.
     /// </summary>
-    public async Task SetSchoolLevelAsync(Guid userId, string schoolLevel, int? schoolYearStartMonth,
+    public async Task SetCurrentSchoolLevelAsync(Guid userId, string schoolLevel, int? schoolYearStartMonth,
         CancellationToken ct = default)
     {
         try
@@ -332,7 +330,21 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
         catch (Exception ex)
         {
             _logger.LogWarning(ex,
-                "SupabaseReaderProfileRepository.SetSchoolLevelAsync failed user={UserId}", userId);
+                "SupabaseReaderProfileRepository.SetCurrentSchoolLevelAsync failed user={UserId}", userId);
         }
     }
+
+    private static ReaderProfile MapToReaderProfile(SupabaseReaderProfileRow row) => new()
+    {
+        UserId = row.UserId,
+        Language = row.Language,
+        HomeChinese = row.HomeChinese,
+        OutsideChinese = row.OutsideChinese,
+        LeisureReadingChinese = row.LeisureReadingChinese,
+        MediaChinese = row.MediaChinese,
+        ConsentedBy = row.ConsentedBy,
+        ConsentedAt = row.ConsentedAt,
+        CreatedAt = row.CreatedAt,
+        UpdatedAt = row.UpdatedAt,
+    };
 }

@@ -31,6 +31,9 @@ public sealed class SupabaseRealtimeSocket : IRealtimeSocket, IDisposable
     public event EventHandler? Opened;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    public async Task ConnectAsync() => await _supabase.Realtime.ConnectAsync().ConfigureAwait(false);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnSocketStateChanged(IRealtimeClient<RealtimeSocket, RealtimeChannel> sender, Supabase.Realtime.Constants.SocketState state)
     {
         // Only the Open state raises Opened; every other socket state is ignored here.

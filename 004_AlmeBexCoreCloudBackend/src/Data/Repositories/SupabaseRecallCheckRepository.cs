@@ -6,7 +6,6 @@ using Supabase.Postgrest.Models;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Connectivity;
 using AlmeBex.Core.CloudBackend.Data.LocalMirror;
-using AlmeBex.Core.CloudBackend.Data.Offline;
 using AlmeBex.Core.CloudBackend.Data.Sync;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Services;
@@ -43,7 +42,7 @@ public sealed class SupabaseRecallCheckRepository :
             supabase, auth, mirror, conn, logger);
     }
 
-    public async Task SaveRunAsync(
+    public async Task RecordAsync(
         RecallCheckRun run, CancellationToken ct = default)
     {
         if (run is null)
@@ -109,7 +108,7 @@ public sealed class SupabaseRecallCheckRepository :
     /// order.
     /// </summary>
     public async Task<IReadOnlyList<RecallCheckRun>>
-        GetRunsByUserAsync(
+        GetRunsForUserAsync(
             Guid userId, int limit = 50, CancellationToken ct = default)
     {
         var rows = await _supabase.Postgrest
@@ -139,6 +138,25 @@ public sealed class SupabaseRecallCheckRepository :
         return [.. rows.Models.Select(r => r.ToCloudModel())];
     }
 
+    /// <summary>Newest first; a null filter leaves that dimension open.</summary>
+    public async Task<IReadOnlyList<RecallCheckRun>> QueryAsync(
+        Guid? userId, Guid? bookId, CancellationToken ct = default)
+    {
+        var table = _supabase.Postgrest.Table<SupabaseRecallCheckRunRow>()
+            .Order(r => r.StartedAt, Supabase.Postgrest.Constants.Ordering.Descending);
+        if (userId is Guid u) table = table.Where(r => r.UserId == u);
+        if (bookId is Guid b) table = table.Where(r => r.BookId == b);
+        var rows = await table.Get(ct).ConfigureAwait(false);
+        return [.. rows.Models.Select(r => r.ToCloudModel())];
+    }
+
+    public async Task DeleteAsync(Guid runId, CancellationToken ct = default) =>
+        await _supabase.Postgrest.Table<SupabaseRecallCheckRunRow>()
+            .Where(r => r.Id == runId)
+            .Delete(cancellationToken: ct)
+            .ConfigureAwait(false);
+
+    public Task<int> DrainAsync(CancellationToken ct = default) => _outbox.DrainAsync(ct);
 }
 
 /// <summary>
@@ -182,4 +200,35 @@ internal sealed class SupabaseRecallCheckRunRow : BaseModel
 
     [Column("completed")]
     public bool Completed { get; set; }
+
+    private static readonly System.Text.Json.JsonSerializerOptions AnswersJsonOptions = new(System.Text.Json.JsonSerializerDefaults.Web);
+
+    public RecallCheckRun ToCloudModel() => new()
+    {
+        Id = Id,
+        UserId = UserId,
+        BookId = BookId,
+        BookTitleSnapshot = BookTitleSnapshot,
+        Language = Language,
+        StartedAt = StartedAt,
+        CompletedAt = CompletedAt,
+        AppVersion = AppVersion,
+        Answers = System.Text.Json.JsonSerializer.Deserialize<List<AlmeBex.Core.Recall.RecallOutcome>>(
+            string.IsNullOrWhiteSpace(AnswersJson) ? "[]" : AnswersJson, AnswersJsonOptions) ?? [],
+        Completed = Completed,
+    };
+
+    public static SupabaseRecallCheckRunRow FromCloudModel(RecallCheckRun run) => new()
+    {
+        Id = run.Id,
+        UserId = run.UserId,
+        BookId = run.BookId,
+        BookTitleSnapshot = run.BookTitleSnapshot,
+        Language = run.Language,
+        StartedAt = run.StartedAt,
+        CompletedAt = run.CompletedAt,
+        AppVersion = run.AppVersion ?? string.Empty,
+        AnswersJson = System.Text.Json.JsonSerializer.Serialize(run.Answers, AnswersJsonOptions),
+        Completed = run.Completed,
+    };
 }

@@ -21,6 +21,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResultRepository
 {
     private const string Bucket = "spelling";
+    private static readonly TimeSpan PhotoUrlValidity = TimeSpan.FromHours(1);
 
     private readonly Supabase.Client _supabase;
     private readonly IBlobStorageService _blob;
@@ -52,7 +53,7 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task<IReadOnlyDictionary<int, SchoolSpellingResult>> GetByBookAsync(Guid readerId, Guid bookId, CancellationToken ct)
+    public async Task<IReadOnlyDictionary<int, SchoolSpellingResult>> GetForBookAsync(Guid readerId, Guid bookId, CancellationToken ct)
     {
         // One query for the row set — never a per-section round trip. Latest row per
         // section wins (newest test_date is applied first and a section already seen is skipped).
@@ -76,14 +77,14 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task<IReadOnlyList<SchoolSpellingResult>> ListAllAsync(Guid readerId, CancellationToken ct)
+    public async Task<IReadOnlyList<SchoolSpellingResult>> GetForReaderAsync(Guid readerId, CancellationToken ct)
     {
         var response = await _supabase.From<SupabaseSchoolSpellingResultRow>()
             .Filter("family_id", Supabase.Postgrest.Constants.Operator.Equals, readerId.ToString())
             .Order("test_date", Supabase.Postgrest.Constants.Ordering.Descending)
             .Get();
         var rows = response?.Models ?? (IReadOnlyList<SupabaseSchoolSpellingResultRow>)Array.Empty<SupabaseSchoolSpellingResultRow>();
-        // Unlike GetByBookAsync, every row is returned across all books and sections, newest
+        // Unlike GetForBookAsync, every row is returned across all books and sections, newest
         // first, with no per-section deduplication.
         return rows.Select(r => Map(r)).ToList();
     }
@@ -111,7 +112,7 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task<SchoolSpellingResult> UpsertAsync(SchoolSpellingResult result, CancellationToken ct)
+    public async Task<SchoolSpellingResult> SaveAsync(SchoolSpellingResult result, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(result);
         // The newest existing row for the same reader, book and section lends its id, so saving a
@@ -147,9 +148,13 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task UpsertWordsAsync(Guid resultId, IReadOnlyList<SchoolSpellingResultWord> words, CancellationToken ct)
+    public async Task ReplaceWordsAsync(Guid resultId, IReadOnlyList<SchoolSpellingResultWord> words, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(words);
+        // Wholesale: the list's earlier word rows go first.
+        await _supabase.From<SupabaseSchoolSpellingResultWordRow>()
+            .Filter("result_id", Supabase.Postgrest.Constants.Operator.Equals, resultId.ToString())
+            .Delete(cancellationToken: ct);
         // Every word row gets a new id, so the upsert never matches an existing word row by key.
         var models = words.Select(word => new SupabaseSchoolSpellingResultWordRow
         {
@@ -176,9 +181,9 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task<string> GetPhotoDownloadUriAsync(string blobPath, CancellationToken ct)
+    public async Task<string> GetPhotoUrlAsync(string blobPath, CancellationToken ct)
     {
-        return await _blob.GetDownloadUrlAsync(Bucket, blobPath, ct);
+        return await _blob.GetSignedUrlAsync($"{Bucket}/{blobPath}", PhotoUrlValidity, ct);
     }
 
     /// <summary>
@@ -186,7 +191,7 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
     /// the object's storage key.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task<string> UploadPhotoAsync(Guid resultId, Guid readerAuthUserId, byte[] jpeg, CancellationToken ct)
+    public async Task<string> UploadPhotoForReaderAsync(Guid readerAuthUserId, Guid resultId, byte[] jpeg, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(jpeg);
         // Each upload gets a fresh 32-hex-digit name with no hyphens, so with Upsert = false a new
@@ -202,7 +207,7 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public async Task DeleteBlobsAsync(IReadOnlyList<string> blobPaths, CancellationToken ct)
+    public async Task TryDeletePhotosAsync(IReadOnlyList<string> blobPaths, CancellationToken ct)
     {
         // Deletion is best effort: any exception for one path is logged as a warning and the loop
         // goes on, so the remaining paths are still tried and the method does not throw for a
@@ -211,7 +216,7 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
         {
             try
             {
-                await _blob.DeleteAsync(Bucket, blobPath, ct);
+                await _blob.DeleteAsync($"{Bucket}/{blobPath}", ct);
             }
             catch (Exception ex)
             {

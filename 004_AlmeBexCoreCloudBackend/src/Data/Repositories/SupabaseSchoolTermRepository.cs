@@ -151,6 +151,15 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             await AnnounceExtensionAsync(ct);
         }
 
+        public async Task<IReadOnlyList<DateOnly>> GetTermStartsAsync(CancellationToken ct = default) =>
+            (await GetSetupAsync(ct))?.Starts ?? Array.Empty<DateOnly>();
+
+        public async Task SaveFamilyTermStartsAsync(IReadOnlyList<DateOnly> starts, CancellationToken ct = default)
+        {
+            if (await GetSetupAsync(ct) is null) await SaveFirstTermAsync(starts.Min(), ct);
+            await SaveExtendedStartsAsync(starts, ct);
+        }
+
         /// <summary>Assemble a setup from a (possibly multi-term) set of cloud rows.</summary>
         private static SchoolTermSetup? AssembleSetup(IEnumerable<CloudSchoolTerm> rows)
         {

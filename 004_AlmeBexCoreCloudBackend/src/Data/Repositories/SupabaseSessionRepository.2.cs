@@ -133,3 +133,23 @@ internal class SupabaseAnalysisRow : BaseModel
     [Column("reference_scope")]
     public string? ReferenceScope { get; set; }
 }
+
+/// <summary>One opening of a reader's reading report for a book.</summary>
+[Table("reading_report_views")]
+internal class SupabaseReportViewRow : BaseModel
+{
+    [PrimaryKey("id", false)]
+    public long Id { get; set; }
+
+    [Column("reader_id")]
+    public Guid ReaderId { get; set; }
+
+    [Column("book_id")]
+    public Guid BookId { get; set; }
+
+    [Column("viewed_by")]
+    public Guid? ViewedBy { get; set; }
+
+    [Column("viewed_at")]
+    public DateTimeOffset ViewedAt { get; set; }
+}

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Supabase;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
-using AlmeBex.Core.Data.Repositories;
-using AlmeBex.Core.Spelling.Models;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 

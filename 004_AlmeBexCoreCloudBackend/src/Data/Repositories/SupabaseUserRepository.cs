@@ -4,6 +4,8 @@ using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Models;
+using ListenType = Supabase.Realtime.PostgresChanges.PostgresChangesOptions.ListenType;
+using RealtimeTableBindings = Supabase.Realtime.RealtimeTableBindings;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 
@@ -27,7 +29,7 @@ public sealed class SupabaseUserRepository : IUserRepository
         _logger = logger;
         // The gate holds this channel factory under "public.users". The handler below attaches by
         // the same "users-events" name, so the two strings must stay in step.
-        realtimeGate.Register("public.users", () => _supabase.Realtime.ChannelAsync(
+        realtimeGate.SubscribeInBackground("public.users", () => _supabase.Realtime.ChannelAsync(
             "users-events", RealtimeTableBindings.PostgresBinding("public", "users"),
             client: _supabase.Realtime, options: new() { IsPrivate = false }));
 
@@ -46,7 +48,7 @@ public sealed class SupabaseUserRepository : IUserRepository
         // into the realtime client.
         try
         {
-            var record = data.Record; var old = data.OldRecord; AlmeBex.Core.CloudBackend.Models.User? u = null;
+            var record = data.Record?.ToDictionary(f => f.Key, f => f.Value?.ToString()); var old = data.OldRecord?.ToDictionary(f => f.Key, f => f.Value?.ToString()); AlmeBex.Core.CloudBackend.Models.User? u = null;
             // A parseable id on the new record means a full User is built from it. Otherwise only
             // the old record's id is used, raising a placeholder User with empty username,
             // Guid.Empty family and Member role.
@@ -90,7 +92,7 @@ public sealed class SupabaseUserRepository : IUserRepository
         // Any role string other than "admin" maps to Member.
         return r.Models.Select(m => new AlmeBex.Core.CloudBackend.Models.User(
             m.Id, m.Username, m.DisplayName, m.FamilyId,
-            m.Role == "admin" ? AlmeBex.Core.CloudBackend.Models.UserRole.Admin : AlmeBex.Core.CloudBackend.Models.UserRole.Member,
+            m.Role == AlmeBex.Core.CloudBackend.Models.UserRole.Admin ? AlmeBex.Core.CloudBackend.Models.UserRole.Admin : AlmeBex.Core.CloudBackend.Models.UserRole.Member,
             m.CreatedAt)).ToList();
     }
 

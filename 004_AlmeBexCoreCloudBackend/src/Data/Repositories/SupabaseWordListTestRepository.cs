@@ -31,6 +31,13 @@ public sealed class SupabaseWordListTestRepository : IWordListTestRepository
         _logger = logger;
     }
 
+    /// <summary>The operation labels of the log lines.</summary>
+    private static class Constants
+    {
+        public const string OperationWordChoice = "word-choice";
+        public const string OperationHistory = "history";
+    }
+
     public async Task<Guid?> SaveAsync(
         Guid bookId, int itemsTotal, int itemsCorrect, double accuracyPct,
         int? durationMs, int? sectionIndex, Guid? sessionId, string? detailsJson, CancellationToken ct)

@@ -236,7 +236,7 @@ public sealed class SupabaseWorksheetRepository : IWorksheetRepository
             {
                 try
                 {
-                    await _blob.DeleteAsync(Bucket, path, ct).ConfigureAwait(false);
+                    await _blob.DeleteAsync(path, ct).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {

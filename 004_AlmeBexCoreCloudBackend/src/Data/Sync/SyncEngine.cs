@@ -15,10 +15,10 @@ namespace AlmeBex.Core.CloudBackend.Data.Sync;
 /// </summary>
 public sealed partial class SyncEngine : ISyncEngine, IDisposable, IAsyncDisposable
 {
-    private static readonly TimeSpan PollInterval;
-    private static readonly TimeSpan SessionWindow;
-    private static readonly TimeSpan TimerCallbackDrainTimeout;
-    private static readonly TimeSpan SyncDrainTimeout;
+    private static readonly TimeSpan PollInterval = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan SessionWindow = TimeSpan.FromDays(30);
+    private static readonly TimeSpan TimerCallbackDrainTimeout = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan SyncDrainTimeout = TimeSpan.FromMinutes(2);
 
     private readonly IConnectivity _conn;
     private readonly ILocalMirror _mirror;
@@ -78,10 +78,8 @@ public sealed partial class SyncEngine : ISyncEngine, IDisposable, IAsyncDisposa
     {
         get
         {
-            var member = _auth.CurrentAccount?.Member;
-            // A missing account or member gives false, and an admin who is not active does not
-            // count.
-            return member is { Role: MemberRole.Admin, IsActive: true };
+            // No resolved session (a null role) gives false.
+            return _auth.CurrentRole == UserRole.Admin;
         }
     }
 
@@ -109,4 +107,105 @@ public sealed partial class SyncEngine : ISyncEngine, IDisposable, IAsyncDisposa
         int? current = null, int? total = null)
         => Progress?.Invoke(this,
             new SyncProgressEventArgs(description, current, total));
+
+    public void Start()
+    {
+        lock (_stateLock)
+        {
+            if (_started || _disposed) return;
+            _started = true;
+            _lifetime = new CancellationTokenSource();
+        }
+        _conn.Changed += OnConnectivityChanged;
+        _timer = new Timer(_ => StartTick(), null, TimeSpan.Zero, PollInterval);
+    }
+
+    public Task SyncNowAsync(CancellationToken ct = default) => RunTickAsync(SyncDrainTimeout, ct);
+
+    private void StartTick()
+    {
+        if (_lifetime is { IsCancellationRequested: false } lifetime)
+            _ = RunTickAsync(TimerCallbackDrainTimeout, lifetime.Token);
+    }
+
+    /// <summary>
+    /// One pass: push each outbox (bounded by <paramref name="drainTimeout"/>), then pull the
+    /// family's books, their pages and the recent sessions into the mirror. A pass that finds
+    /// another one running returns at once.
+    /// </summary>
+    private async Task RunTickAsync(TimeSpan drainTimeout, CancellationToken ct)
+    {
+        if (!await _gate.WaitAsync(0, ct).ConfigureAwait(false)) return;
+        try
+        {
+            if (!_conn.IsOnline) { SetStatus(SyncStatus.Offline); return; }
+            if (!_auth.IsAuthenticated || await _auth.GetFamilyIdAsync(ct).ConfigureAwait(false) is not { } familyId) return;
+            SetStatus(SyncStatus.Syncing);
+
+            using (var drain = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            {
+                drain.CancelAfter(drainTimeout);
+                try
+                {
+                    foreach (var outbox in _outboxes)
+                        ReportProgress($"Sent {await outbox.DrainAsync(drain.Token).ConfigureAwait(false)} offline change(s)");
+                }
+                catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                {
+                    _logger.LogWarning("Outbox drain stopped after {Timeout}", drainTimeout);
+                }
+            }
+
+            await _mirror.EnsureCreatedAsync(ct).ConfigureAwait(false);
+            var books = (await _books.GetForCurrentUserAsync(null, ct).ConfigureAwait(false)).Where(b => b.FamilyId == familyId).ToList();
+            await _mirror.ReplaceFamilyBooksAsync(familyId, books, ct).ConfigureAwait(false);
+            for (var i = 0; i < books.Count; i++)
+            {
+                ReportProgress("Pages", i + 1, books.Count);
+                await _mirror.ReplaceBookPagesAsync(books[i].Id, await _pages.GetForBookAsync(books[i].Id, ct).ConfigureAwait(false), ct).ConfigureAwait(false);
+            }
+            await _mirror.DeleteOrphanPagesAsync(ct).ConfigureAwait(false);
+
+            var since = DateTimeOffset.UtcNow - SessionWindow;
+            var sessions = IsFamilyAdmin ? await _sessions.GetForFamilyAsync(since, null, ct).ConfigureAwait(false)
+                : _auth.CurrentUserId is { } userId ? await _sessions.GetForUserAsync(userId, since, null, ct).ConfigureAwait(false)
+                : [];
+            ReportProgress("Sessions", sessions.Count, sessions.Count);
+            await _mirror.UpsertSessionsAsync(sessions, ct).ConfigureAwait(false);
+            await MirrorPruner.PruneSessionsAsync(_mirror, since, ct).ConfigureAwait(false);
+            SetStatus(SyncStatus.Idle);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            SetStatus(SyncStatus.Idle);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Sync pass failed");
+            SetStatus(SyncStatus.Error, ex.Message);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    public void Dispose()
+    {
+        lock (_stateLock)
+        {
+            if (_disposed) return;
+            _disposed = true;
+        }
+        _conn.Changed -= OnConnectivityChanged;
+        _timer?.Dispose();
+        _lifetime?.Cancel();
+        _lifetime?.Dispose();
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        Dispose();
+        return ValueTask.CompletedTask;
+    }
 }

@@ -11,6 +11,14 @@ namespace AlmeBex.Core.CloudBackend.Data.LocalMirror.CompiledModel
     public partial class AlmeBexLocalDbContextModel : RuntimeModel
     {
         /// <summary>
+        /// Holds only what the files here define. EF Core 10 will not compile a model with query
+        /// filters (Users, Books), so the context builds its model at run time and nothing passes
+        /// this to UseModel.
+        /// </summary>
+        private static AlmeBexLocalDbContextModel _instance;
+        public static IModel Instance => _instance;
+
+        /// <summary>
         /// When this switch is present and true, Initialize runs on the calling thread.
         /// </summary>
         private static readonly bool _useOldBehavior31751 =

@@ -1,0 +1,12 @@
+namespace AlmeBex.Core.Ai;
+
+/// <summary>Decides whether a request may be sent to an AI provider.</summary>
+public interface IAiConsentGate
+{
+    /// <summary>The decision for one purpose from the consent already on record.</summary>
+    Task<AiConsentDecision> CheckAsync(AiPurpose purpose, CancellationToken ct = default);
+
+    /// <summary>Asks the backend whether the account allows cloud AI processing at all.</summary>
+    Task<AiConsentDecision> EnsureCloudProcessingAllowedAsync(
+        string accessToken, string apiKey, string backendUrl, CancellationToken ct = default);
+}

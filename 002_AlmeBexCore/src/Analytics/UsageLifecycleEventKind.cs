@@ -1,0 +1,7 @@
+namespace AlmeBex.Core.Analytics;
+
+public enum UsageLifecycleEventKind
+{
+    Foreground,
+    Background,
+}

@@ -1,0 +1,7 @@
+namespace AlmeBex.Core.Composition;
+
+public enum CompositionPromptKind
+{
+    Text,
+    Picture,
+}

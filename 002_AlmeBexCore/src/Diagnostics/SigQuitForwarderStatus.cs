@@ -1,0 +1,8 @@
+namespace AlmeBex.Core.Diagnostics;
+
+public enum SigQuitForwarderStatus
+{
+    NotAttempted,
+    Installed,
+    Failed,
+}

@@ -1,0 +1,9 @@
+namespace AlmeBex.Core.Editing;
+
+public enum FlushOutcome
+{
+    Saved,
+    Skipped,
+    Failed,
+    Abandoned,
+}

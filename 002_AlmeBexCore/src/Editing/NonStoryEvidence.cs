@@ -1,0 +1,8 @@
+namespace AlmeBex.Core.Editing;
+
+public enum NonStoryEvidence
+{
+    Advertisement,
+    Copyright,
+    Synopsis,
+}

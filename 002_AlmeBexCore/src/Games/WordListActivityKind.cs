@@ -1,0 +1,7 @@
+namespace AlmeBex.Core.Games;
+
+public enum WordListActivityKind
+{
+    Dictation,
+    Cloze,
+}

@@ -1,0 +1,8 @@
+namespace AlmeBex.Core.Games;
+
+public enum WordListSuggestionKind
+{
+    None,
+    Practise,
+    Test,
+}

@@ -1,0 +1,8 @@
+namespace AlmeBex.Core.Grading;
+
+public enum GradeUnavailableReason
+{
+    None,
+    TooShort,
+    UnsupportedLanguage,
+}

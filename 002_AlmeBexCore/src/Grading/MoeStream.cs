@@ -1,0 +1,7 @@
+namespace AlmeBex.Core.Grading;
+
+/// <summary>Taiwan MOE curriculum stream.</summary>
+public enum MoeStream
+{
+    Standard,
+}

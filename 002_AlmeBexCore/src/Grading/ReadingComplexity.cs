@@ -1,0 +1,9 @@
+namespace AlmeBex.Core.Grading;
+
+public enum ReadingComplexity
+{
+    Unknown,
+    Simple,
+    Moderate,
+    Complex,
+}

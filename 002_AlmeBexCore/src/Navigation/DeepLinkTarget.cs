@@ -1,0 +1,10 @@
+namespace AlmeBex.Core.Navigation;
+
+public enum DeepLinkTarget
+{
+    AskJas,
+    AssignmentOverview,
+    BookTeam,
+    Inbox,
+    Share,
+}

@@ -1,0 +1,9 @@
+namespace AlmeBex.Core.Onboarding;
+
+public enum HomeChecklistStep
+{
+    ImportBook,
+    HearItOut,
+    BuildASet,
+    AskJas,
+}

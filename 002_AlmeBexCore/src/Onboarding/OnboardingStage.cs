@@ -1,0 +1,7 @@
+namespace AlmeBex.Core.Onboarding;
+
+public enum OnboardingStage
+{
+    Welcome,
+    AiPitch,
+}

@@ -1,0 +1,9 @@
+namespace AlmeBex.Core.Oral;
+
+public enum OnDeviceLanguageStatus
+{
+    Unknown,
+    Installed,
+    Downloadable,
+    Unsupported,
+}

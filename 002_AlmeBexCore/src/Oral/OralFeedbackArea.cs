@@ -1,0 +1,14 @@
+namespace AlmeBex.Core.Oral;
+
+public enum OralFeedbackArea
+{
+    Pronunciation,
+    VowelLength,
+    ConsonantEnding,
+    Vocabulary,
+    Structure,
+    Coherence,
+    Confidence,
+    ShapeKnown,
+    ShapeFairlyKnown,
+}

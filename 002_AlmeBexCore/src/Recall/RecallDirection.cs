@@ -1,0 +1,7 @@
+namespace AlmeBex.Core.Recall;
+
+public enum RecallDirection
+{
+    Forward,
+    Backward,
+}

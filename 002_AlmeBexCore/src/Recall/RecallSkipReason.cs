@@ -1,0 +1,7 @@
+namespace AlmeBex.Core.Recall;
+
+public enum RecallSkipReason
+{
+    TooShort,
+    NoAnswer,
+}

@@ -1,0 +1,9 @@
+namespace AlmeBex.Core.Recording;
+
+/// <summary>Recordings kept after a crash or interruption, until analysed or discarded.</summary>
+public interface IUnfinishedRecordingStore
+{
+    string Folder { get; }
+
+    void Discard(UnfinishedRecording recording);
+}

@@ -1,0 +1,6 @@
+namespace AlmeBex.Core.Security;
+
+/// <summary>The app's own lock screen.</summary>
+public interface IAppLockService
+{
+}

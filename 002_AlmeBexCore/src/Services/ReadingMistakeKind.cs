@@ -1,0 +1,7 @@
+namespace AlmeBex.Core.Services;
+
+public enum ReadingMistakeKind
+{
+    Missed,
+    Misread,
+}

@@ -1,0 +1,8 @@
+namespace AlmeBex.Core.Services;
+
+public enum WholeBookAlignmentStatus
+{
+    Aligned,
+    NothingRead,
+    TooLarge,
+}

@@ -1,0 +1,9 @@
+namespace AlmeBex.Core.Spelling;
+
+public enum SpellingTrend
+{
+    None,
+    Improving,
+    Steady,
+    Slipping,
+}

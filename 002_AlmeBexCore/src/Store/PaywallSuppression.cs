@@ -1,0 +1,8 @@
+namespace AlmeBex.Core.Store;
+
+public enum PaywallSuppression
+{
+    None,
+    Entitled,
+    StorePolicy,
+}

@@ -1,0 +1,8 @@
+namespace AlmeBex.Core.Store;
+
+public enum TrialConversionRoute
+{
+    None,
+    AppStore,
+    Web,
+}

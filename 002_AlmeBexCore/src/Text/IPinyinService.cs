@@ -1,0 +1,7 @@
+namespace AlmeBex.Core.Text;
+
+/// <summary>Chinese to pinyin conversion.</summary>
+public interface IPinyinService
+{
+    bool IsAvailable { get; }
+}

@@ -1,0 +1,9 @@
+namespace AlmeBex.Core.Text;
+
+public enum MlKitScript
+{
+    None,
+    Chinese,
+    Japanese,
+    Korean,
+}

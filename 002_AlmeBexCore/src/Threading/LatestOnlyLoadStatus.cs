@@ -1,0 +1,8 @@
+namespace AlmeBex.Core.Threading;
+
+public enum LatestOnlyLoadStatus
+{
+    Published,
+    Superseded,
+    Failed,
+}

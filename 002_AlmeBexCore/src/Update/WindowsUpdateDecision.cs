@@ -1,0 +1,7 @@
+namespace AlmeBex.Core.Update;
+
+public enum WindowsUpdateDecision
+{
+    Allowed,
+    SuppressedByStore,
+}

@@ -1,0 +1,8 @@
+namespace AlmeBex.Core.Voice;
+
+public enum VoiceDialogState
+{
+    Idle,
+    Speaking,
+    Listening,
+}

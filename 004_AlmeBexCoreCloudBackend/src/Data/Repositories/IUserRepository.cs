@@ -1,0 +1,16 @@
+using AlmeBex.Core.CloudBackend.Models;
+
+namespace AlmeBex.Core.CloudBackend.Data.Repositories;
+
+/// <summary>The family's members and the family name kept on the admin's row.</summary>
+public interface IUserRepository
+{
+    event EventHandler<RepositoryChangedEventArgs<User>>? Changed;
+    event EventHandler<string>? FamilyRenamed;
+
+    Task<IReadOnlyList<User>> GetByFamilyIdAsync(Guid familyId, CancellationToken ct);
+    Task DemoteAdminAsync(Guid userId, CancellationToken ct);
+    Task UpdateProfileAsync(Guid userId, string? displayName, CancellationToken ct);
+    Task<string?> GetNameAsync(CancellationToken ct);
+    Task SetNameAsync(string? name, CancellationToken ct);
+}

@@ -1,0 +1,32 @@
+namespace AlmeBex.Core.CloudBackend.Reading;
+
+/// <summary>Saves a whole-book reading page by page.</summary>
+public interface IWholeBookReadingSaver;
+
+/// <summary>Cuts one page's audio out of a whole-book recording.</summary>
+public interface IWholeBookAudioSlicer;
+
+/// <summary>Readies a recording file for upload.</summary>
+public interface IRecordingUploadPreparer;
+
+/// <summary>Whether each page of a whole-book save got its audio.</summary>
+public enum PageAudioStatus
+{
+    Saved,
+    MissingSlice,
+    MissingWav,
+}
+
+/// <summary>Whether one page of a whole-book save was stored.</summary>
+public enum PageSaveStatus
+{
+    Saved,
+    Failed,
+}
+
+/// <summary>Whether a whole-book save kept audio at all.</summary>
+public enum WholeBookAudioAvailability
+{
+    Available,
+    Unavailable,
+}

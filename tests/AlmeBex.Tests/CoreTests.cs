@@ -1,0 +1,108 @@
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Connectivity;
+using AlmeBex.Core.CloudBackend.License;
+using AlmeBex.Core.Models;
+using AlmeBex.Core.Reading;
+using AlmeBex.Licensing.Contracts;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace AlmeBex.Tests;
+
+public class CoreTests
+{
+    [Fact]
+    public void ReadAloudIsAlignedAndScoredAgainstItsReference()
+    {
+        var (score, alignment) = ReadingScoreCalculator.CalculateAnalyzed(
+            "The cat sat on the mat.", "the cat sat on a mat today", "en");
+
+        Assert.Equal(
+            [AlignmentType.Match, AlignmentType.Match, AlignmentType.Match, AlignmentType.Match,
+             AlignmentType.Substituted, AlignmentType.Match, AlignmentType.Inserted],
+            alignment.Select(a => a.Kind));
+        Assert.Equal((6, 5, 0, 1, 1), (score.Expected, score.Correct, score.Missed, score.Substituted, score.Inserted));
+        Assert.Equal(100.0 * 5 / 6, score.ScorePct, 6);
+
+        var (chinese, _) = ReadingScoreCalculator.CalculateAnalyzed("我爱读书。", "我读书", "zh");
+        Assert.Equal((4, 3, 1), (chinese.Expected, chinese.Correct, chinese.Missed));
+    }
+
+    private static readonly Guid Family = Guid.NewGuid();
+
+    private static LicenseInfo Licence(string tier) =>
+        new() { FamilyId = Family, Tier = tier, Status = LicenseStatuses.Active, ValidUntil = DateTimeOffset.UtcNow.AddDays(30) };
+
+    private sealed class Clock : TimeProvider
+    {
+        public DateTimeOffset Now = DateTimeOffset.UtcNow;
+        public override DateTimeOffset GetUtcNow() => Now;
+    }
+
+    private sealed class Online(LicenseInfo licence) : ILicenseService
+    {
+        public int Calls;
+        public Task<LicenseInfo> GetAsync(CancellationToken ct = default) { Calls++; return Task.FromResult(licence); }
+    }
+
+    private sealed class Network(bool online) : IConnectivity
+    {
+        public bool IsOnline => online;
+        public event EventHandler<bool>? Changed;
+    }
+
+    private sealed class CurrentFamily : ICurrentFamilyContext
+    {
+        public Guid? Uid => Family;
+        public Task<Guid?> GetFamilyIdAsync(CancellationToken ct = default) => Task.FromResult<Guid?>(Family);
+    }
+
+    private static (CachedLicenseService Service, FileLicenseCache Cache, Online Server, Clock Clock) Build(bool online)
+    {
+        var clock = new Clock();
+        var cache = new FileLicenseCache(Directory.CreateTempSubdirectory("almebex-licence-").FullName, clock);
+        var server = new Online(Licence("server"));
+        var service = new CachedLicenseService(server, cache, new Network(online), new CurrentFamily(),
+            NullLogger<CachedLicenseService>.Instance);
+        return (service, cache, server, clock);
+    }
+
+    [Fact]
+    public async Task FreshCachedLicenceIsServedWithoutAskingTheServer()
+    {
+        var (service, cache, server, _) = Build(online: true);
+        cache.Save(Family, Licence("cached"));
+
+        Assert.Equal("cached", (await service.GetAsync()).Tier);
+        Assert.Equal(0, server.Calls);
+    }
+
+    [Fact]
+    public async Task OnlineWithoutFreshCacheFetchesAndCachesTheLicence()
+    {
+        var (service, cache, server, _) = Build(online: true);
+
+        Assert.Equal("server", (await service.GetAsync()).Tier);
+        Assert.Equal(1, server.Calls);
+        Assert.Equal("server", cache.TryLoad(Family)?.Tier);
+    }
+
+    [Fact]
+    public async Task OfflineFallsBackToAnExpiredCacheEntry()
+    {
+        var (service, cache, server, clock) = Build(online: false);
+        cache.Save(Family, Licence("cached"));
+        clock.Now += FileLicenseCache.MaxAge + TimeSpan.FromHours(1);
+
+        Assert.Equal("cached", (await service.GetAsync()).Tier);
+        Assert.Equal(0, server.Calls);
+    }
+
+    [Fact]
+    public async Task OfflineWithNoCacheThrows()
+    {
+        var (service, _, _, _) = Build(online: false);
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => service.GetAsync());
+    }
+}
