@@ -78,15 +78,20 @@ public sealed partial class FileImageCache
     {
         foreach (var file in Directory.EnumerateFiles(_root, FileCache.Prefix(blobPath) + ".*"))
         {
-            if (Path.GetFileName(file) != key) TryDelete(file);
+            var name = Path.GetFileName(file);
+            if (name != key && !IsInFlight(name)) TryDelete(file);
         }
     }
+
+    /// <summary>A download or a verified copy waiting to be published, not a cache entry.</summary>
+    private static bool IsInFlight(string name) =>
+        name.Contains(".downloading.", StringComparison.Ordinal) || name.EndsWith(".pending", StringComparison.Ordinal);
 
     /// <summary>Deletes least recently used entries until the cache fits its budget; returns the bytes freed.</summary>
     private long Evict()
     {
         var files = new DirectoryInfo(_root).EnumerateFiles()
-            .Where(f => !f.Name.Contains(".downloading.") && !f.Name.EndsWith(".pending", StringComparison.Ordinal))
+            .Where(f => !IsInFlight(f.Name))
             .OrderBy(f => f.LastAccessTimeUtc)
             .ToList();
         var total = files.Sum(f => f.Length);

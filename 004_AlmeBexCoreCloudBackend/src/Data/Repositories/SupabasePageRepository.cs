@@ -76,7 +76,8 @@ public sealed class SupabasePageRepository : IPageRepository
             ImageBlobPath = imageBlobPath,
             ReferenceText = referenceText,
             TextSource = textSource,
-            UpdatedAt = DateTimeOffset.UtcNow
+            UpdatedAt = DateTimeOffset.UtcNow,
+            Version = 1
         };
         var response = await _supabase.From<SupabasePageRow>().Insert(row, cancellationToken: ct);
         return response.Models.Single().Id;
