@@ -115,21 +115,25 @@ CREATE TABLE licenses (
     apple_environment text
 );
 
+-- The devices signed in to a family (the columns of the device list's rows).
 CREATE TABLE devices (
-    device_instance_id text PRIMARY KEY,
-    auth_user_id uuid,
+    id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
+    device_instance_id text NOT NULL UNIQUE,
+    auth_user_id uuid DEFAULT auth.uid(),
     family_id uuid,
+    user_display_name text,
     name text,
     platform text,
-    created_at timestamptz DEFAULT now(),
-    last_seen_at timestamptz DEFAULT now()
+    app_version text,
+    registered_at timestamptz DEFAULT now(),
+    last_seen timestamptz DEFAULT now()
 );
 
 -- ---------------------------------------------------------------- consent
 
 CREATE TABLE consent_acceptances (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
-    auth_user_id uuid,
+    auth_user_id uuid DEFAULT auth.uid(),
     document text,
     document_version text,
     doc_type text,
@@ -144,7 +148,7 @@ CREATE TABLE consent_acceptances (
 );
 
 CREATE TABLE legal_change_declines (
-    auth_user_id uuid,
+    auth_user_id uuid DEFAULT auth.uid(),
     document text,
     document_version text,
     app_version text,
@@ -157,8 +161,22 @@ CREATE TABLE legal_change_declines (
     PRIMARY KEY (auth_user_id, document, document_version)
 );
 
+-- A row's document/document_version and doc_type/version name the same thing; either fills the other.
+CREATE FUNCTION legal_document_names() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    NEW.document := coalesce(NEW.document, NEW.doc_type);
+    NEW.document_version := coalesce(NEW.document_version, NEW.version);
+    NEW.doc_type := coalesce(NEW.doc_type, NEW.document);
+    NEW.version := coalesce(NEW.version, NEW.document_version);
+    RETURN NEW;
+END $$;
+CREATE TRIGGER consent_acceptances_names BEFORE INSERT OR UPDATE ON consent_acceptances
+    FOR EACH ROW EXECUTE FUNCTION legal_document_names();
+CREATE TRIGGER legal_change_declines_names BEFORE INSERT OR UPDATE ON legal_change_declines
+    FOR EACH ROW EXECUTE FUNCTION legal_document_names();
+
 CREATE TABLE marketing_consent (
-    auth_user_id uuid PRIMARY KEY,
+    auth_user_id uuid PRIMARY KEY DEFAULT auth.uid(),
     consent boolean DEFAULT false,
     consent_at timestamptz,
     consent_method text,

@@ -7,6 +7,9 @@ public sealed record DeviceRow
     [JsonPropertyName("id")]
     public Guid Id { get; init; }
 
+    [JsonPropertyName("device_instance_id")]
+    public string DeviceInstanceId { get; init; }
+
     [JsonPropertyName("user_display_name")]
     public string UserDisplayName { get; init; }
 

@@ -7,8 +7,6 @@ namespace Supabase;
 
 public class SupabaseOptions
 {
-    public bool AutoRefreshToken { get; set; } = true;
-    public bool AutoConnectRealtime { get; set; }
     public Gotrue.Interfaces.IGotrueSessionPersistence<Gotrue.Session>? SessionHandler { get; set; }
     /// <summary>Folder that holds the storage buckets; default &lt;LocalApplicationData&gt;/AlmeBex/storage.</summary>
     public string? StorageRoot { get; set; }
@@ -38,7 +36,7 @@ public class Client(string supabaseUrl, string? supabaseKey = null, SupabaseOpti
     public async Task<Client> InitializeAsync()
     {
         Auth.LoadSession();
-        if (Options.AutoRefreshToken && Auth.CurrentSession is not null) await Auth.RetrieveSessionAsync();
+        await Auth.RetrieveSessionAsync();
         return this;
     }
 

@@ -8,7 +8,8 @@ namespace Supabase;
 /// <summary>One transaction a request, started with the caller's claims so that auth.uid() answers as PostgREST would.</summary>
 internal sealed class Db(string connectionString)
 {
-    private readonly NpgsqlDataSource _source = NpgsqlDataSource.Create(connectionString);
+    private readonly NpgsqlDataSource _source =
+        NpgsqlDataSource.Create(new NpgsqlConnectionStringBuilder(connectionString) { IncludeErrorDetail = true });
 
     public string ConnectionString { get; } = connectionString;
 
@@ -52,7 +53,7 @@ internal sealed class Db(string connectionString)
 
     public static PostgrestException Error(string code, int status, string message, string? details = null, string? hint = null)
     {
-        var body = JsonSerializer.Serialize(new { code, message, details, hint });
+        var body = JsonSerializer.Serialize(new { code, message, details, hint }, Postgrest.ModelInfo.Json);
         return new PostgrestException(body) { Code = code, StatusCode = status, Content = body };
     }
 

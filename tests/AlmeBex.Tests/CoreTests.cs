@@ -3,6 +3,7 @@ using AlmeBex.Core.CloudBackend.Connectivity;
 using AlmeBex.Core.CloudBackend.License;
 using AlmeBex.Core.Models;
 using AlmeBex.Core.Reading;
+using AlmeBex.Core.Spelling;
 using AlmeBex.Licensing.Contracts;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -104,5 +105,15 @@ public class CoreTests
         var (service, _, _, _) = Build(online: false);
 
         await Assert.ThrowsAsync<HttpRequestException>(() => service.GetAsync());
+    }
+
+    [Fact]
+    public void SpellingMarksPreferTheParentsOverrideThenTheAutomaticMark()
+    {
+        SpellingMarks.SpellingWordOutcome[] words = [new(false, 40, 100), new(false, 40, null), new(true, null, null), new(null, null, null)];
+
+        Assert.Equal([100d, 40d, 100d, null], words.Select(SpellingMarkFormat.WordMark));
+        Assert.Equal(80, SpellingMarkFormat.OverallMark(words));
+        Assert.Equal("Good work — most words are right.", SpellingMarkFormat.HeadlineComment(words));
     }
 }

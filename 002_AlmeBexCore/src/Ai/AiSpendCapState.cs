@@ -202,4 +202,12 @@ public sealed class AiSpendCapState : IAiSpendCapState
         // Handlers run on the caller's thread with the lock still held.
         this.Announced?.Invoke(this, notice);
     }
+
+    public void Clear()
+    {
+        lock (this.gate)
+        {
+            this.Latest = null;
+        }
+    }
 }

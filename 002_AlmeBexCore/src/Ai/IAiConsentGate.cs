@@ -9,4 +9,7 @@ public interface IAiConsentGate
     /// <summary>Asks the backend whether the account allows cloud AI processing at all.</summary>
     Task<AiConsentDecision> EnsureCloudProcessingAllowedAsync(
         string accessToken, string apiKey, string backendUrl, CancellationToken ct = default);
+
+    /// <summary>From the consent on record, without asking the server: may metered (cloud) AI run now?</summary>
+    bool AllowsMeteredAi();
 }

@@ -15,4 +15,7 @@ public interface IAiSpendCapState
     void AnnounceFallback(AiFallbackTask task, string engineName);
 
     void RecordCapReached(DateTimeOffset? resetsAt = null, decimal? capUsd = null);
+
+    /// <summary>Forgets the latest notice once a person has dismissed it.</summary>
+    void Clear();
 }

@@ -9,6 +9,11 @@ public sealed class CurrentScreenTracker
     /// <summary>The name most recently recorded by <see cref="Enter"/>; <see langword="null"/> before any screen entry.</summary>
     private string? _current;
 
+    /// <summary>Told the new current screen after each change.</summary>
+    private readonly Action<string?>? _changed;
+
+    public CurrentScreenTracker(Action<string?>? changed = null) => _changed = changed;
+
     /// <summary>The most recently entered screen's name, or <see langword="null"/> before any <see cref="Enter"/>, thread-safe.</summary>
     public string? Current
     {
@@ -31,5 +36,19 @@ public sealed class CurrentScreenTracker
             // Entering the same screen again just overwrites it, and no history is kept here.
             _current = screen;
         }
+        _changed?.Invoke(screen);
+    }
+
+    /// <summary>Clears the current screen if it is still <paramref name="screen"/>; another screen entered since stays.</summary>
+    public void Leave(string screen)
+    {
+        string? now;
+        lock (_gate)
+        {
+            if (_current == screen)
+                _current = null;
+            now = _current;
+        }
+        _changed?.Invoke(now);
     }
 }

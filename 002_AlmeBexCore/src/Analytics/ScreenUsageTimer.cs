@@ -40,4 +40,23 @@ public sealed class ScreenUsageTimer
                 return openedAt is not null;
         }
     }
+
+    /// <summary>Opens a dwell window at <paramref name="now"/>; an open window keeps its start.</summary>
+    public void Open(DateTimeOffset now)
+    {
+        lock (sync)
+            openedAt ??= now;
+    }
+
+    /// <summary>Closes the window and returns how long it was open; null when none was open.</summary>
+    public TimeSpan? Close(DateTimeOffset now)
+    {
+        lock (sync)
+        {
+            if (openedAt is not { } start)
+                return null;
+            openedAt = null;
+            return now - start;
+        }
+    }
 }

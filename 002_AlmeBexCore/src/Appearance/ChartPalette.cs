@@ -6,7 +6,11 @@ namespace AlmeBex.Core.Appearance;
 /// Reading history's own chart inks, resolved for the current reading background.
 /// </summary>
 public sealed record ChartInk(
-    string Background, string Text, string MutedText, string Axis, string Grid);
+    string Background, string Text, string MutedText, string Axis, string Grid)
+{
+    /// <summary>The inks on the light (paper) background.</summary>
+    public static ChartInk Day { get; } = new("#FFFFFF", "#1A1A18", "#6B6B66", "#8A8A84", "#E6E6E1");
+}
 
 /// <summary>
 /// The ids of the reading schemes that set the reading background.

@@ -4,7 +4,7 @@ namespace AlmeBex.Core.Audio;
 /// Read Aloud's voice choice held as one value. Cross-platform — plain serializable model, no
 /// platform dependencies.
 /// </summary>
-public sealed class ReadAloudVoicePrefs
+public sealed record ReadAloudVoicePrefs
 {
     /// <summary>
     /// Language keys ignore case, so "zh-CN" and "zh-cn" share one remembered voice.
@@ -39,5 +39,15 @@ public sealed class ReadAloudVoicePrefs
 
     /// <summary>The remembered voice per language. Read-only view over the underlying map.</summary>
     public IReadOnlyDictionary<string, string> VoicesByLanguage => _voices;
+
+    /// <summary>The remembered voice per language, as stored; setting it copies the map.</summary>
+    public IReadOnlyDictionary<string, string> Voices
+    {
+        get => _voices;
+        init => _voices = new(value, StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>Whether the legacy voice was carried over for this bucket.</summary>
+    public bool Migrated { get; init; }
 
 }

@@ -21,4 +21,7 @@ public static class CompositionPlanTerms
     public static CompositionPlanTerm Middle { get; } = new("经过", "jīngguò");
 
     public static IReadOnlyCollection<string> Keys => terms.Keys;
+
+    /// <summary>The term for a plan key; null for the keys without one.</summary>
+    public static CompositionPlanTerm? TermFor(string key) => terms.GetValueOrDefault(key);
 }

@@ -52,14 +52,29 @@ namespace AlmeBex.Core.Diagnostics
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Send([AllowNull] T item)
         {
-            _ = item;
+            Action<T>? target;
+            lock (gate)
+            {
+                target = receiver;
+                if (target is null)
+                {
+                    // Bounded tail: the oldest message makes room for the newest.
+                    pending.Enqueue(item!);
+                    if (pending.Count > capacity)
+                    {
+                        pending.Dequeue();
+                        dropped++;
+                    }
+                    return;
+                }
+            }
+            Deliver(target, item!);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void Deliver(Action<T> target, T item)
         {
-            _ = target;
-            _ = item;
+            target(item);
         }
     }
 }

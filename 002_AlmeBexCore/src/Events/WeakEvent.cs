@@ -50,6 +50,28 @@ public sealed class WeakHandler<T>
         _onEvent = onEvent;
     }
 
+    /// <summary>A handler whose events are routed through <see cref="Subscribe"/>.</summary>
+    public WeakHandler(T subscriber)
+        : this(subscriber, _ => { })
+    {
+    }
+
+    /// <summary>
+    /// Hooks <paramref name="handler"/> to the event <paramref name="eventName"/> through
+    /// <paramref name="add"/>; once the subscriber has been collected, the next firing unhooks it
+    /// through <paramref name="remove"/>.
+    /// </summary>
+    public void Subscribe(string eventName, Action<EventHandler> add, Action<EventHandler> remove, Action<T, object?, EventArgs> handler)
+    {
+        EventHandler? hook = null;
+        hook = (sender, e) =>
+        {
+            if (_subscriber.TryGetTarget(out T? target)) handler(target, sender, e);
+            else remove(hook!);
+        };
+        add(hook);
+    }
+
     /// <summary>
     /// Only a snapshot: the subscriber can be collected right after this returns true, which is why
     /// OnEvent checks again.

@@ -94,6 +94,25 @@ public sealed class CardGameEngine
         get => undealt.Zip(scores, (card, score) => new CardResult(card, score)).ToArray();
     }
 
+    /// <summary>Fills every empty table slot from the front of the deck.</summary>
+    public void Deal()
+    {
+        for (int i = 0; i < slots.Length && undeal.Count > 0; i++)
+            slots[i] ??= undeal.Dequeue();
+    }
+
+    /// <summary>Scores the card in <paramref name="slot"/>, clears the slot and deals into it.</summary>
+    public CardResult Play(int slot, CardScore score)
+    {
+        var card = slots[slot] ?? throw new InvalidOperationException($"Slot {slot} is empty.");
+        slots[slot] = null;
+        undealt.Add(card);
+        scores.Add(score);
+        TotalScore += score.Points;
+        Deal();
+        return new CardResult(card, score);
+    }
+
     /// <summary>0-100: total score over MaxScore × 100.</summary>
     public double AccuracyPct
     {

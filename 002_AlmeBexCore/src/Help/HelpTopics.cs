@@ -18,6 +18,17 @@ public static partial class HelpTopics
     /// <summary>Every page slug the package carries.</summary>
     public static IReadOnlyCollection<string> Slugs => Annotations();
 
+    /// <summary>The markdown of the packaged page <paramref name="slug"/>; null when the package has no such page.</summary>
+    public static string? ReadPage(string slug)
+    {
+        var name = typeof(HelpTopics).Assembly.GetManifestResourceNames()
+            .FirstOrDefault(n => n.EndsWith($".Help.{slug}.md", StringComparison.Ordinal));
+        if (name is null)
+            return null;
+        using var reader = new StreamReader(typeof(HelpTopics).Assembly.GetManifestResourceStream(name)!);
+        return reader.ReadToEnd();
+    }
+
     /// <summary>The action-to-page map.</summary>
     private static readonly IReadOnlyDictionary<string, string> MapGuard = HelpActionMap.Build();
 

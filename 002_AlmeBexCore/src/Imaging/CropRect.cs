@@ -24,4 +24,7 @@ public readonly record struct CropRect(double X, double Y, double Width, double 
 
     /// <summary>Whether the rectangle lacks a positive extent on either axis and so names no crop at all.</summary>
     public bool IsEmpty => Width <= 0 || Height <= 0;
+
+    /// <summary>Whether a rect normalised to the image (0 to 1) covers the whole image.</summary>
+    public bool IsFullImage => X <= 0 && Y <= 0 && Right >= 1 && Bottom >= 1;
 }

@@ -21,6 +21,13 @@ public static class DeepLinkParser
         ["book_team"] = DeepLinkTarget.BookTeam,
     };
 
+    /// <summary>The deep link a tapped push carries in its data under <see cref="PushDataKey"/>; null when absent or not understood.</summary>
+    public static DeepLink? Parse(IReadOnlyDictionary<string, string> pushData) =>
+        pushData.TryGetValue(PushDataKey, out var link) && Uri.TryCreate(link, UriKind.Absolute, out var uri) ? Parse(uri) : null;
+
+    /// <summary>The push data key holding the deep link.</summary>
+    public const string PushDataKey = "deep_link";
+
     /// <param name="uri">The OS-delivered link; parameter values keep their own case.</param>
     /// <returns>The parsed link, or null when the URI is unknown/not understood (the caller
     /// no-ops).</returns>

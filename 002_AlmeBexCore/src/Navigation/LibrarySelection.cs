@@ -18,4 +18,8 @@ public sealed record LibrarySelection(
     string LanguageCode,
     // Read-status filter: completed/remaining/all.
     string? ReadStatus = null,
-    Guid? ReadStatusReaderId = null);
+    Guid? ReadStatusReaderId = null)
+{
+    /// <summary>A library shown for the first time: no search, first sort field, list view, no filters.</summary>
+    public static LibrarySelection Default { get; } = new("", 0, false, false, "", null, "", "");
+}

@@ -18,4 +18,18 @@ public sealed record HomeChecklistState(
         !HasReading ? HomeChecklistStep.HearItOut :
         !HasResult ? HomeChecklistStep.BuildASet :
         null;
+
+    /// <summary>The steps done: a reader added, a reading made, a result seen.</summary>
+    public IReadOnlyList<HomeChecklistStep> CompletedSteps =>
+        [.. new[] { (HasReader, HomeChecklistStep.ImportBook), (HasReading, HomeChecklistStep.HearItOut), (HasResult, HomeChecklistStep.BuildASet) }
+            .Where(s => s.Item1).Select(s => s.Item2)];
+
+    /// <summary>Steps done now that <paramref name="reported"/> does not hold yet.</summary>
+    public IEnumerable<HomeChecklistStep> NewlyCompleted(IReadOnlyCollection<HomeChecklistStep> reported) => CompletedSteps.Except(reported);
+
+    /// <summary>Steps once reported done that are not done now.</summary>
+    public IEnumerable<HomeChecklistStep> FormerlyCompleted(IReadOnlyCollection<HomeChecklistStep> reported) => reported.Except(CompletedSteps);
+
+    /// <summary>Only the steps of the checklist itself.</summary>
+    public static IEnumerable<HomeChecklistStep> CompletedOnly(IEnumerable<HomeChecklistStep> steps) => steps.Where(HomeGuide.Steps.Contains);
 }

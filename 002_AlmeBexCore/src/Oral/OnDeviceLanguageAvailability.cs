@@ -14,4 +14,7 @@ public sealed class OnDeviceLanguageAvailability
     private readonly ConcurrentDictionary<string, byte> _checked = new();
     private readonly ConcurrentDictionary<string, OnDeviceLanguageStatus> _statuses = new();
     private readonly ConcurrentDictionary<string, byte> _inFlight = new();
+
+    /// <summary>Remembers that the device can't recognise <paramref name="language"/>, so later turns refuse at once.</summary>
+    public void MarkUnavailable(string language) => _statuses[language] = OnDeviceLanguageStatus.Unsupported;
 }

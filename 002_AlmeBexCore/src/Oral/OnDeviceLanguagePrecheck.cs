@@ -96,4 +96,7 @@ public sealed class OnDeviceLanguagePrecheck
 
     /// <summary>True when the device supports an on-device language check.</summary>
     public bool CanCheck => _support.IsSupported;
+
+    /// <summary>A cloud recogniser can take a turn the device can't; false on builds that only recognise on the device.</summary>
+    public bool IsCloudCapable { get; init; } = true;
 }

@@ -27,4 +27,14 @@ public sealed class RecallRun
     /// </summary>
     public RecallQuestion Current => _questions[Index];
     public IReadOnlyList<RecallOutcome> Outcomes => _outcomes;
+
+    /// <summary>Records <paramref name="chosen"/> for the current question and moves on.</summary>
+    public RecallOutcome Answer(string chosen)
+    {
+        var q = Current;
+        var outcome = new RecallOutcome(q.Prompt, q.CorrectAnswer, chosen, q.Direction);
+        _outcomes.Add(outcome);
+        Index++;
+        return outcome;
+    }
 }

@@ -5,4 +5,5 @@ public enum LiveRecognitionErrorKind
     ModelMissing,
     Startup,
     Cleanup,
+    LanguageUnavailable,
 }

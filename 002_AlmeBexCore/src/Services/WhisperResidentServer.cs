@@ -16,6 +16,12 @@ public sealed record WhisperModel(string FileName, int ApproxSizeMb, bool IsEngl
     /// <summary>An attempt that wrote less than this is not a model file, so it is thrown away rather than kept to poison the next start.</summary>
     public long MinimumPlausibleBytes =>
         Math.Max(1L * 1024 * 1024, (long)ApproxSizeMb * 1024 * 1024 / 2);
+
+    /// <summary>The English-only small model.</summary>
+    public static WhisperModel Smart => WhisperModels.EnglishOnly;
+
+    /// <summary>The multilingual large model.</summary>
+    public static WhisperModel Premium => WhisperModels.Multilingual;
 }
 
 /// <summary>

@@ -40,6 +40,15 @@ public sealed class SectionTestDateValue
         Current is { } date
             ? new DateTimeOffset(date.ToDateTime(s_endOfDay), m_zone.GetUtcOffset(date.ToDateTime(s_endOfDay)))
             : null;
+
+    /// <summary>Takes <paramref name="value"/> as the date; false when that date is already held.</summary>
+    public bool CommitLocal(DateOnly? value)
+    {
+        if (value == Current)
+            return false;
+        Current = value;
+        return true;
+    }
 }
 
 public sealed record SpellingListCadence(

@@ -73,4 +73,8 @@ public sealed record TrialEndingNotice(DateTimeOffset EndsAt, TrialConversionRou
     /// This is false only for the None route.
     /// </summary>
     public bool HasAction => Route is not TrialConversionRoute.None;
+
+    /// <summary>The banner's heading and text.</summary>
+    public string Title { get; init; } = "";
+    public string Message { get; init; } = "";
 }

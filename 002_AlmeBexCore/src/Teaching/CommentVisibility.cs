@@ -18,10 +18,30 @@ public readonly record struct CommentAudience(
 
 public sealed record CommentVisibilityOption(
     string LabelKey,
-    CommentAudience Audience);
+    CommentAudience Audience)
+{
+    /// <summary>The key as words: "ReaderComments_Audience_ReaderAndMe" reads "Reader and me".</summary>
+    public string Label
+    {
+        get
+        {
+            var name = LabelKey[(LabelKey.LastIndexOf('_') + 1)..];
+            var words = System.Text.RegularExpressions.Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ").ToLowerInvariant();
+            return words.Length == 0 ? words : char.ToUpperInvariant(words[0]) + words[1..];
+        }
+    }
+}
 
 public static class CommentVisibility
 {
+    /// <summary>Only an account whose kind is known (signed in and resolved) may comment.</summary>
+    public static bool CanComment(CloudBackend.Models.CommentAuthorKind? kind) => kind is not null;
+
+    /// <summary>The audience choices: a classroom (guardian-lens) author picks among the teacher
+    /// presets, everyone else among the family ones.</summary>
+    public static IReadOnlyList<CommentVisibilityOption> Presets(CloudBackend.Models.CommentAuthorKind? kind) =>
+        kind == CloudBackend.Models.CommentAuthorKind.GuardianLens ? s_teacherOptions : s_familyOptions;
+
     /// <summary>
     /// This is the same string as FamilyOnlyMeKey, so both lists show one label for the author-only
     /// choice.

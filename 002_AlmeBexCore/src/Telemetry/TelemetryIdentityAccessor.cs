@@ -79,6 +79,10 @@ public sealed class TelemetryIdentityAccessor
 
     public bool HasConsent => state.Consented;
 
+    /// <summary>The family and user to stamp on events: null until both are known and consent was given.</summary>
+    public (string Family, string User)? Current =>
+        state is { Consented: true, FamilyId: { } family, UserId: { } user } ? (family, user) : null;
+
     /// <summary>
     /// The consent in force this launch, or <c>null</c> until any source has applied.
     /// </summary>

@@ -53,6 +53,28 @@ public sealed class KaraokeProgressTracker
     /// </summary>
     public bool UsingRealBoundaries { get; private set; }
 
+    /// <summary>How often the player samples the speaker's position.</summary>
+    public static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(50);
+
+    /// <summary>Told the spoken range (start, end offsets) when the voice reports one.</summary>
+    public Action<int, int>? UtteranceRangeSpoken { get; set; }
+
+    /// <summary>
+    /// The highlight for the speaker's position: the spoken fraction (held under the end until
+    /// the line finishes) and the cluster it falls in; null before the voice reports a length.
+    /// </summary>
+    public KaraokeSample? Advance(double positionSeconds, double totalSeconds, string spokenText, bool caretBoundary)
+    {
+        if (totalSeconds <= 0 || HighlightableCount == 0)
+            return null;
+        var fraction = Math.Clamp(positionSeconds / totalSeconds, 0, PositionCeiling);
+        var index = Math.Min(HighlightableCount - 1, (int)(fraction * HighlightableCount));
+        // Between words the caret sits on the last cluster reached, not the next one.
+        if (!caretBoundary && index > 0 && fraction * HighlightableCount - index < 0.5)
+            index--;
+        return new KaraokeSample(fraction, index);
+    }
+
     /// <summary>Number of highlightable clusters in the rendered text.</summary>
     public int HighlightableCount
     {

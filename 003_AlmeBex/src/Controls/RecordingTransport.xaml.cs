@@ -29,4 +29,18 @@ public sealed partial class RecordingTransport : UserControl
 			this.SetValue(StackedSliderProperty, value);
 		}
 	}
+
+	/// <summary>Stacked: the slider takes a row of its own under the buttons; otherwise it keeps its column.</summary>
+	private void ApplyLayout()
+	{
+		var stacked = (bool)GetValue(StackedSliderProperty);
+		if (stacked && RootGrid.RowDefinitions.Count == 0)
+		{
+			RootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+			RootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+		}
+		Grid.SetRow(PositionSlider, stacked ? 1 : 0);
+		Grid.SetColumn(PositionSlider, stacked ? 0 : 2);
+		Grid.SetColumnSpan(PositionSlider, stacked ? 4 : 1);
+	}
 }

@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using AlmeBex.Core.Localization;
+using AlmeBex.Core.Services;
 
 namespace AlmeBex.Controls;
 
@@ -83,7 +83,7 @@ public static class TextBoxClearButton
     {
         string id = box.GetValue(NameKeyProperty) as string ?? DefaultNameKey;
 
-        string name = Hsp.HSP[id];
+        string name = UserSettings.T(id);
 
         box.Resources ??= [];
         // An implicit Button style reaches the clear button inside the template. Foreground is
@@ -130,7 +130,7 @@ public static class TextBoxClearButton
             if (current is Button { Name: "DeleteButton" } b)
             {
                 // This always uses the default key, whatever NameKey was set on the NumberBox.
-                b.SetValue(AutomationProperties.NameProperty, Hsp.HSP[DefaultNameKey]);
+                b.SetValue(AutomationProperties.NameProperty, UserSettings.T(DefaultNameKey));
                 return;
             }
 

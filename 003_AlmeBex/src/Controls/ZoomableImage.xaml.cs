@@ -692,8 +692,8 @@ public sealed partial class ZoomableImage : UserControl
         CropRect crop = CropBox.Tag is CropRect stored ? stored : new CropRect(0, 0, 1, 1);
         Place(
             CropBox,
-            bounds.X + crop.Left * bounds.Width,
-            bounds.Y + crop.Top * bounds.Height,
+            bounds.X + crop.X * bounds.Width,
+            bounds.Y + crop.Y * bounds.Height,
             crop.Width * bounds.Width,
             crop.Height * bounds.Height);
         LayoutOverlay();
@@ -747,8 +747,8 @@ public sealed partial class ZoomableImage : UserControl
         // Distance from the image centre to the crop centre, in unscaled pixels. A crop from 0.5
         // with width 0.5 on a 400-wide image gives 100; with fit 2 the translate is -200, which
         // brings the crop centre to the middle.
-        double offsetX = (crop.Left + crop.Width / 2 - 0.5) * width;
-        double offsetY = (crop.Top + crop.Height / 2 - 0.5) * height;
+        double offsetX = (crop.X + crop.Width / 2 - 0.5) * width;
+        double offsetY = (crop.Y + crop.Height / 2 - 0.5) * height;
         CropXform.ScaleX = fit;
         CropXform.ScaleY = fit;
         CropXform.TranslateX = -offsetX * fit + translateX;
@@ -757,7 +757,7 @@ public sealed partial class ZoomableImage : UserControl
         // transform.
         Img.Clip = new RectangleGeometry
         {
-            Rect = new Rect(crop.Left * width, crop.Top * height, crop.Width * width, crop.Height * height)
+            Rect = new Rect(crop.X * width, crop.Y * height, crop.Width * width, crop.Height * height)
         };
     }
 
@@ -921,16 +921,14 @@ public sealed partial class ZoomableImage : UserControl
         // The request is built, with its point lists copied by ToList, before the state below is
         // cleared. ExitCropMode re-applies the crop transform and would change the bounds toImage
         // reads.
-        var request = new PhotoEditRequest
-        {
-            Rotation = _mode is EditMode.Rotate ? TotalRotation : 0,
-            Perspective = _mode is EditMode.Perspective ? _quadNorm : null,
-            EraseStrokes = _mode is EditMode.Erase
-                ? _eraseStrokes.Select(stroke => new EraseStroke(
+        var request = new PhotoEditRequest(
+            RotationDegrees: _mode is EditMode.Rotate ? TotalRotation : 0,
+            Perspective: _mode is EditMode.Perspective ? _quadNorm : null,
+            Erase: _mode is EditMode.Erase
+                ? _eraseStrokes.Select(stroke => new EraseMark(
                     stroke.Points.Select(toImage).ToList(),
-                    toImage(new Point(stroke.Width, 0)).X - toImage(new Point(0, 0)).X)).ToList()
-                : new List<EraseStroke>(),
-        };
+                    (toImage(new Point(stroke.Width, 0)).X - toImage(new Point(0, 0)).X) / 2)).ToList()
+                : new List<EraseMark>());
 
         // Everything pending is cleared, so the next edit starts from zero on the re-rendered
         // photo.

@@ -6,7 +6,6 @@ using AlmeBex.Core.Models;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media;
-using Uno.Extensions.Storage;
 using AlmeBex.Core;
 using Windows.UI;
 

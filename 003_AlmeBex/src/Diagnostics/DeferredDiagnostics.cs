@@ -14,7 +14,7 @@ internal static class DeferredDiagnostics
 		/// Each call is captured as a delegate and held until replayed against the real telemetry.
 		/// The forwarder keeps a tail bounded at 200, and DroppedCount reports what it dropped.
 		/// </summary>
-		private readonly Core.Diagnostics.DeferredForwarder<System.Action<Velbelor.Telemetry.IVelbelorTelemetry>> _calls = new(boundedTail: 200);
+		private readonly Core.Diagnostics.DeferredForwarder<System.Action<Velbelor.Telemetry.IVelbelorTelemetry>> _calls = new(capacity: 200);
 		private readonly System.Threading.ManualResetEventSlim _attached = new();
 		/// <summary>
 		/// Volatile, so a Flush on another thread sees the real instance as soon as it is
@@ -24,11 +24,11 @@ internal static class DeferredDiagnostics
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void TrackEvent(string name, System.Collections.Generic.IDictionary<string, string>? properties = null)
-			=> _calls.Dispatch(t => t.TrackEvent(name, properties));
+			=> _calls.Send(t => t.TrackEvent(name, properties));
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void TrackException(System.Exception exception, System.Collections.Generic.IDictionary<string, string>? properties = null)
-			=> _calls.Dispatch(t => t.TrackException(exception, properties));
+			=> _calls.Send(t => t.TrackException(exception, properties));
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void Flush()
@@ -53,10 +53,10 @@ internal static class DeferredDiagnostics
 		/// <summary>
 		/// Log events are held as-is rather than as delegates, with the same tail bound of 200.
 		/// </summary>
-		private readonly Core.Diagnostics.DeferredForwarder<Serilog.Events.LogEvent> _events = new(boundedTail: 200);
+		private readonly Core.Diagnostics.DeferredForwarder<Serilog.Events.LogEvent> _events = new(capacity: 200);
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void Emit(Serilog.Events.LogEvent logEvent) => _events.Dispatch(logEvent);
+		public void Emit(Serilog.Events.LogEvent logEvent) => _events.Send(logEvent);
 
 		public int DroppedCount
 		{

@@ -60,13 +60,10 @@ public sealed class AppReviewPrompts(
     /// </summary>
     public async Task MaybeAfterPeakSessionAsync(double? scorePct, CancellationToken ct = default)
     {
-        // Never for an unauthenticated user or one in a read-only period.
+        // Never for an unauthenticated user.
         if (_auth is not null)
         {
-            var status = await _auth.GetStatusAsync(ct).ConfigureAwait(false);
-            if (status.State != SessionState.Authenticated
-                || (status.ReadOnlyUntil is { } until &&
-                    DateTimeOffset.UtcNow < until))
+            if (!_auth.IsAuthenticated)
                 return;
         }
 

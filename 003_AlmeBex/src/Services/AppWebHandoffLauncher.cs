@@ -36,21 +36,21 @@ public sealed class AppWebHandoffLauncher : IAppWebHandoffLauncher
         => RunAsync(
             () => _handoff is null
                 ? Task.FromResult<string>(null)
-                : _handoff.GetOrCreatePaidUrlAsync(tier, ct),
+                : _handoff.CreateHandoffUrlAsync(tier, "checkout", ct),
             ct, "subscribe", "paid");
 
     public Task<bool> ManageAsync(CancellationToken ct = default)
         => RunAsync(
             () => _handoff is null
                 ? Task.FromResult<string>(null)
-                : _handoff.GetOrCreateCustomerPortalUrlAsync(ct),
+                : _handoff.CreateHandoffUrlAsync(destination: "billing", ct: ct),
             ct, "manage", null);
 
     public Task<bool> OpenPricingAsync(CancellationToken ct = default)
         => RunAsync(
             () => _handoff is null
                 ? Task.FromResult<string>(null)
-                : _handoff.GetOrCreatePricingUrlAsync(ct),
+                : _handoff.CreateHandoffUrlAsync(destination: "pricing", ct: ct),
             ct, "pricing", null);
 
     /// <summary>Pricing page with a saver prefetched (app selection sync happens on the web side for signed-in users).</summary>
@@ -58,7 +58,7 @@ public sealed class AppWebHandoffLauncher : IAppWebHandoffLauncher
         => RunAsync(
             () => _handoff is null
                 ? Task.FromResult<string>(null)
-                : _handoff.GetOrCreatePricingUrlAsync(slug, ct),
+                : _handoff.CreateHandoffUrlAsync(slug, "pricing", ct),
             ct, "pricing-saver", null);
 
     /// <summary>

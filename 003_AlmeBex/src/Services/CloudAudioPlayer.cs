@@ -62,6 +62,51 @@ public sealed class CloudAudioPlayer : ICloudAudioPlayer
     }
 
     /// <summary>
+    /// Plays the clip from a temp file until it ends, <see cref="Stop"/> is called or
+    /// <paramref name="ct"/> is cancelled; a new clip stops the one before. Failures are quiet.
+    /// </summary>
+    public async Task PlayAsync(byte[] audio, CancellationToken ct)
+    {
+        CancellationTokenSource cts;
+        lock (_gate)
+        {
+            _cts?.Cancel();
+            cts = _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            SetPlaying(true);
+        }
+
+        var extension = audio is [(byte)'R', (byte)'I', (byte)'F', (byte)'F', ..] ? ".wav" : ".mp3";
+        var path = Path.Combine(Path.GetTempPath(), $"almebex-speech-{Guid.NewGuid():N}{extension}");
+        try
+        {
+            await File.WriteAllBytesAsync(path, audio, cts.Token);
+            await using var session = await _audio.CreatePlaybackSession(path);
+            await session.PlayAsync();
+            while (!cts.IsCancellationRequested && session.IsPlaying)
+                await Task.Delay(100, cts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            _logger?.LogDebug(ex, "playing synthesized speech");
+        }
+        finally
+        {
+            lock (_gate)
+            {
+                if (_cts == cts)
+                {
+                    _cts = null;
+                    SetPlaying(false);
+                }
+            }
+            TryDelete(path);
+        }
+    }
+
+    /// <summary>
     /// The event fires only on an actual change. When called from Stop, handlers run while the gate
     /// is held.
     /// </summary>

@@ -37,4 +37,32 @@ public sealed class CloudOcrEngine : IOcrEngine
     public bool IsSupported => true;
 
     public string UnsupportedReason => null;
+
+    /// <summary>Sends the page through the cloud OCR with this engine's provider key.</summary>
+    public async Task<OcrResult> RecognizeTextAsync(byte[] pngBytes, CancellationToken ct, string[]? recognitionLanguages = null)
+    {
+        var started = System.Diagnostics.Stopwatch.GetTimestamp();
+        try
+        {
+            var result = await _cloud.RecognizeAsync(pngBytes, _providerKey, recognitionLanguages?.FirstOrDefault(),
+                listGrid: false, spellingList: false, ct);
+            return new OcrResult
+            {
+                Success = result is not null,
+                Text = result?.Text ?? string.Empty,
+                Provider = Provider,
+                DurationMs = (long)System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds,
+            };
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            return new OcrResult
+            {
+                Success = false,
+                Provider = Provider,
+                DurationMs = (long)System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds,
+                Error = ex.Message,
+            };
+        }
+    }
 }

@@ -9,7 +9,7 @@ namespace AlmeBex.Services;
 
 /// <summary>
 /// Routes a tapped push to the screen it names (brief §15.9). Platforms hand
-/// us <see cref="DeepLink.Parse"/>d launch data the instant a tap surfaces;
+/// us <see cref="DeepLinkParser.Parse(IReadOnlyDictionary{string, string})"/>d launch data the instant a tap surfaces;
 /// the router attaches later (a cold launch must finish building the shell
 /// first). A tap that arrives while no router is attached is dropped.
 /// </summary>
@@ -35,7 +35,7 @@ public sealed class DeepLinkNavigator
         IReadOnlyDictionary<string, string> data)
     {
         // Parsing happens before the router check, so it runs even for taps that end up dropped.
-        var link = DeepLink.Parse(data);
+        var link = DeepLinkParser.Parse(data);
         Action<DeepLink,
             IReadOnlyDictionary<string, string>> router;
         // The router is copied under the lock and called outside it, so a router may call
@@ -45,8 +45,8 @@ public sealed class DeepLinkNavigator
             router = _router;
         }
 
-        // With no router attached the tap is dropped, not queued.
-        if (router is null)
+        // With no router attached, or a link that isn't understood, the tap is dropped, not queued.
+        if (router is null || link is null)
         {
             return;
         }
@@ -88,7 +88,7 @@ public sealed class DeepLinkNavigator
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "navigate push target kind={Kind}", link.Kind);
+            _logger.LogWarning(ex, "navigate push target kind={Kind}", link.Target);
             try
             {
                 // The toast service is resolved only on failure, so its absence affects only the

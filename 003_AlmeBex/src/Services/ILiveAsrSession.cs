@@ -4,7 +4,7 @@ using AlmeBex.Core.Services;
 namespace AlmeBex.Services;
 
 /// <summary>
-/// Options handed to <see cref="IAsrService.StartLiveSession"/>. Both are
+/// Options handed to <see cref="IAsrService.StartLiveSessionAsync"/>. Both are
 /// optional: a null language falls back to the engine's default tag, and a
 /// null record path means the engine takes no audio recording of its own
 /// while capturing (the Recording Studio already saves its own wav).
@@ -20,6 +20,10 @@ public sealed class LiveAsrOptions
     /// Leave null when the caller saves its own audio, so the same capture isn't written twice.
     /// </summary>
     public string? RecordToPath { get; init; }
+    /// <summary>
+    /// True to receive unstable hypotheses as the child speaks, not only stable ones.
+    /// </summary>
+    public bool InterimResults { get; init; }
 }
 
 /// <summary>
@@ -66,9 +70,12 @@ public interface ILiveAsrSession : IAsyncDisposable
     /// </summary>
     event EventHandler<LiveRecognitionFailure>? Failed;
 
+    /// <summary>The failure that ended the session, if one did; stays set after <see cref="Failed"/> fired.</summary>
+    LiveRecognitionFailure? Failure { get; }
+
     /// <summary>
     /// Stops accepting audio, flushes the trailing frame, and returns the
-    /// final transcript — exactly what <see cref="AlmeBex.Core.Services.IAsrService.Transcribe"/> would have
+    /// final transcript — exactly what <see cref="IAsrService.TranscribeAsync"/> would have
     /// produced for the same audio. Call once, after the last chunk is fed;
     /// the session is not reusable afterwards.
     /// </summary>

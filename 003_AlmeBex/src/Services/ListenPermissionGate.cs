@@ -64,4 +64,49 @@ public sealed partial class ListenPermissionGate : IListenPermissionGate
         _settings = settings;
         _logger = logger;
     }
+
+    public bool IsConfirmed => Decide(_platform, ListenPermissions.Microphone).outcome == ListenPermissionOutcome.Granted;
+
+    public Task<ListenPermissionOutcome> TryPermitListenAsync(CancellationToken ct = default) =>
+        EnsureListenPermissionsAsync(ListenPermissions.Microphone, ct);
+
+    /// <summary>The permissions already reported missing, logged with the stage reading them.</summary>
+    private ListenPermissions LastViewed(string stage)
+    {
+        _logger.LogDebug("Listen permissions at {Stage}: already noticed {Noticed}", stage, _noticed);
+        return _noticed;
+    }
+
+    /// <summary>
+    /// Speech recognition needs the microphone too. One check at a time; a missing permission is
+    /// logged the first time it is noticed.
+    /// </summary>
+    private async Task<ListenPermissionOutcome> EvaluateSpeechAsync(ListenPermissions noticed)
+    {
+        await _oneAtATime.WaitAsync();
+        try
+        {
+            var (outcome, missing) = Decide(_platform, ListenPermissions.Microphone | ListenPermissions.Speech);
+            if ((missing & ~noticed) != ListenPermissions.None)
+                _logger.LogInformation("Listening lacks {Missing} (app settings can be opened: {CanOpen})",
+                    missing & ~noticed, _settings.CanOpenAppSettings);
+            _noticed |= missing;
+            return outcome;
+        }
+        finally
+        {
+            _oneAtATime.Release();
+        }
+    }
+
+    private static (ListenPermissionOutcome outcome, ListenPermissions missing) Decide(
+        IListenPermissionPlatform platform, ListenPermissions needed)
+    {
+        var missing = ListenPermissions.None;
+        if ((needed & ListenPermissions.Microphone) != 0 && platform.MicrophoneStatus != ListenPermissionStatus.Granted)
+            missing |= ListenPermissions.Microphone;
+        if ((needed & ListenPermissions.Speech) != 0 && platform.SpeechStatus != ListenPermissionStatus.Granted)
+            missing |= ListenPermissions.Speech;
+        return (missing == ListenPermissions.None ? ListenPermissionOutcome.Granted : ListenPermissionOutcome.Denied, missing);
+    }
 }

@@ -1,7 +1,9 @@
 using AlmeBex.Core.Audio;
+#if __IOS__
 using Speech;
 using AVFoundation;
 using Foundation;
+#endif
 
 namespace AlmeBex.Services;
 

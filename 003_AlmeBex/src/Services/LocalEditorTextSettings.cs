@@ -30,13 +30,13 @@ public sealed class LocalEditorTextSettings : IEditorTextSettings
     {
         _auth = auth;
         _logger = logger ?? NullLogger<LocalEditorTextSettings>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "editor-text.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "editor-text.json");
         Load();
     }
 
     /// <summary>Per-account override key (the signed-in user id), else the default key.</summary>
     private string CurrentKey =>
-        _auth?.SignedInUserId is { } userId
+        _auth?.CurrentUserId is { } userId
             ? userId.ToString()
             : DefaultKey;
 
@@ -116,7 +116,7 @@ public sealed class LocalEditorTextSettings : IEditorTextSettings
     {
         try
         {
-            Directory.CreateDirectory(ZenPaths.ConfigDirectory);
+            Directory.CreateDirectory(Core.LocalPaths.Config);
             var json = System.Text.Json.JsonSerializer.Serialize(_byUser, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(_filePath, json);
         }

@@ -24,12 +24,12 @@ public sealed partial class LocalInstanceModeSettings : IInstanceModeSettings
 
     public LocalInstanceModeSettings(ILogger<LocalInstanceModeSettings>? logger = null)
     {
-        _configDirectory = ZenPaths.ConfigDirectory;
+        _configDirectory = Core.LocalPaths.Config;
         _logger = logger ?? NullLogger<LocalInstanceModeSettings>.Instance;
         Load();
     }
 
-    /// <summary>Test seam: target a specific config directory instead of <see cref="ZenPaths.ConfigDirectory"/>.</summary>
+    /// <summary>Test seam: target a specific config directory instead of <see cref="Core.LocalPaths.Config"/>.</summary>
     internal LocalInstanceModeSettings(string configDirectory, ILogger<LocalInstanceModeSettings> logger)
     {
         _configDirectory = configDirectory;
@@ -45,5 +45,39 @@ public sealed partial class LocalInstanceModeSettings : IInstanceModeSettings
         // its activation mode until the next launch.
         SingleInstanceEnabled = enabled;
         Save();
+    }
+
+    private string FilePath => Path.Combine(_configDirectory, "instance-mode.json");
+
+    private void Load()
+    {
+        // Missing / unparseable file → multi-instance (the default).
+        try
+        {
+            if (!File.Exists(FilePath))
+                return;
+            using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(FilePath));
+            if (doc.RootElement.TryGetProperty(nameof(SingleInstanceEnabled), out var value)
+                && value.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False)
+                SingleInstanceEnabled = value.GetBoolean();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Failed to load persisted instance mode from {Path}.", FilePath);
+        }
+    }
+
+    private void Save()
+    {
+        try
+        {
+            Directory.CreateDirectory(_configDirectory);
+            var json = System.Text.Json.JsonSerializer.Serialize(new { SingleInstanceEnabled }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+            File.WriteAllText(FilePath, json);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Failed to save persisted instance mode to {Path}.", FilePath);
+        }
     }
 }

@@ -23,7 +23,7 @@ public sealed partial class LocalLanguageService : ILanguageService
     public LocalLanguageService(ILogger<LocalLanguageService>? logger = null)
     {
         _logger = logger ?? NullLogger<LocalLanguageService>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "language", "language.txt");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "language", "language.txt");
     }
 
     public IReadOnlyList<AppLanguage> Available => AppLanguages.Supported;
@@ -109,6 +109,9 @@ public sealed partial class LocalLanguageService : ILanguageService
             !string.IsNullOrEmpty(tag) ? tag! : EffectiveTag);
 #endif
     }
+
+    /// <summary>The culture the process started with (its region's formats), for Auto.</summary>
+    private static CultureInfo ResolveOsCulture() => SystemFormatCulture;
 
     private void Save(string? tag)
     {

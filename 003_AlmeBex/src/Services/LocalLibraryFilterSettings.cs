@@ -15,6 +15,11 @@ namespace AlmeBex.Services;
 /// </summary>
 public sealed partial class LocalLibraryFilterSettings : ILibraryFilterSettings, IDisposable
 {
+    /// <summary>
+    /// Bucket for signed-out use.
+    /// </summary>
+    private const string DefaultKey = "default";
+
     private readonly string _filePath;
     private readonly IAuthService? _auth;
     private readonly ILogger<LocalLibraryFilterSettings> _logger;
@@ -28,7 +33,7 @@ public sealed partial class LocalLibraryFilterSettings : ILibraryFilterSettings,
         // read and write goes to the signed-out bucket.
         _auth = auth ?? Core.CloudBackend.Auth.AuthHost.CurrentOrNull;
         _logger = logger ?? NullLogger<LocalLibraryFilterSettings>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "library-filters.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "library-filters.json");
         // Created disarmed and armed by Save. Callbacks run on a pool thread, which is why Flush
         // takes the lock.
         _writeTimer = new Timer(_ => Flush(), state: null, Timeout.Infinite, Timeout.Infinite);
@@ -37,7 +42,7 @@ public sealed partial class LocalLibraryFilterSettings : ILibraryFilterSettings,
 
     /// <summary>Current per-account override key (the signed-in user id), else the default key.</summary>
     private string CurrentKey =>
-        _auth?.SignedInUserId is { } userId
+        _auth?.CurrentUserId is { } userId
             ? userId.ToString()
             : DefaultKey;
 
@@ -67,6 +72,22 @@ public sealed partial class LocalLibraryFilterSettings : ILibraryFilterSettings,
         }
     }
 
+    /// <summary>Missing / unparseable file → an empty map (every account reads <see cref="LibrarySelection.Default"/>).</summary>
+    private Dictionary<string, LibrarySelection> Load()
+    {
+        try
+        {
+            if (File.Exists(_filePath)
+                && JsonSerializer.Deserialize<Dictionary<string, LibrarySelection>>(File.ReadAllText(_filePath)) is { } loaded)
+                return new Dictionary<string, LibrarySelection>(loaded, StringComparer.OrdinalIgnoreCase);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Failed to load persisted library filters from {Path}.", _filePath);
+        }
+        return new Dictionary<string, LibrarySelection>(StringComparer.OrdinalIgnoreCase);
+    }
+
     private void Flush()
     {
         // Snapshot under the lock (so a concurrent Save can't mutate mid-serialize), then do
@@ -80,7 +101,7 @@ public sealed partial class LocalLibraryFilterSettings : ILibraryFilterSettings,
         }
         try
         {
-            Directory.CreateDirectory(ZenPaths.ConfigDirectory);
+            Directory.CreateDirectory(Core.LocalPaths.Config);
             File.WriteAllText(_filePath, JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex)

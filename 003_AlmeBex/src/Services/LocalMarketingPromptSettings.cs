@@ -27,12 +27,12 @@ public sealed class LocalMarketingPromptSettings : IMarketingPromptSettings
     {
         _auth = auth;
         _logger = logger ?? NullLogger<LocalMarketingPromptSettings>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "marketing-prompt.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "marketing-prompt.json");
         Load();
     }
 
     private string CurrentKey =>
-        _auth?.SignedInUserId is { } userId
+        _auth?.CurrentUserId is { } userId
             ? userId.ToString()
             : DefaultKey;
 
@@ -80,7 +80,7 @@ public sealed class LocalMarketingPromptSettings : IMarketingPromptSettings
     {
         try
         {
-            Directory.CreateDirectory(ZenPaths.ConfigDirectory);
+            Directory.CreateDirectory(Core.LocalPaths.Config);
             var json = System.Text.Json.JsonSerializer.Serialize(_snoozedByUser, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(_filePath, json);
         }

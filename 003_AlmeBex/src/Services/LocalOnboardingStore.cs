@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using AlmeBex.Core.Onboarding;
@@ -28,7 +30,7 @@ public sealed partial class LocalOnboardingStore
     public LocalOnboardingStore(ILogger<LocalOnboardingStore>? logger = null)
     {
         _logger = logger ?? NullLogger<LocalOnboardingStore>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "onboarding.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "onboarding.json");
         Load();
     }
 
@@ -141,4 +143,127 @@ public sealed partial class LocalOnboardingStore
         SaveHomeState(authUserId, state with { Reported = existing.ToArray() });
         _logger.LogInformation("Saved {Added} home steps reported for {Key} (total now {Count})", added, key, existing.Count);
     }
+
+    private static string KeyOf(Guid? authUserId) => authUserId?.ToString() ?? "anonymous";
+
+    private FastPathState? LoadFastPathState(Guid? authUserId) =>
+        Account(ReadRoot(), KeyOf(authUserId))[FastPathProperty] is JsonObject o
+        && o[FastPathStepProperty]?.GetValue<string>() is { } step
+        && o[FastPathSinceProperty] is JsonValue since && since.TryGetValue<DateTimeOffset>(out var at)
+            ? new FastPathState(step, at)
+            : null;
+
+    private void SaveFastPathState(Guid? authUserId, FastPathState state)
+    {
+        var root = ReadRoot();
+        Account(root, KeyOf(authUserId))[FastPathProperty] = new JsonObject
+        {
+            [FastPathStepProperty] = state.Step,
+            [FastPathSinceProperty] = state.Since,
+        };
+        WriteRoot(root);
+    }
+
+    /// <summary>An unknown or missing step reads as <see cref="FirstRunStep.None"/>, so any real step moves past it.</summary>
+    private static FirstRunStep ParseStepFromString(string? step) =>
+        Enum.TryParse<FirstRunStep>(step, ignoreCase: true, out var parsed) ? parsed : FirstRunStep.None;
+
+    private HomeState? LoadHomeState(Guid? authUserId) =>
+        Account(ReadRoot(), KeyOf(authUserId))[HomeProperty] is JsonObject o
+            ? new HomeState(
+                o[HomeDismissedProperty]?.GetValue<bool>() == true,
+                o[HomeReportedProperty] is JsonArray reported
+                    ? reported.Select(r => r?.GetValue<string>()).OfType<string>().ToArray()
+                    : Array.Empty<string>())
+            : null;
+
+    private void SaveHomeState(Guid? authUserId, HomeState state)
+    {
+        var root = ReadRoot();
+        Account(root, KeyOf(authUserId))[HomeProperty] = new JsonObject
+        {
+            [HomeDismissedProperty] = state.Dismissed,
+            [HomeReportedProperty] = new JsonArray(state.Reported.Select(r => (JsonNode?)r).ToArray()),
+        };
+        WriteRoot(root);
+    }
+
+    private void Load()
+    {
+        foreach (var (key, node) in ReadRoot())
+        {
+            if (node is not JsonObject account)
+                continue;
+            if (account[PendingProperty] is JsonValue pending && pending.TryGetValue<bool>(out var due) && due)
+                _pending.Add(key);
+            if (account[PreviewProperty] is JsonValue preview && preview.TryGetValue<DateTimeOffset>(out var at))
+                _preview[key] = at;
+        }
+    }
+
+    /// <summary>Rewrites every account's pending and preview values, keeping the other values in the file.</summary>
+    private void Save()
+    {
+        var root = ReadRoot();
+        foreach (var (_, node) in root)
+        {
+            (node as JsonObject)?.Remove(PendingProperty);
+            (node as JsonObject)?.Remove(PreviewProperty);
+        }
+        foreach (var key in _pending.ToArray())
+            Account(root, key)[PendingProperty] = true;
+        foreach (var (key, at) in _preview.ToArray())
+            Account(root, key)[PreviewProperty] = at;
+        WriteRoot(root);
+    }
+
+    private static JsonObject Account(JsonObject root, string key)
+    {
+        if (root[key] is JsonObject account)
+            return account;
+        account = new JsonObject();
+        root[key] = account;
+        return account;
+    }
+
+    /// <summary>Missing or unparseable file → an empty object.</summary>
+    private JsonObject ReadRoot()
+    {
+        try
+        {
+            if (File.Exists(_filePath) && JsonNode.Parse(File.ReadAllText(_filePath)) is JsonObject root)
+                return root;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Failed to load persisted onboarding state from {Path}.", _filePath);
+        }
+        return new JsonObject();
+    }
+
+    private void WriteRoot(JsonObject root)
+    {
+        try
+        {
+            Directory.CreateDirectory(Core.LocalPaths.Config);
+            File.WriteAllText(_filePath, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Failed to save persisted onboarding state to {Path}.", _filePath);
+        }
+    }
+
+    private sealed record FastPathState(string Step, DateTimeOffset Since);
+
+    private sealed record HomeState(bool Dismissed, string[] Reported);
+}
+
+/// <summary>Steps of the first-run fast path (photograph a first page, then read it), in order.</summary>
+public enum FirstRunStep
+{
+    None,
+    Seen,
+    Photographed,
+    Read,
 }

@@ -31,13 +31,13 @@ public sealed class LocalPinyinVisibilitySettings : IPinyinVisibilitySettings
         // Without injected or host auth, CurrentKey is always the signed-out bucket.
         _auth = auth ?? Core.CloudBackend.Auth.AuthHost.CurrentOrNull;
         _logger = logger ?? NullLogger<LocalPinyinVisibilitySettings>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "pinyin-visibility.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "pinyin-visibility.json");
         Load();
     }
 
     /// <summary>Current per-account override key (the signed-in user id), else the default key.</summary>
     private string CurrentKey =>
-        _auth?.SignedInUserId is { } userId
+        _auth?.CurrentUserId is { } userId
             ? userId.ToString()
             : DefaultKey;
 
@@ -98,7 +98,7 @@ public sealed class LocalPinyinVisibilitySettings : IPinyinVisibilitySettings
     {
         try
         {
-            Directory.CreateDirectory(ZenPaths.ConfigDirectory);
+            Directory.CreateDirectory(Core.LocalPaths.Config);
             var json = System.Text.Json.JsonSerializer.Serialize(_byUser, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
             // A failed write is only logged. The in-memory mode still applies until restart.
             File.WriteAllText(_filePath, json);

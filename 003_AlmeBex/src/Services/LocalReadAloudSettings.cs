@@ -28,13 +28,13 @@ public sealed class LocalReadAloudSettings : IReadAloudSettings
     {
         _auth = auth ?? Core.CloudBackend.Auth.AuthHost.CurrentOrNull;
         _logger = logger ?? NullLogger<LocalReadAloudSettings>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "read-aloud.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "read-aloud.json");
         Load();
     }
 
     /// <summary>Current per-account override key (the signed-in user id), else the default key.</summary>
     private string CurrentKey =>
-        _auth?.SignedInUserId is { } userId
+        _auth?.CurrentUserId is { } userId
             ? userId.ToString()
             : DefaultKey;
 
@@ -69,6 +69,9 @@ public sealed class LocalReadAloudSettings : IReadAloudSettings
     public int SpeedIndex => Current.SpeedIndex;
 
     public bool Loop => Current.Loop;
+
+    /// <summary>Each speed step is a quarter of the natural rate: index 0 is 1.0, 2 is 1.5, -2 is 0.5.</summary>
+    public double SpeedRate => 1.0 + 0.25 * SpeedIndex;
 
     public void SetSpeed(int speedIndex, bool loop)
     {
@@ -139,7 +142,7 @@ public sealed class LocalReadAloudSettings : IReadAloudSettings
     {
         try
         {
-            Directory.CreateDirectory(ZenPaths.ConfigDirectory);
+            Directory.CreateDirectory(Core.LocalPaths.Config);
             var json = JsonSerializer.Serialize(_byUser, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(_filePath, json);
         }

@@ -36,20 +36,20 @@ public sealed class LocalReadingAppearanceSettings : IReadingAppearanceSettings
     {
         _auth = auth ?? Core.CloudBackend.Auth.AuthHost.CurrentOrNull;
         _logger = logger ?? NullLogger<LocalReadingAppearanceSettings>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "reading-appearance.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "reading-appearance.json");
         Load();
     }
 
     /// <summary>Current per-account override key (the signed-in user id), else the default key.</summary>
     private string CurrentKey =>
-        _auth?.SignedInUserId is { } userId
+        _auth?.CurrentUserId is { } userId
             ? userId.ToString()
             : DefaultKey;
 
     private UserPrefs Current => _byUser.GetValueOrDefault(CurrentKey) ?? _byUser.GetValueOrDefault(DefaultKey) ?? new UserPrefs();
 
-    /// <summary>Current SCHEME id or <see cref="ReadingBackgroundSchemes.Default"/>.</summary>
-    public string SchemeId => _schemeId ?? ReadingBackgroundSchemes.Default;
+    /// <summary>Current SCHEME id or <see cref="ReadingSchemes.Paper"/>.</summary>
+    public string SchemeId => _schemeId ?? ReadingSchemes.Paper;
 
     public void SetScheme(string schemeId)
     {
@@ -95,7 +95,7 @@ public sealed class LocalReadingAppearanceSettings : IReadingAppearanceSettings
     private void Load()
     {
         // The background scheme is device-level: not stored per account
-        // (_schemeId stays null → ReadingBackgroundSchemes.Default).
+        // (_schemeId stays null → ReadingSchemes.Paper).
 
         // Missing / unparseable file → defaults (an in-memory map holding only DefaultKey).
         try
@@ -141,7 +141,7 @@ public sealed class LocalReadingAppearanceSettings : IReadingAppearanceSettings
     {
         try
         {
-            Directory.CreateDirectory(ZenPaths.ConfigDirectory);
+            Directory.CreateDirectory(Core.LocalPaths.Config);
             var json = JsonSerializer.Serialize(_byUser, new JsonSerializerOptions { WriteIndented = true, IncludeFields = true });
             File.WriteAllText(_filePath, json);
         }
@@ -156,7 +156,7 @@ public sealed class LocalReadingAppearanceSettings : IReadingAppearanceSettings
         /// <summary>
         /// The field initializers supply values for members missing from the JSON.
         /// </summary>
-        public string LevelId = ReadingTextLevels.Default;
+        public string LevelId = ReadingTypeScales.Default.Id;
         public int SizeStep = 0;
     }
 }

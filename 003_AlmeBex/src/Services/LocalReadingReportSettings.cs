@@ -29,13 +29,13 @@ public sealed class LocalReadingReportSettings : IReadingReportSettings
     {
         _auth = auth ?? Core.CloudBackend.Auth.AuthHost.CurrentOrNull;
         _logger = logger ?? NullLogger<LocalReadingReportSettings>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "reading-report.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "reading-report.json");
         Load();
     }
 
     /// <summary>Current per-account override key (the signed-in user id), else the default key.</summary>
     private string CurrentKey =>
-        _auth?.SignedInUserId is { } userId
+        _auth?.CurrentUserId is { } userId
             ? userId.ToString()
             : DefaultKey;
 
@@ -103,7 +103,7 @@ public sealed class LocalReadingReportSettings : IReadingReportSettings
     {
         try
         {
-            Directory.CreateDirectory(ZenPaths.ConfigDirectory);
+            Directory.CreateDirectory(Core.LocalPaths.Config);
             var json = JsonSerializer.Serialize(_byUser, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(_filePath, json);
         }

@@ -36,6 +36,12 @@ public sealed partial class LocalAskJasSettings : IAskJasSettings
     {
         _auth = auth;
         _logger = logger;
+        _filePath = Path.Combine(Core.LocalPaths.Config, "ask-jas.json");
+        _byUser = new(StringComparer.OrdinalIgnoreCase);
+        _cloudVoiceByUser = new(StringComparer.OrdinalIgnoreCase);
+        _lastConversationByUser = new(StringComparer.OrdinalIgnoreCase);
+        _lastConversationModeByUser = new(StringComparer.OrdinalIgnoreCase);
+        Load();
     }
 }
 
@@ -55,5 +61,7 @@ public sealed partial class LocalEditorLastBookSettings : IEditorLastBookSetting
     {
         _auth = auth;
         _logger = logger;
+        _filePath = Path.Combine(Core.LocalPaths.Config, "editor-last-book.json");
+        Load();
     }
 }

@@ -21,7 +21,7 @@ public sealed class LocalSurveyPromptStore
     public LocalSurveyPromptStore(ILogger<LocalSurveyPromptStore>? logger = null)
     {
         _logger = logger ?? NullLogger<LocalSurveyPromptStore>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "survey-prompt.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "survey-prompt.json");
     }
 
     /// <summary>Dismiss the modal (opt-in row or close) and suppress prompts until <paramref name="until"/>.</summary>
@@ -112,7 +112,7 @@ public sealed class LocalSurveyPromptStore
     {
         try
         {
-            Directory.CreateDirectory(ZenPaths.ConfigDirectory);
+            Directory.CreateDirectory(Core.LocalPaths.Config);
             var json = System.Text.Json.JsonSerializer.Serialize(_byUser, new System.Text.Json.JsonSerializerOptions { WriteIndented = true, IncludeFields = true });
             File.WriteAllText(_filePath, json);
         }

@@ -9,7 +9,7 @@ namespace AlmeBex.Services;
 /// recording <b>when a family was last shown the prompt</b>, keyed by term-list family
 /// ID — a cooldown record.
 ///
-/// <para>Device-level: the file lives directly under <c>ZenPaths.ConfigDirectory</c>.
+/// <para>Device-level: the file lives directly under <c>Core.LocalPaths.Config</c>.
 /// The <c>_gate</c> lock serializes the read-modify-write across threads.</para>
 /// </summary>
 public sealed class LocalTermListNudgeStore
@@ -27,7 +27,7 @@ public sealed class LocalTermListNudgeStore
     public LocalTermListNudgeStore(ILogger<LocalTermListNudgeStore>? logger = null)
     {
         _logger = logger ?? NullLogger<LocalTermListNudgeStore>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "term-list-nudge.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "term-list-nudge.json");
     }
 
     /// <summary>
@@ -89,7 +89,7 @@ public sealed class LocalTermListNudgeStore
             values[entry.Key] = entry.Value.UtcDateTime.ToString("yyyy-MM-dd");
         try
         {
-            Directory.CreateDirectory(ZenPaths.ConfigDirectory);
+            Directory.CreateDirectory(Core.LocalPaths.Config);
             var json = System.Text.Json.JsonSerializer.Serialize(values, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(_filePath, json);
         }

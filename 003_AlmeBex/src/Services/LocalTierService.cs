@@ -1,5 +1,6 @@
 using System.Text.Json;
 using AlmeBex.Core.Tiering;
+using AlmeBex.Licensing.Contracts;
 
 namespace AlmeBex.Services;
 
@@ -15,7 +16,7 @@ public class LocalTierService : ITierService
 
     public LocalTierService()
     {
-        var configDir = ZenPaths.ConfigDirectory;
+        var configDir = Core.LocalPaths.Config;
         // Created up front, so SaveTier can write without creating the directory.
         Directory.CreateDirectory(configDir);
         _filePath = Path.Combine(configDir, "velbelor.vault");

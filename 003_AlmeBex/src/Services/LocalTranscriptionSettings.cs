@@ -15,7 +15,7 @@ public sealed partial class LocalTranscriptionSettings : ITranscriptionSettings
     public LocalTranscriptionSettings(ILogger<LocalTranscriptionSettings>? logger = null)
     {
         _logger = logger ?? NullLogger<LocalTranscriptionSettings>.Instance;
-        _filePath = Path.Combine(ZenPaths.ConfigDirectory, "transcription.json");
+        _filePath = Path.Combine(Core.LocalPaths.Config, "transcription.json");
         Load();
     }
 
@@ -28,11 +28,29 @@ public sealed partial class LocalTranscriptionSettings : ITranscriptionSettings
         Save();
     }
 
+    private void Load()
+    {
+        // Missing / unparseable file → cloud long takes off (the default).
+        try
+        {
+            if (!File.Exists(_filePath))
+                return;
+            using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(_filePath));
+            if (doc.RootElement.TryGetProperty(nameof(CloudLongTakesEnabled), out var value)
+                && value.ValueKind is System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False)
+                CloudLongTakesEnabled = value.GetBoolean();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "Failed to load persisted transcription settings from {Path}.", _filePath);
+        }
+    }
+
     private void Save()
     {
         try
         {
-            Directory.CreateDirectory(ZenPaths.ConfigDirectory);
+            Directory.CreateDirectory(Core.LocalPaths.Config);
             // The anonymous type's member name becomes the JSON key, so renaming the property
             // changes the stored key.
             var json = System.Text.Json.JsonSerializer.Serialize(new { CloudLongTakesEnabled }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });

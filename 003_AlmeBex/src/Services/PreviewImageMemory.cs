@@ -72,7 +72,7 @@ internal static class PreviewImageMemory
 
     private static void OnUiThread(Action action)
     {
-        var dispatcher = ReadAloudHighlightController.DispatcherQueue;
+        var dispatcher = MainWindow.Instance?.DispatcherQueue;
         // With no dispatcher, or already on the UI thread, the action runs inline and its
         // exceptions reach the caller. Only queued actions are caught and logged.
         if (dispatcher is null || dispatcher.HasThreadAccess)
@@ -94,6 +94,23 @@ internal static class PreviewImageMemory
         {
             Warn("Releasing a preview image could not be queued", new InvalidOperationException("UI dispatcher queue is shut down."));
         }
+    }
+
+    /// <summary>Hosts still alive; call under <c>Gate</c>.</summary>
+    private static List<IReleasablePreviewHost> LiveHosts()
+    {
+        var live = new List<IReleasablePreviewHost>();
+        foreach (var reference in Hosts)
+            if (reference.TryGetTarget(out var host))
+                live.Add(host);
+        return live;
+    }
+
+    /// <summary>The hosts still alive, taken under the lock so they can be restored outside it.</summary>
+    private static List<IReleasablePreviewHost> DrainLiveHosts()
+    {
+        lock (Gate)
+            return LiveHosts();
     }
 
     private static void Warn(string message, Exception ex) =>

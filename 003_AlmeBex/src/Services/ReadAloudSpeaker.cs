@@ -1,6 +1,8 @@
 using Microsoft.Extensions.Logging;
 using AlmeBex;
+using System.Diagnostics;
 using AlmeBex.Core.CloudBackend.Assistant;
+using AlmeBex.Core.Text;
 
 namespace AlmeBex.Services;
 
@@ -23,12 +25,50 @@ internal sealed class ReadAloudSpeaker : IReadAloudSpeaker
     {
         _tts = tts;
         // Cloud synthesis and playback default to the concrete services when not injected.
-        _cloudTts = cloudTts ?? new CloudTtsService();
-        _cloudAudio = cloudAudio ?? new CloudAudioPlayer();
+        _cloudTts = cloudTts ?? new NullCloudTtsService();
+        _cloudAudio = cloudAudio ?? new CloudAudioPlayer(new NoOpAudioService());
         _logger = logger ?? SerilogLoggerFactory.CreateLogger<ReadAloudSpeaker>();
     }
 
-    public bool CanSpeakOnline => _cloudTts.IsSignedIn;
+    public bool CanSpeakOnline => _cloudTts.IsConfigured;
+
+    public bool HasSpeech => _tts.IsSupported || CanSpeakOnline;
+
+    private readonly Stopwatch _spoken = new();
+    private SpeechStatus _status;
+    private double _totalSeconds;
+
+    public SpeechStatus Status => _status;
+
+    public double PositionSeconds => _spoken.Elapsed.TotalSeconds;
+
+    /// <summary>Estimated from the text's length at the rate (the voices report no duration).</summary>
+    public double TotalSeconds => _totalSeconds;
+
+    public void Stop()
+    {
+        _tts.Stop();
+        _cloudAudio.Stop();
+        _spoken.Reset();
+        _status = SpeechStatus.Idle;
+    }
+
+    public void Pause()
+    {
+        _tts.Pause();
+        _spoken.Stop();
+        if (_status == SpeechStatus.Speaking)
+            _status = SpeechStatus.Paused;
+    }
+
+    public void Resume()
+    {
+        _tts.Resume();
+        if (_status != SpeechStatus.Paused)
+            return;
+        _status = SpeechStatus.Speaking;
+        _spoken.Start();
+    }
 
     public async Task SpeakAsync(
         string text, string? resolvedVoiceId, double rate, CancellationToken ct)
@@ -37,12 +77,18 @@ internal sealed class ReadAloudSpeaker : IReadAloudSpeaker
         // even when signed in and "Online voice" is on. Only the automatic voice may be
         // upgraded to the online voice.
         var manual = !string.IsNullOrEmpty(resolvedVoiceId);
+        _totalSeconds = KaraokeTimingEstimator.Create(text.Any(c => c >= '\u3000') ? "zh" : "en", rate,
+            KaraokeTimingEstimator.GraphemeClusterBounds(text)).TotalDurationMs / 1000;
+        _status = SpeechStatus.Speaking;
+        _spoken.Restart();
+        try
+        {
         if (!manual && CanSpeakOnline)
         {
             byte[]? audio = null;
             try
             {
-                audio = await _cloudTts.SynthesizeAsync(text, rate, ct);
+                audio = await _cloudTts.SynthesizeAsync(text, string.Empty, ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -63,6 +109,12 @@ internal sealed class ReadAloudSpeaker : IReadAloudSpeaker
             "Read aloud uses on-device voice: '{Segment}' voice {Voice} at {Rate}x",
             Preview(text), resolvedVoiceId is null ? "(System default)" : resolvedVoiceId, rate);
         await _tts.SpeakAsync(text, resolvedVoiceId, rate, ct);
+        }
+        finally
+        {
+            _spoken.Stop();
+            _status = SpeechStatus.Idle;
+        }
     }
 
     /// <summary>

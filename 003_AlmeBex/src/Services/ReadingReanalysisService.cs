@@ -1,5 +1,9 @@
 using Microsoft.Extensions.Logging;
+using System.Text.Json;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.Models;
+using AlmeBex.Core.Reading;
 
 namespace AlmeBex.Services;
 
@@ -26,5 +30,31 @@ public sealed class ReadingReanalysisService : IReadingReanalysisService
         _asr = asr;
         _sessions = sessions;
         _logger = logger;
+    }
+
+    public async Task<Analysis?> ReanalyseAsync(Guid sessionId, string audioPath, string reference, string language, CancellationToken ct = default)
+    {
+        var transcript = await _asr.TranscribeAsync(audioPath, language, ct);
+        if (string.IsNullOrWhiteSpace(transcript.Text))
+        {
+            _logger.LogWarning("Reanalysis of {SessionId} heard nothing; the stored reading stays.", sessionId);
+            return null;
+        }
+        var (score, alignment) = ReadingScoreCalculator.CalculateAnalyzed(reference, transcript.Text, language);
+        var analysis = new Analysis
+        {
+            SessionId = sessionId,
+            OverallScorePct = score.ScorePct,
+            WordsExpected = score.Expected,
+            WordsCorrect = score.Correct,
+            WordsMissed = score.Missed,
+            WordsSubstituted = score.Substituted,
+            WordsInserted = score.Inserted,
+            TranscriptJson = JsonSerializer.Serialize(transcript.Segments ?? [new TranscriptSegment(transcript.Text, TimeSpan.Zero, TimeSpan.Zero)], AlignmentJson.Options),
+            AlignmentJson = JsonSerializer.Serialize(alignment, AlignmentJson.Options),
+            GeneratedAt = DateTimeOffset.UtcNow,
+        };
+        await _sessions.CompleteAsync(sessionId, analysis, ct);
+        return analysis;
     }
 }

@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
+using AlmeBex.Core.Appearance;
 
 namespace AlmeBex.Services;
 
@@ -14,7 +15,7 @@ internal static class ReadingSchemeManager
     /// <summary>All tiers the manager owns, in the canonical roster order.</summary>
     private static IEnumerable<string> ColorKeys
     {
-        // Each key is yielded once per palette. Cream and Night share all five keys, so each
+        // Each key is yielded once per palette. Paper and Night share all five keys, so each
         // appears twice.
         get
         {
@@ -35,7 +36,7 @@ internal static class ReadingSchemeManager
         Palettes =
             new(StringComparer.OrdinalIgnoreCase)
             {
-                [ReadingColorSchemes.Cream] = new()
+                [ReadingSchemes.Paper] = new()
                 {
                     [AlmeBexBrand.BrandGroundColor] = Windows.UI.Color.FromArgb(0xFF, 0xF3, 0xEE, 0xE1),
                     [AlmeBexBrand.BrandSurfaceColor] = Windows.UI.Color.FromArgb(0xFF, 0xFA, 0xF7, 0xEF),
@@ -43,7 +44,7 @@ internal static class ReadingSchemeManager
                     [AlmeBexBrand.BrandPaperColor] = Windows.UI.Color.FromArgb(0xFF, 0xFF, 0xFD, 0xF7),
                     [AlmeBexBrand.BrandInkColor] = Windows.UI.Color.FromArgb(0xFF, 0x1A, 0x1A, 0x18),
                 },
-                [ReadingColorSchemes.Night] = new()
+                [ReadingSchemes.Night] = new()
                 {
                     [AlmeBexBrand.BrandGroundColor] = Windows.UI.Color.FromArgb(0xFF, 0x17, 0x17, 0x13),
                     [AlmeBexBrand.BrandSurfaceColor] = Windows.UI.Color.FromArgb(0xFF, 0x1E, 0x1E, 0x1A),

@@ -58,6 +58,16 @@ public sealed class ReadingShareBuilder
     }
 
     /// <summary>
+    /// "2025-03-01 1730 Little Bear.pdf": the reading's time, then the book title with characters
+    /// a file name can't hold taken out.
+    /// </summary>
+    private static string Filename(string extension, string? bookTitle, DateTimeOffset readAt)
+    {
+        var title = string.Concat((bookTitle ?? "Reading").Where(c => !Path.GetInvalidFileNameChars().Contains(c))).Trim();
+        return $"{readAt.ToLocalTime():yyyy-MM-dd HHmm} {(title.Length > 0 ? title : "Reading")}.{extension}";
+    }
+
+    /// <summary>
     /// Staged under the system temp folder.
     /// </summary>
     private static string StagingFolder =>

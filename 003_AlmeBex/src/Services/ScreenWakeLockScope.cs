@@ -46,7 +46,13 @@ internal sealed class ScreenWakeLockScope {
 	public void Set(bool wanted) {
 		// Nothing changes unless the policy reports a change.
 		if (!_policy.Pulse(wanted)) return;
-		if (_policy.Dormant) StopWatching();
+		if (_policy.Dormant) {
+			StopWatching();
+			if (_holding) {
+				_service.RequestRelease();
+				_holding = false;
+			}
+		}
 		else {
 			StartWatching();
 			if (!_holding) ApplyHold();
@@ -55,6 +61,7 @@ internal sealed class ScreenWakeLockScope {
 
 	private void OnUserActivity(object sender, EventArgs e) {
 		if (!_policy.Observe()) return;
+		_timer?.Start();
 		if (!_holding) ApplyHold();
 	}
 
@@ -66,6 +73,8 @@ internal sealed class ScreenWakeLockScope {
 			// not interacted recently.
 			_timer.Tick += (_, _) => { if (_holding && !_policy.RecentlyObserved) Release(); };
 		}
+		_timer.Interval = ScreenHoldPolicy.IdleTimeout;
+		_timer.Start();
 		UserActivity += OnUserActivity;
 	}
 

@@ -10,6 +10,6 @@ public static class SessionOrigin {
 	/// Both values are read once when the type initializes and stay fixed for the life of the
 	/// process.
 	/// </summary>
-	public static string DeviceName { get; } = DeviceIdentityStore.CurrentName;
+	public static string DeviceName { get; } = Environment.MachineName;
 	public static string AppVersion { get; } = AppInfo.Version;
 }

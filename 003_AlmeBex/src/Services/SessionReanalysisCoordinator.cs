@@ -46,4 +46,18 @@ public sealed class SessionReanalysisCoordinator : ISessionReanalysisCoordinator
 		_wordListTests = wordListTests;
 		_logger = logger;
 	}
+
+	public async Task<Analysis?> ReanalyseAsync(ReadingSession session, string reference, string language, CancellationToken ct = default) {
+		if (string.IsNullOrEmpty(session.RecordingBlobPath)) return null;
+		var path = Path.Combine(Path.GetTempPath(), $"reanalyse-{session.Id:N}{Path.GetExtension(session.RecordingBlobPath)}");
+		try {
+			await using (var audio = await _blobs.DownloadAsync(session.RecordingBlobPath, ct))
+			await using (var file = File.Create(path))
+				await audio.CopyToAsync(file, ct);
+			return await _analysis.ReanalyseAsync(session.Id, path, reference, language, ct);
+		}
+		finally {
+			File.Delete(path);
+		}
+	}
 }

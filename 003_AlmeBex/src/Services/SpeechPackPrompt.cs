@@ -75,15 +75,15 @@ public sealed class SpeechPackPrompt : ISpeechPackPrompt
             var downloadLabel = TtsVoiceFormatter.DisplayLanguageOrFallback(language);
             var dialog = new ContentDialog
             {
-                Title = I18N.Instance.Str("Oral_SpeechPackDialog_Title"),
+                Title = Strings.L("Oral_SpeechPackDialog_Title", "Download a speech voice?"),
                 Content = new TextBlock
                 {
-                    Text = I18N.Instance.StrFmt("Oral_SpeechPackDialog_Body", downloadLabel),
+                    Text = Strings.L("Oral_SpeechPackDialog_Body", "Reading aloud in {0} needs its voice on this device.", downloadLabel),
                     TextWrapping = TextWrapping.Wrap,
                 },
-                PrimaryButtonText = I18N.Instance.StrFmt(
-                    "Oral_SpeechPackDialog_Download", downloadLabel),
-                CloseButtonText = I18N.Instance.Str("Oral_SpeechPackDialog_NotNow"),
+                PrimaryButtonText = Strings.L(
+                    "Oral_SpeechPackDialog_Download", "Download {0}", downloadLabel),
+                CloseButtonText = Strings.L("Oral_SpeechPackDialog_NotNow", "Not now"),
                 XamlRoot = xamlRoot,
             };
 

@@ -13,3 +13,10 @@ public sealed partial record TtsVoice(string Id, string DisplayName, string Lang
     public string Region { get; init; } = "";
     public bool IsBundledOffline { get; init; }
 }
+
+public enum TtsVoiceGender
+{
+    Unspecified,
+    Female,
+    Male,
+}

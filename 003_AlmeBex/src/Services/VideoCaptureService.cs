@@ -1,8 +1,11 @@
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;
+#if __IOS__
 using AVFoundation;
 using UIKit;
 using UniformTypeIdentifiers;
+#endif
+using AlmeBex.Core.Oral;
 
 namespace AlmeBex.Services;
 
@@ -11,7 +14,7 @@ public sealed class VideoCaptureService : IVideoCaptureService
     private const string MovieType = "public.movie";
 
     internal static string RecordingFolder =>
-        AlmeBex.LicensingApi.Features.FeaturesEndpointHandler.AppFolderFeatureData.RecordingsDirectory;
+        Path.Combine(Core.LocalPaths.Data, "Recordings");
 
     private static void PruneOldRecordings()
     {
@@ -49,6 +52,7 @@ public sealed class VideoCaptureService : IVideoCaptureService
 
     public async Task<bool> RequestCameraPermissionAsync()
     {
+#if __IOS__
         var status = AVCaptureDevice.GetAuthorizationStatus(AVAuthorizationMediaType.Video);
         if (status == AVAuthorizationStatus.Authorized)
         {
@@ -62,10 +66,15 @@ public sealed class VideoCaptureService : IVideoCaptureService
 
         // Denied or restricted: nothing the app can do without Settings.
         return false;
+#else
+        // No camera recorder on desktop.
+        return false;
+#endif
     }
 
-    public async Task<VideoCaptureResult> RecordVideoAsync(int maxSeconds, CancellationToken ct)
+    public async Task<VideoCaptureResult> CaptureVideoAsync(int maxSeconds = OralVideoPolicy.MaxSeconds, CancellationToken ct = default)
     {
+#if __IOS__
         var picker = new UIImagePickerController
         {
             SourceType = UIImagePickerControllerSourceType.Camera,
@@ -116,7 +125,7 @@ public sealed class VideoCaptureService : IVideoCaptureService
         var presented = await WindowResolution.PresentFromActiveWindowAsync(picker);
         if (!presented)
         {
-            return new VideoCaptureResult(VideoCaptureStatus.Error, null,
+            return new VideoCaptureResult(OralVideoCaptureOutcome.Error, null,
                 "Could not present the video recorder.");
         }
 
@@ -126,8 +135,11 @@ public sealed class VideoCaptureService : IVideoCaptureService
         var resultPath = await done.Task;
 
         return string.IsNullOrEmpty(resultPath)
-            ? new VideoCaptureResult(VideoCaptureStatus.Cancelled, null)
-            : new VideoCaptureResult(VideoCaptureStatus.Succeeded, resultPath);
+            ? new VideoCaptureResult(OralVideoCaptureOutcome.Cancelled, null)
+            : new VideoCaptureResult(OralVideoCaptureOutcome.Returned, resultPath);
+#else
+        return new VideoCaptureResult(OralVideoCaptureOutcome.UnavailableDesktop);
+#endif
     }
 }
 
@@ -183,20 +195,20 @@ internal static class VisualRaster
 /// </summary>
 internal static class VoiceInstallCopy
 {
-    public static string NoVoiceHint => I18N.Instance.Str("Settings_IosVoices_NoVoiceHint");
+    public static string NoVoiceHint => Strings.L("Settings_IosVoices_NoVoiceHint", "No voice is installed for this language.");
 
     /// <summary>
     /// Label of the control that installs a voice.
     /// </summary>
-    public static string InstallVoiceLabel => I18N.Instance.Str("Settings_IosVoices_InstallVoice");
+    public static string InstallVoiceLabel => Strings.L("Settings_IosVoices_InstallVoice", "Install voice");
 
     /// <summary>
     /// Label of the action that opens the system settings to add voices.
     /// </summary>
-    public static string AddVoicesLabel => I18N.Instance.Str("Settings_IosVoices_AddVoices");
+    public static string AddVoicesLabel => Strings.L("Settings_IosVoices_AddVoices", "Add voices");
 
     /// <summary>
     /// Hint shown next to <see cref="AddVoicesLabel"/>.
     /// </summary>
-    public static string MoreVoicesHint => I18N.Instance.Str("Settings_IosVoices_MoreVoicesHint");
+    public static string MoreVoicesHint => Strings.L("Settings_IosVoices_MoreVoicesHint", "More voices can be added in the system settings.");
 }

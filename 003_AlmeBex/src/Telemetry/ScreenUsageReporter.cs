@@ -28,12 +28,35 @@ internal sealed class ScreenUsageReporter
     {
         _telemetry = telemetry;
         _screen = screen;
-        // The reporter is registered at construction, before any Opened/Closed call reaches the
-        // shared tracker.
-        Screens.Register(this);
     }
 
-    public void Opened() => Screens.Show(this);
+    public void Opened() => Screens.Enter(_screen);
 
-    public void Closed() => Screens.Hide(this);
+    public void Closed() => Screens.Leave(_screen);
+
+    private TelemetryContext? _context;
+
+    /// <summary>The page is on screen: marks it current and starts its dwell time; <paramref name="context"/> rides on the dwell event.</summary>
+    public void Start(TelemetryContext? context = null)
+    {
+        _context = context;
+        Opened();
+        _timer.Open(DateTimeOffset.UtcNow);
+    }
+
+    /// <summary>The page left the screen: reports how long it was visible.</summary>
+    public void Stop()
+    {
+        Closed();
+        if (_timer.Close(DateTimeOffset.UtcNow) is not { } dwell)
+            return;
+        var properties = new Dictionary<string, string>
+        {
+            ["screen"] = _screen,
+            ["seconds"] = ((int)dwell.TotalSeconds).ToString(System.Globalization.CultureInfo.InvariantCulture),
+        };
+        foreach (var (key, value) in _context?.Properties ?? new Dictionary<string, string?>())
+            properties[key] = value ?? string.Empty;
+        _telemetry.TrackEvent(TelemetryEvents.ScreenUsage, properties);
+    }
 }

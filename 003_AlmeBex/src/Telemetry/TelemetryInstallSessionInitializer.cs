@@ -22,7 +22,8 @@ public sealed class TelemetryInstallSessionInitializer(TelemetryInstallSession i
             return;
 
         // Indexer assignment replaces any value already set under these keys rather than failing.
-        withProperties.Properties["session_id"] = $"{_ids.SessionId}";
-        withProperties.Properties["install_id"] = $"{_ids.InstallId}";
+        _ids.Read(out var installId, out var sessionId);
+        withProperties.Properties["session_id"] = $"{sessionId}";
+        withProperties.Properties["install_id"] = $"{installId}";
     }
 }

@@ -12,7 +12,7 @@ namespace AlmeBex.ViewModels;
 
 /// <summary>
 /// Drives the Accept Invite page. Uses the signed-in email to find the
-/// matching pending invite, and calls <see cref="IFamilyInviteRepository.AcceptAsync"/>
+/// matching pending invite, and calls <see cref="IAuthService.AcceptInviteAsync"/>
 /// to accept it.
 /// </summary>
 public partial class AcceptInviteViewModel : ObservableObject
@@ -63,7 +63,7 @@ public partial class AcceptInviteViewModel : ObservableObject
     {
         try
         {
-            var email = _auth.CurrentUserEmail;
+            var email = _auth.CurrentEmail;
             // With no signed-in user, the method logs and returns without setting an error
             // message, and HasInvite stays false.
             if (string.IsNullOrEmpty(email))
@@ -72,7 +72,7 @@ public partial class AcceptInviteViewModel : ObservableObject
                 return;
             }
 
-            var pending = await _invites.GetPendingByEmailAsync(email);
+            var pending = await _invites.GetPendingForMeAsync();
             // Only the first pending invite is used; others for the same email are ignored. If
             // there are none, _invite stays null and the accept command does nothing.
             _invite = pending.FirstOrDefault();
@@ -84,10 +84,10 @@ public partial class AcceptInviteViewModel : ObservableObject
                 return;
             }
 
-            FamilyName = _invite.Family?.Name ?? "your family";
+            FamilyName = _invite.FamilyName is { Length: > 0 } name ? name : "your family";
             // Every role other than Adult is shown as "child".
-            RoleDisplay = _invite.Role == FamilyRole.Adult ? "adult" : "child";
-            DisplayName = _invite.DisplayName;
+            RoleDisplay = _invite.Role == UserRole.Adult ? "adult" : "child";
+            DisplayName = _auth.CurrentDisplayName;
             // HasInvite is set after the display fields, so the invite shows only once they are
             // filled.
             HasInvite = true;
@@ -108,11 +108,11 @@ public partial class AcceptInviteViewModel : ObservableObject
         ErrorMessage = null;
         try
         {
-            await _invites.AcceptAsync(_invite.InviteId);
+            await _auth.AcceptInviteAsync(_invite.Id, DisplayName ?? string.Empty);
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "Failed to accept invite {InviteId}", _invite.InviteId);
+            _logger.LogError(ex, "Failed to accept invite {InviteId}", _invite.Id);
             ErrorMessage = "Accept failed. The invite may have expired \u2014 ask for a fresh one.";
         }
         finally

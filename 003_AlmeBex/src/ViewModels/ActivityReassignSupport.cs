@@ -23,21 +23,21 @@ internal static class ActivityReassignSupport
         var all = await users.GetAllAsync();
         // The user whose id is Guid.Empty goes first. If there is none, the list holds only the
         // other users.
-        var headline = all.FirstOrDefault(u => u.UserId == Guid.Empty);
-        var children = all.Where(u => u.UserId != Guid.Empty).Select(u => u.UserId);
+        var headline = all.FirstOrDefault(u => u.Id == Guid.Empty);
+        var children = all.Where(u => u.Id != Guid.Empty).Select(u => u.Id);
 
         var rows = new List<ReaderOption>();
         if (headline is not null)
         {
-            rows.Add(new ReaderOption(headline.UserId, headline.Name));
+            rows.Add(new ReaderOption(headline.Id, headline.DisplayName ?? headline.Username, headline.Role.ToString()));
         }
 
         // The other users keep the order GetAllAsync returned.
         foreach (var child in children)
         {
             // First always finds a match because each id here was taken from the same list.
-            var fullUser = all.First(u => u.UserId != Guid.Empty && u.UserId == child);
-            rows.Add(new ReaderOption(child, fullUser.Name));
+            var fullUser = all.First(u => u.Id != Guid.Empty && u.Id == child);
+            rows.Add(new ReaderOption(child, fullUser.DisplayName ?? fullUser.Username, fullUser.Role.ToString()));
         }
 
         return rows;

@@ -217,13 +217,13 @@ namespace AlmeBex.ViewModels
 
         /// <summary>Whether the user is in a reading context. The device context payload and the
         /// persisted chat mode are both derived from this.</summary>
-        private bool IsReader => _selectionMemory.IsReaderWorkspace;
+        private bool IsReader => _auth.CurrentRole is not (UserRole.Admin or UserRole.Manager or UserRole.Parent or UserRole.Teacher);
 
         // Stored on the conversation and read by the server to pick prompting and tool policy.
         private string ChatMode => IsReader ? "reader" : "manage";
 
         // Whether a proposed plan is surfaced to act on; the server still enforces its own checks.
-        private bool CanProposeLibraryActions => !(_auth.CurrentUser?.IsAdmin ?? false);
+        private bool CanProposeLibraryActions => _auth.CurrentRole != UserRole.Admin;
 
         /// <summary>Whether a proposed plan awaits the user's confirmation.</summary>
         public bool HasPendingPlan => PendingPlan is not null;
@@ -285,18 +285,16 @@ namespace AlmeBex.ViewModels
         private void StopSpeaking()
         {
             _speakCts?.Cancel();
-            _cloudTts.Cancel();
             _cloudAudio.Stop();
             // Cancel every in-flight speak request so an answer that was mid-generation when the
             // user hit Stop never plays afterwards.
             foreach (var bubble in Messages)
             {
-                // Only bubbles still generating and holding an audio path have a request that can
-                // be cancelled by path. A finished or idle bubble keeps its state.
+                // Only bubbles still generating and holding an audio path had a request in flight
+                // (cancelled through the token above). A finished or idle bubble keeps its state.
                 if (bubble.SpokenState == SpokenAnswerState.Generating &&
                     !string.IsNullOrWhiteSpace(bubble.AudioPath))
                 {
-                    _cloudTts.Cancel(bubble.AudioPath!);
                     bubble.SpokenState = SpokenAnswerState.Idle;
                 }
             }
@@ -331,35 +329,35 @@ namespace AlmeBex.ViewModels
             IHeifImageConverter? heifConverter = null)
         {
             // hosted, auth, tts, audio and logger are the only dependencies that throw when null.
-            // Every other dependency falls back to a default or null-object implementation, even
-            // the non-nullable transcriber, cloud TTS, audio player and settings parameters.
+            // Every other dependency falls back to a null-object implementation where there is one,
+            // else to the app's registered service, even the non-nullable transcriber, cloud TTS,
+            // audio player and settings parameters.
             _hosted = hosted ?? throw new ArgumentNullException(nameof(hosted));
             _auth = auth ?? throw new ArgumentNullException(nameof(auth));
             _tts = tts ?? throw new ArgumentNullException(nameof(tts));
             _audio = audio ?? throw new ArgumentNullException(nameof(audio));
-            // Without an injected executor, the shared LibraryActionRuntime instance is used, so
-            // library actions from this view model go through the same executor as the rest of the
-            // app.
-            _executor = executor ?? LibraryActionRuntime.Executor;
-            _books = books ?? new NullBookRepository();
-            _users = users ?? new NullUserRepository();
-            _cleanup = cleanup ?? LibraryActionRuntime.SessionCleanupResolver;
-            // This fallback is resolved through ServiceRegistry rather than constructed here, so
-            // the provider must already be registered when the view model is built.
-            _devices = devices ?? ServiceRegistry.Resolve<IDeviceIdentityProvider>();
-            _selectionMemory = selectionMemory ?? NullViewSelectionMemory.Instance;
-            _filePicker = filePicker ?? new FilePickerService();
-            _heifConverter = heifConverter ?? new HeifImageConverter();
-            _share = share ?? new ShareService();
-            _planResolver = planResolver ?? new LibraryPlanResolver(new CascadeValidator());
-            _listenGate = listenGate ?? new ListenPermissionGate();
-            _consentGate = consentGate ?? new AiConsentGate();
-            _consentResolver = consentResolver ?? new AiConsentResolver();
-            _consentRefusalLog = consentRefusalLog ?? new AiConsentRefusalLog();
-            _transcriber = transcriber ?? new NullCloudTranscriber();
+            // Without an injected executor, the app's registered instance is used, so library
+            // actions from this view model go through the same executor as the rest of the app.
+            _executor = executor ?? ServiceLocator.GetRequiredService<LibraryActionExecutor>();
+            _books = books ?? ServiceLocator.GetRequiredService<IBookRepository>();
+            _users = users ?? ServiceLocator.GetRequiredService<IUserRepository>();
+            _cleanup = cleanup ?? ServiceLocator.GetRequiredService<SessionCleanupResolver>();
+            // This fallback is resolved through the app's ServiceLocator rather than constructed
+            // here, so the provider must already be registered when the view model is built.
+            _devices = devices ?? ServiceLocator.GetRequiredService<IDeviceIdentityProvider>();
+            _selectionMemory = selectionMemory ?? new ViewSelectionMemory();
+            _filePicker = filePicker ?? NoOpFilePickerService.Instance;
+            _heifConverter = heifConverter ?? ServiceLocator.GetRequiredService<IHeifImageConverter>();
+            _share = share ?? new NoOpShareService();
+            _planResolver = planResolver ?? ServiceLocator.GetRequiredService<LibraryPlanResolver>();
+            _listenGate = listenGate ?? ServiceLocator.GetRequiredService<IListenPermissionGate>();
+            _consentGate = consentGate ?? ServiceLocator.GetRequiredService<IAiConsentGate>();
+            _consentResolver = consentResolver ?? ServiceLocator.GetRequiredService<IAiConsentResolver>();
+            _consentRefusalLog = consentRefusalLog ?? ServiceLocator.GetRequiredService<IAiConsentRefusalLog>();
+            _transcriber = transcriber ?? ServiceLocator.GetRequiredService<ICloudTranscriber>();
             _cloudTts = cloudTts ?? new NullCloudTtsService();
-            _cloudAudio = cloudAudio ?? new NullCloudAudioPlayer();
-            _settings = settings ?? new AskJasSettings();
+            _cloudAudio = cloudAudio ?? ServiceLocator.GetRequiredService<ICloudAudioPlayer>();
+            _settings = settings ?? ServiceLocator.GetRequiredService<IAskJasSettings>();
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
             // GetForCurrentThread returns null on a thread without a dispatcher queue, so this
             // view model has to be constructed on the UI thread for _dispatcher to be usable.
@@ -378,11 +376,11 @@ namespace AlmeBex.ViewModels
 
             AttachmentSaveSupported = true;
 
-            SpeakReplies = _settings.AllowsOutLoud;
+            SpeakReplies = _settings.SpeakReplies;
+            SpeechRate = _settings.Rate;
             // Setting UseCloudVoice here runs OnUseCloudVoiceChanged. IsSpeaking is still false
-            // during construction, so that handler does nothing yet. The mode matches only the
-            // exact, case-sensitive string "premium". Any other result selects the device voice.
-            UseCloudVoice = _settings.ResolveListenMode(_settings.TravelsOutLoud) == "premium";
+            // during construction, so that handler does nothing yet.
+            UseCloudVoice = _settings.UseCloudVoice;
 
             // The greeting is added before any history is applied, so it sits first in Messages
             // ahead of every turn.
@@ -427,6 +425,222 @@ namespace AlmeBex.ViewModels
             // is ordinal and case-sensitive.
             foreach (var item in History)
                 item.IsActive = _conversationId is not null && string.Equals(item.ConversationId, _conversationId, StringComparison.Ordinal);
+        }
+
+        /// <summary>Starts a fresh conversation; the greeting stays.</summary>
+        [RelayCommand]
+        private void NewConversation()
+        {
+            _conversationId = null;
+            _settings.SetLastConversation(null, null);
+            while (Messages.Count > 1) Messages.RemoveAt(Messages.Count - 1);
+            MarkActiveConversation();
+        }
+
+        /// <summary>Opens a past conversation with its turns.</summary>
+        public async Task SelectConversationAsync(string conversationId)
+        {
+            try
+            {
+                var turns = await _hosted.GetConversationAsync(conversationId);
+                _conversationId = conversationId;
+                _settings.SetLastConversation(conversationId, ChatMode);
+                while (Messages.Count > 1) Messages.RemoveAt(Messages.Count - 1);
+                foreach (var turn in turns)
+                    Messages.Add(turn.Role == "user" ? JasChatBubble.FromUser(turn.Text) : JasChatBubble.FromAssistant(turn.Text));
+                MarkActiveConversation();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Opening an Ask Jas conversation failed");
+                ErrorMessage = "Couldn't open that conversation.";
+            }
+        }
+
+        public async Task RenameConversationAsync(string conversationId, string title)
+        {
+            if (string.IsNullOrWhiteSpace(title)) return;
+            if (await _hosted.RenameConversationAsync(conversationId, title.Trim())
+                && History.FirstOrDefault(h => h.ConversationId == conversationId) is { } item)
+                item.Title = title.Trim();
+        }
+
+        public async Task DeleteConversationAsync(string conversationId)
+        {
+            if (!await _hosted.DeleteConversationAsync(conversationId)) return;
+            if (History.FirstOrDefault(h => h.ConversationId == conversationId) is { } item) History.Remove(item);
+            if (_conversationId == conversationId) NewConversation();
+            OnPropertyChanged(nameof(ShowHistoryEmpty));
+        }
+
+        /// <summary>Resumes the account's last conversation, so the overlay and the page pick up where it was left.</summary>
+        private void ApplyOldestWindow() => _conversationId = _settings.LastConversationId;
+
+        /// <summary>Loads the account's conversations (newest first) into <see cref="History"/>.</summary>
+        public async Task LoadHistoryAsync(CancellationToken ct = default)
+        {
+            IsHistoryLoading = true;
+            HistoryError = null;
+            try
+            {
+                var conversations = await _hosted.ListConversationsAsync(HistoryPageSize, ct);
+                History.Clear();
+                foreach (var c in conversations)
+                    History.Add(new JasConversationItem(c.Id, c.Title, c.LastMessageAt, c.Preview));
+                MarkActiveConversation();
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.LogWarning(ex, "Loading Ask Jas conversations failed");
+                HistoryError = "Couldn't load your conversations.";
+            }
+            finally
+            {
+                IsHistoryLoading = false;
+                OnPropertyChanged(nameof(ShowHistoryEmpty));
+            }
+        }
+
+        private void OnSettingsPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            switch (e.PropertyName)
+            {
+                case nameof(IAskJasSettings.Rate): SpeechRate = _settings.Rate; break;
+                case nameof(IAskJasSettings.UseCloudVoice): UseCloudVoice = _settings.UseCloudVoice; break;
+                case nameof(IAskJasSettings.SpeakReplies): SpeakReplies = _settings.SpeakReplies; break;
+            }
+        }
+
+        /// <summary>A pending attachment goes back to the pending panel, ready to send again.</summary>
+        private void RestoreToPending(JasAttachment item)
+        {
+            item.State = JasAttachmentState.Pending;
+            PendingAttachments.Add(item);
+            OnPropertyChanged(nameof(HasPendingAttachments));
+        }
+
+        /// <summary>A withdrawn turn no longer shows the files that went back to pending.</summary>
+        private static void RemoveFileAppended(ICollection<JasAttachment> history) => history.Clear();
+
+        private bool CanSend() => !IsBusy && !IsUploadingAttachment && !IsListening
+            && (!string.IsNullOrWhiteSpace(Input) || PendingAttachments.Count > 0);
+
+        /// <summary>
+        /// Sends the typed text (with any pending files, uploaded first) as one turn of the current
+        /// conversation, shows the reply and, when replies are spoken, reads it aloud.
+        /// </summary>
+        [RelayCommand(CanExecute = nameof(CanSend))]
+        private async Task SendAsync()
+        {
+            var text = Input.Trim();
+            var userBubble = JasChatBubble.FromUser(text, PendingAttachments);
+            Messages.Add(userBubble);
+            Input = "";
+            IsBusy = true;
+            ErrorMessage = null;
+            ShowAiSettingsLink = false;
+            try
+            {
+                var attachmentIds = new List<string>();
+                IsUploadingAttachment = PendingAttachments.Count > 0;
+                foreach (var item in PendingAttachments)
+                {
+                    item.State = JasAttachmentState.Uploading;
+                    var uploaded = await _hosted.UploadAttachmentAsync(item.FilePath, _conversationId);
+                    _conversationId = uploaded.ConversationId;
+                    attachmentIds.AddRange(uploaded.Attachments.Select(a => a.Id));
+                    item.State = JasAttachmentState.Uploaded;
+                }
+                IsUploadingAttachment = false;
+                PendingAttachments.Clear();
+                OnPropertyChanged(nameof(HasPendingAttachments));
+
+                var reply = await _hosted.SendAsync(_conversationId ?? string.Empty, text, ChatMode,
+                    attachmentIds: attachmentIds.Count > 0 ? attachmentIds : null);
+                _conversationId = reply.ConversationId;
+                _settings.SetLastConversation(_conversationId, ChatMode);
+                MarkActiveConversation();
+                var answer = JasChatBubble.FromAssistant(reply.Reply);
+                Messages.Add(answer);
+                if (SpeakReplies) _ = SpeakAsync(answer);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Ask Jas turn failed");
+                ErrorMessage = ex is HostedAssistantException { Message: { Length: > 0 } message }
+                    ? message
+                    : "Jas couldn't answer just now. Please try again.";
+                IsUploadingAttachment = false;
+                foreach (var item in PendingAttachments.Where(a => a.State == JasAttachmentState.Uploading))
+                    FailAudio(item, "Not sent");
+                RestoreRefusedTurn(userBubble, text);
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+
+        private bool CanAttachFiles() => AttachmentsSupported && !IsUploadingAttachment;
+
+        /// <summary>Adds picked files to the next turn; an oversized file or one past the per-turn limit is refused.</summary>
+        [RelayCommand(CanExecute = nameof(CanAttachFiles))]
+        private async Task AttachFilesAsync()
+        {
+            var picked = await _filePicker.PickFilesAsync(PickableExtensions);
+            foreach (var path in picked ?? [])
+            {
+                if (PendingAttachments.Count >= MaxAttachmentsPerMessage)
+                {
+                    ErrorMessage = $"A message can carry at most {MaxAttachmentsPerMessage} files.";
+                    break;
+                }
+                var size = new FileInfo(path).Length;
+                if (size > MaxAttachmentBytes)
+                {
+                    ErrorMessage = $"{Path.GetFileName(path)} is larger than {MaxAttachmentBytes / 1_000_000} MB.";
+                    continue;
+                }
+                PendingAttachments.Add(new JasAttachment(path, size));
+            }
+            OnPropertyChanged(nameof(HasPendingAttachments));
+            SendCommand.NotifyCanExecuteChanged();
+        }
+
+        /// <summary>Reads a reply aloud in the premium cloud voice when chosen, else in the device voice.</summary>
+        private async Task SpeakAsync(JasChatBubble bubble)
+        {
+            _speakCts?.Cancel();
+            var cts = _speakCts = new CancellationTokenSource();
+            IsSpeaking = true;
+            try
+            {
+                if (UseCloudVoice && _cloudTts.IsConfigured)
+                {
+                    bubble.SpokenState = SpokenAnswerState.Generating;
+                    bubble.AudioPath = Guid.NewGuid().ToString("N");
+                    var audio = await _cloudTts.SynthesizeAsync(bubble.Text, _jasVoiceId ?? string.Empty, cts.Token);
+                    bubble.SpokenState = SpokenAnswerState.Playing;
+                    await _cloudAudio.PlayAsync(audio, cts.Token);
+                }
+                else
+                {
+                    bubble.SpokenState = SpokenAnswerState.Playing;
+                    await _tts.SpeakAsync(bubble.Text, _jasVoiceId ?? string.Empty, SpeechRate, cts.Token);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Reading a reply aloud failed");
+            }
+            finally
+            {
+                bubble.SpokenState = SpokenAnswerState.Idle;
+                if (_speakCts == cts) IsSpeaking = false;
+            }
         }
     }
 }

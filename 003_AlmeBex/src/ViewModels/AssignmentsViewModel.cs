@@ -194,9 +194,82 @@ public partial class AssignmentsViewModel : ObservableObject
     public ObservableCollection<ReaderOption> Readers => _readers;
 
     /// <summary>
+    /// Composes a new assignment through the host's sheet (offered the family's books) for the
+    /// selected reader, saves it and reloads the list.
+    /// </summary>
+    [RelayCommand]
+    private async Task NewAssignmentAsync()
+    {
+        if (!CanAssign || ComposeAssignmentAsync is null || _auth.CurrentUserId is not { } teacherId) return;
+        try
+        {
+            var books = await _books.GetForCurrentUserAsync();
+            if (await ComposeAssignmentAsync(teacherId, books) is not { } request) return;
+            await _assignments.CreateAsync(request);
+            StatusMessage = "Assignment set.";
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Creating an assignment failed");
+            ErrorMessage = "Couldn't set that assignment. Try again.";
+        }
+    }
+
+    /// <summary>
     /// Queues a reload of the list on the dispatcher.
     /// </summary>
     private void QueueRefresh() => _dispatcher.TryEnqueue(DispatcherQueuePriority.Normal, () => _ = LoadAsync());
+
+    /// <summary>
+    /// Refills the reader choices (the signed-in account, then the readers who granted it access)
+    /// and the selected reader's assignments, nearest due date first.
+    /// </summary>
+    public async Task LoadAsync()
+    {
+        IsLoading = true;
+        ErrorMessage = null;
+        try
+        {
+            var me = _auth.CurrentUserId ?? Guid.Empty;
+            CanAssign = _auth.CurrentRole is UserRole.Teacher or UserRole.Parent or UserRole.Adult or UserRole.Admin;
+            var granted = _grants is null ? [] : await _grants.ListMyGrantedReadersAsync();
+            _suppressReload = true;
+            try
+            {
+                var current = SelectedReader?.Id ?? me;
+                _readers.Clear();
+                _readers.Add(new ReaderOption(me, _auth.CurrentDisplayName ?? "Me", Granted: false));
+                foreach (var reader in granted.Where(r => r.ReaderId != me))
+                    _readers.Add(new ReaderOption(reader.ReaderId, reader.DisplayName, Granted: true));
+                SelectedReader = _readers.FirstOrDefault(r => r.Id == current) ?? _readers[0];
+            }
+            finally
+            {
+                _suppressReload = false;
+            }
+            CanPickReader = _readers.Count > 1;
+
+            var assignments = await _assignments.ListForReaderAsync(SelectedReader!.Id, ShowCancelled);
+            var today = DateOnly.FromDateTime(DateTime.Today);
+            _items.Clear();
+            foreach (var row in assignments
+                         .Select(a => new AssignmentRow(a, today, canAssign: CanAssign, bookTitle: a.BookTitle))
+                         .OrderBy(r => r.State)
+                         .ThenBy(r => r.Model.DueOn ?? DateOnly.MaxValue))
+                _items.Add(row);
+            IsEmpty = _items.Count == 0;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to load assignments");
+            ErrorMessage = "Couldn't load assignments. Check your connection and try again.";
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
 
     /// <summary>
     /// A reader the compose sheet can address: the signed-in account or one
@@ -221,6 +294,10 @@ public partial class AssignmentsViewModel : ObservableObject
             // the list.
             Model = model;
             BookTitle = bookTitle;
+            State = model.IsCancelled ? AssignmentState.Cancelled
+                : model.IsComplete ? AssignmentState.Done
+                : model.TimesDone > 0 ? AssignmentState.InProgress
+                : AssignmentState.Queued;
         }
 
         public Assignment Model { get; }

@@ -27,9 +27,9 @@ public sealed partial class BookReadingRow : ObservableObject
     public string DurationText { get; init; } = "";
     public bool HasDuration => !string.IsNullOrWhiteSpace(DurationText);
     [ObservableProperty]
-    private string scoreText;
+    private string scoreText = "";
     [ObservableProperty]
-    private string wordsSummaryText;
+    private string wordsSummaryText = "";
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasPartialRead))]
     private string partialReadText = "";
@@ -96,7 +96,7 @@ public sealed partial class BookReadingRow : ObservableObject
     private IReadOnlyList<LineAudioMapper.UnitGroup>? _unitGroups;
     public bool ShowRecordingBoxLegend => HasRecordingBoxes;
     [ObservableProperty]
-    private string referenceTextBlock;
+    private string referenceTextBlock = "";
     public bool HasReferenceText => !string.IsNullOrWhiteSpace(ReferenceTextBlock);
     /// <summary>
     /// Changing the layout also re-announces the cell collections so bound views re-read them.
@@ -115,13 +115,9 @@ public sealed partial class BookReadingRow : ObservableObject
     /// With no layout, none of the Show* views are visible.
     /// </summary>
     public bool ShowInline => Layout?.Highlight == ReadingReportLayout.HighlightMode.Inline;
-    public bool ShowSeparate => Layout?.Highlight is ReadingReportLayout.HighlightMode.Separate
-        or ReadingReportLayout.HighlightMode.Recordings;
-    public bool ShowCharacters => Layout?.Mode == ReadingReportLayout.DisplayMode.Characters;
-    public bool ShowReferenceBlock => HasReferenceText && Layout?.Mode
-        is (ReadingReportLayout.DisplayMode.Sentences
-        or ReadingReportLayout.DisplayMode.Paragraphs
-        or ReadingReportLayout.DisplayMode.Full);
+    public bool ShowSeparate => Layout?.Highlight is ReadingReportLayout.HighlightMode.Separate;
+    public bool ShowCharacters => ShowInline && TranscriptUsesCharacterScript;
+    public bool ShowReferenceBlock => HasReferenceText && ShowSeparate;
     private MarkReviewSession? _markReview;
     public MarkReviewSession? MarkReview
     {
@@ -160,183 +156,93 @@ public sealed partial class BookReadingRow : ObservableObject
         string language,
         ReadingReportLayout layout)
     {
-        // Threaded by ref through Tokenize so StartChar keeps counting across segments instead of
-        // restarting at zero for each one.
-        var offset = 0;
-        for (var segIndex = 0; segIndex < segments.Count; segIndex++)
+        Layout = layout;
+        Cells.Clear();
+        Alignments.Clear();
+        // The timing alignment carries the said units in recording order; the display one may
+        // hold the reviewer's mark overrides on top of it.
+        foreach (var unit in timing)
         {
-            foreach (var unit in LineAudioMapper.Tokenize(
-                         segments[segIndex].Text, language, segIndex, ref offset))
-            {
-                var texts = LineAudioMapper.UnitGroupTexts(
-                    display, unit.StartChar, unit.CharCount);
-                // A unit whose words anchored out of the read's forward
-                // sequence reads as skipped, even with real samples feeding
-                // Speechace (that pairing is what skipped, not scored).
-                var timingAnchored = unit.CharCount == 0
-                    || LineAudioMapper.TokenUnitNote(
-                        timing, unit.StartChar, unit.CharCount) is null;
-                // The cell stays Neutral if the layout can't highlight, the unit covers no display
-                // text, every covered text already yields a note, or the unit isn't anchored in
-                // timing.
-                var noPartners = !layout.CanHighlight
-                    || texts.Length == 0
-                    || !texts.Any(t => LineSegmenter.UnitNoteForToken(
-                        t, unit.Category, segments[segIndex].Note) is null)
-                    || !timingAnchored;
-                var cellType = noPartners
-                    ? InlineUnitType.Neutral
-                    : unit.Category == UnitCategory.Grapheme
-                        ? InlineUnitType.Grapheme
-                        : InlineUnitType.Conjunct;
-                // A zero-width unit is an over-read. A conjunct that starts on a space is labelled
-                // by the character before it.
-                var markerText = unit.CharCount == 0
-                    ? "(over-read)"
-                    : cellType == InlineUnitType.Conjunct
-                        ? display[unit.StartChar].Text == " "
-                            ? $"(missed space after {display[unit.StartChar - 1].Text})"
-                            : texts.Length == 1
-                                ? $"{LineSegmenter.Describe(unit.Text)} {language.SpeechLabel()}"
-                                : string.Join(' ', texts)
-                        : "";
-                Cells.Add(new InlineUnitVm
-                {
-                    Text = unit.Text,
-                    Type = cellType,
-                    StartChar = unit.StartChar,
-                    CharCount = unit.CharCount,
-                    SegIndex = unit.SegIndex,
-                    ConnectedText = string.Join(' ', texts),
-                    MarkerText = markerText
-                });
-            }
+            Alignments.Add(unit);
         }
-        // Grouping runs before typing because RebuildAlignmentCellTypes reads the cached
-        // _unitGroups; the types and markers set above are only a first pass that it resets and
-        // recomputes.
+        for (var i = 0; i < display.Count; i++)
+        {
+            var unit = display[i];
+            Cells.Add(new InlineUnitVm(
+                new InlineAlignmentUnit(unit, i, unit.Expected ?? "", unit.Said ?? "",
+                    unit.Expected is not null, unit.Said is not null),
+                TranscriptUsesCharacterScript)
+            {
+                Row = this,
+            });
+        }
+        _unitGroups = GroupUnits(timing, segments, language);
         RebuildCellGroups();
         RebuildAlignmentCellTypes(display);
-    }
-    public void RebuildAlignmentCellTypes(IReadOnlyList<CharAlignment> display)
-    {
-        // Works on a snapshot. Every cell is reset first, so a cell that no group claims stays
-        // Neutral with no marker, except an over-read.
-        var cells = Cells.ToArray();
-        foreach (var cell in cells)
+        if (!_karaokeHooked && Playback is not null)
         {
-            cell.Type = InlineUnitType.Neutral;
-            cell.ConnectedText = "";
-            cell.MarkerText = cell.CharCount == 0 ? "(over-read)" : "";
+            Playback.PropertyChanged += OnPlaybackPropertyChanged;
+            _karaokeHooked = true;
         }
-        // Uses the groups cached by RebuildCellGroups and only recomputes when none are cached
-        // yet.
-        var groups = _unitGroups ?? LineAudioMapper.GroupUnitsForDisplay(
-            cells.Select(cell => new LineAudioMapper.Unit(
-                cell.Text,
-                cell.StartChar,
-                cell.CharCount,
-                cell.SegIndex,
-                InlineUnitCanHighlight(cell)
-                    ? (cell.StartChar >= 0 && cell.StartChar < Alignments.Count
-                        && LineAudioMapper.IsConjunct(Alignments[cell.StartChar].Text)
-                            ? UnitCategory.Conjunct
-                            : cell.Text.ContainsSpeechahLetters()
-                                ? UnitCategory.Grapheme
-                                : UnitCategory.Space)
-                    : UnitCategory.Space,
-                cell.STypeCategory)));
-        foreach (var group in groups)
+    }
+
+    /// <summary>
+    /// Splits the units into one group per transcript segment: each segment takes as many said
+    /// units as its text holds; units with nothing said before the next said one stay with it.
+    /// </summary>
+    private static IReadOnlyList<LineAudioMapper.UnitGroup> GroupUnits(
+        IReadOnlyList<CharAlignment> units, IReadOnlyList<TranscriptSegment> segments, string language)
+    {
+        var groups = new List<LineAudioMapper.UnitGroup>();
+        var perCharacter = language.StartsWith("zh", StringComparison.OrdinalIgnoreCase)
+            || language.StartsWith("ja", StringComparison.OrdinalIgnoreCase)
+            || language.StartsWith("ko", StringComparison.OrdinalIgnoreCase);
+        var first = 0;
+        var unit = 0;
+        for (var seg = 0; seg < segments.Count && unit < units.Count; seg++)
         {
-            var texts = LineAudioMapper.UnitGroupTexts(
-                display, group.StartChar, group.CharCount);
-            var scoredRuns = LineAudioMapper.UnitGroupRuns(
-                display, group.StartChar, group.CharCount);
-            var frameRuns = LineAudioMapper.UnitGroupRuns(
-                Alignments, group.StartChar, group.CharCount);
-            // A group is highlighted only when highlighting is allowed, it has scored runs, at
-            // least one run resolves to a score unit (an explicit STypeCategory overrides the
-            // looked-up note), the frame and scored run counts match, any run containing "fav"
-            // spans the whole group, and a grapheme group has exactly one run. Failing any of
-            // these leaves it Neutral.
-            var cellType = group.CanHighlight && scoredRuns.Length > 0
-                && scoredRuns.Any(r => (group.STypeCategory
-                    ?? LineSegmenter.UnitNoteForToken(r.Text, group.Category,
-                        group.SegIndex < Narration?.Segments.Count
-                            ? Narration.Segments[group.SegIndex].Note : null)) is not null)
-                && frameRuns.Length == scoredRuns.Length
-                && scoredRuns.All(r => !r.Text.Contains("fav")
-                    || (r.Start == group.StartChar && r.Start + r.Length == group.StartChar + group.CharCount))
-                && ((group.Category == UnitCategory.Grapheme && scoredRuns.Length == 1)
-                    || group.Category == UnitCategory.Conjunct)
-                    ? scoredRuns.Any(r =>
-                        (group.STypeCategory
-                            ?? LineSegmenter.UnitNoteForToken(
-                                r.Text,
-                                group.Category,
-                                group.SegIndex < Narration?.Segments.Count
-                                    ? Narration.Segments[group.SegIndex].Note
-                                    : null))
-                            is var unit
-                        && ((unit == SpeechahScoreUnit.Letter
-                                && r.ExpectedText == "r")
-                            || (unit is not (SpeechahScoreUnit.ConsonantInit
-                                or SpeechahScoreUnit.ConsonantFinal
-                                or SpeechahScoreUnit.Vowel)
-                                && (r.Text.HasConjunctFormRisk(Language)
-                                    || r.Text.HasConjunctLowRisk(Language)) && (!r.Text.Contains("fav")
-                                    || r.ExpectedText is not ("v" or "f")))
-                            || (r.Text.Contains("fav")
-                                && (group.STypeCategory ?? LineSegmenter.UnitNoteForToken(r.Text, group.Category,
-                                        group.SegIndex < Narration?.Segments.Count
-                                            ? Narration.Segments[group.SegIndex].Note
-                                            : null)) is SpeechahScoreUnit.Letter
-                                    or SpeechahScoreUnit.ConsonantInit
-                                    or SpeechahScoreUnit.ConsonantFinal
-                                    or SpeechahScoreUnit.CombinedConsonant
-                                    or SpeechahScoreUnit.ConsonantCluster
-                                    or SpeechahScoreUnit.Vowel)))
-                        ? InlineUnitType.SuspectConjunct
-                        : group.Category == UnitCategory.Conjunct
-                            ? InlineUnitType.Conjunct
-                            : InlineUnitType.Grapheme
-                    : InlineUnitType.Neutral;
-            // Scans every cell for each group, so the cost grows with groups times cells.
-            foreach (var cell in cells)
+            var said = perCharacter
+                ? segments[seg].Text.Count(char.IsLetterOrDigit)
+                : segments[seg].Text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
+            while (unit < units.Count && said > 0)
             {
-                if (!InlineUnitBelongsToGroup(group, cell))
-                {
-                    continue;
-                }
-                cell.Type = cellType;
-                // An existing marker, such as an over-read, is kept; only Conjunct cells get a
-                // fresh description.
-                cell.MarkerText = string.IsNullOrWhiteSpace(cell.MarkerText)
-                    ? cellType != InlineUnitType.Conjunct
-                        ? ""
-                        : texts.Length == 1
-                            ? $"{LineSegmenter.Describe(group.Text)} {Language.SpeechLabel()}"
-                            : string.Join(' ', texts)
-                    : cell.MarkerText;
+                if (units[unit].Said is not null) said--;
+                unit++;
+            }
+            if (seg == segments.Count - 1) unit = units.Count;
+            if (unit > first)
+            {
+                groups.Add(new LineAudioMapper.UnitGroup(first, unit - 1, seg, segments[seg].Start, segments[seg].End));
+                first = unit;
             }
         }
+        if (first < units.Count)
+        {
+            groups.Add(new LineAudioMapper.UnitGroup(first, units.Count - 1, -1, TimeSpan.Zero, TimeSpan.Zero));
+        }
+        return groups;
+    }
 
-        // The comparison is spent once the cells carry their final marks:
-        // release its per-frame Alignments subscription rather than leaving
-        // a retired reading feeding its styles for the life of the session.
-        DetachKaraoke();
-        // After this clear, Alignments-based lookups find nothing: the category checks below fall
-        // through to Grapheme or Space, and karaoke has no frames to match.
-        Alignments.Clear();
-        // Regroups with Alignments now empty, so no group is categorised Conjunct from the
-        // alignment lookup.
-        RebuildCellGroups();
+    public void RebuildAlignmentCellTypes(IReadOnlyList<CharAlignment> display)
+    {
+        // A reviewer's override changes the display alignment only; each cell takes its state
+        // from the unit now shown at its index.
+        foreach (var cell in Cells)
+        {
+            var kind = cell.Index < display.Count ? display[cell.Index].Kind : cell.Unit.Kind;
+            cell.State = kind switch
+            {
+                AlignmentType.Substituted => ReadingCharState.Forgotten,
+                AlignmentType.Missed => ReadingCharState.Skipped,
+                _ => ReadingCharState.Pending,
+            };
+        }
     }
     public void RefreshAdjustAffordance()
     {
         // A null AdjustedUnitStarts counts as no boxes.
         HasRecordingBoxes = AdjustedUnitStarts?.Count > 0;
-        ReferenceTextBlock = Layout?.ReferenceTextBlock ?? "";
+        ReferenceTextBlock = ReferenceText ?? "";
         // HasReferenceText is computed and not raised by ReferenceTextBlock, so it is notified by
         // hand here.
         OnPropertyChanged(nameof(HasReferenceText));
@@ -357,43 +263,40 @@ public sealed partial class BookReadingRow : ObservableObject
     }
     private void RebuildCellGroups()
     {
-        _unitGroups = LineAudioMapper.GroupUnitsForDisplay(
-            Cells.Select(cell => new LineAudioMapper.Unit(
-                cell.Text,
-                cell.StartChar,
-                cell.CharCount,
-                cell.SegIndex,
-                InlineUnitCanHighlight(cell)
-                    ? (cell.StartChar >= 0 && cell.StartChar < Alignments.Count
-                        && LineAudioMapper.IsConjunct(Alignments[cell.StartChar].Text)
-                            ? UnitCategory.Conjunct
-                            : cell.Text.ContainsSpeechahLetters()
-                                ? UnitCategory.Grapheme
-                                : UnitCategory.Space)
-                    : UnitCategory.Space,
-                cell.STypeCategory)));
-
         CellGroups.Clear();
-        var layout = _unitGroups
-            .SelectMany(group => BookReadingRow.CellsForGroup(group, SeparateCellGroups));
-        foreach (var item in layout)
-        {
-            CellGroups.Add(item);
-        }
-
-        // The inline view mirrors CellGroups item for item.
         InlineCellGroups.Clear();
-        foreach (var item in CellGroups)
-        {
-            InlineCellGroups.Add(item);
-        }
-
+        SeparateCellGroups.Clear();
         CharacterCells.Clear();
-        // CharacterCells holds the same cell instances as Cells, so clearing MarkerText here also
-        // clears it on the inline cells.
-        foreach (var cell in _unitGroups.SelectMany(group => group.Cells).Where(cell => InlineUnitCanHighlight(cell)))
+        foreach (var group in _unitGroups ?? [])
         {
-            cell.MarkerText = "";
+            var item = new CellGroupVm
+            {
+                Row = this,
+                StartSec = group.Start.TotalSeconds,
+                EndSec = group.End.TotalSeconds,
+                HasAudio = group.HasAudio && HasRecording,
+                SegmentIndex = group.SegmentIndex,
+                FirstUnit = group.FirstUnit,
+                LastUnit = group.LastUnit,
+                CanAdjust = group.HasAudio,
+                IsAdjusted = AdjustedUnitStarts?.Contains(group.FirstUnit) == true,
+            };
+            foreach (var cell in Cells.Where(c => c.Index >= group.FirstUnit && c.Index <= group.LastUnit))
+            {
+                cell.Group = item;
+                item.Cells.Add(cell);
+            }
+            CellGroups.Add(item);
+            // The inline view mirrors CellGroups item for item; the separate view lists only
+            // the groups with a mark in them.
+            InlineCellGroups.Add(item);
+            if (item.Cells.Any(c => c.Unit.Kind != AlignmentType.Match))
+            {
+                SeparateCellGroups.Add(item);
+            }
+        }
+        foreach (var cell in Cells.Where(c => c.Unit.Expected is not null))
+        {
             CharacterCells.Add(cell);
         }
     }
@@ -404,41 +307,13 @@ public sealed partial class BookReadingRow : ObservableObject
     private void UpdateKaraoke()
     {
         // -1 means nothing is playing or there is no playback, and every cell goes inactive.
-        var active = Playback is null || !Playback.IsPlaying
-            ? -1
-            : LineAudioMapper.TokenFrameIndexAt(Alignments, Playback.PlaybackPosition);
-        // The groups are rebuilt on every Playback PropertyChanged, whichever property changed.
-        // The active group is the first with StartChar <= active < StartChar + CharCount, so a
-        // zero-width group is never active.
-        var group = active >= 0
-            ? LineAudioMapper.GroupUnitsForDisplay(
-                    Cells.Select(cell => new LineAudioMapper.Unit(
-                        cell.Text,
-                        cell.StartChar,
-                        cell.CharCount,
-                        cell.SegIndex,
-                        InlineUnitCanHighlight(cell)
-                            ? (cell.StartChar >= 0 && cell.StartChar < Alignments.Count
-                                && LineAudioMapper.IsConjunct(Alignments[cell.StartChar].Text)
-                                    ? UnitCategory.Conjunct
-                                    : cell.Text.ContainsSpeechahLetters()
-                                        ? UnitCategory.Grapheme
-                                        : UnitCategory.Space)
-                            : UnitCategory.Space,
-                        cell.STypeCategory)))
-                .FirstOrDefault(item => item.StartChar <= active && item.StartChar + item.CharCount > active)
-            : null;
+        var at = Playback is null || !Playback.IsPlaying ? -1 : Playback.PositionSeconds;
+        var group = at < 0
+            ? (LineAudioMapper.UnitGroup?)null
+            : _unitGroups?.FirstOrDefault(g => g.HasAudio && g.Start.TotalSeconds <= at && g.End.TotalSeconds > at);
         foreach (var cell in Cells)
         {
-            cell.IsActive = group is not null && InlineUnitBelongsToGroup(group, cell);
-        }
-        CharacterCells.Clear();
-        // Same instances as Cells: each playback change wipes the markers on every highlightable
-        // inline cell, not just the character view.
-        foreach (var cell in Cells.Where(InlineUnitCanHighlight))
-        {
-            cell.MarkerText = "";
-            CharacterCells.Add(cell);
+            cell.IsActive = group is { } g && cell.Index >= g.FirstUnit && cell.Index <= g.LastUnit;
         }
     }
 }

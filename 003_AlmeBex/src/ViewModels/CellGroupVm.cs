@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using AlmeBex.Core.Models;
 using AlmeBex.Core.Services;
-using AlmeBex.Core.Transcription;
 
 namespace AlmeBex.ViewModels;
 
@@ -39,6 +38,8 @@ public sealed partial class CellGroupVm : ObservableObject, IReportClipTarget
     public double? StartSec { init => startSec = value; }
     public double? EndSec { init => endSec = value; }
     public bool HasAudio { init => hasAudio = value; }
+    public double? ClipStart => hasAudio ? startSec : null;
+    public double? ClipEnd => hasAudio ? endSec : null;
 
     // The adjust box's identity — the group is a valid adjust target exactly
     // when these are set (design factory-doc §1): segment, unit range.
@@ -65,7 +66,7 @@ public sealed partial class CellGroupVm : ObservableObject, IReportClipTarget
     public string BoxTooltip =>
         row is null
             ? ""
-            : ReadingRowLogic.BoxTooltip(row, BoxState, RecordingRow.DefaultSilenceSecs);
+            : ReadingRowLogic.BoxTooltip(row, BoxState, ReadingRowLogic.DefaultSilenceSecs);
 
     /// <summary>The whole group is the player while it sings.</summary>
     [ObservableProperty]

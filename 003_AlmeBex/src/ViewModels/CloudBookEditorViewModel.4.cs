@@ -6,24 +6,16 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
-using Uno.Extensions.Localization;
 using Uno.Extensions.Navigation;
-using AlmeBex.Features.Library;
 using AlmeBex.Services;
 using AlmeBex.Services.Editing;
 using AlmeBex.Core.CloudBackend;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.CloudBackend.Storage;
-using AlmeBex.Messages;
-using AlmeBex.Services.Reader;
-using AlmeBex.ViewModels.Player.Actions;
-using AlmeBex.Core.Analytics.Languages;
+using static AlmeBex.Core.Analytics.Languages;
 using AlmeBex.Core.Editing;
 using AlmeBex.Core.Localization;
-using AlmeBex.Services.Security;
-using BookService = AlmeBex.Services.BookService;
 
 namespace AlmeBex.ViewModels;
 
@@ -36,7 +28,7 @@ public partial class CloudBookEditorViewModel : ObservableObject, IReadAloudTran
     /// The RelayCommand generator exposes this to the view as StopReadingCommand.
     /// </summary>
     [RelayCommand]
-    private void StopReading() => Transport.Stop();
+    private void StopReading() => _player.Stop();
 
     /// <summary>
     /// Row in the page list.
@@ -67,6 +59,15 @@ public partial class CloudBookEditorViewModel : ObservableObject, IReadAloudTran
 
         /// <summary>Human-facing label built from <see cref="PageNumber"/>.</summary>
         public string PageLabel => $"Page {PageNumber}";
+
+        /// <summary>The stored page number, as the renumbering rules see it.</summary>
+        int IPageOrderItem.Index { get => PageNumber; set => PageNumber = value; }
+
+        /// <summary>The row's place in the page list as shown.</summary>
+        public int Position { get; set; }
+
+        /// <summary>True for the book's overview (cover) row rather than a page.</summary>
+        public bool IsOverview { get; init; }
 
         public Guid PageId { get; set; }
 

@@ -19,6 +19,7 @@ using AlmeBex.Services;
 using AlmeBex.Services.Editing;
 using AlmeBex.Services.Voice;
 using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
 
 namespace AlmeBex.ViewModels;
 
@@ -412,4 +413,164 @@ public partial class CloudBookEditorViewModel : ObservableObject, IReadAloudTran
     private int karaokeModeIndex;
 
     private readonly ObservableCollection<ReadingChar> _readingChars = [];
+
+    public bool HasAutoSaveStatus => !string.IsNullOrEmpty(AutoSaveStatus);
+
+    /// <summary>The status strip shows while work runs or a message stands.</summary>
+    public bool HasStatus => IsBusy || !string.IsNullOrWhiteSpace(StatusMessage);
+
+    public bool ShowsIndeterminateProgress => IsBusy || IsImportIndeterminate;
+
+    public bool IsNotBusy => !IsBusy;
+
+    /// <summary>Content type 1 is "Vocabulary list".</summary>
+    public bool IsListBook => ContentTypeIndex == 1;
+
+    public bool IsSpellingListBook => SelectedBook?.IsSpellingList == true;
+
+    public bool IsListLikeBook => IsListBook || IsSpellingListBook;
+
+    public bool ShowScanCharacterList => IsListLikeBook;
+
+    public bool ShowScanSpellingList => IsSpellingListBook;
+
+    /// <summary>List entries keep one entry a line; running text wraps.</summary>
+    public TextWrapping EditorTextWrapping => IsListLikeBook ? TextWrapping.NoWrap : TextWrapping.Wrap;
+
+    /// <summary>Language 1 is English, which has neither a translation nor pinyin.</summary>
+    public bool ShowTranslationBox => LanguageIndex != 1;
+
+    public bool ShowPinyinBox => LanguageIndex != 1;
+
+    public string TranslationBoxHeader => LanguageIndex == 0 ? "English translation" : "English";
+
+    public string ChineseBoxHeader => LanguageIndex == 1 ? "Text" : "Chinese";
+
+    public string PinyinBoxHeader => "Pinyin";
+
+    public bool HasSourceFilename => !string.IsNullOrEmpty(BookSourceFilename);
+
+    public bool HasCover => !string.IsNullOrEmpty(CoverImageUrl);
+
+    public bool HasEnrichmentStatus => !string.IsNullOrEmpty(EnrichmentStatus);
+
+    public bool HasSelection => SelectedPage is not null;
+
+    private int SelectedIndex => SelectedPage is null ? -1 : _pageItems.IndexOf(SelectedPage);
+
+    public string PagePositionText => SelectedIndex < 0 ? string.Empty : $"Page {SelectedIndex + 1} of {_pageItems.Count}";
+
+    public string PagePlaceholderText => _pageItems.Count == 0 ? "This book has no pages yet." : "Pick a page to edit it.";
+
+    public bool CanGoPreviousPage => SelectedIndex > 0;
+
+    public bool CanGoNextPage => SelectedIndex >= 0 && SelectedIndex < _pageItems.Count - 1;
+
+    public bool HasGrade => !string.IsNullOrEmpty(GradeBandText);
+
+    /// <summary>Importing over a book that has been read, in a way that disturbs its pages, needs an acknowledgement.</summary>
+    public bool ImportNeedsAck => ImportBookHasBeenRead && SelectedImportPlacement?.IsDisruptive == true;
+
+    /// <summary>Only a family manager may make that disruptive import.</summary>
+    public bool ImportBlockedForNonManager => ImportNeedsAck && _auth.CurrentRole is not (UserRole.Manager or UserRole.Admin);
+
+    public bool CanConfirmImport => SelectedImportPlacement is not null && !ImportBlockedForNonManager && (!ImportNeedsAck || ImportAcknowledged);
+
+    public bool ShowEchoSettings => EchoEnabled;
+
+    public bool ShowEchoSettingsInPanel => EchoEnabled;
+
+    /// <summary>"1.5 sec" or "2 lines", after the session's echo unit.</summary>
+    public string EchoGapText => $"{EchoGapSeconds:0.#} {_echoUnitOptions[EchoUnitIndex]}";
+
+    public string PlayPauseLabel => IsPaused ? "Play" : "Pause";
+
+    /// <summary>Reading has been asked for but no speech has come yet.</summary>
+    public bool IsPreparing => IsReading && !IsPaused && PageProgress <= 0;
+
+    public bool IsNotReading => !IsReading;
+
+    [RelayCommand(CanExecute = nameof(CanGoPreviousPage))]
+    private void GoFirstPage() => SelectedPage = _pageItems[0];
+
+    [RelayCommand(CanExecute = nameof(CanGoPreviousPage))]
+    private void GoPreviousPage() => SelectedPage = _pageItems[SelectedIndex - 1];
+
+    [RelayCommand(CanExecute = nameof(CanGoNextPage))]
+    private void GoNextPage() => SelectedPage = _pageItems[SelectedIndex + 1];
+
+    [RelayCommand(CanExecute = nameof(CanGoNextPage))]
+    private void GoLastPage() => SelectedPage = _pageItems[^1];
+
+    /// <summary>Reads the selected page's photo as a grid of characters into its text.</summary>
+    [RelayCommand(CanExecute = nameof(ShowScanCharacterList))]
+    private Task ScanCharacterListAsync(CancellationToken ct) =>
+        SelectedPage is null ? Task.CompletedTask : ScanPagesAsync([SelectedPage], spellingList: false, ct);
+
+    /// <summary>Reads the selected page's photo as a spelling list into its text.</summary>
+    [RelayCommand(CanExecute = nameof(ShowScanSpellingList))]
+    private Task ScanSpellingListAsync(CancellationToken ct) =>
+        SelectedPage is null ? Task.CompletedTask : ScanPagesAsync([SelectedPage], spellingList: true, ct);
+
+    /// <summary>Reads every page's photo as a spelling list.</summary>
+    [RelayCommand(CanExecute = nameof(ShowScanSpellingList))]
+    private Task ScanSpellingListAllAsync(CancellationToken ct) => ScanPagesAsync(_pageItems.ToList(), spellingList: true, ct);
+
+    /// <summary>Runs the cloud OCR in list mode over each page that has a photo; pages without one are skipped.</summary>
+    private async Task ScanPagesAsync(IReadOnlyList<EditorPageItem> pages, bool spellingList, CancellationToken ct)
+    {
+        IsBusy = true;
+        ScanListWarningMessage = null;
+        var scanned = 0;
+        try
+        {
+            foreach (var page in pages.Where(p => p.BlobPath is not null))
+            {
+                StatusMessage = $"Reading {page.PageLabel}…";
+                await using var image = await _blobs.DownloadAsync(page.BlobPath!, ct);
+                using var bytes = new MemoryStream();
+                await image.CopyToAsync(bytes, ct);
+                var result = await _cloudOcr.RecognizeAsync(bytes.ToArray(), SelectedOcrEngine?.Provider.ToString(),
+                    LanguageIndex == 1 ? "en" : "zh", listGrid: !spellingList, spellingList: spellingList, ct);
+                if (result is null) continue;
+                page.ReferenceText = result.Text;
+                if (result.Warnings.Count > 0) ScanListWarningMessage = string.Join(" ", result.Warnings);
+                scanned++;
+            }
+            StatusMessage = scanned == 0 ? "No page with a photo to read." : $"Read {scanned} page(s).";
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "List scan failed");
+            ErrorMessage = "Couldn't read the list. Check the connection and try again.";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    private int PageChars(int index) => _pageItems[index].ReferenceText?.Length ?? 0;
+
+    public int BookSpanChars => Enumerable.Range(0, _pageItems.Count).Sum(PageChars);
+
+    public int ConsumedCharsBeforeCursor => Enumerable.Range(0, Math.Min(_readingPageIndex, _pageItems.Count)).Sum(PageChars);
+
+    public int TtsTotalChars => IsReading ? BookSpanChars - ConsumedCharsBeforeCursor : 0;
+
+    public bool HasBookProgress => TtsTotalChars > 0;
+
+    public string BookRemainingDisplay => $"{Math.Max(0, TtsTotalChars - (int)BookProgress)} characters left";
+
+    /// <summary>Moves reading to the page that holds the character <paramref name="progress"/> past the cursor.</summary>
+    public void SeekToBookProgress(double progress)
+    {
+        var target = ConsumedCharsBeforeCursor + (int)progress;
+        var index = 0;
+        for (var seen = 0; index < _pageItems.Count - 1 && seen + PageChars(index) <= target; index++)
+            seen += PageChars(index);
+        _readingPageIndex = index;
+        BookProgress = progress;
+        SelectedPage = _pageItems.Count == 0 ? null : _pageItems[index];
+    }
 }

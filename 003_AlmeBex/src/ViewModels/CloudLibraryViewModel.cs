@@ -8,20 +8,18 @@ using Velbelor.Charting;
 using Velbelor.Telemetry;
 using Microsoft.Extensions.Logging;
 using Supabase.Postgrest;
-using AlmeBex.Core.Analytics.Languages;
+using static AlmeBex.Core.Analytics.Languages;
 using AlmeBex.Core.Assistant.Actions;
 using AlmeBex.Core.CloudBackend;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
-using AlmeBex.Core.CloudBackend.Data.Supabase;
 using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.CloudBackend.Privacy;
 using AlmeBex.Core.Editing;
 using AlmeBex.Core.Library;
 using AlmeBex.Core.Navigation;
-using AlmeBex.Core.OCR;
 using AlmeBex.Services;
 using AlmeBex.Services.Editing;
 
@@ -218,7 +216,7 @@ public partial class CloudLibraryViewModel : ObservableObject
 	private string ImportLanguageCode =>
 		ImportLanguageIndex >= 0 && ImportLanguageIndex < BookLanguages.DisplayNames.Count
 			? BookLanguages.Codes[ImportLanguageIndex]
-			: LanguageProfile.DefaultLanguage;
+			: "en";
 
 	/// <summary>
 	/// The dispatcher queue the library's properties are written on. Library lists feed directly
@@ -247,7 +245,7 @@ public partial class CloudLibraryViewModel : ObservableObject
 		_textGaps = textGaps ?? new BookTextGapScanner();
 		_users = users;
 		_blobs = blobs;
-		_imageCache = imageCache ?? new ImageCache(blobs);
+		_imageCache = imageCache ?? ServiceLocator.GetRequiredService<IImageCache>();
 		_auth = auth;
 		_privacy = privacy;
 		_bookSharing = bookSharing;
@@ -325,6 +323,7 @@ public partial class CloudLibraryViewModel : ObservableObject
 			_readLoadGeneration = unchecked(_readLoadGeneration + 1);
 
 			_grantedReaders = load.GrantedReaders;
+			_members = load.Members;
 
 			_all.Clear();
 			foreach (Book book in load.Books)
@@ -333,14 +332,14 @@ public partial class CloudLibraryViewModel : ObservableObject
 				{
 					Model = book,
 					PageCount = book.PageCount,
-					LevelGrade = book.AssignedLevel,
+					LevelGrade = load.ViewerGrades.GetValueOrDefault(book.Id)?.ReadingGrade ?? book.ReadingGrade,
 					LevelLabel = ParentLibraryFilters.LevelLabel(book),
 					LevelDetail = ParentLibraryFilters.LevelDetail(book),
 					UploaderName = UploaderName(book, load.Members, load.HideOtherParentNames) ?? "",
 					AddedAtDisplay = book.AddedAt.ToLocalTime().ToString("MMM d, h:mm tt"),
-					CanManage = load.Role == UserRole.Admin || book.UploadedByUserId == load.UserId,
-					CanShare = load.Role == UserRole.Admin && book.UploadedByUserId is Guid uploader && SharingTargets(uploader).Count > 0,
-					ShareLabel = SharingTargets(book.UploadedByUserId).Count > 1 ? "Share with student" : null,
+					CanManage = load.Role == UserRole.Admin || book.AddedBy == load.UserId,
+					CanShare = load.Role == UserRole.Admin && book.AddedBy is Guid uploader && SharingTargets(uploader).Count > 0,
+					ShareLabel = SharingTargets(book.AddedBy).Count > 1 ? "Share with student" : null,
 					TextGap = book.ContentType == BookContentType.Story
 						? _textGaps.Assess(book)
 						: null,
@@ -351,8 +350,8 @@ public partial class CloudLibraryViewModel : ObservableObject
 			// while the option lists are half rebuilt; one RebuildView follows once they are
 			// complete.
 			_suppressRebuild = true;
-			UpdateUploaderOptions(load.Members.Select(m => new UploaderOption(m.Id, m.Name)));
-			UpdateReadStatusReaderOptions(load.GrantedReaders.Select(r => new UploaderOption(r.UserId, r.Name)).ToList(), load.UserId);
+			UpdateUploaderOptions(load.Members.Select(m => new UploaderOption(m.Id, m.DisplayName ?? m.Username)));
+			UpdateReadStatusReaderOptions(load.GrantedReaders.Select(r => new UploaderOption(r.ReaderId, r.DisplayName)).ToList(), load.UserId);
 			UpdateLevelOptions();
 			UpdateLanguageOptions();
 			ShowLanguageFilter = LanguageOptions.Count > 1;
@@ -365,7 +364,7 @@ public partial class CloudLibraryViewModel : ObservableObject
 			RecallSelection();
 
 			// The reader keeps a copy of this data for viewing even when the device is offline.
-			_imageCache.RetainCovers(_all.Select(x => x.Model.CoverImagePath));
+			_ = _imageCache.WarmAsync(_all.Select(x => x.Model.CoverBlobPath).OfType<string>().ToList());
 		}
 		finally
 		{
@@ -413,7 +412,7 @@ public partial class CloudLibraryViewModel : ObservableObject
 		// A row's assigned level wins over the book's own. Example: grades 3, 1, 3 give All
 		// levels, Not assessed, then the names for 1 and 3.
 		List<int> grades = _all
-			.Select(x => x.LevelGrade ?? x.Model.Level)
+			.Select(x => x.LevelGrade ?? x.Model.ReadingGrade)
 			.Where(g => g is not null)
 			.Select(g => g!.Value)
 			.Distinct()
@@ -453,10 +452,10 @@ public partial class CloudLibraryViewModel : ObservableObject
 
 		// Options follow the order of the supported list, not the order books appear in; books are
 		// matched to it by display name.
-		foreach (LanguageOption l in AlmeBex.Core.Analytics.Languages.Languages.Supported)
+		foreach (LanguageOption l in AlmeBex.Core.Analytics.Languages.All)
 		{
-			if (present.Contains(l.DisplayName))
-				LanguageOptions.Add(new BookLanguageOption(l.Code, l.DisplayName));
+			if (present.Contains(BookLanguages.NameOf(l.Code)))
+				LanguageOptions.Add(new BookLanguageOption(l.Code, BookLanguages.NameOf(l.Code)));
 		}
 
 		// Unknown goes last, after every known language.
@@ -490,7 +489,7 @@ public partial class CloudLibraryViewModel : ObservableObject
 
 		// A book brought back from a reading or a learning hand-off takes priority over the last
 		// filter, so the parent lands where they were without clearing their own filters.
-		_restore ??= _filterSettings.LoadSelection();
+		_restore ??= _filterSettings.Saved;
 		if (_restore is not null) ApplyRecalledSelection();
 	}
 
@@ -507,7 +506,6 @@ public partial class CloudLibraryViewModel : ObservableObject
 		{
 			SearchText = r.SearchText;
 			SortDescending = r.SortDescending;
-			ShowLanguageFilter = r.ShowLanguageFilter;
 			IsGridView = r.IsGridView;
 
 			// A stored index outside the sort options is ignored and the current sort stays.
@@ -515,18 +513,17 @@ public partial class CloudLibraryViewModel : ObservableObject
 				SortFieldIndex = r.SortFieldIndex;
 
 			// A level that no longer exists in the library is ignored and the current level stays.
-			if (LevelOptions.Contains(r.SelectedLevel))
-				SelectedLevel = r.SelectedLevel;
+			if (LevelOptions.Contains(r.Level))
+				SelectedLevel = r.Level;
 
 			SelectedUploader = UploaderOptions.FirstOrDefault(o => o.Id == r.UploaderId) ?? UploaderOptions[0];
-			SelectedType = TypeOptions.FirstOrDefault(o => o.Type == r.Type) ?? TypeOptions[0];
+			SelectedType = TypeOptions.FirstOrDefault(o => (o.Type?.ToString() ?? "") == r.ContentType) ?? TypeOptions[0];
 			// The last fallback only applies when the language list is empty, so SelectedLanguage
 			// is never null here.
-			SelectedLanguage = LanguageOptions.FirstOrDefault(o => o.Code == r.Language)
+			SelectedLanguage = LanguageOptions.FirstOrDefault(o => o.Code == r.LanguageCode)
 					   ?? LanguageOptions.FirstOrDefault()
 					   ?? new BookLanguageOption("", "All languages");
 
-			ReadStatusMayBeIncomplete = r.ReadStatusMayBeIncomplete;
 			SelectedReadStatus = ReadStatusOptions.FirstOrDefault(o => o.Code == r.ReadStatus) ?? ReadStatusOptions[0];
 			SelectedReadStatusReader = ReadStatusReaderOptions.FirstOrDefault(o => o.Id == r.ReadStatusReaderId)
 				?? ReadStatusReaderOptions.FirstOrDefault();
@@ -548,22 +545,9 @@ public partial class CloudLibraryViewModel : ObservableObject
 	{
 		if (_filterSettings is null) return;
 
-		// With a specific level chosen, this stores the reading-grade names of the books carrying
-		// that label; with "All levels" it stores null.
-		List<string>? grades = SelectedLevel != "All levels"
-			? _all.Where(x => (x.LevelGrade ?? x.Model.Level) is not null
-									&& x.LevelLabel == SelectedLevel)
-				  .Select(x => (x.LevelGrade ?? x.Model.Level) is int g ? LevelRules.ReadingGradeName(g) : null)
-				  .Where(g => g is not null)
-				  .Distinct()
-				  .Cast<string>()
-				  .ToList()
-			: null;
-
-		// The returned task is discarded; a failure to store is not seen here.
-		_ = _selectionMemory.Remember(SelectionMemory.Library, new LibrarySelection(
-			SearchText, SortFieldIndex, SortDescending, ShowLanguageFilter, SelectedLevel, grades, IsGridView,
-			SelectedUploader?.Id, SelectedType?.Type, SelectedLanguage?.Code,
+		_filterSettings.Save(new LibrarySelection(
+			SearchText, SortFieldIndex, SortDescending, IsGridView, SelectedLevel,
+			SelectedUploader?.Id, SelectedType?.Type?.ToString() ?? "", SelectedLanguage?.Code ?? "",
 			ReadStatusMayBeIncomplete || SelectedReadStatus?.Code == "both" ? null : SelectedReadStatus?.Code,
 			ShowReadStatusReader ? SelectedReadStatusReader?.Id : null));
 	}
@@ -571,7 +555,7 @@ public partial class CloudLibraryViewModel : ObservableObject
 	private void RebuildView()
 	{
 		IEnumerable<LibraryBookItem> matching = _all;
-		if (ParentLibraryFilters.Compile(SearchText, SelectedType?.Type, SelectedLevel, SelectedUploader?.Id, SelectedLanguage?.Code, SelectedReadStatus?.Code, SelectedReadStatusReader?.Id) is { } predicate)
+		if (ParentLibraryFilters.Compile(SearchText, SelectedType?.Type, SelectedLevel, SelectedUploader?.Id, SelectedLanguage?.Code, SelectedReadStatus?.Code, SelectedReadStatusReader?.Id, _readBooks) is { } predicate)
 			matching = _all.Where(x => predicate(x.Model));
 
 		// Index 0 and any out-of-range index fall through to the AddedAt arm.
@@ -614,14 +598,9 @@ public partial class CloudLibraryViewModel : ObservableObject
 		OnPropertyChanged(nameof(HasBooks));
 	}
 
-	/// <summary>The students a book can be shared with, from the family's privacy list. Empty when the app can't answer.</summary>
-	private IReadOnlyList<User> SharingTargets(Guid? uploaderUserId)
-	{
-		IReadOnlyList<User>? members = _privacy.SharingMembers;
-		return members is null
-			? []
-			: SharedBookCandidates.Readers(uploaderUserId, members);
-	}
+	/// <summary>The students a book can be shared with, from the family's members. Empty before the first load.</summary>
+	private IReadOnlyList<User> SharingTargets(Guid? uploaderUserId) =>
+		SharedBookCandidates.Readers(uploaderUserId, _members);
 
 	/// <summary>The Create button opens the Create book dialog empty, so the parent types their own name for the book.</summary>
 	[RelayCommand]
@@ -670,7 +649,7 @@ public partial class CloudLibraryViewModel : ObservableObject
 			// imported stay in the library without the reload below.
 			foreach (string path in paths)
 			{
-				ImportStatus = $"Copying {BookPathHelper.FileName(path)}...";
+				ImportStatus = $"Copying {Path.GetFileName(path)}...";
 				await _bookImport.ImportAsync(path, options);
 			}
 
@@ -708,20 +687,17 @@ public partial class CloudLibraryViewModel : ObservableObject
 
 		IsImporting = true;
 		ShowCreateDialog = false;
-		ImportStatus = $"Copying {BookPathHelper.FileName(path)}...";
+		ImportStatus = $"Copying {Path.GetFileName(path)}...";
 
 		try
 		{
-			BookImportOutcome? created = await _bookImport.ImportAsync(path, title, author, language);
+			BookImportOutcome? created = await _bookImport.ImportAsync(path, new BookImportOptions { Title = title, LanguageCode = language });
 			await LoadCoreAsync();
-			// A duplicate reports the existing book; a null outcome clears the status without a
-			// message.
+			// A null outcome clears the status without a message.
 			ImportStatus = created switch
 			{
-				{ Duplicated: not null } =>
-					$"{BookPathHelper.FileName(path)} is already in your library.",
 				not null =>
-					$"Copied {BookPathHelper.FileName(path)}; wording it now.",
+					$"Copied {Path.GetFileName(path)}; wording it now.",
 				null => "",
 			};
 		}

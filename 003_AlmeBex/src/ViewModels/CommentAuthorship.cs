@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.Teaching;
 namespace AlmeBex.ViewModels;
@@ -18,15 +19,13 @@ public static class CommentAuthorship
 		// to attribution.
 		try
 		{
-			var self = await users.GetCurrentAsync();
+			var self = auth.CurrentUser;
 			if (self != null)
 			{
 				// A grant naming this account as the student puts it under the guardian lens.
-				var mine = await grants.GetMineAsync();
-				// Student ids compare ignoring case, and one matching grant is enough. With no
-				// grants, names stay shown.
-				return mine.Any(g => string.Equals(
-					g.StudentUserId, self.Id, StringComparison.OrdinalIgnoreCase))
+				var mine = await grants.ListForReaderAsync(self.Id);
+				// One matching grant is enough. With no grants, names stay shown.
+				return mine.Any(g => g.ReaderId == self.Id)
 					? CommentAuthorKind.GuardianLens
 					: null;
 			}

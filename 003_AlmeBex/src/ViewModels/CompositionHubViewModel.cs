@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using AlmeBex.Core;
 using AlmeBex.Core.CloudBackend.Auth;
@@ -10,6 +11,7 @@ using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Composition;
 using AlmeBex.Core.Teaching;
+using AlmeBex.Core.ViewModels.Navigation;
 using AlmeBex.Licensing.Contracts;
 
 namespace AlmeBex.ViewModels;
@@ -77,7 +79,7 @@ public partial class CompositionHubViewModel : ObservableObject
 		// Record the very same id this click navigates to.
 		if (attempt != null) AttemptOpened?.Invoke(attempt.Id);
 		// A null attempt still navigates, with a null Id and no AttemptOpened event.
-		UiFacade.NavigationCommands.NavigateToPage.Execute(new { Route = "Composition", Id = attempt?.Id.ToString() });
+		WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("CompositionShell", attempt?.Id.ToString())));
 	}
 
 	/// <summary>The prompts in ladder order, as the curriculum engine defines it.</summary>
@@ -99,12 +101,12 @@ public partial class CompositionHubViewModel : ObservableObject
 		// inserted.
 		var latest = fetched
 			.GroupBy(a => a.Id)
-			.Select(g => g.OrderByDescending(i => i.UpdatedAt).First())
+			.Select(g => g.OrderByDescending(i => i.FeedbackAt ?? i.CompletedAt ?? i.StartedAt).First())
 			.OrderByDescending(a => a.Id, System.Collections.Generic.Comparer<Guid>.Create(CompareIdsLikeDatabase))
 			.ToList();
 
 		var latestIds = latest.Select(a => a.Id).ToHashSet();
-		var incomingKeys = latest.Select(a => (a.Prompt, a.SchoolYear)).ToHashSet();
+		var incomingKeys = latest.Select(a => (a.PromptKey, a.SchoolYear)).ToHashSet();
 
 		// Stale rows are removed before the insert loop, so insert positions count only surviving
 		// rows.
@@ -112,7 +114,7 @@ public partial class CompositionHubViewModel : ObservableObject
 		foreach (var row in gone) target.Remove(row);
 
 		// Matched by prompt and school year, not by id.
-		if (target == Past && _unconfirmedStart is { } s && incomingKeys.Contains((s.Prompt, s.SchoolYear)))
+		if (target == Past && _unconfirmedStart is { } s && incomingKeys.Contains((s.PromptKey, s.SchoolYear)))
 			_unconfirmedStart = null;
 
 		// Rows already present keep their current position. Only new rows are placed, at their
@@ -148,4 +150,23 @@ public partial class CompositionHubViewModel : ObservableObject
 	}
 
 	public sealed record PromptOption(CompositionPrompt Prompt, int SchoolYear);
+}
+
+internal static class CompositionAttemptState
+{
+	/// <summary>Copies everything an attempt can change after it starts onto <paramref name="target"/>.</summary>
+	public static void CopyStateOnto(this CompositionAttempt source, CompositionAttempt target)
+	{
+		target.PlanJson = source.PlanJson;
+		target.PageBlobPaths = source.PageBlobPaths;
+		target.Transcript = source.Transcript;
+		target.TranscriptConfirmedAt = source.TranscriptConfirmedAt;
+		target.UnitCount = source.UnitCount;
+		target.CompletedAt = source.CompletedAt;
+		target.FeedbackSummary = source.FeedbackSummary;
+		target.NeedsParentReview = source.NeedsParentReview;
+		target.ParentNote = source.ParentNote;
+		target.FeedbackAt = source.FeedbackAt;
+		target.FeedbackJson = source.FeedbackJson;
+	}
 }

@@ -77,7 +77,7 @@ public partial class CompositionPortfolioViewModel : ObservableObject
         {
             var from = _all.Count == 0
                 ? DateTime.UtcNow
-                : _all.Min(a => a.AttemptedAt);
+                : _all.Min(a => a.StartedAt).UtcDateTime;
             // Truncating to the first of the month at midnight UTC makes every AddMonths step land
             // on a month start, so an earliest attempt on the 17th opens the range on the 1st of
             // that month.
@@ -90,14 +90,14 @@ public partial class CompositionPortfolioViewModel : ObservableObject
             {
                 months.Add((
                     m,
-                    string.Format(AlmeBex.Core.Cloud.InviteFormatter.CurrentCulture, "{0:MMM}", m)));
+                    string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0:MMM}", m)));
             }
             buckets = months;
         }
         else
         {
             buckets = CompositionTrend.WeekBuckets(_all)
-                .Select(b => (b.WeekStart, AlmeBex.CloudCopy.WhenWeek(b.WeekStart)));
+                .Select(b => (b.WeekStart, CloudCopy.WhenWeek(b.WeekStart)));
         }
 
         var buckets_ = CompositionTrend.Trend(_all, buckets.Select(b => b.Start), ByMonth);
@@ -128,7 +128,7 @@ public partial class CompositionPortfolioViewModel : ObservableObject
                 label,
                 Height: height,
                 Value: point.HasData
-                    ? string.Format(AlmeBex.Core.Cloud.InviteFormatter.CurrentCulture, "{0:P0}", point.Value)
+                    ? string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0:P0}", point.Value)
                     : "—",
                 HasData: point.HasData));
         }
@@ -137,31 +137,79 @@ public partial class CompositionPortfolioViewModel : ObservableObject
     private void RebuildSummary()
     {
         SummaryLabel = _all.Count == 0
-            ? AlmeBex.CloudCopy.CompositionSummaryEmpty
-            : AlmeBex.CloudCopy.CompositionSummary(_all.Count);
+            ? CloudCopy.CompositionSummaryEmpty
+            : CloudCopy.CompositionSummary(_all.Count);
 
         HasNothingYet = _all.Count == 0;
 
-        // Only attempts with a RuledLines value count, each decided as if a handwriting board were
-        // present.
-        if (CompositionErrorProfile.TryRuleVsAccuracy(
-                _all.Where(a => a.RuledLines.HasValue)
-                    .Select(a => CompositionHandwriting.Decide(handwritingBoard: true, a.RuledLines)),
-                out var ruledVsAccuracy))
+        // Only confirmed pieces count, with the wrong characters the checker found in them.
+        if (CompositionErrorProfile.TryErrorRate(_all.Where(a => a.IsTranscriptConfirmed), _liveFindings, out var errorRate))
         {
-            ErrorRateLabel = AlmeBex.CloudCopy.CompositionRuleVsAccuracy(ruledVsAccuracy);
+            ErrorRateLabel = CloudCopy.CompositionErrorRate(errorRate);
             ShowsNoErrorRate = false;
         }
         else
         {
-            ErrorRateLabel = AlmeBex.CloudCopy.CompositionRuleVsAccuracyNone;
+            ErrorRateLabel = CloudCopy.CompositionErrorRateNone;
             ShowsNoErrorRate = true;
         }
     }
 
+    private IReadOnlyList<CompositionFinding> _liveFindings = [];
+
+    /// <summary>Loads the writer's pieces and the findings still standing on them.</summary>
+    public async Task LoadAsync(CancellationToken ct = default)
+    {
+        if (_auth.CurrentUserId is not { } userId) return;
+        IsBusy = true;
+        HasError = false;
+        try
+        {
+            var attempts = await _compositions.GetForUserAsync(userId, ct: ct);
+            _liveFindings = await _compositions.GetLiveFindingsForUserAsync(userId, ct);
+            _all.Clear();
+            _all.AddRange(attempts);
+            Pieces.Clear();
+            foreach (var attempt in _all.OrderByDescending(a => a.StartedAt)) Pieces.Add(new PieceRow(attempt));
+            Recurring.Clear();
+            foreach (var group in _liveFindings.GroupBy(f => f.Category).Where(g => g.Count() > 1).OrderByDescending(g => g.Count()))
+                Recurring.Add(new RecurringRow(LearningCriterionCatalog.LabelForName(group.Key.ToString()), group.Count()));
+            HasRecurring = Recurring.Count > 0;
+            RebuildTrend();
+            RebuildSummary();
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "Could not load the composition portfolio");
+            HasError = true;
+            ErrorMessage = "Could not load your pieces.";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>The portfolio's wording.</summary>
+    private static class CloudCopy
+    {
+        public const string CompositionSummaryEmpty = "No pieces yet.";
+        public const string CompositionErrorRateNone = "Not enough confirmed writing yet to show a rate.";
+
+        public static string CompositionSummary(int count) => count == 1 ? "1 piece" : $"{count} pieces";
+
+        public static string CompositionErrorRate(double perHundred) => $"{perHundred:0.#} wrong characters in every 100";
+
+        public static string WhenWeek(DateTime weekStart) => $"{weekStart:d MMM}";
+
+        public static string WhenRecurringError(string label, int count) => $"{label} — {count} times";
+
+        public static string WhenLogged(DateTimeOffset at) => at.ToLocalTime().ToString("d MMM yyyy");
+    }
+
     public sealed record RecurringRow(string Label, int Count)
     {
-        public string Text => AlmeBex.CloudCopy.WhenRecurringError(Label, Count);
+        public string Text => CloudCopy.WhenRecurringError(Label, Count);
     }
 
     public sealed record TrendBar(string Label, double Height, string Value, bool HasData);
@@ -184,15 +232,15 @@ public partial class CompositionPortfolioViewModel : ObservableObject
     /// <summary>One piece, projected for display.</summary>
     public sealed partial record PieceRow([property: Uno.Extensions.Equality.Key] CompositionAttempt Attempt)
     {
-        public string Title => CompositionReview.PieceTitleOrPlaceholder(Attempt.Title);
+        public string Title => CompositionReview.PieceTitleOrPlaceholder(Attempt.PromptTitle);
 
-        public string When => AlmeBex.CloudCopy.WhenLogged(Attempt.AttemptedAt);
+        public string When => CloudCopy.WhenLogged(Attempt.StartedAt);
 
         /// <summary>Whether the written form has been confirmed.</summary>
-        public bool IsConfirmed => Attempt.State == CompositionReviewState.Confirmed;
+        public bool IsConfirmed => Attempt.IsTranscriptConfirmed;
 
         public string Length => string.Format(
-            AlmeBex.Core.Cloud.InviteFormatter.CurrentCulture,
+            System.Globalization.CultureInfo.CurrentCulture,
             "{0:n0}",
             CompositionLength.Classify(Attempt));
 

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using AlmeBex.Core.CloudBackend.Composition;
 using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.CloudBackend.Storage;
 using AlmeBex.Core.Composition;
 
 namespace AlmeBex.ViewModels;
@@ -36,19 +35,17 @@ public partial class CompositionWriteViewModel
             // Numbers continue after the pages already held: with 2 pages and 3 picked, the new
             // ordinals are 3, 4 and 5.
             var ordinal = 1 + existing + index;
-            var uploaded = await _blobs.UploadPageImageAsync(source, ordinal, ct);
+            string uploadedPath;
+            await using (var image = File.OpenRead(source))
+                uploadedPath = await _blobs.UploadAsync("compositions",
+                    $"{_attempt!.Id}/page-{ordinal}{Path.GetExtension(source)}", image, "image/jpeg", ct);
             // Staged upload (I12) — the draft owns the picture from here now.
-            if (!string.IsNullOrEmpty(_attempt!.Id))
+            if (_attempt.Id != Guid.Empty)
             {
-                // The book's starting page — so the transcriber can turn a printed
-                // page number into this picture's plan label.
-                var startOrdinal = _books is not null
-                    ? (await _books.GetAsync(_attempt.BookId, ct))?.StartOrdinal ?? 1
-                    : 1;
-                _attempt = await _compositions.AddPictureAsync(
-                    _attempt.Id, uploaded.Path, ordinal, startOrdinal, ct);
+                _attempt.PageBlobPaths = [.. _attempt.PageBlobPaths, uploadedPath];
+                await _compositions.UpdateAsync(_attempt, ct);
             }
-            PictureUris.Add(uploaded.Path);
+            PictureUris.Add(uploadedPath);
             Pages.Add(new PendingPage(source, ordinal));
             RecountUnits();
         }

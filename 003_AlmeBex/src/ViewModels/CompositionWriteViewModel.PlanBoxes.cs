@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.CloudBackend.Text;
 using AlmeBex.Core.Composition;
 
 namespace AlmeBex.ViewModels;
@@ -39,36 +38,14 @@ public partial class CompositionWriteViewModel
             _text = text;
             // The text box: source term and the one-time idea hints, when the
             // plan has them.
-            if (field.IsBody)
+            if (CompositionPlanShape.AllKeys.Contains(field.Key))
             {
-                // Read from the owner, so _plan and DescriptionHints must be filled before boxes
-                // are built, or the box shows no term or hint.
-                _term = owner._plan?.SourceTerm;
+                // The hints are read from the owner, so DescriptionHints must be filled before boxes
+                // are built, or the box shows no hint.
+                _term = CompositionPlanTerms.TermFor(field.Key);
                 var hasHints = owner.DescriptionHints.Count > 0;
                 _showHint = _term is not null || hasHints;
-                // Excerpt and situation boxes turn the hint off again just below, even when a term
-                // or hints exist.
                 _showTerm = _term is not null;
-                // The excerpt and situation boxes show no hints.
-                if (field.Kind is CompositionPlanFieldKind.ImageExcerpt or CompositionPlanFieldKind.Situation)
-                    _showHint = false;
-            }
-            // Grammar-bay boxes: the heading carries the headword.
-            if (Regex.Match(field.Heading,
-                    $@"^{HeadingSegment.bayGrammar}\d\d_(.+)$").Groups[1].Value is { Length: > 0 } bay)
-                _term = new CompositionPlanTerm(bay, string.Empty, string.Empty);
-            // Exercise-prompt boxes show the picked prompt word.
-            if (field.Kind == CompositionPlanFieldKind.ExercisePrompt
-                && field.Heading.StartsWith(HeadingSegment.compositionExercise, StringComparison.Ordinal)
-                && PromptWord(sourceLanguage, promptLanguage) is { } prompt)
-            {
-                // Runs last, so the prompt word replaces a body source term or a grammar-bay
-                // headword. _showTerm and _showHint keep the values set above; only _term changes.
-                // A missing pinyin or meaning becomes an empty string.
-                _term = new CompositionPlanTerm(
-                    prompt.Headword,
-                    prompt.Pinyin ?? string.Empty,
-                    prompt.English ?? string.Empty);
             }
         }
 
@@ -80,10 +57,10 @@ public partial class CompositionWriteViewModel
         public CompositionPlanTerm? SourceTerm => _term;
 
         /// <summary>The source term's Hanzi.</summary>
-        public string SourceHanzi => _term?.Word ?? string.Empty;
+        public string SourceHanzi => _term?.Hanzi ?? string.Empty;
 
         /// <summary>The source term's pinyin.</summary>
-        public string SourcePinyin => _term?.PinyinValue ?? string.Empty;
+        public string SourcePinyin => _term?.Pinyin ?? string.Empty;
 
         /// <summary>True — for my own source term.</summary>
         public bool ShowsTerm => _showTerm;
@@ -94,14 +71,14 @@ public partial class CompositionWriteViewModel
 
         /// <summary>The plan's label for this box — the screen shows it above the
         /// editable text.</summary>
-        public string Label => _field.Label;
+        public string Label => PlanFieldText.Label(_field.Key);
 
         /// <summary>The plan's guidance for this box — shown faint under the label.</summary>
-        public string Hint => _field.Hint;
+        public string Hint => PlanFieldText.Hint(_field.Key);
 
         /// <summary>The plan's own id for this box ("image_01", "situation_01", …) —
         /// the key the assessment's focus line names a box by (D11).</summary>
-        public string FieldName => _field.Name;
+        public string FieldName => _field.Key;
 
         partial void OnTextChanged(string value)
         {
@@ -117,12 +94,44 @@ public partial class CompositionWriteViewModel
         /// <summary>The headword — the chip's main label.</summary>
         public string Word => Source.Word;
 
-        /// <summary>True — for the one chip this page's classmate task uses.</summary>
-        public bool IsThisTerm => Source.IsThisTerm;
+        /// <summary>True for a word the writer brought in themselves.</summary>
+        public bool IsThisTerm => Source.Source == GoodWordSource.Writer;
 
         /// <summary>The chip's context tag for this page: "this term" on the
         /// classmate task's chip, nothing else.</summary>
         public string ThisTermLabel => IsThisTerm ? "this term" : string.Empty;
+    }
+
+    /// <summary>The label and guidance the screen shows for each story-plan key.</summary>
+    private static class PlanFieldText
+    {
+        public static string Label(string key) => key switch
+        {
+            CompositionPlanShape.When => "When",
+            CompositionPlanShape.Where => "Where",
+            CompositionPlanShape.Who => "Who",
+            CompositionPlanShape.What => "What happens",
+            CompositionPlanShape.Opening => "Opening",
+            CompositionPlanShape.Cause => "How it starts",
+            CompositionPlanShape.Climax => "The big moment",
+            CompositionPlanShape.Result => "What comes of it",
+            CompositionPlanShape.Ending => "Ending",
+            _ => key,
+        };
+
+        public static string Hint(string key) => key switch
+        {
+            CompositionPlanShape.When => "When does the story happen?",
+            CompositionPlanShape.Where => "Where does it happen?",
+            CompositionPlanShape.Who => "Who is in it?",
+            CompositionPlanShape.What => "What happens, in a sentence?",
+            CompositionPlanShape.Opening => "How will you begin?",
+            CompositionPlanShape.Cause => "What sets things going?",
+            CompositionPlanShape.Climax => "What is the most exciting part?",
+            CompositionPlanShape.Result => "How does it turn out?",
+            CompositionPlanShape.Ending => "How will you finish?",
+            _ => string.Empty,
+        };
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using AlmeBex.Core.CloudBackend.Composition;
 using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.CloudBackend.Storage;
+using Microsoft.Extensions.Logging;
 using AlmeBex.Core.Composition;
 
 namespace AlmeBex.ViewModels;
@@ -35,8 +35,69 @@ public partial class CompositionWriteViewModel
     /// </summary>
     private bool CanTranscribe() => !IsBusy && Pages.Count > 0 && !IsConfirmed;
 
+    /// <summary>Stores the transcript as the confirmed text; from here it can be graded but not read again.</summary>
     [RelayCommand(CanExecute = nameof(CanConfirm))]
-    private Task ConfirmAsync(CancellationToken ct) => Task.CompletedTask;
+    private async Task ConfirmAsync(CancellationToken ct)
+    {
+        if (_attempt is null) return;
+        Busy("Saving…");
+        try
+        {
+            _attempt.Transcript = Transcript;
+            _attempt.UnitCount = UnitCount;
+            _attempt.TranscriptConfirmedAt = DateTimeOffset.UtcNow;
+            await _compositions.UpdateAsync(_attempt, ct);
+            IsConfirmed = true;
+            PlanDirty = false;
+            IsBusy = false;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "Could not confirm the composition");
+            Fail("Could not save the text — check the connection and try again.");
+        }
+    }
+
+    /// <summary>Reads the photographed pages, in page order, into the transcript; a draft is stored when asked.</summary>
+    private async Task TranscribeCoreAsync(CancellationToken ct, bool draftWhenDone = false)
+    {
+        if (_attempt is null) return;
+        try
+        {
+            var jpegPages = new List<byte[]>();
+            foreach (var page in Pages.OrderBy(p => p.Ordinal))
+                jpegPages.Add(await File.ReadAllBytesAsync(page.LocalPath, ct));
+            var reading = await _transcriber.TranscribeAsync(_attempt.Language, _attempt.PromptTitle ?? Title, jpegPages, ct);
+            Transcript = reading.Transcript;
+            HasTranscript = reading.HasText;
+            OrderUncertain = reading.OrderUncertain;
+            _attempt.Transcript = reading.Transcript;
+            _attempt.UnitCount = reading.UnitCount;
+            if (draftWhenDone) await _compositions.UpdateAsync(_attempt, ct);
+            IsBusy = false;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "Could not read the composition");
+            Fail("Could not read the pages — try again.");
+        }
+    }
+
+    /// <summary>Stores the transcript on screen; a quiet flush only logs a failure.</summary>
+    private async Task SaveCompositionForGradingAsync(CancellationToken ct, bool quietFlush)
+    {
+        _attempt!.Transcript = Transcript;
+        _attempt.UnitCount = UnitCount;
+        try
+        {
+            await _compositions.UpdateAsync(_attempt, ct);
+            PlanDirty = false;
+        }
+        catch (Exception ex) when (quietFlush && ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "Could not store the transcript before grading");
+        }
+    }
 
     /// <summary>
     /// Needs some non-whitespace text. Whitespace alone leaves Confirm disabled.
@@ -61,74 +122,49 @@ public partial class CompositionWriteViewModel
 
         try
         {
-            // Kept so the delegate below can read NoteType from the attempt as it was before the
-            // save.
-            var attempt = _attempt;
             // The server grades what lies at rest — flush any transcript edits
             // first (a quiet flush: the text is already on screen, so a failed
             // save warns but does not halt the grading).
             await SaveCompositionForGradingAsync(ct, quietFlush: true);
-            // The save replaces _attempt, so it is read again to grade the stored version.
-            attempt = _attempt!;
-            var (note, criteria, flag) = await DraftFeedbackWithRetryAsync(
-                attempt,
-                (runAttempt, runCt) => _assessor.AssessCompositionAsync(
-                    runAttempt.BookId,
-                    attempt.NoteType,
-                    runAttempt.Transcription,
-                    runCt),
+            var attempt = _attempt!;
+            var assessment = await _assessor.AssessAsync(
+                attempt.Language,
+                attempt.PromptTitle ?? Title,
+                attempt.Transcript ?? Transcript,
+                attempt.SchoolYear,
+                attempt.PageBlobPaths.Count,
                 ct);
             ct.ThrowIfCancellationRequested();
-            // Feedback counts only when a note came back and it is not flagged as suspicious
-            // against the transcription it graded.
-            var evidenceOk = note is not null
-                && !CompositionFeedbackEvidence.Suspicious(note, attempt.Transcription!, out _);
-            // With no note, an empty string is stored as the feedback.
-            var output = note?.EncodeRaw() ?? string.Empty;
-            _attempt = await _compositions.SaveFeedbackAsync(
-                _attempt!.Id,
-                attempt.Id,
-                output,
-                evidenceOk ? CheckedAtLow : CheckedAtNone,
-                attempt.BookId,
-                ct);
-            var feedback = attempt.RevisionSummary;
-            if (string.IsNullOrWhiteSpace(feedback))
-                HasNoFindings = true;
-            // With no note, stored criteria alone still count as feedback. A note that fails the
-            // evidence check shows nothing.
-            var hasFeedback = evidenceOk
-                || (note is null && criteria.Length > 0);
+            // Feedback counts only when every finding quotes text the transcript really holds.
+            var evidenceOk = assessment.HasAnything
+                && assessment.Findings.All(f => f.Excerpt.Length == 0 || attempt.Transcript?.Contains(f.Excerpt, StringComparison.Ordinal) == true);
+            await _compositions.RecordFindingsAsync(attempt.Id, assessment, ct);
+            attempt.FeedbackSummary = assessment.Summary;
+            attempt.NeedsParentReview = assessment.NeedsParentReview;
+            attempt.FeedbackAt = DateTimeOffset.UtcNow;
+            await _compositions.UpdateAsync(attempt, ct);
             // Cleared before refilling, so a second grading replaces the rows instead of adding to
             // them.
             Criteria.Clear();
             Findings.Clear();
             HasCriteria = false;
-            HasFeedback = hasFeedback;
-            if (hasFeedback)
+            HasFeedback = evidenceOk;
+            if (evidenceOk)
             {
-                if (note is not null)
-                {
-                    var max = note.MaxCriteria ?? 0;
-                    // A missing or zero MaxCriteria shows the ready summary instead of a count out
-                    // of 0. With 3 of 5 matched it reads "3/5 on the checklist done".
-                    FeedbackSummary = max == 0
-                        ? FeedbackCoach.ReadyToArrangeSummary
-                        : $"{note.MatchedCriteria}/{max} on the checklist done";
-                    var findings = CompositionFinding.FromNote(
-                        note, _attempt!.Id, attempt.Id, _attempt!.BookId);
-                    foreach (var f in findings) Findings.Add(new FindingRow(f));
-                    HasNoFindings = Findings.Count == 0;
-                    // A null flag is treated as false, here and on the next line.
-                    NeedsParentReview = note.NeedsParentReview == true;
-                    WrongCharactersNotChecked = note.WrongCharactersNotChecked == true;
-                    FactsLabel = FeedbackFacts.Label(note.FactsCheck);
-                }
-                foreach (var c in criteria)
+                FeedbackSummary = assessment.Summary;
+                foreach (var f in await _compositions.GetFindingsAsync(attempt.Id, ct))
+                    if (f.IsLive) Findings.Add(new FindingRow(f));
+                HasNoFindings = Findings.Count == 0;
+                NeedsParentReview = assessment.NeedsParentReview;
+                WrongCharactersNotChecked = assessment.Facts.WrongCharacterSuppressed;
+                FactsLabel = assessment.Facts.UnitCount == 0
+                    ? null
+                    : $"{assessment.Facts.UnitCount} characters · {assessment.Facts.WrongCharacterCount} wrong";
+                foreach (var c in assessment.Criteria)
                 {
                     Criteria.Add(new CriterionRow(c));
                 }
-                HasCriteria = criteria.Length > 0;
+                HasCriteria = assessment.Criteria.Count > 0;
                 // Dismissing is only offered for a confirmed composition with feedback.
                 CanDismissFindings = IsConfirmed && HasFeedback;
             }
@@ -145,29 +181,30 @@ public partial class CompositionWriteViewModel
     /// <summary>True when a confirmed composition can be sent for grading.</summary>
     public bool CanAssess => !IsBusy && IsConfirmed && _attempt is not null && _compositions is not null;
 
+    private bool CanToggleDismiss(FindingRow? row) => row is not null && !IsBusy && CanDismissFindings;
+
     [RelayCommand(CanExecute = nameof(CanToggleDismiss))]
     private async Task ToggleDismissAsync(FindingRow row, CancellationToken ct)
     {
         if (IsBusy || _attempt is null || _compositions is null) return;
 
         // Toggles the flag, so the same command both dismisses and restores.
-        var isDismissed = !row.Finding.Dismissed;
+        var isDismissed = !row.Finding.DismissedByParent;
         // Optimistic UI: flip the local flag right away, save it upstream.
-        row.Finding.Dismissed = isDismissed;
+        row.Finding.DismissedByParent = isDismissed;
         // HasNoFindings depends on which findings are dismissed, so the screen re-reads it after
         // every flip.
         OnPropertyChanged(nameof(HasNoFindings));
 
         try
         {
-            await _compositions.SetFindingDismissedAsync(
-                row.Finding.Id, _attempt.Id, isDismissed, ct);
+            await _compositions.SetFindingDismissedAsync(row.Finding.Id, isDismissed, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Couldn't toggle a finding");
             // Undo the optimistic flip — the upstream call failed.
-            row.Finding.Dismissed = !isDismissed;
+            row.Finding.DismissedByParent = !isDismissed;
             OnPropertyChanged(nameof(HasNoFindings));
             Fail("Couldn't update that item — check the connection and try again.");
         }

@@ -179,13 +179,13 @@ public partial class CompositionWriteViewModel : ObservableObject
         // I3: the edit boxes' tap-to-hear speaker (silent no-op without a TTS hook,
         // or with the reading mode off).
         _tapToHear = new AlmeBex.Services.Voice.TapToHearSpeaker(
-            tts, readAloud ?? new AlmeBex.Services.Voice.NoopReadAloudSettings());
+            tts, readAloud ?? new AlmeBex.Services.NoOpReadAloudSettings());
     }
 
     /// <summary>
     /// True when there is a current book text to listen to.
     /// </summary>
-    public bool CanTapToHear => _tapToHear.CanSpeak;
+    public bool CanTapToHear => _tapToHear.IsAvailable;
 
     /// <summary>
     /// Stop tap-to-hear before leaving — the speaker outlives the page.
@@ -214,7 +214,7 @@ public partial class CompositionWriteViewModel : ObservableObject
     /// <summary>
     /// True when the screen can hand pages out as printable cards (the print hook is wired).
     /// </summary>
-    public bool CanDeliverSheet => _printer.IsAvailable;
+    public bool CanDeliverSheet => _printer is not null;
 
     /// <summary>True once pages can be photographed.</summary>
     public bool CanAddPages => _pages is not null;
@@ -226,6 +226,53 @@ public partial class CompositionWriteViewModel : ObservableObject
         Pages.Remove(page);
         OnPropertyChanged(nameof(HasPages));
         RecountUnits();
+    }
+
+    private void Busy(string message)
+    {
+        IsBusy = true;
+        BusyMessage = message;
+        HasError = false;
+        ErrorMessage = string.Empty;
+    }
+
+    private void Fail(string message)
+    {
+        IsBusy = false;
+        HasError = true;
+        ErrorMessage = message;
+    }
+
+    /// <summary>Opens an attempt: its brief, pages, transcript and the findings already stored for it.</summary>
+    public async Task LoadAsync(Guid attemptId, CancellationToken ct = default)
+    {
+        Busy("Opening the composition…");
+        try
+        {
+            _attempt = await _compositions.GetAsync(attemptId, ct);
+            Title = _attempt.PromptTitle ?? Title;
+            Brief = _attempt.PromptText ?? string.Empty;
+            PictureUris.Clear();
+            foreach (var path in _attempt.PageBlobPaths) PictureUris.Add(path);
+            HasPictures = PictureUris.Count > 0;
+            Transcript = _attempt.Transcript ?? string.Empty;
+            HasTranscript = !string.IsNullOrWhiteSpace(Transcript);
+            IsConfirmed = _attempt.IsTranscriptConfirmed;
+            FeedbackSummary = _attempt.FeedbackSummary;
+            NeedsParentReview = _attempt.NeedsParentReview;
+            Findings.Clear();
+            foreach (var finding in await _compositions.GetFindingsAsync(attemptId, ct))
+                Findings.Add(new FindingRow(finding));
+            HasFeedback = _attempt.HasFeedback;
+            HasNoFindings = HasFeedback && Findings.All(f => f.IsDismissed);
+            CanDismissFindings = IsConfirmed && HasFeedback;
+            IsBusy = false;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "Could not open the composition");
+            Fail("Could not open this composition.");
+        }
     }
 
     private void RecountUnits()

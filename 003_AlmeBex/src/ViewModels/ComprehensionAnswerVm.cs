@@ -8,8 +8,21 @@ namespace AlmeBex.ViewModels;
 public sealed class ComprehensionAnswerVm
 {
     readonly string prompt;
-	readonly string outcomeGlyph;
+	string outcomeGlyph;
 	readonly string answerText;
+	readonly string learnerTypedText = "";
+	readonly bool canToggle;
+
+	/// <summary>A card marked by the caller: <paramref name="marked"/> is its verdict against the key;
+	/// the glyph shows only with <paramref name="showsOutcome"/>, and <see cref="Toggle"/> works only with <paramref name="canToggle"/>.</summary>
+	public ComprehensionAnswerVm(ComprehensionItem item, bool marked, bool revealed, bool showsOutcome, bool canToggle)
+		: this(item)
+	{
+		learnerTypedText = item.Kind == ComprehensionKind.MultipleChoice ? item.SelectedOption ?? "" : item.Answer?.Trim() ?? "";
+		this.canToggle = canToggle;
+		IsMarkedCorrect = marked;
+		outcomeGlyph = showsOutcome || revealed ? (marked ? "✓" : "✗") : "";
+	}
 
 	public ComprehensionAnswerVm(ComprehensionItem item)
     {
@@ -40,6 +53,18 @@ public sealed class ComprehensionAnswerVm
     public string OutcomeGlyph => outcomeGlyph;
 
     public string AnswerText => answerText;
+
+    /// <summary>What the learner typed or chose; empty when the question was left blank.</summary>
+    public string LearnerTypedText => learnerTypedText;
+
+    public bool IsMarkedCorrect { get; private set; }
+
+    /// <summary>Sets the marker's verdict, where the card allows correcting.</summary>
+    public void Toggle(bool correct)
+    {
+        if (canToggle)
+            IsMarkedCorrect = correct;
+    }
 
     /// <summary>False for multiple choice — its glyph alone says it all.</summary>
     public bool HasAnswerText => answerText != "";

@@ -44,7 +44,7 @@ public sealed partial class ComprehensionQuestionVm : ObservableObject
     /// <summary>The outcome glyph shown against a chosen option - a check if it was the right one, a cross if not.</summary>
     public string OutcomeGlyph => SelectedIndex == null
         ? string.Empty
-        : SelectedIndex == _item.AnswerIndex ? "✓" : "✗";
+        : SelectedIndex == _item.CorrectIndex ? "✓" : "✗";
 
     /// <summary>The hint shown after the question has been revealed; empty when there is none.</summary>
     public string CorrectAnswerText { get; private set; } = string.Empty;
@@ -78,9 +78,9 @@ public sealed partial class ComprehensionQuestionVm : ObservableObject
     /// </summary>
     internal void Reveal()
     {
-        bool scored = _item.IsReadFullyCompleted;
+        bool scored = IsChecked;
 
-        CorrectAnswerText = _item.IsWrongChoice(_item.AnswerIndex) && !scored ? Instructions.GetInstruction() : string.Empty;
+        CorrectAnswerText = _item.IsWrongChoice(SelectedIndex) && !scored ? $"The answer is “{_item.CorrectOption}”." : string.Empty;
         // CorrectAnswerText's setter raises nothing either, so both it and its visibility toggle
         // are raised here.
         OnPropertyChanged(nameof(CorrectAnswerText));
@@ -90,7 +90,7 @@ public sealed partial class ComprehensionQuestionVm : ObservableObject
         // a wrong pick.
         for (int i = 0; i < Options.Count; i++)
         {
-            Options[i].Reveal(_item.AnswerIndex);
+            Options[i].Reveal(_item.CorrectIndex);
         }
     }
 }

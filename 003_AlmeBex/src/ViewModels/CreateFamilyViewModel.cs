@@ -11,8 +11,7 @@ using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Legal;
 using AlmeBex.Core.Tiering;
 using AlmeBex.Licensing.Contracts.Countries;
-using AlmeBex.Licensing.Contracts.Legal;
-using AlmeBex.Licensing.Contracts.ReferralSources;
+using AlmeBex.Licensing.Contracts;
 using AlmeBex.Services;
 
 namespace AlmeBex.ViewModels;
@@ -151,15 +150,15 @@ public partial class CreateFamilyViewModel : ObservableObject
     /// Code of the selected referral source.
     /// </summary>
     private string SelectedReferralCode =>
-        ReferralSourceIndex >= 0 && ReferralSourceIndex < ReferralSourceCatalog.Sources.Count
-            ? ReferralSourceCatalog.Sources[ReferralSourceIndex].Code
+        ReferralSourceIndex >= 0 && ReferralSourceIndex < ReferralSources.All.Count
+            ? ReferralSources.All[ReferralSourceIndex].Code
             : null;
 
     /// <summary>
     /// Visible only while the detail valve is selected.
     /// </summary>
     public Visibility ReferralDetailVisibility =>
-        ReferralSourceIndex > 0 && SelectedReferralCode == ReferralSourceCatalog.DetailValveCode
+        ReferralSourceIndex > 0 && SelectedReferralCode == ReferralSources.OtherCode
             ? Visibility.Visible
             : Visibility.Collapsed;
 
@@ -174,11 +173,11 @@ public partial class CreateFamilyViewModel : ObservableObject
 
     /// <summary>
     /// The persisted sign-in identity, read from
-    /// <see cref="IAuthService.LastUsername"/>. Null when no username is
+    /// <see cref="IAuthService.CurrentEmail"/>. Null when no username is
     /// known, in which case the line is omitted.
     /// </summary>
     public string SignedInAs =>
-        _auth?.LastUsername is { Length: > 0 } who ? who : null;
+        _auth?.CurrentEmail is { Length: > 0 } who ? who : null;
 
     /// <summary>
     /// Duplicate-account warning panel: visible only when
@@ -228,6 +227,46 @@ public partial class CreateFamilyViewModel : ObservableObject
         // whenever the caller omits them.
         _onboarding = onboarding;
         _firstRun = firstRun;
+    }
+
+    /// <summary>
+    /// Creates the family with the signed-in account as its first admin seat, stores the
+    /// analytics answer and seeds the example books. A failure while the account already has a
+    /// family raises AlreadyRegistered; one after the session ended raises SessionExpired.
+    /// </summary>
+    [RelayCommand]
+    private async Task CreateFamilyAsync()
+    {
+        if (!CanCreate || IsBusy) return;
+        IsBusy = true;
+        ErrorMessage = null;
+        try
+        {
+            var name = DisplayName.Trim();
+            await _auth.CreateFamilyAsync(name, name, NewFamilySeats, SelectedReferralCode,
+                string.IsNullOrWhiteSpace(ReferralSourceDetail) ? null : ReferralSourceDetail.Trim(),
+                MarketingConsent, SelectedCountryCode);
+            await _analytics.SaveConsentAsync(AnalyticsConsent);
+            _ = _seeder.EnsureSeededAsync(CancellationToken.None);
+        }
+        catch (Exception ex) when (_auth.HasAppUser)
+        {
+            OnAlreadyRegistered(ex);
+        }
+        catch (Exception ex) when (!_auth.IsAuthenticated)
+        {
+            _logger.LogWarning(ex, "CreateFamily: the session ended");
+            SessionExpired?.Invoke(this, EventArgs.Empty);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "CreateFamily failed");
+            ErrorMessage = "Couldn't create the family. Check your connection and try again.";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     /// <summary>

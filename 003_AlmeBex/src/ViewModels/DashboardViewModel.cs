@@ -62,7 +62,7 @@ public partial class DashboardViewModel : ObservableObject
         var keep = SelectedReader?.Id; _suppressReaderReload = true;
         // Clearing Readers can null out a bound selection; OnSelectedReaderChanged ignores null
         // values.
-        Readers.Clear(); Readers.Add(AllReaders); foreach (var u in users) Readers.Add(new ReaderOption(u.Id, u.Name));
+        Readers.Clear(); Readers.Add(AllReaders); foreach (var u in users) Readers.Add(new ReaderOption(u.Id.ToString(), u.DisplayName ?? u.Username));
         // Matched by Id, not by instance, because AllReaders builds a new option on every access.
         // Readers[0] is always Everyone, since it was added first just above.
         SelectedReader = Readers.FirstOrDefault(r => r.Id == keep) ?? Readers[0];
@@ -92,9 +92,8 @@ public partial class DashboardViewModel : ObservableObject
         ISpellingBookRepository? spellingBooks = null)
     {
         _sessions = sessions; _users = users; _books = books; _spelling = spelling;
-        // List titles need both the spelling sessions and the spelling books, so they stay null
-        // unless both are given.
-        _listTitles = spelling is not null && spellingBooks is not null ? new SpellingListTitles(spelling, spellingBooks) : null;
+        // List titles are read from the library's pages, so they stay null without a page repository.
+        _listTitles = pages is not null ? new SpellingListTitles(pages, logger, spellingBooks) : null;
         _flashcards = flashcards;
         // Any IShareService that is not a PageReportShare leaves _share null, which keeps CanShare
         // false.
@@ -110,7 +109,7 @@ public partial class DashboardViewModel : ObservableObject
 
         // Re-aggregates when the signed-in account's profiles change (a profile added/removed
         // from the Users page) — the user might already be on the dashboard. On the UI thread.
-        _users.ProfilesChanged += (_, list) => _ui.TryEnqueue(() => { SyncReaderOptions(list); DispatchRefresh(); });
+        _users.Changed += (_, _) => _ui.TryEnqueue(DispatchRefresh);
     }
 
     // -- Share this page (spec § Share this page) --------------------------------------------
@@ -139,7 +138,7 @@ public partial class DashboardViewModel : ObservableObject
     /// the oversize limit the capture check reports below. Kept off the button handler so the view
     /// holds no direct Sentry/analytics dependency.</summary>
     public void ReportShareCaptureFailed(Exception ex, bool tooLarge) =>
-        (_share as PageReportShare)?.ReportCaptureFailed(ex, tooLarge);
+        (_share as PageReportShare)?.ReportCaptureFailure(ex, tooLarge);
 
     [ObservableProperty] private bool hasWaitingRecording;
     [ObservableProperty] private string waitingRecordingText="";
@@ -148,6 +147,50 @@ public partial class DashboardViewModel : ObservableObject
     private readonly DispatcherQueue _ui;
 
     [RelayCommand] private async Task RefreshAsync() => await LoadAsync();
+
+    /// <summary>The filter option for one reader, or Everyone with an empty Id.</summary>
+    public sealed partial record ReaderOption(string Id, string Name);
+
+    /// <summary>
+    /// Refills the reader filter from the family's profiles and the activity list from the
+    /// selected reader's reading sessions (everyone's for Everyone), newest first.
+    /// </summary>
+    public async Task LoadAsync()
+    {
+        IsLoading = true; ErrorMessage = null;
+        try
+        {
+            var users = _user is { IsAuthenticated: true }
+                ? await _users.GetByFamilyIdAsync(_user.FamilyId, CancellationToken.None)
+                : [];
+            SyncReaderOptions(users);
+            var names = users.ToDictionary(u => u.Id, u => u.DisplayName ?? u.Username);
+            var sessions = Guid.TryParse(SelectedReader?.Id, out var readerId)
+                ? await _sessions.GetForUserAsync(readerId)
+                : await _sessions.GetForFamilyAsync();
+            Activities.Clear();
+            foreach (var s in sessions.OrderByDescending(s => s.StartedAt))
+            {
+                Activities.Add(new ActivityRow
+                {
+                    KindText = "Reading",
+                    ReaderName = names.GetValueOrDefault(s.UserId, "Reader"),
+                    Title = s.BookTitleSnapshot ?? "Untitled book",
+                    ResultText = s.EndedAt is null ? "Not finished" : "Finished",
+                    DurationText = s.EndedAt is { } end ? $"{Math.Max(1, (int)Math.Round((end - s.StartedAt).TotalMinutes))} min" : null,
+                    WhenText = s.StartedAt.ToLocalTime().ToString("ddd d MMM, HH:mm"),
+                    When = s.StartedAt,
+                });
+            }
+            IsEmpty = Activities.Count == 0;
+            OnPropertyChanged(nameof(CanShare));
+            OnPropertyChanged(nameof(EmptyStateText));
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
 
     /// <summary>The home screen asks for a reload each time it comes on screen, so new work on another
     /// device shows up without a manual refresh.</summary>

@@ -95,9 +95,9 @@ public partial class EditRequestInboxViewModel : ObservableObject
 		{
 			// IsBook picks the repository, so the Id is only meaningful to the matching one.
 			if (item.IsBook)
-				await _bookRepo.WithdrawSentAsync(item.Id);
+				await _bookRepo.WithdrawAsync(item.Id);
 			else
-				await _repo.WithdrawSentAsync(item.Id);
+				await _repo.WithdrawAsync(item.Id);
 			Mine.Remove(item);
 			UpdateDerived();
 		}
@@ -119,7 +119,7 @@ public partial class EditRequestInboxViewModel : ObservableObject
 		ErrorMessage = null;
 		try
 		{
-			await _repo.ApproveAsync(req.Id);
+			await _repo.ApproveAsync(req.Id, string.Empty);
 			// The row is removed only after the server call succeeds. On failure it stays listed
 			// so the user can try again.
 			_ui.EnqueueOrInvoke(() => Pending.Remove(req));
@@ -145,7 +145,7 @@ public partial class EditRequestInboxViewModel : ObservableObject
 		ErrorMessage = null;
 		try
 		{
-			await _repo.RejectAsync(req.Id);
+			await _repo.RejectAsync(req.Id, string.Empty);
 			_ui.EnqueueOrInvoke(() => Pending.Remove(req));
 			UpdateDerived();
 		}
@@ -167,8 +167,7 @@ public partial class EditRequestInboxViewModel : ObservableObject
 		ErrorMessage = null;
 		try
 		{
-			// The decide mode stored on the loaded request is sent back unchanged.
-			await _bookRepo.ApproveAsync(item.Id, item.DecideMode);
+			await _bookRepo.ApproveAsync(item.Id, string.Empty);
 			_ui.EnqueueOrInvoke(() => PendingBooks.Remove(item));
 			EditingStatsEvents.InvalidateSelf(_auth);
 			UpdateDerived();
@@ -191,8 +190,7 @@ public partial class EditRequestInboxViewModel : ObservableObject
 		ErrorMessage = null;
 		try
 		{
-			// Book rejection goes through RejectWithFeedbackAsync, unlike page rejection.
-			await _bookRepo.RejectWithFeedbackAsync(item.Id);
+			await _bookRepo.RejectAsync(item.Id, string.Empty);
 			_ui.EnqueueOrInvoke(() => PendingBooks.Remove(item));
 			UpdateDerived();
 		}
@@ -211,7 +209,7 @@ public partial class EditRequestInboxViewModel : ObservableObject
 	/// Refetch both lists. Called when the page becomes visible; a failure shows the retry
 	/// state and leaves any previously-displayed rows in place.
 	/// </summary>
-	private async Task LoadAsync()
+	public async Task LoadAsync()
 	{
 		IsLoading = true;
 		ErrorMessage = null;
@@ -219,8 +217,8 @@ public partial class EditRequestInboxViewModel : ObservableObject
 		{
 			// The four fetches run one after another. Any failure throws before SwapAll, so either
 			// all four lists are replaced or none are, and the old rows stay visible.
-			var pending = await _repo.GetReviewerPendingAsync();
-			var pendingBooks = await _bookRepo.GetReviewerPendingAsync();
+			var pending = await _repo.GetForReviewAsync();
+			var pendingBooks = await _bookRepo.GetForReviewAsync();
 			var mine = await _repo.GetMineAsync();
 			var myBooks = await _bookRepo.GetMineAsync();
 
@@ -248,53 +246,48 @@ public partial class EditRequestInboxViewModel : ObservableObject
 	{
 		// Pending pages (incoming from suggesters)
 		SwapCollection(Pending, pending);
-		// Only book requests with null or empty PageIds are listed here; any request carrying page
-		// ids is left out. Newest first.
+		// Newest first.
 		SwapCollection(PendingBooks, pendingBooks
-			.Where(r => r.PageIds is not { Count: > 0 })
 			.OrderByDescending(r => r.SuggestedAt == default ? DateTimeOffset.MinValue : r.SuggestedAt)
 			.Select(r => new BookEditRequestItem
 			{
 				Id = r.Id, BookId = r.BookId,
-				Summary = r.Summary?.Summary ?? "Edits requested",
+				FieldsSummary = BookEditRequestItem.SummarizeFields(r.ProposedFieldsJson) ?? "Edits requested",
 				Reason = r.Reason, SuggestedAt = r.SuggestedAt,
-				DecideMode = r.DecideMode,
 			}).ToList());
 
 		// Mine: combine both request types, excluding still-pending rows
 		var mineItems = mine
-			.Where(r => r.Status is not ("pending" or "draft"))
+			.Where(r => r.Status != EditRequestStatus.Pending)
 			.Select(r => new MyEditRequestItem
 			{
 				Id = r.Id,
 				IsBook = false,
 				SuggestedAt = r.SuggestedAt,
-				Summary = r.Summary?.Summary ?? "Edits requested",
+				Summary = r.ProposedText ?? "Edits requested",
 				Reason = r.Reason,
 				StatusLine = r.Status switch
 				{
-					"rejected" => "Declined",
-					"withdrawn" => "Withdrawn",
-					_ => r.Status
+					EditRequestStatus.Rejected => "Declined",
+					_ => r.Status.ToString()
 				},
-				IsPending = r.Status is "pending" or "draft",
+				IsPending = r.Status == EditRequestStatus.Pending,
 			})
 			.Concat(myBooks
-				.Where(r => r.Status is not ("pending" or "draft"))
+				.Where(r => r.Status != EditRequestStatus.Pending)
 				.Select(r => new MyEditRequestItem
 				{
 					Id = r.Id,
 					IsBook = true,
 					SuggestedAt = r.SuggestedAt,
-					Summary = r.Summary?.Summary ?? "Edits requested",
+					Summary = BookEditRequestItem.SummarizeFields(r.ProposedFieldsJson) ?? "Edits requested",
 					Reason = r.Reason,
 					StatusLine = r.Status switch
 					{
-						"rejected" => "Declined",
-						"withdrawn" => "Withdrawn",
-						_ => r.Status
+						EditRequestStatus.Rejected => "Declined",
+						_ => r.Status.ToString()
 					},
-					IsPending = r.Status is "pending" or "draft",
+					IsPending = r.Status == EditRequestStatus.Pending,
 				}))
 			.OrderByDescending(r => r.SuggestedAt)
 			.ToList();

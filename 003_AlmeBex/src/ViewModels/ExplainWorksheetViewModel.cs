@@ -13,7 +13,6 @@ using AlmeBex.Core.CloudBackend;
 using AlmeBex.Core.CloudBackend.Assistant;
 using AlmeBex.Core.CloudBackend.Asr;
 using AlmeBex.Core.CloudBackend.Auth;
-using AlmeBex.Core.CloudBackend.Common;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.CloudBackend.Worksheets;
@@ -203,7 +202,7 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         PendingPageBaseCount = 0;
         // Thumbnails are disposed before Clear, because afterwards the tray holds no references to
         // them.
-        foreach (var pending in PendingPages) pending.PageImage.Dispose();
+        foreach (var pending in PendingPages) pending.Preview = null;
         PendingPages.Clear();
         IsBuildingPages = false;
         PendingPagesNotice = null;
@@ -226,7 +225,7 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         var take = Math.Min(incoming.Count, WorksheetPageLimits.MaxPages - start);
         for (int i = 0; i < take; i++)
         {
-            PendingPages.Add(new PendingWorksheetPage(incoming[i]));
+            PendingPages.Add(new PendingWorksheetPage { Source = incoming[i] });
         }
 
         // Leaving building mode here also refreshes the panel visibility and the page commands
@@ -256,7 +255,7 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         // Remove returns false for a page not in the tray, so its thumbnail is only disposed once,
         // by whoever removed it.
         if (!PendingPages.Remove(page)) return;
-        page.PageImage.Dispose();
+        page.Preview = null;
         RefreshPendingPageOrder();
         // Emptying the tray by removal also resets the base count and leaves building mode, just
         // as cancelling does.
@@ -267,14 +266,322 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
     {
         // Numbers continue after the session's pages, so with 3 session pages the tray reads 4, 5
         // and so on.
-        for (int i = 0; i < PendingPages.Count; i++) PendingPages[i].Number = PendingPageBaseCount + i + 1;
+        for (int i = 0; i < PendingPages.Count; i++) (PendingPages[i].Index, PendingPages[i].NumberOffset) = (i, PendingPageBaseCount);
         PendingPageCount = PendingPages.Count;
     }
 
     /// <summary>Releases every page thumbnail at once.</summary>
     public void ReleasePreviews()
     {
-        // This disposes the thumbnails but leaves the entries in the tray.
-        foreach (var pending in PendingPages) pending.PageImage.Dispose();
+        // This drops the thumbnails but leaves the entries in the tray.
+        foreach (var pending in PendingPages) pending.Preview = null;
+    }
+
+    public ExplainWorksheetViewModel(
+        IWorksheetRepository worksheets,
+        IWorksheetTutorService tutor,
+        IWorksheetSettingsService settings,
+        IAuthService auth,
+        IFilePickerService filePicker,
+        IOcrRouter ocrRouter,
+        IImageCaptureService imageCapture,
+        IPdfImportService pdfImport,
+        IAppSettingsLauncher appSettings,
+        IVelbelorTelemetry telemetry,
+        ILogger<ExplainWorksheetViewModel> logger,
+        ITextToSpeechService tts,
+        IAudioService audio,
+        IListenPermissionGate listenGate,
+        IAiConsentGate consentGate,
+        IAiConsentResolver consentResolver,
+        IAiConsentRefusalLog consentRefusalLog,
+        ICloudTranscriber transcriber,
+        ICloudTtsService cloudTts,
+        ICloudAudioPlayer cloudAudio,
+        IAskJasSettings voiceSettings)
+    {
+        _worksheets = worksheets;
+        _tutor = tutor;
+        _settings = settings;
+        _auth = auth;
+        _filePicker = filePicker;
+        _ocrRouter = ocrRouter;
+        _imageCapture = imageCapture;
+        _pdfImport = pdfImport;
+        _appSettings = appSettings;
+        _telemetry = telemetry;
+        _logger = logger;
+        _tts = tts;
+        _audio = audio;
+        _listenGate = listenGate;
+        _consentGate = consentGate;
+        _consentResolver = consentResolver;
+        _consentRefusalLog = consentRefusalLog;
+        _transcriber = transcriber;
+        _cloudTts = cloudTts;
+        _cloudAudio = cloudAudio;
+        _voiceSettings = voiceSettings;
+        _dispatcher = DispatcherQueue.GetForCurrentThread();
+        _worksheetTask = new ScreenUsageTimer();
+        _currentPageBytes = [];
+        _pageUrls = [];
+    }
+
+    /// <summary>The open session; null before one is started or opened.</summary>
+    private Guid? _sessionId;
+
+    /// <summary>"140 wpm".</summary>
+    public string SpeechRateLabel => $"{SpeechRate:0} wpm";
+
+    /// <summary>Adding pages needs room left and, in a loaded session, that the family owns it.</summary>
+    private bool CanBeginAddPages => !IsBusy && (!HasActiveSession || IsSessionOwner) && PendingRoom > 0;
+
+    private bool CanStart => !IsBusy && !IsBuildingPages;
+
+    private bool CanSend => HasActiveSession && IsSessionOwner && !IsBusy && !IsListening && !string.IsNullOrWhiteSpace(ChildInput);
+
+    private bool CanAddPagesToSession => HasActiveSession && PendingPages.Count > 0 && !IsBusy && !IsAddingToSession;
+
+    public void ReleasePreviewImage()
+    {
+        PageImage = null;
+        ReleasePreviews();
+    }
+
+    public void RestorePreviewImage() => _ = ShowPageAsync(ActivePageIndex);
+
+    partial void OnActivePageIndexChanged(int value) => _ = ShowPageAsync(value);
+
+    private async Task ShowPageAsync(int index)
+    {
+        if (index < 0 || index >= _currentPageBytes.Count || _currentPageBytes[index].Length == 0)
+        {
+            PageImage = null;
+            return;
+        }
+        var image = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+        await image.SetSourceAsync(new MemoryStream(_currentPageBytes[index]).AsRandomAccessStream());
+        PageImage = image;
+    }
+
+    private static async Task<WorksheetPageSource> ReadPageAsync(string path) =>
+        new(await File.ReadAllBytesAsync(path), null, false);
+
+    /// <summary>Starts a worksheet from one picked photo.</summary>
+    [RelayCommand(CanExecute = nameof(CanStart))]
+    private async Task StartFromFileAsync()
+    {
+        var picked = await _filePicker.PickImagesAsync();
+        if (picked is not { Count: > 0 }) return;
+        await StartSessionAsync([await ReadPageAsync(picked[0])]);
+    }
+
+    /// <summary>Starts a worksheet from a camera photo.</summary>
+    [RelayCommand(CanExecute = nameof(CanStart))]
+    private async Task StartFromCameraAsync()
+    {
+        var path = await _imageCapture.CaptureAsync();
+        if (path is null) return;
+        await StartSessionAsync([await ReadPageAsync(path)]);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanAddPendingPage))]
+    private async Task AddPagesFromFilesAsync()
+    {
+        var picked = await _filePicker.PickImagesAsync();
+        if (picked is not { Count: > 0 }) return;
+        var pages = new List<WorksheetPageSource>();
+        foreach (var path in picked) pages.Add(await ReadPageAsync(path));
+        AppendPages(pages);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanAddPendingPageFromCamera))]
+    private async Task AddPageFromCameraAsync()
+    {
+        var path = await _imageCapture.CaptureAsync();
+        if (path is null) return;
+        AppendPages([await ReadPageAsync(path)]);
+    }
+
+    /// <summary>Starts a worksheet from the pages in the tray (or adds them to the loaded one).</summary>
+    [RelayCommand(CanExecute = nameof(CanStartFromPendingPages))]
+    private Task StartFromPendingPagesAsync() => HasActiveSession
+        ? AddPagesToSessionAsync()
+        : StartSessionAsync(PendingPages.Select(p => p.Source).ToList());
+
+    /// <summary>Adds the tray's pages to the loaded worksheet and asks the tutor about the first of them.</summary>
+    [RelayCommand(CanExecute = nameof(CanAddPagesToSession))]
+    private async Task AddPagesToSessionAsync()
+    {
+        IsAddingToSession = true;
+        try
+        {
+            var first = _currentPageBytes.Count;
+            _currentPageBytes = [.. _currentPageBytes, .. PendingPages.Select(p => p.Source.Bytes ?? [])];
+            PageCount = _currentPageBytes.Count;
+            ClearPendingPages();
+            ActivePageIndex = first;
+            await RunTutorTurnAsync(null);
+        }
+        finally
+        {
+            IsAddingToSession = false;
+        }
+    }
+
+    /// <summary>Sends the child's question and shows the tutor's answer.</summary>
+    [RelayCommand(CanExecute = nameof(CanSend))]
+    private async Task SendAsync()
+    {
+        var text = ChildInput.Trim();
+        ChildInput = "";
+        Messages.Add(new WorksheetChatItem(false, "You", text));
+        await RunTutorTurnAsync(text);
+    }
+
+    /// <summary>Creates the session from the pages, then lets the tutor look at it first.</summary>
+    private async Task StartSessionAsync(IReadOnlyList<WorksheetPageSource> pages)
+    {
+        if (pages.Count == 0) return;
+        IsBusy = true;
+        BusyMessage = "Looking at the worksheet…";
+        ErrorMessage = null;
+        try
+        {
+            var images = pages.Select((p, i) => new WorksheetPageImage
+            {
+                Stream = new MemoryStream(p.Bytes ?? []),
+                LocalPath = $"page-{i + 1}.jpg",
+            }).ToList();
+            var session = await _worksheets.CreateSessionAsync(images, pages[0].Text);
+            _currentPageBytes = pages.Select(p => p.Bytes ?? []).ToList();
+            ClearPendingPages();
+            ShowSession(session);
+            _worksheetTask.Open(DateTimeOffset.UtcNow);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Starting a worksheet failed");
+            ErrorMessage = "Couldn't start the worksheet. Check the connection and try again.";
+            return;
+        }
+        finally
+        {
+            IsBusy = false;
+            BusyMessage = null;
+        }
+        await RunTutorTurnAsync(null);
+        await LoadHistoryAsync();
+    }
+
+    private void ShowSession(WorksheetSession session)
+    {
+        _sessionId = session.Id;
+        _currentOcrText = session.OcrText;
+        CurrentTitle = session.Title;
+        Messages.Clear();
+        PageCount = _currentPageBytes.Count;
+        ActivePageIndex = 0;
+        _ = ShowPageAsync(0);
+        HasActiveSession = true;
+        IsSessionOwner = true;
+    }
+
+    /// <summary>Stores the child's message (when there is one) and the tutor's reply to the whole conversation so far.</summary>
+    private async Task RunTutorTurnAsync(string? childText)
+    {
+        if (_sessionId is not { } sessionId) return;
+        IsBusy = true;
+        BusyMessage = "Thinking…";
+        ErrorMessage = null;
+        try
+        {
+            if (childText is not null)
+                await _worksheets.AddMessageAsync(sessionId, WorksheetRole.Student, childText);
+            var style = await _settings.GetHelpStyleAsync();
+            var history = await _worksheets.GetMessagesAsync(sessionId);
+            var page = ActivePageIndex < _currentPageBytes.Count ? _currentPageBytes[ActivePageIndex] : [];
+            var reply = await _tutor.AskAsync(page, _currentOcrText, style,
+                System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, history);
+            await _worksheets.AddMessageAsync(sessionId, WorksheetRole.Tutor, reply);
+            Messages.Add(new WorksheetChatItem(true, "Tutor", reply));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "The worksheet tutor did not answer");
+            ErrorMessage = "The tutor couldn't answer just now. Please try again.";
+        }
+        finally
+        {
+            IsBusy = false;
+            BusyMessage = null;
+        }
+    }
+
+    /// <summary>Refills the saved worksheets, newest first.</summary>
+    public async Task LoadHistoryAsync()
+    {
+        try
+        {
+            var sessions = await _worksheets.GetAllSessionsAsync();
+            History.Clear();
+            foreach (var session in sessions.OrderByDescending(s => s.UpdatedAt))
+                History.Add(new WorksheetHistoryItem(session.Id, session.Title,
+                    session.UpdatedAt.ToLocalTime().ToString("d MMM yyyy"), session));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Loading saved worksheets failed");
+            ErrorMessage = "Couldn't load your saved worksheets.";
+        }
+    }
+
+    /// <summary>Opens a saved worksheet with its conversation; its page photos show when they are on this device.</summary>
+    public async Task OpenHistoryItemAsync(Guid sessionId)
+    {
+        IsBusy = true;
+        ErrorMessage = null;
+        try
+        {
+            if (await _worksheets.GetSessionByIdAsync(sessionId) is not { } session) return;
+            var paths = session.PageImagePaths ?? (session.ImagePath is { } one ? [one] : []);
+            _currentPageBytes = paths.Where(File.Exists).Select(File.ReadAllBytes).ToList();
+            ShowSession(session);
+            foreach (var message in await _worksheets.GetMessagesAsync(sessionId))
+                Messages.Add(new WorksheetChatItem(message.Role == WorksheetRole.Tutor,
+                    message.Role == WorksheetRole.Tutor ? "Tutor" : "You", message.Content));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Opening a saved worksheet failed");
+            ErrorMessage = "Couldn't open that worksheet.";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>Deletes the open worksheet and goes back to the start panel.</summary>
+    public async Task DeleteWorksheetAsync()
+    {
+        if (_sessionId is not { } sessionId) return;
+        try
+        {
+            await _worksheets.DeleteSessionAsync(sessionId);
+            _sessionId = null;
+            _currentPageBytes = [];
+            Messages.Clear();
+            PageCount = 0;
+            PageImage = null;
+            HasActiveSession = false;
+            _worksheetTask.Close(DateTimeOffset.UtcNow);
+            await LoadHistoryAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Deleting a worksheet failed");
+            ErrorMessage = "Couldn't delete the worksheet.";
+        }
     }
 }

@@ -35,7 +35,7 @@ public partial class FamilyInviteViewModel : ObservableObject
     /// Same order as RoleValues, so a picker's selected index maps straight to InviteRoleIndex.
     /// </summary>
     public string[] RoleLabels { get; } =
-        RoleValues.Select(AlmeBex.Core.CloudBackend.Models.UserRoles.ToWire).ToArray();
+        RoleValues.Select(role => role.ToString()).ToArray();
 
     // --- "Send to email" ---
 
@@ -155,9 +155,7 @@ public partial class FamilyInviteViewModel : ObservableObject
         IsLoadingInvites = true;
         try
         {
-            // With no signed-in user this throws; the catch below logs it and leaves the list
-            // empty.
-            var loaded = await _invites.GetByOwnerAsync(_auth.CurrentUser!.Id);
+            var loaded = await _invites.ListForCurrentFamilyAsync();
             // Cleared only after the fetch returns, so the old rows stay visible while loading.
             Outstanding.Clear();
             foreach (var i in loaded) Outstanding.Add(i);
@@ -176,8 +174,8 @@ public partial class FamilyInviteViewModel : ObservableObject
 
     public async Task RevokeAsync(FamilyInvite invite)
     {
-        try { await _invites.DeleteAsync(invite.InviteId); }
-        catch (Exception ex) { _logger.LogError(ex, "Failed to revoke invite {Id}", invite.InviteId); }
+        try { await _auth.RevokeInviteAsync(invite.Id); }
+        catch (Exception ex) { _logger.LogError(ex, "Failed to revoke invite {Id}", invite.Id); }
         // The row leaves the list whether or not the delete succeeded; a failure is only logged.
         Outstanding.Remove(invite);
     }
@@ -248,9 +246,9 @@ public partial class FamilyInviteViewModel : ObservableObject
     public void CopyInviteLink(FamilyInvite invite)
     {
         // Only pending invites can be copied.
-        if (invite.Status != FamilyInviteStatuses.Pending) return;
-        // The share link wins; the code is the fallback, and nothing is copied if both are empty.
-        var text = !string.IsNullOrEmpty(invite.InviteLink) ? invite.InviteLink! : invite.Code;
+        if (invite.Status != "pending") return;
+        // The invite's token is what the invitee enters; nothing is copied when it is empty.
+        var text = invite.Token;
         if (string.IsNullOrEmpty(text)) return;
         var dp = new DataPackage();
         dp.SetText(text);

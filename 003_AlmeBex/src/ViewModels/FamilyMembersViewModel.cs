@@ -53,12 +53,29 @@ public partial class FamilyMembersViewModel : ObservableObject
         // to the bound collections.
         _ui = DispatcherQueue.GetForCurrentThread();
 
-        // Any change to either repository list triggers a full rebuild of both displayed lists.
-        _users.FamilyMembers.CollectionChanged += (_, _) => OnUsersChanged();
-        _users.RemovedMembers.CollectionChanged += (_, _) => OnUsersChanged();
+        // Any change to a member row triggers a full rebuild of both displayed lists.
+        _users.Changed += (_, _) => OnUsersChanged();
     }
 
-    private void OnUsersChanged() => Rebuild();
+    private void OnUsersChanged() => _ = RebuildAsync();
+
+    /// <summary>Renames a member; the role stays as it is (the family's roles are set through invites).</summary>
+    public async Task UpdateProfileAsync(Guid userId, string? displayName, UserRole role)
+    {
+        try
+        {
+            await _users.UpdateProfileAsync(userId, displayName, CancellationToken.None);
+            await RebuildAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to update family member {UserId}", userId);
+            ErrorMessage = "Couldn't save that change.";
+        }
+    }
+
+    /// <summary>Loads the family's members.</summary>
+    public Task LoadAsync() => RefreshCommand.ExecuteAsync(null);
 
     [RelayCommand]
     private async Task Refresh()
@@ -67,8 +84,7 @@ public partial class FamilyMembersViewModel : ObservableObject
         ErrorMessage = null;
         try
         {
-            // Rebuild reads the repository's current lists; no fetch happens here.
-            Rebuild();
+            await RebuildAsync();
         }
         catch (Exception ex)
         {
@@ -81,24 +97,24 @@ public partial class FamilyMembersViewModel : ObservableObject
         }
     }
 
-    private void Rebuild()
+    private async Task RebuildAsync()
     {
         var user = _auth.CurrentUser;
         var currentUserId = user?.Id;
-        // With no signed-in user this is null, so only members whose SchoolId is also null are
-        // listed.
-        var currentSchoolId = user?.SchoolId;
+        if (user is null) return;
+        var currentFamilyId = user.FamilyId;
+        var users = await _users.GetByFamilyIdAsync(currentFamilyId, CancellationToken.None);
 
         // Managers come first, then teachers, then everyone else, including a null role. Names
-        // break ties; ?? skips only null, so an empty FirstName still sorts as empty.
-        var allInSchool = _users.FamilyMembers
-            .Where(u => u.SchoolId == currentSchoolId)
+        // break ties; ?? skips only null, so an empty DisplayName still sorts as empty.
+        var allInSchool = users
+            .Where(u => u.FamilyId == currentFamilyId && u.RemovedAt is null)
             .OrderBy(u => u.Role == UserRole.Manager ? 0 : u.Role == UserRole.Teacher ? 1 : 2)
-            .ThenBy(u => u.FirstName ?? u.Email ?? u.Id)
+            .ThenBy(u => u.DisplayName ?? u.Username)
             .ToList();
-        var removedInSchool = _users.RemovedMembers
-            .Where(u => u.SchoolId == currentSchoolId)
-            .OrderBy(u => u.FirstName ?? u.Email ?? u.Id)
+        var removedInSchool = users
+            .Where(u => u.FamilyId == currentFamilyId && u.RemovedAt is not null)
+            .OrderBy(u => u.DisplayName ?? u.Username)
             .ToList();
 
         // The lists are built as snapshots on the calling thread, then copied into the bound
@@ -138,11 +154,8 @@ public partial class FamilyMembersViewModel : ObservableObject
 public sealed class FamilyMemberItem
 {
     public required User Member { get; init; }
-    public string DisplayName => string.IsNullOrWhiteSpace(Member.FirstName) ? (Member.Email ?? Member.Id) : Member.FirstName!;
-    /// <summary>
-    /// A member with no role is treated as an ordinary family member.
-    /// </summary>
-    public UserRole Role => Member.Role ?? UserRole.User;
+    public string DisplayName => string.IsNullOrWhiteSpace(Member.DisplayName) ? Member.Username : Member.DisplayName!;
+    public UserRole Role => Member.Role;
     public bool IsCurrentUser { get; init; }
     public bool CanManage { get; init; }
 

@@ -65,6 +65,23 @@ public partial class FlipFixerViewModel : ObservableObject
     [RelayCommand]
     public void Restart() => Start(new FlipFixerRequest(_focusLetters));
 
+    /// <summary>The letters practised when the screen opens without a request: the b/d and p/q pairs.</summary>
+    private static readonly IReadOnlyList<char> DefaultFocusLetters = ['b', 'd', 'p'];
+
+    /// <summary>Starts a round set when the screen opens, unless one is already under way.</summary>
+    public void Activate()
+    {
+        if (_rounds.Count == 0)
+            Start(new FlipFixerRequest(_focusLetters.Count > 0 ? _focusLetters : DefaultFocusLetters));
+    }
+
+    /// <summary>Ends the practice when the screen closes; the next visit starts afresh.</summary>
+    public void Deactivate()
+    {
+        _rounds = Array.Empty<FlipFixerRound>();
+        Options.Clear();
+    }
+
     private void ShowRound()
     {
         // Assumes BuildRounds gave at least one round; an empty list throws here.

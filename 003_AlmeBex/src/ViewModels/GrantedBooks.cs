@@ -18,7 +18,7 @@ internal static class GrantedBooks
     {
         // No filtering or de-duplication here: the repository decides which grants count. The
         // logger is accepted but not used.
-        return await books.GetReadableAsync(ct);
+        return await books.GetForGrantedReadersAsync(ct);
     }
 
     /// <summary>

@@ -19,13 +19,14 @@ internal static class GrantedReaders
         IReaderAccessGrantRepository grants, CancellationToken ct,
         ILogger? logger = null)
     {
-        var grantedReaders = await grants.GetGrantedReadersAsync(ct);
-        // Trim drops the joining space when one name part is empty ("Ana" + "" gives "Ana"); with
-        // both empty the name is "".
+        var grantedReaders = await grants.ListMyGrantedReadersAsync(ct);
         return grantedReaders
             .Select(g => new ReaderChoice(
-                g.Reader.Id,
-                $"{g.Reader.FirstName} {g.Reader.LastName}".Trim()))
+                g.ReaderId,
+                g.DisplayName,
+                IsGranted: true,
+                IsReader: true,
+                g.Caption))
             .ToList();
     }
 }

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using AlmeBex.Core.Models;
 using AlmeBex.Core.Services;
-using AlmeBex.Core.Transcription;
 
 namespace AlmeBex.ViewModels;
 
@@ -39,18 +38,18 @@ public sealed partial class InlineUnitVm : ObservableObject, IReportClipTarget
     {
         // Keep the inner CharAlignment. The display text and SaidDiffers come from the outer
         // InlineAlignmentUnit.
-        this.unit = unit.Char;
-        index = this.unit.Index;
-        referenceDisplay = unit.DisplayText;
+        this.unit = unit.Unit;
+        index = unit.Index;
+        referenceDisplay = unit.ReferenceDisplay;
         this.usesCharacterScript = usesCharacterScript;
-        // Forgotten wins over Skipped when both flags are set. A unit with neither flag starts as
+        // A substituted unit reads as Forgotten, a missed one as Skipped; the rest start as
         // Pending.
-        state = this.unit.Forgotten ? ReadingCharState.Forgotten
-            : this.unit.Skipped ? ReadingCharState.Skipped
+        state = this.unit.Kind == AlignmentType.Substituted ? ReadingCharState.Forgotten
+            : this.unit.Kind == AlignmentType.Missed ? ReadingCharState.Skipped
             : ReadingCharState.Pending;
 
-        saidDisplay = "";
-        saidDiffers = unit.SaidDiffers;
+        saidDisplay = unit.SaidDisplay;
+        saidDiffers = unit.HasSaid && unit.SaidDisplay != unit.ReferenceDisplay;
     }
 
     public CharAlignment Unit => unit;
@@ -76,4 +75,11 @@ public sealed partial class InlineUnitVm : ObservableObject, IReportClipTarget
     {
         init => row = value;
     }
+
+    /// <summary>True while playback is inside this cell's group.</summary>
+    [ObservableProperty]
+    private bool isActive;
+
+    public double? ClipStart => startSec ?? group?.ClipStart;
+    public double? ClipEnd => endSec ?? group?.ClipEnd;
 }

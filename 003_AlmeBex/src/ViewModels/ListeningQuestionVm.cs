@@ -12,11 +12,19 @@ public partial class ListeningQuestionVm : ObservableObject
     {
         _item = item;
         // A null question falls back to a generic prompt, so Prompt is never null.
-        Prompt = item.ComprehensionQuestion ?? "Listen to the recording and choose an answer.";
+        Prompt = item.Prompt ?? "Listen to the recording and choose an answer.";
         Options = new ObservableCollection<string>(item.Options);
     }
 
+    /// <summary>A question numbered <paramref name="index"/> (1 up) on the quiz.</summary>
+    public ListeningQuestionVm(int index, ComprehensionItem item) : this(item) => Index = index;
+
+    public int Index { get; }
+
     public string Prompt { get; }
+
+    /// <summary>What is read out for the question.</summary>
+    public string Text => Prompt;
 
     public ObservableCollection<string> Options { get; }
 

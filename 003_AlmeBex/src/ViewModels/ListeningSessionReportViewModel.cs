@@ -205,6 +205,83 @@ public partial class ListeningSessionReportViewModel : ObservableObject
 
         Answers.Clear();
     }
+
+    /// <summary>Chooses the session <see cref="LoadAsync"/> shows.</summary>
+    public void Initialize(ReportRequest request) => _request = request;
+
+    /// <summary>Reads the session named by the request and shows it.</summary>
+    public async Task LoadAsync()
+    {
+        IsLoading = true;
+        ErrorMessage = null;
+        try
+        {
+            var session = await _listening.GetAsync(_request.SessionId);
+            ReaderName = _request.ReaderName;
+            BookTitle = _request.BookTitle;
+            WhenText = session.StartedAt.ToLocalTime().ToString("f");
+            PageText = session.PageNumber is { } page ? $"Page {page}" : string.Empty;
+            PassageText = session.PassageText;
+            PlaysText = $"Listened {session.PlaysUsed} time{(session.PlaysUsed == 1 ? "" : "s")}";
+            VoiceText = session.VoiceId is { Length: > 0 } voice ? $"Played by: {voice} ({session.VoiceKind})" : string.Empty;
+            ShowsScore = session.Scored;
+            ShowsNotScored = !session.Scored;
+            var score = session.HasCorrections ? session.CorrectedScore : session.Score;
+            ScoreText = $"{score.Correct}/{score.Total}";
+            ShowsCorrected = session.HasCorrections;
+            CanCorrect = _auth?.CurrentUserId is { } me && (me == session.UserId || _auth.CurrentRole == UserRole.Admin);
+            CanReassign = _reassign is not null && _users is not null && _auth?.CurrentRole == UserRole.Admin;
+            Apply(session);
+            var corrections = session.Overrides.ToDictionary(o => o.ItemOrdinal, o => o.MarkedCorrect);
+            foreach (var item in session.Items)
+            {
+                var answer = new ListeningAnswerVm(item,
+                    corrections.TryGetValue(item.QuestionIndex, out var marked) ? marked : item.IsCorrect, CanCorrect);
+                answer.PropertyChanged += OnAnswerChanged;
+                Answers.Add(answer);
+            }
+            OnPropertyChanged(nameof(HasAnswers));
+            IsDirty = false;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Failed to load listening session {SessionId}", _request.SessionId);
+            ErrorMessage = ex.Message;
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
+    /// <summary>Stores the answers' corrections; false when there is no session to store them on.</summary>
+    public async Task<bool> SaveCorrectionAsync(ListeningAnswerVm item)
+    {
+        if (_session is null)
+            return false;
+        var overrides = Answers
+            .Where(a => a.CorrectedCorrect is not null)
+            .Select(a => new ListeningAnswerOverride(a.QuestionIndex, a.CorrectedCorrect!.Value, default, DateTimeOffset.UtcNow))
+            .ToList();
+        await _listening.SetOverridesAsync(_session.Id, overrides);
+        IsDirty = false;
+        return true;
+    }
+
+    /// <summary>The family's readers the session can be moved to.</summary>
+    public async Task<IReadOnlyList<ReaderOption>> GetReassignOptionsAsync() =>
+        _users is null ? [] : (await ActivityReassignSupport.BuildOptionsAsync(_users))
+            .Where(o => o.Id != _session?.UserId).ToList();
+
+    /// <summary>Moves the session to <paramref name="option"/>'s reader.</summary>
+    public async Task ReassignToReaderAsync(ReaderOption option)
+    {
+        if (_reassign is null || _session is null)
+            return;
+        await _reassign.ReassignAsync(ActivityKind.Listening, _session.Id, option.Id);
+        ReaderName = option.Name;
+        Reassigned?.Invoke(this, EventArgs.Empty);
+    }
 }
 
 /// <summary>

@@ -3,12 +3,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.Comprehension;
 using AlmeBex.Core.Listening;
 using AlmeBex.Core.CloudBackend.Comprehension;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
-using Voice = AlmeBex.Core.Listening.ListeningVoiceSelector;
-using Level = AlmeBex.Core.Listening.ListeningLevelService;
+using Voice = AlmeBex.ViewModels.ListeningVoiceSelector;
+using Level = AlmeBex.ViewModels.ListeningLevelService;
 
 namespace AlmeBex.ViewModels;
 
@@ -149,6 +150,7 @@ public partial class ListeningViewModel : ObservableObject
     private string? _resolvedVoiceId;
     private ListeningRung _rung = ListeningLevelService.DefaultRung;
     private DateTimeOffset _startedAt;
+    private IReadOnlyList<ComprehensionItem> _items = [];
     /// <summary>
     /// Points at the latest playback only; StopSpeaking or SpeakAsync's finally disposes it,
     /// whichever finds it current.
@@ -178,7 +180,7 @@ public partial class ListeningViewModel : ObservableObject
         _tts = tts;
         // A no-op speaker stands in when none is injected, so StopSpeaking and playback can call
         // it without null checks.
-        _speaker = speaker ?? new Services.NoopReadAloudSpeaker();
+        _speaker = speaker ?? new Services.NoOpReadAloudSpeaker();
         _cloudTts = cloudTts;
         _readAloud = readAloud;
         _language = language;
@@ -204,7 +206,7 @@ public partial class ListeningViewModel : ObservableObject
         // Codes are trimmed and lowercased before Distinct, so "ES ", "es" and "Es" collapse into
         // one "es" option; blank codes yield no option.
         var options = _allPassages
-            .Select(p => (p.Book.LanguageCode ?? "").Trim().ToLowerInvariant())
+            .Select(p => (p.Book.Language ?? "").Trim().ToLowerInvariant())
             .Where(c => c.Length > 0)
             .Distinct()
             .OrderBy(c => c, StringComparer.Ordinal)
@@ -253,7 +255,7 @@ public partial class ListeningViewModel : ObservableObject
         // with a blank code join no option and appear only when the filter is hidden or as the
         // empty-result fallback.
         var filtered = ShowLanguageFilter && code is not null
-            ? _allPassages.Where(p => (p.Book.LanguageCode ?? "").Trim().ToLowerInvariant() == code).ToList()
+            ? _allPassages.Where(p => (p.Book.Language ?? "").Trim().ToLowerInvariant() == code).ToList()
             : _allPassages.ToList();
         // A filter that matches nothing falls back to every passage, so the picker is never empty
         // while passages exist.
@@ -285,7 +287,7 @@ public partial class ListeningViewModel : ObservableObject
     /// </summary>
     public bool SpeaksQuestion => !string.IsNullOrWhiteSpace(SelectedPassage?.Text);
     
-    public bool ShowsQuestion => _auth.CurrentUser?.ShowsQuestion ?? false;
+    public bool ShowsQuestion => _auth.CurrentUser is not null;
 
     /// <summary>
     /// Stops playback and resets the play count for another go.
@@ -339,11 +341,9 @@ public partial class ListeningViewModel : ObservableObject
         StatusMessage = "Loading passages…";
         try
         {
-            var sessions = await _sessions.GetSessionsAsync(searchQuery: null, fromDate: null, toDate: null, wordsRead: null, minWordsRead: null, maxWordsRead: null);
-
             // Passages come from the books being learned; each book contributes its first
             // available page's text as the passage to hear.
-            var source = await _listening.GetListeningBooksAsync();
+            var source = await _books.GetForCurrentUserAsync();
             // Title order ignores case under the current culture, giving the picker a stable
             // order.
             var books = source
@@ -351,12 +351,12 @@ public partial class ListeningViewModel : ObservableObject
                 .ToList();
             foreach (var book in books)
             {
-                var bookPages = await _pages.GetBookPagesAsync(book.BookId);
+                var bookPages = await _pages.GetForBookAsync(book.Id);
                 var first = bookPages.OrderBy(p => p.PageNumber).FirstOrDefault();
                 // Only the lowest-numbered page is considered; if it is blank the whole book is
                 // skipped rather than falling back to a later page.
-                if (first is null || string.IsNullOrWhiteSpace(first.Content)) continue;
-                _allPassages.Add(new PassageOption(book, first.Content.Trim(), first.PageNumber));
+                if (first is null || string.IsNullOrWhiteSpace(first.ReferenceText)) continue;
+                _allPassages.Add(new PassageOption(book, first.ReferenceText.Trim(), first.PageNumber));
             }
 
             Passages.Clear();
@@ -402,11 +402,14 @@ public partial class ListeningViewModel : ObservableObject
         {
             Questions.Clear();
 
-            var items = await _comprehension.NextAsync(
-                Idents.SkillListen,
-                SelectedPassage.Book.LanguageCode,
-                _rung.AsPlacementLevel(),
-                Listening.Domain.ListeningSession.QuestionCount);
+            var items = await _comprehension.GenerateAsync(
+                passage,
+                SelectedPassage.Book.Language,
+                _language?.EffectiveTag ?? "en",
+                _rung.Grade,
+                SelectedPassage.Book.Title,
+                ListeningRung.QuestionCount);
+            _items = items;
             for (var i = 0; i < items.Count; i++)
                 Questions.Add(new ListeningQuestionVm(i + 1, items[i]));
 
@@ -440,28 +443,25 @@ public partial class ListeningViewModel : ObservableObject
         try
         {
             // Listening is its own skill, separate from reading; the book's language and title
-            // carry over unchanged — only the skill differs.
-            var listeningBook = new Core.CloudBackend.Models.Book( Guid.Parse(Idents.SkillListen), book.BookId, Idents.SkillListen, book.LanguageCode, book.Title, book.Author, book.ContentHash, book.AddedAt);
-            // The session always starts at page 1, whatever page the passage came from.
-            var session = await _sessions.StartSessionAsync(listeningBook, pageNumber: 1);
-
-            // Each row starts pending, unscored and unsynced, with a fresh idempotency key.
-            await _listening.CreateAsync(new ListeningSession(
-                Id: Guid.NewGuid(),
-                BookListenId: session.BookId,
-                SessionId: session.Id,
-                Election: Guid.Empty,
-                VoiceId: _resolvedVoiceId,
-                RungAtStart: _rung.ToStorageValue(),
-                PlaysUsed: PlaysUsed,
-                IdempotencyKey: Guid.NewGuid(),
-                StartedAt: _startedAt,
-                Outcome: Idents.OutcomePending,
-                CheckInDelta: 0,
-                ShowScore: 0.0,
-                DrillScore: 0.0,
-                PointsScore: 0,
-                IsSync: false));
+            // carry over unchanged. Each row starts unscored.
+            if (_auth.CurrentUser is not { } user) return;
+            await _listening.SaveAsync(new ListeningSession
+            {
+                Id = Guid.NewGuid(),
+                UserId = user.Id,
+                FamilyId = user.FamilyId,
+                BookId = book.Id,
+                BookTitleSnapshot = book.Title,
+                PageNumber = SelectedPassage?.PageNumber,
+                Language = book.Language,
+                PassageText = SelectedPassage?.Text ?? "",
+                ReadingGrade = _rung.Grade,
+                VoiceKind = _voiceSource == ListeningVoiceSource.CloudQuality ? "cloud" : "device",
+                VoiceId = _resolvedVoiceId,
+                PlaysUsed = PlaysUsed,
+                StartedAt = _startedAt,
+                Items = _items,
+            });
         }
         catch (Exception ex)
         {
@@ -484,7 +484,7 @@ public partial class ListeningViewModel : ObservableObject
         try
         {
             var voices = await _tts.GetVoicesAsync();
-            var language = SelectedPassage.Book.LanguageCode;
+            var language = SelectedPassage.Book.Language;
             if (voices.Any(v => VoiceMatchesLanguage(v.Language, language)))
             {
                 _voiceSource = ListeningVoiceSource.OnDevice;
@@ -582,12 +582,12 @@ public partial class ListeningViewModel : ObservableObject
         {
             // Pacing at the learner's own read-aloud rate — read once per play, so the
             // cloud synth's speed matches.
-            var rate = _readAloud?.Rate ?? Services.ReadAloudRate.DefaultRate;
+            var rate = _readAloud?.SpeedRate ?? 1.0;
             var options = new ListeningPlaybackOptions(rate, ListeningReplyPause.WordGapReading());
             // The entitlement tier is resolved per play, so the voice model follows the current
             // tier.
             var effective = await _auth.ResolveEntitlementTierAsync();
-            var model = ListeningDegradation.VoiceModelFor(effective, _listening.ListeningVoice);
+            var model = ListeningDegradation.VoiceModelFor(effective, _voiceSource);
             var played = await PlaybackRunner.RunAsync(
                 _voiceSource, _resolvedVoiceId, text, null, options, _speaker, cts.Token, _tts!, _cloudTts, model);
             if (!played)

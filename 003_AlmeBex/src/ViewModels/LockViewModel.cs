@@ -39,10 +39,9 @@ public partial class LockViewModel : ObservableObject
     public bool CanSignOut => _auth != null;
 
     // Surfaces the signed-in account so the user can see which account is locked.
-    public string? AccountName => _auth?.CurrentUser?.UserMetadata?
-        .GetValueOrDefault("full_name")?.ToString();
+    public string? AccountName => _auth?.CurrentUser?.DisplayName;
 
-    public string? AccountEmail => _auth?.CurrentUser?.Email;
+    public string? AccountEmail => _auth?.CurrentEmail;
 
     public bool HasAccountName => !string.IsNullOrWhiteSpace(AccountName);
 

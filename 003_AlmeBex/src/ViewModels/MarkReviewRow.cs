@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using AlmeBex.Core.Services.AI;
 
 namespace AlmeBex.ViewModels;
 

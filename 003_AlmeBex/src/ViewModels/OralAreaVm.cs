@@ -26,14 +26,14 @@ public sealed partial class OralAreaVm : ObservableObject
     _save = save;
     _language = language;
     CanCorrect = canCorrect;
-    Descriptor = showDescriptor ? OralFeedbackText.Descriptor(v.Band) : null;
-    Options = TutorOralFeedback.Options(canCorrect, v.Judgement,null).Select(o => new BandOption(o.Band,o.Nihongo ? OralFeedbackText.OralBandNameNihongo(o.Band, o.Label) : OralFeedbackText.OralBandName(o.Band, o.Label, _language))).ToList();
+    Descriptor = showDescriptor ? OralFeedbackText.Descriptor(v.EffectiveBand) : null;
+    Options = TutorOralFeedback.Options(canCorrect, v.IsCorrected,null).Select(o => new BandOption(o.Band,o.Nihongo ? OralFeedbackText.OralBandNameNihongo(o.Band, o.Label) : OralFeedbackText.OralBandName(o.Band, o.Label, _language))).ToList();
     // The flag stops the initial selection below from calling save as if it were a tutor
     // correction.
     _loading = true;
     // Falls back to the first option when the verdict's band is not offered; throws if Options is
     // empty.
-    SelectedOption = Options.FirstOrDefault(o => o.Band == v.Band) ?? Options[0];
+    SelectedOption = Options.FirstOrDefault(o => o.Band == v.EffectiveBand) ?? Options[0];
     _loading = false;
   }
 
@@ -42,13 +42,13 @@ public sealed partial class OralAreaVm : ObservableObject
   /// Only "ja" gets the Japanese note; any other language, including null, gets English.
   /// </summary>
   public string AreaNote => _language is "ja" ? OralFeedbackText.AreaNoteJa(_v.Area) : OralFeedbackText.AreaNoteEn(_v.Area);
-  public string BandText => OralFeedbackText.Band(_v.Band, _v.Judgement, _language, _v.Text);
+  public string BandText => OralFeedbackText.Band(_v.EffectiveBand, _v.IsCorrected, _language, _v.OverriddenByName);
   /// <summary>
   /// Quoted in Japanese corner brackets whatever the UI language.
   /// </summary>
   public string? Evidence => _v.Evidence is null ? null : $"「{_v.Evidence}」";
   public bool HasEvidence => Evidence is not null;
-  public string CorrectedNote => _language is "ja" ? OralFeedbackText.CorrectedNoteJa(_v.Band) : OralFeedbackText.CorrectedNoteEn(_v.Band);
+  public string CorrectedNote => _language is "ja" ? OralFeedbackText.CorrectedNoteJa(_v.EffectiveBand) : OralFeedbackText.CorrectedNoteEn(_v.EffectiveBand);
   public bool CanCorrect { get; }
   public IReadOnlyList<BandOption> Options { get; }
   public string? Descriptor { get; }

@@ -19,18 +19,19 @@ public static class OralFeedbackRunner
   {
     // Turns are normalized before sending, so the service sees the same shape the feedback view
     // uses.
-    var result = await feedback.GenerateAsync(new OralFeedbackRequest(
-      session.Lang,
+    var result = await feedback.GetFeedbackAsync(new OralFeedbackRequest(
+      session.Language ?? uiLanguage,
       uiLanguage,
-      pageText,
-      session.SchemaVersion,
-      turns.Select(FeedbackView.NormalizeTurn).ToList()), ct);
+      session.Rung,
+      session.LevelLabel ?? "",
+      pageText ?? "",
+      session.IsPicture,
+      turns.Select(t => (t.IsJas, t.Text)).ToList()), ct);
 
-    // Only a non-null result is stored with the session; otherwise nothing is written.
-    if (result is not null)
-      await oral.SetFeedbackAsync(session.Id, result.Feedback, ct);
+    // Only an available result is stored with the session; otherwise nothing is written.
+    if (result.Available)
+      await oral.SaveFeedbackAsync(session.Id, result.Items, result.Model ?? "", ct);
 
-    // A null result reaches the caller as a "Timed out" result flagged false.
-    return result ?? new OralFeedbackResult("Timed out", false);
+    return result;
   }
 }

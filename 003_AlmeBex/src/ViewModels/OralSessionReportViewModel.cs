@@ -3,19 +3,15 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Auth;
-using AlmeBex.Core.CloudBackend.Cache;
 using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Data.Reassign;
 using AlmeBex.Core.CloudBackend.Oral;
 using AlmeBex.Core.CloudBackend.Data;
-using AlmeBex.Core.CloudBackend.Data.Analysis;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Localization;
 using AlmeBex.Core.Oral;
-using AlmeBex.Core.ValueObjects;
 using AlmeBex.Services;
-using AlmeBex.Strings;
 
 namespace AlmeBex.ViewModels;
 
@@ -91,9 +87,8 @@ public partial class OralSessionReportViewModel : ObservableObject
 
     /// <summary>True when the signed-in user is the kid's parent (so stuff is editable).</summary>
     private bool IsParent => _auth.CurrentUser is not null
-        && !_auth.CurrentUser.IsAnonymous
-        && _auth.CurrentUser.IsParent
-        && _request.Activity?.UserId == _auth.CurrentUser.Id;
+        && _auth.CurrentUser.Role == UserRole.Admin
+        && _request.ReaderId != _auth.CurrentUser.Id;
 
     [ObservableProperty] private bool isLoading = false;
     [ObservableProperty] private string? conversationCopyText;
@@ -127,23 +122,47 @@ public partial class OralSessionReportViewModel : ObservableObject
         _logger = logger;
         // Each missing dependency falls back to a default, so every field is non-null after
         // construction.
-        _auth = auth ?? new NoOpAuth();
+        _auth = auth ?? NullObject<IAuthService>.Instance;
         _feedback = feedback ?? OralServices.Feedback;
         _reassign = reassign ?? ReassignServices.Reassign;
         _users = users ?? CloudServices.Users;
         _pages = pages ?? PageServices.Pages;
         _images = images ?? ImageCacheServices.Cache;
-        _audio = audio ?? new AudioServiceAdapter();
+        _audio = audio ?? new NoOpAudioService();
         _blobs = blobs ?? CloudServices.Blobs;
         _language = language ?? LanguageServiceFactory.CreateForCurrentPlatform();
         _sessions = sessions ?? CloudServices.Sessions;
-        // A request always exists, so IsParent can read _request.Activity without checking
+        // A request always exists, so IsParent can read _request.ReaderId without checking
         // _request for null.
-        _request = new OralSessionReportRequest { Date = new DateOnly(2024, 1, 7) };
+        _request = new OralSessionReportRequest(Guid.Empty, Guid.Empty, "", "");
     }
 
     /// <summary>Raised after a delete or reassign so the channel refreshes.</summary>
     public event EventHandler? Gone;
+
+    /// <summary>The family's readers the session can be moved to.</summary>
+    public async Task<IReadOnlyList<ReaderOption>> GetReaderOptionsAsync() =>
+        (await ActivityReassignSupport.BuildOptionsAsync(_users)).Where(o => o.Id != _request.ReaderId).ToList();
+
+    /// <summary>Moves the session to <paramref name="option"/>'s reader; false when that failed.</summary>
+    public async Task<bool> CommitReassignAsync(ReaderOption option)
+    {
+        try
+        {
+            await _reassign.ReassignAsync(ActivityKind.Oral, _request.SessionId, option.Id);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Reassigning oral session {SessionId} failed", _request.SessionId);
+            ErrorMessage = ex.Message;
+            return false;
+        }
+    }
+
+    /// <summary>Leaves the report; the list behind refreshes.</summary>
+    [RelayCommand]
+    private void Close() => Gone?.Invoke(this, EventArgs.Empty);
 
     private void RenderFacts(OralSession session)
     {
@@ -170,9 +189,9 @@ public partial class OralSessionReportViewModel : ObservableObject
         }
         // Only an assessment session with no per-turn feedback gets the pending notice. A null or
         // unrecognised type fails TryParse, so no notice is added; matching ignores case.
-        if (HasNoFeedback && Enum.TryParse<OralPracticeSessionType>(session.Type, ignoreCase: true, out OralPracticeSessionType type) && type == OralPracticeSessionType.Assessment)
+        if (HasNoFeedback && Enum.TryParse<OralPracticeSessionType>(session.StimulusKind, ignoreCase: true, out OralPracticeSessionType type) && type == OralPracticeSessionType.Assessment)
         {
-            Facts.Add(S.Get("AssessmentTbc"));
+            Facts.Add(Strings.L("AssessmentTbc", "Assessment feedback to follow."));
         }
     }
 

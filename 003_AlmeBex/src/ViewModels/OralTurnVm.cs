@@ -40,4 +40,6 @@ public partial class OralTurnVm : ObservableObject, IAsyncDisposable
     bool ownSlower, ownEnglish;
 
     public string DisplayText => ShowEnglish ? English : Text;
+
+    public ValueTask DisposeAsync() => Playback?.DisposeAsync() ?? ValueTask.CompletedTask;
 }

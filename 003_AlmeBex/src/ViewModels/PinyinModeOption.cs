@@ -1,4 +1,4 @@
-using AlmeBex.Core.Text;
+using AlmeBex.Services;
 
 namespace AlmeBex.ViewModels;
 

@@ -51,6 +51,7 @@ public sealed partial class ReadingHistoryRow : ObservableObject
         IsGroup = true;
     }
 
+    public Guid SessionId { get; }
     public string BookTitle => bookTitle;
     public bool BookIsGone { get; }
     public bool CanOpen { get; }
@@ -114,14 +115,13 @@ public sealed class OralHistoryRow
     {
         // This is converted to device local time. Day names, month names and AM/PM follow the
         // current culture.
-        Title = session.CreatedAt.LocalDateTime.ToString("ddd d MMM · h:mm tt");
-        // A blank or whitespace name shows as "Unnamed reader". OverallHsk keeps one decimal, so
-        // 3.46 shows as "HSK 3.5".
+        Title = session.StartedAt.LocalDateTime.ToString("ddd d MMM · h:mm tt");
+        // A blank or whitespace name shows as "Unnamed reader"; the level is the session's own label.
         Detail = $"{(string.IsNullOrWhiteSpace(readerName) ? "Unnamed reader" : readerName)} " +
-            $"· HSK {session.OverallHsk:F1} · {session.Fluency} fluency";
+            $"· {session.LevelLabel ?? "no level"} · {session.Rung}";
         ViewLabel = "View \u25BE";
         // The request gets the raw readerName, not the "Unnamed reader" fallback shown in Detail.
-        Request = new OralSessionReportRequest(session.ReportJson, readerName, session.CreatedAt);
+        Request = new OralSessionReportRequest(session.Id, session.UserId, readerName, session.BookTitleSnapshot ?? string.Empty);
     }
 
     public string Title { get; }

@@ -90,6 +90,50 @@ namespace AlmeBex.ViewModels
             finally { IsBusy = false; }
         }
 
+        /// <summary>Loads the signed-in reader's teachers.</summary>
+        public async Task LoadAsync()
+        {
+            try
+            {
+                IsBusy = true; ErrorMessage = null;
+                await Refresh();
+            }
+            catch (Exception ex) { _logger.LogWarning(ex, "Failed to load reader teachers"); ErrorMessage = ex.Message; }
+            finally { IsBusy = false; }
+        }
+
+        /// <summary>Reloads the teacher list from the grants.</summary>
+        private async Task Refresh()
+        {
+            if (_auth.CurrentUserId is not { } readerId) return;
+            var links = await _grants.ListReaderTeachersAsync(readerId);
+            var now = DateTimeOffset.UtcNow;
+            _ui.TryEnqueue(() =>
+            {
+                Teachers.Clear();
+                foreach (var link in links) Teachers.Add(new ReaderTeacherItem(link, now));
+            });
+        }
+
+        /// <summary>Invites the teacher registered under <see cref="InviteEmail"/> to see the reader's work.</summary>
+        [RelayCommand]
+        private Task RequestAccessAsync()
+        {
+            if (_auth.CurrentUserId is not { } readerId || string.IsNullOrWhiteSpace(InviteEmail)) return Task.CompletedTask;
+            var email = InviteEmail.Trim();
+            return DoLink(async () => { await _grants.InviteTeacherAsync(readerId, email); InviteEmail = string.Empty; },
+                $"Invite sent to {email}.", "Failed to invite a teacher");
+        }
+
+        public Task DeclineAsync(ReaderTeacherItem item) =>
+            DoLink(() => _grants.DeclineAsync(item.GrantId), "Invite declined.", "Failed to decline a teacher request");
+
+        public Task WithdrawAsync(ReaderTeacherItem item) =>
+            DoLink(() => _grants.WithdrawAsync(item.GrantId), "Request withdrawn.", "Failed to withdraw an access request");
+
+        public Task RevokeAsync(ReaderTeacherItem item) =>
+            DoLink(() => _grants.RevokeAsync(item.GrantId), "Access ended.", "Failed to end a teacher link");
+
         /// <summary>
         /// Result of the send-teacher-grant-email Edge Function: how many emails went out and how many failed.
         /// </summary>
@@ -117,10 +161,11 @@ namespace AlmeBex.ViewModels
         /// </summary>
         private readonly ReaderAccessGrantStatus _effective;
 
+        public Guid GrantId => _link.GrantId;
         public string DisplayName => _link.DisplayName;
-        public string Email => _link.Email;
+        public string Email => _link.TeacherEmail;
         // A code-only row has no email to show.
-        public bool HasEmail => !string.IsNullOrWhiteSpace(_link.Email);
+        public bool HasEmail => !string.IsNullOrWhiteSpace(_link.TeacherEmail);
 
         /// <summary>Whether an inbound request can be approved.</summary>
         public bool CanApprove => _link.CanApprove;

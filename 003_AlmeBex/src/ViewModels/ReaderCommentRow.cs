@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Teaching;
 
 namespace AlmeBex.ViewModels
@@ -54,6 +55,27 @@ namespace AlmeBex.ViewModels
         public string NarrowedToText { get; init; } = "";
 
         // Labels for the row's action buttons, also used as their automation names.
+        public ReaderCommentRow()
+        {
+        }
+
+        /// <summary>A row for <paramref name="c"/>; <paramref name="teacherLabels"/> names the teachers it is aimed at.</summary>
+        [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+        public ReaderCommentRow(ReaderComment c, bool isFamilyManager, string[]? teacherLabels)
+        {
+            Id = c.Id;
+            SessionId = c.SessionId;
+            Body = c.Body ?? "";
+            Attribution = c.AuthorName ?? "";
+            AudienceText = c.Audience == CommentAudience.AuthorOnly ? "Only the author" : "Shared";
+            Audience = c.Audience;
+            AuthorKind = c.AuthorKind;
+            CanEdit = c.IsLive;
+            CanDelete = c.IsLive && isFamilyManager;
+            IsDeleted = c.IsDeleted;
+            NarrowedToText = teacherLabels is { Length: > 0 } ? "For " + string.Join(", ", teacherLabels) : "";
+        }
+
         public string OpenReadingLabel => "Open the reader at this comment";
         public string EditLabel => "Edit this comment";
         public string DeleteLabel => "Delete this comment";

@@ -24,6 +24,7 @@ namespace AlmeBex.ViewModels;
 public sealed partial class ReaderCommentsSession : ObservableObject
 {
     private readonly IReaderCommentRepository _comments;
+    private readonly Guid _readerId;
     private readonly CommentAnchor? _anchor;
     private readonly CommentAuthorKind? _authorKind;
     private readonly ILogger _logger;
@@ -99,6 +100,7 @@ public sealed partial class ReaderCommentsSession : ObservableObject
         ILogger? logger = null)
     {
         _comments = comments;
+        _readerId = readerId;
         _anchor = anchor;
         _authorKind = authorKind;
         _isFamilyManager = isFamilyManager;
@@ -137,7 +139,7 @@ public sealed partial class ReaderCommentsSession : ObservableObject
         // Targets without a teacher are dropped, a missing name reads "A teacher", and repeated
         // names collapse to one. Comments with no teacher targets get null labels.
         var labelsByComment = (targets ?? [])
-            .Where(t => t.TeacherId is not null)
+            .Where(t => t.TeacherId != Guid.Empty)
             .GroupBy(t => t.CommentId)
             .ToDictionary(g => g.Key,
                 g => g.Select(t => t.TeacherName ?? "A teacher").Distinct().ToArray());
@@ -190,7 +192,7 @@ public sealed partial class ReaderCommentsSession : ObservableObject
             // While editing, the audience preset and anchor are not sent; only the body changes.
             if (_editing is { } target)
             {
-                await _comments.EditCommentAsync(target.Id, body);
+                await _comments.EditAsync(target.Id, body);
                 // Edit mode ends only after the edit succeeds. On failure the text stays so the
                 // user can retry.
                 BeginEditCleanup();
@@ -200,7 +202,7 @@ public sealed partial class ReaderCommentsSession : ObservableObject
                 // An out-of-range index, such as -1 or an empty preset list, returns silently. The
                 // finally block still clears IsBusy.
                 if (SelectedAudienceIndex < 0 || SelectedAudienceIndex >= _presets.Count) return;
-                await _comments.AddCommentAsync(body, _presets[SelectedAudienceIndex], _anchor);
+                await _comments.AddAsync(_readerId, body, _anchor, _presets[SelectedAudienceIndex].Audience);
                 // The composer is cleared only after a successful add.
                 NewBody = "";
             }

@@ -3,10 +3,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using AlmeBex.Core.Analytics;
-using AlmeBex.Core.Analytics.CourseLevels;
-using AlmeBex.Core.Analytics.ExposureScales;
-using AlmeBex.Core.Analytics.Languages;
-using AlmeBex.Core.Analytics.SchoolLevels;
+using static AlmeBex.Core.Analytics.CourseLevels;
+using static AlmeBex.Core.Analytics.ExposureScales;
+using static AlmeBex.Core.Analytics.Languages;
+using static AlmeBex.Core.Analytics.SchoolLevels;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Consent;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
@@ -234,6 +234,53 @@ public partial class ReaderProfileViewModel : ObservableObject
         _tuition.Remove(row);
     }
 
+    /// <summary>The survey bracket the saved answers belong to (the table's CHECK, v30).</summary>
+    private const int SurveyVersion = 30;
+
+    /// <summary>A marks-only form needs no consent; the survey form does.</summary>
+    private bool CanSave() => !IsBusy && (IsMarksOnly || ConsentChecked);
+
+    /// <summary>Stores the survey answers as the reader's profile, with the birth date when one is given.</summary>
+    [RelayCommand(CanExecute = nameof(CanSave))]
+    private async Task SaveAsync()
+    {
+        if (_auth.CurrentUserId is not { } userId) return;
+        IsBusy = true;
+        StatusMessage = null;
+        try
+        {
+            if (!IsMarksOnly)
+            {
+                var now = DateTimeOffset.UtcNow;
+                var profile = _existing ?? new ReaderProfile { UserId = userId, CreatedAt = now };
+                profile.Language = SelectedProfileLanguage?.Code ?? profile.Language;
+                profile.HomeChinese = SelectedHome?.Value ?? profile.HomeChinese;
+                profile.OutsideChinese = SelectedOutside?.Value ?? profile.OutsideChinese;
+                profile.LeisureReadingChinese = SelectedLeisure?.Value ?? profile.LeisureReadingChinese;
+                profile.MediaChinese = SelectedMedia?.Value ?? profile.MediaChinese;
+                profile.ConsentedBy = userId;
+                profile.ConsentedAt = now;
+                profile.UpdatedAt = now;
+                await _profiles.SaveAsync(profile, SurveyVersion);
+                _existing = profile;
+                _hadProfile = true;
+                if (BirthDate is { } birth)
+                    await _profiles.SetBirthDateAsync(userId, DateOnly.FromDateTime(birth.Date));
+            }
+            StatusMessage = "Saved.";
+            CloseRequested?.Invoke(this, EventArgs.Empty);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to save the reader profile");
+            StatusMessage = "Couldn't save. Check your connection and try again.";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
     [RelayCommand]
     private void AskLater()
     {
@@ -243,9 +290,9 @@ public partial class ReaderProfileViewModel : ObservableObject
     [RelayCommand]
     private void NoThanks()
     {
-        // The snooze is recorded before CloseRequested fires, so a handler that reacts to the
-        // close already sees the snoozed state.
-        _snooze.Snooze();
+        // The dismissal is recorded before CloseRequested fires, so a handler that reacts to the
+        // close already sees the dismissed state.
+        if (_auth.CurrentUserId is { } userId) _snooze.Dismiss(userId);
         CloseRequested?.Invoke(this, EventArgs.Empty);
     }
 

@@ -25,4 +25,12 @@ public partial class ReadingChar : ObservableObject, IWrapLineBreak
 
     [ObservableProperty]
     private bool isSelected;
+
+    /// <summary>The character Read Aloud is on now.</summary>
+    [ObservableProperty]
+    private bool isKaraokeHighlighted;
+
+    /// <summary>Read Aloud has spoken this character.</summary>
+    [ObservableProperty]
+    private bool isSpoken;
 }

@@ -10,7 +10,6 @@ using AlmeBex.Core.Analytics;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.Learning;
 using AlmeBex.Core.Navigation;
 using AlmeBex.Core.Teaching;
 using AlmeBex.Core.Recall;
@@ -188,7 +187,10 @@ public partial class ReadingPortfolioViewModel : ObservableObject
 
     private void OnCommentsChanged()
     {
-     
+        Comments = _comments is null || SelectedReader is null
+            ? null
+            : new ReaderCommentsSession(_comments, SelectedReader.Id, null, null, _auth.CurrentUserId,
+                _auth.CurrentRole is UserRole.Admin or UserRole.Manager, canOpenReading: true, logger: _logger);
     }
 
     public event EventHandler<Guid>? ReadingRequested;
@@ -211,7 +213,7 @@ public partial class ReadingPortfolioViewModel : ObservableObject
     /// </summary>
     public bool CanShare => !IsLoading && ErrorMessage is null && HasReader;
 
-    public string ShareTitle => $"Reading report for {SelectedReader?.DisplayName}";
+    public string ShareTitle => $"Reading report for {SelectedReader?.Name}";
 
     /// <summary>
     /// Three summary lines joined with the platform's newline: readings, average, best.
@@ -246,76 +248,24 @@ public partial class ReadingPortfolioViewModel : ObservableObject
         var saved = _restore;
 
         // Interval and echo-reads are rehydrated even when the recalled reader is gone.
-        LearnerInfo? isTeachingSelf = null;
-        // isTeachingSelf stays null when there is no current user, and null is treated like
-        // NotTeachingSelf below.
-        _auth.GetCurrentUser()?.Ok(u => isTeachingSelf = _auth.IsTeachingSelf(u));
-        // In teaching-self mode the interval comes from the per-learner map, keyed by reader id.
-        // Otherwise it comes from the account-wide index. With no remembered value it falls back
-        // to 0, the first picker option ("Week").
-        IntervalIndex = isTeachingSelf switch
-        {
-            NotTeachingSelf or null when saved.IntervalIndex is not null
-                => saved.IntervalIndex.Value,
-            NotTeachingSelf or null
-                => 0,
-            TeachingSelf per when saved.PerLearnerIntervals
-                                       .TryGetValue(per.ReaderUserId, out var perIndex) is true
-                => perIndex,
-            TeachingSelf
-                => 0,
-        };
+        IntervalIndex = saved.IntervalIndex;
         IncludeEchoReads = saved.IncludeEchoReads;
 
         // The remembered reader is matched by id against the live picker list. When it is gone,
         // the interval and echo setting above still apply and the default reader stays selected.
-        var recallReader = Readers.FirstOrDefault(r => r.ReaderUserId == saved.SelectedReaderId);
+        var recallReader = Readers.FirstOrDefault(r => r.Id == saved.ReaderId);
         if (recallReader is null)
         {
             return;
         }
-
-        IntervalIndex = isTeachingSelf switch
-        {
-            NotTeachingSelf or null when saved.IntervalIndex is not null
-                => saved.IntervalIndex.Value,
-            NotTeachingSelf or null
-                => 0,
-            TeachingSelf per when saved.PerLearnerIntervals
-                                       .TryGetValue(per.ReaderUserId, out var perIndex) is true
-                => perIndex,
-            TeachingSelf
-                => 0,
-        };
 
         // The reader is set before the language code is queued, so the code waits for the language
         // list that this reader builds.
         SelectedReader = recallReader;
 
         // Applied after the reader's language list has been rebuilt.
-        _restoreLanguageCode = saved.BookLanguageCode;
+        _restoreLanguageCode = saved.LanguageCode;
         _restoreLanguagePending = true;
-
-        // These assignments follow SelectedReader so the remembered interval is the final value,
-        // whatever the reader change did to it. The per-learner lookup here is keyed on the
-        // recalled reader.
-        if (isTeachingSelf is TeachingSelf)
-        {
-            var perIndex = saved.PerLearnerIntervals
-                .TryGetValue(recallReader.ReaderUserId, out var remembered)
-                    ? remembered
-                    : 0;
-            IntervalIndex = perIndex;
-        }
-        if (isTeachingSelf is NotTeachingSelf || isTeachingSelf is null)
-        {
-            // A null saved index leaves the interval from the earlier assignment.
-            if (saved.IntervalIndex is { } intervalIndex)
-            { IntervalIndex = intervalIndex; }
-        }
-        // Assigned again for the same reason as the interval: it must be the last value after the
-        // reader switch.
-        IncludeEchoReads = saved.IncludeEchoReads;
     }
 
     /// <summary>
@@ -323,6 +273,13 @@ public partial class ReadingPortfolioViewModel : ObservableObject
     /// </summary>
     private void RememberSelection()
     {
+        if (_auth.CurrentUserId is not { } me || _suppressReload)
+        {
+            return;
+        }
+
+        _selectionMemory.Remember(me, new ReadingPortfolioSelection(
+            SelectedReader?.Id, IntervalIndex, IncludeEchoReads, SelectedLanguage?.Code));
     }
 
     private void BuildSummary(IReadOnlyList<TrendPoint> points)
@@ -369,35 +326,11 @@ public partial class ReadingPortfolioViewModel : ObservableObject
     /// </summary>
     private static void AddRecognised(KnownUnitsCard card, RecognisedWordsSeries series)
     {
-        if (TakeRecognised(series.Points, series.BookId))
-        {
-            card.RecognisedSeries.Add(series);
-        }
-        else
-        {
-            // An existing preview with results is reused. Otherwise one is built from the series,
-            // and if neither exists there is nothing to fold.
-            var preview = card.Preview is { Results.Count: > 0 } p
-                ? p
-                : TakeRecognised(series.Points, series.BookId) is { } stacked
-                    ? new KnownUnitsPoint(series.BookId, stacked.Darab, stacked.Question,
-                        double.MaxValue, series.Points, stacked)
-                    : null;
-            if (preview is null)
-            {
-                return;
-            }
-
-            var results = preview.Results.ToList();
-            // The preview is recomputed from its full result list, with the preview's count passed
-            // as the recognised total.
-            var run = SummaryCadencePlanner.CalculateFromResults(
-                results,
-                compositeQuestion: null,
-                totalRecognised: preview.Darab);
-            card.Preview = new KnownUnitsPoint(series.BookId, run.Correct, run.Question,
-                run.ScorePercent, series.Points, run);
-        }
+        card.HasRecognised = series.RecognisedCount > 0;
+        card.RecognisedCountText = series.RecognisedCount.ToString();
+        card.RecognisedLabel = "words recognised by ear";
+        card.RecognisedAskedText = $"of {series.Asked} asked";
+        card.RecognisedRuleText = $"over {series.RunCount} listening runs";
     }
 
     /// <summary>

@@ -290,17 +290,17 @@ public partial class ReadingReportViewModel : ObservableObject
         _pages = pages;
         _reanalysis = reanalysis;
         // Falls back to a no-op service so CanShare and CanExportFiles can always read _share.
-        _share = share ?? new AlmeBex.Services.NoopShareService();
-        _undoneReadings = AlmeBex.Core.Analytics.UndoneReadingsResolver.Resolve();
+        _share = share ?? new AlmeBex.Services.NoOpShareService();
+        _undoneReadings = new AlmeBex.Core.Analytics.UndoneReadings();
         // Same fallback for the report settings, so _reportSettings is never null.
-        _reportSettings = reportSettings ?? new AlmeBex.Services.NoopReadingReportSettings();
+        _reportSettings = reportSettings ?? new AlmeBex.Services.NoOpReadingReportSettings();
         _logger = logger;
         _pinyin = pinyin!;
         _cedict = cedict!;
         _wordSpeaker = new AlmeBex.Services.Voice.TapToHearSpeaker(
-            tts ?? new AlmeBex.Services.NullTextToSpeechService(),
-            readAloud ?? new AlmeBex.Services.NullReadAloudSettings(),
-            () => _logger);
+            tts ?? new AlmeBex.Services.NoOpTextToSpeechService(),
+            readAloud ?? new AlmeBex.Services.NoOpReadAloudSettings(),
+            _logger);
         // Captured once here, so the view model must be constructed on the UI thread. On any other
         // thread this returns null.
         _ui = DispatcherQueue.GetForCurrentThread();
@@ -335,11 +335,11 @@ public partial class ReadingReportViewModel : ObservableObject
     /// Whether this instance exposes the system share sheet, so XAML hides
     /// the Share button where it can't work.
     /// </summary>
-    public bool CanShare => _share.IsShareAvailable;
+    public bool CanShare => _share.IsSupported;
 
     /// <summary>True on a platform that can hand a file to the photo library /
-    /// Files app.</summary>
-    public bool CanExportFiles => _share.IsFileExportAvailable;
+    /// Files app (the file picker saves anywhere on the desktop).</summary>
+    public bool CanExportFiles => true;
 
     /// <summary>
     /// File-name stem for a whole-report export, built from the rows being
@@ -403,7 +403,7 @@ public partial class ReadingReportViewModel : ObservableObject
     /// </summary>
     private DateTimeOffset WholeReportReadAt =>
         ReanalysableRows()
-            .Select(row => row.Session.ReadAt)
+            .Select(row => row.Session.StartedAt)
             .DefaultIfEmpty(DateTimeOffset.Now)
             .Max();
 
@@ -418,7 +418,8 @@ public partial class ReadingReportViewModel : ObservableObject
     /// dictation take) whose cached preview still has its page images.
     /// </summary>
     private static bool IsReanalysableRow(BookReadingRow row) =>
-        row.Session.AsrStatus == "done"
+        row.Session.Status == SessionStatus.Completed
+        && row.HasRecording
         && !ReportUploadSelector.IsAudioOnlySession(row.Session)
         && !ReportUploadSelector.IsSpellingTestSession(row.Session)
         && row.PageImages.Count > 0;

@@ -22,16 +22,12 @@ using AlmeBex.Core.CloudBackend.Reading;
 using AlmeBex.Core.CloudBackend.Reminders;
 using AlmeBex.Core.Appearance;
 using AlmeBex.Core.Recording;
-using AlmeBex.Core.CloudBackend.Telemetry;
 using AlmeBex.Core.Models;
 using AlmeBex.Core.Oral;
 using AlmeBex.Core.Services;
-using AlmeBex.Core.Reporting;
 using AlmeBex.Core.Text;
-using AlmeBex.Core.Transliteration;
 using AlmeBex.Core.Voice;
 using AlmeBex.Services;
-using AlmeBex.Services.Ai;
 using AlmeBex.Services.Voice;
 
 namespace AlmeBex.ViewModels;
@@ -48,10 +44,10 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         IAsrService asr,
         ICurrentUserContext user,
         IPageEditRequestRepository pageEdits,
-        IRecordingUploadPreparer uploadPreparer,
         IFilePickerService filePicker,
         IVelbelorTelemetry telemetry,
         ILogger<ReadingViewModel> logger,
+        IRecordingUploadPreparer? uploadPreparer = null,
         ITextToSpeechService? tts = null,
         IReadAloudSettings? readAloud = null,
         IPinyinService? pinyin = null,
@@ -89,20 +85,20 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         _tts = tts ?? new NoOpTextToSpeechService();
         _pinyin = pinyin ?? new NoOpPinyinService();
         _cedict = cedict ?? new NoOpCedictService();
-        _decoder = decoder ?? new DesktopAudioDecoder();
+        _decoder = decoder!;
         _appSettings = appSettings ?? new NoOpAppSettingsLauncher();
         _activity = activity ?? new NoOpReadingActivityService();
-        _readAloud = readAloud ?? new InMemoryReadAloudSettings();
+        _readAloud = readAloud ?? new NoOpReadAloudSettings();
         // The default speaker must be built after _tts and _readAloud have their defaults, so that
         // it never receives null.
-        _speaker = speaker ?? new ReadAloudSpeaker(_tts, _readAloud);
+        _speaker = new ReadAloudSession(speaker ?? new ReadAloudSpeaker(_tts));
         _wholeBookSaver = wholeBookSaver ?? new NoOpWholeBookReadingSaver();
-        _auth = auth ?? new NoOpAuthService();
+        _auth = auth!;
         _comprehension = comprehension ?? new NoOpComprehensionCheckService();
-        _recordings = recordings ?? new NoOpUnfinishedRecordingStore();
+        _recordings = recordings ?? new UnfinishedRecordingStore();
         _appearance = appearance ?? new NoOpReadingAppearanceSettings();
-        _analyses = analyses ?? new NoOpReadingAnalysisRegistry();
-        _imageCache = imageCache ?? new NoOpImageCache();
+        _analyses = analyses ?? new ReadingAnalysisRegistry();
+        _imageCache = imageCache ?? new NoOpImageCache(blob);
         _review = review ?? new NoOpAppReviewPrompts();
         _listenGate = listenGate ?? new NoOpListenPermissionGate();
         _connectivity = connectivity ?? new NoOpConnectivity();
@@ -176,7 +172,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     private void OpenSuggestEdit()
     {
         // The pattern needs a non-null, non-empty original text. Otherwise the panel stays closed.
-        if (CurrentPage?.OriginalText is not { Length: > 0 } text) return;
+        if (CurrentPage?.ReferenceText is not { Length: > 0 } text) return;
         _suggestOpen = true;
         SuggestText = text;
         // Any language other than Japanese, null included, gets the Chinese correction context.
@@ -202,7 +198,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PreselectBook(Guid bookId) => _vm.PreselectBook(bookId);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void WarmPageImages() => _imageCache.WarmBook(Pages);
+    private void WarmPageImages() => _ = _imageCache.WarmAsync(Pages.Select(p => p.ImageBlobPath).OfType<string>().ToList());
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ApplyImageError(Page page)
     {
@@ -215,7 +211,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ApplyImageUrl(Page page, string? url)
     {
-        page.ImageSource = url;
+        CurrentImageUrl = url;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -271,7 +267,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     {
         // Events from a replaced session, or from one that has already stopped, are ignored.
         if (!ReferenceEquals(sender, _live) || !_live.IsActive) return;
-        _logger.LogWarning("Live recognition session lost ({Category}): {Message}", failure.Category, failure.Message);
+        _logger.LogWarning("Live recognition session lost ({Category}): {Message}", failure.Kind, failure.Code);
         Ui(() =>
         {
             // Checked again on the UI thread because the session can end between queueing this and
@@ -307,7 +303,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
             ApplyComparison(CompareResult);
         }
         StopInputLevelMeter();
-        SetStatus(failure.Message);
+        SetStatus($"Live listening stopped ({failure.Kind}).");
         UpdateReadingTypeForLiveMode();
     }
 
@@ -327,7 +323,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     {
         // The timer handler is removed before stopping so a late tick cannot advance, and nulling
         // the timer makes repeated calls harmless.
-        PendingAdvance = null;
+        PendingAdvance = false;
         IsPending = false;
         AdvanceProgress = 0;
         if (_advanceTimer is not null)
@@ -339,10 +335,10 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void BeginTask(ScreenUsageTimer timer, string task, string? mode = null) => timer.Begin(task, mode);
+    private void BeginTask(ScreenUsageTimer timer, string task, string? mode = null) => timer.Open(DateTimeOffset.Now);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void CompleteTask(ScreenUsageTimer timer, string task, string? mode = null, bool abandoned = false) => timer.Complete(task, mode, abandoned);
+    private void CompleteTask(ScreenUsageTimer timer, string task, string? mode = null, bool abandoned = false) => timer.Close(DateTimeOffset.Now);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void NotifyLeavingPage()
@@ -373,8 +369,8 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     {
         // Produce a summary only for this type (the one whose button opened the panel).
         if (_echoReportRequest is not { } req
-            || req.Mode != ReportMode.BookEcho
-            || req.Pass != pass.Type
+            || req.Kind != BookReportKind.BookCapture
+            || req.CaptureId != pass.Type
             || LocalReportRange.FromAlignments(Alignments.ToList()).Count <= 1)
             return;
 
@@ -515,7 +511,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
             ResetInputLevelBars();
 
         for (var i = 0; i < bars.Count; i++)
-            bars[i].Level = _pushedInputLevelBars[i];
+            bars[i] = new InputLevelBar(_pushedInputLevelBars[i]);
 
         TelemetryHandler.SetLevelHistory(_pushedInputLevelBars);
     }
@@ -535,11 +531,11 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         if (Phase != AttemptPhase.Reading) return;
         SelectedPage = page;
         BuildReadingText();
-        StatusMessage = Ls.Format("nowReading", page.OrdinalPosition);
+        StatusMessage = Ls.Format("nowReading", page.PageNumber);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void InitializeReadAloud(ITextToSpeechService tts, IReadAloudSpeaker speaker)
+    private void InitializeReadAloud(ITextToSpeechService tts, ReadAloudSession speaker)
     {
         _tts = tts;
         _speaker = speaker;
@@ -551,7 +547,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         ];
         _vm.EchoUnitOptions = new ObservableCollection<string>(EchoUnitDisplay.Labels);
 
-        var stored = _readAloud.Speed;
+        var stored = SpeedRates[Math.Clamp(_readAloud.SpeedIndex, 0, SpeedRates.Length - 1)];
         // IndexOf returns -1 for a stored speed that is not in SpeedRates, and Max turns that into
         // the first rate.
         SpeedIndex = Math.Max(0, Array.IndexOf(SpeedRates, stored));
@@ -609,7 +605,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         // Echo mode takes the current page's text as its reference, or null when no page is
         // selected.
         ClearResult();
-        ReferenceText = CurrentPage?.OriginalText;
+        ReferenceText = CurrentPage?.ReferenceText;
     }
 
     public ObservableCollection<ReadingChar> ReadingChars { [MethodImpl(MethodImplOptions.NoInlining)] get => _vm.ReadingChars; }
@@ -728,7 +724,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         var page = CurrentPage;
         if (page is null) return;
 
-        GlobalPrefs.Default.Set(GlobalPrefKeys.ReadAloudVoice, _tts.SelectedVoiceId);
+        _readAloud.SetVoice(BookLanguage ?? "", _resolvedVoiceId.Length > 0 ? _resolvedVoiceId : null);
         // The read covers the current page, plus the next page of the source book when one exists.
         var sequence = new List<Page> { page };
         var nextInBook = IsSourceBook ? ListenSequence.NextPageInDescriptor(page, Books) : null;
@@ -741,7 +737,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         // Outside echo mode there is no reference span, and the context gets 0 for both start and
         // end.
         var echoReference = echo
-            ? ScoreReadingRules.EchoWordReference(TextUnitSegmenter.NormalizeUnits(page.OriginalText), unitsForEcho)
+            ? ScoreReadingRules.EchoWordReference(TextUnitSegmenter.NormalizeUnits(page.ReferenceText), unitsForEcho)
             : null;
         await session.StartAsync(sequence, context: new ReadAloudContext(
             SpeechRateFor(_tts, session.Echo), IgnoredPageNumbers,
@@ -823,17 +819,13 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
             }
         }
 
-        // The whole-book save runs whether or not the read completed.
-        if (Mode == ReadingMode.WholeBook && Query.CurrentBook?.Id is { } bookId)
-            _ = _wholeBookSaver.SaveAsync(bookId);
-
         // Listening credit, the listening record and the review prompt require a complete read
         // with read-aloud shown.
         if (complete && ShowReadAloud)
         {
             MarkListenedHere();
-            _ = _auth.RecordListeningAsync(CurrentPage?.Id ?? Guid.Empty, ReferenceText ?? "");
-            _ = _review.NoteQualifyingReadAsync();
+            _ = _activity.RecordAsync("listening");
+            _ = _review.MaybeAfterPeakSessionAsync(null);
         }
     }
 

@@ -22,6 +22,18 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         public EchoPageCapture? Current;
 
         public bool Unavailable;
+
+        public Guid? Type { get; init; }
+
+        public IReadOnlyList<string> Reference { get; init; } = [];
+
+        public string ReferenceText { get; init; } = "";
+
+        public bool Endless { get; init; }
+
+        public DateTimeOffset StartedAt { get; init; } = DateTimeOffset.Now;
+
+        public int Total => Reference.Count;
     }
 
     private sealed class EchoPageCapture
@@ -34,7 +46,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     }
 
     /// <summary>One option in the language's reading-level picker.</summary>
-    public sealed record ReadingLevelOption(string Id, string Label)
+    public sealed partial record ReadingLevelOption(string Id, string Label)
     {
         /// <summary>
         /// Overridden so pickers that display ToString show the label instead of the record's

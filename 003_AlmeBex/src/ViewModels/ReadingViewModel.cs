@@ -25,7 +25,6 @@ using AlmeBex.Services;
 using AlmeBex.Services.Voice;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Dispatching;
-using AlmeBex.Core.CloudBackend.Audio;
 
 namespace AlmeBex.ViewModels;
 
@@ -103,7 +102,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     // batch, so doing them inline made the app feel frozen right after stopping
     // a recording. Cancelled when a newer analysis supersedes this page's;
     // constructed on the UI thread.
-    private readonly Microsoft.UI.Dispatching.DispatcherQueue _ui;
+    private readonly Microsoft.UI.Dispatching.DispatcherQueue _ui = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
 
     /// <summary>
     /// Unlike the readonly collections here, Books is a generated property. Assigning a new
@@ -194,8 +193,8 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     // "include_wait" (the learner mid-task, recording or playing audio). Started
     // on the boundary to that activity and stopped on the other side. ([Experiment]
     // Whole-book is not tracked here — it isn't a supervised Practice.)
-    private readonly ScreenUsageTimer _practiceTask;   // screen "Practice"
-    private readonly ScreenUsageTimer _testTask;       // screen "Test" (Echo or Score)
+    private readonly ScreenUsageTimer _practiceTask = new();   // screen "Practice"
+    private readonly ScreenUsageTimer _testTask = new();       // screen "Test" (Echo or Score)
     private string _testTaskMode = StudyTask.ModeCompute; // include_wait while recording/speaking
     /// <summary>
     /// Setting the summary also raises HasEchoReadSummary, so a view bound to that flag shows or
@@ -253,7 +252,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     [NotifyPropertyChangedFor(nameof(ShowCaptureLostWarning))]
     [NotifyPropertyChangedFor(nameof(ShowNoSoundWarning))]
     [ObservableProperty] private bool captureLost;
-    private readonly ITextToSpeechService _tts;
+    private ITextToSpeechService _tts;
     private readonly IReadAloudSettings _readAloud;
     private readonly IPinyinService _pinyin;
     // Click-to-look-up dictionary — injected, NOT `new`'d: an offline ICedictService

@@ -25,23 +25,24 @@ public sealed class ReadingNarrationVm
     private readonly ObservableCollection<ReadingMistakeVm> _mistakes;
     private readonly string _allCorrectText;
 
-    private ReadingNarrationVm(ReadingNarration narration)
+    private readonly int _totalWords;
+
+    public ReadingNarrationVm(ReadingNarration narration, int correctCount, int totalWords)
     {
-        _has = narration != ReadingNarration.None;
-        _isPerfect = narration is ReadingNarration.Zan or ReadingNarration.ZanMore;
-        _hasMistakes = narration is ReadingNarration.Zao or ReadingNarration.ZaoMore;
+        _has = narration.HasAnything || narration.IsPerfect;
+        _isPerfect = narration.IsPerfect;
+        _hasMistakes = narration.HasMistakes;
+        _totalWords = totalWords;
         // Strip BOMs, zero-width characters and sentinel characters from the
         // captured text before it is listed.
         _mistakes = _hasMistakes ? new ObservableCollection<ReadingMistakeVm>(
             narration.Mistakes.Select(m =>
                 new ReadingMistakeVm(
-                    Cw(m.Text),
-                    // The English meaning comes from the database; an empty
+                    Cw(m.Expected),
+                    // The English meaning comes with the mistake; an empty
                     // meaning hides the column.
-                    AlmeBex.Core.Data.ZenDatabase.MeaningFor(
-                        Cw(m.Text), m.Tipe, AlmeBex.Core.Data.WordSource.Spoken,
-                        IsMisSpeak: m.Tipe == AlmeBex.Core.Data.MistakeTypes.MisSpeak)))) : new();
-        _allCorrectText = narration.AllCorrect.Count.ToString();
+                    Cw(m.ExpectedGloss)))) : new();
+        _allCorrectText = correctCount.ToString();
     }
 
     /// <summary>True when there is anything to show (hide section otherwise).</summary>
@@ -67,8 +68,8 @@ public sealed class ReadingNarrationVm
     public string Blurb => _isPerfect
         ? "All correct at a great speed!"
         : _hasMistakes
-            ? $"Out of {TtsTapTestClassifier.TotalWords} words, you read all " +
-              $"{_allCorrectText} correctly at {(int)TtsTapTestClassifier.AlmeBexWpm} WPM."
+            ? $"Out of {_totalWords} words, you read " +
+              $"{_allCorrectText} correctly."
             : $"You read all {_allCorrectText} correctly at a great speed!";
 
     public string MoreText => "There are more zen readings!";

@@ -111,8 +111,8 @@ public partial class RecordingEditorViewModel : ObservableObject
     {
         // The controller's playhead is mirrored here because marking and trimming read
         // PlayheadSeconds. Without a controller it reads 0.
-        if (e.PropertyName == nameof(RecordingPlaybackController.PlayheadSeconds))
-            PlayheadSeconds = Playback?.PlayheadSeconds ?? 0;
+        if (e.PropertyName == nameof(RecordingPlaybackController.PositionSeconds))
+            PlayheadSeconds = Playback?.PositionSeconds ?? 0;
     }
 
     [RelayCommand]
@@ -181,8 +181,7 @@ public partial class RecordingEditorViewModel : ObservableObject
 
     private void AddCut(AudioRange range)
     {
-        // Each cut carries the remove command so its own row can delete it.
-        Cuts.Add(new CutVm(range, RemoveCutCommand));
+        Cuts.Add(new CutVm(range, FormatSeconds(range.Start), FormatSeconds(range.End)));
         AfterCutsChanged();
     }
 
@@ -226,8 +225,19 @@ public partial class RecordingEditorViewModel : ObservableObject
         WaveformBars.Clear();
         // The 0.05 floor keeps a near-silent bucket from collapsing to a hairline.
         for (int i = 0; i < amplitudes.Length; i++)
-            WaveformBars.Add(new WaveformBarVm((i + 0.5) / amplitudes.Length, Math.Max(0.05, amplitudes[i])));
+        {
+            var at = TotalDuration * ((i + 0.5) / amplitudes.Length);
+            WaveformBars.Add(new WaveformBarVm((float)Math.Max(0.05, amplitudes[i]),
+                Cuts.Any(c => c.Range.Start <= at && at < c.Range.End), at));
+        }
     }
+
+    /// <summary>Length of the loaded original; zero before it loads.</summary>
+    private TimeSpan TotalDuration => _decoded is { SampleRate: > 0 } d
+        ? TimeSpan.FromSeconds((double)d.Samples.Length / d.SampleRate)
+        : TimeSpan.Zero;
+
+    private static string FormatSeconds(TimeSpan t) => $"{(int)t.TotalMinutes}:{t.Seconds:00}";
 
     private void TryDelete(string? path)
     {

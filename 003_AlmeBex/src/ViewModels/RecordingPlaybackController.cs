@@ -219,7 +219,7 @@ public partial class RecordingPlaybackController : ObservableObject, IAsyncDispo
 	private async Task<string> DownloadToTempFileAsync()
 	{
 		var tempPath = Path.Combine(Path.GetTempPath(), $"almebex-{System.Guid.NewGuid():N}.mp3");
-		await using var stream = await _blobs.GetBlobAsync(RecordingsBucket, _blobPath);
+		await using var stream = await _blobs.DownloadAsync(_blobPath);
 		await using var fileStream = File.Create(tempPath);
 		await stream.CopyToAsync(fileStream);
 		_localPathIsTemp = true;

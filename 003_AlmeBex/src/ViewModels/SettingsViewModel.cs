@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 using Supabase.Postgrest;
 using Uno.Extensions.Navigation;
 using Uno.Extensions.Equality;
-using AlmeBex.Core.Analytics.Languages;
+using static AlmeBex.Core.Analytics.Languages;
 using AlmeBex.Core.CloudBackend;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Ai;
@@ -105,6 +105,9 @@ public partial class SettingsViewModel : ObservableObject
     public bool IsFamilyManager { get; private set; }
 
     public bool IsAdmin { get; private set; }
+
+    /// <summary>True on a paid tier; only then is there a subscription to manage.</summary>
+    public bool IsPremium => _tierService?.CurrentTier is { } tier && tier != Tier.Free;
 
     public bool CanManageFamily { get; private set; }
 
@@ -208,7 +211,7 @@ public partial class SettingsViewModel : ObservableObject
     /// <summary>Stable id for the "Automatic" pseudo-entry in <see cref="ReadingSchemeOptions"/>.</summary>
     private const string AutoSchemeId = "auto";
 
-    private readonly AlmeBex.Core.Appearance.IReadingAppearanceSettings? _readingAppearance;
+    private readonly AlmeBex.Services.IReadingAppearanceSettings? _readingAppearance;
 
     private bool _privacyLoaded;
 
@@ -383,6 +386,41 @@ public partial class SettingsViewModel : ObservableObject
         _ = SaveNotifPrefAsync(category, receive);
     }
 
+    /// <summary>Stores the reminder switches, time and timezone.</summary>
+    private async Task SaveRemindersAsync()
+    {
+        if (_reminders is null) return;
+        try
+        {
+            var time = ReminderTime ?? new TimeSpan(20, 30, 0);
+            await _reminders.SaveAsync(new AlmeBex.Core.CloudBackend.Reminders.ReadingReminderSettings(
+                RemindersEnabled, time.Hours, time.Minutes, StreakNudgesEnabled,
+                SelectedTimezone?.IanaId ?? TimeZoneInfo.Local.Id));
+            ReminderMessage = "Saved.";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Saving reminder settings failed");
+            ReminderMessage = "Couldn't save the reminder settings. Try again.";
+        }
+    }
+
+    /// <summary>Stores one push category: a category the user does not want to receive is muted.</summary>
+    private async Task SaveNotifPrefAsync(string category, bool receive)
+    {
+        if (_notificationPrefs is null) return;
+        try
+        {
+            await _notificationPrefs.SetMutedAsync(category, !receive);
+            NotifPrefsMessage = "Saved.";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Saving notification preference {Category} failed", category);
+            NotifPrefsMessage = "Couldn't save that notification setting. Try again.";
+        }
+    }
+
     /// <summary>
     /// Both lock flags are always written together, with AppLockNotConfigured as the negation,
     /// which gives XAML one flag per state.
@@ -451,6 +489,91 @@ public partial class SettingsViewModel : ObservableObject
         StartSetPasswordCommand.NotifyCanExecuteChanged();
         CancelSetPasswordCommand.NotifyCanExecuteChanged();
         SavePasswordCommand.NotifyCanExecuteChanged();
+    }
+
+    [RelayCommand]
+    private void StartSetPin()
+    {
+        NewPin = ConfirmPin = AppLockMessage = string.Empty;
+        IsSettingPin = true;
+    }
+
+    [RelayCommand]
+    private void CancelSetPin()
+    {
+        NewPin = ConfirmPin = string.Empty;
+        IsSettingPin = false;
+    }
+
+    /// <summary>The PIN must be at least 4 digits and typed the same twice.</summary>
+    [RelayCommand]
+    private void SavePin()
+    {
+        if (_appLock is null) return;
+        if (NewPin.Length < 4 || !NewPin.All(char.IsDigit))
+        {
+            AppLockMessage = "The PIN must be at least 4 digits.";
+            return;
+        }
+        if (NewPin != ConfirmPin)
+        {
+            AppLockMessage = "The PINs don't match.";
+            return;
+        }
+        _appLock.CommitPinAndEnable(NewPin, BiometricAvailable);
+        NewPin = ConfirmPin = string.Empty;
+        IsSettingPin = false;
+        AppLockMessage = "App lock is on.";
+    }
+
+    [RelayCommand]
+    private void DisableLock()
+    {
+        _appLock?.Disable();
+        AppLockMessage = "App lock is off.";
+    }
+
+    [RelayCommand]
+    private void StartSetPassword()
+    {
+        NewPassword = ConfirmPassword = PasswordMessage = string.Empty;
+        IsSettingPassword = true;
+    }
+
+    [RelayCommand]
+    private void CancelSetPassword()
+    {
+        NewPassword = ConfirmPassword = string.Empty;
+        IsSettingPassword = false;
+    }
+
+    /// <summary>Sets the account password: at least <see cref="MinPasswordLength"/> characters, typed the same twice.</summary>
+    [RelayCommand]
+    private async Task SavePasswordAsync()
+    {
+        if (_authService is null) return;
+        if (NewPassword.Length < MinPasswordLength)
+        {
+            PasswordMessage = $"The password must be at least {MinPasswordLength} characters.";
+            return;
+        }
+        if (NewPassword != ConfirmPassword)
+        {
+            PasswordMessage = "The passwords don't match.";
+            return;
+        }
+        try
+        {
+            await _authService.SetPasswordAsync(NewPassword);
+            NewPassword = ConfirmPassword = string.Empty;
+            IsSettingPassword = false;
+            PasswordMessage = "Saved.";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Setting the password failed");
+            PasswordMessage = "Couldn't set the password. Try again.";
+        }
     }
 
     /// <summary>

@@ -76,7 +76,7 @@ namespace AlmeBex.ViewModels;
         [RelayCommand]
         private void DismissAiFallbackNotice()
         {
-            _services.GetService<AlmeBex.Core.Ai.IAiFallbackNotifier>()?.Clear();
+            _services.GetService<AlmeBex.Core.Ai.IAiSpendCapState>()?.Clear();
             AiFallbackMessage = null;
         }
 
@@ -120,7 +120,7 @@ namespace AlmeBex.ViewModels;
         [RelayCommand]
         private void DismissTermListNudge()
         {
-            _termListStore?.Dismiss();
+            if (_services.GetService<IAuthService>()?.Uid is { } family) _termListStore?.RecordDismissed(family, DateTimeOffset.UtcNow);
             RefreshTermListNudge();
         }
 
@@ -202,7 +202,7 @@ namespace AlmeBex.ViewModels;
             UnreadNotificationCount = _ui.HasThreadAccess ? RenderPackState() : 0;
             RenderTrialEnding();
             RenderTermListNudge();
-            var aiFallback = services.GetService<AlmeBex.Core.Ai.IAiFallbackNotifier>();
+            var aiFallback = services.GetService<AlmeBex.Core.Ai.IAiSpendCapState>();
             // Subscribing before reading Pending means a notice raised in between reaches the
             // shell either through the event or through Pending.
             aiFallback?.SubscribeWeakly(OnAiFallback);

@@ -35,6 +35,7 @@ public partial class SignInViewModel : ObservableObject
     /// Null means no countdown is active; the next tick then stops the timer and resets the labels.
     /// </summary>
     private OneTimeCodeWindow? _codeWindow;
+    private TimeSpan _codeWindowOpenedAt;
 
     [ObservableProperty] private string email = string.Empty;
     [ObservableProperty] private string otpCode = string.Empty;
@@ -129,8 +130,8 @@ public partial class SignInViewModel : ObservableObject
         // to be built on the UI thread. The countdown timer comes from this queue and ticks there,
         // where bound properties can be set.
         _ui = DispatcherQueue.GetForCurrentThread();
-        // The stopwatch starts here and is never reset, so every elapsed value handed to a code
-        // window counts from construction and ignores changes to the device clock.
+        // The stopwatch starts here and is never reset; a code window is handed the time since it
+        // opened on this clock, which ignores changes to the device clock.
         _codeClock.Start();
     }
 
@@ -175,6 +176,7 @@ public partial class SignInViewModel : ObservableObject
     private void BeginCodeWindow(OneTimeCodeWindow window)
     {
         _codeWindow = window;
+        _codeWindowOpenedAt = _codeClock.Elapsed;
         CanResendCode = false;
         ResendCodeLabel = "Resend";
         // The m\:ss format drops whole hours, so this reads correctly only for a TTL under 60
@@ -189,6 +191,7 @@ public partial class SignInViewModel : ObservableObject
         // A throttle is modelled as a fresh window anchored now, so the same Tick logic counts
         // down the retry delay.
         _codeWindow = new OneTimeCodeWindow(DateTimeOffset.UtcNow, retryAfter, OneTimeCodeWindow.DefaultTtl);
+        _codeWindowOpenedAt = _codeClock.Elapsed;
         CanResendCode = false;
         // Set at once rather than on the first tick. The ceiling keeps a fractional delay from
         // reading short: 29.5 s shows "Resend in 30s".
@@ -237,7 +240,7 @@ public partial class SignInViewModel : ObservableObject
 
         // Both remaining times are measured against one elapsed value, so resend and expiry agree
         // within a tick.
-        var elapsed = _codeClock.Elapsed;
+        var elapsed = _codeClock.Elapsed - _codeWindowOpenedAt;
 
         // Resend availability.
         var resendRemaining = _codeWindow.Value.ResendRemainingAt(elapsed);
@@ -407,19 +410,19 @@ public partial class SignInViewModel : ObservableObject
         _telemetry.TrackEvent("auth_signup_requested");
         try
         {
-            var result = await _auth.SignUpWithPasswordAsync(email, Password, termsAccepted: true);
+            var result = await AuthResult.Of(() => _auth.SignUpWithPasswordAsync(email, Password));
             if (result.Succeeded)
             {
-                // Confirmation on. Return to sign-in on this same email, pre-prompting
-                // for verification so one path also recovers an unconfirmed account.
+                // Confirmation on. The emailed code confirms the account and signs it in through
+                // the code step, for this same email.
                 _telemetry.TrackEvent("auth_signup_pending_confirmation");
                 IsSignUp = false;
-                // Lands on the password step for the same email. InfoMessage is set after
-                // ClearMessages ran, so it stays visible.
-                UsePassword = true;
+                // InfoMessage is set after ClearMessages ran, so it stays visible.
+                HasSentCode = true;
+                BeginCodeWindow(OneTimeCodeWindow.Sent(DateTimeOffset.UtcNow));
                 Password = string.Empty;
                 ConfirmPassword = string.Empty;
-                InfoMessage = $"Account created. Confirm {email} from the link we've sent, then sign in.";
+                InfoMessage = $"Account created. Enter the code we've sent to {email}.";
             }
             else
             {
@@ -466,6 +469,10 @@ public partial class SignInViewModel : ObservableObject
         }
     }
 
+    /// <summary>The form's main button: creates the account on the sign-up step, else signs in with the password.</summary>
+    [RelayCommand]
+    private Task PrimaryActionAsync() => IsSignUp ? SignUpAsync() : SignInWithPasswordAsync();
+
     [RelayCommand]
     private async Task SignInWithPasswordAsync()
     {
@@ -489,7 +496,7 @@ public partial class SignInViewModel : ObservableObject
         _telemetry.TrackEvent("auth_signin_requested", new() { ["method"] = "password" });
         try
         {
-            var result = await _auth.SignInWithPasswordAsync(email, Password);
+            var result = await AuthResult.Of(() => _auth.SignInWithPasswordAsync(email, Password));
             if (result.Succeeded)
             {
                 _telemetry.TrackEvent("auth_signin_completed", new() { ["method"] = "password" });
@@ -567,7 +574,7 @@ public partial class SignInViewModel : ObservableObject
         _telemetry.TrackEvent("auth_code_requested", new() { ["resend"] = resend.ToString() });
         try
         {
-            var result = await _auth.SendSigninCodeAsync(email);
+            var result = await AuthResult.Of(() => _auth.SendSignInEmailAsync(email));
             if (result.Succeeded)
             {
                 // A success without a window falls back to one starting now, so a countdown always
@@ -660,7 +667,7 @@ public partial class SignInViewModel : ObservableObject
         _telemetry.TrackEvent("auth_password_reset_requested");
         try
         {
-            var result = await _auth.SendPasswordResetAsync(email);
+            var result = await AuthResult.Of(() => _auth.SendPasswordResetAsync(email));
             if (result.Succeeded)
             {
                 _telemetry.TrackEvent("auth_password_reset_sent");
@@ -741,7 +748,7 @@ public partial class SignInViewModel : ObservableObject
         _telemetry.TrackEvent("auth_signin_requested", new() { ["method"] = providerName.ToLowerInvariant() });
         try
         {
-            var result = await _auth.SignInWithOAuthAsync(provider);
+            var result = await AuthResult.Of(() => _auth.SignInWithOAuthAsync(provider));
             if (result.Succeeded)
             {
                 _telemetry.TrackEvent("auth_signin_completed", new() { ["method"] = providerName.ToLowerInvariant() });
@@ -804,7 +811,7 @@ public partial class SignInViewModel : ObservableObject
         _telemetry.TrackEvent("auth_signin_requested", new() { ["method"] = "code" });
         try
         {
-            var result = await _auth.VerifySigninCodeAsync(email, code);
+            var result = await AuthResult.Of(() => _auth.VerifySignInCodeAsync(email, code));
             if (result.Succeeded)
             {
                 _telemetry.TrackEvent("auth_signin_completed", new() { ["method"] = "code" });

@@ -39,8 +39,9 @@ public sealed partial class SpellingHubViewModel : ObservableObject
     private readonly ILogger<SpellingHubViewModel> _logger;
     private readonly IPinyinVisibilitySettings? _pinyinSettings;
     private readonly ILanguageService _language;
-    private readonly IPinyinMasteryService _mastery;
-    private readonly ISkippedWordRepository _skipped;
+    private readonly IPinyinMasteryService? _mastery;
+    private readonly ISkippedWordRepository? _skipped;
+    private readonly IReadAloudSettings _readAloud;
     private readonly List<ListSection> _sections = new();
     private int _loadBookGeneration;
     private SpellingListTitles _listTitles = SpellingListTitles.Empty;
@@ -72,7 +73,7 @@ public sealed partial class SpellingHubViewModel : ObservableObject
     // Tap-to-hear on roll cards: speaker affordance + the shared paragraph speaker. The page injects
     // its single per-page speaker (disposes with the page) rather than building a competing engine.
     private readonly TapToHearSpeaker _tapToHear;
-    public bool CanTapToHear => _tapToHear.CanSpeak;
+    public bool CanTapToHear => _tapToHear.IsAvailable;
     public void StopSpeaking() => _tapToHear.Stop();
 
     /// <summary>Whether roll-card translations render at all, the Admin effective setting. Paired
@@ -86,7 +87,7 @@ public sealed partial class SpellingHubViewModel : ObservableObject
     // student, including a "view as" pointed at one. Raises the picker families to 100 sections and
     // opens the plan-authoring fly-out. ENFORCEMENT lives in MAKE_READER's settings write policy; this
     // is the client advertising the affordance.
-    public bool IsAdmin => _auth.IsAdmin;
+    public bool IsAdmin => _auth.CurrentRole == UserRole.Admin;
 
     // Parent-gate cadence editor rows: every section of the selected list, each showing the date it
     // is rolled. Algorithmic rows are read-only; teacher-START rows carry a date picker. REBUILT on
@@ -223,10 +224,11 @@ public sealed partial class SpellingHubViewModel : ObservableObject
         _selectionMemory = selectionMemory;
         _logger = logger;
         _pinyinSettings = pinyinSettings;
-        _language = language ?? new LanguageService();
-        _mastery = mastery ?? new PinyinMasteryService();
-        _skipped = skipped ?? new SkippedWordRepository();
-        _tapToHear = new TapToHearSpeaker(tts);
-        _readAloud = readAloud ?? new ReadAloudSettings();
+        _language = language ?? new LocalLanguageService();
+        _mastery = mastery;
+        _skipped = skipped;
+        _readAloud = readAloud ?? new LocalReadAloudSettings();
+        _tts = tts;
+        _tapToHear = new TapToHearSpeaker(tts ?? new NoOpTextToSpeechService(), _readAloud);
     }
 }

@@ -16,4 +16,8 @@ public sealed record SpellingPlayRequest(
     string? LessonLabel = null,
     Guid? SessionId = null,
     Guid? ReaderAuthUserId = null,
-    SpellingPlayOrigin Origin = SpellingPlayOrigin.Spelling);
+    SpellingPlayOrigin Origin = SpellingPlayOrigin.Spelling)
+{
+    /// <summary>Open the photo picker straight away, to attach a sheet photo to an earlier session.</summary>
+    public bool OpenPhotoPicker { get; init; }
+}

@@ -16,11 +16,9 @@ using AlmeBex.Core.CloudBackend.Spelling;
 using AlmeBex.Core.Games;
 using AlmeBex.Core.Localization;
 using AlmeBex.Core.Text;
-using AlmeBex.Core.Playback;
 using AlmeBex.Core.Models;
 using AlmeBex.Core.Services;
 using AlmeBex.Core.Sharing;
-using AlmeBex.Core.ReaderModel;
 using AlmeBex.Core.Spelling;
 using AlmeBex.Services;
 using AlmeBex.Services.Voice;
@@ -34,7 +32,6 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     private readonly ISpellingSessionRepository _sessions;
     private readonly IHandwritingAssessor _assessor;
     private readonly FirstRunFastPathTracker _firstRun;
-    private readonly ExamplePreviewTracker _examplePreview;
     private readonly IAudioService _audio;
     private readonly IAsrService _asr;
     private readonly ILogger<SpellingPlayViewModel> _logger;
@@ -54,7 +51,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     private readonly IAuthService? _auth;
     private readonly IPinyinVisibilitySettings? _pinyinSettings;
     private readonly IPinyinMasteryService? _mastery;
-    private readonly IRecordingUploadPreparer? _uploadPreparer;
+    private readonly AlmeBex.Core.CloudBackend.Reading.IRecordingUploadPreparer? _uploadPreparer;
     private readonly ISkippedWordRepository? _skipped;
     private readonly IAppReviewPrompts? _review;
     private readonly IVelbelorTelemetry? _telemetry;
@@ -102,12 +99,12 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     private string? _blockedText;
 
     /// <summary>
-    /// False when there is no language service, for any English language, and for Zho.
+    /// False when there is no language service, for any English language, and for Chinese.
     /// </summary>
     private bool ShowTranslation =>
         _language is not null
-        && !LanguageSettings.IsEnglish(_language.CurrentLanguage)
-        && _language.CurrentLanguage is not LanguageSettings.Zho; // Simplified hides English
+        && !_language.EffectiveTag.StartsWith("en", StringComparison.OrdinalIgnoreCase)
+        && !_language.EffectiveTag.StartsWith("zh", StringComparison.OrdinalIgnoreCase); // Simplified hides English
 
     // The shell closes the page when the person finishes the results screen.
     public event EventHandler? CloseRequested;
@@ -136,7 +133,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
 
     public bool HasLessonTitle => !string.IsNullOrWhiteSpace(LessonTitle);
 
-    public PhotoOrigin PhotoOrigin { get; private set; }
+    public AlmeBex.Services.PhotoOrigin PhotoOrigin { get; private set; }
 
     /// <summary>The words being practiced, in lesson order.</summary>
     public ObservableCollection<SpellingHubWord> Words { get; } = new();
@@ -144,7 +141,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     private readonly TapToHearSpeaker _tapToHear;
 
     // The play-side tap-a-word-to-hear, available before login.
-    public bool CanTapToHear => _tapToHear.CanTapToHear;
+    public bool CanTapToHear => _tapToHear.IsAvailable;
 
     /// <summary>
     /// Pushes the current pinyin visibility mode to the mastery service. Without that service this
@@ -222,7 +219,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         // Resets the camera-denied flag, which hides the Settings jump until the picker refuses
         // again. PhotoCount is resynced from previews kept from an earlier visit.
         IsBusy = false;
-        PhotoInstructionText = Copy.T("spelling.photo_instruction");
+        PhotoInstructionText = UserSettings.T("spelling.photo_instruction");
         CameraAccessDenied = false;
         PhotoCount = PendingPhotos.Count;
     }
@@ -231,7 +228,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
 
     private async void AddPendingPreview(byte[] bytes)
     {
-        var item = new PendingPhoto(bytes);
+        var item = new PendingPhoto { Bytes = bytes, Index = PendingPhotos.Count };
         await using (var stream = new MemoryStream(bytes))
         {
             var bitmap = new BitmapImage();
@@ -242,7 +239,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
             // ratio.
             bitmap.DecodePixelWidth = 180;
             await bitmap.SetSourceAsync(stream.AsRandomAccessStream());
-            item.ImageSource = bitmap;
+            item.Preview = bitmap;
         }
         // Only retained once the preview has accepted the image — a stream it
         // rejected must not survive to be included in the submission.
@@ -258,7 +255,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     {
         // Iterates a snapshot of the list. Only the preview images are released; the bytes in
         // _photos stay for submission.
-        foreach (var photo in PendingPhotos.ToArray()) photo.ImageSource = null;
+        foreach (var photo in PendingPhotos.ToArray()) photo.Preview = null;
     }
 
     /// <summary>Discards one pending photo.</summary>
@@ -284,9 +281,9 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     [ObservableProperty]
     private bool _hasSubmittedPhotos;
 
-    /// <summary>The words with their difficulty labels.</summary>
+    /// <summary>The words, for a feedback report's context.</summary>
     public string ReportContextWords =>
-        string.Join("; ", _words?.Select(w => string.IsNullOrWhiteSpace(w.Difficulty) ? w.Text : $"{w.Text} ({w.Difficulty})") ?? []);
+        string.Join("; ", _words?.Select(w => w.WordText) ?? []);
 
     /// <summary>The Results headline ahead of the mark.</summary>
     [ObservableProperty]
@@ -419,7 +416,11 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     // The speed slider is kept as the engine's multiplier; the page displays it as seconds.
     public double SayingSpeed
     {
-        set => _tapToHear.SpokenSpeed = value;
+        set
+        {
+            _sayingSpeed = value;
+            OnPropertyChanged(nameof(SayingSpeedText));
+        }
     }
 
     /// <summary>
@@ -427,10 +428,10 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     /// number.
     /// </summary>
     public string SayingSpeedText =>
-        SpellingPlayViewModel.AudioSecondsFor(_tapToHear.SpokenSpeed) is var seconds
+        SpellingPlayViewModel.AudioSecondsFor(_sayingSpeed) is var seconds
             and > 0
-            ? Copy.T("spelling.audio_seconds").Replace("{0}", seconds.ToString())
-            : Copy.T("spelling.speed_slow");
+            ? UserSettings.T("spelling.audio_seconds").Replace("{0}", seconds.ToString())
+            : UserSettings.T("spelling.speed_slow");
 
     /// <summary>
     /// The slider value is truncated, so 2.7 reads "2x".
@@ -453,28 +454,30 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
 
     private static void TryDelete(string? path)
     {
-        // A null path or a missing file is a no-op. Delete failures are swallowed, except
-        // exceptions for which IsCorruptionRethrow is true, which still propagate.
+        // A null path or a missing file is a no-op. I/O and access failures are swallowed; other
+        // exceptions still propagate.
         try { if (path is not null && File.Exists(path)) File.Delete(path); }
-        catch (Exception ex) when (!ex.IsCorruptionRethrow()) { } // a leftover temp file
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { } // a leftover temp file
     }
 
     /// <summary>
     /// Pinyin is shown when no visibility settings service is supplied.
     /// </summary>
-    private PinyinVisibility PinyinMode => _pinyinSettings?.PinyinVisibility ?? PinyinVisibility.On;
+    private PinyinVisibility PinyinMode => _pinyinSettings?.Mode ?? PinyinVisibility.Always;
 
     private void ApplyPinyinFadeToWords()
     {
-        // Each callback looks up the first word with that text, so duplicate texts all update the
-        // first match. A text not in Words throws from First.
-        PinyinVisibility.ApplyFadeTo(PinyinMode, _mastery?.MasteredWordSet, Words.Select(w => w.Text),
-            (text, line) => { var w = Words.First(x => x.Text == text); (w.PronunciationLine, w.PinyinStruckDown) = line; });
+        // A faded word shows its pinyin as a cue with a reveal pill; a hidden one shows none.
+        foreach (var w in Words)
+            (w.PinyinFaded, w.PinyinRevealed) = PinyinFade.StateFor(PinyinMode, _mastery?.MasteredWordSet, w.WordText);
         // Result cards are refreshed too, so a mastery set that arrives late fades the results the
         // same way as the word list.
-        foreach (var card in ResultCards)
-            (card.PinyinLine, card.PinyinStruckDown) =
-                PinyinVisibility.LineFor(PinyinMode, _mastery?.MasteredWordSet, card.Text);
+        for (var i = 0; i < ResultCards.Count; i++)
+            ResultCards[i] = ResultCards[i] with
+            {
+                HasPinyin = !string.IsNullOrEmpty(ResultCards[i].Pinyin)
+                    && PinyinFade.StateFor(PinyinMode, _mastery?.MasteredWordSet, ResultCards[i].WordText) is (false, true),
+            };
     }
 
     public bool ShowRevealSayPinyin =>
@@ -482,9 +485,10 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
 
     private void ApplySayPinyinFade(string wordText, string pinyin)
     {
-        var (line, struck) = PinyinVisibility.LineFor(PinyinMode, _mastery?.MasteredWordSet, wordText);
-        SayPinyin = line;
-        SayHasPinyinText = struck;
+        var (faded, revealed) = PinyinFade.StateFor(PinyinMode, _mastery?.MasteredWordSet, wordText);
+        SayPinyin = pinyin;
+        HasSayPinyin = !string.IsNullOrEmpty(pinyin) && (faded || revealed);
+        SayHasPinyinText = revealed;
     }
 
     [RelayCommand]
@@ -493,7 +497,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         // Falls back to the pinyin already shown when there is no pinyin service or it returns
         // null.
         SayHasPinyinText = true;
-        SayPinyin = _pinyin?.ImmediatePinyin(CurrentSayWord?.Text) ?? SayPinyin;
+        SayPinyin = CurrentSayWord?.Pinyin ?? SayPinyin;
     }
 
     // ----- Say the Word + Say I Say -----
@@ -518,9 +522,9 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         // Once _sayIndex has run past the last word, this moves to the summary instead of showing
         // a word.
         if (word is null) { QueueSayRepeatSummary(); return; }
-        SayWordText = word.Text;
-        ApplySayPinyinFade(word.Text, word.Pinyin);
-        SayEnglish = word.TranslationText;
+        SayWordText = word.WordText;
+        ApplySayPinyinFade(word.WordText, word.Pinyin);
+        SayEnglish = word.English;
         // The English line shows only when the UI language allows translations and the word has
         // non-blank translation text.
         HasSayEnglish = ShowTranslation && !string.IsNullOrWhiteSpace(SayEnglish);
@@ -541,98 +545,104 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         {
             // Removal matches on word text, not position. Cards for an earlier word with the same
             // text are dropped too.
-            _sayPendingResults.RemoveAll(r => r.Word == word.Text);
+            _sayPendingResults.RemoveAll(r => r.Text == word.WordText);
             // Walks backwards so RemoveAt does not shift the indexes still to be visited.
             for (var i = SayItemResults.Count - 1; i >= 0; i--)
-                if (SayItemResults[i].Word == word.Text) SayItemResults.RemoveAt(i);
+                if (SayItemResults[i].Text == word.WordText) SayItemResults.RemoveAt(i);
         }
         StopSaySpeak();
     }
 
-    /// <summary>Scores the faded round as if the word had been spoken aloud.</summary>
+    /// <summary>Ends the current word's recording early, so it is scored now.</summary>
     [RelayCommand]
     private void DoneSpeaking()
     {
-        // Clears any pause request before ringing the bell. With no current word, an empty text is
-        // passed.
+        // Clears any pause request before ending the recording.
         _sayPauseRequested = false;
-        SayChain.OnBellRung(CurrentSayWord?.Text ?? "");
+        _sayRecordCts?.Cancel();
     }
 
     private void StopSaySpeak()
     {
-        SayChain.Stop();
+        SayChain.Cancel();
         _sayLoop = null;
     }
 
-    private void EnqueueSayScore(AlmeBex.Core.CloudBackend.Models.SpellingWord word, string path) =>
-        SayChain.EnqueueScore(word.Text, async ct =>
+    private void EnqueueSayScore(AlmeBex.Core.CloudBackend.Models.SpellingWord word, string path)
+    {
+        // The language is taken now: the run has moved on to the next word by the time this scores.
+        var language = SayLanguage;
+        SayChain.Enqueue(async item =>
         {
-            // Scoring needs a decoder and an ASR service to have been supplied; both are
-            // dereferenced without a check.
-            var audio = await _decoder!.DecodeFileAsync(path, ct);
-            // The tone analysis is English-only, so other languages still get the
-            // pronunciation score.
-            var isEnglish = _spellingVoices?.FirstOrDefault()?.Language.StartsWith(LanguageSettings.Eng, StringComparison.OrdinalIgnoreCase) ?? true;
-            // Tone numbers are sent only for English with a pinyin service present; otherwise the
-            // score request gets null.
-            var tone = isEnglish && _pinyin is not null ? _pinyin.ToneNumbers(word.Text) : null;
-            var submission = await _sessions.ScoreSayingAsync(
-                new SpellingAsrInput(audio, _asr!.Rate, Channels: 1), tone);
-            // A submission without an alignments entry contributes an empty array, so the
-            // accumulated list is unchanged.
-            var alignments = submission.Details.TryGetValue(AlmeBex.Core.Services.SayingScoreKeys.Alignments, out var a)
-                ? a : Array.Empty<CharAlignment>();
-            // _sayAlignments collects alignments from every word in the run. Assemble below gets
-            // that whole list together with the current word's text.
-            lock (_sayAlignments) _sayAlignments.AddRange(alignments);
-            // Only a tone value of 1 to 4 counts as going through tones. A missing key or any
-            // other value gives false.
-            var throughTones = submission.Details.TryGetValue(AlmeBex.Core.Services.SayingScoreKeys.Tone, out var t)
-                && (t is 1 or 2 or 3 or 4);
-            var (marks, _) = AlmeBex.Core.Services.SayingCardMarks.Assemble(
-                word.Text, _sayAlignments, throughTones);
-            var result = new SayItemResult
+            // The recording is transcribed in the word's language, then aligned unit by unit
+            // against the word.
+            var transcript = await _asr.TranscribeAsync(path, language, item.Token);
+            var alignments = TextAligner.Align(SayUnits(word.WordText), SayUnits(transcript.Text ?? ""));
+            // _sayAlignments collects alignments from every word in the run; Assemble marks the
+            // last run in it, the current word's.
+            IReadOnlyList<CharAlignment> all;
+            lock (_sayAlignments)
             {
-                Word = word.Text,
-                Score = submission.Score,
-                ScoreText = $"Score {submission.Breakdown.Display}: {submission.Score.ToString()}",
-                Together = SayPlayRunner.TiageScoreText(submission.Score),
-                Tone = marks,
-                Alignments = alignments,
-                // Snapshot the decoded samples; the clip feeds tap-to-hear-your-own-recording.
-                RecordedPcm = audio.Samples.ToArray(),
-                RecordedSampleRate = _asr.Rate,
-                RecordedChannels = 1, // ASR recordings are single-channel
-            };
-            SayItemResults.Add(result);
-            // A result is held back in _sayPendingResults only when its marks have neither a
-            // classifier nor a together mark.
-            if (marks.Classifier is null && marks.Together is null)
-                lock (_sayPendingResults) _sayPendingResults.Add(result);
+                _sayAlignments.AddRange(alignments);
+                all = _sayAlignments.ToList();
+            }
+            var (marks, matched) = SayingCardMarks.Assemble(word.WordText, all, throughTones: true);
+            TryDelete(path);
+            RunOnUi(() => AddSayResult(word, marks, matched, alignments, transcript.Text));
         });
+    }
 
     private void EnqueueSayMiss(AlmeBex.Core.CloudBackend.Models.SpellingWord word) =>
-        SayChain.EnqueueMiss(word.Text, () => AddSayMiss(word));
+        SayChain.Enqueue(_ => RunOnUi(() => AddSayMiss(word)));
 
     /// <summary>The finished card for a word that was never heard, built through the
     /// same mark assembly as a scored round.</summary>
     private void AddSayMiss(AlmeBex.Core.CloudBackend.Models.SpellingWord word)
     {
-        var submission = SayingCardMarks.MissSubmission(word.Text,
-            _spellingVoices?.FirstOrDefault()?.Language.StartsWith(LanguageSettings.Eng, StringComparison.OrdinalIgnoreCase) ?? true,
-            _pinyin);
-        SayItemResults.Add(submission);
-        var a =
-            SayingCardMarks.MissAlignments(word.Text);
-        lock (_sayAlignments) _sayAlignments.AddRange(a);
-        var row =
-            submission.PerCard.FirstOrDefault();
-        var (marks, _) = SayingCardMarks.Assemble(word.Text, _sayAlignments,
-        throughTones: true);
-        // MissSubmission is expected to return at least one PerCard row. A missed word is always
-        // assembled with throughTones set to true.
-        row!.Tone = marks;
+        var a = SayingCardMarks.MissAlignments(word.WordText);
+        IReadOnlyList<CharAlignment> all;
+        lock (_sayAlignments)
+        {
+            _sayAlignments.AddRange(a);
+            all = _sayAlignments.ToList();
+        }
+        // A missed word is always assembled with throughTones set to true.
+        var (marks, matched) = SayingCardMarks.Assemble(word.WordText, all, throughTones: true);
+        AddSayResult(word, marks, matched, a, null);
+    }
+
+    /// <summary>One word's card from its marks; a word with no marks waits in the pending list.</summary>
+    private void AddSayResult(AlmeBex.Core.CloudBackend.Models.SpellingWord word, SayingMarks marks, int matched,
+        IReadOnlyList<CharAlignment> alignments, string? said)
+    {
+        var expected = alignments.Count(x => x.Kind != AlignmentType.Inserted);
+        var pct = expected == 0 ? 0 : 100.0 * matched / expected;
+        var result = new SayItemResult
+        {
+            Text = word.WordText,
+            Pinyin = word.Pinyin,
+            English = ShowTranslation ? word.English : null,
+            IsCorrect = marks.Classifier == "correct",
+            VerdictEmoji = marks.Classifier switch { "correct" => "✅", "close" => "🙂", "partial" => "🤏", _ => "❌" },
+            AlignmentPct = pct,
+            Points = (int)Math.Round(pct),
+            WhatYouSaid = marks.Classifier == "correct" ? null : said,
+            ToneNotes = marks.Together is null ? [] : ["Said whole, in one go."],
+        };
+        SayItemResults.Add(result);
+        if (marks.Classifier is null && marks.Together is null)
+            lock (_sayPendingResults) _sayPendingResults.Add(result);
+    }
+
+    /// <summary>A word or transcript as comparable units: lower-case letters and digits, one text element each.</summary>
+    private static IReadOnlyList<string> SayUnits(string text)
+    {
+        var units = new List<string>();
+        var e = System.Globalization.StringInfo.GetTextElementEnumerator(text.ToLowerInvariant());
+        while (e.MoveNext())
+            if (e.GetTextElement() is var unit && unit.Any(char.IsLetterOrDigit))
+                units.Add(unit);
+        return units;
     }
 
     private string SayLanguage
@@ -644,7 +654,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
             var voices = _spellingVoices ?? throw new InvalidOperationException("SayLanguage read before repeat setup resolved the voice");
             if (_sayIndex < 0 || _sayIndex >= _words.Count)
                 throw new InvalidOperationException($"SayLanguage read with _sayIndex {_sayIndex} outside 0..{_words.Count - 1}");
-            return SayingPolicy.LanguageFor(_words[_sayIndex].TargetLanguage, voices).FullTag;
+            return voices.FirstOrDefault()?.Language ?? _request?.Language ?? "";
         }
     }
 
@@ -675,10 +685,14 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
 
     public bool IsDictationPlaying { get; private set; }
 
-    private void RunDictationFrom(int index) => TrackWhere(
-        "spelling_dictation_start",
-        uatSurface: "web_spelling_practice",
-        uatRoute: "/uat/spelling/start");
+    private void RunDictationFrom(int index)
+    {
+        TrackWhere(
+            "spelling_dictation_start",
+            uatSurface: "web_spelling_practice",
+            uatRoute: "/uat/spelling/start");
+        _ = DictateAsync(index);
+    }
 
     private string BuildWriteInstructionText()
     {
@@ -688,11 +702,11 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         var templateKey =
             n > 1 ? "spelling.time_times" : "spelling.time_time";
         var time =
-            Copy.T(templateKey).Replace("{0}", n.ToString());
+            UserSettings.T(templateKey).Replace("{0}", n.ToString());
         var response =
-            Copy.T("spelling.click_when_written");
-        return Copy.T("spelling.write_instruction", "{0}", time,
-            "{1}", response);
+            UserSettings.T("spelling.click_when_written");
+        return UserSettings.T("spelling.write_instruction").Replace("{0}", time)
+            .Replace("{1}", response);
     }
 
     /// <summary>Starts a fresh round at the same word.</summary>
@@ -764,14 +778,13 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         IAuthService? auth = null,
         IPinyinVisibilitySettings? pinyinSettings = null,
         IPinyinMasteryService? mastery = null,
-        IRecordingUploadPreparer? uploadPreparer = null,
+        AlmeBex.Core.CloudBackend.Reading.IRecordingUploadPreparer? uploadPreparer = null,
         ISkippedWordRepository? skipped = null,
         ISessionRepository? readingSessions = null,
         IVelbelorTelemetry? telemetry = null,
         IAppReviewPrompts? review = null,
         IListenPermissionGate? listenGate = null,
-        FirstRunFastPathTracker? firstRun = null,
-        ExamplePreviewTracker? examplePreview = null)
+        FirstRunFastPathTracker? firstRun = null)
     {
         _books = books;
         _pages = pages;
@@ -781,7 +794,6 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         _telemetry = telemetry;
         _assessor = assessor;
         _firstRun = firstRun!;
-        _examplePreview = examplePreview!;
         _audio = audio;
         _asr = asr;
         _logger = logger;
@@ -808,8 +820,6 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         _ui = DispatcherQueue.GetForCurrentThread();
         // Speaker and read-aloud settings may be null here; tap-to-hear reports through
         // CanTapToHear whether it can speak.
-        _tapToHear = new(speaker, readAloud, logger);
-        // The mastery set can arrive after the words were given; re-apply the fade then.
-        mastery?.RegisterCallback(() => RunOnUi(ApplyPinyinFadeToWords));
+        _tapToHear = new(tts ?? new NoOpTextToSpeechService(), readAloud ?? new NoOpReadAloudSettings(), logger);
     }
 }

@@ -65,8 +65,7 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
     /// The list starts with every pickable language, and RebuildLanguageChoices appends other codes
     /// after them.
     /// </summary>
-    private readonly ObservableCollection<LanguagePickOption> _languageChoices = new(PickableLanguages.All.Select(language =>
-            new LanguagePickOption(language, PickableLanguages.Label(language), false)));
+    private readonly ObservableCollection<LanguagePickOption> _languageChoices = new(LanguagePicker.Options(PickableLanguages, DefaultLanguage));
     [ObservableProperty]
     private LanguagePickOption? _selectedLanguage;
 
@@ -168,11 +167,15 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
     public event EventHandler<SpellingPlayRequest>? AttachPhotoRequested;
 
     [RelayCommand]
-    private void AttachPhoto(AwaitingPhotoItem item) => AttachPhotoRequested?.Invoke(this, item.PlayRequest);
+    private void AttachPhoto(AwaitingPhotoItem item) => AttachPhotoRequested?.Invoke(this,
+        new SpellingPlayRequest(item.Mode, item.BookId, item.SectionIndex, item.Language, item.Display, item.SessionId,
+            item.ReaderAuthUserId) { OpenPhotoPicker = true });
 
     private void RecallSelection()
     {
-        _restore = _selectionMemory.RecallSpellingSelection();
+        _restore = _auth.CurrentUserId is { } userId
+            ? _selectionMemory.Recall<Core.Navigation.SpellingPortfolioSelection>(userId)
+            : null;
     }
 
     private void RememberSelection()
@@ -185,11 +188,12 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
         }
 
         // Each part is stored as null when nothing is picked at that level.
-        _selectionMemory.RememberSpellingSelection(
-            SelectedReader?.UserId,
-            SelectedLanguage?.Code,
-            SelectedSet?.Book.Id,
-            SelectedSection?.Section.Index);
+        if (_auth.CurrentUserId is not { } userId) return;
+        _selectionMemory.Remember(userId, new Core.Navigation.SpellingPortfolioSelection(
+            SelectedReader?.Id,
+            SelectedSet?.BookId,
+            SelectedSection?.SectionIndex,
+            SelectedLanguage?.Code));
     }
 
     private void RebuildLanguageChoices(IEnumerable<string> setLanguages)
@@ -197,23 +201,21 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
         // This is a growth check only. Once the list already holds more than eight entries beyond
         // the pickable languages, nothing more is added. A single call can still add more than
         // eight, because the check runs before the loop.
-        if (LanguageChoices.Count > PickableLanguages.All.Count + 8)
+        if (LanguageChoices.Count > PickableLanguages.Length + 8)
         {
             return;
         }
 
-        // Background codes count as pickable here, so they never appear as extra choices even
-        // though the picker does not list them.
-        HashSet<string> pickable = [.. PickableLanguages.All, .. Core.Text.LanguageCatalog.BackgroundCodes];
-        // Extras come from the sets' languages and from every language sessions have used. Codes
-        // already offered are skipped, so calling this again never adds a code twice.
-        IEnumerable<string> extras = setLanguages.Concat(_sessions.EverSeenLanguages())
-            .Where(code => !pickable.Contains(code) && LanguageChoices.All(option => option.Code != code))
+        HashSet<string> pickable = [.. PickableLanguages];
+        // Extras come from the sets' languages. Codes already offered are skipped, so calling this
+        // again never adds a code twice.
+        IEnumerable<string> extras = setLanguages
+            .Where(code => !string.IsNullOrWhiteSpace(code) && !pickable.Contains(code) && LanguageChoices.All(option => option.Code != code))
             .Distinct()
             .Order();
         foreach (string extra in extras)
         {
-            LanguageChoices.Add(new LanguagePickOption(extra, PickableLanguages.Label(extra), false));
+            LanguageChoices.Add(LanguagePicker.Options([extra], extra)[0]);
         }
     }
 
@@ -221,12 +223,12 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
     {
         // This appends without clearing. ModeTotals must be emptied first, as ClearScope does, or
         // rows repeat.
-        foreach (ActivityTypeTotalRow? row in Core.Spelling.SpellingDrillAdoption.TotalsByKind(
-                     facts,
-                     k => k == SpellingSessionKind.Spelling,
-                     ActivityTypeLabels.Label))
+        foreach (SpellingMode mode in Enum.GetValues<SpellingMode>())
         {
-            ModeTotals.Add(row);
+            var marks = facts.Where(f => f.Mode == mode).ToList();
+            var average = marks.Select(f => f.OverallMark).OfType<double>().DefaultIfEmpty(double.NaN).Average();
+            ModeTotals.Add(new ActivityTypeTotalRow(ModeLabel(mode), $"{marks.Count}",
+                double.IsNaN(average) ? "" : SpellingMarkFormat.MarkAsPercent(average), marks.Count > 0));
         }
     }
 
@@ -269,12 +271,12 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
     /// <summary>
     /// With no language picked, the report uses the default pickable language.
     /// </summary>
-    private string SelectedLanguageCode => SelectedLanguage?.Code ?? PickableLanguages.Default;
-    private static ReaderOption AllReaders { get; } = new(Guid.Empty, "All readers");
+    private string SelectedLanguageCode => SelectedLanguage?.Code ?? DefaultLanguage;
+    private static ReaderOption AllReaders { get; } = new(Guid.Empty, "All readers", "");
     /// <summary>
     /// Guid.Empty marks the All readers entry, and having no pick at all is treated the same way.
     /// </summary>
-    private bool IsAllReaders => SelectedReader == null || SelectedReader.UserId == Guid.Empty;
+    private bool IsAllReaders => SelectedReader == null || SelectedReader.Id == Guid.Empty;
 
     /// <summary>The spelling lists: spelling authored in the book (a Spelling-tagged chapter).</summary>
     public ObservableCollection<ListOption> Sets => _sets;
@@ -284,7 +286,7 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
     public ObservableCollection<TrendBar> SetBars => _setBars;
     public ObservableCollection<SpellingReportWordRow> MasteryRows => _masteryRows;
     public ObservableCollection<SpellingSessionRow> SessionRows => _sessionRows;
-    private Book? SelectedBook => SelectedSet?.Book;
+    private Book? SelectedBook => SelectedSet is { } set ? _booksById.GetValueOrDefault(set.BookId) : null;
     public ObservableCollection<ActivityTypeTotalRow> ModeTotals => _modeTotals;
 
     /// <summary>A reader is picked.</summary>
@@ -439,7 +441,7 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
     private string _schoolMarkTotalText = "";
     [ObservableProperty]
     private DateTimeOffset _schoolTestDate;
-    private SectionTestDateValue _schoolDateValue = SectionTestDateValue.Empty;
+    private SectionTestDateValue _schoolDateValue = new(null);
     [ObservableProperty]
     private string _schoolTestNotes = "";
     [ObservableProperty]
@@ -475,10 +477,10 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
     /// The capture type to declare for a chosen photo: back camera and desktop picks are
     /// originals; the on-screen webcam is a photo of the screen.
     /// </summary>
-    public PhotoOrigin SchoolPhotoOrigin =>
+    public Services.PhotoOrigin SchoolPhotoOrigin =>
         ReferenceEquals(_schoolImageCapture?.SelectionSource, _schoolWebcam)
-            ? PhotoOrigin.ReproductionSuspected
-            : PhotoOrigin.Original;
+            ? Services.PhotoOrigin.ReproductionSuspected
+            : Services.PhotoOrigin.Original;
     private void ClearSchoolTest()
     {
         ShowSchoolTest = false;
@@ -506,13 +508,13 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
     {
         // Each photo counts toward exactly one flag: saved photos toward the first, uploads still
         // pending toward the second.
-        HasSchoolPhotos = SchoolPhotos.Any(photo => !photo.IsPendingUpload);
-        HasPendingSchoolPhotos = SchoolPhotos.Any(photo => photo.IsPendingUpload);
+        HasSchoolPhotos = SchoolPhotos.Any(photo => !photo.IsPending);
+        HasPendingSchoolPhotos = SchoolPhotos.Any(photo => photo.IsPending);
     }
 
     /// <summary>Recomputes the score from the marks the grown-up has entered.</summary>
     private void RecomputeSchoolScore() =>
-        (SchoolScorePctText, SchoolMarkError) = SchoolTestResultBuilder.ComputeScore(SchoolMarkAwardedText, SchoolMarkTotalText);
+        (SchoolScorePctText, SchoolMarkError) = ComputeSchoolScore(SchoolMarkAwardedText, SchoolMarkTotalText);
 
     /// <summary>
     /// Flags the open test as edited and schedules an auto-save. A no-op while the editor is
@@ -552,19 +554,14 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
         // Only the images are freed here; the photo rows and word rows stay in their lists.
         foreach (SchoolTestPhotoVm photo in SchoolPhotos)
         {
-            photo.ReleaseThumbnail();
-        }
-
-        foreach (SchoolTestWordRow row in SchoolWordRows)
-        {
-            row.ReleaseCrop();
+            photo.Thumbnail = null;
         }
     }
     public void RemoveSchoolPhoto(SchoolTestPhotoVm photo)
     {
-        if (!photo.IsPendingUpload)
+        if (!photo.IsPending)
         {
-            _schoolPhotosToDelete.Add(photo.PhotoPath);
+            _schoolPhotosToDelete.Add(photo.BlobPath!);
         }
 
         SchoolPhotos.Remove(photo);
@@ -575,6 +572,12 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
     }
 
     /// <summary>Fills the editable rows with the built words — pending or saved.</summary>
-    private void FillSchoolWordRows(IReadOnlyList<SchoolSpellingResultWord> words) =>
-        Core.Spelling.SchoolTestWordRows.Fill(_schoolWordRows, words);
+    private void FillSchoolWordRows(IReadOnlyList<SchoolSpellingResultWord> words)
+    {
+        _schoolWordRows.Clear();
+        foreach (var w in words.OrderBy(w => w.Ordinal))
+            _schoolWordRows.Add(new SchoolTestWordRow(w.WordText,
+                w.IsCorrect switch { true => "✅", false => "❌", null => "❔" }, w.Transcription ?? "", w.NeedsParentReview));
+        HasSchoolWordRows = _schoolWordRows.Count > 0;
+    }
 }

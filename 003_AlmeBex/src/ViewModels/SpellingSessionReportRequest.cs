@@ -22,4 +22,7 @@ public sealed record SpellingSessionReportRequest(
     DateTimeOffset? AnalysedAt = null,
     string? AnalysisAppVersion = null,
     Guid? ReaderId = null,
-    bool IsWordList = false);
+    bool IsWordList = false,
+    bool CanEdit = true,
+    int OtherReadersCount = 0,
+    AlmeBex.Services.PhotoOrigin PhotoOrigin = AlmeBex.Services.PhotoOrigin.Unknown);

@@ -15,17 +15,16 @@ using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.CloudBackend.Spelling;
 using AlmeBex.Core.CloudBackend.Data.Reassign;
-using AlmeBex.Core.Accounts;
 using AlmeBex.Core.Localization;
-using AlmeBex.Core.Purchasing;
 using AlmeBex.Core.Sharing;
 using AlmeBex.Core.Spelling;
-using AlmeBex.Core.Spelling.SpellingMarks;
+using static AlmeBex.Core.Spelling.SpellingMarks;
 using AlmeBex.Core.Teaching;
 using AlmeBex.Services;
 using AlmeBex.Core.Services;
 using AlmeBex.Services.Voice;
-using AlmeBex.Services.Voice.Voices;
+using AlmeBex.Telemetry;
+using Velbelor.Telemetry;
 
 namespace AlmeBex.ViewModels;
 
@@ -47,7 +46,7 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
     private readonly ILanguageService _language;
     private readonly IShareService _share;
     private readonly IBlobStorageService _blobs;
-    private readonly IHandwritingAssessor _assessor;
+    private readonly IHandwritingAssessor? _assessor;
     private readonly IAudioService _audio;
     private readonly ISpellingReanalysisService _reanalysis;
     private readonly ILogger<SpellingSessionReportViewModel> _logger;
@@ -82,7 +81,7 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
     public bool CanShare => _request is not null && _submissions is { Count: > 0 } && !IsSharing;
     public bool SheetCameraSupported => _imageCapture.IsSupported;
     public bool SheetWebcamSupported => _webcam.IsSupported;
-    public bool SheetImportSupported => _filePicker.IsSupported;
+    public bool SheetImportSupported => _filePicker is not NoOpFilePickerService;
     [ObservableProperty] private bool _isAddingSheetPhoto;
     [ObservableProperty] private bool _canAddSheetPhoto;
     private bool _sheetPhotoJustAdded;
@@ -157,10 +156,10 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
         // Optional services fall back to no-op or default implementations so later members can
         // call them without null checks. The comment, grant, user, auth and reassign services stay
         // null when they aren't supplied.
-        _language = language ?? new EnglishLanguageService();
+        _language = language ?? new LocalLanguageService();
         _share = share ?? new NoOpShareService();
         _blobs = blobs;
-        _assessor = assessor ?? new NoOpHandwritingAssessor();
+        _assessor = assessor;
         _audio = audio ?? new NoOpAudioService();
         _reanalysis = reanalysis ?? new NoOpSpellingReanalysisService();
         _comments = comments;
@@ -174,15 +173,8 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
         _telemetry = telemetry ?? Velbelor.Telemetry.NullVelbelorTelemetry.Instance;
         // Tap-to-hear always gets a speaker. With no speech service given, a null service stands
         // in.
-        _tapToHear = new TapToHearSpeaker(tts ?? new NullTextToSpeechService(), readAloud ?? DefaultReadAloudSettings.CreateOrDefault());
-        var commentsSession = new ReaderCommentsSession(
-            surface: CommentSurface.SpellingSessionReport,
-            repository: comments,
-            grants: grants,
-            users: users,
-            auth: auth);
-
-        Comments = commentsSession;
+        _tapToHear = new TapToHearSpeaker(tts ?? new NoOpTextToSpeechService(), readAloud ?? new NoOpReadAloudSettings());
+        // The comments session is built on load, once the session's reader is known.
         // HasSheetPhotos and CanAddSheetPhoto are kept in step with every add, remove and clear.
         // The collection belongs to this instance, so the handler lives and dies with it.
         SheetPhotos.CollectionChanged += (_, _) =>
@@ -209,20 +201,18 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
     /// Where the submitted handwriting photos came from. Read from the request
     /// snapshot so the PDF footer reflects the session, not the current device.
     /// </summary>
-    public PhotoOrigin PhotoOrigin => _request?.PhotoOrigin ?? PhotoOrigin.Unknown;
+    public AlmeBex.Services.PhotoOrigin PhotoOrigin => _request?.PhotoOrigin ?? AlmeBex.Services.PhotoOrigin.Unknown;
 
     /// <summary>
     /// The session's words, rendered the same way the footer and the comment
-    /// context show them, for the PDF's at-a-glance block. Built from
-    /// <c>request.Words</c> — the words the session was assigned — in their
-    /// saved reading order, not alphabetical. Empty when there is no request,
-    /// so the PDF omits the block.
+    /// context show them, for the PDF's at-a-glance block. Built from the
+    /// session's submissions in their saved order, not alphabetical. Empty when
+    /// there is no request, so the PDF omits the block.
     /// </summary>
     public string ReportContextWords =>
         _request is null
             ? ""
-            : _language.SpellingWords.Format(
-                SpellingStudySet.ForReading(_request.Words, _request.ReadingLevel, _request.CustomPhonics));
+            : string.Join(", ", (_submissions ?? []).Select(w => w.WordText));
 
     // ---- Tap-to-hear text-to-speech ---------------------------------------
 
@@ -231,7 +221,7 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
     /// switched on / off in Settings, and declared UNSUPPORTED entirely on iOS and Mac Catalyst
     /// (no glyph there, whatever the toggle says).
     /// </summary>
-    public bool CanTapToHear => _tapToHear.IsSupported;
+    public bool CanTapToHear => _tapToHear.IsAvailable;
 
     /// <summary>
     /// Cancels any in-flight speech when the report page goes away - see
@@ -289,104 +279,39 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
 
     private void ShowHeadline(SpellingSessionReportRequest request)
     {
-        var overall = SpellingMarkFormat.OverallMark(request.Words);
+        var words = (_submissions ?? [])
+            .Select(w => new SpellingWordOutcome(w.IsCorrect, w.CorrectnessMark, w.ParentOverrideMark))
+            .ToList();
+        var overall = SpellingMarkFormat.OverallMark(words) ?? request.OverallMark;
         // No overall mark gives an empty text rather than a zero percent.
         OverallMarkText = overall is { } mark ? SpellingMarkFormat.MarkAsPercent(mark) : "";
+        OverallEmoji = overall switch { >= StarThreshold => "🌟", >= SmileThreshold => "🙂", null => "", _ => "💪" };
 
-        // Takes the timestamp of the last word in list order that has one, not the newest
-        // timestamp. If the words were assessed at 10:00 and then 09:00 in list order, the result
-        // is 09:00.
-        var analysedAt = request.Words
-            .Where(w => w.LastAiAssessedAt.HasValue)
-            .Select(w => w.LastAiAssessedAt)
-            .LastOrDefault();
-        // Like the timestamp above, this version string comes from the last word in list order
-        // that carries one, so the two can come from different words.
-        var appVersion = request.Words.LastOrDefault(w => w.LastAiAppVersion != null)?.LastAiAppVersion;
-
-        // Provenance is set before the branches, and each notice branch below blanks it again,
+        // Provenance is set before the branches, and the notice branch below blanks it again,
         // because a notice takes over the footer slot.
-        SetProvenance(analysedAt, appVersion);
+        SetProvenance(request.AnalysedAt, request.AnalysisAppVersion);
 
         // Cleared first so a headline from an earlier call can't outlive a branch that sets none.
         HasHeadline = false;
         HeadlineText = "";
 
-        // A retired session shows only the read-only notice; every later check is skipped.
-        if (request.IsRetired)
+        if (_submissions?.Any(w => w.NeedsParentReview && w.ParentOverrideMark is null) == true)
         {
-            SubtitleText = _language.SpellingFlow.RetiredReadonlyNotice;
-            HeadlineText = _language.SpellingFlow.RetiredReadonlyNotice;
+            SubtitleText = ReportNeedsReview;
+            HeadlineText = ReportNeedsReview;
             ProvenanceText = "";
             HasHeadline = true;
             HasProvenance = false;
             return;
         }
 
-        var isSheetReview = request.IsSheetReview;
-        var latest = (IReadOnlyList<SpellingSubmission>?)_submissions;
-        // Words come from the first word of each latest submission, with nulls dropped. The
-        // request's own words are used only when no submissions are loaded. An empty but non-null
-        // submission list gives no words, so none of the review checks below can fire.
-        var words = latest?.Select(s => s.Words.FirstOrDefault()).Where(w => w is not null).Cast<SpellingWord>()
-                    ?? request.Words;
-
-        // Checked before the reassess prompt, so a sheet-review word that needs review and has no
-        // meaning note wins over an unfinished area review.
-        if (isSheetReview && words.Any(w => w.NeedsReview && string.IsNullOrWhiteSpace(w.ReaderReviewMeaningNote)))
-        {
-            SubtitleText = _language.SpellingFlow.ReportYourMeaningPrompt;
-            HeadlineText = _language.SpellingFlow.ReportYourMeaningPrompt;
-            ProvenanceText = "";
-            HasHeadline = true;
-            HasProvenance = false;
-            return;
-        }
-
-        if (request.IsReassessable && words.Any(w => w.NeedsReview && !w.AreaReviewCompleted))
-        {
-            SubtitleText = _language.SpellingFlow.ReportYourMeaningReassessPrompt;
-            HeadlineText = _language.SpellingFlow.ReportYourMeaningReassessPrompt;
-            ProvenanceText = "";
-            HasHeadline = true;
-            HasProvenance = false;
-            return;
-        }
-
-        if (words.Any(w => w.NeedsReview))
-        {
-            SubtitleText = _language.SpellingFlow.ReportNeedsReview;
-            HeadlineText = _language.SpellingFlow.ReportNeedsReview;
-            ProvenanceText = "";
-            HasHeadline = true;
-            HasProvenance = false;
-            return;
-        }
-
-        // When the capped headline comes back null, control falls through to the ordinary headline
-        // rather than returning.
-        if (request.IsReassessCapped)
-        {
-            var cappedText = BuildCappedHeadline(words, _language.SpellingFlow);
-            if (cappedText is not null)
-            {
-                SubtitleText = cappedText;
-                HeadlineText = cappedText;
-                ProvenanceText = "";
-                HasHeadline = true;
-                HasProvenance = false;
-                return;
-            }
-        }
-
-        var headline = SpellingMarkFormat.HeadlineComment(words, _language.SpellingFlow);
+        var headline = SpellingMarkFormat.HeadlineComment(words);
         SubtitleText = headline ?? "";
         HeadlineText = headline ?? "";
         HasHeadline = headline is not null;
 
-        // These notifications and recomputes run only when none of the earlier branches returned,
-        // so a retired, review-pending or capped report leaves CanDelete, CanReanalyse and
-        // CanUndoReanalysis as they were.
+        // These notifications and recomputes run only when the review branch did not return, so a
+        // review-pending report leaves CanDelete, CanReanalyse and CanUndoReanalysis as they were.
         OnPropertyChanged(nameof(ReportContextWords));
         OnPropertyChanged(nameof(IsReviewer));
         RecomputeCanDelete(request);
@@ -398,7 +323,7 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
     {
         // A null footer becomes an empty string, so HasProvenance is false both for no footer and
         // for a blank one.
-        ProvenanceText = _language.SpellingFlow.ProvenanceFooter(analysedAt, appVersion) ?? "";
+        ProvenanceText = ProvenanceFooter(analysedAt, appVersion) ?? "";
         HasProvenance = !string.IsNullOrWhiteSpace(ProvenanceText);
     }
 
@@ -448,7 +373,7 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
     {
         foreach (var card in _wordCards)
         {
-            card.AudioWavPath = null;
+            card.HasAudio = false;
         }
     }
 
@@ -483,9 +408,10 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
 
     private void RecomputeCanDelete(SpellingSessionReportRequest request)
     {
-        // Any reader whose active-team links include a coach may delete; anyone
-        // else (a child, an unlinked parent) may only delete their own reports.
-        CanDelete = request.Authorization.MayDelete(request.ActiveCoachCount);
+        // A family's manager or admin may delete any report; anyone else only the
+        // reports of their own sessions.
+        CanDelete = _auth?.CurrentRole is UserRole.Manager or UserRole.Admin
+                    || (request.ReaderId is { } reader && reader == _auth?.CurrentUserId);
     }
 
     // ---- Re-analysis -----------------------------------------------------
@@ -517,7 +443,7 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
     /// card auto-approves the set; when false (a parent), the awarded mark is
     /// saved as unapproved and surfaces in the report's approval drill-in.
     /// </summary>
-    public bool IsReviewer => _request?.CurrentCoachCount > 0;
+    public bool IsReviewer => _auth?.CurrentRole is UserRole.Manager or UserRole.Admin;
 
     /// <summary>
     /// Recompute the headline and related state from the current request,

@@ -14,22 +14,22 @@ public partial class WordListPlayViewModel : ObservableObject
 {
     #region Test Mode (English → Chinese)
 
-    public bool IsTestNotStarted => _gameState == CardGameState.NotStarted;
+    public bool IsTestNotStarted => TestState == WordListTestState.NotStarted;
 
-    public bool IsTestPreparing => _gameState == CardGameState.Preparing;
+    public bool IsTestPreparing => TestState == WordListTestState.Preparing;
 
-    public bool IsTestReading => _gameState == CardGameState.Reading;
+    public bool IsTestReading => TestState == WordListTestState.Reading;
 
-    public bool IsTestScoring => _gameState == CardGameState.Scoring;
+    public bool IsTestScoring => TestState == WordListTestState.Scoring;
 
-    public bool IsTestComplete => _gameState == CardGameState.Complete;
+    public bool IsTestComplete => TestState == WordListTestState.Complete;
 
-    public bool IsTestRunning => _gameState != CardGameState.NotStarted;
+    public bool IsTestRunning => TestState != WordListTestState.NotStarted;
 
     /// <summary>
-    /// True only for a finished run in which no card was played.
+    /// True only for a finished run in which nothing was heard.
     /// </summary>
-    public bool HasTestNothingHeard => _gameState == CardGameState.Complete && _cardsPlayed == 0;
+    public bool HasTestNothingHeard => TestState == WordListTestState.Complete && TestNothingHeardText.Length > 0;
 
     /// <summary>
     /// Single progress indicator for Play-mode tests — used both before
@@ -38,11 +38,9 @@ public partial class WordListPlayViewModel : ObservableObject
     /// </summary>
     public string TestProgressText =>
         IsTestRunning
-            ? $"Word {_cardsPlayed + 1} of {_listCards.Count} · {_secondsRemaining} s left"
-            : $"{(_listCards.Count == 0 ? 0 : _listCards.Count)} words · {_secondsPerCard} s per word";
+            ? $"Word {TestItemIndex + 1} of {_testItems.Count} · {SecondsRemaining} s left"
+            : $"{(_testItems.Count == 0 ? CardCount : _testItems.Count)} words · {SecondsPerCard} s per word";
 
-    public ObservableCollection<TestItemResult> TestItemResults { get; } = [];
-    public ObservableCollection<TestTrendPoint> TestTrend { get; } = [];
 
     /// <summary>
     /// Starting a test, spelling practice and spelling test share the same guard, so none can begin
@@ -54,29 +52,31 @@ public partial class WordListPlayViewModel : ObservableObject
     /// test. Lets code address the card by identity rather than by a count
     /// that drifts when a card throws before it is ever captured.</summary>
     private ListCard? CurrentTestCard =>
-        _cardsPlayed >= 1 && _cardsPlayed <= _listCards.Count ? _listCards[_cardsPlayed - 1] : null;
+        IsTestRunning && TestItemIndex < _testItems.Count ? _testItems[TestItemIndex] : null;
 
 
     private void ShowCurrentTestItem()
     {
         if (CurrentTestCard is not { } card)
         {
-            ActiveCardText = null;
+            TestCurrentText = TestCurrentPinyin = TestCurrentEnglish = "";
             return;
         }
 
-        ActiveCardText = card.FormattedDisplay();
+        TestCurrentText = card.Text;
+        TestCurrentPinyin = card.Pinyin ?? "";
+        TestCurrentEnglish = card.English ?? "";
     }
 
     [RelayCommand]
     private void PauseTest()
     {
-        Interlocked.Increment(ref _generation);
-        _timer?.Stop();
-        DrainAndRunTestQueue();
-        // Unlike CancelTest, pausing keeps _cardsPlayed, results and the card list, and only
+        _testPauseRequested = true;
+        _testRecordCts?.Cancel();
+        IsTestPaused = true;
+        // Unlike CancelTest, pausing keeps TestItemIndex, results and the card list, and only
         // returns to NotStarted so CanStartTest can turn true again.
-        _gameState = CardGameState.NotStarted;
+        TestState = WordListTestState.NotStarted;
         OnPropertyChanged(nameof(IsTestNotStarted));
         OnPropertyChanged(nameof(IsTestReading));
         OnPropertyChanged(nameof(IsTestPreparing));
@@ -90,11 +90,7 @@ public partial class WordListPlayViewModel : ObservableObject
     /// </summary>
     private void EnqueueScoreItem(ListCard card, string path, PcmAudio? decoded)
     {
-        DrainAndRunTestQueue();
-        _testQueue.Enqueue((path, decoded, 0, card));
-        // The event is set only after the item is in the queue, so whatever it wakes finds the
-        // item there.
-        _testQueueEvent.Set();
+        _scoreChain.Enqueue(item => ScoreTestItemAsync(card, path, item));
         ShowCurrentTestItem();
     }
 
@@ -105,23 +101,19 @@ public partial class WordListPlayViewModel : ObservableObject
     /// </summary>
     private void EnqueueMissResult(ListCard card)
     {
-        DrainAndRunTestQueue();
         AddMissResult(card);
-        UpdateCheckingText(TestItemResults.Count);
-        _testQueueEvent.Set();
+        UpdateCheckingText(TestResultItems.Count);
     }
 
     private void AddMissResult(ListCard card)
     {
         // One label segment per parsed entry, joined with " · ". A card with no parsed entries
         // gives an empty label.
-        var label = string.Join(" · ", card.ParsedManChinese.Select(r => r.Simplified.Trim()));
-        TestItemResults.Add(new TestItemResult { Label = label, Score = 0.75 });
+        var label = card.Text.Trim();
+        TestResultItems.Add(new TestItemResult { Label = label, Score = 0.75 });
         // Each unscored answer adds 75 of 100 to the running totals to match the 0.75 score, so
         // two such cards give 150/200.
-        _gameScore += 75;
-        _gameMaxScore += 100;
-        UpdateScoreCaption();
+        _pendingResults.Add(new TestItemResult { Label = label, Score = 0.75 });
     }
 
     /// <summary>
@@ -131,8 +123,8 @@ public partial class WordListPlayViewModel : ObservableObject
     {
         // Outside the Scoring state this does nothing, so queuing an answer while reading leaves
         // the status line alone.
-        if (_gameState == CardGameState.Scoring)
-            StatusMessage = _testScoringStatus.Status(_listCards.Count, done, _mic?.IsListening == true);
+        if (TestState == WordListTestState.Scoring)
+            TestCheckingText = $"Checking {Math.Min(done + 1, _testItems.Count)} of {_testItems.Count}…";
     }
 
     [RelayCommand]
@@ -140,29 +132,27 @@ public partial class WordListPlayViewModel : ObservableObject
     {
         // This is a millisecond tick count, not wall-clock time, so it stays unaffected by clock
         // changes.
-        _testReadingFinishedAt = Environment.TickCount64;
-        _timer?.Stop(); // countdown ends with the reading phase
-        Debug.WriteLine($"{DiagLog.Now}  DoneReadingTest: scorer queue count={_testQueue.Count} loop={(_testQueueLoop == null ? "NULL" : "alive")} mic={(_mic == null ? "NULL" : (_mic.IsListening ? "LISTENING" : "idle"))}");
-        // Not awaited, and it runs before SwitchToScoring. CurrentTestCard may be null here if no
-        // card was ever shown.
-        _ = _testScorer.FlushTrailingAsync(CurrentTestCard);
-        SwitchToScoring();
+        _testClock.Stop();
+        Debug.WriteLine($"DoneReadingTest: scored={_scoreChain.CompletedCount} loop={(_testLoop == null ? "NULL" : "alive")} recording={IsTestRecording}");
+        // The current take is stopped and scored; the loop then switches to scoring. CurrentTestCard
+        // may be null here if no card was ever shown.
+        _testCancelled = true;
+        _testRecordCts?.Cancel();
     }
 
     private void CancelTest()
     {
-        DrainAndRunTestQueue();
-        TestItemResults.Clear();
-        TestTrend.Clear();
-        // With the list empty, CurrentTestCard is null and the progress text reads "0 words".
-        _listCards.Clear();
-        ScoreItemBookIds.Clear();
-        _scoreItemsQueue = null;
-        _gameScore = 0;
-        _gameMaxScore = 0;
-        _cardsPlayed = 0;
-        _gameState = CardGameState.NotStarted;
-        ActiveCardText = null;
+        _testCancelled = true;
+        _testRecordCts?.Cancel();
+        _scoreChain.Cancel();
+        TestResultItems.Clear();
+        _pendingResults.Clear();
+        // With the list empty, CurrentTestCard is null and the progress text reads the card count.
+        _testItems.Clear();
+        TestItemIndex = 0;
+        IsTestPaused = false;
+        TestState = WordListTestState.NotStarted;
+        TestCurrentText = "";
         RecallPrompt = string.Empty;
         RecallProgress = string.Empty;
         RecallScoreLine = string.Empty;
@@ -216,28 +206,13 @@ public partial class WordListPlayViewModel : ObservableObject
     }
 }
 
+/// <summary>Which activity of the word-list player is on screen; <c>None</c> shows the chooser.</summary>
 public enum WordListMode
 {
-    Flash,
-    Echo,
-    RepeatAll
-}
-
-public class SectionOption
-{
-    public int Id { get; init; }
-    public string DisplayName { get; init; } = string.Empty;
-
-    public override string ToString() => DisplayName;
-}
-
-/// <summary>
-/// UI label form of a <see cref="PinyinModeChoice"/>.
-/// </summary>
-public class PinyinModeOption
-{
-    public PinyinModeChoice Mode { get; init; }
-    public string DisplayName { get; init; } = string.Empty;
-
-    public override string ToString() => DisplayName;
+    None,
+    FlashCards,
+    CardGame,
+    Test,
+    Recall,
+    Leaderboard
 }

@@ -11,6 +11,7 @@ using AlmeBex.Core.Audio;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.CloudBackend.Reading;
 using AlmeBex.Core.CloudBackend.Reminders;
 using AlmeBex.Core.Games;
 using AlmeBex.Core.Models;

@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.Echoes.Recall;
 using AlmeBex.Core.Games;
 using AlmeBex.Core.Navigation;
 using AlmeBex.Core.Sharing;
@@ -16,6 +15,7 @@ using AlmeBex.Core.Spelling;
 using AlmeBex.Core.Teaching;
 using AlmeBex.Core.Text;
 using AlmeBex.Services;
+using PhotoOrigin = AlmeBex.Services.PhotoOrigin;
 
 namespace AlmeBex.ViewModels;
 
@@ -82,7 +82,7 @@ public sealed partial class WordListPortfolioViewModel : ObservableObject
         _share = new PageReportShare(role: "teacher", share, () => CurrentWordListReportRequest());
         // This is fixed at construction and never raised again. It is false whenever no share
         // service was supplied.
-        CanShare = share?.CanShare ?? false;
+        CanShare = share?.IsSupported ?? false;
     }
 
     /// <summary>
@@ -252,7 +252,19 @@ public sealed partial class WordListPortfolioViewModel : ObservableObject
     /// <summary>Runs the host's media picker for the given run.</summary>
     [RelayCommand]
     private void AttachPhoto(AwaitingPhotoItem item) =>
-        AttachPhotoRequested?.Invoke(this, new SpellingPlayRequest(item.BatchId) { OpenPhotoPicker = true });
+        AttachPhotoRequested?.Invoke(this, new SpellingPlayRequest(item.Mode, item.BookId, item.SectionIndex, item.Language,
+            SessionId: item.SessionId, ReaderAuthUserId: item.ReaderAuthUserId) { OpenPhotoPicker = true });
+
+    /// <summary>The portfolio's current reader, list and section, as a share or reopen request.</summary>
+    private WordListReportRequest CurrentWordListReportRequest() =>
+        new(SelectedReader?.Id ?? Guid.Empty, SelectedList?.BookId, SelectedSection?.SectionIndex);
+
+    private static string L(string key, params object?[] args) => Strings.L(key, key switch
+    {
+        "db.wordlist.shareSummaryNoFile" => "Flash cards, games and tests on this word list.",
+        "db.wordlist.languageLabel" => "{0}",
+        _ => key,
+    }, args);
 
     /// <summary>
     /// These flags mark which labels apply to a row: lesson, reader or list.

@@ -5,11 +5,9 @@ using Microsoft.Extensions.Logging;
 using AlmeBex.Core;
 using AlmeBex.Core.Cloud;
 using AlmeBex.Core.Games;
-using AlmeBex.Core.Progress;
 using AlmeBex.Core.Recall;
 using AlmeBex.Core.Spelling;
 using AlmeBex.Services;
-using AlmeBex.Study;
 
 namespace AlmeBex.ViewModels;
 

@@ -27,7 +27,12 @@ public sealed partial record WorksheetHistoryItem(
 	string Title,
 	string Subtitle,
 	WorksheetSession? Session)
-	: IKeyEquatable<WorksheetHistoryItem>;
+	: IKeyEquatable<WorksheetHistoryItem>
+{
+	public bool KeyEquals(WorksheetHistoryItem? other) => other is not null && Id == other.Id;
+
+	public int GetKeyHashCode() => Id.GetHashCode();
+}
 
 /// <summary>
 /// A help-style option: a style plus its display name.

@@ -8,8 +8,16 @@ namespace AlmeBex.ViewModels
     /// </summary>
     public sealed partial class CommentTeacherOption : ObservableObject
     {
-        public required System.Guid TeacherId { get; init; }
+        /// <summary>Null for "not specified".</summary>
+        public required System.Guid? TeacherId { get; init; }
         public required string DisplayName { get; init; }
+
+        [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+        public CommentTeacherOption(System.Guid? teacherId, string displayName)
+        {
+            TeacherId = teacherId;
+            DisplayName = displayName;
+        }
         /// <summary>
         /// The generated IsSelected raises PropertyChanged, so toggling it updates bound controls
         /// in place.

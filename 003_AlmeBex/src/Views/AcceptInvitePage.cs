@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
@@ -12,6 +13,7 @@ namespace AlmeBex.Views
 		public AcceptInvitePage()
 		{
 			InitializeComponent();
+			_vm = App.Services.GetRequiredService<AcceptInviteViewModel>();
 		}
 
 		protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
@@ -19,9 +21,9 @@ namespace AlmeBex.Views
 			base.OnNavigatedTo(e);
 			// Only a Guid navigation parameter starts invite processing; a null or any other
 			// parameter leaves the invite unprocessed.
-			if (e.Parameter is Guid token)
+			if (e.Parameter is Guid)
 			{
-				await _vm.ProcessInviteAsync(token);
+				await _vm.LoadAsync();
 			}
 		}
 
@@ -33,8 +35,8 @@ namespace AlmeBex.Views
 		private async void OnSignOut(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
 		{
 			// If sign-out throws, the navigation to the login page is skipped.
-			await SupabaseService.SignOutAsync();
-			Frame?.Navigate(typeof(LoginPage));
+			await ((App)Application.Current).SignOutAsync();
+			Frame?.Navigate(typeof(SignInPage));
 		}
 	}
 }

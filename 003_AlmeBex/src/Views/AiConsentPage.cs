@@ -12,6 +12,10 @@ using System.Threading.Tasks;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System;
+using Microsoft.Extensions.Logging;
+using AlmeBex.Core.Ai;
+using AlmeBex.Core.CloudBackend.Ai;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace AlmeBex.Views;
 
@@ -27,12 +31,14 @@ public sealed partial class AiConsentPage : Page
 	public AiConsentPage()
 	{
 		InitializeComponent();
+		_consent = App.Services.GetRequiredService<AlmeBex.Core.CloudBackend.Ai.IAiConsentService>();
+		_logger = App.Services.GetRequiredService<global::Microsoft.Extensions.Logging.ILogger<AiConsentPage>>();
 	}
 
 	protected override void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
 	{
 		// Already agreed (or nothing to send) → straight through.
-		if (!_consent.ConsentRequired)
+		if (_consent.Source != AiConsentSource.Unknown)
 		{
 			// Leaves without rendering, so a user who doesn't need to consent never sees the
 			// recipient list.
@@ -49,13 +55,13 @@ public sealed partial class AiConsentPage : Page
 		// append a duplicate set of recipient chips.
 		RecipientList.Children.Clear();
 
-		foreach (var recipient in _consent.DescribeRecipients())
+		foreach (var recipient in AiDisclosure.Recipients)
 		{
 			var chip = new StackPanel { Style = (Style)Application.Current.Resources["ConsentChip"] };
 			chip.Children.Add(new TextBlock
 			{ Text = recipient.Name, Style = (Style)Application.Current.Resources["ConsentChipTitle"] });
 			chip.Children.Add(new TextBlock
-			{ Text = recipient.Detail, Style = (Style)Application.Current.Resources["ConsentChipWhat"] });
+			{ Text = recipient.Receives, Style = (Style)Application.Current.Resources["ConsentChipWhat"] });
 			RecipientList.Children.Add(chip);
 		}
 	}
@@ -70,7 +76,7 @@ public sealed partial class AiConsentPage : Page
 
 	private async Task AllowAsync()
 	{
-		var granted = await _consent.GrantConsentAsync();
+		var granted = await GrantConsentAsync();
 		if (!granted)
 		{
 			ErrorText.Text =
@@ -89,8 +95,35 @@ public sealed partial class AiConsentPage : Page
 	{
 		// AI stays off; nothing is sent or stored. Keep in-app features
 		// local-only until the user opts in from settings.
-		_consent.Decline();
+		_ = DeclineAsync();
 		Continue();
+	}
+
+	/// <summary>Records the grant; false when it could not be recorded.</summary>
+	private async Task<bool> GrantConsentAsync()
+	{
+		try
+		{
+			await _consent.SaveAsync(true);
+			return true;
+		}
+		catch (Exception ex)
+		{
+			_logger.LogWarning(ex, "AI consent could not be recorded");
+			return false;
+		}
+	}
+
+	private async Task DeclineAsync()
+	{
+		try
+		{
+			await _consent.SaveAsync(false);
+		}
+		catch (Exception ex)
+		{
+			_logger.LogWarning(ex, "AI consent decline could not be recorded");
+		}
 	}
 
 	private void Continue()
@@ -103,7 +136,7 @@ public sealed partial class AiConsentPage : Page
 		{
 			// No prior page in the back stack (e.g. a fresh install with no
 			// nav history): route to the library.
-			_ = Frame.Navigate(typeof(GalleryPage));
+			_ = Frame.Navigate(typeof(CloudLibraryPage));
 		}
 	}
 
@@ -122,6 +155,6 @@ public sealed partial class AiConsentPage : Page
 
 	private async void OnReadPrivacyPolicy(object sender, RoutedEventArgs e)
 	{
-		await _consent.OpenPrivacyPolicyAsync();
+		await Windows.System.Launcher.LaunchUriAsync(AlmeBex.Core.Site.SiteLinks.Privacy);
 	}
 }

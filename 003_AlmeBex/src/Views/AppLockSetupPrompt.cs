@@ -3,6 +3,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Security;
 
 namespace AlmeBex.Views;
@@ -13,6 +17,35 @@ namespace AlmeBex.Views;
 /// </summary>
 public static class AppLockSetupPrompt
 {
+    /// <summary>
+    /// The first-run offer on a child's profile: once per device, while no lock is set up, asks
+    /// whether to set a PIN now.
+    /// </summary>
+    public static async Task MaybeShowAsync(XamlRoot xamlRoot, ILogger logger)
+    {
+        var appLock = App.Services.GetService<IAppLockService>();
+        var offered = Path.Combine(AlmeBex.Core.LocalPaths.Config, "app-lock-offered");
+        if (appLock is not { State: AppLockState.NotConfigured }
+            || App.Services.GetService<IAuthService>()?.CurrentRole != UserRole.Student
+            || File.Exists(offered))
+            return;
+
+        Directory.CreateDirectory(AlmeBex.Core.LocalPaths.Config);
+        await File.WriteAllTextAsync(offered, DateTimeOffset.UtcNow.ToString("O"));
+        logger.LogInformation("Offering app lock on a child's profile");
+        var offer = new ContentDialog
+        {
+            Title = "Who's this for?",
+            Content = "This looks like a child's profile. Set a PIN so only a grown-up can leave it or change settings? You can also do this later in Settings.",
+            PrimaryButtonText = "Set a PIN",
+            CloseButtonText = "Not now",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = xamlRoot,
+        };
+        if (await offer.ShowAsync() == ContentDialogResult.Primary)
+            await ConfirmAndEnableAsync(appLock, xamlRoot);
+    }
+
     // The PIN is validated and committed from the Save button, so an invalid or
     // mismatched PIN keeps the dialog open with an error instead of closing it.
     public static async Task ConfirmAndEnableAsync(IAppLockService appLock, XamlRoot xamlRoot)

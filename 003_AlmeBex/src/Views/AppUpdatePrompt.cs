@@ -144,7 +144,8 @@ public static class AppUpdatePrompt
 
     // Progress reports can arrive on a worker thread; the bar may only be touched
     // on the UI thread, so every report is marshalled onto the dispatcher.
-    private sealed class DispatcherProgress : IProgress<double>
+    // IAppUpdateService reports whole percents (IProgress<int>); the reducer takes a double.
+    private sealed class DispatcherProgress : IProgress<double>, IProgress<int>
     {
         private readonly DispatcherQueue _ui;
         private readonly Action<double> _apply;
@@ -161,5 +162,7 @@ public static class AppUpdatePrompt
             // closure are only touched on the UI thread.
             _ui.TryEnqueue(() => _apply(value));
         }
+
+        void IProgress<int>.Report(int value) => Report(value);
     }
 }

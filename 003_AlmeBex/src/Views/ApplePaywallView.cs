@@ -1,12 +1,16 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+#if __IOS__
 using Foundation;
+#endif
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+#if __IOS__
 using UIKit;
+#endif
 using AlmeBex.Controls;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Billing;
@@ -16,7 +20,7 @@ using AlmeBex.Core.Telemetry;
 using AlmeBex.Licensing.Contracts;
 using AlmeBex.Services;
 using AlmeBex.Views;
-using static AlmeBex.Licensing.Contracts.EntitlementScopes;
+using Velbelor.Telemetry;
 
 namespace AlmeBex.Views;
 
@@ -91,13 +95,13 @@ public sealed partial class ApplePaywallView : UserControl
             // Plan lookup runs only when signed in. Signed out, CurrentPlanText stays collapsed,
             // and only the first returned entry is shown.
             var user = _auth.IsAuthenticated
-                ? await _license.GetMyUsersAsync()
+                ? await _license.GetAsync()
                 : null;
-            var currentPlan = user?.FirstOrDefault();
+            var currentPlan = user is { IsValid: true } ? user : null;
             CurrentPlanText.Visibility = currentPlan is null ? Visibility.Collapsed : Visibility.Visible;
             if (currentPlan is not null)
             {
-                CurrentPlanText.Text = $"You are already on {currentPlan.TierKey}.";
+                CurrentPlanText.Text = $"You are already on {currentPlan.Tier}.";
             }
 
             // Store state is always reported as Available here. Load failures that throw skip this
@@ -313,15 +317,15 @@ public sealed partial class ApplePaywallView : UserControl
         AlmeBex.Core.Telemetry.PaywallPurchaseAction action,
         bool silentFailure = false)
     {
-        var result = await _linker.LinkAppStoreEntitlementAsync(forceReassign: false);
+        var result = await _linker.LinkAsync(transactionId ?? string.Empty);
 
-        // Only Failed counts as a failure; every other link status returns true.
-        if (result.Status == LinkStatus.Failed)
+        // Only a failed link counts as a failure.
+        if (!result.Success)
         {
             // With an empty or null Message the text ends in a space, which TrimEnd removes: "We
             // could not activate that purchase."
             if (!silentFailure) ShowStatus($"We could not activate that purchase. {result.Message}".TrimEnd());
-            TrackPurchase(action, AlmeBex.Core.Telemetry.PaywallPurchaseOutcome.Failed, productId, result.Status.ToString());
+            TrackPurchase(action, AlmeBex.Core.Telemetry.PaywallPurchaseOutcome.Failed, productId, result.Failure.ToString());
             return false;
         }
 
@@ -330,13 +334,9 @@ public sealed partial class ApplePaywallView : UserControl
         // A signed-out subscriber whose purchase linked is told which account to sign in with. The
         // text falls back to a generic phrase when no email came back.
         if (!_auth.IsAuthenticated &&
-            action == AlmeBex.Core.Telemetry.PaywallPurchaseAction.Subscribe &&
-            (result.Status == LinkStatus.Linked || result.Status == LinkStatus.Reassigned))
+            action == AlmeBex.Core.Telemetry.PaywallPurchaseAction.Subscribe)
         {
-            var email = string.IsNullOrWhiteSpace(result.DeviceAccountEmail)
-                ? "your Apple ID email"
-                : result.DeviceAccountEmail;
-            ShowStatus($"Subscription purchased. Sign in with {email} to activate it.");
+            ShowStatus("Subscription purchased. Sign in with your Apple ID email to activate it.");
             return true;
         }
 
@@ -408,7 +408,7 @@ public sealed partial class ApplePaywallView : UserControl
 
     private void SetLoading(bool loading)
     {
-        LoadingRing.IsLoading = loading;
+        LoadingRing.IsActive = loading;
     }
 
     private void SetBusy(bool busy)
@@ -417,6 +417,12 @@ public sealed partial class ApplePaywallView : UserControl
         // Busy only disables the restore button.
         RestoreButton.IsEnabled = !busy;
     }
+
+    /// <summary>A failure without a store message means the product is no longer offered.</summary>
+    private static bool ShouldShowPurchaseFailure(ApplePurchaseResult result) =>
+        result.Outcome != ApplePurchaseOutcome.Failed || !string.IsNullOrWhiteSpace(result.ErrorMessage);
+
+    private static async Task OpenWebsiteLegalLinkAsync(Uri link) => await Windows.System.Launcher.LaunchUriAsync(link);
 
     private void ShowStatus(string message)
     {

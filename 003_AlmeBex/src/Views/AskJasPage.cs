@@ -7,6 +7,7 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using AlmeBex.Services;
 using AlmeBex.ViewModels;
+using AlmeBex.Core.CloudBackend.Moderation;
 
 namespace AlmeBex.Views;
 
@@ -18,7 +19,7 @@ public sealed partial class AskJasPage : Page
     /// </summary>
     private readonly AskJasViewModel _vm = (Application.Current as AppBase)?.Services.GetRequiredService<AskJasViewModel>()
         ?? throw new InvalidOperationException("AskJasViewModel not registered.");
-    private readonly ScreenWakeLockScope _wakeLock = new((Application.Current as AppBase)?.Services.GetRequiredService<IAppSettingsService>()
+    private readonly ScreenWakeLockScope _wakeLock = new((Application.Current as AppBase)?.Services
         ?? throw new InvalidOperationException("App settings service not registered."));
 
     public AskJasPage()
@@ -32,41 +33,24 @@ public sealed partial class AskJasPage : Page
         // Subscribe before loading, so a plan raised while loading still gets a dialog. The
         // handler is removed again when navigating away.
         _vm.PropertyChanged += OnViewModelPropertyChanged;
-        _wakeLock.Begin();
+        _wakeLock.Acquire();
         // Conversations are loaded before the display is prepared.
-        await _vm.EnsureConversationsLoadedAsync();
-        await _vm.PrepareForDisplayAsync();
+        await _vm.LoadHistoryAsync();
     }
 
     private async void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(AskJasViewModel.LibraryActionPlan) || _vm.LibraryActionPlan is null)
+        if (e.PropertyName != nameof(AskJasViewModel.PendingPlan) || _vm.PendingPlan is null)
         {
             return;
         }
 
         // Keep a local copy before clearing. If clearing raises another change, the null check
         // above returns early, so only one dialog opens per plan.
-        var plan = _vm.LibraryActionPlan;
-        _vm.ClearLibraryActionPlan();
+        var plan = _vm.PendingPlan;
+        _vm.PendingPlan = null;
 
-        // A ContentDialog needs the page's XamlRoot before it can be shown.
-        var dialog = new LibraryActionConfirmationDialog(plan)
-        {
-            XamlRoot = XamlRoot
-        };
-
-        // The plan is always settled: confirmed on the primary button, cancelled on any other
-        // result.
-        var result = await dialog.ShowAsync();
-        if (result == ContentDialogResult.Primary)
-        {
-            await _vm.ConfirmLibraryActionPlanAsync(plan);
-        }
-        else
-        {
-            await _vm.CancelLibraryActionPlanAsync(plan);
-        }
+        await ProcessBooksPrompt.ConfirmAsync(plan, XamlRoot);
     }
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)
@@ -75,17 +59,18 @@ public sealed partial class AskJasPage : Page
         // Without removing the handler, a plan set after leaving would open a dialog on a page
         // that is no longer shown.
         _vm.PropertyChanged -= OnViewModelPropertyChanged;
-        _wakeLock.End();
+        _wakeLock.Release();
     }
 
     private async void OnReportReplyClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button { DataContext: JasConversationItem item })
+        if (sender is not FrameworkElement { DataContext: JasChatBubble bubble })
         {
             return;
         }
 
-        await ReportReplyDialog.ShowAsync(item, _vm, XamlRoot);
+        await ReportAiContentDialog.ShowAsync(
+            App.Services.GetRequiredService<IAiContentReportService>(), AiReportSurface.Assistant, bubble.Text, null, XamlRoot);
     }
 
     private async void OnOpenConversationClick(object sender, RoutedEventArgs e)
@@ -95,7 +80,7 @@ public sealed partial class AskJasPage : Page
             return;
         }
 
-        await _vm.SelectConversationAsync(item.Id);
+        await _vm.SelectConversationAsync(item.ConversationId);
     }
 
     private async void OnRenameConversationClick(object sender, RoutedEventArgs e)
@@ -128,7 +113,7 @@ public sealed partial class AskJasPage : Page
             return;
         }
 
-        await _vm.RenameConversationAsync(item.Id, inputBox.Text);
+        await _vm.RenameConversationAsync(item.ConversationId, inputBox.Text);
     }
 
     private async void OnDeleteConversationClick(object sender, RoutedEventArgs e)
@@ -156,37 +141,39 @@ public sealed partial class AskJasPage : Page
             return;
         }
 
-        await _vm.DeleteConversationAsync(item.Id);
+        await _vm.DeleteConversationAsync(item.ConversationId);
     }
 
     private async void OnOpenAttachmentClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button { DataContext: JasAttachedFileItem item })
+        if (sender is not Button { DataContext: JasAttachment item })
         {
             return;
         }
 
-        await _vm.OpenAttachmentAsync(item.Id);
+        await Windows.System.Launcher.LaunchUriAsync(new Uri(item.FilePath));
     }
 
     private async void OnSaveAttachmentClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button { DataContext: JasAttachedFileItem item })
+        if (sender is not Button { DataContext: JasAttachment item })
         {
             return;
         }
 
-        await _vm.SaveAttachmentCopyAsync(item.Id);
+        // The copy goes where the user picks, under the attachment's own name.
+        if (await App.Services.GetRequiredService<IFilePickerService>().SaveFileAsync(item.FileName, [Path.GetExtension(item.FilePath)]) is { } target)
+            File.Copy(item.FilePath, target, overwrite: true);
     }
 
     private void OnRemoveAttachmentClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button { DataContext: JasAttachedFileItem item })
+        if (sender is not Button { DataContext: JasAttachment item })
         {
             return;
         }
 
-        _vm.RemoveAttachment(item.Id);
+        _vm.RemoveAttachment(item);
     }
 
     private void OnInputKeyDown(object sender, KeyRoutedEventArgs e)

@@ -1,3 +1,8 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Navigation;
+
 namespace AlmeBex.Views;
 
 /// <summary>The "Things to Do" screen: teaching assignments for this profile. A
@@ -8,6 +13,46 @@ namespace AlmeBex.Views;
 public sealed partial class AssignmentsPage : Page
 {
     private readonly AlmeBex.ViewModels.AssignmentsViewModel _vm;
+
+    public AssignmentsPage()
+    {
+        InitializeComponent();
+        _vm = App.Services.GetRequiredService<AlmeBex.ViewModels.AssignmentsViewModel>();
+        _vm.ComposeAssignmentAsync = PromptCreateAsync;
+    }
+
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
+    {
+        base.OnNavigatedTo(e);
+        await _vm.LoadAsync();
+    }
+
+    private void OnStartClick(object sender, RoutedEventArgs e) => RunOnRow(_vm.StartCommand, sender);
+
+    private void OnTickClick(object sender, RoutedEventArgs e) => RunOnRow(_vm.ToggleDoneCommand, sender);
+
+    private void OnRemoveClick(object sender, RoutedEventArgs e) => RunOnRow(_vm.RemoveCommand, sender);
+
+    private void OnRestoreClick(object sender, RoutedEventArgs e) => RunOnRow(_vm.RestoreCommand, sender);
+
+    private void OnEditClick(object sender, RoutedEventArgs e) => RunOnRow(_vm.EditAssignmentCommand, sender);
+
+    /// <summary>Runs a row command for the row the clicked button sits in.</summary>
+    private static void RunOnRow(System.Windows.Input.ICommand command, object sender)
+    {
+        if (sender is FrameworkElement { DataContext: AlmeBex.ViewModels.AssignmentsViewModel.AssignmentRow row } && command.CanExecute(row))
+            command.Execute(row);
+    }
+
+    private static TextBlock Caption(string text) =>
+        new() { Text = text, Style = (Style)Application.Current.Resources["BodyStrongTextBlockStyle"] };
+
+    private static StackPanel Row(string label, FrameworkElement control) => new()
+    {
+        Orientation = Orientation.Horizontal,
+        Spacing = UiSpacing.ListGap,
+        Children = { new TextBlock { Text = label, Width = 140, VerticalAlignment = VerticalAlignment.Center }, control },
+    };
 
     // ---- create dialog picker choices ------------------------------------
 
@@ -22,7 +67,7 @@ public sealed partial class AssignmentsPage : Page
     private sealed class BookChoice(AlmeBex.Core.CloudBackend.Models.Book book)
     {
         public AlmeBex.Core.CloudBackend.Models.Book Book { get; } = book;
-        public string Label { get; } = book.Type == AlmeBex.Core.CloudBackend.Models.BookTypes.Study
+        public string Label { get; } = !book.IsListLike
             ? $"📖  {book.Title}"
             : $"🗒️  {book.Title}";
     }
@@ -36,11 +81,11 @@ public sealed partial class AssignmentsPage : Page
     /// </summary>
     /// <returns>The typed form on Confirm; null on Cancel.</returns>
     public async Task<AlmeBex.Core.CloudBackend.Models.NewAssignment?> PromptCreateAsync(
-        IReadOnlyList<AlmeBex.Core.CloudBackend.Models.Book> books)
+        Guid readerId, IReadOnlyList<AlmeBex.Core.CloudBackend.Models.Book> books)
     {
         // ---- the picker options ------------------------------------------
 
-        var kinds = new ComboBox { Width = 300, ItemsSource = AlmeBex.Core.Teaching.AssignmentKinds.Activities.Select(k => new KindChoice(k)).ToList() };
+        var kinds = new ComboBox { Width = 300, ItemsSource = AlmeBex.Core.Teaching.AssignmentWire.Assignable.Select(k => new KindChoice(k)).ToList() };
         var noBooks = new TextBlock { Text = "Publish a book first, to assign one that is not a file in this build.", Visibility = Visibility.Collapsed };
         var bookPicker = new ComboBox { Width = 300, ItemsSource = books.Select(b => new BookChoice(b)).ToList() };
 
@@ -124,8 +169,8 @@ public sealed partial class AssignmentsPage : Page
             XamlRoot = XamlRoot,
             Title = "New assignment",
             Content = panel,
-            PrimaryButtonText = AlmeBex.Resources.Strings.Q_ASSIGN_CREATE,
-            CloseButtonText = AlmeBex.Resources.Strings.Q_CANCEL,
+            PrimaryButtonText = Strings.AssignCreate,
+            CloseButtonText = Strings.CancelButton,
             DefaultButton = ContentDialogButton.Primary,
         };
 
@@ -142,16 +187,15 @@ public sealed partial class AssignmentsPage : Page
 
         // A book or lesson picked before switching to a little-sentences kind is dropped here.
         var noBook = AlmeBex.Core.Teaching.AssignmentKinds.IsLittleSentences(chosenKind);
-        return new AlmeBex.Core.CloudBackend.Models.NewAssignment
-        {
-            Kind = chosenKind,
-            Times = double.IsNaN(times.Value) ? 1 : (int)times.Value,
-            MinScore = double.IsNaN(score.Value) ? 80 : (int)score.Value,
-            StopEarly = stopEarly.IsChecked == true,
-            BookId = noBook ? null : (bookPicker.SelectedItem as BookChoice)?.Book.Id,
-            LessonId = noBook ? null : (lessons.SelectedItem as AlmeBex.Core.Teaching.LessonOption)?.Id,
-            DueDate = due.Date?.Date,
-            Note = string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim(),
-        };
+        return new AlmeBex.Core.CloudBackend.Models.NewAssignment(
+            readerId,
+            chosenKind,
+            TargetCount: double.IsNaN(times.Value) ? 1 : (int)times.Value,
+            TargetScorePct: double.IsNaN(score.Value) ? 80 : (int)score.Value,
+            StopEarly: stopEarly.IsChecked == true,
+            BookId: noBook ? null : (bookPicker.SelectedItem as BookChoice)?.Book.Id,
+            SectionIndex: noBook ? null : (lessons.SelectedItem as AlmeBex.Core.Teaching.LessonOption)?.SectionIndex,
+            DueOn: due.Date is { } dueDate ? DateOnly.FromDateTime(dueDate.Date) : null,
+            Note: string.IsNullOrWhiteSpace(note.Text) ? null : note.Text.Trim());
     }
 }

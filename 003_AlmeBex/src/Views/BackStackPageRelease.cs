@@ -19,4 +19,12 @@ internal sealed class BackStackPageRelease
     public BackStackPageRelease()
     {
     }
+
+    /// <param name="log">The tag its log lines carry, naming the frame whose back stack it releases.</param>
+    public BackStackPageRelease(string log) : this()
+    {
+        Log = log;
+    }
+
+    internal string Log { get; } = string.Empty;
 }

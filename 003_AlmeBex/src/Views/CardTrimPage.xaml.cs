@@ -15,15 +15,17 @@ public sealed partial class CardTrimPage : Page
     {
         this.InitializeComponent();
         _vm = App.Services.GetRequiredService<CardTrimViewModel>();
+        DataContext = _vm;
     }
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
-        if (e.Parameter is CardTrimViewModel vm)
+        if (e.Parameter is CardTrimRequest request)
         {
-            // Loading only happens when the navigation parameter is a CardTrimViewModel.
-            await vm.LoadAsync();
+            // Loading only happens when the navigation parameter is a CardTrimRequest.
+            _vm.Initialize(request);
+            await _vm.LoadAsync();
         }
     }
 
@@ -41,8 +43,8 @@ public sealed partial class CardTrimPage : Page
 
     private void OnBarTapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
     {
-        // Only taps on a Border bound to a CardTrimBarVm seek.
-        if (sender is Border { DataContext: CardTrimBarVm bar })
+        // Only taps on a Border bound to a TrimBarVm seek.
+        if (sender is Border { DataContext: TrimBarVm bar })
         {
             _vm.SeekThroughBar(bar);
         }

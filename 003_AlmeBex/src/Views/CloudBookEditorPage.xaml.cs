@@ -60,7 +60,7 @@ public sealed partial class CloudBookEditorPage : Page
         var xamlMs = sw.Elapsed.TotalMilliseconds - vmMs;
 
         _screenUsage = new ScreenUsageReporter(telemetry, GetType().Name);
-        _wakeLock = new ScreenWakeLockScope();
+        _wakeLock = new ScreenWakeLockScope(serviceProvider);
 
         // The cached page instance outlives a single visit. Per-visit work is therefore paired in
         // OnNavigatedTo and OnNavigatedFrom (Start/Stop, Hold/Release), while wiring done here
@@ -506,7 +506,7 @@ public sealed partial class CloudBookEditorPage : Page
     {
         base.OnNavigatedTo(e);
         _screenUsage.Start();
-        _wakeLock.Hold();
+        _wakeLock.Acquire();
 
         try
         {

@@ -21,15 +21,12 @@ using global::Uno.Extensions.Navigation.UI;
 using global::Windows.UI.Core;
 using global::Microsoft.UI.Xaml.Navigation;
 using global::Microsoft.Extensions.Logging;
-using global::Uno.UI.Toolkit;
 using global::Uno.Extensions;
 using global::Microsoft.UI.Xaml.Controls;
 using global::Microsoft.UI.Xaml.Media;
 using global::AlmeBex.ViewModels;
 using global::AlmeBex.Core.Assistant.Actions;
 using global::AlmeBex.Core.CloudBackend.Models;
-using global::AlmeBex.App.Feedback;
-using global::AlmeBex.App.Services;
 using global::AlmeBex.Views;
 namespace AlmeBex.Views
 {
@@ -55,7 +52,10 @@ namespace AlmeBex.Views
 			// OnPageLoaded is called directly here with a null sender and null args, so it must
 			// never dereference either one.
 			OnPageLoaded(null, null);
+			DataContext = _vm;
 		}
+
+		private static T GetService<T>() where T : notnull => App.Services.GetRequiredService<T>();
 		private void ApplyWidthState(double width)
 		{
 		}
@@ -130,7 +130,7 @@ namespace AlmeBex.Views
 				// A blank email falls back to the bare user id, e.g. "42". Otherwise the trimmed
 				// email is followed by the id in parentheses, e.g. "<email> (42)", so readers with
 				// the same email stay distinguishable.
-				Label = string.IsNullOrWhiteSpace(email) ? reader.ReaderUserId.ToString() : $"{email} ({reader.ReaderUserId})";
+				Label = string.IsNullOrWhiteSpace(email) ? reader.ReaderId.ToString() : $"{email} ({reader.ReaderId})";
 			}
 			public global::AlmeBex.Core.CloudBackend.Models.GrantedReader Reader
 			{

@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
@@ -15,18 +16,19 @@ namespace AlmeBex.Views
         public CompositionHubPage()
         {
             InitializeComponent();
+            _vm = App.Services.GetRequiredService<global::AlmeBex.ViewModels.CompositionHubViewModel>();
+            DataContext = _vm;
         }
 
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            _vm.AttemptOpenRequested = OnAttemptOpened;
         }
 
         private void OnAttemptOpened(Guid attemptId) =>
             this.Frame?.Navigate(typeof(CompositionShellPage), attemptId.ToString());
 
         private void OnOpenPortfolio(object sender, RoutedEventArgs e) =>
-            this.Frame?.Navigate(typeof(CompositionPortfolioUploadPage));
+            this.Frame?.Navigate(typeof(CompositionPortfolioPage));
     }
 }

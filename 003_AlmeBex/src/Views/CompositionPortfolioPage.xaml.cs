@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Generic;
 using Uno.Extensions.Navigation;
 using AlmeBex.Controls;
@@ -17,14 +18,17 @@ public sealed partial class CompositionPortfolioPage : Page
     public CompositionPortfolioPage()
     {
         InitializeComponent();
+        _vm = App.Services.GetRequiredService<CompositionPortfolioViewModel>();
+        DataContext = _vm;
     }
 
-    protected override void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
+    protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
         if (_vm != null)
         {
-            _vm.PieceOpenedRequested += OnPieceOpened;
+            _vm.PieceOpened += OnPieceOpened;
+            await _vm.LoadAsync();
         }
     }
 
@@ -45,7 +49,7 @@ public sealed partial class CompositionPortfolioPage : Page
                 };
                 // The task is discarded, so the catch only sees exceptions thrown before its first
                 // await.
-                _ = nav.NavigateRouteAsync(this, "Piece", data: parameters);
+                _ = nav.NavigateRouteAsync(this, "CompositionShell", data: parameters);
             }
         }
         catch

@@ -26,9 +26,13 @@ public sealed partial class CreateFamilyPage : Page
             .CreateLogger<CreateFamilyPage>();
 
         InitializeComponent();
+        _vm.SessionExpired += OnSessionExpired;
+        _vm.AlreadyRegistered += OnAlreadyRegistered;
 
         Unloaded += (_, _) =>
         {
+            _vm.SessionExpired -= OnSessionExpired;
+            _vm.AlreadyRegistered -= OnAlreadyRegistered;
             // Cancelled before disposal so handlers that fire after unload see the request and
             // skip navigation.
             _leftPage.Cancel();
@@ -57,7 +61,7 @@ public sealed partial class CreateFamilyPage : Page
         // Async void handler: the catch keeps a failure from escaping to the UI thread.
         try
         {
-            await this.GoToSupport(AlmeBex.Core.Onboarding.LegalPages.PrivacyUrl, this.GetType().Name);
+            await this.GoToSupport(AlmeBex.Core.Site.SiteLinks.Privacy, this.GetType().Name);
         }
         catch (Exception ex)
         {
@@ -69,7 +73,7 @@ public sealed partial class CreateFamilyPage : Page
     {
         try
         {
-            await this.GoToSupport(AlmeBex.Core.Onboarding.LegalPages.TermsUrl, this.GetType().Name);
+            await this.GoToSupport(AlmeBex.Core.Site.SiteLinks.Terms, this.GetType().Name);
         }
         catch (Exception ex)
         {
@@ -138,7 +142,7 @@ public sealed partial class CreateFamilyPage : Page
         {
             // Cleanup runs before navigation; if it throws, the user stays on this page and the
             // failure is only logged.
-            await _vm.ExecuteSignOutCleanupAsync();
+            await ((App)Application.Current).SignOutAsync();
             await this.GoToWelcome();
         }
         catch (Exception ex)

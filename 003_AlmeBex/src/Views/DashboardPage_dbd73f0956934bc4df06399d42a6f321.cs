@@ -1,10 +1,13 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Navigation;
 using AlmeBex.Services;
 using AlmeBex.ViewModels;
+using Uno.Extensions.Navigation;
+using Velbelor.Telemetry;
 namespace AlmeBex.Views
 {
 	public sealed partial class DashboardPage : global::Microsoft.UI.Xaml.Controls.Page
@@ -14,15 +17,14 @@ namespace AlmeBex.Views
 		public DashboardPage()
 		{
 			InitializeComponent();
+			_vm = App.Services.GetRequiredService<global::AlmeBex.ViewModels.DashboardViewModel>();
+			DataContext = _vm;
 		}
 
 		protected override async void OnNavigatedTo(global::Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
 		{
 			base.OnNavigatedTo(e);
 			await _vm.LoadAsync();
-			// Cleared only after the awaited load, so the pending context stays set for the whole
-			// load.
-			_vm.ClearPendingNavigationContext();
 		}
 
 		private async void OnSharePageClick(object sender, RoutedEventArgs e)
@@ -43,19 +45,21 @@ namespace AlmeBex.Views
 		private void OnReviewWaitingRecordingClick(object sender, RoutedEventArgs e)
 		{
 			global::System.Diagnostics.Trace.WriteLine("[NavDebug] OnReviewWaitingRecordingClick");
-			_ = _vm.ReviewWaitingRecordingAsync();
+			// The reading page offers the waiting recording for review.
+			// By route, so the dashboard doesn't depend on the reading page's type.
+			_ = this.Navigator()?.NavigateRouteAsync(this, "Reading");
 		}
 
 		private void OnActivityTapped(object sender, TappedRoutedEventArgs e)
 		{
-			if (sender is not FrameworkElement element || element.DataContext is not DashboardActivityItem item || item.OpenCommand == null || !item.OpenCommand.CanExec || item.RecordingId is null)
+			if (sender is not FrameworkElement element || element.DataContext is not ActivityRow { CanView: true } item)
 			{
 				return;
 			}
 
-			// Set before Exec so the highlight id is already in place when the open command runs.
-			_vm.PendingHighlightRecordingId = item.RecordingId;
-			item.OpenCommand.Exec();
+			// A "XRequest" opens the route "X", that is the page XPage, with the request as its data.
+			var route = item.DetailRequest!.GetType().Name;
+			_ = this.Navigator()?.NavigateRouteAsync(this, route.EndsWith("Request", StringComparison.Ordinal) ? route[..^"Request".Length] : route, item.DetailRequest);
 		}
 
 		private void OnSuppressTapped(object sender, TappedRoutedEventArgs e)
@@ -69,7 +73,7 @@ namespace AlmeBex.Views
 
 		private void OnViewClick(object sender, RoutedEventArgs e)
 		{
-			Services.UnoTelemetry.TrackAction("Click", "View");
+			App.Services.GetRequiredService<IVelbelorTelemetry>().TrackAction("Click", nameof(DashboardPage), "View");
 		}
 	}
 }

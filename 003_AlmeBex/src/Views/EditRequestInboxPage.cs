@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -14,6 +15,7 @@ public sealed partial class EditRequestInboxPage : Page
     public EditRequestInboxPage()
     {
         InitializeComponent();
+        _vm = App.Services.GetRequiredService<EditRequestInboxViewModel>();
     }
 
     /// <summary>
@@ -28,14 +30,14 @@ public sealed partial class EditRequestInboxPage : Page
     private async void OnApproveClick(object sender, RoutedEventArgs e)
     {
         // Tag holds the row's bound item; clicks on rows of other types do nothing.
-        if (sender is Button btn && btn.Tag is EditRequestCommentListItem comment)
-            await _vm.ApproveAsync(comment);
+        if (sender is Button btn && btn.Tag is AlmeBex.Core.CloudBackend.Models.PageEditRequest comment)
+            await _vm.ApproveCommand.ExecuteAsync(comment);
     }
 
     private async void OnRejectClick(object sender, RoutedEventArgs e)
     {
-        if (sender is Button btn && btn.Tag is EditRequestCommentListItem comment)
-            await _vm.RejectAsync(comment);
+        if (sender is Button btn && btn.Tag is AlmeBex.Core.CloudBackend.Models.PageEditRequest comment)
+            await _vm.RejectCommand.ExecuteAsync(comment);
     }
 
     /// <summary>
@@ -43,22 +45,22 @@ public sealed partial class EditRequestInboxPage : Page
     /// </summary>
     private async void OnApproveBookClick(object sender, RoutedEventArgs e)
     {
-        if (sender is Button btn && btn.Tag is BookChangeRequestListItem request)
-            await _vm.ApproveBookAsync(request);
+        if (sender is Button btn && btn.Tag is BookEditRequestItem request)
+            await _vm.ApproveBookCommand.ExecuteAsync(request);
     }
 
     private async void OnRejectBookClick(object sender, RoutedEventArgs e)
     {
-        if (sender is Button btn && btn.Tag is BookChangeRequestListItem request)
-            await _vm.RejectBookAsync(request);
+        if (sender is Button btn && btn.Tag is BookEditRequestItem request)
+            await _vm.RejectBookCommand.ExecuteAsync(request);
     }
 
     /// <summary>
-    /// Withdraw acts only on comment items.
+    /// Withdraw acts only on the user's own requests.
     /// </summary>
     private async void OnWithdrawClick(object sender, RoutedEventArgs e)
     {
-        if (sender is Button btn && btn.Tag is EditRequestCommentListItem comment)
-            await _vm.WithdrawAsync(comment);
+        if (sender is Button btn && btn.Tag is MyEditRequestItem mine)
+            await _vm.WithdrawMineCommand.ExecuteAsync(mine);
     }
 }

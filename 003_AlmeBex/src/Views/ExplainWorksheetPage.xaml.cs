@@ -7,6 +7,7 @@ using Uno.Extensions;
 using AlmeBex.Services;
 using AlmeBex.Telemetry;
 using AlmeBex.ViewModels;
+using AlmeBex.Core.CloudBackend.Moderation;
 
 namespace AlmeBex.Views;
 
@@ -14,19 +15,18 @@ public sealed partial class ExplainWorksheetPage : Page
 {
     private readonly ExplainWorksheetViewModel _vm;
     private readonly ScreenUsageReporter _screenUsage;
-    private readonly ScreenWakeLockScope _wakeLock = new();
+    private readonly ScreenWakeLockScope _wakeLock = new(App.Services);
 
     public ExplainWorksheetPage()
     {
         this.InitializeComponent();
 
         _vm = ServiceContainer.Instance.GetRequiredService<ExplainWorksheetViewModel>();
-        _screenUsage = new ScreenUsageReporter(_vm);
+        _screenUsage = new ScreenUsageReporter(ServiceContainer.Instance.GetRequiredService<Velbelor.Telemetry.IVelbelorTelemetry>(), nameof(ExplainWorksheetPage));
         DataContext = _vm;
-        // XamlRoot is only set once the page is in the visual tree, so it is passed here rather
-        // than in the constructor.
-        Loaded += (_, _) => _screenUsage.Loaded(XamlRoot);
-        Unloaded += (_, _) => _screenUsage.Unloaded();
+        // Dwell time counts while the page is in the visual tree.
+        Loaded += (_, _) => _screenUsage.Start();
+        Unloaded += (_, _) => _screenUsage.Stop();
     }
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
@@ -40,13 +40,13 @@ public sealed partial class ExplainWorksheetPage : Page
     {
         // The wake lock is released as soon as the student leaves, not left until the page is
         // collected.
-        _wakeLock.Dispose();
+        _wakeLock.Release();
         base.OnNavigatedFrom(e);
     }
 
     private async void OnHistoryClick(object sender, ItemClickEventArgs e)
     {
-        if (e.ClickedItem is AlmeBex.Models.ExplainWorksheetHistoryItem item)
+        if (e.ClickedItem is WorksheetHistoryItem item)
         {
             await _vm.OpenHistoryItemAsync(item.Id);
         }
@@ -78,21 +78,21 @@ public sealed partial class ExplainWorksheetPage : Page
 
     private void OnMovePageEarlierClick(object sender, RoutedEventArgs e)
     {
-        // The button's Tag carries the page number. A click without an int Tag is ignored.
-        if (sender is FrameworkElement fe && fe.Tag is int pageNumber)
-            _vm.MovePageEarlier(pageNumber);
+        // The button's Tag carries its tray page. A click without one is ignored.
+        if (sender is FrameworkElement fe && fe.Tag is PendingWorksheetPage page)
+            _vm.MovePendingPage(page, -1);
     }
 
     private void OnMovePageLaterClick(object sender, RoutedEventArgs e)
     {
-        if (sender is FrameworkElement fe && fe.Tag is int pageNumber)
-            _vm.MovePageLater(pageNumber);
+        if (sender is FrameworkElement fe && fe.Tag is PendingWorksheetPage page)
+            _vm.MovePendingPage(page, +1);
     }
 
     private void OnRemovePageClick(object sender, RoutedEventArgs e)
     {
-        if (sender is FrameworkElement fe && fe.Tag is int pageNumber)
-            _vm.RemovePage(pageNumber);
+        if (sender is FrameworkElement fe && fe.Tag is PendingWorksheetPage page)
+            _vm.RemovePendingPage(page);
     }
 
     private async void OnPageImageClick(object sender, RoutedEventArgs e)
@@ -100,26 +100,16 @@ public sealed partial class ExplainWorksheetPage : Page
         if (sender is not FrameworkElement fe || fe.Tag is not int pageNumber)
             return;
 
-        // Single dialog instance with two buttons, so the user is never
-        // shown two stacked dialogs back-to-back (which read as the same
-        // dialog appearing twice).
         var dialog = new ContentDialog
         {
-            Title = $"Page {pageNumber}",
-            Content = fe,
-            PrimaryButtonText = "Move to PDF",
+            Title = $"Page {pageNumber + 1}",
+            Content = new Image { Source = _vm.PageImage, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform },
             CloseButtonText = "OK",
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = this.XamlRoot,
         };
 
-        var result = await dialog.ShowAsync();
-        if (result == ContentDialogResult.Primary)
-        {
-            // The viewmodel clears this page's image state itself once the
-            // move succeeds (and restores it if the move fails).
-            await _vm.LoadPageAsPdfAsync(pageNumber);
-        }
+        await dialog.ShowAsync();
     }
 
     private async void OnReportReplyClick(object sender, RoutedEventArgs e)
@@ -144,7 +134,8 @@ public sealed partial class ExplainWorksheetPage : Page
         if (result != ContentDialogResult.Primary)
             return;
 
-        await _vm.ReportReplyAsync(text);
+        await ReportAiContentDialog.ShowAsync(
+            ServiceContainer.Instance.GetRequiredService<IAiContentReportService>(), AiReportSurface.Tutor, text, null, XamlRoot);
     }
 
     private void OnInputKeyDown(object sender, KeyRoutedEventArgs e)
@@ -155,10 +146,10 @@ public sealed partial class ExplainWorksheetPage : Page
                 .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down))
         {
             e.Handled = true;
-            // Enter alone submits the text as a new page, and Handled stops the box from also
+            // Enter alone sends the text to the tutor, and Handled stops the box from also
             // inserting a newline. Shift+Enter falls through, so the student can still type a line
             // break. The command's task is discarded because key handlers cannot await.
-            _ = _vm.AddAsPageCommand.ExecuteAsync(null);
+            _ = _vm.SendCommand.ExecuteAsync(null);
         }
     }
 }

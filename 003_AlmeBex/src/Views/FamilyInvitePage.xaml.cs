@@ -16,24 +16,22 @@ namespace AlmeBex.Views
 		public FamilyInvitePage()
 		{
 			this.InitializeComponent();
-			_vm = new FamilyInviteViewModel();
+			_vm = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<FamilyInviteViewModel>(App.Services);
 			DataContext = _vm;
 		}
 
 		protected override async void OnNavigatedTo(NavigationEventArgs e)
 		{
 			base.OnNavigatedTo(e);
-			await _vm.InitializeAsync();
+			await _vm.LoadOutstandingCommand.ExecuteAsync(null);
 		}
 
 		private void OnCopyInviteLinkClick(object sender, RoutedEventArgs e)
 		{
-			// Nothing is copied while InviteLink is null.
-			if (_vm.InviteLink is not null)
+			// The button sits in the invite's row, so its DataContext is that row's FamilyInvite.
+			if ((sender as FrameworkElement)?.DataContext is FamilyInvite invite)
 			{
-				var package = new DataPackage();
-				package.SetText(_vm.InviteLink);
-				Clipboard.SetContent(package);
+				_vm.CopyInviteLink(invite);
 			}
 		}
 
@@ -44,7 +42,9 @@ namespace AlmeBex.Views
 			if ((sender as FrameworkElement)?.DataContext is not FamilyInvite invite)
 				return;
 
-			await _vm.RefreshInviteAsync(invite);
+			// Resending sends the invite email again to the row's address.
+			_vm.InviteEmail = invite.Email;
+			await _vm.SendEmailInviteCommand.ExecuteAsync(null);
 		}
 
 		private async void OnRevokeInviteClick(object sender, RoutedEventArgs e)
@@ -56,7 +56,7 @@ namespace AlmeBex.Views
 			var dialog = new ContentDialog
 			{
 				Title = "Revoke Invite?",
-				Content = $"Are you sure you want to revoke the invite for {invite.inviteeEmail}? The recipient will no longer be able to join with this invite link.",
+				Content = $"Are you sure you want to revoke the invite for {invite.Email}? The recipient will no longer be able to join with this invite link.",
 				PrimaryButtonText = "Revoke Invite",
 				CloseButtonText = "Cancel",
 				XamlRoot = this.XamlRoot
@@ -67,7 +67,7 @@ namespace AlmeBex.Views
 			// it is.
 			if (result == ContentDialogResult.Primary)
 			{
-				await _vm.RevokeInviteAsync(invite);
+				await _vm.RevokeAsync(invite);
 			}
 		}
 	}

@@ -6,7 +6,7 @@ using AlmeBex.ViewModels;
 
 namespace AlmeBex.Views;
 
-public sealed partial class FamilyMembersPage : Page
+public sealed partial class FamilyMembersPage : Microsoft.UI.Xaml.Controls.Page
 {
     private readonly FamilyMembersViewModel _vm;
 
@@ -29,6 +29,7 @@ public sealed partial class FamilyMembersPage : Page
     public FamilyMembersPage()
     {
         InitializeComponent();
+        _vm = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<FamilyMembersViewModel>(App.Services);
     }
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
@@ -88,12 +89,12 @@ public sealed partial class FamilyMembersPage : Page
         // With no selection, the role falls back to index 0, so saving sets Editor.
         var newRole = RoleValues[roleCombo.SelectedIndex >= 0 ? roleCombo.SelectedIndex : 0];
 
-        await _vm.UpdateProfileAsync(member.UserId, newName, newRole);
+        await _vm.UpdateProfileAsync(member.Member.Id, newName, newRole);
     }
 
     private void OnInviteClick(object sender, RoutedEventArgs e)
     {
-        Frame.Navigate(typeof(InviteAcceptPage));
+        Frame.Navigate(typeof(FamilyInvitePage));
     }
 
     /// <summary>
@@ -101,7 +102,7 @@ public sealed partial class FamilyMembersPage : Page
     /// </summary>
     private void OnTeacherAccessClick(object sender, RoutedEventArgs e)
     {
-        Frame.Navigate(typeof(TokenRedeemPage));
+        Frame.Navigate(typeof(ReaderAccessPage));
     }
 
     private async void OnRemoveMemberClick(object sender, RoutedEventArgs e)
@@ -113,7 +114,7 @@ public sealed partial class FamilyMembersPage : Page
         // account to a new household.
         var dialog = new ContentDialog
         {
-            Title = SubscriptionService.IsFrenchCulture
+            Title = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName is "fr"
                 ? $"Supprimer {member.DisplayName} du foyer"
                 : $"حذف {member.DisplayName} من العائلة",
             Content = new StackPanel
@@ -123,15 +124,15 @@ public sealed partial class FamilyMembersPage : Page
                 {
                     new TextBlock
                     {
-                        Text = SubscriptionService.IsFrenchCulture
+                        Text = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName is "fr"
                             ? "Son compte sera lié à un nouveau foyer."
                             : "سيُوصل حسابه إلى عائلة جديدة.",
                         TextWrapping = Microsoft.UI.Xaml.TextWrapping.Wrap,
                     },
                 },
             },
-            PrimaryButtonText = LocalizationHelper.Invite.TransferAndRemove,
-            CloseButtonText = LocalizationHelper.Accessibility.Cancel,
+            PrimaryButtonText = Strings.TransferAndRemove,
+            CloseButtonText = Strings.CancelButton,
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = XamlRoot,
         };
@@ -140,7 +141,7 @@ public sealed partial class FamilyMembersPage : Page
         if (result != ContentDialogResult.Primary)
             return;
 
-        await _vm.RemoveMemberAsync(member.UserId);
+        await _vm.RemoveMemberAsync(member.Member.Id);
     }
 
     private async void OnRestoreMemberClick(object sender, RoutedEventArgs e)
@@ -148,6 +149,6 @@ public sealed partial class FamilyMembersPage : Page
         if (sender is not Button { Tag: FamilyMemberItem member })
             return;
 
-        await _vm.RestoreMemberAsync(member.UserId);
+        await _vm.RestoreMemberAsync(member.Member.Id);
     }
 }

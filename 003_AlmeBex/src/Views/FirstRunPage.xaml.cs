@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -15,6 +16,14 @@ public sealed partial class FirstRunPage : Page
     private readonly FirstRunFastPathTracker _firstRun;
     private readonly IImageCaptureService _imageCapture;
     private readonly ILogger<FirstRunPage> _logger;
+
+    public FirstRunPage()
+    {
+        InitializeComponent();
+        _firstRun = App.Services.GetRequiredService<FirstRunFastPathTracker>();
+        _imageCapture = App.Services.GetRequiredService<IImageCaptureService>();
+        _logger = App.Services.GetRequiredService<ILogger<FirstRunPage>>();
+    }
 
     protected override void OnNavigatedTo(NavigationEventArgs e)
     {

@@ -8,6 +8,9 @@ namespace AlmeBex.Views
         public FlipFixerPage()
         {
             this.InitializeComponent();
+            _vm = global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<global::AlmeBex.ViewModels.FlipFixerViewModel>(App.Services);
+            _wakeLock = new global::AlmeBex.Services.ScreenWakeLockScope(App.Services);
+            DataContext = _vm;
         }
 
         /// <summary>
@@ -15,6 +18,8 @@ namespace AlmeBex.Views
         /// </summary>
         protected override void OnNavigatedTo(global::Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
         {
+            if (e.Parameter is global::AlmeBex.ViewModels.FlipFixerRequest request)
+                _vm.Start(request);
             _vm.Activate();
             _wakeLock.Acquire();
             base.OnNavigatedTo(e);
@@ -24,7 +29,7 @@ namespace AlmeBex.Views
         {
             // Released before deactivation, so the screen stays awake only while the view model is
             // active.
-            _wakeLock.Dispose();
+            _wakeLock.Release();
             _vm.Deactivate();
             base.OnNavigatedFrom(e);
         }

@@ -1,6 +1,7 @@
 namespace AlmeBex.Views;
 
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
@@ -24,7 +25,6 @@ public sealed partial class GettingStartedPage : Page
 {
     private readonly IAuthService _auth;
     private readonly IInAppTrialService _trial;
-    private readonly IAppWebHandoffLauncher _handoff;
     private readonly LocalOnboardingStore _onboarding;
     private readonly Microsoft.Extensions.Logging.ILogger<GettingStartedPage> _logger;
 
@@ -41,7 +41,6 @@ public sealed partial class GettingStartedPage : Page
         // it without the null-forgiving operator.
         _auth = App.Host!.Services.GetRequiredService<IAuthService>();
         _trial = App.Host.Services.GetRequiredService<IInAppTrialService>();
-        _handoff = App.Host.Services.GetRequiredService<IAppWebHandoffLauncher>();
         _onboarding = App.Host.Services.GetRequiredService<LocalOnboardingStore>();
 
         _logger = App.Host.Services.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>()
@@ -89,10 +88,10 @@ public sealed partial class GettingStartedPage : Page
 
         Func<Task> loadOffer = async () =>
         {
-            var offer = await _trial.GetTrialOfferAsync(CancellationToken.None);
+            var offer = await _trial.GetOfferAsync(CancellationToken.None);
 
             // With no offer, only Continue is shown and the trial button stays collapsed.
-            if (!offer.Available)
+            if (offer is not { Enabled: true, Eligible: true })
             {
                 // For any reason an offer can't be offered (usually
                 // AlreadyUsedTrial): say why and let them leave.
@@ -125,16 +124,14 @@ public sealed partial class GettingStartedPage : Page
         SettingUpPanel.Visibility = Visibility.Visible;
         SettingUpRing.IsActive = true;
 
-        var result = await _trial.StartTrialAsync(CancellationToken.None);
-        if (!result.Success)
+        var result = await _trial.StartAsync("getting_started", CancellationToken.None);
+        if (!result.Started)
         {
             SettingUpRing.IsActive = false;
             SettingUpPanel.Visibility = Visibility.Collapsed;
             AccessPanel.Visibility = Visibility.Visible;
             AccessTitle.Text = "You can't start the trial right now.";
-            // A null ErrorMessage falls back to the fixed guidance text.
-            AccessBody.Text = result.ErrorMessage
-                ?? "Use the fix below to choose the AlmeBex account with the subscription first, then come back and choose Start 7-day trial.";
+            AccessBody.Text = "Use the fix below to choose the AlmeBex account with the subscription first, then come back and choose Start 7-day trial.";
             return;
         }
 
@@ -150,8 +147,25 @@ public sealed partial class GettingStartedPage : Page
         TrialMessage.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = text });
     }
 
-    private async void OnOpenHelp(object sender, RoutedEventArgs e) =>
-        await _handoff.NavigateToWebAsync("/download", "Webpage");
+    /// <summary>
+    /// "Get AlmeBex": the website's download page, opened through the signed handoff so the
+    /// user arrives signed in. A failed handoff is logged and nothing opens.
+    /// </summary>
+    private async void OnOpenHelp(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var handoff = App.Host!.Services.GetService<AlmeBex.Core.CloudBackend.Enrichment.IAppWebHandoffService>();
+            if (handoff is null)
+                return;
+            var url = await handoff.CreateHandoffUrlAsync(destination: "download");
+            await Windows.System.Launcher.LaunchUriAsync(new Uri(url));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Could not open the download page");
+        }
+    }
 
     private void OnContinue(object sender, RoutedEventArgs e) => MoveOn();
 }

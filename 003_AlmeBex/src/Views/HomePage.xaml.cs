@@ -19,6 +19,7 @@ using AlmeBex.Core.ViewModels.Navigation;
 using AlmeBex.Core.Onboarding;
 using AlmeBex.Licensing.Contracts;
 using AlmeBex.Services;
+using Page = Microsoft.UI.Xaml.Controls.Page;
 
 namespace AlmeBex.Views;
 
@@ -92,7 +93,7 @@ public sealed partial class HomePage : Page
     private void OnSeePlans(object sender, RoutedEventArgs e)
     {
         Track("cta_see_plans");
-        _handoff.Open(HandoffPage.Plans);
+        _ = _handoff.OpenPricingAsync();
     }
 
     private static void ShowStep(TextBlock mark, Button action, string number, bool done)
@@ -112,14 +113,14 @@ public sealed partial class HomePage : Page
     private void ReportNewSteps(Guid? authId, HomeChecklistState state)
     {
         if (authId is null) return;
-        var props = state.NewlyCompleted(_onboarding.LoadReportedSteps())
+        var props = state.NewlyCompleted(_onboarding.LoadReportedSteps(authId))
             .Select(step => new KeyValuePair<string, string>(OnboardingAnalytics.CompletedPropertyPrefix + step.Key, "true"))
             .ToList();
         if (props.Count > 0)
         {
             _telemetry.TrackEvent(TelemetryEvents.ChecklistState, props);
         }
-        var shown = HomeChecklistState.CompletedOnly(state.FormerlyCompleted(_onboarding.LoadReportedSteps()))
+        var shown = HomeChecklistState.CompletedOnly(state.FormerlyCompleted(_onboarding.LoadReportedSteps(authId)))
             .Select(step => new KeyValuePair<string, string>(OnboardingAnalytics.HiddenPropertyPrefix + step.Key, "true"))
             .ToList();
         if (shown.Count > 0)
@@ -130,7 +131,7 @@ public sealed partial class HomePage : Page
         }
         // This must stay after both comparisons. Saving earlier would make them compare against
         // the current set and find nothing new.
-        _onboarding.SaveReportedSteps(authId.Value, state.CompletedSteps);
+        _onboarding.MarkHomeStepsReported(authId.Value, state.CompletedSteps);
     }
 
     private async void OnWatchVideo(object sender, RoutedEventArgs e)
@@ -143,25 +144,25 @@ public sealed partial class HomePage : Page
         {
             await _onboarding.SetVideoShownAsync(id);
         }
-        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest(typeof(EducationPage))));
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("Education")));
     }
 
     private void OnAddChild(object sender, RoutedEventArgs e)
     {
         Track("checklist_step_taken", ("step", OnboardingSteps.AddChild));
-        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest(typeof(ProfilesPage))));
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("Profiles")));
     }
 
     private void OnStartReading(object sender, RoutedEventArgs e)
     {
         Track("checklist_step_taken", ("step", OnboardingSteps.ReadBook));
-        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest(typeof(LibraryPage))));
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("Library")));
     }
 
     private void OnSeeResults(object sender, RoutedEventArgs e)
     {
         Track("checklist_step_taken", ("step", OnboardingSteps.SeeProgress));
-        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest(typeof(ParentZonePage))));
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("ParentZone")));
     }
 
     /// <summary>

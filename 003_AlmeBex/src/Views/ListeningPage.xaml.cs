@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
@@ -26,13 +27,13 @@ public sealed partial class ListeningPage : Page
                 Interval = TimeSpan.FromMilliseconds(200),
             };
 
-            // Polls the flag every 200 ms, so Prepare starts up to 200 ms after booting ends.
+            // Polls the flag every 200 ms, so loading starts up to 200 ms after booting ends.
             timer.Tick += (sender, eventArgs) => 
             {
                 if (!App.IsBooting)
                 {
-                    _vm.Prepare();
-                    // Stopping only after Prepare makes it run exactly once, on the first tick
+                    _ = _vm.OnLoaded();
+                    // Stopping only after OnLoaded makes it run exactly once, on the first tick
                     // that sees booting finished.
                     timer?.Stop();
                 }
@@ -42,18 +43,19 @@ public sealed partial class ListeningPage : Page
         }
         else
         {
-            _vm.Prepare();
+            _ = _vm.OnLoaded();
         }
 	}
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
         base.OnNavigatedFrom(e);
-        _vm.OnViewDisappearing();
+        _ = _vm.OnUnloaded();
     }
 
     public ListeningPage()
     {
         InitializeComponent();
+        _vm = App.Services.GetRequiredService<ListeningViewModel>();
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using System.ComponentModel;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml.Controls;
@@ -14,28 +15,26 @@ public sealed partial class ListeningSessionReportPage : Page
     public ListeningSessionReportPage()
     {
         InitializeComponent();
+        _vm = App.Services.GetRequiredService<ListeningSessionReportViewModel>();
+        DataContext = _vm;
     }
 
     /// <summary>
-    /// Only a ListeningSessionReportViewModel parameter is taken; any other parameter leaves the
-    /// page without a DataContext and nothing is loaded.
+    /// Only a ListeningSessionReportRequest parameter is taken; any other parameter loads nothing.
     /// </summary>
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
-        if (e.Parameter is ListeningSessionReportViewModel vm)
+        if (e.Parameter is ListeningSessionReportRequest request)
         {
-            // The {Binding} expressions in the XAML (IsBusy, History, the info bars) resolve
-            // through DataContext, while x:Bind goes through _vm.
-            DataContext = vm;
-            await vm.LoadAsync();
+            _vm.Initialize(request);
+            await _vm.LoadAsync();
         }
     }
 
     private async void OnSaveCorrectionsClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        // This button's DataContext is bound to SelectedEntry, so with no selected entry the click
-        // does nothing.
-        if (sender is not Button { DataContext: ListeningLogHistoryItem item })
+        // The button sits in an answer's row, so its DataContext is that answer.
+        if (sender is not Button { DataContext: ListeningAnswerVm item })
             return;
         try
         {
@@ -91,7 +90,7 @@ public sealed partial class ListeningSessionReportPage : Page
             var flyout = new MenuFlyout();
             foreach (var option in options)
             {
-                var item = new MenuFlyoutItem { Text = option.DisplayName };
+                var item = new MenuFlyoutItem { Text = option.Display };
                 // Errors are caught inside the handler because the outer try has already finished
                 // when a menu item is clicked.
                 item.Click += async (_, _) =>

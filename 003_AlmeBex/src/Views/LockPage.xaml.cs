@@ -1,7 +1,9 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
 using AlmeBex.ViewModels;
+using Uno.Extensions.Navigation;
 
 namespace AlmeBex.Views;
 
@@ -12,6 +14,7 @@ public sealed partial class LockPage
     public LockPage()
     {
         InitializeComponent();
+        _vm = App.Services.GetRequiredService<LockViewModel>();
     }
 
     protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
@@ -21,7 +24,6 @@ public sealed partial class LockPage
         try
         {
             _vm.Unlocked += OnUnlocked;
-            await _vm.LoadAsync();
         }
         catch (Exception)
         {
@@ -45,7 +47,8 @@ public sealed partial class LockPage
                 return;
             }
 
-            _ = Frame.Navigate(typeof(ChannelListPage));
+            // By route: the shell page is found by name, so this page doesn't depend on it.
+            _ = new FrameNavigator(Frame).NavigateRouteAsync(this, "Shell");
         }
         catch
         {
@@ -57,7 +60,7 @@ public sealed partial class LockPage
     private void OnPinChanged(object sender, RoutedEventArgs e)
     {
         // Any edit clears the previous status so an old message does not linger.
-        _vm.ClearStatus();
+        _vm.ErrorMessage = null;
     }
 
     private void OnPinKeyDown(object sender, KeyRoutedEventArgs e)
@@ -67,7 +70,7 @@ public sealed partial class LockPage
             // Marking Enter handled stops it from bubbling; the command runs the same path as the
             // Unlock button.
             e.Handled = true;
-            _ = _vm.UnlockCommand.ExecuteAsync(null);
+            _vm.UnlockWithPinCommand.Execute(null);
         }
     }
 }

@@ -7,6 +7,7 @@ namespace AlmeBex.Views
         public ManageDevicesPage()
         {
             this.InitializeComponent();
+            this.DataContext = global::Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<AlmeBex.ViewModels.ManageDevicesViewModel>(App.Services);
             // Runs on every Loaded event, so the device list reloads each time the page re-enters
             // the tree.
             this.Loaded += async (a, b) =>

@@ -12,8 +12,9 @@ using AlmeBex.Core.Store;
 using AlmeBex.Core.Telemetry;
 using AlmeBex.Infrastructure.AppEvents;
 using AlmeBex.Licensing.Contracts;
-using AlmeBex.Core.Eula;
 using AlmeBex.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Uno.Extensions.Navigation;
 
 namespace AlmeBex.Views;
 
@@ -40,6 +41,15 @@ public sealed partial class NoLicensePage : Page
     public NoLicensePage()
     {
         this.InitializeComponent();
+        var services = App.Services;
+        _auth = services.GetRequiredService<IAuthService>();
+        _license = services.GetRequiredService<ILicenseService>();
+        _storefront = services.GetRequiredService<IStorefrontRegion>();
+        _handoff = services.GetRequiredService<IAppWebHandoffLauncher>();
+        _store = services.GetRequiredService<IAppleSubscriptionStore>();
+        _trial = services.GetRequiredService<IInAppTrialService>();
+        _telemetry = services.GetRequiredService<IVelbelorTelemetry>();
+        _logger = services.GetRequiredService<ILogger<NoLicensePage>>();
     }
 
     /// <summary>
@@ -130,7 +140,7 @@ public sealed partial class NoLicensePage : Page
                         NoLicenceOutcome.Succeeded,
                         nameof(UnavailableReason.NoLocalOffer));
                     // Navigates away while the finally block still closes the start-trial row.
-                    Frame.Navigate(typeof(AppDecisionPage));
+                    _ = this.Navigator()?.NavigateRouteAsync(this, "AppDecision");
                 }
                 else
                 {
@@ -475,7 +485,7 @@ public sealed partial class NoLicensePage : Page
                     NoLicenceAction.Subscribe,
                     NoLicenceOutcome.Succeeded,
                     nameof(UnavailableReason.NoLocalOffer));
-                Frame.Navigate(typeof(AppDecisionPage));
+                _ = this.Navigator()?.NavigateRouteAsync(this, "AppDecision");
                 return;
             }
 

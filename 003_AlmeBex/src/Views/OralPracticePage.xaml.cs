@@ -17,17 +17,22 @@ public sealed partial class OralPracticePage : Page
         InitializeComponent();
         using var scope = App.Current.Host.Services.CreateScope();
         _vm = scope.ServiceProvider.GetRequiredService<OralPracticeViewModel>();
+        DataContext = _vm;
     }
 
     protected override void OnNavigatedTo(NavigationEventArgs e)
     {
         // Paired with the removal in OnNavigatedFrom, so each visit adds exactly one handler and
         // reports are handled only while this page is shown.
-        _vm.SessionReportRequested += OnSessionReportRequested;
+        _vm.OpenReportRequested += OnSessionReportRequested;
+        _vm.LoadCommand.Execute(null);
     }
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
-        _vm.SessionReportRequested -= OnSessionReportRequested;
+        _vm.OpenReportRequested -= OnSessionReportRequested;
     }
+
+    private void OnSessionReportRequested(object? sender, OralSessionReportRequest request) =>
+        Frame.Navigate(typeof(OralSessionReportPage), request);
 }

@@ -8,7 +8,7 @@ public sealed partial class OralSessionReportPage : Page
     private readonly OralSessionReportViewModel _vm;
     public OralSessionReportPage()
     {
-        _vm = new OralSessionReportViewModel();
+        _vm = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<OralSessionReportViewModel>(App.Services);
         InitializeComponent();
         DataContext = _vm;
     }
@@ -35,7 +35,7 @@ public sealed partial class OralSessionReportPage : Page
             {
                 var menuItem = new MenuFlyoutItem
                 {
-                    Text = $"{option.Name} ({option.Email})"
+                    Text = option.Display
                 };
                 // Each click handler captures its own option, because foreach gives every
                 // iteration a fresh variable.

@@ -197,13 +197,12 @@ public static class ProcessBooksPrompt
                 included.Add(action);
         }
 
-        // Query and RequiredAction are carried over, so only the per-book list is trimmed.
+        // The model's summary is carried over, so only the per-book list is trimmed.
         return new LibraryActionPlan(
+            plan.ModelSummary,
             [
                 .. included,
-            ],
-            plan.Query,
-            plan.RequiredAction);
+            ]);
     }
 
     /// <summary>
@@ -216,7 +215,7 @@ public static class ProcessBooksPrompt
         _ = xamlRoot;
         return UiControls.AlertAsync(
             "Process books",
-            plan.Prompt,
+            plan.ModelSummary,
             "Process books",
             closeText: "Cancel",
             defaultButton: ContentDialogButton.Close);

@@ -48,7 +48,7 @@ public sealed partial class ReaderAccessPage : Page
         ContentDialog dlg = new()
         {
             Title = "Decline invite",
-            Content = $"Decline {item.TeacherName}'s invite? You can come back to this later if they invite you again.",
+            Content = $"Decline {item.DisplayName}'s invite? You can come back to this later if they invite you again.",
             PrimaryButtonText = "Decline",
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Close,
@@ -56,7 +56,7 @@ public sealed partial class ReaderAccessPage : Page
         };
 
         // Any result other than the primary button leaves the item unchanged.
-        if (await dlg.ShowAsync().ConfigureAwait(true) != ContentDialogResult.Primary)
+        if (await dlg.ShowAsync().AsTask().ConfigureAwait(true) != ContentDialogResult.Primary)
         {
             return;
         }
@@ -74,19 +74,19 @@ public sealed partial class ReaderAccessPage : Page
         ContentDialog dlg = new()
         {
             Title = "Withdraw request",
-            Content = $"Withdraw your access request to {item.TeacherName}? They won't see this anymore.",
+            Content = $"Withdraw your access request to {item.DisplayName}? They won't see this anymore.",
             PrimaryButtonText = "Withdraw",
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = this.XamlRoot,
         };
 
-        if (await dlg.ShowAsync().ConfigureAwait(true) != ContentDialogResult.Primary)
+        if (await dlg.ShowAsync().AsTask().ConfigureAwait(true) != ContentDialogResult.Primary)
         {
             return;
         }
 
-        await _vm.DeclineAsync(item).ConfigureAwait(true);
+        await _vm.WithdrawAsync(item).ConfigureAwait(true);
     }
 
     private async void OnRevokeClick(object sender, RoutedEventArgs e)
@@ -99,14 +99,14 @@ public sealed partial class ReaderAccessPage : Page
         ContentDialog dlg = new()
         {
             Title = "Remove access",
-            Content = $"Remove {item.TeacherName}'s access to your progress? This doesn't clear their previous reviews.",
+            Content = $"Remove {item.DisplayName}'s access to your progress? This doesn't clear their previous reviews.",
             PrimaryButtonText = "Remove access",
             CloseButtonText = "Cancel",
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = this.XamlRoot,
         };
 
-        if (await dlg.ShowAsync().ConfigureAwait(true) != ContentDialogResult.Primary)
+        if (await dlg.ShowAsync().AsTask().ConfigureAwait(true) != ContentDialogResult.Primary)
         {
             return;
         }

@@ -9,7 +9,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using AlmeBex.Controls;
 using AlmeBex.Services;
-using AlmeBex.Utilities;
 using AlmeBex.ViewModels;
 
 namespace AlmeBex.Views;
@@ -36,7 +35,7 @@ public sealed partial class ReaderProfilePage : Microsoft.UI.Xaml.Controls.Page
 
     public ReaderProfilePage()
     {
-        var sp = ((App)App.Current).Services!;
+        var sp = App.Services;
         // A missing registration fails here at construction rather than later as a null view model
         // or logger.
         _vm = sp.GetService<ReaderProfileViewModel>() ?? throw new InvalidOperationException("ReaderProfileViewModel not registered");
@@ -60,9 +59,17 @@ public sealed partial class ReaderProfilePage : Microsoft.UI.Xaml.Controls.Page
     ///   that wasn't relevant when the list was empty.
     /// </summary>
     private void RequestRelayout() => ApplyWidthState(ActualWidth);
+
+    private void ApplyWidthState(double width)
+    {
+        var state = width >= WideMinWidth ? "Wide" : "Narrow";
+        if (state == _currentWidthState) return;
+        _currentWidthState = state;
+        VisualStateManager.GoToState(this, state, false);
+    }
     private void OnCloseRequested(object sender, EventArgs e)
     {
-        _vm.CloseCommand.Execute(null);
+        _vm.AskLaterCommand.Execute(null);
     }
 
     // Profile delete confirmation: the first click stages the confirmation
@@ -71,7 +78,7 @@ public sealed partial class ReaderProfilePage : Microsoft.UI.Xaml.Controls.Page
     {
         // While a save or delete is running, taps are ignored, so a repeated tap can neither start
         // a second delete nor re-stage the confirmation.
-        if (_vm.IsSaving) return;
+        if (_vm.IsBusy) return;
         if (_vm.AwaitingDeleteConfirm)
         {
             await _vm.DeleteAsync();
@@ -81,7 +88,7 @@ public sealed partial class ReaderProfilePage : Microsoft.UI.Xaml.Controls.Page
             _vm.AwaitingDeleteConfirm = true;
             // Any earlier error is cleared when confirmation is staged, so a stale message doesn't
             // sit beside the confirm prompt.
-            _vm.SaveErrorMessage = null;
+            _vm.StatusMessage = null;
         }
     }
 
@@ -89,14 +96,14 @@ public sealed partial class ReaderProfilePage : Microsoft.UI.Xaml.Controls.Page
     {
         // The row to remove is taken from the button's Tag; any other sender or Tag type is
         // ignored.
-        if (sender is Microsoft.UI.Xaml.Controls.Button b && b.Tag is SchoolMarkRow row)
-            _vm.MarkRows.Remove(row);
+        if (sender is Microsoft.UI.Xaml.Controls.Button b && b.Tag is ReaderProfileViewModel.MarkEntryRow row)
+            _vm.NewMarks.Remove(row);
     }
 
     private void OnRemoveTuitionRowClick(object sender, RoutedEventArgs e)
     {
-        if (sender is Microsoft.UI.Xaml.Controls.Button b && b.Tag is TuitionRow row)
-            _vm.TuitionRows.Remove(row);
+        if (sender is Microsoft.UI.Xaml.Controls.Button b && b.Tag is ReaderProfileViewModel.TuitionRow row)
+            _vm.Tuition.Remove(row);
     }
 
     // Privacy hyperlink. Opens the ms-appx:/// agreement document through

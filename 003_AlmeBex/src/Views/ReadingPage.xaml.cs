@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -49,18 +50,14 @@ public sealed partial class ReadingPage : Page
         _screenUsage = new Telemetry.ScreenUsageReporter(App.Services!.GetRequiredService<Velbelor.Telemetry.ITelemetrySession>(), "reading");
         var show = App.Services!.GetRequiredService<AlmeBex.Core.AppSettings>().ShowTranscript;
         TranscriptHeader.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
-        _wakeLock = new ScreenWakeLockScope(
-            DisplayRequestType.ActiveSystem,
-            AlmeBexApp.IsCatalyst
-                ? ScreenWakeLockScope.CatalystPolicy.HeldWhileThisPageActive
-                : ScreenWakeLockScope.CatalystPolicy.FrameworkHandlesAutoHide);
+        _wakeLock = new ScreenWakeLockScope(App.Services);
     }
     private void BringIntoViewWhenShown(FrameworkElement element)
     {
         void Apply()
         {
             if (ActualWidth > 0 || element.Visibility == Visibility.Visible)
-                element.BringIntoView();
+                element.StartBringIntoView();
         }
         // Enqueuing defers BringIntoView until the current layout pass has finished.
         if (element.Visibility == Visibility.Visible)
@@ -127,14 +124,14 @@ public sealed partial class ReadingPage : Page
         {
             ["mode"] = _vm.Mode.ToString(),
         }));
-        if (AlmeBexApp.IsCatalyst)
+        if (OperatingSystem.IsMacCatalyst())
             _wakeLock.Acquire();
     }
     protected override void OnNavigatedFrom(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
     {
         // Release runs on every platform, although Acquire only runs on Catalyst.
         _wakeLock.Release();
-        _screenUsage.Dispose();
+        _screenUsage.Stop();
         base.OnNavigatedFrom(e);
     }
     private void OnReadingCharClick(object sender, RoutedEventArgs e)

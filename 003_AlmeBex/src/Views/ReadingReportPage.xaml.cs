@@ -24,7 +24,7 @@ public sealed partial class ReadingReportPage : Page
     /// equals it.
     /// </summary>
     private string _currentWidthState = string.Empty;
-    private readonly ScreenWakeLockScope _wakeLock = new();
+    private readonly ScreenWakeLockScope _wakeLock = new(App.Services);
 
     public ReadingReportPage()
     {

@@ -112,9 +112,10 @@ public static class ReportAiContentDialog
                 reference = await Task.Run(() => service.SubmitAsync(
                     surface,
                     reason,
-                    noteText,
-                    reportedText ?? "",
-                    context,
+                    reportedText: reportedText ?? "",
+                    note: noteText,
+                    conversationId: null,
+                    context: context ?? [],
                     appVersion,
                     platform,
                     uiLanguage));

@@ -25,3 +25,10 @@ public static class ReportKeyDialog
         await dialog.ShowAsync();
     }
 }
+
+/// <summary>What a report key describes.</summary>
+public enum ReportKeyKind
+{
+    Feed,
+    Folder,
+}

@@ -16,8 +16,8 @@ public static class RestoreLibraryPrompt
 
     public static async Task<bool> ShowAsync(ILibraryHistoryService history, ILogger? logger, XamlRoot xamlRoot)
     {
-        IReadOnlyList<LibraryRestoreLine> lines;
-        try { lines = await history.GetRestorePointsAsync(); }
+        IReadOnlyList<LibraryChange> lines;
+        try { lines = await history.GetHistoryAsync(); }
         catch (Exception ex) { Log(logger, ex, $"Failed to prepare restore prompt: {ex.Message}"); return false; }
         // With no restore points, no dialog is shown.
         if (lines.Count == 0) return false;
@@ -28,7 +28,7 @@ public static class RestoreLibraryPrompt
         TextBlock status = new() { Opacity = .7, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
         RadioButtons choices = new() { MaxColumns = 2, Margin = new Thickness(0, 0, 0, 12) };
         foreach (var line in lines)
-            choices.Items.Add(new RadioButton { Tag = line.At, Content = $"{line.At.ToLocalTime():g} - {line.Title}" });
+            choices.Items.Add(new RadioButton { Tag = line.ChangedFrom, Content = $"{line.ChangedFrom.ToLocalTime():g} - {line.BooksChanged} books, {line.PagesChanged} pages" });
         StackPanel preview = new() { Spacing = 4 };
         ContentDialog dialog = new()
         {
@@ -49,7 +49,7 @@ public static class RestoreLibraryPrompt
         {
             try
             {
-                changes = await history.GetChangesAsync();
+                changes = await history.GetHistoryAsync();
                 // Selecting the first point raises SelectionChanged, so the first preview runs
                 // only after the changes have loaded. If loading fails, nothing is selected and
                 // Restore stays disabled.
@@ -73,7 +73,7 @@ public static class RestoreLibraryPrompt
             status.Text = Strings.PreviewingRestoredVersion;
             try
             {
-                var planned = await history.PrepareRestoreAsync(changes, selected);
+                var planned = await history.PlanRestoreAsync(selected);
                 if (version != planVersion) return;
                 // The preview lists at most 8 titles.
                 var planValues = planned.Select(line => line.Title).Take(8).ToList();

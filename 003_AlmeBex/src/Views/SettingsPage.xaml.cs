@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Extensions.Logging;
@@ -20,14 +21,23 @@ public sealed partial class SettingsPage : Page
 
     private AlmeBex.ViewModels.SettingsViewModel Vm => (AlmeBex.ViewModels.SettingsViewModel)this.DataContext;
 
+    public SettingsPage()
+    {
+        this.InitializeComponent();
+        _handoff = App.Services.GetRequiredService<IAppWebHandoffLauncher>();
+        _diagnostics = App.Services.GetRequiredService<DiagnosticsSharing>();
+        _logger = App.Services.GetRequiredService<ILogger<SettingsPage>>();
+        _store = App.Services.GetRequiredService<IAppleSubscriptionStore>();
+        this.DataContext = App.Services.GetRequiredService<AlmeBex.ViewModels.SettingsViewModel>();
+    }
+
     private async void OnManageSubscription(object sender, RoutedEventArgs e)
     {
         if (!this.Vm.IsPremium) return;
-        // The callback refreshes premium status so the page reflects billing changes made during
-        // the handoff.
-        await this._handoff.OpenStripeAsync(
-            _ => this.Vm.RefreshPremiumStatusAsync(),
-            StripeAction.ManageBilling);
+        // Premium status is refreshed after the handoff so the page reflects billing changes made
+        // there.
+        if (await this._handoff.ManageAsync())
+            await this.Vm.RefreshPremiumStatusAsync();
     }
 
     private async void OnPrivacy(object? sender, RoutedEventArgs e)
@@ -136,4 +146,18 @@ public sealed partial class SettingsPage : Page
         };
         _ = await dialog.ShowAsync();
     }
+}
+
+/// <summary>The parts of the settings page another screen can ask it to scroll to.</summary>
+public enum SettingsSection
+{
+    Account,
+    Language,
+    Reminders,
+    Notifications,
+    Privacy,
+    Security,
+    DeletedBooks,
+    Legal,
+    About,
 }

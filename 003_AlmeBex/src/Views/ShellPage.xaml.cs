@@ -12,10 +12,13 @@ using AlmeBex.Core.Navigation;
 using AlmeBex.Core.Security;
 using AlmeBex.Services;
 using AlmeBex.Views;
+using Velbelor.Telemetry;
 
 namespace AlmeBex.Views;
 
+#if __IOS__
 [Foundation.Register]
+#endif
 public sealed partial class ShellPage : Page
 {
     // ── NavigationView pane scroll cue ────────────────────────────────────
@@ -106,7 +109,7 @@ public sealed partial class ShellPage : Page
         // from inside the async lambda (Task.Run schedules onto a thread
         // pool where the cache read should still hit, but pinning it
         // here is cheaper to reason about).
-        var uid = AlmeBex.Core.Data.SupabaseSessionStore.CachedSession?.UserId.ToString();
+        var uid = ServiceLocator.GetRequiredService<AlmeBex.Core.CloudBackend.Auth.IAuthService>().CurrentUser?.Id.ToString();
 
         // The check and the write share one critical section, so two calls for the same uid start
         // only one warm-up. A null uid (no cached session) equals the initial null, so with no
@@ -154,6 +157,9 @@ public sealed partial class ShellPage : Page
                     }
                 }
 
+#if __IOS__
+                // The on-device Whisper models and the start-audio choice belong to the Apple heads;
+                // the desktop recognises through the speech server and warms nothing up front.
                 // Awaited inside the outer try, so an exception from resolving services or loading
                 // a model reaches the catch below.
                 await Task.Run(() =>
@@ -204,6 +210,7 @@ public sealed partial class ShellPage : Page
                             thresholdMs: 1000);
                     }
                 });
+#endif
             }
             catch (Exception ex)
             {
@@ -254,7 +261,7 @@ public sealed partial class ShellPage : Page
             {
                 // The current state is fetched before the sheet opens, so it starts from the
                 // account's stored choice. If that fetch fails, no sheet is shown.
-                var state = await _marketingConsent.GetCurrentStateAsync();
+                var state = await _marketingConsent.GetAsync();
                 await AlmeBex.Views.MarketingConsentPrompt.MaybeShowAsync(
                     Content.XamlRoot, _logger, _marketingConsent, state);
             }
@@ -272,31 +279,31 @@ public sealed partial class ShellPage : Page
     // The pane's compact-mode header hides inside the drawer, so this is the
     // only page title a ≤386px handset can see (a full title on a kid's phone
     // is exactly why the old in-page back/title header was deleted).
-    private static readonly System.Collections.Generic.Dictionary<Type, string> PageTitleKeys = new()
+    private static readonly System.Collections.Generic.Dictionary<string, string> PageTitleKeys = new()
     {
-        [typeof(ContentGridPage)]        = "Menu_ContentGrid",
-        [typeof(SettingsPage)]           = "Settings_Title",
-        [typeof(ProgressPage)]           = "Menu_Progress",
-        [typeof(CatalogPage)]            = "Menu_Catalog",
-        [typeof(FamilyMembersPage)]      = "Menu_Subprofiles",
-        [typeof(CompositionCheckerPage)] = "Menu_Composition",
-        [typeof(ExplainWorksheetPage)]   = "Menu_ExplainWorksheet",
-        [typeof(CheckReadingPage)]       = "Menu_CheckReading",
-        [typeof(ListeningQuizPage)]      = "Menu_Listening",
-        [typeof(OrallyPage)]             = "Menu_OralPractice",
-        [typeof(AskJasKapatinPage)]      = "Menu_AskJasKapatin",
-        [typeof(CloudLibraryPage)]       = "Menu_CloudLibrary",
-        [typeof(BookEditorPage)]         = "Menu_BookEditor",
-        [typeof(SpellingHubPage)]        = "Menu_SpellingHub",
-        [typeof(HelpPage)]               = "Menu_Help",
-        [typeof(TeacherReadersPage)]     = "Menu_TeacherReaders",
-        [typeof(WordListPage)]           = "Menu_WordList",
-        [typeof(SpellingProgressPage)]   = "Menu_SpellingProgress",
-        [typeof(InboxPage)]              = "Shell_Inbox",
-        [typeof(NotificationsPage)]      = "Shell_Notifications",
-        [typeof(AlmeBex.Views.Dashboard.SignatureChildHomePage)] = "Dashboard_Reading",
-        [typeof(StartingPointPage)]     = "Menu_Starting",
-        [typeof(StartingActorPickerPage)] = "Actor_Header_Pick_Title",
+        ["ContentGridPage"]        = "Menu_ContentGrid",
+        ["SettingsPage"]           = "Settings_Title",
+        ["ProgressPage"]           = "Menu_Progress",
+        ["CatalogPage"]            = "Menu_Catalog",
+        ["FamilyMembersPage"]      = "Menu_Subprofiles",
+        ["CompositionCheckerPage"] = "Menu_Composition",
+        ["ExplainWorksheetPage"]   = "Menu_ExplainWorksheet",
+        ["CheckReadingPage"]       = "Menu_CheckReading",
+        ["ListeningQuizPage"]      = "Menu_Listening",
+        ["OrallyPage"]             = "Menu_OralPractice",
+        ["AskJasKapatinPage"]      = "Menu_AskJasKapatin",
+        ["CloudLibraryPage"]       = "Menu_CloudLibrary",
+        ["BookEditorPage"]         = "Menu_BookEditor",
+        ["SpellingHubPage"]        = "Menu_SpellingHub",
+        ["HelpPage"]               = "Menu_Help",
+        ["TeacherReadersPage"]     = "Menu_TeacherReaders",
+        ["WordListPage"]           = "Menu_WordList",
+        ["SpellingProgressPage"]   = "Menu_SpellingProgress",
+        ["InboxPage"]              = "Shell_Inbox",
+        ["NotificationsPage"]      = "Shell_Notifications",
+        ["SignatureChildHomePage"] = "Dashboard_Reading",
+        ["StartingPointPage"]     = "Menu_Starting",
+        ["StartingActorPickerPage"] = "Actor_Header_Pick_Title",
     };
 
     // Fixed page family: dashboard/menu/placeholder —
@@ -369,6 +376,7 @@ public sealed partial class ShellPage : Page
         // (LoginPage's mid-paint plant of a new account's cloud — the cross-
         // account learning-history leak). Release it once it has actually left.
         _departedPages = new DepartedPageTeardown(() => ContentFrame);
+        _menuBackStack = new AlmeBex.Core.Navigation.MenuNavigationBackStack();
     }
 
     /// <summary>
@@ -517,6 +525,7 @@ public sealed partial class ShellPage : Page
     private void OnShellLoaded(object sender, RoutedEventArgs e)
     {
         WireSafeAreaScrim();
+        AttachViewModel();
         // The scroll fade attaches on the pane landing. Guarded like
         // UpdateMenuScrollCue ($KV shipped log: PaneContentGrid is null here).
         if (IsMenuPaneLaidOut)
@@ -524,10 +533,7 @@ public sealed partial class ShellPage : Page
         SafeAreaStatusBar.WireRestoreOnShow(NavView);
         // Subscribed before the latched link is read, so a link opened after this point still
         // arrives through the event.
-        _deepLinks.DeepLinkOpened += NavigateDeepLink;
-        //cold-start deep link was latched before this page loaded; apply it now.
-        if (_deepLinks.CurrentDeepLink is { } pending)
-            NavigateDeepLink(pending, _deepLinks.CurrentParameters);
+        _deepLinks.SetRouter(NavigateDeepLink);
         // Fire-and-forget: Loaded does not wait for landing and never sees its result.
         _ = ShellLandingFirer.FireIfReadyAsync();
         UpdateSystemBackHook();
@@ -547,11 +553,11 @@ public sealed partial class ShellPage : Page
         try
         {
             var sw = Stopwatch.StartNew();
-            var session = AlmeBex.Core.Data.SupabaseSessionStore.CachedSession;
+            var session = ServiceLocator.GetRequiredService<AlmeBex.Core.CloudBackend.Auth.IAuthService>().CurrentUser;
             if (session is not null)
             {
                 // A missing email is sent to telemetry as an empty string, never null.
-                var email = session.Email ?? "";
+                var email = session.Username ?? "";
                 // The tier comes from the subscription service's display name. If that is null, it
                 // is "Premium" only when the mirror shows family coverage with a covering parent
                 // id; otherwise it is null.
@@ -560,7 +566,7 @@ public sealed partial class ShellPage : Page
                             && AlmeBex.Core.CloudBackend.Data.CloudMirror.Subscription?.CoveringParentUserId is not null)
                             ? "Premium"
                             : null);
-                _telemetry.SetUser(session.UserId.ToString(), email, tier);
+                _telemetry.SetUser(session.Id.ToString(), email, tier);
                 _ = _telemetry.TrackEventAsync("auth.session.restored", absoluteLatencyMs: sw.ElapsedMilliseconds);
             }
         }

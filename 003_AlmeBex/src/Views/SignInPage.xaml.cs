@@ -1,3 +1,10 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Navigation;
+using AlmeBex.ViewModels;
+
 namespace AlmeBex.Views;
 
 /// <summary>
@@ -18,6 +25,7 @@ public sealed partial class SignInPage : Page
     public SignInPage()
     {
         InitializeComponent();
+        DataContext = App.Services.GetRequiredService<SignInViewModel>();
         // Loaded applies the first state from ActualWidth, and SizeChanged then follows every
         // resize.
         Loaded += (_, _) => ApplyWidthState(ActualWidth);
@@ -39,9 +47,9 @@ public sealed partial class SignInPage : Page
     /// Both password boxes share this handler, so the sender decides which box's text becomes
     /// Password.
     /// </summary>
-    private void OnPasswordChanged(object sender, RoutedEventArgs e) { if (DataContext is SignInVM vm && sender is PasswordBox box) vm.Password = box.Password; }
+    private void OnPasswordChanged(object sender, RoutedEventArgs e) { if (DataContext is SignInViewModel vm && sender is PasswordBox box) vm.Password = box.Password; }
 
-    private void OnSignUpConfirmChanged(object sender, RoutedEventArgs e) { if (DataContext is SignInVM vm) vm.ConfirmationCode = SignUpConfirmBox.Password; }
+    private void OnSignUpConfirmChanged(object sender, RoutedEventArgs e) { if (DataContext is SignInViewModel vm && sender is PasswordBox box) vm.ConfirmPassword = box.Password; }
 
     /// <summary>
     /// In the Confirm step, Backspace trims the last character of the text box and pushes the
@@ -49,7 +57,7 @@ public sealed partial class SignInPage : Page
     /// </summary>
     private void OnInputKeyDown(object sender, KeyRoutedEventArgs e)
     {
-        if (DataContext is not SignInVM vm || vm.Step != SignInStep.Confirm) return;
+        if (DataContext is not SignInViewModel vm || !vm.ShowCodeStep) return;
         // Password boxes also route here but fail the TextBox test, so Backspace keeps its default
         // there. An empty box is also left unhandled.
         if (e.Key == Windows.System.VirtualKey.Back && sender is TextBox box && !string.IsNullOrEmpty(box.Text))
@@ -57,7 +65,7 @@ public sealed partial class SignInPage : Page
             // Trims from the end whatever the caret position, so "1234" becomes "123".
             var next = box.Text.Length - 1;
             box.Text = box.Text[..next];
-            vm.ConfirmationCode = box.Text;
+            vm.OtpCode = box.Text;
             // Marks the key handled so the box does not delete a second character.
             e.Handled = true;
         }

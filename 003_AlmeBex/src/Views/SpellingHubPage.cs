@@ -45,8 +45,8 @@ public sealed partial class SpellingHubPage : Page
         {
             // Returning early on an unchanged state stops every resize from removing and re-adding
             // both panels.
-            if (_currentWidthState == WidthState.Wide) return;
-            _currentWidthState = WidthState.Wide;
+            if (_currentWidthState == LayoutStateConstants.WideState) return;
+            _currentWidthState = LayoutStateConstants.WideState;
 
             // At 1000 wide, 1000 × 0.42 = 420, which is raised to 440. At 1200 wide it is 504. At
             // 1400 wide, 588 is capped at 560.
@@ -72,8 +72,8 @@ public sealed partial class SpellingHubPage : Page
         }
         else
         {
-            if (_currentWidthState == WidthState.Narrow) return;
-            _currentWidthState = WidthState.Narrow;
+            if (_currentWidthState == LayoutStateConstants.NarrowState) return;
+            _currentWidthState = LayoutStateConstants.NarrowState;
 
             WordsRow.Height = new GridLength(1, GridUnitType.Star);
             ControlsRow.Height = GridLength.Auto;
@@ -112,16 +112,16 @@ public sealed partial class SpellingHubPage : Page
     /// Does nothing if the page is not hosted in a Frame.
     /// </summary>
     private void OnPracticeRequested(object sender, SpellingPlayRequest request)
-        => this.Frame?.Navigate(typeof(SpellingPlayPage), request);
+        => _ = this.Frame is { } frame ? new Uno.Extensions.Navigation.FrameNavigator(frame).NavigateRouteAsync(this, "SpellingPlay", request) : null;
 
     private void OnFlipFixersRequested(object sender, FlipFixerRequest request)
-        => this.Frame?.Navigate(typeof(FlipFixersPage), request.Letter);
+        => this.Frame?.Navigate(typeof(FlipFixerPage), request);
 
     // --- Per-word actions ------------------------------------------
     private async void OnWordClick(object sender, RoutedEventArgs e)
     {
         // Only senders whose DataContext is a WordProgress trigger sharing.
-        if (sender is FrameworkElement { DataContext: WordProgress word })
+        if (sender is FrameworkElement { DataContext: SpellingHubWord word })
             await _vm.ShareWordAsync(word);
     }
 }

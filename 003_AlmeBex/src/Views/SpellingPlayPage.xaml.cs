@@ -36,7 +36,7 @@ public sealed partial class SpellingPlayPage : Page
         InitializeComponent();
 
         _vm = new SpellingPlayViewModel();
-        _wakeLock = new ScreenWakeLockScope(_vm);
+        _wakeLock = new ScreenWakeLockScope(App.Services);
         DataContext = _vm;
 
         _narrowWordsLayout = WriteWordsRepeater.Layout;
@@ -130,7 +130,7 @@ public sealed partial class SpellingPlayPage : Page
         base.OnNavigatedFrom(e);
 
         _vm.CloseRequested -= OnCloseRequested;
-        _wakeLock.Dispose();
+        _wakeLock.Release();
     }
 
     private void OnCloseRequested(object? sender, EventArgs e) => Shell.TryNavigateTo("..");

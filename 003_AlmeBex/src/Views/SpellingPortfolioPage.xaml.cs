@@ -25,6 +25,9 @@ public sealed partial class SpellingPortfolioPage : Page
     public SpellingPortfolioPage()
     {
         this.InitializeComponent();
+        _vm = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<SpellingPortfolioViewModel>(App.Services);
+        DataContext = _vm;
+        SizeChanged += (_, e) => ApplyWidthState(e.NewSize.Width);
     }
 
     private void ApplyWidthState(double width)
@@ -142,7 +145,7 @@ public sealed partial class SpellingPortfolioPage : Page
     private void OnViewSessionClick(object sender, RoutedEventArgs e)
     {
         // Clicks from a Button whose DataContext is not a SpellingSessionListItem are ignored.
-        if (sender is Button { DataContext: SpellingSessionListItem item })
+        if (sender is Button { DataContext: SpellingSessionRow item })
         {
             OpenSessionDetail(item);
         }
@@ -152,7 +155,7 @@ public sealed partial class SpellingPortfolioPage : Page
     {
         // This matches any FrameworkElement rather than only a Button, so any element carrying the
         // item can open the detail.
-        if (sender is FrameworkElement { DataContext: SpellingSessionListItem item })
+        if (sender is FrameworkElement { DataContext: SpellingSessionRow item })
         {
             OpenSessionDetail(item);
         }

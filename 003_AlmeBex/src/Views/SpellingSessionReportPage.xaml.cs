@@ -18,4 +18,25 @@ public sealed partial class SpellingSessionReportPage : Page
     private const double NarrowMaxWidth = 900;
 
     private bool _capturing;
+
+    public SpellingSessionReportPage()
+    {
+        InitializeComponent();
+        _vm = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<SpellingSessionReportViewModel>(App.Services);
+        DataContext = _vm;
+    }
+
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
+    {
+        base.OnNavigatedTo(e);
+        if (e.Parameter is SpellingSessionReportRequest request)
+            await _vm.LoadAsync(request);
+    }
+
+    protected override void OnNavigatedFrom(NavigationEventArgs e)
+    {
+        base.OnNavigatedFrom(e);
+        _vm.StopSpeaking();
+        _vm.ReleaseAudio();
+    }
 }

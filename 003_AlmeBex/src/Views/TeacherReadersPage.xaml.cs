@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml.Controls;
 using AlmeBex.ViewModels;
 
@@ -11,22 +12,22 @@ public sealed partial class TeacherReadersPage
     public TeacherReadersPage()
     {
         this.InitializeComponent();
+        _vm = App.Services.GetRequiredService<TeacherReadersViewModel>();
     }
 
     protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
         // Runs after the base call, on every visit to the page.
-        await FeedAlertsService.Instance.RefreshAsync();
+        await _vm.LoadAsync();
     }
 
     private void OnOpenReportsClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
     {
-        // Without a running App that has services, the click does nothing.
-        if (Microsoft.UI.Xaml.Application.Current is App app && app.Services != null)
-        {
-            NavigationHelper.NavigateFromRootFrame(app.Services, typeof(TeacherReportsPage));
-        }
+        // The readers' reports open in this page's frame.
+        // By route, so this page doesn't depend on the portfolio page's type.
+        if (Frame is { } frame)
+            _ = new Uno.Extensions.Navigation.FrameNavigator(frame).NavigateRouteAsync(this, "ReadingPortfolio");
     }
 
     private async void OnCaptionClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)

@@ -62,8 +62,7 @@ public sealed partial class WordListPlayPage : Page
         _vm.WritePracticeRequested += OnWritePracticeRequested;
 
         _screenUsage = new ScreenUsageReporter(this);
-        // The lambda reads IsGameRunning each time it is called, not a snapshot taken here.
-        _wakeLock = new ScreenWakeLockScope(() => _vm.IsGameRunning);
+        _wakeLock = new ScreenWakeLockScope(App.Services);
     }
     private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {

@@ -11,7 +11,7 @@ public sealed partial class NotificationsPage : Microsoft.UI.Xaml.Controls.Page
 
 	public NotificationsPage()
 	{
-		_vm = new NotificationsViewModel();
+		_vm = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<NotificationsViewModel>(App.Services);
 		this.InitializeComponent();
 		DataContext = _vm;
 	}
@@ -41,14 +41,14 @@ public sealed partial class NotificationsPage : Microsoft.UI.Xaml.Controls.Page
 		if (item.ArticleGuid is not null)
 		{
 			// When App.NavigateToArticle is set it opens the article; otherwise this page's Frame
-			// shows ArticleViewer, and nothing opens if the page has no Frame.
+			// shows it on the help page, and nothing opens if the page has no Frame.
 			if (App.NavigateToArticle is { } nav)
 			{
 				nav(item.ArticleGuid);
 			}
 			else
 			{
-				Frame?.Navigate(typeof(ArticleViewer), item.ArticleGuid);
+				Frame?.Navigate(typeof(HelpPage), item.ArticleGuid.ToString());
 			}
 		}
 	}

@@ -97,6 +97,16 @@ public sealed class AiConsentService : IAiConsentService, IAiConsentGate
         return Decide(state, _stateFromServer);
     }
 
+    public async Task<AiGateOutcome> ResolveOutcomeAsync(AiPurpose purpose, CancellationToken ct = default)
+    {
+        var outcome = (await CheckAsync(purpose, ct)).Outcome;
+        return outcome == AiGateOutcome.Allowed ? AiGateOutcome.Proceed : outcome;
+    }
+
+    public Task EnableBothAsync(CancellationToken ct = default) => SaveAsync(true, ct);
+
+    public bool AllowsMeteredAi() => _state == AiConsentState.Allowed && _stateFamilyId == _auth.Uid;
+
     /// <summary>
     /// Reads the server's record afresh and fails closed: only a recorded grant allows. The client
     /// already carries the account's session, so the token and endpoint are not needed here.

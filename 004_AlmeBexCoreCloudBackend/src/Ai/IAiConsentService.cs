@@ -33,4 +33,10 @@ public interface IAiConsentService
     /// transport failure: the caller must never report a change that did not persist.
     /// </summary>
     Task SaveAsync(bool granted, CancellationToken ct = default);
+
+    /// <summary>What a request for <paramref name="purpose"/> should do now: proceed, prompt, or decline.</summary>
+    Task<AiGateOutcome> ResolveOutcomeAsync(AiPurpose purpose, CancellationToken ct = default);
+
+    /// <summary>Records consent for every AI purpose (the Settings "Enable" offer).</summary>
+    Task EnableBothAsync(CancellationToken ct = default);
 }

@@ -13,6 +13,8 @@ public sealed class NoopAiConsentGate : IAiConsentGate
     public Task<AiConsentDecision> EnsureCloudProcessingAllowedAsync(
         string accessToken, string apiKey, string backendUrl, CancellationToken ct = default) =>
         Task.FromResult(Allowed);
+
+    public bool AllowsMeteredAi() => true;
 }
 
 /// <summary>A refusal log that keeps nothing, so no refusal is reported.</summary>

@@ -17,6 +17,7 @@ public sealed class EdgeFunctionTranscriber : ICloudTranscriber
     private readonly EdgeFunctionClient _client;
     private readonly CloudBackendOptions _options;
     private readonly ILogger<EdgeFunctionTranscriber> _logger;
+    private int _inFlight;
 
     public EdgeFunctionTranscriber(
         EdgeFunctionClient client,
@@ -29,6 +30,8 @@ public sealed class EdgeFunctionTranscriber : ICloudTranscriber
     }
 
     public bool IsConfigured => _options.IsConfigured;
+
+    public bool IsStreaming => Volatile.Read(ref _inFlight) > 0;
 
     public async Task<TranscriptResult> TranscribeAsync(
         byte[] audio, string fileName, string? language,
@@ -53,6 +56,7 @@ public sealed class EdgeFunctionTranscriber : ICloudTranscriber
         };
 
         TranscribeResponse? response;
+        Interlocked.Increment(ref _inFlight);
         try
         {
             response = await _client.InvokeAsync<TranscribeRequest, TranscribeResponse>(
@@ -95,6 +99,10 @@ public sealed class EdgeFunctionTranscriber : ICloudTranscriber
         {
             throw new TransientEnrichmentException(
                 "cloud resync is holding the hosted transcription backend", error);
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _inFlight);
         }
 
         // A null response and a null Text both fail; an empty Text passes.

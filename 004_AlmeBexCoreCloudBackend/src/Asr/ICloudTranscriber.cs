@@ -13,6 +13,9 @@ public interface ICloudTranscriber
 
     bool IsConfigured { get; }
 
+    /// <summary>True while a transcription request is in flight.</summary>
+    bool IsStreaming { get; }
+
     Task<TranscriptResult> TranscribeAsync(byte[] audio, string fileName, string language = "zh",
         CancellationToken ct = default, IProgress<TimeSpan>? waiting = null, AiPurpose? disclosedAs = null);
 

@@ -45,6 +45,37 @@ public sealed class ReaderTeacherLink
 
     /// <summary>Whether the reader can act on this row now.</summary>
     public bool IsActionable => Status == ReaderAccessGrantStatus.Pending;
+
+    /// <summary>The effective status at <paramref name="now"/>: a pending request past its expiry counts as ended.</summary>
+    public ReaderAccessGrantStatus Effective(DateTimeOffset now) =>
+        EffectiveStatus == ReaderAccessGrantStatus.Pending && ExpiresAt != default && ExpiresAt <= now
+            ? ReaderAccessGrantStatus.Revoked
+            : EffectiveStatus;
+
+    /// <summary>A teacher's pending request, which the reader approves or declines.</summary>
+    public bool CanApprove => IsActionable && InitiatedBy == ReaderAccessGrantInitiator.Teacher;
+    public bool CanDecline => CanApprove;
+
+    /// <summary>The reader's own pending request, which the reader may take back.</summary>
+    public bool CanWithdraw => IsActionable && InitiatedBy == ReaderAccessGrantInitiator.Family;
+
+    /// <summary>An accepted link, which the reader may end.</summary>
+    public bool CanRevoke => Status == ReaderAccessGrantStatus.Active;
+
+    public string StatusText(ReaderAccessGrantStatus effective) => effective switch
+    {
+        ReaderAccessGrantStatus.Pending => InitiatedBy == ReaderAccessGrantInitiator.Teacher ? "Asked to follow your reading" : "Request sent",
+        ReaderAccessGrantStatus.Active => "Connected",
+        _ => IsPaused ? "Paused" : "Ended",
+    };
+
+    /// <summary>Empty when there is nothing to add under the status.</summary>
+    public string StatusDetail(ReaderAccessGrantStatus effective) => effective switch
+    {
+        ReaderAccessGrantStatus.Pending when ExpiresAt != default => $"Expires {ExpiresAt.ToLocalTime():d MMM yyyy}",
+        ReaderAccessGrantStatus.Revoked when IsPaused => "The teacher's account can't read shared work at the moment.",
+        _ => string.Empty,
+    };
 }
 
 /// <summary>

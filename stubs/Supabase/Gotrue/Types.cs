@@ -5,15 +5,8 @@ namespace Supabase.Gotrue
     {
         public string? Id { get; set; }
         public string? Email { get; set; }
-        public string? Aud { get; set; } = "authenticated";
-        public string? Role { get; set; } = "authenticated";
         public DateTime CreatedAt { get; set; }
-        public DateTime? UpdatedAt { get; set; }
-        public DateTime? EmailConfirmedAt { get; set; }
-        public DateTime? ConfirmedAt => EmailConfirmedAt;
-        public DateTime? LastSignInAt { get; set; }
         public Dictionary<string, object> UserMetadata { get; set; } = [];
-        public Dictionary<string, object> AppMetadata { get; set; } = new() { ["provider"] = "email" };
         public List<UserIdentity> Identities { get; set; } = [];
     }
 
@@ -25,7 +18,6 @@ namespace Supabase.Gotrue
         public string? Provider { get; set; }
         public Dictionary<string, object> IdentityData { get; set; } = [];
         public DateTime CreatedAt { get; set; }
-        public DateTime? LastSignInAt { get; set; }
     }
 
     public class Session
@@ -52,20 +44,16 @@ namespace Supabase.Gotrue
     public class SignUpOptions
     {
         public Dictionary<string, object>? Data { get; set; }
-        public string? RedirectTo { get; set; }
     }
 
     public class SignInWithPasswordlessEmailOptions(string email)
     {
         public string Email { get; set; } = email;
         public bool ShouldCreateUser { get; set; } = true;
-        public string? EmailRedirectTo { get; set; }
-        public Dictionary<string, object>? Data { get; set; }
     }
 
     public class PasswordlessSignInState
     {
-        public string? PKCEVerifier { get; set; }
     }
 
     public static class Constants

@@ -35,7 +35,7 @@ internal static class Conditions
             Operator.Equals when isNull => $"{col} IS NULL",
             Operator.NotEqual when isNull => $"{col} IS NOT NULL",
             Operator.In => $"{col} = ANY({sql.Arg(value is IEnumerable and not string ? value : Array.Empty<object>())}::{type}[])",
-            Operator.Like or Operator.ILike => $"{col}::text {(op == Operator.Like ? "LIKE" : "ILIKE")} {sql.Arg(ModelInfo.Text(value)!.Replace('*', '%'))}",
+            Operator.ILike => $"{col}::text ILIKE {sql.Arg(ModelInfo.Text(value)!.Replace('*', '%'))}",
             _ => $"{col} {Symbol(op)} {sql.Arg(value)}::{type}",
         };
     };

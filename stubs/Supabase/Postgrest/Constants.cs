@@ -3,7 +3,7 @@ namespace Supabase.Postgrest;
 
 public static class Constants
 {
-    public enum Operator { Equals, NotEqual, GreaterThan, GreaterThanOrEqual, LessThan, LessThanOrEqual, Is, In, Like, ILike }
+    public enum Operator { Equals, NotEqual, GreaterThan, GreaterThanOrEqual, LessThan, LessThanOrEqual, Is, In, ILike }
 
     public enum Ordering { Ascending, Descending }
 

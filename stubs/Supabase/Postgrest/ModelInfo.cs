@@ -49,7 +49,8 @@ internal sealed class ModelInfo
         if (name is null) return null;
         var col = p.GetCustomAttribute<ColumnAttribute>();
         var key = p.GetCustomAttribute<PrimaryKeyAttribute>();
-        return new(name, p, col?.IgnoreOnInsert ?? false, col?.IgnoreOnUpdate ?? false, key is not null, key?.ShouldInsert ?? false);
+        // A key that is also a [Column] is written like any column; a bare key only when shouldInsert says so.
+        return new(name, p, col?.IgnoreOnInsert ?? false, col?.IgnoreOnUpdate ?? false, key is not null, col is not null || (key?.ShouldInsert ?? false));
     }
 
     private static void MapColumns(JsonTypeInfo info)

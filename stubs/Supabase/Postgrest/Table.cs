@@ -113,10 +113,10 @@ public class Table<T> : IPostgrestTable<T> where T : BaseModel, new()
     }
 
     public Task<ModeledResponse<T>> Insert(T model, QueryOptions? options = null, CancellationToken cancellationToken = default) =>
-        Write([model], options, upsert: false, cancellationToken);
+        Write([model], options, upsert: options?.Upsert ?? false, cancellationToken);
 
     public Task<ModeledResponse<T>> Insert(ICollection<T> models, QueryOptions? options = null, CancellationToken cancellationToken = default) =>
-        Write(models, options, upsert: false, cancellationToken);
+        Write(models, options, upsert: options?.Upsert ?? false, cancellationToken);
 
     public Task<ModeledResponse<T>> Upsert(T model, QueryOptions? options = null, CancellationToken cancellationToken = default) =>
         Write([model], options, upsert: true, cancellationToken);
@@ -191,7 +191,7 @@ public class Table<T> : IPostgrestTable<T> where T : BaseModel, new()
             {
                 var row = Row(model);
                 var columns = _model.Columns
-                    .Where(c => !c.IgnoreOnInsert && (upsert || !c.IsKey || c.KeyShouldInsert))
+                    .Where(c => upsert ? !c.IgnoreOnInsert && !c.IgnoreOnUpdate : !c.IgnoreOnInsert && (!c.IsKey || c.KeyShouldInsert))
                     .Where(c => !(row[c.Name] is null && schema.Column(c.Name).HasDefault))
                     .Select(c => c.Name).ToList();
                 var sql = new Sql(schema);

@@ -11,8 +11,6 @@ namespace Supabase.Realtime
         public enum EventType { Insert, Update, Delete, PostgresChanges, Broadcast, Presence, Unknown }
 
         public enum SocketState { Open, Close, Reconnect, Error }
-
-        public enum ChannelState { Closed, Errored, Joined, Joining, Leaving }
     }
 
     public class ChannelOptions
@@ -37,7 +35,6 @@ namespace Supabase.Realtime
 
         public string Topic { get; } = topic;
         public bool IsJoined { get; private set; }
-        public Constants.ChannelState State => IsJoined ? Constants.ChannelState.Joined : Constants.ChannelState.Closed;
 
         public RealtimeChannel Register(PostgresChangesOptions postgresChangesOptions)
         {
@@ -48,16 +45,12 @@ namespace Supabase.Realtime
         public void AddPostgresChangeHandler(PostgresChangesOptions.ListenType listenType, IRealtimeChannel.PostgresChangesHandler postgresChangeHandler) =>
             _handlers.Add((listenType, postgresChangeHandler));
 
-        public void RemovePostgresChangeHandler(PostgresChangesOptions.ListenType listenType, IRealtimeChannel.PostgresChangesHandler postgresChangeHandler) =>
-            _handlers.Remove((listenType, postgresChangeHandler));
-
         public Task<RealtimeChannel> Subscribe(int timeoutMs = 10000)
         {
             IsJoined = true;
             return Task.FromResult(this);
         }
 
-        public void Unsubscribe() => IsJoined = false;
     }
 
     public class Client : IRealtimeClient<RealtimeSocket, RealtimeChannel>
@@ -66,8 +59,6 @@ namespace Supabase.Realtime
         private readonly List<IRealtimeClient<RealtimeSocket, RealtimeChannel>.SocketStateEventHandler> _handlers = [];
 
         public RealtimeSocket? Socket { get; private set; } = new();
-
-        public IReadOnlyDictionary<string, RealtimeChannel> Subscriptions => _channels;
 
         public Task<IRealtimeClient<RealtimeSocket, RealtimeChannel>> ConnectAsync()
         {
@@ -92,11 +83,6 @@ namespace Supabase.Realtime
         public void AddPostgresChangesHandler(PostgresChangesOptions.ListenType listenType, PostgresChangesOptions options,
             IRealtimeChannel.PostgresChangesHandler handler, string channelName) =>
             Channel(channelName).Register(options).AddPostgresChangeHandler(listenType, handler);
-
-        public void Remove(RealtimeChannel channel)
-        {
-            lock (_channels) _channels.Remove(channel.Topic);
-        }
 
         public void SetAuth(string jwt)
         {
@@ -206,7 +192,5 @@ namespace Supabase.Realtime.Socket
     /// <summary>A message on the socket; the stand-in socket sends none.</summary>
     public class SocketResponse
     {
-        public string? Event { get; set; }
-        public string? Topic { get; set; }
     }
 }

@@ -5,7 +5,6 @@ namespace Supabase.Storage
 {
     public class FileOptions
     {
-        public string CacheControl { get; set; } = "3600";
         public string ContentType { get; set; } = "text/plain;charset=UTF-8";
         public bool Upsert { get; set; }
     }
@@ -21,11 +20,6 @@ namespace Supabase.Storage
     {
         public string? Name { get; set; }
         public string? BucketId { get; set; }
-        public string? Id { get; set; }
-        public DateTime? CreatedAt { get; set; }
-        public DateTime? UpdatedAt { get; set; }
-        public bool IsFolder { get; set; }
-        public Dictionary<string, object> MetaData { get; set; } = [];
     }
 
     public class Client(string? root = null)
@@ -63,10 +57,6 @@ namespace Supabase.Storage
             return $"{BucketId}/{supabasePath}";
         }
 
-        public Task<string> Upload(string localFilePath, string supabasePath, FileOptions? options = null,
-            EventHandler<float>? onProgress = null, bool inferContentType = true) =>
-            Upload(File.ReadAllBytes(localFilePath), supabasePath, options, onProgress, inferContentType);
-
         public async Task<byte[]> Download(string supabasePath, EventHandler<float>? onProgress = null)
         {
             var file = PathOf(supabasePath);
@@ -86,33 +76,17 @@ namespace Supabase.Storage
                 .Where(e => string.IsNullOrEmpty(options.Search) || e.Name.Contains(options.Search, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(e => e.Name, StringComparer.Ordinal)
                 .Skip(options.Offset).Take(options.Limit)
-                .Select(e => new FileObject
-                {
-                    Name = e.Name,
-                    BucketId = BucketId,
-                    Id = e is FileInfo ? e.Name : null,
-                    IsFolder = e is DirectoryInfo,
-                    CreatedAt = e.CreationTimeUtc,
-                    UpdatedAt = e.LastWriteTimeUtc,
-                    MetaData = e is FileInfo f ? new() { ["size"] = f.Length } : [],
-                });
+                .Select(e => new FileObject { Name = e.Name, BucketId = BucketId });
             return Task.FromResult<List<FileObject>?>([.. entries]);
         }
 
-        public Task<List<FileObject>?> Remove(List<string> paths)
+        public Task<FileObject?> Remove(string path)
         {
-            var removed = new List<FileObject>();
-            foreach (var p in paths)
-            {
-                var file = PathOf(p);
-                if (!File.Exists(file)) continue;
-                File.Delete(file);
-                removed.Add(new FileObject { Name = p, BucketId = BucketId });
-            }
-            return Task.FromResult<List<FileObject>?>(removed);
+            var file = PathOf(path);
+            if (!File.Exists(file)) return Task.FromResult<FileObject?>(null);
+            File.Delete(file);
+            return Task.FromResult<FileObject?>(new FileObject { Name = path, BucketId = BucketId });
         }
-
-        public async Task<FileObject?> Remove(string path) => (await Remove([path]))?.FirstOrDefault();
 
         /// <summary>A file:// address of the object; this local store checks no expiry.</summary>
         public Task<string> CreateSignedUrl(string path, int expiresIn)
@@ -121,8 +95,6 @@ namespace Supabase.Storage
             if (!File.Exists(file)) throw new SupabaseStorageException("Object not found") { StatusCode = 404 };
             return Task.FromResult(new Uri(file).AbsoluteUri);
         }
-
-        public string GetPublicUrl(string path) => new Uri(PathOf(path)).AbsoluteUri;
 
         private string PathOf(string objectPath)
         {

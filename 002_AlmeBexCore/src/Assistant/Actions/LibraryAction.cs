@@ -7,6 +7,9 @@ public abstract record LibraryAction
 
     public string? Detail { get; init; }
 
+    /// <summary>The cover shown beside the step, when it is about one book.</summary>
+    public string? CoverPath { get; init; }
+
     public virtual bool IsDestructive => false;
 }
 

@@ -22,7 +22,7 @@ public sealed class CachedLicenseService(
         var uid = family.Uid;
         // A fresh cache entry is returned even when online, so the network is contacted only after
         // the cache misses. Entries are keyed by the family uid read once here.
-        if (cache.TryLoad(uid) is { } cached)
+        if (cache.TryLoad(uid) is { IsValid: true } cached)
         {
             logger.LogInformation("License served from cache (plan={Plan})", cached.Tier);
             return cached;

@@ -4,8 +4,6 @@ using AlmeBex.Core.Assistant.Actions;
 using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.Recap;
-using AlmeBex.Core.Refinement;
 
 namespace AlmeBex.Services.Editing;
 

@@ -67,7 +67,7 @@ public sealed class AsrDialogListener : IDialogListener
         if (SupportsStreaming)
         {
             var live = await _asr.StartLiveSessionAsync(
-                new LiveAsrOptions(Language: _language, InterimResults: true), ct).ConfigureAwait(false);
+                new LiveAsrOptions { Language = _language, InterimResults = true }, ct).ConfigureAwait(false);
             return new LiveSession(live);
         }
 
@@ -79,6 +79,7 @@ public sealed class AsrDialogListener : IDialogListener
     private sealed class LiveSession : IDialogListenSession
     {
         private readonly ILiveAsrSession _inner;
+        private readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
 
         public LiveSession(ILiveAsrSession inner)
         {
@@ -103,10 +104,14 @@ public sealed class AsrDialogListener : IDialogListener
         private void OnFailed(object? sender, LiveRecognitionFailure failure)
             => Failed?.Invoke(this, failure);
 
-        public async Task<VoiceTurn> CompleteAsync(CancellationToken ct = default)
+        /// <summary>How long the session has listened (fixed once it finished).</summary>
+        public TimeSpan Duration => _clock.Elapsed;
+
+        public async Task<VoiceTurn> FinishAsync()
         {
-            var result = await _inner.CompleteAsync(ct).ConfigureAwait(false);
-            return VoiceTurn.FromTranscript(result);
+            var result = await _inner.StopAsync().ConfigureAwait(false);
+            _clock.Stop();
+            return new VoiceTurn(result.Text ?? string.Empty, Duration, string.Empty, Failure);
         }
 
         public async ValueTask DisposeAsync()
@@ -126,6 +131,7 @@ public sealed class AsrDialogListener : IDialogListener
         private readonly string _language;
         private readonly IAudioDecoder? _decoder;
         private bool _stopped;
+        private readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
 
         public BatchSession(IRecordingSession recording, IAsrService asr, string language,
             IAudioDecoder? decoder)
@@ -144,16 +150,26 @@ public sealed class AsrDialogListener : IDialogListener
             remove { }
         }
 
-        public async Task<VoiceTurn> CompleteAsync(CancellationToken ct = default)
+        // A batch take fails only by throwing from FinishAsync.
+        public event EventHandler<LiveRecognitionFailure>? Failed
+        {
+            add { }
+            remove { }
+        }
+
+        public TimeSpan Duration => _clock.Elapsed;
+
+        public async Task<VoiceTurn> FinishAsync()
         {
             if (_recording is null)
                 throw new InvalidOperationException("Listen session was reattached after disposal.");
 
             // Stopping comes first because transcription needs the file path that the stopped
             // recording returns.
-            var path = await _recording.StopAsync(ct).ConfigureAwait(false);
-            var result = await _asr.TranscribeAsync(path, _language, ct: ct).ConfigureAwait(false);
-            return VoiceTurn.FromTranscript(result);
+            var path = await _recording.StopAsync().ConfigureAwait(false);
+            _clock.Stop();
+            var result = await _asr.TranscribeAsync(path, _language).ConfigureAwait(false);
+            return new VoiceTurn(result.Text ?? string.Empty, Duration, path);
         }
 
         public async ValueTask DisposeAsync()
@@ -163,13 +179,16 @@ public sealed class AsrDialogListener : IDialogListener
 }
 
 /// <summary>
-/// One captured spoken turn: its transcript, the recorded audio artifact, its
-/// duration and capture route, and whether nothing was heard or recognition failed.
+/// One captured spoken turn: its transcript (and whether it came from the live recogniser), the
+/// recorded audio artifact and its decoded PCM when it fits, its duration and capture route, and
+/// whether nothing was heard or recognition failed.
 /// </summary>
 public sealed record OralCapturedTurn(
-    string Transcript,
-    string AudioPath,
-    TimeSpan Duration,
+    string? Transcript,
+    bool LiveTranscript,
     OralCaptureRoute Route,
+    string AudioFilePath,
+    byte[]? AudioData = null,
+    TimeSpan? RecordedDuration = null,
     bool NothingHeard = false,
     LiveRecognitionFailure? Failure = null);

@@ -167,7 +167,7 @@ public sealed partial class OralTurnCapture
             System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void RememberIfLanguageUnavailable(LiveRecognitionFailure failure)
         {
-            if (failure.Kind == LiveRecognitionFailureKind.LanguageUnavailable)
+            if (failure.Kind == LiveRecognitionErrorKind.LanguageUnavailable)
             {
                 _owner.RememberLanguageUnavailable(_language);
             }
@@ -200,7 +200,7 @@ public sealed partial class OralTurnCapture
 
         public async Task<OralCapturedTurn> FinishAsync(CancellationToken ct)
         {
-            var transcript = NormaliseTranscription(await _inner.FinishAsync(ct));
+            var transcript = NormaliseTranscription((await _inner.StopAsync()).Text);
             var audioPath = OralAudioApp.ResolveOwnedCapture(_audioPath);
             return new OralCapturedTurn(
                 Transcript: transcript,
@@ -267,7 +267,7 @@ public sealed partial class OralTurnCapture
                     _recording.FilePath, ct);
                 if (pcm is not null)
                 {
-                    audioData = PcmWire.Encode(pcm.MonoFloat, pcm.SampleRate);
+                    audioData = PcmWire.Encode(pcm.Samples, pcm.SampleRate);
                 }
             }
 
@@ -289,4 +289,22 @@ public sealed partial class OralTurnCapture
             }
         }
     }
+
+    /// <summary>Transcribes a recorded turn; null when nothing usable came back.</summary>
+    private async Task<string?> TranscribeAsync(string audioPath, CancellationToken ct, string language)
+    {
+        try
+        {
+            return (await _asr.TranscribeAsync(audioPath, language, ct)).Text;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "Transcribing the recorded turn failed");
+            return null;
+        }
+    }
+
+    /// <summary>Trims the transcript; blank counts as nothing heard (null).</summary>
+    private static string? NormaliseTranscription(string? transcript) =>
+        string.IsNullOrWhiteSpace(transcript) ? null : transcript.Trim();
 }

@@ -241,4 +241,7 @@ public sealed partial class ReadAloudPlayer
     /// </summary>
     private void SubscribeBoundaries() => _tracker.UtteranceRangeSpoken = OnUtteranceRangeSpoken;
     private void UnsubscribeBoundaries() => _tracker.UtteranceRangeSpoken = null;
+
+    /// <summary>The text the chips spell, as the voice speaks it.</summary>
+    private static string EchoText(IReadOnlyList<ReadingChar> chips) => string.Concat(chips.Select(c => c.Text));
 }

@@ -9,6 +9,8 @@ public interface IUserRepository
     event EventHandler<string>? FamilyRenamed;
 
     Task<IReadOnlyList<User>> GetByFamilyIdAsync(Guid familyId, CancellationToken ct);
+    /// <summary>Every member the signed-in user may see (their family).</summary>
+    Task<IReadOnlyList<User>> GetAllAsync(CancellationToken ct = default);
     Task DemoteAdminAsync(Guid userId, CancellationToken ct);
     Task UpdateProfileAsync(Guid userId, string? displayName, CancellationToken ct);
     Task<string?> GetNameAsync(CancellationToken ct);

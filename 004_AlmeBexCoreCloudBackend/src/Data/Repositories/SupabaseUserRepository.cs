@@ -96,6 +96,15 @@ public sealed class SupabaseUserRepository : IUserRepository
             m.CreatedAt)).ToList();
     }
 
+    public async Task<IReadOnlyList<AlmeBex.Core.CloudBackend.Models.User>> GetAllAsync(CancellationToken ct = default)
+    {
+        var r = await _supabase.From<SupabasePublicUserRow>().Get(ct);
+        return r.Models.Select(m => new AlmeBex.Core.CloudBackend.Models.User(
+            m.Id, m.Username, m.DisplayName, m.FamilyId,
+            m.Role == AlmeBex.Core.CloudBackend.Models.UserRole.Admin ? AlmeBex.Core.CloudBackend.Models.UserRole.Admin : AlmeBex.Core.CloudBackend.Models.UserRole.Member,
+            m.CreatedAt)).ToList();
+    }
+
     public async Task DemoteAdminAsync(Guid userId, CancellationToken ct)
     {
         // Only role and updated_at are rewritten; family and display name stay as they were.

@@ -1,0 +1,438 @@
+using System.IO.Compression;
+using System.Text.Json;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.Models;
+using AlmeBex.Core.Services;
+
+namespace AlmeBex.ViewModels;
+
+/// <summary>Loading the report's rows and the actions on them.</summary>
+public partial class ReadingReportViewModel
+{
+    private BookReportRequest? _request;
+
+    /// <summary>The most mistakes a reading's narration names.</summary>
+    private const int MaxNarratedMistakes = 12;
+
+    /// <summary>The report's heading (the book title).</summary>
+    public string Title => HeaderTitle;
+
+    partial void OnHeaderTitleChanged(string value) => OnPropertyChanged(nameof(Title));
+
+    public string? StatusOrError => string.IsNullOrEmpty(ErrorMessage) ? StatusMessage : ErrorMessage;
+
+    public Task LoadAsync(BookReadingRow row) =>
+        LoadAsync(new BookReportRequest(row.Session.UserId, row.Session.BookId ?? Guid.Empty, row.ReaderName,
+            row.BookTitle, row.SessionId));
+
+    /// <summary>
+    /// Loads one reader's readings of one book, newest first: the single session the request
+    /// names, or all of them with Whole book on.
+    /// </summary>
+    public async Task LoadAsync(BookReportRequest request, CancellationToken ct = default)
+    {
+        _request = request;
+        IsLoading = true;
+        ErrorMessage = "";
+        try
+        {
+            var book = request.BookId == Guid.Empty ? null : await _books.GetByIdAsync(request.BookId, ct);
+            _bookTitle = book?.Title ?? request.BookTitle;
+            if (!string.IsNullOrEmpty(book?.Language)) _bookLanguage = book.Language;
+            _lessonLabel = request.LessonLabel ?? "";
+            var pages = book is null ? [] : await _pages.GetForBookAsync(book.Id, ct);
+            _bookHasMultiplePages = pages.Count > 1;
+            var sessions = request.BookId == Guid.Empty
+                ? (await _sessions.GetForUserAsync(request.ReaderId, ct: ct)).Where(s => s.BookId is null).ToList()
+                : await _sessions.GetForUserAndBookAsync(request.ReaderId, request.BookId, ct);
+            var shown = sessions
+                .Where(s => ShowWholeBook || request.SessionId is null || s.Id == request.SessionId)
+                .OrderByDescending(s => s.StartedAt)
+                .ToList();
+            _canReview = _auth.CurrentRole is not null && _auth.CurrentUserId != request.ReaderId;
+
+            foreach (var old in Readings) old.DetachKaraoke();
+            Readings.Clear();
+            foreach (var session in shown)
+            {
+                Readings.Add(await BuildRowAsync(session, pages, request, ct));
+            }
+            HeaderTitle = _bookTitle;
+            SummaryText = Readings.Count == 0
+                ? ""
+                : $"{request.ReaderName} · {Readings.Count} reading(s) · average {Readings.Average(r => r.ScorePct):0}%";
+            IsEmpty = Readings.Count == 0;
+            UpdateWholeReportActions();
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogError(ex, "Reading report load failed");
+            ErrorMessage = "The report could not be loaded.";
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
+    private async Task<BookReadingRow> BuildRowAsync(
+        ReadingSession session, IReadOnlyList<Page> pages, BookReportRequest request, CancellationToken ct)
+    {
+        var analysis = await _sessions.GetAnalysisAsync(session.Id, ct);
+        var alignment = Deserialize<CharAlignment>(analysis?.AlignmentJson);
+        var segments = Deserialize<TranscriptSegment>(analysis?.TranscriptJson);
+        var overrides = alignment.Count == 0 ? [] : await _sessions.GetMarkOverridesAsync(session.Id, ct);
+        // The newest entry for each unit wins; a revert takes the correction back.
+        var corrected = overrides
+            .GroupBy(o => o.ReferenceIndex)
+            .Select(g => g.OrderByDescending(o => o.CreatedAt).First())
+            .Where(o => !o.IsRevert && o.CorrectedType == AlignmentType.Match)
+            .Select(o => o.ReferenceIndex);
+        var cjk = _bookLanguage.StartsWith("zh") || _bookLanguage.StartsWith("ja") || _bookLanguage.StartsWith("ko");
+        var duration = session.EndedAt - session.StartedAt;
+        var row = new BookReadingRow
+        {
+            SessionId = session.Id,
+            Session = session,
+            Analysis = analysis,
+            StartedAt = session.StartedAt,
+            DateDisplay = session.StartedAt.LocalDateTime.ToString("ddd d MMM yyyy · HH:mm"),
+            BookTitle = session.BookTitleSnapshot ?? _bookTitle,
+            LessonLabel = _lessonLabel,
+            ReaderName = request.ReaderName,
+            DurationText = duration is { TotalSeconds: > 0 } d ? $"{(int)d.TotalMinutes}:{d.Seconds:00}" : "",
+            ScorePct = analysis?.OverallScorePct ?? 0,
+            CanDelete = _auth.CurrentRole is not null,
+            CanReassign = _canReview,
+            Language = _bookLanguage,
+            IsEchoRead = session.CaptureKind == "echo",
+            EchoLabel = session.EchoUnit ?? "",
+            CanShare = _share.IsSupported,
+            CanExport = true,
+            Playback = string.IsNullOrEmpty(session.RecordingBlobPath)
+                ? null
+                : new RecordingPlaybackController(_audio, _blobs, _logger, session.RecordingBlobPath),
+            PageImages = pages.Where(p => !p.Skipped && p.ImageBlobPath is not null).Select(p => p.ImageBlobPath!).ToList(),
+            ReferenceText = string.Join("\n", pages.Where(p => !p.Skipped).Select(p => p.ReferenceText ?? p.OriginalOcrText ?? "")),
+            IsWholeBookScope = ShowWholeBook,
+            TranscriptPreview = string.Join(" ", segments.Select(s => s.Text)),
+            TranscriptUsesCharacterScript = cjk,
+        };
+        row.CanReanalyse = row.HasRecording && !string.IsNullOrWhiteSpace(row.ReferenceText);
+        row.ReanalyseBlockedText = row.CanReanalyse ? "" : "There is no recording or book text to analyse again.";
+        row.CanReanalyseWholeBook = row.CanReanalyse && _bookHasMultiplePages;
+        row.MarkReview = new MarkReviewSession(session.Id, alignment, corrected);
+        row.BuildAlignmentCells(row.MarkReview.Display, alignment, segments, _bookLanguage, Layout);
+        row.RefreshAdjustAffordance();
+        ApplyScore(row);
+        return row;
+    }
+
+    private static List<T> Deserialize<T>(string? json)
+    {
+        if (string.IsNullOrWhiteSpace(json)) return [];
+        try
+        {
+            return JsonSerializer.Deserialize<List<T>>(json, AlignmentJson.Options) ?? [];
+        }
+        catch (JsonException)
+        {
+            return [];
+        }
+    }
+
+    /// <summary>Score, word counts and narration from the marks as the reviewer leaves them.</summary>
+    private static void ApplyScore(BookReadingRow row)
+    {
+        if (row.Analysis is null)
+        {
+            row.ScoreText = row.HasRecording ? "Not analysed yet" : "No recording";
+            row.WordsSummaryText = "";
+            return;
+        }
+        var display = row.MarkReview?.Display ?? [];
+        var score = row.MarkReview?.Score ?? default;
+        row.ScoreText = display.Count == 0 ? $"{row.Analysis.OverallScorePct:0}%" : $"{score.ScorePct:0}%";
+        row.WordsSummaryText = display.Count == 0
+            ? $"{row.Analysis.WordsCorrect} of {row.Analysis.WordsExpected} correct"
+            : $"{score.Correct} of {score.Expected} correct · {score.Missed} missed · {score.Substituted} misread · {score.Inserted} added";
+        if (row.Analysis.IsPartialRead)
+        {
+            row.PartialReadText = $"Read {row.Analysis.PartialWordsAttempted} of {row.Analysis.PartialWordsTotal} words";
+        }
+        var mistakes = display
+            .Where(a => a.Kind is AlignmentType.Missed or AlignmentType.Substituted)
+            .Take(MaxNarratedMistakes)
+            .Select(a => new ReadingMistake
+            {
+                Kind = a.Kind == AlignmentType.Missed ? ReadingMistakeKind.Missed : ReadingMistakeKind.Misread,
+                Expected = a.Expected ?? "",
+                Said = a.Said,
+                ReferenceIndex = a.ReferenceIndex,
+                UnitCount = 1,
+            })
+            .ToList();
+        row.Narration = new ReadingNarrationVm(
+            new ReadingNarration { Mistakes = mistakes, HiddenCount = 0, IsPerfect = display.Count > 0 && mistakes.Count == 0 },
+            score.Correct, score.Expected);
+    }
+
+    /// <summary>A reviewer's correction re-marks the row's cells and rescores it at once, then stores it.</summary>
+    private void HookMarkReview(BookReadingRow row)
+    {
+        if (row.MarkReview is not { } review) return;
+        review.Changed += async (_, _) =>
+        {
+            row.RebuildAlignmentCellTypes(review.Display);
+            ApplyScore(row);
+            try
+            {
+                await review.SaveAsync(_sessions, "report review");
+                StatusMessage = "Marks saved.";
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Saving mark overrides failed");
+                ErrorMessage = "The marks could not be saved.";
+            }
+        };
+    }
+
+    private void OnCommentsChanged()
+    {
+        foreach (var row in Readings)
+        {
+            row.Comments ??= _comments is null ? null : new ReaderCommentsSession(_comments, row.Session.UserId,
+                new AlmeBex.Core.Teaching.CommentAnchor(AlmeBex.Core.Teaching.CommentAnchorKind.Session, row.SessionId),
+                _commentAuthorKind, _auth.CurrentUserId, _auth.CurrentRole is UserRole.Admin or UserRole.Manager,
+                logger: _logger);
+        }
+    }
+
+    private IEnumerable<BookReadingRow> ReanalysableRows() => Readings.Where(IsReanalysableRow);
+
+    private void UpdateReanalyseWholeReport()
+    {
+        CanReanalyseWholeReport = ShowWholeBook && ReanalysableCount > 0 && !IsReanalysingWholeReport;
+        OnPropertyChanged(nameof(ReanalysableCount));
+        OnPropertyChanged(nameof(WholeReportTitle));
+    }
+
+    [RelayCommand(CanExecute = nameof(CanToggleScope))]
+    private async Task ToggleScope()
+    {
+        ShowWholeBook = !ShowWholeBook;
+        if (_request is not null) await LoadAsync(_request);
+    }
+
+    public bool CanReanalyzeRecording => !IsReanalysingWholeReport;
+    public bool CanReanalyzeWholeRecording => !IsReanalysingWholeReport;
+    public bool CanReanalyzeWholeReport => CanReanalyseWholeReport;
+    public bool IsEditorOpen => false;
+
+    /// <summary>Recording → transcription → alignment → score, stored as the session's new analysis.</summary>
+    public async Task ReanalyzeRecordingAsync(BookReadingRow row, CancellationToken ct = default)
+    {
+        if (!row.CanReanalyse || row.IsReanalysing) return;
+        row.IsReanalysing = true;
+        try
+        {
+            var analysis = await _reanalysis.ReanalyseAsync(row.Session, row.ReferenceText!, row.Language, ct);
+            if (analysis is null)
+            {
+                StatusMessage = "Nothing was heard in the recording; the report is unchanged.";
+                return;
+            }
+            _undoneReadings.MarkRescored(row.SessionId);
+            ReanalyseConfirmation = "Reanalysis done.";
+            var pages = row.Session.BookId is { } bookId ? await _pages.GetForBookAsync(bookId, ct) : [];
+            var fresh = await BuildRowAsync(row.Session, pages, _request!, ct);
+            var at = Readings.IndexOf(row);
+            row.DetachKaraoke();
+            if (at >= 0) Readings[at] = fresh;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogError(ex, "Reanalysis of {SessionId} failed", row.SessionId);
+            ErrorMessage = "The recording could not be reanalysed.";
+        }
+        finally
+        {
+            row.IsReanalysing = false;
+        }
+    }
+
+    public Task ReanalyzeWholeRecordingAsync(BookReadingRow row) => ReanalyzeRecordingAsync(row);
+
+    public async Task ReanalyzeWholeReportAsync()
+    {
+        _reanalyseWholeReportCts?.Cancel();
+        var cts = _reanalyseWholeReportCts = new CancellationTokenSource();
+        IsReanalysingWholeReport = true;
+        try
+        {
+            var rows = ReanalysableRows().ToList();
+            for (var i = 0; i < rows.Count && !cts.IsCancellationRequested; i++)
+            {
+                ReanalyseWholeReportProgress = $"Analysing reading {i + 1} of {rows.Count}: {rows[i].BookTitle}";
+                await ReanalyzeRecordingAsync(rows[i], cts.Token);
+            }
+            ReanalyseConfirmation = $"Reanalysis done for {rows.Count} readings.";
+        }
+        catch (OperationCanceledException)
+        {
+            StatusMessage = "Reanalysis stopped.";
+        }
+        finally
+        {
+            IsReanalysingWholeReport = false;
+            ReanalyseWholeReportProgress = "";
+            UpdateReanalyseWholeReport();
+        }
+    }
+
+    public Task CancelReanalyzeWholeReportAsync()
+    {
+        CancelReanalyseWholeReport();
+        return Task.CompletedTask;
+    }
+
+    public string ReanalysisStatus => ReanalyseWholeReportProgress;
+
+    partial void OnReanalyseWholeReportProgressChanged(string value) => OnPropertyChanged(nameof(ReanalysisStatus));
+
+    /// <summary>Saves the reading's recording where the user picks.</summary>
+    public async Task DownloadRecordingAsync(BookReadingRow row)
+    {
+        if (row.Session.RecordingBlobPath is not { } blob) return;
+        var ext = Path.GetExtension(blob);
+        var target = await _filePicker.SaveFileAsync(ExportFileNaming.ForRow(row) + ext, [ext]);
+        if (target is null) return;
+        await using (var audio = await _blobs.DownloadAsync(blob))
+        await using (var file = File.Create(target))
+            await audio.CopyToAsync(file);
+        StatusMessage = $"Saved to {target}.";
+    }
+
+    /// <summary>Gathers the whole book's recordings into one archive in the temp folder.</summary>
+    private async Task PrepareMergedRecordingAsync()
+    {
+        await _mergeGate.WaitAsync();
+        try
+        {
+            if (_mergedRecordingPath is not null) return;
+            var path = Path.Combine(Path.GetTempPath(), $"{WholeReportTitle}-{Guid.NewGuid():N}.zip");
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                foreach (var row in ReanalysableRows().OrderBy(r => r.StartedAt))
+                {
+                    var entry = zip.CreateEntry(ExportFileNaming.ForRow(row) + Path.GetExtension(row.Session.RecordingBlobPath));
+                    await using var audio = await _blobs.DownloadAsync(row.Session.RecordingBlobPath!);
+                    await using var stream = entry.Open();
+                    await audio.CopyToAsync(stream);
+                }
+            }
+            _mergedRecordingPath = path;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Gathering the whole book's recordings failed");
+            CanDownloadWholeRecording = false;
+        }
+        finally
+        {
+            _mergeGate.Release();
+        }
+    }
+
+    private void CleanUpMerged()
+    {
+        try
+        {
+            File.Delete(_mergedRecordingPath!);
+        }
+        catch (IOException ex)
+        {
+            _logger.LogDebug(ex, "Merged recording not removed");
+        }
+    }
+
+    public async Task DownloadWholeRecordingAsync()
+    {
+        IsDownloadingWholeRecording = true;
+        try
+        {
+            await PrepareMergedRecordingAsync();
+            if (_mergedRecordingPath is null) return;
+            var target = await _filePicker.SaveFileAsync(WholeReportTitle + ".zip", [".zip"]);
+            if (target is null) return;
+            File.Copy(_mergedRecordingPath, target, overwrite: true);
+            StatusMessage = $"Saved to {target}.";
+        }
+        finally
+        {
+            IsDownloadingWholeRecording = false;
+        }
+    }
+
+    public async Task DeleteReadingAsync(BookReadingRow row)
+    {
+        await _sessions.DeleteAsync(row.SessionId);
+        row.DetachKaraoke();
+        Readings.Remove(row);
+        IsEmpty = Readings.Count == 0;
+        UpdateWholeReportActions();
+    }
+
+    public Task<IReadOnlyList<ReaderOption>> GetReaderOptionsAsync(BookReadingRow row) =>
+        ActivityReassignSupport.BuildOptionsAsync(_users);
+
+    public async Task ReassignReaderAsync(BookReadingRow row, ReaderOption target)
+    {
+        if (target.Id == row.Session.UserId) return;
+        await _sessions.ReassignAsync(row.SessionId, target.Id);
+        row.DetachKaraoke();
+        Readings.Remove(row);
+        StatusMessage = $"Moved to {target.Name}.";
+    }
+
+    /// <summary>The report as text: one line per reading and its marks.</summary>
+    [RelayCommand]
+    private void CopyWholeReport()
+    {
+        var lines = new List<string> { $"{HeaderTitle}\t{SummaryText}" };
+        foreach (var row in Readings)
+        {
+            lines.Add($"{row.DateDisplay}\t{row.ScoreText}\t{row.WordsSummaryText}");
+            lines.AddRange(row.MarkReview?.Rows.Select(m => $"\t{m.Word}\t{(m.IsCorrected ? "Corrected" : m.MachineVerdict)}") ?? []);
+        }
+        var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
+        package.SetText(string.Join(Environment.NewLine, lines));
+        Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+        StatusMessage = "Report copied.";
+    }
+}
+
+/// <summary>File names for report exports.</summary>
+public static class ExportFileNaming
+{
+    public static string ForRow(BookReadingRow row) =>
+        Safe($"{row.BookTitle}-{row.StartedAt.LocalDateTime:yyyyMMdd-HHmm}");
+
+    public static string ForWholeBook(IReadOnlyList<BookReadingRow> rows, DateTimeOffset readAt) =>
+        Safe($"{rows.FirstOrDefault()?.BookTitle ?? "reading"}-{readAt.LocalDateTime:yyyyMMdd}");
+
+    private static string Safe(string name) =>
+        string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) || c == ' ' ? '_' : c));
+}
+
+/// <summary>Which stored sessions a report can upload again.</summary>
+public static class ReportUploadSelector
+{
+    /// <summary>A take with audio but no book text to score against.</summary>
+    public static bool IsAudioOnlySession(ReadingSession session) => session.BookId is null;
+
+    public static bool IsSpellingTestSession(ReadingSession session) => session.CaptureKind is "spelling" or "dictation";
+}
