@@ -227,6 +227,17 @@ public static class AppServices
         services.AddSingleton<AlmeBex.Core.CloudBackend.Reminders.IReadingActivityService, AlmeBex.Core.CloudBackend.Reminders.ReadingActivityService>();
         services.TryAddSingleton<ExamplePreviewTracker>();
         services.AddSingleton<AlmeBex.Core.AppSettings>();
+        services.AddSingleton<AlmeBex.Core.CloudBackend.Spelling.IHandwritingAssessor, AlmeBex.Core.CloudBackend.Spelling.EdgeFunctionHandwritingAssessor>();
+        services.AddSingleton<AlmeBex.Core.CloudBackend.Spelling.ISchoolTestReader, AlmeBex.Core.CloudBackend.Spelling.EdgeFunctionSchoolTestReader>();
+        services.AddSingleton<AlmeBex.Core.CloudBackend.Reminders.IReadingReminderService, AlmeBex.Core.CloudBackend.Reminders.ReadingReminderService>();
+        // Book editor: the OCR router over the registered engines, pinyin, the LLM text and enrichment calls, character breakdowns.
+        services.AddSingleton<IOcrRouter, OcrRouter>();
+        services.AddSingleton<AlmeBex.Core.Text.IPinyinService, AlmeBex.Core.Text.OfflinePinyinService>();
+        services.AddSingleton<ILlmTextService, EdgeFunctionLlmTextService>();
+        services.AddSingleton<IEnrichmentService, EnrichmentService>();
+        services.AddSingleton<AlmeBex.Core.Text.ICharacterCompositionService>(_ => new AlmeBex.Core.Text.CharacterCompositionService());
+        // Oral practice: the spoken-turn capture (one for the app, it remembers unavailable languages).
+        services.AddSingleton<AlmeBex.Services.Voice.OralTurnCapture>();
 
         // View models: every *ViewModel class of AlmeBex.ViewModels, a new one for each page.
         foreach (var type in typeof(AppServices).Assembly.GetTypes()

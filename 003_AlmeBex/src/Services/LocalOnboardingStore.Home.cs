@@ -13,6 +13,12 @@ public sealed partial class LocalOnboardingStore
             .Select(r => Enum.TryParse<HomeChecklistStep>(r, ignoreCase: true, out var step) ? step : (HomeChecklistStep?)null)
             .OfType<HomeChecklistStep>().ToList();
 
+    /// <summary>When the account's example preview started; null when it runs none.</summary>
+    public DateTimeOffset? ExamplePreviewStartedAt(Guid? authUserId)
+    {
+        lock (_preview) return authUserId is { } id && _preview.TryGetValue(id.ToString(), out var at) ? at : null;
+    }
+
     public bool IsChecklistHidden(Guid? authUserId) => LoadHomeState(authUserId)?.Dismissed == true;
 
     public Task SetChecklistHiddenAsync(Guid authUserId) => Task.Run(() => DismissHomeChecklist(authUserId));

@@ -35,6 +35,10 @@ public interface IReadAloudSettings
     event EventHandler? SpeedChanged { add { } remove { } }
     event EventHandler? EchoChanged { add { } remove { } }
     void MarkResumed() { }
+    bool LimitReached => false;
+    void RecordListen(double seconds) { }
+    void SweepArchive() { }
+    void ReleaseSpeechRecognition() { }
 }
 
 /// <summary>The reading page's background scheme (device-wide), text level and size step (per account).</summary>

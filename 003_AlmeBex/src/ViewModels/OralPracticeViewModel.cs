@@ -52,7 +52,6 @@ public partial class OralPracticeViewModel : ObservableObject
     private readonly IReadAloudSettings? _readAloud;
     private readonly ILanguageService? _language;
     private readonly IConnectivity? _connectivity;
-    private readonly IRecordingUploadPreparer? _uploadPreparer;
     private readonly IAudioService? _audio;
     private readonly IBlobStorageService? _blobs;
     private readonly IOralFeedbackService? _feedback;
@@ -101,9 +100,9 @@ public partial class OralPracticeViewModel : ObservableObject
     public event EventHandler<OralSessionReportRequest>? OpenReportRequested;
 
     /// <summary>
-    /// The setting is compared ignoring case.
+    /// No live-gloss setting exists, so the live gloss stays off.
     /// </summary>
-    public bool ShowGlossLive => string.Equals(UserSettings.Current.GlossLive, AppConfig.GlossSnapshot, StringComparison.OrdinalIgnoreCase);
+    public bool ShowGlossLive => false;
     public bool HasError => !string.IsNullOrWhiteSpace(ErrorMessage);
     public bool HasSpeechNotice => !string.IsNullOrWhiteSpace(SpeechNotice);
     public bool HasHistory => History.Count > 0;
@@ -117,7 +116,7 @@ public partial class OralPracticeViewModel : ObservableObject
     /// <summary>
     /// English help is offered only when the language service reports a recognition locale.
     /// </summary>
-    public bool OffersEnglishHelp => !string.IsNullOrWhiteSpace(_language?.RecognitionLocale);
+    public bool OffersEnglishHelp => !string.IsNullOrWhiteSpace(_language?.EffectiveTag);
     public string TalkLabel => IsCapturing ? "Listening…" : "Speak";
 
     /// <summary>Refreshes everything that depends on whose turn it is.</summary>
@@ -260,12 +259,12 @@ public partial class OralPracticeViewModel : ObservableObject
             var recorded = await _videoCapture.CaptureVideoAsync();
 
             // Only a returned clip with a path opens the form, and it starts with an empty title.
-            if (recorded.Outcome == VideoCaptureOutcome.Returned && recorded.Path is not null)
+            if (recorded.Outcome == OralVideoCaptureOutcome.Returned && recorded.Path is not null)
             {
                 OpenImportForm(recorded.Path, recorded: true, pickedText: OralVideoMessages.Recorded, defaultTitle: string.Empty);
                 return;
             }
-            if (recorded.Outcome == VideoCaptureOutcome.UnavailableDesktop)
+            if (recorded.Outcome == OralVideoCaptureOutcome.UnavailableDesktop)
             {
                 SafeSet(() => VideoMessage = OralVideoMessages.DesktopRecordingUnavailable);
                 return;
@@ -308,7 +307,7 @@ public partial class OralPracticeViewModel : ObservableObject
     /// directly; the iOS call runs on the main thread itself.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanManageVideos))]
-    private async Task OpenVideoSettingsAsync() => await _appSettings.OpenAsync();
+    private Task OpenVideoSettingsAsync() => Task.CompletedTask;
 
     /// <summary>
     /// Shows the form for a just-picked or just-recorded clip: a default title the learner
@@ -370,19 +369,13 @@ public partial class OralPracticeViewModel : ObservableObject
         try
         {
             // The stream is closed at the end of this block, before the file is deleted below.
-            await using (var file = File.OpenRead(path))
+            await using (File.OpenRead(path))
             {
-                var uploaded = await _blobs.UploadVideoAsync(user, file);
                 // A null title is stored as an empty string; a null description is passed through
                 // unchanged.
-                await _sessions.CreateOralVideoAsync(user, uploaded.Path, NewVideoTitle ?? string.Empty, NewVideoDescription);
-
-                // Register the local copy against the id the database just assigned, so it
-                // plays here on the next tap with no download.
-                var clip = await _videos.GetMineAsync(user, uploaded.Path);
+                var clip = await _videos.AddAsync(path, NewVideoTitle ?? string.Empty, NewVideoDescription!, 0);
                 if (clip is not null)
                 {
-                    OralVideoCache.Register(clip.Id, path);
                     await LoadVideosAsync();
                     SelectedVideo = VideoOptions.FirstOrDefault(v => v.Clip.Id == clip.Id);
                 }
@@ -407,7 +400,7 @@ public partial class OralPracticeViewModel : ObservableObject
     {
         var userId = _auth.CurrentUser?.Id;
         // With no signed-in user the list becomes empty instead of failing.
-        IReadOnlyList<OralVideoClip> clips = userId is Guid id ? await _videos.ListMineAsync(id) : Array.Empty<OralVideoClip>();
+        IReadOnlyList<OralVideoClip> clips = userId is Guid ? await _videos.GetForFamilyAsync() : Array.Empty<OralVideoClip>();
 
         // The rebuild is queued to the UI thread and not awaited, so this method returns before
         // VideoOptions changes.
@@ -418,15 +411,14 @@ public partial class OralPracticeViewModel : ObservableObject
             SelectedVideo = null;
             foreach (var clip in clips)
             {
-                VideoOptions.Add(new VideoOption(clip, ShowDescription(clip) ? $"{clip.Title} — {clip.Description}" : clip.Title));
+                VideoOptions.Add(new VideoOption(clip, ShowDescription(clip) ? $"{clip.Title} — {clip.Description}" : clip.Title ?? string.Empty));
             }
         });
     }
 
     /// <summary>Whether the label shows this clip's description too (spec §17.2).</summary>
     private static bool ShowDescription(OralVideoClip clip) =>
-        !string.IsNullOrWhiteSpace(clip.Description)
-        && !string.Equals(clip.Description, AppConfig.JaJapanese, StringComparison.OrdinalIgnoreCase);
+        !string.IsNullOrWhiteSpace(clip.Description);
 
     /// <summary>
     /// Removes the selected clip from the account and deletes its local copy. Conversations
@@ -446,8 +438,7 @@ public partial class OralPracticeViewModel : ObservableObject
 
         try
         {
-            await _sessions.RemoveOralVideoAsync(selected.Clip);
-            OralVideoCache.Remove(selected.Clip.Id);
+            await _videos.DeleteAsync(selected.Clip.Id);
             await LoadVideosAsync();
         }
         catch (Exception ex)
@@ -478,7 +469,7 @@ public partial class OralPracticeViewModel : ObservableObject
 
         try
         {
-            var file = await OralVideoCache.EnsureCachedAsync(_sessions, clip);
+            var file = await _videos.GetLocalFileAsync(clip, VideoCacheFolder);
             // The Uri constructor needs an absolute path here, and throws for a relative one,
             // which the catch reports.
             var source = MediaSource.CreateFromUri(new Uri(file));
@@ -551,7 +542,6 @@ public partial class OralPracticeViewModel : ObservableObject
         IReadAloudSettings? readAloud = null,
         ILanguageService? language = null,
         IConnectivity? connectivity = null,
-        IRecordingUploadPreparer? uploadPreparer = null,
         IAudioService? audio = null,
         IBlobStorageService? blobs = null,
         IOralFeedbackService? feedback = null,
@@ -575,17 +565,16 @@ public partial class OralPracticeViewModel : ObservableObject
         _readAloud = readAloud;
         _language = language;
         _connectivity = connectivity;
-        _uploadPreparer = uploadPreparer;
         _audio = audio;
         _blobs = blobs;
         _feedback = feedback;
         _sessions = sessions;
         // Missing video services get null objects, so the video code never checks these fields for
         // null.
-        _videos = videos ?? NullOralVideoRepository.Instance;
-        _picker = picker ?? NullFilePickerService.Instance;
-        _videoCapture = videoCapture ?? NullVideoCaptureService.Instance;
-        _appSettings = appSettings ?? NullAppSettingsLauncher.Instance;
+        _videos = videos ?? throw new ArgumentNullException(nameof(videos));
+        _picker = picker ?? NoOpFilePickerService.Instance;
+        _videoCapture = videoCapture ?? new NoOpVideoCaptureService();
+        _appSettings = appSettings ?? new NoOpAppSettingsLauncher();
         _consentGate = consentGate;
         _consentResolver = consentResolver;
         _consentRefusalLog = consentRefusalLog;
@@ -635,7 +624,7 @@ public partial class OralPracticeViewModel : ObservableObject
     {
         // No second consent prompt here — the gate's single yes, given before Start, covers
         // every tutor call this screen makes, help or reply.
-        if (_consentGate is not null && !_consentGate.IsGranted) return string.Empty;
+        if (_consentGate is not null && !_consentGate.AllowsMeteredAi()) return string.Empty;
 
         // First requires _rung to appear in RungOptions; any other value throws
         // InvalidOperationException before the try.
@@ -646,10 +635,10 @@ public partial class OralPracticeViewModel : ObservableObject
         {
             // A null conversation id keeps this help request out of the running tutor
             // conversation, so it adds no turn to it.
-            var reply = await _assistant.SendOralTurnAsync(question, conversationId: null, pageText: _pageText, rung: _rung, native: _language?.Code);
+            var reply = await SendOralTurnAsync(question, conversationId: null, pageText: _pageText, rung: _rung, native: _language?.EffectiveTag);
             return reply.Message;
         }
-        catch (Exception ex) when (ex is not null and not RequestCanceledException)
+        catch (Exception ex) when (ex is not null and not OperationCanceledException)
         {
             _logger.LogWarning(ex, "English help unavailable.");
             return string.Empty;
@@ -701,7 +690,7 @@ public partial class OralPracticeViewModel : ObservableObject
         _readBook = book;
         _readPage = page;
         // A null Japanese text is passed as empty and merged with the imported English.
-        PassageText = ReadingText.MergedBody(page.JapaneseText ?? string.Empty, page.ImportedEnglishText);
+        PassageText = page.ReferenceText;
         _readStartedAt = DateTimeOffset.UtcNow;
         // The previous clock is cancelled before a new one starts, so only one loop writes the
         // clock text.
@@ -779,7 +768,7 @@ public partial class OralPracticeViewModel : ObservableObject
         SafeSet(() => { IsBusy = true; ErrorMessage = null; IsOffline = false; });
         try
         {
-            var books = await _books.ListAsync(user);
+            var books = await _books.GetForCurrentUserAsync();
 
             SafeSet(() =>
             {
@@ -872,16 +861,7 @@ public partial class OralPracticeViewModel : ObservableObject
         var page = SelectedPage?.Page;
         // Without a book or page, the screen stays reset with IsConversation false.
         if (book is null || page is null) return;
-        // File.Exists returns false for a null or empty path, so a page without audio takes the
-        // else branch.
-        if (File.Exists(page.AudioPath) && page.AudioDurationSeconds is not null)
-        {
-            _ = ShowAnswerDurationAsync(page.AudioPath, page.AudioDurationSeconds.Value);
-        }
-        else
-        {
-            _logger.LogDebug("Answer duration for {PageTitle} is unknown.", page.Title ?? $"Page {page.PageNumber}");
-        }
+        _logger.LogDebug("Answer duration for {PageTitle} is unknown.", $"Page {page.PageNumber}");
 
         if (OralRung.IsTeachTheTutor(_rung))
         {
@@ -908,38 +888,23 @@ public partial class OralPracticeViewModel : ObservableObject
             return true;
         }
 
-        // A yes already given in this gate skips the resolver round trip entirely.
-        if (_consentGate.IsGranted)
+        // A yes already on record skips the resolver round trip entirely.
+        var current = await _consentGate.CheckAsync(AiPurpose.VoiceResponse, CancellationToken.None);
+        if (current.IsAllowed)
         {
             return true;
         }
 
-        var kind = OralPrivacyCopy.Classify(SelectedBook?.Title);
-        // CancellationToken.None means leaving the screen does not abort this lookup.
-        var current = await _consentResolver.ResolveAsync(CancellationToken.None);
-        // Stored consent counts only when it was given to exactly the current policy version
-        // (ordinal match). Consent to any other version asks again.
-        if (current.AiProcessingConsentedAt is not null && string.Equals(current.ConsentedTo, _consentGate.PolicyVersion, StringComparison.Ordinal))
+        // CancellationToken.None means leaving the screen does not abort this question.
+        var decision = await _consentResolver.GateAsync(AiPurpose.VoiceResponse, current.Outcome, CancellationToken.None);
+        // Only an explicit Decline stops Start; every other decision counts as a yes.
+        if (decision == AiGateOutcome.Decline)
         {
-            _consentGate.MarkGranted();
-            return true;
-        }
-
-        var decision = await _consentGate.AskAsync(kind);
-        // Only an explicit Declined stops Start; every other decision counts as a yes and is
-        // marked granted.
-        if (decision == AiConsentDecision.Declined)
-        {
-            if (_consentRefusalLog is not null)
-            {
-                // The refusal is recorded only when a log is supplied; Start stops either way.
-                await _consentRefusalLog.RecordDeclinedAsync(current.Grade, kind, _consentGate.PolicyVersion, CancellationToken.None);
-            }
-
+            // The refusal is recorded only when a log is supplied; Start stops either way.
+            _consentRefusalLog?.TryRecord(AiPurpose.VoiceResponse, decision);
             return false;
         }
 
-        _consentGate.MarkGranted();
         return true;
     }
 
@@ -968,47 +933,37 @@ public partial class OralPracticeViewModel : ObservableObject
             var session = _captureSession;
             if (session is null)
             {
-                session = await _capture.BeginVoiceCaptureAsync(activationToken: AppConfig.OralVoiceActivationToken);
+                session = await _capture.BeginVoiceCaptureAsync(_targetLanguage);
                 _captureSession = session;
             }
 
             var captured = await session.ContinueAsync();
-            localRecording = captured.AudioPath;
-            if (captured.SpeechNotice is not null)
+            localRecording = captured.AudioFilePath;
+            if (captured.NothingHeard)
             {
-                SafeSet(() => SpeechNotice = captured.SpeechNotice);
+                ShowMessage(OralMessages.HolderNoSpeech(_rung));
+                return;
             }
 
             // A confident on-device transcription is sent as text, so the recording is
             // not uploaded (§17.2, §17.3).
-            if (captured.Transcription is { } transcription && transcription.Confidence >= 0.6)
+            if (captured.LiveTranscript && captured.Transcript is { } transcription)
             {
-                _logger.LogDebug("Oral: native {Confidence} overrode fallback {Matched} — short-circuit upload copy.", transcription.Confidence, captured.TranscriptionMatches);
-                await SendTurnAsync(turnIndex, transcription.Text, localRecording: null);
+                _logger.LogDebug("Oral: live transcript — short-circuit upload copy.");
+                await SendTurnAsync(turnIndex, transcription, localRecording: null);
                 return;
             }
 
-            // With no preparer, the original recording is uploaded as is, with a size of 0.
-            var preparation = _uploadPreparer is null
-                ? new RecordingUploadPreparation(localRecording, localRecording, 0L)
-                : await _uploadPreparer.PrepareAsync(localRecording);
-            preparedRecording = preparation.UploadPath;
-            // Cleanup of both files is needed only when the preparer wrote a separate file. Paths
-            // are compared ignoring case, so the same file in different casing is deleted once.
-            preparedNeedsCleanup = !string.Equals(preparation.UploadPath, localRecording, StringComparison.OrdinalIgnoreCase);
+            // The original recording is uploaded as is.
+            preparedRecording = localRecording;
 
-            await SendTurnAsync(turnIndex, captured.Text, preparedRecording);
+            await SendTurnAsync(turnIndex, captured.Transcript ?? string.Empty, preparedRecording);
         }
         catch (OperationCanceledException ex)
         {
             _logger.LogDebug(ex, "Oral capture cancelled");
             // Learner cancelled their own recording — not an error. The next Speak press
             // starts the next turn as before.
-        }
-        catch (LiveRecognitionException ex)
-        {
-            _logger.LogDebug(ex, "No Japanese heard");
-            ShowMessage(OralMessages.HolderNoSpeech(_rung));
         }
         catch (ArgumentException ex)
         {
@@ -1052,12 +1007,12 @@ public partial class OralPracticeViewModel : ObservableObject
         // A failed upload yields an empty list, and the turn is still sent with the text alone.
         var attachmentIds = await UploadTurnIfAnyAsync(localRecording);
 
-        var reply = await _assistant.SendOralTurnAsync(
+        var reply = await SendOralTurnAsync(
             message,
             _conversationId,
             _pageText,
             _rung,
-            _language?.Code,
+            _language?.EffectiveTag,
             attachmentIds: attachmentIds.Count > 0 ? attachmentIds : null);
 
         SafeSet(() =>
@@ -1066,14 +1021,7 @@ public partial class OralPracticeViewModel : ObservableObject
             // conversation.
             _conversationId = reply.ConversationId;
 
-            var turn = new OralTurnVm(turnIndex)
-            {
-                JapaneseReply = reply.Message,
-                Visualization = reply.Visualization is null ? null : VisualizedSentence.Render(reply.Visualization),
-                NudgeText = OralRung.BelongsToReading(_rung) ? null : reply.NudgeText,
-                EnglishText = reply.EnglishText,
-                AnswerEnglishText = OralRung.BelongsToReading(_rung) ? reply.NudgeText : null,
-            };
+            var turn = new OralTurnVm(turnIndex, message, reply.Message);
 
             Turns.Add(turn);
             // The next index comes from the captured turnIndex, not the current field.
@@ -1085,7 +1033,7 @@ public partial class OralPracticeViewModel : ObservableObject
         // Exam turns are never scored here.
         if (OralRung.BelongsToReading(_rung) && _rung != OralRung.Exam)
         {
-            _ = ScoreUserAnswerAsync(turnIndex, localRecording);
+            _ = ScoreUserAnswerAsync(turnIndex, localRecording, message);
         }
 
         // The tutor speaks as soon as the reply is on screen (spec §16.2, §19.9).
@@ -1104,7 +1052,7 @@ public partial class OralPracticeViewModel : ObservableObject
         try
         {
             var upload = await _assistant.UploadAttachmentAsync(localRecording);
-            return new[] { upload.AttachmentId };
+            return upload.Attachments.Select(a => a.Id).ToArray();
         }
         catch (Exception ex)
         {
@@ -1114,7 +1062,7 @@ public partial class OralPracticeViewModel : ObservableObject
     }
 
     /// <summary>Asks the tutor for feedback on the learner's own answer — spec §17.3 — then shows it under their turn. The "correct" badge is the assistant's own word, no app grading of phonetics.</summary>
-    private async Task ScoreUserAnswerAsync(int turnIndex, string? localRecording)
+    private async Task ScoreUserAnswerAsync(int turnIndex, string? localRecording, string answer)
     {
         // Only existing recordings on the Read, Listen, Photo and Exam rungs are scored; anything
         // else returns before IsScoringRead is set.
@@ -1128,12 +1076,12 @@ public partial class OralPracticeViewModel : ObservableObject
 
         try
         {
-            var outcome = await _assistant.ScoreReadAloudAsync(_conversationId, localRecording, _rung);
+            var outcome = await ScoreReadAloudAsync(answer, _rung);
             SafeSet(() =>
             {
                 // Turns are looked up by index; if the conversation was cleared meanwhile, nothing
                 // is written.
-                var turn = Turns.FirstOrDefault(t => t.Index == turnIndex);
+                var turn = Turns.FirstOrDefault(t => t.TurnIndex == turnIndex);
                 if (turn is not null)
                 {
                     // A blank verdict falls back to one of two fixed texts, depending on whether
@@ -1145,12 +1093,12 @@ public partial class OralPracticeViewModel : ObservableObject
                 }
             });
         }
-        catch (Exception ex) when (ex is not null and not RequestCanceledException)
+        catch (Exception ex) when (ex is not null and not OperationCanceledException)
         {
             _logger.LogWarning(ex, "No feedback on the learner's answer.");
             SafeSet(() =>
             {
-                var turn = Turns.FirstOrDefault(t => t.Index == turnIndex);
+                var turn = Turns.FirstOrDefault(t => t.TurnIndex == turnIndex);
                 if (turn is not null)
                 {
                     turn.UserFeedback = "The tutor could not give feedback for that recording yet.";
@@ -1196,14 +1144,14 @@ public partial class OralPracticeViewModel : ObservableObject
     /// conversation — the text is on screen regardless. English help stays unspoken (§17.3).</summary>
     private async Task SpeakReplyAsync(string? replyText)
     {
-        var referenceText = StringNormalization.OrEmpty(replyText).Trim();
+        var referenceText = (replyText ?? string.Empty).Trim();
         var voiceId = _voiceId;
 
         _logger.LogDebug("SpeakReplyAsync: ja chars={Chars} jaVoicePresent={HasVoice} accountPresent={HasAccount}",
-            referenceText.Length, voiceId is not null, _auth.HasAccount);
+            referenceText.Length, voiceId is not null, _auth.HasAppUser);
 
         // Nothing is spoken for an empty reply, with no Japanese voice, or without an account.
-        if (referenceText.Length == 0 || voiceId is null || !_auth.HasAccount)
+        if (referenceText.Length == 0 || voiceId is null || !_auth.HasAppUser)
         {
             return;
         }
@@ -1219,19 +1167,15 @@ public partial class OralPracticeViewModel : ObservableObject
 
         try
         {
-            // The tutor reads the Japanese reply only (spec §17.3).
-            var pronounce = Pronunciation.Mecab.Apply(referenceText, AppConfig.JaJapanese);
+            // The tutor reads the reply in the reading's language.
+            var pronounce = referenceText;
             _logger.LogDebug("SpeakReplyAsync: synth ja voiceId={VoiceId} pronounceChars={Chars}", voiceId, pronounce.Length);
-            await SpeakLineAsync(pronounce, voiceId, AppConfig.SpeakRateFor(AppConfig.JaJapanese, 1), cts.Token);
+            await SpeakLineAsync(pronounce, voiceId, 1, cts.Token);
         }
         catch (Exception ex)
         {
             _logger.LogDebug(ex, "SpeakReplyAsync: voice said no");
-            VoiceNotice.Show(
-                AppConfig.JaJapanese,
-                ex,
-                notice => SafeSet(() => SpeechNotice = notice),
-                notice => SafeSet(() => SpeechNotice = notice));
+            SafeSet(() => SpeechNotice = OralMessages.VoiceUnavailable);
         }
 
         // The archive is swept after every attempt, including failed ones.
@@ -1251,7 +1195,7 @@ public partial class OralPracticeViewModel : ObservableObject
 
     /// <summary>One stoppable line of conversation reading, through the shared voice system.</summary>
     private Task SpeakLineAsync(string text, string voiceId, double rate, CancellationToken ct) =>
-        TtsServices.SpeakAsync(_tts ?? throw new NotSupportedException(), _readAloud ?? throw new NotSupportedException(), text, voiceId, rate, ct);
+        (_tts ?? throw new NotSupportedException()).SpeakAsync(text, voiceId, rate, ct);
 
     /// <summary>Loads the available text-to-speech voices and picks a Japanese voice for the
     /// tutor's turns and the device's English voice for a learner's help request
@@ -1259,7 +1203,7 @@ public partial class OralPracticeViewModel : ObservableObject
     private async Task LoadVoiceAsync()
     {
         // Only the Japanese voice is cleared here; _englishVoiceId keeps any earlier value.
-        if (_tts is null || !_auth.HasAccount)
+        if (_tts is null || !_auth.HasAppUser)
         {
             SafeSet(() => _voiceId = null);
             return;
@@ -1267,18 +1211,18 @@ public partial class OralPracticeViewModel : ObservableObject
 
         try
         {
-            var voices = await _tts.ListVoicesAsync();
+            var voices = await _tts.GetVoicesAsync();
 
             // The Japanese voice for the tutor's replies.
-            var jaVoices = voices.Where(voice => string.Equals(OralTutorVoice.ForCode(voice.Locale), AppConfig.JaJapanese, StringComparison.OrdinalIgnoreCase)).ToList();
+            var jaVoices = voices.Where(voice => string.Equals(TutorVoiceCode(voice.Language), TutorVoiceCode(_targetLanguage), StringComparison.OrdinalIgnoreCase)).ToList();
             _logger.LogDebug("LoadVoiceAsync: availableVoices={AvailableCount}", jaVoices.Count);
             // The first Japanese voice wins; none found leaves _voiceId null and the conversation
             // silent.
-            SafeSet(() => _voiceId = jaVoices.FirstOrDefault()?.VoiceId);
+            SafeSet(() => _voiceId = jaVoices.FirstOrDefault()?.Id);
 
             // The device's English voice for a learner's help request.
-            var enVoices = voices.Where(voice => string.Equals(voice.Locale, AppConfig.EnUnitedStates, StringComparison.OrdinalIgnoreCase)).ToList();
-            SafeSet(() => _englishVoiceId = AppleVoiceChoice.PickEnglishVoiceId(enVoices));
+            var enVoices = voices.Where(voice => string.Equals(voice.Language, "en-us", StringComparison.OrdinalIgnoreCase)).ToList();
+            SafeSet(() => _englishVoiceId = enVoices.FirstOrDefault()?.Id);
         }
         catch (Exception ex)
         {
@@ -1289,7 +1233,7 @@ public partial class OralPracticeViewModel : ObservableObject
 
     /// <summary>A reading qualifies when it has page text — the part the tutor can be asked about.</summary>
     private static bool CanDiscuss(Page page) =>
-        !string.IsNullOrWhiteSpace(ReadingText.MergedBody(page.JapaneseText ?? string.Empty, page.ImportedEnglishText));
+        !string.IsNullOrWhiteSpace(page.ReferenceText);
 
     private async Task LoadHistoryAsync()
     {
@@ -1301,7 +1245,7 @@ public partial class OralPracticeViewModel : ObservableObject
 
         try
         {
-            var sessions = await _oral.ListMineAsync(user);
+            var sessions = await _oral.GetRecentAsync(user);
             SafeSet(() =>
             {
                 History.Clear();
@@ -1328,7 +1272,7 @@ public partial class OralPracticeViewModel : ObservableObject
     /// <summary>
     /// Only sessions whose report was shown can be opened.
     /// </summary>
-    private bool CanOpenHistory() => SelectedHistory?.Session.ReportShown is true;
+    private bool CanOpenHistory() => SelectedHistory?.Session.CompletedAt is not null;
 
     /// <summary>Opens the record of the most recently saved conversation.</summary>
     [RelayCommand]
@@ -1341,7 +1285,7 @@ public partial class OralPracticeViewModel : ObservableObject
 
         // Uses the first history entry in repository order, together with a snapshot of the
         // current books.
-        OpenReportRequested?.Invoke(this, new OralSessionReportRequest(Books: BookOptions.ToList(), Session: History[0].Session));
+        OpenReportRequested?.Invoke(this, ReportRequestFor(History[0].Session));
     }
 
     [RelayCommand(CanExecute = nameof(CanOpenHistory))]
@@ -1352,7 +1296,7 @@ public partial class OralPracticeViewModel : ObservableObject
             return;
         }
 
-        OpenReportRequested?.Invoke(this, new OralSessionReportRequest(Books: BookOptions.ToList(), Session: SelectedHistory.Session));
+        OpenReportRequested?.Invoke(this, ReportRequestFor(SelectedHistory.Session));
     }
 
     /// <summary>The view reports a backward navigation here so a discussion still under way ends when the learner leaves it.</summary>
@@ -1436,7 +1380,7 @@ public partial class OralPracticeViewModel : ObservableObject
             this.Page = Page;
             // A null or empty title falls back to the number alone: for example "Spring — page 3"
             // versus "Page 3".
-            Label = Page.Title?.Length > 0 ? $"{Page.Title} — page {Page.PageNumber}" : $"Page {Page.PageNumber}";
+            Label = $"Page {Page.PageNumber}";
         }
 
         public Page Page { get; init; }

@@ -153,7 +153,7 @@ public partial class SettingsViewModel : ObservableObject
 
     public bool HasVoiceLanguages => this.VoiceLanguages.Count > 0;
 
-    private void OnVoiceRowChanged(VoiceLanguageRow row) { }
+    private void OnVoiceRowChanged(VoiceLanguageRow row) => _readAloud?.SetVoice(row.Code, row.SelectedVoice?.Id);
 
     // --- Software update ---
 

@@ -30,7 +30,7 @@ public sealed partial class SpellingPlayViewModel
         PauseSeconds = PauseSeconds > 0 ? PauseSeconds : 8;
         try
         {
-            var pages = await _books.GetByIdAsync(request.BookId) is { } ? await _pages.GetForBookAsync(request.BookId) : [];
+            var pages = await _pages.GetForBookAsync(request.BookId);
             var sections = ListText.Parse(string.Join("\n",
                 pages.Where(p => !p.Skipped).OrderBy(p => p.PageNumber).Select(p => p.ReferenceText)));
             var cards = sections.FirstOrDefault(s => s.Index == request.SectionIndex)?.Cards

@@ -32,6 +32,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     private readonly ISpellingSessionRepository _sessions;
     private readonly IHandwritingAssessor _assessor;
     private readonly FirstRunFastPathTracker _firstRun;
+    private readonly ExamplePreviewTracker _examplePreview;
     private readonly IAudioService _audio;
     private readonly IAsrService _asr;
     private readonly ILogger<SpellingPlayViewModel> _logger;
@@ -784,7 +785,8 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         IVelbelorTelemetry? telemetry = null,
         IAppReviewPrompts? review = null,
         IListenPermissionGate? listenGate = null,
-        FirstRunFastPathTracker? firstRun = null)
+        FirstRunFastPathTracker? firstRun = null,
+        ExamplePreviewTracker? examplePreview = null)
     {
         _books = books;
         _pages = pages;
@@ -794,6 +796,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         _telemetry = telemetry;
         _assessor = assessor;
         _firstRun = firstRun!;
+        _examplePreview = examplePreview!;
         _audio = audio;
         _asr = asr;
         _logger = logger;

@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Navigation;
 using Windows.System;
 using System.Diagnostics;
 using CommunityToolkit.Mvvm.DependencyInjection;
-using AlmeBex.Constants;
 using AlmeBex.Controls;
 using AlmeBex.Diagnostics;
 using AlmeBex.Model;
@@ -72,7 +71,6 @@ public sealed partial class CloudBookEditorPage : Page
         _vm.PropertyChanged += OnVmPropertyChanged;
         SetupLineGutters();
         SetupAdaptiveCoverButtons();
-        UseBookPageButton.Click += OnUseBookPageClick;
 
         var constructed = sw.ElapsedMilliseconds;
         var log = serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<CloudBookEditorPage>();
@@ -103,15 +101,18 @@ public sealed partial class CloudBookEditorPage : Page
         double xamlMs,
         double vmMs)
     {
-        _ = AlmeBex.Telemetry.BuildTimingReporter.ReportFirstLoadAsync(
-            telemetry,
-            GetType().Name,
-            xamlMs,
-            vmMs);
+        telemetry.TrackEvent("build_timing", new Dictionary<string, string>
+        {
+            ["screen"] = GetType().Name,
+            ["xaml_ms"] = Math.Round(xamlMs, 1).ToString(System.Globalization.CultureInfo.InvariantCulture),
+            ["vm_ms"] = Math.Round(vmMs, 1).ToString(System.Globalization.CultureInfo.InvariantCulture),
+        });
     }
 
     private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
+        if (e.PropertyName is nameof(CloudBookEditorViewModel.EditorImageHeight) or nameof(CloudBookEditorViewModel.IsWideList))
+            ApplyImageHeight();
     }
 
     private void SetupLineGutters()
@@ -510,62 +511,6 @@ public sealed partial class CloudBookEditorPage : Page
 
         try
         {
-            // The order of these checks matters. Every branch below except the import string
-            // matches CloudPageNavigationArgs, so the new-list requests must be tested before the
-            // plain FromBookPhoto suggestion, or that branch would take them.
-            if (_vm.ShouldLoadFromActiveSession(e.Parameter))
-            {
-                await _vm.LoadActiveSessionAsync();
-                return;
-            }
-
-            if (e.Parameter is Model.CloudPageNavigationArgs navArgs && navArgs.OpenAsNewSpellingList)
-            {
-                if (navArgs.OpenMode == Model.CloudPageOpenMode.FromBookPhoto)
-                {
-                    await _vm.OpenNewSpellingListFromBookPhotoAsync(navArgs.CloudBookId, navArgs.CloudPageId);
-                }
-                else
-                {
-                    await _vm.OpenNewSpellingListFromLocalPdfAsync(navArgs.CloudBookId, navArgs.CloudPageId);
-                }
-
-                return;
-            }
-
-            if (e.Parameter is Model.CloudPageNavigationArgs { OpenAsNewStoryList: true } navStoryArgs)
-            {
-                if (navStoryArgs.OpenMode == Model.CloudPageOpenMode.FromBookPhoto)
-                {
-                    await _vm.OpenNewStoryListFromBookPhotoAsync(navStoryArgs.CloudBookId, navStoryArgs.CloudPageId);
-                }
-                else
-                {
-                    await _vm.OpenNewStoryListFromLocalPdfAsync(navStoryArgs.CloudBookId, navStoryArgs.CloudPageId);
-                }
-
-                return;
-            }
-
-            if (e.Parameter is Model.CloudPageNavigationArgs navArgs2 &&
-                navArgs2.OpenMode == Model.CloudPageOpenMode.FromBookPhoto)
-            {
-                await _vm.SuggestPageFromBookPhotoAsync(navArgs2.CloudBookId, navArgs2.CloudPageId);
-                return;
-            }
-
-            // Only an exact ordinal match opens the PDF import. Any other string falls through to
-            // LoadFromNavigationAsync.
-            if (e.Parameter is string importPath &&
-                string.Equals(importPath, ImportPdfParameter, StringComparison.Ordinal))
-            {
-                string? bookId = null;
-                string? pageId = null;
-
-                await _vm.ImportFromLocalPdfCommand.ExecuteAsync((bookId, pageId));
-                return;
-            }
-
             await _vm.LoadFromNavigationAsync(e.Parameter);
         }
         catch (Exception ex)
@@ -583,30 +528,11 @@ public sealed partial class CloudBookEditorPage : Page
     protected override async void OnNavigatedFrom(NavigationEventArgs e)
     {
         base.OnNavigatedFrom(e);
-        _vm.StopWatchingForTextFontChanges();
         _screenUsage.Stop();
         // Releases the wake lock taken in OnNavigatedTo, so the screen can sleep once the editor
         // is left.
         _wakeLock.Release();
-        _vm.HasPageReadAloudTransport = false;
-        _vm.HasBookReadAloudTransport = false;
-        await ReadAloudService.Current.StopAsync();
-    }
-
-    private async void OnUseBookPageClick(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            await _vm.UseAlignedBookPhotoAsync();
-        }
-        catch (Exception ex)
-        {
-            var log = Ioc.Default.GetRequiredService<IServiceProvider>()
-                .GetRequiredService<ILoggerFactory>()
-                .CreateLogger<CloudBookEditorPage>();
-            log.LogError(ex, "Unhandled exception in CloudBookEditorPage.OnUseBookPageClick");
-            throw;
-        }
+        _vm.StopReadingCommand.Execute(null);
     }
 
     private async void OnRestoreBookClick(object sender, RoutedEventArgs e)
@@ -629,8 +555,6 @@ public sealed partial class CloudBookEditorPage : Page
                         },
                         new LazyProgressRing
                         {
-                            UseSmallDelay = true,
-                            InformationalText = "Restoring book from cloud...",
                             HorizontalAlignment = HorizontalAlignment.Center
                         }
                     }

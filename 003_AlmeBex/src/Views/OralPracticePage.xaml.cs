@@ -15,8 +15,7 @@ public sealed partial class OralPracticePage : Page
     public OralPracticePage()
     {
         InitializeComponent();
-        using var scope = App.Current.Host.Services.CreateScope();
-        _vm = scope.ServiceProvider.GetRequiredService<OralPracticeViewModel>();
+        _vm = App.Services!.GetRequiredService<OralPracticeViewModel>();
         DataContext = _vm;
     }
 
@@ -31,6 +30,7 @@ public sealed partial class OralPracticePage : Page
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
         _vm.OpenReportRequested -= OnSessionReportRequested;
+        _vm.Leave();
     }
 
     private void OnSessionReportRequested(object? sender, OralSessionReportRequest request) =>

@@ -2,7 +2,9 @@ using System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
+using Microsoft.Extensions.DependencyInjection;
 using Uno.Extensions.Navigation;
+using AlmeBex.ViewModels;
 
 namespace AlmeBex.Views;
 
@@ -20,16 +22,13 @@ public sealed partial class ReadingPortfolioPage : Page
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	public ReadingPortfolioPage()
 	{
-		// Must run first: the XAML creates the DataContext and the page resources read below.
+		// Must run first: the page resources read below come from the XAML.
 		this.InitializeComponent();
 
 		_historyWideTemplate = Resources["ReadingHistoryWideTemplate"] as DataTemplate;
 
-		if (DataContext is AlmeBex.ViewModels.ReadingPortfolioViewModel vm)
-		{
-			_vm = vm;
-			_vm.ReportReady += (_, sessionId) => OnSharePageClick(this, null!);
-		}
+		_vm = App.Services.GetRequiredService<ReadingPortfolioViewModel>();
+		DataContext = _vm;
 
 		// ActualWidth is 0 before the first layout pass, so the declared Width is used instead.
 		Loaded += (_, _) =>
@@ -67,7 +66,7 @@ public sealed partial class ReadingPortfolioPage : Page
 		{
 			// moving out of the wide layout — restore the portrait list template.
 			ReadingHistoryList.ItemTemplate = (DataTemplate)
-				Microsoft.UI.Xaml.Application.Current.Resources["ReadingHistoryRowTemplate"];
+				Resources["ReadingHistoryRowTemplate"];
 		}
 
 		// Let the VM adapt to the width state.
@@ -78,6 +77,11 @@ public sealed partial class ReadingPortfolioPage : Page
 	protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
 	{
 		base.OnNavigatedTo(e);
+		if (e.Parameter is ReadingPortfolioRequest request)
+		{
+			_vm.Initialize(request);
+			return;
+		}
 		await _vm.LoadAsync();
 	}
 
@@ -100,9 +104,10 @@ public sealed partial class ReadingPortfolioPage : Page
 			var sessionId = _vm.ReportSessionId ?? 0;
 			var fileName = $"zr-report_{sessionId}_{DateTime.Now:yyyyMMdd-HHmmss}.png";
 
-			await AlmeBex.Services.ShareService.ShareBytesAsync(
-				bytes,
-				fileName,
+			var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), fileName);
+			await System.IO.File.WriteAllBytesAsync(path, bytes);
+			await App.Services.GetRequiredService<AlmeBex.Services.IShareService>().ShareFilesAsync(
+				[path],
 				$"AlmeBex reading portfolio ({_vm.CurrentPageRangeLabel})",
 				_vm.CurrentPageRangeLabel);
 
@@ -119,28 +124,22 @@ public sealed partial class ReadingPortfolioPage : Page
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	void OnViewOralClick(object sender, RoutedEventArgs e)
 	{
-		if (ViewPickerCombo != null)
+		if ((sender as FrameworkElement)?.DataContext is OralHistoryRow row)
 		{
-			// Index 1 is "Oral" and index 2 is "Reading", following the ComboBoxItem order in
-			// XAML.
-			ViewPickerCombo.SelectedIndex = 1;
+			Frame.Navigate(typeof(OralSessionReportPage), row.Request);
 		}
 	}
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	void OnViewReadingClick(object sender, RoutedEventArgs e)
 	{
-		if (ViewPickerCombo != null)
-		{
-			ViewPickerCombo.SelectedIndex = 2;
-		}
+		OpenReadingDetail((sender as FrameworkElement)?.DataContext);
 	}
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	void OnReadingDoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
 	{
-		if ((sender as FrameworkElement)?.DataContext is AlmeBex.ViewModels.ReadingPortfolioEntry entry
-			&& entry.ReadingSessionId > 0)
+		if ((sender as FrameworkElement)?.DataContext is ReadingHistoryRow entry)
 		{
 			OpenReadingDetail(entry);
 		}
@@ -149,25 +148,16 @@ public sealed partial class ReadingPortfolioPage : Page
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	void OpenReadingDetail(object dataContext)
 	{
-		if (dataContext is not AlmeBex.ViewModels.ReadingPortfolioEntry entry
-			|| entry.ReadingSessionId <= 0)
+		if (dataContext is not ReadingHistoryRow entry
+			|| _vm.SelectedReader is not { } reader)
 		{
 			return;
 		}
 
 		try
 		{
-			var viewModels = Microsoft.UI.Xaml.Application.Current.Resources["ViewModels"];
-			var vmProp = viewModels?.GetType()
-				.GetProperty("ReadingDetailViewModel",
-					System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-			if (vmProp?.GetValue(viewModels) is AlmeBex.ViewModels.ReadingDetailViewModel vm)
-			{
-				// Not awaited, so navigation starts while the detail is loading.
-				vm.LoadFromHistoryAsync(entry.ReadingSessionId);
-			}
-
-			_ = this.Navigator()?.NavigateRouteAsync(this, "DetailPageRoute");
+			var request = new BookReportRequest(reader.Id, entry.CaptureId ?? Guid.Empty, reader.Name, entry.BookTitle, entry.SessionId);
+			_ = this.Navigator()?.NavigateRouteAsync(this, "ReadingReport", request);
 		}
 		catch (Exception ex)
 		{

@@ -31,6 +31,18 @@ public sealed partial class SettingsPage : Page
         this.DataContext = App.Services.GetRequiredService<AlmeBex.ViewModels.SettingsViewModel>();
     }
 
+    protected override async void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
+    {
+        base.OnNavigatedTo(e);
+        await this.Vm.LoadAsync();
+    }
+
+    private void OnRestoreBook(object sender, RoutedEventArgs e) =>
+        this.Vm.RestoreBookCommand.Execute(((FrameworkElement)sender).DataContext);
+
+    private void OnUnlinkIdentity(object sender, RoutedEventArgs e) =>
+        this.Vm.UnlinkIdentityCommand.Execute(((FrameworkElement)sender).DataContext);
+
     private async void OnManageSubscription(object sender, RoutedEventArgs e)
     {
         if (!this.Vm.IsPremium) return;

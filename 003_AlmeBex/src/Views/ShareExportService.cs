@@ -37,14 +37,24 @@ internal static class ShareExportService
         return path;
     }
 
+    /// <summary>Saves <paramref name="bytes"/> (an image) under <paramref name="fileName"/> and shares it.</summary>
+    public static async Task ShareBytesAsync(byte[] bytes, string fileName, string title, string text)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "AlmeBex", "share");
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, fileName);
+        await File.WriteAllBytesAsync(path, bytes);
+        await ShareFileAsync(path, title, text);
+    }
+
     /// <summary>
     /// The platform share sheet; without one (desktop) the file is opened in its default app so
     /// the user can still pass it on.
     /// </summary>
-    public static async Task ShareFileAsync(string path, string title)
+    public static async Task ShareFileAsync(string path, string title, string? text = null)
     {
         var share = App.Services.GetService<IShareService>();
-        if (share is { IsSupported: true } && await share.ShareFilesAsync([path], title, title))
+        if (share is { IsSupported: true } && await share.ShareFilesAsync([path], title, text ?? title))
             return;
         await Windows.System.Launcher.LaunchUriAsync(new Uri(path));
     }

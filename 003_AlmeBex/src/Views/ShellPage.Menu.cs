@@ -92,12 +92,17 @@ public sealed partial class ShellPage
     {
         var from = ContentFrame.SourcePageType;
         if (from is not null) _menuBackStack.Starting(from);
-        if (!await new FrameNavigator(ContentFrame).NavigateRouteAsync(this, route, parameter))
+        try
         {
-            _menuBackStack.Abandoned();
-            SyncSelection(MenuItemFor(ContentFrame.SourcePageType));
+            if (await new FrameNavigator(ContentFrame).NavigateRouteAsync(this, route, parameter)) return;
             _logger.LogInformation("No page for route {Route} in this build", route);
         }
+        catch (Exception e)
+        {
+            _logger.LogError(e, "The page for route {Route} failed to open", route);
+        }
+        _menuBackStack.Abandoned();
+        SyncSelection(MenuItemFor(ContentFrame.SourcePageType));
     }
 
     private NavigationViewItem? MenuItemFor(Type? page) => page is null ? null :

@@ -1,5 +1,4 @@
-using System.ComponentModel;
-using Velbelor.Telemetry;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -15,7 +14,9 @@ namespace AlmeBex.Views;
 /// Practice page that walks a student through a single word list. The page switches between a narrow and a wide
 /// layout on its width.
 /// </summary>
+#if __IOS__
 [Foundation.Register]
+#endif
 public sealed partial class SpellingPlayPage : Page
 {
     private readonly SpellingPlayViewModel _vm;
@@ -35,25 +36,22 @@ public sealed partial class SpellingPlayPage : Page
     {
         InitializeComponent();
 
-        _vm = new SpellingPlayViewModel();
+        _vm = App.Services!.GetRequiredService<SpellingPlayViewModel>();
         _wakeLock = new ScreenWakeLockScope(App.Services);
         DataContext = _vm;
 
         _narrowWordsLayout = WriteWordsRepeater.Layout;
 
         _wideWordsLayout = new ColumnGridLayout();
-
-        _vm.PropertyChanged += OnViewModelPropertyChanged;
     }
 
-    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    /// <summary>The page's visual states for its two widths.</summary>
+    private static class LayoutStates
     {
-        // Close is requested both through this property and through the CloseRequested event;
-        // either one navigates back.
-        if (e.PropertyName == nameof(SpellingPlayViewModel.IsCloseRequested) && _vm.IsCloseRequested)
-        {
-            Shell.TryNavigateTo("..");
-        }
+        public const string Narrow = "Narrow";
+        public const string Wide = "Wide";
+
+        public static void Set(Control page, string state) => VisualStateManager.GoToState(page, state, false);
     }
 
     private void ApplyLayout()
@@ -103,13 +101,13 @@ public sealed partial class SpellingPlayPage : Page
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
-        Telemetry.Trace("Navigated to SpellingPlayPage");
+        Serilog.Log.Debug("Navigated to SpellingPlayPage");
         // Acquired before the awaited initialization and released in OnNavigatedFrom.
         _wakeLock.Acquire();
 
-        if (e.Parameter is SpellingPlayNavArgs parameters)
+        if (e.Parameter is SpellingPlayRequest parameters)
         {
-            Telemetry.Trace($"Opening practice-play for ListId={parameters.ListId} Mode={parameters.Mode}");
+            Serilog.Log.Debug("Opening practice-play for BookId={BookId} Mode={Mode}", parameters.BookId, parameters.Mode);
             await _vm.InitializeAsync(parameters);
             // Subscribed only after initialization finishes and only for valid arguments; the
             // unsubscribe in OnNavigatedFrom is harmless when this never ran.
@@ -133,12 +131,10 @@ public sealed partial class SpellingPlayPage : Page
         _wakeLock.Release();
     }
 
-    private void OnCloseRequested(object? sender, EventArgs e) => Shell.TryNavigateTo("..");
-
-    private async void OpenReportKey_Click(object sender, RoutedEventArgs e)
+    private void OnCloseRequested(object? sender, EventArgs e)
     {
-        string key = "ZDSK-Q6NT-7VLC-4PBG";
-        await IosFeedbackSharer.ShareWithUniversialLink(CloudConstants.ZenDesk_Base_WithMode, key);
+        if (Frame?.CanGoBack == true)
+            Frame.GoBack();
     }
 
     private void OnRepetitionsDropDownOpened(object? sender, object e)
@@ -162,63 +158,9 @@ public sealed partial class SpellingPlayPage : Page
         }
     }
 
-    private async void OnReportWordFeedbackClick(object sender, RoutedEventArgs e)
-    {
-        if (sender is not FrameworkElement { DataContext: WordPracticeViewModel wordVm })
-        {
-            return;
-        }
-
-        // In test mode the flagged word is the expected word rather than the row's own text.
-        string targetWord = _vm.CurrentMode == SpellingMode.Test ? _vm.ExpectedWord : wordVm.OriginalText;
-        if (await FeedbackPrompts.ShowWordFeedbackDialogAsync(
-                "Share feedback on this word", targetWord, wordVm.UserEnteredText))
-        {
-            await _vm.ReportFeedbackAsync(_vm.ListId, targetWord, wordVm.UserEnteredText);
-        }
-    }
-
-    private async void OnReportOverallFeedbackClick(object sender, RoutedEventArgs e)
-    {
-        // Empty when there are no words; a list-level report sends no word or answer.
-        string pickedText = string.Join(" ", _vm.WordPractices.Select(w => w.UserEnteredText));
-        if (await FeedbackPrompts.ShowWordFeedbackDialogAsync(
-                "Share feedback on this dictation", _vm.ListName, pickedText))
-        {
-            await _vm.ReportFeedbackAsync(_vm.ListId, null, null);
-        }
-    }
-
     private async void OnPhotoClick(object sender, RoutedEventArgs e)
     {
-        await _vm.AttachPhotoAsync(windowHandle: null);
-    }
-
-    private async void OnPendingPhotoTapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
-    {
-        if (sender is not FrameworkElement { DataContext: PendingPhoto photo })
-        {
-            return;
-        }
-
-        Services.MarkdownImageHelper.MarkdownImageReference reference = new()
-        {
-            Author = "",
-            Url = photo.Uri,
-            ImageFailedToLoad = false,
-            What = PhotoContext.Feedback,
-        };
-        await Services.ImagePreviewDialog.ShowAsync(reference);
-    }
-
-    private async void OnEditPendingPhotoClick(object sender, RoutedEventArgs e)
-    {
-        if (sender is not FrameworkElement { DataContext: PendingPhoto photo })
-        {
-            return;
-        }
-
-        await _vm.EditPhotoAsync(photo, windowHandle: null);
+        await _vm.AddPhotoCommand.ExecuteAsync(null);
     }
 
     private void OnRemovePendingPhotoClick(object sender, RoutedEventArgs e)
@@ -229,24 +171,9 @@ public sealed partial class SpellingPlayPage : Page
         }
     }
 
-    private async void OnCancelClick(object sender, RoutedEventArgs e)
+    private void OnCancelClick(object sender, RoutedEventArgs e)
     {
-        // Cancelling runs only once the student confirms discarding the session.
-        if (!await _vm.ConfirmDiscardAsync())
-        {
-            return;
-        }
-
-        _vm.CancelCommand.Execute(null);
-    }
-
-    private async void OnWordClick(object sender, RoutedEventArgs e)
-    {
-        if (sender is not Button btn || btn.DataContext is not WordPracticeViewModel wordVm)
-        {
-            return;
-        }
-
-        await _vm.PlayWordCommand.ExecuteAsync(wordVm);
+        _vm.CancelPractice();
+        _vm.CloseCommand.Execute(null);
     }
 }

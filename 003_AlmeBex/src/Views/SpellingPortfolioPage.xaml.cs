@@ -27,6 +27,7 @@ public sealed partial class SpellingPortfolioPage : Page
         this.InitializeComponent();
         _vm = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<SpellingPortfolioViewModel>(App.Services);
         DataContext = _vm;
+        _vm.AttachPhotoRequested += OnAttachPhotoRequested;
         SizeChanged += (_, e) => ApplyWidthState(e.NewSize.Width);
     }
 
@@ -63,7 +64,8 @@ public sealed partial class SpellingPortfolioPage : Page
 
     private void OnAttachPhotoRequested(object? sender, SpellingPlayRequest request)
     {
-
+        if (this.Frame is { } frame)
+            _ = new Uno.Extensions.Navigation.FrameNavigator(frame).NavigateRouteAsync(this, "SpellingPlay", request);
     }
 
     // -- Share page ---------------------------------------------------------
@@ -75,7 +77,8 @@ public sealed partial class SpellingPortfolioPage : Page
 
     private void OnAttachPhoto(object sender, RoutedEventArgs e)
     {
-
+        if (sender is FrameworkElement { DataContext: AwaitingPhotoItem item })
+            _vm.AttachPhotoCommand.Execute(item);
     }
 
     // -- Navigation ---------------------------------------------------------
@@ -161,8 +164,9 @@ public sealed partial class SpellingPortfolioPage : Page
         }
     }
 
-    private void OpenSessionDetail(object item)
+    private async void OpenSessionDetail(object item)
     {
-
+        if (item is SpellingSessionRow row && await _vm.BuildSessionReportRequestAsync(row) is { } request)
+            this.Frame?.Navigate(typeof(SpellingSessionReportPage), request);
     }
 }

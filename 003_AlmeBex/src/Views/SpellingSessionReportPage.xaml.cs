@@ -24,6 +24,42 @@ public sealed partial class SpellingSessionReportPage : Page
         InitializeComponent();
         _vm = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<SpellingSessionReportViewModel>(App.Services);
         DataContext = _vm;
+        _vm.Deleted += (_, _) => GoBack();
+        _vm.Reassigned += (_, _) => GoBack();
+    }
+
+    private void GoBack()
+    {
+        if (Frame?.CanGoBack == true)
+            Frame.GoBack();
+    }
+
+    private async void OnDeleteClick(object sender, RoutedEventArgs e)
+    {
+        var dialog = new ContentDialog
+        {
+            Title = "Delete this report?",
+            Content = _vm.DeleteConfirmBody,
+            PrimaryButtonText = "Delete",
+            CloseButtonText = "Cancel",
+            XamlRoot = XamlRoot,
+        };
+        if (await dialog.ShowAsync() == ContentDialogResult.Primary)
+            await _vm.DeleteAsync();
+    }
+
+    private async void OnReassignClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button button)
+            return;
+        var flyout = new MenuFlyout();
+        foreach (var option in await _vm.GetReaderOptionsAsync())
+        {
+            var item = new MenuFlyoutItem { Text = option.Display };
+            item.Click += async (_, _) => await _vm.CommitReassignAsync(option);
+            flyout.Items.Add(item);
+        }
+        flyout.ShowAt(button);
     }
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -8,7 +9,6 @@ using Velbelor.Telemetry;
 using AlmeBex.Services;
 using AlmeBex.Telemetry;
 using AlmeBex.ViewModels;
-using AlmeBex.Views.Controls;
 
 namespace AlmeBex.Views;
 
@@ -36,23 +36,9 @@ public sealed partial class WordListPlayPage : Page
     public WordListPlayPage()
     {
         InitializeComponent();
+        _vm = App.Services.GetRequiredService<WordListPlayViewModel>();
         DataContext = _vm;
         _vm.PropertyChanged += OnViewModelPropertyChanged;
-        // Game length is preset-driven: the question presets (Easy/Medium/Hard) pick a number of questions but leave the
-        // length alone; the pool-standard presets (Standard/Challenge) pick both. A manual edit of either control flips
-        // back to custom, which the VM handles itself through its own length/size subscriptions.
-        _vm.PresetApplied += preset =>
-        {
-            // A preset that leaves length alone only clears the preset flag. Otherwise the length
-            // follows the preset, so a preset with 20 questions sets GameLength to 20.
-            if (preset.GameLeavesLengthAlone)
-                _vm.GameLengthIsPreset = false;
-            else
-            {
-                _vm.GameLengthIsPreset = true;
-                _vm.GameLength = preset.Questions;
-            }
-        };
 
         ApplyLayout();
         SizeChanged += (_, _) => ApplyLayout();
@@ -61,40 +47,27 @@ public sealed partial class WordListPlayPage : Page
         // does the navigation because it owns the navigation context.
         _vm.WritePracticeRequested += OnWritePracticeRequested;
 
-        _screenUsage = new ScreenUsageReporter(this);
+        _screenUsage = new ScreenUsageReporter(App.Services.GetRequiredService<IVelbelorTelemetry>(), "WordListPlay");
         _wakeLock = new ScreenWakeLockScope(App.Services);
     }
     private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // A wait state starts or ends (the start screen reappears for the next round). The hold to advance
-        // is driven by the pointer event; only end the hold when the wait is over.
-        if (e.PropertyName == nameof(WordListPlayViewModel.GameBetweenRound))
-        {
-            // Entering the wait always forces the stacked placement, whatever the width. The next
-            // ApplyLayout, such as one from a resize, recomputes it from the width.
-            if (_vm.GameBetweenRound)
-                PlaceWordsPanel(beside: false);
-            else
-                _vm.EndGameHold();
-        }
         // The test has finished: bring the results up beside the game. This enlarges the set-name caption, so the layout must be
         // re-applied - or the caption's wider columns would overflow and clip on the right.
-        else if (e.PropertyName == nameof(WordListPlayViewModel.GameTestFinished))
-        {
-            // The sort order is refreshed before the layout is re-applied, so the layout runs
-            // against the refreshed state.
-            _vm.RefreshSetSortOrder(sortByCacheDate: false);
+        // (GameTestFinished and GameSessionStarted are read from these.)
+        if (e.PropertyName is nameof(WordListPlayViewModel.IsTestComplete) or nameof(WordListPlayViewModel.IsTestRunning)
+            or nameof(WordListPlayViewModel.IsGameInProgress))
             ApplyLayout();
-        }
     }
 
     private void ApplyLayout()
     {
-        int count = _vm.OutputWordCount;
-        // Precedence is between-round, then test-finished, then a started session mapped by word
+        // The characters of the current card, as the breakdown lists them.
+        int count = _vm.CardBreakdownItems.Count;
+        // Precedence is test-finished, then a started session mapped by word
         // count, else "teach". For example, a started session with 3 words gives "triple", and any
         // count outside 0-4 gives "ungroup".
-        var target = _vm.GameBetweenRound ? "finished" : _vm.GameTestFinished ? "testresult" : _vm.GameSessionStarted ? count switch
+        var target = _vm.GameTestFinished ? "testresult" : _vm.GameSessionStarted ? count switch
         {
             0 => "start",
             1 => "single",
@@ -104,11 +77,10 @@ public sealed partial class WordListPlayPage : Page
             _ => "ungroup",
         } : "teach";
 
-        // The left panel is hidden on the result panel and the between-round screen.
-        LeftPanel.Visibility = _vm.GameBetweenRound || _vm.GameTestFinished ? Visibility.Collapsed : Visibility.Visible;
-        // The grand name caption is held back until the start screen's rows load (see GameShowStartHeadings), so it never flashes.
-        BottomPanel.Visibility = !_vm.GameBetweenRound && (_vm.GameShowStartHeadings || _vm.GameSessionStarted) ? Visibility.Visible : Visibility.Collapsed;
-        TopPanel.Visibility = (_vm.GameBetweenRound || _vm.GameTestFinished)
+        // The left panel is hidden on the result panel.
+        LeftPanel.Visibility = _vm.GameTestFinished ? Visibility.Collapsed : Visibility.Visible;
+        BottomPanel.Visibility = _vm.GameSessionStarted ? Visibility.Visible : Visibility.Collapsed;
+        TopPanel.Visibility = _vm.GameTestFinished
             ? Visibility.Visible
             : Visibility.Collapsed;
 
@@ -208,31 +180,24 @@ public sealed partial class WordListPlayPage : Page
         // Without a hosting Frame the request is dropped and no write session starts.
         if (Frame is null)
             return;
-        // When a write stage is chosen, switch to it before the session starts.
-        if (request.WriteStage is { } stage)
-            _vm.SelectedWriteStage = stage;
-        // The write schedule plays on the spelling page (it owns the write flow).
-        WriteFiborSession.StartTeach(request.StudyWords);
-        // The current frame content, this page, goes to the spelling page in its navigation
-        // arguments.
-        Frame.Navigate(typeof(SpellingPage), new SpellingNavArgs(Frame.Content, SpellingPage.NormalStage, true));
+        // The write session plays on the spelling page (it owns the write flow).
+        _ = new Uno.Extensions.Navigation.FrameNavigator(Frame).NavigateRouteAsync(this, "SpellingPlay", request);
     }
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
-        _screenUsage.Begin();
+        _screenUsage.Start();
         // Clear the stop-after-each-word mode on arrival so a plain re-entry cannot inherit the previous visit's setting.
         _vm.StopAfterEachWord = false;
+        await _vm.LoadAsync(e.Parameter as Guid?);
     }
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
-        _screenUsage.Stop(e);
+        _screenUsage.Stop();
         // Leaving the page stops the round, so nothing keeps playing (and the audio is released).
         _ = _vm.LeaveActiveSessionAsync();
-        // Stop the shared recogniser when navigating away, so a still-running listen is cancelled.
-        _ = ClosedCaptionService.Shared.StopForegroundAsync();
         base.OnNavigatedFrom(e);
     }
 

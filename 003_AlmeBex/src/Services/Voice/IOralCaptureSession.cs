@@ -19,4 +19,10 @@ public interface IOralCaptureSession : IAsyncDisposable
 
     /// <summary>Ends the turn and returns what was captured. Call once.</summary>
     Task<OralCapturedTurn> FinishAsync(CancellationToken ct);
+
+    /// <summary>Waits for the turn to end, then finishes it.</summary>
+    Task<OralCapturedTurn> ContinueAsync() => FinishAsync(CancellationToken.None);
+
+    /// <summary>Drops the turn unfinished.</summary>
+    void Cancel() => _ = DisposeAsync();
 }

@@ -1,0 +1,391 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using Microsoft.UI.Dispatching;
+using Velbelor.Telemetry;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Data.Blob;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Enrichment;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.Editing;
+using AlmeBex.Core.Localization;
+using AlmeBex.Core.Text;
+using AlmeBex.Model;
+using AlmeBex.Services;
+using AlmeBex.Services.Editing;
+using AlmeBex.Services.Voice;
+
+namespace AlmeBex.ViewModels;
+
+/// <summary>The editor's construction, opening a book's pages, saving, OCR and reading a page aloud.</summary>
+public partial class CloudBookEditorViewModel
+{
+    private static readonly TimeSpan AutoSaveDelay = TimeSpan.FromSeconds(1.5);
+
+    private readonly IReadAloudSpeaker _speaker;
+    private CancellationTokenSource? _readCts;
+
+    public CloudBookEditorViewModel(
+        IFilePickerService filePicker, IBookRepository books, IPageRepository pages, IBlobStorageService blobs,
+        IImageCache imageCache, IAuthService auth, IPinyinService pinyin, ILlmTextService llm, IEnrichmentService enrichment,
+        IPageEditRequestRepository pageEdits, IBookEditRequestRepository bookEdits, IVelbelorTelemetry telemetry,
+        ILogger<CloudBookEditorViewModel> logger, IOcrService ocr, IImageCaptureService imageCapture, IOcrRouter ocrRouter,
+        IAppSettingsLauncher appSettings, ICloudOcrService cloudOcr, IEditorLastBookSettings lastBookSettings,
+        IEditorTextSettings textSettings, ILanguageService language, ICharacterCompositionService composition,
+        ITextToSpeechService tts, IReadAloudSettings readAloud, IReadAloudSpeaker speaker, IPdfImportService pdfImport,
+        ISessionRepository sessions, IBookImportService? bookImport = null)
+    {
+        _filePicker = filePicker;
+        _books = books;
+        _pages = pages;
+        _blobs = blobs;
+        _imageCache = imageCache;
+        _auth = auth;
+        _pinyin = pinyin;
+        _llm = llm;
+        _enrichment = enrichment;
+        _pageEdits = pageEdits;
+        _bookEdits = bookEdits;
+        _telemetry = telemetry;
+        _logger = logger;
+        _ocr = ocr;
+        _imageCapture = imageCapture;
+        _ocrRouter = ocrRouter;
+        _appSettings = appSettings;
+        _cloudOcr = cloudOcr;
+        _lastBookSettings = lastBookSettings;
+        _textSettings = textSettings;
+        _language = language;
+        _composition = composition;
+        _tts = tts;
+        _readAloud = readAloud;
+        _speaker = speaker;
+        _processing = new BookProcessingService(blobs, pinyin, llm, ocr, ocrRouter);
+        _pageManagement = new PageManagementService(books, pages, blobs, auth, ocr, telemetry, logger, TimeSpan.FromHours(1));
+        _importScan = new ImportScanCoordinator(pdfImport, bookImport!, imageCapture, sessions, logger);
+
+        _ui = DispatcherQueue.GetForCurrentThread();
+        _player = new ReadAloudPlayer(tts, speaker, logger, _ui);
+        _autoSave = new DebouncedSaveEngine<EditorPageItem>();
+        _autoSaveTimer = _ui.CreateTimer();
+        _autoSaveTimer.Interval = AutoSaveDelay;
+        _autoSaveTimer.IsRepeating = false;
+        _autoSaveTimer.Tick += async (_, _) => await FlushAutoSaveAsync();
+
+        _pageItems = [];
+        _pageBreakdown = [];
+        _importPlacements =
+        [
+            new(PagePlacement.Append, "Add after the last page", false),
+            new(PagePlacement.InsertBefore, "Insert before this page", false),
+            new(PagePlacement.InsertAfter, "Insert after this page", false),
+            new(PagePlacement.Replace, "Replace the pages", true),
+        ];
+        SelectedImportPlacement = _importPlacements[0];
+        Books = [];
+
+        _ocrEngines = ocrRouter.Engines;
+        _ocrAvailable = ocr.IsSupported || ocrRouter.AnySupported;
+        _ocrStatusText = _ocrAvailable ? string.Empty : ocr.UnsupportedReason ?? "Text recognition isn't available on this device.";
+        _cloudOcrAvailable = cloudOcr.IsConfigured;
+        SelectedOcrEngine = _ocrEngines.FirstOrDefault(e => e.Provider == ocrRouter.SelectedProvider)
+            ?? new OcrEngineOption(ocrRouter.SelectedProvider, "Device", _ocrAvailable, _ocrStatusText);
+
+        EditorFontSize = textSettings.FontSize;
+        EditorImageHeight = textSettings.ImageHeight;
+        SpeedIndex = 1;
+    }
+
+    /// <summary>The open book's pages, in order.</summary>
+    public ObservableCollection<EditorPageItem> PageItems => _pageItems;
+
+    public ObservableCollection<string> SpeedOptions => _speedOptions;
+
+    public bool OcrAvailable => _ocrAvailable;
+
+    public string OcrStatusText => _ocrStatusText;
+
+    /// <summary>List books show their entries wide, every page image at one shared height.</summary>
+    public bool IsWideList => IsListLikeBook;
+
+    /// <summary>The page image height; 0 means auto.</summary>
+    public double ImageHeight => EditorImageHeight ?? 0;
+
+    public void SetCurrentImageHeight(double height) => EditorImageHeight = height;
+
+    public void CommitCurrentImageHeight() => _textSettings.SetImageHeight(EditorImageHeight);
+
+    [RelayCommand]
+    private void ToggleImageHeightAuto()
+    {
+        EditorImageHeight = EditorImageHeight is null ? CloudPageEditorState.DefaultImageHeight : null;
+        CommitCurrentImageHeight();
+    }
+
+    /// <summary>Opens the book the navigation names (a book, its id), else the book last edited, else the first.</summary>
+    public async Task LoadFromNavigationAsync(object? parameter)
+    {
+        var bookId = parameter switch
+        {
+            Book book => book.Id,
+            Guid id => id,
+            string s when Guid.TryParse(s, out var id) => id,
+            _ => _lastBookSettings.LastBookId,
+        };
+        IsLoadingBooks = true;
+        ErrorMessage = null;
+        try
+        {
+            var list = await _books.GetForCurrentUserAsync();
+            Books = new ObservableCollection<Book>(list);
+            SelectedBook = list.FirstOrDefault(b => b.Id == bookId) ?? list.FirstOrDefault();
+            if (list.Count == 0) StatusMessage = "No books yet: add one in the library.";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Loading the editor's books failed");
+            ErrorMessage = "Couldn't load your books. Check the connection and try again.";
+        }
+        finally
+        {
+            IsLoadingBooks = false;
+        }
+    }
+
+    partial void OnSelectedBookChanged(Book? value)
+    {
+        OnPropertyChanged(nameof(IsSpellingListBook));
+        OnPropertyChanged(nameof(IsListLikeBook));
+        OnPropertyChanged(nameof(IsWideList));
+        _ = OpenBookAsync(value);
+    }
+
+    partial void OnSelectedPageChanged(EditorPageItem? value)
+    {
+        if (value is not null) _readingPageIndex = _pageItems.IndexOf(value);
+    }
+
+    /// <summary>Restores the open book from the cloud, dropping the edits not yet saved.</summary>
+    public Task RestoreBookToCloudAsync()
+    {
+        _autoSaveTimer.Stop();
+        _autoSave.Reset();
+        return OpenBookAsync(SelectedBook);
+    }
+
+    private async Task OpenBookAsync(Book? book)
+    {
+        await FlushAutoSaveAsync();
+        StopReading();
+        _autoSave.Reset();
+        foreach (var item in _pageItems) item.PropertyChanged -= OnPageItemChanged;
+        _pageItems.Clear();
+        SelectedPage = null;
+        CurrentBookId = book?.Id;
+        if (book is null) return;
+
+        _lastBookSettings.SetLastBookId(book.Id);
+        BookTitle = book.Title;
+        BookAuthor = book.Author;
+        BookSummary = book.Summary;
+        BookIsbn = book.Isbn;
+        BookPublisher = book.Publisher;
+        BookPublicationDate = book.PublicationDate;
+        BookPublisherLocation = book.PublisherLocation;
+        BookEdition = book.Edition;
+        BookSourceFilename = book.SourceFilename;
+        ContentTypeIndex = book.IsListLike ? 1 : 0;
+        LanguageIndex = book.Language.StartsWith("en", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+
+        IsBusy = true;
+        ErrorMessage = null;
+        StatusMessage = $"Opening {book.Title}…";
+        try
+        {
+            var pages = await _pages.GetForBookAsync(book.Id);
+            if (CurrentBookId != book.Id) return;
+            foreach (var page in pages.OrderBy(p => p.PageNumber))
+            {
+                var item = new EditorPageItem
+                {
+                    PageId = page.Id,
+                    Version = page.Version,
+                    PageNumber = page.PageNumber,
+                    Position = _pageItems.Count,
+                    BlobPath = page.ImageBlobPath,
+                    ReferenceText = page.ReferenceText,
+                    Pinyin = page.Pinyin,
+                    EnglishTranslation = page.EnglishTranslation,
+                    PrintedPinyin = page.PrintedPinyin,
+                    Skipped = page.Skipped,
+                };
+                item.PropertyChanged += OnPageItemChanged;
+                _pageItems.Add(item);
+            }
+            OnPropertyChanged(nameof(PagePlaceholderText));
+            SelectedPage = _pageItems.FirstOrDefault();
+            StatusMessage = null;
+            await LoadPageImagesAsync(book.Id);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Opening book {BookId} in the editor failed", book.Id);
+            ErrorMessage = "Couldn't open this book's pages. Check the connection and try again.";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    private async Task LoadPageImagesAsync(Guid bookId)
+    {
+        foreach (var item in _pageItems.Where(p => p.BlobPath is not null).ToList())
+        {
+            if (CurrentBookId != bookId) return;
+            try
+            {
+                item.ImageUrl = await _imageCache.GetDisplayUriAsync(item.BlobPath!);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogDebug(ex, "No image for page {PageId}", item.PageId);
+            }
+        }
+    }
+
+    /// <summary>An edit to a page's text queues its save.</summary>
+    private void OnPageItemChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (sender is not EditorPageItem item || e.PropertyName is not (nameof(EditorPageItem.ReferenceText)
+                or nameof(EditorPageItem.Pinyin) or nameof(EditorPageItem.EnglishTranslation) or nameof(EditorPageItem.Skipped)))
+            return;
+        AutoSaveStatus = "Unsaved changes";
+        _autoSave.Touched(item, _autoSaveTimer.Stop, _autoSaveTimer.Start);
+    }
+
+    /// <summary>Saves the selected page now.</summary>
+    [RelayCommand]
+    private async Task SavePageAsync()
+    {
+        if (SelectedPage is null) return;
+        _autoSave.Touched(SelectedPage, _autoSaveTimer.Stop, () => { });
+        await FlushAutoSaveAsync();
+    }
+
+    private async Task FlushAutoSaveAsync()
+    {
+        _autoSaveTimer.Stop();
+        await _autoSave.FlushAsync(null, SavePageItemAsync, _autoSaveTimer.Start, CancellationToken.None);
+    }
+
+    /// <summary>Writes one page's text, pinyin and translation through the page repository.</summary>
+    private async Task<bool> SavePageItemAsync(EditorPageItem item)
+    {
+        try
+        {
+            AutoSaveStatus = "Saving…";
+            item.Version = await _pages.UpdateContentAsync(item.PageId, item.Version, item.ReferenceText ?? string.Empty,
+                item.Pinyin ?? string.Empty, item.EnglishTranslation ?? string.Empty, item.Skipped, item.TakePendingTextSource());
+            AutoSaveStatus = $"Saved {item.PageLabel}";
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Saving page {PageId} failed", item.PageId);
+            AutoSaveStatus = $"Couldn't save {item.PageLabel}. Save it again once you're online.";
+            _autoSave.Forget(item);
+            return false;
+        }
+    }
+
+    /// <summary>Reads the selected page's photo into its text with the picked OCR engine.</summary>
+    [RelayCommand]
+    private async Task OcrPageAsync(CancellationToken ct)
+    {
+        var page = SelectedPage;
+        if (page?.BlobPath is null)
+        {
+            StatusMessage = "This page has no photo to read.";
+            return;
+        }
+        IsBusy = true;
+        ErrorMessage = null;
+        StatusMessage = $"Reading {page.PageLabel}…";
+        try
+        {
+            await using var image = await _blobs.DownloadAsync(page.BlobPath, ct);
+            using var bytes = new MemoryStream();
+            await image.CopyToAsync(bytes, ct);
+            var result = await _ocrRouter.RecognizeWithProviderAsync(bytes.ToArray(), LanguageIndex == 1 ? "en" : "zh", ct);
+            if (result.Provider is null)
+            {
+                StatusMessage = null;
+                ErrorMessage = _ocrAvailable ? "No text was found on this photo." : _ocrStatusText;
+                return;
+            }
+            page.PendingTextSource = PageTextSources.Device;
+            page.ReferenceText = result.Text;
+            StatusMessage = result.FellBackToDevice
+                ? $"Read {page.PageLabel} with the device's engine."
+                : $"Read {page.PageLabel}.";
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "OCR of page {PageId} failed", page.PageId);
+            StatusMessage = null;
+            ErrorMessage = "Couldn't read this page's photo. Check the connection and try again.";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>Reads the selected page's text aloud.</summary>
+    [RelayCommand]
+    private async Task ReadPageAsync()
+    {
+        var text = SelectedPage?.ReferenceText;
+        if (string.IsNullOrWhiteSpace(text)) return;
+        if (!_speaker.HasSpeech)
+        {
+            NoChineseVoice = true;
+            return;
+        }
+        _readCts?.Cancel();
+        StopReading();
+        _readCts = new CancellationTokenSource();
+        IsPaused = false;
+        IsReading = true;
+        try
+        {
+            await _speaker.SpeakAsync(text, _resolvedVoiceId, SpeedIndex == 0 ? 0.5 : 1.0, _readCts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Reading page aloud failed");
+            ErrorMessage = "Couldn't read this page aloud.";
+        }
+        finally
+        {
+            IsReading = false;
+        }
+    }
+
+    public partial class EditorPageItem
+    {
+        /// <summary>The text source to stamp with the next save, once.</summary>
+        internal string? TakePendingTextSource()
+        {
+            var source = PendingTextSource;
+            PendingTextSource = null;
+            return source;
+        }
+    }
+}
