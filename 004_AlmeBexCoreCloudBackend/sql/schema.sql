@@ -674,6 +674,16 @@ CREATE TABLE spelling_submissions (
     created_at timestamptz DEFAULT now()
 );
 
+-- A submission's marking (its row as it stood) before a re-check replaced it; restoring takes the newest.
+CREATE TABLE spelling_marking_history (
+    id uuid PRIMARY KEY DEFAULT gen_random_uuid(),
+    session_id uuid REFERENCES spelling_sessions ON DELETE CASCADE,
+    submission_id uuid REFERENCES spelling_submissions ON DELETE CASCADE,
+    marking jsonb,
+    app_version text,
+    created_at timestamptz DEFAULT now()
+);
+
 CREATE VIEW spelling_section_cadence AS
     SELECT book_id, section_index, user_id, mode, count(*)::integer AS times_done,
            max(coalesce(completed_at, started_at)) AS last_done_at, max(family_id::text)::uuid AS family_id

@@ -55,4 +55,38 @@ public class WrapPanel : Panel
     public WrapPanel()
     {
     }
+
+    protected override Windows.Foundation.Size MeasureOverride(Windows.Foundation.Size availableSize)
+    {
+        foreach (var child in Children) child.Measure(availableSize);
+        return Place(availableSize, arrange: false);
+    }
+
+    protected override Windows.Foundation.Size ArrangeOverride(Windows.Foundation.Size finalSize) => Place(finalSize, arrange: true);
+
+    /// <summary>Runs the children along the main axis, starting a new line where the next one would overflow.</summary>
+    private Windows.Foundation.Size Place(Windows.Foundation.Size size, bool arrange)
+    {
+        var horizontal = Orientation == Orientation.Horizontal;
+        var limit = horizontal ? size.Width : size.Height;
+        var gap = horizontal ? HorizontalSpacing : VerticalSpacing;
+        var lineGap = horizontal ? VerticalSpacing : HorizontalSpacing;
+        double u = 0, v = 0, line = 0, extent = 0;
+        foreach (var child in Children)
+        {
+            var (cu, cv) = horizontal ? (child.DesiredSize.Width, child.DesiredSize.Height) : (child.DesiredSize.Height, child.DesiredSize.Width);
+            if (u > 0 && u + cu > limit)
+            {
+                v += line + lineGap;
+                u = line = 0;
+            }
+            if (arrange)
+                child.Arrange(horizontal ? new Windows.Foundation.Rect(u, v, cu, cv) : new Windows.Foundation.Rect(v, u, cv, cu));
+            u += cu + gap;
+            line = Math.Max(line, cv);
+            extent = Math.Max(extent, u - gap);
+        }
+        var total = v + line;
+        return horizontal ? new Windows.Foundation.Size(extent, total) : new Windows.Foundation.Size(total, extent);
+    }
 }

@@ -247,7 +247,9 @@ public partial class CloudBookEditorViewModel
             if (CurrentBookId != bookId) return;
             try
             {
-                item.ImageUrl = await _imageCache.GetDisplayUriAsync(item.BlobPath!);
+                var uri = await _imageCache.GetDisplayUriAsync(item.BlobPath!);
+                // The cache answers a local file path; the image control takes it as a file URI.
+                item.ImageUrl = uri is not null && Path.IsPathRooted(uri) ? new Uri(uri).AbsoluteUri : uri;
             }
             catch (Exception ex)
             {

@@ -74,6 +74,26 @@ public partial class FamilyMembersViewModel : ObservableObject
         }
     }
 
+    /// <summary>Removes a member from the family; they stay listed as restorable.</summary>
+    public Task RemoveMemberAsync(Guid userId) => SetRemovedAsync(userId, true);
+
+    /// <summary>Brings a removed member back into the family.</summary>
+    public Task RestoreMemberAsync(Guid userId) => SetRemovedAsync(userId, false);
+
+    private async Task SetRemovedAsync(Guid userId, bool removed)
+    {
+        try
+        {
+            await _users.SetRemovedAsync(userId, removed, CancellationToken.None);
+            await RebuildAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to change family member {UserId}", userId);
+            ErrorMessage = "Couldn't save that change.";
+        }
+    }
+
     /// <summary>Loads the family's members.</summary>
     public Task LoadAsync() => RefreshCommand.ExecuteAsync(null);
 

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Supabase;
 using Supabase.Postgrest.Responses;
 using AlmeBex.Core.Cloud.Devices;
+using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Licensing.Contracts;
 
 namespace AlmeBex.ViewModels;
@@ -14,11 +15,13 @@ namespace AlmeBex.ViewModels;
 public partial class ManageDevicesViewModel : ObservableObject
 {
     private readonly Client _supabase;
+    private readonly ICurrentFamilyContext _family;
     private readonly ILogger<ManageDevicesViewModel> _logger;
 
-    public ManageDevicesViewModel(Client supabase, ILogger<ManageDevicesViewModel> logger)
+    public ManageDevicesViewModel(Client supabase, ICurrentFamilyContext family, ILogger<ManageDevicesViewModel> logger)
     {
         _supabase = supabase;
+        _family = family;
         _logger = logger;
         Devices = new ObservableCollection<DeviceListItem>();
     }
@@ -33,6 +36,34 @@ public partial class ManageDevicesViewModel : ObservableObject
 
     [ObservableProperty]
     private bool isEmpty;
+
+    /// <summary>Lists the devices signed in to the family, oldest first.</summary>
+    public async Task LoadAsync()
+    {
+        IsBusy = true;
+        Message = string.Empty;
+        try
+        {
+            var familyId = await _family.GetFamilyIdAsync();
+            if (familyId is null) return;
+            var rows = (await _supabase.From<SupabaseDeviceRow>()
+                .Filter("family_id", Supabase.Postgrest.Constants.Operator.Equals, familyId.Value.ToString())
+                .Order("registered_at", Supabase.Postgrest.Constants.Ordering.Ascending)
+                .Get()).Models;
+            Devices.Clear();
+            foreach (var row in rows) Devices.Add(new DeviceListItem(row.ToDeviceRow()));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Failed to load devices");
+            Message = "Could not load your devices. Please try again.";
+        }
+        finally
+        {
+            IsEmpty = Devices.Count == 0;
+            IsBusy = false;
+        }
+    }
 
     [RelayCommand]
     private async Task RemoveAsync(DeviceListItem? item)

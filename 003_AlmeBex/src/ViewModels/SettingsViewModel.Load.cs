@@ -484,7 +484,7 @@ public partial class SettingsViewModel
             {
                 var forLang = voices.Where(v => v.Language.StartsWith(lang.Code, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (forLang.Count == 0) continue;
-                VoiceLanguages.Add(new VoiceLanguageRow(lang.Code, AlmeBex.Core.Services.UserSettings.T(lang.LabelKey), forLang, null,
+                VoiceLanguages.Add(new VoiceLanguageRow(lang.Code, TtsVoiceFormatter.DisplayLanguageOrFallback(lang.Code), forLang, null,
                     OnVoiceRowChanged, PreviewVoiceAsync));
             }
             OnPropertyChanged(nameof(HasVoiceLanguages));

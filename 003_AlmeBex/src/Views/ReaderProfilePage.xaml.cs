@@ -50,6 +50,19 @@ public sealed partial class ReaderProfilePage : Microsoft.UI.Xaml.Controls.Page
             ApplyWidthState(ActualWidth);
         };
         SizeChanged += (_, e) => ApplyWidthState(e.NewSize.Width);
+        _vm.CloseRequested += (_, _) =>
+        {
+            if (Frame?.CanGoBack == true) Frame.GoBack();
+        };
+    }
+
+    protected override async void OnNavigatedTo(NavigationEventArgs e)
+    {
+        base.OnNavigatedTo(e);
+        var request = e.Parameter as ReaderProfileRequest;
+        _fromAuthGate = request?.FromAuthGate ?? false;
+        await _vm.LoadAsync(request);
+        RequestRelayout();
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
@@ -14,7 +15,7 @@ public sealed partial class SpellingHubPage : Page
     {
         // The view model is set as DataContext before InitializeComponent, so bindings in the
         // markup resolve against it from the start.
-        base.DataContext = this._vm = global::Uno.Extensions.DependencyInjection.DependencyObjectExtensions.GetService<global::AlmeBex.ViewModels.SpellingHubViewModel>(this);
+        base.DataContext = this._vm = App.Services!.GetRequiredService<SpellingHubViewModel>();
         this.InitializeComponent();
         this.Loaded += (_, _) =>
         {

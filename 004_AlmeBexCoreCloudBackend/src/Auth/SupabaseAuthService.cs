@@ -541,6 +541,7 @@ public sealed partial class SupabaseAuthService : IAuthService, ICurrentFamilyCo
                 .Order("created_at", Postgrest.Constants.Ordering.Ascending).Limit(1).Get(ct)).Model;
             if (_authUserId != authUserId) return;
             _appUser = row is null ? null : new AppUserRecord(row.Id, row.FamilyId, row.Role, row.DisplayName ?? "");
+            if (_appUser is not null && !_deviceRegistered) _ = _deviceRegistration.RunAsync(RegisterDeviceAsync);
             _appUserLookupFailedFor = null;
             _appUserLookupOutcome = AuthRestoreOutcome.Restored;
             if (row is not null && _mirror is { IsEnabled: true })
@@ -555,6 +556,24 @@ public sealed partial class SupabaseAuthService : IAuthService, ICurrentFamilyCo
             if (_mirror is { IsEnabled: true } && await _mirror.GetUserByAuthIdAsync(authUserId, ct) is { } cached && _authUserId == authUserId)
                 _appUser = new AppUserRecord(cached.Id, cached.FamilyId, cached.Role, cached.DisplayName ?? "");
         }
+    }
+
+    /// <summary>Records this device among the family's <c>devices</c> rows, once a sign-in.</summary>
+    private async Task RegisterDeviceAsync()
+    {
+        if (_deviceRegistered || _deviceIdentity is null || _appUser is not { } user) return;
+        try
+        {
+            var device = _deviceIdentity.GetIdentity();
+            await _supabase.From<AlmeBex.Core.Cloud.Devices.SupabaseDeviceRow>().Upsert(new AlmeBex.Core.Cloud.Devices.SupabaseDeviceRow
+            {
+                DeviceInstanceId = device.Id, AuthUserId = _authUserId, FamilyId = user.FamilyId, UserDisplayName = user.DisplayName,
+                Name = device.Name, AppVersion = _appVersion?.InformationalVersion, LastSeen = DateTimeOffset.UtcNow,
+                Platform = _push?.CurrentPlatform is { } p and not DevicePlatform.Unknown ? p.ToString() : Environment.OSVersion.Platform.ToString(),
+            }, new Postgrest.QueryOptions { OnConflict = "device_instance_id" });
+            _deviceRegistered = true;
+        }
+        catch (Exception e) { _logger.LogWarning(e, "Device registration failed"); }
     }
 
     private async Task InsertAppUserAsync(Guid familyId, Guid authUserId, string displayName, UserRole role, CancellationToken ct)
@@ -656,6 +675,7 @@ public sealed partial class SupabaseAuthService : IAuthService, ICurrentFamilyCo
 
     private void EndSessionState()
     {
+        _deviceRegistered = false;
         _authUserId = null;
         _email = null;
         _appUser = null;

@@ -54,6 +54,12 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             System.Threading.CancellationToken ct = default);
 
         /// <summary>
+        /// Delete the reader's profile row for <paramref name="language"/>.
+        /// </summary>
+        Task DeleteAsync(System.Guid userId, string? language = null,
+            System.Threading.CancellationToken ct = default);
+
+        /// <summary>
         /// The account holder's own birth date (v38, #1537) — the minimal
         /// teacher↔student profile surface: a granted teacher reads it to
         /// compute the age band, nothing else of the family profile rides

@@ -13,6 +13,8 @@ public interface IUserRepository
     Task<IReadOnlyList<User>> GetAllAsync(CancellationToken ct = default);
     Task DemoteAdminAsync(Guid userId, CancellationToken ct);
     Task UpdateProfileAsync(Guid userId, string? displayName, CancellationToken ct);
+    /// <summary>Removes a member from the family (sets <c>removed_at</c>) or, with <paramref name="removed"/> false, restores them.</summary>
+    Task SetRemovedAsync(Guid userId, bool removed, CancellationToken ct);
     Task<string?> GetNameAsync(CancellationToken ct);
     Task SetNameAsync(string? name, CancellationToken ct);
 }

@@ -113,6 +113,16 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
         }
     }
 
+    /// <summary>Delete the per-(user,language) profile row.</summary>
+    public async Task DeleteAsync(Guid userId, string? language = null, CancellationToken ct = default)
+    {
+        await _supabase
+            .From<SupabaseReaderProfileRow>()
+            .Filter("user_id", Constants.Operator.Equals, userId.ToString())
+            .Filter("language", Constants.Operator.Equals, language)
+            .Delete(cancellationToken: ct);
+    }
+
     /// <summary>
     /// Read the saved student birth month. Returns null when unset or on read failure.
     /// Single KV row; understands both <c>yyyy-MM-dd</c> and <c>yyyy-MM</c> wire formats.

@@ -93,7 +93,7 @@ public sealed class SupabaseUserRepository : IUserRepository
         return r.Models.Select(m => new AlmeBex.Core.CloudBackend.Models.User(
             m.Id, m.Username, m.DisplayName, m.FamilyId,
             m.Role == AlmeBex.Core.CloudBackend.Models.UserRole.Admin ? AlmeBex.Core.CloudBackend.Models.UserRole.Admin : AlmeBex.Core.CloudBackend.Models.UserRole.Member,
-            m.CreatedAt)).ToList();
+            m.CreatedAt) { RemovedAt = m.RemovedAt }).ToList();
     }
 
     public async Task<IReadOnlyList<AlmeBex.Core.CloudBackend.Models.User>> GetAllAsync(CancellationToken ct = default)
@@ -122,6 +122,16 @@ public sealed class SupabaseUserRepository : IUserRepository
             .Where(u => u.Id == userId)
             .Set(u => u.DisplayName!, displayName!)
             .Set(u => u.UpdatedAt!, (DateTimeOffset?)DateTimeOffset.UtcNow)
+            .Update(cancellationToken: ct);
+    }
+
+    public async Task SetRemovedAsync(Guid userId, bool removed, CancellationToken ct)
+    {
+        var now = DateTimeOffset.UtcNow;
+        await _supabase.From<SupabasePublicUserRow>()
+            .Where(u => u.Id == userId)
+            .Set(u => u.RemovedAt!, removed ? now : null)
+            .Set(u => u.UpdatedAt!, (DateTimeOffset?)now)
             .Update(cancellationToken: ct);
     }
 
