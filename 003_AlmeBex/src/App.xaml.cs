@@ -90,6 +90,8 @@ public partial class App : AppBase
             return;
         var licence = await GetLicenceAsync();
         EntitledOnLaunch = licence?.IsValid == true;
+        // The tier the last run saved is only a start value: the licence decides it again.
+        Services.GetRequiredService<AlmeBex.Core.Tiering.ITierService>().SetTier(licence?.GrantedTier ?? AlmeBex.Licensing.Contracts.Tier.Free);
         await GoAsync(EntitledOnLaunch ? "Shell" : "NoLicense");
     }
 

@@ -34,4 +34,9 @@ public sealed record LicenseInfo
     public bool IsValid =>
         Status is LicenseStatuses.Active or LicenseStatuses.Manual or LicenseStatuses.Trialing
         && (ValidUntil is null || ValidUntil > DateTimeOffset.UtcNow);
+
+    /// <summary>The tier this licence grants while it is valid; Free otherwise.</summary>
+    [JsonIgnore]
+    public Contracts.Tier GrantedTier =>
+        IsValid && Enum.TryParse<Contracts.Tier>(Tier, true, out var tier) ? tier : Contracts.Tier.Free;
 }

@@ -207,7 +207,7 @@ public partial class SettingsViewModel
             try
             {
                 var licence = await _license.GetAsync();
-                _tierService.SetTier(licence.IsValid && Enum.TryParse<Tier>(licence.Tier, true, out var tier) ? tier : Tier.Free);
+                _tierService.SetTier(licence.GrantedTier);
                 LicensedPlanText = licence.IsValid
                     ? $"Plan: {licence.Tier}{(licence.ValidUntil is { } until ? $", until {until.LocalDateTime:d}" : "")}"
                     : "No active plan.";
