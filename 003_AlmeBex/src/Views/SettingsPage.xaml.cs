@@ -43,6 +43,8 @@ public sealed partial class SettingsPage : Page
     private void OnUnlinkIdentity(object sender, RoutedEventArgs e) =>
         this.Vm.UnlinkIdentityCommand.Execute(((FrameworkElement)sender).DataContext);
 
+    private void OnManageDevices(object sender, RoutedEventArgs e) => Frame.Navigate(typeof(ManageDevicesPage));
+
     private async void OnManageSubscription(object sender, RoutedEventArgs e)
     {
         if (!this.Vm.IsPremium) return;
