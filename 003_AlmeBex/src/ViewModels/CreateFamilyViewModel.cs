@@ -43,6 +43,7 @@ public partial class CreateFamilyViewModel : ObservableObject
     private readonly FirstRunFastPathTracker _firstRun;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanCreate))]
     private string displayName;
 
     /// <summary>
@@ -227,6 +228,8 @@ public partial class CreateFamilyViewModel : ObservableObject
         // whenever the caller omits them.
         _onboarding = onboarding;
         _firstRun = firstRun;
+        _countryOptions = new(["Choose your country", .. CuratedCountryCatalog.Countries.Select(c => c.Name), "Prefer not to say"]);
+        _referralSourceOptions = new(ReferralSources.All.Select(r => AlmeBex.Strings.L(r.LabelKey, r.Code.Replace('_', ' '))));
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ internal class SupabaseBookRow : Supabase.Postgrest.Models.BaseModel
     /// </summary>
     [Column("status")] public BookStatus Status { get; set; }
     [Column("visibility")] public BookVisibility Visibility { get; set; }
-    [Column("source")] public BookSource Source { get; set; }
+    [Column("source")] public BookSource? Source { get; set; }
     [Column("content_type")] public BookContentType ContentType { get; set; }
     [Column("source_filename")] public string? SourceFilename { get; set; }
     [Column("added_by")] public Guid AddedBy { get; set; }
@@ -143,7 +143,7 @@ internal class SupabaseBookRow : Supabase.Postgrest.Models.BaseModel
         Complexity = Complexity,
         Status = Status,
         Visibility = Visibility,
-        Source = Source,
+        Source = Source ?? BookSource.Upload,
         ContentType = ContentType,
         SourceFilename = SourceFilename,
         AddedBy = AddedBy,
