@@ -238,6 +238,10 @@ public static class AppServices
         services.AddSingleton<AlmeBex.Core.Text.ICharacterCompositionService>(_ => new AlmeBex.Core.Text.CharacterCompositionService());
         // Oral practice: the spoken-turn capture (one for the app, it remembers unavailable languages).
         services.AddSingleton<AlmeBex.Services.Voice.OralTurnCapture>();
+        // Library: PDF import into the book and page repositories; recordings decoded for the card trimmer and oral turns.
+        services.AddSingleton<IBookImportService, BookImportService>();
+        services.AddSingleton<BookProcessingService>();
+        services.AddSingleton<AlmeBex.Core.Audio.IAudioDecoder, AlmeBex.Core.Audio.PcmAudioDecoder>();
 
         // View models: every *ViewModel class of AlmeBex.ViewModels, a new one for each page.
         foreach (var type in typeof(AppServices).Assembly.GetTypes()
