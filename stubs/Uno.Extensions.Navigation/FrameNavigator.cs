@@ -46,10 +46,10 @@ public sealed class FrameNavigator(Frame frame) : INavigator
         return new();
     }
 
-    /// <summary>The page type named <paramref name="route"/> or <paramref name="route"/>Page in the app's assembly.</summary>
-    private static Type? PageFor(string route)
+    /// <summary>The page type named <paramref name="route"/> or <paramref name="route"/>Page in the app's assembly (the entry assembly unless given).</summary>
+    public static Type? PageFor(string route, Assembly? app = null)
     {
-        var pages = Assembly.GetEntryAssembly()?.GetTypes().Where(t => typeof(Page).IsAssignableFrom(t)).ToList() ?? [];
+        var pages = (app ?? Assembly.GetEntryAssembly())?.GetTypes().Where(t => typeof(Page).IsAssignableFrom(t)).ToList() ?? [];
         return pages.FirstOrDefault(t => t.Name == route) ?? pages.FirstOrDefault(t => t.Name == route + "Page");
     }
 }

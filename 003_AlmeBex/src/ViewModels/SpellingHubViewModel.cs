@@ -32,7 +32,7 @@ public sealed partial class SpellingHubViewModel : ObservableObject
     private readonly IBookRepository _books;
     private readonly IPageRepository _pages;
     private readonly ISpellingSessionRepository _sessions;
-    private readonly ISpellingBookRepository _spellingBooks;
+    private readonly ISpellingBookRepository? _spellingBooks;
     private readonly IUserRepository _users;
     private readonly IAuthService _auth;
     private readonly IViewSelectionMemory _selectionMemory;
@@ -201,7 +201,6 @@ public sealed partial class SpellingHubViewModel : ObservableObject
         IBookRepository books,
         IPageRepository pages,
         ISpellingSessionRepository sessions,
-        ISpellingBookRepository spellingBooks,
         IUserRepository users,
         IAuthService auth,
         IViewSelectionMemory selectionMemory,
@@ -213,7 +212,8 @@ public sealed partial class SpellingHubViewModel : ObservableObject
         ISkippedWordRepository? skipped = null,
         ILanguageService? language = null,
         ITextToSpeechService? tts = null,
-        IReadAloudSettings? readAloud = null)
+        IReadAloudSettings? readAloud = null,
+        ISpellingBookRepository? spellingBooks = null)
     {
         _books = books;
         _pages = pages;

@@ -105,9 +105,12 @@ public sealed partial class ShellPage
         SyncSelection(MenuItemFor(ContentFrame.SourcePageType));
     }
 
+    /// <summary>The route the menu item named <paramref name="itemName"/> (XItem) opens.</summary>
+    public static string MenuRoute(string itemName) => MenuRoutes.GetValueOrDefault(itemName, itemName[..^4]);
+
     private NavigationViewItem? MenuItemFor(Type? page) => page is null ? null :
         NavView.MenuItems.Concat(NavView.FooterMenuItems).OfType<NavigationViewItem>()
-            .FirstOrDefault(i => $"{MenuRoutes.GetValueOrDefault(i.Name, i.Name[..^4])}Page" == page.Name);
+            .FirstOrDefault(i => $"{MenuRoute(i.Name)}Page" == page.Name);
 
     private void SyncSelection(NavigationViewItem? item)
     {
@@ -128,7 +131,7 @@ public sealed partial class ShellPage
         if (name == nameof(HelpItem))
             OpenHelp();
         else if (name.EndsWith("Item"))
-            Navigate(MenuRoutes.GetValueOrDefault(name, name[..^4]));
+            Navigate(MenuRoute(name));
     }
 
     private void NavView_SelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)
