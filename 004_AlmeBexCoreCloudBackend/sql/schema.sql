@@ -78,16 +78,16 @@ $$;
 
 CREATE TABLE family_settings (
     family_id uuid PRIMARY KEY,
-    analytics_consent boolean DEFAULT false,
+    analytics_consent boolean NOT NULL DEFAULT false,
     analytics_consent_at timestamptz,
     analytics_consent_by uuid,
-    hide_other_parent_names boolean DEFAULT false,
-    reminders_enabled boolean DEFAULT false,
-    reminder_local_hour integer,
-    reminder_local_minute integer,
-    streak_nudges_enabled boolean DEFAULT false,
-    timezone text,
-    worksheet_help_style text
+    hide_other_parent_names boolean NOT NULL DEFAULT false,
+    reminders_enabled boolean NOT NULL DEFAULT false,
+    reminder_local_hour integer NOT NULL DEFAULT 19,
+    reminder_local_minute integer NOT NULL DEFAULT 0,
+    streak_nudges_enabled boolean NOT NULL DEFAULT false,
+    timezone text NOT NULL DEFAULT 'UTC',
+    worksheet_help_style text NOT NULL DEFAULT 'reveal_missed'
 );
 
 CREATE TABLE family_invites (
