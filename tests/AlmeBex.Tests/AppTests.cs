@@ -2,8 +2,12 @@ using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.License;
 using AlmeBex.Core.Tiering;
+using System.Reflection;
 using AlmeBex.ViewModels;
+using AlmeBex.Views;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml.Controls;
+using Uno.Extensions.Navigation;
 using Xunit;
 
 namespace AlmeBex.Tests;
@@ -31,5 +35,34 @@ public class AppTests
 
         Assert.False(services.GetRequiredService<IAuthService>().IsAuthenticated);
         Assert.IsType<CachedLicenseService>(services.GetRequiredService<ILicenseService>());
+    }
+
+    [Fact]
+    public void EveryShellMenuItemOpensAPageWhoseViewModelTheContainerBuilds()
+    {
+        using var host = AppServices.Build();
+        var services = host.Services;
+        var known = services.GetRequiredService<IServiceProviderIsService>();
+        const BindingFlags members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+        var items = typeof(ShellPage).GetProperties(members).Where(p => p.PropertyType == typeof(NavigationViewItem)).Select(p => p.Name).ToList();
+        Assert.Equal(21, items.Count);
+        // Settings is the menu's own item; the rest open the route of their name.
+        foreach (var route in items.Select(ShellPage.MenuRoute).Append("Settings"))
+        {
+            var page = FrameNavigator.PageFor(route, typeof(App).Assembly);
+            Assert.True(page is not null, $"no page for route {route}");
+            // The pages take their view model from the container; it grabs the UI thread's dispatcher when built,
+            // so here the container builds everything its constructor takes.
+            var viewModels = page.GetFields(members).Select(f => f.FieldType).Concat(page.GetProperties(members).Select(p => p.PropertyType))
+                .Where(t => t.Namespace == "AlmeBex.ViewModels" && t.Name.EndsWith("ViewModel"));
+            foreach (var viewModel in viewModels)
+            {
+                Assert.True(known.IsService(viewModel), $"{viewModel.Name} is not registered");
+                foreach (var parameter in viewModel.GetConstructors().MaxBy(c => c.GetParameters().Length)!.GetParameters())
+                    Assert.True(parameter.HasDefaultValue || services.GetService(parameter.ParameterType) is not null,
+                        $"{viewModel.Name} of route {route}: no {parameter.ParameterType.Name}");
+            }
+        }
     }
 }

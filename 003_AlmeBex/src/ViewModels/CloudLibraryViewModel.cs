@@ -726,6 +726,15 @@ public partial class CloudLibraryViewModel : ObservableObject
 	}
 
 	[RelayCommand]
+	private async Task ConfirmDelete()
+	{
+		if (!CanConfirmDelete) return;
+		await _books.DeleteAsync(DeleteTarget!.Model.Id);
+		CancelDelete();
+		await LoadAsync();
+	}
+
+	[RelayCommand]
 	private void CancelDelete()
 	{
 		ShowDeleteDialog = false;

@@ -1,6 +1,7 @@
 #pragma warning disable 0105
 using global::System;
 using global::System.Collections.Generic;
+using global::System.Linq;
 using global::System.ComponentModel;
 using global::System.Runtime.CompilerServices;
 using global::System.Diagnostics.CodeAnalysis;
@@ -73,33 +74,33 @@ namespace AlmeBex.Views
 		}
 		protected override async void OnNavigatedTo(global::Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
 		{
+			base.OnNavigatedTo(e);
+			await _vm.LoadAsync();
 		}
 		private void OnEditClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
 		{
+			if ((sender as FrameworkElement)?.DataContext is CloudLibraryViewModel.LibraryBookItem item)
+				NavigateDeferred(typeof(CloudBookEditorPage), item.Model);
 		}
-		private void OnTextGapClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
-		{
-		}
-		private void OnReadClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
-		{
-		}
-		private void OnCoverTapped(object sender, global::Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
-		{
-		}
-		private void OnBookDoubleTapped(object sender, global::Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e)
-		{
-		}
+		private void OnTextGapClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e) => OnEditClick(sender, e);
+		private void OnReadClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e) => NavigateToBookAction(sender);
+		private void OnCoverTapped(object sender, global::Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e) => NavigateToBookAction(sender);
+		private void OnBookDoubleTapped(object sender, global::Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e) => NavigateToBookAction(sender);
 		private void NavigateToBookAction(object sender)
 		{
+			if ((sender as FrameworkElement)?.DataContext is CloudLibraryViewModel.LibraryBookItem item)
+				NavigateDeferred(typeof(ReadingPage), new global::AlmeBex.Core.Pages.ReadingNavigation(item.Model.Id));
 		}
-		private void OnImportPdfClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
-		{
-		}
+		private void OnImportPdfClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e) => _vm.ConfirmCreateCommand.Execute(null);
 		private void NavigateDeferred(System.Type pageType, object parameter)
 		{
+			_ = DispatcherQueue.TryEnqueue(() => Frame?.Navigate(pageType, parameter));
 		}
 		private async void OnRestoreLibraryClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
 		{
+			if (App.Services.GetService<global::AlmeBex.Core.CloudBackend.Data.History.ILibraryHistoryService>() is { } history
+				&& await RestoreLibraryPrompt.ShowAsync(history, _logger, XamlRoot))
+				await _vm.LoadAsync();
 		}
 		private async void OnProcessBooksClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
 		{
@@ -107,8 +108,14 @@ namespace AlmeBex.Views
 		private void OnDeleteClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
 		{
 		}
-		private void OnShareWithStudentClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
+		private async void OnShareWithStudentClick(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
 		{
+			if ((sender as FrameworkElement)?.DataContext is not CloudLibraryViewModel.LibraryBookItem item) return;
+			var choices = (await GetService<global::AlmeBex.Core.CloudBackend.Data.Repositories.IReaderAccessGrantRepository>().ListMyGrantedReadersAsync()).Select(r => new StudentChoice(r)).ToList();
+			var list = new ListView { ItemsSource = choices.Select(c => c.Label).ToList() };
+			var dialog = new ContentDialog { XamlRoot = XamlRoot, Title = item.ShareLabel ?? "Share with student", Content = list, PrimaryButtonText = "Share", CloseButtonText = "Cancel" };
+			if (await dialog.ShowAsync() != ContentDialogResult.Primary || list.SelectedIndex < 0) return;
+			await GetService<global::AlmeBex.Core.CloudBackend.Enrichment.IBookSharingService>().ShareBookAsync(item.Model.Id, choices[list.SelectedIndex].Reader.ReaderId, default);
 		}
 		private void OnPageLoaded(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
 		{

@@ -91,7 +91,9 @@ public static class RestoreLibraryPrompt
         // call.
         _ = LoadChangesAsync();
         dialog.Closed += delegate { choices.SelectionChanged -= OnChoiceChanged; };
-        // Returns true only when Restore was pressed after a point was selected.
-        return await dialog.ShowAsync() == ContentDialogResult.Primary && target is not null;
+        // Restores and returns true only when Restore was pressed after a point was selected.
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary || target is not { } at) return false;
+        try { await history.RestoreAsync(at); return true; }
+        catch (Exception ex) { Log(logger, ex, $"Failed to restore the library: {ex.Message}"); return false; }
     }
 }
