@@ -1486,3 +1486,87 @@ BEGIN
         RETURN NEXT;
     END LOOP;
 END $$;
+
+-- ---------------------------------------------------------------- row-level security
+-- .ci/db loads this file as a role that owns every object, and the app signs in as another role that
+-- holds only row rights: the policies below give it the rows of the signed-in account's families (and
+-- its own users rows), and let a teacher read what an active reader access grant shares. Functions run
+-- as the owner (SECURITY DEFINER): each makes its own checks, and some act across families.
+
+CREATE FUNCTION auth.family_ids() RETURNS SETOF uuid LANGUAGE sql STABLE AS $$
+    SELECT family_id FROM users WHERE id IN (SELECT current_profile_ids()) AND family_id IS NOT NULL
+$$;
+
+-- The readers the signed-in account holds an active grant for, as their teacher.
+CREATE FUNCTION auth.granted_reader_ids() RETURNS SETOF uuid LANGUAGE sql STABLE AS $$
+    SELECT reader_id FROM reader_access_grants
+    WHERE status = 'active' AND expires_at > now() AND teacher_id IN (SELECT current_profile_ids())
+$$;
+
+-- The teachers that asked for or hold access to readers of the signed-in account's families.
+CREATE FUNCTION auth.granted_teacher_ids() RETURNS SETOF uuid LANGUAGE sql STABLE AS $$
+    SELECT g.teacher_id FROM reader_access_grants g JOIN users r ON r.id = g.reader_id
+    WHERE g.status <> 'revoked' AND r.family_id IN (SELECT auth.family_ids())
+$$;
+
+-- A family the signed-in account may join: one nobody belongs to yet (just created), or one with an
+-- open invite for the account's email or an open join code.
+CREATE FUNCTION auth.may_join(p_family_id uuid) RETURNS boolean LANGUAGE sql STABLE AS $$
+    SELECT NOT EXISTS (SELECT 1 FROM users WHERE family_id = p_family_id)
+        OR EXISTS (SELECT 1 FROM family_invites i WHERE i.family_id = p_family_id AND i.status = 'pending'
+                   AND i.expires_at > now() AND (i.email IS NULL OR lower(i.email) = lower(auth.email())))
+$$;
+
+-- A device another account signed in on passes to the signed-in account: its row is handed over
+-- before the device's upsert, which can't see another family's row.
+CREATE FUNCTION devices_hand_over() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    DELETE FROM devices WHERE device_instance_id = NEW.device_instance_id AND auth_user_id IS DISTINCT FROM auth.uid();
+    RETURN NEW;
+END $$;
+CREATE TRIGGER devices_hand_over BEFORE INSERT ON devices FOR EACH ROW EXECUTE FUNCTION devices_hand_over();
+
+DO $$
+DECLARE
+    f regprocedure;
+    t record;
+BEGIN
+    FOR f IN SELECT p.oid FROM pg_proc p WHERE p.pronamespace IN ('public'::regnamespace, 'auth'::regnamespace) LOOP
+        EXECUTE format('ALTER FUNCTION %s SECURITY DEFINER SET search_path = public', f);
+    END LOOP;
+    FOR t IN SELECT c.relname,
+                    EXISTS (SELECT 1 FROM pg_attribute a WHERE a.attrelid = c.oid AND a.attname = 'user_id') AS has_user,
+                    EXISTS (SELECT 1 FROM pg_attribute a WHERE a.attrelid = c.oid AND a.attname = 'reader_id') AS has_reader
+             FROM pg_class c JOIN pg_attribute a ON a.attrelid = c.oid AND a.attname = 'family_id'
+             WHERE c.relnamespace = 'public'::regnamespace AND c.relkind = 'r' LOOP
+        EXECUTE format('ALTER TABLE %I ENABLE ROW LEVEL SECURITY', t.relname);
+        EXECUTE format('CREATE POLICY family_rows ON %I USING (family_id IN (SELECT auth.family_ids()))', t.relname);
+        IF t.has_user OR t.has_reader THEN
+            EXECUTE format('CREATE POLICY granted_rows ON %I FOR SELECT USING (%I IN (SELECT auth.granted_reader_ids()))',
+                           t.relname, CASE WHEN t.has_user THEN 'user_id' ELSE 'reader_id' END);
+        END IF;
+    END LOOP;
+END $$;
+
+CREATE POLICY own_rows ON users FOR SELECT USING (auth_user_id = auth.uid());
+CREATE POLICY own_rows_update ON users FOR UPDATE USING (auth_user_id = auth.uid());
+CREATE POLICY joining ON users FOR INSERT WITH CHECK (auth_user_id = auth.uid() AND auth.may_join(family_id));
+CREATE POLICY granted_rows ON users FOR SELECT
+    USING (id IN (SELECT auth.granted_reader_ids()) OR id IN (SELECT auth.granted_teacher_ids()));
+
+ALTER TABLE families ENABLE ROW LEVEL SECURITY;
+CREATE POLICY family_rows ON families USING (id IN (SELECT auth.family_ids()));
+CREATE POLICY creating ON families FOR INSERT WITH CHECK (auth.uid() IS NOT NULL);
+CREATE POLICY joining ON families FOR SELECT USING (auth.may_join(id));
+
+CREATE POLICY invited ON family_invites FOR SELECT
+    USING (status = 'pending' AND (email IS NULL OR lower(email) = lower(auth.email())));
+
+CREATE POLICY own_rows ON devices USING (auth_user_id = auth.uid());
+
+CREATE POLICY granted_rows ON books FOR SELECT USING (id IN (SELECT id FROM granted_reader_books));
+
+ALTER VIEW assignments SET (security_invoker = true);
+ALTER VIEW assignment_progress SET (security_invoker = true);
+ALTER VIEW v_listening_sessions SET (security_invoker = true);
+ALTER VIEW spelling_section_cadence SET (security_invoker = true);
