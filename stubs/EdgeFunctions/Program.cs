@@ -51,7 +51,7 @@ app.MapPost("/functions/v1/{name}", async (string name, HttpRequest http) =>
     {
         case "transcribe-audio":
             var (text, words) = await Tools.TranscribeAsync(B64(req["audioBase64"]), (string?)req["fileName"]);
-            return Json(new { text, segments = words.Select(w => new { text = w.Word, start = w.Start, end = w.End }) });
+            return Json(new { text, segments = words.Select((w, i) => new { text = i == 0 ? w.Word : " " + w.Word, start = w.Start, end = w.End }) });
         case "tts-proxy":
             var say = (string?)req["text"];
             return string.IsNullOrWhiteSpace(say) ? Error(400, "empty_text", "Nothing to say.") : Results.File(await Tools.SpeakAsync(say), "audio/wav");

@@ -157,7 +157,7 @@ public sealed class AiConsentPrompt : IAiConsentPrompt
             SecondaryButtonText = "Open Settings",
             CloseButtonText = "Not now",
             DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = xamlRoot,
+            XamlRoot = xamlRoot ?? MainWindow.Instance?.Content?.XamlRoot,
         };
 
         var result = await dialog.ShowAsync();
@@ -184,7 +184,7 @@ public sealed class AiConsentPrompt : IAiConsentPrompt
             PrimaryButtonText = "Enable",
             CloseButtonText = "Not now",
             DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = xamlRoot,
+            XamlRoot = xamlRoot ?? MainWindow.Instance?.Content?.XamlRoot,
         };
 
         var result = await dialog.ShowAsync();
