@@ -338,20 +338,7 @@ public partial class ReadingPortfolioViewModel : ObservableObject
     /// </summary>
     private static async Task<BitmapImage?> RenderAsync(byte[] png)
     {
-        using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-        using (var writer = new Windows.Storage.Streams.DataWriter(stream.GetOutputStreamAt(0)))
-        {
-            writer.WriteBytes(png);
-            await writer.StoreAsync();
-            await writer.FlushAsync();
-            // DetachStream hands the stream back before the writer is disposed. Without it,
-            // disposing the writer would close the stream before the image reads it.
-            writer.DetachStream();
-        }
-
-        // The write left the position at the end. Rewinding to 0 lets SetSourceAsync read the
-        // whole PNG.
-        stream.Seek(0);
+        using var stream = new MemoryStream(png).AsRandomAccessStream();
         var image = new BitmapImage();
         await image.SetSourceAsync(stream);
         return image;

@@ -339,7 +339,7 @@ public partial class ReadingViewModel
         {
             IsUploading = true;
             var result = await new OralReadAloudSaver(_sessions).SaveReadAloudAsync(
-                reference, transcript, ReadingComparer.LanguageOf(reference), _user.UserId, book?.Id,
+                reference, transcript, ReadingComparer.LanguageOf(reference), _auth.CurrentUserId ?? Guid.Empty, book?.Id,
                 Environment.MachineName, AppInfo.Version, _takeStartedAt, CancellationToken.None,
                 audioPath is null ? null : async (id, ct) =>
                 {
