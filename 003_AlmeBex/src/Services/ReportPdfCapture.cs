@@ -26,7 +26,7 @@ internal static partial class ReportPdfCapture
 				|| fe.Visibility != Visibility.Visible
 				|| fe.Name is "reportCommands" or "reportReferences" or "storyGutter" or CaptureBandRaster.BandCaptureControlName)
 				continue;
-			var capturable = fe.UIContext is not null
+			var capturable = fe.XamlRoot is not null
 				&& ElementCapture.Capturable(fe)
 				&& CaptureBandRaster.TransformCoversNeighbour(fe, captureRoot);
 			if (capturable) {
@@ -43,14 +43,14 @@ internal static partial class ReportPdfCapture
 			var truncated = capturable && fe.Visibility == Visibility.Visible && fe.Opacity > 0
 				&& CaptureBandRaster.TransformCoversNeighbour(fe, captureRoot)
 				&& Native.RenderedWidth(fe) + 0.5 < Native.NaturalWidth(fe);
-			var text = fe is Microsoft.UI.Xaml.Controls.RichTextBlock or Microsoft.UI.Xaml.Controls.SelectableTextBlock;
+			var text = fe is Microsoft.UI.Xaml.Controls.RichTextBlock or Microsoft.UI.Xaml.Controls.TextBlock { IsTextSelectionEnabled: true };
 			// Panels, borders and list boxes can always be split. Rich and selectable text blocks
 			// can be split only once they exceed the band limit.
 			var partitionable = (fe is Microsoft.UI.Xaml.Controls.Panel or Microsoft.UI.Xaml.Controls.Border
 				or Microsoft.UI.Xaml.Controls.ListBox) || (text && oversized);
 			// This element is captured whole only if it cannot be split, fits within the band
 			// limit and is not cut short horizontally.
-			var captured = fe.UIContext is not null
+			var captured = fe.XamlRoot is not null
 				&& ElementCapture.Capturable(fe)
 				&& !partitionable
 				&& !oversized
