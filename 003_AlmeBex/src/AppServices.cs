@@ -188,7 +188,7 @@ public static class AppServices
         services.AddSingleton<IGameAudioService, NoopGameAudioService>();
         services.AddSingleton<IReadingReanalysisService, ReadingReanalysisService>();
         services.AddSingleton<ISessionReanalysisCoordinator, SessionReanalysisCoordinator>();
-        services.AddSingleton<ISpellingReanalysisService, NoOpSpellingReanalysisService>();
+        services.AddSingleton<ISpellingReanalysisService, SpellingReanalysisService>();
         services.AddSingleton<DiagnosticsSharing>();
         services.AddTransient<LibraryActionExecutor>();
         services.AddTransient<LibraryPlanResolver>();
@@ -249,5 +249,7 @@ public static class AppServices
         foreach (var type in typeof(AppServices).Assembly.GetTypes()
                      .Where(t => t is { IsClass: true, IsAbstract: false, Namespace: "AlmeBex.ViewModels" } && t.Name.EndsWith("ViewModel")))
             services.AddTransient(type);
+        // Pinyin fading: the mastery read over the game, word-list test and spelling history.
+        services.AddSingleton<IPinyinMasteryService, PinyinMasteryService>();
     }
 }

@@ -12,7 +12,7 @@ namespace AlmeBex.Services;
 /// and the Chinese#-notebook tests, restricted to the profile's grapheme
 /// tokenization.
 /// </summary>
-public sealed class PinyinMasteryService : IPinyinMasteryService
+public sealed partial class PinyinMasteryService : IPinyinMasteryService
 {
     /// <summary>
     /// Shared result for "no groups" and for any failure. Callers must not mutate it.
@@ -57,7 +57,7 @@ public sealed class PinyinMasteryService : IPinyinMasteryService
             {
                 ct.ThrowIfCancellationRequested();
                 // Accuracy is stored as a percentage: 85 becomes 0.85.
-                var a = record.Accuracy / 100.0;
+                var a = record.AccuracyPct / 100.0;
                 foreach (var token in record.ByItem
                              ?? Array.Empty<ItemBreakdown>())
                 {
@@ -76,10 +76,10 @@ public sealed class PinyinMasteryService : IPinyinMasteryService
                     // One item can add both a miss and a head-out attempt from the same record.
                     if (sofar > 0)
                         attempts.Add(new PinyinAttempt(id, a, HeadOut: false,
-                                                       record.PerformedAt));
+                                                       record.PlayedAt));
                     if (into == 1)
                         attempts.Add(new PinyinAttempt(id, a, HeadOut: true,
-                                                       record.PerformedAt));
+                                                       record.PlayedAt));
                 }
             }
 
@@ -111,12 +111,12 @@ public sealed class PinyinMasteryService : IPinyinMasteryService
                         || PinyinMastery.SlowMeansPartial
                            && attempt.SlowTap == true)
                         attempts.Add(new PinyinAttempt(id, freq, HeadOut: true,
-                                                       test.PerformedAt));
+                                                       test.TakenAt));
                     // Only partial or wrong answers add a plain attempt. A full 1 adds one only
                     // through the head-out branch above.
                     if (freq < 1)
                         attempts.Add(new PinyinAttempt(id, freq, HeadOut: false,
-                                                       test.PerformedAt));
+                                                       test.TakenAt));
                 }
             }
 
@@ -141,7 +141,7 @@ public sealed class PinyinMasteryService : IPinyinMasteryService
                     // Rounds recorded under another tokenization profile are skipped.
                     if (game.Profile != profile.Id)
                         continue;
-                    AddCardOutcomes(attempts, game.Details, session.PerformedAt);
+                    AddCardOutcomes(attempts, game.DetailsJson, session.StartedAt);
                 }
             }
             return PinyinMastery.SurvivingAttempts(attempts);

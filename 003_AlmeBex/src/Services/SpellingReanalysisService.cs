@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using AlmeBex.Core.Audio;
 using AlmeBex.Core.Audio.Pitch;
 using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
@@ -36,8 +37,8 @@ public sealed class SpellingReanalysisService : ISpellingReanalysisService
         _logger = logger;
         // The default implementations are stateless; DI normally supplies shared
         // instances, but they are kept overridable for focused tests.
-        _pinyin = pinyin ?? new PinyinService();
-        _decoder = decoder ?? new AudioDecoder();
+        _pinyin = pinyin ?? new OfflinePinyinService();
+        _decoder = decoder ?? new PcmAudioDecoder();
     }
 
     /// <summary>
@@ -51,7 +52,7 @@ public sealed class SpellingReanalysisService : ISpellingReanalysisService
     {
         // A null snapshot becomes an empty word. The same trimmed text is used for classification,
         // logging and the stored verdict.
-        var wordText = (submission.WordSnapshot ?? string.Empty).Trim();
+        var wordText = (submission.WordText ?? string.Empty).Trim();
 
         // The transcript read by the classifier is reused below, so speech
         // recognition runs once per submission.
@@ -59,7 +60,7 @@ public sealed class SpellingReanalysisService : ISpellingReanalysisService
         double? transcriptAudioSeconds = null;
         SpellingGuide.PronunciationTranscript? preAnalysedTranscript = null;
         var guide = await SpellingGuide.ClassifyStrokesAsync(
-            _blobs, _asr, submission.PronunciationObjectKey, language,
+            _blobs, _asr, submission.BlobPath, language,
             simplifiedWord: wordText, language, _logger, _pinyin, _decoder, _ =>
             {
                 // The callback keeps the pre-analysed transcript. If its text is blank, neither
@@ -86,7 +87,7 @@ public sealed class SpellingReanalysisService : ISpellingReanalysisService
             // before the pitch paths reopen it by path.
             using var recordingStream = File.Create(recordingPathForPitch);
             await _blobs.DownloadAsync(
-                submission.PronunciationObjectKey, recordingStream, ct);
+                submission.BlobPath, recordingStream, ct);
         }
         var pitchInconclusive = false;
         // A clean, complete no-match from the session accelerator: no diagnostic is
@@ -112,7 +113,7 @@ public sealed class SpellingReanalysisService : ISpellingReanalysisService
                     await using var recordingAudio =
                         await AudioFile.OpenLowMemoryStreamAsync(recordingPathForPitch);
                     await using var referenceAudio =
-                        await AudioFile.OpenLowMemoryStreamAsync(submission.PronunciationObjectKey);
+                        await AudioFile.OpenLowMemoryStreamAsync(submission.BlobPath);
                     var recordingAnalysis = await _pinyin.AnalyseWholeAsync(
                         preAnalysedTranscript!.Normalized,
                         referenceTextReport.Report,
@@ -209,7 +210,7 @@ public sealed class SpellingReanalysisService : ISpellingReanalysisService
                         recordingAudio,
                         preAnalysedTranscript!.Text!,
                         transcriptAudioSeconds,
-                        submission.PronunciationObjectKey,
+                        submission.BlobPath,
                         ct,
                         final =>
                         {
@@ -299,11 +300,11 @@ public sealed class SpellingReanalysisService : ISpellingReanalysisService
                                persistedToneHits is not null &&
                                pitchClassification.Stage == PracticeFrameStage.ToneClassified
             ? PitchSessionSignatureAccelerator.TryProposeSessionSignatureTarget(
-                pitchContour, persistedToneHits, submission.RecordingNonce)
+                pitchContour, persistedToneHits, submission.Id)
             : null;
 
         await _sessions.WriteHardeningVerdictAsync(
-            submission.SentenceSetId, wordText, language, transcript,
+            submission.SessionId, wordText, language, transcript,
             classifierVersion: StrokeGuideClassifier.ClassifierVersion,
             unavailableDetail: guide.UnavailableDetail,
             stage: PracticeFrameStage.Has(PracticeFrameStage.Classified)

@@ -30,4 +30,42 @@ public sealed class F0Estimator
         // The hop is at least 1 sample, so very low rates still advance.
         _hopLen = Math.Max(1, (int)(sampleRate * hopMs / 1000));
     }
+
+    /// <summary>
+    /// One frame per hop: the lag with the highest normalised autocorrelation in the voice range gives the pitch;
+    /// a frame whose best correlation stays under the voicing threshold is unvoiced (Hz 0).
+    /// </summary>
+    public IReadOnlyList<F0Frame> Estimate(PcmAudio audio)
+    {
+        var x = audio.Samples;
+        var frames = new List<F0Frame>();
+        for (var start = 0; start + _frameLen + _maxLag <= x.Length; start += _hopLen)
+        {
+            double energy = 0;
+            for (var i = start; i < start + _frameLen; i++)
+                energy += x[i] * x[i];
+            energy /= _frameLen;
+            double best = 0;
+            var bestLag = 0;
+            for (var lag = _minLag; lag <= _maxLag; lag++)
+            {
+                double r = 0, e1 = 0, e2 = 0;
+                for (var i = start; i < start + _frameLen; i++)
+                {
+                    r += x[i] * x[i + lag];
+                    e1 += x[i] * x[i];
+                    e2 += x[i + lag] * x[i + lag];
+                }
+                var c = e1 > 0 && e2 > 0 ? r / Math.Sqrt(e1 * e2) : 0;
+                if (c > best)
+                {
+                    best = c;
+                    bestLag = lag;
+                }
+            }
+            var voiced = best >= VoicingThreshold && bestLag > 0;
+            frames.Add(new F0Frame((double)start / _sampleRate, voiced ? (double)_sampleRate / bestLag : 0, energy, voiced));
+        }
+        return frames;
+    }
 }
