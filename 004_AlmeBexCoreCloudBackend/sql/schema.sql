@@ -1487,6 +1487,58 @@ BEGIN
     END LOOP;
 END $$;
 
+-- ---------------------------------------------------------------- book import
+
+-- An imported PDF's book, made under the id the client chose, in the caller's family as a draft without
+-- pages. A second call for the same id (a retried import) finds it there and answers 'existing'.
+CREATE FUNCTION import_book_atomic(p_book_id uuid, p_title text, p_language text, p_source_filename text,
+    p_extension text, p_looks_like_isbn text, p_total_pages_in_file integer) RETURNS text LANGUAGE plpgsql AS $$
+DECLARE
+    me users := current_profile();
+BEGIN
+    IF me.id IS NULL OR me.family_id IS NULL THEN PERFORM not_allowed(); END IF;
+    IF EXISTS (SELECT 1 FROM books WHERE id = p_book_id) THEN
+        IF NOT EXISTS (SELECT 1 FROM books WHERE id = p_book_id AND family_id IN (SELECT auth.family_ids())) THEN
+            PERFORM not_allowed();
+        END IF;
+        RETURN 'existing';
+    END IF;
+    INSERT INTO books (id, family_id, title, language, page_count, status, visibility, source, content_type,
+                       source_filename, extension, looks_like_isbn, total_pages_in_file, added_by)
+    VALUES (p_book_id, me.family_id, p_title, p_language, 0, 'draft', 'family', 'upload', 'book',
+            p_source_filename, p_extension, p_looks_like_isbn, p_total_pages_in_file, me.id);
+    RETURN 'created';
+END $$;
+
+-- One batch of an import's page rows. With p_replace, rows of the same page numbers go first, so a
+-- retried batch leaves one row a page.
+CREATE FUNCTION import_pages_atomic(p_book_id uuid, p_replace boolean, p_pages jsonb) RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE
+    n integer;
+BEGIN
+    IF NOT EXISTS (SELECT 1 FROM books WHERE id = p_book_id AND family_id IN (SELECT auth.family_ids())) THEN
+        PERFORM not_allowed();
+    END IF;
+    IF p_replace THEN
+        DELETE FROM pages WHERE book_id = p_book_id
+            AND page_number IN (SELECT (e ->> 'page_number')::integer FROM jsonb_array_elements(p_pages) e);
+    END IF;
+    INSERT INTO pages (book_id, page_number, image_blob_path, original_ocr_text, reference_text, text_source, text_source_at)
+    SELECT p_book_id, (e ->> 'page_number')::integer, e ->> 'image_blob_path', e ->> 'original_ocr_text',
+           e ->> 'reference_text', e ->> 'text_source', CASE WHEN e ->> 'text_source' IS NOT NULL THEN now() END
+    FROM jsonb_array_elements(p_pages) e;
+    GET DIAGNOSTICS n = ROW_COUNT;
+    RETURN n;
+END $$;
+
+-- The import's last step: the book's page count, once every batch is in.
+CREATE FUNCTION finish_book_import(p_book_id uuid, p_page_count integer) RETURNS void LANGUAGE plpgsql AS $$
+BEGIN
+    UPDATE books SET page_count = p_page_count, updated_at = now()
+    WHERE id = p_book_id AND family_id IN (SELECT auth.family_ids());
+    IF NOT FOUND THEN PERFORM not_allowed(); END IF;
+END $$;
+
 -- ---------------------------------------------------------------- row-level security
 -- .ci/db loads this file as a role that owns every object, and the app signs in as another role that
 -- holds only row rights: the policies below give it the rows of the signed-in account's families (and

@@ -95,6 +95,9 @@ app.MapPost("/functions/v1/{name}", async (string name, HttpRequest http) =>
             }
             var source = (string?)req["text"] ?? (string?)req["chinese"];
             return Json(new { pinyin = wantPinyin ? (string?)req["pinyinHint"] ?? source : null, english = wantEnglish ? source : null });
+        case "almebex-normalize-page":
+            // No model here: the page's lines are trimmed, runs of spaces closed up and blank-line runs cut to one.
+            return Json(new { text = Text.Normalize((string?)req["text"]), language = (string?)req["language"] });
         case "almebex-share-book":
             // Storage is one local folder here, so there is nothing to copy.
             return Json(new { ok = true, shared = 1, bookId = (string?)req["bookId"], reason = "shared" });

@@ -9,6 +9,10 @@ public static partial class Text
     public static bool HasHan(string? s) => s is not null && HanChar().IsMatch(s);
 
     /// <summary>Words of the text; Chinese text counts each Han character as a word.</summary>
+    public static string Normalize(string? s) =>
+        string.Join('\n', Regex.Replace((s ?? "").Replace("\r\n", "\n"), @"\n\s*\n(\s*\n)+", "\n\n").Split('\n')
+            .Select(line => Regex.Replace(line.Trim(), @"[ \t]{2,}", " "))).Trim();
+
     public static List<string> Words(string? s) =>
         [.. (HasHan(s) ? HanChar() : Word()).Matches(s ?? "").Select(m => m.Value)];
 

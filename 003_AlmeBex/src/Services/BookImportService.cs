@@ -17,6 +17,7 @@ using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.Text;
 using AlmeBex.Core.Text.Lexicon;
 using AlmeBex.Core.Text.Segmentation;
+using AlmeBex.Telemetry;
 
 namespace AlmeBex.Services;
 
@@ -97,8 +98,9 @@ public sealed class BookImportService : IBookImportService
 
         // The source PDF is read once. Its page count later feeds the first upload progress
         // report.
-        var result = await _pdfImport.ImportAsync(pdfPath, ct);
-        var fileTitle = result.Title;
+        var result = await _pdfImport.ImportAsync(pdfPath, ct, options.LanguageCode);
+        // A title the caller gave names the book; else the PDF's own title does.
+        var fileTitle = string.IsNullOrWhiteSpace(options.Title) ? result.Title : title;
 
         var pages = new List<ImportedPage>();
         // "und" is the BCP 47 undetermined tag. It stays when no text option is set, when no page
@@ -113,6 +115,8 @@ public sealed class BookImportService : IBookImportService
                 {
                     PageNumber = page.PageNumber,
                     ExtractedText = page.ExtractedText,
+                    TextSource = page.TextSource,
+                    ImageStream = page.ImageData is null ? null : new MemoryStream(page.ImageData),
                 });
             }
 
@@ -379,7 +383,8 @@ public sealed class BookImportService : IBookImportService
                 // current is a per-iteration local, so each callback records the storage path onto
                 // its own page.
                 var current = batch[index];
-                uploads[index] = UploadPageAsync(
+                // A page without an image has nothing to upload.
+                uploads[index] = current.ImageStream is null ? Task.CompletedTask : UploadPageAsync(
                     current, current.ImageStream,
                     result => current.ImageStoragePath =
                         result.StoragePath, ct);
@@ -422,7 +427,7 @@ public sealed class BookImportService : IBookImportService
 
         // A finished import whose book cannot be read back is surfaced as a receive failure, not
         // as success.
-        var snapshot = await _books.GetAsync(bookId, ct)
+        var snapshot = await _books.GetByIdAsync(bookId, ct)
             ?? throw new System.Net.WebException(
                 "The atomic import completed but final book read was empty.",
                 null, System.Net.WebExceptionStatus.ReceiveFailure, null);
@@ -436,7 +441,8 @@ public sealed class BookImportService : IBookImportService
 
         _telemetry.Track(BookImportTelemetry.Event(
             book, totalPages, TelemetryResult.Success));
-        return new BookImportOutcome { Book = book };
+        return new BookImportOutcome(book.Id, book.Title, totalPages, pages,
+            pages.Count(p => p.IsBlankPage));
     }
 
     private async Task<StorageUploadResult> UploadPageAsync(

@@ -1,3 +1,7 @@
+using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Diagnostics;
+using AlmeBex.Core.Text.Segmentation;
+
 namespace AlmeBex.Services;
 
 /// <summary>Turns a PDF into a book in the cloud library.</summary>
@@ -53,4 +57,26 @@ public sealed class ImportedPage
     public string? ExtractedText { get; init; }
     public string? CleanText { get; set; }
     public string? Language { get; set; }
+
+    /// <summary>Where <see cref="ExtractedText"/> came from: "pdf-text" or "ocr".</summary>
+    public string? TextSource { get; init; }
+
+    /// <summary>The page's image (PNG) until it is uploaded; null when the page has none.</summary>
+    public Stream? ImageStream { get; set; }
+
+    /// <summary>The uploaded image's blob path.</summary>
+    public string? ImageStoragePath { get; set; }
+
+    /// <summary>Set when AI cleaning of this page failed or was refused; the page keeps its text.</summary>
+    public CloudDiagnosticInfo? CloudDiagnostic { get; set; }
+
+    /// <summary>A page without any extracted text.</summary>
+    public bool IsBlankPage => string.IsNullOrWhiteSpace(ExtractedText);
+
+    /// <summary>The page prints a phonetic aid (pinyin) of its own beside its characters.</summary>
+    public bool PhoneticAidPage => PhoneticGlosser.HasPrintedAid(ExtractedText);
+
+    /// <summary>The page's row: the extracted text as the original, the clean text (or the extracted) as the reference.</summary>
+    public ImportedPageRow ToDto() =>
+        new(PageNumber, ImageStoragePath, ExtractedText, CleanText ?? ExtractedText, TextSource);
 }

@@ -4,6 +4,9 @@ namespace AlmeBex.Services;
 public class PdfPageData
 {
     public int PageIndex { get; set; }
+
+    /// <summary>The page's number, counted from 1.</summary>
+    public int PageNumber => PageIndex + 1;
     /// <summary>
     /// Both nullable: a page may come back without an image or without any text.
     /// </summary>
@@ -22,6 +25,9 @@ public class PdfPageData
 public class PdfImportResult
 {
     public int PageCount { get; set; }
+
+    /// <summary>The document's title, else the file's name without its extension.</summary>
+    public string Title { get; set; } = "";
     /// <summary>
     /// Starts empty rather than null, so callers can iterate it without a null check.
     /// </summary>

@@ -103,6 +103,52 @@ public sealed class EdgeFunctionLlmTextService : ILlmTextService
             string.IsNullOrWhiteSpace(response.English) ? null : response.English);
     }
 
+    private sealed class NormalizeRequest
+    {
+        public string? Text { get; set; }
+        public string? Language { get; set; }
+        public string? Provider { get; set; }
+    }
+
+    private sealed class NormalizeResponse
+    {
+        public string? Text { get; set; }
+        public string? Language { get; set; }
+    }
+
+    /// <summary>
+    /// One call a page, in order. A failed call or an empty reply gives that page an unsucceeded
+    /// result and the rest go on; cancellation stops them all.
+    /// </summary>
+    public async Task<IReadOnlyList<NormalizedPageText>> NormalizePagesAsync(
+        IEnumerable<(string? Text, string? Language)> pages,
+        string? provider,
+        CancellationToken ct,
+        IProgress<int>? progress = null)
+    {
+        var results = new List<NormalizedPageText>();
+        foreach (var (text, language) in pages)
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                var response = await _client.InvokeAsync<NormalizeRequest, NormalizeResponse>(
+                    EdgeFunctionNames.NormalizePage,
+                    new NormalizeRequest { Text = text, Language = language, Provider = provider },
+                    ct,
+                    aiPurpose: AiPurpose.PageText);
+                results.Add(new NormalizedPageText(!string.IsNullOrWhiteSpace(response.Text), response.Text,
+                    response.Language ?? language));
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                results.Add(new NormalizedPageText(false, null, language));
+            }
+            progress?.Report(results.Count);
+        }
+        return results;
+    }
+
     public async Task<ListTextResult> TranslateListAsync(
         IReadOnlyList<string> items,
         bool wantPinyin,

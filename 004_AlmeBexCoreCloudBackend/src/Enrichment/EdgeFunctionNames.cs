@@ -4,6 +4,7 @@ namespace AlmeBex.Core.CloudBackend.Enrichment;
 public static class EdgeFunctionNames
 {
     public const string Translate = "almebex-translate";
+    public const string NormalizePage = "almebex-normalize-page";
     public const string ShareBook = "almebex-share-book";
     public const string SummarizeBook = "almebex-summarize-book";
     public const string SummarizeChapter = "almebex-summarize-chapter";

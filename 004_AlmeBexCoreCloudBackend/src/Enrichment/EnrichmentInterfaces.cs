@@ -22,6 +22,14 @@ public interface ILlmTextService
 
     Task<ListTextResult> TranslateListAsync(IReadOnlyList<string> items, bool wantPinyin, bool wantEnglish,
         IReadOnlyList<string>? pinyinHints, string? language, CancellationToken ct);
+
+    /// <summary>
+    /// Cleans each page's extracted text (broken lines, stray characters) through the text-cleaning
+    /// function: one result a page, in the pages' order. <paramref name="progress"/> gets the number
+    /// of pages done.
+    /// </summary>
+    Task<IReadOnlyList<NormalizedPageText>> NormalizePagesAsync(IEnumerable<(string? Text, string? Language)> pages,
+        string? provider, CancellationToken ct, IProgress<int>? progress = null);
 }
 
 /// <summary>Text recognition through the OCR function.</summary>
@@ -39,6 +47,9 @@ public interface ICloudOcrService
 public interface IEnrichmentService
 {
     Task<EnrichmentResult> EnrichAsync(Guid bookId, EnrichmentOverrides? overrides, CancellationToken ct);
+
+    /// <summary>A new book's first metadata from what is known before the book exists.</summary>
+    Task<DerivedBookMetadata> DeriveMetadataAsync(MetadataHints hints, CancellationToken ct);
 }
 
 /// <summary>Puts the example books into a new family's library once.</summary>

@@ -17,6 +17,9 @@ public sealed class EnrichmentService : IEnrichmentService
     /// Never returns null. An unparseable reply becomes a result with Success false, zero
     /// confidence, an empty Source and no fields.
     /// </summary>
+    public Task<DerivedBookMetadata> DeriveMetadataAsync(MetadataHints hints, CancellationToken ct) =>
+        Task.FromResult(MetadataDerivation.Derive(hints));
+
     public async Task<EnrichmentResult> EnrichAsync(Guid bookId, EnrichmentOverrides? overrides, CancellationToken ct)
     {
         var json = await _client.PostJsonAsync("zen-enrich", new EnrichRequest

@@ -17,7 +17,13 @@ public sealed class PdfPigImportService(IOcrRouter ocrRouter, ILogger<PdfPigImpo
     public async Task<PdfImportResult> ImportAsync(string pdfPath, CancellationToken ct, string? language = null, IProgress<int>? progress = null)
     {
         using var document = PdfDocument.Open(pdfPath);
-        var result = new PdfImportResult { PageCount = document.NumberOfPages };
+        var result = new PdfImportResult
+        {
+            PageCount = document.NumberOfPages,
+            Title = string.IsNullOrWhiteSpace(document.Information.Title)
+                ? Path.GetFileNameWithoutExtension(pdfPath)
+                : document.Information.Title.Trim(),
+        };
         foreach (var page in document.GetPages())
         {
             ct.ThrowIfCancellationRequested();

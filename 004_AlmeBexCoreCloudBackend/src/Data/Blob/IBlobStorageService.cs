@@ -16,6 +16,12 @@ public interface IBlobStorageService
     Task<string> UploadAsync(string container, string path, Stream content, string contentType,
         CancellationToken cancellationToken = default);
     /// <summary>
+    /// Uploads the bytes <paramref name="write"/> produces at their content-addressed path in the
+    /// request's bucket. <paramref name="recordIntent"/> learns that path before the bytes are sent.
+    /// </summary>
+    Task<StorageUploadResult> UploadAsync(BlobUploadRequest request, Action<StorageUploadResult>? recordIntent,
+        BlobContentWriter write, CancellationToken ct = default);
+    /// <summary>
     /// blobPath is the string UploadAsync returned, not the container path. The caller disposes the
     /// returned stream.
     /// </summary>

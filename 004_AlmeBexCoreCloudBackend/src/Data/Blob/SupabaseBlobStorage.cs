@@ -269,6 +269,24 @@ public sealed class SupabaseBlobStorage : IBlobStorageService
         return blobPath;
     }
 
+    /// <summary>
+    /// Buffers what <paramref name="write"/> produces, names it by its content in the request's
+    /// bucket, tells <paramref name="recordIntent"/> the path, then uploads it (an upsert).
+    /// </summary>
+    public async Task<StorageUploadResult> UploadAsync(BlobUploadRequest request, Action<StorageUploadResult>? recordIntent,
+        BlobContentWriter write, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        using var buffer = new MemoryStream();
+        await write(request, buffer, ct);
+        var bytes = buffer.ToArray();
+        var blobPath = CasPath.ComputeFor(request.Bucket, bytes, request.ContentType).BlobPath;
+        var result = new StorageUploadResult(blobPath, request.ObjectPath, bytes.Length);
+        recordIntent?.Invoke(result);
+        await WriteAsync(blobPath, bytes, ct);
+        return result;
+    }
+
     public async Task DeleteAsync(string blobPath, CancellationToken ct)
     {
         ArgumentException.ThrowIfNullOrEmpty(blobPath);

@@ -74,6 +74,12 @@ public sealed class CachedPageRepository : IPageRepository
         return _inner.CreateAsync(bookId, pageNumber, referenceText, imageBlobPath, textSource, ct);
     }
 
+    public Task ImportBatchAtomicAsync(Guid bookId, ReplaceMode mode, IEnumerable<ImportedPageRow> pages, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.ImportBatchAtomicAsync(bookId, mode, pages, ct);
+    }
+
     public Task<Guid> InsertPageAtAsync(Guid bookId, int position, string referenceText, string imageBlobPath, CancellationToken ct = default)
     {
         RequireOnline();

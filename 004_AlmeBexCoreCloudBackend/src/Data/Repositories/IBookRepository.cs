@@ -32,6 +32,18 @@ public interface IBookRepository
     Task<Guid> CreateDraftAsync(NewBookDraft draft, CancellationToken ct = default);
 
     /// <summary>
+    /// Makes an imported book under <see cref="AtomicBookImport.BookId"/> in the caller's family, as a
+    /// draft without pages (<c>import_book_atomic</c>). A repeated call for the same id reports
+    /// <see cref="ImportCreationStatus.Existing"/>.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    Task<AtomicImportCreation> ImportAtomicAsync(AtomicBookImport import, CancellationToken ct = default);
+
+    /// <summary>Stamps the imported book's page count once every page batch is written.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    Task FinishAtomicImportAsync(Guid bookId, int pageCount, CancellationToken ct = default);
+
+    /// <summary>
     /// Library manager only — RLS enforces. Edit approval panel uses this when
     /// approving an edit request.
     /// </summary>

@@ -46,6 +46,14 @@ public interface IPageRepository
         string imageBlobPath, string textSource = null, CancellationToken ct = default);
 
     /// <summary>
+    /// Writes one batch of an import's page rows in one call (<c>import_pages_atomic</c>): all of
+    /// them or none.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    Task ImportBatchAtomicAsync(Guid bookId, ReplaceMode mode, IEnumerable<ImportedPageRow> pages,
+        CancellationToken ct = default);
+
+    /// <summary>
     /// Inserts a new page at <paramref name="position"/> (0 = before page 1).
     /// Server computes a fractional <c>sort_key_midpoint</c> between neighbours
     /// and runs a rebalance cascade when the gap collapses (see migration 020).

@@ -195,6 +195,38 @@ public sealed class SupabaseBookRepository : IBookRepository
         if (response.Models.Count == 0) throw new InvalidOperationException($"Page not found: {pageId}");
     }
 
+    public async Task<AtomicImportCreation> ImportAtomicAsync(AtomicBookImport import, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(import);
+        var metadata = import.InitialMetadata;
+        var response = await _supabase.Rpc("import_book_atomic", new Dictionary<string, object?>
+        {
+            ["p_book_id"] = import.BookId,
+            ["p_title"] = metadata.Title,
+            ["p_language"] = import.Language,
+            ["p_source_filename"] = metadata.SourceFilename,
+            ["p_extension"] = metadata.Extension,
+            ["p_looks_like_isbn"] = metadata.LooksLikeIsbn,
+            ["p_total_pages_in_file"] = import.PageCount,
+        });
+        // The function answers "created" or "existing".
+        var status = System.Text.Json.JsonSerializer.Deserialize<string>(response.Content ?? "null") == "existing"
+            ? ImportCreationStatus.Existing
+            : ImportCreationStatus.Created;
+        _logger.LogInformation("import book {BookId} {Status} phoneticAid={PhoneticAid}", import.BookId, status, import.HasPhoneticAid);
+        return new AtomicImportCreation(import.BookId, status);
+    }
+
+    public async Task FinishAtomicImportAsync(Guid bookId, int pageCount, CancellationToken ct = default)
+    {
+        await _supabase.Rpc("finish_book_import", new Dictionary<string, object?>
+        {
+            ["p_book_id"] = bookId,
+            ["p_page_count"] = pageCount,
+        });
+        Changed?.Invoke(this, RepositoryChangedEventArgs<Book>.Empty);
+    }
+
     public async Task PublishAsync(Guid bookId, CancellationToken ct = default)
     {
         var now = DateTimeOffset.UtcNow;

@@ -117,6 +117,18 @@ public sealed partial class CachedBookRepository : IBookRepository
         return _inner.UpdatePageTextAsync(pageId, referenceText, ct);
     }
 
+    public Task<AtomicImportCreation> ImportAtomicAsync(AtomicBookImport import, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.ImportAtomicAsync(import, ct);
+    }
+
+    public Task FinishAtomicImportAsync(Guid bookId, int pageCount, CancellationToken ct = default)
+    {
+        RequireOnline();
+        return _inner.FinishAtomicImportAsync(bookId, pageCount, ct);
+    }
+
     public Task PublishAsync(Guid bookId, CancellationToken ct = default)
     {
         RequireOnline();

@@ -175,6 +175,26 @@ public sealed class SupabasePageRepository : IPageRepository
     /// Pages at and after <paramref name="position"/> move down one number; the new page takes
     /// number <paramref name="position"/> + 1.
     /// </summary>
+    /// <summary>The rows go as one JSON array to <c>import_pages_atomic</c>, which writes them in one transaction.</summary>
+    public async Task ImportBatchAtomicAsync(Guid bookId, ReplaceMode mode, IEnumerable<ImportedPageRow> pages, CancellationToken ct = default)
+    {
+        var rows = pages.Select(p => new Dictionary<string, object?>
+        {
+            ["page_number"] = p.PageNumber,
+            ["image_blob_path"] = p.ImageBlobPath,
+            ["original_ocr_text"] = p.OriginalOcrText,
+            ["reference_text"] = p.ReferenceText,
+            ["text_source"] = p.TextSource,
+        }).ToList();
+        await _supabase.Rpc("import_pages_atomic", new Dictionary<string, object?>
+        {
+            ["p_book_id"] = bookId,
+            ["p_replace"] = mode == ReplaceMode.Replace,
+            ["p_pages"] = System.Text.Json.JsonSerializer.Serialize(rows),
+        });
+        _logger.LogInformation("imported {Count} page rows into book {BookId} ({Mode})", rows.Count, bookId, mode);
+    }
+
     public async Task<Guid> InsertPageAtAsync(Guid bookId, int position, string referenceText, string imageBlobPath, CancellationToken ct = default)
     {
         var pages = await GetForBookAsync(bookId, ct);
