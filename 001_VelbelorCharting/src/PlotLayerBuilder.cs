@@ -10,7 +10,14 @@ public sealed record PlotLayers(
     bool SharpFrame,
     bool PlotRim,
     float? LineStrokeWidth,
-    int EmphasizedPointCount);
+    int EmphasizedPointCount)
+{
+    /// <summary>The frame's ink; null draws it in the theme's axis ink.</summary>
+    public PlotColor? FrameColor { get; init; }
+
+    /// <summary>The plot rim's ink; null draws it in the theme's axis ink.</summary>
+    public PlotColor? RimColor { get; init; }
+}
 
 /// <summary>Builds <see cref="PlotLayers"/>.</summary>
 public sealed class PlotLayerBuilder
@@ -33,6 +40,9 @@ public sealed class PlotLayerBuilder
 
     /// <summary>Line series with at most this many points also mark each point.</summary>
     public PlotLayerBuilder WithEmphasizedPointCount(int count) => Set(_layers with { EmphasizedPointCount = count });
+
+    /// <summary>Inks the frame and the plot rim.</summary>
+    public PlotLayerBuilder WithChromeColors(PlotColor frame, PlotColor rim) => Set(_layers with { FrameColor = frame, RimColor = rim });
 
     public PlotLayers Build() => _layers;
 

@@ -242,7 +242,7 @@ public static class AppServices
         services.AddSingleton<IBookImportService, BookImportService>();
         services.AddSingleton<BookProcessingService>();
         services.AddSingleton<AlmeBex.Core.Audio.IAudioDecoder, AlmeBex.Core.Audio.PcmAudioDecoder>();
-        services.AddSingleton<ICompositionSheetPrinter, SkiaCompositionSheetPrinter>();
+        services.AddSingleton<ICompositionSheetPrinter, CompositionSheetPrinter>();
         services.AddSingleton<AlmeBex.Core.CloudBackend.Data.History.ILibraryHistoryService, AlmeBex.Core.CloudBackend.Data.History.SupabaseLibraryHistoryService>();
 
         // View models: every *ViewModel class of AlmeBex.ViewModels, a new one for each page.

@@ -65,15 +65,18 @@ public sealed class PlotComposition : IDisposable
     private static void Record(SKCanvas canvas, PlotDefinition definition, PlotLayers layers)
     {
         var theme = PlotTheme.Resolve(definition.Theme);
-        canvas.Clear(SkiaPlotRenderer.Sk(theme.Background));
+        var (ink, background) = definition.Ink ?? (theme.Ink, theme.Background);
+        canvas.Clear(SkiaPlotRenderer.Sk(background));
         var stroke = layers.LineStrokeWidth;
+        var colored = 0;
         var series = definition.Series.Select(s => s with
         {
+            Color = s.Color ?? (colored < definition.SeriesColors.Count ? definition.SeriesColors[colored++] : null),
             LineThickness = stroke ?? s.LineThickness,
             Style = s.Style == SeriesStyle.Line && s.Points.Count <= layers.EmphasizedPointCount ? SeriesStyle.LineWithMarkers : s.Style,
         }).ToList();
         var spec = new PlotSpec("", definition.XAxis, definition.YAxis, series, ShowLegend: series.Count > 1);
-        var options = new PlotRenderOptions((int)layers.Canvas.Width, (int)layers.Canvas.Height, theme.Background) { Ink = theme.Ink };
+        var options = new PlotRenderOptions((int)layers.Canvas.Width, (int)layers.Canvas.Height, background) { Ink = ink };
         var fonts = definition.FontNames is { } names
             ? new PlotFonts(Face(names.Ticks), Face(names.Titles), Face(names.Labels))
             : null;
@@ -81,7 +84,7 @@ public sealed class PlotComposition : IDisposable
 
         using var paint = new SKPaint
         {
-            Color = SkiaPlotRenderer.Sk(theme.Ink.Axis),
+            Color = SkiaPlotRenderer.Sk(layers.RimColor ?? ink.Axis),
             Style = SKPaintStyle.Stroke,
             StrokeWidth = stroke ?? 1,
         };
@@ -92,6 +95,7 @@ public sealed class PlotComposition : IDisposable
 
         if (layers.Frame is { } frame)
         {
+            paint.Color = SkiaPlotRenderer.Sk(layers.FrameColor ?? ink.Axis);
             paint.IsAntialias = !layers.SharpFrame;
             canvas.DrawRect(frame, paint);
         }

@@ -7,6 +7,7 @@ using Velbelor.Charting;
 using AlmeBex.Core.Appearance;
 using AlmeBex.Core.Documents.Fonts;
 using AlmeBex.Core.Layout;
+using AlmeBex.Services.Storage;
 using Velbelor.Charting.Skia;
 using SkiaSharp;
 

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using AlmeBex.Core.Documents.AcroForms;
 using AlmeBex.Core.Documents.Fonts;
 using AlmeBex.Core.Documents.Pdf;
-using AlmeBex.Core.Documents.Pdf.Annotations;
 using AlmeBex.Core.Layout;
 using Windows.Storage;
 
@@ -102,13 +101,23 @@ public sealed class CompositionSheetPrinter : ICompositionSheetPrinter
     private async Task<FontFace> ReadEmbeddedFaceAsync(
         string uri, string id, string postScriptName)
     {
-        var file = await StorageFile
-            .GetFileFromApplicationUriAsync(new Uri(uri))
-            .AsTask();
-        using var stream = await file.OpenStreamForReadAsync();
-        // The whole file is buffered because FontFace.FromTrueType takes a byte array.
         var ms = new MemoryStream();
-        await stream.CopyToAsync(ms);
+        try
+        {
+            var file = await StorageFile
+                .GetFileFromApplicationUriAsync(new Uri(uri))
+                .AsTask();
+            using var stream = await file.OpenStreamForReadAsync();
+            // The whole file is buffered because FontFace.FromTrueType takes a byte array.
+            await stream.CopyToAsync(ms);
+        }
+        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException or UnauthorizedAccessException or ArgumentException)
+        {
+            // The app ships no font files: an installed face stands in.
+            _logger.LogInformation("Font {Uri} not shipped; using a system face for {Id}", uri, id);
+            return FontFace.FromTrueType(id, postScriptName, AlmeBexFonts.SystemFaceBytes(id));
+        }
+
         return FontFace.FromTrueType(id, postScriptName, ms.ToArray());
     }
 }

@@ -31,6 +31,9 @@ public sealed partial class FontFace
         CapHeight = ReadCapHeight(sfnt);
     }
 
+    /// <summary>A face read from a TrueType (sfnt) font file.</summary>
+    public static FontFace FromTrueType(string id, string postScriptName, byte[] bytes) => new(id, postScriptName, bytes);
+
     internal ReadOnlyMemory<byte> Data
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
