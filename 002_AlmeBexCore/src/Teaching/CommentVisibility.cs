@@ -2,7 +2,11 @@ namespace AlmeBex.Core.Teaching;
 
 public readonly record struct CommentAnchor(
     CommentAnchorKind Kind,
-    Guid Id);
+    Guid Id)
+{
+    /// <summary>The page a page-anchored comment is about; null for one about a whole session or book.</summary>
+    public Guid? Chapter => Kind == CommentAnchorKind.Page ? Id : null;
+}
 
 public readonly record struct CommentAudience(
     bool Reader,

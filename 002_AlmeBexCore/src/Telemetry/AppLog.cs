@@ -18,6 +18,9 @@ public static class AppLog
     public static void Warning(string category, string message, object? properties = null) =>
         Write("warning", category, message, properties);
 
+    /// <summary>An info line under <paramref name="category"/>.</summary>
+    public static void Write(string category, string message) => Info(category, message);
+
     private static void Write(string level, string category, string message, object? properties) =>
         Trace.WriteLine($"{level} [{category}] {message} {(properties is null ? "" : JsonSerializer.Serialize(properties))}");
 }

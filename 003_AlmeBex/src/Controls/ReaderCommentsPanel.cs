@@ -22,15 +22,15 @@ public sealed partial class ReaderCommentsPanel : UserControl
         set => SetValue(CommentsProperty, value);
     }
 
-    private void OnEditClick(object sender, RoutedEventArgs e)
-    {
-        if (sender is FrameworkElement { DataContext: ReaderCommentRow row })
-            Comments?.BeginEdit(row);
-    }
+    /// <summary>The comments the panel's handlers work on.</summary>
+    private ReaderCommentsSession? Sessions => Comments;
 
-    private void OnOpenReadingClick(object sender, RoutedEventArgs e)
-    {
-        if (sender is FrameworkElement { DataContext: ReaderCommentRow row })
-            Comments?.RequestReading(row);
-    }
+    /// <summary>Deletes and restores go through the session's repository.</summary>
+    private ReaderCommentsSession ZenClient => Comments!;
+
+    /// <summary>The reading the comments are on; null when the panel has none.</summary>
+    private Guid? OwnerReadingId => Comments?.ReadingId;
+
+    /// <summary>Raised with the reading to open; the host page closes and navigates.</summary>
+    public event Action<Guid>? OpenReadingRequested;
 }

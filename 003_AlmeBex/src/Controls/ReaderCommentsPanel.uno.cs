@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.UI;
 using AlmeBex.Core.Services;
+using AlmeBex.Core.Telemetry;
 using AlmeBex.Services;
 using AlmeBex.ViewModels;
 
@@ -52,7 +53,7 @@ public sealed partial class ReaderCommentsPanel : UserControl
 
     private async void OnDeleteClick(object sender, RoutedEventArgs e)
     {
-        if (OwnerReadingId is not long readingId) return;
+        if (OwnerReadingId is not Guid readingId) return;
         // Every row's button shares this handler, so the row comes from the clicked button's
         // DataContext.
         if (sender is not Button btn || btn.DataContext is not ReaderCommentRow row) return;
@@ -93,7 +94,7 @@ public sealed partial class ReaderCommentsPanel : UserControl
     {
         // Without an owning reading id there is nothing to restore against, so the click does
         // nothing.
-        if (OwnerReadingId is not long readingId) return;
+        if (OwnerReadingId is not Guid readingId) return;
         if (sender is not Button btn || btn.DataContext is not ReaderCommentRow row) return;
         row.DeleteVisible = true;
         row.RestoreVisible = false;
@@ -105,7 +106,7 @@ public sealed partial class ReaderCommentsPanel : UserControl
 
     private void OnOpenReadingClick(object sender, RoutedEventArgs e)
     {
-        if (OwnerReadingId is not long readingId) return;
+        if (OwnerReadingId is not Guid readingId) return;
         // The host page handles the close-then-navigate; raise an event for it
         // rather than navigating here.
         OpenReadingRequested?.Invoke(readingId);

@@ -84,8 +84,11 @@ public sealed partial class BoolToVisibilityConverter : IValueConverter
 {
 	public object Convert(object value, Type targetType, object parameter, string language)
 	{
-		// Only a boxed true is Visible. Null and non-bool values collapse.
-		return value is bool b && b
+		// Only a boxed true is Visible. Null and non-bool values collapse. A "True" parameter inverts.
+		var visible = value is bool b && b;
+		if (string.Equals(parameter?.ToString(), "True", StringComparison.OrdinalIgnoreCase))
+			visible = !visible;
+		return visible
 			? Microsoft.UI.Xaml.Visibility.Visible
 			: Microsoft.UI.Xaml.Visibility.Collapsed;
 	}

@@ -35,12 +35,18 @@ public sealed class NarratorSecondsConverter : IValueConverter
 		throw new NotSupportedException();
 }
 
-/// <summary>Visible while the count is above the parameter (0 when none is given).</summary>
+/// <summary>Visible while the count (a number, a collection's size, or a value whose text is a number) is above
+/// the parameter (0 when none is given).</summary>
 public sealed class RepetitionsToVisibilityConverter : IValueConverter
 {
 	public object Convert(object value, Type targetType, object parameter, string language)
 	{
-		var count = value is IConvertible c ? c.ToInt32(CultureInfo.InvariantCulture) : 0;
+		var count = value switch
+		{
+			IConvertible c => c.ToInt32(CultureInfo.InvariantCulture),
+			System.Collections.ICollection items => items.Count,
+			_ => int.TryParse(value?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0,
+		};
 		var threshold = int.TryParse(parameter?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var p) ? p : 0;
 		return count > threshold ? Visibility.Visible : Visibility.Collapsed;
 	}

@@ -8,6 +8,9 @@ public sealed partial class PendingPhoto : ObservableObject
 {
     [ObservableProperty] private int _index;
     [ObservableProperty] private ImageSource? _preview;
+    /// <summary>The photo's name and description, as the student edits them.</summary>
+    [ObservableProperty] private string _caption = "";
+    [ObservableProperty] private string _altText = "";
 
     /// <summary>
     /// Starts as null despite its non-nullable type, so callers must assign it.

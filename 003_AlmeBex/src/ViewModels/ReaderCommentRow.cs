@@ -74,7 +74,28 @@ namespace AlmeBex.ViewModels
             CanDelete = c.IsLive && isFamilyManager;
             IsDeleted = c.IsDeleted;
             NarrowedToText = teacherLabels is { Length: > 0 } ? "For " + string.Join(", ", teacherLabels) : "";
+            Session = c.Anchor ?? default;
+            _deleteVisible = CanDelete;
         }
+
+        /// <summary>The comment's id, as the panel's delete and restore calls name it.</summary>
+        public System.Guid CommentId => Id;
+
+        /// <summary>What the comment is anchored to (a session, book or page).</summary>
+        public CommentAnchor Session { get; init; }
+
+        private bool _deleteVisible;
+        private bool _restoreVisible;
+        private string _undoCountdown = "";
+
+        /// <summary>Whether the row offers Delete (it is live and may be deleted).</summary>
+        public bool DeleteVisible { get => _deleteVisible; set => SetProperty(ref _deleteVisible, value); }
+
+        /// <summary>Whether the row offers Restore (it was just deleted).</summary>
+        public bool RestoreVisible { get => _restoreVisible; set => SetProperty(ref _restoreVisible, value); }
+
+        /// <summary>The row's delete state line ("Removed", "Delete failed").</summary>
+        public string UndoCountdown { get => _undoCountdown; set => SetProperty(ref _undoCountdown, value); }
 
         public string OpenReadingLabel => "Open the reader at this comment";
         public string EditLabel => "Edit this comment";

@@ -238,6 +238,44 @@ public sealed partial class ReaderCommentsSession : ObservableObject
     [RelayCommand]
     private void ToggleDeleted() => ShowDeleted = !ShowDeleted;
 
+    /// <summary>How many live comments there are.</summary>
+    public int Count => Rows.Count;
+
+    /// <summary>The reading (session) these comments are anchored to; null when not anchored to one.</summary>
+    public Guid? ReadingId => _anchor is { Kind: CommentAnchorKind.Session } anchor ? anchor.Id : null;
+
+    /// <summary>
+    /// A copy for an editor to work on: the same reader, anchor and permissions, the same comments, and the
+    /// same listeners, so a save there is seen where this session is.
+    /// </summary>
+    public ReaderCommentsSession Clone()
+    {
+        var copy = new ReaderCommentsSession(_comments, _readerId, _anchor, _authorKind, null, _isFamilyManager,
+            _canOpenReading, _logger);
+        foreach (var row in Rows) copy.Rows.Add(row);
+        foreach (var row in DeletedRows) copy.DeletedRows.Add(row);
+        foreach (var target in TeacherTargets) copy.TeacherTargets.Add(target);
+        copy.SelectedAudienceIndex = SelectedAudienceIndex;
+        copy.Mutated = Mutated;
+        copy.ReadingRequested = ReadingRequested;
+        return copy;
+    }
+
+    /// <summary>Soft-deletes a comment on <paramref name="readingId"/>'s comments.</summary>
+    public async Task DeleteCommentAsync(Guid readingId, Guid commentId)
+    {
+        await _comments.DeleteAsync(commentId);
+        Mutated?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Brings soft-deleted comments on <paramref name="readingId"/>'s comments back.</summary>
+    public async Task RestoreCommentsAsync(Guid readingId, IEnumerable<Guid> commentIds)
+    {
+        foreach (var id in commentIds)
+            await _comments.RestoreAsync(id);
+        Mutated?.Invoke(this, EventArgs.Empty);
+    }
+
     /// <summary>
     /// Jump to the Reading passage a comment was anchored to - the bridge
     /// back to the book it's about.

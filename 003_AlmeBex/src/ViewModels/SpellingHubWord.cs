@@ -25,6 +25,9 @@ public sealed partial class SpellingHubWord(
 
     public string WordText { get; } = wordText;
 
+    /// <summary>The word as shown on a play button.</summary>
+    public string DiplayWord => WordText;
+
     /// <summary>
     /// The word's pinyin; may be null/empty for an English-only lesson.
     /// </summary>

@@ -306,7 +306,8 @@ public sealed partial class SpellingPlayViewModel
         return new SpellingResultCard(word.WordText, word.Pinyin, !string.IsNullOrWhiteSpace(word.Pinyin),
             verdict?.IsCorrect switch { true => "✅", false => "❌", null => "❔" }, status,
             notes, notes.Length > 0, verdict?.Note, !string.IsNullOrWhiteSpace(verdict?.Note), null, false, needsReview,
-            ShowTranslation ? word.English : null, ShowTranslation && !string.IsNullOrWhiteSpace(word.English));
+            ShowTranslation ? word.English : null, ShowTranslation && !string.IsNullOrWhiteSpace(word.English),
+            IsCorrect: verdict?.IsCorrect, IsFound: verdict is { Found: true }, Reply: verdict?.Transcription);
     }
 
     // ----- Say the Word + Say I Say -----

@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 using AlmeBex.Controls;
+using AlmeBex.Core.CloudBackend.Moderation;
 using AlmeBex.Helpers;
 using AlmeBex.Services;
 using AlmeBex.ViewModels;
@@ -156,6 +157,80 @@ public sealed partial class SpellingPlayPage : Page
             DispatcherQueue.TryEnqueue(() =>
                 DispatcherQueue.TryEnqueue(() => PageScroll.ChangeView(null, offset, null, true)));
         }
+    }
+
+    private async void OnReportWordFeedbackClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: SpellingResultCard card })
+        {
+            return;
+        }
+
+        // The word, its mark and what the student wrote are what the report is about.
+        string reported = string.Join(" · ", new[] { card.WordText, card.StatusText, card.Reply }.Where(t => !string.IsNullOrWhiteSpace(t)));
+        await ReportAiContentDialog.ShowAsync(
+            App.Services!.GetRequiredService<IAiContentReportService>(), AiReportSurface.Tutor, reported, null, XamlRoot);
+    }
+
+    private async void OnReportOverallFeedbackClick(object sender, RoutedEventArgs e)
+    {
+        // The whole sheet's feedback, with the words it covered.
+        string reported = string.Join(" · ", new[] { _vm.OverallFeedback, _vm.ReportContextWords }.Where(t => !string.IsNullOrWhiteSpace(t)));
+        await ReportAiContentDialog.ShowAsync(
+            App.Services!.GetRequiredService<IAiContentReportService>(), AiReportSurface.Tutor, reported, null, XamlRoot);
+    }
+
+    private async void OnPendingPhotoTapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: PendingPhoto photo })
+        {
+            return;
+        }
+
+        var dialog = new ContentDialog
+        {
+            Title = string.IsNullOrWhiteSpace(photo.Caption) ? "Photo" : photo.Caption,
+            Content = new Image { Source = photo.Preview, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform, MaxHeight = 600 },
+            CloseButtonText = "Close",
+            XamlRoot = XamlRoot,
+        };
+        await dialog.ShowAsync();
+    }
+
+    private async void OnEditPendingPhotoClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: PendingPhoto photo })
+        {
+            return;
+        }
+
+        var caption = new TextBox { Header = "Name", Text = photo.Caption };
+        var altText = new TextBox { Header = "Description", Text = photo.AltText, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
+        var dialog = new ContentDialog
+        {
+            Title = "Edit name and description",
+            Content = new StackPanel { Spacing = 12, Children = { caption, altText } },
+            PrimaryButtonText = "Save",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = XamlRoot,
+        };
+        if (await dialog.ShowAsync() == ContentDialogResult.Primary)
+        {
+            photo.Caption = caption.Text;
+            photo.AltText = altText.Text;
+        }
+    }
+
+    private async void OnWordClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button btn)
+        {
+            return;
+        }
+
+        // A result row's button says its word; an intro's word button starts the round.
+        await _vm.PlayWordCommand.ExecuteAsync(btn.DataContext as SpellingResultCard);
     }
 
     private async void OnPhotoClick(object sender, RoutedEventArgs e)
