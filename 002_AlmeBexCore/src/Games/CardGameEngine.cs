@@ -38,6 +38,12 @@ public sealed class CardGameEngine
         maxScore = 5 * undeal.Count;
     }
 
+    /// <summary>A seconds-per-card value meaning each card waits until it is tapped.</summary>
+    public const int PauseUntilTapped = 0;
+
+    /// <summary>The settings this game was dealt with.</summary>
+    public CardGameConfig Config { get; init; } = new(5);
+
     public int TotalCards
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -67,6 +67,14 @@ public sealed record WordListItemOutcome
     [System.Text.Json.Serialization.JsonPropertyName("line")]
     public int? LineNumber { get; init; }
 
+    /// <summary>How the take was judged as a whole.</summary>
+    [System.Text.Json.Serialization.JsonPropertyName("verdict")]
+    public CardVerdict? Verdict { get; init; }
+
+    /// <summary>The heard syllables, in order, each set against its target.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public IReadOnlyList<SyllableHit> HeardSyllables { get; init; } = [];
+
     [System.Text.Json.Serialization.JsonPropertyName("adjust")]
     public WordListCardAdjustment? Adjustment { get; init; }
 }

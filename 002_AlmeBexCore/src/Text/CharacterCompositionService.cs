@@ -30,6 +30,25 @@ public sealed class CharacterCompositionService : ICharacterCompositionService
     // reporting that as available would bind the screen's unavailable flag to an empty dictionary.
     public bool IsAvailable { get { Ensure(); return byRadical is { Count: > 0 }; } }
 
+    /// <summary>What one character is made of; null when the table has no row for it.</summary>
+    public CharacterComposition? Of(string character)
+    {
+        Ensure();
+        if (glyphs is null || !glyphs.TryGetValue(character, out var entry))
+            return null;
+        var radical = byRadical is not null && byRadical.TryGetValue(entry.RadicalKey, out var r)
+            ? r : new Radical(entry.RadicalKey, string.Empty, 0, false);
+        // The components are stored as one string of glyphs; each glyph is a part.
+        var parts = entry.Components.EnumerateRunes()
+            .Where(rune => !Rune.IsWhiteSpace(rune) && !Rune.IsPunctuation(rune))
+            .Select(rune => rune.ToString())
+            .Select(glyph => new CharacterPart(glyph, byRadical is not null && byRadical.TryGetValue(glyph, out var pr) ? pr.Meaning : string.Empty))
+            .ToList();
+        string? fullForm = radicalFullForms is not null && radicalFullForms.TryGetValue(entry.RadicalKey, out var f) ? f : null;
+        return new CharacterComposition(character, new CharacterPart(radical.Glyph, radical.Meaning), radical.Number,
+            radical.Simplified, entry.Residual, entry.Total, fullForm, parts);
+    }
+
     private readonly record struct Radical(string Glyph, string Meaning, int Number, bool Simplified);
 
     private readonly record struct Entry(string RadicalKey, int Residual, int? Total, string Components);

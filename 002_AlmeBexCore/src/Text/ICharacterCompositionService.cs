@@ -4,4 +4,8 @@ namespace AlmeBex.Core.Text;
 public interface ICharacterCompositionService
 {
     bool IsAvailable { get; }
+
+    /// <summary>What one character is made of; null when nothing is known about it.</summary>
+    CharacterComposition? Of(string character);
 }
+

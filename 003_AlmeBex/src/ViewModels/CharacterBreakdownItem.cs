@@ -41,6 +41,16 @@ public sealed class CharacterBreakdownItem
         composedText = Stroker.Compose(strippedRadicalLine, Environment.NewLine, strippedStrokesLine, Environment.NewLine, strippedPartsLine);
     }
 
+    /// <summary>A character with what the composition table knows of it; empty lines when it knows nothing.</summary>
+    public CharacterBreakdownItem(string character, CharacterComposition? composition, IPinyinService? pinyin)
+        : this(character,
+            composition is null ? string.Empty
+                : composition.Radical.Meaning.Length > 0 ? $"{composition.Radical.Glyph} ({composition.Radical.Meaning})" : composition.Radical.Glyph,
+            composition?.TotalStrokes is { } total ? $"{total} strokes" : string.Empty,
+            composition is { HasComponents: true } ? string.Join(" + ", composition.Components.Select(c => c.Glyph)) : string.Empty)
+    {
+    }
+
     /// <summary>The character itself, rendered large.</summary>
     public string Character
     {

@@ -15,6 +15,32 @@ public sealed class SectionOption
     public required IReadOnlyList<ListCard> Cards { get; init; }
 
     public int? SectionIndex { get; init; }
+
+    public SectionOption() { }
+
+    /// <summary>An option of the scope picker: its label, its kind, the section it names (a tag), a count line and its 1-based range.</summary>
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public SectionOption(string name, SectionScopeKind kind, object? tag, string subtitle, (int Min, int Max) range)
+    {
+        Name = name;
+        Kind = kind;
+        Tag = tag;
+        Subtitle = subtitle;
+        Range = range;
+        Cards = [];
+        SectionIndex = tag as int?;
+    }
+
+    public SectionScopeKind Kind { get; init; } = SectionScopeKind.All;
+
+    public object? Tag { get; init; }
+
+    public string Subtitle { get; init; } = "";
+
+    public (int Min, int Max) Range { get; init; }
+
+    /// <summary>True when the option names the given section (null: no section).</summary>
+    public bool Matches(int? section) => Equals(Tag as int?, section);
 }
 
 /// <summary>

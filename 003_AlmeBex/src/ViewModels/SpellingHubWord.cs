@@ -23,6 +23,12 @@ public sealed partial class SpellingHubWord(
     /// </summary>
     private readonly Func<SpellingHubWord, Task>? _onSkip = onSkip;
 
+    /// <summary>A word of a list card: its text, pinyin and English gloss.</summary>
+    public SpellingHubWord(AlmeBex.Core.Text.IPinyinService? pinyin, AlmeBex.Core.Text.ListCard card)
+        : this(card.Text, card.Pinyin, !string.IsNullOrWhiteSpace(card.Pinyin), card.English, !string.IsNullOrWhiteSpace(card.English))
+    {
+    }
+
     public string WordText { get; } = wordText;
 
     /// <summary>

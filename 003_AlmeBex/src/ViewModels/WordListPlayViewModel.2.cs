@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using AlmeBex.Services;
+using AlmeBex.Telemetry;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
@@ -7,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using AlmeBex.Core.Recall;
 using AlmeBex.Core.Audio;
 using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Reading;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Reminders;
 using AlmeBex.Core.Games;
@@ -39,7 +41,7 @@ public partial class WordListPlayViewModel : ObservableObject
     /// With no engine the comparison is false, so the seconds text shows.
     /// </summary>
     public string SecondsPerCardText => _engine?.Config.SecondsPerCard == CardGameEngine.PauseUntilTapped
-        ? "Her den Kort" : $"{_secondsPerCard:0} sek";
+        ? "Her den Kort" : $"{SecondsPerCard:0} sek";
     /// <summary>
     /// CurrentIndex is zero-based and shown one-based, so index 0 of 12 reads "Kort 1 af 12". The
     /// text is empty with no game or no cards.
@@ -131,18 +133,19 @@ public partial class WordListPlayViewModel : ObservableObject
         _mastery = mastery;
         _composition = composition;
         _selectionMemory = selectionMemory;
-        _skippedWords = skipped;
+        _skipped = skipped;
         _review = review;
         _listenGate = listenGate;
         _recallChecks = recallChecks;
         // With no repository nothing is attached, and that list simply gets no change updates.
-        _skippedWords?.Changed += OnSkippedWordsChanged;
+        _skipped?.Changed += OnSkippedWordsChanged;
         _gameResults?.Changed += OnGameResultsChanged;
         // A null email makes the comparison null, and "== true" turns that into false. The match
         // ignores surrounding spaces and letter case.
-        IsSkipAdmin = auth.UserEmail?.Trim().Equals(SkipAdminEmail, StringComparison.OrdinalIgnoreCase) == true;
+        IsSkipAdmin = auth.CurrentEmail?.Trim().Equals(SkipAdminEmail, StringComparison.OrdinalIgnoreCase) == true;
         // The picker is filled once here so it is not empty before a list loads.
         SyncSlots();
+        JoinPlayer();
     }
 
     /// <summary>True once the user chose the flash cards activity.</summary>
@@ -162,7 +165,7 @@ public partial class WordListPlayViewModel : ObservableObject
     /// Whether the current card is the expanded one, showing its English translation. Only one
     /// card is ever expanded; tapping another card moves it there.
     /// </summary>
-    public bool ShowItemTranslation => _singleCardInView && CurrentIndex == _cardShowingTranslation;
+    public bool ShowItemTranslation => _singleCardInView && FlashIndex == _cardShowingTranslation;
 
     /// <summary>Opens the flash cards — entered from either hub's activity strip.</summary>
     [RelayCommand]
@@ -209,7 +212,7 @@ public partial class WordListPlayViewModel : ObservableObject
     }
 
     /// <summary>True when the reader has a word list selected, so the view shows it rather than the picker.</summary>
-    public bool HasSelection => CurrentBook != null;
+    public bool HasSelection => SelectedBook != null;
 
     /// <summary>True when the selected word list has at least one card, so there is something to play.</summary>
     public bool HasCards => _cards.Count > 0;
@@ -251,7 +254,7 @@ public partial class WordListPlayViewModel : ObservableObject
         int? section = was.Value.Section is { } n ? n : null;
         var match = Sections.FirstOrDefault(s => s.Kind == wanted && s.Matches(section));
         if (match is not null)
-            SectionScope = match;
+            SelectedSection = match;
         // A number range with no section restores the first custom range.
         else if (was.Value.Scope == SectionScopeKind.Numbers.ToString() && section is null)
         {
@@ -270,9 +273,9 @@ public partial class WordListPlayViewModel : ObservableObject
     private void RememberSelection()
     {
         // Only an int tag is stored as the section. The whole list and any other tag store null.
-        int? section = SectionScope.Tag is int i ? i : null;
+        int? section = SelectedSection.Tag is int i ? i : null;
         _selectionMemory?.Remember(Mode.ToString(),
-            SectionScope.Kind.ToString(), section,
+            SelectedSection.Kind.ToString(), section,
             (CustomMin, CustomMax));
     }
 
@@ -285,20 +288,20 @@ public partial class WordListPlayViewModel : ObservableObject
     /// </summary>
     public void RequestOpenList(Guid bookId, int? sectionIndex = null, bool hasSection = false)
     {
-        var book = _allBooks.FirstOrDefault(b => b.Id == bookId);
+        var book = ListBooks.FirstOrDefault(b => b.Id == bookId);
         if (book is null)
             return;
-        // If no option matches, the current scope is kept. The scope is set before CurrentBook and
+        // If no option matches, the current scope is kept. The scope is set before SelectedBook and
         // Load, so loading sees the requested section.
         var match = Sections.FirstOrDefault(s =>
             hasSection ? s.Kind == SectionScopeKind.Half && s.Matches(sectionIndex)
                        : s.Kind == SectionScopeKind.All);
         if (match is not null)
-            SectionScope = match;
+            SelectedSection = match;
         // _pendingBookId names the book only while Load runs and is null again once Load returns
         // normally.
         _pendingBookId = book.Id;
-        CurrentBook = book;
+        SelectedBook = book;
         Load(book);
         _pendingBookId = null;
     }
@@ -327,7 +330,7 @@ public partial class WordListPlayViewModel : ObservableObject
             (CustomMin, CustomMax) = (0, 0);
         }
         // The position goes back to the first card whenever the scope changes.
-        CurrentIndex = 0;
+        FlashIndex = 0;
         ApplyCardFilter();
         // Default to non-random when a narrower section is picked — only the whole list
         // defaults to shuffled. This matches the game's own default (PickRandomly = false).
@@ -361,7 +364,7 @@ public partial class WordListPlayViewModel : ObservableObject
         var division = WordListDivisions.ForCards(allCards);
         // A note book page is studied whole, never split into sections.
         var page = _loadedBookId is { } loadedId
-                   && _allBooks.FirstOrDefault(b => b.Id == loadedId) is { IsNoteBook: true };
+                   && ListBooks.FirstOrDefault(b => b.Id == loadedId) is { IsNoteBook: true };
         // A note book page gets only the whole list and a single page entry. Other lists take
         // their entries from the division, the season count and the word-list flag.
         Add(page
@@ -402,7 +405,7 @@ public partial class WordListPlayViewModel : ObservableObject
         RecallSelection();
         RefreshWords();
         // Hint options answer about the page that was just opened.
-        HintScope = HintAsset.ForBook(CurrentBook);
+        HintScope = HintAsset.ForBook(SelectedBook);
         // Clear the "practised on this visit" memo so the dwell credit fires once per visit.
         _practisedOnThisVisit = false;
         // Feedback still sounding from the last visit is stopped.
@@ -415,7 +418,7 @@ public partial class WordListPlayViewModel : ObservableObject
         void LogGraceViewHidden() =>
             _telemetry.Track(TelemetryEvents.GraceViewHidden, new Dictionary<string, string?>
             {
-                ["bookId"] = CurrentBook?.Id.ToString(),
+                ["bookId"] = SelectedBook?.Id.ToString(),
                 ["mode"] = Mode.ToString()
             });
     }
@@ -481,7 +484,7 @@ public partial class WordListPlayViewModel : ObservableObject
     /// </summary>
     public bool AreActivitiesEnabled =>
         _sessions is not { IsActive: false }
-        && (CurrentBook?.ActivityEnabled ?? _users.Current?.DefaultActivityEnabled ?? true);
+        && (SelectedBook?.ActivityEnabled ?? _users.Current?.DefaultActivityEnabled ?? true);
 
     /// <summary>Whether the writing tasks are shown — "write down", "read", "repeat" on an item.</summary>
     public bool ShowWriteActivity => AreActivitiesEnabled && _writeActivityEnabled;
@@ -509,7 +512,7 @@ public partial class WordListPlayViewModel : ObservableObject
     {
         // Notify synchronously — the record page rebuilds its list from the store, so it must not
         // open before the fresh rows are here.
-        var rows = _gameResults?.Results(CurrentBook?.Id) is { Count: > 0 } results
+        var rows = _gameResults?.Results(SelectedBook?.Id) is { Count: > 0 } results
             ? [.. PlayerStanding.Rank(results, new Player(ReaderSelection.Current?.Id))]
             : Array.Empty<LeaderboardRow>();
         // The rows are ranked before RunOnUi, so only the collection edits run on the UI
@@ -749,7 +752,7 @@ public partial class WordListPlayViewModel : ObservableObject
         _telemetry?.Track(TelemetryEvents.RecallRunStarted, new Dictionary<string, string?>
         {
             ["Category"] = _recallSegment?.Category,
-            ["BookId"] = CurrentBook?.Id.ToString(),
+            ["BookId"] = SelectedBook?.Id.ToString(),
             ["Items"] = _recallCoveredItems.ToString(),
             ["OptionsPerRound"] = _recallOptionsPerQuestion.ToString(),
         });
@@ -831,9 +834,9 @@ public partial class WordListPlayViewModel : ObservableObject
         if (candidates.Count > 0)
         {
             // The best score before this run, for the review's comparison.
-            var scores = _recallResults?.Results(CurrentBook?.Id, SegmentFamily.Recall.Token) ?? [];
+            var scores = _recallResults?.Results(SelectedBook?.Id, SegmentFamily.Recall.Token) ?? [];
             bestBefore = scores.Count == 0 ? 0 : scores.Max(s => s.Score);
-            _recallResults?.Record(new CardGameResult(CurrentBook?.Id, ReaderSelection.Current?.Id,
+            _recallResults?.Record(new CardGameResult(SelectedBook?.Id, ReaderSelection.Current?.Id,
                     _recallSegment?.Id ?? SegmentId.SayingRecall, corrected, finished.Asked, DateTimeOffset.Now, UsageFlagsOf(_recallSegment),
                     _recallSegment?.Family ?? SegmentFamily.Recall),
                 finished,
@@ -862,7 +865,7 @@ public partial class WordListPlayViewModel : ObservableObject
             Mode = WordListMode.Leaderboard;
             // The switch back is queued on the main dispatcher and applies only if the mode is
             // still Leaderboard. A mode the reader picks in between is kept.
-            global::Uno.UI.Dispatching.NativeDispatcher.Main.Enqueue(() =>
+            _ui.TryEnqueue(() =>
             {
                 if (Mode == WordListMode.Leaderboard)
                     Mode = WordListMode.Recall;
@@ -923,7 +926,7 @@ public partial class WordListPlayViewModel : ObservableObject
         _recallTimer.Stop();
         // The saved numbers are the result's own, so the leaderboard and the record agree
         // about how the round went.
-        var result = new CardGameResult(CurrentBook?.Id, ReaderSelection.Current?.Id,
+        var result = new CardGameResult(SelectedBook?.Id, ReaderSelection.Current?.Id,
             _recallSegment?.Id ?? SegmentId.SayingRecall, _recall.Corrected,
             _recall.Asked, DateTimeOffset.Now, UsageFlagsOf(_recallSegment), _recallSegment?.Family ?? SegmentFamily.Recall);
         // The ending is applied to the result before it is recorded, so the saved record carries

@@ -206,10 +206,11 @@ public partial class WordListPlayViewModel : ObservableObject
     }
 }
 
-/// <summary>Which activity of the word-list player is on screen; <c>None</c> shows the chooser.</summary>
+/// <summary>Which activity of the word-list player is on screen; <c>Hub</c> shows the chooser.</summary>
 public enum WordListMode
 {
-    None,
+    Hub,
+    Execute,
     FlashCards,
     CardGame,
     Test,

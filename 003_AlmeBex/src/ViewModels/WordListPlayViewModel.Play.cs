@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -24,74 +25,6 @@ namespace AlmeBex.ViewModels;
 /// <summary>The player's constructor, list loading and the activities' flow.</summary>
 public partial class WordListPlayViewModel
 {
-    public WordListPlayViewModel(
-        IBookRepository books,
-        IPageRepository pages,
-        IAuthService auth,
-        IUserRepository users,
-        IAudioService audio,
-        IAsrService asr,
-        IVelbelorTelemetry telemetry,
-        ILogger<WordListPlayViewModel> logger,
-        ITextToSpeechService? tts = null,
-        IReadAloudSettings? readAloud = null,
-        IPinyinService? pinyin = null,
-        IAudioDecoder? decoder = null,
-        IGameResultRepository? gameResults = null,
-        IReadingActivityService? activity = null,
-        IGameAudioService? gameAudio = null,
-        IFlashcardSessionRepository? flashcardSessions = null,
-        ISessionRepository? sessions = null,
-        IRecordingUploadPreparer? uploadPreparer = null,
-        IReadAloudSpeaker? speaker = null,
-        IWordListTestRepository? wordListTests = null,
-        IPinyinVisibilitySettings? pinyinSettings = null,
-        IPinyinMasteryService? mastery = null,
-        ICharacterCompositionService? composition = null,
-        IViewSelectionMemory? selectionMemory = null,
-        ISkippedWordRepository? skipped = null,
-        IAppReviewPrompts? review = null,
-        IListenPermissionGate? listenGate = null,
-        IRecallCheckRepository? recallChecks = null)
-    {
-        _books = books;
-        _pages = pages;
-        _auth = auth;
-        _users = users;
-        _audio = audio;
-        _asr = asr;
-        _telemetry = telemetry;
-        _logger = logger;
-        _sessions = sessions!;
-        _uploadPreparer = uploadPreparer!;
-        _tts = tts ?? new NoOpTextToSpeechService();
-        _readAloud = readAloud ?? new NoOpReadAloudSettings();
-        _pinyin = pinyin!;
-        _decoder = decoder!;
-        _gameResults = gameResults!;
-        _activity = activity!;
-        _gameAudio = gameAudio!;
-        _flashcardSessions = flashcardSessions!;
-        _speaker = speaker!;
-        _wordListTests = wordListTests!;
-        _pinyinSettings = pinyinSettings!;
-        _mastery = mastery!;
-        _composition = composition!;
-        _selectionMemory = selectionMemory!;
-        _skipped = skipped!;
-        _review = review!;
-        _listenGate = listenGate!;
-        _recallChecks = recallChecks!;
-        _ui = DispatcherQueue.GetForCurrentThread();
-        _tapToHear = new TapToHearSpeaker(_tts, _readAloud, logger);
-        // With no repository nothing is attached, and the board simply gets no change updates.
-        if (gameResults is not null)
-            gameResults.Changed += (_, _) => RunOnUi(() => _ = LoadLeaderboardAsync());
-        foreach (var (m, name) in new[] { (PinyinVisibility.Always, "Pinyin always"), (PinyinVisibility.FadeMastered, "Fade known words"), (PinyinVisibility.Hidden, "Pinyin hidden") })
-            PinyinModeOptions.Add(new PinyinModeOption(m, name));
-        SelectedPinyinMode = PinyinModeOptions.FirstOrDefault(o => o.Mode == (_pinyinSettings?.Mode ?? PinyinVisibility.Always));
-    }
-
     void RunOnUi(Action action)
     {
         if (_ui is null || _ui.HasThreadAccess)
@@ -100,40 +33,40 @@ public partial class WordListPlayViewModel
             _ui.TryEnqueue(() => action());
     }
 
-    // --- Derived flags named by the observable fields -------------------
+    // --- Joining the player's parts ----------------------------------------
 
-    public bool IsGameNotStarted => GameState == CardGameState.NotStarted;
-    public bool IsGamePreparing => GameState == CardGameState.Preparing;
-    public bool IsAwaitingPick => GameState == CardGameState.Reading && _activeSlot < 0;
-    public bool IsListening => GameState == CardGameState.Reading && _activeSlot >= 0;
-    public bool IsScoring => GameState == CardGameState.Scoring;
-    public bool IsScoringBusy => GameState == CardGameState.Scoring && !ShowReaction;
-    public bool IsGameComplete => GameState == CardGameState.Complete;
-    public bool IsGameInProgress => GameState is CardGameState.Preparing or CardGameState.Reading or CardGameState.Scoring;
-    public string SecondsPerCardText => $"{SecondsPerCard} s per card";
-    public string GameProgressText => $"{GameScore} / {GameMaxScore} points · {CardsPlayed} played";
-    public bool CanStartGame => HasPlayableDeck && !IsGameInProgress;
+    /// <summary>
+    /// The constructor's second half: the services the player builds over its dependencies, the
+    /// pinyin options and the change feeds.
+    /// </summary>
+    void JoinPlayer()
+    {
+        _tapToHear = new TapToHearSpeaker(_tts, _readAloud, _logger);
+        _entering = new ModeEntering();
+        _recallResults = new RecallResultStore(_gameResults);
+        _spokenFeedback = new SpokenFeedbackQueue(ScoreSpokenCardAsync);
+        foreach (var (m, name) in new[] { (PinyinVisibility.Always, "Pinyin always"), (PinyinVisibility.FadeMastered, "Fade known words"), (PinyinVisibility.Hidden, "Pinyin hidden") })
+        {
+            PinyinModeOptions.Add(new PinyinModeOption(m, name));
+            PinyinModes.Add(new PinyinModeOption(m, name));
+        }
+        _seedingPinyinMode = true;
+        SelectedPinyinMode = PinyinModeOptions.FirstOrDefault(o => o.Mode == (_pinyinSettings?.Mode ?? PinyinVisibility.Always));
+        _seedingPinyinMode = false;
+    }
 
-    public bool IsFlashCards => Mode == WordListMode.FlashCards;
-    public bool IsCardGame => Mode == WordListMode.CardGame;
-    public bool IsTest => Mode == WordListMode.Test;
-    public bool IsRecall => Mode == WordListMode.Recall;
-    public bool IsLeaderboard => Mode == WordListMode.Leaderboard;
-    public bool IsHub => Mode == WordListMode.None;
-    public bool ShowHubWords => IsHub && HasPlayableDeck;
-    public bool ShowItemTranslation => IsFlashCards && ShowEnglish;
+    void OnGameResultsChanged(object? sender, RepositoryChangedEventArgs<GameResult> e) => RunOnUi(() => _ = LoadLeaderboardAsync());
 
-    public bool HasSelection => SelectedBook is not null;
-    public bool HasCards => CardCount > 0;
-    public bool HasPlayableDeck => PlayableCards.Count > 0;
-    public bool HasLists => !HasNoLists;
-    public bool IsNotBusy => !IsBusy;
-    public bool AreActivitiesEnabled => HasSelection;
-    public bool ShowWriteActivity => AreActivitiesEnabled && HasCards;
-    public bool ShowNoCardsHint => HasSelection && !IsBusy && CardCount == 0;
-    public bool ShowAllSkippedHint => HasSelection && !IsBusy && CardCount > 0 && !HasPlayableDeck;
+    void OnSkippedWordsChanged(object? sender, EventArgs e)
+    {
+        if (SelectedBook is { } book)
+            RunOnUi(() => _ = OpenListAsync(book));
+    }
+
+    /// <summary>Who may manage skipped words for everyone (the <c>AlmeBex__SkipAdminEmail</c> setting); nobody when unset.</summary>
+    static readonly string? SkipAdminEmail = Environment.GetEnvironmentVariable("AlmeBex__SkipAdminEmail");
+
     public bool ShowSkipManagement => HasSelection && (HasSkippedWords || HasSkipProposals);
-    public bool ShowSectionPicker => ListHasSections;
     public string SkippedWordsHeader => $"Skipped words ({SkippedWordItems.Count})";
     public string SkipProposalsHeader => $"Skip requests ({SkipProposalItems.Count})";
 
@@ -142,28 +75,18 @@ public partial class WordListPlayViewModel
     public string CurrentCardPinyin => CurrentCard?.Pinyin ?? "";
     public string CurrentCardEnglish => CurrentCard?.English ?? "";
     public bool HasCurrentEnglish => ShowEnglish && !string.IsNullOrWhiteSpace(CurrentCard?.English);
-    public bool HasCurrentPinyin => !string.IsNullOrWhiteSpace(CurrentCard?.Pinyin)
-        && (SelectedPinyinMode?.Mode == PinyinVisibility.Always
-            || CurrentCard is { } c && (_pinyinRevealed.Contains(c.Text)
-                || SelectedPinyinMode?.Mode == PinyinVisibility.FadeMastered && !_pinyinMastered.Contains(c.Text)));
-    public bool ShowRevealPinyin => !string.IsNullOrWhiteSpace(CurrentCard?.Pinyin) && !HasCurrentPinyin;
     public string FlashPositionText => _flashCards.Count == 0 ? "" : $"{FlashIndex + 1} / {_flashCards.Count}";
     public bool CurrentCardSkipPending => CurrentCard is { } c && _skippedKeys.Contains(c.Text);
     public bool ShowSkipWordAsk => CurrentCard is not null && !CurrentCardSkipPending && _skipped is not null;
     public string RepeatCardCountText => RepeatCardCount <= 0 ? "All cards" : $"{RepeatCardCount:0} cards";
     public string GapSecondsText => $"{GapSeconds:0.#} s";
     public bool IsNotPlayingAll => !IsPlayingAll;
-    public bool ShowListeningTransport => ListenToMe;
     public bool ShowFlashPause => IsPlayingAll && !ListenToMe;
-    public bool HasLeaderboardRows => LeaderboardRows.Count > 0;
-    public bool HasRecallPromptPinyin => RecallPromptPinyin.Length > 0;
-    public bool RecallCanAnswer => _recallRun is { IsComplete: false } && !RecallAnswerRevealed && !RecallIsComplete;
-    public bool RecallAllCorrect => RecallIsComplete && !RecallHasNothingToAsk && RecallMissed.Count == 0;
-    public bool HasRecallSkippedNote => RecallSkippedNote.Length > 0;
 
-    /// <summary>The cards of the chosen section (all of them for the whole list), less the skipped ones.</summary>
-    IReadOnlyList<ListCard> PlayableCards =>
-        [.. (SelectedSection?.Cards ?? _cards).Where(c => !_skippedKeys.Contains(c.Text))];
+    /// <summary>The cards in the chosen range of sections (all of them for 0..0), less the skipped ones.</summary>
+    IReadOnlyList<ListCard> GamePlayableCards =>
+        [.. _cards.Where(c => (CustomMin <= 0 || c.Index + 1 >= CustomMin) && (CustomMax <= 0 || c.Index + 1 <= CustomMax)
+                              && !_skippedKeys.Contains(c.Text))];
 
     string Language => SelectedBook?.Language is { Length: > 0 } l ? l : "zh";
 
@@ -177,6 +100,7 @@ public partial class WordListPlayViewModel
         try
         {
             var all = await _books.GetForCurrentUserAsync();
+            ReaderSelection.Select(_auth.CurrentUserId);
             ListBooks = [.. all.Where(b => b.ContentType is BookContentType.List or BookContentType.SpellingList)];
             HasNoLists = ListBooks.Count == 0;
             SelectedBook = ListBooks.FirstOrDefault(b => b.Id == bookId) ?? ListBooks.FirstOrDefault();
@@ -192,14 +116,22 @@ public partial class WordListPlayViewModel
         }
     }
 
-    partial void OnSelectedBookChanged(Book? value) => _ = OpenListAsync(value);
+    partial void OnSelectedBookChanged(Book? value)
+    {
+        // RequestOpenList loads the book itself once the scope is set.
+        if (_pendingBookId is null)
+            Load(value);
+    }
+
+    void Load(Book? book) => _ = OpenListAsync(book);
 
     async Task OpenListAsync(Book? book)
     {
         StopAll();
         _cards.Clear();
         _sections.Clear();
-        SectionOptions.Clear();
+        _allCards.Clear();
+        _loadedBookId = book?.Id;
         if (book is null)
         {
             CardCount = 0;
@@ -211,26 +143,27 @@ public partial class WordListPlayViewModel
             var pages = await _pages.GetForBookAsync(book.Id);
             var text = string.Join("\n", pages.OrderBy(p => p.PageNumber).Select(p => p.ReferenceText));
             _sections.AddRange(ListText.Parse(text));
-            _cards.AddRange(_sections.SelectMany(s => s.Cards));
+            _cards.AddRange(_sections.SelectMany(s => s.Cards.Select(c => c with { Index = s.Index })));
+            _allCards.AddRange(_cards);
             _pinyinMastered = _mastery?.MasteredWordSet ?? _pinyinMastered;
             if (_skipped is not null && _auth.CurrentUserId is { } reader)
             {
                 _allSkippedEntries = await _skipped.GetSkippedAsync(reader, book.Id);
                 _skippedKeys = _allSkippedEntries.Select(e => e.WordText).ToHashSet(StringComparer.OrdinalIgnoreCase);
             }
-            _rebuildingSections = true;
-            SectionOptions.Add(new SectionOption { Name = "Whole list", Cards = [.. _cards] });
-            foreach (var s in _sections.Where(s => s.Cards.Count > 0))
-                SectionOptions.Add(new SectionOption { Name = s.DisplayTitle.Length > 0 ? s.DisplayTitle : $"Section {s.Index + 1}", Cards = s.Cards, SectionIndex = s.Index });
-            ListHasSections = SectionOptions.Count > 2;
-            _rebuildingSections = false;
-            SelectedSection = SectionOptions[0];
             CardCount = _cards.Count;
+            _rebuildingSections = true;
+            BuildSectionOptions(_cards);
+            ListHasSections = Sections.Count > 1;
+            _rebuildingSections = false;
+            SelectedSection = Sections.FirstOrDefault(s => s.Kind == SelectedSection?.Kind && Equals(s.Tag, SelectedSection?.Tag))
+                              ?? Sections[0];
             HasSkippedWords = _allSkippedEntries.Count > 0;
             SkippedWordItems.Clear();
             foreach (var e in _allSkippedEntries)
                 SkippedWordItems.Add(new SkippedWordItem(e.WordText, UnskipAsync));
             RebuildDeck();
+            OnPropertyChanged(nameof(HasLists));
             await LoadLeaderboardAsync();
             await LoadTestTrendAsync();
         }
@@ -257,7 +190,8 @@ public partial class WordListPlayViewModel
     {
         if (_rebuildingSections || value is null)
             return;
-        RebuildDeck();
+        ApplySectionScope(value);
+        RememberSelection();
         OnPropertyChanged(nameof(HasPlayableDeck));
         OnPropertyChanged(nameof(CanStartGame));
         OnPropertyChanged(nameof(ShowHubWords));
@@ -266,43 +200,31 @@ public partial class WordListPlayViewModel
     void RebuildDeck()
     {
         _flashCards.Clear();
-        _flashCards.AddRange(PlayableCards);
-        SpellingHubWords.Clear();
+        _flashCards.AddRange(PickRandomly ? GamePlayableCards.OrderBy(_ => Random.Shared.Next()) : GamePlayableCards);
+        Cards.Clear();
         foreach (var c in _flashCards)
-            SpellingHubWords.Add(new SpellingHubWord(c.Text, c.Pinyin, !string.IsNullOrWhiteSpace(c.Pinyin), c.English, !string.IsNullOrWhiteSpace(c.English)));
+            Cards.Add(new SpokenCardView(c));
+        RefreshWords();
         FlashIndex = 0;
+        RefreshCardBreakdown();
         OnPropertyChanged(nameof(FlashPositionText));
         OnPropertyChanged(nameof(CurrentCardText));
     }
 
     partial void OnSelectedPinyinModeChanged(PinyinModeOption? value)
     {
-        if (!_seedingPinyinMode && value is not null)
+        if (value is null)
+            return;
+        _pinyinMode = value.Mode;
+        if (!_seedingPinyinMode)
             _mastery?.SyncFadeFrom(value.Mode);
+        NotifyPinyinChanged();
     }
 
     // --- Mode chooser ---------------------------------------------------
 
-    [RelayCommand] void ShowFlashCards() => ChooseMode(WordListMode.FlashCards);
-    [RelayCommand] void ShowCardGame() => ChooseMode(WordListMode.CardGame);
-    [RelayCommand] void ShowTest() => ChooseMode(WordListMode.Test);
-    [RelayCommand] void ShowRecall() => ChooseMode(WordListMode.Recall);
-    [RelayCommand] void ShowLeaderboard() => ChooseMode(WordListMode.Leaderboard);
-    [RelayCommand] void ShowHub() => ChooseMode(WordListMode.None);
+    [RelayCommand] void ShowLeaderboard() => SwitchMode(WordListMode.Leaderboard);
 
-    void ChooseMode(WordListMode mode)
-    {
-        StopAll();
-        if (Mode == WordListMode.FlashCards && mode != WordListMode.FlashCards)
-            _ = SaveFlashSessionAsync(completed: false);
-        Mode = mode;
-        if (mode == WordListMode.FlashCards)
-            OpenFlashCards();
-        else if (mode == WordListMode.Leaderboard)
-            _ = LoadLeaderboardAsync();
-    }
-
-    /// <summary>Stops whatever is playing, listening or recording (leaving the page does this too).</summary>
     public void StopAll()
     {
         _playAllCts?.Cancel();
@@ -316,7 +238,7 @@ public partial class WordListPlayViewModel
         if (IsTestRunning)
             CancelTest();
         if (IsGameInProgress)
-            GameState = CardGameState.NotStarted;
+            CancelGame();
     }
 
     async Task SpeakAsync(string text, CancellationToken ct = default)
@@ -335,17 +257,17 @@ public partial class WordListPlayViewModel
 
     // --- Flash cards ----------------------------------------------------
 
-    void OpenFlashCards()
+    void BeginFlashCardsTask()
     {
         RebuildDeck();
         _flashViewOpen = true;
         if (SelectedBook is { } book)
             _flashCapture.Open(book.Id, SelectedSection?.SectionIndex, _flashCards.Count, DateTimeOffset.Now);
         _flashTask.Open(DateTimeOffset.Now);
-        NoteFlash();
+        NoteFlashInteraction();
     }
 
-    void NoteFlash() => _flashCapture.NoteInteraction(DateTimeOffset.Now, CurrentCard?.LineNumber);
+    void NoteFlashInteraction() => _flashCapture.NoteInteraction(DateTimeOffset.Now, CurrentCard?.LineNumber);
 
     bool CanStepFlash() => _flashCards.Count > 0;
 
@@ -354,7 +276,7 @@ public partial class WordListPlayViewModel
     {
         FlashIndex = FlashIndex + 1 < _flashCards.Count ? FlashIndex + 1 : Loop ? 0 : FlashIndex;
         ShowEnglish = false;
-        NoteFlash();
+        NoteFlashInteraction();
     }
 
     [RelayCommand(CanExecute = nameof(CanStepFlash))]
@@ -362,7 +284,7 @@ public partial class WordListPlayViewModel
     {
         FlashIndex = FlashIndex > 0 ? FlashIndex - 1 : Loop ? _flashCards.Count - 1 : 0;
         ShowEnglish = false;
-        NoteFlash();
+        NoteFlashInteraction();
     }
 
     bool HasDeck() => CardCount > 0;
@@ -371,21 +293,14 @@ public partial class WordListPlayViewModel
     void ToggleReveal()
     {
         ShowEnglish = !ShowEnglish;
-        NoteFlash();
+        _cardShowingTranslation = ShowEnglish ? FlashIndex : -1;
+        OnPropertyChanged(nameof(ShowItemTranslation));
+        NoteFlashInteraction();
     }
 
     /// <summary>Flips the card (the page's tap on the word).</summary>
     [RelayCommand]
     void FlashCardTapped(object? _) => ToggleReveal();
-
-    [RelayCommand]
-    void RevealPinyin()
-    {
-        if (CurrentCard is { } c)
-            _pinyinRevealed.Add(c.Text);
-        OnPropertyChanged(nameof(HasCurrentPinyin));
-        OnPropertyChanged(nameof(ShowRevealPinyin));
-    }
 
     [RelayCommand(CanExecute = nameof(HasDeck))]
     void ShuffleFlashCards()
@@ -396,7 +311,7 @@ public partial class WordListPlayViewModel
         _flashCards.AddRange(shuffled);
         FlashIndex = 0;
         OnPropertyChanged(nameof(CurrentCardText));
-        NoteFlash();
+        NoteFlashInteraction();
     }
 
     [RelayCommand(CanExecute = nameof(HasDeck))]
@@ -404,7 +319,7 @@ public partial class WordListPlayViewModel
     {
         _speakCts?.Cancel();
         _speakCts = new CancellationTokenSource();
-        NoteFlash();
+        NoteFlashInteraction();
         try { await SpeakAsync(CurrentCardText, _speakCts.Token); }
         catch (OperationCanceledException) { }
     }
@@ -448,7 +363,7 @@ public partial class WordListPlayViewModel
                 if (EchoMode)
                     await Task.Delay(TimeSpan.FromSeconds(Math.Max(1, GapSeconds)), cts.Token);
                 ShowEnglish = true;
-                NoteFlash();
+                NoteFlashInteraction();
                 await Task.Delay(TimeSpan.FromSeconds(Math.Max(0.5, GapSeconds)), cts.Token);
                 if (FlashIndex + 1 >= _flashCards.Count && !Loop && played + 1 >= _flashCards.Count)
                     break;
@@ -624,8 +539,10 @@ public partial class WordListPlayViewModel
         if (!HasPlayableDeck)
             return;
         var rng = new Random();
-        _engine = new CardGameEngine(PlayableCards.OrderBy(_ => rng.Next()));
+        _engine = new CardGameEngine(GamePlayableCards.OrderBy(_ => rng.Next())) { Config = new CardGameConfig(SecondsPerCard) };
+        _game = new CardGame(_engine.TotalCards);
         _engine.Deal();
+        _game.Phase = GamePhase.AwaitingPick;
         _gameOutcomes.Clear();
         _gameClock.Restart();
         GameState = CardGameState.Reading;
@@ -635,11 +552,13 @@ public partial class WordListPlayViewModel
 
     void SyncGameSlots()
     {
-        Slots.Clear();
+        GameSlots.Clear();
         if (_engine is null)
             return;
         for (int i = 0; i < _engine.Slots.Count; i++)
-            Slots.Add(new CardSlot(i, _engine.Slots[i]));
+            GameSlots.Add(new GameTableSlot(i, _engine.Slots[i]));
+        if (_game is not null)
+            _game.CurrentIndex = Math.Min(_engine.CardsPlayed, Math.Max(0, _game.TotalCards - 1));
         GameScore = _engine.TotalScore;
         GameMaxScore = _engine.MaxScore;
         CardsPlayed = _engine.CardsPlayed;
@@ -649,10 +568,12 @@ public partial class WordListPlayViewModel
     [RelayCommand]
     async Task CardSlotClick(object? slot)
     {
-        if (_engine is null || _cardBusy || slot is not CardSlot { Card: { } card } picked)
+        if (_engine is null || _cardBusy || slot is not GameTableSlot { Card: { } card } picked)
             return;
         _cardBusy = true;
         _activeSlot = picked.Index;
+        if (_game is not null)
+            _game.Phase = GamePhase.ReadyToPlay;
         ActiveCardText = card.Text;
         ShowReaction = false;
         OnPropertyChanged(nameof(IsListening));
@@ -661,6 +582,8 @@ public partial class WordListPlayViewModel
         try
         {
             var path = await RecordTakeAsync(SecondsPerCard, _cardCts.Token);
+            if (_game is not null)
+                _game.Phase = GamePhase.Scoring;
             GameState = CardGameState.Scoring;
             var outcome = await ScoreSpokenAsync(card, path, _cardCts.Token);
             _gameOutcomes.Add(outcome);
@@ -669,7 +592,10 @@ public partial class WordListPlayViewModel
             ReactionText = outcome.Said.Length == 0 ? "Nothing heard" : $"Heard: {outcome.Said}";
             ShowReaction = true;
             SyncGameSlots();
+            if (_game is not null)
+                _game.Phase = _engine.IsComplete ? GamePhase.Completed : GamePhase.ReadyForNextPick;
             GameState = _engine.IsComplete ? CardGameState.Complete : CardGameState.Reading;
+            OnPropertyChanged(nameof(IsNotBusy));
             if (_engine.IsComplete)
                 await FinishGameAsync();
         }
@@ -678,6 +604,8 @@ public partial class WordListPlayViewModel
         {
             _logger.LogWarning(ex, "Card game take failed");
             ErrorMessage = "The take could not be scored.";
+            if (_game is not null)
+                _game.Phase = GamePhase.AwaitingPick;
             GameState = CardGameState.Reading;
         }
         finally
@@ -721,7 +649,7 @@ public partial class WordListPlayViewModel
         if (!IsTestPaused)
         {
             _testItems.Clear();
-            _testItems.AddRange(PlayableCards);
+            _testItems.AddRange(GamePlayableCards);
             TestResultItems.Clear();
             _pendingResults.Clear();
             _testAlignments.Clear();
@@ -850,70 +778,6 @@ public partial class WordListPlayViewModel
         HasTestTrend = TestTrend.Count > 0;
     }
 
-    // --- Recall: choose the meaning of each word ------------------------
-
-    [RelayCommand]
-    void StartRecall()
-    {
-        var questions = RecallQuestionBuilder.Build(PlayableCards, new Random());
-        _recallRun = new RecallRun(questions);
-        _recallStartedAt = DateTimeOffset.Now;
-        _recallSave = new RecallRunSavePolicy(Guid.NewGuid(), questions.Count);
-        _recallLanguage = Language;
-        RecallMissed.Clear();
-        RecallIsComplete = false;
-        RecallHasNothingToAsk = questions.Count == 0;
-        RecallSkippedNote = PlayableCards.Count > questions.Count
-            ? $"{PlayableCards.Count - questions.Count} words without a meaning were left out." : "";
-        ShowRecallQuestion();
-    }
-
-    void ShowRecallQuestion()
-    {
-        RecallOptions.Clear();
-        RecallAnswerRevealed = false;
-        if (_recallRun is not { IsComplete: false } run)
-        {
-            FinishRecall();
-            return;
-        }
-        RecallPrompt = run.Current.Prompt;
-        RecallPromptPinyin = run.Current.PromptPinyin;
-        RecallProgress = $"Question {run.Index + 1} of {run.Count}";
-        foreach (var o in run.Current.Options)
-            RecallOptions.Add(new RecallOptionVm(o.Text, o.IsCorrect));
-        OnPropertyChanged(nameof(RecallCanAnswer));
-    }
-
-    [RelayCommand]
-    void AnswerRecall(RecallOptionVm? chosen)
-    {
-        if (chosen is null || !RecallCanAnswer || _recallRun is null)
-            return;
-        var outcome = _recallRun.Answer(chosen.Text);
-        foreach (var o in RecallOptions)
-            o.Reveal(o == chosen);
-        if (!outcome.IsCorrect)
-            RecallMissed.Add(new RecallMissedVm(outcome.Prompt, outcome.CorrectAnswer, outcome.ChosenAnswer));
-        RecallAnswerRevealed = true;
-    }
-
-    [RelayCommand]
-    void NextRecallQuestion() => ShowRecallQuestion();
-
-    void FinishRecall()
-    {
-        RecallIsComplete = true;
-        RecallPrompt = "";
-        RecallPromptPinyin = "";
-        RecallProgress = "";
-        if (_recallRun is not { } run)
-            return;
-        int right = run.Outcomes.Count(o => o.IsCorrect);
-        RecallScoreLine = run.Count == 0 ? "" : $"You got {right} of {run.Count} right";
-        _recallRun = null;
-    }
-
     // --- Leaderboard ----------------------------------------------------
 
     async Task LoadLeaderboardAsync()
@@ -923,27 +787,9 @@ public partial class WordListPlayViewModel
         LeaderboardBusy = true;
         try
         {
-            var results = await _gameResults.GetForBookAsync(book.Id, SelectedSection?.SectionIndex);
-            var members = SelectedBook.FamilyId != Guid.Empty ? await _users.GetByFamilyIdAsync(SelectedBook.FamilyId, CancellationToken.None) : [];
-            var me = _auth.CurrentUserId;
-            LeaderboardRows.Clear();
-            int rank = 0;
-            foreach (var best in results.GroupBy(r => r.UserId).Select(g => g.OrderByDescending(r => r.AccuracyPct).First())
-                         .OrderByDescending(r => r.AccuracyPct))
-            {
-                rank++;
-                LeaderboardRows.Add(new LeaderboardRow
-                {
-                    Rank = rank,
-                    MedalEmoji = rank switch { 1 => "🥇", 2 => "🥈", 3 => "🥉", _ => "" },
-                    Name = members.FirstOrDefault(u => u.Id == best.UserId)?.DisplayName ?? "Player",
-                    BestScore = best.Score,
-                    ScoreText = $"{best.Score}/{best.MaxScore} ({best.AccuracyPct:0}%)",
-                    IsYou = best.UserId == me,
-                });
-            }
+            _gameResults.Keep(book.Id, await _gameResults.GetForBookAsync(book.Id));
+            OnGameResultsChanged();
             LeaderboardEmpty = LeaderboardRows.Count == 0;
-            OnPropertyChanged(nameof(HasLeaderboardRows));
         }
         catch (Exception ex)
         {
@@ -982,14 +828,374 @@ public partial class WordListPlayViewModel
             hideCharacters ? AlmeBex.Core.Spelling.SpellingMode.Test : AlmeBex.Core.Spelling.SpellingMode.Write,
             book.Id, SelectedSection?.SectionIndex, Language));
     }
+
+    // --- Card game state -------------------------------------------------
+
+    /// <summary>The game in play; null before a game starts and after it is cancelled.</summary>
+    CardGame? _game;
+
+    /// <summary>The card game's table: one slot per card place.</summary>
+    public ObservableCollection<GameTableSlot> GameSlots { get; } = [];
+
+    /// <summary>The character whose breakdown is open over the game; null when none is.</summary>
+    public CharacterBreakdownItem? BreakdownPick { get; private set; }
+
+    /// <summary>The character whose breakdown is open over the recall reveal; null when none is.</summary>
+    public CharacterBreakdownItem? RecallBreakdown { get; private set; }
+
+    /// <summary>Stops a game mid-way and clears its table.</summary>
+    void CancelGame()
+    {
+        _cardCts?.Cancel();
+        _gameClock.Stop();
+        _engine = null;
+        _game = null;
+        _activeSlot = -1;
+        GameSlots.Clear();
+        GameState = CardGameState.NotStarted;
+        OnPropertyChanged(nameof(IsNotBusy));
+        OnPropertyChanged(nameof(GameProgressText));
+        OnPropertyChanged(nameof(SecondsPerCardText));
+    }
+
+    // --- Modes and visits ------------------------------------------------
+
+    /// <summary>The list's writing tasks switch; on unless the list turns them off.</summary>
+    bool _writeActivityEnabled = true;
+
+    /// <summary>The children's mode switch ("Barnemodus"); true shows the pickers.</summary>
+    bool _childActivityEnabled = true;
+
+    /// <summary>Index of the flash card whose translation is shown; -1 when none is.</summary>
+    int _cardShowingTranslation = -1;
+
+    /// <summary>True while one card at a time is on screen (the flash cards).</summary>
+    bool _singleCardInView;
+
+    /// <summary>Whether the single-card controls (breakdown, reveal) are shown.</summary>
+    bool ShowSingleCardControls => _singleCardInView && HasCards;
+
+    partial void OnModeChanged(WordListMode value)
+    {
+        _singleCardInView = value == WordListMode.FlashCards;
+        OnPropertyChanged(nameof(ShowSectionPicker));
+        OnPropertyChanged(nameof(CanStartGame));
+    }
+
+    /// <summary>Ends the flash-card task: its time and cards are saved.</summary>
+    void EndFlashCardsTask()
+    {
+        if (_flashViewOpen)
+            _ = SaveFlashSessionAsync(completed: false);
+    }
+
+    ModeEntering _entering = null!;
+
+    /// <summary>Which arrival at the page this is; mode messages carry it.</summary>
+    public int EntryId { get; private set; }
+
+    /// <summary>Starts the entered mode afresh: the state its reset names is cleared.</summary>
+    void OnEnteringMessage(EnteringModeMessage message)
+    {
+        if (message.EntryId != EntryId)
+            return;
+        switch (message.Reset)
+        {
+            case "flash":
+                _cardShowingTranslation = -1;
+                ShowEnglish = false;
+                break;
+            case "game" when IsGameComplete:
+                CancelGame();
+                break;
+            case "test" when IsTestComplete:
+                CancelTest();
+                break;
+            case "recall" when _recall is null:
+                RecallMissed.Clear();
+                break;
+        }
+    }
+
+    /// <summary>Which book the hint options speak about.</summary>
+    public HintAsset? HintScope { get; private set; }
+
+    /// <summary>True once practice on this visit has been credited.</summary>
+    bool _practisedOnThisVisit;
+
+    SpokenFeedbackQueue? _spokenFeedback;
+    readonly ScreenWakeLock _wakeLocker = new();
+
+    /// <summary>Raised when a page over the player opens; while one listens the player keeps its mode.</summary>
+    public event EventHandler? VisiblePageAppears;
+
+    /// <summary>A results page waiting for the leaderboard's rows before it opens.</summary>
+    bool _resultsPending;
+
+    /// <summary>Opens the leaderboard a finished round asked for, once its rows are here.</summary>
+    void TryOpenPendingResults()
+    {
+        if (!_resultsPending || LeaderboardRows.Count == 0)
+            return;
+        _resultsPending = false;
+        Mode = WordListMode.Leaderboard;
+    }
+
+    // --- Lists and scopes ------------------------------------------------
+
+    /// <summary>Cards of every list loaded this visit.</summary>
+    readonly List<ListCard> _allCards = [];
+    /// <summary>The book RequestOpenList is loading; null otherwise.</summary>
+    Guid? _pendingBookId;
+    /// <summary>The book whose cards are loaded.</summary>
+    Guid? _loadedBookId;
+
+    /// <summary>The reader's own range filter.</summary>
+    readonly CardFilter _cardFilter = new();
+
+    /// <summary>First section of the range (1-based); 0 for no lower bound.</summary>
+    [ObservableProperty] private int customMin;
+    /// <summary>Last section of the range (1-based); 0 for no upper bound.</summary>
+    [ObservableProperty] private int customMax;
+    /// <summary>Whether the reader's own range fields are shown.</summary>
+    [ObservableProperty] private bool showCustomRange;
+
+    bool _pickRandomly = CardFilter.PickRandomly;
+
+    /// <summary>Whether the deck is shuffled.</summary>
+    public bool PickRandomly
+    {
+        get => _pickRandomly;
+        set
+        {
+            if (SetProperty(ref _pickRandomly, value))
+            {
+                OnPropertyChanged(nameof(ShowIndex));
+                SaveCardFilter();
+            }
+        }
+    }
+
+    /// <summary>Card numbers are shown while the deck runs in list order.</summary>
+    public bool ShowIndex => !PickRandomly;
+
+    /// <summary>Shows or hides the reader's own range fields.</summary>
+    [RelayCommand]
+    void ToggleCustomRange() => ShowCustomRange = !ShowCustomRange;
+
+    /// <summary>Rebuilds the deck from the range and tells the views what follows from it.</summary>
+    void ApplyCardFilter()
+    {
+        RebuildDeck();
+        OnPropertyChanged(nameof(HasPlayableDeck));
+        OnPropertyChanged(nameof(CanStartGame));
+        OnPropertyChanged(nameof(ShowHubWords));
+        OnPropertyChanged(nameof(ShowAllSkippedHint));
+    }
+
+    /// <summary>Keeps the range and the shuffle choice for the next scope change and the next visit.</summary>
+    void SaveCardFilter()
+    {
+        if (SelectedSection?.Kind is null or SectionScopeKind.All or SectionScopeKind.Numbers)
+        {
+            (_cardFilter.CustomMin, _cardFilter.CustomMax) = (CustomMin, CustomMax);
+            if (CardFilter.FirstCustomMin == 0 && CustomMin > 0)
+                (CardFilter.FirstCustomMin, CardFilter.FirstCustomMax) = (CustomMin, CustomMax);
+        }
+        if (SelectedSection?.Kind is null or SectionScopeKind.All)
+            CardFilter.PickRandomly = _pickRandomly;
+    }
+
+    /// <summary>The section picker's entries after "Hele listen": the list's own sections, its seasons, a custom range.</summary>
+    static IEnumerable<(SectionScopeKind Kind, int? Tag, string Label)> Entries(IReadOnlyList<int> division, int homeworkDivisions, bool isWordList)
+    {
+        foreach (var index in division)
+            yield return (SectionScopeKind.Half, index, $"Afsnit {index + 1}");
+        if (homeworkDivisions > 1)
+            yield return (SectionScopeKind.Halves, null, $"{homeworkDivisions} sæsoner");
+        if (isWordList || division.Count > 0)
+            yield return (SectionScopeKind.Numbers, null, "Vælg numre");
+    }
+
+    // --- Reading aloud and listening -------------------------------------
+
+    /// <summary>Stops a word being read aloud.</summary>
+    void StopReadAloud()
+    {
+        _speakCts?.Cancel();
+        _tts.Stop();
+        _tapToHear.Stop();
+    }
+
+    /// <summary>Stops the flash cards' play-all run.</summary>
+    void StopPlayAll() => StopFlash();
+
+    /// <summary>The recogniser listening for the current card; null while nothing listens.</summary>
+    SpeechRecognizer? _recognizer;
+
+    /// <summary>The deck as the listening pane shows it.</summary>
+    public ObservableCollection<SpokenCardView> Cards { get; } = [];
+
+    /// <summary>Index in <see cref="Cards"/> of the card being spoken; null when none is.</summary>
+    int? CurrentSpeakIndex => _lastSpokenIndex;
+
+    /// <summary>When listening last stopped.</summary>
+    DateTimeOffset? _listeningStoppedAt;
+
+    void ListeningStoppedAt() => _listeningStoppedAt = DateTimeOffset.Now;
+
+    /// <summary>Ticks the listening countdown.</summary>
+    readonly System.Timers.Timer _tickTimer = new(1000);
+
+    /// <summary>Tells the views whether listening is possible and running.</summary>
+    void RefreshSpeakEnabled()
+    {
+        OnPropertyChanged(nameof(CanListen));
+        OnPropertyChanged(nameof(ShowListeningTransport));
+    }
+
+    /// <summary>Scores one spoken card from the feedback queue and shows its verdict.</summary>
+    async Task ScoreSpokenCardAsync(ListCard card, string path, int deckIndex, CancellationToken ct)
+    {
+        var outcome = await ScoreSpokenAsync(card, path, ct);
+        RunOnUi(() => ShowSpokenFeedback(card, outcome, deckIndex));
+    }
+
+    // --- Pinyin ----------------------------------------------------------
+
+    /// <summary>The list's own pinyin mode; null follows the reader's setting.</summary>
+    PinyinVisibility? _pinyinMode;
+
+    /// <summary>Whether the words' pinyin is on screen at all.</summary>
+    public bool WordsAreVisible => PinyinMode != PinyinVisibility.Hidden || _pinyinRevealed;
+
+    /// <summary>A line saying how pinyin is shown.</summary>
+    public string PinyinStatus => PinyinMode switch
+    {
+        PinyinVisibility.Always => "Pinyin vises altid",
+        PinyinVisibility.FadeMastered => "Pinyin falmer for kendte ord",
+        _ => _pinyinRevealed ? "Pinyin vist" : "Pinyin skjult",
+    };
+
+    /// <summary>True once the reader revealed pinyin on this visit.</summary>
+    bool _pinyinRevealed;
+
+    // --- Recall ----------------------------------------------------------
+
+    /// <summary>The recall round underway; null before one starts and after it ends.</summary>
+    RecallSession? _recall;
+    /// <summary>The segment the recall run plays.</summary>
+    RecallSegment? _recallSegment;
+    /// <summary>The questions the next run asks.</summary>
+    readonly List<RecallQuestion> _recallQuestions = [];
+    int _recallOptionsPerQuestion = RecallQuestionBuilder.OptionCount;
+    bool _recallAnswerBySpeech;
+    /// <summary>The difficulty set for recall; null uses the default.</summary>
+    RecallDifficulty? _difficulty;
+    TimeSpan _recallRevealDwell = TimeSpan.FromSeconds(2);
+    bool _recallRevealDwellAuto;
+    /// <summary>How many of the list's words the run covers.</summary>
+    int _recallCoveredItems;
+    /// <summary>Times an answer; stopped on every answer and round change.</summary>
+    readonly System.Timers.Timer _recallTimer = new(1000);
+    /// <summary>True while the key is said after a judgement.</summary>
+    bool _recallYellow;
+    /// <summary>True while the hint panel is open.</summary>
+    bool _recallHintOpen;
+    RecallResultStore _recallResults = null!;
+
+    /// <summary>Whether recall answers are spoken rather than tapped.</summary>
+    public bool RecallAnswerBySpeech
+    {
+        get => _recallAnswerBySpeech;
+        set => SetProperty(ref _recallAnswerBySpeech, value);
+    }
+
+    /// <summary>Whether near misses count as right.</summary>
+    [ObservableProperty] private bool recallSoftMatching;
+
+    /// <summary>Whether the stage panel is open over the recall screen.</summary>
+    [ObservableProperty] private bool recallStagePanelOpen;
+
+    /// <summary>Whether speech can be recognised on this machine.</summary>
+    bool CanSpeakLocally => _asr?.IsAvailable == true;
+
+    /// <summary>Builds the run's questions from the playable cards.</summary>
+    void SetupRecall()
+    {
+        _recallSegment = RecallSegment.SayingRecall;
+        _recallQuestions.Clear();
+        _recallQuestions.AddRange(RecallQuestionBuilder.Build(GamePlayableCards, new Random()));
+        _recallCoveredItems = _recallQuestions.Count;
+        RecallMissed.Clear();
+        RecallHasNothingToAsk = _recallQuestions.Count == 0;
+        RecallSkippedNote = GamePlayableCards.Count > _recallQuestions.Count
+            ? $"{GamePlayableCards.Count - _recallQuestions.Count} ord uden betydning er sprunget over." : "";
+        RecallIsComplete = false;
+        RecallScoreLine = "";
+    }
+
+    void ShuffleRecallQuestions()
+    {
+        var shuffled = _recallQuestions.OrderBy(_ => Random.Shared.Next()).ToList();
+        _recallQuestions.Clear();
+        _recallQuestions.AddRange(shuffled);
+    }
+
+    void RefreshRecallSpeakEnabled() => OnPropertyChanged(nameof(RecallAnswerBySpeech));
+
+    /// <summary>Shows the round as it stands: the prompt, the options, the progress and, at the end, the score.</summary>
+    void NotifyRecallRound()
+    {
+        var run = _recall;
+        RecallOptions.Clear();
+        if (run?.Current is { } q && run.Phase != RecallPhase.Reviewing)
+        {
+            RecallPrompt = q.Prompt;
+            RecallPromptPinyin = q.PromptPinyin;
+            RecallProgress = $"Spørgsmål {run.Index + 1} af {run.Count}";
+            var chosen = run.Phase == RecallPhase.Revealed ? run.Answers[^1].ChosenAnswer : null;
+            foreach (var o in q.Options)
+            {
+                var vm = new RecallOptionVm(o.Text, o.IsCorrect);
+                if (chosen is not null)
+                    vm.Reveal(o.Text == chosen);
+                RecallOptions.Add(vm);
+            }
+        }
+        else
+        {
+            RecallPrompt = RecallPromptPinyin = RecallProgress = "";
+        }
+        RecallAnswerRevealed = run?.Phase == RecallPhase.Revealed;
+        RecallIsComplete = run is null ? RecallIsComplete : run.Phase == RecallPhase.Reviewing;
+        if (run is not null)
+            RecallScoreLine = run.Phase == RecallPhase.Reviewing && run.Asked > 0 ? $"{run.Corrected} af {run.Asked} rigtige" : "";
+        OnPropertyChanged(nameof(HasRecallSkippedNote));
+        OnPropertyChanged(nameof(RecallAllCorrect));
+    }
+
+    void LogRecallHintIfOpen()
+    {
+        if (_recallHintOpen)
+            _logger.LogInformation("Recall hint was open on round {Round}", _recall?.Index + 1);
+    }
+
+    /// <summary>The answered questions of a run, the ones a save records.</summary>
+    static IReadOnlyList<RecallOutcome> RecallSaveCandidates(RecallSession run) => run.Answers;
+
+    UsageFlags UsageFlagsOf(RecallSegment? segment) =>
+        (PickRandomly ? UsageFlags.Shuffled : UsageFlags.None) | (RecallAnswerBySpeech ? UsageFlags.Spoken : UsageFlags.None);
+
+    /// <summary>Answers the recall round with a tapped option.</summary>
+    [RelayCommand]
+    void ChooseRecallOption(RecallOptionVm? chosen)
+    {
+        if (chosen is not null)
+            AnswerRecall(chosen);
+    }
 }
 
-/// <summary>One table slot of the card game: its position and the card on it (null when empty).</summary>
-public sealed record CardSlot(int Index, ListCard? Card)
-{
-    public string Text => Card?.Text ?? "";
-    public bool IsEmpty => Card is null;
-}
 
 /// <summary>One answer button of a recall question.</summary>
 public sealed partial class RecallOptionVm(string text, bool isCorrect) : ObservableObject
@@ -1004,4 +1210,10 @@ public sealed partial class RecallOptionVm(string text, bool isCorrect) : Observ
 }
 
 /// <summary>One missed recall word for the review.</summary>
-public sealed record RecallMissedVm(string Prompt, string CorrectAnswer, string ChosenAnswer);
+public sealed record RecallMissedVm(string Prompt, string CorrectAnswer, string ChosenAnswer)
+{
+    public RecallMissedVm(RecallOutcome outcome, IPinyinService? pinyin)
+        : this(outcome.Prompt, outcome.CorrectAnswer, outcome.ChosenAnswer)
+    {
+    }
+}

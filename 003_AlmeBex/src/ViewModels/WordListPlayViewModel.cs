@@ -53,12 +53,6 @@ public partial class WordListPlayViewModel : ObservableObject
     /// </summary>
     SpokenClipBuilder? _gameClip;
 
-    /// <summary>
-    /// Get-only, so the view binds one collection for the screen's lifetime. Changes must be made
-    /// in place and never by replacing the collection. The same holds for the other get-only
-    /// collections here.
-    /// </summary>
-    public ObservableCollection<CardSlot> Slots { get; } = [];
 
     /// <summary>
     /// Every property that reads GameState must be listed here. A derived flag left off this list
@@ -153,7 +147,7 @@ public partial class WordListPlayViewModel : ObservableObject
     /// WinUI expects bound properties and collections to change on the UI thread. This queue is the
     /// way back to that thread from background work.
     /// </summary>
-    readonly DispatcherQueue _ui;
+    readonly DispatcherQueue _ui = DispatcherQueue.GetForCurrentThread();
 
     // The deck always lives in memory for the whole screen; switching modes only
     // changes which pane is rendered, so nothing is reset when flipping between them.
@@ -161,7 +155,7 @@ public partial class WordListPlayViewModel : ObservableObject
     /// <summary>Section boundaries from the word list being played.</summary>
     readonly List<ListSection> _sections = [];
 
-    /// <summary>Which activity is on screen; the chooser renders when <c>None</c>. Notifies the members that re-bind per mode.</summary>
+    /// <summary>Which activity is on screen; the chooser renders when <c>Hub</c>. Notifies the members that re-bind per mode.</summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty,
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(IsFlashCards)),
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(IsCardGame)),
@@ -171,7 +165,7 @@ public partial class WordListPlayViewModel : ObservableObject
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowItemTranslation)),
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowHubWords)),
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(IsHub))]
-    private WordListMode mode = WordListMode.None;
+    private WordListMode mode = WordListMode.Hub;
 
     readonly ScreenUsageTimer _flashTask = new(); // the flash-card task's lifetime
 
@@ -330,13 +324,11 @@ public partial class WordListPlayViewModel : ObservableObject
     public ObservableCollection<SpellingHubWord> SpellingHubWords { get; } = [];
 
     /// <summary>Speaks one spelling word when its hub button is tapped.</summary>
-    readonly TapToHearSpeaker _tapToHear;
+    TapToHearSpeaker _tapToHear = null!;
 
     /// <summary>Raised to ask the host to open the spelling activity.</summary>
     public event EventHandler<SpellingPlayRequest>? SpellingPlayRequested;
 
-    /// <summary>One row per player, ranked.</summary>
-    public ObservableCollection<LeaderboardRow> LeaderboardRows { get; } = [];
 
     /// <summary>Shows a "no scores yet" line over the empty leaderboard.</summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty,
@@ -380,8 +372,7 @@ public partial class WordListPlayViewModel : ObservableObject
     /// <summary>Show the heard text only when the transcript genuinely differs from the word.</summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private bool hasLastSpokenHeard;
 
-    /// <summary>Per-word tone breakdown shown beneath "You said"; empty otherwise.</summary>
-    public ObservableCollection<string> LastSpokenToneNotes { get; } = [];
+
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private bool hasLastSpokenToneNotes;
     /// <summary>
     /// Null means no word is held. It cannot be 0 for this, because 0 is a valid position.
@@ -406,7 +397,7 @@ public partial class WordListPlayViewModel : ObservableObject
     /// Readonly and filled in place with a case-insensitive comparer, so two keys that differ only
     /// in letter case count as one reveal.
     /// </summary>
-    readonly HashSet<string> _pinyinRevealed = new(StringComparer.OrdinalIgnoreCase);
+    readonly HashSet<string> _pinyinRevealedWords = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The pinyin reveal levels, with their titles and tips.</summary>
     public ObservableCollection<PinyinModeOption> PinyinModeOptions { get; } = [];
@@ -445,8 +436,6 @@ public partial class WordListPlayViewModel : ObservableObject
     /// </summary>
     string _recallLanguage = "";
 
-    /// <summary>The current question's choices for the option buttons.</summary>
-    public ObservableCollection<RecallOptionVm> RecallOptions { get; } = [];
 
     /// <summary>The prompt's middle line. Empty when idle.</summary>
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
@@ -486,8 +475,6 @@ public partial class WordListPlayViewModel : ObservableObject
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(HasRecallSkippedNote))]
     private string recallSkippedNote = "";
 
-    /// <summary>The missed words; empty while the run is in progress.</summary>
-    public ObservableCollection<RecallMissedVm> RecallMissed { get; } = [];
 
 
     /// <summary>All of the list's skipped-word keys (this user); cards with a key in here show a Skipped badge. Empty until loaded.</summary>

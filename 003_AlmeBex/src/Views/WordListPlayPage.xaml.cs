@@ -191,6 +191,7 @@ public sealed partial class WordListPlayPage : Page
         // Clear the stop-after-each-word mode on arrival so a plain re-entry cannot inherit the previous visit's setting.
         _vm.StopAfterEachWord = false;
         await _vm.LoadAsync(e.Parameter as Guid?);
+        _vm.OnEntering();
     }
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)

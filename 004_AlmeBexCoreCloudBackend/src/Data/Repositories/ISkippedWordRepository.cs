@@ -66,5 +66,8 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         Task UnskipAsync(System.Guid readerId, System.Guid bookId, string wordText,
             CancellationToken ct = default);
+
+        /// <summary>Raised after a skip, approval or un-skip changed what the reads return.</summary>
+        event EventHandler? Changed;
     }
 }
