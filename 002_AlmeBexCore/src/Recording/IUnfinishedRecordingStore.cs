@@ -6,4 +6,7 @@ public interface IUnfinishedRecordingStore
     string Folder { get; }
 
     void Discard(UnfinishedRecording recording);
+
+    /// <summary>Forgets the recording: its sidecar goes, its audio file stays.</summary>
+    void Clear(UnfinishedRecording? recording);
 }

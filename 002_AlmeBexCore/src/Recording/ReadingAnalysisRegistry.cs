@@ -8,6 +8,9 @@ public sealed class ReadingAnalysisJob
 
     public Guid? BookId { get; init; }
 
+    /// <summary>The page a single-page take was read on; null for a whole-book take.</summary>
+    public Guid? PageId { get; init; }
+
     public string BookTitle { get; init; } = "";
 
     public DateTimeOffset StartedAt { get; init; } = DateTimeOffset.Now;

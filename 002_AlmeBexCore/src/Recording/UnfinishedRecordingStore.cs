@@ -40,6 +40,13 @@ public sealed class UnfinishedRecordingStore : IUnfinishedRecordingStore
         DeleteFile(recording.SidecarPath);
     }
 
+    /// <summary>Deletes only the sidecar, so the take is no longer offered; the audio stays on disk.</summary>
+    public void Clear(UnfinishedRecording? recording)
+    {
+        if (recording is not null)
+            DeleteFile(recording.SidecarPath);
+    }
+
     private void DeleteFile(string path)
     {
         if (string.IsNullOrEmpty(path))

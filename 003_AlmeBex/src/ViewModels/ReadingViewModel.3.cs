@@ -1,14 +1,12 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Velbelor;
 using Microsoft.Extensions.Logging;
 using Windows.Devices.Enumeration;
 using Uno.Extensions;
 using AlmeBex.Core.CloudBackend;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Extensions;
-using AlmeBex.Core.Licensing;
 using AlmeBex.Core.Recording;
 using AlmeBex.Core.Services;
 using AlmeBex.Services.Reading;
@@ -22,9 +20,9 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     private void DismissUnfinishedRecording()
     {
         // This clears the store and hides the prompt but leaves the audio file on disk.
-        UnfinishedRecordingStore.Clear();
+        _recordings.Clear(_unfinished);
         _unfinished = null;
-        ShowResumeRecording = false;
+        HasUnfinishedRecording = false;
     }
 
     [RelayCommand]
@@ -36,8 +34,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
             {
                 // The file goes before the dismiss step, because dismissing nulls the only
                 // reference to its path.
-                FileSystem.Current.DeleteFile(
-                    _unfinished.FilePath, StorageFamily.LocalWithoutFallback);
+                File.Delete(_unfinished.AudioPath);
             }
             catch (Exception ex)
             {
@@ -49,11 +46,10 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     }
 
     /// <summary>
-    /// A null book gives a null count, which compares as false, so a missing or single-page book
-    /// offers no whole-book walk.
+    /// A missing book or a single-page book offers no whole-book walk.
     /// </summary>
     public bool CanUseWholeBook =>
-        CurrentBook?.Pages.Count > 1;
+        SelectedBook is not null && Pages.Count > 1;
 
     /// <summary>The pages being walked (after the first), in order — the UI lists each with the Echo Read
     /// toggle and a Move Up/Down pair.</summary>
@@ -61,13 +57,13 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
 
     private void TrackWholeBookPageTurn(Page page)
     {
-        if (!IsWholeBookWalkActive || page == null)
+        if (!IsWholeBook || page == null)
             return;
         // Turning to an excluded page puts it back into the walk.
         var reordered = _wholeBookExcluded.Remove(page);
         // Page 0 is never tracked. Only a page before the current start becomes the extra start.
-        if (CurrentBook?.Pages.IndexOf(page) is int pageIndex and > 0
-            && (wholeBookStartPage == null || pageIndex < wholeBookStartPage.Order))
+        if (Pages.IndexOf(page) is int pageIndex and > 0
+            && (wholeBookStartPage == null || pageIndex < Pages.IndexOf(wholeBookStartPage)))
         {
             wholeBookExtraStartPage = page;
             reordered = true;
@@ -85,7 +81,10 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         // attach still refreshes.
         analysisWatchCount++;
         if (analysisWatchCount == 1)
+        {
             BookBackgroundWork.AnalysesChanged += OnAnalysesChanged;
+            _analyses.JobCompleted += OnAnalysisCompleted;
+        }
         RefreshBackgroundAnalyses();
     }
 
@@ -97,7 +96,10 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
             return;
         analysisWatchCount--;
         if (analysisWatchCount == 0)
+        {
             BookBackgroundWork.AnalysesChanged -= OnAnalysesChanged;
+            _analyses.JobCompleted -= OnAnalysisCompleted;
+        }
     }
 
     /// <summary>
@@ -145,7 +147,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
                         recordings, BookBackgroundWork.RecordingsTooFreeToScan))
                     return;
 
-                var trails = new Dictionary<ulong, PageTrail>();
+                var trails = new Dictionary<Guid, PageTrail>();
                 var sm2 = new Sm2Scheduler();
                 // One instant and one scheduler for every page, so all review statuses are judged
                 // at the same moment.
@@ -200,7 +202,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
                         recordings, BookBackgroundWork.RecordingsTooFreeToScan))
                     return;
 
-                _dispatcherService.RunAsync(() =>
+                _dispatcher.RunAsync(() =>
                 {
                     // A newer refresh may have started while this pass was queued; only the latest
                     // generation may publish, so an older pass never overwrites newer maps.
@@ -224,15 +226,15 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     {
         // Started through the dispatcher, so the generation is bumped on the UI thread, where the
         // publish step compares it.
-        _dispatcherService.RunAsync(RefreshBackgroundAnalyses);
-        _ = _dispatcherService.RunAsync(async () =>
+        _dispatcher.RunAsync(RefreshBackgroundAnalyses);
+        _ = _dispatcher.RunAsync(async () =>
         {
-            if (!IsAnalysisOnlyPlay || !IsPlaying || _currentImageFile == null)
+            if (!IsAnalysisOnlyPlay || !IsReading || _lastAudioPath == null)
                 return;
             try
             {
                 if (await ReadingAnalysisSavesClient.IsCurrentAsync(
-                    CurrentPage!.Id, _currentImageFile, CurrentText,
+                    CurrentPage!.Id, _lastAudioPath, ReferenceText,
                     BookBackgroundWork.ChosenScoreUnitChars, BookBackgroundWork.ChosenScoreSentenceChars))
                     RequestPlayScoreFilesReload();
             }
@@ -246,38 +248,38 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     private void OnAnalysisCompleted(ReadingAnalysisJob job, bool saved)
     {
         // Whole-book, analysis-only, result-view and unsaved runs are left to their own flows.
-        if (!saved || IsWholeBookActive || IsAnalysisOnlyPlay || IsShowingPracticeResult || job.ImageFile == null)
+        if (!saved || IsWholeBook || IsAnalysisOnlyPlay || IsPracticeResult || string.IsNullOrEmpty(job.AudioPath))
             return;
         // A pairing is only saved once; wait for the seed's imports before asking, or the service may quietly run the full pipeline.
-        _ = _dispatcherService.RunAsync(async () =>
+        _ = _dispatcher.RunAsync(async () =>
         {
-            if (CurrentPage == null || IsPlaying || await FoundSeedImportedLoop.AwaitSaveReadinessAsync(CurrentPage.Id))
+            if (CurrentPage == null || IsReading || await FoundSeedImportedLoop.AwaitSaveReadinessAsync(CurrentPage.Id))
                 return;
             // SELECT-only validity check, off the UI thread.
-            Uri? analysisFile = null;
-            if (ReadingAudioPlayer.Validate(job.ImageFile))
+            string? analysisFile = null;
+            if (ReadingAudioPlayer.Validate(job.AudioPath))
             {
                 try
                 {
                     if (await ReadingAnalysisSavesClient.IsCurrentAsync(
-                        CurrentPage!.Id, job.ImageFile, CurrentText,
+                        CurrentPage!.Id, job.AudioPath, ReferenceText,
                         BookBackgroundWork.ChosenScoreUnitChars, BookBackgroundWork.ChosenScoreSentenceChars))
-                        analysisFile = job.ImageFile;
+                        analysisFile = job.AudioPath;
                 }
                 catch
                 {
                 }
             }
-            await _dispatcherService.RunAsync(async () =>
+            await _dispatcher.RunAsync(async () =>
             {
                 // The awaits above let the page change or playback begin, so both conditions are
                 // checked again before acting.
-                if (CurrentPage == null || IsPlaying)
+                if (CurrentPage == null || IsReading)
                     return;
                 if (analysisFile != null)
                 {
                     JsonDebug.Timing($"page-saves: read on analysis result ({CurrentPage!.Id})");
-                    ResetSelectionMarker();
+                    ClearSelection();
                     _ = PreseedFollowAlongSelectionHighlightAsync(CurrentPage.Id);
                     RequestPlayScoreFilesReload();
                     return;
@@ -286,7 +288,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
                 // already loaded.
                 var (imageFile, plan) = PageListeningPlanner.ForPreviouslyLoadedInput(
                     CurrentPage!.Id, allowScoreWork: true,
-                    loadedImageFile: _currentImageFile, loadedCaptureHash: _currentImageHash);
+                    loadedImageFile: _lastAudioPath, loadedCaptureHash: _lastSessionId);
                 await LoadAndApplyPlanAsync(imageFile, plan);
             });
         });

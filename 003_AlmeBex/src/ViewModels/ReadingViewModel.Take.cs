@@ -113,7 +113,6 @@ public partial class ReadingViewModel
     private static class BookLanguageOptions { public const string Japanese = "ja"; }
     private sealed record ReportPresentation(ObservableCollection<ReportLineVm> ReportLines);
     private ReportPresentation ReadingReportPresentation => new(_reportLines);
-    public ObservableCollection<WholeBookPageRow> WholeBookPages => _wholeBookPageRows;
     public ObservableCollection<ReadingMode> Modes { get; } = [ReadingMode.Ungraded, ReadingMode.Graded, ReadingMode.WholeBook, ReadingMode.EchoGraded];
     public int TypeScaleLevel => _appearance.SizeStep;
     public bool CanIncreaseTextSize => TypeScaleLevel < 5;
@@ -188,6 +187,7 @@ public partial class ReadingViewModel
         if (value is not null) ApplyImageError(value);
         StartRecordingCommand.NotifyCanExecuteChanged();
         OnPropertyChanged(nameof(HasCurrentPage));
+        if (value is not null) TrackWholeBookPageTurn(value);
     }
 
     partial void OnIsRecordingChanged(bool value)
@@ -332,7 +332,7 @@ public partial class ReadingViewModel
     private async Task SaveTakeAsync(string reference, string transcript, string? audioPath)
     {
         var book = SelectedBook;
-        var job = new ReadingAnalysisJob { BookId = book?.Id, BookTitle = book?.Title ?? "", AudioPath = audioPath ?? "", Owner = this };
+        var job = new ReadingAnalysisJob { BookId = book?.Id, PageId = Mode == ReadingMode.WholeBook ? null : CurrentPage?.Id, BookTitle = book?.Title ?? "", AudioPath = audioPath ?? "", Owner = this };
         _analyses.Begin(job);
         var saved = false;
         try
@@ -349,6 +349,7 @@ public partial class ReadingViewModel
             _lastSessionId = result.SessionId;
             _lastAudioPersisted = audioPath is not null;
             saved = true;
+            RecordPageTakes(CompareResult!, audioPath, book?.Id);
             RecordingSaved = Ls.Str("saved");
             SetStatus(Ls.Str("saved"));
             DeleteUnfinishedSidecar();
@@ -396,7 +397,7 @@ public partial class ReadingViewModel
     /// <summary>One row a page: the page's share of the whole-book alignment, scored.</summary>
     private void BuildWholeBookRows(CompareOutcome result)
     {
-        _wholeBookPageRows.Clear();
+        WholeBookPages.Clear();
         var start = 0;
         var scores = new Dictionary<int, double>();
         foreach (var page in Pages.Where(p => !p.Skipped))
@@ -407,7 +408,7 @@ public partial class ReadingViewModel
             var summary = new AlmeBex.Core.Services.ReadingScorer().Summarize(units);
             var read = units.Any(u => u.Kind != AlignmentType.Missed);
             if (read) scores[page.PageNumber] = summary.ScorePct;
-            _wholeBookPageRows.Add(new WholeBookPageRow
+            WholeBookPages.Add(new WholeBookPageRow
             {
                 PageLabel = $"Page {page.PageNumber}",
                 HasScore = read,
@@ -419,10 +420,10 @@ public partial class ReadingViewModel
         }
         _wholeBookSavedPageNumbers = scores.Keys.ToList();
         _wholeBookEarlierScores = scores;
-        HasWholeBookReport = _wholeBookPageRows.Count > 0;
-        WholeBookHeadline = $"{scores.Count} of {_wholeBookPageRows.Count} pages read";
+        HasWholeBookReport = WholeBookPages.Count > 0;
+        WholeBookHeadline = $"{scores.Count} of {WholeBookPages.Count} pages read";
         WholeBookSummary = OverallMessage;
-        WholeBookCaution = scores.Count < _wholeBookPageRows.Count ? "Pages not read are left out of the score." : null;
+        WholeBookCaution = scores.Count < WholeBookPages.Count ? "Pages not read are left out of the score." : null;
     }
 
     private void AbandonReadingAttemptIfUnfinished()
@@ -565,19 +566,11 @@ public partial class ReadingViewModel
         LoadUnfinishedRecording();
     }
 
-    [RelayCommand]
-    private void DismissUnfinishedRecording()
-    {
-        // The take stays on disk (and in the shell's count); it is offered again next time.
-        _unfinished = null;
-        HasUnfinishedRecording = false;
-    }
-
     public async Task ConfirmAndDiscardUnfinishedAsync(XamlRoot root)
     {
         if (_unfinished is not { } take) return;
         if (!await ConfirmAsync(root, "Discard the unfinished reading?", UnfinishedDiscardConfirmBody, "Discard")) return;
-        _recordings.Discard(take);
+        DiscardUnfinishedRecordingCommand.Execute(null);
         LoadUnfinishedRecording();
     }
 
@@ -624,7 +617,7 @@ public partial class ReadingViewModel
     {
         var text = new StringBuilder();
         text.AppendLine(SelectedBook?.Title).AppendLine(WholeBookHeadline ?? OverallMessage);
-        foreach (var row in _wholeBookPageRows) text.AppendLine($"{row.PageLabel}\t{row.ScoreText}\t{row.StatusText}");
+        foreach (var row in WholeBookPages) text.AppendLine($"{row.PageLabel}\t{row.ScoreText}\t{row.StatusText}");
         foreach (var line in _reportLines) text.AppendLine($"{line.AccuracyText}\t{line.ReferenceText}");
         text.AppendLine().AppendLine(TranscriptText);
         SuggestText = text.ToString();
@@ -707,6 +700,7 @@ public partial class ReadingViewModel
     {
         ClearResult();
         HasWholeBookReport = false;
+        if (value == ReadingMode.WholeBook) StartWholeBookWalk();
         SyncKaraokeToEcho();
     }
 

@@ -27,7 +27,8 @@ public sealed partial class ReadingPage : Page
         InitializeComponent();
         _vm = App.Services!.GetRequiredService<ReadingViewModel>();
         DataContext = _vm;
-        Unloaded += (_, _) => _vm.CleanupTts();
+        Loaded += (_, _) => _vm.AttachAnalysisWatch();
+        Unloaded += (_, _) => { _vm.CleanupTts(); _vm.DetachAnalysisWatch(); };
         SizeChanged += (_, e) =>
         {
             ApplyWidthState(e.NewSize.Width);
