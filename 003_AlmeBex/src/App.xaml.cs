@@ -45,6 +45,7 @@ public partial class App : AppBase
     {
         Host = AppServices.Build();
         Ioc.Default.ConfigureServices(Host.Services);
+        AlmeBex.Services.AppTypeScale.Apply(Resources);
 
         _rootFrame = new Frame();
         MainWindow = new Window { Title = "AlmeBex", Content = _rootFrame };

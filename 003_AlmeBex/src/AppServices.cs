@@ -249,5 +249,7 @@ public static class AppServices
         foreach (var type in typeof(AppServices).Assembly.GetTypes()
                      .Where(t => t is { IsClass: true, IsAbstract: false, Namespace: "AlmeBex.ViewModels" } && t.Name.EndsWith("ViewModel")))
             services.AddTransient(type);
+        // Book editor: its first-open work, warmed off the UI thread once the shell is up.
+        services.AddSingleton<EditorOpenService>();
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.UI.Xaml.Controls;
 using AlmeBex.Core.Navigation;
+using AlmeBex.Views;
 
 namespace AlmeBex.Services;
 
@@ -25,8 +26,8 @@ public static class DeepLinkNavigation
             return;
         }
 
-        // This cast throws if the frame content is not a MainPage.
-        var shell = (MainPage)
+        // This cast throws if the frame content is not the shell.
+        var shell = (ShellPage)
             frame.Content;
         // The user can be deep in a reading screen when a push arrives:
         // every tap is its own Library DESTINATION (a fresh frame above it),

@@ -34,13 +34,27 @@ public sealed partial class ShellPage
     private static readonly Dictionary<DeepLinkTarget, string> DeepLinkRoutes = new()
     {
         [DeepLinkTarget.AskJas] = "AskJas",
-        [DeepLinkTarget.AssignmentOverview] = "Assignments",
         [DeepLinkTarget.BookTeam] = "TeacherReaders",
         [DeepLinkTarget.Inbox] = "EditRequestInbox",
         [DeepLinkTarget.Share] = "CloudLibrary",
     };
 
+    /// <summary>The pages the shell layer's keys open, by key (a book link opens the assignments, where it did before).</summary>
+    private static readonly Dictionary<string, string> LayerRoutes = new()
+    {
+        ["navigateToApp"] = "Settings",
+        ["navigateToProgress"] = MenuRoute("ProgressItem"),
+        // The stickers are the badges the reading portfolio shows.
+        ["navigateToStickers"] = MenuRoute("ProgressItem"),
+        ["navigateToBook"] = "Assignments",
+    };
+
     private ShellViewModel? _vm;
+
+    private NavigationLayer? _shellLayer;
+
+    /// <summary>The shell's navigation by key, for callers outside the shell (deep links).</summary>
+    public NavigationLayer ShellLayer => _shellLayer ??= new NavigationLayer(this);
 
     private ShellViewModel Vm => _vm ??= App.Services.GetRequiredService<ShellViewModel>();
 
@@ -194,10 +208,23 @@ public sealed partial class ShellPage
             _ = this.Navigator()?.NavigateRouteAsync(this, "Lock");
     }
 
+    /// <summary>A link of a known kind goes through <see cref="AlmeBex.Services.DeepLinkNavigation"/>; the other targets open their route.</summary>
     private void NavigateDeepLink(DeepLink link, IReadOnlyDictionary<string, string> parameters)
     {
-        if (DeepLinkRoutes.TryGetValue(link.Target, out var route))
+        if (link.Kind != DeepLinkKind.NotRecognized)
+            DispatcherQueue.TryEnqueue(() => AlmeBex.Services.DeepLinkNavigation.NavigateTo(Frame, link, parameters));
+        else if (DeepLinkRoutes.TryGetValue(link.Target, out var route))
             DispatcherQueue.TryEnqueue(() => Navigate(route, link.Parameters));
+    }
+
+    /// <summary>Opens the page a key names in the shell's content frame; a key with no page is a quiet miss.</summary>
+    public sealed class NavigationLayer(ShellPage shell)
+    {
+        public void NavigateTo(string key, Dictionary<string, object>? parameters)
+        {
+            if (LayerRoutes.TryGetValue(key, out var route))
+                shell.Navigate(route, parameters);
+        }
     }
 
     private void OnAiFallbackDismissed(InfoBar sender, object args) => Vm.DismissAiFallbackNoticeCommand.Execute(null);

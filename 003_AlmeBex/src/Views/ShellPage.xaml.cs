@@ -539,6 +539,7 @@ public sealed partial class ShellPage : Page
         UpdateSystemBackHook();
 
         WarmUpSpeechModel();
+        AlmeBex.Services.Editing.BookEditorWarmup.Begin(App.Services);
         // First-run App Lock prompt (kid profiles).
         MaybePromptAppLockSetup();
         // Informed-opt-in prompt (marketing consent, first real content).
