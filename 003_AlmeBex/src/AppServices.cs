@@ -251,5 +251,7 @@ public static class AppServices
             services.AddTransient(type);
         // Pinyin fading: the mastery read over the game, word-list test and spelling history.
         services.AddSingleton<IPinyinMasteryService, PinyinMasteryService>();
+        // Book editor: its first-open work, warmed off the UI thread once the shell is up.
+        services.AddSingleton<EditorOpenService>();
     }
 }
