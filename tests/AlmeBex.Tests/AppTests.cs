@@ -3,10 +3,12 @@ using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.License;
 using AlmeBex.Core.Tiering;
 using System.Reflection;
+using AlmeBex.Services;
 using AlmeBex.ViewModels;
 using AlmeBex.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml.Controls;
+using UglyToad.PdfPig;
 using Uno.Extensions.Navigation;
 using Xunit;
 
@@ -64,5 +66,21 @@ public class AppTests
                         $"{viewModel.Name} of route {route}: no {parameter.ParameterType.Name}");
             }
         }
+    }
+
+    [Fact]
+    public async Task CompositionSheetPrintsItsTitleAndRunsItsSquaresOntoASecondPage()
+    {
+        using var host = AppServices.Build();
+        var printer = host.Services.GetRequiredService<ICompositionSheetPrinter>();
+
+        // 1000 squares are 40 rows of 25: the first A4 page holds 26 rows under the title and plan, the second the rest.
+        var pdf = await printer.PrintAsync(1000, "我的暑假 My Summer", ["Beginning: the trip", "End: home again"], CancellationToken.None);
+
+        using var document = PdfDocument.Open(pdf);
+        Assert.Equal(2, document.NumberOfPages);
+        var first = document.GetPage(1).Text;
+        Assert.Contains("我的暑假 My Summer", first);
+        Assert.Contains("Beginning: the trip", first);
     }
 }

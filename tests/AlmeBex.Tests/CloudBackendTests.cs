@@ -1,15 +1,22 @@
 using System.Text.RegularExpressions;
 using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Configuration;
 using AlmeBex.Core.CloudBackend.Connectivity;
 using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Data.LocalMirror;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Security;
 using AlmeBex.Core.Teaching;
+using AlmeBex.Core.Text;
+using AlmeBex.Services;
+using AlmeBex.Services.Desktop;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
+using SkiaSharp;
+using Velbelor.Telemetry;
 using Xunit;
 
 namespace AlmeBex.Tests;
@@ -27,8 +34,8 @@ public class CloudBackendTests
         public void Remove(string key) => _values.Remove(key);
     }
 
-    [Fact]
-    public async Task BookIsDraftedFoundPublishedAndAssignedInTheCloudDatabase()
+    /// <summary>A parent signs up, confirms the mailed code and makes a family.</summary>
+    private static async Task<(Supabase.Client Client, SupabaseAuthService Auth, DefaultConnectivity Connectivity)> SignUpAsync()
     {
         var client = new Supabase.Client(Database, options: new Supabase.SupabaseOptions
         {
@@ -43,6 +50,22 @@ public class CloudBackendTests
         var mail = await File.ReadAllTextAsync(Path.Combine(client.Auth.MailFolder, email + ".txt"));
         await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
         await auth.CreateFamilyAsync("Test family", "Parent", seatsAllocated: 2);
+        return (client, auth, connectivity);
+    }
+
+    private static LocalMirror NewMirror()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("almebex-mirror-").FullName, "mirror.db");
+        var factory = new ServiceCollection()
+            .AddDbContextFactory<AlmeBexLocalDbContext>(o => o.UseSqlite($"Data Source={file}"))
+            .BuildServiceProvider().GetRequiredService<IDbContextFactory<AlmeBexLocalDbContext>>();
+        return new LocalMirror(factory, NullLogger<LocalMirror>.Instance);
+    }
+
+    [Fact]
+    public async Task BookIsDraftedFoundPublishedAndAssignedInTheCloudDatabase()
+    {
+        var (client, auth, connectivity) = await SignUpAsync();
         var (family, me) = (auth.Uid!.Value, auth.CurrentUserId!.Value);
 
         using var gate = new RealtimeConnectionGate(client, connectivity, NullLogger<RealtimeConnectionGate>.Instance);
@@ -69,11 +92,7 @@ public class CloudBackendTests
     [Fact]
     public async Task LocalMirrorSavesABookAndReadsItBack()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("almebex-mirror-").FullName, "mirror.db");
-        var factory = new ServiceCollection()
-            .AddDbContextFactory<AlmeBexLocalDbContext>(o => o.UseSqlite($"Data Source={file}"))
-            .BuildServiceProvider().GetRequiredService<IDbContextFactory<AlmeBexLocalDbContext>>();
-        var mirror = new LocalMirror(factory, NullLogger<LocalMirror>.Instance);
+        var mirror = NewMirror();
         var book = new Book
         {
             Id = Guid.NewGuid(), FamilyId = Guid.NewGuid(), Title = "我爱读书", Author = "Li Ming",
@@ -89,5 +108,54 @@ public class CloudBackendTests
         Assert.Equal(book.SubjectTags, back.SubjectTags);
         Assert.Equal(book.AddedAt, back.AddedAt, TimeSpan.FromMilliseconds(1));
         Assert.Equal(book.Id, Assert.Single(await mirror.GetFamilyBooksAsync(book.FamilyId)).Id);
+    }
+
+    [Fact]
+    public async Task ImportedPdfBecomesADraftBookWithItsPageTextsAndPictures()
+    {
+        string[] texts = ["The cat sat on the mat.", "The dog ran to the park."];
+        var pdf = Path.Combine(Directory.CreateTempSubdirectory("almebex-import-").FullName, "cats.pdf");
+        using (var file = File.Create(pdf))
+        using (var document = SKDocument.CreatePdf(file))
+        using (var font = new SKFont(SKTypeface.Default, 24))
+        using (var ink = new SKPaint { Color = SKColors.Black })
+        using (var picture = new SKBitmap(64, 64))
+        {
+            picture.Erase(SKColors.OrangeRed);
+            for (var i = 0; i < texts.Length; i++)
+            {
+                var canvas = document.BeginPage(400, 300);
+                canvas.DrawText(texts[i], 40, 100, font, ink);
+                if (i == 0) canvas.DrawBitmap(picture, 40, 150);
+                document.EndPage();
+            }
+        }
+
+        // Wired as AppServices wires it.
+        var (client, auth, connectivity) = await SignUpAsync();
+        using var gate = new RealtimeConnectionGate(client, connectivity, NullLogger<RealtimeConnectionGate>.Instance);
+        var blobs = new SupabaseBlobStorage(client, NullLogger<SupabaseBlobStorage>.Instance);
+        var books = new CachedBookRepository(new SupabaseBookRepository(client, auth, blobs, gate, NullLogger<SupabaseBookRepository>.Instance),
+            NewMirror(), connectivity, auth, NullLogger<CachedBookRepository>.Instance);
+        var pages = new SupabasePageRepository(client, auth, gate, NullLogger<SupabasePageRepository>.Instance);
+        var options = new CloudBackendOptions();
+        var edge = new EdgeFunctionClient(client, options, NullLogger<EdgeFunctionClient>.Instance);
+        IBookImportService import = new BookImportService(
+            new PdfPigImportService(new OcrRouter([new TesseractOcrService(NullLogger<TesseractOcrService>.Instance)]),
+                NullLogger<PdfPigImportService>.Instance),
+            books, pages, blobs, auth, new EnrichmentService(edge), new EdgeFunctionLlmTextService(edge, options),
+            new OfflinePinyinService(), new VelbelorTelemetry(NullLogger<VelbelorTelemetry>.Instance), NullLogger<BookImportService>.Instance);
+
+        // As the library imports: the title the parent typed and the language picked.
+        var outcome = await import.ImportAsync(pdf, new BookImportOptions { Title = "Cats and Dogs", LanguageCode = "en" });
+
+        var book = (await books.GetByIdAsync(outcome.BookId))!;
+        Assert.Equal(("Cats and Dogs", BookStatus.Draft, 2, auth.Uid!.Value), (book.Title, book.Status, book.PageCount, book.FamilyId));
+        var stored = await pages.GetForBookAsync(outcome.BookId);
+        Assert.Equal([1, 2], stored.Select(p => p.PageNumber));
+        Assert.Equal(texts, stored.Select(p => p.ReferenceText?.Trim()));
+        Assert.Equal(texts, stored.Select(p => p.OriginalOcrText?.Trim()));
+        Assert.True(await blobs.ExistsAsync(stored[0].ImageBlobPath!, CancellationToken.None));
+        Assert.Null(stored[1].ImageBlobPath);
     }
 }
