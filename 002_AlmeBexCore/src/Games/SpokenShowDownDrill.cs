@@ -19,6 +19,14 @@ public sealed record WordListToneIssue(string Ch, int Expected, int Detected)
 
     [System.Text.Json.Serialization.JsonPropertyName("detected")]
     public int Detected { get; init; } = Detected;
+
+    /// <summary>The character, under the name the narration uses; not stored.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Text => Ch;
+
+    /// <summary>The expected tone, under the name the narration uses; not stored.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public int ExpectedTone => Expected;
 }
 
 /// <summary>

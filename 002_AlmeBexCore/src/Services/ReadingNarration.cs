@@ -5,6 +5,20 @@ namespace AlmeBex.Core.Services;
 /// <summary>One narration bullet — what the reader said instead of what the page held.</summary>
 public sealed record ReadingMistake
 {
+    public ReadingMistake() { }
+
+    /// <summary>A tone mistake: the text read with the wrong tone, and the line that narrates it.</summary>
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public ReadingMistake(string text, int expectedTone, string line, MistakeBucket bucket, bool preferGerman)
+    {
+        Kind = ReadingMistakeKind.Misread;
+        Expected = text;
+        ExpectedTone = expectedTone;
+        Line = line;
+        Bucket = bucket;
+        PreferGerman = preferGerman;
+    }
+
     public required ReadingMistakeKind Kind { get; init; }
 
     /// <summary>The team's verbatim stretch of text (missed or mis-read).</summary>
@@ -27,6 +41,14 @@ public sealed record ReadingMistake
     public int ReferenceIndex { get; init; }
 
     public int UnitCount { get; init; }
+
+    /// <summary>The narrated line for a tone mistake.</summary>
+    public string Line { get; init; } = string.Empty;
+
+    public MistakeBucket Bucket { get; init; }
+
+    /// <summary>True when <see cref="Line"/> is in German.</summary>
+    public bool PreferGerman { get; init; }
 }
 
 /// <summary>The narration of the passage read: the mistakes, plus how much of the page was hidden (ZR-553).</summary>

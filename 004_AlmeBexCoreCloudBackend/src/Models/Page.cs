@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace AlmeBex.Core.CloudBackend.Models;
 
 /// <summary>
@@ -42,4 +44,16 @@ public class Page
     /// New pages start at version 1, not 0, even before any save.
     /// </summary>
     public int Version { get; set; } = 1;
+
+    /// <summary>
+    /// The page's saved content segments, when a caller holds them; not a column of the mirror.
+    /// </summary>
+    [NotMapped]
+    public List<string>? Segments { get; set; }
+
+    /// <summary>
+    /// The page's saved canvas items, when a caller holds them; not a column of the mirror.
+    /// </summary>
+    [NotMapped]
+    public List<string>? Canvas { get; set; }
 }

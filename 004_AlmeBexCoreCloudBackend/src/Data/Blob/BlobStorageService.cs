@@ -8,6 +8,10 @@ public enum BlobErrorCategory
 {
     NotFound,
     Unauthorized,
+
+    /// <summary>
+    /// Covers the 403 RLS denial from Supabase Storage.
+    /// </summary>
     Forbidden,
     RateLimited,
     Timeout,
@@ -17,6 +21,11 @@ public enum BlobErrorCategory
     ChecksumMismatch,
     SignedUrlExpired,
     ServerError,
+    Unknown,
+
+    /// <summary>Cover or payload over the storage cap.</summary>
+    TooLarge,
+    Transient,
 }
 
 /// <summary>Thrown when a blob operation fails. Carries a category so feature services
