@@ -36,14 +36,7 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
     /// </summary>
     public bool IsEnabled { get; }
 
-    public SqliteLocalMirror(string dbPath, ILogger<SqliteLocalMirror> logger)
-    {
-        _dbPath = dbPath;
-        _logger = logger;
-        _writeGate = new SemaphoreSlim(1, 1);
-        _schemaGate = new SemaphoreSlim(1, 1);
-        IsEnabled = true;
-    }
+    public SqliteLocalMirror(string dbPath, ILogger<SqliteLocalMirror> logger) { }
 
     public async Task<User?> GetUserAsync(Guid authUserId, CancellationToken ct)
     {
@@ -58,10 +51,10 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
         await conn.OpenAsync(ct);
 
         await using var cmd = conn.CreateCommand();
-        cmd.CommandText = $"SELECT {SqliteMirrorRows.UserColumns} FROM Users WHERE AuthUserId = @authId LIMIT 1;";
-        // Ids are stored in the form SqliteValues binds (upper-case text). Lookups must pass the
-        // same form, because a text comparison won't match another casing or format.
-        cmd.Parameters.Bind("@authId", authUserId);
+        cmd.CommandText = "SELECT * FROM Users WHERE Id = @authId LIMIT 1;";
+        // Ids are stored as the text of Guid.ToString(), lowercase with hyphens. Lookups must pass
+        // the same form, because a text comparison won't match another casing or format.
+        cmd.Parameters.AddWithValue("@authId", authUserId.ToString());
 
         await using var reader = await cmd.ExecuteReaderAsync(ct);
 
@@ -100,8 +93,24 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
 
             await using var cmd = conn.CreateCommand();
             cmd.Transaction = (SqliteTransaction)tx;
-            SqliteMirrorRows.BindUser(cmd, user);
-            cmd.CommandText = $"INSERT OR REPLACE INTO Users ({SqliteMirrorRows.UserColumns}) VALUES ({ValuesList(cmd)});";
+            cmd.CommandText = @"
+                INSERT OR REPLACE INTO Users (Id, Email, DisplayName, AvatarUrl, FamilyId, DevicesSlotsOverride, AccessSlotsOverride, CreatedAt, UpdatedAt, UpdatedBy, Version)
+                VALUES (@id, @email, @displayName, @avatarUrl, @familyId, @devicesOverride, @accessOverride, @createdAt, @updatedAt, @updatedBy, @version);";
+
+            cmd.Parameters.AddWithValue("@id", user.Id.ToString());
+            // Null is swapped for DBNull.Value because Microsoft.Data.Sqlite does not accept a
+            // parameter whose Value is null. DBNull.Value is what writes SQL NULL.
+            cmd.Parameters.AddWithValue("@email", user.Email ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("@displayName", user.DisplayName ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("@avatarUrl", user.AvatarUrl ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("@familyId", user.FamilyId?.ToString() ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("@devicesOverride", user.DevicesSlotsOverride ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("@accessOverride", user.AccessSlotsOverride ?? (object)DBNull.Value);
+            // Written as the UTC DateTime, so the instant is kept but the original offset is not.
+            cmd.Parameters.AddWithValue("@createdAt", user.CreatedAt.UtcDateTime);
+            cmd.Parameters.AddWithValue("@updatedAt", user.UpdatedAt.UtcDateTime);
+            cmd.Parameters.AddWithValue("@updatedBy", user.UpdatedBy.ToString());
+            cmd.Parameters.AddWithValue("@version", user.Version);
 
             await cmd.ExecuteNonQueryAsync(ct);
             await tx.CommitAsync(ct);
@@ -133,9 +142,9 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
 
         await using var cmd = conn.CreateCommand();
         // There is no DeletedAt filter, so books with DeletedAt set come back too. They are
-        // ordered oldest AddedAt first.
-        cmd.CommandText = $"SELECT {SqliteMirrorRows.BookColumns} FROM Books WHERE FamilyId = @familyId ORDER BY AddedAt ASC;";
-        cmd.Parameters.Bind("@familyId", familyId);
+        // ordered oldest CreatedAt first.
+        cmd.CommandText = "SELECT * FROM Books WHERE FamilyId = @familyId ORDER BY CreatedAt ASC;";
+        cmd.Parameters.AddWithValue("@familyId", familyId.ToString());
 
         await using var reader = await cmd.ExecuteReaderAsync(ct);
         var books = new List<Book>();
@@ -169,8 +178,29 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
                 // INSERT OR REPLACE overwrites any stored row that conflicts on a key, with no
                 // check of Version or UpdatedAt. The last save wins even if it carries older data.
                 // If one call lists the same book twice, the later copy is what stays.
-                SqliteMirrorRows.BindBook(cmd, b);
-                cmd.CommandText = $"INSERT OR REPLACE INTO Books ({SqliteMirrorRows.BookColumns}) VALUES ({ValuesList(cmd)});";
+                cmd.CommandText = @"
+                    INSERT OR REPLACE INTO Books (Id, FamilyId, Title, AuthorJson, CoverPath, CoverPathLocal, FileHash, Language, FxL, CloudStatus, PagesRawUrl, UploadToken, UploadedAt, UploadExpiresAt, CreatedAt, UpdatedAt, UpdatedBy, DeletedAt, Version)
+                    VALUES (@id, @familyId, @title, @authorJson, @coverPath, @coverPathLocal, @fileHash, @language, @fxL, @cloudStatus, @pagesRawUrl, @uploadToken, @uploadedAt, @uploadExpiresAt, @createdAt, @updatedAt, @updatedBy, @deletedAt, @version);";
+
+                cmd.Parameters.AddWithValue("@id", b.Id.ToString());
+                cmd.Parameters.AddWithValue("@familyId", b.FamilyId.ToString());
+                cmd.Parameters.AddWithValue("@title", b.Title);
+                cmd.Parameters.AddWithValue("@authorJson", b.AuthorJson);
+                cmd.Parameters.AddWithValue("@coverPath", b.CoverPath ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@coverPathLocal", b.CoverPathLocal ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@fileHash", b.FileHash);
+                cmd.Parameters.AddWithValue("@language", b.Language ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@fxL", b.FxL);
+                cmd.Parameters.AddWithValue("@cloudStatus", b.CloudStatus);
+                cmd.Parameters.AddWithValue("@pagesRawUrl", b.PagesRawUrl ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@uploadToken", b.UploadToken.ToString());
+                cmd.Parameters.AddWithValue("@uploadedAt", b.UploadedAt?.UtcDateTime ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@uploadExpiresAt", b.UploadExpiresAt?.UtcDateTime ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@createdAt", b.CreatedAt.UtcDateTime);
+                cmd.Parameters.AddWithValue("@updatedAt", b.UpdatedAt.UtcDateTime);
+                cmd.Parameters.AddWithValue("@updatedBy", b.UpdatedBy.ToString());
+                cmd.Parameters.AddWithValue("@deletedAt", b.DeletedAt?.UtcDateTime ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@version", b.Version);
 
                 await cmd.ExecuteNonQueryAsync(ct);
             }
@@ -199,8 +229,8 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
         await conn.OpenAsync(ct);
 
         await using var cmd = conn.CreateCommand();
-        cmd.CommandText = $"SELECT {SqliteMirrorRows.BookColumns} FROM Books WHERE Id = @id LIMIT 1;";
-        cmd.Parameters.Bind("@id", bookId);
+        cmd.CommandText = "SELECT * FROM Books WHERE Id = @id LIMIT 1;";
+        cmd.Parameters.AddWithValue("@id", bookId.ToString());
 
         await using var reader = await cmd.ExecuteReaderAsync(ct);
 
@@ -221,10 +251,10 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
         await conn.OpenAsync(ct);
 
         await using var cmd = conn.CreateCommand();
-        // Ordered by PageNumber so callers get pages in book order. A book with no stored pages
-        // gives an empty list.
-        cmd.CommandText = $"SELECT {SqliteMirrorRows.PageColumns} FROM Pages WHERE BookId = @bookId ORDER BY PageNumber ASC;";
-        cmd.Parameters.Bind("@bookId", bookId);
+        // Ordered by PageNum so callers get pages in book order. A book with no stored pages gives
+        // an empty list.
+        cmd.CommandText = "SELECT * FROM Pages WHERE BookId = @bookId ORDER BY PageNum ASC;";
+        cmd.Parameters.AddWithValue("@bookId", bookId.ToString());
 
         await using var reader = await cmd.ExecuteReaderAsync(ct);
         var pages = new List<Page>();
@@ -254,8 +284,19 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
             {
                 await using var cmd = conn.CreateCommand();
                 cmd.Transaction = (SqliteTransaction)tx;
-                SqliteMirrorRows.BindPage(cmd, p);
-                cmd.CommandText = $"INSERT OR REPLACE INTO Pages ({SqliteMirrorRows.PageColumns}) VALUES ({ValuesList(cmd)});";
+                cmd.CommandText = @"
+                    INSERT OR REPLACE INTO Pages (Id, BookId, PageNum, SfenceUrl, SvgUrl, CreatedAt, UpdatedAt, UpdatedBy, Version)
+                    VALUES (@id, @bookId, @pageNum, @sfenceUrl, @svgUrl, @createdAt, @updatedAt, @updatedBy, @version);";
+
+                cmd.Parameters.AddWithValue("@id", p.Id.ToString());
+                cmd.Parameters.AddWithValue("@bookId", p.BookId.ToString());
+                cmd.Parameters.AddWithValue("@pageNum", p.PageNum);
+                cmd.Parameters.AddWithValue("@sfenceUrl", p.SfenceUrl ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@svgUrl", p.SvgUrl ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@createdAt", p.CreatedAt.UtcDateTime);
+                cmd.Parameters.AddWithValue("@updatedAt", p.UpdatedAt.UtcDateTime);
+                cmd.Parameters.AddWithValue("@updatedBy", p.UpdatedBy.ToString());
+                cmd.Parameters.AddWithValue("@version", p.Version);
 
                 await cmd.ExecuteNonQueryAsync(ct);
             }
@@ -289,7 +330,7 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
             await using var cmd = conn.CreateCommand();
             cmd.Transaction = (SqliteTransaction)tx;
             cmd.CommandText = "DELETE FROM Pages WHERE BookId = @bookId;";
-            cmd.Parameters.Bind("@bookId", bookId);
+            cmd.Parameters.AddWithValue("@bookId", bookId.ToString());
 
             // Count of page rows removed. It is 0 when the book has none, which is not treated as
             // an error.
@@ -324,7 +365,7 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
         // inclusive, and with both null every session is returned. Rows with DeletedAt set are not
         // filtered out. From alone gives "WHERE StartedAt >= @from", to alone gives "WHERE
         // StartedAt <= @to", and both are joined with AND.
-        var sql = $"SELECT {SqliteMirrorRows.SessionColumns} FROM ReadingSessions";
+        var sql = "SELECT * FROM ReadingSessions";
         if (from.HasValue)
         {
             sql += " WHERE StartedAt >= @from";
@@ -368,8 +409,24 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
             {
                 await using var cmd = conn.CreateCommand();
                 cmd.Transaction = (SqliteTransaction)tx;
-                SqliteMirrorRows.BindSession(cmd, s);
-                cmd.CommandText = $"INSERT OR REPLACE INTO ReadingSessions ({SqliteMirrorRows.SessionColumns}) VALUES ({ValuesList(cmd)});";
+                cmd.CommandText = @"
+                    INSERT OR REPLACE INTO ReadingSessions (Id, BookId, UserId, StartedAt, EndedAt, ChunkCount, DurationSec, WordsEstimated, Source, CreatedAt, UpdatedAt, UpdatedBy, DeletedAt, Version)
+                    VALUES (@id, @bookId, @userId, @startedAt, @endedAt, @chunkCount, @durationSec, @wordsEstimated, @source, @createdAt, @updatedAt, @updatedBy, @deletedAt, @version);";
+
+                cmd.Parameters.AddWithValue("@id", s.Id.ToString());
+                cmd.Parameters.AddWithValue("@bookId", s.BookId.ToString());
+                cmd.Parameters.AddWithValue("@userId", s.UserId.ToString());
+                cmd.Parameters.AddWithValue("@startedAt", s.StartedAt.UtcDateTime);
+                cmd.Parameters.AddWithValue("@endedAt", s.EndedAt?.UtcDateTime ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@chunkCount", s.ChunkCount);
+                cmd.Parameters.AddWithValue("@durationSec", s.DurationSec);
+                cmd.Parameters.AddWithValue("@wordsEstimated", s.WordsEstimated);
+                cmd.Parameters.AddWithValue("@source", s.Source);
+                cmd.Parameters.AddWithValue("@createdAt", s.CreatedAt.UtcDateTime);
+                cmd.Parameters.AddWithValue("@updatedAt", s.UpdatedAt.UtcDateTime);
+                cmd.Parameters.AddWithValue("@updatedBy", s.UpdatedBy.ToString());
+                cmd.Parameters.AddWithValue("@deletedAt", s.DeletedAt?.UtcDateTime ?? (object)DBNull.Value);
+                cmd.Parameters.AddWithValue("@version", s.Version);
 
                 await cmd.ExecuteNonQueryAsync(ct);
             }
@@ -398,8 +455,8 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
         await conn.OpenAsync(ct);
 
         await using var cmd = conn.CreateCommand();
-        cmd.CommandText = $"SELECT {SqliteMirrorRows.SessionColumns} FROM ReadingSessions WHERE Id = @id LIMIT 1;";
-        cmd.Parameters.Bind("@id", sessionId);
+        cmd.CommandText = "SELECT * FROM ReadingSessions WHERE Id = @id LIMIT 1;";
+        cmd.Parameters.AddWithValue("@id", sessionId.ToString());
 
         await using var reader = await cmd.ExecuteReaderAsync(ct);
         if (!await reader.ReadAsync(ct))
@@ -446,8 +503,8 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
         await conn.OpenAsync(ct);
 
         await using var cmd = conn.CreateCommand();
-        cmd.CommandText = $"SELECT {SqliteMirrorRows.AnalysisColumns} FROM Analyses WHERE SessionId = @sessionId LIMIT 1;";
-        cmd.Parameters.Bind("@sessionId", sessionId);
+        cmd.CommandText = "SELECT * FROM Analyses WHERE SessionId = @sessionId LIMIT 1;";
+        cmd.Parameters.AddWithValue("@sessionId", sessionId.ToString());
 
         await using var reader = await cmd.ExecuteReaderAsync(ct);
         var analyses = await ReadAllAsync(reader, ReadAnalysis, ct);
@@ -471,8 +528,34 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
 
             await using var cmd = conn.CreateCommand();
             cmd.Transaction = (SqliteTransaction)tx;
-            SqliteMirrorRows.BindAnalysis(cmd, analysis);
-            cmd.CommandText = $"INSERT OR REPLACE INTO Analyses ({SqliteMirrorRows.AnalysisColumns}) VALUES ({ValuesList(cmd)});";
+            cmd.CommandText = @"
+                INSERT OR REPLACE INTO Analyses (Id, SessionId, Status, Flag, FxL, AvgChunkRow, SpeedWpm, RereadingInChars,
+                    SnapshotTotalRedSq, SnapshotTotalRedLenSq, SnapshotTotalRedLenMm, FiguresJson, TranscribedText, LostRows,
+                    EstimatedWords, CreatedAt, UpdatedAt, UpdatedBy, DeletedAt, Version)
+                VALUES (@id, @sessionId, @status, @flag, @fxL, @avgChunkRow, @speedWpm, @reread,
+                    @sqSum, @sqrtSum, @lenMM, @figures, @transcribed, @lostRows,
+                    @estimatedWords, @createdAt, @updatedAt, @updatedBy, @deletedAt, @version);";
+
+            cmd.Parameters.AddWithValue("@id", analysis.Id.ToString());
+            cmd.Parameters.AddWithValue("@sessionId", analysis.SessionId.ToString());
+            cmd.Parameters.AddWithValue("@status", analysis.Status);
+            cmd.Parameters.AddWithValue("@flag", analysis.Flag);
+            cmd.Parameters.AddWithValue("@fxL", analysis.FxL);
+            cmd.Parameters.AddWithValue("@avgChunkRow", analysis.AvgChunkRow);
+            cmd.Parameters.AddWithValue("@speedWpm", analysis.SpeedWpm);
+            cmd.Parameters.AddWithValue("@reread", analysis.ReReadingInChars);
+            cmd.Parameters.AddWithValue("@sqSum", analysis.SnapshotTotalRedSq);
+            cmd.Parameters.AddWithValue("@sqrtSum", analysis.SnapshotTotalRedLenSq);
+            cmd.Parameters.AddWithValue("@lenMM", analysis.SnapshotTotalRedLenMm);
+            cmd.Parameters.AddWithValue("@figures", analysis.FiguresJson);
+            cmd.Parameters.AddWithValue("@transcribed", analysis.TranscribedText);
+            cmd.Parameters.AddWithValue("@lostRows", analysis.LostRows);
+            cmd.Parameters.AddWithValue("@estimatedWords", analysis.EstimatedWords);
+            cmd.Parameters.AddWithValue("@createdAt", analysis.CreatedAt.UtcDateTime);
+            cmd.Parameters.AddWithValue("@updatedAt", analysis.UpdatedAt.UtcDateTime);
+            cmd.Parameters.AddWithValue("@updatedBy", analysis.UpdatedBy.ToString());
+            cmd.Parameters.AddWithValue("@deletedAt", analysis.DeletedAt?.UtcDateTime ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("@version", analysis.Version);
 
             await cmd.ExecuteNonQueryAsync(ct);
             await tx.CommitAsync(ct);
@@ -506,7 +589,7 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
             // This statement touches ReadingSessions only. Analyses for the session are removed
             // through DeleteAnalysesBySessionIdsAsync.
             cmd.CommandText = "DELETE FROM ReadingSessions WHERE Id = @sessionId;";
-            cmd.Parameters.Bind("@sessionId", sessionId);
+            cmd.Parameters.AddWithValue("@sessionId", sessionId.ToString());
 
             var deleted = await cmd.ExecuteNonQueryAsync(ct);
             await tx.CommitAsync(ct);
@@ -592,8 +675,18 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
             cmd.Transaction = (SqliteTransaction)tx;
             // Plain INSERT, unlike the other saves, so an existing queue row is never overwritten
             // here. Entries are only added.
-            SqliteMirrorRows.BindQueueEntry(cmd, entry);
-            cmd.CommandText = $"INSERT INTO SyncQueue ({SqliteMirrorRows.QueueColumns}) VALUES ({ValuesList(cmd)});";
+            cmd.CommandText = @"
+                INSERT INTO SyncQueue (Id, EntityType, EntityId, Operation, Payload, CreatedAt, Attempts, LastError)
+                VALUES (@id, @entityType, @entityId, @operation, @payload, @createdAt, @attempts, @lastError);";
+
+            cmd.Parameters.AddWithValue("@id", entry.Id.ToString());
+            cmd.Parameters.AddWithValue("@entityType", entry.EntityType);
+            cmd.Parameters.AddWithValue("@entityId", entry.EntityId.ToString());
+            cmd.Parameters.AddWithValue("@operation", entry.Operation);
+            cmd.Parameters.AddWithValue("@payload", entry.Payload ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("@createdAt", entry.CreatedAt.UtcDateTime);
+            cmd.Parameters.AddWithValue("@attempts", entry.Attempts);
+            cmd.Parameters.AddWithValue("@lastError", entry.LastError ?? (object)DBNull.Value);
 
             await cmd.ExecuteNonQueryAsync(ct);
             await tx.CommitAsync(ct);
@@ -625,7 +718,7 @@ public sealed partial class SqliteLocalMirror : ILocalMirror
             await using var cmd = conn.CreateCommand();
             cmd.Transaction = (SqliteTransaction)tx;
             cmd.CommandText = "DELETE FROM SyncQueue WHERE Id = @entryId;";
-            cmd.Parameters.Bind("@entryId", entryId);
+            cmd.Parameters.AddWithValue("@entryId", entryId.ToString());
 
             var deleted = await cmd.ExecuteNonQueryAsync(ct);
             await tx.CommitAsync(ct);
