@@ -249,5 +249,7 @@ public static class AppServices
         foreach (var type in typeof(AppServices).Assembly.GetTypes()
                      .Where(t => t is { IsClass: true, IsAbstract: false, Namespace: "AlmeBex.ViewModels" } && t.Name.EndsWith("ViewModel")))
             services.AddTransient(type);
+        // The book editor's store on the device: the books it edits and the open book's pages.
+        services.AddDbContextFactory<AlmeBex.Core.Data.EditorStore>(o => o.UseSqlite($"Data Source={Path.Combine(DataFolder, "editor.db")}"));
     }
 }

@@ -4,6 +4,8 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Dispatching;
 using Velbelor.Telemetry;
+using Microsoft.EntityFrameworkCore;
+using AlmeBex.Cloud;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
@@ -12,6 +14,8 @@ using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Editing;
 using AlmeBex.Core.Localization;
 using AlmeBex.Core.Text;
+using AlmeBex.Core.Data;
+using AlmeBex.Helpers;
 using AlmeBex.Model;
 using AlmeBex.Services;
 using AlmeBex.Services.Editing;
@@ -35,7 +39,7 @@ public partial class CloudBookEditorViewModel
         IAppSettingsLauncher appSettings, ICloudOcrService cloudOcr, IEditorLastBookSettings lastBookSettings,
         IEditorTextSettings textSettings, ILanguageService language, ICharacterCompositionService composition,
         ITextToSpeechService tts, IReadAloudSettings readAloud, IReadAloudSpeaker speaker, IPdfImportService pdfImport,
-        ISessionRepository sessions, IBookImportService? bookImport = null)
+        ISessionRepository sessions, IDbContextFactory<EditorStore> editorStore, IBookImportService? bookImport = null)
     {
         _filePicker = filePicker;
         _books = books;
@@ -65,6 +69,17 @@ public partial class CloudBookEditorViewModel
         _processing = new BookProcessingService(blobs, pinyin, llm, ocr, ocrRouter);
         _pageManagement = new PageManagementService(books, pages, blobs, auth, ocr, telemetry, logger, TimeSpan.FromHours(1));
         _importScan = new ImportScanCoordinator(pdfImport, bookImport!, imageCapture, sessions, logger);
+        _pdfImport = pdfImport;
+        db = editorStore.CreateDbContext();
+        db.Database.EnsureCreated();
+        cloud = new EditorCloudSync(db, books, pages, auth, () => CurrentBookId);
+        app = new EditorAppContext(telemetry, blobs, imageCache, ocrRouter, cloudOcr);
+        casualRepo = new CasualPageRepository(db);
+        this.tts = new EditorSpeech(this);
+        cameraService = new InlineCameraCapture(imageCapture, ocrRouter);
+        filePickerService = new PageFilePicker(filePicker, ocrRouter);
+        EditorView = new EditorViewRefresher(this);
+        LocalImageStore.Configure(blobs, PagePhotoFolderAsync, Path.Combine(AppServices.DataFolder, "page-images"));
 
         _ui = DispatcherQueue.GetForCurrentThread();
         _player = new ReadAloudPlayer(tts, speaker, logger, _ui);
@@ -97,9 +112,6 @@ public partial class CloudBookEditorViewModel
         EditorImageHeight = textSettings.ImageHeight;
         SpeedIndex = 1;
     }
-
-    /// <summary>The open book's pages, in order.</summary>
-    public ObservableCollection<EditorPageItem> PageItems => _pageItems;
 
     public ObservableCollection<string> SpeedOptions => _speedOptions;
 
@@ -138,10 +150,9 @@ public partial class CloudBookEditorViewModel
         ErrorMessage = null;
         try
         {
-            var list = await _books.GetForCurrentUserAsync();
-            Books = new ObservableCollection<Book>(list);
-            SelectedBook = list.FirstOrDefault(b => b.Id == bookId) ?? list.FirstOrDefault();
-            if (list.Count == 0) StatusMessage = "No books yet: add one in the library.";
+            await LoadBooksAsync();
+            SelectedBook = Books.FirstOrDefault(b => b.Id == bookId) ?? Books.FirstOrDefault();
+            if (Books.Count == 0) StatusMessage = "No books yet: add one in the library.";
         }
         catch (Exception ex)
         {
@@ -184,6 +195,8 @@ public partial class CloudBookEditorViewModel
         _pageItems.Clear();
         SelectedPage = null;
         CurrentBookId = book?.Id;
+        CurrentBook = book;
+        BookId = book?.Id.ToString();
         if (book is null) return;
 
         _lastBookSettings.SetLastBookId(book.Id);
@@ -204,30 +217,8 @@ public partial class CloudBookEditorViewModel
         StatusMessage = $"Opening {book.Title}…";
         try
         {
-            var pages = await _pages.GetForBookAsync(book.Id);
-            if (CurrentBookId != book.Id) return;
-            foreach (var page in pages.OrderBy(p => p.PageNumber))
-            {
-                var item = new EditorPageItem
-                {
-                    PageId = page.Id,
-                    Version = page.Version,
-                    PageNumber = page.PageNumber,
-                    Position = _pageItems.Count,
-                    BlobPath = page.ImageBlobPath,
-                    ReferenceText = page.ReferenceText,
-                    Pinyin = page.Pinyin,
-                    EnglishTranslation = page.EnglishTranslation,
-                    PrintedPinyin = page.PrintedPinyin,
-                    Skipped = page.Skipped,
-                };
-                item.PropertyChanged += OnPageItemChanged;
-                _pageItems.Add(item);
-            }
-            OnPropertyChanged(nameof(PagePlaceholderText));
-            SelectedPage = _pageItems.FirstOrDefault();
+            await LoadPagesAsync();
             StatusMessage = null;
-            await LoadPageImagesAsync(book.Id);
         }
         catch (Exception ex)
         {
@@ -291,6 +282,8 @@ public partial class CloudBookEditorViewModel
             AutoSaveStatus = "Saving…";
             item.Version = await _pages.UpdateContentAsync(item.PageId, item.Version, item.ReferenceText ?? string.Empty,
                 item.Pinyin ?? string.Empty, item.EnglishTranslation ?? string.Empty, item.Skipped, item.TakePendingTextSource());
+            await cloud.AcceptSavedPageAsync(item.PageId, item.ReferenceText, item.Pinyin, item.EnglishTranslation, item.Skipped,
+                item.Version);
             AutoSaveStatus = $"Saved {item.PageLabel}";
             return true;
         }
@@ -346,11 +339,10 @@ public partial class CloudBookEditorViewModel
         }
     }
 
-    /// <summary>Reads the selected page's text aloud.</summary>
-    [RelayCommand]
-    private async Task ReadPageAsync()
+    /// <summary>Reads a page's text aloud.</summary>
+    private async Task ReadFromPageAsync(EditorPageItem page)
     {
-        var text = SelectedPage?.ReferenceText;
+        var text = page.ReferenceText;
         if (string.IsNullOrWhiteSpace(text)) return;
         if (!_speaker.HasSpeech)
         {
@@ -378,6 +370,13 @@ public partial class CloudBookEditorViewModel
         {
             IsReading = false;
         }
+    }
+
+    /// <summary>The blob folder a new page photo of the open book goes to.</summary>
+    private async Task<string> PagePhotoFolderAsync()
+    {
+        var familyId = await _auth.GetFamilyIdAsync() ?? throw new InvalidOperationException("Join or create a family first.");
+        return $"book-pages/{familyId}/{CurrentBookId}";
     }
 
     public partial class EditorPageItem

@@ -491,9 +491,6 @@ public partial class CloudBookEditorViewModel : ObservableObject, IReadAloudTran
     public bool IsNotReading => !IsReading;
 
     [RelayCommand(CanExecute = nameof(CanGoPreviousPage))]
-    private void GoFirstPage() => SelectedPage = _pageItems[0];
-
-    [RelayCommand(CanExecute = nameof(CanGoPreviousPage))]
     private void GoPreviousPage() => SelectedPage = _pageItems[SelectedIndex - 1];
 
     [RelayCommand(CanExecute = nameof(CanGoNextPage))]
@@ -501,54 +498,6 @@ public partial class CloudBookEditorViewModel : ObservableObject, IReadAloudTran
 
     [RelayCommand(CanExecute = nameof(CanGoNextPage))]
     private void GoLastPage() => SelectedPage = _pageItems[^1];
-
-    /// <summary>Reads the selected page's photo as a grid of characters into its text.</summary>
-    [RelayCommand(CanExecute = nameof(ShowScanCharacterList))]
-    private Task ScanCharacterListAsync(CancellationToken ct) =>
-        SelectedPage is null ? Task.CompletedTask : ScanPagesAsync([SelectedPage], spellingList: false, ct);
-
-    /// <summary>Reads the selected page's photo as a spelling list into its text.</summary>
-    [RelayCommand(CanExecute = nameof(ShowScanSpellingList))]
-    private Task ScanSpellingListAsync(CancellationToken ct) =>
-        SelectedPage is null ? Task.CompletedTask : ScanPagesAsync([SelectedPage], spellingList: true, ct);
-
-    /// <summary>Reads every page's photo as a spelling list.</summary>
-    [RelayCommand(CanExecute = nameof(ShowScanSpellingList))]
-    private Task ScanSpellingListAllAsync(CancellationToken ct) => ScanPagesAsync(_pageItems.ToList(), spellingList: true, ct);
-
-    /// <summary>Runs the cloud OCR in list mode over each page that has a photo; pages without one are skipped.</summary>
-    private async Task ScanPagesAsync(IReadOnlyList<EditorPageItem> pages, bool spellingList, CancellationToken ct)
-    {
-        IsBusy = true;
-        ScanListWarningMessage = null;
-        var scanned = 0;
-        try
-        {
-            foreach (var page in pages.Where(p => p.BlobPath is not null))
-            {
-                StatusMessage = $"Reading {page.PageLabel}…";
-                await using var image = await _blobs.DownloadAsync(page.BlobPath!, ct);
-                using var bytes = new MemoryStream();
-                await image.CopyToAsync(bytes, ct);
-                var result = await _cloudOcr.RecognizeAsync(bytes.ToArray(), SelectedOcrEngine?.Provider.ToString(),
-                    LanguageIndex == 1 ? "en" : "zh", listGrid: !spellingList, spellingList: spellingList, ct);
-                if (result is null) continue;
-                page.ReferenceText = result.Text;
-                if (result.Warnings.Count > 0) ScanListWarningMessage = string.Join(" ", result.Warnings);
-                scanned++;
-            }
-            StatusMessage = scanned == 0 ? "No page with a photo to read." : $"Read {scanned} page(s).";
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            _logger.LogWarning(ex, "List scan failed");
-            ErrorMessage = "Couldn't read the list. Check the connection and try again.";
-        }
-        finally
-        {
-            IsBusy = false;
-        }
-    }
 
     private int PageChars(int index) => _pageItems[index].ReferenceText?.Length ?? 0;
 

@@ -4,7 +4,7 @@ namespace AlmeBex.Core.CloudBackend.Models;
 /// One family-scoped catalogue row. Share, seeded-example and sync fields live on the same row, so
 /// each family copy holds its own metadata apart from its source.
 /// </summary>
-public class Book
+public partial class Book
 {
     /// <summary>Processing states the library assistant can filter books by.</summary>
     public const string StatusQueued = "queued";

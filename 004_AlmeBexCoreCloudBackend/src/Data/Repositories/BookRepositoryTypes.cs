@@ -22,7 +22,11 @@ public sealed record BookMetadataPatch(
     bool? LooksLikeRestricted = null,
     string? Isbn = null,
     string? Extension = null,
-    int? TotalPagesInFile = null);
+    int? TotalPagesInFile = null,
+    string? Title = null,
+    string? Author = null,
+    string? Summary = null,
+    string? TitleTranslated = null);
 
 /// <summary>The fields a new book starts with.</summary>
 public sealed record NewBookDraft(

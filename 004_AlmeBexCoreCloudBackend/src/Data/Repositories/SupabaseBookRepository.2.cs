@@ -164,6 +164,10 @@ public sealed class SupabaseBookRepository : IBookRepository
         if (patch.Isbn is not null) existing.Isbn = patch.Isbn;
         if (patch.Extension is not null) existing.Extension = patch.Extension;
         if (patch.TotalPagesInFile is not null) existing.TotalPagesInFile = patch.TotalPagesInFile;
+        if (patch.Title is not null) existing.Title = patch.Title;
+        if (patch.Author is not null) existing.Author = patch.Author;
+        if (patch.Summary is not null) existing.Summary = patch.Summary;
+        if (patch.TitleTranslated is not null) existing.TitleTranslated = patch.TitleTranslated;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
