@@ -198,12 +198,12 @@ public sealed class EditorCloudSync(EditorStore db, IBookRepository books, IPage
 
         if (changed)
         {
-            var order = local.OrderBy(p => p.PageNumber).Select(p => p.Id).ToList();
-            var cloudOrder = (await pages.GetForBookAsync(bookId, ct)).OrderBy(p => p.PageNumber).Select(p => p.Id).ToList();
+            var order = local.OrderBy(p => p.PageNumber).Select(p => (p.Id, p.PageNumber)).ToList();
+            var cloudOrder = (await pages.GetForBookAsync(bookId, ct)).OrderBy(p => p.PageNumber).Select(p => (p.Id, p.PageNumber)).ToList();
             if (!order.SequenceEqual(cloudOrder))
             {
                 for (var i = 0; i < order.Count; i++)
-                    await pages.MovePageAsync(order[i], i, ct);
+                    await pages.MovePageAsync(order[i].Id, i, ct);
             }
         }
         db.ChangedPageIds.RemoveWhere(localIds.Contains);

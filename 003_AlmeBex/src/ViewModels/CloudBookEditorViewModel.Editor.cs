@@ -99,8 +99,12 @@ public partial class CloudBookEditorViewModel
         NoticeBooks = new ObservableCollection<Book>(list.Where(b => b.NeedsReview));
     }
 
-    /// <summary>Opens the selected book again: its details and its pages.</summary>
-    private Task LoadBookDataAsync() => OpenBookAsync(SelectedBook);
+    /// <summary>Opens the selected book again (listing it when it is new): its details and its pages.</summary>
+    private Task LoadBookDataAsync()
+    {
+        if (SelectedBook is { } book && !Books.Contains(book)) Books.Add(book);
+        return OpenBookAsync(SelectedBook);
+    }
 
     /// <summary>Sends the open book's saved changes, reads its pages back and rebuilds the page list.</summary>
     private async Task LoadPagesAsync()
@@ -183,6 +187,7 @@ public partial class CloudBookEditorViewModel
     {
         if (string.IsNullOrWhiteSpace(text)) return existing ?? [];
         var needed = text.Count(SpellingRowMatcher.IsHan);
+        if (needed == 0) return existing ?? [];
         if (existing is { Count: > 0 } && existing.Count >= needed) return existing;
         if (Repo?.GetCachedPinyin(text) is { Count: > 0 } cached) return cached;
         if (!_llm.IsConfigured) return existing ?? [];
@@ -219,6 +224,7 @@ public partial class CloudBookEditorViewModel
         page.Position = index;
         page.PropertyChanged += OnPageItemChanged;
         _pageItems[index] = page;
+        _ = LoadPageImageAsync(page);
     }
 
     /// <summary>Adds a page to the list in page-number order.</summary>
@@ -230,6 +236,22 @@ public partial class CloudBookEditorViewModel
         _pageItems.Insert(index, page);
         OnPropertyChanged(nameof(PagePlaceholderText));
         OnPropertyChanged(nameof(PagePositionText));
+        _ = LoadPageImageAsync(page);
+    }
+
+    /// <summary>Shows a page's picture from the image cache.</summary>
+    private async Task LoadPageImageAsync(EditorPageItem page)
+    {
+        if (page.BlobPath is null) return;
+        try
+        {
+            var uri = await _imageCache.GetDisplayUriAsync(page.BlobPath);
+            page.ImageUrl = uri is not null && Path.IsPathRooted(uri) ? new Uri(uri).AbsoluteUri : uri;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "No image for page {PageId}", page.PageId);
+        }
     }
 
     private void RefreshPageOcrState(EditorPageItem page)
