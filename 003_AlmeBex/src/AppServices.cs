@@ -253,5 +253,7 @@ public static class AppServices
         services.AddSingleton<IPinyinMasteryService, PinyinMasteryService>();
         // Book editor: its first-open work, warmed off the UI thread once the shell is up.
         services.AddSingleton<EditorOpenService>();
+        // The book editor's store on the device: the books it edits and the open book's pages.
+        services.AddDbContextFactory<AlmeBex.Core.Data.EditorStore>(o => o.UseSqlite($"Data Source={Path.Combine(DataFolder, "editor.db")}"));
     }
 }
