@@ -7,7 +7,11 @@ namespace AlmeBex.ViewModels;
 public sealed partial class PendingPhoto : ObservableObject
 {
     [ObservableProperty] private int _index;
-    [ObservableProperty] private ImageSource? _preview;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(Uri))] private ImageSource? _preview;
+
+    /// <summary>The preview, under the name the spelling page's photo list binds.</summary>
+    public ImageSource? Uri => Preview;
+
     /// <summary>The photo's name and description, as the student edits them.</summary>
     [ObservableProperty] private string _caption = "";
     [ObservableProperty] private string _altText = "";

@@ -50,8 +50,14 @@ public sealed partial class SpellingPlayViewModel
     {
         base.OnPropertyChanged(e);
         if (e.PropertyName is { } name && LayoutSources.Contains(name))
-            foreach (var layout in LayoutNames)
-                base.OnPropertyChanged(new PropertyChangedEventArgs(layout));
+            NotifyLayout();
+    }
+
+    /// <summary>Re-reads every layout member; also once the words are in, which no source announces.</summary>
+    private void NotifyLayout()
+    {
+        foreach (var layout in LayoutNames)
+            base.OnPropertyChanged(new PropertyChangedEventArgs(layout));
     }
 
     // ----- Heading and mode -----
@@ -140,8 +146,8 @@ public sealed partial class SpellingPlayViewModel
         }
     }
 
-    /// <summary>The words before the results, the marked rows after.</summary>
-    public System.Collections.IEnumerable WordPractices => IsResults ? ResultCards : Words;
+    /// <summary>The words before the sheet photo, the marked rows from then on.</summary>
+    public System.Collections.IEnumerable WordPractices => IsPhotoCapture || IsResults ? ResultCards : Words;
 
     public IReadOnlyList<string> LeftColumWords => Words.Take((Words.Count + 1) / 2).Select(w => w.WordText).ToList();
 
@@ -155,7 +161,8 @@ public sealed partial class SpellingPlayViewModel
 
     public string? ResultsSummary => IsResults ? (HasHeadline ? HeadlineText : OverallFeedback) : PhotoInstructionText;
 
-    public bool HasWords => IsResults && ResultCards.Count > 0;
+    /// <summary>The results side shows on the photo step (its photo button) and on marked results.</summary>
+    public bool HasWords => IsPhotoCapture || (IsResults && ResultCards.Count > 0);
 
     public bool HasUnknownWords => ResultCards.Any(c => c.IsCorrect is null);
 
@@ -185,7 +192,8 @@ public sealed partial class SpellingPlayViewModel
         set => SayingSpeed = Math.Clamp(value, MinSpeed, MaxSpeed);
     }
 
-    public string SpeedDisplayText => SayingSpeedText;
+    /// <summary>The speed as a multiplier (e.g. "1.25×"), as the speed slider's tooltip shows it.</summary>
+    public string SpeedDisplayText => _sayingSpeed.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture) + "×";
 
     public bool CanDecreaseSpeed => _sayingSpeed > MinSpeed + 0.001;
 

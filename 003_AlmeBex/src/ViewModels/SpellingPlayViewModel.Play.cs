@@ -79,6 +79,7 @@ public sealed partial class SpellingPlayViewModel
         finally
         {
             IsBusy = false;
+            NotifyLayout();
         }
     }
 
@@ -315,7 +316,8 @@ public sealed partial class SpellingPlayViewModel
     [RelayCommand]
     private void StartSayRepeat()
     {
-        CancelSayRepeat();
+        // The say round's chain exists once a round has started; before that there is nothing to cancel.
+        if (_sayChainField is not null) CancelSayRepeat();
         _sayIndex = 0;
         _sayCancelled = false;
         SayItemResults.Clear();
@@ -426,7 +428,7 @@ public sealed partial class SpellingPlayViewModel
     {
         CancelDictation();
         _sayCancelled = true;
-        CancelSayRepeat();
+        if (_sayChainField is not null) CancelSayRepeat();
         StopSpeaking();
         OnLeaving();
         CloseRequested?.Invoke(this, EventArgs.Empty);

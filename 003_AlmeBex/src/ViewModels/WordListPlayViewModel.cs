@@ -195,6 +195,7 @@ public partial class WordListPlayViewModel : ObservableObject
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty,
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(CanStartGame)),
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(CanStartTest)),
+     CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(TestProgressText)),
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowAllSkippedHint)),
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(HasCards)),
      CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(HasPlayableDeck)),
