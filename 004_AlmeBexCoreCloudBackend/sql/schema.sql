@@ -1578,6 +1578,14 @@ BEGIN
 END $$;
 CREATE TRIGGER devices_hand_over BEFORE INSERT ON devices FOR EACH ROW EXECUTE FUNCTION devices_hand_over();
 
+-- A family member's activity row (flash-card sessions, games, tests...) belongs to that member's family; the
+-- app leaves the family unset on some of them (flash-card sessions send the empty id). Its policy then checks it.
+CREATE FUNCTION family_from_user() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    NEW.family_id := coalesce((SELECT family_id FROM users WHERE id = NEW.user_id), NEW.family_id);
+    RETURN NEW;
+END $$;
+
 DO $$
 DECLARE
     f regprocedure;
@@ -1593,6 +1601,9 @@ BEGIN
              WHERE c.relnamespace = 'public'::regnamespace AND c.relkind = 'r' LOOP
         EXECUTE format('ALTER TABLE %I ENABLE ROW LEVEL SECURITY', t.relname);
         EXECUTE format('CREATE POLICY family_rows ON %I USING (family_id IN (SELECT auth.family_ids()))', t.relname);
+        IF t.has_user THEN
+            EXECUTE format('CREATE TRIGGER family_from_user BEFORE INSERT ON %I FOR EACH ROW EXECUTE FUNCTION family_from_user()', t.relname);
+        END IF;
         IF t.has_user OR t.has_reader THEN
             EXECUTE format('CREATE POLICY granted_rows ON %I FOR SELECT USING (%I IN (SELECT auth.granted_reader_ids()))',
                            t.relname, CASE WHEN t.has_user THEN 'user_id' ELSE 'reader_id' END);

@@ -90,6 +90,19 @@ public class CloudBackendTests
     }
 
     [Fact]
+    public async Task FlashCardSessionIsSavedUnderTheReadersFamily()
+    {
+        var (client, auth, _) = await SignUpAsync();
+        var sessions = new SupabaseFlashcardSessionRepository(client, NullLogger<SupabaseFlashcardSessionRepository>.Instance, auth);
+        var bookId = Guid.NewGuid();
+
+        var id = await sessions.RecordAsync(bookId, cardsTotal: 5, cardsSeen: 4, completed: false, sectionIndex: 1);
+
+        var saved = Assert.Single(await sessions.QueryAsync(auth.CurrentUserId));
+        Assert.Equal((id, auth.Uid!.Value, (Guid?)bookId, 5, 4, false), ((Guid?)saved.Id, saved.FamilyId, saved.BookId, saved.CardsTotal, saved.CardsSeen, saved.Completed));
+    }
+
+    [Fact]
     public async Task LocalMirrorSavesABookAndReadsItBack()
     {
         var mirror = NewMirror();
