@@ -73,7 +73,8 @@ public partial class App : AppBase
 
     /// <summary>
     /// The gate every launch and sign-in passes: signed out → sign-in; signed in without a family →
-    /// create one; a family without a valid licence → the no-licence page; else the shell.
+    /// accept the invitation waiting for the address, else create one; a family without a valid
+    /// licence → the no-licence page; else the shell.
     /// Runs again only when the signed-in account or its family changes, not on a token refresh.
     /// </summary>
     private async Task ShowStartPageAsync()
@@ -87,6 +88,8 @@ public partial class App : AppBase
             await GoAsync("SignIn");
             return;
         }
+        if (!auth.HasAppUser && await PendingInviteIdAsync() is { } inviteId && await GoAsync("AcceptInvite", inviteId))
+            return;
         if (!auth.HasAppUser && await GoAsync("CreateFamily"))
             return;
         var licence = await GetLicenceAsync();
@@ -97,8 +100,22 @@ public partial class App : AppBase
     }
 
     /// <summary>Opens the page of <paramref name="route"/> unless it is already on screen.</summary>
-    private async Task<bool> GoAsync(string route) =>
-        _rootFrame!.Content?.GetType().Name == route + "Page" || await new FrameNavigator(_rootFrame).NavigateRouteAsync(this, route);
+    private async Task<bool> GoAsync(string route, object? data = null) =>
+        _rootFrame!.Content?.GetType().Name == route + "Page" || await new FrameNavigator(_rootFrame).NavigateRouteAsync(this, route, data);
+
+    /// <summary>The invitation waiting for the signed-in address, if any.</summary>
+    private static async Task<Guid?> PendingInviteIdAsync()
+    {
+        try
+        {
+            return (await Services.GetRequiredService<AlmeBex.Core.CloudBackend.Data.Repositories.IFamilyInviteRepository>().GetPendingForMeAsync()).FirstOrDefault()?.Id;
+        }
+        catch (Exception e)
+        {
+            Services.GetRequiredService<ILogger<App>>().LogWarning(e, "Looking up a pending invitation failed");
+            return null;
+        }
+    }
 
     private static async Task<AlmeBex.Licensing.Contracts.LicenseInfo?> GetLicenceAsync()
     {

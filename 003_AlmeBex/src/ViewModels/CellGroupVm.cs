@@ -43,9 +43,9 @@ public sealed partial class CellGroupVm : ObservableObject, IReportClipTarget
 
     // The adjust box's identity — the group is a valid adjust target exactly
     // when these are set (design factory-doc §1): segment, unit range.
-    public int SegmentIndex { init => segmentIndex = value; }
-    public int FirstUnit { init => firstUnit = value; }
-    public int LastUnit { init => lastUnit = value; }
+    public int SegmentIndex { get => segmentIndex; init => segmentIndex = value; }
+    public int FirstUnit { get => firstUnit; init => firstUnit = value; }
+    public int LastUnit { get => lastUnit; init => lastUnit = value; }
     public bool CanAdjust { init => canAdjust = value; }
     public bool IsAdjusted { init => isAdjusted = value; }
     public string AdjustTooltip { get; } = "";

@@ -115,6 +115,19 @@ public sealed partial class ReadingReportPage : Page
     }
 
     /// <summary>
+    /// Opens the card the reading's playback stands in (the group of words behind one transcript
+    /// segment) for trimming; nothing opens while the position is in no card with audio.
+    /// </summary>
+    private void OnAdjustCardClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: BookReadingRow { Playback: { } playback } row }) return;
+        var at = playback.PositionSeconds;
+        if (row.CellGroups.FirstOrDefault(g => g.ClipStart <= at && g.ClipEnd > at) is not { } card) return;
+        Frame.Navigate(typeof(CardTrimPage),
+            new CardTrimRequest(row.SessionId, card.SegmentIndex, card.FirstUnit, card.LastUnit, row.Language));
+    }
+
+    /// <summary>
     /// Saves the tapped reading's recording through the platform file picker.
     /// </summary>
     private async void OnDownloadRecordingClick(object sender, RoutedEventArgs e)

@@ -45,6 +45,12 @@ public sealed partial class SettingsPage : Page
 
     private void OnManageDevices(object sender, RoutedEventArgs e) => Frame.Navigate(typeof(ManageDevicesPage));
 
+    private void OnOpenReaderProfile(object sender, RoutedEventArgs e)
+    {
+        if (this.Vm.SelectedProfileReader is { } reader)
+            Frame.Navigate(typeof(ReaderProfilePage), new ReaderProfileRequest(reader.UserId));
+    }
+
     private async void OnManageSubscription(object sender, RoutedEventArgs e)
     {
         if (!this.Vm.IsPremium) return;
