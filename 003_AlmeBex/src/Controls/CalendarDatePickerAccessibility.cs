@@ -110,11 +110,12 @@ public static partial class CalendarDatePickerAccessibility
 						$"{date.Date.Day} {date.ToString("MMMM", null)} {date.Date.Year}");
 				}
 			}
-			else if (child is CalendarViewItem item)
+			else if (child is CalendarViewBaseItem item)
 			{
-				// Month and year items use their displayed content. Null content becomes an empty
+				// Month and year items use their displayed text (Uno keeps CalendarViewItem and its
+				// content internal; the text is the item's own text block). No text becomes an empty
 				// string.
-				var date = item.Content?.ToString() ?? "";
+				var date = FindElements<TextBlock>(item).FirstOrDefault()?.Text ?? "";
 				if (AutomationProperties.GetName(item) is not { Length: > 0 })
 				{
 					AutomationProperties.SetName(item, date);
