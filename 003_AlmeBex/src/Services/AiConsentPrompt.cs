@@ -62,6 +62,9 @@ public sealed class AiConsentPrompt : IAiConsentPrompt
                 return false; // Silent model download in progress
 
             var answer = await ShowExplainDialogAsync(purpose, xamlRoot, ct);
+            // Enable is stored, so the next request proceeds without asking again.
+            if (answer == AiExplainDialogResult.Enable)
+                await _consent.EnableBothAsync(ct);
             // Open Settings counts as consent, the same as Enable. Not now or any other dismissal
             // returns false.
             return answer is AiExplainDialogResult.Enable or AiExplainDialogResult.OpenSettings;

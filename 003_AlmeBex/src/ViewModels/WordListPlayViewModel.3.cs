@@ -38,7 +38,7 @@ public partial class WordListPlayViewModel : ObservableObject
     /// </summary>
     public string TestProgressText =>
         IsTestRunning
-            ? $"Word {TestItemIndex + 1} of {_testItems.Count} · {SecondsRemaining} s left"
+            ? $"Word {Math.Min(TestItemIndex + 1, _testItems.Count)} of {_testItems.Count} · {SecondsRemaining} s left"
             : $"{(_testItems.Count == 0 ? CardCount : _testItems.Count)} words · {SecondsPerCard} s per word";
 
 
