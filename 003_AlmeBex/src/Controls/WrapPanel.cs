@@ -64,7 +64,8 @@ public class WrapPanel : Panel
 
     protected override Windows.Foundation.Size ArrangeOverride(Windows.Foundation.Size finalSize) => Place(finalSize, arrange: true);
 
-    /// <summary>Runs the children along the main axis, starting a new line where the next one would overflow.</summary>
+    /// <summary>Runs the children along the main axis, starting a new line where the next one would overflow or
+    /// the one before ends its line.</summary>
     private Windows.Foundation.Size Place(Windows.Foundation.Size size, bool arrange)
     {
         var horizontal = Orientation == Orientation.Horizontal;
@@ -72,10 +73,11 @@ public class WrapPanel : Panel
         var gap = horizontal ? HorizontalSpacing : VerticalSpacing;
         var lineGap = horizontal ? VerticalSpacing : HorizontalSpacing;
         double u = 0, v = 0, line = 0, extent = 0;
+        var breakLine = false;
         foreach (var child in Children)
         {
             var (cu, cv) = horizontal ? (child.DesiredSize.Width, child.DesiredSize.Height) : (child.DesiredSize.Height, child.DesiredSize.Width);
-            if (u > 0 && u + cu > limit)
+            if (u > 0 && (breakLine || u + cu > limit))
             {
                 v += line + lineGap;
                 u = line = 0;
@@ -85,6 +87,8 @@ public class WrapPanel : Panel
             u += cu + gap;
             line = Math.Max(line, cv);
             extent = Math.Max(extent, u - gap);
+            // An item that ends its line (IWrapLineBreak, e.g. a page text's line break) sends the next one to a new line.
+            breakLine = child is FrameworkElement { DataContext: IWrapLineBreak { IsWrapLineBreak: true } };
         }
         var total = v + line;
         return horizontal ? new Windows.Foundation.Size(extent, total) : new Windows.Foundation.Size(total, extent);

@@ -611,6 +611,9 @@ public partial class ReadingChar
     /// <summary>The same character with no highlight, selection or read state.</summary>
     public bool IsReadable => IsHighlightable;
 
+    /// <summary>The width a space keeps on the page, where a text block holding only a space measures nothing.</summary>
+    public double MinWidth => !IsLineBreak && string.IsNullOrWhiteSpace(Text) ? 8 : 0;
+
     public static ReadingChar Plain(ReadingChar c) =>
         new() { Text = c.Text, IsLineBreak = c.IsLineBreak, IsHighlightable = c.IsHighlightable, EndsLine = c.EndsLine };
 }
