@@ -8,6 +8,14 @@ namespace AlmeBex.ViewModels;
 /// <summary>How a comment reads once the names stop doing the talking — the classroom lens.</summary>
 public static class CommentAuthorship
 {
+	/// <summary>
+	/// The signed-in account as a comment author: a teacher writes through the classroom (guardian) lens, a reader
+	/// or their family as the learner's side; null when no one is signed in.
+	/// </summary>
+	public static CommentAuthorKind? Of(IAuthService auth) =>
+		auth.CurrentUserId is null ? null
+			: auth.CurrentRole is UserRole.Teacher ? CommentAuthorKind.GuardianLens : CommentAuthorKind.Learner;
+
 	/// <summary>null = show attribution; non-null = the lens the comments are read through.</summary>
 	public static async Task<CommentAuthorKind?> Resolve(
 		IAuthService auth,

@@ -80,7 +80,7 @@ public sealed partial class ReaderCommentsSession : ObservableObject
     public string CancelLabel => _editing is null ? "Close" : "Cancel";
     public string ShowDeletedLabel { get; } = "Show deleted";
     
-    public string EmptyText { get; } = """
+    public string EmptyText => HasComments ? "" : """
         No comments yet. Ask your teacher to leave a note for you so you can look back at it later, or add one yourself.
         """.ReplaceLineEndings(" ");
 
@@ -261,11 +261,13 @@ public sealed partial class ReaderCommentsSession : ObservableObject
         return copy;
     }
 
-    /// <summary>Soft-deletes a comment on <paramref name="readingId"/>'s comments.</summary>
+    /// <summary>
+    /// Soft-deletes a comment on <paramref name="readingId"/>'s comments. Nothing reloads: the panel keeps the row
+    /// in place with its Restore button.
+    /// </summary>
     public async Task DeleteCommentAsync(Guid readingId, Guid commentId)
     {
         await _comments.DeleteAsync(commentId);
-        Mutated?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Brings soft-deleted comments on <paramref name="readingId"/>'s comments back.</summary>
@@ -273,7 +275,6 @@ public sealed partial class ReaderCommentsSession : ObservableObject
     {
         foreach (var id in commentIds)
             await _comments.RestoreAsync(id);
-        Mutated?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>

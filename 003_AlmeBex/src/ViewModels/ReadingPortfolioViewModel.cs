@@ -189,8 +189,25 @@ public partial class ReadingPortfolioViewModel : ObservableObject
     {
         Comments = _comments is null || SelectedReader is null
             ? null
-            : new ReaderCommentsSession(_comments, SelectedReader.Id, null, null, _auth.CurrentUserId,
+            : new ReaderCommentsSession(_comments, SelectedReader.Id, null, CommentAuthorship.Of(_auth), _auth.CurrentUserId,
                 _auth.CurrentRole is UserRole.Admin or UserRole.Manager, canOpenReading: true, logger: _logger);
+        if (Comments is not { } session) return;
+        var readerId = SelectedReader!.Id;
+        session.Mutated += async (_, _) => await LoadCommentsAsync(session, readerId);
+        _ = LoadCommentsAsync(session, readerId);
+    }
+
+    /// <summary>Hands the comments panel the reader's comments.</summary>
+    private async Task LoadCommentsAsync(ReaderCommentsSession session, Guid readerId)
+    {
+        try
+        {
+            session.Apply(await _comments!.ListForReaderAsync(readerId));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Comments for reader {ReaderId} could not be loaded", readerId);
+        }
     }
 
     public event EventHandler<Guid>? ReadingRequested;

@@ -52,6 +52,7 @@ public partial class ReadingReportViewModel
                 .OrderByDescending(s => s.StartedAt)
                 .ToList();
             _canReview = _auth.CurrentRole is not null && _auth.CurrentUserId != request.ReaderId;
+            _commentAuthorKind = CommentAuthorship.Of(_auth);
 
             foreach (var old in Readings) old.DetachKaraoke();
             Readings.Clear();
@@ -204,10 +205,27 @@ public partial class ReadingReportViewModel
     {
         foreach (var row in Readings)
         {
-            row.Comments ??= _comments is null ? null : new ReaderCommentsSession(_comments, row.Session.UserId,
+            if (row.Comments is not null || _comments is null) continue;
+            row.Comments = new ReaderCommentsSession(_comments, row.Session.UserId,
                 new AlmeBex.Core.Teaching.CommentAnchor(AlmeBex.Core.Teaching.CommentAnchorKind.Session, row.SessionId),
                 _commentAuthorKind, _auth.CurrentUserId, _auth.CurrentRole is UserRole.Admin or UserRole.Manager,
                 logger: _logger);
+            row.Comments.Mutated += async (_, _) => await LoadCommentsAsync(row);
+            _ = LoadCommentsAsync(row);
+        }
+    }
+
+    /// <summary>Hands the reading's comments panel the reader's comments on this reading.</summary>
+    private async Task LoadCommentsAsync(BookReadingRow row)
+    {
+        try
+        {
+            var all = await _comments!.ListForReaderAsync(row.Session.UserId);
+            row.Comments?.Apply(all.Where(c => c.SessionId == row.SessionId).ToList());
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Comments on reading {SessionId} could not be loaded", row.SessionId);
         }
     }
 
