@@ -255,5 +255,10 @@ public static class AppServices
         services.AddSingleton<EditorOpenService>();
         // The book editor's store on the device: the books it edits and the open book's pages.
         services.AddDbContextFactory<AlmeBex.Core.Data.EditorStore>(o => o.UseSqlite($"Data Source={Path.Combine(DataFolder, "editor.db")}"));
+        // Reading: a whole-book take saved page by page when the whole-book read ends (no upload preparer exists, as for the reading itself).
+        services.AddSingleton<AlmeBex.Core.CloudBackend.Reading.IWholeBookReadingSaver>(sp => new AlmeBex.Core.CloudBackend.Reading.WholeBookReadingSaver(
+            sp.GetRequiredService<ISessionRepository>(), sp.GetService<AlmeBex.Core.CloudBackend.Reading.IRecordingUploadPreparer>()!,
+            new AlmeBex.Core.CloudBackend.Reading.RecordingTrimmerAudioSlicer(), sp.GetRequiredService<ILogger<AlmeBex.Core.CloudBackend.Reading.WholeBookReadingSaver>>(),
+            sp.GetService<AlmeBex.Core.CloudBackend.Reminders.IReadingActivityService>(), sp.GetService<IAuthService>(), sp.GetService<IPageRepository>()));
     }
 }

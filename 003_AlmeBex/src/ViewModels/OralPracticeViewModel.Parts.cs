@@ -101,6 +101,67 @@ public partial class OralPracticeViewModel
 
     private sealed record OralTurnReply(string ConversationId, string Message);
 
+    /// <summary>Opens the saved record of a conversation about this reading; null when it could not be made.</summary>
+    private async Task<Guid?> BeginSessionAsync(Book book, Page page)
+    {
+        if (_auth.CurrentUser is not { } user) return null;
+        try
+        {
+            return await _oral.StartAsync(new OralSession
+            {
+                UserId = user.Id,
+                FamilyId = user.FamilyId,
+                BookId = book.Id,
+                BookTitleSnapshot = book.Title,
+                PageNumber = page.PageNumber,
+                Language = _targetLanguage,
+                Rung = _rung,
+                LevelLabel = SelectedRung?.Label,
+                GlossLanguage = _language?.EffectiveTag,
+                StartedAt = DateTimeOffset.UtcNow,
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "The oral session could not be started; the conversation goes on unsaved.");
+            return null;
+        }
+    }
+
+    /// <summary>Saves one exchange: the learner's answer, then the tutor's reply.</summary>
+    private async Task SaveTurnsAsync(int turnIndex, string answer, string reply)
+    {
+        if (_sessionId is not Guid sessionId) return;
+        try
+        {
+            await _oral.AddTurnAsync(new OralTurn { SessionId = sessionId, TurnIndex = turnIndex * 2, Speaker = "learner", Text = answer });
+            await _oral.AddTurnAsync(new OralTurn { SessionId = sessionId, TurnIndex = turnIndex * 2 + 1, Speaker = "jas", Text = reply });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Saving oral turn {TurnIndex} failed.", turnIndex);
+        }
+    }
+
+    /// <summary>Closes the conversation under way: marks it completed with its conversation id, or
+    /// drops the record when no turn was taken; then refreshes the history.</summary>
+    private async Task EndSessionAsync()
+    {
+        if (_sessionId is not Guid sessionId) return;
+        var conversationId = _conversationId;
+        _sessionId = null;
+        try
+        {
+            if (conversationId is null) await _oral.DeleteAsync(sessionId);
+            else await _oral.UpdateSessionAsync(sessionId, conversationId, DateTimeOffset.UtcNow);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Closing oral session {SessionId} failed.", sessionId);
+        }
+        await LoadHistoryAsync();
+    }
+
     /// <summary>Feedback on the learner's answer from the oral feedback service: correct when every area is at the rung or above.</summary>
     private async Task<(string? Verdict, bool Heard, bool Correct)> ScoreReadAloudAsync(string answer, OralRung rung)
     {

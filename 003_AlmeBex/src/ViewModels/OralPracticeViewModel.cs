@@ -132,6 +132,7 @@ public partial class OralPracticeViewModel : ObservableObject
     private OralRung _rung = OralRung.GettingAround;
     private string? _pageText;
     private string? _conversationId;
+    private Guid? _sessionId;
     private string? _targetLanguage;
     private int _nextTurnIndex;
     private OralTurnVm? _lastJas;
@@ -836,6 +837,9 @@ public partial class OralPracticeViewModel : ObservableObject
             return;
         }
 
+        // A conversation still under way is closed before the new one starts.
+        await EndSessionAsync();
+
         // Speech and capture are stopped before the turns are cleared, so no late reply lands in
         // the new conversation.
         StopSpeaking();
@@ -875,6 +879,7 @@ public partial class OralPracticeViewModel : ObservableObject
         // The prepared reading opens as a new conversation, so a second Start (or a switch
         // to another book) never carries old turns.
         _conversationId = null;
+        _sessionId = await BeginSessionAsync(book, page);
         SafeSet(() => IsConversation = true);
     }
 
@@ -1028,6 +1033,8 @@ public partial class OralPracticeViewModel : ObservableObject
             _nextTurnIndex = turnIndex + 1;
             IsThinking = false;
         });
+
+        await SaveTurnsAsync(turnIndex, message, reply.Message);
 
         // Scoring runs unawaited, so the tutor starts speaking without waiting for the verdict.
         // Exam turns are never scored here.
@@ -1302,6 +1309,7 @@ public partial class OralPracticeViewModel : ObservableObject
     /// <summary>The view reports a backward navigation here so a discussion still under way ends when the learner leaves it.</summary>
     public void Leave()
     {
+        _ = EndSessionAsync();
         StopSpeaking();
         StopReadAloud();
         ResetReadAloud();
@@ -1312,6 +1320,7 @@ public partial class OralPracticeViewModel : ObservableObject
     [RelayCommand]
     private void NewConversation()
     {
+        _ = EndSessionAsync();
         StopSpeaking();
         _captureSession?.Cancel();
         StopVideo();

@@ -819,6 +819,10 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
             }
         }
 
+        // The whole-book save runs whether or not the read completed.
+        if (Mode == ReadingMode.WholeBook && SelectedBook?.Id is { } bookId)
+            _ = _wholeBookSaver.SaveAsync(bookId);
+
         // Listening credit, the listening record and the review prompt require a complete read
         // with read-aloud shown.
         if (complete && ShowReadAloud)

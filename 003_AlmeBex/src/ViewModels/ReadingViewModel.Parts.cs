@@ -8,6 +8,7 @@ using AlmeBex.Assessment;
 using AlmeBex.Core.Audio;
 using AlmeBex.Core.Audio.Pitch;
 using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.CloudBackend.Reading;
 using AlmeBex.Core.Models;
 using AlmeBex.Core.Reading;
 using AlmeBex.Core.Recording;
@@ -296,7 +297,11 @@ public partial class ReadingViewModel
         public event EventHandler<bool>? Changed { add { } remove { } }
     }
 
-    private sealed class NoOpWholeBookReadingSaver : AlmeBex.Core.CloudBackend.Reading.IWholeBookReadingSaver;
+    private sealed class NoOpWholeBookReadingSaver : AlmeBex.Core.CloudBackend.Reading.IWholeBookReadingSaver
+    {
+        public Task<WholeBookSaveResult> SaveAsync(Guid bookId, CancellationToken ct = default) =>
+            Task.FromResult(new WholeBookSaveResult(WholeBookAlignmentStatus.NothingRead, WholeBookAudioAvailability.Unavailable, []));
+    }
 
     /// <summary>
     /// The read-aloud run over a page sequence: speaks each page's text through the speaker,

@@ -1,7 +1,11 @@
 namespace AlmeBex.Core.CloudBackend.Reading;
 
 /// <summary>Saves a whole-book reading page by page.</summary>
-public interface IWholeBookReadingSaver;
+public interface IWholeBookReadingSaver
+{
+    /// <summary>Saves the book's newest whole-book take as one reading session per page read.</summary>
+    Task<WholeBookSaveResult> SaveAsync(Guid bookId, CancellationToken ct = default);
+}
 
 /// <summary>Cuts one page's audio out of a whole-book recording.</summary>
 public interface IWholeBookAudioSlicer;

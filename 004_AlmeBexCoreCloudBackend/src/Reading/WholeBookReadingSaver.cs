@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 
+using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.CloudBackend.Reminders;
@@ -101,8 +102,12 @@ public sealed partial class WholeBookReadingSaver : IWholeBookReadingSaver
         IRecordingUploadPreparer uploadPreparer,
         IWholeBookAudioSlicer slicer,
         ILogger<WholeBookReadingSaver> logger,
-        IReadingActivityService? activity = null)
+        IReadingActivityService? activity = null,
+        IAuthService? auth = null,
+        IPageRepository? pages = null)
     {
+        _auth = auth;
+        _pages = pages;
         _sessions = sessions;
         _uploadPreparer = uploadPreparer;
         _slicer = slicer;
