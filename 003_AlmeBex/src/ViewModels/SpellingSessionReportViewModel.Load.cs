@@ -36,8 +36,14 @@ public sealed partial class SpellingSessionReportViewModel
             HasMarkingHistory = await _sessions.HasMarkingHistoryAsync(request.SessionId) ?? false;
             CanReassign = _reassign?.CanReassign == true && _users is not null;
             if (_comments is not null && request.ReaderId is { } readerId)
-                Comments = new ReaderCommentsSession(_comments, readerId, null, null, _auth?.CurrentUserId,
-                    IsReviewer, logger: _logger);
+            {
+                var session = new ReaderCommentsSession(_comments, readerId,
+                    new AlmeBex.Core.Teaching.CommentAnchor(AlmeBex.Core.Teaching.CommentAnchorKind.Session, request.SessionId),
+                    _auth is null ? null : CommentAuthorship.Of(_auth), _auth?.CurrentUserId, IsReviewer, logger: _logger);
+                session.Mutated += async (_, _) => await LoadCommentsAsync(session, readerId, request.SessionId);
+                Comments = session;
+                _ = LoadCommentsAsync(session, readerId, request.SessionId);
+            }
             ShowHeadline(request);
             RecomputeCanDelete(request);
             RecomputeCanReanalyse();
@@ -53,6 +59,20 @@ public sealed partial class SpellingSessionReportViewModel
         {
             IsLoading = false;
             RefreshCanAddSheetPhoto();
+        }
+    }
+
+    /// <summary>Hands the comments panel the reader's comments on this session.</summary>
+    private async Task LoadCommentsAsync(ReaderCommentsSession session, Guid readerId, Guid sessionId)
+    {
+        try
+        {
+            var all = await _comments!.ListForReaderAsync(readerId);
+            session.Apply(all.Where(c => c.SessionId == sessionId).ToList());
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Comments on spelling session {SessionId} could not be loaded", sessionId);
         }
     }
 

@@ -11,13 +11,14 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 /// </summary>
 public interface IBookEditRequestRepository
 {
-    /// <summary>Propose a correction. Returns the new request id.</summary>
+    /// <summary>Propose a correction: <paramref name="proposedFieldsJson"/> is a serialized
+    /// <see cref="BookMetadataPatch"/> ({"Title": ..., "Author": ...}). Returns the new request id.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     Task<Guid> SubmitAsync(Guid bookId, string proposedFieldsJson, string reason,
         CancellationToken ct = default);
 
-    /// <summary>Manager approves — RPC binds reviewer to auth.uid() and applies
-    /// the correction to the book.</summary>
+    /// <summary>Manager approves — the signed-in user is recorded as reviewer and
+    /// the proposed fields are applied to the book.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     Task ApproveAsync(Guid requestId, string reviewerNote, CancellationToken ct = default);
 

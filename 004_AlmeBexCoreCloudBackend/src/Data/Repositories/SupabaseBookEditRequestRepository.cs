@@ -15,14 +15,16 @@ public sealed class SupabaseBookEditRequestRepository : IBookEditRequestReposito
 {
     private readonly Supabase.Client _supabase;
     private readonly IAuthService _auth;
+    private readonly IBookRepository _books;
     private readonly ILogger<SupabaseBookEditRequestRepository> _logger;
 
     public SupabaseBookEditRequestRepository(Supabase.Client supabase,
-        IAuthService auth, IRealtimeConnectionGate realtimeGate,
+        IAuthService auth, IRealtimeConnectionGate realtimeGate, IBookRepository books,
         ILogger<SupabaseBookEditRequestRepository> logger)
     {
         _supabase = supabase;
         _auth = auth;
+        _books = books;
         _logger = logger;
         // The subscription starts without being awaited. Both awaits inside catch their
         // exceptions, so the discarded task never faults. Changed stays silent until the gate
@@ -116,13 +118,17 @@ public sealed class SupabaseBookEditRequestRepository : IBookEditRequestReposito
 
         // The filter is on id only, so the current status is not checked and a later review
         // overwrites an earlier one. ReviewedAt comes from the client clock in UTC.
-        await _supabase.From<SupabaseBookEditRequestRow>()
+        var response = await _supabase.From<SupabaseBookEditRequestRow>()
             .Filter("id", Operator.Equals, requestId)
             .Set(r => r.Status, EditRequestStatus.Approved)
             .Set(r => r.ReviewedBy, userId.Value)
             .Set(r => r.ReviewedAt, DateTimeOffset.UtcNow)
             .Set(r => r.ReviewerNote, reviewerNote)
             .Update(cancellationToken: ct);
+        // The approved row's proposed fields are a serialized BookMetadataPatch; they are written onto the book.
+        foreach (var row in response.Models)
+            await _books.UpdateMetadataAsync(row.BookId,
+                System.Text.Json.JsonSerializer.Deserialize<BookMetadataPatch>(row.ProposedFields) ?? new(), ct);
     }
 
     public async Task RejectAsync(Guid requestId, string? reviewerNote, CancellationToken ct = default)
