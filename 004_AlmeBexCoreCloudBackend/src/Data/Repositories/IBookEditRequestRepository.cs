@@ -12,7 +12,8 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 public interface IBookEditRequestRepository
 {
     /// <summary>Propose a correction: <paramref name="proposedFieldsJson"/> is a serialized
-    /// <see cref="BookMetadataPatch"/> ({"Title": ..., "Author": ...}). Returns the new request id.</summary>
+    /// <see cref="BookMetadataPatch"/> with its null members left out ({"Title": ..., "Author": ...}). Returns the new
+    /// request id.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     Task<Guid> SubmitAsync(Guid bookId, string proposedFieldsJson, string reason,
         CancellationToken ct = default);
