@@ -63,7 +63,7 @@ public class CloudBackendTests
     }
 
     [Fact]
-    public async Task BookIsDraftedFoundPublishedAndAssignedInTheCloudDatabase()
+    public async Task BookIsDraftedFoundPublishedAssignedAndEditedInTheCloudDatabase()
     {
         var (client, auth, connectivity) = await SignUpAsync();
         var (family, me) = (auth.Uid!.Value, auth.CurrentUserId!.Value);
@@ -87,6 +87,11 @@ public class CloudBackendTests
         Assert.Equal((assignmentId, bookId, "The Cat", AssignmentKind.EchoReading, 2, 2, "Parent", family),
             (assigned.Id, assigned.BookId, assigned.BookTitle, assigned.Kind, assigned.TargetCount, assigned.Remaining,
              assigned.AuthorName, assigned.FamilyId));
+
+        // An approved edit request's proposed fields land on the book.
+        var edits = new SupabaseBookEditRequestRepository(client, auth, gate, books, NullLogger<SupabaseBookEditRequestRepository>.Instance);
+        await edits.ApproveAsync(await edits.SubmitAsync(bookId, """{"Title": "The Black Cat"}""", "a word is missing"), "thanks");
+        Assert.Equal("The Black Cat", (await books.GetByIdAsync(bookId))!.Title);
     }
 
     [Fact]
