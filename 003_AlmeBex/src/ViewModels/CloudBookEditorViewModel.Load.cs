@@ -280,9 +280,13 @@ public partial class CloudBookEditorViewModel
         try
         {
             AutoSaveStatus = "Saving…";
-            item.Version = await _pages.UpdateContentAsync(item.PageId, item.Version, item.ReferenceText ?? string.Empty,
-                item.Pinyin ?? string.Empty, item.EnglishTranslation ?? string.Empty, item.Skipped, item.TakePendingTextSource());
-            await cloud.AcceptSavedPageAsync(item.PageId, item.ReferenceText, item.Pinyin, item.EnglishTranslation, item.Skipped,
+            // The text box gives its line breaks as "\r"; pages keep "\n", which reading and the lists split on.
+            var text = item.ReferenceText?.ReplaceLineEndings("\n");
+            var pinyin = item.Pinyin?.ReplaceLineEndings("\n");
+            var english = item.EnglishTranslation?.ReplaceLineEndings("\n");
+            item.Version = await _pages.UpdateContentAsync(item.PageId, item.Version, text ?? string.Empty,
+                pinyin ?? string.Empty, english ?? string.Empty, item.Skipped, item.TakePendingTextSource());
+            await cloud.AcceptSavedPageAsync(item.PageId, text, pinyin, english, item.Skipped,
                 item.Version);
             AutoSaveStatus = $"Saved {item.PageLabel}";
             return true;

@@ -686,12 +686,18 @@ public partial class CloudLibraryViewModel : ObservableObject
 		string path = paths[0];
 
 		IsImporting = true;
+		// The dialog's text is used up here, so a later Import PDF doesn't name its book after this one.
 		ShowCreateDialog = false;
+		NewBookTitle = "";
+		NewBookAuthor = "";
 		ImportStatus = $"Copying {Path.GetFileName(path)}...";
 
 		try
 		{
 			BookImportOutcome? created = await _bookImport.ImportAsync(path, new BookImportOptions { Title = title, LanguageCode = language });
+			// The import names only the title; the author typed in the dialog is set on the new book.
+			if (created is not null && author.Length > 0)
+				await _books.UpdateMetadataAsync(created.BookId, new BookMetadataPatch(Author: author));
 			await LoadCoreAsync();
 			// A null outcome clears the status without a message.
 			ImportStatus = created switch

@@ -209,6 +209,9 @@ public partial class WordListPlayViewModel
         RefreshCardBreakdown();
         OnPropertyChanged(nameof(FlashPositionText));
         OnPropertyChanged(nameof(CurrentCardText));
+        // FlashIndex may stay 0, so the steppers are told of the new deck here.
+        NextFlashCardCommand.NotifyCanExecuteChanged();
+        PreviousFlashCardCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnSelectedPinyinModeChanged(PinyinModeOption? value)

@@ -5,6 +5,7 @@ using Supabase;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using Supabase.Postgrest.Responses;
+using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Models;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
@@ -24,11 +25,14 @@ public sealed class SupabaseWordListTestRepository : IWordListTestRepository
 {
     private readonly Client _supabase;
     private readonly ILogger<SupabaseWordListTestRepository> _logger;
+    private readonly IAuthService? _auth;
 
-    public SupabaseWordListTestRepository(Client supabase, ILogger<SupabaseWordListTestRepository> logger)
+    /// <summary>auth is optional; with it a test is saved under the app user the history is read by.</summary>
+    public SupabaseWordListTestRepository(Client supabase, ILogger<SupabaseWordListTestRepository> logger, IAuthService? auth = null)
     {
         _supabase = supabase;
         _logger = logger;
+        _auth = auth;
     }
 
     /// <summary>The operation labels of the log lines.</summary>
@@ -53,7 +57,8 @@ public sealed class SupabaseWordListTestRepository : IWordListTestRepository
         var row = new SupabaseWordListTestRow
         {
             FamilyId = Guid.Empty, // resolved server-side from current_user_family_id()
-            UserId = Guid.TryParse(_supabase.Auth.CurrentUser?.Id, out var currentUserId) ? currentUserId : Guid.Empty,
+            UserId = _auth?.CurrentUserId
+                ?? (Guid.TryParse(_supabase.Auth.CurrentUser?.Id, out var currentUserId) ? currentUserId : Guid.Empty),
             BookId = bookId,
             BookTitleSnapshot = null,
             SectionIndex = sectionIndex,
