@@ -95,7 +95,7 @@ public class CloudBackendTests
     }
 
     [Fact]
-    public async Task FlashCardSessionIsSavedUnderTheReadersFamily()
+    public async Task WordListPracticeAndTestAreSavedUnderTheReadersFamily()
     {
         var (client, auth, _) = await SignUpAsync();
         var sessions = new SupabaseFlashcardSessionRepository(client, NullLogger<SupabaseFlashcardSessionRepository>.Instance, auth);
@@ -105,6 +105,11 @@ public class CloudBackendTests
 
         var saved = Assert.Single(await sessions.QueryAsync(auth.CurrentUserId));
         Assert.Equal((id, auth.Uid!.Value, (Guid?)bookId, 5, 4, false), ((Guid?)saved.Id, saved.FamilyId, saved.BookId, saved.CardsTotal, saved.CardsSeen, saved.Completed));
+
+        var tests = new SupabaseWordListTestRepository(client, NullLogger<SupabaseWordListTestRepository>.Instance, auth);
+        await tests.SaveAsync(bookId, 4, 3, 75, durationMs: null, sectionIndex: 1, sessionId: null, detailsJson: null, default);
+        var test = Assert.Single(await tests.GetHistoryAsync(auth.CurrentUserId, bookId, default));
+        Assert.Equal((3, 4), (test.ItemsCorrect, test.ItemsTotal));
     }
 
     [Fact]
