@@ -140,6 +140,52 @@ public partial class OralSessionReportViewModel : ObservableObject
     /// <summary>Raised after a delete or reassign so the channel refreshes.</summary>
     public event EventHandler? Gone;
 
+    /// <summary>
+    /// Reads the request's session and its turns from the repository and fills the report: the
+    /// header, the facts list and the conversation (each tutor reply with the answer before it).
+    /// </summary>
+    public async Task LoadAsync(OralSessionReportRequest request)
+    {
+        _request = request;
+        ReaderName = request.ReaderName;
+        BookTitle = request.BookTitle;
+        ErrorMessage = null;
+        IsLoading = true;
+        try
+        {
+            var session = await _oral.GetAsync(request.SessionId)
+                ?? throw new InvalidOperationException("This conversation is no longer saved.");
+            var turns = await _oral.GetTurnsAsync(request.SessionId);
+            _session = session;
+            _turns = turns;
+
+            WhenText = session.StartedAt.ToLocalTime().ToString("f");
+            RungText = session.Rung.ToString();
+            VideoText = session.IsVideo ? session.VideoTitleSnapshot : null;
+            CanReassign = IsParent;
+
+            // Turns are saved in pairs: the learner's answer at 2n, the tutor's reply at 2n + 1.
+            Turns.Clear();
+            foreach (var reply in turns.Where(t => t.IsJas))
+            {
+                var answer = turns.FirstOrDefault(t => !t.IsJas && t.TurnIndex == reply.TurnIndex - 1)?.Text ?? string.Empty;
+                Turns.Add(new OralTurnVm(reply.TurnIndex / 2, answer, reply.Text));
+            }
+            ConversationCopyText = string.Join("\n", turns.Select(t => $"{(t.IsJas ? "Tutor" : "Learner")}: {t.Text}"));
+
+            RenderFacts(session);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Loading oral session {SessionId} failed", request.SessionId);
+            ErrorMessage = ex.Message;
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
     /// <summary>The family's readers the session can be moved to.</summary>
     public async Task<IReadOnlyList<ReaderOption>> GetReaderOptionsAsync() =>
         (await ActivityReassignSupport.BuildOptionsAsync(_users)).Where(o => o.Id != _request.ReaderId).ToList();

@@ -14,9 +14,20 @@ public sealed partial class OralSessionReportPage : Page
     }
     protected override async void OnNavigatedTo(NavigationEventArgs e)
     {
+        base.OnNavigatedTo(e);
+        _vm.Gone += OnGone;
+        if (e.Parameter is OralSessionReportRequest request)
+            await _vm.LoadAsync(request);
     }
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
+        base.OnNavigatedFrom(e);
+        _vm.Gone -= OnGone;
+    }
+    private void OnGone(object? sender, EventArgs e)
+    {
+        if (Frame?.CanGoBack == true)
+            Frame.GoBack();
     }
     private async void OnAnalyseClick(object sender, RoutedEventArgs e)
     {
