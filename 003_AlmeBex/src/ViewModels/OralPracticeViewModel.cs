@@ -1261,6 +1261,8 @@ public partial class OralPracticeViewModel : ObservableObject
                 {
                     History.Add(new OralSessionVm(session));
                 }
+                // HasHistory is derived from History, so its bindings are told by hand.
+                OnPropertyChanged(nameof(HasHistory));
 
                 // A selection that is no longer in the trimmed list is dropped.
                 if (SelectedHistory is not null && History.All(s => s.Session.Id != SelectedHistory.Session.Id))
