@@ -15,13 +15,15 @@ public static class ActivePaywallSurface
 /// <summary>Saves the reader's library list to a file they keep, whatever their licence.</summary>
 public static class PageExporter
 {
+    /// <summary>The folder the app's exports go to: the documents folder, made when it doesn't exist yet.</summary>
+    public static string Folder => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
+
     public static async Task ExportAsync(Frame frame, ILogger logger)
     {
         try
         {
             var books = await App.Services.GetRequiredService<IBookRepository>().GetForCurrentUserAsync();
-            var folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            Directory.CreateDirectory(folder);
+            var folder = Folder;
             var path = Path.Combine(folder, $"AlmeBex library {DateTime.Now:yyyy-MM-dd HHmm}.json");
             await File.WriteAllTextAsync(path, JsonSerializer.Serialize(books, new JsonSerializerOptions { WriteIndented = true }));
             logger.LogInformation("Library exported to {Path}", path);
