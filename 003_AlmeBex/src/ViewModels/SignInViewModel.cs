@@ -52,6 +52,9 @@ public partial class SignInViewModel : ObservableObject
     /// <summary>True once the user has chosen to create an account instead of signing in.</summary>
     [ObservableProperty] private bool isSignUp;
 
+    /// <summary>The name the user picks on the sign-up step.</summary>
+    [ObservableProperty] private string username = string.Empty;
+
     /// <summary>Confirmation field captured during sign-up; must match Password.</summary>
     [ObservableProperty] private string confirmPassword = string.Empty;
 
