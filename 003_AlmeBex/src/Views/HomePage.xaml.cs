@@ -150,19 +150,19 @@ public sealed partial class HomePage : Page
     private void OnAddChild(object sender, RoutedEventArgs e)
     {
         Track("checklist_step_taken", ("step", OnboardingSteps.AddChild));
-        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("Profiles")));
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("FamilyMembers")));
     }
 
     private void OnStartReading(object sender, RoutedEventArgs e)
     {
         Track("checklist_step_taken", ("step", OnboardingSteps.ReadBook));
-        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("Library")));
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("CloudLibrary")));
     }
 
     private void OnSeeResults(object sender, RoutedEventArgs e)
     {
         Track("checklist_step_taken", ("step", OnboardingSteps.SeeProgress));
-        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("ParentZone")));
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("ReadingPortfolio")));
     }
 
     /// <summary>
