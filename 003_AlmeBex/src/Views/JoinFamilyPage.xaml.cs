@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
@@ -8,6 +9,7 @@ public sealed partial class JoinFamilyPage : Page
     public JoinFamilyPage()
     {
         this.InitializeComponent();
+        DataContext = App.Services.GetRequiredService<AlmeBex.ViewModels.JoinFamilyViewModel>();
     }
 
     void OnGoToCreateFamily(object sender, RoutedEventArgs e)
