@@ -1274,13 +1274,14 @@ END $$;
 
 -- ---------------------------------------------------------------- profile upserts (for the signed-in account)
 
+-- The reader profile of the signed-in account, or of p_user_id, a reader of its family.
 CREATE FUNCTION cloud_upsert_reader_profile(p_language text, p_home_chinese text, p_outside_chinese text,
     p_leisure_reading_chinese text, p_media_chinese text, p_consented_by uuid, p_consented_at timestamptz,
-    p_survey_version integer) RETURNS void LANGUAGE plpgsql AS $$
+    p_survey_version integer, p_user_id uuid DEFAULT NULL) RETURNS void LANGUAGE plpgsql AS $$
 DECLARE
-    me uuid := (current_profile()).id;
+    me uuid := coalesce(p_user_id, (current_profile()).id);
 BEGIN
-    IF me IS NULL THEN PERFORM not_allowed(); END IF;
+    IF NOT EXISTS (SELECT 1 FROM users WHERE id = me AND family_id IN (SELECT auth.family_ids())) THEN PERFORM not_allowed(); END IF;
     INSERT INTO reader_profiles (user_id, language, home_chinese, outside_chinese, leisure_reading_chinese, media_chinese,
                                  consented_by, consented_at, survey_version)
     VALUES (me, p_language, p_home_chinese, p_outside_chinese, p_leisure_reading_chinese, p_media_chinese,
@@ -1292,11 +1293,12 @@ BEGIN
         survey_version = EXCLUDED.survey_version, updated_at = now();
 END $$;
 
-CREATE FUNCTION update_current_profile(p_changes jsonb) RETURNS void LANGUAGE plpgsql AS $$
+-- Changes the signed-in account's row, or p_user_id's, a reader of its family.
+CREATE FUNCTION update_current_profile(p_changes jsonb, p_user_id uuid DEFAULT NULL) RETURNS void LANGUAGE plpgsql AS $$
 DECLARE
-    me uuid := (current_profile()).id;
+    me uuid := coalesce(p_user_id, (current_profile()).id);
 BEGIN
-    IF me IS NULL THEN PERFORM not_allowed(); END IF;
+    IF NOT EXISTS (SELECT 1 FROM users WHERE id = me AND family_id IN (SELECT auth.family_ids())) THEN PERFORM not_allowed(); END IF;
     UPDATE users u SET birth_date = CASE WHEN p_changes ? 'birth_date' THEN (p_changes ->> 'birth_date')::date ELSE u.birth_date END,
         composition_language = CASE WHEN p_changes ? 'composition_language' THEN p_changes ->> 'composition_language' ELSE u.composition_language END,
         composition_prompt_language = CASE WHEN p_changes ? 'composition_prompt_language' THEN p_changes ->> 'composition_prompt_language' ELSE u.composition_prompt_language END,
@@ -1306,8 +1308,8 @@ BEGIN
     WHERE u.id = me;
 END $$;
 
-CREATE FUNCTION cloud_upsert_birth_date(p_birth_date date) RETURNS void LANGUAGE sql AS $$
-    SELECT update_current_profile(jsonb_build_object('birth_date', p_birth_date))
+CREATE FUNCTION cloud_upsert_birth_date(p_birth_date date, p_user_id uuid DEFAULT NULL) RETURNS void LANGUAGE sql AS $$
+    SELECT update_current_profile(jsonb_build_object('birth_date', p_birth_date), p_user_id)
 $$;
 
 CREATE FUNCTION cloud_upsert_composition_language(p_composition_language text) RETURNS void LANGUAGE sql AS $$

@@ -115,7 +115,9 @@ app.MapPost("/functions/v1/{name}", async (string name, HttpRequest http) =>
                 && Guid.TryParse((string?)req["activity_id"], out _) && Guid.TryParse((string?)req["target_auth_uid"], out _);
             return valid ? Json(new { ok = true }) : Json(new { ok = false, error = "bad_request" }, 400);
         case "invite-dependant":
-            return Json(new { ok = true, inviteCode = Convert.ToHexString(Guid.NewGuid().ToByteArray())[..6] });
+            return Json(await Invites.InviteAsync(app.Configuration["Database"] ?? "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex",
+                app.Configuration["MailFolder"] ?? Path.Combine(Path.GetTempPath(), "almebex-mail"),
+                http.Headers.Authorization.ToString()["Bearer ".Length..], (int?)req["intendedRole"] ?? 0, (string?)req["emailInvite"]));
         case "apple-subscriptions":
             // No App Store here: no transaction resolves, so nothing is ever linked or granted.
             return Error(422, "invalid_transaction", "The App Store is not reachable from this server.");

@@ -8,6 +8,9 @@ namespace AlmeBex.ViewModels;
 /// </summary>
 public sealed class ReaderProfileRequest(Guid targetUserId, bool marksOnly = false, bool fromAuthGate = false, int askNumber = 0)
 {
+    /// <summary>The reader whose profile the page edits.</summary>
+    public Guid TargetUserId { get; } = targetUserId;
+
     /// <summary>
     /// Which ask on the page the button led to, shown as "Ask #n" so a
     /// reply points back at the page.

@@ -13,14 +13,17 @@ public partial class ReaderProfileViewModel
     /// <summary>Set by the first delete tap; the second tap deletes the profile.</summary>
     [ObservableProperty] private bool awaitingDeleteConfirm;
 
+    /// <summary>The reader the page edits: the request's target, else the signed-in account.</summary>
+    private Guid? _target;
+
     /// <summary>Fills the pickers and shows the reader's saved answers, birth date, marks and recording-sharing choice.</summary>
     public async Task LoadAsync(ReaderProfileRequest? request = null)
     {
-        if (_auth.CurrentUserId is not { } userId) return;
+        _target = request?.TargetUserId ?? _auth.CurrentUserId;
+        if (_target is not { } userId) return;
         IsMarksOnly = request?.MarksOnly ?? false;
         FromAuthGate = request?.FromAuthGate ?? false;
         AskNumber = request?.AskNumber ?? 0;
-        EditingForText = _auth.CurrentDisplayName;
         HomeQuestion = AlmeBex.Strings.L("profile.homeQuestion", "How much Chinese is spoken at home?");
         OutsideQuestion = AlmeBex.Strings.L("profile.outsideQuestion", "How much Chinese do you meet outside home?");
         LeisureQuestion = AlmeBex.Strings.L("profile.leisureQuestion", "How much Chinese do you read for fun?");
@@ -42,6 +45,8 @@ public partial class ReaderProfileViewModel
         StatusMessage = null;
         try
         {
+            EditingForText = userId == _auth.CurrentUserId ? _auth.CurrentDisplayName
+                : (await _users.GetAllAsync()).FirstOrDefault(u => u.Id == userId)?.DisplayName;
             _profilesByLanguage.Clear();
             foreach (var language in Languages.All)
                 if (await _profiles.GetAsync(userId, language.Code) is { } saved)
@@ -80,7 +85,7 @@ public partial class ReaderProfileViewModel
     public async Task DeleteAsync()
     {
         AwaitingDeleteConfirm = false;
-        if (_auth.CurrentUserId is not { } userId || _existing is null) return;
+        if (_target is not { } userId || _existing is null) return;
         IsBusy = true;
         try
         {
@@ -113,7 +118,7 @@ public partial class ReaderProfileViewModel
 
     private async Task SetAsrCorpusAsync(bool granted)
     {
-        if (_auth.CurrentUserId is not { } userId) return;
+        if (_target is not { } userId) return;
         try
         {
             var result = await _asrCorpus.SetAsync(userId, granted);

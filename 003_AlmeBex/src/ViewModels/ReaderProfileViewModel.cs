@@ -244,7 +244,7 @@ public partial class ReaderProfileViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanSave))]
     private async Task SaveAsync()
     {
-        if (_auth.CurrentUserId is not { } userId) return;
+        if (_target is not { } userId) return;
         IsBusy = true;
         StatusMessage = null;
         try
@@ -258,7 +258,7 @@ public partial class ReaderProfileViewModel : ObservableObject
                 profile.OutsideChinese = SelectedOutside?.Value ?? profile.OutsideChinese;
                 profile.LeisureReadingChinese = SelectedLeisure?.Value ?? profile.LeisureReadingChinese;
                 profile.MediaChinese = SelectedMedia?.Value ?? profile.MediaChinese;
-                profile.ConsentedBy = userId;
+                profile.ConsentedBy = _auth.CurrentUserId;
                 profile.ConsentedAt = now;
                 profile.UpdatedAt = now;
                 await _profiles.SaveAsync(profile, SurveyVersion);

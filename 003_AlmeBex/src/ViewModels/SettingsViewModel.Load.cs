@@ -240,7 +240,7 @@ public partial class SettingsViewModel
                 OnPropertyChanged(nameof(HasFellowMembers));
                 FamilyMembershipSummary = members.Count == 1 ? "You are the only member of your family." : $"{members.Count} people in your family.";
                 ProfileReaders.Clear();
-                foreach (var r in members.Where(m => m.Role == UserRole.Student))
+                foreach (var r in members.Where(m => m.Role == UserRole.Member))
                     ProfileReaders.Add(new ReaderOption { UserId = r.Id, Name = r.DisplayName ?? r.Username });
                 SelectedProfileReader = ProfileReaders.FirstOrDefault();
             }

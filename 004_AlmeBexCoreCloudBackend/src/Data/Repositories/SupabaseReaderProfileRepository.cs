@@ -99,10 +99,11 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
                 ["p_media_chinese"] = profile.MediaChinese,
                 ["p_consented_by"] = profile.ConsentedBy,
                 ["p_consented_at"] = profile.ConsentedAt,
-                ["p_survey_version"] = surveyVersion
+                ["p_survey_version"] = surveyVersion,
+                ["p_user_id"] = profile.UserId
             };
 
-            // The user is not among the parameters, and nothing the RPC returns is used.
+            // Nothing the RPC returns is used.
             await _supabase.Rpc("cloud_upsert_reader_profile", parameters);
         }
         catch (Exception ex)
@@ -180,14 +181,14 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
     {
         try
         {
-            // userId appears only in the log, and the RPC receives just the date. Cancellation is
-            // checked here because Rpc is not passed ct.
+            // Cancellation is checked here because Rpc is not passed ct.
             ct.ThrowIfCancellationRequested();
             var parameters = new Dictionary<string, object?>
             {
                 // Store the day-1 normalization as PostgreSQL `date` literal.
                 ["p_birth_date"] = new DateOnly(birthDate.Year, birthDate.Month, 1)
-                    .ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+                    .ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                ["p_user_id"] = userId
             };
 
             await _supabase.Rpc("cloud_upsert_birth_date", parameters);
