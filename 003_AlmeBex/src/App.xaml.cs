@@ -97,6 +97,9 @@ public partial class App : AppBase
         // The tier the last run saved is only a start value: the licence decides it again.
         Services.GetRequiredService<AlmeBex.Core.Tiering.ITierService>().SetTier(licence?.GrantedTier ?? AlmeBex.Licensing.Contracts.Tier.Free);
         await GoAsync(EntitledOnLaunch ? "Shell" : "NoLicense");
+        // A family just created here opens the first-run page over it, once; Later goes back to it.
+        if (Services.GetRequiredService<AlmeBex.Services.FirstRunFastPathTracker>().IsDue)
+            await GoAsync("FirstRun");
     }
 
     /// <summary>Opens the page of <paramref name="route"/> unless it is already on screen.</summary>

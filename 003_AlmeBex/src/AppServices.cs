@@ -175,7 +175,8 @@ public static class AppServices
         services.AddSingleton<IAppSettingsLauncher, AppSettingsLauncher>();
         services.AddSingleton<IListenPermissionPlatform, ListenPermissionPlatform>();
         services.AddSingleton<IListenPermissionGate, ListenPermissionGate>();
-        services.AddSingleton<IAppReviewPrompts, NoOpAppReviewPrompts>();
+        services.AddSingleton<IAppReviewService, DesktopAppReviewService>();
+        services.AddSingleton<IAppReviewPrompts, AppReviewPrompts>();
         services.AddSingleton<IAiConsentPrompt, AiConsentPrompt>();
         services.AddSingleton<IAiConsentResolver, AiConsentResolver>();
         services.AddSingleton<IAppWebHandoffLauncher, AppWebHandoffLauncher>();
@@ -218,7 +219,7 @@ public static class AppServices
         services.AddSingleton<IAppleSubscriptionStore, DesktopSubscriptionStore>();
         services.AddSingleton<IAppLockService, DesktopAppLockService>();
         services.AddSingleton<IDeviceIdentityProvider, DesktopDeviceIdentity>();
-        services.AddSingleton<IShareService, NoOpShareService>();
+        services.AddSingleton<IShareService>(_ => new PageReportShare(new DesktopShareService()));
         services.AddSingleton<IHeifImageConverter, NoOpHeifImageConverter>();
         // Reading: unfinished takes, background analyses, reading-day activity, the example preview, screen settings.
         services.AddSingleton<AlmeBex.Core.Recording.IUnfinishedRecordingStore>(sp =>

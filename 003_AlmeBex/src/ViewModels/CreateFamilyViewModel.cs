@@ -5,10 +5,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Xaml;
+using AlmeBex.Core.Analytics;
 using AlmeBex.Core.CloudBackend.Analytics;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Legal;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.CloudBackend.Reminders;
 using AlmeBex.Core.Tiering;
 using AlmeBex.Licensing.Contracts.Countries;
 using AlmeBex.Licensing.Contracts;
@@ -41,6 +44,26 @@ public partial class CreateFamilyViewModel : ObservableObject
     private readonly ILogger<CreateFamilyViewModel> _logger;
     private readonly LocalOnboardingStore _onboarding;
     private readonly FirstRunFastPathTracker _firstRun;
+    private readonly IReadingReminderService _reminders;
+    private readonly IAppVersionProvider _version;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanCreate))]
+    private string familyName;
+
+    /// <summary>What the signed-in account is to the family's readers; an adult reader also picks a starting level.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowReadingLevel))]
+    private string selectedRole = nameof(UserRole.Parent);
+
+    [ObservableProperty]
+    private string selectedReadingLevel;
+
+    [ObservableProperty]
+    private bool shareProgress = true;
+
+    [ObservableProperty]
+    private bool weeklyReminders;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanCreate))]
@@ -92,6 +115,14 @@ public partial class CreateFamilyViewModel : ObservableObject
 
     public bool IsNotBusy => !IsBusy;
 
+    public IReadOnlyList<string> Roles { get; } = [nameof(UserRole.Parent), nameof(UserRole.Teacher), nameof(UserRole.Adult)];
+
+    /// <summary>The school levels, by their notation.</summary>
+    public IReadOnlyList<string> ReadingLevels { get; } = SchoolLevels.All.Select(l => l.Notation).ToList();
+
+    public Visibility ShowReadingLevel =>
+        SelectedRole == nameof(UserRole.Adult) ? Visibility.Visible : Visibility.Collapsed;
+
     /// <summary>
     /// Both the placeholder and "Prefer not to say" give a null country code, so either keeps this
     /// false. With 10 curated countries, index 0 and index 11 give null and indices 1 to 10 give a
@@ -99,6 +130,7 @@ public partial class CreateFamilyViewModel : ObservableObject
     /// </summary>
     public bool CanCreate =>
         GuardianConsent
+        && !string.IsNullOrWhiteSpace(FamilyName)
         && !string.IsNullOrWhiteSpace(DisplayName)
         && !string.IsNullOrWhiteSpace(SelectedCountryCode);
 
@@ -215,6 +247,8 @@ public partial class CreateFamilyViewModel : ObservableObject
         IConsentAcceptanceService consent,
         IAnalyticsConsentService analytics,
         ILogger<CreateFamilyViewModel> logger,
+        IReadingReminderService reminders,
+        IAppVersionProvider version,
         LocalOnboardingStore onboarding = null,
         FirstRunFastPathTracker firstRun = null)
     {
@@ -228,6 +262,8 @@ public partial class CreateFamilyViewModel : ObservableObject
         // whenever the caller omits them.
         _onboarding = onboarding;
         _firstRun = firstRun;
+        _reminders = reminders;
+        _version = version;
         _countryOptions = new(["Choose your country", .. CuratedCountryCatalog.Countries.Select(c => c.Name), "Prefer not to say"]);
         _referralSourceOptions = new(ReferralSources.All.Select(r => AlmeBex.Strings.L(r.LabelKey, r.Code.Replace('_', ' '))));
     }
@@ -246,10 +282,20 @@ public partial class CreateFamilyViewModel : ObservableObject
         try
         {
             var name = DisplayName.Trim();
-            await _auth.CreateFamilyAsync(name, name, NewFamilySeats, SelectedReferralCode,
+            // The first-run page opens once the family exists.
+            _firstRun?.MarkDue();
+            var answers = new Dictionary<string, object> { ["role"] = SelectedRole, ["share_progress"] = ShareProgress };
+            if (ShowReadingLevel == Visibility.Visible && SelectedReadingLevel is not null)
+                answers["starting_reading_level"] = SchoolLevels.All.First(l => l.Notation == SelectedReadingLevel).Code;
+            await _auth.CreateFamilyAsync(FamilyName.Trim(), name, NewFamilySeats, SelectedReferralCode,
                 string.IsNullOrWhiteSpace(ReferralSourceDetail) ? null : ReferralSourceDetail.Trim(),
-                MarketingConsent, SelectedCountryCode);
+                MarketingConsent, SelectedCountryCode, answers);
+            // The box ticked is the acceptance of the documents it names.
+            await _consent.AcceptBatchAsync(await _consent.GetMyPendingAsync(),
+                _version.InformationalVersion, "desktop");
             await _analytics.SaveConsentAsync(AnalyticsConsent);
+            if (WeeklyReminders)
+                await _reminders.SaveAsync(await _reminders.GetAsync(refresh: true) with { RemindersEnabled = true });
             _ = _seeder.EnsureSeededAsync(CancellationToken.None);
         }
         catch (Exception ex) when (_auth.HasAppUser)

@@ -49,7 +49,10 @@ public partial class FamilyInviteViewModel : ObservableObject
     private int inviteRoleIndex = 1;    // Student by default
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasStatusMessage))]
     private string inviteResultMessage = "";
+
+    public bool HasStatusMessage => !string.IsNullOrEmpty(InviteResultMessage);
 
     // --- Outstanding invites (owner's). Bindable Outstanding list + HasOutstanding for empty-state. ---
 
@@ -240,6 +243,17 @@ public partial class FamilyInviteViewModel : ObservableObject
         dp.SetText(GeneratedCode);
         Clipboard.SetContent(dp);
         CopyConfirmation = "Code copied to clipboard.";
+    }
+
+    /// <summary>Hands the generated code to the share sheet as a short text file.</summary>
+    [RelayCommand]
+    private async Task ShareCodeAsync()
+    {
+        if (string.IsNullOrEmpty(GeneratedCode)) return;
+        var text = $"Join our family on AlmeBex with the code {GeneratedCode}.";
+        await Views.ShareExportService.ShareBytesAsync(System.Text.Encoding.UTF8.GetBytes(text),
+            Views.ShareExportService.BuildSafeFileName(Views.ShareExportService.AlmeBexBrand, "family-code", "txt"), GeneratedFor, text);
+        InviteResultMessage = "Code shared.";
     }
 
     // Copy an outstanding row's share link or, failing that, its code.

@@ -127,11 +127,13 @@ public interface IAuthService : ICurrentFamilyContext
 
     /// <summary>
     /// Family-onboarding bootstrap: creates the family and the caller's first admin seat.
-    /// The referral, marketing-consent and country answers are optional.
+    /// The referral, marketing-consent and country answers are optional; <paramref name="onboardingAnswers"/>
+    /// holds the other onboarding answers, kept with the account.
     /// </summary>
     Task CreateFamilyAsync(string familyName, string displayName, int seatsAllocated,
         string? referralSource = null, string? referralSourceDetail = null,
         bool? marketingConsent = null, string? country = null,
+        IReadOnlyDictionary<string, object>? onboardingAnswers = null,
         CancellationToken ct = default);
 
     /// <summary>Generate a join code for <paramref name="role"/> and return it.</summary>

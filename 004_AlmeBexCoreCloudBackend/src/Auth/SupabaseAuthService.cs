@@ -362,6 +362,7 @@ public sealed partial class SupabaseAuthService : IAuthService, ICurrentFamilyCo
     public async Task CreateFamilyAsync(string familyName, string displayName, int seatsAllocated,
         string? referralSource = null, string? referralSourceDetail = null,
         bool? marketingConsent = null, string? country = null,
+        IReadOnlyDictionary<string, object>? onboardingAnswers = null,
         CancellationToken ct = default)
     {
         var authUserId = RequireSession();
@@ -370,7 +371,7 @@ public sealed partial class SupabaseAuthService : IAuthService, ICurrentFamilyCo
             ?? throw new InvalidOperationException("The family was not created.");
         await InsertAppUserAsync(family.Id, authUserId, displayName, UserRole.Admin, ct);
         // The onboarding answers have no columns of their own; they are kept with the account.
-        var answers = new Dictionary<string, object> { ["seats_allocated"] = seatsAllocated };
+        var answers = new Dictionary<string, object>(onboardingAnswers ?? new Dictionary<string, object>()) { ["seats_allocated"] = seatsAllocated };
         if (referralSource is not null) answers["referral_source"] = referralSource;
         if (referralSourceDetail is not null) answers["referral_source_detail"] = referralSourceDetail;
         if (country is not null) answers["country"] = country;
