@@ -116,6 +116,7 @@ public static class AppServices
         services.AddSingleton<IComprehensionCheckService, EdgeFunctionComprehensionCheckService>();
         services.AddSingleton<IOralFeedbackService, EdgeFunctionOralFeedbackService>();
         services.AddSingleton<IActivityReassignService, EdgeFunctionActivityReassignService>();
+        services.AddSingleton<AlmeBex.Core.CloudBackend.Moderation.IAiContentReportService, AlmeBex.Core.CloudBackend.Moderation.EdgeFunctionAiContentReportService>();
         services.AddSingleton<IViewSelectionMemory, ViewSelectionMemory>();
         services.AddSingleton<IImageCache>(sp => new FileImageCache(sp.GetRequiredService<IBlobStorageService>(),
             sp.GetRequiredService<IConnectivity>(), sp.GetRequiredService<ILogger<FileImageCache>>(), Path.Combine(DataFolder, "images")));

@@ -171,13 +171,14 @@ app.MapMethods("/functions/v1/assistant", ["GET", "POST", "DELETE"], async (Http
     foreach (var a in attached)
         readable.Add(a.Mime.StartsWith("image/") ? await Tools.OcrAsync(a.Bytes, null) : a.Mime.StartsWith("text/") ? System.Text.Encoding.UTF8.GetString(a.Bytes) : "");
     var reply = Text.AssistantReply(message, string.Join("\n", readable));
+    var actionPlanJson = LibraryPlans.FromRequest(message, (string?)req["clientActions"]);
     lock (conv)
     {
         conv.Turns.Add(new Turn("user", message, attached));
         conv.Turns.Add(new Turn("assistant", reply, []));
         conv.LastMessageAt = DateTimeOffset.UtcNow;
     }
-    return Json(new { conversationId = conv.Id, reply });
+    return Json(new { conversationId = conv.Id, reply, actionPlanJson });
 });
 
 app.Run();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 using System.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -76,6 +77,7 @@ namespace AlmeBex.ViewModels
 
         // ── Voice input (speech to text) ──
         private readonly ICloudTranscriber _transcriber;
+        private readonly IAsrService _asr;
 
         // ── Speaking replies aloud ──
         // The device voice is the fallback; the cloud voice is the premium path.
@@ -326,7 +328,8 @@ namespace AlmeBex.ViewModels
             IAiConsentGate? consentGate = null,
             IAiConsentResolver? consentResolver = null,
             IAiConsentRefusalLog? consentRefusalLog = null,
-            IHeifImageConverter? heifConverter = null)
+            IHeifImageConverter? heifConverter = null,
+            IAsrService? asr = null)
         {
             // hosted, auth, tts, audio and logger are the only dependencies that throw when null.
             // Every other dependency falls back to a null-object implementation where there is one,
@@ -355,6 +358,7 @@ namespace AlmeBex.ViewModels
             _consentResolver = consentResolver ?? ServiceLocator.GetRequiredService<IAiConsentResolver>();
             _consentRefusalLog = consentRefusalLog ?? ServiceLocator.GetRequiredService<IAiConsentRefusalLog>();
             _transcriber = transcriber ?? ServiceLocator.GetRequiredService<ICloudTranscriber>();
+            _asr = asr ?? ServiceLocator.GetRequiredService<IAsrService>();
             _cloudTts = cloudTts ?? new NullCloudTtsService();
             _cloudAudio = cloudAudio ?? ServiceLocator.GetRequiredService<ICloudAudioPlayer>();
             _settings = settings ?? ServiceLocator.GetRequiredService<IAskJasSettings>();
@@ -556,13 +560,18 @@ namespace AlmeBex.ViewModels
                 OnPropertyChanged(nameof(HasPendingAttachments));
 
                 var reply = await _hosted.SendAsync(_conversationId ?? string.Empty, text, ChatMode,
-                    attachmentIds: attachmentIds.Count > 0 ? attachmentIds : null);
+                    attachmentIds: attachmentIds.Count > 0 ? attachmentIds : null,
+                    clientActions: CanProposeLibraryActions ? await OfferedBooksAsync() : null);
                 _conversationId = reply.ConversationId;
                 _settings.SetLastConversation(_conversationId, ChatMode);
                 MarkActiveConversation();
                 var answer = JasChatBubble.FromAssistant(reply.Reply);
                 Messages.Add(answer);
                 if (SpeakReplies) _ = SpeakAsync(answer);
+                // A proposed plan waits for the user's confirmation; nothing changes before it.
+                if (CanProposeLibraryActions && reply.ActionPlanJson is { Length: > 0 } planJson
+                    && ActionPlanParser.Parse(planJson).Plan is { IsEmpty: false } plan)
+                    PendingPlan = plan;
             }
             catch (Exception ex)
             {
@@ -578,6 +587,77 @@ namespace AlmeBex.ViewModels
             finally
             {
                 IsBusy = false;
+            }
+        }
+
+        /// <summary>The family's books the model may propose actions on, as the request's client actions.</summary>
+        private async Task<string> OfferedBooksAsync()
+        {
+            var books = await _books.GetForCurrentUserAsync();
+            return JsonSerializer.Serialize(new
+            {
+                books = books.Take(MaxOfferedBooks).Select(b => new { id = b.Id, title = b.Title }),
+            });
+        }
+
+        /// <summary>Carries out a confirmed plan and says in the chat what was done.</summary>
+        public async Task ConfirmLibraryActionPlanAsync(LibraryActionPlan plan)
+        {
+            IsBusy = true;
+            try
+            {
+                var report = await _executor.ExecuteAsync(plan);
+                Messages.Add(JasChatBubble.FromAssistant(report.AnyFailed
+                    ? $"Done {report.Succeeded} of {report.Outcomes.Count}: " + string.Join("; ", report.Outcomes.Where(o => !o.Succeeded).Select(o => $"{o.Action.Title}: {o.Failure}"))
+                    : $"Done: {string.Join("; ", report.Outcomes.Select(o => o.Action.Title))}."));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Carrying out a library plan failed");
+                ErrorMessage = "The changes couldn't be made. Please try again.";
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+
+        /// <summary>A plan the user turned down: the library stays as it was.</summary>
+        public Task CancelLibraryActionPlanAsync(LibraryActionPlan plan)
+        {
+            Messages.Add(JasChatBubble.FromAssistant("Nothing was changed."));
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The mic control: the first press starts recording, the second stops it and puts the
+        /// recognised words into the message for the user to read, correct or send.
+        /// </summary>
+        [RelayCommand]
+        private async Task ToggleListeningAsync()
+        {
+            try
+            {
+                if (!IsListening)
+                {
+                    _recording = await _audio.StartRecordingAsync();
+                    IsListening = true;
+                    return;
+                }
+                var recording = _recording;
+                _recording = null;
+                IsListening = false;
+                if (recording is null) return;
+                var path = await recording.StopAsync();
+                var heard = await _asr.TranscribeAsync(path);
+                if (!string.IsNullOrWhiteSpace(heard.Text))
+                    Input = string.IsNullOrWhiteSpace(Input) ? heard.Text.Trim() : $"{Input.TrimEnd()} {heard.Text.Trim()}";
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Voice input failed");
+                IsListening = false;
+                ErrorMessage = "Couldn't hear that. Please try again or type your question.";
             }
         }
 

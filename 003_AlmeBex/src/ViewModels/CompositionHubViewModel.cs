@@ -82,6 +82,101 @@ public partial class CompositionHubViewModel : ObservableObject
 		WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("CompositionShell", attempt?.Id.ToString())));
 	}
 
+	/// <summary>
+	/// Loads the prompts for the reader's composition language and school year, suggests the first
+	/// one not yet written, and fills the past attempts.
+	/// </summary>
+	public async Task LoadAsync(CancellationToken ct = default)
+	{
+		if (_auth.CurrentUserId is not { } userId) return;
+		IsBusy = true;
+		HasError = false;
+		try
+		{
+			if (_profiles is not null)
+			{
+				Language = await _profiles.GetCompositionLanguageAsync(userId, ct) ?? Language;
+				var (level, _) = await _profiles.GetCurrentSchoolLevelAsync(userId, ct);
+				SchoolYear = AlmeBex.Core.Analytics.SchoolLevels.All.FirstOrDefault(l => l.Code == level)?.NormalizedYear ?? DefaultSchoolYear;
+			}
+			else
+			{
+				SchoolYear = DefaultSchoolYear;
+			}
+			OnPropertyChanged(nameof(Language));
+			OnPropertyChanged(nameof(SchoolYear));
+
+			var inLanguage = CompositionPromptBank.Default.All.Where(p => p.Language == Language).ToList();
+			LanguageHasNoPrompts = inLanguage.Count == 0;
+			Prompts.Clear();
+			foreach (var prompt in SortByLadder(inLanguage.Where(p => p.YearMin <= SchoolYear && SchoolYear <= p.YearMax)))
+				Prompts.Add(new PromptOption(prompt, SchoolYear));
+
+			var written = await _compositions.GetWrittenPromptKeysAsync(userId, ct);
+			Suggested = Prompts.FirstOrDefault(p => !written.Contains(p.Prompt.Key)) ?? Prompts.FirstOrDefault();
+
+			MergePast(Past, await _compositions.GetForUserAsync(userId, ct: ct));
+			OnPropertyChanged(nameof(HasNoHistory));
+		}
+		catch (Exception ex) when (ex is not OperationCanceledException)
+		{
+			_logger.LogWarning(ex, "Could not load the writing prompts");
+			HasError = true;
+			ErrorMessage = "Could not load the prompts and your writing.";
+		}
+		finally
+		{
+			IsBusy = false;
+		}
+	}
+
+	/// <summary>Starts an attempt at a prompt and opens it.</summary>
+	[RelayCommand]
+	private Task StartAsync(PromptOption? option) => option is null
+		? Task.CompletedTask
+		: StartAttemptAsync(option.Prompt.Key, option.Prompt.Title, option.Prompt.Brief, option.SchoolYear);
+
+	/// <summary>Starts an attempt on the student's own title and opens it.</summary>
+	[RelayCommand]
+	private Task StartCustomAsync() => string.IsNullOrWhiteSpace(CustomTitle)
+		? Task.CompletedTask
+		: StartAttemptAsync("custom:" + CustomTitle.Trim(), CustomTitle.Trim(), null, SchoolYear);
+
+	private async Task StartAttemptAsync(string promptKey, string title, string? brief, int schoolYear)
+	{
+		if (IsBusy || _auth.CurrentUserId is not { } userId) return;
+		IsBusy = true;
+		HasError = false;
+		try
+		{
+			var attempt = new CompositionAttempt
+			{
+				UserId = userId,
+				Language = Language,
+				SchoolYear = schoolYear,
+				PromptKey = promptKey,
+				PromptTitle = title,
+				PromptText = brief,
+			};
+			_unconfirmedStart = attempt;
+			attempt.Id = await _compositions.StartAsync(attempt);
+			Past.Insert(0, attempt);
+			OnPropertyChanged(nameof(HasNoHistory));
+			CustomTitle = string.Empty;
+			Open(attempt);
+		}
+		catch (Exception ex) when (ex is not OperationCanceledException)
+		{
+			_logger.LogWarning(ex, "Could not start a composition");
+			HasError = true;
+			ErrorMessage = "Could not start the composition.";
+		}
+		finally
+		{
+			IsBusy = false;
+		}
+	}
+
 	/// <summary>The prompts in ladder order, as the curriculum engine defines it.</summary>
 	private static IReadOnlyList<CompositionPrompt> SortByLadder(IEnumerable<CompositionPrompt> prompts)
 		=> CompositionLadder.Sorted(prompts);

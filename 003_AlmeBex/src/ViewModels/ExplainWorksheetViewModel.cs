@@ -133,7 +133,9 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
     /// <summary>True once a session is loaded — the thread and composer replace the start form.</summary>
     public bool IsSessionPanelVisible => HasActiveSession;
     /// <summary>True while the start panel or the page tray is shown.</summary>
-    public bool IsStartOrTrayVisible => !HasActiveSession;
+    public bool IsStartOrTrayVisible => !HasActiveSession || IsTrayVisible;
+    /// <summary>True while pages are being gathered or wait in the tray.</summary>
+    public bool IsTrayVisible => IsBuildingPages || HasPendingPages;
 
     public bool HasMultiplePages => PageCount > 1;
     /// <summary>
@@ -147,9 +149,9 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
     /// Building pages re-checks the tray commands and the panel visibility together, so the start
     /// form and the tray stay in step.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsStartPanelVisible)), NotifyPropertyChangedFor(nameof(IsSessionPanelVisible)), NotifyPropertyChangedFor(nameof(IsStartOrTrayVisible)), NotifyCanExecuteChangedFor(nameof(AddPagesToSessionCommand)), NotifyCanExecuteChangedFor(nameof(AddPagesFromFilesCommand)), NotifyCanExecuteChangedFor(nameof(StartFromPendingPagesCommand)), NotifyCanExecuteChangedFor(nameof(AddPageFromCameraCommand))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsStartPanelVisible)), NotifyPropertyChangedFor(nameof(IsSessionPanelVisible)), NotifyPropertyChangedFor(nameof(IsStartOrTrayVisible)), NotifyPropertyChangedFor(nameof(IsTrayVisible)), NotifyCanExecuteChangedFor(nameof(AddPagesToSessionCommand)), NotifyCanExecuteChangedFor(nameof(AddPagesFromFilesCommand)), NotifyCanExecuteChangedFor(nameof(StartFromPendingPagesCommand)), NotifyCanExecuteChangedFor(nameof(AddPageFromCameraCommand))]
     private bool _isBuildingPages;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasPendingPages)), NotifyPropertyChangedFor(nameof(PendingPagesText)), NotifyCanExecuteChangedFor(nameof(AddPageFromCameraCommand)), NotifyCanExecuteChangedFor(nameof(AddPagesFromFilesCommand)), NotifyCanExecuteChangedFor(nameof(StartFromPendingPagesCommand)), NotifyCanExecuteChangedFor(nameof(AddPagesToSessionCommand))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasPendingPages)), NotifyPropertyChangedFor(nameof(IsTrayVisible)), NotifyPropertyChangedFor(nameof(IsStartOrTrayVisible)), NotifyPropertyChangedFor(nameof(PendingPagesText)), NotifyCanExecuteChangedFor(nameof(AddPageFromCameraCommand)), NotifyCanExecuteChangedFor(nameof(AddPagesFromFilesCommand)), NotifyCanExecuteChangedFor(nameof(StartFromPendingPagesCommand)), NotifyCanExecuteChangedFor(nameof(AddPagesToSessionCommand))]
     private int _pendingPageCount;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(AddPagesFromFilesCommand)), NotifyCanExecuteChangedFor(nameof(AddPageFromCameraCommand)), NotifyPropertyChangedFor(nameof(PendingPagesText))]
     private int _pendingPageBaseCount;
@@ -171,11 +173,11 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
     /// During an active session this needs at least one page already in the tray. With no session
     /// it only checks the tray against the limit.
     /// </summary>
-    private bool CanAddPendingPage => (HasActiveSession ? PendingPageCount > 0 : PendingPageCount < WorksheetPageLimits.MaxPages) && !IsBusy && !IsBuildingPages && !IsAddingToSession && PendingRoom > 0;
+    private bool CanAddPendingPage => (HasActiveSession ? PendingPageCount > 0 : PendingPageCount < WorksheetPageLimits.MaxPages) && !IsBusy && !IsAddingToSession && PendingRoom > 0;
     /// <summary>
     /// Unlike the file path, the camera can add the first page to an empty tray during a session.
     /// </summary>
-    private bool CanAddPendingPageFromCamera => !IsBusy && !IsBuildingPages && !IsAddingToSession && PendingRoom > 0;
+    private bool CanAddPendingPageFromCamera => !IsBusy && !IsAddingToSession && PendingRoom > 0;
     private bool CanStartFromPendingPages => HasActiveSession ? PendingPages.Count > 0 : PendingPageCount > 0;
 
     [RelayCommand(CanExecute = nameof(CanBeginAddPages))]
@@ -426,6 +428,50 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         finally
         {
             IsAddingToSession = false;
+        }
+    }
+
+    /// <summary>Puts the typed text in the tray as a page of its own.</summary>
+    [RelayCommand]
+    private Task AddAsPageAsync()
+    {
+        var text = ChildInput.Trim();
+        if (text.Length == 0) return Task.CompletedTask;
+        ChildInput = "";
+        AppendPages([new WorksheetPageSource(null, text, true)]);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Saves page <paramref name="pageIndex"/>'s photo as a one-page PDF. Its preview is cleared
+    /// once the move succeeds and shown again when it fails.
+    /// </summary>
+    public async Task LoadPageAsPdfAsync(int pageIndex)
+    {
+        if (pageIndex < 0 || pageIndex >= _currentPageBytes.Count || _currentPageBytes[pageIndex].Length == 0) return;
+        PageImage = null;
+        try
+        {
+            using var bitmap = SkiaSharp.SKBitmap.Decode(_currentPageBytes[pageIndex]);
+            var path = await _filePicker.SaveFileAsync($"{CurrentTitle ?? "Worksheet"} page {pageIndex + 1}.pdf", [".pdf"]);
+            if (bitmap is null || path is null)
+            {
+                RestorePreviewImage();
+                return;
+            }
+            await using (var output = File.Create(path))
+            using (var document = SkiaSharp.SKDocument.CreatePdf(output))
+            {
+                document.BeginPage(bitmap.Width, bitmap.Height).DrawBitmap(bitmap, 0, 0);
+                document.EndPage();
+            }
+            SaveNotice = $"Page {pageIndex + 1} saved as {path}";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Saving a worksheet page as a PDF failed");
+            ErrorMessage = "Couldn't save the page as a PDF.";
+            RestorePreviewImage();
         }
     }
 

@@ -50,7 +50,17 @@ public sealed partial class AskJasPage : Page
         var plan = _vm.PendingPlan;
         _vm.PendingPlan = null;
 
-        await ProcessBooksPrompt.ConfirmAsync(plan, XamlRoot);
+        // The plan comes back with the books the user left out removed, or null when cancelled;
+        // either way it is settled.
+        var result = await ProcessBooksPrompt.ShowAsync(plan, XamlRoot);
+        if (result is not null)
+        {
+            await _vm.ConfirmLibraryActionPlanAsync(result);
+        }
+        else
+        {
+            await _vm.CancelLibraryActionPlanAsync(plan);
+        }
     }
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)

@@ -20,9 +20,10 @@ namespace AlmeBex.Views
             DataContext = _vm;
         }
 
-        protected override void OnNavigatedTo(NavigationEventArgs e)
+        protected override async void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
+            await _vm.LoadAsync();
         }
 
         private void OnAttemptOpened(Guid attemptId) =>

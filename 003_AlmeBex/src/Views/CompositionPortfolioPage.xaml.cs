@@ -5,7 +5,9 @@ using Microsoft.UI.Xaml.Media.Animation;
 using System;
 using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Generic;
+using CommunityToolkit.Mvvm.Messaging;
 using Uno.Extensions.Navigation;
+using AlmeBex.Core.ViewModels.Navigation;
 using AlmeBex.Controls;
 using AlmeBex.ViewModels;
 
@@ -34,26 +36,12 @@ public sealed partial class CompositionPortfolioPage : Page
 
     private void OnPieceOpened(Guid attemptId)
     {
-        var host = App.Host?.Services;
-        // Without a built host there is no navigator, so opening a piece does nothing.
-        if (host == null) return;
-        try
+        // The id travels as a string under "attemptId"; the writing page reads that key and
+        // parses it back.
+        var parameters = new System.Collections.Generic.Dictionary<string, object>
         {
-            if (host.GetService(typeof(INavigator)) is INavigator nav)
-            {
-                // The id travels as a string under "attemptId"; the "Piece" route must read that
-                // key and parse it back.
-                var parameters = new System.Collections.Generic.Dictionary<string, object>
-                {
-                    { "attemptId", attemptId.ToString() }
-                };
-                // The task is discarded, so the catch only sees exceptions thrown before its first
-                // await.
-                _ = nav.NavigateRouteAsync(this, "CompositionShell", data: parameters);
-            }
-        }
-        catch
-        {
-        }
+            { "attemptId", attemptId.ToString() }
+        };
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("CompositionShell", parameters)));
     }
 }

@@ -100,16 +100,26 @@ public sealed partial class ExplainWorksheetPage : Page
         if (sender is not FrameworkElement fe || fe.Tag is not int pageNumber)
             return;
 
+        // Single dialog instance with two buttons, so the user is never
+        // shown two stacked dialogs back-to-back (which read as the same
+        // dialog appearing twice).
         var dialog = new ContentDialog
         {
             Title = $"Page {pageNumber + 1}",
             Content = new Image { Source = _vm.PageImage, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform },
+            PrimaryButtonText = "Move to PDF",
             CloseButtonText = "OK",
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = this.XamlRoot,
         };
 
-        await dialog.ShowAsync();
+        var result = await dialog.ShowAsync();
+        if (result == ContentDialogResult.Primary)
+        {
+            // The viewmodel clears this page's image state itself once the
+            // move succeeds (and restores it if the move fails).
+            await _vm.LoadPageAsPdfAsync(pageNumber);
+        }
     }
 
     private async void OnReportReplyClick(object sender, RoutedEventArgs e)
@@ -146,10 +156,10 @@ public sealed partial class ExplainWorksheetPage : Page
                 .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down))
         {
             e.Handled = true;
-            // Enter alone sends the text to the tutor, and Handled stops the box from also
+            // Enter alone submits the text as a new page, and Handled stops the box from also
             // inserting a newline. Shift+Enter falls through, so the student can still type a line
             // break. The command's task is discarded because key handlers cannot await.
-            _ = _vm.SendCommand.ExecuteAsync(null);
+            _ = _vm.AddAsPageCommand.ExecuteAsync(null);
         }
     }
 }

@@ -33,3 +33,6 @@ public sealed record CoverCodeRenameRequest(Guid BookId, string NewCode);
 
 /// <summary>Pages to mark (or unmark) as not part of the story.</summary>
 public sealed record NonStorySkipRequest(Guid BookId, IReadOnlyList<int> PageNumbers, bool Skip = true);
+
+/// <summary>Gives a book a new title.</summary>
+public sealed record RenameBookAction(Guid BookId, string NewTitle) : BookAction(BookId);

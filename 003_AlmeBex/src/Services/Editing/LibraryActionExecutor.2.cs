@@ -47,4 +47,37 @@ public sealed class LibraryActionExecutor
         _logger = logger;
         _spendCap = spendCap;
     }
+    /// <summary>
+    /// Carries out the plan's actions in order, each on its own: a failed action is reported and the
+    /// rest still run.
+    /// </summary>
+    public async Task<ExecutionReport> ExecuteAsync(LibraryActionPlan plan, IProgress<ExecutionProgress>? progress = null,
+        CancellationToken ct = default)
+    {
+        var outcomes = new List<ActionOutcome>();
+        foreach (var action in plan.Actions)
+        {
+            ct.ThrowIfCancellationRequested();
+            progress?.Report(new ExecutionProgress(outcomes.Count, plan.Actions.Count, action));
+            try
+            {
+                switch (action)
+                {
+                    case RenameBookAction rename:
+                        await _books.UpdateMetadataAsync(rename.BookId, new BookMetadataPatch(Title: rename.NewTitle), ct);
+                        break;
+                    default:
+                        outcomes.Add(new ActionOutcome(action, false, "This action can't be carried out here."));
+                        continue;
+                }
+                outcomes.Add(new ActionOutcome(action, true));
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.LogWarning(ex, "A library action failed");
+                outcomes.Add(new ActionOutcome(action, false, ex.Message));
+            }
+        }
+        return new ExecutionReport(outcomes);
+    }
 }

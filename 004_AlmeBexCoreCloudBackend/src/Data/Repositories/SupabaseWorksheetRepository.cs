@@ -452,7 +452,7 @@ public sealed class SupabaseWorksheetRepository : IWorksheetRepository
 [Table("worksheet_sessions")]
 internal class SupabaseWorksheetSessionRow : BaseModel
 {
-    [PrimaryKey("id", false)] public Guid Id { get; set; }
+    [PrimaryKey("id", true)] public Guid Id { get; set; }
     /// <summary>
     /// Every column is written on both insert and update.
     /// </summary>

@@ -1,0 +1,82 @@
+using System.Text.RegularExpressions;
+using AlmeBex.Core.Assistant.Actions;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Services;
+using AlmeBex.Services.Editing;
+using AlmeBex.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace AlmeBex.Tests;
+
+/// <summary>Composition, worksheets and Ask Jas through the app's container; needs the local cloud database.</summary>
+public class CompositionTests
+{
+    /// <summary>The app's container with a parent signed up, confirmed and in a new family.</summary>
+    private static async Task<(IHost Host, SupabaseAuthService Auth)> SignedInAsync()
+    {
+        var host = AppServices.Build();
+        var auth = host.Services.GetRequiredService<SupabaseAuthService>();
+        var email = $"writer-{Guid.NewGuid():N}@example.test";
+        await auth.SignUpWithPasswordAsync(email, "correct horse");
+        var mail = await File.ReadAllTextAsync(Path.Combine(Path.GetTempPath(), "almebex-mail", email + ".txt"));
+        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
+        await auth.CreateFamilyAsync("Writers", "Parent", seatsAllocated: 2);
+        return (host, auth);
+    }
+
+    [Fact]
+    public async Task CompositionAttemptStartsFromAShippedPrompt()
+    {
+        var (host, auth) = await SignedInAsync();
+        using var _ = host;
+        var hub = host.Services.GetRequiredService<CompositionHubViewModel>();
+
+        await hub.LoadAsync();
+        var suggested = hub.Suggested!;
+        Assert.Contains(suggested, hub.Prompts);
+        await hub.StartCommand.ExecuteAsync(suggested);
+
+        var attempt = Assert.Single(await host.Services.GetRequiredService<ICompositionRepository>().GetForUserAsync(auth.CurrentUserId!.Value));
+        Assert.Equal((suggested.Prompt.Key, suggested.Prompt.Title, hub.Language, hub.SchoolYear, auth.Uid),
+            (attempt.PromptKey, attempt.PromptTitle, attempt.Language, attempt.SchoolYear, (Guid?)attempt.FamilyId));
+        Assert.Equal(attempt.Id, Assert.Single(hub.Past).Id);
+    }
+
+    [Fact]
+    public async Task WorksheetSessionIsCreatedWithItsPage()
+    {
+        var (host, _) = await SignedInAsync();
+        using var __ = host;
+        var worksheets = host.Services.GetRequiredService<IWorksheetRepository>();
+
+        var page = new WorksheetPageImage { Stream = new MemoryStream([0x89, 0x50, 0x4E, 0x47]), LocalPath = "page-1.png" };
+        var session = await worksheets.CreateSessionAsync([page], "3 + 4 = ?", "Sums");
+
+        var stored = (await worksheets.GetSessionByIdAsync(session.Id))!;
+        Assert.Equal(("Sums", "3 + 4 = ?"), (stored.Title, stored.OcrText));
+    }
+
+    [Fact]
+    public async Task AskJasPlanIsParsedAndCarriedOutOnABook()
+    {
+        var (host, auth) = await SignedInAsync();
+        using var _ = host;
+        var books = host.Services.GetRequiredService<IBookRepository>();
+        var bookId = await books.CreateDraftAsync(new NewBookDraft(auth.Uid!.Value, auth.CurrentUserId!.Value, "The Cat"));
+
+        var parsed = ActionPlanParser.Parse($$"""
+            {"summary": "Rename \"The Cat\".", "actions": [
+              {"type": "rename_book", "bookId": "{{bookId}}", "bookTitle": "The Cat", "title": "The Black Cat"},
+              {"type": "paint_book", "bookId": "{{bookId}}"}]}
+            """);
+        Assert.Single(parsed.Dropped);
+        var report = await host.Services.GetRequiredService<LibraryActionExecutor>().ExecuteAsync(parsed.Plan);
+
+        Assert.Equal((1, 0), (report.Succeeded, report.Failed));
+        Assert.Equal("The Black Cat", (await books.GetByIdAsync(bookId)).Title);
+    }
+}
