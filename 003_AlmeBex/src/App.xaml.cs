@@ -33,6 +33,9 @@ public partial class App : AppBase
     /// <summary>Set when the launch found a valid licence; cleared by the no-licence page's sign-out.</summary>
     public static bool EntitledOnLaunch { get; set; }
 
+    /// <summary>The link the app was started with (its first argument); the shell opens it once it is up.</summary>
+    public static string? LaunchLink { get; set; }
+
     /// <summary>Opens a notification's article; null lets the page open it in its own frame.</summary>
     public static Action<Guid?>? NavigateToArticle { get; set; }
 

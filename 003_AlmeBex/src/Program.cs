@@ -6,6 +6,7 @@ public static class Program
 {
     public static void Main(string[] args)
     {
+        App.LaunchLink = args.FirstOrDefault();
         UnoPlatformHostBuilder.Create()
             .App(() => new App())
             .UseX11()

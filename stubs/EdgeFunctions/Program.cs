@@ -163,6 +163,8 @@ app.MapMethods("/functions/v1/assistant", ["GET", "POST", "DELETE"], async (Http
     }
     var req = await JsonNode.ParseAsync(http.Body, nodeOptions) ?? new JsonObject();
     var message = (string?)req["message"] ?? "";
+    // An instruction asking for bare JSON (the book editor's details) is answered with that JSON alone.
+    if (Text.RequestedJson(message) is { } asked) return Json(new { conversationId = (string?)req["conversationId"] ?? "", reply = asked });
     conversations.TryGetValue((string?)req["conversationId"] ?? "", out conv);
     conv ??= conversations.GetOrAdd(Guid.NewGuid().ToString(), key => new Conversation(key) { Title = message[..Math.Min(40, message.Length)] });
     var ids = req["attachmentIds"]?.AsArray().Select(i => (string?)i).ToHashSet() ?? [];

@@ -60,9 +60,11 @@ public static class DeepLinkParser
                 UriKind.Absolute, out var normalized)
             && normalized.Host.Equals("book", StringComparison.OrdinalIgnoreCase)
             && normalized.AbsolutePath.Trim('/') is var path
-            && path.Split('?')[0] is var section
+            && path.Split('/') is var segments
+            && segments[0] is var section
             && section is "overview" or "read" or "spell" or "recall"
-            && Guid.TryParse(section == "overview" ? path : path.Split('/', 2)[1].Split('/')[0], out _))
+            && segments.Length > 1
+            && Guid.TryParse(segments[1], out _))
         {
             var parameters = new Dictionary<string, string>();
             foreach (var pair in normalized.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))

@@ -128,11 +128,11 @@ public sealed class EditorCloudSync(EditorStore db, IBookRepository books, IPage
                 var familyId = await auth.GetFamilyIdAsync(ct)
                     ?? throw new InvalidOperationException("Join or create a family before adding books.");
                 var cloudId = await books.CreateDraftAsync(new NewBookDraft(familyId, auth.CurrentUserId ?? Guid.Empty,
-                    book.Title, book.Author), ct);
+                    book.Title, book.Author, book.ContentType), ct);
                 await RekeyBookAsync(book, cloudId, ct);
             }
             await books.UpdateMetadataAsync(book.Id, new BookMetadataPatch(Title: book.Title, Author: book.Author,
-                Summary: book.Summary, TitleTranslated: book.TitleTranslated), ct);
+                Summary: book.Summary, TitleTranslated: book.TitleTranslated, ContentType: book.ContentType), ct);
             db.ChangedBookIds.Remove(id);
         }
     }

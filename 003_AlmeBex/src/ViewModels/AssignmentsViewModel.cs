@@ -204,7 +204,7 @@ public partial class AssignmentsViewModel : ObservableObject
         try
         {
             var books = await _books.GetForCurrentUserAsync();
-            if (await ComposeAssignmentAsync(teacherId, books) is not { } request) return;
+            if (await ComposeAssignmentAsync(SelectedReader?.Id ?? teacherId, books) is not { } request) return;
             await _assignments.CreateAsync(request);
             StatusMessage = "Assignment set.";
             await LoadAsync();
@@ -254,7 +254,7 @@ public partial class AssignmentsViewModel : ObservableObject
             var today = DateOnly.FromDateTime(DateTime.Today);
             _items.Clear();
             foreach (var row in assignments
-                         .Select(a => new AssignmentRow(a, today, canAssign: CanAssign, bookTitle: a.BookTitle))
+                         .Select(a => new AssignmentRow(a, today, canAssign: CanAssign, canActOnReader: SelectedReader.Id == me, bookTitle: a.BookTitle))
                          .OrderBy(r => r.State)
                          .ThenBy(r => r.Model.DueOn ?? DateOnly.MaxValue))
                 _items.Add(row);
@@ -298,6 +298,32 @@ public partial class AssignmentsViewModel : ObservableObject
                 : model.IsComplete ? AssignmentState.Done
                 : model.TimesDone > 0 ? AssignmentState.InProgress
                 : AssignmentState.Queued;
+            Title = lessonLabel is null ? AssignmentKinds.DisplayName(model.Kind) : $"{AssignmentKinds.DisplayName(model.Kind)} · {lessonLabel}";
+            Progress = model.TargetScorePct is { } score
+                ? $"{model.TimesDone} of {model.TargetCount} done, {score:0}% or more"
+                : $"{model.TimesDone} of {model.TargetCount} done";
+            IsOverdue = model.DueOn < today && State is AssignmentState.Queued or AssignmentState.InProgress;
+            Due = model.DueOn is { } due ? (IsOverdue ? $"Was due {due:MMM d}" : $"Due {due:MMM d}") : null;
+            SetBy = string.IsNullOrWhiteSpace(model.AuthorName) ? null : $"Set by {model.AuthorName}";
+            ManualNote = model.CompletedManually && model.ManuallyDoneByName is { } doneBy ? $"Ticked done by {doneBy}" : model.Note;
+            NeedsNewerVersion = !Enum.IsDefined(model.Kind);
+            // The reader does the work (it opens the book) and ticks it; the one who set it edits or removes it.
+            CanStart = canActOnReader && !NeedsNewerVersion && State is AssignmentState.Queued or AssignmentState.InProgress
+                && (model.BookId is not null || AssignmentKinds.IsLittleSentences(model.Kind));
+            CanTick = canActOnReader && State is not AssignmentState.Cancelled;
+            TickLabel = State == AssignmentState.Done ? "Not done yet" : "Mark done";
+            CanRemove = canAssign && State is not AssignmentState.Cancelled;
+            RemoveLabel = "Remove";
+            RestoreLabel = "Restore";
+            CanEdit = canAssign && State is AssignmentState.Queued or AssignmentState.InProgress;
+            EditLabel = "Edit";
+            StateLabel = State switch
+            {
+                AssignmentState.InProgress => "In progress",
+                AssignmentState.Queued => "To do",
+                AssignmentState.Done => "Done",
+                _ => "Removed",
+            };
         }
 
         public Assignment Model { get; }

@@ -136,7 +136,7 @@ public partial class CloudBookEditorViewModel
         CommitCurrentImageHeight();
     }
 
-    /// <summary>Opens the book the navigation names (a book, its id), else the book last edited, else the first.</summary>
+    /// <summary>Opens the book the navigation names (a book, its id), else the first.</summary>
     public async Task LoadFromNavigationAsync(object? parameter)
     {
         var bookId = parameter switch
@@ -144,7 +144,7 @@ public partial class CloudBookEditorViewModel
             Book book => book.Id,
             Guid id => id,
             string s when Guid.TryParse(s, out var id) => id,
-            _ => _lastBookSettings.LastBookId,
+            _ => (Guid?)null,
         };
         IsLoadingBooks = true;
         ErrorMessage = null;
@@ -391,6 +391,135 @@ public partial class CloudBookEditorViewModel
             var source = PendingTextSource;
             PendingTextSource = null;
             return source;
+        }
+    }
+}
+
+/// <summary>The editor's other ways in: resuming the open book, new lists from a photo or a PDF, a page suggestion from a photo, a PDF import.</summary>
+public partial class CloudBookEditorViewModel
+{
+    public ObservableCollection<string> ContentTypeOptions => _contentTypeOptions;
+
+    /// <summary>An arrival with no book named resumes the book the editor last had open.</summary>
+    public bool ShouldLoadFromActiveSession(object? parameter) => parameter is null && _lastBookSettings.LastBookId is not null;
+
+    /// <summary>Reopens the book last edited; when it is still open, its pages are read again and the page shown stays.</summary>
+    public async Task LoadActiveSessionAsync()
+    {
+        if (CurrentBookId is { } open && open == _lastBookSettings.LastBookId && SelectedBook is not null)
+        {
+            try
+            {
+                await LoadPagesAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Resuming book {BookId} in the editor failed", open);
+                ErrorMessage = "Couldn't open this book's pages. Check the connection and try again.";
+            }
+            return;
+        }
+        await LoadFromNavigationAsync(_lastBookSettings.LastBookId);
+    }
+
+    public Task OpenNewSpellingListFromBookPhotoAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.SpellingList, fromPdf: false);
+
+    public Task OpenNewSpellingListFromLocalPdfAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.SpellingList, fromPdf: true);
+
+    public Task OpenNewStoryListFromBookPhotoAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.List, fromPdf: false);
+
+    public Task OpenNewStoryListFromLocalPdfAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.List, fromPdf: true);
+
+    /// <summary>Makes a new book of the given list type and fills its pages from a book photo (the camera) or a local PDF.</summary>
+    private async Task OpenNewListAsync(BookContentType type, bool fromPdf)
+    {
+        var list = new Book
+        {
+            Id = Guid.NewGuid(),
+            Title = type == BookContentType.SpellingList ? "New spelling list" : "New word list",
+            Author = "",
+            ContentType = type,
+            Language = "zh",
+            Status = BookStatus.Draft,
+            CreatedAt = DateTime.UtcNow,
+        };
+        try
+        {
+            await db.Books.AddAsync(list);
+            await db.SaveChangesAsync();
+            await cloud.SyncAsync(forceFull: true);
+            await LoadBooksAsync();
+            SelectedBook = Books.FirstOrDefault(b => b.Id == list.Id) ?? list;
+            await LoadBookDataAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Making a new list failed");
+            ErrorMessage = "Couldn't make the new list. Check the connection and try again.";
+            return;
+        }
+        if (fromPdf)
+            await ImportFromLocalPdfAsync((null, null));
+        else
+            await AddPagePhotoAsync();
+    }
+
+    /// <summary>Opens the book and page, takes a photo of the book's page and offers its text as a correction of the page.</summary>
+    public async Task SuggestPageFromBookPhotoAsync(Guid? bookId, Guid? pageId)
+    {
+        await LoadFromNavigationAsync(bookId);
+        await OpenBookAsync(SelectedBook);
+        if (pageId is { } id && _pageItems.FirstOrDefault(p => p.PageId == id) is { } page) SelectedPage = page;
+        if (await cameraService.CaptureInlineAsync() is not { } photo) return;
+        SuggestPageText = photo.OcrText;
+        OpenSuggestPageEdit();
+    }
+
+    /// <summary>Picks a local PDF and imports its pages into the named book (else the open one).</summary>
+    [RelayCommand]
+    private async Task ImportFromLocalPdfAsync((string? BookId, string? PageId) target)
+    {
+        if (target.BookId is not null || CurrentBookId is null) await LoadFromNavigationAsync(target.BookId);
+        if (CurrentBookId is null) return;
+        if (target.PageId is not null && _pageItems.FirstOrDefault(p => p.PageId.ToString() == target.PageId) is { } page) SelectedPage = page;
+        _pendingImportPath = (await _filePicker.PickPdfsAsync()).FirstOrDefault();
+        _pendingImportIsPdf = _pendingImportPath is not null;
+        if (_pendingImportPath is null) return;
+        await ConfirmImportOptionsAsync();
+    }
+
+    /// <summary>Makes the selected page's (aligned) photo the book's cover.</summary>
+    public async Task UseAlignedBookPhotoAsync()
+    {
+        if (SelectedPage is not { BlobPath: not null } page) return;
+        await ChooseSelectedFeaturedPage(page);
+        StatusMessage = $"{page.PageLabel} is the cover now.";
+    }
+
+    /// <summary>The content type chosen in the editor is saved to the open book, so a vocabulary list becomes a word list.</summary>
+    partial void OnContentTypeIndexChanged(int value)
+    {
+        if (CurrentBookId is not { } bookId || CurrentBook is not { } book || (value == 1) == book.IsListLike) return;
+        _ = SaveContentTypeAsync(bookId, value == 1 ? BookContentType.List : BookContentType.Book);
+    }
+
+    private async Task SaveContentTypeAsync(Guid bookId, BookContentType type)
+    {
+        try
+        {
+            if (await db.Books.FindAsync(bookId) is not { } row) return;
+            row.ContentType = type;
+            if (CurrentBook is { } open) open.ContentType = type;
+            await db.SaveChangesAsync();
+            await cloud.SyncAsync(forceFull: true);
+            OnPropertyChanged(nameof(IsSpellingListBook));
+            OnPropertyChanged(nameof(IsWideList));
+            StatusMessage = type.IsListLike() ? "This book is a word list now." : "This book is a textbook now.";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Saving the content type of book {BookId} failed", bookId);
+            ErrorMessage = "Couldn't save the book's type. Check the connection and try again.";
         }
     }
 }

@@ -339,7 +339,7 @@ public partial class CloudLibraryViewModel : ObservableObject
 					AddedAtDisplay = book.AddedAt.ToLocalTime().ToString("MMM d, h:mm tt"),
 					CanManage = load.Role == UserRole.Admin || book.AddedBy == load.UserId,
 					CanShare = load.Role == UserRole.Admin && book.AddedBy is Guid uploader && SharingTargets(uploader).Count > 0,
-					ShareLabel = SharingTargets(book.AddedBy).Count > 1 ? "Share with student" : null,
+					ShareLabel = SharingTargets(book.AddedBy) is [var only] ? $"Share with {only.DisplayName}" : "Share with student",
 					TextGap = book.ContentType == BookContentType.Story
 						? _textGaps.Assess(book)
 						: null,
@@ -598,9 +598,9 @@ public partial class CloudLibraryViewModel : ObservableObject
 		OnPropertyChanged(nameof(HasBooks));
 	}
 
-	/// <summary>The students a book can be shared with, from the family's members. Empty before the first load.</summary>
-	private IReadOnlyList<User> SharingTargets(Guid? uploaderUserId) =>
-		SharedBookCandidates.Readers(uploaderUserId, _members);
+	/// <summary>The students a book can be shared with: the readers who granted access, other than the uploader. Empty before the first load.</summary>
+	private IReadOnlyList<GrantedReader> SharingTargets(Guid? uploaderUserId) =>
+		_grantedReaders.Where(r => r.ReaderId != uploaderUserId).ToList();
 
 	/// <summary>The Create button opens the Create book dialog empty, so the parent types their own name for the book.</summary>
 	[RelayCommand]

@@ -19,6 +19,36 @@ public sealed partial class AssignmentsPage : Page
         InitializeComponent();
         _vm = App.Services.GetRequiredService<AlmeBex.ViewModels.AssignmentsViewModel>();
         _vm.ComposeAssignmentAsync = PromptCreateAsync;
+        _vm.StartActivity = OpenAssignment;
+    }
+
+    /// <summary>Opens the assignment's book in the assignment's mode.</summary>
+    private void OpenAssignment(AlmeBex.ViewModels.AssignmentsViewModel.AssignmentRow row)
+    {
+        var model = row.Model;
+        switch (model.Kind)
+        {
+            case AlmeBex.Core.Teaching.AssignmentKind.EchoReading when model.BookId is { } bookId:
+                Frame?.Navigate(typeof(ReadingPage), new AlmeBex.Core.Pages.ReadingNavigation(bookId));
+                break;
+            case AlmeBex.Core.Teaching.AssignmentKind.WordListPractice or AlmeBex.Core.Teaching.AssignmentKind.WordListTest when model.BookId is { } bookId:
+                Frame?.Navigate(typeof(WordListPlayPage), bookId);
+                break;
+            case AlmeBex.Core.Teaching.AssignmentKind.SpellingSay or AlmeBex.Core.Teaching.AssignmentKind.SpellingWrite
+                or AlmeBex.Core.Teaching.AssignmentKind.SpellingTest when model.BookId is { } bookId && Frame is { } frame:
+                var mode = model.Kind switch
+                {
+                    AlmeBex.Core.Teaching.AssignmentKind.SpellingSay => AlmeBex.Core.Spelling.SpellingMode.SayRepeat,
+                    AlmeBex.Core.Teaching.AssignmentKind.SpellingWrite => AlmeBex.Core.Spelling.SpellingMode.Write,
+                    _ => AlmeBex.Core.Spelling.SpellingMode.Test,
+                };
+                _ = new Uno.Extensions.Navigation.FrameNavigator(frame).NavigateRouteAsync(this, "SpellingPlay",
+                    new AlmeBex.ViewModels.SpellingPlayRequest(mode, bookId, model.SectionIndex, "zh"));
+                break;
+            case AlmeBex.Core.Teaching.AssignmentKind.AudienceIdea when Frame is { } frame:
+                _ = new Uno.Extensions.Navigation.FrameNavigator(frame).NavigateRouteAsync(this, "CompositionHub");
+                break;
+        }
     }
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
@@ -61,6 +91,9 @@ public sealed partial class AssignmentsPage : Page
     {
         public AlmeBex.Core.Teaching.AssignmentKind Kind { get; } = kind;
         public string Label { get; } = AlmeBex.Core.Teaching.AssignmentKinds.DisplayName(kind);
+
+        /// <summary>The drop-down shows an item's text.</summary>
+        public override string ToString() => Label;
     }
 
     /// <summary>One book option: an individual learning book or a study book, told apart by an icon.</summary>
@@ -70,6 +103,8 @@ public sealed partial class AssignmentsPage : Page
         public string Label { get; } = !book.IsListLike
             ? $"📖  {book.Title}"
             : $"🗒️  {book.Title}";
+
+        public override string ToString() => Label;
     }
 
     /// <summary>

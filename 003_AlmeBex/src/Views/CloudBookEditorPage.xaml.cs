@@ -71,6 +71,7 @@ public sealed partial class CloudBookEditorPage : Page
         _vm.PropertyChanged += OnVmPropertyChanged;
         SetupLineGutters();
         SetupAdaptiveCoverButtons();
+        UseBookPageButton.Click += OnUseBookPageClick;
 
         var constructed = sw.ElapsedMilliseconds;
         var log = serviceProvider.GetRequiredService<ILoggerFactory>().CreateLogger<CloudBookEditorPage>();
@@ -511,6 +512,62 @@ public sealed partial class CloudBookEditorPage : Page
 
         try
         {
+            // The order of these checks matters. Every branch below except the import string
+            // matches CloudPageNavigationArgs, so the new-list requests must be tested before the
+            // plain FromBookPhoto suggestion, or that branch would take them.
+            if (_vm.ShouldLoadFromActiveSession(e.Parameter))
+            {
+                await _vm.LoadActiveSessionAsync();
+                return;
+            }
+
+            if (e.Parameter is Model.CloudPageNavigationArgs navArgs && navArgs.OpenAsNewSpellingList)
+            {
+                if (navArgs.OpenMode == Model.CloudPageOpenMode.FromBookPhoto)
+                {
+                    await _vm.OpenNewSpellingListFromBookPhotoAsync(navArgs.CloudBookId, navArgs.CloudPageId);
+                }
+                else
+                {
+                    await _vm.OpenNewSpellingListFromLocalPdfAsync(navArgs.CloudBookId, navArgs.CloudPageId);
+                }
+
+                return;
+            }
+
+            if (e.Parameter is Model.CloudPageNavigationArgs { OpenAsNewStoryList: true } navStoryArgs)
+            {
+                if (navStoryArgs.OpenMode == Model.CloudPageOpenMode.FromBookPhoto)
+                {
+                    await _vm.OpenNewStoryListFromBookPhotoAsync(navStoryArgs.CloudBookId, navStoryArgs.CloudPageId);
+                }
+                else
+                {
+                    await _vm.OpenNewStoryListFromLocalPdfAsync(navStoryArgs.CloudBookId, navStoryArgs.CloudPageId);
+                }
+
+                return;
+            }
+
+            if (e.Parameter is Model.CloudPageNavigationArgs navArgs2 &&
+                navArgs2.OpenMode == Model.CloudPageOpenMode.FromBookPhoto)
+            {
+                await _vm.SuggestPageFromBookPhotoAsync(navArgs2.CloudBookId, navArgs2.CloudPageId);
+                return;
+            }
+
+            // Only an exact ordinal match opens the PDF import. Any other string falls through to
+            // LoadFromNavigationAsync.
+            if (e.Parameter is string importPath &&
+                string.Equals(importPath, ImportPdfParameter, StringComparison.Ordinal))
+            {
+                string? bookId = null;
+                string? pageId = null;
+
+                await _vm.ImportFromLocalPdfCommand.ExecuteAsync((bookId, pageId));
+                return;
+            }
+
             await _vm.LoadFromNavigationAsync(e.Parameter);
         }
         catch (Exception ex)
@@ -533,6 +590,22 @@ public sealed partial class CloudBookEditorPage : Page
         // is left.
         _wakeLock.Release();
         _vm.StopReadingCommand.Execute(null);
+    }
+
+    private async void OnUseBookPageClick(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            await _vm.UseAlignedBookPhotoAsync();
+        }
+        catch (Exception ex)
+        {
+            var log = Ioc.Default.GetRequiredService<IServiceProvider>()
+                .GetRequiredService<ILoggerFactory>()
+                .CreateLogger<CloudBookEditorPage>();
+            log.LogError(ex, "Unhandled exception in CloudBookEditorPage.OnUseBookPageClick");
+            throw;
+        }
     }
 
     private async void OnRestoreBookClick(object sender, RoutedEventArgs e)

@@ -115,7 +115,8 @@ namespace AlmeBex.Views
 			var list = new ListView { ItemsSource = choices.Select(c => c.Label).ToList() };
 			var dialog = new ContentDialog { XamlRoot = XamlRoot, Title = item.ShareLabel ?? "Share with student", Content = list, PrimaryButtonText = "Share", CloseButtonText = "Cancel" };
 			if (await dialog.ShowAsync() != ContentDialogResult.Primary || list.SelectedIndex < 0) return;
-			await GetService<global::AlmeBex.Core.CloudBackend.Enrichment.IBookSharingService>().ShareBookAsync(item.Model.Id, choices[list.SelectedIndex].Reader.ReaderId, default);
+			var shared = await GetService<global::AlmeBex.Core.CloudBackend.Enrichment.IBookSharingService>().ShareBookAsync(item.Model.Id, choices[list.SelectedIndex].Reader.ReaderId, default);
+			_vm.StatusMessage = shared.IsFailed ? $"Couldn't share {item.Model.Title}." : shared.AlreadyShared ? $"{item.Model.Title} was already shared with {choices[list.SelectedIndex].Label}." : $"Shared {item.Model.Title} with {choices[list.SelectedIndex].Label}.";
 		}
 		private void OnPageLoaded(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
 		{

@@ -28,7 +28,7 @@ public static class RestoreLibraryPrompt
         TextBlock status = new() { Opacity = .7, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
         RadioButtons choices = new() { MaxColumns = 2, Margin = new Thickness(0, 0, 0, 12) };
         foreach (var line in lines)
-            choices.Items.Add(new RadioButton { Tag = line.ChangedFrom, Content = $"{line.ChangedFrom.ToLocalTime():g} - {line.BooksChanged} books, {line.PagesChanged} pages" });
+            choices.Items.Add(new RadioButton { Tag = line.RestorePoint, Content = $"{line.ChangedFrom.ToLocalTime():g} - {line.BooksChanged} books, {line.PagesChanged} pages" });
         StackPanel preview = new() { Spacing = 4 };
         ContentDialog dialog = new()
         {

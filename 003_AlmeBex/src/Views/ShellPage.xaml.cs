@@ -534,6 +534,12 @@ public sealed partial class ShellPage : Page
         // Subscribed before the latched link is read, so a link opened after this point still
         // arrives through the event.
         _deepLinks.SetRouter(NavigateDeepLink);
+        // A link the app was started with goes the way a tapped push's link goes.
+        if (App.LaunchLink is { } launchLink)
+        {
+            App.LaunchLink = null;
+            _deepLinks.HandlePushOpen(new Dictionary<string, string> { [DeepLinkParser.PushDataKey] = launchLink });
+        }
         // Fire-and-forget: Loaded does not wait for landing and never sees its result.
         _ = ShellLandingFirer.FireIfReadyAsync();
         UpdateSystemBackHook();

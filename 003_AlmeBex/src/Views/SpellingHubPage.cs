@@ -118,6 +118,13 @@ public sealed partial class SpellingHubPage : Page
     private void OnFlipFixersRequested(object sender, FlipFixerRequest request)
         => this.Frame?.Navigate(typeof(FlipFixerPage), request);
 
+    /// <summary>A new spelling list is made in the book editor, its pages from a book photo or a local PDF.</summary>
+    private void OnNewSpellingListFromPhotoClick(object sender, RoutedEventArgs e)
+        => this.Frame?.Navigate(typeof(CloudBookEditorPage), new AlmeBex.Model.CloudPageNavigationArgs(null, null, AlmeBex.Model.CloudPageOpenMode.FromBookPhoto) { OpenAsNewSpellingList = true });
+
+    private void OnNewSpellingListFromPdfClick(object sender, RoutedEventArgs e)
+        => this.Frame?.Navigate(typeof(CloudBookEditorPage), new AlmeBex.Model.CloudPageNavigationArgs(null, null, AlmeBex.Model.CloudPageOpenMode.FromLocalPdf) { OpenAsNewSpellingList = true });
+
     // --- Per-word actions ------------------------------------------
     private async void OnWordClick(object sender, RoutedEventArgs e)
     {

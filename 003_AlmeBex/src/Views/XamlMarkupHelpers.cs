@@ -28,6 +28,12 @@ public sealed partial class NotificationsPage : Microsoft.UI.Xaml.Controls.Page
 		await _vm.MarkAllAsReadCommand.ExecuteAsync(null);
 	}
 
+	private async void OnMarkOneReadClick(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+	{
+		if ((sender as Microsoft.UI.Xaml.FrameworkElement)?.DataContext is AlmeBex.ViewModels.NotificationItem item)
+			await _vm.MarkAsReadCommand.ExecuteAsync(item);
+	}
+
 	private async void OnNotificationClick(object sender, Microsoft.UI.Xaml.Controls.ItemClickEventArgs e)
 	{
 		if (e.ClickedItem is not AlmeBex.ViewModels.NotificationItem item)

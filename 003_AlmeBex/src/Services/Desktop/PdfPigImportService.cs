@@ -31,7 +31,8 @@ public sealed class PdfPigImportService(IOcrRouter ocrRouter, ILogger<PdfPigImpo
             var data = new PdfPageData
             {
                 PageIndex = page.Number - 1,
-                ImageData = image is not null && image.TryGetPng(out var png) ? png : null,
+                // A picture PdfPig can't turn into PNG (a JPEG scan) keeps its own bytes.
+                ImageData = image is null ? null : image.TryGetPng(out var png) ? png : image.RawMemory.ToArray(),
             };
             var text = ContentOrderTextExtractor.GetText(page);
             if (!string.IsNullOrWhiteSpace(text))

@@ -10,7 +10,11 @@ public sealed record LibraryChange(
     string? ChangedByName,
     bool IsRestore,
     int BooksChanged,
-    int PagesChanged);
+    int PagesChanged)
+{
+    /// <summary>Just before the group's first change, so a restore there undoes the whole group (timestamps are to the microsecond).</summary>
+    public DateTimeOffset RestorePoint => ChangedFrom.AddTicks(-10);
+}
 
 /// <summary>One scoped book's outcome from the restore.</summary>
 public sealed record LibraryRestoreLine(

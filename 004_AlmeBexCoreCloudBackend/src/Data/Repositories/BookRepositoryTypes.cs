@@ -26,7 +26,8 @@ public sealed record BookMetadataPatch(
     string? Title = null,
     string? Author = null,
     string? Summary = null,
-    string? TitleTranslated = null);
+    string? TitleTranslated = null,
+    BookContentType? ContentType = null);
 
 /// <summary>The fields a new book starts with.</summary>
 public sealed record NewBookDraft(

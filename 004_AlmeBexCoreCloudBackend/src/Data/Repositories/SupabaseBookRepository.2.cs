@@ -168,6 +168,7 @@ public sealed class SupabaseBookRepository : IBookRepository
         if (patch.Author is not null) existing.Author = patch.Author;
         if (patch.Summary is not null) existing.Summary = patch.Summary;
         if (patch.TitleTranslated is not null) existing.TitleTranslated = patch.TitleTranslated;
+        if (patch.ContentType is not null) existing.ContentType = patch.ContentType.Value;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
