@@ -10,7 +10,30 @@ public sealed record KnownUnitsReading(
     IReadOnlyList<AlmeBex.Core.Models.CharAlignment> Alignment);
 
 /// <summary>One cumulative-known-units growth point — the count of known units at the end of <see cref="Date"/>'s window (design.md §3.5.12).</summary>
-public sealed record KnownUnitsPoint(DateOnly Date, int Known);
+public sealed record KnownUnitsPoint(DateOnly Date, int Known)
+{
+    /// <summary>A recognised-words point: <paramref name="known"/> words recognised on <paramref name="bookId"/>'s runs, dated by their last asked word.</summary>
+    public KnownUnitsPoint(Guid? bookId, int known, int question, double scorePercent,
+        IReadOnlyList<AlmeBex.Core.Recall.RecognisedWordsPoint> points, AlmeBex.Core.Recall.RecognisedRun run)
+        : this(points.Count == 0 ? DateOnly.FromDateTime(DateTime.Today) : points.Max(p => p.Date), known)
+    {
+        BookId = bookId;
+        Question = question;
+        ScorePercent = scorePercent;
+        Run = run;
+    }
+
+    public Guid? BookId { get; }
+    public int Question { get; }
+    public double ScorePercent { get; }
+    public AlmeBex.Core.Recall.RecognisedRun? Run { get; }
+
+    /// <summary>The asked words behind a recognised-words point; empty for a known-units point.</summary>
+    public IReadOnlyList<AlmeBex.Core.Recall.RecognisedWordsPoint> Results => Run?.Results ?? [];
+
+    /// <summary>The words counted (<see cref="Known"/>).</summary>
+    public int Darab => Known;
+}
 
 /// <summary>One growth series of known units — words or characters — in one learning language.</summary>
 public sealed record KnownUnitsSeries

@@ -53,7 +53,8 @@ public sealed partial class ReaderCommentsPanel : UserControl
 
     private async void OnDeleteClick(object sender, RoutedEventArgs e)
     {
-        if (OwnerReadingId is not Guid readingId) return;
+        // A panel with no reading (the progress page's) still acts on the comment itself.
+        var readingId = OwnerReadingId;
         // Every row's button shares this handler, so the row comes from the clicked button's
         // DataContext.
         if (sender is not Button btn || btn.DataContext is not ReaderCommentRow row) return;
@@ -92,9 +93,7 @@ public sealed partial class ReaderCommentsPanel : UserControl
 
     private async void OnRestoreClick(object sender, RoutedEventArgs e)
     {
-        // Without an owning reading id there is nothing to restore against, so the click does
-        // nothing.
-        if (OwnerReadingId is not Guid readingId) return;
+        var readingId = OwnerReadingId;
         if (sender is not Button btn || btn.DataContext is not ReaderCommentRow row) return;
         row.DeleteVisible = true;
         row.RestoreVisible = false;

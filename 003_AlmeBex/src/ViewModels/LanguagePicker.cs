@@ -9,7 +9,10 @@ namespace AlmeBex.ViewModels;
 /// A display entry for a language-selection surface (the onboarding language picker
 /// and its Settings equivalent).
 /// </summary>
-public sealed record LanguagePickOption(string Code, string Name);
+public sealed record LanguagePickOption(string Code, string Name)
+{
+    public string Label => Name;
+}
 
 /// <summary>
 /// The single mapping from the languages the device voice catalogue knows to picker

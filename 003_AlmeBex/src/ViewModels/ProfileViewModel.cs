@@ -12,6 +12,9 @@ public partial record ReaderOption(Guid Id, string Name, string Role, string? Ca
     /// of the dot.
     /// </summary>
     public string Display => Caption is null ? Name : $"{Name}  ·  {Caption}";
+
+    /// <summary>The reader's user id, by which a learner's own choices are kept.</summary>
+    public Guid ReaderUserId => Id;
 }
 
 public record BadgeTile(
@@ -90,6 +93,21 @@ public sealed partial class ReadingHistoryRow : ObservableObject
     public bool IsGroup { get; }
 
     [ObservableProperty] private bool isExpanded;
+
+    public string Title => BookTitle;
+    public string DateLabel => DateText;
+    public string ScoreLabel => CorrectnessText;
+    public string PagesLabel => pagesText;
+
+    /// <summary>"12 min" from the reading's start to its end; empty when it has no end.</summary>
+    public string DurationLabel { get; init; } = string.Empty;
+
+    /// <summary>The row's details in one line: words, level, echo and coverage, where set.</summary>
+    public string Summary => string.Join(" · ",
+        new[] { wordCountText, hskText, hskDetail, echoText, coverageText }.Where(t => !string.IsNullOrEmpty(t)));
+
+    /// <summary>The oral sessions held on this reading, shown when the row is expanded.</summary>
+    public ObservableCollection<OralHistoryRow> Orals { get; } = new();
 }
 
 public record ReadingHistoryPageRow(
@@ -122,13 +140,48 @@ public sealed class OralHistoryRow
         ViewLabel = "View \u25BE";
         // The request gets the raw readerName, not the "Unnamed reader" fallback shown in Detail.
         Request = new OralSessionReportRequest(session.Id, session.UserId, readerName, session.BookTitleSnapshot ?? string.Empty);
+        _session = session;
     }
 
     public string Title { get; }
     public string Detail { get; }
     public string ViewLabel { get; }
     public OralSessionReportRequest Request { get; }
+
+    public string DateLabel => _session.StartedAt.LocalDateTime.ToString("d MMM yyyy");
+    public string ScoreLabel => _session.LevelLabel ?? string.Empty;
+    public string DurationLabel => _session.CompletedAt is { } end ? $"{Math.Max(1, (int)(end - _session.StartedAt).TotalMinutes)} min" : string.Empty;
+    public Guid? ReadingSessionId => _session.ReadingSessionId;
+    public string? Language => _session.Language;
+    public DateTimeOffset StartedAt => _session.StartedAt;
+
+    private readonly OralSession _session;
 }
+
+/// <summary>One saved listening session in the progress page's list: opens its report, or is deleted.</summary>
+public sealed class ListeningHistoryRow
+{
+    public ListeningHistoryRow(ListeningSession session, string readerName)
+    {
+        Session = session;
+        Title = session.StartedAt.LocalDateTime.ToString("ddd d MMM · h:mm tt");
+        var score = session.HasCorrections ? session.CorrectedScore : session.Score;
+        Detail = $"{session.BookTitleSnapshot ?? "Listening"} · {(session.Scored ? $"{score.Correct}/{score.Total}" : "Not scored")}";
+        Request = new ListeningSessionReportRequest(session.Id, session.UserId, readerName, session.BookTitleSnapshot ?? string.Empty);
+    }
+
+    public ListeningSession Session { get; }
+    public string Title { get; }
+    public string Detail { get; }
+    public ListeningSessionReportRequest Request { get; }
+}
+
+/// <summary>A highlight card: a book the reader read most in the period.</summary>
+public sealed record ReadingHighlight(string? IconUri, string Title, string Subtitle,
+    string FirstLabel, string FirstValue, string SecondLabel, string SecondValue, string ThirdLabel, string ThirdValue);
+
+/// <summary>One entry of the recent-activity list: a reading, an oral session or a listening session.</summary>
+public sealed record ActivityEntry(DateTimeOffset At, string Title, string DateLabel, string Summary);
 
 public partial class KnownUnitsCard : ObservableObject
 {
@@ -150,4 +203,10 @@ public partial class KnownUnitsCard : ObservableObject
     [ObservableProperty] private string recognisedRuleText;
     [ObservableProperty] private Microsoft.UI.Xaml.Media.Imaging.BitmapImage chartImage;
     [ObservableProperty] private bool hasChart;
+
+    /// <summary>The recognised-words series that stand on their own.</summary>
+    public ObservableCollection<AlmeBex.Core.Recall.RecognisedWordsSeries> RecognisedSeries { get; } = new();
+
+    /// <summary>The runs folded together that don't stand on their own.</summary>
+    [ObservableProperty] private AlmeBex.Core.Analytics.KnownUnitsPoint? preview;
 }

@@ -265,13 +265,13 @@ public sealed partial class ReaderCommentsSession : ObservableObject
     /// Soft-deletes a comment on <paramref name="readingId"/>'s comments. Nothing reloads: the panel keeps the row
     /// in place with its Restore button.
     /// </summary>
-    public async Task DeleteCommentAsync(Guid readingId, Guid commentId)
+    public async Task DeleteCommentAsync(Guid? readingId, Guid commentId)
     {
         await _comments.DeleteAsync(commentId);
     }
 
     /// <summary>Brings soft-deleted comments on <paramref name="readingId"/>'s comments back.</summary>
-    public async Task RestoreCommentsAsync(Guid readingId, IEnumerable<Guid> commentIds)
+    public async Task RestoreCommentsAsync(Guid? readingId, IEnumerable<Guid> commentIds)
     {
         foreach (var id in commentIds)
             await _comments.RestoreAsync(id);

@@ -86,6 +86,18 @@ public static class SummaryCadencePlanner
 
     public static string BadgeText(TrendInterval interval) =>
         $"Badges earned so far; the chart shows each {interval.Noun()}'s average.";
+
+    /// <summary>
+    /// A run scored from its asked words: the recognised ones of <paramref name="compositeQuestion"/>
+    /// asked (all the results when null), with <paramref name="totalRecognised"/> words counted.
+    /// </summary>
+    public static AlmeBex.Core.Recall.RecognisedRun CalculateFromResults(
+        IReadOnlyList<AlmeBex.Core.Recall.RecognisedWordsPoint> results, int? compositeQuestion, int totalRecognised)
+    {
+        var correct = results.Count(r => r.Recognised);
+        var question = compositeQuestion ?? results.Count;
+        return new(results, totalRecognised, correct, question, question == 0 ? 0 : correct * 100.0 / question);
+    }
 }
 
 public partial class ReadingPortfolioViewModel
@@ -166,6 +178,10 @@ public partial class ReadingPortfolioViewModel
         var scores = (await _sessions.GetScoresForUserAsync(reader.Id, from))
             .Where(s => IncludeEchoReads || !s.IsEchoRead)
             .ToList();
+        var books = (await _books.GetForCurrentUserAsync()).ToDictionary(b => b.Id);
+        string? LanguageOf(SessionScore s) => s.BookId is { } id && books.TryGetValue(id, out var b) ? b.Language : null;
+        RebuildLanguageChoices(scores.Select(LanguageOf));
+        scores = scores.Where(s => InSelectedLanguage(LanguageOf(s))).ToList();
         _points = SummaryCadencePlanner.Buckets(scores, interval, count);
         BuildSummary(_points);
         OnPropertyChanged(nameof(CurrentPageRangeLabel));
@@ -173,18 +189,47 @@ public partial class ReadingPortfolioViewModel
         OnPropertyChanged(nameof(TrendCaption));
         OnPropertyChanged(nameof(BadgeSummary));
 
-        var books = (await _books.GetForCurrentUserAsync()).ToDictionary(b => b.Id, b => b.Title);
+        var orals = _oral is null ? [] : (await _oral.GetRecentAsync(reader.Id))
+            .Select(o => new OralHistoryRow(o, reader.Name))
+            .Where(o => InSelectedLanguage(o.Language))
+            .ToList();
+        var listening = _listening is null ? [] : (await _listening.GetForUserAsync(reader.Id))
+            .Where(l => InSelectedLanguage(l.Language))
+            .ToList();
+
         ReadingRows.Clear();
         foreach (var score in scores.OrderByDescending(s => s.StartedAt))
         {
+            if (SelectedViewIndex == OralView) break;
             var title = score.BookTitleSnapshot
-                ?? (score.BookId is { } id && books.TryGetValue(id, out var t) ? t : "Reading");
-            ReadingRows.Add(new ReadingHistoryRow(score.SessionId, score.BookId, title,
+                ?? (score.BookId is { } id && books.TryGetValue(id, out var b) ? b.Title : "Reading");
+            var row = new ReadingHistoryRow(score.SessionId, score.BookId, title,
                 score.StartedAt.LocalDateTime.ToString("ddd d MMM yyyy", CultureInfo.CurrentCulture),
                 "", score.WordsExpected is { } w ? $"{w} words" : "",
-                score.AccuracyPct is { } pct ? $"{pct:0}%" : "Not scored"));
+                score.AccuracyPct is { } pct ? $"{pct:0}%" : "Not scored")
+            {
+                DurationLabel = score.EndedAt is { } end ? $"{Math.Max(1, (int)(end - score.StartedAt).TotalMinutes)} min" : "",
+            };
+            foreach (var oral in orals.Where(o => o.ReadingSessionId == score.SessionId))
+            {
+                row.Orals.Add(oral);
+            }
+            ReadingRows.Add(row);
         }
         HasReadingRows = ReadingRows.Count > 0;
+
+        // The books read most in the period, three at most.
+        Highlights.Clear();
+        foreach (var book in ReadingRows.GroupBy(r => r.Title).OrderByDescending(g => g.Count()).Take(3))
+        {
+            var best = scores.Where(s => book.Any(r => r.SessionId == s.SessionId)).Max(s => s.AccuracyPct);
+            var language = book.First().CaptureId is { } bookId && books.TryGetValue(bookId, out var b)
+                ? LanguageChoices.FirstOrDefault(c => c.Code == b.Language)?.Name ?? "" : "";
+            Highlights.Add(new ReadingHighlight(null, book.Key, language,
+                "Readings", book.Count().ToString(CultureInfo.CurrentCulture),
+                "Best", best is { } pct ? $"{pct:0}%" : "—",
+                "Last read", book.First().DateLabel));
+        }
 
         var earned = (await _badges.GetForUserAsync(reader.Id)).Select(b => b.BadgeType).ToHashSet();
         Badges.Clear();
@@ -198,14 +243,32 @@ public partial class ReadingPortfolioViewModel
         EarnedCount = earned.Count;
 
         OralRows.Clear();
-        if (_oral is not null)
+        foreach (var oral in orals)
         {
-            foreach (var oral in await _oral.GetRecentAsync(reader.Id))
-            {
-                OralRows.Add(new OralHistoryRow(oral, reader.Name));
-            }
+            if (SelectedViewIndex == ReadingView) break;
+            OralRows.Add(oral);
         }
         HasOralRows = OralRows.Count > 0;
+        OnPropertyChanged(nameof(ReferenceCount));
+
+        ListeningRows.Clear();
+        foreach (var session in listening)
+        {
+            if (SelectedViewIndex != AllViews) break;
+            ListeningRows.Add(new ListeningHistoryRow(session, reader.Name));
+        }
+        HasListeningRows = ListeningRows.Count > 0;
+
+        // The newest activities of every kind the view shows.
+        RecentActivity.Clear();
+        foreach (var entry in ReadingRows.Select(r => new ActivityEntry(
+                         scores.First(s => s.SessionId == r.SessionId).StartedAt, $"Reading · {r.Title}", r.DateLabel, r.Summary))
+                     .Concat(OralRows.Select(o => new ActivityEntry(o.StartedAt, "Oral practice", o.DateLabel, o.Detail)))
+                     .Concat(ListeningRows.Select(l => new ActivityEntry(l.Session.StartedAt, "Listening", l.Title, l.Detail)))
+                     .OrderByDescending(e => e.At).Take(RecentActivityCount))
+        {
+            RecentActivity.Add(entry);
+        }
         ClearKnownUnits();
         OnCommentsChanged();
         await RenderChartAsync();
@@ -240,6 +303,14 @@ public partial class ReadingPortfolioViewModel
         _chartPng = image.Encode(SKEncodedImageFormat.Png, 100).ToArray();
         HskChartImage = await RenderAsync(_chartPng);
     }
+
+    /// <summary>The asked words of a book's runs taken together; null when none was asked.</summary>
+    private static AlmeBex.Core.Recall.RecognisedRun? TakeRecognised(
+        IReadOnlyList<AlmeBex.Core.Recall.RecognisedWordsPoint> points, Guid? bookId) =>
+        points.Count == 0
+            ? null
+            : SummaryCadencePlanner.CalculateFromResults(points, compositeQuestion: null,
+                totalRecognised: points.Where(p => p.Recognised).Select(p => p.Word).Distinct().Count());
 
     /// <summary>The chart as PNG, for sharing; null before anything was scored.</summary>
     public Task<byte[]?> EnsureSnapshotAsync() => Task.FromResult(_chartPng);
@@ -279,5 +350,64 @@ public partial class ReadingPortfolioViewModel
         if (_suppressReload) return;
         RememberSelection();
         _ = RefreshAsync();
+    }
+
+    partial void OnSelectedLanguageChanged(LanguagePickOption? value)
+    {
+        if (_suppressReload) return;
+        RememberSelection();
+        _ = RefreshAsync();
+    }
+
+    partial void OnSelectedViewIndexChanged(int value)
+    {
+        if (_suppressReload) return;
+        _ = RefreshAsync();
+    }
+
+    /// <summary>The language picker's entry that shows every language at once.</summary>
+    private static readonly LanguagePickOption AllTogether = new("", "All together");
+
+    /// <summary>
+    /// Offers each language the reader's readings are in, then "All together". The selection is
+    /// kept by code; a remembered code waiting from <see cref="RecallSelection"/> is applied here.
+    /// </summary>
+    private void RebuildLanguageChoices(IEnumerable<string?> readingLanguages)
+    {
+        var previous = _restoreLanguagePending ? _restoreLanguageCode : SelectedLanguage?.Code;
+        _restoreLanguagePending = false;
+        var codes = readingLanguages.Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c!).Distinct().Order().ToList();
+        var suppress = _suppressReload;
+        _suppressReload = true;
+        LanguageChoices.Clear();
+        foreach (var code in codes)
+        {
+            LanguageChoices.Add(LanguagePicker.Options([code], code)[0]);
+        }
+        LanguageChoices.Add(AllTogether);
+        SelectedLanguage = LanguageChoices.FirstOrDefault(c => c.Code == previous) ?? AllTogether;
+        _suppressReload = suppress;
+        ShowLanguagePicker = codes.Count > 1;
+    }
+
+    /// <summary>Whether an activity in <paramref name="language"/> belongs to the selected language's view.</summary>
+    private bool InSelectedLanguage(string? language) =>
+        SelectedLanguage is null || SelectedLanguage == AllTogether || SelectedLanguage.Code == language;
+
+    /// <summary>Removes a listening session after the page confirmed it, and drops its row.</summary>
+    public async Task DeleteListeningAsync(ListeningHistoryRow row)
+    {
+        if (_listening is null) return;
+        try
+        {
+            await _listening.DeleteAsync(row.Session.Id);
+            ListeningRows.Remove(row);
+            HasListeningRows = ListeningRows.Count > 0;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Listening session {SessionId} could not be deleted", row.Session.Id);
+            ErrorMessage = "The listening session could not be deleted.";
+        }
     }
 }

@@ -10,6 +10,7 @@ using AlmeBex.Core.Analytics;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.Learning;
 using AlmeBex.Core.Navigation;
 using AlmeBex.Core.Teaching;
 using AlmeBex.Core.Recall;
@@ -50,6 +51,7 @@ public partial class ReadingPortfolioViewModel : ObservableObject
     private readonly ISpellingSessionRepository? _spellingSessions;
     private readonly IOralSessionRepository? _oral;
     private readonly IRecallCheckRepository? _recallChecks;
+    private readonly IListeningSessionRepository? _listening;
     /// <summary>
     /// Oral readings for the selected learner, every entry point.
     /// </summary>
@@ -90,6 +92,37 @@ public partial class ReadingPortfolioViewModel : ObservableObject
     [ObservableProperty] private LanguagePickOption? selectedLanguage;
 
     [ObservableProperty] private bool showLanguagePicker;
+
+    /// <summary>The language picker's list, as the page binds it.</summary>
+    public ObservableCollection<LanguagePickOption> Languages => LanguageChoices;
+
+    /// <summary>The view picker's position: all activities, oral only, or readings only.</summary>
+    [ObservableProperty] private int selectedViewIndex;
+
+    private const int AllViews = 0;
+    private const int OralView = 1;
+    private const int ReadingView = 2;
+
+    /// <summary>The reading history, as the page binds it.</summary>
+    public ObservableCollection<ReadingHistoryRow> History => ReadingRows;
+
+    /// <summary>The books read most in the period.</summary>
+    public ObservableCollection<ReadingHighlight> Highlights { get; } = new();
+
+    /// <summary>The oral sessions the readings are talked over in.</summary>
+    public ObservableCollection<OralHistoryRow> References => OralRows;
+
+    public string ReferenceCount => OralRows.Count == 1 ? "1 oral session" : $"{OralRows.Count} oral sessions";
+
+    /// <summary>The newest readings, oral and listening sessions together.</summary>
+    public ObservableCollection<ActivityEntry> RecentActivity { get; } = new();
+
+    private const int RecentActivityCount = 8;
+
+    /// <summary>The reader's saved listening sessions, each opening its report.</summary>
+    public ObservableCollection<ListeningHistoryRow> ListeningRows { get; } = new();
+
+    [ObservableProperty] private bool hasListeningRows;
 
     /// <summary>
     /// Remembered language selection awaiting its reapplication, set by
@@ -149,9 +182,11 @@ public partial class ReadingPortfolioViewModel : ObservableObject
         ISpellingBookRepository? spellingBooks = null,          
         ISpellingSessionRepository? spellingSessions = null,
         IOralSessionRepository? oral = null,
-        IRecallCheckRepository? recallChecks = null)
+        IRecallCheckRepository? recallChecks = null,
+        IListeningSessionRepository? listening = null)
     {
         _sessions = sessions;
+        _listening = listening;
        
         _oral = oral;
         _recallChecks = recallChecks;
@@ -265,24 +300,76 @@ public partial class ReadingPortfolioViewModel : ObservableObject
         var saved = _restore;
 
         // Interval and echo-reads are rehydrated even when the recalled reader is gone.
-        IntervalIndex = saved.IntervalIndex;
+        LearnerInfo? isTeachingSelf = null;
+        // isTeachingSelf stays null when there is no current user, and null is treated like
+        // NotTeachingSelf below.
+        _auth.GetCurrentUser()?.Ok(u => isTeachingSelf = _auth.IsTeachingSelf(u));
+        // In teaching-self mode the interval comes from the per-learner map, keyed by reader id.
+        // Otherwise it comes from the account-wide index. With no remembered value it falls back
+        // to 0, the first picker option ("Week").
+        IntervalIndex = isTeachingSelf switch
+        {
+            NotTeachingSelf or null when saved.IntervalIndex is not null
+                => saved.IntervalIndex.Value,
+            NotTeachingSelf or null
+                => 0,
+            TeachingSelf per when saved.PerLearnerIntervals
+                                       .TryGetValue(per.ReaderUserId, out var perIndex) is true
+                => perIndex,
+            TeachingSelf
+                => 0,
+        };
         IncludeEchoReads = saved.IncludeEchoReads;
 
         // The remembered reader is matched by id against the live picker list. When it is gone,
         // the interval and echo setting above still apply and the default reader stays selected.
-        var recallReader = Readers.FirstOrDefault(r => r.Id == saved.ReaderId);
+        var recallReader = Readers.FirstOrDefault(r => r.ReaderUserId == saved.SelectedReaderId);
         if (recallReader is null)
         {
             return;
         }
+
+        IntervalIndex = isTeachingSelf switch
+        {
+            NotTeachingSelf or null when saved.IntervalIndex is not null
+                => saved.IntervalIndex.Value,
+            NotTeachingSelf or null
+                => 0,
+            TeachingSelf per when saved.PerLearnerIntervals
+                                       .TryGetValue(per.ReaderUserId, out var perIndex) is true
+                => perIndex,
+            TeachingSelf
+                => 0,
+        };
 
         // The reader is set before the language code is queued, so the code waits for the language
         // list that this reader builds.
         SelectedReader = recallReader;
 
         // Applied after the reader's language list has been rebuilt.
-        _restoreLanguageCode = saved.LanguageCode;
+        _restoreLanguageCode = saved.BookLanguageCode;
         _restoreLanguagePending = true;
+
+        // These assignments follow SelectedReader so the remembered interval is the final value,
+        // whatever the reader change did to it. The per-learner lookup here is keyed on the
+        // recalled reader.
+        if (isTeachingSelf is TeachingSelf)
+        {
+            var perIndex = saved.PerLearnerIntervals
+                .TryGetValue(recallReader.ReaderUserId, out var remembered)
+                    ? remembered
+                    : 0;
+            IntervalIndex = perIndex;
+        }
+        if (isTeachingSelf is NotTeachingSelf || isTeachingSelf is null)
+        {
+            // A null saved index leaves the interval from the earlier assignment.
+            if (saved.IntervalIndex is { } intervalIndex)
+            { IntervalIndex = intervalIndex; }
+        }
+        // Assigned again for the same reason as the interval: it must be the last value after the
+        // reader switch.
+        IncludeEchoReads = saved.IncludeEchoReads;
     }
 
     /// <summary>
@@ -295,8 +382,15 @@ public partial class ReadingPortfolioViewModel : ObservableObject
             return;
         }
 
+        // The interval is also kept for the selected learner, which a reader's own account recalls.
+        var perLearner = new Dictionary<Guid, int>(
+            _selectionMemory.Recall<ReadingPortfolioSelection>(me)?.PerLearnerIntervals ?? new Dictionary<Guid, int>());
+        if (SelectedReader is { } reader)
+        {
+            perLearner[reader.ReaderUserId] = IntervalIndex;
+        }
         _selectionMemory.Remember(me, new ReadingPortfolioSelection(
-            SelectedReader?.Id, IntervalIndex, IncludeEchoReads, SelectedLanguage?.Code));
+            SelectedReader?.Id, IntervalIndex, IncludeEchoReads, SelectedLanguage?.Code) { PerLearnerIntervals = perLearner });
     }
 
     private void BuildSummary(IReadOnlyList<TrendPoint> points)
@@ -343,11 +437,35 @@ public partial class ReadingPortfolioViewModel : ObservableObject
     /// </summary>
     private static void AddRecognised(KnownUnitsCard card, RecognisedWordsSeries series)
     {
-        card.HasRecognised = series.RecognisedCount > 0;
-        card.RecognisedCountText = series.RecognisedCount.ToString();
-        card.RecognisedLabel = "words recognised by ear";
-        card.RecognisedAskedText = $"of {series.Asked} asked";
-        card.RecognisedRuleText = $"over {series.RunCount} listening runs";
+        if (TakeRecognised(series.Points, series.BookId))
+        {
+            card.RecognisedSeries.Add(series);
+        }
+        else
+        {
+            // An existing preview with results is reused. Otherwise one is built from the series,
+            // and if neither exists there is nothing to fold.
+            var preview = card.Preview is { Results.Count: > 0 } p
+                ? p
+                : TakeRecognised(series.Points, series.BookId) is { } stacked
+                    ? new KnownUnitsPoint(series.BookId, stacked.Darab, stacked.Question,
+                        double.MaxValue, series.Points, stacked)
+                    : null;
+            if (preview is null)
+            {
+                return;
+            }
+
+            var results = preview.Results.ToList();
+            // The preview is recomputed from its full result list, with the preview's count passed
+            // as the recognised total.
+            var run = SummaryCadencePlanner.CalculateFromResults(
+                results,
+                compositeQuestion: null,
+                totalRecognised: preview.Darab);
+            card.Preview = new KnownUnitsPoint(series.BookId, run.Correct, run.Question,
+                run.ScorePercent, series.Points, run);
+        }
     }
 
     /// <summary>

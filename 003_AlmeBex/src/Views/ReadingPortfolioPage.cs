@@ -19,6 +19,8 @@ public sealed partial class ReadingPortfolioPage : Page
 
 	readonly DataTemplate _historyWideTemplate;
 
+	readonly DataTemplate _historyRowTemplate;
+
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	public ReadingPortfolioPage()
 	{
@@ -26,6 +28,7 @@ public sealed partial class ReadingPortfolioPage : Page
 		this.InitializeComponent();
 
 		_historyWideTemplate = Resources["ReadingHistoryWideTemplate"] as DataTemplate;
+		_historyRowTemplate = ReadingHistoryList.ItemTemplate;
 
 		_vm = App.Services.GetRequiredService<ReadingPortfolioViewModel>();
 		DataContext = _vm;
@@ -65,8 +68,7 @@ public sealed partial class ReadingPortfolioPage : Page
 		else if (previousState == "Wide")
 		{
 			// moving out of the wide layout — restore the portrait list template.
-			ReadingHistoryList.ItemTemplate = (DataTemplate)
-				Resources["ReadingHistoryRowTemplate"];
+			ReadingHistoryList.ItemTemplate = _historyRowTemplate;
 		}
 
 		// Let the VM adapt to the width state.
@@ -127,6 +129,37 @@ public sealed partial class ReadingPortfolioPage : Page
 		if ((sender as FrameworkElement)?.DataContext is OralHistoryRow row)
 		{
 			Frame.Navigate(typeof(OralSessionReportPage), row.Request);
+		}
+	}
+
+	void OnViewListeningClick(object sender, RoutedEventArgs e)
+	{
+		if ((sender as FrameworkElement)?.DataContext is ListeningHistoryRow row)
+		{
+			Frame.Navigate(typeof(ListeningSessionReportPage), row.Request);
+		}
+	}
+
+	async void OnDeleteListeningClick(object sender, RoutedEventArgs e)
+	{
+		if ((sender as FrameworkElement)?.DataContext is not ListeningHistoryRow row)
+		{
+			return;
+		}
+
+		// The repository deletes without asking, so the page confirms first.
+		var confirm = new ContentDialog
+		{
+			Title = "Delete listening session?",
+			Content = $"{row.Title} · {row.Detail}",
+			PrimaryButtonText = "Delete",
+			CloseButtonText = "Cancel",
+			DefaultButton = ContentDialogButton.Close,
+			XamlRoot = XamlRoot,
+		};
+		if (await confirm.ShowAsync() == ContentDialogResult.Primary)
+		{
+			await _vm.DeleteListeningAsync(row);
 		}
 	}
 
