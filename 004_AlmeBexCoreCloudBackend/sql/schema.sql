@@ -733,6 +733,18 @@ CREATE TABLE school_spelling_result_words (
     created_at timestamptz DEFAULT now()
 );
 
+-- A word a reader skips in one book (a teacher's skip waits unapproved until a parent approves it).
+CREATE TABLE skipped_words (
+    user_id uuid,
+    family_id uuid,
+    book_id uuid,
+    word_key text,
+    word_text text,
+    approved boolean DEFAULT true,
+    created_at timestamptz DEFAULT now(),
+    PRIMARY KEY (user_id, book_id, word_key)
+);
+
 -- book_title_snapshot is the book's title when the session was written.
 CREATE FUNCTION snapshot_book_title() RETURNS trigger LANGUAGE plpgsql AS $$
 BEGIN

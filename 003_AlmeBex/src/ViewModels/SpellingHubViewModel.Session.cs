@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.Literacy;
 using AlmeBex.Core.Spelling;
 using AlmeBex.Core.Text;
 using AlmeBex.Services;
@@ -156,6 +157,14 @@ public sealed partial class SpellingHubViewModel
 
     [RelayCommand]
     private void StartSayRepeat() => RequestPlay(SpellingMode.SayRepeat);
+
+    /// <summary>Opens the b/d practice on the mirror-image letters of the section's words (b and d when they have none).</summary>
+    [RelayCommand]
+    private void OpenFlipFixers()
+    {
+        var letters = Words.SelectMany(w => w.WordText.ToLowerInvariant()).Where(c => Flip.Partner(c) != c).Distinct().ToList();
+        FlipFixersRequested?.Invoke(this, new FlipFixerRequest(letters.Count > 0 ? letters : ['b', 'd']));
+    }
 
     private void RequestPlay(SpellingMode mode)
     {

@@ -195,7 +195,7 @@ public sealed partial class SpellingHubViewModel : ObservableObject
     private bool _seedingPinyinMode;
 
     public bool AreModesEnabled => HasWords && SelectedSection != null;
-    public bool ShowFlipFixers => SelectedBook != null && ShowAuthoring && IsAdmin;
+    public bool ShowFlipFixers => SelectedBook != null;
 
     public SpellingHubViewModel(
         IBookRepository books,

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Models;
@@ -426,12 +427,44 @@ public sealed partial class SpellingPlayViewModel
     [RelayCommand]
     private void Close()
     {
+        StopRun();
+        CloseRequested?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Discards the run under way and asks the page to close through <see cref="IsCloseRequested"/>.</summary>
+    [RelayCommand]
+    private void Cancel()
+    {
+        CancelPractice();
+        StopRun();
+        IsCloseRequested = true;
+    }
+
+    /// <summary>True once the run was cancelled; the page goes back when it turns true.</summary>
+    [ObservableProperty] private bool _isCloseRequested;
+
+    /// <summary>Asks the student before the run is thrown away; true when they agree.</summary>
+    public async Task<bool> ConfirmDiscardAsync()
+    {
+        if (MainWindow.Instance?.Content?.XamlRoot is not { } root) return true;
+        var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
+        {
+            Title = "Discard this spelling run?",
+            Content = "The words done so far will not be kept.",
+            PrimaryButtonText = "Discard",
+            CloseButtonText = "Keep going",
+            XamlRoot = root,
+        };
+        return await dialog.ShowAsync() == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary;
+    }
+
+    private void StopRun()
+    {
         CancelDictation();
         _sayCancelled = true;
         if (_sayChainField is not null) CancelSayRepeat();
         StopSpeaking();
         OnLeaving();
-        CloseRequested?.Invoke(this, EventArgs.Empty);
     }
 
     private void TrackWhere(string name, string? reason = null, string? variant = null) =>

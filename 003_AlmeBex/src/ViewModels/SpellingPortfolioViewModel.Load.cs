@@ -411,8 +411,12 @@ public sealed partial class SpellingPortfolioViewModel
             else if (source == "webcam" && _schoolWebcam is { IsSupported: true } && await _schoolWebcam.CaptureAsync() is { } cam)
                 images.Add(await File.ReadAllBytesAsync(cam));
             else if (source == "file" && _schoolFilePicker is not null)
-                foreach (var path in await _schoolFilePicker.PickImagesAsync() ?? [])
-                    images.Add(await File.ReadAllBytesAsync(path));
+                foreach (var path in await _schoolFilePicker.PickFilesAsync([".png", ".jpg", ".jpeg", ".heic", ".webp", ".bmp", ".pdf"]) ?? [])
+                    if (Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase) && _schoolPdfImport is not null)
+                        images.AddRange((await _schoolPdfImport.ImportAsync(path, CancellationToken.None, SelectedBook?.Language ?? SelectedLanguageCode))
+                            .Pages.Select(p => p.ImageData).OfType<byte[]>());
+                    else
+                        images.Add(await File.ReadAllBytesAsync(path));
             if (images.Count == 0) return;
             foreach (var bytes in images)
             {
@@ -475,7 +479,7 @@ public sealed partial class SpellingPortfolioViewModel
         IsSavingSchoolResult = true;
         try
         {
-            var result = _schoolResult ?? new SchoolSpellingResult { Id = Guid.NewGuid(), ReaderId = readerId, BookId = set.BookId, SectionIndex = section };
+            var result = _schoolResult ?? new SchoolSpellingResult { Id = Guid.NewGuid(), ReaderId = readerId, BookId = set.BookId, SectionIndex = section, RecordedBy = _auth.CurrentUserId };
             result.TestDate = DateOnly.FromDateTime(SchoolTestDate.LocalDateTime);
             result.MarksAwarded = awarded;
             result.MarksTotal = total;

@@ -25,4 +25,12 @@ public sealed record SpellingSessionReportRequest(
     bool IsWordList = false,
     bool CanEdit = true,
     int OtherReadersCount = 0,
-    AlmeBex.Services.PhotoOrigin PhotoOrigin = AlmeBex.Services.PhotoOrigin.Unknown);
+    AlmeBex.Services.PhotoOrigin PhotoOrigin = AlmeBex.Services.PhotoOrigin.Unknown,
+    bool IsRetired = false,
+    bool IsSheetReview = false,
+    bool IsReassessable = false,
+    bool IsReassessCapped = false)
+{
+    /// <summary>The session's words, read when its submissions are not loaded.</summary>
+    public IReadOnlyList<AlmeBex.Core.CloudBackend.Models.SpellingWord> Words { get; init; } = [];
+}

@@ -10,8 +10,6 @@ namespace AlmeBex.ViewModels;
 // Loading one session's report, and its actions: re-check the sheet, undo that, delete, move to another reader.
 public sealed partial class SpellingSessionReportViewModel
 {
-    private const string ReportNeedsReview = "Some words need a parent's check before the mark is final.";
-
     private static string? ProvenanceFooter(DateTimeOffset? analysedAt, string? appVersion) =>
         analysedAt is null ? null
             : $"Marked {analysedAt.Value.ToLocalTime():d MMM yyyy, HH:mm}" + (appVersion is null ? "" : $" · app {appVersion}");
@@ -132,7 +130,12 @@ public sealed partial class SpellingSessionReportViewModel
         {
             var photos = new List<byte[]>();
             foreach (var sheet in SheetPhotos)
-                photos.Add(await _http.GetByteArrayAsync(sheet.Url));
+            {
+                await using var stream = await _blobs.DownloadAsync(sheet.BlobPath);
+                using var copy = new MemoryStream();
+                await stream.CopyToAsync(copy);
+                photos.Add(copy.ToArray());
+            }
             var words = submissions.Select((s, i) => new SpellingWord { Id = s.Id, Ordinal = i, WordText = s.WordText }).ToList();
             var assessment = await _assessor.AssessAsync(request.Mode, request.Language, photos, words, null);
             foreach (var verdict in assessment.Words)

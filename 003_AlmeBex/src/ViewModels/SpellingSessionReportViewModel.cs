@@ -50,11 +50,6 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
     private readonly IAudioService _audio;
     private readonly ISpellingReanalysisService _reanalysis;
     private readonly ILogger<SpellingSessionReportViewModel> _logger;
-    /// <summary>
-    /// Shared by every instance of this view model, so opening many reports reuses one client
-    /// instead of creating a new one per page.
-    /// </summary>
-    private static readonly HttpClient _http = new();
     private CancellationTokenSource? _audioPlaybackCts;
     private bool _audioReleased;
     private readonly TapToHearSpeaker _tapToHear;
@@ -279,15 +274,15 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
 
     private void ShowHeadline(SpellingSessionReportRequest request)
     {
-        var words = (_submissions ?? [])
+        var outcomes = (_submissions ?? [])
             .Select(w => new SpellingWordOutcome(w.IsCorrect, w.CorrectnessMark, w.ParentOverrideMark))
             .ToList();
-        var overall = SpellingMarkFormat.OverallMark(words) ?? request.OverallMark;
+        var overall = SpellingMarkFormat.OverallMark(outcomes) ?? request.OverallMark;
         // No overall mark gives an empty text rather than a zero percent.
         OverallMarkText = overall is { } mark ? SpellingMarkFormat.MarkAsPercent(mark) : "";
         OverallEmoji = overall switch { >= StarThreshold => "🌟", >= SmileThreshold => "🙂", null => "", _ => "💪" };
 
-        // Provenance is set before the branches, and the notice branch below blanks it again,
+        // Provenance is set before the branches, and each notice branch below blanks it again,
         // because a notice takes over the footer slot.
         SetProvenance(request.AnalysedAt, request.AnalysisAppVersion);
 
@@ -295,29 +290,94 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
         HasHeadline = false;
         HeadlineText = "";
 
-        if (_submissions?.Any(w => w.NeedsParentReview && w.ParentOverrideMark is null) == true)
+        // A retired session shows only the read-only notice; every later check is skipped.
+        if (request.IsRetired)
         {
-            SubtitleText = ReportNeedsReview;
-            HeadlineText = ReportNeedsReview;
+            SubtitleText = _language.SpellingFlow.RetiredReadonlyNotice;
+            HeadlineText = _language.SpellingFlow.RetiredReadonlyNotice;
             ProvenanceText = "";
             HasHeadline = true;
             HasProvenance = false;
             return;
         }
 
-        var headline = SpellingMarkFormat.HeadlineComment(words);
+        var isSheetReview = request.IsSheetReview;
+        var latest = (IReadOnlyList<SpellingSubmission>?)_submissions;
+        // Words come from the first word of each latest submission, with nulls dropped. The
+        // request's own words are used only when no submissions are loaded. An empty but non-null
+        // submission list gives no words, so none of the review checks below can fire.
+        var words = latest?.Select(s => s.Words.FirstOrDefault()).Where(w => w is not null).Cast<SpellingWord>()
+                    ?? request.Words;
+
+        // Checked before the reassess prompt, so a sheet-review word that needs review and has no
+        // meaning note wins over an unfinished area review.
+        if (isSheetReview && words.Any(w => w.NeedsReview && string.IsNullOrWhiteSpace(w.ReaderReviewMeaningNote)))
+        {
+            SubtitleText = _language.SpellingFlow.ReportYourMeaningPrompt;
+            HeadlineText = _language.SpellingFlow.ReportYourMeaningPrompt;
+            ProvenanceText = "";
+            HasHeadline = true;
+            HasProvenance = false;
+            return;
+        }
+
+        if (request.IsReassessable && words.Any(w => w.NeedsReview && !w.AreaReviewCompleted))
+        {
+            SubtitleText = _language.SpellingFlow.ReportYourMeaningReassessPrompt;
+            HeadlineText = _language.SpellingFlow.ReportYourMeaningReassessPrompt;
+            ProvenanceText = "";
+            HasHeadline = true;
+            HasProvenance = false;
+            return;
+        }
+
+        if (words.Any(w => w.NeedsReview))
+        {
+            SubtitleText = _language.SpellingFlow.ReportNeedsReview;
+            HeadlineText = _language.SpellingFlow.ReportNeedsReview;
+            ProvenanceText = "";
+            HasHeadline = true;
+            HasProvenance = false;
+            return;
+        }
+
+        // When the capped headline comes back null, control falls through to the ordinary headline
+        // rather than returning.
+        if (request.IsReassessCapped)
+        {
+            var cappedText = BuildCappedHeadline(words, _language.SpellingFlow);
+            if (cappedText is not null)
+            {
+                SubtitleText = cappedText;
+                HeadlineText = cappedText;
+                ProvenanceText = "";
+                HasHeadline = true;
+                HasProvenance = false;
+                return;
+            }
+        }
+
+        var headline = SpellingMarkFormat.HeadlineComment(outcomes);
         SubtitleText = headline ?? "";
         HeadlineText = headline ?? "";
         HasHeadline = headline is not null;
 
-        // These notifications and recomputes run only when the review branch did not return, so a
-        // review-pending report leaves CanDelete, CanReanalyse and CanUndoReanalysis as they were.
+        // These notifications and recomputes run only when none of the earlier branches returned,
+        // so a retired, review-pending or capped report leaves CanDelete, CanReanalyse and
+        // CanUndoReanalysis as they were.
         OnPropertyChanged(nameof(ReportContextWords));
         OnPropertyChanged(nameof(IsReviewer));
         RecomputeCanDelete(request);
         RecomputeCanReanalyse();
         RecomputeCanUndoReanalysis();
     }
+
+    /// <summary>
+    /// The headline of a session that may not be checked again: the final-mark notice, or null
+    /// when it has no words to speak of.
+    /// </summary>
+    private static string? BuildCappedHeadline(IEnumerable<SpellingWord> words, SpellingFlowText flow) =>
+        words.Any() ? flow.ReassessCappedHeadline : null;
 
     private void SetProvenance(DateTimeOffset? analysedAt, string? appVersion)
     {

@@ -828,23 +828,17 @@ public partial class WordListPlayViewModel : ObservableObject
         int corrected = finished.Corrected;
         var candidates = RecallSaveCandidates(finished);
 
-        // bestBefore is read before Record, so the new score is never compared with itself. With
-        // no earlier scores it stays 0.
+        // bestBefore is read before the run is recorded, so the new score is never compared with
+        // itself. With no earlier scores it stays 0.
         int bestBefore = 0;
         if (candidates.Count > 0)
         {
             // The best score before this run, for the review's comparison.
             var scores = _recallResults?.Results(SelectedBook?.Id, SegmentFamily.Recall.Token) ?? [];
             bestBefore = scores.Count == 0 ? 0 : scores.Max(s => s.Score);
-            _recallResults?.Record(new CardGameResult(SelectedBook?.Id, ReaderSelection.Current?.Id,
-                    _recallSegment?.Id ?? SegmentId.SayingRecall, corrected, finished.Asked, DateTimeOffset.Now, UsageFlagsOf(_recallSegment),
-                    _recallSegment?.Family ?? SegmentFamily.Recall),
-                finished,
-                StageProtocol.StudyRecice(_recallSegment),
-                candidates);
         }
-        // SaveRecallRun reads _recall and returns at once without it, so it has to run before
-        // _recall is cleared below.
+        // The run is recorded once, here. SaveRecallRun reads _recall and returns at once without
+        // it, so it has to run before _recall is cleared below.
         SaveRecallRun(RecallRunExit.Completed);
         _recallSegment = null;
         _recall = null;

@@ -881,6 +881,10 @@ public partial class WordListPlayViewModel
     partial void OnModeChanged(WordListMode value)
     {
         _singleCardInView = value == WordListMode.FlashCards;
+        // Leaving a finished test for another activity ends the finished state, so the page shows
+        // that activity rather than the test's results.
+        if (value != WordListMode.Test && IsTestComplete)
+            CancelTest();
         OnPropertyChanged(nameof(ShowSectionPicker));
         OnPropertyChanged(nameof(CanStartGame));
     }

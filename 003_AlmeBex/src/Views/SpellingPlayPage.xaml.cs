@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -44,6 +45,21 @@ public sealed partial class SpellingPlayPage : Page
         _narrowWordsLayout = WriteWordsRepeater.Layout;
 
         _wideWordsLayout = new ColumnGridLayout();
+
+        _vm.PropertyChanged += OnViewModelPropertyChanged;
+    }
+
+    /// <summary>The shell's navigation from this page.</summary>
+    private PageShell Shell => new(this);
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        // Close is requested both through this property and through the CloseRequested event;
+        // either one navigates back.
+        if (e.PropertyName == nameof(SpellingPlayViewModel.IsCloseRequested) && _vm.IsCloseRequested)
+        {
+            Shell.TryNavigateTo("..");
+        }
     }
 
     /// <summary>The page's visual states for its two widths.</summary>
@@ -132,10 +148,12 @@ public sealed partial class SpellingPlayPage : Page
         _wakeLock.Release();
     }
 
-    private void OnCloseRequested(object? sender, EventArgs e)
+    private void OnCloseRequested(object? sender, EventArgs e) => Shell.TryNavigateTo("..");
+
+    private async void OpenReportKey_Click(object sender, RoutedEventArgs e)
     {
-        if (Frame?.CanGoBack == true)
-            Frame.GoBack();
+        string key = "ZDSK-Q6NT-7VLC-4PBG";
+        await IosFeedbackSharer.ShareWithUniversialLink(CloudConstants.ZenDesk_Base_WithMode, key);
     }
 
     private void OnRepetitionsDropDownOpened(object? sender, object e)
@@ -246,9 +264,14 @@ public sealed partial class SpellingPlayPage : Page
         }
     }
 
-    private void OnCancelClick(object sender, RoutedEventArgs e)
+    private async void OnCancelClick(object sender, RoutedEventArgs e)
     {
-        _vm.CancelPractice();
-        _vm.CloseCommand.Execute(null);
+        // Cancelling runs only once the student confirms discarding the session.
+        if (!await _vm.ConfirmDiscardAsync())
+        {
+            return;
+        }
+
+        _vm.CancelCommand.Execute(null);
     }
 }

@@ -8,7 +8,7 @@ namespace AlmeBex.Core.CloudBackend.Models;
 public class SchoolSpellingResult
 {
     public Guid Id { get; set; }
-    /// <summary>The reader the result belongs to (kept in the row's family_id).</summary>
+    /// <summary>The reader the result belongs to (kept in the row's user_id; the row's family_id is that reader's family).</summary>
     public Guid ReaderId { get; set; }
     public Guid FamilyId { get; set; }
     public Guid UserId { get; set; }

@@ -63,4 +63,8 @@ public class SpellingSubmission
     /// <summary>Where the ink came from; ink written on a sheet starts with <see cref="InkSourceKind.SheetPrefix"/>.</summary>
     public string? InkSource { get; set; }
     public IReadOnlyList<SpellingScriptFile> ScriptFiles { get; set; } = [];
+
+    /// <summary>The word this submission answers, with whether its mark still waits for a parent's check.</summary>
+    public IReadOnlyList<SpellingWord> Words =>
+        [new SpellingWord { WordText = WordText, NeedsReview = NeedsParentReview && ParentOverrideMark is null }];
 }

@@ -18,4 +18,10 @@ public class SpellingWord
     /// </summary>
     public string? Pinyin { set; get; }
     public string? English { set; get; }
+    /// <summary>Whether the word's mark waits for a parent's check.</summary>
+    public bool NeedsReview { set; get; }
+    /// <summary>What the reader says they meant to write, given on a sheet review.</summary>
+    public string? ReaderReviewMeaningNote { set; get; }
+    /// <summary>Whether the word's part of the sheet has been looked at again.</summary>
+    public bool AreaReviewCompleted { set; get; }
 }

@@ -58,7 +58,7 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
         // One query for the row set — never a per-section round trip. Latest row per
         // section wins (newest test_date is applied first and a section already seen is skipped).
         var response = await _supabase.From<SupabaseSchoolSpellingResultRow>()
-            .Filter("family_id", Supabase.Postgrest.Constants.Operator.Equals, readerId.ToString())
+            .Filter("user_id", Supabase.Postgrest.Constants.Operator.Equals, readerId.ToString())
             .Filter("book_id", Supabase.Postgrest.Constants.Operator.Equals, bookId.ToString())
             .Order("test_date", Supabase.Postgrest.Constants.Ordering.Descending)
             .Get();
@@ -80,7 +80,7 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
     public async Task<IReadOnlyList<SchoolSpellingResult>> GetForReaderAsync(Guid readerId, CancellationToken ct)
     {
         var response = await _supabase.From<SupabaseSchoolSpellingResultRow>()
-            .Filter("family_id", Supabase.Postgrest.Constants.Operator.Equals, readerId.ToString())
+            .Filter("user_id", Supabase.Postgrest.Constants.Operator.Equals, readerId.ToString())
             .Order("test_date", Supabase.Postgrest.Constants.Ordering.Descending)
             .Get();
         var rows = response?.Models ?? (IReadOnlyList<SupabaseSchoolSpellingResultRow>)Array.Empty<SupabaseSchoolSpellingResultRow>();
@@ -122,8 +122,8 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
         var model = new SupabaseSchoolSpellingResultRow
         {
             Id = existing?.Id ?? result.Id,
-            FamilyId = result.ReaderId,
-            UserId = result.RecordedBy ?? Guid.Empty,
+            FamilyId = result.FamilyId,
+            UserId = result.ReaderId,
             BookId = result.BookId,
             SectionIndex = result.SectionIndex,
             TestDateRaw = result.TestDate.ToString("yyyy-MM-dd"),
@@ -232,7 +232,7 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
     private async Task<SupabaseSchoolSpellingResultRow?> FindLatestRowAsync(Guid readerId, Guid bookId, int sectionIndex, CancellationToken ct)
     {
         var response = await _supabase.From<SupabaseSchoolSpellingResultRow>()
-            .Filter("family_id", Supabase.Postgrest.Constants.Operator.Equals, readerId.ToString())
+            .Filter("user_id", Supabase.Postgrest.Constants.Operator.Equals, readerId.ToString())
             .Filter("book_id", Supabase.Postgrest.Constants.Operator.Equals, bookId.ToString())
             .Filter("section_index", Supabase.Postgrest.Constants.Operator.Equals, sectionIndex.ToString())
             .Order("test_date", Supabase.Postgrest.Constants.Ordering.Descending)
@@ -244,7 +244,9 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
     private static SchoolSpellingResult Map(SupabaseSchoolSpellingResultRow row) => new()
     {
         Id = row.Id,
-        ReaderId = row.FamilyId,
+        ReaderId = row.UserId,
+        FamilyId = row.FamilyId,
+        UserId = row.UserId,
         BookId = row.BookId,
         SectionIndex = row.SectionIndex,
         TestDate = DateOnly.Parse(row.TestDateRaw, System.Globalization.CultureInfo.InvariantCulture),
