@@ -1,11 +1,13 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Composition;
+using AlmeBex.Core.ViewModels.Navigation;
 
 namespace AlmeBex.ViewModels;
 
@@ -20,17 +22,20 @@ public partial class CompositionPortfolioViewModel : ObservableObject
     private readonly ICompositionRepository _compositions;
     private readonly IAuthService _auth;
     private readonly ILogger<CompositionPortfolioViewModel> _logger;
+    private readonly IOralSessionRepository? _orals;
 
     private readonly List<CompositionAttempt> _all = new();
 
     public CompositionPortfolioViewModel(
         ICompositionRepository compositions,
         IAuthService auth,
-        ILogger<CompositionPortfolioViewModel> logger)
+        ILogger<CompositionPortfolioViewModel> logger,
+        IOralSessionRepository? orals = null)
     {
         _compositions = compositions;
         _auth = auth;
         _logger = logger;
+        _orals = orals;
     }
 
     // ---- Pieces: every graded attempt, dated, its length named.
@@ -110,8 +115,11 @@ public partial class CompositionPortfolioViewModel : ObservableObject
             .DefaultIfEmpty(0)
             .Max();
 
+        Timeline.Clear();
         foreach (var (start, label) in buckets)
         {
+            var end = ByMonth ? start.AddMonths(1) : start.AddDays(7);
+            Timeline.Add(new TimelinePeriod(label, ScoreLabel(AverageScore(_all.Where(a => a.StartedAt.UtcDateTime >= start && a.StartedAt.UtcDateTime < end)))));
             // Relies on Trend returning a point for every start passed in; First throws if one is
             // missing.
             var point = buckets_.First(p => p.Start == start);
@@ -177,6 +185,7 @@ public partial class CompositionPortfolioViewModel : ObservableObject
             HasRecurring = Recurring.Count > 0;
             RebuildTrend();
             RebuildSummary();
+            await RebuildOverviewAsync(userId, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -189,6 +198,100 @@ public partial class CompositionPortfolioViewModel : ObservableObject
             IsBusy = false;
         }
     }
+
+    // ---- Overview: the hero, the period timeline, the writing and the retelling cards.
+
+    [ObservableProperty] private PortfolioOverview _overview = PortfolioOverview.Empty;
+
+    /// <summary>One entry per week (or month) of the trend, with the pieces' average score.</summary>
+    public ObservableCollection<TimelinePeriod> Timeline { get; } = new();
+
+    /// <summary>Setting writing work is for the grown-ups of the family.</summary>
+    public bool IsAssignCommandAvailable => _auth.CurrentRole is UserRole.Parent or UserRole.Teacher or UserRole.Manager or UserRole.Admin;
+
+    /// <summary>Opens the assignments, where a retelling piece is set as work.</summary>
+    [RelayCommand]
+    private void AssignWriting() =>
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("Assignments")));
+
+    /// <summary>Opens the retelling practice with the tutor.</summary>
+    [RelayCommand]
+    private void OpenRecitationHub() =>
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("OralPractice")));
+
+    /// <summary>A graded piece's score: 100 less its wrong characters per 100 characters.</summary>
+    private double? Score(CompositionAttempt attempt) =>
+        attempt.HasFeedback && attempt.UnitCount is int units && units > 0
+            ? Math.Max(0, 100 - (_liveFindings.Count(f => f.AttemptId == attempt.Id && f.Category == CompositionFindingCategory.WrongCharacter) * 100.0 / units))
+            : null;
+
+    private double? AverageScore(IEnumerable<CompositionAttempt> attempts)
+    {
+        var scores = attempts.Select(Score).OfType<double>().ToList();
+        return scores.Count > 0 ? scores.Average() : null;
+    }
+
+    private static string ScoreLabel(double? score) => score is { } s ? $"{s:0}" : "—";
+
+    private static string ChangeLabel(double? now, double? before) => now is { } n && before is { } b ? $"{n - b:+0;-0;0}" : "—";
+
+    /// <summary>
+    /// The hero and the two cards: the latest period's score against the one before, the graded
+    /// pieces, and the retelling visits with the share of their areas at or above the reader's rung.
+    /// </summary>
+    private async Task RebuildOverviewAsync(Guid userId, CancellationToken ct)
+    {
+        var graded = _all.Where(a => Score(a).HasValue).OrderBy(a => a.StartedAt).ToList();
+        var latest = graded.Count > 0 ? Score(graded[^1]) : null;
+        var before = graded.Count > 1 ? Score(graded[^2]) : null;
+        var assigned = new AssignedOverview(
+            AttemptCountLabel: $"{_all.Count}",
+            AverageGradedScore: ScoreLabel(AverageScore(graded)),
+            TrendLabel: ChangeLabel(latest, before));
+
+        IReadOnlyList<OralSession> sessions = _orals is null ? [] : await _orals.GetRecentAsync(userId, ct: ct);
+        var sessionScores = new List<double>();
+        foreach (var session in sessions)
+        {
+            var (items, _) = await _orals!.GetFeedbackAsync(session.Id, ct);
+            var rated = items.Where(i => i.Band != AlmeBex.Core.Oral.OralBand.NotApplicable).ToList();
+            if (rated.Count > 0)
+                sessionScores.Add(100.0 * rated.Count(i => i.Band != AlmeBex.Core.Oral.OralBand.BelowRung) / rated.Count);
+        }
+        var recitation = new RecitationOverview(
+            TotalSessions: $"{sessions.Count}",
+            GradedSessions: $"{sessionScores.Count}",
+            AverageScore: ScoreLabel(sessionScores.Count > 0 ? sessionScores.Average() : null),
+            TrendLabel: ChangeLabel(sessionScores.Count > 0 ? sessionScores[0] : null, sessionScores.Count > 1 ? sessionScores[1] : null),
+            ActionLabel: "复述");
+
+        Overview = new PortfolioOverview(
+            DailyGreetingLine: _all.Count == 0 ? "今天写下第一篇吧。" : $"已经写了 {_all.Count} 篇，继续加油！",
+            LatestImprovementIndex: ScoreLabel(latest),
+            ScoreChangeLabel: ChangeLabel(latest, before),
+            assigned,
+            recitation);
+        OnPropertyChanged(nameof(IsAssignCommandAvailable));
+    }
+
+    public sealed record PortfolioOverview(
+        string DailyGreetingLine,
+        string LatestImprovementIndex,
+        string ScoreChangeLabel,
+        AssignedOverview Assigned,
+        RecitationOverview Recitation)
+    {
+        public static PortfolioOverview Empty { get; } = new(string.Empty, "—", "—",
+            new AssignedOverview("0", "—", "—"), new RecitationOverview("0", "0", "—", "—", "复述"));
+    }
+
+    /// <summary>The writing card: pieces, their average score and its latest change.</summary>
+    public sealed record AssignedOverview(string AttemptCountLabel, string AverageGradedScore, string TrendLabel);
+
+    /// <summary>The retelling card: visits, graded visits, their average score and its latest change, the action's name.</summary>
+    public sealed record RecitationOverview(string TotalSessions, string GradedSessions, string AverageScore, string TrendLabel, string ActionLabel);
+
+    public sealed record TimelinePeriod(string PeriodLabel, string AssignedAverageLabel);
 
     /// <summary>The portfolio's wording.</summary>
     private static class CloudCopy

@@ -47,6 +47,36 @@ public partial class CompositionWriteViewModel
                 _showHint = _term is not null || hasHints;
                 _showTerm = _term is not null;
             }
+            // Grammar-bay boxes: the heading carries the headword.
+            if (Regex.Match(field.Heading,
+                    $@"^{HeadingSegment.bayGrammar}\d\d_(.+)$").Groups[1].Value is { Length: > 0 } bay)
+                _term = new CompositionPlanTerm(bay, string.Empty, string.Empty);
+            // Exercise-prompt boxes show the picked prompt word.
+            if (field.Kind == CompositionPlanFieldKind.ExercisePrompt
+                && field.Heading.StartsWith(HeadingSegment.compositionExercise, StringComparison.Ordinal)
+                && PromptWord(sourceLanguage, promptLanguage) is { } prompt)
+            {
+                // Runs last, so the prompt word replaces a body source term or a grammar-bay
+                // headword. _showTerm and _showHint keep the values set above; only _term changes.
+                // A missing pinyin or meaning becomes an empty string.
+                _term = new CompositionPlanTerm(
+                    prompt.Headword,
+                    prompt.Pinyin ?? string.Empty,
+                    prompt.English ?? string.Empty);
+            }
+        }
+
+        /// <summary>
+        /// The word picked for the exercise prompt: the writer's own word from the tray, with the
+        /// pinyin and meaning the plan's terms give it. None while the prompt is set in a language
+        /// other than the writing's.
+        /// </summary>
+        private PromptWordPick? PromptWord(string? sourceLanguage, string? promptLanguage)
+        {
+            if (promptLanguage is not null && sourceLanguage is not null && promptLanguage != sourceLanguage) return null;
+            if (_owner.TrayWords.FirstOrDefault(w => w.IsThisTerm) is not { } word) return null;
+            var known = CompositionPlanTerms.Keys.Select(CompositionPlanTerms.TermFor).FirstOrDefault(t => t?.Hanzi == word.Word);
+            return new PromptWordPick(word.Word, known?.Pinyin, known?.English is { Length: > 0 } english ? english : null);
         }
 
         /// <summary>The plan field this box edits.</summary>
@@ -86,6 +116,9 @@ public partial class CompositionWriteViewModel
             _owner.OnPlanEdited();
         }
     }
+
+    /// <summary>The prompt word an exercise box shows: the headword, its pinyin and meaning when known.</summary>
+    private sealed record PromptWordPick(string Headword, string? Pinyin, string? English);
 
     /// <summary>One of the spare "extra ideas" words: every Chinese composition has
     /// one tray per book, grown by the coach. Not part of the promptbook text.</summary>
