@@ -297,6 +297,14 @@ public partial class CompositionWriteViewModel : ObservableObject
         ConfirmCommand.NotifyCanExecuteChanged();
     }
 
+    partial void OnIsBusyChanged(bool value)
+    {
+        // Transcribe, Confirm and Assess all wait for the step in progress to finish.
+        TranscribeCommand.NotifyCanExecuteChanged();
+        ConfirmCommand.NotifyCanExecuteChanged();
+        AssessCommand.NotifyCanExecuteChanged();
+    }
+
     partial void OnIsConfirmedChanged(bool value)
     {
         // Confirming locks Transcribe (CanTranscribe needs !IsConfirmed) and lets Assess run.
