@@ -1,0 +1,193 @@
+using System.Text.RegularExpressions;
+using AlmeBex.Cloud;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Connectivity;
+using AlmeBex.Core.CloudBackend.Data.Blob;
+using AlmeBex.Core.CloudBackend.Data.History;
+using AlmeBex.Core.CloudBackend.Data.LocalMirror;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.Data;
+using AlmeBex.Core.Navigation;
+using AlmeBex.Core.Security;
+using AlmeBex.Core.Teaching;
+using AlmeBex.Services;
+using AlmeBex.Services.Desktop;
+using AlmeBex.ViewModels;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using SkiaSharp;
+using Xunit;
+
+namespace AlmeBex.Tests;
+
+/// <summary>The library, the book editor, edit requests, assignments and links. Needs the local cloud database.</summary>
+public class LibraryTests
+{
+    private const string Database = "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
+
+    private sealed class Secrets : ISecretStore
+    {
+        private readonly Dictionary<string, string> _values = [];
+        public string? Get(string key) => _values.GetValueOrDefault(key);
+        public void Set(string key, string value) => _values[key] = value;
+        public void Remove(string key) => _values.Remove(key);
+    }
+
+    /// <summary>One signed-up account and the repositories the app wires over its client.</summary>
+    private sealed record Account(string Email, SupabaseAuthService Auth, IBookRepository Books, IPageRepository Pages,
+        Supabase.Client Client, RealtimeConnectionGate Gate);
+
+    /// <summary>An account signs up with its mailed code; with a family name it makes that family.</summary>
+    private static async Task<Account> SignUpAsync(string? familyName)
+    {
+        var client = new Supabase.Client(Database, options: new Supabase.SupabaseOptions
+        {
+            MailFolder = Directory.CreateTempSubdirectory("almebex-mail-").FullName,
+            StorageRoot = Directory.CreateTempSubdirectory("almebex-storage-").FullName,
+        });
+        var connectivity = new DefaultConnectivity(NullLogger<DefaultConnectivity>.Instance);
+        var auth = new SupabaseAuthService(client, new SupabaseSessionPersistence(new Secrets()), connectivity,
+            NullLogger<SupabaseAuthService>.Instance);
+        var email = $"library-{Guid.NewGuid():N}@example.test";
+        await auth.SignUpWithPasswordAsync(email, "correct horse");
+        var mail = await File.ReadAllTextAsync(Path.Combine(client.Auth.MailFolder, email + ".txt"));
+        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
+        if (familyName is not null) await auth.CreateFamilyAsync(familyName, "Parent", seatsAllocated: 3);
+        var gate = new RealtimeConnectionGate(client, connectivity, NullLogger<RealtimeConnectionGate>.Instance);
+        var mirrorFile = Path.Combine(Directory.CreateTempSubdirectory("almebex-mirror-").FullName, "mirror.db");
+        var mirror = new LocalMirror(new ServiceCollection()
+            .AddDbContextFactory<AlmeBexLocalDbContext>(o => o.UseSqlite($"Data Source={mirrorFile}"))
+            .BuildServiceProvider().GetRequiredService<IDbContextFactory<AlmeBexLocalDbContext>>(), NullLogger<LocalMirror>.Instance);
+        var books = new CachedBookRepository(new SupabaseBookRepository(client, auth,
+                new SupabaseBlobStorage(client, NullLogger<SupabaseBlobStorage>.Instance), gate, NullLogger<SupabaseBookRepository>.Instance),
+            mirror, connectivity, auth, NullLogger<CachedBookRepository>.Instance);
+        return new Account(email, auth, books, new SupabasePageRepository(client, auth, gate, NullLogger<SupabasePageRepository>.Instance),
+            client, gate);
+    }
+
+    [Fact]
+    public async Task JpegScannedPdfPageKeepsItsPictureAndIsReadByOcr()
+    {
+        // A scan: printed text photographed into a JPEG, the JPEG placed on a PDF page as it is.
+        using var bitmap = new SKBitmap(900, 200);
+        using (var canvas = new SKCanvas(bitmap))
+        using (var font = new SKFont(SKTypeface.Default, 56))
+        using (var ink = new SKPaint { Color = SKColors.Black })
+        {
+            canvas.Clear(SKColors.White);
+            canvas.DrawText("The cat sat on the mat", 40, 120, font, ink);
+        }
+        using var jpeg = bitmap.Encode(SKEncodedImageFormat.Jpeg, 90);
+        var pdf = Path.Combine(Directory.CreateTempSubdirectory("almebex-scan-").FullName, "scan.pdf");
+        using (var file = File.Create(pdf))
+        using (var document = SKDocument.CreatePdf(file))
+        using (var image = SKImage.FromEncodedData(jpeg))
+        {
+            document.BeginPage(900, 200).DrawImage(image, 0, 0);
+            document.EndPage();
+        }
+
+        var import = new PdfPigImportService(new OcrRouter([new TesseractOcrService(NullLogger<TesseractOcrService>.Instance)]),
+            NullLogger<PdfPigImportService>.Instance);
+        var page = Assert.Single((await import.ImportAsync(pdf, CancellationToken.None, "en")).Pages);
+
+        Assert.Equal([0xFF, 0xD8], page.ImageData![..2]);
+        Assert.Equal("ocr", page.TextSource);
+        Assert.Contains("cat sat on the mat", page.ExtractedText);
+    }
+
+    [Fact]
+    public async Task ParentRestoresADeletedBookWithItsPagesAndApprovesAMembersSuggestion()
+    {
+        var parent = await SignUpAsync("Library family");
+        var member = await SignUpAsync(null);
+        await member.Auth.JoinFamilyAsync(await parent.Auth.GenerateJoinCodeAsync(UserRole.Member), "Kim");
+
+        // The member adds a book with two pages; the parent deletes it, then restores the library to before that.
+        var bookId = await member.Books.CreateDraftAsync(new NewBookDraft(parent.Auth.Uid!.Value, member.Auth.CurrentUserId!.Value, "Cats"));
+        await member.Pages.CreateAsync(bookId, 1, "The cat sat.", "book-pages/p1.png");
+        await member.Pages.CreateAsync(bookId, 2, "The cat ran.", "book-pages/p2.png");
+        await parent.Books.DeleteAsync(bookId);
+        var history = new SupabaseLibraryHistoryService(parent.Client);
+        await history.RestoreAsync((await history.GetHistoryAsync())[0].RestorePoint);
+
+        Assert.Null((await parent.Books.GetByIdAsync(bookId))!.DeletedAt);
+        Assert.Equal(["The cat sat.", "The cat ran."], (await parent.Pages.GetForBookAsync(bookId)).Select(p => p.ReferenceText));
+
+        // The member (not a manager) suggests a title: it waits in the parent's inbox, and approval writes it.
+        IBookEditRequestRepository Requests(Account a) => new SupabaseBookEditRequestRepository(a.Client, a.Auth, a.Gate, a.Books,
+            NullLogger<SupabaseBookEditRequestRepository>.Instance);
+        Assert.Equal(UserRole.Member, member.Auth.CurrentRole);
+        await Requests(member).SubmitAsync(bookId, """{"Title":"Black Cats"}""", "the cover says so");
+        var request = Assert.Single(await Requests(parent).GetForReviewAsync());
+        await Requests(parent).ApproveAsync(request.Id, "thanks");
+        Assert.Equal("Black Cats", (await parent.Books.GetByIdAsync(bookId))!.Title);
+    }
+
+    [Fact]
+    public async Task AssignmentSetForAStudentLandsUnderTheStudentWhoStartsAndTicksIt()
+    {
+        var teacher = await SignUpAsync("Teacher's family");
+        var student = await SignUpAsync("Student's family");
+        var studentId = student.Auth.CurrentUserId!.Value;
+        await new SupabaseReaderAccessGrantRepository(student.Client, student.Auth, student.Gate,
+            NullLogger<SupabaseReaderAccessGrantRepository>.Instance).InviteTeacherAsync(studentId, teacher.Email);
+        var bookId = await student.Books.CreateDraftAsync(new NewBookDraft(student.Auth.Uid!.Value, studentId, "Pets"));
+
+        // The teacher sets it for the granted reader the assignments page offers.
+        var reader = Assert.Single(await new SupabaseReaderAccessGrantRepository(teacher.Client, teacher.Auth, teacher.Gate,
+            NullLogger<SupabaseReaderAccessGrantRepository>.Instance).ListMyGrantedReadersAsync());
+        var set = new SupabaseAssignmentRepository(teacher.Client, teacher.Auth, teacher.Gate, NullLogger<SupabaseAssignmentRepository>.Instance);
+        await set.CreateAsync(new NewAssignment(reader.ReaderId, AssignmentKind.EchoReading, bookId, TargetCount: 2));
+
+        var mine = new SupabaseAssignmentRepository(student.Client, student.Auth, student.Gate, NullLogger<SupabaseAssignmentRepository>.Instance);
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        var row = new AssignmentsViewModel.AssignmentRow(Assert.Single(await mine.ListForReaderAsync(studentId)), today);
+        Assert.Equal((studentId, bookId, "Read aloud", "0 of 2 done", true, true, "Mark done"),
+            (row.Model.ReaderId, row.Model.BookId, row.Title, row.Progress, row.CanStart, row.CanTick, row.TickLabel));
+
+        await mine.MarkDoneAsync(row.Model.Id);
+        var done = new AssignmentsViewModel.AssignmentRow(Assert.Single(await mine.ListForReaderAsync(studentId)), today);
+        Assert.Equal((true, false, "Not done yet"), (done.IsDone, done.CanStart, done.TickLabel));
+    }
+
+    [Fact]
+    public void DeepLinksParseUnderEveryHostAndAShortBookLinkIsNoLink()
+    {
+        var book = Guid.NewGuid();
+        Assert.Equal(DeepLinkTarget.Inbox, DeepLinkParser.Parse(new Uri("almebex://inbox?id=7"))!.Target);
+        var read = DeepLinkParser.Parse(new Uri($"almebex://book/read/{book}?section=2"))!;
+        Assert.Equal((DeepLinkTarget.AssignmentOverview, "2"), (read.Target, read.Parameters["section"]));
+        Assert.Equal(DeepLinkTarget.AssignmentOverview, DeepLinkParser.Parse(new Uri($"almebex://app/spell/{book}"))!.Target);
+        Assert.Null(DeepLinkParser.Parse(new Uri("almebex://book/read")));
+        Assert.Null(DeepLinkParser.Parse(new Uri($"almebex://book/draw/{book}")));
+        Assert.Null(DeepLinkParser.Parse(new Uri("https://inbox")));
+    }
+
+    [Fact]
+    public async Task EditorMadeSpellingListReachesTheCloudWithItsContentType()
+    {
+        var parent = await SignUpAsync("Editor family");
+        var file = Path.Combine(Directory.CreateTempSubdirectory("almebex-editor-").FullName, "editor.db");
+        using var db = new EditorStore(new DbContextOptionsBuilder<EditorStore>().UseSqlite($"Data Source={file}").Options);
+        db.Database.EnsureCreated();
+        var list = new Book { Id = Guid.NewGuid(), Title = "New spelling list", ContentType = BookContentType.SpellingList, Status = BookStatus.Draft };
+        var cloud = new EditorCloudSync(db, parent.Books, parent.Pages, parent.Auth, () => list.Id);
+
+        // As the editor makes a new list: the book goes in its store, then a full sync sends it.
+        db.Books.Add(list);
+        await db.SaveChangesAsync();
+        await cloud.SyncAsync(forceFull: true);
+        Assert.Equal(BookContentType.SpellingList, (await parent.Books.GetByIdAsync(list.Id))!.ContentType);
+
+        // Choosing "Vocabulary list" for a textbook makes it a word list.
+        var textbook = await parent.Books.CreateDraftAsync(new NewBookDraft(parent.Auth.Uid!.Value, parent.Auth.CurrentUserId!.Value, "Lesson 1"));
+        await cloud.PullBooksAsync();
+        (await db.Books.FindAsync(textbook))!.ContentType = BookContentType.List;
+        await db.SaveChangesAsync();
+        await cloud.SyncAsync();
+        Assert.True((await parent.Books.GetByIdAsync(textbook))!.IsListLike);
+    }
+}
