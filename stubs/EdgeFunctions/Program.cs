@@ -16,6 +16,8 @@ var app = builder.Build();
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var nodeOptions = new JsonNodeOptions { PropertyNameCaseInsensitive = true };
 var conversations = new ConcurrentDictionary<string, Conversation>();
+// The local database admin-reassign-activity changes, as the app's setting names it.
+var database = builder.Configuration["CloudBackend:Supabase:Url"] ?? "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
 IResult Json(object value, int status = 200) => Results.Json(value, json, statusCode: status);
 IResult Error(int status, string error, string message) => Json(new { error, message }, status);
 static byte[] B64(JsonNode? n) => Convert.FromBase64String((string?)n ?? "");
@@ -111,9 +113,8 @@ app.MapPost("/functions/v1/{name}", async (string name, HttpRequest http) =>
             app.Logger.LogInformation("AI content report {Id}: {Report}", reportId, req.ToJsonString());
             return Json(new { reportId, reference = "AIR-" + reportId.ToString("N")[..8].ToUpperInvariant() });
         case "admin-reassign-activity":
-            var valid = (string?)req["kind"] is "reading" or "worksheet"
-                && Guid.TryParse((string?)req["activity_id"], out _) && Guid.TryParse((string?)req["target_auth_uid"], out _);
-            return valid ? Json(new { ok = true }) : Json(new { ok = false, error = "bad_request" }, 400);
+            var (moved, body) = await Reassign.MoveAsync(database, http.Headers.Authorization.ToString()["Bearer ".Length..], req);
+            return Json(body, moved);
         case "invite-dependant":
             return Json(new { ok = true, inviteCode = Convert.ToHexString(Guid.NewGuid().ToByteArray())[..6] });
         case "apple-subscriptions":

@@ -12,4 +12,13 @@ public interface IAiConsentGate
 
     /// <summary>From the consent on record, without asking the server: may metered (cloud) AI run now?</summary>
     bool AllowsMeteredAi();
+
+    /// <summary>True once a yes was given, or found stored for the current policy, in this run.</summary>
+    bool IsGranted { get; }
+
+    /// <summary>The policy version a stored yes must have been given to.</summary>
+    string PolicyVersion { get; }
+
+    /// <summary>Remembers the yes for the rest of this run (for the signed-in family).</summary>
+    void MarkGranted();
 }

@@ -10,13 +10,17 @@ namespace AlmeBex.Services;
 public sealed class AiConsentResolver : IAiConsentResolver
 {
     private readonly IAiConsentPrompt _prompt;
+    private readonly AlmeBex.Core.CloudBackend.Ai.IAiConsentService _consent;
     private readonly ILogger<AiConsentResolver> _logger;
 
-    public AiConsentResolver(IAiConsentPrompt prompt, ILogger<AiConsentResolver> logger)
+    public AiConsentResolver(IAiConsentPrompt prompt, AlmeBex.Core.CloudBackend.Ai.IAiConsentService consent, ILogger<AiConsentResolver> logger)
     {
         _prompt = prompt;
+        _consent = consent;
         _logger = logger;
     }
+
+    public Task<StoredAiConsent> ResolveAsync(CancellationToken ct) => _consent.ReadStoredAsync(ct);
 
     /// <summary>
     /// Callable from any thread. The dialog work is marshalled onto the UI dispatcher, and the

@@ -156,8 +156,8 @@ public partial class ListeningSessionReportViewModel : ObservableObject
     private void OnAnswerChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // A change to CorrectedCorrect also raises OutcomeGlyph, IsCorrected and IsMarkedCorrect.
-        // Filtering to IsMarkedCorrect keeps it to one recount per flip instead of four.
-        if (e.PropertyName != nameof(ListeningAnswerVm.IsMarkedCorrect)
+        // Filtering to IsMarkedCorrect (and IsIncluded) keeps it to one recount per flip instead of four.
+        if (e.PropertyName is not (nameof(ListeningAnswerVm.IsMarkedCorrect) or nameof(ListeningAnswerVm.IsIncluded))
             || sender is not ListeningAnswerVm item)
         {
             return;
@@ -180,10 +180,10 @@ public partial class ListeningSessionReportViewModel : ObservableObject
         // the update.
         var numerator = 0;
         var denominator = 0;
-        foreach (var a in Answers)
+        foreach (var a in Answers.Where(a => a.IsIncluded))
         {
-            // Every answer counts toward the denominator, blank ones included. For example, three
-            // answers with two marked correct give "2/3".
+            // Every included answer counts toward the denominator, blank ones included. For example,
+            // three answers with two marked correct give "2/3".
             denominator++;
             // An answer with no recorded correction reads as not correct here, so it counts as
             // wrong once a recount runs.
@@ -345,6 +345,10 @@ public sealed partial class ListeningAnswerVm : ObservableObject
         // CorrectedCorrect, so setting this does not change the getter by itself.
         set => Shared.Toggle(value);
     }
+
+    /// <summary>Whether the answer counts toward the report's score line; all do until unticked.</summary>
+    [ObservableProperty]
+    public partial bool IsIncluded { get; set; } = true;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(OutcomeGlyph))]

@@ -73,6 +73,33 @@ public partial class ListeningViewModel : ObservableObject
     /// </summary>
     private bool _rebuildingLanguageOptions;
 
+    /// <summary>The voices that speak the selected passage's language; bound to the Voice box.</summary>
+    public ObservableCollection<VoiceOption> Voices { get; } = new();
+
+    /// <summary>The voice the passage is heard in; the learner may pick another.</summary>
+    [ObservableProperty]
+    private VoiceOption? selectedVoice;
+
+    /// <summary>The playback speeds offered in the Speed box.</summary>
+    public IReadOnlyList<SpeedOption> Speeds { get; } =
+        [new(0.5, "0.5×"), new(0.75, "0.75×"), new(1.0, "1×"), new(1.25, "1.25×"), new(1.5, "1.5×")];
+
+    /// <summary>The speed the passage is played at; starts at the learner's read-aloud rate.</summary>
+    [ObservableProperty]
+    private SpeedOption? selectedSpeed;
+
+    /// <summary>Whether each passage is its book's whole text rather than its first page.</summary>
+    [NotifyPropertyChangedFor(nameof(AllLabel))]
+    [NotifyPropertyChangedFor(nameof(ChapterLabel))]
+    [ObservableProperty]
+    private bool wholeBook;
+
+    public string AllLabel => WholeBook ? "✓ Whole book" : "Whole book";
+
+    public string ChapterLabel => WholeBook ? "First page" : "✓ First page";
+
+    public string ReplayLabel => PlaysUsed == 0 ? "Play the passage" : "Play the passage again";
+
     /// <summary>
     /// The current passage's comprehension questions.
     /// </summary>
@@ -151,6 +178,9 @@ public partial class ListeningViewModel : ObservableObject
     private ListeningRung _rung = ListeningLevelService.DefaultRung;
     private DateTimeOffset _startedAt;
     private IReadOnlyList<ComprehensionItem> _items = [];
+    /// <summary>The session row saved at Start; Submit saves it again, scored, under the same id.</summary>
+    private ListeningSession? _session;
+    private Task<Guid>? _sessionSaved;
     /// <summary>
     /// Points at the latest playback only; StopSpeaking or SpeakAsync's finally disposes it,
     /// whichever finds it current.
@@ -185,6 +215,7 @@ public partial class ListeningViewModel : ObservableObject
         _readAloud = readAloud;
         _language = language;
         _logger = logger;
+        SelectedSpeed = Speeds.MinBy(o => Math.Abs(o.Rate - (_readAloud?.SpeedRate ?? 1.0)));
     }
 
     /// <summary>CanStart: can pick a passage and start once loaded and not busy.</summary>
@@ -297,6 +328,8 @@ public partial class ListeningViewModel : ObservableObject
     {
         StopSpeaking();
         PlaysUsed = 0;
+        IsResult = false;
+        IsSetup = true;
     }
 
     partial void OnSelectedLanguageChanged(LanguageFilterOption? value)
@@ -307,8 +340,10 @@ public partial class ListeningViewModel : ObservableObject
 
     partial void OnIsBusyChanged(bool value)
     {
-        // StartCommand's CanExecute reads IsBusy through CanStart, so it is re-queried here.
+        // StartCommand's CanExecute and the Start button's binding read IsBusy through CanStart, so both
+        // are refreshed here.
         StartCommand.NotifyCanExecuteChanged();
+        OnPropertyChanged(nameof(CanStart));
     }
 
     partial void OnErrorMessageChanged(string? value)
@@ -325,7 +360,33 @@ public partial class ListeningViewModel : ObservableObject
     partial void OnPlaysUsedChanged(int value)
     {
         OnPropertyChanged(nameof(PlaysLabel));
+        OnPropertyChanged(nameof(ReplayLabel));
     }
+
+    partial void OnSelectedVoiceChanged(VoiceOption? value)
+    {
+        if (value is not null) _resolvedVoiceId = value.Id;
+    }
+
+    /// <summary>Each passage becomes its book's whole text; the passages are read again.</summary>
+    [RelayCommand]
+    private Task ShowAllAsync()
+    {
+        WholeBook = true;
+        return LoadAsync();
+    }
+
+    /// <summary>Each passage is its book's first page again; the passages are read again.</summary>
+    [RelayCommand]
+    private Task ShowChapterAsync()
+    {
+        WholeBook = false;
+        return LoadAsync();
+    }
+
+    /// <summary>Plays the passage again, in the voice and at the speed now selected.</summary>
+    [RelayCommand]
+    private Task ReplayAsync() => SpeakAsync(SelectedPassage?.Text);
         
     /// <summary>
     /// One entry per book, with the book's first available page as the passage to hear
@@ -356,7 +417,7 @@ public partial class ListeningViewModel : ObservableObject
                 // Only the lowest-numbered page is considered; if it is blank the whole book is
                 // skipped rather than falling back to a later page.
                 if (first is null || string.IsNullOrWhiteSpace(first.ReferenceText)) continue;
-                _allPassages.Add(new PassageOption(book, first.ReferenceText.Trim(), first.PageNumber));
+                _allPassages.Add(new PassageOption(book, WholeBook ? WholeText(bookPages) : first.ReferenceText.Trim(), first.PageNumber));
             }
 
             Passages.Clear();
@@ -445,7 +506,7 @@ public partial class ListeningViewModel : ObservableObject
             // Listening is its own skill, separate from reading; the book's language and title
             // carry over unchanged. Each row starts unscored.
             if (_auth.CurrentUser is not { } user) return;
-            await _listening.SaveAsync(new ListeningSession
+            await (_sessionSaved = _listening.SaveAsync(_session = new ListeningSession
             {
                 Id = Guid.NewGuid(),
                 UserId = user.Id,
@@ -461,13 +522,44 @@ public partial class ListeningViewModel : ObservableObject
                 PlaysUsed = PlaysUsed,
                 StartedAt = _startedAt,
                 Items = _items,
-            });
+            }));
         }
         catch (Exception ex)
         {
             // Swallowed so a failed write never interrupts the listening session already under
             // way.
             _logger.LogWarning(ex, "Failed to record listening session");
+        }
+    }
+
+    /// <summary>
+    /// Checks the chosen answers, saves them with the session's score and shows the verdict.
+    /// </summary>
+    [RelayCommand]
+    private async Task SubmitAsync()
+    {
+        StopSpeaking();
+        var items = _items.Select((item, i) => item with
+        {
+            SelectedIndex = Questions[i].IsAnswered ? Questions[i].SelectedIndex : null,
+        }).ToList();
+        var score = ComprehensionScorer.Score(items);
+        ResultSummary = $"{score.Correct} of {score.Total} right ({score.ScorePct:0}%)";
+        PassageText = SelectedPassage?.Text;
+        IsListening = false;
+        IsResult = true;
+        if (_session is null) return;
+        try
+        {
+            // The row Start saved goes in first, so this save updates it rather than racing it.
+            if (_sessionSaved is not null) await Task.WhenAny(_sessionSaved);
+            _session = _session with { Items = items, PlaysUsed = PlaysUsed, Scored = true, CompletedAt = DateTimeOffset.UtcNow };
+            await _listening.SaveAsync(_session);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Failed to save the listening answers");
+            ErrorMessage = "Your answers could not be saved.";
         }
     }
 
@@ -488,7 +580,8 @@ public partial class ListeningViewModel : ObservableObject
             if (voices.Any(v => VoiceMatchesLanguage(v.Language, language)))
             {
                 _voiceSource = ListeningVoiceSource.OnDevice;
-                var voice = Voice.Select(voices, language, null, _voiceSource == ListeningVoiceSource.CloudQuality);
+                var voice = Voice.Select(voices, language, SelectedVoice?.Id, _voiceSource == ListeningVoiceSource.CloudQuality);
+                ShowVoices(voices, language, voice?.Id);
                 _resolvedVoiceId = voice?.Id;
                 NoVoiceForLanguage = false;
                 return;
@@ -497,9 +590,10 @@ public partial class ListeningViewModel : ObservableObject
             // No installed voice for this language — before concluding it can't be heard, check
             // whether the server can synthesize this language on demand.
             var synthesizable = await TtsVoicesCatalog.EnsureVoicesAsync(_tts);
-            var cloudPick = Voice.Select(synthesizable, language, null);
+            var cloudPick = Voice.Select(synthesizable, language, SelectedVoice?.Id);
             _voiceSource = ListeningVoiceSource.CloudQuality;
             _resolvedVoiceId = cloudPick?.Id;
+            ShowVoices(synthesizable, language, cloudPick?.Id);
             // This is the only path that sets NoVoiceForLanguage true, which disables Start
             // through CanStart.
             NoVoiceForLanguage = cloudPick is null;
@@ -514,6 +608,20 @@ public partial class ListeningViewModel : ObservableObject
             _resolvedVoiceId = null;
         }
     }
+
+    /// <summary>Fills the Voice box with the voices for <paramref name="language"/> and selects <paramref name="voiceId"/>.</summary>
+    private void ShowVoices(IReadOnlyList<Services.TtsVoice> voices, string language, string? voiceId)
+    {
+        Voices.Clear();
+        foreach (var v in voices.Where(v => VoiceMatchesLanguage(v.Language, language)))
+            Voices.Add(new VoiceOption(v.Id, v.DisplayName));
+        SelectedVoice = Voices.FirstOrDefault(v => v.Id == voiceId);
+    }
+
+    /// <summary>A book's page texts in page order, as one passage.</summary>
+    private static string WholeText(IEnumerable<Core.CloudBackend.Models.Page> pages) =>
+        string.Join("\n\n", pages.OrderBy(p => p.PageNumber)
+            .Where(p => !string.IsNullOrWhiteSpace(p.ReferenceText)).Select(p => p.ReferenceText!.Trim()));
 
     private static bool VoiceMatchesLanguage(string voiceLanguage, string languageCode)
     {
@@ -580,9 +688,9 @@ public partial class ListeningViewModel : ObservableObject
         IsSpeaking = true;
         try
         {
-            // Pacing at the learner's own read-aloud rate — read once per play, so the
-            // cloud synth's speed matches.
-            var rate = _readAloud?.SpeedRate ?? 1.0;
+            // Pacing at the selected speed (the learner's own read-aloud rate unless changed) —
+            // read once per play, so the cloud synth's speed matches.
+            var rate = SelectedSpeed?.Rate ?? _readAloud?.SpeedRate ?? 1.0;
             var options = new ListeningPlaybackOptions(rate, ListeningReplyPause.WordGapReading());
             // The entitlement tier is resolved per play, so the voice model follows the current
             // tier.
@@ -651,6 +759,18 @@ public partial class ListeningViewModel : ObservableObject
     {
         /// <summary>Picklist label — just the book title.</summary>
         public string Label => ListeningBookTitle.FromBook(Book.Title, "Untitled");
+    }
+
+    /// <summary>One entry in the Voice box.</summary>
+    public sealed partial record VoiceOption(string Id, string Name)
+    {
+        public override string ToString() => Name;
+    }
+
+    /// <summary>One entry in the Speed box: the rate the passage is spoken at.</summary>
+    public sealed record SpeedOption(double Rate, string Label)
+    {
+        public override string ToString() => Label;
     }
 
     /// <summary>One entry in the language filter, keyed by the book's BCP-47 language

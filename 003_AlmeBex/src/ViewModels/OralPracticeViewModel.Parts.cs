@@ -76,13 +76,13 @@ public partial class OralPracticeViewModel
         }
     }
 
-    /// <summary>How long this answer has taken, m:ss, once a second.</summary>
+    /// <summary>How long this answer has taken, m:ss, once a second, then the answer's time limit when known.</summary>
     private async Task StartClockAsync(DateTimeOffset startedAt, CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)
         {
             var elapsed = DateTimeOffset.UtcNow - startedAt;
-            SafeSet(() => AnswerClockText = $"{elapsed:m\\:ss} / ");
+            SafeSet(() => AnswerClockText = $"{elapsed:m\\:ss} / {_answerLimit}");
             try { await Task.Delay(1000, ct); } catch (OperationCanceledException) { return; }
         }
     }
@@ -90,16 +90,46 @@ public partial class OralPracticeViewModel
     /// <summary>The rung labels are not translated, so no language changes them.</summary>
     private static bool WouldChangeRungLabels(string language) => false;
 
-    /// <summary>One tutor turn about the reading, through the hosted assistant (mode "oral").</summary>
+    /// <summary>The answer's time limit (m:ss) shown after the answer clock; empty until a page's audio gives one.</summary>
+    private string _answerLimit = string.Empty;
+
+    private readonly AlmeBex.Core.CloudBackend.Enrichment.ILlmTextService? _llm;
+
+    /// <summary>Shows the length of the page's audio at <paramref name="audioPath"/> as the answer's time limit.</summary>
+    private Task ShowAnswerDurationAsync(string audioPath, double seconds)
+    {
+        _logger.LogDebug("Answer duration {Seconds}s from {AudioPath}", seconds, audioPath);
+        return MainThread.InvokeOnMainThreadAsync(() => _answerLimit = TimeSpan.FromSeconds(seconds).ToString(@"m\:ss"));
+    }
+
+    /// <summary>
+    /// One tutor turn about the reading, through the hosted assistant (mode "oral"): the reply, its
+    /// sentences, the question it ends on (the nudge) and its English through the translation function.
+    /// </summary>
     private async Task<OralTurnReply> SendOralTurnAsync(string message, string? conversationId, string? pageText, OralRung rung,
         string? native, IReadOnlyList<string>? attachmentIds = null)
     {
         var prompt = $"[{rung} · reading: {pageText} · help language: {native}]\n{message}";
         var reply = await _assistant.SendAsync(conversationId ?? string.Empty, prompt, Mode, attachmentIds: attachmentIds);
-        return new OralTurnReply(reply.ConversationId, reply.Reply);
+        var sentences = AlmeBex.Core.Recording.PageRecording.SplitSentences(reply.Reply).Select(t => t.Trim()).ToList();
+        string? english = null;
+        try
+        {
+            if (_llm is not null && reply.Reply.Length > 0)
+                english = (await _llm.TranslatePageAsync(reply.Reply, wantPinyin: false, wantEnglish: true, "en", null, CancellationToken.None)).English;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "No English for the tutor's reply.");
+        }
+        return new OralTurnReply(reply.ConversationId, reply.Reply,
+            sentences.Count > 1 ? sentences : null,
+            sentences.LastOrDefault(t => t.EndsWith('?') || t.EndsWith('？')),
+            english);
     }
 
-    private sealed record OralTurnReply(string ConversationId, string Message);
+    private sealed record OralTurnReply(string ConversationId, string Message,
+        IReadOnlyList<string>? Visualization = null, string? NudgeText = null, string? EnglishText = null);
 
     /// <summary>Opens the saved record of a conversation about this reading; null when it could not be made.</summary>
     private async Task<Guid?> BeginSessionAsync(Book book, Page page)

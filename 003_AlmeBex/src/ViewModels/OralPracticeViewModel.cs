@@ -19,6 +19,7 @@ using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.CloudBackend.Oral;
+using AlmeBex.Core.CloudBackend.Reading;
 using AlmeBex.Core.Localization;
 using AlmeBex.Core.Oral;
 using AlmeBex.Core.Services;
@@ -52,6 +53,7 @@ public partial class OralPracticeViewModel : ObservableObject
     private readonly IReadAloudSettings? _readAloud;
     private readonly ILanguageService? _language;
     private readonly IConnectivity? _connectivity;
+    private readonly IRecordingUploadPreparer? _uploadPreparer;
     private readonly IAudioService? _audio;
     private readonly IBlobStorageService? _blobs;
     private readonly IOralFeedbackService? _feedback;
@@ -543,6 +545,7 @@ public partial class OralPracticeViewModel : ObservableObject
         IReadAloudSettings? readAloud = null,
         ILanguageService? language = null,
         IConnectivity? connectivity = null,
+        IRecordingUploadPreparer? uploadPreparer = null,
         IAudioService? audio = null,
         IBlobStorageService? blobs = null,
         IOralFeedbackService? feedback = null,
@@ -553,7 +556,8 @@ public partial class OralPracticeViewModel : ObservableObject
         IAppSettingsLauncher? appSettings = null,
         IAiConsentGate? consentGate = null,
         IAiConsentResolver? consentResolver = null,
-        IAiConsentRefusalLog? consentRefusalLog = null)
+        IAiConsentRefusalLog? consentRefusalLog = null,
+        AlmeBex.Core.CloudBackend.Enrichment.ILlmTextService? llm = null)
     {
         _books = books;
         _pages = pages;
@@ -566,6 +570,7 @@ public partial class OralPracticeViewModel : ObservableObject
         _readAloud = readAloud;
         _language = language;
         _connectivity = connectivity;
+        _uploadPreparer = uploadPreparer;
         _audio = audio;
         _blobs = blobs;
         _feedback = feedback;
@@ -579,6 +584,7 @@ public partial class OralPracticeViewModel : ObservableObject
         _consentGate = consentGate;
         _consentResolver = consentResolver;
         _consentRefusalLog = consentRefusalLog;
+        _llm = llm;
 
         // The list order sets the picker order, and the first entry, Picture, is the default.
         RungOptions.Add(new RungOption(OralRung.Picture, OralRung.PictureLabel));
@@ -865,7 +871,16 @@ public partial class OralPracticeViewModel : ObservableObject
         var page = SelectedPage?.Page;
         // Without a book or page, the screen stays reset with IsConversation false.
         if (book is null || page is null) return;
-        _logger.LogDebug("Answer duration for {PageTitle} is unknown.", $"Page {page.PageNumber}");
+        // File.Exists returns false for a null or empty path, so a page without audio takes the
+        // else branch.
+        if (File.Exists(page.AudioPath) && page.AudioDurationSeconds is not null)
+        {
+            _ = ShowAnswerDurationAsync(page.AudioPath, page.AudioDurationSeconds.Value);
+        }
+        else
+        {
+            _logger.LogDebug("Answer duration for {PageTitle} is unknown.", page.Title ?? $"Page {page.PageNumber}");
+        }
 
         if (OralRung.IsTeachTheTutor(_rung))
         {
@@ -893,16 +908,26 @@ public partial class OralPracticeViewModel : ObservableObject
             return true;
         }
 
-        // A yes already on record skips the resolver round trip entirely.
-        var current = await _consentGate.CheckAsync(AiPurpose.VoiceResponse, CancellationToken.None);
-        if (current.IsAllowed)
+        // A yes already given in this gate skips the resolver round trip entirely.
+        if (_consentGate.IsGranted)
         {
             return true;
         }
 
+        // CancellationToken.None means leaving the screen does not abort this lookup.
+        var current = await _consentResolver.ResolveAsync(CancellationToken.None);
+        // Stored consent counts only when it was given to exactly the current policy version
+        // (ordinal match). Consent to any other version asks again.
+        if (current.AiProcessingConsentedAt is not null && string.Equals(current.ConsentedTo, _consentGate.PolicyVersion, StringComparison.Ordinal))
+        {
+            _consentGate.MarkGranted();
+            return true;
+        }
+
         // CancellationToken.None means leaving the screen does not abort this question.
-        var decision = await _consentResolver.GateAsync(AiPurpose.VoiceResponse, current.Outcome, CancellationToken.None);
-        // Only an explicit Decline stops Start; every other decision counts as a yes.
+        var decision = await _consentResolver.GateAsync(AiPurpose.VoiceResponse, AiGateOutcome.Prompt, CancellationToken.None);
+        // Only an explicit Decline stops Start; every other decision counts as a yes and is
+        // marked granted.
         if (decision == AiGateOutcome.Decline)
         {
             // The refusal is recorded only when a log is supplied; Start stops either way.
@@ -910,6 +935,7 @@ public partial class OralPracticeViewModel : ObservableObject
             return false;
         }
 
+        _consentGate.MarkGranted();
         return true;
     }
 
@@ -959,8 +985,14 @@ public partial class OralPracticeViewModel : ObservableObject
                 return;
             }
 
-            // The original recording is uploaded as is.
-            preparedRecording = localRecording;
+            // With no preparer, the original recording is uploaded as is, with a size of 0.
+            var preparation = _uploadPreparer is null
+                ? new RecordingUploadPreparation(localRecording, localRecording, 0L)
+                : await _uploadPreparer.PrepareAsync(localRecording);
+            preparedRecording = preparation.UploadPath;
+            // Cleanup of both files is needed only when the preparer wrote a separate file. Paths
+            // are compared ignoring case, so the same file in different casing is deleted once.
+            preparedNeedsCleanup = !string.Equals(preparation.UploadPath, localRecording, StringComparison.OrdinalIgnoreCase);
 
             await SendTurnAsync(turnIndex, captured.Transcript ?? string.Empty, preparedRecording);
         }
@@ -1026,7 +1058,14 @@ public partial class OralPracticeViewModel : ObservableObject
             // conversation.
             _conversationId = reply.ConversationId;
 
-            var turn = new OralTurnVm(turnIndex, message, reply.Message);
+            var turn = new OralTurnVm(turnIndex)
+            {
+                JapaneseReply = reply.Message,
+                Visualization = reply.Visualization is null ? null : VisualizedSentence.Render(reply.Visualization),
+                NudgeText = OralRung.BelongsToReading(_rung) ? null : reply.NudgeText,
+                EnglishText = reply.EnglishText,
+                AnswerEnglishText = OralRung.BelongsToReading(_rung) ? reply.NudgeText : null,
+            };
 
             Turns.Add(turn);
             // The next index comes from the captured turnIndex, not the current field.

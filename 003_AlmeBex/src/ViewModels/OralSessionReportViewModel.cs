@@ -163,6 +163,9 @@ public partial class OralSessionReportViewModel : ObservableObject
             RungText = session.Rung.ToString();
             VideoText = session.IsVideo ? session.VideoTitleSnapshot : null;
             CanReassign = IsParent;
+            CanDelete = IsParent;
+            CanAnalyse = IsParent;
+            CanCorrect = IsParent;
 
             // Turns are saved in pairs: the learner's answer at 2n, the tutor's reply at 2n + 1.
             Turns.Clear();
@@ -173,6 +176,7 @@ public partial class OralSessionReportViewModel : ObservableObject
             }
             ConversationCopyText = string.Join("\n", turns.Select(t => $"{(t.IsJas ? "Tutor" : "Learner")}: {t.Text}"));
 
+            await RenderAreasAsync();
             RenderFacts(session);
         }
         catch (Exception ex)
@@ -203,6 +207,79 @@ public partial class OralSessionReportViewModel : ObservableObject
             _logger.LogWarning(ex, "Reassigning oral session {SessionId} failed", _request.SessionId);
             ErrorMessage = ex.Message;
             return false;
+        }
+    }
+
+    /// <summary>Asks the feedback service for the analysed areas, saves them with the session and shows them.</summary>
+    public async Task AnalyseAsync()
+    {
+        if (_session is null || _turns is null) return;
+        IsAnalysing = true;
+        ErrorMessage = null;
+        try
+        {
+            var result = await OralFeedbackRunner.GenerateAndCacheAsync(
+                _session, _language.EffectiveTag, _pageText, _turns, _feedback, _oral, CancellationToken.None);
+            if (!result.Available) ErrorMessage = "The analysis is not available right now.";
+            await RenderAreasAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Analysing oral session {SessionId} failed", _request.SessionId);
+            ErrorMessage = ex.Message;
+        }
+        finally
+        {
+            IsAnalysing = false;
+        }
+    }
+
+    /// <summary>Deletes the session with its turns and feedback; the list behind refreshes.</summary>
+    public async Task DeleteAsync()
+    {
+        try
+        {
+            await _oral.DeleteAsync(_request.SessionId);
+            Gone?.Invoke(this, EventArgs.Empty);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Deleting oral session {SessionId} failed", _request.SessionId);
+            ErrorMessage = ex.Message;
+        }
+    }
+
+    /// <summary>
+    /// Fills <see cref="Areas"/> from the saved feedback and the parent's corrections, one row an
+    /// area; a correction is saved through <see cref="SetOverrideAsync"/> and the areas are read again.
+    /// </summary>
+    private async Task RenderAreasAsync()
+    {
+        var (items, overrides) = await _oral.GetFeedbackAsync(_request.SessionId);
+        HasNoFeedback = items.Count == 0;
+        Areas.Clear();
+        foreach (var area in items.Select(i => i.Area).Concat(overrides.Select(o => o.Area)).Distinct().Order())
+        {
+            var item = items.FirstOrDefault(i => i.Area == area);
+            var correction = overrides.FirstOrDefault(o => o.Area == area);
+            var verdict = new OralAreaVerdict(area, item?.Band, item?.Evidence, correction?.Band, correction?.OverriddenByName,
+                correction?.Band ?? item?.Band, correction is not null && correction.Band != item?.Band);
+            Areas.Add(new OralAreaVm(verdict, CanCorrect, SetOverrideAsync, ShowDescriptors, _language.EffectiveTag));
+        }
+    }
+
+    /// <summary>Saves (or, for the machine's reading, clears) the parent's correction of one area.</summary>
+    private async Task SetOverrideAsync(OralFeedbackArea area, OralBand? band)
+    {
+        try
+        {
+            await _oral.SetOverrideAsync(_request.SessionId, area, band);
+            await RenderAreasAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Correcting oral session {SessionId} failed", _request.SessionId);
+            ErrorMessage = ex.Message;
         }
     }
 

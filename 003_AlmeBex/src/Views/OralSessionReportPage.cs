@@ -31,9 +31,21 @@ public sealed partial class OralSessionReportPage : Page
     }
     private async void OnAnalyseClick(object sender, RoutedEventArgs e)
     {
+        await _vm.AnalyseAsync();
     }
     private async void OnDeleteClick(object sender, RoutedEventArgs e)
     {
+        var confirm = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            Title = "Delete this conversation?",
+            Content = "Its turns and feedback are deleted with it.",
+            PrimaryButtonText = "Delete",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Close,
+        };
+        if (await confirm.ShowAsync() == ContentDialogResult.Primary)
+            await _vm.DeleteAsync();
     }
     private async void OnReassignClick(object sender, RoutedEventArgs e)
     {

@@ -107,6 +107,22 @@ public sealed class AiConsentService : IAiConsentService, IAiConsentGate
 
     public bool AllowsMeteredAi() => _state == AiConsentState.Allowed && _stateFamilyId == _auth.Uid;
 
+    /// <summary>The family a yes was marked for in this run; another family's sign-in asks again.</summary>
+    private System.Guid? _grantedFamilyId;
+
+    public bool IsGranted => _grantedFamilyId is not null && _grantedFamilyId == _auth.Uid;
+
+    public string PolicyVersion => AiDisclosure.CurrentVersion;
+
+    public void MarkGranted() => _grantedFamilyId = _auth.Uid;
+
+    public async Task<StoredAiConsent> ReadStoredAsync(CancellationToken ct = default)
+    {
+        if (await _auth.GetFamilyIdAsync(ct) is not { } familyId) return new(null, null);
+        var row = (await _supabase.From<SupabaseAiConsentRow>().Where(r => r.FamilyId == familyId).Get(ct)).Model;
+        return new(row is { Granted: true } ? row.GrantedAt : null, row?.ConsentVersion);
+    }
+
     /// <summary>
     /// Reads the server's record afresh and fails closed: only a recorded grant allows. The client
     /// already carries the account's session, so the token and endpoint are not needed here.

@@ -39,4 +39,7 @@ public interface IAiConsentService
 
     /// <summary>Records consent for every AI purpose (the Settings "Enable" offer).</summary>
     Task EnableBothAsync(CancellationToken ct = default);
+
+    /// <summary>The family's consent as the server stores it: when given and to which policy version.</summary>
+    Task<StoredAiConsent> ReadStoredAsync(CancellationToken ct = default);
 }

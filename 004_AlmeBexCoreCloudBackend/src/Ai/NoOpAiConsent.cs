@@ -15,6 +15,14 @@ public sealed class NoopAiConsentGate : IAiConsentGate
         Task.FromResult(Allowed);
 
     public bool AllowsMeteredAi() => true;
+
+    public bool IsGranted => true;
+
+    public string PolicyVersion => AiDisclosure.CurrentVersion;
+
+    public void MarkGranted()
+    {
+    }
 }
 
 /// <summary>A refusal log that keeps nothing, so no refusal is reported.</summary>

@@ -19,7 +19,7 @@ public sealed record ListeningSession
     /// <summary>
     /// Record equality compares every field, and Items and Overrides compare by list reference. Two
     /// copies with equal but separate lists are therefore unequal. Score, OverrideMap and
-    /// CorrectedScore are recomputed on every read. Id is required but still left out of inserts.
+    /// CorrectedScore are recomputed on every read. Id is the client-minted key the row is saved under.
     /// </summary>
     [PrimaryKey("id", false)]
     public required Guid Id { get; [MethodImpl(MethodImplOptions.NoInlining)] init; }

@@ -56,4 +56,20 @@ public class Page
     /// </summary>
     [NotMapped]
     public List<string>? Canvas { get; set; }
+
+    /// <summary>
+    /// The page's title, when a caller holds one; not a column of the mirror.
+    /// </summary>
+    [NotMapped]
+    public string? Title { get; set; }
+
+    /// <summary>
+    /// The page's spoken audio on this device and its length in seconds, when a caller holds them;
+    /// not columns of the mirror.
+    /// </summary>
+    [NotMapped]
+    public string? AudioPath { get; set; }
+
+    [NotMapped]
+    public double? AudioDurationSeconds { get; set; }
 }

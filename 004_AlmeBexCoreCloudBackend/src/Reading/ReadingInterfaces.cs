@@ -11,7 +11,14 @@ public interface IWholeBookReadingSaver
 public interface IWholeBookAudioSlicer;
 
 /// <summary>Readies a recording file for upload.</summary>
-public interface IRecordingUploadPreparer;
+public interface IRecordingUploadPreparer
+{
+    /// <summary>The file to upload for <paramref name="path"/>: the recording itself or a smaller copy written beside it.</summary>
+    Task<RecordingUploadPreparation> PrepareAsync(string path, CancellationToken ct = default);
+}
+
+/// <summary>A recording readied for upload: the original, the file to send (the same path when no copy was made) and its size in bytes.</summary>
+public sealed record RecordingUploadPreparation(string OriginalPath, string UploadPath, long UploadBytes);
 
 /// <summary>Whether each page of a whole-book save got its audio.</summary>
 public enum PageAudioStatus

@@ -49,7 +49,7 @@ public sealed class EdgeFunctionActivityReassignService : IActivityReassignServi
 
         var result = await _edge.InvokeAsync<object, ReassignActivityResult>("admin-reassign-activity", new
         {
-            kind = kind == ActivityKind.Reading ? "reading" : "worksheet",
+            kind = System.Text.Json.JsonNamingPolicy.SnakeCaseLower.ConvertName(kind.ToString()),
             activity_id = activityId,
             target_auth_uid = targetUserId,
         }, ct).ConfigureAwait(false);

@@ -32,13 +32,15 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
     }
 
     /// <summary>
-    /// The session row goes in first because its returned Id is the foreign key for the check and
-    /// override rows. Those two child inserts don't depend on each other, so they run concurrently.
+    /// The session row goes in first because its Id is the foreign key for the check and override
+    /// rows. Those two child writes don't depend on each other, so they run concurrently. Saving the
+    /// same session again (its answers checked) updates the row and its checks.
     /// </summary>
     public async Task<Guid> SaveAsync(ListeningSession session, CancellationToken ct = default)
     {
         var row = new SupabaseListeningSessionRow
         {
+            Id = session.Id,
             UserId = session.UserId,
             FamilyId = session.FamilyId,
             BookId = session.BookId,
@@ -57,14 +59,13 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
         };
 
         var response = await _supabase.From<SupabaseListeningSessionRow>()
-            .Insert(row, cancellationToken: ct);
+            .Upsert(row, cancellationToken: ct);
 
         // This throws when the insert returns no rows, because there would be no session Id to
         // attach children to.
         var created = response.Models.FirstOrDefault()
             ?? throw new InvalidOperationException("Supabase insert returned no rows.");
 
-        // The Id is read back from the stored row, never taken from the incoming session.
         var sessionId = created.Id;
         var inserts = new List<Task>
         {
@@ -166,7 +167,7 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
         }).ToList();
 
         await _supabase.From<SupabaseListeningCheckRow>()
-            .Insert(rows, cancellationToken: ct);
+            .Upsert(rows, cancellationToken: ct);
     }
 
     private async Task InsertOverridesAsync(

@@ -11,9 +11,9 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 internal class SupabaseListeningSessionRow : BaseModel
 {
     /// <summary>
-    /// Left out of inserts (shouldInsert false), so the database must supply the id.
+    /// The client-minted id, sent with the row so a second save updates it.
     /// </summary>
-    [PrimaryKey("id", false)]
+    [PrimaryKey("id", true)]
     public Guid Id
     {
         get; set;

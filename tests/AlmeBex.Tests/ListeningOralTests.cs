@@ -1,0 +1,165 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Comprehension;
+using AlmeBex.Core.CloudBackend.Configuration;
+using AlmeBex.Core.CloudBackend.Connectivity;
+using AlmeBex.Core.CloudBackend.Data.Reassign;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Enrichment;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.Security;
+using AlmeBex.ViewModels;
+using ActivityKind = AlmeBex.Core.CloudBackend.Data.Reassign.ActivityKind;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace AlmeBex.Tests;
+
+/// <summary>The listening quiz and the oral session report, against the local cloud database and the edge-function server.</summary>
+public class ListeningOralTests(ListeningOralTests.EdgeServer edge) : IClassFixture<ListeningOralTests.EdgeServer>
+{
+    private const string Database = "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
+
+    /// <summary>The edge-function server, started once for the class; it builds before it listens.</summary>
+    public sealed class EdgeServer : IAsyncLifetime
+    {
+        private Process? _server;
+        public string Url { get; private set; } = "";
+
+        public async Task InitializeAsync()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Url = $"http://127.0.0.1:{port}";
+            _server = Process.Start(new ProcessStartInfo("dotnet",
+                ["run", "--project", Path.Combine(RepoRoot(), "stubs/EdgeFunctions/EdgeFunctions.csproj"), "--urls", Url])
+                { RedirectStandardOutput = true, RedirectStandardError = true })!;
+            _server.BeginOutputReadLine();
+            _server.BeginErrorReadLine();
+            for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3); await Task.Delay(500))
+            {
+                if (_server.HasExited) Assert.Fail($"The edge-function server stopped ({_server.ExitCode}).");
+                try
+                {
+                    using var probe = new TcpClient();
+                    await probe.ConnectAsync(IPAddress.Loopback, port);
+                    return;
+                }
+                catch (SocketException) { }
+            }
+            Assert.Fail("The edge-function server did not start listening.");
+        }
+
+        public Task DisposeAsync()
+        {
+            _server?.Kill(entireProcessTree: true);
+            return Task.CompletedTask;
+        }
+
+        private static string RepoRoot([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../.."));
+    }
+
+    private sealed class Secrets : ISecretStore
+    {
+        private readonly Dictionary<string, string> _values = [];
+        public string? Get(string key) => _values.GetValueOrDefault(key);
+        public void Set(string key, string value) => _values[key] = value;
+        public void Remove(string key) => _values.Remove(key);
+    }
+
+    /// <summary>An account signs up and confirms the mailed code; a parent then makes a family, a reader joins one by its code.</summary>
+    private async Task<(Supabase.Client Client, SupabaseAuthService Auth, EdgeFunctionClient Edge)> SignUpAsync(string? joinCode = null)
+    {
+        var client = new Supabase.Client(Database, options: new Supabase.SupabaseOptions
+        {
+            MailFolder = Directory.CreateTempSubdirectory("almebex-mail-").FullName,
+        });
+        var auth = new SupabaseAuthService(client, new SupabaseSessionPersistence(new Secrets()),
+            new DefaultConnectivity(NullLogger<DefaultConnectivity>.Instance), NullLogger<SupabaseAuthService>.Instance);
+        var email = $"listen-{Guid.NewGuid():N}@example.test";
+        await auth.SignUpWithPasswordAsync(email, "correct horse");
+        var mail = await File.ReadAllTextAsync(Path.Combine(client.Auth.MailFolder, email + ".txt"));
+        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
+        if (joinCode is null) await auth.CreateFamilyAsync("Test family", "Parent", seatsAllocated: 3);
+        else await auth.JoinFamilyAsync(joinCode, "Reader");
+        var options = new CloudBackendOptions();
+        options.Supabase.FunctionsUrl = edge.Url;
+        return (client, auth, new EdgeFunctionClient(client, options, NullLogger<EdgeFunctionClient>.Instance));
+    }
+
+    [Fact]
+    public async Task ListeningAnswersAreCheckedAndSavedWithTheSessionsScore()
+    {
+        var (client, auth, functions) = await SignUpAsync();
+        var listening = new SupabaseListeningSessionRepository(client, auth, NullLogger<SupabaseListeningSessionRepository>.Instance);
+        // Loading the passages (books, pages, sessions) is not part of this path.
+        var vm = new ListeningViewModel(null!, null!, null!,
+            new EdgeFunctionComprehensionCheckService(functions, NullLogger<EdgeFunctionComprehensionCheckService>.Instance),
+            listening, auth, NullLogger<ListeningViewModel>.Instance)
+        {
+            SelectedPassage = new(new Book { Id = Guid.NewGuid(), Title = "Pets", Language = "en" },
+                "The little cat slept on the warm carpet. A brown puppy chased the yellow ball. Grandma baked delicious biscuits.", 1),
+        };
+
+        await vm.StartCommand.ExecuteAsync(null);
+        foreach (var question in vm.Questions) question.SelectedIndex = 1;
+        await vm.SubmitCommand.ExecuteAsync(null);
+
+        var row = Assert.Single(await listening.GetForUserAsync(auth.CurrentUserId!.Value));
+        var saved = await listening.GetAsync(row.Id);
+        Assert.True(saved.Scored);
+        Assert.NotNull(saved.CompletedAt);
+        Assert.Equal(vm.Questions.Count, saved.Items.Count);
+        Assert.All(saved.Items, i => Assert.Equal(1, i.SelectedIndex));
+        Assert.True(vm.IsResult);
+        Assert.StartsWith($"{saved.Score.Correct} of {saved.Score.Total} right", vm.ResultSummary);
+    }
+
+    [Fact]
+    public async Task OralReportDeletesItsSession()
+    {
+        var (client, auth, _) = await SignUpAsync();
+        var oral = new SupabaseOralSessionRepository(client, auth, NullLogger<SupabaseOralSessionRepository>.Instance);
+        var id = await oral.StartAsync(new OralSession
+        {
+            UserId = auth.CurrentUserId!.Value, FamilyId = auth.Uid!.Value, Language = "en", StartedAt = DateTimeOffset.UtcNow,
+        });
+        using var host = AppServices.Build();
+        var vm = ActivatorUtilities.CreateInstance<OralSessionReportViewModel>(host.Services, oral, (IAuthService)auth);
+        var gone = false;
+        vm.Gone += (_, _) => gone = true;
+
+        await vm.LoadAsync(new OralSessionReportRequest(id, auth.CurrentUserId!.Value, "Parent", ""));
+        await vm.DeleteAsync();
+
+        Assert.True(gone);
+        Assert.Null(await oral.GetAsync(id));
+    }
+
+    [Fact]
+    public async Task ActivityMovesToAnotherReaderOfTheFamilyOnly()
+    {
+        var (client, parent, functions) = await SignUpAsync();
+        var (_, reader, _) = await SignUpAsync(await parent.GenerateJoinCodeAsync(UserRole.User));
+        var (_, stranger, _) = await SignUpAsync();
+        var oral = new SupabaseOralSessionRepository(client, parent, NullLogger<SupabaseOralSessionRepository>.Instance);
+        var id = await oral.StartAsync(new OralSession
+        {
+            UserId = parent.CurrentUserId!.Value, FamilyId = parent.Uid!.Value, Language = "en", StartedAt = DateTimeOffset.UtcNow,
+        });
+        var reassign = new EdgeFunctionActivityReassignService(functions, parent, NullLogger<EdgeFunctionActivityReassignService>.Instance);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => reassign.ReassignAsync(ActivityKind.Oral, id, stranger.CurrentUserId!.Value));
+        await reassign.ReassignAsync(ActivityKind.Oral, id, reader.CurrentUserId!.Value);
+
+        var moved = (await oral.GetAsync(id))!;
+        Assert.Equal((reader.CurrentUserId!.Value, reader.Uid!.Value), (moved.UserId, moved.FamilyId));
+    }
+}
