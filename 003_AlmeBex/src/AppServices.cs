@@ -233,6 +233,7 @@ public static class AppServices
         // Book editor: the OCR router over the registered engines, pinyin, the LLM text and enrichment calls, character breakdowns.
         services.AddSingleton<IOcrRouter, OcrRouter>();
         services.AddSingleton<AlmeBex.Core.Text.IPinyinService, AlmeBex.Core.Text.OfflinePinyinService>();
+        services.AddSingleton<AlmeBex.Core.Text.ICedictService>(AlmeBex.Core.Text.CedictService.Default);
         services.AddSingleton<ILlmTextService, EdgeFunctionLlmTextService>();
         services.AddSingleton<IEnrichmentService, EnrichmentService>();
         services.AddSingleton<AlmeBex.Core.Text.ICharacterCompositionService>(_ => new AlmeBex.Core.Text.CharacterCompositionService());

@@ -40,4 +40,39 @@ public static class BadgeCatalog
         new(FiveBooks, "badge.fiveBooks.title", "badge.fiveBooks.description", "\uE001", []),
         new(HighFlyer, "badge.highFlyer.title", "badge.highFlyer.description", "\uE002", []),
     ];
+
+    /// <summary>
+    /// The badges the saved readings earn, in grant order, by the rules above. A book is completed by a whole-book
+    /// reading of it (capture kind "whole-book"). <see cref="PerfectScore"/> and <see cref="HighFlyer"/> belong to
+    /// the reading <paramref name="attemptId"/>: the first when it completes a book with a perfect score, the second
+    /// when it is the reading that first crosses a threshold.
+    /// </summary>
+    public static IReadOnlyList<string> EarnedBy(IReadOnlyList<SessionScore> readings, Guid attemptId)
+    {
+        var crossed = Crossed(readings);
+        var attempt = readings.FirstOrDefault(r => r.SessionId == attemptId);
+        var earned = new List<string>(crossed);
+        if (attempt is { CaptureKind: "whole-book", AccuracyPct: >= 100 })
+            earned.Insert(earned.Contains(FirstBook) ? 1 : 0, PerfectScore);
+        if (crossed.Except(Crossed(readings.Where(r => r.SessionId != attemptId).ToList())).Any())
+            earned.Add(HighFlyer);
+        return earned;
+    }
+
+    /// <summary>The first-crossing badges: completed books (one, five) and the best weekly streak.</summary>
+    private static List<string> Crossed(IReadOnlyList<SessionScore> readings)
+    {
+        var books = readings.Where(r => r.CaptureKind == "whole-book" && r.BookId is not null).Select(r => r.BookId).Distinct().Count();
+        // Weeks as the day number of their Monday; the best streak is the longest run a week apart.
+        var weeks = readings.Select(r => DateOnly.FromDateTime(r.StartedAt.LocalDateTime))
+            .Select(d => d.DayNumber - ((int)d.DayOfWeek + 6) % 7).Distinct().Order().ToList();
+        int streak = 0, best = 0;
+        for (var i = 0; i < weeks.Count; i++)
+            best = Math.Max(best, streak = i > 0 && weeks[i] - weeks[i - 1] == 7 ? streak + 1 : 1);
+        var crossed = new List<string>();
+        if (books >= 1) crossed.Add(FirstBook);
+        if (best >= StreakService.WeeklyThreshold) crossed.Add(WeeklyStreak);
+        if (books >= 5) crossed.Add(FiveBooks);
+        return crossed;
+    }
 }

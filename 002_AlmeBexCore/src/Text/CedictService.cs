@@ -22,6 +22,15 @@ public sealed partial class CedictService : ICedictService
 
     private readonly record struct Entry(byte Rank, string Gloss);
 
+    public bool TryGetGloss(string term, out string gloss)
+    {
+        Ensure();
+        var entry = default(Entry);
+        var found = byTerm?.TryGetValue(term, out entry) == true;
+        gloss = entry.Gloss ?? "";
+        return found;
+    }
+
     private void Ensure()
     {
         // Checked again under the lock, so Load runs at most once.

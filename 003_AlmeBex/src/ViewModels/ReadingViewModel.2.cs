@@ -68,7 +68,8 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         IConnectivity? connectivity = null,
         ExamplePreviewTracker? examplePreview = null,
         OnDeviceLanguageAvailability? languages = null,
-        OnDeviceLanguagePrecheck? languagePrecheck = null)
+        OnDeviceLanguagePrecheck? languagePrecheck = null,
+        IBadgeRepository? badges = null)
     {
         _books = books;
         _pages = pages;
@@ -91,7 +92,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         _readAloud = readAloud ?? new NoOpReadAloudSettings();
         // The default speaker must be built after _tts and _readAloud have their defaults, so that
         // it never receives null.
-        _speaker = new ReadAloudSession(speaker ?? new ReadAloudSpeaker(_tts));
+        _speaker = new ReadAloudSession(speaker ?? new ReadAloudSpeaker(_tts)) { Progress = FollowVoice };
         _wholeBookSaver = wholeBookSaver ?? new NoOpWholeBookReadingSaver();
         _auth = auth!;
         _comprehension = comprehension ?? new NoOpComprehensionCheckService();
@@ -105,6 +106,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         _examplePreview = examplePreview;
         _languages = languages;
         _languagePrecheck = languagePrecheck;
+        _badges = badges;
         // _vm has to exist before ApplyTypeScale and every property that delegates to it.
         _vm = new ReadingVmProperties(this);
         ApplyTypeScale();
@@ -141,6 +143,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     {
         _comprehensionQuestions.Clear();
         _comprehensionQuery = null;
+        HasComprehension = false;
     }
 
     public ObservableCollection<Page> Pages

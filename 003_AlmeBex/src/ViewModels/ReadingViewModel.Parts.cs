@@ -277,7 +277,11 @@ public partial class ReadingViewModel
 
     private sealed class NoOpPinyinService : IPinyinService { public bool IsAvailable => false; }
 
-    private sealed class NoOpCedictService : ICedictService { public bool IsAvailable => false; }
+    private sealed class NoOpCedictService : ICedictService
+    {
+        public bool IsAvailable => false;
+        public bool TryGetGloss(string term, out string gloss) { gloss = ""; return false; }
+    }
 
     private sealed class NoOpReadingActivityService : AlmeBex.Core.CloudBackend.Reminders.IReadingActivityService
     {
@@ -316,6 +320,9 @@ public partial class ReadingViewModel
         public bool SupportsPause => speaker.HasSpeech;
         public bool Echo { get; set; }
 
+        /// <summary>Told the spoken share (0 to 1) of the page being read, as the voice goes.</summary>
+        public Action<Page, double>? Progress { get; set; }
+
         public async Task StartAsync(IReadOnlyList<Page> pages, ReadAloudContext context)
         {
             _cts?.Cancel();
@@ -324,7 +331,17 @@ public partial class ReadingViewModel
             {
                 if (cts.IsCancellationRequested || context.IgnoredPages.Contains(page.PageNumber)) continue;
                 if (string.IsNullOrWhiteSpace(page.ReferenceText)) continue;
-                try { await speaker.SpeakAsync(page.ReferenceText, null, context.Rate, cts.Token); }
+                try
+                {
+                    var speaking = speaker.SpeakAsync(page.ReferenceText, null, context.Rate, cts.Token);
+                    while (!speaking.IsCompleted)
+                    {
+                        if (speaker.TotalSeconds > 0) Progress?.Invoke(page, Math.Min(1, speaker.PositionSeconds / speaker.TotalSeconds));
+                        await Task.WhenAny(speaking, Task.Delay(50));
+                    }
+                    await speaking;
+                    Progress?.Invoke(page, 1);
+                }
                 catch (OperationCanceledException) { break; }
             }
         }
@@ -505,6 +522,7 @@ public partial class ReadingViewModel
             o.SelectionStart = from;
             o.SelectionEnd = to;
             o.ReadingSelection = string.Concat(ReadingChars.Skip(from).Take(to - from + 1).Select(r => r.Text));
+            o.SpeakWordAt(index);
         }
 
         public void OnReportUnitTapped(CharAlignment unit) =>
@@ -616,9 +634,15 @@ public partial class ReadingChar
     /// <summary>The same character with no highlight, selection or read state.</summary>
     public bool IsReadable => IsHighlightable;
 
+    /// <summary>The character's place in the page text, which its button carries as its Tag.</summary>
+    public int Index { get; init; }
+
+    /// <summary>The character's pinyin on a Chinese page; null elsewhere.</summary>
+    public string? Pinyin { get; init; }
+
     /// <summary>The width a space keeps on the page, where a text block holding only a space measures nothing.</summary>
     public double MinWidth => !IsLineBreak && string.IsNullOrWhiteSpace(Text) ? 8 : 0;
 
     public static ReadingChar Plain(ReadingChar c) =>
-        new() { Text = c.Text, IsLineBreak = c.IsLineBreak, IsHighlightable = c.IsHighlightable, EndsLine = c.EndsLine };
+        new() { Text = c.Text, IsLineBreak = c.IsLineBreak, IsHighlightable = c.IsHighlightable, EndsLine = c.EndsLine, Index = c.Index, Pinyin = c.Pinyin };
 }

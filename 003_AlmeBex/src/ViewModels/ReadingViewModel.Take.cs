@@ -10,10 +10,13 @@ using Microsoft.UI.Xaml;
 using AlmeBex.Core.Analytics;
 using AlmeBex.Core.Threading;
 using AlmeBex.Core.Audio.Pitch;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.CloudBackend.Oral;
 using AlmeBex.Core.Models;
 using AlmeBex.Core.Recording;
+using AlmeBex.Core.Text.Lexicon;
+using AlmeBex.Core.Text.Segmentation;
 using AlmeBex.Core.Voice;
 using AlmeBex.Services;
 
@@ -61,6 +64,7 @@ public partial class ReadingViewModel
     private Guid? _lastSessionId;
     private DateTimeOffset _takeStartedAt;
     private string? _unfinishedSidecar;
+    private readonly IBadgeRepository? _badges;
 
     [NotifyPropertyChangedFor(nameof(CanGoPrev), nameof(CanGoNext))]
     [ObservableProperty] private int currentPageIndex = -1;
@@ -178,8 +182,10 @@ public partial class ReadingViewModel
     {
         ReferenceText = value?.ReferenceText;
         _readingChars.Clear();
-        foreach (var c in value?.ReferenceText ?? "")
-            _readingChars.Add(new ReadingChar { Text = c.ToString(), IsLineBreak = c == '\n', IsHighlightable = char.IsLetterOrDigit(c) });
+        var text = value?.ReferenceText ?? "";
+        var pinyin = HasPhoneticAid ? CharReadings(text) : null;
+        for (var i = 0; i < text.Length; i++)
+            _readingChars.Add(new ReadingChar { Text = text[i].ToString(), IsLineBreak = text[i] == '\n', IsHighlightable = char.IsLetterOrDigit(text[i]), Index = i, Pinyin = pinyin?[i] });
         _vm.ReadingChars = _readingChars;
         CurrentPageIndex = value is null ? -1 : Pages.IndexOf(value);
         CurrentImageUrl = null;
@@ -188,6 +194,29 @@ public partial class ReadingViewModel
         StartRecordingCommand.NotifyCanExecuteChanged();
         OnPropertyChanged(nameof(HasCurrentPage));
         if (value is not null) TrackWholeBookPageTurn(value);
+    }
+
+    /// <summary>Each character's pinyin, from the readings of the words the pinyin index finds in the text's Han runs.</summary>
+    private string?[] CharReadings(string text)
+    {
+        var readings = new string?[text.Length];
+        var index = PinyinIndex.FromService(_pinyin);
+        for (var start = 0; start < text.Length;)
+        {
+            var end = start;
+            while (end < text.Length && !char.IsSurrogate(text[end]) && Scripts.IsHan(new Rune(text[end]))) end++;
+            if (end == start) { start++; continue; }
+            var at = start;
+            foreach (var (word, reading) in index.Words(text[start..end]))
+            {
+                var syllables = reading?.Split(' ') ?? [];
+                for (var k = 0; k < word.Length; k++)
+                    readings[at + k] = syllables.Length == word.Length ? syllables[k] : k == 0 ? reading : null;
+                at += word.Length;
+            }
+            start = end;
+        }
+        return readings;
     }
 
     partial void OnIsRecordingChanged(bool value)
@@ -326,6 +355,66 @@ public partial class ReadingViewModel
             return;
         }
         await SaveTakeAsync(reference!, CompareResult.Transcript, audioPath);
+        await StartComprehensionAsync(reference!);
+    }
+
+    // ----- Comprehension check (post-read 自查 row) ---------------------
+
+    /// <summary>Questions on the text just read, shown under the score for the reader to answer.</summary>
+    private async Task StartComprehensionAsync(string text)
+    {
+        var generation = ++_comprehensionGeneration;
+        ClearComprehension();
+        ComprehensionChecked = false;
+        ComprehensionScoreText = null;
+        ComprehensionMessage = "Making questions about what you read...";
+        IsComprehensionLoading = true;
+        HasComprehension = true;
+        try
+        {
+            var items = await _comprehension.GenerateAsync(text, SelectedBook?.Language ?? ReadingComparer.LanguageOf(text), "en",
+                bookTitle: SelectedBook?.Title);
+            if (generation != _comprehensionGeneration) return;
+            _comprehensionQuery = items;
+            foreach (var item in items)
+            {
+                var question = new ComprehensionQuestionVm(item);
+                question.PropertyChanged += OnComprehensionAnswered;
+                _comprehensionQuestions.Add(question);
+            }
+            HasComprehension = items.Count > 0;
+            ComprehensionMessage = "Choose an answer to each question.";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "The comprehension questions could not be made");
+            if (generation == _comprehensionGeneration) HasComprehension = false;
+        }
+        finally
+        {
+            if (generation == _comprehensionGeneration) IsComprehensionLoading = false;
+        }
+    }
+
+    /// <summary>Keeps the running score of the answers; once all are answered they are saved with the reading.</summary>
+    private void OnComprehensionAnswered(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(ComprehensionQuestionVm.ShowOutcome) || _comprehensionQuery is not IReadOnlyList<AlmeBex.Core.Comprehension.ComprehensionItem> items) return;
+        var answers = items.Select((item, i) => item with { SelectedIndex = _comprehensionQuestions[i].SelectedIndex }).ToList();
+        var score = new AlmeBex.Core.Comprehension.ComprehensionScore
+        {
+            Total = answers.Count, Answered = answers.Count(a => a.IsAnswered), Correct = answers.Count(a => a.IsCorrect),
+        };
+        ComprehensionScoreText = $"{score.Correct} of {score.Total} right" + (score.IsComplete ? "." : $", {score.Skipped} to answer.");
+        if (!score.IsComplete || ComprehensionChecked) return;
+        ComprehensionChecked = true;
+        if (_lastSessionId is { } id) _ = SaveComprehensionAsync(id, answers);
+    }
+
+    private async Task SaveComprehensionAsync(Guid sessionId, IReadOnlyList<AlmeBex.Core.Comprehension.ComprehensionItem> answers)
+    {
+        try { await _sessions.SaveComprehensionAsync(sessionId, answers); }
+        catch (Exception ex) { _logger.LogWarning(ex, "The comprehension answers could not be saved"); }
     }
 
     /// <summary>Saves the scored take as a reading session with its analysis and recording.</summary>
@@ -338,14 +427,14 @@ public partial class ReadingViewModel
         try
         {
             IsUploading = true;
-            var result = await new OralReadAloudSaver(_sessions).SaveReadAloudAsync(
+            var result = await new OralReadAloudSaver(_sessions, _badges).SaveReadAloudAsync(
                 reference, transcript, ReadingComparer.LanguageOf(reference), _auth.CurrentUserId ?? Guid.Empty, book?.Id,
                 Environment.MachineName, AppInfo.Version, _takeStartedAt, CancellationToken.None,
                 audioPath is null ? null : async (id, ct) =>
                 {
                     await using var audio = File.OpenRead(audioPath);
                     await _sessions.AttachRecordingAsync(id, audio, "audio/wav", ct);
-                });
+                }, captureKind: Mode switch { ReadingMode.EchoGraded => "echo", ReadingMode.WholeBook => "whole-book", _ => null });
             _lastSessionId = result.SessionId;
             _lastAudioPersisted = audioPath is not null;
             saved = true;
@@ -653,10 +742,44 @@ public partial class ReadingViewModel
         if (charIndex >= 0 && charIndex < ReadingChars.Count) OnReadingCharTapped(ReadingChars[charIndex]);
     }
 
+    /// <summary>Tells how the reference unit at <paramref name="unitIndex"/> (its ReferenceIndex) was read.</summary>
     [RelayCommand]
     private void BuildReportUnit(int unitIndex)
     {
-        if (unitIndex >= 0 && unitIndex < Alignments.Count) OnReportUnitTapped(Alignments[unitIndex]);
+        if (Alignments.FirstOrDefault(a => a.ReferenceIndex == unitIndex) is { } unit) OnReportUnitTapped(unit);
+    }
+
+    /// <summary>Speaks the word the tapped character belongs to and shows its dictionary entry where the dictionary has one.</summary>
+    private void SpeakWordAt(int index)
+    {
+        var text = string.Concat(ReadingChars.Select(c => c.Text));
+        if (index < 0 || index >= text.Length) return;
+        string word;
+        if (!char.IsSurrogate(text[index]) && Scripts.IsHan(new Rune(text[index])))
+        {
+            var (start, end) = (index, index + 1);
+            while (start > 0 && !char.IsSurrogate(text[start - 1]) && Scripts.IsHan(new Rune(text[start - 1]))) start--;
+            while (end < text.Length && !char.IsSurrogate(text[end]) && Scripts.IsHan(new Rune(text[end]))) end++;
+            word = text[index].ToString();
+            var at = start;
+            foreach (var (w, _) in PinyinIndex.FromService(_pinyin).Words(text[start..end]))
+            {
+                if (index < at + w.Length) { word = w; break; }
+                at += w.Length;
+            }
+        }
+        else
+        {
+            var (start, end) = (index, index + 1);
+            while (start > 0 && ReadingChars[start - 1].IsHighlightable) start--;
+            while (end < text.Length && ReadingChars[end].IsHighlightable) end++;
+            word = text[start..end];
+        }
+        var entry = _cedict.TryGetGloss(word, out var gloss) ? word
+            : _cedict.TryGetGloss(text[index].ToString(), out gloss) ? text[index].ToString() : null;
+        if (entry is not null)
+            SetStatus(PinyinIndex.FromService(_pinyin).TryGetReading(entry, out var reading) ? $"{entry} ({reading}): {gloss}" : $"{entry}: {gloss}");
+        _ = _tts.SpeakAsync(word, _resolvedVoiceId, SpeedRate);
     }
 
     public void CleanupTts()
@@ -851,6 +974,29 @@ public partial class ReadingViewModel
     }
 
     // ----- IReadAloudTransport ------------------------------------------
+
+    /// <summary>The transport's Follow toggle: the read-aloud highlight follows the voice (a karaoke mode other than Off).</summary>
+    public bool FollowAlong
+    {
+        get => KaraokeModeIndex > 0;
+        set => KaraokeModeIndex = value ? Math.Max(KaraokeModeIndex, 1) : 0;
+    }
+
+    partial void OnKaraokeModeIndexChanged(int value) => OnPropertyChanged(nameof(FollowAlong));
+
+    /// <summary>Lights the character at the spoken share of the page and marks those before it spoken, while Follow is on.</summary>
+    private void FollowVoice(Page page, double fraction)
+    {
+        PageProgress = fraction;
+        if (!FollowAlong || !ReferenceEquals(page, CurrentPage)) return;
+        var readable = ReadingChars.Where(c => c.IsReadable).ToList();
+        var at = Math.Min(readable.Count - 1, (int)(fraction * readable.Count));
+        for (var i = 0; i < readable.Count; i++)
+        {
+            readable[i].IsKaraokeHighlighted = i == at && fraction < 1;
+            readable[i].IsSpoken = i < at || fraction >= 1;
+        }
+    }
 
     public bool HasBookProgress => ShowBookScrubber;
     public int TtsTotalChars => ReadingChars.Count(c => c.IsHighlightable);

@@ -2,6 +2,7 @@ using System;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using AlmeBex.Core.Analytics;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Models;
@@ -16,10 +17,13 @@ namespace AlmeBex.Core.CloudBackend.Oral
     public sealed class OralReadAloudSaver
     {
         private ISessionRepository _sessions;
+        private readonly IBadgeRepository? _badges;
 
-        public OralReadAloudSaver(ISessionRepository sessions)
+        /// <param name="badges">When given, each saved reading awards the badges the reader's saved readings now earn.</param>
+        public OralReadAloudSaver(ISessionRepository sessions, IBadgeRepository? badges = null)
         {
             _sessions = sessions;
+            _badges = badges;
         }
 
         /// <summary>
@@ -28,6 +32,7 @@ namespace AlmeBex.Core.CloudBackend.Oral
         /// A recording failure degrades to "score saves without a recording" rather than
         /// blocking the save.
         /// <paramref name="analysisAppVersion"/> is the scorer-specific version; when null the app version is used.
+        /// <paramref name="captureKind"/> labels the session (e.g. "echo"); null for a plain reading.
         /// </summary>
         public async Task<OralReadAloudResult> SaveReadAloudAsync(
             string reference,
@@ -40,7 +45,8 @@ namespace AlmeBex.Core.CloudBackend.Oral
             DateTimeOffset startedAt,
             CancellationToken ct,
             Func<Guid, CancellationToken, Task>? attachRecording = null,
-            string? analysisAppVersion = null)
+            string? analysisAppVersion = null,
+            string? captureKind = null)
         {
             // Scoring runs before any save, so an exception from the calculator leaves nothing
             // stored.
@@ -52,7 +58,7 @@ namespace AlmeBex.Core.CloudBackend.Oral
             // The first save carries no analysis. Its only job is to obtain the server-minted id
             // that the recording and the analysis are both keyed to.
             var sessionId = await _sessions.StartAsync(
-                userId, bookId, SessionMode.ReadAloud, deviceName, appVersion, startedAt: startedAt, ct: ct);
+                userId, bookId, SessionMode.ReadAloud, deviceName, appVersion, captureKind: captureKind, startedAt: startedAt, ct: ct);
 
             // The recording can only attach once the session exists. Any exception it throws is
             // swallowed here.
@@ -83,7 +89,29 @@ namespace AlmeBex.Core.CloudBackend.Oral
                     ReferenceScope = "span"
                 }, ct);
 
+            if (_badges != null)
+                await AwardBadgesAsync(userId, sessionId, ct);
+
             return new OralReadAloudResult(sessionId, score);
+        }
+
+        /// <summary>
+        /// Awards what <see cref="BadgeCatalog.EarnedBy"/> finds in the reader's saved readings, tied to this reading.
+        /// A failure leaves the saved reading as it is.
+        /// </summary>
+        private async Task AwardBadgesAsync(Guid userId, Guid sessionId, CancellationToken ct)
+        {
+            try
+            {
+                var readings = await _sessions.GetScoresForUserAsync(userId, DateTimeOffset.MinValue, ct: ct);
+                // The per-attempt badges are kept with their reading; the others are earned once.
+                foreach (var badge in BadgeCatalog.EarnedBy(readings, sessionId))
+                    await _badges!.TryAwardAsync(userId, badge, badge is BadgeCatalog.PerfectScore or BadgeCatalog.HighFlyer ? sessionId : null, ct);
+            }
+            catch
+            {
+                // Badges are extras: the reading is saved whatever happens here.
+            }
         }
     }
 }

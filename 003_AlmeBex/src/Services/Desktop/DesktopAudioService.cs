@@ -192,6 +192,11 @@ internal sealed class DesktopRecordingSession : IRecordingSession, IAudioLevelSo
                 _written += chunk.Length;
                 _onLevel(Level(chunk));
             }
+            // The header's lengths follow the data, so a take cut off by a crash still reads back whole.
+            _file.Position = 0;
+            _file.Write(WavFile.Header(1, DesktopAudioService.SampleRate, 16, _written));
+            _file.Seek(0, SeekOrigin.End);
+            _file.Flush();
         }
     }
 

@@ -1,0 +1,74 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using AlmeBex.Core.Analytics;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Data.Repositories;
+using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Core.CloudBackend.Oral;
+using AlmeBex.Core.Text;
+using AlmeBex.Core.Text.Segmentation;
+using AlmeBex.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace AlmeBex.Tests;
+
+/// <summary>The reading jobs through the app's container; the badge test needs the local cloud database.</summary>
+public class ReadingTests
+{
+    [Fact]
+    public async Task ATakeCutOffMidRecordingReadsBackWithTheAudioHeardSoFar()
+    {
+        var microphone = Path.Combine(Directory.CreateTempSubdirectory("almebex-mic-").FullName, "mic.wav");
+        await Process.Start("sox", ["-n", "-r", "16000", "-c", "1", "-b", "16", microphone, "synth", "3", "sine", "440"]).WaitForExitAsync();
+        Environment.SetEnvironmentVariable("AlmeBex__Devices__MicrophoneWav", microphone);
+        using var host = AppServices.Build();
+        var take = await host.Services.GetRequiredService<IAudioService>().StartRecordingAsync();
+        await Task.Delay(1500);
+
+        // Never stopped, as when the app is killed: the file reads as what a recovered take hands to recognition.
+        var soxi = Process.Start(new ProcessStartInfo("soxi", ["-D", take.FilePath]) { RedirectStandardOutput = true })!;
+        var seconds = double.Parse(await soxi.StandardOutput.ReadToEndAsync(), System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(seconds, 1.0, 3.0);
+        await take.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task AFirstWholeBookReadingWithAPerfectScoreEarnsItsBadges()
+    {
+        using var host = AppServices.Build();
+        var auth = host.Services.GetRequiredService<IAuthService>();
+        var email = $"reader-{Guid.NewGuid():N}@example.test";
+        await auth.SignUpWithPasswordAsync(email, "correct horse");
+        var mail = await File.ReadAllTextAsync(Path.Combine(Path.GetTempPath(), "almebex-mail", email + ".txt"));
+        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
+        await auth.CreateFamilyAsync("Reading family", "Parent", seatsAllocated: 2);
+        var me = auth.CurrentUserId!.Value;
+        var book = await host.Services.GetRequiredService<IBookRepository>().CreateDraftAsync(new NewBookDraft(auth.Uid!.Value, me, "The Cat"));
+        var badges = host.Services.GetRequiredService<IBadgeRepository>();
+        var saver = new OralReadAloudSaver(host.Services.GetRequiredService<ISessionRepository>(), badges);
+
+        // A page read first earns nothing; reading the whole book through, all right, does.
+        await saver.SaveReadAloudAsync("The cat sat.", "The cat sat.", "en", me, book, null, null, DateTimeOffset.Now, CancellationToken.None);
+        Assert.Empty(await badges.GetForUserAsync(me));
+        await saver.SaveReadAloudAsync("The cat sat. The end.", "The cat sat. The end.", "en", me, book, null, null, DateTimeOffset.Now,
+            CancellationToken.None, captureKind: "whole-book");
+
+        var earned = (await badges.GetForUserAsync(me)).Select(b => b.BadgeType).Order();
+        Assert.Equal(new[] { BadgeCatalog.FirstBook, BadgeCatalog.HighFlyer, BadgeCatalog.PerfectScore }.Order(), earned);
+    }
+
+    [Fact]
+    public void AChineseLineGetsItsPinyinAndGlossesFromTheShippedDictionary()
+    {
+        using var host = AppServices.Build();
+        var pinyin = host.Services.GetRequiredService<IPinyinService>();
+
+        var line = PhoneticGlosser.WithAid("我们学习读书。", "zh", pinyin, new PhoneticGlossAtlas(pinyin), null, out var glossed);
+
+        Assert.Equal("我们(wǒ men)学习(xué xí)读书(dú shū)。", line);
+        Assert.Equal(3, glossed);
+        Assert.True(host.Services.GetRequiredService<ICedictService>().TryGetGloss("学习", out var gloss));
+        Assert.Contains("to learn", gloss);
+    }
+}
