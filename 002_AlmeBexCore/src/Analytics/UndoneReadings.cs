@@ -24,6 +24,9 @@ public sealed class UndoneReadings
     /// <summary>Clear the undone flag once the same session is genuinely scored again.</summary>
     public void MarkRescored(Guid sessionId) => undone.Remove(sessionId);
 
+    /// <summary>Whether <paramref name="sessionId"/> was reset and not scored again since.</summary>
+    public bool IsUndone(Guid sessionId) => undone.Contains(sessionId);
+
     /// <summary>
     /// Drops every flag at once, so all sessions reset earlier show up in projected rows again.
     /// </summary>

@@ -21,4 +21,18 @@ public static class PcmAudioSlicer
         }
         return total - removed;
     }
+
+    /// <summary>The samples of <paramref name="audio"/> left once <paramref name="cuts"/> are removed.</summary>
+    public static Pitch.PcmAudio Cut(Pitch.PcmAudio audio, IEnumerable<AudioRange> cuts)
+    {
+        var kept = new bool[audio.Samples.Length];
+        Array.Fill(kept, true);
+        foreach (var cut in cuts)
+        {
+            var from = Math.Clamp((int)(cut.Start.TotalSeconds * audio.SampleRate), 0, kept.Length);
+            var to = Math.Clamp((int)(cut.End.TotalSeconds * audio.SampleRate), from, kept.Length);
+            Array.Fill(kept, false, from, to - from);
+        }
+        return new Pitch.PcmAudio { SampleRate = audio.SampleRate, Samples = audio.Samples.Where((_, i) => kept[i]).ToArray() };
+    }
 }

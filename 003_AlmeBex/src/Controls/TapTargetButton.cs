@@ -8,6 +8,6 @@ namespace AlmeBex.Controls;
 /// A <see cref="Button"/> whose hit area grows to the platform's minimum touch target
 /// while its visible content keeps its intrinsic size.
 /// </summary>
-public partial class TapTargetButton : Button
+public partial class TapTargetButton : CardWordCell
 {
 }

@@ -10,7 +10,7 @@ namespace AlmeBex.ViewModels;
 /// <summary>
 /// One dated reading session under its book.
 /// </summary>
-public sealed partial class BookReadingRow : ObservableObject
+public sealed partial class BookReadingRow : ReportCellVm
 {
     public Guid SessionId { get; init; }
     public DateTimeOffset StartedAt { get; init; }
@@ -174,6 +174,7 @@ public sealed partial class BookReadingRow : ObservableObject
                 TranscriptUsesCharacterScript)
             {
                 Row = this,
+                ReferenceText = unit.Expected,
             });
         }
         _unitGroups = GroupUnits(timing, segments, language);
@@ -236,7 +237,19 @@ public sealed partial class BookReadingRow : ObservableObject
                 AlignmentType.Missed => ReadingCharState.Skipped,
                 _ => ReadingCharState.Pending,
             };
+            cell.Tags.Clear();
+            cell.SpellingRuns.Clear();
+            if (kind != cell.Unit.Kind) cell.Tags.Add("corrected");
+            else if (kind is AlignmentType.Missed or AlignmentType.Substituted or AlignmentType.Inserted)
+                cell.Tags.Add(kind switch { AlignmentType.Missed => "missed", AlignmentType.Substituted => "misread", _ => "added" });
+            if (kind == AlignmentType.Substituted && cell.Unit.Expected is { } word)
+                cell.SpellingRuns.Add(new RecordingSpellingRow(word, display
+                    .Where(a => a.Kind == AlignmentType.Substituted && a.Expected == word).Select(a => a.Said ?? "").ToList()));
         }
+        OnPropertyChanged(nameof(Words));
+        OnPropertyChanged(nameof(SpellingSummary));
+        OnPropertyChanged(nameof(GrammarSummary));
+        OnPropertyChanged(nameof(UsageSummary));
     }
     public void RefreshAdjustAffordance()
     {

@@ -44,6 +44,8 @@ public sealed partial class CardTrimViewModel : ObservableObject
     private string? _localPath;
     private IPlaybackSession? _playback;
     private int _bars = 80;
+    private TimeSpan _segmentStart;
+    private TimeSpan _segmentEnd;
 
     public CardTrimViewModel(ISessionRepository sessions, IBlobStorageService blobs, IAudioService audio,
         IAudioDecoder decoder, ILogger<CardTrimViewModel> logger)
@@ -106,6 +108,7 @@ public sealed partial class CardTrimViewModel : ObservableObject
                 ClipStart = TimeSpan.Zero;
                 ClipEnd = duration;
             }
+            (_segmentStart, _segmentEnd) = (ClipStart, ClipEnd);
             RebuildBars();
         }
         catch (Exception ex)
@@ -164,6 +167,42 @@ public sealed partial class CardTrimViewModel : ObservableObject
         if (Words.FirstOrDefault(w => w.PairId == pairId) is { } word)
             word.IsDeleted = !word.IsDeleted;
         return Task.CompletedTask;
+    }
+
+    [ObservableProperty] private string? statusMessage;
+
+    /// <summary>
+    /// Saves the trim as the session's recording: the stretch of the card's segment moved out of
+    /// its boundaries and each left-out word's share of the card are cut, so playback and reanalysis
+    /// use what is left.
+    /// </summary>
+    public async Task ApplyAsync()
+    {
+        if (_request is not { } request || _pcm is not { } pcm) return;
+        var cuts = new List<AudioRange>();
+        if (ClipStart > _segmentStart) cuts.Add(new AudioRange(_segmentStart, ClipStart));
+        if (ClipEnd < _segmentEnd) cuts.Add(new AudioRange(ClipEnd, _segmentEnd));
+        var share = Words.Count == 0 ? TimeSpan.Zero : (ClipEnd - ClipStart) / Words.Count;
+        cuts.AddRange(Words.Select((w, i) => (w, i)).Where(x => x.w.IsDeleted)
+            .Select(x => new AudioRange(ClipStart + share * x.i, ClipStart + share * (x.i + 1))));
+        if (cuts.Count == 0) return;
+        IsLoading = true;
+        try
+        {
+            Stop();
+            await RecordingEditorViewModel.SaveCutAsync(_sessions, request.SessionId, pcm, cuts);
+            StatusMessage = "Saved: the reading now plays the trimmed recording.";
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Saving the trim of reading {SessionId} failed", request.SessionId);
+            ErrorMessage = ex.Message;
+        }
+        finally
+        {
+            IsLoading = false;
+        }
     }
 
     /// <summary>Stops playback when the page is left.</summary>

@@ -8,7 +8,7 @@ namespace AlmeBex.ViewModels;
 /// reader's word state and group membership change while cells stay alive.
 /// The UI rebinds per-cell styles imperatively; this VM is the
 /// testable backing state.</summary>
-public sealed partial class InlineUnitVm : ObservableObject, IReportClipTarget
+public sealed partial class InlineUnitVm : ReportCellVm, IReportClipTarget
 {
     readonly CharAlignment unit;
     readonly int index;

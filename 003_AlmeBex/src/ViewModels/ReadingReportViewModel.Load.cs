@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Models;
+using AlmeBex.Core.Reading;
 using AlmeBex.Core.Services;
 
 namespace AlmeBex.ViewModels;
@@ -61,6 +62,9 @@ public partial class ReadingReportViewModel
                 Readings.Add(await BuildRowAsync(session, pages, request, ct));
             }
             HeaderTitle = _bookTitle;
+            OnPropertyChanged(nameof(ReportedDateLabel));
+            OnPropertyChanged(nameof(ReportReaderSummary));
+            OnPropertyChanged(nameof(WordsLabel));
             SummaryText = Readings.Count == 0
                 ? ""
                 : $"{request.ReaderName} · {Readings.Count} reading(s) · average {Readings.Average(r => r.ScorePct):0}%";
@@ -116,8 +120,11 @@ public partial class ReadingReportViewModel
                 ? null
                 : new RecordingPlaybackController(_audio, _blobs, _logger, session.RecordingBlobPath),
             PageImages = pages.Where(p => !p.Skipped && p.ImageBlobPath is not null).Select(p => p.ImageBlobPath!).ToList(),
-            ReferenceText = string.Join("\n", pages.Where(p => !p.Skipped).Select(p => p.ReferenceText ?? p.OriginalOcrText ?? "")),
-            IsWholeBookScope = ShowWholeBook,
+            ReferenceText = analysis?.ReferenceScope == WholeBookScope ? BookText(pages) : TakeText(pages, alignment),
+            IsWholeBookScope = analysis?.ReferenceScope == WholeBookScope,
+            HasAnalysisHistory = _analysisHistory.TryGetValue(session.Id, out var history) && history.Count > 0,
+            IsReanalysisUndone = _undoneReadings.IsUndone(session.Id),
+            ReportReaderKind = session.RecordingBlobPath is null ? null : session.CaptureKind ?? "reading",
             TranscriptPreview = string.Join(" ", segments.Select(s => s.Text)),
             TranscriptUsesCharacterScript = cjk,
         };
@@ -129,6 +136,36 @@ public partial class ReadingReportViewModel
         row.RefreshAdjustAffordance();
         ApplyScore(row);
         return row;
+    }
+
+    /// <summary>The analysis scope of a take scored against every page of its book.</summary>
+    private const string WholeBookScope = "book";
+
+    /// <summary>Earlier analyses of each reanalysed session, newest last, for Undo reanalysis.</summary>
+    private readonly Dictionary<Guid, Stack<Analysis>> _analysisHistory = [];
+
+    private static string BookText(IReadOnlyList<Page> pages) =>
+        string.Join("\n", pages.Where(p => !p.Skipped).Select(p => p.ReferenceText ?? p.OriginalOcrText ?? ""));
+
+    /// <summary>
+    /// The text a take was scored against: the page (or the whole book) whose words are the take's
+    /// expected words; when the text has changed since, the page the take reads best against.
+    /// </summary>
+    private string TakeText(IReadOnlyList<Page> pages, IReadOnlyList<CharAlignment> alignment)
+    {
+        var texts = pages.Where(p => !p.Skipped).Select(p => p.ReferenceText ?? p.OriginalOcrText ?? "").ToList();
+        if (alignment.Count == 0 || texts.Count < 2) return BookText(pages);
+        var expected = alignment.Where(a => a.Expected is not null).Select(a => a.Expected).ToList();
+        return texts.Append(BookText(pages)).FirstOrDefault(t =>
+                   ReadingScoreCalculator.CalculateAnalyzed(t, "", _bookLanguage).Alignment.Select(a => a.Expected).SequenceEqual(expected))
+               ?? BestPage(texts, alignment);
+    }
+
+    /// <summary>The page whose text the take's said words score best against.</summary>
+    private string BestPage(IReadOnlyList<string> texts, IReadOnlyList<CharAlignment> alignment)
+    {
+        var said = string.Join(" ", alignment.Where(a => a.Said is not null).Select(a => a.Said));
+        return texts.MaxBy(t => ReadingScoreCalculator.CalculateAnalyzed(t, said, _bookLanguage).Score.ScorePct) ?? "";
     }
 
     private static List<T> Deserialize<T>(string? json)
@@ -250,26 +287,38 @@ public partial class ReadingReportViewModel
     public bool CanReanalyzeWholeReport => CanReanalyseWholeReport;
     public bool IsEditorOpen => false;
 
-    /// <summary>Recording → transcription → alignment → score, stored as the session's new analysis.</summary>
-    public async Task ReanalyzeRecordingAsync(BookReadingRow row, CancellationToken ct = default)
+    /// <summary>
+    /// Recording → transcription → alignment → score against the text the take was scored against,
+    /// stored as the session's new analysis with the take's reference scope.
+    /// </summary>
+    public Task ReanalyzeRecordingAsync(BookReadingRow row, CancellationToken ct = default) =>
+        ReanalyseAgainstAsync(row, _ => row.ReferenceText!, row.Analysis?.ReferenceScope, ct);
+
+    private async Task ReanalyseAgainstAsync(BookReadingRow row, Func<IReadOnlyList<Page>, string> reference, string? scope,
+        CancellationToken ct = default)
     {
         if (!row.CanReanalyse || row.IsReanalysing) return;
         row.IsReanalysing = true;
         try
         {
-            var analysis = await _reanalysis.ReanalyseAsync(row.Session, row.ReferenceText!, row.Language, ct);
+            var pages = row.Session.BookId is { } bookId ? await _pages.GetForBookAsync(bookId, ct) : [];
+            var analysis = await _reanalysis.ReanalyseAsync(row.Session, reference(pages), row.Language, ct);
             if (analysis is null)
             {
                 StatusMessage = "Nothing was heard in the recording; the report is unchanged.";
                 return;
             }
+            analysis.ReferenceScope = scope!;
+            await _sessions.CompleteAsync(row.SessionId, analysis, ct);
+            if (row.Analysis is { } previous)
+            {
+                if (!_analysisHistory.TryGetValue(row.SessionId, out var history))
+                    _analysisHistory[row.SessionId] = history = new Stack<Analysis>();
+                history.Push(previous);
+            }
             _undoneReadings.MarkRescored(row.SessionId);
             ReanalyseConfirmation = "Reanalysis done.";
-            var pages = row.Session.BookId is { } bookId ? await _pages.GetForBookAsync(bookId, ct) : [];
-            var fresh = await BuildRowAsync(row.Session, pages, _request!, ct);
-            var at = Readings.IndexOf(row);
-            row.DetachKaraoke();
-            if (at >= 0) Readings[at] = fresh;
+            await ReplaceRowAsync(row, pages, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -282,7 +331,57 @@ public partial class ReadingReportViewModel
         }
     }
 
-    public Task ReanalyzeWholeRecordingAsync(BookReadingRow row) => ReanalyzeRecordingAsync(row);
+    /// <summary>Reanalyses the recording against every page of its book.</summary>
+    public Task ReanalyzeWholeRecordingAsync(BookReadingRow row) =>
+        ReanalyseAgainstAsync(row, BookText, WholeBookScope);
+
+    /// <summary>Reanalyses a take scored against the whole book against the one page it reads best against.</summary>
+    public async Task RestoreMarkReviewPageScopeAsync(BookReadingRow row)
+    {
+        row.IsRestoringPageScope = true;
+        try
+        {
+            await ReanalyseAgainstAsync(row,
+                pages => BestPage(pages.Where(p => !p.Skipped).Select(p => p.ReferenceText ?? p.OriginalOcrText ?? "").ToList(), row.Alignments),
+                "page");
+        }
+        finally
+        {
+            row.IsRestoringPageScope = false;
+        }
+    }
+
+    /// <summary>Puts the analysis the last reanalysis replaced back as the session's analysis.</summary>
+    public async Task UndoReanalysisAsync(BookReadingRow row)
+    {
+        if (!_analysisHistory.TryGetValue(row.SessionId, out var history) || history.Count == 0) return;
+        row.IsUndoingReanalysis = true;
+        try
+        {
+            await _sessions.CompleteAsync(row.SessionId, history.Pop());
+            _undoneReadings.MarkUndone(row.SessionId);
+            StatusMessage = "Reanalysis undone.";
+            await ReplaceRowAsync(row, row.Session.BookId is { } bookId ? await _pages.GetForBookAsync(bookId) : [], default);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Undoing the reanalysis of {SessionId} failed", row.SessionId);
+            ErrorMessage = "The reanalysis could not be undone.";
+        }
+        finally
+        {
+            row.IsUndoingReanalysis = false;
+        }
+    }
+
+    /// <summary>Swaps the row for one rebuilt from the session's stored analysis.</summary>
+    private async Task ReplaceRowAsync(BookReadingRow row, IReadOnlyList<Page> pages, CancellationToken ct)
+    {
+        var fresh = await BuildRowAsync(row.Session, pages, _request!, ct);
+        var at = Readings.IndexOf(row);
+        row.DetachKaraoke();
+        if (at >= 0) Readings[at] = fresh;
+    }
 
     public async Task ReanalyzeWholeReportAsync()
     {

@@ -64,6 +64,8 @@ public partial class ReadingReportViewModel : ObservableObject
     /// is signed in.
     /// </summary>
     private CommentAuthorKind? _commentAuthorKind;
+    /// <summary>The app's PDF printer, which sets the report's lines on A4 pages.</summary>
+    private readonly ICompositionSheetPrinter _printer;
     /// <summary>Tap-to-hear word pronunciation.</summary>
     private readonly TapToHearSpeaker _wordSpeaker;
 
@@ -275,8 +277,10 @@ public partial class ReadingReportViewModel : ObservableObject
         AlmeBex.Services.ITextToSpeechService? tts = null,
         IReadAloudSettings? readAloud = null,
         IReaderAccessGrantRepository? grants = null,
-        IReaderCommentRepository? comments = null)
+        IReaderCommentRepository? comments = null,
+        ICompositionSheetPrinter? printer = null)
     {
+        _printer = printer!;
         _wordListTests = wordListTests;
         _grants = grants;
         _comments = comments;
@@ -435,6 +439,7 @@ public partial class ReadingReportViewModel : ObservableObject
     /// </summary>
     partial void OnLayoutIndexChanged(int value)
     {
+        OnPropertyChanged(nameof(SelectedLayout));
         OnPropertyChanged(nameof(CanToggleScope));
         ToggleScopeCommand.NotifyCanExecuteChanged();
     }

@@ -23,6 +23,7 @@ public partial class RecordingEditorViewModel : ObservableObject
     private readonly IBlobStorageService _blobs;
     private readonly IAudioService _audio;
     private readonly IReadingReanalysisService _reanalysis;
+    private readonly IAudioDecoder _decoder;
     private readonly ILogger<RecordingEditorViewModel> _logger;
 
     // The waveform packs its own bars — Uno's StackLayout re-measures a Margin-ed child on every
@@ -40,9 +41,10 @@ public partial class RecordingEditorViewModel : ObservableObject
     private string? _previewPath;
 
     public RecordingEditorViewModel(ISessionRepository sessions, IBlobStorageService blobs,
-        IAudioService audio, IReadingReanalysisService reanalysis, ILogger<RecordingEditorViewModel> logger)
+        IAudioService audio, IReadingReanalysisService reanalysis, ILogger<RecordingEditorViewModel> logger,
+        IAudioDecoder decoder)
     {
-        _sessions = sessions; _blobs = blobs; _audio = audio; _reanalysis = reanalysis; _logger = logger;
+        _sessions = sessions; _blobs = blobs; _audio = audio; _reanalysis = reanalysis; _logger = logger; _decoder = decoder;
         WaveformBars = [];
         Cuts = [];
     }
@@ -113,6 +115,99 @@ public partial class RecordingEditorViewModel : ObservableObject
         // PlayheadSeconds. Without a controller it reads 0.
         if (e.PropertyName == nameof(RecordingPlaybackController.PositionSeconds))
             PlayheadSeconds = Playback?.PositionSeconds ?? 0;
+    }
+
+    private Guid _sessionId;
+
+    /// <summary>
+    /// Loads the session's recording as it plays now (the edited copy once there is one): the
+    /// waveform, the playback and the clocks.
+    /// </summary>
+    public async Task LoadAsync(RecordingEditRequest request)
+    {
+        IsLoading = true;
+        ErrorMessage = null;
+        try
+        {
+            _sessionId = request.SessionId;
+            BookTitle = request.BookTitle;
+            _language = request.BookLanguage ?? _language;
+            var session = await _sessions.GetByIdAsync(request.SessionId)
+                ?? throw new InvalidOperationException("The reading no longer exists.");
+            var blob = session.RecordingBlobPath ?? throw new InvalidOperationException("The reading has no recording.");
+            HasOriginal = session.OriginalRecordingBlobPath is { } original && original != blob;
+            TryDelete(_localPath);
+            _localPath = Path.Combine(Path.GetTempPath(), $"almebex-edit-{Guid.NewGuid():N}{Path.GetExtension(blob)}");
+            await using (var source = await _blobs.DownloadAsync(blob))
+            await using (var file = File.Create(_localPath))
+                await source.CopyToAsync(file);
+            _decoded = await _decoder.DecodeFileAsync(_localPath);
+            if (Playback is { } old) old.PropertyChanged -= OnPlaybackPropertyChanged;
+            Playback = new RecordingPlaybackController(_audio, _blobs, _logger, blob);
+            Playback.PropertyChanged += OnPlaybackPropertyChanged;
+            Cuts.Clear();
+            PendingCutStart = null;
+            TotalDurationText = FormatSeconds(TotalDuration);
+            AfterCutsChanged();
+            RebuildWaveform();
+            IsLoaded = true;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Loading the recording of {SessionId} for editing failed", request.SessionId);
+            ErrorMessage = ex.Message;
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
+    /// <summary>
+    /// Cuts the marked ranges out, saves the result as the session's recording (playback and
+    /// reanalysis use it from then on) and reloads it.
+    /// </summary>
+    [RelayCommand]
+    private async Task ApplyAsync()
+    {
+        if (!CanApply || _decoded is null || RemovesEverything) return;
+        IsBusy = true;
+        OnPropertyChanged(nameof(CanApply));
+        try
+        {
+            var seconds = await SaveCutAsync(_sessions, _sessionId, _decoded, Cuts.Select(c => c.Range));
+            Applied?.Invoke(this, seconds);
+            StatusMessage = $"Saved: the reading now plays the edited recording ({FormatSeconds(TimeSpan.FromSeconds(seconds))}).";
+            await LoadAsync(new RecordingEditRequest(_sessionId, BookTitle ?? "", _language));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Saving the edited recording of {SessionId} failed", _sessionId);
+            ErrorMessage = "The edited recording could not be saved.";
+        }
+        finally
+        {
+            IsBusy = false;
+            OnPropertyChanged(nameof(CanApply));
+        }
+    }
+
+    /// <summary>Writes <paramref name="audio"/> less <paramref name="cuts"/> as a WAV and swaps it in as the session's recording; returns its length in seconds.</summary>
+    internal static async Task<double> SaveCutAsync(ISessionRepository sessions, Guid sessionId, PcmAudio audio, IEnumerable<AudioRange> cuts)
+    {
+        var kept = PcmAudioSlicer.Cut(audio, cuts);
+        var path = Path.Combine(Path.GetTempPath(), $"almebex-edited-{sessionId:N}.wav");
+        try
+        {
+            await using (var file = File.Create(path))
+                WavWriter.Write(kept, file);
+            await sessions.ReplaceRecordingAsync(sessionId, path);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+        return (double)kept.Samples.Length / kept.SampleRate;
     }
 
     [RelayCommand]

@@ -69,4 +69,6 @@ public sealed partial class CardTrimPage : Page
             await _vm.ToggleDeleteAsync(word.PairId);
         }
     }
+
+    private async void OnApplyClick(object sender, RoutedEventArgs e) => await _vm.ApplyAsync();
 }

@@ -45,6 +45,19 @@ public sealed partial class ReadingReportPage : Page
     }
 
     /// <summary>
+    /// Pins the layout picker's popup width to the trigger's reserved
+    /// width. The picker's selected option (e.g. "Sentences: Words within
+    /// sentence") can be wider than the default; the editor toolbar pairs
+    /// the picker with buttons whose widths chain off the picker, so
+    /// without this the toolbar re-flows while the user is still picking
+    /// and the picker appears to slide out from under them.
+    /// </summary>
+    private void StabiliseLayoutPickerWidth(object sender, SizeChangedEventArgs e)
+    {
+        PickerWidthStabiliser.Apply(sender as ComboBox, e.NewSize.Width);
+    }
+
+    /// <summary>
     /// Single state-switch home for response-width adaptation, driven by the
     /// page width on load and on every SizeChanged.
     ///
@@ -82,6 +95,7 @@ public sealed partial class ReadingReportPage : Page
         // Subscribing here and unsubscribing in OnNavigatedFrom keeps one handler per visit, so
         // repeated navigation doesn't stack handlers.
         _vm.PropertyChanged += OnVmPropertyChanged;
+        _vm.EditRequested += OnEditRequested;
         // Paired with the Release in OnNavigatedFrom. The lock is taken before loading, so the
         // screen stays awake while the report loads.
         _wakeLock.Acquire();
@@ -107,11 +121,27 @@ public sealed partial class ReadingReportPage : Page
         // Detach from the VM so a page that has been left no longer receives
         // its property changes.
         _vm.PropertyChanged -= OnVmPropertyChanged;
+        _vm.EditRequested -= OnEditRequested;
         _wakeLock.Release();
     }
 
     private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+    }
+
+    /// <summary>Opens the recording editor on the reading the view model hands over.</summary>
+    private void OnEditRequested(object? sender, RecordingEditRequest request) =>
+        Frame.Navigate(typeof(RecordingEditorPage), request);
+
+    /// <summary>The whole report, as shown, rendered as a PDF.</summary>
+    private Task<byte[]> CaptureReportPdfAsync() => _vm.RenderReportPdfAsync();
+
+    private async void OpenReportKey_Click(object sender, RoutedEventArgs e)
+    {
+        await PlatformFilePickerBridge.OpenWithMatchingAppAsync(
+            _vm.TextKeyReferenceFileUrl,
+            _vm.TextKeyReferenceSuggestedFileName,
+            _vm.TextKeyReferenceFileTypeChoices);
     }
 
     /// <summary>
@@ -120,7 +150,7 @@ public sealed partial class ReadingReportPage : Page
     /// </summary>
     private void OnAdjustCardClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not FrameworkElement { Tag: BookReadingRow { Playback: { } playback } row }) return;
+        if (sender is not FrameworkElement { DataContext: BookReadingRow { Playback: { } playback } row }) return;
         var at = playback.PositionSeconds;
         if (row.CellGroups.FirstOrDefault(g => g.ClipStart <= at && g.ClipEnd > at) is not { } card) return;
         Frame.Navigate(typeof(CardTrimPage),
@@ -136,6 +166,32 @@ public sealed partial class ReadingReportPage : Page
         if (sender is not FrameworkElement { Tag: BookReadingRow row }) return;
 
         await _vm.DownloadRecordingAsync(row);
+    }
+
+    private void OnOpenSpellingRun(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: RecordingSpellingRow row }) return;
+        SpellingModal.ShowModal(row, _vm, addRequested: false);
+    }
+
+    /// <summary>
+    /// Opens the tapped recording for editing when it carries a reader kind;
+    /// otherwise files a synthetic inspection.
+    /// </summary>
+    private void OnEditRecordingClick(object sender, RoutedEventArgs e)
+    {
+        // Only a Button sender is accepted here, unlike the other row handlers, which take any
+        // FrameworkElement.
+        if (sender is not Button { Tag: BookReadingRow row }) return;
+        // A null ReportReaderKind takes the synthetic-inspection branch.
+        if (row.ReportReaderKind is string kind)
+        {
+            _vm.EditRow(row);
+        }
+        else
+        {
+            _vm.PublishSyntheticInspectionFiled();
+        }
     }
 
     /// <summary>
@@ -180,6 +236,50 @@ public sealed partial class ReadingReportPage : Page
     }
 
     /// <summary>
+    /// Pops the tapped recording's reference-page scope off a session. Confirms first,
+    /// noting it overwrites the report with the full-page grading.
+    /// </summary>
+    private async void OnRestorePageScopeClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: BookReadingRow row }) return;
+        // Only the open editor blocks this action, since there is no Can* flag for restoring page
+        // scope.
+        if (_vm.IsEditorOpen) return;
+
+        var result = await ReanalysisConfirmDialog.ShowAsync(
+            this.XamlRoot,
+            "Restore the reference page?",
+            "This raises the recording's page context back to the full reference page " +
+            "by removing the presumed text, then runs the whole recording through all " +
+            "three analysis stages again, overwriting this report and leaving the " +
+            "session. The report regains place-based references.");
+        if (result != ContentDialogResult.Primary) return;
+
+        await _vm.RestoreMarkReviewPageScopeAsync(row);
+    }
+
+    /// <summary>
+    /// Rolls back a recording session stitch (leave the session). Confirms first —
+    /// groups heal onto each recording's own page, so sentence references shift.
+    /// </summary>
+    private async void OnUndoReanalysisClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: BookReadingRow row }) return;
+        // As with restore, only an open editor blocks the undo.
+        if (_vm.IsEditorOpen) return;
+
+        var result = await ReanalysisConfirmDialog.ShowAsync(
+            this.XamlRoot,
+            "Undo the reanalysis?",
+            "This undoes the session reanalysis, rolling the session back and leaving it. " +
+            "Grammar, usage, and sentence-spanning spelling are lost. " +
+            "A new reanalysis of the whole recording redistributes the services if wanted.");
+        if (result != ContentDialogResult.Primary) return;
+
+        await _vm.UndoReanalysisAsync(row);
+    }
+
+    /// <summary>
     /// Re-runs whole-file analysis for the currently displayed reader option —
     /// the file is simply placed outside any session. Confirms first: the run
     /// overwrites this report for the active reader with full-file coverage.
@@ -212,6 +312,25 @@ public sealed partial class ReadingReportPage : Page
     }
 
     /// <summary>
+    /// Shares the tapped reading as a local .zen archive, so the file keeps its
+    /// chat entry and recording clip and round-trips cleanly through Import .zen.
+    /// The archive is staged to the share cache, then the platform hands it to
+    /// email or any installed app; see <c>ReadingShareStaging</c>.
+    /// </summary>
+    private async void OnShareReadingClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: BookReadingRow row }) return;
+
+        byte[] bytes = await _vm.BuildReadingArchiveAsync(row);
+        // With Title "Alice" and RecordingId "r7" the name is "Alice-r7.zen". A null RecordingId,
+        // or one equal to "Alice", gives "Alice.zen" and so avoids "Alice-Alice.zen".
+        string sharedName = row.RecordingId is { } recordingId && recordingId != _vm.Title
+            ? $"{_vm.Title}-{recordingId}.zen"
+            : $"{_vm.Title}.zen";
+        await ReadingShareStaging.HandoffAsync(bytes, sharedName);
+    }
+
+    /// <summary>
     /// Confirms and deletes the tapped reading. The book itself stays in the
     /// catalog.
     /// </summary>
@@ -226,6 +345,15 @@ public sealed partial class ReadingReportPage : Page
         if (result != ContentDialogResult.Primary) return;
 
         await _vm.DeleteReadingAsync(row);
+    }
+
+    /// <summary>
+    /// Copies the active section's per-instance listing to the clipboard as TSV.
+    /// </summary>
+    private void OnCopyReportClick(object sender, RoutedEventArgs e)
+    {
+        // The active section's Basis is the command parameter.
+        _vm.CopyReportTextCommand.Execute(_vm.ActiveReportSection.Basis!);
     }
 
     /// <summary>
@@ -244,6 +372,81 @@ public sealed partial class ReadingReportPage : Page
     private void OnCopyWholeReportClick(object sender, RoutedEventArgs e)
     {
         _vm.CopyWholeReportCommand.Execute(null);
+    }
+
+    /// <summary>
+    /// Renders the report as a PDF and saves it through the platform file picker.
+    /// </summary>
+    private async void OnDownloadWholeReportPdfClick(object sender, RoutedEventArgs e)
+    {
+        byte[] pdf = await CaptureReportPdfAsync();
+        await PlatformFilePickerBridge.SaveBytesAsync(pdf, $"{_vm.Title}-report.pdf");
+    }
+
+    /// <summary>
+    /// Renders the report as a PDF and shares it through the platform share sheet.
+    /// </summary>
+    private async void OnShareWholeReportClick(object sender, RoutedEventArgs e)
+    {
+        byte[] pdf = await CaptureReportPdfAsync();
+        await PlatformFilePickerBridge.ShareBytesAsync(
+            pdf,
+            $"{_vm.Title}-report.pdf",
+            $"{_vm.Title} — reading report");
+    }
+
+    private async void OnCellClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not CardWordCell { DataContext: ReportCellVm cell }) return;
+        // The Shift state is read at click time and sent with the cell as one tuple.
+        bool shiftHeld = PointerModifierState.ShiftHeld();
+        await _vm.ToggleGroupCommand.ExecuteAsync((cell, shiftHeld));
+    }
+
+    private async void OnReferenceCellClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not CardWordCell { DataContext: ReportCellVm cell }) return;
+        // This reads the same as OnCellClick but targets the reference group command.
+        bool shiftHeld = PointerModifierState.ShiftHeld();
+        await _vm.ToggleReferenceGroupCommand.ExecuteAsync((cell, shiftHeld));
+    }
+
+    /// <summary>
+    /// Handles a modifier-held tap on the reference sentence's own text
+    /// block. Shift toggles the sentence's refgroup; a plain tap passes
+    /// through.
+    /// </summary>
+    private async void OnReferenceTextBlockTapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: ReportCellVm cell }) return;
+        bool shiftHeld = PointerModifierState.ShiftHeld();
+        // Plain taps stop here so they pass through without toggling. Only Shift-held taps reach
+        // the command.
+        if (!shiftHeld) return;
+        await _vm.ToggleReferenceGroupCommand.ExecuteAsync((cell, shiftHeld));
+    }
+
+    /// <summary>
+    /// Plays the tapped cell's reference text through the system speech engine.
+    /// </summary>
+    private async void OnHearReferenceTextClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { DataContext: ReportCellVm cell }) return;
+        await _vm.HearReferenceText(cell);
+    }
+
+    /// <summary>
+    /// Renders the tapped reading's report as a PDF and saves it through the
+    /// platform file picker.
+    /// </summary>
+    private async void OnDownloadPdfClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement { Tag: BookReadingRow row }) return;
+
+        byte[] pdf = await _vm.RenderRecordingPdfAsync(row);
+        // Title "Alice" with RecordingId "r7" gives "Alice-r7.pdf". A null RecordingId
+        // interpolates as empty, giving "Alice-.pdf".
+        await PlatformFilePickerBridge.SaveBytesAsync(pdf, $"{_vm.Title}-{row.RecordingId}.pdf");
     }
 
     /// <summary>

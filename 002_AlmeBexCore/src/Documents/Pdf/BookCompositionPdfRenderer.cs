@@ -44,6 +44,14 @@ public static class BookCompositionPdfRenderer
                 DrawText(canvas, title, margin, y, TitleSize, typefaces, ink);
                 foreach (var line in planLines)
                 {
+                    if (y + (TextSize * 1.5f) > PageHeight - margin)
+                    {
+                        document.EndPage();
+                        canvas = document.BeginPage(PageWidth, PageHeight);
+                        canvas.Clear(paper);
+                        y = margin;
+                    }
+
                     DrawText(canvas, line, margin, y += TextSize * 1.5f, TextSize, typefaces, muted);
                 }
 

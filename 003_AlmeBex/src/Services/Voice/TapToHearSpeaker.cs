@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AlmeBex.Services.Voice;
@@ -32,6 +33,36 @@ public sealed class TapToHearSpeaker
 
     /// <summary>True when a Japanese voice exists on this system.</summary>
     public bool IsAvailable => _tts.IsSupported;
+
+    /// <summary>
+    /// Speaks <paramref name="text"/> in a voice of <paramref name="language"/> (the first voice when
+    /// none matches), cancelling whatever this speaker was saying.
+    /// </summary>
+    public async Task SpeakAsync(string text, string language)
+    {
+        Stop();
+        if (!IsAvailable || string.IsNullOrWhiteSpace(text)) return;
+        var cts = _cts = new CancellationTokenSource();
+        try
+        {
+            if (_resolvedLanguage != language && !_voiceResolveFailed)
+            {
+                var voices = await _tts.GetVoicesAsync(cts.Token);
+                _resolvedVoiceId = (voices.FirstOrDefault(v => v.Language.StartsWith(language, StringComparison.OrdinalIgnoreCase))
+                    ?? voices.FirstOrDefault())?.Id;
+                _resolvedLanguage = language;
+                _voiceResolveFailed = _resolvedVoiceId is null;
+            }
+            await _tts.SpeakAsync(text, _resolvedVoiceId ?? "", _readAloud.SpeedRate, cts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Speaking {Text} failed", text);
+        }
+    }
 
     /// <summary>Cancels any chip pronunciation that is still playing.</summary>
     public void Stop()

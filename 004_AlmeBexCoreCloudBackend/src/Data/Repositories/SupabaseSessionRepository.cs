@@ -264,8 +264,10 @@ public sealed partial class SupabaseSessionRepository : ISessionRepository
         string path;
         await using (var audio = File.OpenRead(localOpusPath))
         {
+            // The edit keeps the format it was written in (a WAV on the desktop, which has no Opus encoder).
+            var wav = Path.GetExtension(localOpusPath) == ".wav";
             path = await _blob.UploadAsync(RecordingsBucket,
-                $"{session.UserId}/sessions/{sessionId}/editable/recording.opus", audio, "audio/ogg", ct);
+                $"{session.UserId}/sessions/{sessionId}/editable/recording{(wav ? ".wav" : ".opus")}", audio, wav ? "audio/wav" : "audio/ogg", ct);
         }
         await _supabase.From<SupabaseSessionRow>()
             .Where(r => r.Id == sessionId)

@@ -1,0 +1,36 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using AlmeBex.Views;
+
+namespace AlmeBex.Services;
+
+/// <summary>Hands a page's bytes to the platform: saved through the file picker, shared, or opened.</summary>
+public static class PlatformFilePickerBridge
+{
+    /// <summary>Saves <paramref name="bytes"/> where the file picker puts it (the documents folder on the desktop); null when cancelled.</summary>
+    public static async Task<string?> SaveBytesAsync(byte[] bytes, string suggestedName)
+    {
+        var name = string.Concat(suggestedName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+        var target = await App.Services.GetRequiredService<IFilePickerService>().SaveFileAsync(name, [Path.GetExtension(name)]);
+        if (target is null) return null;
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        await File.WriteAllBytesAsync(target, bytes);
+        App.Services.GetRequiredService<ILoggerFactory>().CreateLogger(nameof(PlatformFilePickerBridge)).LogInformation("Saved {Name} to {Path}", name, target);
+        return target;
+    }
+
+    /// <summary>Shares <paramref name="bytes"/> as <paramref name="fileName"/> through the share service.</summary>
+    public static Task ShareBytesAsync(byte[] bytes, string fileName, string title) =>
+        ShareExportService.ShareBytesAsync(bytes, string.Concat(fileName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)), title, title);
+
+    /// <summary>Opens the file at <paramref name="url"/> in the app the system has for it.</summary>
+    public static async Task OpenWithMatchingAppAsync(Uri url, string suggestedFileName, IReadOnlyList<string> fileTypeChoices) =>
+        await Windows.System.Launcher.LaunchUriAsync(url);
+}
+
+/// <summary>Stages a reading's archive and hands it to the share service.</summary>
+public static class ReadingShareStaging
+{
+    public static Task HandoffAsync(byte[] bytes, string sharedName) =>
+        PlatformFilePickerBridge.ShareBytesAsync(bytes, sharedName, sharedName);
+}
