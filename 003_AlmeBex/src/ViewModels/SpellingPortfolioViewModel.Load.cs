@@ -67,12 +67,7 @@ public sealed partial class SpellingPortfolioViewModel
     public ObservableCollection<SchoolTestPhotoVm> SchoolPhotos => _schoolPhotos;
     public ObservableCollection<SchoolTestWordRow> SchoolWordRows => _schoolWordRows;
 
-    private static string ModeLabel(SpellingMode mode) => mode switch
-    {
-        SpellingMode.Test => "Test",
-        SpellingMode.SayRepeat => "Say it",
-        _ => "Practice",
-    };
+    private static string ModeLabel(SpellingMode mode) => ActivityTypeLabels.Label(mode);
 
     /// <summary>Telemetry for the report needs no switch on this desktop build.</summary>
     public Task EnsureSpellingTelemetryEnabledAsync() => Task.CompletedTask;

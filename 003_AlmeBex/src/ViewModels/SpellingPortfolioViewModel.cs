@@ -223,12 +223,12 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
     {
         // This appends without clearing. ModeTotals must be emptied first, as ClearScope does, or
         // rows repeat.
-        foreach (SpellingMode mode in Enum.GetValues<SpellingMode>())
+        foreach (ActivityTypeTotalRow? row in Core.Spelling.SpellingDrillAdoption.TotalsByKind(
+                     facts,
+                     k => k == SpellingSessionKind.Spelling,
+                     ActivityTypeLabels.Label))
         {
-            var marks = facts.Where(f => f.Mode == mode).ToList();
-            var average = marks.Select(f => f.OverallMark).OfType<double>().DefaultIfEmpty(double.NaN).Average();
-            ModeTotals.Add(new ActivityTypeTotalRow(ModeLabel(mode), $"{marks.Count}",
-                double.IsNaN(average) ? "" : SpellingMarkFormat.MarkAsPercent(average), marks.Count > 0));
+            ModeTotals.Add(row);
         }
     }
 
