@@ -15,6 +15,10 @@ namespace AlmeBex.ViewModels;
 /// <summary>One row of the word-list player's activity picker.</summary>
 public sealed record CardSlot(string Title, WordListMode Mode, string Subtitle, string Glyph, bool IsSelected);
 
+/// <summary>A card game length preset: its name and how many cards a game deals (0 for the whole deck). A preset that
+/// leaves the length alone keeps the length already set.</summary>
+public sealed record GamePreset(string Name, int Questions, bool GameLeavesLengthAlone = false);
+
 /// <summary>One table place of the card game: its position and the card on it (null when empty).</summary>
 public sealed record GameTableSlot(int Index, ListCard? Card)
 {

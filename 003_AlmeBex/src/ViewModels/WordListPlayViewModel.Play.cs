@@ -536,13 +536,56 @@ public partial class WordListPlayViewModel
 
     // --- Card game: pick a card, say it, get points ---------------------
 
+    /// <summary>The game's length presets: a number of cards, or the whole deck (0).</summary>
+    public IReadOnlyList<GamePreset> GamePresets { get; } =
+        [new("Short (5 cards)", 5), new("Standard (10 cards)", 10), new("Long (20 cards)", 20), new("Whole list", 0)];
+
+    /// <summary>Raised when a preset is picked; the page applies its length.</summary>
+    public event Action<GamePreset>? PresetApplied;
+
+    /// <summary>The picked length preset; picking one raises <see cref="PresetApplied"/>.</summary>
+    [ObservableProperty]
+    private GamePreset? selectedGamePreset;
+
+    partial void OnSelectedGamePresetChanged(GamePreset? value)
+    {
+        if (value is not null)
+            PresetApplied?.Invoke(value);
+    }
+
+    /// <summary>How many cards a game deals; 0 for the whole deck.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(GameLengthText))]
+    private int gameLength;
+
+    /// <summary>Whether <see cref="GameLength"/> is the picked preset's; a length set any other way is custom.</summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(GameLengthText))]
+    private bool gameLengthIsPreset;
+
+    partial void OnGameLengthChanged(int value)
+    {
+        if (value != SelectedGamePreset?.Questions)
+            GameLengthIsPreset = false;
+    }
+
+    public string GameLengthText => (GameLength > 0 ? $"{GameLength} cards a game" : "Every card of the list") + (GameLengthIsPreset ? "" : " (custom)");
+
+    /// <summary>True between two cards of a game: the last card's reaction shows and the next is not yet picked.</summary>
+    [ObservableProperty]
+    private bool gameBetweenRound;
+
+    /// <summary>Ends the hold between two cards: the last card's reaction is put away for the next pick.</summary>
+    public void EndGameHold() => ShowReaction = false;
+
     [RelayCommand]
     void StartGame()
     {
         if (!HasPlayableDeck)
             return;
         var rng = new Random();
-        _engine = new CardGameEngine(GamePlayableCards.OrderBy(_ => rng.Next())) { Config = new CardGameConfig(SecondsPerCard) };
+        _engine = new CardGameEngine(GamePlayableCards.OrderBy(_ => rng.Next()).Take(GameLength > 0 ? GameLength : int.MaxValue))
+            { Config = new CardGameConfig(SecondsPerCard) };
         _game = new CardGame(_engine.TotalCards);
         _engine.Deal();
         _game.Phase = GamePhase.AwaitingPick;
@@ -574,6 +617,7 @@ public partial class WordListPlayViewModel
         if (_engine is null || _cardBusy || slot is not GameTableSlot { Card: { } card } picked)
             return;
         _cardBusy = true;
+        GameBetweenRound = false;
         _activeSlot = picked.Index;
         if (_game is not null)
             _game.Phase = GamePhase.ReadyToPlay;
@@ -597,6 +641,7 @@ public partial class WordListPlayViewModel
             SyncGameSlots();
             if (_game is not null)
                 _game.Phase = _engine.IsComplete ? GamePhase.Completed : GamePhase.ReadyForNextPick;
+            GameBetweenRound = !_engine.IsComplete;
             GameState = _engine.IsComplete ? CardGameState.Complete : CardGameState.Reading;
             OnPropertyChanged(nameof(IsNotBusy));
             if (_engine.IsComplete)
@@ -854,6 +899,7 @@ public partial class WordListPlayViewModel
         _engine = null;
         _game = null;
         _activeSlot = -1;
+        GameBetweenRound = false;
         GameSlots.Clear();
         GameState = CardGameState.NotStarted;
         OnPropertyChanged(nameof(IsNotBusy));

@@ -39,6 +39,21 @@ public sealed partial class WordListPlayPage : Page
         _vm = App.Services.GetRequiredService<WordListPlayViewModel>();
         DataContext = _vm;
         _vm.PropertyChanged += OnViewModelPropertyChanged;
+        // Game length is preset-driven: the question presets (Easy/Medium/Hard) pick a number of questions but leave the
+        // length alone; the pool-standard presets (Standard/Challenge) pick both. A manual edit of either control flips
+        // back to custom, which the VM handles itself through its own length/size subscriptions.
+        _vm.PresetApplied += preset =>
+        {
+            // A preset that leaves length alone only clears the preset flag. Otherwise the length
+            // follows the preset, so a preset with 20 questions sets GameLength to 20.
+            if (preset.GameLeavesLengthAlone)
+                _vm.GameLengthIsPreset = false;
+            else
+            {
+                _vm.GameLengthIsPreset = true;
+                _vm.GameLength = preset.Questions;
+            }
+        };
 
         ApplyLayout();
         SizeChanged += (_, _) => ApplyLayout();
@@ -52,10 +67,21 @@ public sealed partial class WordListPlayPage : Page
     }
     private void OnViewModelPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
+        // A wait state starts or ends (the start screen reappears for the next round). The hold to advance
+        // is driven by the pointer event; only end the hold when the wait is over.
+        if (e.PropertyName == nameof(WordListPlayViewModel.GameBetweenRound))
+        {
+            // Entering the wait always forces the stacked placement, whatever the width. The next
+            // ApplyLayout, such as one from a resize, recomputes it from the width.
+            if (_vm.GameBetweenRound)
+                PlaceWordsPanel(beside: false);
+            else
+                _vm.EndGameHold();
+        }
         // The test has finished: bring the results up beside the game. This enlarges the set-name caption, so the layout must be
         // re-applied - or the caption's wider columns would overflow and clip on the right.
         // (GameTestFinished and GameSessionStarted are read from these.)
-        if (e.PropertyName is nameof(WordListPlayViewModel.IsTestComplete) or nameof(WordListPlayViewModel.IsTestRunning)
+        else if (e.PropertyName is nameof(WordListPlayViewModel.IsTestComplete) or nameof(WordListPlayViewModel.IsTestRunning)
             or nameof(WordListPlayViewModel.IsGameInProgress))
             ApplyLayout();
     }
