@@ -50,12 +50,12 @@ public sealed partial class AskJasPage : Page
         var plan = _vm.PendingPlan;
         _vm.PendingPlan = null;
 
-        // The plan comes back with the books the user left out removed, or null when cancelled;
-        // either way it is settled.
-        var result = await ProcessBooksPrompt.ShowAsync(plan, XamlRoot);
-        if (result is not null)
+        // The plan is always settled: confirmed on the primary button, cancelled on any other
+        // result.
+        var result = await ProcessBooksPrompt.ConfirmAsync(plan, XamlRoot);
+        if (result == ContentDialogResult.Primary)
         {
-            await _vm.ConfirmLibraryActionPlanAsync(result);
+            await _vm.ConfirmLibraryActionPlanAsync(plan);
         }
         else
         {
