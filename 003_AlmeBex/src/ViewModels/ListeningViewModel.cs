@@ -545,6 +545,7 @@ public partial class ListeningViewModel : ObservableObject
         }).ToList();
         var score = ComprehensionScorer.Score(items);
         ResultSummary = $"{score.Correct} of {score.Total} right ({score.ScorePct:0}%)";
+        StatusMessage = null;
         PassageText = SelectedPassage?.Text;
         IsListening = false;
         IsResult = true;

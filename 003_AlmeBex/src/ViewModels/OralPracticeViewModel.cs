@@ -631,7 +631,7 @@ public partial class OralPracticeViewModel : ObservableObject
     {
         // No second consent prompt here — the gate's single yes, given before Start, covers
         // every tutor call this screen makes, help or reply.
-        if (_consentGate is not null && !_consentGate.AllowsMeteredAi()) return string.Empty;
+        if (_consentGate is not null && !_consentGate.IsGranted) return string.Empty;
 
         // First requires _rung to appear in RungOptions; any other value throws
         // InvalidOperationException before the try.
