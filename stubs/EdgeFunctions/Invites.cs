@@ -53,7 +53,7 @@ public static class Invites
     }
 
     /// <summary>The account id (sub) of the bearer token.</summary>
-    private static string Subject(string bearer)
+    internal static string Subject(string bearer)
     {
         var payload = bearer.Split('.')[1].Replace('-', '+').Replace('_', '/');
         var json = Encoding.UTF8.GetString(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')));

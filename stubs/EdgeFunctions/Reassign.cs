@@ -1,6 +1,5 @@
 // Local stand-in for the product's admin-reassign-activity edge function: moves one activity's rows to another reader
 // of the same family in the local PostgreSQL, as the calling account (its bearer token's sub), under row-level security.
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Npgsql;
@@ -33,9 +32,7 @@ public static class Reassign
         if ((string?)req["kind"] is not { } kind || !Tables.TryGetValue(kind, out var table)
             || !Guid.TryParse((string?)req["activity_id"], out var activityId) || !Guid.TryParse((string?)req["target_auth_uid"], out var targetId))
             return (400, new { ok = false, error = "bad_request" });
-        var payload = bearer.Split('.').ElementAtOrDefault(1) ?? "";
-        payload = payload.Replace('-', '+').Replace('_', '/').PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
-        var caller = (string?)JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)))?["sub"];
+        var caller = Invites.Subject(bearer);
 
         await using var conn = new NpgsqlConnection(connectionString);
         await conn.OpenAsync();
