@@ -900,6 +900,7 @@ CREATE TABLE composition_attempts (
     transcript text,
     transcript_confirmed_at timestamptz,
     unit_count integer,
+    ruled_lines integer,
     started_at timestamptz DEFAULT now(),
     completed_at timestamptz,
     feedback_summary text,

@@ -48,15 +48,18 @@ public static class CompositionTrend
 /// <summary>The writer's own error profile across confirmed pieces.</summary>
 public static class CompositionErrorProfile
 {
-    /// <summary>Wrong characters per 100 units; false until the pieces hold <see cref="CompositionFeedback.MinUnitsForRate"/> units.</summary>
-    public static bool TryErrorRate(IEnumerable<CompositionAttempt> confirmed, IEnumerable<CompositionFinding> liveFindings, out double perHundred)
+    /// <summary>Pieces held to their ruled lines against pieces held to accuracy alone; false with no pieces.</summary>
+    public static bool TryRuleVsAccuracy(IEnumerable<bool> heldToRule, out (int Rule, int Accuracy) ruledVsAccuracy)
     {
-        var pieces = confirmed.ToList();
-        var units = pieces.Sum(a => a.UnitCount ?? 0);
-        perHundred = 0;
-        if (units < CompositionFeedback.MinUnitsForRate) return false;
-        var ids = pieces.Select(a => a.Id).ToHashSet();
-        perHundred = liveFindings.Count(f => f.Category == CompositionFindingCategory.WrongCharacter && ids.Contains(f.AttemptId)) * 100.0 / units;
-        return true;
+        var decided = heldToRule.ToList();
+        ruledVsAccuracy = (decided.Count(r => r), decided.Count(r => !r));
+        return decided.Count > 0;
     }
+}
+
+/// <summary>What a piece's handwriting is held to: the ruled lines it was written on, or accuracy alone.</summary>
+public static class CompositionHandwriting
+{
+    /// <summary>Only a handwriting board sees where the strokes sit on the lines, so without one a piece is held to accuracy alone.</summary>
+    public static bool Decide(bool handwritingBoard, int? ruledLines) => handwritingBoard && ruledLines > 0;
 }

@@ -257,6 +257,7 @@ internal static class CompositionAttemptState
 		target.Transcript = source.Transcript;
 		target.TranscriptConfirmedAt = source.TranscriptConfirmedAt;
 		target.UnitCount = source.UnitCount;
+		target.RuledLines = source.RuledLines;
 		target.CompletedAt = source.CompletedAt;
 		target.FeedbackSummary = source.FeedbackSummary;
 		target.NeedsParentReview = source.NeedsParentReview;

@@ -150,15 +150,19 @@ public partial class CompositionPortfolioViewModel : ObservableObject
 
         HasNothingYet = _all.Count == 0;
 
-        // Only confirmed pieces count, with the wrong characters the checker found in them.
-        if (CompositionErrorProfile.TryErrorRate(_all.Where(a => a.IsTranscriptConfirmed), _liveFindings, out var errorRate))
+        // Only attempts with a RuledLines value count, each decided as if a handwriting board were
+        // present.
+        if (CompositionErrorProfile.TryRuleVsAccuracy(
+                _all.Where(a => a.RuledLines.HasValue)
+                    .Select(a => CompositionHandwriting.Decide(handwritingBoard: true, a.RuledLines)),
+                out var ruledVsAccuracy))
         {
-            ErrorRateLabel = CloudCopy.CompositionErrorRate(errorRate);
+            ErrorRateLabel = AlmeBex.CloudCopy.CompositionRuleVsAccuracy(ruledVsAccuracy);
             ShowsNoErrorRate = false;
         }
         else
         {
-            ErrorRateLabel = CloudCopy.CompositionErrorRateNone;
+            ErrorRateLabel = AlmeBex.CloudCopy.CompositionRuleVsAccuracyNone;
             ShowsNoErrorRate = true;
         }
     }
@@ -292,23 +296,6 @@ public partial class CompositionPortfolioViewModel : ObservableObject
     public sealed record RecitationOverview(string TotalSessions, string GradedSessions, string AverageScore, string TrendLabel, string ActionLabel);
 
     public sealed record TimelinePeriod(string PeriodLabel, string AssignedAverageLabel);
-
-    /// <summary>The portfolio's wording.</summary>
-    private static class CloudCopy
-    {
-        public const string CompositionSummaryEmpty = "No pieces yet.";
-        public const string CompositionErrorRateNone = "Not enough confirmed writing yet to show a rate.";
-
-        public static string CompositionSummary(int count) => count == 1 ? "1 piece" : $"{count} pieces";
-
-        public static string CompositionErrorRate(double perHundred) => $"{perHundred:0.#} wrong characters in every 100";
-
-        public static string WhenWeek(DateTime weekStart) => $"{weekStart:d MMM}";
-
-        public static string WhenRecurringError(string label, int count) => $"{label} — {count} times";
-
-        public static string WhenLogged(DateTimeOffset at) => at.ToLocalTime().ToString("d MMM yyyy");
-    }
 
     public sealed record RecurringRow(string Label, int Count)
     {

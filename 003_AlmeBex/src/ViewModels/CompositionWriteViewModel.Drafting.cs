@@ -5,6 +5,7 @@ using AlmeBex.Core.CloudBackend.Composition;
 using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Composition;
+using AlmeBex.Core.Documents.Vector;
 
 namespace AlmeBex.ViewModels;
 
@@ -32,6 +33,8 @@ public partial class CompositionWriteViewModel
             if (path is not null)
             {
                 await File.WriteAllBytesAsync(path, pdf, ct);
+                _attempt.RuledLines = (units + VectorTypography.WritingGridColumns - 1) / VectorTypography.WritingGridColumns;
+                await _compositions.UpdateAsync(_attempt, ct);
                 if (_share is { IsSupported: true }) await _share.ShareFilesAsync([path], Title, Brief);
                 Notice = $"The sheet is saved as {path}.";
             }

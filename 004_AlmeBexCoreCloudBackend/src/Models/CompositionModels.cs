@@ -52,6 +52,10 @@ public sealed class CompositionAttempt
     [Column("unit_count", TypeName = "integer")]
     public int? UnitCount { get; set; }
 
+    /// <summary>Ruled lines on the sheet printed for the piece; null when none was printed.</summary>
+    [Column("ruled_lines", TypeName = "integer")]
+    public int? RuledLines { get; set; }
+
     /// <summary>
     /// Defaults to construction time in UTC, so an attempt created in code is stamped without
     /// setting it.

@@ -126,6 +126,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         [Supabase.Postgrest.Attributes.Column("transcript")] public string? Transcript { get; set; }
         [Supabase.Postgrest.Attributes.Column("transcript_confirmed_at")] public DateTimeOffset? TranscriptConfirmedAt { get; set; }
         [Supabase.Postgrest.Attributes.Column("unit_count")] public int? UnitCount { get; set; }
+        [Supabase.Postgrest.Attributes.Column("ruled_lines")] public int? RuledLines { get; set; }
         [Supabase.Postgrest.Attributes.Column("started_at")] public DateTimeOffset StartedAt { get; set; }
         [Supabase.Postgrest.Attributes.Column("completed_at")] public DateTimeOffset? CompletedAt { get; set; }
         [Supabase.Postgrest.Attributes.Column("feedback_summary")] public string? FeedbackSummary { get; set; }
@@ -149,6 +150,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             Transcript = a.Transcript,
             TranscriptConfirmedAt = a.TranscriptConfirmedAt,
             UnitCount = a.UnitCount,
+            RuledLines = a.RuledLines,
             StartedAt = a.StartedAt,
             CompletedAt = a.CompletedAt,
             FeedbackSummary = a.FeedbackSummary,
@@ -173,6 +175,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             Transcript = Transcript,
             TranscriptConfirmedAt = TranscriptConfirmedAt,
             UnitCount = UnitCount,
+            RuledLines = RuledLines,
             StartedAt = StartedAt,
             CompletedAt = CompletedAt,
             FeedbackSummary = FeedbackSummary,
