@@ -15,7 +15,7 @@ public sealed class DesktopShareService : IShareService
         foreach (var file in filePaths)
         {
             var target = Path.Combine(folder, Path.GetFileName(file));
-            await Task.Run(() => File.Copy(file, target, overwrite: true));
+            if (Path.GetFullPath(file) != target) await Task.Run(() => File.Copy(file, target, overwrite: true));
             copied.Add(target);
         }
         MainWindow.Instance?.DispatcherQueue.TryEnqueue(() => _ = new ContentDialog
