@@ -430,38 +430,58 @@ public partial class CloudBookEditorViewModel
 
     public Task OpenNewStoryListFromLocalPdfAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.List, fromPdf: true);
 
-    /// <summary>Makes a new book of the given list type and fills its pages from a book photo (the camera) or a local PDF.</summary>
+    /// <summary>
+    /// Makes a new book of the given list type whose pages are a book photo (the camera) or a local
+    /// PDF's pages, sends it to the cloud and opens it.
+    /// </summary>
     private async Task OpenNewListAsync(BookContentType type, bool fromPdf)
     {
-        var list = new Book
-        {
-            Id = Guid.NewGuid(),
-            Title = type == BookContentType.SpellingList ? "New spelling list" : "New word list",
-            Author = "",
-            ContentType = type,
-            Language = "zh",
-            Status = BookStatus.Draft,
-            CreatedAt = DateTime.UtcNow,
-        };
         try
         {
+            List<(byte[]? Image, string? Text)> pages = [];
+            if (!fromPdf && await cameraService.CaptureInlineAsync() is { } photo)
+                pages.Add((photo.Data, photo.OcrText));
+            if (fromPdf && (await _filePicker.PickPdfsAsync()).FirstOrDefault() is { } pdf)
+                pages.AddRange((await _pdfImport.ImportAsync(pdf, CancellationToken.None, "zh")).Pages.Select(p => (p.ImageData, p.ExtractedText)));
+            if (pages.Count == 0) return;
+
+            var list = new Book
+            {
+                Id = Guid.NewGuid(),
+                Title = type == BookContentType.SpellingList ? "New spelling list" : "New word list",
+                Author = "",
+                ContentType = type,
+                Language = "zh",
+                Status = BookStatus.Draft,
+                CreatedAt = DateTime.UtcNow,
+            };
             await db.Books.AddAsync(list);
             await db.SaveChangesAsync();
+            // The book is sent first, so its pages go under the cloud's id for it.
             await cloud.SyncAsync(forceFull: true);
+            CurrentBookId = list.Id;
+            foreach (var (image, text) in pages)
+            {
+                await db.BookPages.AddAsync(new BookPage
+                {
+                    BookId = list.Id,
+                    PageNumber = db.BookPages.Local.Count(p => p.BookId == list.Id) + 1,
+                    OcrText = text,
+                    ImageUri = image is null ? null : await LocalImageStore.SavePageImageAsync(image),
+                    CreatedAt = DateTime.UtcNow,
+                    Pinyin = [],
+                });
+            }
+            await db.SaveChangesAsync();
+            await cloud.SyncAsync();
             await LoadBooksAsync();
             SelectedBook = Books.FirstOrDefault(b => b.Id == list.Id) ?? list;
-            await LoadBookDataAsync();
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Making a new list failed");
             ErrorMessage = "Couldn't make the new list. Check the connection and try again.";
-            return;
         }
-        if (fromPdf)
-            await ImportFromLocalPdfAsync((null, null));
-        else
-            await AddPagePhotoAsync();
     }
 
     /// <summary>Opens the book and page, takes a photo of the book's page and offers its text as a correction of the page.</summary>
