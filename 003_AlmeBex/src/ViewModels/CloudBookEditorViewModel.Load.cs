@@ -170,8 +170,11 @@ public partial class CloudBookEditorViewModel
         OnPropertyChanged(nameof(IsSpellingListBook));
         OnPropertyChanged(nameof(IsListLikeBook));
         OnPropertyChanged(nameof(IsWideList));
-        _ = OpenBookAsync(value);
+        _opening = OpenBookAsync(value);
     }
+
+    /// <summary>The opening of the selected book, so a caller can wait for its pages.</summary>
+    private Task _opening = Task.CompletedTask;
 
     partial void OnSelectedPageChanged(EditorPageItem? value)
     {
@@ -436,6 +439,8 @@ public partial class CloudBookEditorViewModel
     /// </summary>
     private async Task OpenNewListAsync(BookContentType type, bool fromPdf)
     {
+        IsBusy = true;
+        StatusMessage = "Reading the new list's pages…";
         try
         {
             List<(byte[]? Image, string? Text)> pages = [];
@@ -443,6 +448,7 @@ public partial class CloudBookEditorViewModel
                 pages.Add((photo.Data, photo.OcrText));
             if (fromPdf && (await _filePicker.PickPdfsAsync()).FirstOrDefault() is { } pdf)
                 pages.AddRange((await _pdfImport.ImportAsync(pdf, CancellationToken.None, "zh")).Pages.Select(p => (p.ImageData, p.ExtractedText)));
+            StatusMessage = null;
             if (pages.Count == 0) return;
 
             var list = new Book
@@ -482,13 +488,17 @@ public partial class CloudBookEditorViewModel
             _logger.LogWarning(ex, "Making a new list failed");
             ErrorMessage = "Couldn't make the new list. Check the connection and try again.";
         }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     /// <summary>Opens the book and page, takes a photo of the book's page and offers its text as a correction of the page.</summary>
     public async Task SuggestPageFromBookPhotoAsync(Guid? bookId, Guid? pageId)
     {
         await LoadFromNavigationAsync(bookId);
-        await OpenBookAsync(SelectedBook);
+        await _opening;
         if (pageId is { } id && _pageItems.FirstOrDefault(p => p.PageId == id) is { } page) SelectedPage = page;
         if (await cameraService.CaptureInlineAsync() is not { } photo) return;
         SuggestPageText = photo.OcrText;
@@ -500,6 +510,7 @@ public partial class CloudBookEditorViewModel
     private async Task ImportFromLocalPdfAsync((string? BookId, string? PageId) target)
     {
         if (target.BookId is not null || CurrentBookId is null) await LoadFromNavigationAsync(target.BookId);
+        await _opening;
         if (CurrentBookId is null) return;
         if (target.PageId is not null && _pageItems.FirstOrDefault(p => p.PageId.ToString() == target.PageId) is { } page) SelectedPage = page;
         _pendingImportPath = (await _filePicker.PickPdfsAsync()).FirstOrDefault();
