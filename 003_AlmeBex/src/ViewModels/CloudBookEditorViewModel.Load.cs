@@ -170,8 +170,11 @@ public partial class CloudBookEditorViewModel
         OnPropertyChanged(nameof(IsSpellingListBook));
         OnPropertyChanged(nameof(IsListLikeBook));
         OnPropertyChanged(nameof(IsWideList));
-        _ = OpenBookAsync(value);
+        _opening = OpenBookAsync(value);
     }
+
+    /// <summary>The opening of the selected book, so a caller can wait for its pages.</summary>
+    private Task _opening = Task.CompletedTask;
 
     partial void OnSelectedPageChanged(EditorPageItem? value)
     {
@@ -430,45 +433,72 @@ public partial class CloudBookEditorViewModel
 
     public Task OpenNewStoryListFromLocalPdfAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.List, fromPdf: true);
 
-    /// <summary>Makes a new book of the given list type and fills its pages from a book photo (the camera) or a local PDF.</summary>
+    /// <summary>
+    /// Makes a new book of the given list type whose pages are a book photo (the camera) or a local
+    /// PDF's pages, sends it to the cloud and opens it.
+    /// </summary>
     private async Task OpenNewListAsync(BookContentType type, bool fromPdf)
     {
-        var list = new Book
-        {
-            Id = Guid.NewGuid(),
-            Title = type == BookContentType.SpellingList ? "New spelling list" : "New word list",
-            Author = "",
-            ContentType = type,
-            Language = "zh",
-            Status = BookStatus.Draft,
-            CreatedAt = DateTime.UtcNow,
-        };
+        IsBusy = true;
+        StatusMessage = "Reading the new list's pages…";
         try
         {
+            List<(byte[]? Image, string? Text)> pages = [];
+            if (!fromPdf && await cameraService.CaptureInlineAsync() is { } photo)
+                pages.Add((photo.Data, photo.OcrText));
+            if (fromPdf && (await _filePicker.PickPdfsAsync()).FirstOrDefault() is { } pdf)
+                pages.AddRange((await _pdfImport.ImportAsync(pdf, CancellationToken.None, "zh")).Pages.Select(p => (p.ImageData, p.ExtractedText)));
+            StatusMessage = null;
+            if (pages.Count == 0) return;
+
+            var list = new Book
+            {
+                Id = Guid.NewGuid(),
+                Title = type == BookContentType.SpellingList ? "New spelling list" : "New word list",
+                Author = "",
+                ContentType = type,
+                Language = "zh",
+                Status = BookStatus.Draft,
+                CreatedAt = DateTime.UtcNow,
+            };
             await db.Books.AddAsync(list);
             await db.SaveChangesAsync();
+            // The book is sent first, so its pages go under the cloud's id for it.
             await cloud.SyncAsync(forceFull: true);
+            CurrentBookId = list.Id;
+            foreach (var (image, text) in pages)
+            {
+                await db.BookPages.AddAsync(new BookPage
+                {
+                    BookId = list.Id,
+                    PageNumber = db.BookPages.Local.Count(p => p.BookId == list.Id) + 1,
+                    OcrText = text,
+                    ImageUri = image is null ? null : await LocalImageStore.SavePageImageAsync(image),
+                    CreatedAt = DateTime.UtcNow,
+                    Pinyin = [],
+                });
+            }
+            await db.SaveChangesAsync();
+            await cloud.SyncAsync();
             await LoadBooksAsync();
             SelectedBook = Books.FirstOrDefault(b => b.Id == list.Id) ?? list;
-            await LoadBookDataAsync();
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Making a new list failed");
             ErrorMessage = "Couldn't make the new list. Check the connection and try again.";
-            return;
         }
-        if (fromPdf)
-            await ImportFromLocalPdfAsync((null, null));
-        else
-            await AddPagePhotoAsync();
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     /// <summary>Opens the book and page, takes a photo of the book's page and offers its text as a correction of the page.</summary>
     public async Task SuggestPageFromBookPhotoAsync(Guid? bookId, Guid? pageId)
     {
         await LoadFromNavigationAsync(bookId);
-        await OpenBookAsync(SelectedBook);
+        await _opening;
         if (pageId is { } id && _pageItems.FirstOrDefault(p => p.PageId == id) is { } page) SelectedPage = page;
         if (await cameraService.CaptureInlineAsync() is not { } photo) return;
         SuggestPageText = photo.OcrText;
@@ -480,6 +510,7 @@ public partial class CloudBookEditorViewModel
     private async Task ImportFromLocalPdfAsync((string? BookId, string? PageId) target)
     {
         if (target.BookId is not null || CurrentBookId is null) await LoadFromNavigationAsync(target.BookId);
+        await _opening;
         if (CurrentBookId is null) return;
         if (target.PageId is not null && _pageItems.FirstOrDefault(p => p.PageId.ToString() == target.PageId) is { } page) SelectedPage = page;
         _pendingImportPath = (await _filePicker.PickPdfsAsync()).FirstOrDefault();
