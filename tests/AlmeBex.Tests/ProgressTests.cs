@@ -13,17 +13,33 @@ namespace AlmeBex.Tests;
 /// <summary>Needs the local cloud database that .ci/db starts.</summary>
 public class ProgressTests
 {
-    [Fact]
-    public async Task ProgressPageListsOnlyTheReadingsInThePickedLanguage()
+    /// <summary>A parent signs up through the app's container and makes a family.</summary>
+    private static async Task<IAuthService> SignUpAsync(IServiceProvider services)
     {
-        using var host = AppServices.Build();
-        var services = host.Services;
         var auth = services.GetRequiredService<IAuthService>();
         var email = $"progress-{Guid.NewGuid():N}@example.test";
         await auth.SignUpWithPasswordAsync(email, "correct horse");
         var mail = await File.ReadAllTextAsync(Path.Combine(services.GetRequiredService<Supabase.Client>().Auth.MailFolder, email + ".txt"));
         await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
         await auth.CreateFamilyAsync("Progress family", "Parent", seatsAllocated: 2);
+        return auth;
+    }
+
+    /// <summary>The progress page's view model as the app's container builds it.</summary>
+    private static ReadingPortfolioViewModel PortfolioFor(IServiceProvider services)
+    {
+        // The view model takes the UI thread's dispatcher when built; here no thread is the UI thread.
+        typeof(Microsoft.UI.Dispatching.DispatcherQueue).Assembly.GetType("Uno.UI.Dispatching.NativeDispatcher")!
+            .GetField("HasThreadAccessOverride", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, () => false);
+        return services.GetRequiredService<ReadingPortfolioViewModel>();
+    }
+
+    [Fact]
+    public async Task ProgressPageListsOnlyTheReadingsInThePickedLanguage()
+    {
+        using var host = AppServices.Build();
+        var services = host.Services;
+        var auth = await SignUpAsync(services);
         var me = auth.CurrentUserId!.Value;
 
         // A book in English and one in Chinese, each read once, as the library and the reading page save them.
@@ -46,10 +62,7 @@ public class ProgressTests
             });
         }
 
-        // The view model takes the UI thread's dispatcher when built; here no thread is the UI thread.
-        typeof(Microsoft.UI.Dispatching.DispatcherQueue).Assembly.GetType("Uno.UI.Dispatching.NativeDispatcher")!
-            .GetField("HasThreadAccessOverride", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, () => false);
-        var vm = services.GetRequiredService<ReadingPortfolioViewModel>();
+        var vm = PortfolioFor(services);
         await vm.LoadAsync();
         Assert.Equal(["en", "zh", ""], vm.Languages.Select(l => l.Code));
         Assert.True(vm.ShowLanguagePicker);
@@ -59,5 +72,26 @@ public class ProgressTests
         while (vm.IsLoading) await Task.Delay(50);
         Assert.Equal("小猫", Assert.Single(vm.History).Title);
         Assert.Equal("1 readings", vm.ReadingsText);
+    }
+
+    [Fact]
+    public async Task ListeningSessionDeletedFromTheProgressPageIsGone()
+    {
+        using var host = AppServices.Build();
+        var services = host.Services;
+        var user = (await SignUpAsync(services)).CurrentUser!;
+        var listening = services.GetRequiredService<IListeningSessionRepository>();
+        await listening.SaveAsync(new ListeningSession
+        {
+            Id = Guid.NewGuid(), UserId = user.Id, FamilyId = user.FamilyId, Language = "en", PassageText = "The cat sat.",
+            VoiceKind = "device", StartedAt = DateTimeOffset.UtcNow,
+        });
+
+        // The row as the page lists it: the badges' titles need the app's resources, which a test has not, so the
+        // list is not loaded here.
+        var row = new ListeningHistoryRow(Assert.Single(await listening.GetForUserAsync(user.Id)), "Parent");
+        await PortfolioFor(services).DeleteListeningAsync(row);
+
+        Assert.Empty(await listening.GetForUserAsync(user.Id));
     }
 }

@@ -394,15 +394,14 @@ public partial class ReadingPortfolioViewModel
     private bool InSelectedLanguage(string? language) =>
         SelectedLanguage is null || SelectedLanguage == AllTogether || SelectedLanguage.Code == language;
 
-    /// <summary>Removes a listening session after the page confirmed it, and drops its row.</summary>
+    /// <summary>Removes a listening session after the page confirmed it, and reloads the lists.</summary>
     public async Task DeleteListeningAsync(ListeningHistoryRow row)
     {
         if (_listening is null) return;
         try
         {
             await _listening.DeleteAsync(row.Session.Id);
-            ListeningRows.Remove(row);
-            HasListeningRows = ListeningRows.Count > 0;
+            await RefreshAsync();
         }
         catch (Exception ex)
         {
