@@ -126,12 +126,19 @@ public sealed partial class ReadingPortfolioPage : Page
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	void OnViewOralClick(object sender, RoutedEventArgs e)
 	{
+		if (ViewPickerCombo != null)
+		{
+			// Index 1 is "Oral" and index 2 is "Reading", following the ComboBoxItem order in
+			// XAML.
+			ViewPickerCombo.SelectedIndex = 1;
+		}
 		if ((sender as FrameworkElement)?.DataContext is OralHistoryRow row)
 		{
 			Frame.Navigate(typeof(OralSessionReportPage), row.Request);
 		}
 	}
 
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	void OnViewListeningClick(object sender, RoutedEventArgs e)
 	{
 		if ((sender as FrameworkElement)?.DataContext is ListeningHistoryRow row)
@@ -140,6 +147,7 @@ public sealed partial class ReadingPortfolioPage : Page
 		}
 	}
 
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	async void OnDeleteListeningClick(object sender, RoutedEventArgs e)
 	{
 		if ((sender as FrameworkElement)?.DataContext is not ListeningHistoryRow row)
@@ -166,6 +174,10 @@ public sealed partial class ReadingPortfolioPage : Page
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 	void OnViewReadingClick(object sender, RoutedEventArgs e)
 	{
+		if (ViewPickerCombo != null)
+		{
+			ViewPickerCombo.SelectedIndex = 2;
+		}
 		OpenReadingDetail((sender as FrameworkElement)?.DataContext);
 	}
 
