@@ -71,7 +71,10 @@ public partial class RecordingEditorViewModel : ObservableObject
 
     public ObservableCollection<CutVm> Cuts { get; }
 
-    [ObservableProperty] private TimeSpan? pendingCutStart;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasPendingCut))]
+    [NotifyPropertyChangedFor(nameof(PendingCutText))]
+    private TimeSpan? pendingCutStart;
     public bool HasPendingCut => PendingCutStart != null;
     public string PendingCutText => PendingCutStart is { } s ? FormatSeconds(s) : string.Empty;
 
@@ -83,7 +86,9 @@ public partial class RecordingEditorViewModel : ObservableObject
     /// <summary>True when the cuts would remove the entire recording.</summary>
     public bool RemovesEverything { get; private set; }
 
-    [ObservableProperty] private double playheadSeconds;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(PlayheadText))]
+    private double playheadSeconds;
 
     /// <summary>The playhead as a clock under the waveform.</summary>
     public string PlayheadText => FormatSeconds(TimeSpan.FromSeconds(PlayheadSeconds));

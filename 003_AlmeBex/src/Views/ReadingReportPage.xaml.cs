@@ -145,14 +145,14 @@ public sealed partial class ReadingReportPage : Page
     }
 
     /// <summary>
-    /// Opens the card the reading's playback stands in (the group of words behind one transcript
-    /// segment) for trimming; nothing opens while the position is in no card with audio.
+    /// Opens the card the reading's playback stands in or last passed (the group of words behind one
+    /// transcript segment) for trimming; nothing opens before the first card with audio.
     /// </summary>
     private void OnAdjustCardClick(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { DataContext: BookReadingRow { Playback: { } playback } row }) return;
         var at = playback.PositionSeconds;
-        if (row.CellGroups.FirstOrDefault(g => g.ClipStart <= at && g.ClipEnd > at) is not { } card) return;
+        if (row.CellGroups.LastOrDefault(g => g.ClipStart <= at) is not { } card) return;
         Frame.Navigate(typeof(CardTrimPage),
             new CardTrimRequest(row.SessionId, card.SegmentIndex, card.FirstUnit, card.LastUnit, row.Language));
     }
