@@ -62,12 +62,7 @@ public partial class ReadingReportViewModel
                 Readings.Add(await BuildRowAsync(session, pages, request, ct));
             }
             HeaderTitle = _bookTitle;
-            OnPropertyChanged(nameof(ReportedDateLabel));
-            OnPropertyChanged(nameof(ReportReaderSummary));
-            OnPropertyChanged(nameof(WordsLabel));
-            SummaryText = Readings.Count == 0
-                ? ""
-                : $"{request.ReaderName} · {Readings.Count} reading(s) · average {Readings.Average(r => r.ScorePct):0}%";
+            UpdateSummary();
             IsEmpty = Readings.Count == 0;
             UpdateWholeReportActions();
         }
@@ -374,6 +369,17 @@ public partial class ReadingReportViewModel
         }
     }
 
+    /// <summary>The header's summary of the readings shown.</summary>
+    private void UpdateSummary()
+    {
+        OnPropertyChanged(nameof(ReportedDateLabel));
+        OnPropertyChanged(nameof(ReportReaderSummary));
+        OnPropertyChanged(nameof(WordsLabel));
+        SummaryText = Readings.Count == 0
+            ? ""
+            : $"{_request!.ReaderName} · {Readings.Count} reading(s) · average {Readings.Average(r => r.ScorePct):0}%";
+    }
+
     /// <summary>Swaps the row for one rebuilt from the session's stored analysis.</summary>
     private async Task ReplaceRowAsync(BookReadingRow row, IReadOnlyList<Page> pages, CancellationToken ct)
     {
@@ -381,6 +387,7 @@ public partial class ReadingReportViewModel
         var at = Readings.IndexOf(row);
         row.DetachKaraoke();
         if (at >= 0) Readings[at] = fresh;
+        UpdateSummary();
     }
 
     public async Task ReanalyzeWholeReportAsync()
