@@ -239,7 +239,8 @@ public sealed partial class BookReadingRow : ReportCellVm
             };
             cell.Tags.Clear();
             cell.SpellingRuns.Clear();
-            if (kind != cell.Unit.Kind) cell.Tags.Add("corrected");
+            // The timing alignment keeps the engine's own marks, so a unit shown otherwise was corrected.
+            if (kind != (cell.Index < Alignments.Count ? Alignments[cell.Index].Kind : cell.Unit.Kind)) cell.Tags.Add("corrected");
             else if (kind is AlignmentType.Missed or AlignmentType.Substituted or AlignmentType.Inserted)
                 cell.Tags.Add(kind switch { AlignmentType.Missed => "missed", AlignmentType.Substituted => "misread", _ => "added" });
             if (kind == AlignmentType.Substituted && cell.Unit.Expected is { } word)
