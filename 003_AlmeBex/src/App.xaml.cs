@@ -33,6 +33,9 @@ public partial class App : AppBase
     /// <summary>Set when the launch found a valid licence; cleared by the no-licence page's sign-out.</summary>
     public static bool EntitledOnLaunch { get; set; }
 
+    /// <summary>The link the app was started with (its first argument); the shell opens it once it is up.</summary>
+    public static string? LaunchLink { get; set; }
+
     /// <summary>Opens a notification's article; null lets the page open it in its own frame.</summary>
     public static Action<Guid?>? NavigateToArticle { get; set; }
 
@@ -97,6 +100,9 @@ public partial class App : AppBase
         // The tier the last run saved is only a start value: the licence decides it again.
         Services.GetRequiredService<AlmeBex.Core.Tiering.ITierService>().SetTier(licence?.GrantedTier ?? AlmeBex.Licensing.Contracts.Tier.Free);
         await GoAsync(EntitledOnLaunch ? "Shell" : "NoLicense");
+        // A family just created here opens the first-run page over it, once; Later goes back to it.
+        if (Services.GetRequiredService<AlmeBex.Services.FirstRunFastPathTracker>().IsDue)
+            await GoAsync("FirstRun");
     }
 
     /// <summary>Opens the page of <paramref name="route"/> unless it is already on screen.</summary>

@@ -116,6 +116,7 @@ public static class AppServices
         services.AddSingleton<IComprehensionCheckService, EdgeFunctionComprehensionCheckService>();
         services.AddSingleton<IOralFeedbackService, EdgeFunctionOralFeedbackService>();
         services.AddSingleton<IActivityReassignService, EdgeFunctionActivityReassignService>();
+        services.AddSingleton<AlmeBex.Core.CloudBackend.Moderation.IAiContentReportService, AlmeBex.Core.CloudBackend.Moderation.EdgeFunctionAiContentReportService>();
         services.AddSingleton<IViewSelectionMemory, ViewSelectionMemory>();
         services.AddSingleton<IImageCache>(sp => new FileImageCache(sp.GetRequiredService<IBlobStorageService>(),
             sp.GetRequiredService<IConnectivity>(), sp.GetRequiredService<ILogger<FileImageCache>>(), Path.Combine(DataFolder, "images")));
@@ -175,7 +176,8 @@ public static class AppServices
         services.AddSingleton<IAppSettingsLauncher, AppSettingsLauncher>();
         services.AddSingleton<IListenPermissionPlatform, ListenPermissionPlatform>();
         services.AddSingleton<IListenPermissionGate, ListenPermissionGate>();
-        services.AddSingleton<IAppReviewPrompts, NoOpAppReviewPrompts>();
+        services.AddSingleton<IAppReviewService, DesktopAppReviewService>();
+        services.AddSingleton<IAppReviewPrompts, AppReviewPrompts>();
         services.AddSingleton<IAiConsentPrompt, AiConsentPrompt>();
         services.AddSingleton<IAiConsentResolver, AiConsentResolver>();
         services.AddSingleton<IAppWebHandoffLauncher, AppWebHandoffLauncher>();
@@ -218,7 +220,7 @@ public static class AppServices
         services.AddSingleton<IAppleSubscriptionStore, DesktopSubscriptionStore>();
         services.AddSingleton<IAppLockService, DesktopAppLockService>();
         services.AddSingleton<IDeviceIdentityProvider, DesktopDeviceIdentity>();
-        services.AddSingleton<IShareService, NoOpShareService>();
+        services.AddSingleton<IShareService>(_ => new PageReportShare(new DesktopShareService()));
         services.AddSingleton<IHeifImageConverter, NoOpHeifImageConverter>();
         // Reading: unfinished takes, background analyses, reading-day activity, the example preview, screen settings.
         services.AddSingleton<AlmeBex.Core.Recording.IUnfinishedRecordingStore>(sp =>
@@ -233,6 +235,7 @@ public static class AppServices
         // Book editor: the OCR router over the registered engines, pinyin, the LLM text and enrichment calls, character breakdowns.
         services.AddSingleton<IOcrRouter, OcrRouter>();
         services.AddSingleton<AlmeBex.Core.Text.IPinyinService, AlmeBex.Core.Text.OfflinePinyinService>();
+        services.AddSingleton<AlmeBex.Core.Text.ICedictService>(AlmeBex.Core.Text.CedictService.Default);
         services.AddSingleton<ILlmTextService, EdgeFunctionLlmTextService>();
         services.AddSingleton<IEnrichmentService, EnrichmentService>();
         services.AddSingleton<AlmeBex.Core.Text.ICharacterCompositionService>(_ => new AlmeBex.Core.Text.CharacterCompositionService());

@@ -16,6 +16,8 @@ var app = builder.Build();
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var nodeOptions = new JsonNodeOptions { PropertyNameCaseInsensitive = true };
 var conversations = new ConcurrentDictionary<string, Conversation>();
+// The local database admin-reassign-activity changes, as the app's setting names it.
+var database = builder.Configuration["CloudBackend:Supabase:Url"] ?? "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
 IResult Json(object value, int status = 200) => Results.Json(value, json, statusCode: status);
 IResult Error(int status, string error, string message) => Json(new { error, message }, status);
 static byte[] B64(JsonNode? n) => Convert.FromBase64String((string?)n ?? "");
@@ -111,11 +113,12 @@ app.MapPost("/functions/v1/{name}", async (string name, HttpRequest http) =>
             app.Logger.LogInformation("AI content report {Id}: {Report}", reportId, req.ToJsonString());
             return Json(new { reportId, reference = "AIR-" + reportId.ToString("N")[..8].ToUpperInvariant() });
         case "admin-reassign-activity":
-            var valid = (string?)req["kind"] is "reading" or "worksheet"
-                && Guid.TryParse((string?)req["activity_id"], out _) && Guid.TryParse((string?)req["target_auth_uid"], out _);
-            return valid ? Json(new { ok = true }) : Json(new { ok = false, error = "bad_request" }, 400);
+            var (moved, body) = await Reassign.MoveAsync(database, http.Headers.Authorization.ToString()["Bearer ".Length..], req);
+            return Json(body, moved);
         case "invite-dependant":
-            return Json(new { ok = true, inviteCode = Convert.ToHexString(Guid.NewGuid().ToByteArray())[..6] });
+            return Json(await Invites.InviteAsync(database,
+                app.Configuration["MailFolder"] ?? Path.Combine(Path.GetTempPath(), "almebex-mail"),
+                http.Headers.Authorization.ToString()["Bearer ".Length..], (int?)req["intendedRole"] ?? 0, (string?)req["emailInvite"]));
         case "apple-subscriptions":
             // No App Store here: no transaction resolves, so nothing is ever linked or granted.
             return Error(422, "invalid_transaction", "The App Store is not reachable from this server.");
@@ -163,6 +166,8 @@ app.MapMethods("/functions/v1/assistant", ["GET", "POST", "DELETE"], async (Http
     }
     var req = await JsonNode.ParseAsync(http.Body, nodeOptions) ?? new JsonObject();
     var message = (string?)req["message"] ?? "";
+    // An instruction asking for bare JSON (the book editor's details) is answered with that JSON alone.
+    if (Text.RequestedJson(message) is { } asked) return Json(new { conversationId = (string?)req["conversationId"] ?? "", reply = asked });
     conversations.TryGetValue((string?)req["conversationId"] ?? "", out conv);
     conv ??= conversations.GetOrAdd(Guid.NewGuid().ToString(), key => new Conversation(key) { Title = message[..Math.Min(40, message.Length)] });
     var ids = req["attachmentIds"]?.AsArray().Select(i => (string?)i).ToHashSet() ?? [];
@@ -171,13 +176,14 @@ app.MapMethods("/functions/v1/assistant", ["GET", "POST", "DELETE"], async (Http
     foreach (var a in attached)
         readable.Add(a.Mime.StartsWith("image/") ? await Tools.OcrAsync(a.Bytes, null) : a.Mime.StartsWith("text/") ? System.Text.Encoding.UTF8.GetString(a.Bytes) : "");
     var reply = Text.AssistantReply(message, string.Join("\n", readable));
+    var actionPlanJson = LibraryPlans.FromRequest(message, (string?)req["clientActions"]);
     lock (conv)
     {
         conv.Turns.Add(new Turn("user", message, attached));
         conv.Turns.Add(new Turn("assistant", reply, []));
         conv.LastMessageAt = DateTimeOffset.UtcNow;
     }
-    return Json(new { conversationId = conv.Id, reply });
+    return Json(new { conversationId = conv.Id, reply, actionPlanJson });
 });
 
 app.Run();

@@ -50,7 +50,17 @@ public sealed partial class AskJasPage : Page
         var plan = _vm.PendingPlan;
         _vm.PendingPlan = null;
 
-        await ProcessBooksPrompt.ConfirmAsync(plan, XamlRoot);
+        // The plan is always settled: confirmed on the primary button, cancelled on any other
+        // result.
+        var result = await ProcessBooksPrompt.ConfirmAsync(plan, XamlRoot);
+        if (result == ContentDialogResult.Primary)
+        {
+            await _vm.ConfirmLibraryActionPlanAsync(plan);
+        }
+        else
+        {
+            await _vm.CancelLibraryActionPlanAsync(plan);
+        }
     }
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)
