@@ -16,6 +16,13 @@ public static class PlatformFilePickerBridge
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         await File.WriteAllBytesAsync(target, bytes);
         App.Services.GetRequiredService<ILoggerFactory>().CreateLogger(nameof(PlatformFilePickerBridge)).LogInformation("Saved {Name} to {Path}", name, target);
+        await new Microsoft.UI.Xaml.Controls.ContentDialog
+        {
+            Title = "Saved",
+            Content = $"Saved to {target}.",
+            CloseButtonText = "OK",
+            XamlRoot = MainWindow.Instance?.Content?.XamlRoot,
+        }.ShowNoStealAsync();
         return target;
     }
 
