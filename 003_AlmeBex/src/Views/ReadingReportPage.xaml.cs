@@ -102,15 +102,15 @@ public sealed partial class ReadingReportPage : Page
 
         // A null parameter or any other type loads nothing, but the page is still subscribed and
         // still holds the wake lock.
-        if (e.Parameter is BookReportRequest request)
-        {
-            await _vm.LoadAsync(request);
-        }
-        else if (e.Parameter is BookReadingRow row)
+        if (e.Parameter is BookReadingRow row)
         {
             // This runs after the subscription, so property changes raised during the load reach
             // OnVmPropertyChanged.
             await _vm.LoadAsync(row);
+        }
+        else if (e.Parameter is BookReportRequest request)
+        {
+            await _vm.LoadAsync(request);
         }
     }
 
