@@ -102,15 +102,15 @@ public sealed partial class ReadingReportPage : Page
 
         // A null parameter or any other type loads nothing, but the page is still subscribed and
         // still holds the wake lock.
-        if (e.Parameter is BookReportRequest request)
-        {
-            await _vm.LoadAsync(request);
-        }
-        else if (e.Parameter is BookReadingRow row)
+        if (e.Parameter is BookReadingRow row)
         {
             // This runs after the subscription, so property changes raised during the load reach
             // OnVmPropertyChanged.
             await _vm.LoadAsync(row);
+        }
+        else if (e.Parameter is BookReportRequest request)
+        {
+            await _vm.LoadAsync(request);
         }
     }
 
@@ -145,14 +145,14 @@ public sealed partial class ReadingReportPage : Page
     }
 
     /// <summary>
-    /// Opens the card the reading's playback stands in (the group of words behind one transcript
-    /// segment) for trimming; nothing opens while the position is in no card with audio.
+    /// Opens the card the reading's playback stands in or last passed (the group of words behind one
+    /// transcript segment) for trimming; nothing opens before the first card with audio.
     /// </summary>
     private void OnAdjustCardClick(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { DataContext: BookReadingRow { Playback: { } playback } row }) return;
         var at = playback.PositionSeconds;
-        if (row.CellGroups.FirstOrDefault(g => g.ClipStart <= at && g.ClipEnd > at) is not { } card) return;
+        if (row.CellGroups.LastOrDefault(g => g.ClipStart <= at) is not { } card) return;
         Frame.Navigate(typeof(CardTrimPage),
             new CardTrimRequest(row.SessionId, card.SegmentIndex, card.FirstUnit, card.LastUnit, row.Language));
     }
