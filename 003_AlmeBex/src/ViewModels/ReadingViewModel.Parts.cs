@@ -484,6 +484,7 @@ public partial class ReadingViewModel
             o.ErrorMessage = null;
             Alignments.Clear();
             o.ReportLines.Clear();
+            o.ClearComprehension();
         }
 
         public void SetEchoReportRequest(BookReportRequest? request) => o._echoReportRequest = request;

@@ -183,7 +183,8 @@ public partial class ReadingViewModel
         ReferenceText = value?.ReferenceText;
         _readingChars.Clear();
         var text = value?.ReferenceText ?? "";
-        var pinyin = HasPhoneticAid ? CharReadings(text) : null;
+        // A Chinese page (by its own text: an imported book's language may be undetermined) shows pinyin.
+        var pinyin = _pinyin.IsAvailable && ReadingComparer.LanguageOf(text) == "zh" ? CharReadings(text) : null;
         for (var i = 0; i < text.Length; i++)
             _readingChars.Add(new ReadingChar { Text = text[i].ToString(), IsLineBreak = text[i] == '\n', IsHighlightable = char.IsLetterOrDigit(text[i]), Index = i, Pinyin = pinyin?[i] });
         _vm.ReadingChars = _readingChars;
@@ -988,6 +989,8 @@ public partial class ReadingViewModel
     private void FollowVoice(Page page, double fraction)
     {
         PageProgress = fraction;
+        // The run is under way: Pause and Stop apply from its first report.
+        if (!IsReading) UpdatePlayPauseState();
         if (!FollowAlong || !ReferenceEquals(page, CurrentPage)) return;
         var readable = ReadingChars.Where(c => c.IsReadable).ToList();
         var at = Math.Min(readable.Count - 1, (int)(fraction * readable.Count));
