@@ -340,7 +340,7 @@ public partial class ReadingViewModel
                         await Task.WhenAny(speaking, Task.Delay(50));
                     }
                     await speaking;
-                    Progress?.Invoke(page, 1);
+                    if (!cts.IsCancellationRequested) Progress?.Invoke(page, 1);
                 }
                 catch (OperationCanceledException) { break; }
             }
