@@ -340,7 +340,7 @@ public partial class ReadingViewModel
                         await Task.WhenAny(speaking, Task.Delay(50));
                     }
                     await speaking;
-                    Progress?.Invoke(page, 1);
+                    if (!cts.IsCancellationRequested) Progress?.Invoke(page, 1);
                 }
                 catch (OperationCanceledException) { break; }
             }
@@ -484,6 +484,7 @@ public partial class ReadingViewModel
             o.ErrorMessage = null;
             Alignments.Clear();
             o.ReportLines.Clear();
+            o.ClearComprehension();
         }
 
         public void SetEchoReportRequest(BookReportRequest? request) => o._echoReportRequest = request;
