@@ -1,7 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Configuration;
@@ -49,35 +45,21 @@ public class FamilyTests
     [Fact]
     public async Task AReaderCodeStoredByTheInviteFunctionIsJoinedByASecondAccount()
     {
-        var port = FreePort();
-        using var server = Process.Start(new ProcessStartInfo("dotnet",
-            ["run", "--project", Path.Combine(RepoRoot(), "stubs/EdgeFunctions/EdgeFunctions.csproj"), "--urls", $"http://127.0.0.1:{port}"])
-            { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        server.BeginOutputReadLine();
-        server.BeginErrorReadLine();
-        try
-        {
-            await WaitForPortAsync(port, server);
-            var (parentClient, parent) = await SignUpAsync();
-            await parent.CreateFamilyAsync("The Readers", "Parent", seatsAllocated: 6);
-            var options = new CloudBackendOptions();
-            options.Supabase.FunctionsUrl = $"http://127.0.0.1:{port}";
-            // The family page's "New reader code".
-            var invite = await new EdgeFunctionClient(parentClient, options, NullLogger<EdgeFunctionClient>.Instance)
-                .InviteDependantAsync(new InviteDependantRequest(UserRole.Student));
-            Assert.True(invite.Ok);
+        var (parentClient, parent) = await SignUpAsync();
+        await parent.CreateFamilyAsync("The Readers", "Parent", seatsAllocated: 6);
+        var options = new CloudBackendOptions();
+        options.Supabase.FunctionsUrl = await EdgeServer.UrlAsync();
+        // The family page's "New reader code".
+        var invite = await new EdgeFunctionClient(parentClient, options, NullLogger<EdgeFunctionClient>.Instance)
+            .InviteDependantAsync(new InviteDependantRequest(UserRole.Student));
+        Assert.True(invite.Ok);
 
-            var (_, reader) = await SignUpAsync();
-            var join = new JoinFamilyViewModel(reader, NullLogger<JoinFamilyViewModel>.Instance) { Code = invite.InviteCode!, DisplayName = "Mia" };
-            await join.JoinCommand.ExecuteAsync(null);
+        var (_, reader) = await SignUpAsync();
+        var join = new JoinFamilyViewModel(reader, NullLogger<JoinFamilyViewModel>.Instance) { Code = invite.InviteCode!, DisplayName = "Mia" };
+        await join.JoinCommand.ExecuteAsync(null);
 
-            Assert.Null(join.ErrorMessage);
-            Assert.Equal(parent.Uid, reader.Uid);
-        }
-        finally
-        {
-            server.Kill(entireProcessTree: true);
-        }
+        Assert.Null(join.ErrorMessage);
+        Assert.Equal(parent.Uid, reader.Uid);
     }
 
     [Fact]
@@ -99,31 +81,4 @@ public class FamilyTests
         Assert.Null(await profiles.GetAsync(parent.CurrentUserId!.Value, "zh"));
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    /// <summary>The server builds before it listens, so this waits up to three minutes.</summary>
-    private static async Task WaitForPortAsync(int port, Process server)
-    {
-        for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3); await Task.Delay(500))
-        {
-            if (server.HasExited) Assert.Fail($"The edge-function server stopped ({server.ExitCode}).");
-            try
-            {
-                using var probe = new TcpClient();
-                await probe.ConnectAsync(IPAddress.Loopback, port);
-                return;
-            }
-            catch (SocketException) { }
-        }
-        Assert.Fail("The edge-function server did not start listening.");
-    }
-
-    private static string RepoRoot([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../.."));
 }

@@ -1,7 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Comprehension;
@@ -21,50 +17,9 @@ using Xunit;
 namespace AlmeBex.Tests;
 
 /// <summary>The listening quiz and the oral session report, against the local cloud database and the edge-function server.</summary>
-public class ListeningOralTests(ListeningOralTests.EdgeServer edge) : IClassFixture<ListeningOralTests.EdgeServer>
+public class ListeningOralTests
 {
     private const string Database = "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
-
-    /// <summary>The edge-function server, started once for the class; it builds before it listens.</summary>
-    public sealed class EdgeServer : IAsyncLifetime
-    {
-        private Process? _server;
-        public string Url { get; private set; } = "";
-
-        public async Task InitializeAsync()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Url = $"http://127.0.0.1:{port}";
-            _server = Process.Start(new ProcessStartInfo("dotnet",
-                ["run", "--project", Path.Combine(RepoRoot(), "stubs/EdgeFunctions/EdgeFunctions.csproj"), "--urls", Url])
-                { RedirectStandardOutput = true, RedirectStandardError = true })!;
-            _server.BeginOutputReadLine();
-            _server.BeginErrorReadLine();
-            for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3); await Task.Delay(500))
-            {
-                if (_server.HasExited) Assert.Fail($"The edge-function server stopped ({_server.ExitCode}).");
-                try
-                {
-                    using var probe = new TcpClient();
-                    await probe.ConnectAsync(IPAddress.Loopback, port);
-                    return;
-                }
-                catch (SocketException) { }
-            }
-            Assert.Fail("The edge-function server did not start listening.");
-        }
-
-        public Task DisposeAsync()
-        {
-            _server?.Kill(entireProcessTree: true);
-            return Task.CompletedTask;
-        }
-
-        private static string RepoRoot([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../.."));
-    }
 
     private sealed class Secrets : ISecretStore
     {
@@ -90,7 +45,7 @@ public class ListeningOralTests(ListeningOralTests.EdgeServer edge) : IClassFixt
         if (joinCode is null) await auth.CreateFamilyAsync("Test family", "Parent", seatsAllocated: 3);
         else await auth.JoinFamilyAsync(joinCode, "Reader");
         var options = new CloudBackendOptions();
-        options.Supabase.FunctionsUrl = edge.Url;
+        options.Supabase.FunctionsUrl = await EdgeServer.UrlAsync();
         return (client, auth, new EdgeFunctionClient(client, options, NullLogger<EdgeFunctionClient>.Instance));
     }
 

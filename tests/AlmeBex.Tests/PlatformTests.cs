@@ -1,7 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using AlmeBex.Core.CloudBackend.Asr;
 using AlmeBex.Core.CloudBackend.Configuration;
 using AlmeBex.Core.CloudBackend.Enrichment;
@@ -29,34 +26,20 @@ public class PlatformTests
         var wav = Path.Combine(Directory.CreateTempSubdirectory("almebex-asr-").FullName, "take.wav");
         Process.Start("espeak-ng", ["-v", "en-us", "-s", "120", "-w", wav, "three, two, one"])!.WaitForExit();
 
-        var port = FreePort();
-        using var server = Process.Start(new ProcessStartInfo("dotnet",
-            ["run", "--project", Path.Combine(RepoRoot(), "stubs/EdgeFunctions/EdgeFunctions.csproj"), "--urls", $"http://127.0.0.1:{port}"])
-            { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        server.BeginOutputReadLine();
-        server.BeginErrorReadLine();
-        try
-        {
-            await WaitForPortAsync(port, server);
-            var options = new CloudBackendOptions();
-            options.Supabase.Url = "Host=127.0.0.1";
-            options.Supabase.FunctionsUrl = $"http://127.0.0.1:{port}";
-            var client = new Supabase.Client(options.Supabase.Url, options: new Supabase.SupabaseOptions { SessionHandler = new SignedIn() });
-            client.Auth.LoadSession();
-            var asr = new CloudAsrService(new EdgeFunctionTranscriber(
-                new EdgeFunctionClient(client, options, NullLogger<EdgeFunctionClient>.Instance), options,
-                NullLogger<EdgeFunctionTranscriber>.Instance), NullLogger<CloudAsrService>.Instance);
+        var options = new CloudBackendOptions();
+        options.Supabase.Url = "Host=127.0.0.1";
+        options.Supabase.FunctionsUrl = await EdgeServer.UrlAsync();
+        var client = new Supabase.Client(options.Supabase.Url, options: new Supabase.SupabaseOptions { SessionHandler = new SignedIn() });
+        client.Auth.LoadSession();
+        var asr = new CloudAsrService(new EdgeFunctionTranscriber(
+        new EdgeFunctionClient(client, options, NullLogger<EdgeFunctionClient>.Instance), options,
+        NullLogger<EdgeFunctionTranscriber>.Instance), NullLogger<CloudAsrService>.Instance);
 
-            var result = await asr.TranscribeAsync(wav, "en");
+        var result = await asr.TranscribeAsync(wav, "en");
 
-            // pocketsphinx hears espeak-ng's voice poorly: some of the words, not all.
-            Assert.False(string.IsNullOrWhiteSpace(result.Text));
-            Assert.Contains(result.Text!.Split(' '), w => w is "three" or "two" or "one");
-        }
-        finally
-        {
-            server.Kill(entireProcessTree: true);
-        }
+        // pocketsphinx hears espeak-ng's voice poorly: some of the words, not all.
+        Assert.False(string.IsNullOrWhiteSpace(result.Text));
+        Assert.Contains(result.Text!.Split(' '), w => w is "three" or "two" or "one");
     }
 
     [Fact]
@@ -76,31 +59,4 @@ public class PlatformTests
         Assert.Contains("Elephant", result.Text);
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    /// <summary>The server builds before it listens, so this waits up to three minutes.</summary>
-    private static async Task WaitForPortAsync(int port, Process server)
-    {
-        for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3); await Task.Delay(500))
-        {
-            if (server.HasExited) Assert.Fail($"The edge-function server stopped ({server.ExitCode}).");
-            try
-            {
-                using var probe = new TcpClient();
-                await probe.ConnectAsync(IPAddress.Loopback, port);
-                return;
-            }
-            catch (SocketException) { }
-        }
-        Assert.Fail("The edge-function server did not start listening.");
-    }
-
-    private static string RepoRoot([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../.."));
 }
