@@ -755,6 +755,8 @@ CREATE TRIGGER reading_sessions_title BEFORE INSERT ON reading_sessions
     FOR EACH ROW EXECUTE FUNCTION snapshot_book_title();
 CREATE TRIGGER spelling_sessions_title BEFORE INSERT ON spelling_sessions
     FOR EACH ROW EXECUTE FUNCTION snapshot_book_title();
+CREATE TRIGGER game_results_title BEFORE INSERT ON game_results
+    FOR EACH ROW EXECUTE FUNCTION snapshot_book_title();
 
 CREATE TABLE listening_sessions (
     id uuid PRIMARY KEY DEFAULT gen_random_uuid(),

@@ -450,7 +450,7 @@ public sealed partial class SpellingPlayViewModel
         var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
         {
             Title = "Discard this spelling run?",
-            Content = "The words done so far will not be kept.",
+            Content = "Anything not saved yet is lost.",
             PrimaryButtonText = "Discard",
             CloseButtonText = "Keep going",
             XamlRoot = root,

@@ -537,7 +537,9 @@ public partial class WordListPlayViewModel
     // --- Card game: pick a card, say it, get points ---------------------
 
     /// <summary>The game's length presets: a number of cards, or the whole deck (0).</summary>
-    public IReadOnlyList<GamePreset> GamePresets { get; } =
+    public IReadOnlyList<GamePreset> GamePresets => Presets;
+
+    static readonly IReadOnlyList<GamePreset> Presets =
         [new("Short (5 cards)", 5), new("Standard (10 cards)", 10), new("Long (20 cards)", 20), new("Whole list", 0)];
 
     /// <summary>Raised when a preset is picked; the page applies its length.</summary>
@@ -545,7 +547,7 @@ public partial class WordListPlayViewModel
 
     /// <summary>The picked length preset; picking one raises <see cref="PresetApplied"/>.</summary>
     [ObservableProperty]
-    private GamePreset? selectedGamePreset;
+    private GamePreset? selectedGamePreset = Presets[^1];
 
     partial void OnSelectedGamePresetChanged(GamePreset? value)
     {
@@ -561,7 +563,7 @@ public partial class WordListPlayViewModel
     /// <summary>Whether <see cref="GameLength"/> is the picked preset's; a length set any other way is custom.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(GameLengthText))]
-    private bool gameLengthIsPreset;
+    private bool gameLengthIsPreset = true;
 
     partial void OnGameLengthChanged(int value)
     {
