@@ -870,13 +870,17 @@ public partial class WordListPlayViewModel
         await SaveFlashSessionAsync(completed: false);
     }
 
+    /// <summary>The write stage last handed to the spelling page.</summary>
+    [ObservableProperty]
+    private AlmeBex.Core.Spelling.SpellingMode selectedWriteStage = AlmeBex.Core.Spelling.SpellingMode.Write;
+
     void StartSpellingPlay(bool hideCharacters)
     {
         if (SelectedBook is not { } book)
             return;
-        WritePracticeRequested?.Invoke(this, new SpellingPlayRequest(
-            hideCharacters ? AlmeBex.Core.Spelling.SpellingMode.Test : AlmeBex.Core.Spelling.SpellingMode.Write,
-            book.Id, SelectedSection?.SectionIndex, Language));
+        var stage = hideCharacters ? AlmeBex.Core.Spelling.SpellingMode.Test : AlmeBex.Core.Spelling.SpellingMode.Write;
+        var request = new SpellingPlayRequest(stage, book.Id, SelectedSection?.SectionIndex, Language) { WriteStage = stage };
+        WritePracticeRequested?.Invoke(this, request with { StudyWords = new(request, [.. GamePlayableCards.Select(c => c.Text)]) });
     }
 
     // --- Card game state -------------------------------------------------

@@ -24,6 +24,9 @@ public sealed partial class SpellingPlayPage : Page
     private readonly SpellingPlayViewModel _vm;
     private readonly ScreenWakeLockScope _wakeLock;
 
+    /// <summary>The stage a run handed over from the word lists opens on: the ordinary start of its mode.</summary>
+    public const string NormalStage = "normal";
+
     private const double WideMinWidth = 840;
     private const double SplitMaxWidth = 1280;
     private const double ColumnMaxWidth = 640;
@@ -122,7 +125,9 @@ public sealed partial class SpellingPlayPage : Page
         // Acquired before the awaited initialization and released in OnNavigatedFrom.
         _wakeLock.Acquire();
 
-        if (e.Parameter is SpellingPlayRequest parameters)
+        // A run handed over from the word lists brings its request in the teach session.
+        if ((e.Parameter as SpellingPlayRequest ?? (e.Parameter is SpellingNavArgs { Teach: true } ? WriteFiborSession.Current?.Request : null))
+            is { } parameters)
         {
             Serilog.Log.Debug("Opening practice-play for BookId={BookId} Mode={Mode}", parameters.BookId, parameters.Mode);
             await _vm.InitializeAsync(parameters);

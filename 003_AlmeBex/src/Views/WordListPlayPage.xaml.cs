@@ -9,6 +9,7 @@ using Velbelor.Telemetry;
 using AlmeBex.Services;
 using AlmeBex.Telemetry;
 using AlmeBex.ViewModels;
+using SpellingPage = AlmeBex.Views.SpellingPlayPage;
 
 namespace AlmeBex.Views;
 
@@ -206,8 +207,14 @@ public sealed partial class WordListPlayPage : Page
         // Without a hosting Frame the request is dropped and no write session starts.
         if (Frame is null)
             return;
-        // The write session plays on the spelling page (it owns the write flow).
-        _ = new Uno.Extensions.Navigation.FrameNavigator(Frame).NavigateRouteAsync(this, "SpellingPlay", request);
+        // When a write stage is chosen, switch to it before the session starts.
+        if (request.WriteStage is { } stage)
+            _vm.SelectedWriteStage = stage;
+        // The write schedule plays on the spelling page (it owns the write flow).
+        WriteFiborSession.StartTeach(request.StudyWords);
+        // The current frame content, this page, goes to the spelling page in its navigation
+        // arguments.
+        Frame.Navigate(typeof(SpellingPage), new SpellingNavArgs(Frame.Content, SpellingPage.NormalStage, true));
     }
 
     protected override async void OnNavigatedTo(NavigationEventArgs e)
