@@ -316,7 +316,9 @@ public sealed partial class SpellingPortfolioViewModel
 
     // ---- School test result ----------------------------------------------
 
-    private Guid? SchoolReaderId => IsAllReaders ? (_isReviewer ? null : _auth.CurrentUserId) : SelectedReader!.Id;
+    /// <summary>The reader a school test is kept for: the picked one; with all readers shown, nobody for a reviewer who
+    /// can pick one, else the signed-in reader (a reviewer with no other reader to pick is that reader).</summary>
+    private Guid? SchoolReaderId => IsAllReaders ? (CanPickReader ? null : _auth.CurrentUserId) : SelectedReader!.Id;
 
     private async Task LoadSchoolResultAsync()
     {

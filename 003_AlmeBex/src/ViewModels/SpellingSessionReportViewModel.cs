@@ -50,6 +50,11 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
     private readonly IAudioService _audio;
     private readonly ISpellingReanalysisService _reanalysis;
     private readonly ILogger<SpellingSessionReportViewModel> _logger;
+    /// <summary>
+    /// Shared by every instance of this view model, so opening many reports reuses one client
+    /// instead of creating a new one per page.
+    /// </summary>
+    private static readonly HttpClient _http = new();
     private CancellationTokenSource? _audioPlaybackCts;
     private bool _audioReleased;
     private readonly TapToHearSpeaker _tapToHear;
