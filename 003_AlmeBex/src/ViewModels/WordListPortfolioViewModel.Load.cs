@@ -72,16 +72,18 @@ public sealed partial class WordListPortfolioViewModel
         var book = SelectedList?.BookId;
         PracticeRows.Clear();
         GameRows.Clear();
+        RecallPlayRows.Clear();
         TestRows.Clear();
         foreach (var c in _cards.Where(c => c.BookId == book).OrderByDescending(c => c.StartedAt))
             PracticeRows.Add(new() { When = c.StartedAt, WhenText = c.StartedAt.LocalDateTime.ToString("g"), DurationText = c.DurationMs is int ms ? TimeSpan.FromMilliseconds(ms).ToString(@"m\:ss") : null });
         foreach (var g in _played.Where(g => g.BookId == book).OrderByDescending(g => g.PlayedAt))
-            GameRows.Add(new() { When = g.PlayedAt, WhenText = g.PlayedAt.LocalDateTime.ToString("g"), MarkText = $"{g.Score}/{g.MaxScore}" });
+            (g.Protocol is null ? GameRows : RecallPlayRows).Add(new() { When = g.PlayedAt, WhenText = g.PlayedAt.LocalDateTime.ToString("g"), MarkText = $"{g.Score}/{g.MaxScore}" });
         foreach (var t in _taken.Where(t => t.BookId == book).OrderByDescending(t => t.TakenAt))
             TestRows.Add(new() { When = t.TakenAt, WhenText = t.TakenAt.LocalDateTime.ToString("g"), MarkText = $"{t.ItemsCorrect}/{t.ItemsTotal}" });
         HasPracticeRows = PracticeRows.Count > 0;
         HasGameRows = GameRows.Count > 0;
+        HasRecallPlayRows = RecallPlayRows.Count > 0;
         HasTestRows = TestRows.Count > 0;
-        ShowNoActivity = !HasPracticeRows && !HasGameRows && !HasTestRows;
+        ShowNoActivity = !HasPracticeRows && !HasGameRows && !HasRecallPlayRows && !HasTestRows;
     }
 }

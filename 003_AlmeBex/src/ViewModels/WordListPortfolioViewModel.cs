@@ -142,6 +142,7 @@ public sealed partial class WordListPortfolioViewModel : ObservableObject
 
     public ObservableCollection<WordListPracticeRow> PracticeRows { get; } = [];
     public ObservableCollection<WordListSessionRow> GameRows { get; } = [];
+    public ObservableCollection<WordListSessionRow> RecallPlayRows { get; } = [];
     public ObservableCollection<WordListSessionRow> TestRows { get; } = [];
 
     [ObservableProperty] private bool _isLoading;
@@ -157,6 +158,7 @@ public sealed partial class WordListPortfolioViewModel : ObservableObject
 
     [ObservableProperty] private bool _hasPracticeRows;
     [ObservableProperty] private bool _hasGameRows;
+    [ObservableProperty] private bool _hasRecallPlayRows;
     [ObservableProperty] private bool _hasTestRows;
 
     [ObservableProperty] private string reportProvenanceText = "";

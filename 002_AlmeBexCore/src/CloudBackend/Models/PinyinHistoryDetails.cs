@@ -30,6 +30,9 @@ public static class GameResultDetails
         /// <summary>The tokenization profile the rounds were recorded under.</summary>
         public string? Profile => ReadString(result.DetailsJson, "profile");
 
+        /// <summary>The recall protocol a recall run was recorded under; null for a game's result.</summary>
+        public string? Protocol => ReadString(result.DetailsJson, "protocol");
+
         /// <summary>True when the result was stored before it was final.</summary>
         public bool? Deferred => Read(result.DetailsJson, "deferred") is { ValueKind: JsonValueKind.True or JsonValueKind.False } v
             ? v.GetBoolean() : null;
