@@ -1285,6 +1285,44 @@ BEGIN
     ORDER BY g.created_at;
 END $$;
 
+-- A teacher's share of one of its family's books with a reader who granted it access (the share-book function's
+-- copy): the book and its live pages are copied into the reader's family, once per family and source book.
+CREATE FUNCTION share_book_with_reader(p_book_id uuid, p_reader_id uuid)
+    RETURNS TABLE (book_id uuid, title text, shared integer) LANGUAGE plpgsql AS $$
+DECLARE
+    me users := current_profile();
+    reader_family uuid := (SELECT family_id FROM users WHERE id = p_reader_id AND removed_at IS NULL);
+    source books := (SELECT b FROM books b WHERE b.id = p_book_id AND b.deleted_at IS NULL
+                     AND b.family_id IN (SELECT auth.family_ids()));
+    copy_id uuid;
+BEGIN
+    IF source.id IS NULL OR reader_family IS NULL OR p_reader_id NOT IN (SELECT auth.granted_reader_ids()) THEN
+        PERFORM not_allowed();
+    END IF;
+    SELECT b.id INTO copy_id FROM books b
+    WHERE b.family_id = reader_family AND b.shared_source_book_id = p_book_id AND b.deleted_at IS NULL;
+    IF copy_id IS NOT NULL THEN
+        RETURN QUERY SELECT copy_id, source.title, 0;
+        RETURN;
+    END IF;
+    source.id := gen_random_uuid();
+    source.pg_id := nextval(pg_get_serial_sequence('books', 'pg_id'));
+    source.family_id := reader_family;
+    source.added_at := now();
+    source.updated_at := now();
+    source.shared_source_book_id := p_book_id;
+    source.shared_by_user_id := me.id;
+    source.shared_by_name := me.display_name;
+    source.shared_for_reader_id := p_reader_id;
+    INSERT INTO books SELECT (source).*;
+    INSERT INTO pages (book_id, page_number, image_blob_path, original_ocr_text, reference_text, pinyin, english_translation,
+                       printed_pinyin, skipped, text_source, text_source_at, edited_by, edited_at, image_generation)
+    SELECT source.id, p.page_number, p.image_blob_path, p.original_ocr_text, p.reference_text, p.pinyin, p.english_translation,
+           p.printed_pinyin, p.skipped, p.text_source, p.text_source_at, p.edited_by, p.edited_at, p.image_generation
+    FROM pages p WHERE p.book_id = p_book_id AND p.removed_at IS NULL;
+    RETURN QUERY SELECT source.id, source.title, 1;
+END $$;
+
 -- ---------------------------------------------------------------- profile upserts (for the signed-in account)
 
 -- The reader profile of the signed-in account, or of p_user_id, a reader of its family.

@@ -16,7 +16,7 @@ var app = builder.Build();
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var nodeOptions = new JsonNodeOptions { PropertyNameCaseInsensitive = true };
 var conversations = new ConcurrentDictionary<string, Conversation>();
-// The local database admin-reassign-activity changes, as the app's setting names it.
+// The local database admin-reassign-activity, almebex-share-book and invite-dependant change, as the app's setting names it.
 var database = builder.Configuration["CloudBackend:Supabase:Url"] ?? "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
 IResult Json(object value, int status = 200) => Results.Json(value, json, statusCode: status);
 IResult Error(int status, string error, string message) => Json(new { error, message }, status);
@@ -101,8 +101,7 @@ app.MapPost("/functions/v1/{name}", async (string name, HttpRequest http) =>
             // No model here: the page's lines are trimmed, runs of spaces closed up and blank-line runs cut to one.
             return Json(new { text = Text.Normalize((string?)req["text"]), language = (string?)req["language"] });
         case "almebex-share-book":
-            // Storage is one local folder here, so there is nothing to copy.
-            return Json(new { ok = true, shared = 1, bookId = (string?)req["bookId"], reason = "shared" });
+            return Json(await ShareBook.ShareAsync(database, http.Headers.Authorization.ToString()["Bearer ".Length..], req));
         case "zen-enrich":
             // No metadata sources or model here: nothing is found, and the book is left for review.
             return Json(new { success = false, confidence = 0, source = "local", needsReview = true, fields = new { } });

@@ -148,7 +148,8 @@ public partial class ReadingViewModel
         {
             var books = await _books.GetForCurrentUserAsync();
             Books = new ObservableCollection<Book>(books.Where(b => !b.IsListLike));
-            var pick = Books.FirstOrDefault(b => b.Id == _preselectBookId) ?? SelectedBook ?? Books.FirstOrDefault();
+            // A teacher's book (an assignment's) opens as the reader's shared copy of it.
+            var pick = Books.FirstOrDefault(b => b.Id == _preselectBookId || b.SharedSourceBookId == _preselectBookId) ?? SelectedBook ?? Books.FirstOrDefault();
             _preselectBookId = null;
             if (ReferenceEquals(pick, SelectedBook)) await LoadPagesAsync(pick);
             else SelectedBook = pick;
