@@ -1684,6 +1684,14 @@ CREATE POLICY own_rows ON devices USING (auth_user_id = auth.uid());
 
 CREATE POLICY granted_rows ON books FOR SELECT USING (id IN (SELECT id FROM granted_reader_books));
 
+-- Edit requests carry no family of their own: they are the family's whose book (or page) they propose to change.
+ALTER TABLE book_edit_requests ENABLE ROW LEVEL SECURITY;
+CREATE POLICY family_rows ON book_edit_requests
+    USING (book_id IN (SELECT id FROM books WHERE family_id IN (SELECT auth.family_ids())));
+ALTER TABLE page_edit_requests ENABLE ROW LEVEL SECURITY;
+CREATE POLICY family_rows ON page_edit_requests
+    USING (page_id IN (SELECT p.id FROM pages p JOIN books b ON b.id = p.book_id WHERE b.family_id IN (SELECT auth.family_ids())));
+
 ALTER VIEW assignments SET (security_invoker = true);
 ALTER VIEW assignment_progress SET (security_invoker = true);
 ALTER VIEW v_listening_sessions SET (security_invoker = true);

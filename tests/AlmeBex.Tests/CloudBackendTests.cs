@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Configuration;
 using AlmeBex.Core.CloudBackend.Connectivity;
@@ -7,7 +6,6 @@ using AlmeBex.Core.CloudBackend.Data.LocalMirror;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.Security;
 using AlmeBex.Core.Teaching;
 using AlmeBex.Core.Text;
 using AlmeBex.Services;
@@ -24,32 +22,10 @@ namespace AlmeBex.Tests;
 /// <summary>Needs the local cloud database that .ci/db starts.</summary>
 public class CloudBackendTests
 {
-    private const string Database = "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
-
-    private sealed class Secrets : ISecretStore
-    {
-        private readonly Dictionary<string, string> _values = [];
-        public string? Get(string key) => _values.GetValueOrDefault(key);
-        public void Set(string key, string value) => _values[key] = value;
-        public void Remove(string key) => _values.Remove(key);
-    }
-
     /// <summary>A parent signs up, confirms the mailed code and makes a family.</summary>
     private static async Task<(Supabase.Client Client, SupabaseAuthService Auth, DefaultConnectivity Connectivity)> SignUpAsync()
     {
-        var client = new Supabase.Client(Database, options: new Supabase.SupabaseOptions
-        {
-            MailFolder = Directory.CreateTempSubdirectory("almebex-mail-").FullName,
-            StorageRoot = Directory.CreateTempSubdirectory("almebex-storage-").FullName,
-        });
-        var connectivity = new DefaultConnectivity(NullLogger<DefaultConnectivity>.Instance);
-        var auth = new SupabaseAuthService(client, new SupabaseSessionPersistence(new Secrets()), connectivity,
-            NullLogger<SupabaseAuthService>.Instance);
-        var email = $"parent-{Guid.NewGuid():N}@example.test";
-        await auth.SignUpWithPasswordAsync(email, "correct horse");
-        var mail = await File.ReadAllTextAsync(Path.Combine(client.Auth.MailFolder, email + ".txt"));
-        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
-        await auth.CreateFamilyAsync("Test family", "Parent", seatsAllocated: 2);
+        var (client, auth, connectivity, _) = await TestAccounts.SignUpAsync("Test family");
         return (client, auth, connectivity);
     }
 

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using AlmeBex.Core.Assistant.Actions;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
@@ -20,11 +19,7 @@ public class CompositionTests
     {
         var host = AppServices.Build();
         var auth = host.Services.GetRequiredService<SupabaseAuthService>();
-        var email = $"writer-{Guid.NewGuid():N}@example.test";
-        await auth.SignUpWithPasswordAsync(email, "correct horse");
-        var mail = await File.ReadAllTextAsync(Path.Combine(Path.GetTempPath(), "almebex-mail", email + ".txt"));
-        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
-        await auth.CreateFamilyAsync("Writers", "Parent", seatsAllocated: 2);
+        await TestAccounts.ConfirmAsync(auth, host.Services.GetRequiredService<Supabase.Client>(), "Writers");
         return (host, auth);
     }
 

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using AlmeBex.Cloud;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Connectivity;
@@ -9,7 +8,6 @@ using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Data;
 using AlmeBex.Core.Navigation;
-using AlmeBex.Core.Security;
 using AlmeBex.Core.Teaching;
 using AlmeBex.Services;
 using AlmeBex.Services.Desktop;
@@ -25,16 +23,6 @@ namespace AlmeBex.Tests;
 /// <summary>The library, the book editor, edit requests, assignments and links. Needs the local cloud database.</summary>
 public class LibraryTests
 {
-    private const string Database = "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
-
-    private sealed class Secrets : ISecretStore
-    {
-        private readonly Dictionary<string, string> _values = [];
-        public string? Get(string key) => _values.GetValueOrDefault(key);
-        public void Set(string key, string value) => _values[key] = value;
-        public void Remove(string key) => _values.Remove(key);
-    }
-
     /// <summary>One signed-up account and the repositories the app wires over its client.</summary>
     private sealed record Account(string Email, SupabaseAuthService Auth, IBookRepository Books, IPageRepository Pages,
         Supabase.Client Client, RealtimeConnectionGate Gate);
@@ -42,19 +30,7 @@ public class LibraryTests
     /// <summary>An account signs up with its mailed code; with a family name it makes that family.</summary>
     private static async Task<Account> SignUpAsync(string? familyName)
     {
-        var client = new Supabase.Client(Database, options: new Supabase.SupabaseOptions
-        {
-            MailFolder = Directory.CreateTempSubdirectory("almebex-mail-").FullName,
-            StorageRoot = Directory.CreateTempSubdirectory("almebex-storage-").FullName,
-        });
-        var connectivity = new DefaultConnectivity(NullLogger<DefaultConnectivity>.Instance);
-        var auth = new SupabaseAuthService(client, new SupabaseSessionPersistence(new Secrets()), connectivity,
-            NullLogger<SupabaseAuthService>.Instance);
-        var email = $"library-{Guid.NewGuid():N}@example.test";
-        await auth.SignUpWithPasswordAsync(email, "correct horse");
-        var mail = await File.ReadAllTextAsync(Path.Combine(client.Auth.MailFolder, email + ".txt"));
-        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
-        if (familyName is not null) await auth.CreateFamilyAsync(familyName, "Parent", seatsAllocated: 3);
+        var (client, auth, connectivity, email) = await TestAccounts.SignUpAsync(familyName);
         var gate = new RealtimeConnectionGate(client, connectivity, NullLogger<RealtimeConnectionGate>.Instance);
         var mirrorFile = Path.Combine(Directory.CreateTempSubdirectory("almebex-mirror-").FullName, "mirror.db");
         var mirror = new LocalMirror(new ServiceCollection()

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Comprehension;
 using AlmeBex.Core.CloudBackend.Configuration;
@@ -7,7 +6,6 @@ using AlmeBex.Core.CloudBackend.Data.Reassign;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Core.Security;
 using AlmeBex.ViewModels;
 using ActivityKind = AlmeBex.Core.CloudBackend.Data.Reassign.ActivityKind;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,31 +17,11 @@ namespace AlmeBex.Tests;
 /// <summary>The listening quiz and the oral session report, against the local cloud database and the edge-function server.</summary>
 public class ListeningOralTests
 {
-    private const string Database = "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
-
-    private sealed class Secrets : ISecretStore
-    {
-        private readonly Dictionary<string, string> _values = [];
-        public string? Get(string key) => _values.GetValueOrDefault(key);
-        public void Set(string key, string value) => _values[key] = value;
-        public void Remove(string key) => _values.Remove(key);
-    }
-
     /// <summary>An account signs up and confirms the mailed code; a parent then makes a family, a reader joins one by its code.</summary>
     private async Task<(Supabase.Client Client, SupabaseAuthService Auth, EdgeFunctionClient Edge)> SignUpAsync(string? joinCode = null)
     {
-        var client = new Supabase.Client(Database, options: new Supabase.SupabaseOptions
-        {
-            MailFolder = Directory.CreateTempSubdirectory("almebex-mail-").FullName,
-        });
-        var auth = new SupabaseAuthService(client, new SupabaseSessionPersistence(new Secrets()),
-            new DefaultConnectivity(NullLogger<DefaultConnectivity>.Instance), NullLogger<SupabaseAuthService>.Instance);
-        var email = $"listen-{Guid.NewGuid():N}@example.test";
-        await auth.SignUpWithPasswordAsync(email, "correct horse");
-        var mail = await File.ReadAllTextAsync(Path.Combine(client.Auth.MailFolder, email + ".txt"));
-        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
-        if (joinCode is null) await auth.CreateFamilyAsync("Test family", "Parent", seatsAllocated: 3);
-        else await auth.JoinFamilyAsync(joinCode, "Reader");
+        var (client, auth, _, _) = await TestAccounts.SignUpAsync(joinCode is null ? "Test family" : null);
+        if (joinCode is not null) await auth.JoinFamilyAsync(joinCode, "Reader");
         var options = new CloudBackendOptions();
         options.Supabase.FunctionsUrl = await EdgeServer.UrlAsync();
         return (client, auth, new EdgeFunctionClient(client, options, NullLogger<EdgeFunctionClient>.Instance));

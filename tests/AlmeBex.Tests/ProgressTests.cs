@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Text.RegularExpressions;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Enrichment;
@@ -17,11 +16,7 @@ public class ProgressTests
     private static async Task<IAuthService> SignUpAsync(IServiceProvider services)
     {
         var auth = services.GetRequiredService<IAuthService>();
-        var email = $"progress-{Guid.NewGuid():N}@example.test";
-        await auth.SignUpWithPasswordAsync(email, "correct horse");
-        var mail = await File.ReadAllTextAsync(Path.Combine(services.GetRequiredService<Supabase.Client>().Auth.MailFolder, email + ".txt"));
-        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
-        await auth.CreateFamilyAsync("Progress family", "Parent", seatsAllocated: 2);
+        await TestAccounts.ConfirmAsync(auth, services.GetRequiredService<Supabase.Client>(), "Progress family");
         return auth;
     }
 

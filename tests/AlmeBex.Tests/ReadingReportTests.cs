@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Text.RegularExpressions;
 using AlmeBex.Core.Audio;
 using AlmeBex.Core.Audio.Pitch;
 using AlmeBex.Core.CloudBackend.Auth;
@@ -53,11 +52,7 @@ public class ReadingReportTests
         var host = AppServices.Build();
         var services = host.Services;
         var auth = services.GetRequiredService<IAuthService>();
-        var email = $"report-{Guid.NewGuid():N}@example.test";
-        await auth.SignUpWithPasswordAsync(email, "correct horse");
-        var mail = await File.ReadAllTextAsync(Path.Combine(Path.GetTempPath(), "almebex-mail", email + ".txt"));
-        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
-        await auth.CreateFamilyAsync("Report family", "Parent", seatsAllocated: 2);
+        await TestAccounts.ConfirmAsync(auth, services.GetRequiredService<Supabase.Client>(), "Report family");
 
         var pdf = Path.Combine(Directory.CreateTempSubdirectory("almebex-report-").FullName, "cat.pdf");
         using (var file = File.Create(pdf))

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.RegularExpressions;
 using AlmeBex.Core.Analytics;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
@@ -38,11 +37,7 @@ public class ReadingTests
     {
         using var host = AppServices.Build();
         var auth = host.Services.GetRequiredService<IAuthService>();
-        var email = $"reader-{Guid.NewGuid():N}@example.test";
-        await auth.SignUpWithPasswordAsync(email, "correct horse");
-        var mail = await File.ReadAllTextAsync(Path.Combine(Path.GetTempPath(), "almebex-mail", email + ".txt"));
-        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
-        await auth.CreateFamilyAsync("Reading family", "Parent", seatsAllocated: 2);
+        await TestAccounts.ConfirmAsync(auth, host.Services.GetRequiredService<Supabase.Client>(), "Reading family");
         var me = auth.CurrentUserId!.Value;
         var book = await host.Services.GetRequiredService<IBookRepository>().CreateDraftAsync(new NewBookDraft(auth.Uid!.Value, me, "The Cat"));
         var badges = host.Services.GetRequiredService<IBadgeRepository>();

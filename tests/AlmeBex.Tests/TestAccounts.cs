@@ -1,0 +1,46 @@
+using System.Text.RegularExpressions;
+using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Connectivity;
+using AlmeBex.Core.Security;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace AlmeBex.Tests;
+
+/// <summary>Accounts in the local cloud database that .ci/db starts.</summary>
+public static class TestAccounts
+{
+    public const string Database = "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
+
+    private sealed class Secrets : ISecretStore
+    {
+        private readonly Dictionary<string, string> _values = [];
+        public string? Get(string key) => _values.GetValueOrDefault(key);
+        public void Set(string key, string value) => _values[key] = value;
+        public void Remove(string key) => _values.Remove(key);
+    }
+
+    /// <summary>An account of its own client (its own mail and storage folders) signs up; with a family name it makes that family.</summary>
+    public static async Task<(Supabase.Client Client, SupabaseAuthService Auth, DefaultConnectivity Connectivity, string Email)> SignUpAsync(string? familyName)
+    {
+        var client = new Supabase.Client(Database, options: new Supabase.SupabaseOptions
+        {
+            MailFolder = Directory.CreateTempSubdirectory("almebex-mail-").FullName,
+            StorageRoot = Directory.CreateTempSubdirectory("almebex-storage-").FullName,
+        });
+        var connectivity = new DefaultConnectivity(NullLogger<DefaultConnectivity>.Instance);
+        var auth = new SupabaseAuthService(client, new SupabaseSessionPersistence(new Secrets()), connectivity,
+            NullLogger<SupabaseAuthService>.Instance);
+        return (client, auth, connectivity, await ConfirmAsync(auth, client, familyName));
+    }
+
+    /// <summary>Signs up with the code mailed into the client's mail folder; with a family name it makes that family.</summary>
+    public static async Task<string> ConfirmAsync(IAuthService auth, Supabase.Client client, string? familyName)
+    {
+        var email = $"account-{Guid.NewGuid():N}@example.test";
+        await auth.SignUpWithPasswordAsync(email, "correct horse");
+        var mail = await File.ReadAllTextAsync(Path.Combine(client.Auth.MailFolder, email + ".txt"));
+        await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
+        if (familyName is not null) await auth.CreateFamilyAsync(familyName, "Parent", seatsAllocated: 3);
+        return email;
+    }
+}
