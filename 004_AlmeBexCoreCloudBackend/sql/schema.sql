@@ -1691,6 +1691,9 @@ CREATE POLICY family_rows ON book_edit_requests
 ALTER TABLE page_edit_requests ENABLE ROW LEVEL SECURITY;
 CREATE POLICY family_rows ON page_edit_requests
     USING (page_id IN (SELECT p.id FROM pages p JOIN books b ON b.id = p.book_id WHERE b.family_id IN (SELECT auth.family_ids())));
+-- A worksheet session is its reader's own.
+ALTER TABLE worksheet_sessions ENABLE ROW LEVEL SECURITY;
+CREATE POLICY own_rows ON worksheet_sessions USING (user_id IN (SELECT current_profile_ids()));
 
 ALTER VIEW assignments SET (security_invoker = true);
 ALTER VIEW assignment_progress SET (security_invoker = true);

@@ -4,6 +4,10 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Xunit;
 
+// EdgeFunctionClient keeps the functions URL in a static (DeviceApi.FunctionsUrl) that each new client sets, so the
+// tests run one at a time, each against the URL its own clients set.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AlmeBex.Tests;
 
 /// <summary>The edge-function server (stubs/EdgeFunctions), started once for the whole test run and stopped when it ends.</summary>
