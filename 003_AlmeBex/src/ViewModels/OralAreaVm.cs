@@ -49,6 +49,7 @@ public sealed partial class OralAreaVm : ObservableObject
   public string? Evidence => _v.Evidence is null ? null : $"「{_v.Evidence}」";
   public bool HasEvidence => Evidence is not null;
   public string CorrectedNote => _language is "ja" ? OralFeedbackText.CorrectedNoteJa(_v.EffectiveBand) : OralFeedbackText.CorrectedNoteEn(_v.EffectiveBand);
+  public bool IsCorrected => _v.IsCorrected;
   public bool CanCorrect { get; }
   public IReadOnlyList<BandOption> Options { get; }
   public string? Descriptor { get; }
