@@ -439,6 +439,7 @@ public partial class ReadingViewModel
         {
             o._logger.LogWarning(ex, logTemplate, args);
             o.ErrorMessage = Ls.Format("transcribeFailed", ex.Message);
+            o.StatusMessage = null;
         }
 
         public void OnLiveTranscriptUpdated(object? sender, LiveTranscriptUpdate update) => o.Ui(() =>

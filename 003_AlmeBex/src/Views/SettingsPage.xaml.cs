@@ -60,6 +60,9 @@ public sealed partial class SettingsPage : Page
             await this.Vm.RefreshPremiumStatusAsync();
     }
 
+    private async void OnRateApp(object sender, RoutedEventArgs e) =>
+        await App.Services.GetRequiredService<IAppReviewPrompts>().RequestFromSettingsAsync();
+
     private async void OnPrivacy(object? sender, RoutedEventArgs e)
     {
         // A false result is only written to debug output; the user sees no message.

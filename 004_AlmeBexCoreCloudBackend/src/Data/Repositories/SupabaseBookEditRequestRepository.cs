@@ -99,6 +99,7 @@ public sealed class SupabaseBookEditRequestRepository : IBookEditRequestReposito
         {
             BookId = bookId,
             SuggestedBy = userId.Value,
+            SuggestedAt = DateTimeOffset.UtcNow,
             ProposedFields = proposedFieldsJson,
             Reason = reason,
             Status = EditRequestStatus.Pending
