@@ -166,4 +166,31 @@ public class LibraryTests
         await cloud.SyncAsync();
         Assert.True((await parent.Books.GetByIdAsync(textbook))!.IsListLike);
     }
+
+    [Fact]
+    public async Task EditorOpenedWithNoBookResumesTheBookLastEdited()
+    {
+        using var host = AppServices.Build();
+        var services = host.Services;
+        var auth = services.GetRequiredService<IAuthService>();
+        await TestAccounts.ConfirmAsync(auth, services.GetRequiredService<Supabase.Client>(), "Resume family");
+        var family = (await auth.GetFamilyIdAsync())!.Value;
+        foreach (var title in new[] { "First", "Second" })
+            await services.GetRequiredService<IBookRepository>().CreateDraftAsync(new NewBookDraft(family, auth.CurrentUserId!.Value, title));
+        TestAccounts.ActAsUiThread();
+
+        // The editor is left on a book other than the one it opens first.
+        var editor = services.GetRequiredService<CloudBookEditorViewModel>();
+        await editor.LoadFromNavigationAsync(null);
+        var last = editor.Books[^1];
+        editor.SelectedBook = last;
+        for (var i = 0; i < 100 && services.GetRequiredService<IEditorLastBookSettings>().LastBookId != last.Id; i++)
+            await Task.Delay(50);
+
+        // Coming back with no book named, as the page's arrival does.
+        var resumed = services.GetRequiredService<CloudBookEditorViewModel>();
+        Assert.True(resumed.ShouldLoadFromActiveSession(null));
+        await resumed.LoadActiveSessionAsync();
+        Assert.Equal(last.Id, resumed.SelectedBook?.Id);
+    }
 }

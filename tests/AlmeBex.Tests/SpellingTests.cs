@@ -7,6 +7,7 @@ using AlmeBex.Core.Localization;
 using AlmeBex.Core.Navigation;
 using AlmeBex.Core.Spelling;
 using AlmeBex.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -108,6 +109,36 @@ public class SpellingTests
         Assert.Equal(flow.ReportNeedsReview, await HeadlineAsync(review, capped: true));
         Assert.Equal(flow.ReassessCappedHeadline, await HeadlineAsync(marked, capped: true));
         Assert.Equal(SpellingMarkFormat.HeadlineComment([new(true, 100, null)]), await HeadlineAsync(marked));
+    }
+
+    [Fact]
+    public async Task RecallRunIsSavedToGameResultsOnce()
+    {
+        using var host = AppServices.Build();
+        var services = host.Services;
+        var auth = services.GetRequiredService<IAuthService>();
+        await TestAccounts.ConfirmAsync(auth, services.GetRequiredService<Supabase.Client>(), "Recall family");
+        var bookId = await services.GetRequiredService<IBookRepository>().CreateDraftAsync(new NewBookDraft(
+            (await auth.GetFamilyIdAsync())!.Value, auth.CurrentUserId!.Value, "Animals", ContentType: BookContentType.List));
+        await services.GetRequiredService<IPageRepository>().CreateAsync(bookId, 1, "猫\n  māo\n  cat\n狗\n  gǒu\n  dog", null);
+
+        TestAccounts.ActAsUiThread();
+        var player = services.GetRequiredService<WordListPlayViewModel>();
+        await player.LoadAsync(bookId);
+        await WaitForAsync(() => player.CardCount == 2);
+
+        // As the page drives a run: the game's start screen, start, then each round answered and passed.
+        player.ShowRecallCommand.Execute(null);
+        player.StartRecallCommand.Execute(null);
+        while (player.RecallCanAnswer)
+        {
+            player.ChooseRecallOptionCommand.Execute(player.RecallOptions[0]);
+            player.NextRecallQuestionCommand.Execute(null);
+        }
+        var results = services.GetRequiredService<IGameResultRepository>();
+        await WaitForAsync(() => results.QueryAsync(auth.CurrentUserId, bookId).Result.Count > 0);
+        await Task.Delay(500);
+        Assert.Single(await results.QueryAsync(auth.CurrentUserId, bookId));
     }
 
     private static async Task WaitForAsync(Func<bool> done)

@@ -1,3 +1,5 @@
+using System.Linq.Expressions;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Connectivity;
@@ -42,5 +44,18 @@ public static class TestAccounts
         await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
         if (familyName is not null) await auth.CreateFamilyAsync(familyName, "Parent", seatsAllocated: 3);
         return email;
+    }
+
+    /// <summary>
+    /// View models take the UI thread's dispatcher when built: the calling thread stands for the UI thread, and what
+    /// is queued on the dispatcher runs at once.
+    /// </summary>
+    public static void ActAsUiThread()
+    {
+        var dispatcher = typeof(Microsoft.UI.Dispatching.DispatcherQueue).Assembly.GetType("Uno.UI.Dispatching.NativeDispatcher")!;
+        dispatcher.GetField("HasThreadAccessOverride", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, () => true);
+        var dispatch = dispatcher.GetField("DispatchOverride", BindingFlags.Static | BindingFlags.NonPublic)!;
+        var (run, priority) = (Expression.Parameter(typeof(Action)), Expression.Parameter(dispatch.FieldType.GetGenericArguments()[1]));
+        dispatch.SetValue(null, Expression.Lambda(dispatch.FieldType, Expression.Invoke(run), run, priority).Compile());
     }
 }
