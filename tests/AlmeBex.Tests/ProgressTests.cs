@@ -1,4 +1,3 @@
-using System.Reflection;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Enrichment;
@@ -23,9 +22,7 @@ public class ProgressTests
     /// <summary>The progress page's view model as the app's container builds it.</summary>
     private static ReadingPortfolioViewModel PortfolioFor(IServiceProvider services)
     {
-        // The view model takes the UI thread's dispatcher when built; here no thread is the UI thread.
-        typeof(Microsoft.UI.Dispatching.DispatcherQueue).Assembly.GetType("Uno.UI.Dispatching.NativeDispatcher")!
-            .GetField("HasThreadAccessOverride", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, () => false);
+        TestAccounts.ActAsUiThread();
         return services.GetRequiredService<ReadingPortfolioViewModel>();
     }
 

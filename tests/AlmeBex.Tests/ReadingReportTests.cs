@@ -1,4 +1,3 @@
-using System.Reflection;
 using AlmeBex.Core.Audio;
 using AlmeBex.Core.Audio.Pitch;
 using AlmeBex.Core.CloudBackend.Auth;
@@ -82,9 +81,7 @@ public class ReadingReportTests
             services.GetRequiredService<IAudioService>(), services.GetRequiredService<IBlobStorageService>(),
             services.GetRequiredService<IPageRepository>(), services.GetRequiredService<IWordListTestRepository>(),
             NullLogger<SessionReanalysisCoordinator>.Instance);
-        // The view model takes the UI thread's dispatcher when built; here no thread is the UI thread.
-        typeof(Microsoft.UI.Dispatching.DispatcherQueue).Assembly.GetType("Uno.UI.Dispatching.NativeDispatcher")!
-            .GetField("HasThreadAccessOverride", BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, () => false);
+        TestAccounts.ActAsUiThread();
         var report = ActivatorUtilities.CreateInstance<ReadingReportViewModel>(services, (ISessionReanalysisCoordinator)reanalysis);
         await report.LoadAsync(new BookReportRequest(me, book.BookId, "Mia", "The Cat", take.SessionId));
         return (host, report, sessions, take.SessionId);
