@@ -1594,6 +1594,18 @@ BEGIN
     IF NOT FOUND THEN PERFORM not_allowed(); END IF;
 END $$;
 
+-- The notification dispatcher's badge part: an earned badge is a BADGE_EARNED notification for its reader,
+-- unless the reader muted that category (a notification_prefs row, matched ignoring case as the app does).
+CREATE FUNCTION notify_badge_earned() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+    IF NOT EXISTS (SELECT 1 FROM notification_prefs WHERE user_id = NEW.user_id AND upper(category) = 'BADGE_EARNED') THEN
+        INSERT INTO notifications (user_id, type, payload)
+        VALUES (NEW.user_id, 'BADGE_EARNED', jsonb_build_object('title', 'Badge earned', 'body', NEW.badge_type));
+    END IF;
+    RETURN NEW;
+END $$;
+CREATE TRIGGER notify_badge_earned AFTER INSERT ON badges FOR EACH ROW EXECUTE FUNCTION notify_badge_earned();
+
 -- ---------------------------------------------------------------- row-level security
 -- .ci/db loads this file as a role that owns every object, and the app signs in as another role that
 -- holds only row rights: the policies below give it the rows of the signed-in account's families (and
