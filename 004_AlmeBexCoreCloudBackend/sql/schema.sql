@@ -1706,6 +1706,11 @@ CREATE POLICY family_rows ON page_edit_requests
 -- A worksheet session is its reader's own.
 ALTER TABLE worksheet_sessions ENABLE ROW LEVEL SECURITY;
 CREATE POLICY own_rows ON worksheet_sessions USING (user_id IN (SELECT current_profile_ids()));
+-- Notifications and their mutes are their user's own.
+ALTER TABLE notifications ENABLE ROW LEVEL SECURITY;
+CREATE POLICY own_rows ON notifications USING (user_id IN (SELECT current_profile_ids()));
+ALTER TABLE notification_prefs ENABLE ROW LEVEL SECURITY;
+CREATE POLICY own_rows ON notification_prefs USING (user_id IN (SELECT current_profile_ids()));
 
 ALTER VIEW assignments SET (security_invoker = true);
 ALTER VIEW assignment_progress SET (security_invoker = true);
