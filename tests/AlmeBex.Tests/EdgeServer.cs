@@ -10,10 +10,14 @@ using Xunit;
 
 namespace AlmeBex.Tests;
 
-/// <summary>The edge-function server (stubs/EdgeFunctions), started once for the whole test run and stopped when it ends.</summary>
-public static class EdgeServer
+/// <summary>
+/// The edge-function server (stubs/EdgeFunctions), started once for the test classes of its collection and stopped
+/// when they are done (the collection's fixture is disposed).
+/// </summary>
+public sealed class EdgeServer : IDisposable
 {
     private static readonly Lazy<Task<string>> Started = new(StartAsync);
+    private static Process? _server;
 
     /// <summary>The server's base URL, once it listens.</summary>
     public static Task<string> UrlAsync() => Started.Value;
@@ -24,12 +28,11 @@ public static class EdgeServer
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var server = Process.Start(new ProcessStartInfo("dotnet",
+        var server = _server = Process.Start(new ProcessStartInfo("dotnet",
             ["run", "--project", Path.Combine(RepoRoot(), "stubs/EdgeFunctions/EdgeFunctions.csproj"), "--urls", $"http://127.0.0.1:{port}"])
             { RedirectStandardOutput = true, RedirectStandardError = true })!;
         server.BeginOutputReadLine();
         server.BeginErrorReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill(entireProcessTree: true);
         // The server builds before it listens, so this waits up to three minutes.
         for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(3); await Task.Delay(500))
         {
@@ -46,5 +49,10 @@ public static class EdgeServer
         return "";
     }
 
-    public static string RepoRoot([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../.."));
+    public void Dispose() => _server?.Kill(entireProcessTree: true);
+
+    private static string RepoRoot([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../.."));
 }
+
+[CollectionDefinition(nameof(EdgeServer))]
+public sealed class EdgeServerCollection : ICollectionFixture<EdgeServer>;

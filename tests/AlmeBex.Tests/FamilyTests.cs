@@ -11,6 +11,7 @@ using Xunit;
 namespace AlmeBex.Tests;
 
 /// <summary>Needs the local cloud database that .ci/db starts.</summary>
+[Collection(nameof(EdgeServer))]
 public class FamilyTests
 {
     [Fact]

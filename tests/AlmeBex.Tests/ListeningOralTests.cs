@@ -15,6 +15,7 @@ using Xunit;
 namespace AlmeBex.Tests;
 
 /// <summary>The listening quiz and the oral session report, against the local cloud database and the edge-function server.</summary>
+[Collection(nameof(EdgeServer))]
 public class ListeningOralTests
 {
     /// <summary>An account signs up and confirms the mailed code; a parent then makes a family, a reader joins one by its code.</summary>

@@ -11,6 +11,7 @@ using Xunit;
 namespace AlmeBex.Tests;
 
 /// <summary>The desktop's platform services over espeak-ng, tesseract and the edge-function server (pocketsphinx).</summary>
+[Collection(nameof(EdgeServer))]
 public class PlatformTests
 {
     private sealed class SignedIn : Supabase.Gotrue.Interfaces.IGotrueSessionPersistence<Supabase.Gotrue.Session>

@@ -11,6 +11,7 @@ using Xunit;
 namespace AlmeBex.Tests;
 
 /// <summary>A teacher shares a book with a student. Needs the local cloud database; starts the edge-function server.</summary>
+[Collection(nameof(EdgeServer))]
 public class SharingTests
 {
     private sealed record Account(string Email, SupabaseAuthService Auth, Supabase.Client Client, IBookRepository Books, IPageRepository Pages, RealtimeConnectionGate Gate);
