@@ -8,10 +8,10 @@ namespace AlmeBex.Services;
 public static class PlatformFilePickerBridge
 {
     /// <summary>Saves <paramref name="bytes"/> where the file picker puts it (the documents folder on the desktop); null when cancelled.</summary>
-    public static async Task<string?> SaveBytesAsync(byte[] bytes, string suggestedName)
+    public static async Task<string?> SaveBytesAsync(byte[] bytes, string suggestedName, IReadOnlyList<string>? fileTypeChoices = null)
     {
         var name = string.Concat(suggestedName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-        var target = await App.Services.GetRequiredService<IFilePickerService>().SaveFileAsync(name, [Path.GetExtension(name)]);
+        var target = await App.Services.GetRequiredService<IFilePickerService>().SaveFileAsync(name, fileTypeChoices?.ToArray() ?? [Path.GetExtension(name)]);
         if (target is null) return null;
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         await File.WriteAllBytesAsync(target, bytes);
@@ -30,9 +30,22 @@ public static class PlatformFilePickerBridge
     public static Task ShareBytesAsync(byte[] bytes, string fileName, string title) =>
         ShareExportService.ShareBytesAsync(bytes, string.Concat(fileName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)), title, title);
 
-    /// <summary>Opens the file at <paramref name="url"/> in the app the system has for it.</summary>
-    public static async Task OpenWithMatchingAppAsync(Uri url, string suggestedFileName, IReadOnlyList<string> fileTypeChoices) =>
-        await Windows.System.Launcher.LaunchUriAsync(url);
+    /// <summary>
+    /// Opens the file at <paramref name="url"/> in the app the system has for it. Where no app takes it,
+    /// a copy is saved through the file picker under <paramref name="suggestedFileName"/>, and the page says where.
+    /// </summary>
+    public static async Task OpenWithMatchingAppAsync(Uri url, string suggestedFileName, IReadOnlyList<string> fileTypeChoices)
+    {
+        try
+        {
+            if (await Windows.System.Launcher.LaunchUriAsync(url)) return;
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            // No opener is installed (xdg-open on Linux).
+        }
+        await SaveBytesAsync(await File.ReadAllBytesAsync(url.LocalPath), suggestedFileName, fileTypeChoices);
+    }
 }
 
 /// <summary>Stages a reading's archive and hands it to the share service.</summary>
