@@ -10,7 +10,7 @@ public static class PlatformFilePickerBridge
     /// <summary>Saves <paramref name="bytes"/> where the file picker puts it (the documents folder on the desktop); null when cancelled.</summary>
     public static async Task<string?> SaveBytesAsync(byte[] bytes, string suggestedName, IReadOnlyList<string>? fileTypeChoices = null)
     {
-        var name = string.Concat(suggestedName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+        var name = AlmeBex.Helpers.MarkReview.SanitizeFileName(suggestedName);
         var target = await App.Services.GetRequiredService<IFilePickerService>().SaveFileAsync(name, fileTypeChoices?.ToArray() ?? [Path.GetExtension(name)]);
         if (target is null) return null;
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
@@ -28,7 +28,7 @@ public static class PlatformFilePickerBridge
 
     /// <summary>Shares <paramref name="bytes"/> as <paramref name="fileName"/> through the share service.</summary>
     public static Task ShareBytesAsync(byte[] bytes, string fileName, string title) =>
-        ShareExportService.ShareBytesAsync(bytes, string.Concat(fileName.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)), title, title);
+        ShareExportService.ShareBytesAsync(bytes, AlmeBex.Helpers.MarkReview.SanitizeFileName(fileName), title, title);
 
     /// <summary>
     /// Opens the file at <paramref name="url"/> in the app the system has for it. Where no app takes it,
