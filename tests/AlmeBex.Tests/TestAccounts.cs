@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Connectivity;
@@ -12,6 +13,11 @@ namespace AlmeBex.Tests;
 public static class TestAccounts
 {
     public const string Database = "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
+
+    /// <summary>The run keeps the app's data folder (session, licence cache, mirror) in a temporary folder of its own.</summary>
+    [ModuleInitializer]
+    internal static void OwnDataFolder() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("almebex-tests-").FullName);
 
     private sealed class Secrets : ISecretStore
     {
