@@ -43,7 +43,7 @@ public class ReadingReportTests
 
     /// <summary>
     /// A parent signs up in the app's container, imports a two-page text PDF through the library's
-    /// import and reads page 1 as the reading page saves a take ("the little cat sat on a mat").
+    /// import and reads page 1 as the reading page saves a take ("the little cat sat on a mat", heard in two timed segments).
     /// The report's view model is built by the container, its reanalysis hearing <paramref name="heard"/>.
     /// </summary>
     private static async Task<(IHost Host, ReadingReportViewModel Report, ISessionRepository Sessions, Guid SessionId)> ReadPageOneAsync(string heard = "")
@@ -74,7 +74,8 @@ public class ReadingReportTests
         var me = auth.CurrentUserId!.Value;
         var take = await new OralReadAloudSaver(sessions).SaveReadAloudAsync(PageTexts[0], "the little cat sat on a mat", "en", me,
             book.BookId, "test", "1", DateTimeOffset.Now, CancellationToken.None,
-            async (id, ct) => { wav.Position = 0; await sessions.AttachRecordingAsync(id, wav, "audio/wav", ct); });
+            async (id, ct) => { wav.Position = 0; await sessions.AttachRecordingAsync(id, wav, "audio/wav", ct); },
+            segments: [new("the little cat sat", TimeSpan.Zero, TimeSpan.FromSeconds(1.5)), new("on a mat", TimeSpan.FromSeconds(1.5), TimeSpan.FromSeconds(3))]);
 
         var reanalysis = new SessionReanalysisCoordinator(sessions,
             new ReadingReanalysisService(new Hears(heard), sessions, NullLogger<ReadingReanalysisService>.Instance),
@@ -101,6 +102,15 @@ public class ReadingReportTests
         Assert.Contains(row.StartedAt.LocalDateTime.ToString("d MMM yyyy"), text);
         Assert.Contains("Score: 86%", text);
         Assert.Contains("the→a", text);
+    }
+
+    [Fact]
+    public async Task FreshTakeHasACardForEachTimedSegment()
+    {
+        var (host, report, _, _) = await ReadPageOneAsync();
+        using var _ = host;
+
+        Assert.Equal([0, 1.5], Assert.Single(report.Readings).CellGroups.Select(g => g.ClipStart));
     }
 
     [Fact]

@@ -103,9 +103,9 @@ public sealed class BookImportService : IBookImportService
         var fileTitle = string.IsNullOrWhiteSpace(options.Title) ? result.Title : title;
 
         var pages = new List<ImportedPage>();
-        // "und" is the BCP 47 undetermined tag. It stays when no text option is set, when no page
-        // has text, or when the guess carries no tag.
-        string language = "und";
+        // The language the caller chose names the book. Without one, "und" (the BCP 47 undetermined
+        // tag) stays when no text option is set, when no page has text, or when the guess carries no tag.
+        string language = options.LanguageCode ?? "und";
         // With neither text option set, pages stays empty, so no page rows or images are written.
         if (options.IncludeOriginalText || options.IncludeCleanText)
         {
@@ -125,12 +125,12 @@ public sealed class BookImportService : IBookImportService
                 .Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
             var lex = new Lexicon(
                 texts, PinyinIndex.FromService(_pinyin));
-            // One default-language guess for the whole book (brief §16) —
+            // Unless one was chosen, one default-language guess for the whole book (brief §16) —
             // every page gets it; mixed-language books can split later.
             var detected = texts.Count == 0 ? LanguageGuess.Unknown
                 : LanguageGuesser.Guess(string.Join('\n', texts));
             // Every page gets the same language, whatever its own content.
-            language = detected.Tag ?? "und";
+            language = options.LanguageCode ?? detected.Tag ?? "und";
             foreach (var p in pages)
             {
                 p.Language = language;

@@ -21,11 +21,13 @@ public sealed class CloudAudioPlayer : ICloudAudioPlayer
     private readonly IAudioService _audio;
     private readonly ILogger<CloudAudioPlayer> _logger;
     /// <summary>
-    /// _gate guards _cts and the playing state.
+    /// _gate guards _cts, the clip's session and the playing and paused state.
     /// </summary>
     private readonly object _gate = new();
     private CancellationTokenSource _cts;
     private bool _isPlaying;
+    private IPlaybackSession _session;
+    private bool _paused;
 
 #pragma warning disable ZR0031 // optional-DI ILogger<T>
     public CloudAudioPlayer(
@@ -55,10 +57,31 @@ public sealed class CloudAudioPlayer : ICloudAudioPlayer
         {
             cts = _cts;
             _cts = null;
+            (_session, _paused) = (null, false);
             SetPlaying(false);
         }
 
         cts?.Cancel();
+    }
+
+    public void Pause()
+    {
+        lock (_gate)
+        {
+            if (_session is null || _paused) return;
+            _paused = true;
+            _ = _session.PauseAsync();
+        }
+    }
+
+    public void Resume()
+    {
+        lock (_gate)
+        {
+            if (!_paused) return;
+            _paused = false;
+            _ = _session.PlayAsync();
+        }
     }
 
     /// <summary>
@@ -81,8 +104,9 @@ public sealed class CloudAudioPlayer : ICloudAudioPlayer
         {
             await File.WriteAllBytesAsync(path, audio, cts.Token);
             await using var session = await _audio.CreatePlaybackSession(path);
+            lock (_gate) if (_cts == cts) _session = session;
             await session.PlayAsync();
-            while (!cts.IsCancellationRequested && session.IsPlaying)
+            while (!cts.IsCancellationRequested && (session.IsPlaying || _paused))
                 await Task.Delay(100, cts.Token);
         }
         catch (OperationCanceledException)
@@ -99,6 +123,7 @@ public sealed class CloudAudioPlayer : ICloudAudioPlayer
                 if (_cts == cts)
                 {
                     _cts = null;
+                    (_session, _paused) = (null, false);
                     SetPlaying(false);
                 }
             }

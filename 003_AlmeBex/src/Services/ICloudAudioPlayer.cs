@@ -11,4 +11,9 @@ public interface ICloudAudioPlayer
     Task PlayAsync(byte[] audio, CancellationToken ct);
 
     void Stop();
+
+    /// <summary>Holds the clip playing now where it is, until <see cref="Resume"/>.</summary>
+    void Pause();
+
+    void Resume();
 }

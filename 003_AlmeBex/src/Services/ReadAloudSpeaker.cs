@@ -56,6 +56,7 @@ internal sealed class ReadAloudSpeaker : IReadAloudSpeaker
     public void Pause()
     {
         _tts.Pause();
+        _cloudAudio.Pause();
         _spoken.Stop();
         if (_status == SpeechStatus.Speaking)
             _status = SpeechStatus.Paused;
@@ -64,6 +65,7 @@ internal sealed class ReadAloudSpeaker : IReadAloudSpeaker
     public void Resume()
     {
         _tts.Resume();
+        _cloudAudio.Resume();
         if (_status != SpeechStatus.Paused)
             return;
         _status = SpeechStatus.Speaking;

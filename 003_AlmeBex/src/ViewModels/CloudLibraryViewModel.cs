@@ -207,7 +207,7 @@ public partial class CloudLibraryViewModel : ObservableObject
 		new(BookLanguages.DisplayNames);
 
 	[ObservableProperty]
-	private int importLanguageIndex;
+	private int importLanguageIndex = BookLanguages.Codes.ToList().IndexOf("en");
 
 	/// <summary>
 	/// The book language the new book is indexed under: the selected display name mapped back to

@@ -750,10 +750,11 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
 
         _vm.IsPreparing = false;
         NotifyAudioState();
-        UpdatePlayPauseState();
         // This is reached only after StartAsync returns, so the read is treated as finished here.
         if (session is ReadAloudSession finished)
             FinishRead(finished);
+        // Refreshed once the speaker has ended, so IsReading drops with the run.
+        UpdatePlayPauseState();
     }
 
     public bool HasReadingSelection { [MethodImpl(MethodImplOptions.NoInlining)] get => _vm.HasReadingSelection; }

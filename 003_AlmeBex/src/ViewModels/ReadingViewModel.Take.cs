@@ -436,7 +436,8 @@ public partial class ReadingViewModel
                 {
                     await using var audio = File.OpenRead(audioPath);
                     await _sessions.AttachRecordingAsync(id, audio, "audio/wav", ct);
-                }, captureKind: Mode switch { ReadingMode.EchoGraded => "echo", ReadingMode.WholeBook => "whole-book", _ => null });
+                }, captureKind: Mode switch { ReadingMode.EchoGraded => "echo", ReadingMode.WholeBook => "whole-book", _ => null },
+                segments: TranscriptSegments);
             _lastSessionId = result.SessionId;
             _lastAudioPersisted = audioPath is not null;
             saved = true;

@@ -152,6 +152,7 @@ public partial class RecordingEditorViewModel : ObservableObject
             Playback.PropertyChanged += OnPlaybackPropertyChanged;
             Cuts.Clear();
             PendingCutStart = null;
+            PlayheadSeconds = 0;
             TotalDurationText = FormatSeconds(TotalDuration);
             AfterCutsChanged();
             RebuildWaveform();

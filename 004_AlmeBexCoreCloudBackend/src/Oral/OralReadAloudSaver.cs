@@ -33,6 +33,7 @@ namespace AlmeBex.Core.CloudBackend.Oral
         /// blocking the save.
         /// <paramref name="analysisAppVersion"/> is the scorer-specific version; when null the app version is used.
         /// <paramref name="captureKind"/> labels the session (e.g. "echo"); null for a plain reading.
+        /// <paramref name="segments"/> are the take's timed segments; without them the transcript is one untimed segment.
         /// </summary>
         public async Task<OralReadAloudResult> SaveReadAloudAsync(
             string reference,
@@ -46,14 +47,14 @@ namespace AlmeBex.Core.CloudBackend.Oral
             CancellationToken ct,
             Func<Guid, CancellationToken, Task>? attachRecording = null,
             string? analysisAppVersion = null,
-            string? captureKind = null)
+            string? captureKind = null,
+            IReadOnlyList<TranscriptSegment>? segments = null)
         {
             // Scoring runs before any save, so an exception from the calculator leaves nothing
             // stored.
             var (score, alignment) = ReadingScoreCalculator.CalculateAnalyzed(reference, transcript, language);
-            // This serializes the transcript as a JSON string literal, e.g. hi "there" becomes "hi
-            // \"there\"" with the quotes included.
-            var transcriptJson = JsonSerializer.Serialize(transcript);
+            // The segments are stored as the report reads them back.
+            var transcriptJson = JsonSerializer.Serialize(segments ?? [new TranscriptSegment(transcript, TimeSpan.Zero, TimeSpan.Zero)], AlignmentJson.Options);
 
             // The first save carries no analysis. Its only job is to obtain the server-minted id
             // that the recording and the analysis are both keyed to.
