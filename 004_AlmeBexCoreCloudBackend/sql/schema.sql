@@ -1373,9 +1373,9 @@ CREATE FUNCTION cloud_upsert_composition_prompt_language(p_composition_prompt_la
     SELECT update_current_profile(jsonb_build_object('composition_prompt_language', p_composition_prompt_language))
 $$;
 
-CREATE FUNCTION cloud_upsert_school_level(p_school_level text, p_school_year_start_month integer) RETURNS void LANGUAGE sql AS $$
+CREATE FUNCTION cloud_upsert_school_level(p_school_level text, p_school_year_start_month integer, p_user_id uuid DEFAULT NULL) RETURNS void LANGUAGE sql AS $$
     SELECT update_current_profile(jsonb_build_object('current_school_level', p_school_level,
-                                                     'school_year_start_month', p_school_year_start_month))
+                                                     'school_year_start_month', p_school_year_start_month), p_user_id)
 $$;
 
 -- ---------------------------------------------------------------- consent, devices, trials

@@ -6,6 +6,8 @@ using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.ViewModels;
 using Microsoft.Extensions.Logging.Abstractions;
+using Supabase.Gotrue.Exceptions;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace AlmeBex.Tests;
@@ -49,6 +51,26 @@ public class FamilyTests
         Assert.Equal("some", (await profiles.GetAsync(target, "zh"))?.HomeChinese);
         Assert.Equal(new DateOnly(2017, 5, 1), await profiles.GetBirthDateAsync(target));
         Assert.Null(await profiles.GetAsync(parent.CurrentUserId!.Value, "zh"));
+    }
+
+    [Fact]
+    public async Task AResetCodeAndANewPasswordReplaceTheOldPassword()
+    {
+        var (client, auth, _, email) = await TestAccounts.SignUpAsync(null);
+        await auth.SignOutAsync();
+
+        // The sign-in page's "Forgot password?", then its code, new and confirm boxes.
+        TestAccounts.ActAsUiThread();
+        var signIn = new SignInViewModel(auth, NullLogger<SignInViewModel>.Instance) { Email = email };
+        await signIn.ForgotPasswordCommand.ExecuteAsync(null);
+        var mail = await File.ReadAllTextAsync(Path.Combine(client.Auth.MailFolder, email + ".txt"));
+        (signIn.ConfirmationCode, signIn.Password, signIn.ConfirmPassword) = (Regex.Match(mail, @"code is (\d+)").Groups[1].Value, "battery staple", "battery staple");
+        await signIn.ConfirmResetCommand.ExecuteAsync(null);
+        Assert.Null(signIn.ErrorMessage);
+
+        await auth.SignOutAsync();
+        await Assert.ThrowsAsync<GotrueException>(() => auth.SignInWithPasswordAsync(email, "correct horse"));
+        await auth.SignInWithPasswordAsync(email, "battery staple");
     }
 
 }

@@ -59,12 +59,14 @@ public partial class FamilyMembersViewModel : ObservableObject
 
     private void OnUsersChanged() => _ = RebuildAsync();
 
-    /// <summary>Renames a member; the role stays as it is (the family's roles are set through invites).</summary>
+    /// <summary>Renames a member; an Admin set to Editor is demoted.</summary>
     public async Task UpdateProfileAsync(Guid userId, string? displayName, UserRole role)
     {
         try
         {
             await _users.UpdateProfileAsync(userId, displayName, CancellationToken.None);
+            if (role == UserRole.Editor && Members.FirstOrDefault(m => m.Member.Id == userId)?.Role == UserRole.Admin)
+                await _users.DemoteAdminAsync(userId, CancellationToken.None);
             await RebuildAsync();
         }
         catch (Exception ex)

@@ -240,7 +240,7 @@ public partial class ReaderProfileViewModel : ObservableObject
     /// <summary>A marks-only form needs no consent; the survey form does.</summary>
     private bool CanSave() => !IsBusy && (IsMarksOnly || ConsentChecked);
 
-    /// <summary>Stores the survey answers as the reader's profile, with the birth date when one is given.</summary>
+    /// <summary>Stores the survey answers as the reader's profile, with the birth date and school level when given.</summary>
     [RelayCommand(CanExecute = nameof(CanSave))]
     private async Task SaveAsync()
     {
@@ -266,6 +266,8 @@ public partial class ReaderProfileViewModel : ObservableObject
                 _hadProfile = true;
                 if (BirthDate is { } birth)
                     await _profiles.SetBirthDateAsync(userId, DateOnly.FromDateTime(birth.Date));
+                if (CurrentSchoolLevel?.Code is { } level)
+                    await _profiles.SetCurrentSchoolLevelAsync(userId, level, SchoolYearStartMonthChoice?.Month);
             }
             StatusMessage = "Saved.";
             CloseRequested?.Invoke(this, EventArgs.Empty);

@@ -58,6 +58,12 @@ public partial class SignInViewModel : ObservableObject
     /// <summary>Confirmation field captured during sign-up; must match Password.</summary>
     [ObservableProperty] private string confirmPassword = string.Empty;
 
+    /// <summary>True once a reset code has been sent: the code and a new password replace the password.</summary>
+    [ObservableProperty] private bool isResetConfirmStep;
+
+    /// <summary>The emailed password reset code.</summary>
+    [ObservableProperty] private string confirmationCode = string.Empty;
+
     /// <summary>Resend button label — shows "Resend" or "Resend in 47s".</summary>
     [ObservableProperty] private string resendCodeLabel = "Resend";
 
@@ -315,9 +321,11 @@ public partial class SignInViewModel : ObservableObject
         Password = string.Empty;
         ConfirmPassword = string.Empty;
         OtpCode = string.Empty;
+        ConfirmationCode = string.Empty;
         UsePassword = false;
         HasSentCode = false;
         IsSignUp = false;
+        IsResetConfirmStep = false;
         // StopThrottle also unlocks Resend, so a countdown from the old address doesn't carry over
         // to a new one.
         StopThrottle();
@@ -677,8 +685,8 @@ public partial class SignInViewModel : ObservableObject
                 // The wording doesn't confirm whether the address has an account.
                 InfoMessage = "If that email has an account, a reset code has been sent.";
                 UsePassword = false;
-                // Moves to the code step; no new code window is started here.
-                HasSentCode = true;
+                // Moves to the reset step, where the code and a new password replace the password.
+                IsResetConfirmStep = true;
             }
             else
             {
@@ -709,6 +717,65 @@ public partial class SignInViewModel : ObservableObject
             _logger.LogError(ex, "Error sending password reset");
             _telemetry.TrackEvent("auth_password_reset_failed", new() { ["reason"] = ex.GetType().Name });
             ErrorMessage = "Could not send the reset email. Please try again.";
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    /// <summary>
+    /// Completes a password reset: the emailed code signs the account in, then the new password
+    /// replaces the old one.
+    /// </summary>
+    [RelayCommand]
+    private async Task ConfirmResetAsync()
+    {
+        var email = (Email ?? string.Empty).Trim();
+        var code = (ConfirmationCode ?? string.Empty).Trim();
+        if (string.IsNullOrEmpty(code))
+        {
+            ErrorMessage = "Enter the code we sent to your email.";
+            return;
+        }
+
+        if (string.IsNullOrEmpty(Password) || Password.Length < 8)
+        {
+            ErrorMessage = "Password must be at least 8 characters.";
+            return;
+        }
+
+        if (Password != ConfirmPassword)
+        {
+            ErrorMessage = "Passwords do not match.";
+            return;
+        }
+
+        IsBusy = true;
+        ClearMessages();
+        try
+        {
+            var result = await AuthResult.Of(async () =>
+            {
+                await _auth.VerifySignInCodeAsync(email, code);
+                await _auth.SetPasswordAsync(Password);
+            });
+            if (result.Succeeded)
+            {
+                _telemetry.TrackEvent("auth_password_reset_completed");
+                IsResetConfirmStep = false;
+            }
+            else
+            {
+                _telemetry.TrackEvent("auth_password_reset_failed", new() { ["reason"] = result.Error ?? "unknown" });
+                ErrorMessage = result.Error;
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error resetting password");
+            _telemetry.TrackEvent("auth_password_reset_failed", new() { ["reason"] = ex.GetType().Name });
+            ErrorMessage = "Could not reset the password. Please try again.";
         }
         finally
         {

@@ -144,7 +144,7 @@ public sealed partial class HomePage : Page
         {
             await _onboarding.SetVideoShownAsync(id);
         }
-        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("Education")));
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("Help")));
     }
 
     private void OnAddChild(object sender, RoutedEventArgs e)

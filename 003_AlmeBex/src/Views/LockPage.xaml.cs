@@ -59,8 +59,9 @@ public sealed partial class LockPage
 
     private void OnPinChanged(object sender, RoutedEventArgs e)
     {
-        // Any edit clears the previous status so an old message does not linger.
-        _vm.ErrorMessage = null;
+        // Any edit clears the previous status so an old message does not linger; the box emptied
+        // after an attempt keeps that attempt's message.
+        if (PinBox.Password.Length > 0) _vm.ErrorMessage = null;
     }
 
     private void OnPinKeyDown(object sender, KeyRoutedEventArgs e)

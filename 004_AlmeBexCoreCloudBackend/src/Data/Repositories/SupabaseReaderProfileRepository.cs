@@ -334,7 +334,8 @@ public sealed partial class SupabaseReaderProfileRepository : IReaderProfileRepo
             var parameters = new Dictionary<string, object?>
             {
                 ["p_school_level"] = schoolLevel,
-                ["p_school_year_start_month"] = schoolYearStartMonth
+                ["p_school_year_start_month"] = schoolYearStartMonth,
+                ["p_user_id"] = userId
             };
             await _supabase.Rpc("cloud_upsert_school_level", parameters);
         }
