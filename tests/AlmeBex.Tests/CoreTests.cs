@@ -4,6 +4,7 @@ using AlmeBex.Core.CloudBackend.License;
 using AlmeBex.Core.Models;
 using AlmeBex.Core.Reading;
 using AlmeBex.Core.Spelling;
+using AlmeBex.Core.Text;
 using AlmeBex.Licensing.Contracts;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -115,5 +116,13 @@ public class CoreTests
         Assert.Equal([100d, 40d, 100d, null], words.Select(SpellingMarkFormat.WordMark));
         Assert.Equal(80, SpellingMarkFormat.OverallMark(words));
         Assert.Equal("Good work — most words are right.", SpellingMarkFormat.HeadlineComment(words));
+    }
+
+    [Fact]
+    public void ShippedCompositionTableGivesACharactersRadicalAndStrokes()
+    {
+        var he = new CharacterCompositionService().Of("河")!;
+
+        Assert.Equal(("水", "water", 85, 5, 8), (he.Radical.Glyph, he.Radical.Meaning, he.RadicalNumber, he.ResidualStrokes, he.TotalStrokes));
     }
 }

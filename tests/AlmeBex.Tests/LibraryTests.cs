@@ -193,4 +193,23 @@ public class LibraryTests
         await resumed.LoadActiveSessionAsync();
         Assert.Equal(last.Id, resumed.SelectedBook?.Id);
     }
+
+    [Fact]
+    public void BookDialogGradesCharactersByTheirShippedHskBands()
+    {
+        using var host = AppServices.Build();
+        TestAccounts.ActAsUiThread();
+        var editor = host.Services.GetRequiredService<CloudBookEditorViewModel>();
+        editor.OpenSuggestBookEditCommand.Execute(null);
+
+        string Grade(string chars)
+        {
+            editor.SuggestBook.Chars = chars;
+            editor.CalculateGradeCommand.Execute(null);
+            return editor.SuggestBook.Grade!;
+        }
+
+        Assert.Equal("1", Grade("爱八爸吧"));
+        Assert.Equal("7", Grade("丁丐乞乓"));
+    }
 }

@@ -90,7 +90,7 @@ public sealed partial class WordListPlayPage : Page
     private void ApplyLayout()
     {
         // The characters of the current card, as the breakdown lists them.
-        int count = _vm.CardBreakdownItems.Count;
+        int count = _vm.CardBreakdown.Count;
         // Precedence is test-finished, then a started session mapped by word
         // count, else "teach". For example, a started session with 3 words gives "triple", and any
         // count outside 0-4 gives "ungroup".
