@@ -691,6 +691,9 @@ public partial class WordListPlayViewModel : ObservableObject
             CardBreakdown.Add(new CharacterBreakdownItem(character, _composition.Of(character), _pinyin));
     }
 
+    /// <summary>Stepping to another card breaks that card down instead.</summary>
+    partial void OnFlashIndexChanged(int value) => RefreshCardBreakdown();
+
     /// <summary>The answers to choose from in the current recall round, in the order they are shown.</summary>
     public ObservableCollection<RecallOptionVm> RecallOptions { get; } = [];
 

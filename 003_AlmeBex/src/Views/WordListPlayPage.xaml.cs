@@ -194,7 +194,7 @@ public sealed partial class WordListPlayPage : Page
         WordsColumn.MaxWidth = beside ? ColumnMaxWidth : double.PositiveInfinity;
         WordsPanel.HorizontalAlignment = beside ? HorizontalAlignment.Stretch : HorizontalAlignment.Center;
         Grid.SetColumn(WordsPanel, beside ? 1 : 0);
-        Grid.SetRow(WordsPanel, beside ? 0 : 1);
+        Grid.SetRow(WordsPanel, beside ? 3 : 1);
         Grid.SetColumnSpan(WordsPanel, beside ? 2 : 1);
         // The row span is reset on every call, so the panel never keeps a span from earlier.
         Grid.SetRowSpan(WordsPanel, 1);
