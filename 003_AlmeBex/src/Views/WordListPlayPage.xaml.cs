@@ -90,7 +90,7 @@ public sealed partial class WordListPlayPage : Page
     private void ApplyLayout()
     {
         // The characters of the current card, as the breakdown lists them.
-        int count = _vm.CardBreakdownItems.Count;
+        int count = _vm.CardBreakdown.Count;
         // Precedence is test-finished, then a started session mapped by word
         // count, else "teach". For example, a started session with 3 words gives "triple", and any
         // count outside 0-4 gives "ungroup".
@@ -194,7 +194,7 @@ public sealed partial class WordListPlayPage : Page
         WordsColumn.MaxWidth = beside ? ColumnMaxWidth : double.PositiveInfinity;
         WordsPanel.HorizontalAlignment = beside ? HorizontalAlignment.Stretch : HorizontalAlignment.Center;
         Grid.SetColumn(WordsPanel, beside ? 1 : 0);
-        Grid.SetRow(WordsPanel, beside ? 0 : 1);
+        Grid.SetRow(WordsPanel, beside ? 3 : 1);
         Grid.SetColumnSpan(WordsPanel, beside ? 2 : 1);
         // The row span is reset on every call, so the panel never keeps a span from earlier.
         Grid.SetRowSpan(WordsPanel, 1);
