@@ -68,7 +68,8 @@ public static class AppServices
         services.AddSingleton<ISecretStore>(new FileSecretStore(Path.Combine(DataFolder, "secrets.json")));
         services.AddSingleton<SupabaseSessionPersistence>();
         services.AddSingleton(sp => new Supabase.Client(options.Supabase.Url, options.Supabase.AnonKey,
-            new Supabase.SupabaseOptions { SessionHandler = sp.GetRequiredService<SupabaseSessionPersistence>() }));
+            new Supabase.SupabaseOptions { SessionHandler = sp.GetRequiredService<SupabaseSessionPersistence>(),
+                StorageRoot = configuration["CloudBackend:Supabase:StorageRoot"] }));
         services.AddSingleton<IConnectivity, DefaultConnectivity>();
         services.AddSingleton<SupabaseAuthService>();
         services.AddSingleton<IAuthService>(sp => sp.GetRequiredService<SupabaseAuthService>());

@@ -332,7 +332,7 @@ END $$;
 CREATE TRIGGER book_reading_grades_reader BEFORE INSERT OR UPDATE ON book_reading_grades
     FOR EACH ROW EXECUTE FUNCTION book_reading_grades_reader();
 
--- The library's history: the row as it was before each change to a book or page.
+-- The library's history: the row as it was before each change to a book or page (a book's soft delete as 'DELETE').
 CREATE TABLE library_history (
     id bigint GENERATED ALWAYS AS IDENTITY PRIMARY KEY,
     family_id uuid,
@@ -351,7 +351,9 @@ DECLARE
 BEGIN
     IF TG_TABLE_NAME = 'books' THEN
         INSERT INTO library_history (family_id, book_id, op, old_row)
-        VALUES (r.family_id, r.id, TG_OP, CASE WHEN TG_OP = 'INSERT' THEN NULL ELSE to_jsonb(OLD) END);
+        VALUES (r.family_id, r.id,
+                CASE WHEN TG_OP = 'UPDATE' AND OLD.deleted_at IS NULL AND NEW.deleted_at IS NOT NULL THEN 'DELETE' ELSE TG_OP END,
+                CASE WHEN TG_OP = 'INSERT' THEN NULL ELSE to_jsonb(OLD) END);
     ELSE
         INSERT INTO library_history (family_id, book_id, page_id, op, old_row)
         VALUES ((SELECT family_id FROM books WHERE id = r.book_id), r.book_id, r.id, TG_OP,
@@ -1194,6 +1196,7 @@ BEGIN
        OR actor.family_id IS DISTINCT FROM (SELECT family_id FROM users WHERE id = p_reader_id) THEN
         PERFORM not_allowed();
     END IF;
+    IF teacher.id IS NULL THEN RAISE EXCEPTION 'No teacher with that email' USING HINT = 'teacher_not_found'; END IF;
     SELECT id INTO grant_id FROM reader_access_grants
     WHERE reader_id = p_reader_id AND teacher_email = lower(trim(p_teacher_email)) AND status IN ('pending', 'active');
     IF grant_id IS NOT NULL THEN
@@ -1440,7 +1443,7 @@ END $$;
 -- ---------------------------------------------------------------- library history
 
 -- The changes to the family's library over the last seven days, grouped by who made them and
--- when (one group an author and hour), newest first.
+-- when (one group an author and hour; a book's delete a group of its own), newest first.
 CREATE FUNCTION library_changes_since_previous_sign_in(p_book_id uuid)
     RETURNS TABLE (changed_from timestamptz, changed_to timestamptz, changed_by_name text, is_restore boolean,
                    books_changed integer, pages_changed integer)
@@ -1454,7 +1457,7 @@ CREATE FUNCTION library_changes_since_previous_sign_in(p_book_id uuid)
     WHERE h.family_id IN (SELECT family_id FROM users WHERE id IN (SELECT current_profile_ids()))
       AND (p_book_id IS NULL OR h.book_id = p_book_id)
       AND h.changed_at > now() - interval '7 days'
-    GROUP BY h.changed_by, h.is_restore, date_trunc('hour', h.changed_at)
+    GROUP BY h.changed_by, h.is_restore, date_trunc('hour', h.changed_at), CASE WHEN h.op = 'DELETE' AND h.page_id IS NULL THEN h.id END
     ORDER BY max(h.changed_at) DESC
 $$;
 

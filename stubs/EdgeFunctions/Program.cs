@@ -6,6 +6,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
+using AlmeBex.Core.Text;
+using AlmeBex.Core.Text.Lexicon;
+using AlmeBex.Core.Text.Segmentation;
 using EdgeFunctions;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -83,20 +86,24 @@ app.MapPost("/functions/v1/{name}", async (string name, HttpRequest http) =>
         case "scale-oral-feedback":
             return Json(Text.OralFeedback(req));
         case "almebex-translate":
-            // No translation engine here: each lane echoes its source (pinyin takes the caller's hint when given).
+            // No translation engine here: the English lane echoes its source. Pinyin (the caller's hint when given) is read
+            // from the CC-CEDICT index the core ships, as the reading page reads it: one syllable a Han character.
             bool wantPinyin = (bool?)req["wantPinyin"] ?? false, wantEnglish = (bool?)req["wantEnglish"] ?? false;
+            var pinyinIndex = PinyinIndex.FromService(new OfflinePinyinService());
+            string Pinyin(string? text) => string.Join(' ', Scripts.HanRuns(text).SelectMany(pinyinIndex.Words)
+                .SelectMany(w => w.Reading?.Split(' ') is { } s && s.Length == w.Word.Length ? s : [w.Reading ?? w.Word]));
             if (req["items"] is JsonArray items)
             {
                 var list = items.Select(i => (string?)i ?? "").ToList();
                 var hints = req["pinyinHints"]?.AsArray().Select(h => (string?)h).ToList();
                 return Json(new
                 {
-                    pinyinItems = wantPinyin ? list.Select((s, i) => hints?.ElementAtOrDefault(i) ?? s) : null,
+                    pinyinItems = wantPinyin ? list.Select((s, i) => hints?.ElementAtOrDefault(i) ?? Pinyin(s)) : null,
                     englishItems = wantEnglish ? list : null,
                 });
             }
             var source = (string?)req["text"] ?? (string?)req["chinese"];
-            return Json(new { pinyin = wantPinyin ? (string?)req["pinyinHint"] ?? source : null, english = wantEnglish ? source : null });
+            return Json(new { pinyin = wantPinyin ? (string?)req["pinyinHint"] ?? Pinyin(source) : null, english = wantEnglish ? source : null });
         case "almebex-normalize-page":
             // No model here: the page's lines are trimmed, runs of spaces closed up and blank-line runs cut to one.
             return Json(new { text = Text.Normalize((string?)req["text"]), language = (string?)req["language"] });

@@ -8,7 +8,7 @@ namespace Supabase;
 public class SupabaseOptions
 {
     public Gotrue.Interfaces.IGotrueSessionPersistence<Gotrue.Session>? SessionHandler { get; set; }
-    /// <summary>Folder that holds the storage buckets; default &lt;LocalApplicationData&gt;/AlmeBex/storage.</summary>
+    /// <summary>Folder that holds the storage buckets; default /tmp/almebex-storage.</summary>
     public string? StorageRoot { get; set; }
     /// <summary>Folder the sign-in service writes its mails to; default /tmp/almebex-mail.</summary>
     public string? MailFolder { get; set; }

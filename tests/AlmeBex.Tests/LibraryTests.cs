@@ -103,6 +103,37 @@ public class LibraryTests
     }
 
     [Fact]
+    public async Task BookImportedAndDeletedWithinTheHourIsRestoredWithItsPages()
+    {
+        using var host = AppServices.Build();
+        var services = host.Services;
+        await TestAccounts.ConfirmAsync(services.GetRequiredService<IAuthService>(), services.GetRequiredService<Supabase.Client>(), "Undo family");
+        string[] texts = ["The frog sat.", "The frog swam."];
+        var pdf = Path.Combine(Directory.CreateTempSubdirectory("almebex-undo-").FullName, "frogs.pdf");
+        using (var file = File.Create(pdf))
+        using (var document = SKDocument.CreatePdf(file))
+        using (var font = new SKFont(SKTypeface.Default, 24))
+        using (var ink = new SKPaint { Color = SKColors.Black })
+            foreach (var text in texts)
+            {
+                document.BeginPage(400, 200).DrawText(text, 40, 100, font, ink);
+                document.EndPage();
+            }
+
+        // The same parent imports the book and deletes it minutes later: the delete is the newest restore point.
+        var book = await services.GetRequiredService<IBookImportService>().ImportAsync(pdf, new BookImportOptions { Title = "Frogs", LanguageCode = "en" });
+        var books = services.GetRequiredService<IBookRepository>();
+        await books.DeleteAsync(book.BookId);
+        var history = services.GetRequiredService<ILibraryHistoryService>();
+        var point = (await history.GetHistoryAsync())[0].RestorePoint;
+        Assert.True(Assert.Single(await history.PlanRestoreAsync(point)).HasRestorableChanges);
+        await history.RestoreAsync(point);
+
+        Assert.Null((await books.GetByIdAsync(book.BookId))!.DeletedAt);
+        Assert.Equal(texts, (await services.GetRequiredService<IPageRepository>().GetForBookAsync(book.BookId)).Select(p => p.ReferenceText?.Trim()));
+    }
+
+    [Fact]
     public async Task AssignmentSetForAStudentLandsUnderTheStudentWhoStartsAndTicksIt()
     {
         var teacher = await SignUpAsync("Teacher's family");

@@ -49,4 +49,15 @@ public class SharingTests
         Assert.Equal(["The frog sat."], (await student.Pages.GetForBookAsync(copy.Id)).Select(p => p.ReferenceText));
         Assert.True((await sharing.ShareBookAsync(bookId, stranger.Auth.CurrentUserId!.Value, default)).IsFailed);
     }
+
+    [Fact]
+    public async Task AGrantToAnAddressOfNoAccountIsRefused()
+    {
+        var student = await SignUpAsync("Student's family");
+        var grants = new SupabaseReaderAccessGrantRepository(student.Client, student.Auth, student.Gate, NullLogger<SupabaseReaderAccessGrantRepository>.Instance);
+        var studentId = student.Auth.CurrentUserId!.Value;
+
+        await Assert.ThrowsAnyAsync<Exception>(() => grants.InviteTeacherAsync(studentId, $"nobody-{Guid.NewGuid():N}@example.test"));
+        Assert.Empty(await grants.ListReaderTeachersAsync(studentId));
+    }
 }

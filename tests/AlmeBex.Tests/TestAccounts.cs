@@ -14,10 +14,16 @@ public static class TestAccounts
 {
     public const string Database = "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
 
-    /// <summary>The run keeps the app's data folder (session, licence cache, mirror) in a temporary folder of its own.</summary>
+    /// <summary>
+    /// The run keeps the app's data folder (session, licence cache, mirror) in a temporary folder of its own, and the
+    /// storage buckets, one for all its accounts as on the machine, in another.
+    /// </summary>
     [ModuleInitializer]
-    internal static void OwnDataFolder() =>
+    internal static void OwnDataFolder()
+    {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("almebex-tests-").FullName);
+        Environment.SetEnvironmentVariable("CloudBackend__Supabase__StorageRoot", Directory.CreateTempSubdirectory("almebex-storage-").FullName);
+    }
 
     private sealed class Secrets : ISecretStore
     {
@@ -27,13 +33,13 @@ public static class TestAccounts
         public void Remove(string key) => _values.Remove(key);
     }
 
-    /// <summary>An account of its own client (its own mail and storage folders) signs up; with a family name it makes that family.</summary>
+    /// <summary>An account of its own client (its own mail folder) signs up; with a family name it makes that family.</summary>
     public static async Task<(Supabase.Client Client, SupabaseAuthService Auth, DefaultConnectivity Connectivity, string Email)> SignUpAsync(string? familyName)
     {
         var client = new Supabase.Client(Database, options: new Supabase.SupabaseOptions
         {
             MailFolder = Directory.CreateTempSubdirectory("almebex-mail-").FullName,
-            StorageRoot = Directory.CreateTempSubdirectory("almebex-storage-").FullName,
+            StorageRoot = Environment.GetEnvironmentVariable("CloudBackend__Supabase__StorageRoot"),
         });
         var connectivity = new DefaultConnectivity(NullLogger<DefaultConnectivity>.Instance);
         var auth = new SupabaseAuthService(client, new SupabaseSessionPersistence(new Secrets()), connectivity,

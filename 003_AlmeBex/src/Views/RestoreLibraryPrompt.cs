@@ -73,7 +73,7 @@ public static class RestoreLibraryPrompt
             status.Text = Strings.PreviewingRestoredVersion;
             try
             {
-                var planned = await history.PlanRestoreAsync(selected);
+                var planned = (await history.PlanRestoreAsync(selected)).Where(line => line.HasRestorableChanges).ToList();
                 if (version != planVersion) return;
                 // The preview lists at most 8 titles.
                 var planValues = planned.Select(line => line.Title).Take(8).ToList();

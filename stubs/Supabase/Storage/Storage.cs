@@ -24,8 +24,8 @@ namespace Supabase.Storage
 
     public class Client(string? root = null)
     {
-        /// <summary>Default &lt;LocalApplicationData&gt;/AlmeBex/storage.</summary>
-        public string Root { get; } = root ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlmeBex", "storage");
+        /// <summary>Default /tmp/almebex-storage: one folder for the machine, as the database behind it is one.</summary>
+        public string Root { get; } = root ?? Path.Combine(Path.GetTempPath(), "almebex-storage");
 
         public StorageFileApi From(string id) => new(Root, id);
     }
