@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using AlmeBex.Core.CloudBackend.Ai;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Connectivity;
 using AlmeBex.Core.CloudBackend.Data.Blob;
@@ -8,12 +10,15 @@ using AlmeBex.Core.Navigation;
 using AlmeBex.Core.Spelling;
 using AlmeBex.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
+using SkiaSharp;
 using Xunit;
 
 namespace AlmeBex.Tests;
 
 /// <summary>Spelling lists, their reports and school test results; needs the local cloud database that .ci/db starts.</summary>
+[Collection(nameof(EdgeServer))]
 public class SpellingTests
 {
     /// <summary>A parent signs up, confirms the mailed code and makes a family.</summary>
@@ -139,6 +144,116 @@ public class SpellingTests
         await WaitForAsync(() => results.QueryAsync(auth.CurrentUserId, bookId).Result.Count > 0);
         await Task.Delay(500);
         Assert.Single(await results.QueryAsync(auth.CurrentUserId, bookId));
+    }
+
+    [Fact]
+    public async Task CardGameCompletesAfterItsLastCardAndSavesItsResult()
+    {
+        var microphone = Path.Combine(Directory.CreateTempSubdirectory("almebex-mic-").FullName, "mic.wav");
+        await Process.Start("espeak-ng", ["-w", microphone, "cat"])!.WaitForExitAsync();
+        var (host, auth) = await AppAsync("Card game family", ("AlmeBex__Devices__MicrophoneWav", microphone));
+        using var _ = host;
+        var bookId = await ListAsync(host, auth, BookContentType.List, "cat\ndog");
+
+        TestAccounts.ActAsUiThread();
+        var player = host.Services.GetRequiredService<WordListPlayViewModel>();
+        await player.LoadAsync(bookId);
+        await WaitForAsync(() => player.CardCount == 2);
+        player.SecondsPerCard = 1;
+        player.StartGameCommand.Execute(null);
+        for (var card = 0; card < 2; card++)
+            await player.CardSlotClickCommand.ExecuteAsync(player.GameSlots.First(s => s.Card is not null));
+
+        Assert.Equal(CardGameState.Complete, player.GameState);
+        var saved = Assert.Single(await host.Services.GetRequiredService<IGameResultRepository>().QueryAsync(auth.CurrentUserId, bookId));
+        Assert.Equal(2, saved.CardsPlayed);
+        Assert.NotEmpty(player.LeaderboardRows);
+    }
+
+    [Fact]
+    public async Task ReCheckedWordThatIsNowRightNeedsNoReview()
+    {
+        var (host, _) = await AppAsync("Re-check family");
+        using var __ = host;
+        var sessions = host.Services.GetRequiredService<ISpellingSessionRepository>();
+        var bookId = Guid.NewGuid();
+        var session = await sessions.StartSessionAsync(bookId, 0, SpellingMode.Test);
+        await sessions.AddSubmissionAsync(new SpellingSubmission
+        {
+            SessionId = session.Id, WordText = "cat", Kind = SpellingSubmissionKind.Handwriting, NeedsParentReview = true,
+            Feedback = "\"cat\" was not found on the page.", CreatedAt = DateTimeOffset.UtcNow,
+        });
+        // The corrected sheet, as a re-check reads it.
+        await sessions.SetSheetPathsAsync(session.Id, [await sessions.UploadSubmissionPhotoAsync(session.Id, Printed("cat"))]);
+
+        var report = host.Services.GetRequiredService<SpellingSessionReportViewModel>();
+        await report.LoadAsync(new SpellingSessionReportRequest(session.Id, bookId, 0, SpellingMode.Test, "Reader", "Week 1", null, "en",
+            null, null, 1, 0));
+        await report.ReanalyseCommand.ExecuteAsync(null);
+
+        var word = Assert.Single(await sessions.GetSubmissionsAsync(session.Id));
+        Assert.Equal((true, false, "cat", ""), (word.IsCorrect, word.NeedsParentReview, word.Transcription, word.Feedback));
+        Assert.Equal("Right", Assert.Single(report.WordCards).StatusText);
+        Assert.NotEqual(SpellingFlowText.English.ReportNeedsReview, report.HeadlineText);
+    }
+
+    [Fact]
+    public async Task SchoolTestWordsLandOnTheirOwnRowsWithItsNotesAndPhotoUnderTheReader()
+    {
+        var photo = Path.Combine(Directory.CreateTempSubdirectory("almebex-school-").FullName, "test.png");
+        await File.WriteAllBytesAsync(photo, Printed("dog"));
+        var (host, auth) = await AppAsync("School test family", ("AlmeBex__Devices__PickFiles__0", photo));
+        using var _ = host;
+        var bookId = await ListAsync(host, auth, BookContentType.SpellingList, "cat\ndog\nbird");
+
+        TestAccounts.ActAsUiThread();
+        var report = host.Services.GetRequiredService<SpellingPortfolioViewModel>();
+        await report.InitializeAsync();
+        report.SelectedSet = report.Sets.Single();
+        await WaitForAsync(() => report.Sections.Count == 1);
+        report.SelectedSection = report.Sections[0];
+        await WaitForAsync(() => report.ShowSchoolTest);
+        await report.ReadSchoolPhotoCommand.ExecuteAsync("file");
+        await report.SaveSchoolResultCommand.ExecuteAsync(null);
+
+        var results = host.Services.GetRequiredService<ISchoolSpellingResultRepository>();
+        var saved = (await results.GetAsync(auth.CurrentUserId!.Value, bookId, 0))!;
+        Assert.Equal([("cat", false), ("dog", true), ("bird", false)],
+            (await results.GetWordsAsync(saved.Id)).OrderBy(w => w.Ordinal).Select(w => (w.WordText, w.IsCorrect == true)));
+        Assert.Equal(report.SchoolTestNotes, saved.Notes);
+        Assert.StartsWith($"{auth.CurrentAuthUserId}/", Assert.Single(saved.PhotoBlobPaths));
+    }
+
+    /// <summary>The app's container against the edge-function server and the given settings, with a parent signed up into a new family and AI turned on.</summary>
+    private static async Task<(IHost Host, IAuthService Auth)> AppAsync(string family, params (string Key, string Value)[] settings)
+    {
+        settings = [("CloudBackend__Supabase__FunctionsUrl", await EdgeServer.UrlAsync()), .. settings];
+        foreach (var (key, value) in settings) Environment.SetEnvironmentVariable(key, value);
+        var host = AppServices.Build();
+        foreach (var (key, _) in settings) Environment.SetEnvironmentVariable(key, null);
+        var auth = host.Services.GetRequiredService<IAuthService>();
+        await TestAccounts.ConfirmAsync(auth, host.Services.GetRequiredService<Supabase.Client>(), family);
+        await host.Services.GetRequiredService<IAiConsentService>().EnableBothAsync();
+        return (host, auth);
+    }
+
+    private static async Task<Guid> ListAsync(IHost host, IAuthService auth, BookContentType type, string text)
+    {
+        var bookId = await host.Services.GetRequiredService<IBookRepository>().CreateDraftAsync(new NewBookDraft(
+            (await auth.GetFamilyIdAsync())!.Value, auth.CurrentUserId!.Value, "Week 1", ContentType: type));
+        await host.Services.GetRequiredService<IPageRepository>().CreateAsync(bookId, 1, text, null);
+        return bookId;
+    }
+
+    /// <summary>A photo of the words printed on a line.</summary>
+    private static byte[] Printed(string words)
+    {
+        using var surface = SKSurface.Create(new SKImageInfo(640, 200));
+        surface.Canvas.Clear(SKColors.White);
+        using var font = new SKFont(SKTypeface.Default, 72);
+        using var ink = new SKPaint { Color = SKColors.Black, IsAntialias = true };
+        surface.Canvas.DrawText(words, 40, 130, font, ink);
+        return surface.Snapshot().Encode(SKEncodedImageFormat.Png, 100).ToArray();
     }
 
     private static async Task WaitForAsync(Func<bool> done)

@@ -70,12 +70,12 @@ public sealed class CardGameEngine
     }
 
     /// <summary>
-    /// Complete only when nothing is queued, nothing is held in undealt and every slot is empty.
+    /// Complete once nothing is queued and every slot is empty.
     /// </summary>
     public bool IsComplete
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        get => undeal.Count + undealt.Count == 0 && slots.All(slot => slot is null);
+        get => undeal.Count == 0 && slots.All(slot => slot is null);
     }
 
     public bool AllScored

@@ -128,7 +128,7 @@ public sealed class EditorCloudSync(EditorStore db, IBookRepository books, IPage
                 var familyId = await auth.GetFamilyIdAsync(ct)
                     ?? throw new InvalidOperationException("Join or create a family before adding books.");
                 var cloudId = await books.CreateDraftAsync(new NewBookDraft(familyId, auth.CurrentUserId ?? Guid.Empty,
-                    book.Title, book.Author, book.ContentType), ct);
+                    book.Title, book.Author, book.ContentType, Language: book.Language), ct);
                 await RekeyBookAsync(book, cloudId, ct);
             }
             await books.UpdateMetadataAsync(book.Id, new BookMetadataPatch(Title: book.Title, Author: book.Author,

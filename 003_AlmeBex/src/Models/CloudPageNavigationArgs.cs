@@ -16,6 +16,9 @@ public sealed record CloudPageNavigationArgs(Guid? CloudBookId, Guid? CloudPageI
     /// <summary>Make a new spelling list whose pages come from the photo or the PDF.</summary>
     public bool OpenAsNewSpellingList { get; init; }
 
+    /// <summary>The language of the new list (the one the spelling hub shows).</summary>
+    public string Language { get; init; } = "zh";
+
     /// <summary>Make a new story list (a word list) whose pages come from the photo or the PDF.</summary>
     public bool OpenAsNewStoryList { get; init; }
 }

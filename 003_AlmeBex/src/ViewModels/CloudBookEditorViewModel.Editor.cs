@@ -494,11 +494,11 @@ public partial class CloudBookEditorViewModel
     /// <summary>Takes a page photo with the camera and reads its text.</summary>
     private sealed class InlineCameraCapture(IImageCaptureService camera, IOcrRouter ocr)
     {
-        public async Task<CapturedPage?> CaptureInlineAsync()
+        public async Task<CapturedPage?> CaptureInlineAsync(string language = "zh")
         {
             if (await camera.CaptureAsync() is not { } path || !File.Exists(path)) return null;
             var data = await File.ReadAllBytesAsync(path);
-            return new CapturedPage(data, (await ocr.RecognizeWithProviderAsync(data)).Text);
+            return new CapturedPage(data, (await ocr.RecognizeWithProviderAsync(data, language)).Text);
         }
     }
 

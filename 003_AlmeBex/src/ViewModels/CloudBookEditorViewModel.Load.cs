@@ -425,29 +425,29 @@ public partial class CloudBookEditorViewModel
         await LoadFromNavigationAsync(_lastBookSettings.LastBookId);
     }
 
-    public Task OpenNewSpellingListFromBookPhotoAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.SpellingList, fromPdf: false);
+    public Task OpenNewSpellingListFromBookPhotoAsync(Guid? bookId, Guid? pageId, string language) => OpenNewListAsync(BookContentType.SpellingList, fromPdf: false, language);
 
-    public Task OpenNewSpellingListFromLocalPdfAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.SpellingList, fromPdf: true);
+    public Task OpenNewSpellingListFromLocalPdfAsync(Guid? bookId, Guid? pageId, string language) => OpenNewListAsync(BookContentType.SpellingList, fromPdf: true, language);
 
-    public Task OpenNewStoryListFromBookPhotoAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.List, fromPdf: false);
+    public Task OpenNewStoryListFromBookPhotoAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.List, fromPdf: false, "zh");
 
-    public Task OpenNewStoryListFromLocalPdfAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.List, fromPdf: true);
+    public Task OpenNewStoryListFromLocalPdfAsync(Guid? bookId, Guid? pageId) => OpenNewListAsync(BookContentType.List, fromPdf: true, "zh");
 
     /// <summary>
-    /// Makes a new book of the given list type whose pages are a book photo (the camera) or a local
-    /// PDF's pages, sends it to the cloud and opens it.
+    /// Makes a new book of the given list type and language whose pages are a book photo (the camera)
+    /// or a local PDF's pages, read in that language, sends it to the cloud and opens it.
     /// </summary>
-    private async Task OpenNewListAsync(BookContentType type, bool fromPdf)
+    private async Task OpenNewListAsync(BookContentType type, bool fromPdf, string language)
     {
         IsBusy = true;
         StatusMessage = "Reading the new list's pages…";
         try
         {
             List<(byte[]? Image, string? Text)> pages = [];
-            if (!fromPdf && await cameraService.CaptureInlineAsync() is { } photo)
+            if (!fromPdf && await cameraService.CaptureInlineAsync(language) is { } photo)
                 pages.Add((photo.Data, photo.OcrText));
             if (fromPdf && (await _filePicker.PickPdfsAsync()).FirstOrDefault() is { } pdf)
-                pages.AddRange((await _pdfImport.ImportAsync(pdf, CancellationToken.None, "zh")).Pages.Select(p => (p.ImageData, p.ExtractedText)));
+                pages.AddRange((await _pdfImport.ImportAsync(pdf, CancellationToken.None, language)).Pages.Select(p => (p.ImageData, p.ExtractedText)));
             StatusMessage = null;
             if (pages.Count == 0) return;
 
@@ -457,7 +457,7 @@ public partial class CloudBookEditorViewModel
                 Title = type == BookContentType.SpellingList ? "New spelling list" : "New word list",
                 Author = "",
                 ContentType = type,
-                Language = "zh",
+                Language = language,
                 Status = BookStatus.Draft,
                 CreatedAt = DateTime.UtcNow,
             };

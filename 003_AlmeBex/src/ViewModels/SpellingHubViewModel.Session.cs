@@ -109,7 +109,8 @@ public sealed partial class SpellingHubViewModel
         foreach (var card in SelectedSection?.Cards ?? [])
         {
             if (_skippedKeys.Contains(card.Text)) continue;
-            Words.Add(new SpellingHubWord(card.Text, card.Pinyin, !string.IsNullOrWhiteSpace(card.Pinyin),
+            var pinyin = SpellingHubWord.PinyinOf(_pinyin, card);
+            Words.Add(new SpellingHubWord(card.Text, pinyin, !string.IsNullOrWhiteSpace(pinyin),
                 card.English, ShowTranslation && !string.IsNullOrWhiteSpace(card.English),
                 _skipped is null ? null : SkipWordAsync)
             {

@@ -38,6 +38,7 @@ public sealed partial class SpellingHubViewModel : ObservableObject
     private readonly IViewSelectionMemory _selectionMemory;
     private readonly ILogger<SpellingHubViewModel> _logger;
     private readonly IPinyinVisibilitySettings? _pinyinSettings;
+    private readonly IPinyinService? _pinyin;
     private readonly ILanguageService _language;
     private readonly IPinyinMasteryService? _mastery;
     private readonly ISkippedWordRepository? _skipped;
@@ -194,6 +195,9 @@ public sealed partial class SpellingHubViewModel : ObservableObject
 
     private bool _seedingPinyinMode;
 
+    /// <summary>The language the hub shows: the open list's, else the app's.</summary>
+    public string ListLanguage => SelectedBook?.Language is { Length: > 0 } language ? language : _language.EffectiveTag.Split('-')[0];
+
     public bool AreModesEnabled => HasWords && SelectedSection != null;
     public bool ShowFlipFixers => SelectedBook != null;
 
@@ -213,7 +217,8 @@ public sealed partial class SpellingHubViewModel : ObservableObject
         ILanguageService? language = null,
         ITextToSpeechService? tts = null,
         IReadAloudSettings? readAloud = null,
-        ISpellingBookRepository? spellingBooks = null)
+        ISpellingBookRepository? spellingBooks = null,
+        IPinyinService? pinyin = null)
     {
         _books = books;
         _pages = pages;
@@ -224,6 +229,7 @@ public sealed partial class SpellingHubViewModel : ObservableObject
         _selectionMemory = selectionMemory;
         _logger = logger;
         _pinyinSettings = pinyinSettings;
+        _pinyin = pinyin;
         _language = language ?? new LocalLanguageService();
         _mastery = mastery;
         _skipped = skipped;

@@ -23,11 +23,16 @@ public sealed partial class SpellingHubWord(
     /// </summary>
     private readonly Func<SpellingHubWord, Task>? _onSkip = onSkip;
 
-    /// <summary>A word of a list card: its text, pinyin and English gloss.</summary>
+    /// <summary>A word of a list card: its text, pinyin (typed, else from the pinyin service) and English gloss.</summary>
     public SpellingHubWord(AlmeBex.Core.Text.IPinyinService? pinyin, AlmeBex.Core.Text.ListCard card)
-        : this(card.Text, card.Pinyin, !string.IsNullOrWhiteSpace(card.Pinyin), card.English, !string.IsNullOrWhiteSpace(card.English))
+        : this(card.Text, PinyinOf(pinyin, card), !string.IsNullOrWhiteSpace(PinyinOf(pinyin, card)), card.English, !string.IsNullOrWhiteSpace(card.English))
     {
     }
+
+    /// <summary>The card's typed pinyin; without it, the readings the pinyin service's index gives its words.</summary>
+    public static string? PinyinOf(AlmeBex.Core.Text.IPinyinService? pinyin, AlmeBex.Core.Text.ListCard card) =>
+        !string.IsNullOrWhiteSpace(card.Pinyin) || pinyin is null ? card.Pinyin
+            : string.Join(" ", AlmeBex.Core.Text.Lexicon.PinyinIndex.FromService(pinyin).Words(card.Text).Select(w => w.Reading).OfType<string>());
 
     public string WordText { get; } = wordText;
 

@@ -337,6 +337,7 @@ public sealed partial class SpellingPortfolioViewModel
                 SchoolMarkAwardedText = result.MarksAwarded.ToString(CultureInfo.CurrentCulture);
                 SchoolMarkTotalText = result.MarksTotal.ToString(CultureInfo.CurrentCulture);
                 SchoolTestDate = new DateTimeOffset(result.TestDate.ToDateTime(TimeOnly.MinValue));
+                SchoolTestNotes = result.Notes ?? "";
                 RecomputeSchoolScore();
                 foreach (var path in result.PhotoBlobPaths.Count > 0 ? result.PhotoBlobPaths : result.PhotoBlobPath is { } p ? [p] : [])
                 {
@@ -368,6 +369,8 @@ public sealed partial class SpellingPortfolioViewModel
     partial void OnSchoolMarkTotalTextChanged(string value) { RecomputeSchoolScore(); MarkSchoolDirty(); }
 
     partial void OnSchoolTestDateChanged(DateTimeOffset value) => MarkSchoolDirty();
+
+    partial void OnSchoolTestNotesChanged(string value) => MarkSchoolDirty();
 
     private static (string Pct, string? Error) ComputeSchoolScore(string awarded, string total)
     {
@@ -438,7 +441,7 @@ public sealed partial class SpellingPortfolioViewModel
                     {
                         Id = Guid.NewGuid(),
                         Ordinal = w.Ordinal,
-                        WordText = w.Ordinal >= 0 && w.Ordinal < words.Count ? words[w.Ordinal].WordText : w.Transcription,
+                        WordText = w.Ordinal >= 1 && w.Ordinal <= words.Count ? words[w.Ordinal - 1].WordText : w.Transcription,
                         IsCorrect = w.IsCorrect,
                         Transcription = w.Transcription,
                         NeedsParentReview = w.NeedsParentReview,
@@ -481,6 +484,7 @@ public sealed partial class SpellingPortfolioViewModel
             result.MarksAwarded = awarded;
             result.MarksTotal = total;
             result.ScorePct = (double)(awarded / total * 100);
+            result.Notes = SchoolTestNotes;
             result = await _schoolResults.SaveAsync(result);
             var authId = _readerAuthIds.GetValueOrDefault(readerId, _auth.CurrentAuthUserId ?? Guid.Empty);
             foreach (var photo in SchoolPhotos.Where(p => p.IsPending && p.PendingBytes is not null).ToList())

@@ -143,7 +143,8 @@ public sealed partial class SpellingSessionReportViewModel
                 var s = submissions.FirstOrDefault(x => x.Id == verdict.WordId);
                 if (s is null) continue;
                 await _sessions.UpdateSubmissionReanalysisAsync(s.Id, verdict.IsCorrect, verdict.CorrectnessMark,
-                    s.DurationMs, s.SpeechStartMs, s.SpeechEndMs);
+                    s.DurationMs, s.SpeechStartMs, s.SpeechEndMs, needsParentReview: verdict is not { Found: true, IsCorrect: not null },
+                    feedback: verdict.Note, transcription: verdict.Transcription);
             }
             _submissions = await _sessions.GetSubmissionsAsync(request.SessionId);
             var outcomes = _submissions.Select(s => new SpellingWordOutcome(s.IsCorrect, s.CorrectnessMark, s.ParentOverrideMark)).ToList();

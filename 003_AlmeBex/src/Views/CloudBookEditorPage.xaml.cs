@@ -525,11 +525,11 @@ public sealed partial class CloudBookEditorPage : Page
             {
                 if (navArgs.OpenMode == Model.CloudPageOpenMode.FromBookPhoto)
                 {
-                    await _vm.OpenNewSpellingListFromBookPhotoAsync(navArgs.CloudBookId, navArgs.CloudPageId);
+                    await _vm.OpenNewSpellingListFromBookPhotoAsync(navArgs.CloudBookId, navArgs.CloudPageId, navArgs.Language);
                 }
                 else
                 {
-                    await _vm.OpenNewSpellingListFromLocalPdfAsync(navArgs.CloudBookId, navArgs.CloudPageId);
+                    await _vm.OpenNewSpellingListFromLocalPdfAsync(navArgs.CloudBookId, navArgs.CloudPageId, navArgs.Language);
                 }
 
                 return;

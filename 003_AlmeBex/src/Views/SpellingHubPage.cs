@@ -120,10 +120,10 @@ public sealed partial class SpellingHubPage : Page
 
     /// <summary>A new spelling list is made in the book editor, its pages from a book photo or a local PDF.</summary>
     private void OnNewSpellingListFromPhotoClick(object sender, RoutedEventArgs e)
-        => this.Frame?.Navigate(typeof(CloudBookEditorPage), new AlmeBex.Model.CloudPageNavigationArgs(null, null, AlmeBex.Model.CloudPageOpenMode.FromBookPhoto) { OpenAsNewSpellingList = true });
+        => this.Frame?.Navigate(typeof(CloudBookEditorPage), new AlmeBex.Model.CloudPageNavigationArgs(null, null, AlmeBex.Model.CloudPageOpenMode.FromBookPhoto) { OpenAsNewSpellingList = true, Language = _vm.ListLanguage });
 
     private void OnNewSpellingListFromPdfClick(object sender, RoutedEventArgs e)
-        => this.Frame?.Navigate(typeof(CloudBookEditorPage), new AlmeBex.Model.CloudPageNavigationArgs(null, null, AlmeBex.Model.CloudPageOpenMode.FromLocalPdf) { OpenAsNewSpellingList = true });
+        => this.Frame?.Navigate(typeof(CloudBookEditorPage), new AlmeBex.Model.CloudPageNavigationArgs(null, null, AlmeBex.Model.CloudPageOpenMode.FromLocalPdf) { OpenAsNewSpellingList = true, Language = _vm.ListLanguage });
 
     // --- Per-word actions ------------------------------------------
     private async void OnWordClick(object sender, RoutedEventArgs e)

@@ -38,4 +38,5 @@ public sealed record NewBookDraft(
     BookContentType ContentType = BookContentType.Book,
     BookSource Source = BookSource.Upload,
     string? ContentHash = null,
-    string? CoverPHash = null);
+    string? CoverPHash = null,
+    string? Language = null);

@@ -261,11 +261,13 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         /// <summary>Replace a submission's detection verdict fields in place
         /// after a reanalyse (schema v24) — never touches the immutable
-        /// transcript/audio. UI thread; best-effort caller.</summary>
+        /// audio. A sheet re-check also gives (by name, after ct) the review
+        /// flag, feedback and transcription of its new verdict; left null they
+        /// stay. UI thread; best-effort caller.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         Task UpdateSubmissionReanalysisAsync(System.Guid submissionId, bool? isCorrect,
             double? correctnessMark, int? durationMs, int? speechStartMs, int? speechEndMs,
-            CancellationToken ct = default);
+            CancellationToken ct = default, bool? needsParentReview = null, string? feedback = null, string? transcription = null);
 
         /// <summary>Cache a submission's v20 photo crop window, and —
         /// <paramref name="anchor"/> given — its detected page anchor (x,y)

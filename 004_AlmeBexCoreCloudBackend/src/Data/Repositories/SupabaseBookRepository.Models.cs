@@ -109,6 +109,7 @@ internal class SupabaseBookRow : Supabase.Postgrest.Models.BaseModel
             Visibility = BookVisibility.Family,
             ContentHash = draft.ContentHash,
             CoverPHash = draft.CoverPHash,
+            Language = draft.Language,
             AddedAt = now,
             UpdatedAt = now,
             Version = 1,

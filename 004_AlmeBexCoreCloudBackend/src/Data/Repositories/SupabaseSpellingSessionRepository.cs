@@ -235,6 +235,7 @@ public sealed class SupabaseSpellingSessionRepository : ISpellingSessionReposito
                 .Set(r => r.IsCorrect!, before.IsCorrect)
                 .Set(r => r.CorrectnessMark!, before.CorrectnessMark)
                 .Set(r => r.Transcription!, before.Transcription)
+                .Set(r => r.Feedback!, before.Feedback)
                 .Set(r => r.PenmanshipNotes!, before.PenmanshipNotes)
                 .Set(r => r.ComponentFeedback!, before.ComponentFeedback)
                 .Set(r => r.Suggestions!, before.Suggestions)
@@ -366,16 +367,20 @@ public sealed class SupabaseSpellingSessionRepository : ISpellingSessionReposito
     }
 
     public async Task UpdateSubmissionReanalysisAsync(Guid submissionId, bool? isCorrect, double? correctnessMark,
-        int? durationMs, int? speechStartMs, int? speechEndMs, CancellationToken ct = default)
+        int? durationMs, int? speechStartMs, int? speechEndMs, CancellationToken ct = default,
+        bool? needsParentReview = null, string? feedback = null, string? transcription = null)
     {
         await KeepMarkingAsync(submissionId, null, ct);
-        await Submission(submissionId)
+        var update = Submission(submissionId)
             .Set(r => r.IsCorrect!, isCorrect)
             .Set(r => r.CorrectnessMark!, correctnessMark)
             .Set(r => r.DurationMs!, durationMs)
             .Set(r => r.SpeechStartMs!, speechStartMs)
-            .Set(r => r.SpeechEndMs!, speechEndMs)
-            .Update(cancellationToken: ct);
+            .Set(r => r.SpeechEndMs!, speechEndMs);
+        if (needsParentReview is { } review) update = update.Set(r => r.NeedsParentReview, review);
+        if (feedback is not null) update = update.Set(r => r.Feedback!, feedback);
+        if (transcription is not null) update = update.Set(r => r.Transcription!, transcription);
+        await update.Update(cancellationToken: ct);
     }
 
     public async Task SetSubmissionCropWindowAsync(Guid submissionId, double? x, double? y, double? w, double? h,

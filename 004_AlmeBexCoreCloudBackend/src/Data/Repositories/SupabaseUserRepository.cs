@@ -102,7 +102,7 @@ public sealed class SupabaseUserRepository : IUserRepository
         return r.Models.Select(m => new AlmeBex.Core.CloudBackend.Models.User(
             m.Id, m.Username, m.DisplayName, m.FamilyId,
             m.Role == AlmeBex.Core.CloudBackend.Models.UserRole.Admin ? AlmeBex.Core.CloudBackend.Models.UserRole.Admin : AlmeBex.Core.CloudBackend.Models.UserRole.Member,
-            m.CreatedAt)).ToList();
+            m.CreatedAt) { AuthUserId = m.AuthUserId ?? Guid.Empty }).ToList();
     }
 
     public async Task DemoteAdminAsync(Guid userId, CancellationToken ct)
