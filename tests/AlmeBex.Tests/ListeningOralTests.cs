@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using AlmeBex.Core.CloudBackend.Ai;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Comprehension;
 using AlmeBex.Core.CloudBackend.Configuration;
@@ -6,6 +8,7 @@ using AlmeBex.Core.CloudBackend.Data.Reassign;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Models;
+using AlmeBex.Services.Desktop;
 using AlmeBex.ViewModels;
 using ActivityKind = AlmeBex.Core.CloudBackend.Data.Reassign.ActivityKind;
 using Microsoft.Extensions.DependencyInjection;
@@ -54,6 +57,35 @@ public class ListeningOralTests
         Assert.All(saved.Items, i => Assert.Equal(1, i.SelectedIndex));
         Assert.True(vm.IsResult);
         Assert.StartsWith($"{saved.Score.Correct} of {saved.Score.Total} right", vm.ResultSummary);
+    }
+
+    [Fact]
+    public async Task AConsentStoredOnAnotherDeviceLetsTheFirstOralTurnBeTranscribed()
+    {
+        var microphone = Path.Combine(Directory.CreateTempSubdirectory("almebex-mic-").FullName, "said.wav");
+        await Process.Start("espeak-ng", ["-w", microphone, "hello"])!.WaitForExitAsync();
+        using var host = AppServices.Build();
+        var services = host.Services;
+        services.GetRequiredService<CloudBackendOptions>().Supabase.FunctionsUrl = await EdgeServer.UrlAsync();
+        services.GetRequiredService<DesktopDevices>().MicrophoneWav = microphone;
+        var (auth, client, books) = (services.GetRequiredService<IAuthService>(), services.GetRequiredService<Supabase.Client>(),
+            services.GetRequiredService<IBookRepository>());
+        await TestAccounts.ConfirmAsync(auth, client, "Oral family");
+        // The family's yes, given on another device.
+        await new AiConsentService(client, auth, NullLogger<AiConsentService>.Instance).SaveAsync(true);
+        var bookId = await books.CreateDraftAsync(new NewBookDraft(auth.Uid!.Value, auth.CurrentUserId!.Value, "Greetings"));
+        await services.GetRequiredService<IPageRepository>().CreateAsync(bookId, 1, "Hello, how are you?", "");
+        TestAccounts.ActAsUiThread();
+        var vm = services.GetRequiredService<OralPracticeViewModel>();
+
+        vm.SelectedBook = await books.GetByIdAsync(bookId);
+        while (vm.SelectedPage is null) await Task.Delay(50);
+        await vm.StartCommand.ExecuteAsync(null);
+        await vm.TalkCommand.ExecuteAsync(null);
+
+        var oral = services.GetRequiredService<IOralSessionRepository>();
+        var session = Assert.Single(await oral.GetRecentAsync(auth.CurrentUserId));
+        Assert.NotEmpty((await oral.GetTurnsAsync(session.Id)).Single(t => t.Speaker == "learner").Text);
     }
 
     [Fact]

@@ -14,10 +14,17 @@ public static class TestAccounts
 {
     public const string Database = "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
 
-    /// <summary>The run keeps the app's data folder (session, licence cache, mirror) in a temporary folder of its own.</summary>
+    /// <summary>
+    /// The run keeps the app's data folder (session, licence cache, mirror) in a temporary folder of its own, and names the
+    /// app's package as the app's start does: the app's settings (its language) are kept under it.
+    /// </summary>
     [ModuleInitializer]
-    internal static void OwnDataFolder() =>
+    internal static void OwnDataFolder()
+    {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("almebex-tests-").FullName);
+        typeof(Windows.ApplicationModel.Package).GetMethod("SetEntryAssembly", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, [typeof(AppServices).Assembly]);
+    }
 
     private sealed class Secrets : ISecretStore
     {

@@ -105,7 +105,7 @@ public sealed class AiConsentService : IAiConsentService, IAiConsentGate
 
     public Task EnableBothAsync(CancellationToken ct = default) => SaveAsync(true, ct);
 
-    public bool AllowsMeteredAi() => _state == AiConsentState.Allowed && _stateFamilyId == _auth.Uid;
+    public bool AllowsMeteredAi() => IsGranted || _state == AiConsentState.Allowed && _stateFamilyId == _auth.Uid;
 
     /// <summary>The family a yes was marked for in this run; another family's sign-in asks again.</summary>
     private System.Guid? _grantedFamilyId;
