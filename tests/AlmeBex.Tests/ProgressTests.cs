@@ -86,4 +86,27 @@ public class ProgressTests
 
         Assert.Empty(await listening.GetForUserAsync(user.Id));
     }
+
+    [Fact]
+    public async Task ListeningSessionsRowCarriesItsScore()
+    {
+        using var host = AppServices.Build();
+        var services = host.Services;
+        var user = (await SignUpAsync(services)).CurrentUser!;
+        var listening = services.GetRequiredService<IListeningSessionRepository>();
+        await listening.SaveAsync(new ListeningSession
+        {
+            Id = Guid.NewGuid(), UserId = user.Id, FamilyId = user.FamilyId, Language = "en", PassageText = "The cat sat on the mat.",
+            VoiceKind = "device", StartedAt = DateTimeOffset.UtcNow, Scored = true, BookTitleSnapshot = "Pets",
+            Items =
+            [
+                new() { QuestionIndex = 0, Prompt = "Who sat?", Options = ["cat", "dog"], CorrectIndex = 0, SelectedIndex = 0 },
+                new() { QuestionIndex = 1, Prompt = "Where?", Options = ["bed", "mat"], CorrectIndex = 1, SelectedIndex = 0 },
+            ],
+        });
+
+        var row = new ListeningHistoryRow(Assert.Single(await listening.GetForUserAsync(user.Id)), "Parent");
+
+        Assert.Equal("Pets · 1/2", row.Detail);
+    }
 }

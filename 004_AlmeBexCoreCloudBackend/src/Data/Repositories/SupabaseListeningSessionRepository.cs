@@ -126,9 +126,18 @@ public sealed class SupabaseListeningSessionRepository : IListeningSessionReposi
             .Range(0, Math.Max(0, limit - 1))
             .Get(cancellationToken: ct);
 
-        // History entries carry empty Items and Overrides. Only GetAsync loads the child rows.
+        // History entries carry their checks and overrides, from which their rows score.
+        var ids = response.Models.Select(r => r.Id).ToList();
+        var checks = (await _supabase.From<SupabaseListeningCheckRow>()
+            .Where(x => ids.Contains(x.SessionId))
+            .Get(cancellationToken: ct)).Models;
+        var overrides = (await _supabase.From<SupabaseListeningOverrideRow>()
+            .Where(x => ids.Contains(x.SessionId))
+            .Get(cancellationToken: ct)).Models;
         return response.Models
-            .Select(r => MapSession(r, Array.Empty<ComprehensionItem>(), Array.Empty<ListeningAnswerOverride>()))
+            .Select(r => MapSession(r,
+                checks.Where(c => c.SessionId == r.Id).OrderBy(m => m.QuestionIndex).Select(MapItem).ToList(),
+                overrides.Where(o => o.SessionId == r.Id).OrderBy(m => m.QuestionIndex).Select(MapOverride).ToList()))
             .ToList();
     }
 
