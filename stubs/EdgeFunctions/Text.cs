@@ -103,22 +103,22 @@ public static partial class Text
             findings,
             criteria = new object[]
             {
-                new { key = "length", state = units >= expected ? "met" : "not_met", note = $"{units} of about {expected} expected." },
-                new { key = "on_topic", state = Words(transcript).Any(w => titleWords.Contains(w.ToLowerInvariant())) ? "met" : "not_met", note = (string?)null },
+                new { key = "length", state = units >= expected ? "yes" : "no", note = $"{units} of about {expected} expected." },
+                new { key = "on_topic", state = Words(transcript).Any(w => titleWords.Contains(w.ToLowerInvariant())) ? "yes" : "no", note = (string?)null },
             },
             facts = new { unitCount = units, countsCharacters = han, descriptionSentenceCount = sentences.Count },
             needsParentReview = findings.Count > 0,
         };
     }
 
-    /// <summary>Walks the worksheet line by line: each assistant turn in the history moves one line on.</summary>
+    /// <summary>Walks the worksheet line by line: each tutor turn in the history moves one line on.</summary>
     public static string WorksheetReply(string worksheet, JsonNode req)
     {
         var lines = worksheet.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         if (lines.Count == 0) return "I could not read any text on this worksheet. Could you take a clearer photo?";
         var history = req["history"]?.AsArray() ?? [];
-        var step = history.Count(t => (string?)t?["role"] == "assistant");
-        var lastUser = history.LastOrDefault(t => (string?)t?["role"] == "user")?["content"];
+        var step = history.Count(t => (string?)t?["role"] == "tutor");
+        var lastUser = history.LastOrDefault(t => (string?)t?["role"] == "student")?["content"];
         var prefix = lastUser is null ? "" : $"You said: \"{lastUser}\". ";
         if (step >= lines.Count) return prefix + "That was the last part of the worksheet. Well done!";
         return (string?)req["helpStyle"] == "beginner"
