@@ -3,6 +3,7 @@ using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Services;
+using AlmeBex.Services.Desktop;
 using AlmeBex.Services.Editing;
 using AlmeBex.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -53,6 +54,29 @@ public class CompositionTests
 
         var stored = (await worksheets.GetSessionByIdAsync(session.Id))!;
         Assert.Equal(("Sums", "3 + 4 = ?"), (stored.Title, stored.OcrText));
+    }
+
+    [Fact]
+    public async Task ReopenedWorksheetHasEveryPageAddedOnesIncluded()
+    {
+        var (host, _) = await SignedInAsync();
+        using var __ = host;
+        var folder = Directory.CreateTempSubdirectory("almebex-sheet-").FullName;
+        var devices = host.Services.GetRequiredService<DesktopDevices>();
+        (devices.PickFiles, devices.CameraImage) = ([Path.Combine(folder, "page-1.png")], Path.Combine(folder, "page-2.png"));
+        await File.WriteAllBytesAsync(devices.PickFiles[0], [0x89, 0x50, 0x4E, 0x47, 1]);
+        await File.WriteAllBytesAsync(devices.CameraImage, [0x89, 0x50, 0x4E, 0x47, 2]);
+        TestAccounts.ActAsUiThread();
+        var vm = host.Services.GetRequiredService<ExplainWorksheetViewModel>();
+
+        await vm.StartFromFileCommand.ExecuteAsync(null);
+        await vm.AddPageFromCameraCommand.ExecuteAsync(null);
+        await vm.AddPagesToSessionCommand.ExecuteAsync(null);
+
+        var reopened = host.Services.GetRequiredService<ExplainWorksheetViewModel>();
+        await reopened.LoadHistoryAsync();
+        await reopened.OpenHistoryItemAsync(Assert.Single(reopened.History).Id);
+        Assert.Equal(2, reopened.PageCount);
     }
 
     [Fact]

@@ -13,6 +13,7 @@ using AlmeBex.Core.CloudBackend;
 using AlmeBex.Core.CloudBackend.Assistant;
 using AlmeBex.Core.CloudBackend.Asr;
 using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.CloudBackend.Worksheets;
@@ -44,6 +45,7 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
     private readonly IAiConsentResolver _consentResolver;
     private readonly IAiConsentRefusalLog _consentRefusalLog;
     private readonly ICloudTranscriber _transcriber;
+    private readonly IBlobStorageService _blobs;
 
     // Narration voice (Phase 3d): the assistant's voice. Reads aloud on-device by default, or the cloud neural
     // voice when parents allow it (Phase 3c-3).
@@ -300,7 +302,8 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         ICloudTranscriber transcriber,
         ICloudTtsService cloudTts,
         ICloudAudioPlayer cloudAudio,
-        IAskJasSettings voiceSettings)
+        IAskJasSettings voiceSettings,
+        IBlobStorageService blobs)
     {
         _worksheets = worksheets;
         _tutor = tutor;
@@ -323,6 +326,7 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         _cloudTts = cloudTts;
         _cloudAudio = cloudAudio;
         _voiceSettings = voiceSettings;
+        _blobs = blobs;
         _dispatcher = DispatcherQueue.GetForCurrentThread();
         _worksheetTask = new ScreenUsageTimer();
         _currentPageBytes = [];
@@ -419,7 +423,13 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         try
         {
             var first = _currentPageBytes.Count;
-            _currentPageBytes = [.. _currentPageBytes, .. PendingPages.Select(p => p.Source.Bytes ?? [])];
+            var added = PendingPages.Select(p => p.Source.Bytes ?? []).ToList();
+            await _worksheets.AddPagesAsync(_sessionId!.Value, added.Select((bytes, i) => new WorksheetPageImage
+            {
+                Stream = new MemoryStream(bytes),
+                LocalPath = $"page-{first + i + 1}.jpg",
+            }).ToList());
+            _currentPageBytes = [.. _currentPageBytes, .. added];
             PageCount = _currentPageBytes.Count;
             ClearPendingPages();
             ActivePageIndex = first;
@@ -582,7 +592,7 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         }
     }
 
-    /// <summary>Opens a saved worksheet with its conversation; its page photos show when they are on this device.</summary>
+    /// <summary>Opens a saved worksheet with its conversation and its page photos from storage.</summary>
     public async Task OpenHistoryItemAsync(Guid sessionId)
     {
         IsBusy = true;
@@ -591,7 +601,15 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         {
             if (await _worksheets.GetSessionByIdAsync(sessionId) is not { } session) return;
             var paths = session.PageImagePaths ?? (session.ImagePath is { } one ? [one] : []);
-            _currentPageBytes = paths.Where(File.Exists).Select(File.ReadAllBytes).ToList();
+            var pages = new List<byte[]>();
+            foreach (var path in paths)
+            {
+                await using var stored = await _blobs.DownloadAsync(path);
+                var bytes = new MemoryStream();
+                await stored.CopyToAsync(bytes);
+                pages.Add(bytes.ToArray());
+            }
+            _currentPageBytes = pages;
             ShowSession(session);
             foreach (var message in await _worksheets.GetMessagesAsync(sessionId))
                 Messages.Add(new WorksheetChatItem(message.Role == WorksheetRole.Tutor,

@@ -13,6 +13,8 @@ public interface IWorksheetRepository
     Task<WorksheetSession> CreateSessionFromImageAsync(string localImagePath, string? ocrText = null,
         string? title = null, CancellationToken ct = default);
 
+    Task AddPagesAsync(Guid sessionId, IReadOnlyList<WorksheetPageImage> pages, CancellationToken ct = default);
+
     Task<WorksheetSession?> GetSessionByIdAsync(Guid sessionId, CancellationToken ct = default);
 
     Task<IReadOnlyList<WorksheetSession>> GetAllSessionsAsync(CancellationToken ct = default);

@@ -162,6 +162,17 @@ public sealed class SupabaseWorksheetRepository : IWorksheetRepository
         return await CreateSessionAsync(new[] { page }, ocrText, title, ct).ConfigureAwait(false);
     }
 
+    /// <summary>Uploads the pages after the session's stored ones and adds them to its page list.</summary>
+    public async Task AddPagesAsync(Guid sessionId, IReadOnlyList<WorksheetPageImage> pages, CancellationToken ct = default)
+    {
+        var stored = (await LoadRowAsync(sessionId, ct).ConfigureAwait(false))?.PageBlobPaths ?? [];
+        var pageUrls = await UploadAllPagesAsync(GetUserIdRequired(), sessionId, pages, stored.Count, ct).ConfigureAwait(false);
+        await _supabase.From<SupabaseWorksheetSessionRow>()
+            .Filter("id", Postgrest.Constants.Operator.Equals, sessionId.ToString())
+            .Set(x => x.PageBlobPaths, stored.Concat(pageUrls).ToList())
+            .Update().ConfigureAwait(false);
+    }
+
     public async Task<WorksheetSession?> GetSessionByIdAsync(Guid sessionId, CancellationToken ct = default)
     {
         var row = await LoadRowAsync(sessionId, ct).ConfigureAwait(false);
