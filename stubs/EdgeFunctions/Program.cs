@@ -15,7 +15,8 @@ var app = builder.Build();
 
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var nodeOptions = new JsonNodeOptions { PropertyNameCaseInsensitive = true };
-var conversations = new ConcurrentDictionary<string, Conversation>();
+// The assistant's conversations, one list per account (the bearer token's sub).
+var accounts = new ConcurrentDictionary<string, ConcurrentDictionary<string, Conversation>>();
 // The local database admin-reassign-activity, almebex-share-book and invite-dependant change, as the app's setting names it.
 var database = builder.Configuration["CloudBackend:Supabase:Url"] ?? "Host=127.0.0.1;Port=5432;Database=almebex;Username=almebex;Password=almebex";
 IResult Json(object value, int status = 200) => Results.Json(value, json, statusCode: status);
@@ -131,6 +132,7 @@ app.MapPost("/functions/v1/{name}", async (string name, HttpRequest http) =>
 // The assistant: chat on POST without action, the rest by ?action=list|rename|delete|upload|attachment|history.
 app.MapMethods("/functions/v1/assistant", ["GET", "POST", "DELETE"], async (HttpRequest http) =>
 {
+    var conversations = accounts.GetOrAdd(Invites.Subject(http.Headers.Authorization.ToString()["Bearer ".Length..]), _ => new());
     var id = http.Query["conversationId"].ToString();
     conversations.TryGetValue(id, out var conv);
     object Att(Attachment a) => new { id = a.Id, name = a.Name, size = a.Bytes.LongLength, kind = a.Mime.StartsWith("image/") ? "image" : "file", mime = a.Mime };

@@ -79,8 +79,10 @@ public sealed partial class AskJasPage : Page
             return;
         }
 
+        // The messages before the reply go with it as its context.
+        var context = _vm.Messages.TakeWhile(m => m != bubble).Select(m => new AiReportContextTurn(!m.IsUser, m.Text)).ToList();
         await ReportAiContentDialog.ShowAsync(
-            App.Services.GetRequiredService<IAiContentReportService>(), AiReportSurface.Assistant, bubble.Text, null, XamlRoot);
+            App.Services.GetRequiredService<IAiContentReportService>(), AiReportSurface.Assistant, bubble.Text, context, XamlRoot);
     }
 
     private async void OnOpenConversationClick(object sender, RoutedEventArgs e)
