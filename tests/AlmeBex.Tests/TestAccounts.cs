@@ -16,13 +16,16 @@ public static class TestAccounts
 
     /// <summary>
     /// The run keeps the app's data folder (session, licence cache, mirror) in a temporary folder of its own, and the
-    /// storage buckets, one for all its accounts as on the machine, in another.
+    /// storage buckets, one for all its accounts as on the machine, in another. It names the app's package as the app's
+    /// start does: the app's settings (its language) are kept under it.
     /// </summary>
     [ModuleInitializer]
     internal static void OwnDataFolder()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("almebex-tests-").FullName);
         Environment.SetEnvironmentVariable("CloudBackend__Supabase__StorageRoot", Directory.CreateTempSubdirectory("almebex-storage-").FullName);
+        typeof(Windows.ApplicationModel.Package).GetMethod("SetEntryAssembly", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, [typeof(AppServices).Assembly]);
     }
 
     private sealed class Secrets : ISecretStore
