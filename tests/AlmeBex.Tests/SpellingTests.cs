@@ -173,7 +173,9 @@ public class SpellingTests
     [Fact]
     public async Task ReCheckedWordThatIsNowRightNeedsNoReview()
     {
-        var (host, _) = await AppAsync("Re-check family");
+        var sheet = Path.Combine(Directory.CreateTempSubdirectory("almebex-sheet-").FullName, "sheet.png");
+        await File.WriteAllBytesAsync(sheet, Printed("cat"));
+        var (host, _) = await AppAsync("Re-check family", ("AlmeBex__Devices__CameraImage", sheet));
         using var __ = host;
         var sessions = host.Services.GetRequiredService<ISpellingSessionRepository>();
         var bookId = Guid.NewGuid();
@@ -183,12 +185,12 @@ public class SpellingTests
             SessionId = session.Id, WordText = "cat", Kind = SpellingSubmissionKind.Handwriting, NeedsParentReview = true,
             Feedback = "\"cat\" was not found on the page.", CreatedAt = DateTimeOffset.UtcNow,
         });
-        // The corrected sheet, as a re-check reads it.
-        await sessions.SetSheetPathsAsync(session.Id, [await sessions.UploadSubmissionPhotoAsync(session.Id, Printed("cat"))]);
 
         var report = host.Services.GetRequiredService<SpellingSessionReportViewModel>();
         await report.LoadAsync(new SpellingSessionReportRequest(session.Id, bookId, 0, SpellingMode.Test, "Reader", "Week 1", null, "en",
             null, null, 1, 0));
+        // The corrected sheet, photographed on the report.
+        await report.AddSheetPhotoCommand.ExecuteAsync(null);
         await report.ReanalyseCommand.ExecuteAsync(null);
 
         var word = Assert.Single(await sessions.GetSubmissionsAsync(session.Id));

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using AlmeBex.Core.CloudBackend.Data.Reassign;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Spelling;
+using AlmeBex.Telemetry;
 using static AlmeBex.Core.Spelling.SpellingMarks;
 
 namespace AlmeBex.ViewModels;
@@ -165,6 +166,43 @@ public sealed partial class SpellingSessionReportViewModel
             IsReanalysing = false;
             RecomputeCanReanalyse();
             RecomputeCanUndoReanalysis();
+        }
+    }
+
+    /// <summary>Adds a photo of the sheet (the camera, else a webcam, else picked images), which the next check reads too.</summary>
+    [RelayCommand]
+    private async Task AddSheetPhotoAsync()
+    {
+        if (_request is not { } request) return;
+        IsAddingSheetPhoto = true;
+        RefreshCanAddSheetPhoto();
+        var source = "camera";
+        try
+        {
+            IReadOnlyList<string> paths = [];
+            if (await _imageCapture.CaptureAsync() is { } shot) paths = [shot];
+            else if (_webcam.IsSupported && await _webcam.CaptureAsync() is { } cam) (paths, source) = ([cam], "webcam");
+            else if (SheetImportSupported) (paths, source) = (await _filePicker.PickImagesAsync() ?? [], "gallery");
+            foreach (var path in paths)
+            {
+                var blobPath = await _sessions.UploadSubmissionPhotoAsync(request.SessionId, await File.ReadAllBytesAsync(path));
+                SheetPhotos.Add(new SheetPhoto(await _sessions.GetSignedUrlAsync(blobPath), blobPath));
+            }
+            if (paths.Count == 0) return;
+            await _sessions.SetSheetPathsAsync(request.SessionId, SheetPhotos.Select(p => p.BlobPath).ToList());
+            SheetPhotoJustAdded = true;
+            TrackPhotoCapture(source, ReportPhotoCaptureTelemetry.Succeeded);
+        }
+        catch (Exception ex)
+        {
+            TrackPhotoCapture(source, ReportPhotoCaptureTelemetry.Failed, ex);
+            ErrorMessage = ex.Message;
+        }
+        finally
+        {
+            IsAddingSheetPhoto = false;
+            RefreshCanAddSheetPhoto();
+            RecomputeCanReanalyse();
         }
     }
 
