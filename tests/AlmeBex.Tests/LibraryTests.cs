@@ -109,16 +109,7 @@ public class LibraryTests
         var services = host.Services;
         await TestAccounts.ConfirmAsync(services.GetRequiredService<IAuthService>(), services.GetRequiredService<Supabase.Client>(), "Undo family");
         string[] texts = ["The frog sat.", "The frog swam."];
-        var pdf = Path.Combine(Directory.CreateTempSubdirectory("almebex-undo-").FullName, "frogs.pdf");
-        using (var file = File.Create(pdf))
-        using (var document = SKDocument.CreatePdf(file))
-        using (var font = new SKFont(SKTypeface.Default, 24))
-        using (var ink = new SKPaint { Color = SKColors.Black })
-            foreach (var text in texts)
-            {
-                document.BeginPage(400, 200).DrawText(text, 40, 100, font, ink);
-                document.EndPage();
-            }
+        var pdf = TestAccounts.TextPdf(texts);
 
         // The same parent imports the book and deletes it minutes later: the delete is the newest restore point.
         var book = await services.GetRequiredService<IBookImportService>().ImportAsync(pdf, new BookImportOptions { Title = "Frogs", LanguageCode = "en" });

@@ -11,7 +11,6 @@ using AlmeBex.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
-using SkiaSharp;
 using UglyToad.PdfPig;
 using Xunit;
 
@@ -53,18 +52,7 @@ public class ReadingReportTests
         var auth = services.GetRequiredService<IAuthService>();
         await TestAccounts.ConfirmAsync(auth, services.GetRequiredService<Supabase.Client>(), "Report family");
 
-        var pdf = Path.Combine(Directory.CreateTempSubdirectory("almebex-report-").FullName, "cat.pdf");
-        using (var file = File.Create(pdf))
-        using (var document = SKDocument.CreatePdf(file))
-        using (var font = new SKFont(SKTypeface.Default, 24))
-        using (var ink = new SKPaint { Color = SKColors.Black })
-        {
-            foreach (var text in PageTexts)
-            {
-                document.BeginPage(500, 300).DrawText(text, 40, 100, font, ink);
-                document.EndPage();
-            }
-        }
+        var pdf = TestAccounts.TextPdf(PageTexts);
         var book = await services.GetRequiredService<IBookImportService>()
             .ImportAsync(pdf, new BookImportOptions { Title = "The Cat", LanguageCode = "en" });
 

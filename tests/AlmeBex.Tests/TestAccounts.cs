@@ -6,6 +6,7 @@ using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Connectivity;
 using AlmeBex.Core.Security;
 using Microsoft.Extensions.Logging.Abstractions;
+using SkiaSharp;
 
 namespace AlmeBex.Tests;
 
@@ -59,6 +60,22 @@ public static class TestAccounts
         await auth.VerifySignUpCodeAsync(email, Regex.Match(mail, @"code is (\d+)").Groups[1].Value);
         if (familyName is not null) await auth.CreateFamilyAsync(familyName, "Parent", seatsAllocated: 3);
         return email;
+    }
+
+    /// <summary>A PDF with a text layer, one line a page.</summary>
+    public static string TextPdf(params string[] pages)
+    {
+        var pdf = Path.Combine(Directory.CreateTempSubdirectory("almebex-pdf-").FullName, "book.pdf");
+        using var file = File.Create(pdf);
+        using var document = SKDocument.CreatePdf(file);
+        using var font = new SKFont(SKTypeface.Default, 24);
+        using var ink = new SKPaint { Color = SKColors.Black };
+        foreach (var text in pages)
+        {
+            document.BeginPage(500, 300).DrawText(text, 40, 100, font, ink);
+            document.EndPage();
+        }
+        return pdf;
     }
 
     /// <summary>

@@ -402,19 +402,8 @@ public partial class SignInViewModel : ObservableObject
             return;
         }
 
-        // Length counts UTF-16 code units, so the minimum of 8 is in chars, not in characters as
-        // the user sees them.
-        if (string.IsNullOrEmpty(Password) || Password.Length < 8)
-        {
-            ErrorMessage = "Password must be at least 8 characters.";
+        if (!IsNewPasswordValid())
             return;
-        }
-
-        if (Password != ConfirmPassword)
-        {
-            ErrorMessage = "Passwords do not match.";
-            return;
-        }
 
         IsBusy = true;
         ClearMessages();
@@ -724,6 +713,26 @@ public partial class SignInViewModel : ObservableObject
         }
     }
 
+    /// <summary>Checks the new password and its confirmation; a failure is shown as the error.</summary>
+    private bool IsNewPasswordValid()
+    {
+        // Length counts UTF-16 code units, so the minimum of 8 is in chars, not in characters as
+        // the user sees them.
+        if (string.IsNullOrEmpty(Password) || Password.Length < 8)
+        {
+            ErrorMessage = "Password must be at least 8 characters.";
+            return false;
+        }
+
+        if (Password != ConfirmPassword)
+        {
+            ErrorMessage = "Passwords do not match.";
+            return false;
+        }
+
+        return true;
+    }
+
     /// <summary>
     /// Completes a password reset: the emailed code signs the account in, then the new password
     /// replaces the old one.
@@ -739,17 +748,8 @@ public partial class SignInViewModel : ObservableObject
             return;
         }
 
-        if (string.IsNullOrEmpty(Password) || Password.Length < 8)
-        {
-            ErrorMessage = "Password must be at least 8 characters.";
+        if (!IsNewPasswordValid())
             return;
-        }
-
-        if (Password != ConfirmPassword)
-        {
-            ErrorMessage = "Passwords do not match.";
-            return;
-        }
 
         IsBusy = true;
         ClearMessages();
