@@ -95,6 +95,11 @@ public sealed partial class ExplainWorksheetPage : Page
             _vm.RemovePendingPage(page);
     }
 
+    /// <summary>Steps through the session's pages; the view model shows the page at the new index.</summary>
+    private void OnPreviousPageClick(object sender, RoutedEventArgs e) => _vm.ActivePageIndex = Math.Max(0, _vm.ActivePageIndex - 1);
+
+    private void OnNextPageClick(object sender, RoutedEventArgs e) => _vm.ActivePageIndex = Math.Min(_vm.PageCount - 1, _vm.ActivePageIndex + 1);
+
     private async void OnPageImageClick(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement fe || fe.Tag is not int pageNumber)
