@@ -17,21 +17,31 @@ public static class AlmeBexFonts
 
     /// <summary>
     /// The font file of the installed face that best serves <paramref name="family"/>: the family itself,
-    /// else for <see cref="NotoSansSC"/> a face that has Chinese characters, else the system's sans face.
+    /// else for <see cref="NotoSansSC"/> a face that has Chinese characters, else the system's sans face;
+    /// each a TrueType font file (sfnt version 0x00010000 with a glyf table), which the PDF writer reads and subsets.
     /// </summary>
     public static byte[] SystemFaceBytes(string family)
     {
-        var typeface = SKFontManager.Default.MatchFamily(family);
-        if (family == NotoSansSC && typeface?.ContainsGlyph('字') != true)
+        var manager = SKFontManager.Default;
+        var faces = new[] { manager.MatchFamily(family) }.AsEnumerable();
+        if (family == NotoSansSC)
         {
-            typeface?.Dispose();
-            typeface = SKFontManager.Default.MatchCharacter('字');
+            faces = faces.Append(manager.MatchCharacter('字'))
+                .Concat(manager.FontFamilies.Select(installed => manager.MatchFamily(installed)))
+                .Where(face => face?.ContainsGlyph('字') == true);
         }
 
-        using var face = typeface ?? SKFontManager.Default.MatchFamily("DejaVu Sans") ?? SKTypeface.Default;
+        return faces.Append(manager.MatchFamily("DejaVu Sans")).Append(SKTypeface.Default)
+            .Select(TrueTypeBytes).First(bytes => bytes is not null)!;
+    }
+
+    private static byte[]? TrueTypeBytes(SKTypeface? typeface)
+    {
+        using var face = typeface;
+        if (face is null || !face.GetTableTags().Contains(0x676C7966u)) return null; // 'glyf'
         using var stream = face.OpenStream();
         var bytes = new byte[stream.Length];
         stream.Read(bytes, bytes.Length);
-        return bytes;
+        return bytes is [0, 1, 0, 0, ..] ? bytes : null;
     }
 }
