@@ -140,6 +140,12 @@ public sealed partial class SpellingPortfolioPage : Page
         _vm.RemoveSchoolPhotoCommand.Execute(null);
     }
 
+    private void OnRemoveThisSchoolPhoto(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { DataContext: SchoolTestPhotoVm photo })
+            _vm.RemoveSchoolPhoto(photo);
+    }
+
     protected override void OnNavigatedFrom(NavigationEventArgs e)
     {
         base.OnNavigatedFrom(e);
