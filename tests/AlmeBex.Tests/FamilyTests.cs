@@ -5,6 +5,7 @@ using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Supabase.Gotrue.Exceptions;
 using System.Text.RegularExpressions;
@@ -51,6 +52,21 @@ public class FamilyTests
         Assert.Equal("some", (await profiles.GetAsync(target, "zh"))?.HomeChinese);
         Assert.Equal(new DateOnly(2017, 5, 1), await profiles.GetBirthDateAsync(target));
         Assert.Null(await profiles.GetAsync(parent.CurrentUserId!.Value, "zh"));
+    }
+
+    [Fact]
+    public async Task ALoadedProfileFormHoldsOneMarkRowAndRemovingItKeepsOne()
+    {
+        using var host = AppServices.Build();
+        var auth = host.Services.GetRequiredService<IAuthService>();
+        await TestAccounts.ConfirmAsync(auth, host.Services.GetRequiredService<Supabase.Client>(), "The Readers");
+        var form = host.Services.GetRequiredService<ReaderProfileViewModel>();
+        await form.LoadAsync();
+        Assert.Single(form.NewMarks);
+
+        // The row's Remove button.
+        form.RemoveMarkRowCommand.Execute(form.NewMarks[0]);
+        Assert.Single(form.NewMarks);
     }
 
     [Fact]

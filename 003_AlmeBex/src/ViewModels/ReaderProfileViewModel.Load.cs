@@ -39,6 +39,8 @@ public partial class ReaderProfileViewModel
         Fill(_schoolYearStartOptions, Enumerable.Range(1, 12).Select(m => new SchoolYearStartChoice
             { Month = m, Label = CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(m) }));
         ShowProfileLanguagePicker = _profileLanguageOptions.Count > 1;
+        Fill(_newMarks, [new MarkEntryRow(_monthOptions, _schoolOptions, _courseOptions, _languageOptions)]);
+        Fill(_tuition, [new TuitionRow(_languageOptions)]);
         ShowBirthDate = true;
         ShowCurrentSchoolLevel = true;
         IsBusy = true;

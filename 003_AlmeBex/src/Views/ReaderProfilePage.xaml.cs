@@ -110,13 +110,13 @@ public sealed partial class ReaderProfilePage : Microsoft.UI.Xaml.Controls.Page
         // The row to remove is taken from the button's Tag; any other sender or Tag type is
         // ignored.
         if (sender is Microsoft.UI.Xaml.Controls.Button b && b.Tag is ReaderProfileViewModel.MarkEntryRow row)
-            _vm.NewMarks.Remove(row);
+            _vm.RemoveMarkRowCommand.Execute(row);
     }
 
     private void OnRemoveTuitionRowClick(object sender, RoutedEventArgs e)
     {
         if (sender is Microsoft.UI.Xaml.Controls.Button b && b.Tag is ReaderProfileViewModel.TuitionRow row)
-            _vm.Tuition.Remove(row);
+            _vm.RemoveTuitionRowCommand.Execute(row);
     }
 
     // Privacy hyperlink. Opens the ms-appx:/// agreement document through
