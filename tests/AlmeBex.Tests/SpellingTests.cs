@@ -8,7 +8,9 @@ using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Localization;
 using AlmeBex.Core.Navigation;
 using AlmeBex.Core.Spelling;
+using AlmeBex.Core.ViewModels.Navigation;
 using AlmeBex.ViewModels;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -224,6 +226,31 @@ public class SpellingTests
             (await results.GetWordsAsync(saved.Id)).OrderBy(w => w.Ordinal).Select(w => (w.WordText, w.IsCorrect == true)));
         Assert.Equal(report.SchoolTestNotes, saved.Notes);
         Assert.StartsWith($"{auth.CurrentAuthUserId}/", Assert.Single(saved.PhotoBlobPaths));
+    }
+
+    [Fact]
+    public async Task MyWordListOpensTheSpellingHubOnTheListBeingPractised()
+    {
+        var (host, auth) = await AppAsync("My word list family");
+        using var _ = host;
+        var lists = new[] { await ListAsync(host, auth, BookContentType.SpellingList, "cat"), await ListAsync(host, auth, BookContentType.SpellingList, "dog") };
+        var routes = new List<string>();
+        var recipient = new object();
+        WeakReferenceMessenger.Default.Register<object, PageNavigationRequestedMessage>(recipient, (_, m) => routes.Add(m.Request.Route));
+
+        TestAccounts.ActAsUiThread();
+        foreach (var bookId in lists)
+        {
+            var play = host.Services.GetRequiredService<SpellingPlayViewModel>();
+            await play.InitializeAsync(new SpellingPlayRequest(SpellingMode.Write, bookId, 0, "en"));
+            play.ShowMyWordListCommand.Execute(null);
+            var hub = host.Services.GetRequiredService<SpellingHubViewModel>();
+            await hub.StartSessionAsync();
+            Assert.Equal(bookId, hub.SelectedBook?.Id);
+            await WaitForAsync(() => hub.Words.Count == 1);
+        }
+        WeakReferenceMessenger.Default.UnregisterAll(recipient);
+        Assert.Equal(2, routes.Count(r => r == "SpellingHub"));
     }
 
     /// <summary>The app's container against the edge-function server and the given settings, with a parent signed up into a new family and AI turned on.</summary>

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Velbelor.Telemetry;
 using Microsoft.Extensions.Logging;
 using Microsoft.UI.Dispatching;
@@ -17,9 +18,11 @@ using AlmeBex.Core.Games;
 using AlmeBex.Core.Localization;
 using AlmeBex.Core.Text;
 using AlmeBex.Core.Models;
+using AlmeBex.Core.Navigation;
 using AlmeBex.Core.Services;
 using AlmeBex.Core.Sharing;
 using AlmeBex.Core.Spelling;
+using AlmeBex.Core.ViewModels.Navigation;
 using AlmeBex.Services;
 using AlmeBex.Services.Voice;
 
@@ -57,6 +60,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     private readonly IAppReviewPrompts? _review;
     private readonly IVelbelorTelemetry? _telemetry;
     private readonly ISessionRepository? _readingSessions;
+    private readonly IViewSelectionMemory? _selectionMemory;
 
     private SpellingPlayRequest? _request;
     /// <summary>
@@ -726,6 +730,19 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
     [RelayCommand]
     private void FinishDictation() => FinishTest();
 
+    /// <summary>Opens the spelling hub on the list being practised.</summary>
+    [RelayCommand]
+    private void ShowMyWordList()
+    {
+        if (_request is { } request && _auth?.CurrentUserId is { } userId)
+            _selectionMemory?.Remember(userId, new SpellingSelection(request.BookId, request.SectionIndex));
+        WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("SpellingHub")));
+    }
+
+    /// <summary>Opens the app's Help page.</summary>
+    [RelayCommand]
+    private void ShowHelpPrinciples() => WeakReferenceMessenger.Default.Send(new PageNavigationRequestedMessage(new NavigationRequest("Help")));
+
     [RelayCommand]
     private void PauseDictation()
     {
@@ -786,7 +803,8 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         IAppReviewPrompts? review = null,
         IListenPermissionGate? listenGate = null,
         FirstRunFastPathTracker? firstRun = null,
-        ExamplePreviewTracker? examplePreview = null)
+        ExamplePreviewTracker? examplePreview = null,
+        IViewSelectionMemory? selectionMemory = null)
     {
         _books = books;
         _pages = pages;
@@ -817,6 +835,7 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
         _mastery = mastery;
         _uploadPreparer = uploadPreparer;
         _review = review;
+        _selectionMemory = selectionMemory;
         // Captured here so photo and scoring callbacks that arrive off the UI
         // thread are marshalled back through RunOnUi; without a dispatcher they
         // run inline.
