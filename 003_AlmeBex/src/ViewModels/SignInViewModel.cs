@@ -76,6 +76,12 @@ public partial class SignInViewModel : ObservableObject
     /// <summary>Whether the code is expired (drives expiry message colour).</summary>
     [ObservableProperty] private bool isCodeExpired;
 
+    /// <summary>True while a sign-in with an outside provider waits: the waiting panel shows in place of the form.</summary>
+    [ObservableProperty] private bool isCallbackScreen;
+
+    /// <summary>The waiting panel's line naming the provider.</summary>
+    [ObservableProperty] private string? callbackProviderMessage;
+
     /// <summary>True if Resend can be used — not busy and not in an active wall-clock throttle window.</summary>
     public bool CanTapResend => !IsBusy && CanResendCode;
 
@@ -816,6 +822,8 @@ public partial class SignInViewModel : ObservableObject
         // Lower-casing gives method values such as "google", alongside the "password" and "code"
         // values of the other paths.
         _telemetry.TrackEvent("auth_signin_requested", new() { ["method"] = providerName.ToLowerInvariant() });
+        CallbackProviderMessage = $"Finish signing in with {providerName} in your browser.";
+        IsCallbackScreen = true;
         try
         {
             var result = await AuthResult.Of(() => _auth.SignInWithOAuthAsync(provider));
@@ -860,6 +868,7 @@ public partial class SignInViewModel : ObservableObject
         }
         finally
         {
+            IsCallbackScreen = false;
             IsBusy = false;
         }
     }
