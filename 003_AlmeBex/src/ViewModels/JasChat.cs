@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.UI.Xaml.Media.Imaging;
 
 namespace AlmeBex.ViewModels;
 
@@ -33,6 +34,11 @@ public sealed partial class JasAttachment : ObservableObject
     public string FileName => Path.GetFileName(FilePath);
 
     public long Size { get; }
+
+    /// <summary>A picture attachment's picture; other files have none.</summary>
+    public BitmapImage? Thumbnail => Path.GetExtension(FilePath).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg" or ".gif" or ".webp" or ".bmp"
+        ? new BitmapImage(new Uri(FilePath))
+        : null;
 
     [ObservableProperty] private JasAttachmentState state;
 
