@@ -30,7 +30,7 @@ public sealed partial class SpellingPlayViewModel
         nameof(FirstWord), nameof(RepeatWord), nameof(WordPractices), nameof(LeftColumWords), nameof(RightColumnWords),
         nameof(IsPracticeCompleteVisibility), nameof(ResultsSplitVisibility), nameof(ResultsSummary), nameof(HasWords),
         nameof(HasUnknownWords), nameof(HasPendingPhotos), nameof(IsPhotoFeedback), nameof(HasAudioReference),
-        nameof(DictationFinishVisibility), nameof(IsPracticeComplete), nameof(IsNarating),
+        nameof(DictationFinishVisibility), nameof(DictationActionButtonsVisibility), nameof(IsPracticeComplete), nameof(IsNarating),
         nameof(PlaySpeed), nameof(SpeedDisplayText), nameof(CanDecreaseSpeed), nameof(CanIncreaseSpeed),
         nameof(NarrationPlaysMoreSlowly), nameof(NarrationPlaysSpeedUp), nameof(PauseRepetitionsSeconds),
         nameof(Repetitions), nameof(CanDecrementRepetitions), nameof(CanIncrementRepetitions),
@@ -177,8 +177,8 @@ public sealed partial class SpellingPlayViewModel
     public Visibility DictationFinishVisibility => Show(Step is SpellingPlayStep.IntroPractice or SpellingPlayStep.Dictation
         or SpellingPlayStep.DictationFade or SpellingPlayStep.SayRepeatWord or SpellingPlayStep.SessionPhoto);
 
-    /// <summary>The word list and spelling help are reached from the page the play was opened from.</summary>
-    public Visibility DictationActionButtonsVisibility => Visibility.Collapsed;
+    /// <summary>My word list and Help with spelling show beside the finish button.</summary>
+    public Visibility DictationActionButtonsVisibility => DictationFinishVisibility;
 
     public bool IsPracticeComplete => IsResults || IsSayRepeatSummary;
 
