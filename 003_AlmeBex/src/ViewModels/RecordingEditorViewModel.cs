@@ -292,6 +292,7 @@ public partial class RecordingEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(HasPendingCut));
         OnPropertyChanged(nameof(CanApply));
         RefreshResult();
+        RebuildWaveform();
     }
 
     private void RefreshResult()
