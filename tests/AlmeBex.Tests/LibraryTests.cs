@@ -14,6 +14,7 @@ using AlmeBex.Services.Desktop;
 using AlmeBex.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using SkiaSharp;
 using Xunit;
@@ -214,6 +215,67 @@ public class LibraryTests
         Assert.True(resumed.ShouldLoadFromActiveSession(null));
         await resumed.LoadActiveSessionAsync();
         Assert.Equal(last.Id, resumed.SelectedBook?.Id);
+    }
+
+    /// <summary>The app signed in to a new family whose book of the given pages is open in the editor; the device setting names a file.</summary>
+    private static async Task<(IHost Host, CloudBookEditorViewModel Editor, IPageRepository Pages, Guid BookId)> EditorAsync(
+        string family, string device, string file, params string[] texts)
+    {
+        Environment.SetEnvironmentVariable(device, file);
+        var host = AppServices.Build();
+        Environment.SetEnvironmentVariable(device, null);
+        var auth = host.Services.GetRequiredService<IAuthService>();
+        await TestAccounts.ConfirmAsync(auth, host.Services.GetRequiredService<Supabase.Client>(), family);
+        var bookId = await host.Services.GetRequiredService<IBookRepository>().CreateDraftAsync(
+            new NewBookDraft((await auth.GetFamilyIdAsync())!.Value, auth.CurrentUserId!.Value, "Pets"));
+        var pages = host.Services.GetRequiredService<IPageRepository>();
+        for (var i = 0; i < texts.Length; i++) await pages.CreateAsync(bookId, i + 1, texts[i], null);
+        TestAccounts.ActAsUiThread();
+        var editor = host.Services.GetRequiredService<CloudBookEditorViewModel>();
+        await editor.LoadFromNavigationAsync(bookId);
+        for (var i = 0; i < 100 && editor.Pages.Count < texts.Length; i++) await Task.Delay(50);
+        return (host, editor, pages, bookId);
+    }
+
+    [Fact]
+    public async Task EditorPagesAddedMovedAndDeletedKeepTheBooksPageOrder()
+    {
+        var photo = Path.Combine(Directory.CreateTempSubdirectory("almebex-page-").FullName, "page.png");
+        using (var bitmap = new SKBitmap(200, 100))
+        {
+            bitmap.Erase(SKColors.White);
+            await File.WriteAllBytesAsync(photo, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        var (host, editor, pages, bookId) = await EditorAsync("Page order family", "AlmeBex__Devices__PickFiles__0", photo, "One", "Two");
+        using var _ = host;
+
+        // A page from a file goes last, is moved first, then "One" is deleted once confirmed.
+        await editor.AddPageFromFileCommand.ExecuteAsync(null);
+        await editor.MovePageFirstCommand.ExecuteAsync(null);
+        editor.RequestDeletePageCommand.Execute(editor.Pages.Single(p => p.ReferenceText == "One"));
+        Assert.True(editor.ShowDeletePageDialog);
+        await editor.ConfirmDeletePageCommand.ExecuteAsync(null);
+
+        var stored = (await pages.GetForBookAsync(bookId)).OrderBy(p => p.PageNumber).ToList();
+        Assert.Equal([(1, true), (2, false)], stored.Select(p => (p.PageNumber, p.ImageBlobPath is not null)));
+        Assert.Equal("Two", stored[1].ReferenceText);
+        Assert.Equal(stored.Select(p => p.Id), editor.Pages.Select(p => p.PageId));
+    }
+
+    [Fact]
+    public async Task PdfImportedIntoAnOpenBookLandsAfterTheChosenPage()
+    {
+        var (host, editor, pages, bookId) = await EditorAsync("PDF import family", "AlmeBex__Devices__PickFiles__0",
+            TestAccounts.TextPdf("The frog sat."), "One", "Two");
+        using var _ = host;
+
+        editor.SelectedPage = editor.Pages[0];
+        await editor.ImportPdfCommand.ExecuteAsync(null);
+        editor.SelectedImportPlacement = editor.ImportPlacements.Single(p => p.Placement == CloudBookEditorViewModel.PagePlacement.InsertAfter);
+        await editor.ConfirmImportOptionsCommand.ExecuteAsync(null);
+
+        Assert.Equal(["One", "The frog sat.", "Two"],
+            (await pages.GetForBookAsync(bookId)).OrderBy(p => p.PageNumber).Select(p => p.ReferenceText?.Trim()));
     }
 
     [Fact]

@@ -170,6 +170,8 @@ public partial class CloudBookEditorViewModel
         OnPropertyChanged(nameof(IsSpellingListBook));
         OnPropertyChanged(nameof(IsListLikeBook));
         OnPropertyChanged(nameof(IsWideList));
+        OnPropertyChanged(nameof(ShowScanSpellingList));
+        OnPropertyChanged(nameof(ShowScanCharacterList));
         _opening = OpenBookAsync(value);
     }
 
@@ -212,7 +214,7 @@ public partial class CloudBookEditorViewModel
         BookPublisherLocation = book.PublisherLocation;
         BookEdition = book.Edition;
         BookSourceFilename = book.SourceFilename;
-        ContentTypeIndex = book.IsListLike ? 1 : 0;
+        ContentTypeIndex = book.IsList ? 1 : 0;
         LanguageIndex = book.Language.StartsWith("en", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
 
         IsBusy = true;
@@ -530,7 +532,7 @@ public partial class CloudBookEditorViewModel
     /// <summary>The content type chosen in the editor is saved to the open book, so a vocabulary list becomes a word list.</summary>
     partial void OnContentTypeIndexChanged(int value)
     {
-        if (CurrentBookId is not { } bookId || CurrentBook is not { } book || (value == 1) == book.IsListLike) return;
+        if (CurrentBookId is not { } bookId || CurrentBook is not { } book || (value == 1) == book.IsList) return;
         _ = SaveContentTypeAsync(bookId, value == 1 ? BookContentType.List : BookContentType.Book);
     }
 
@@ -544,6 +546,7 @@ public partial class CloudBookEditorViewModel
             await db.SaveChangesAsync();
             await cloud.SyncAsync(forceFull: true);
             OnPropertyChanged(nameof(IsSpellingListBook));
+            OnPropertyChanged(nameof(ShowScanSpellingList));
             OnPropertyChanged(nameof(IsWideList));
             StatusMessage = type.IsListLike() ? "This book is a word list now." : "This book is a textbook now.";
         }

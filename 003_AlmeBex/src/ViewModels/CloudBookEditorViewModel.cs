@@ -414,6 +414,8 @@ public partial class CloudBookEditorViewModel : ObservableObject, IReadAloudTran
 
     private readonly ObservableCollection<ReadingChar> _readingChars = [];
 
+    public ObservableCollection<ImportPlacementOption> ImportPlacements => _importPlacements;
+
     public bool HasAutoSaveStatus => !string.IsNullOrEmpty(AutoSaveStatus);
 
     /// <summary>The status strip shows while work runs or a message stands.</summary>
