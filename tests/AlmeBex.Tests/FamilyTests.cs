@@ -6,6 +6,7 @@ using AlmeBex.Core.CloudBackend.Enrichment;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Supabase.Gotrue.Exceptions;
 using System.Text.RegularExpressions;
@@ -57,16 +58,41 @@ public class FamilyTests
     [Fact]
     public async Task ALoadedProfileFormHoldsOneMarkRowAndRemovingItKeepsOne()
     {
-        using var host = AppServices.Build();
-        var auth = host.Services.GetRequiredService<IAuthService>();
-        await TestAccounts.ConfirmAsync(auth, host.Services.GetRequiredService<Supabase.Client>(), "The Readers");
-        var form = host.Services.GetRequiredService<ReaderProfileViewModel>();
-        await form.LoadAsync();
+        var (host, form) = await LoadedProfileFormAsync();
+        using var _ = host;
         Assert.Single(form.NewMarks);
 
         // The row's Remove button.
         form.RemoveMarkRowCommand.Execute(form.NewMarks[0]);
         Assert.Single(form.NewMarks);
+    }
+
+    [Fact]
+    public async Task AMarkAndATuitionRowSavedOnTheProfileFormAreThereWhenItOpensAgain()
+    {
+        var (host, form) = await LoadedProfileFormAsync();
+        using var _ = host;
+
+        // The form's first mark row and tuition row, filled in, then Save.
+        var (mark, tuition) = (form.NewMarks[0], form.Tuition[0]);
+        (mark.SelectedReportMonth, mark.SelectedLanguage, mark.MarkText, mark.MarkMaxText) = (form.MonthOptions[0], form.LanguageOptions[0], "42", "50");
+        (tuition.SelectedLanguage, tuition.IndividualHoursText) = (form.LanguageOptions[0], "2");
+        form.ConsentChecked = true;
+        await form.SaveCommand.ExecuteAsync(null);
+
+        await form.LoadAsync();
+        Assert.StartsWith("42 / 50", Assert.Single(form.Marks).Detail);
+        Assert.Equal("2", Assert.Single(form.Tuition).IndividualHoursText);
+    }
+
+    /// <summary>The reader profile page's form, loaded for a new parent account; the host goes with it.</summary>
+    private static async Task<(IHost Host, ReaderProfileViewModel Form)> LoadedProfileFormAsync()
+    {
+        var host = AppServices.Build();
+        await TestAccounts.ConfirmAsync(host.Services.GetRequiredService<IAuthService>(), host.Services.GetRequiredService<Supabase.Client>(), "The Readers");
+        var form = host.Services.GetRequiredService<ReaderProfileViewModel>();
+        await form.LoadAsync();
+        return (host, form);
     }
 
     [Fact]

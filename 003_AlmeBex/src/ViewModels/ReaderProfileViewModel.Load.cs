@@ -39,6 +39,10 @@ public partial class ReaderProfileViewModel
         Fill(_schoolYearStartOptions, Enumerable.Range(1, 12).Select(m => new SchoolYearStartChoice
             { Month = m, Label = CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(m) }));
         ShowProfileLanguagePicker = _profileLanguageOptions.Count > 1;
+        Fill(_languageOptions, _profileLanguageOptions);
+        var thisMonth = DateOnly.FromDateTime(DateTime.Today.AddDays(1 - DateTime.Today.Day));
+        Fill(_monthOptions, Enumerable.Range(0, 12).Select(i => thisMonth.AddMonths(-i))
+            .Select(m => new MonthChoice { Month = m, Label = m.ToString("MMMM yyyy", CultureInfo.CurrentCulture) }));
         Fill(_newMarks, [new MarkEntryRow(_monthOptions, _schoolOptions, _courseOptions, _languageOptions)]);
         Fill(_tuition, [new TuitionRow(_languageOptions)]);
         ShowBirthDate = true;
@@ -67,6 +71,16 @@ public partial class ReaderProfileViewModel
                 Detail = $"{m.Mark:0.#} / {m.MarkMax:0.#} · {m.CourseLevel} · {m.ReportMonth:MMM yyyy}",
             }));
             HasNoMarks = _marksList.Count == 0;
+            _langProfilesByLanguage.Clear();
+            foreach (var saved in await _langProfiles.GetForUserAsync(userId))
+                _langProfilesByLanguage[saved.Language] = saved;
+            if (_langProfilesByLanguage.Values.Any(p => p.HasAnyTuition))
+                Fill(_tuition, _langProfilesByLanguage.Values.Where(p => p.HasAnyTuition).Select(p => new TuitionRow(_languageOptions)
+                {
+                    SelectedLanguage = _languageOptions.FirstOrDefault(l => l.Code == p.Language),
+                    IndividualHoursText = p.TuitionIndividualHours?.ToString(),
+                    GroupHoursText = p.TuitionGroupHours?.ToString(),
+                }));
             _asrCorpusSuppressChange = true;
             AsrCorpusGranted = await _asrCorpus.IsGrantedAsync(userId);
             ShowAsrCorpus = true;

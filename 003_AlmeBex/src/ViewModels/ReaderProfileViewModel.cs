@@ -269,6 +269,7 @@ public partial class ReaderProfileViewModel : ObservableObject
                 if (CurrentSchoolLevel?.Code is { } level)
                     await _profiles.SetCurrentSchoolLevelAsync(userId, level, SchoolYearStartMonthChoice?.Month);
             }
+            if (!await SaveMarksAndTuitionAsync(userId)) return;
             StatusMessage = "Saved.";
             CloseRequested?.Invoke(this, EventArgs.Empty);
         }
@@ -281,6 +282,59 @@ public partial class ReaderProfileViewModel : ObservableObject
         {
             IsBusy = false;
         }
+    }
+
+    /// <summary>
+    /// Adds each filled-in mark row as the reader's mark for its language and month, and stores each
+    /// tuition row's hours on the reader's profile for its language; a removed tuition row clears its
+    /// language's hours. False when a row is incomplete; that row says why.
+    /// </summary>
+    private async Task<bool> SaveMarksAndTuitionAsync(Guid userId)
+    {
+        var complete = true;
+        foreach (var row in _newMarks.Where(r => !string.IsNullOrWhiteSpace(r.MarkText)))
+        {
+            if (row.SelectedReportMonth is { } month && row.SelectedLanguage?.Code is { } language
+                && double.TryParse(row.MarkText, out var mark) && double.TryParse(row.MarkMaxText, out var max))
+            {
+                row.ErrorText = null;
+                await _marks.AddAsync(new AssessmentMark
+                {
+                    Id = Guid.NewGuid(), UserId = userId, Language = language, TermLabel = "", TermDate = month.Month, ReportMonth = month.Month,
+                    CourseLevel = row.SelectedCourse?.Code ?? "", SchoolLevel = row.SelectedSchoolLevel?.Code ?? "",
+                    Mark = mark, MarkMax = max, RecordedBy = _auth.CurrentUserId,
+                });
+            }
+            else
+            {
+                row.ErrorText = "Pick the month and language, and give the mark and what it is out of.";
+                complete = false;
+            }
+        }
+        foreach (var row in _tuition.Where(r => r.SelectedLanguage is not null || !string.IsNullOrWhiteSpace(r.IndividualHoursText + r.GroupHoursText)))
+        {
+            double? alone = double.TryParse(row.IndividualHoursText, out var a) ? a : null;
+            double? group = double.TryParse(row.GroupHoursText, out var g) ? g : null;
+            if (row.SelectedLanguage?.Code is { } language && (alone is not null || group is not null))
+            {
+                row.ErrorText = null;
+                var profile = _langProfilesByLanguage.GetValueOrDefault(language) ?? new ReaderLanguageProfile { UserId = userId, Language = language };
+                (profile.TuitionIndividualHours, profile.TuitionGroupHours) = (alone, group);
+                await _langProfiles.UpsertAsync(profile);
+                _langProfilesByLanguage[language] = profile;
+            }
+            else
+            {
+                row.ErrorText = "Pick the language and give the hours a week.";
+                complete = false;
+            }
+        }
+        foreach (var removed in _langProfilesByLanguage.Values.Where(p => p.HasAnyTuition && _tuition.All(r => r.SelectedLanguage?.Code != p.Language)))
+        {
+            (removed.TuitionIndividualHours, removed.TuitionGroupHours) = (null, null);
+            await _langProfiles.UpsertAsync(removed);
+        }
+        return complete;
     }
 
     [RelayCommand]
