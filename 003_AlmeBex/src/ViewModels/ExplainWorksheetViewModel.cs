@@ -561,6 +561,7 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
                 System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName, history);
             await _worksheets.AddMessageAsync(sessionId, WorksheetRole.Tutor, reply);
             Messages.Add(new WorksheetChatItem(true, "Tutor", reply));
+            if (SpeakReplies) _ = SpeakReplyAsync(reply);
         }
         catch (Exception ex)
         {
@@ -571,6 +572,34 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         {
             IsBusy = false;
             BusyMessage = null;
+        }
+    }
+
+    partial void OnSpeakRepliesChanged(bool value)
+    {
+        if (!value) _speakCts?.Cancel();
+    }
+
+    /// <summary>Reads a tutor reply aloud in the device voice at the chosen rate, taking the 140 wpm default as the voice's natural pace.</summary>
+    private async Task SpeakReplyAsync(string reply)
+    {
+        _speakCts?.Cancel();
+        var cts = _speakCts = new CancellationTokenSource();
+        IsSpeaking = true;
+        try
+        {
+            await _tts.SpeakAsync(reply, _tutorVoiceId ?? string.Empty, SpeechRate / 140, cts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Reading a tutor reply aloud failed");
+        }
+        finally
+        {
+            if (_speakCts == cts) IsSpeaking = false;
         }
     }
 
