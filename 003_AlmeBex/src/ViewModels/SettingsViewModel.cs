@@ -480,6 +480,8 @@ public partial class SettingsViewModel : ObservableObject
         // refreshed here.
         AppLockConfigured = _appLock!.AreEnabled;
         AppLockNotConfigured = !AppLockConfigured;
+        OnPropertyChanged(nameof(AppLockConfigured));
+        OnPropertyChanged(nameof(AppLockNotConfigured));
         BiometricsOnlyAvailable = _appLock.IsBiometricsOnlyAvailable;
 
         StartSetPinCommand.NotifyCanExecuteChanged();
