@@ -486,6 +486,11 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
                     // Every sample's duration counts the hold down, so it can go below zero while
                     // the input is quiet.
                     _heardHoldRemaining -= sample.SampleDurationSeconds;
+                    // The pulse ends with its hold. Past the grace window, a quiet spell as long as the
+                    // capture-issue window means no sound is reaching the microphone, until the next pulse.
+                    if (_heardHoldRemaining <= 0) IsHearingSound = false;
+                    if (!_echoVerdictGrace && -_heardHoldRemaining >= TimeSpan.FromTicks(InputLevelService.CaptureIssueTicks).TotalSeconds)
+                        NoSoundDetected = true;
                 }
             }
         }
@@ -735,6 +740,8 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         var echo = ReadAloudMode == ReadAloudMode.EchoWord;
         if (!echo)
             StatusMessage = ModeReason;
+        else
+            OnEchoSegmentChanged(page.ReferenceText);
         // Echo results waiting from an earlier pass take priority over the alignments on screen.
         var unitsForEcho = _pendingEchoResults ?? Alignments.ToList();
         // Outside echo mode there is no reference span, and the context gets 0 for both start and

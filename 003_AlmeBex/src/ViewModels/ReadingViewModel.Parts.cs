@@ -14,6 +14,7 @@ using AlmeBex.Core.Reading;
 using AlmeBex.Core.Recording;
 using AlmeBex.Core.Services;
 using AlmeBex.Core.Text;
+using AlmeBex.Core.Text.Lexicon;
 using AlmeBex.Core.Voice;
 using AlmeBex.Services;
 
@@ -478,6 +479,9 @@ public partial class ReadingViewModel
             o.PracticeMessage = null;
             o.OverallEmoji = null;
             o.OverallMessage = null;
+            o.ResultTitle = null;
+            o.ResultFeedback = null;
+            o.ScoredButIncomplete = false;
             o.OverallScorePct = 0;
             o.TranscriptText = null;
             o.TranscriptSegments = [];
@@ -566,6 +570,7 @@ public partial class ReadingViewModel
                     }),
                 };
                 foreach (var u in lineUnits) vm.Units.Add(u);
+                o.BuildWords(vm, lineUnits, []);
                 o.ReportLines.Add(vm);
             }
             o.HasReport = o.ReportLines.Count > 0;
@@ -574,18 +579,28 @@ public partial class ReadingViewModel
         public void BuildWords(ReportLineVm line, List<CharAlignment> units, IReadOnlyList<LineAudioMapper.LineRange?> unitRanges)
         {
             line.Words.Clear();
-            for (var i = 0; i < units.Count; i++)
+            // A Chinese line's units go together into the dictionary's words, as the page's own pinyin splits them,
+            // each with its pinyin and gloss from that dictionary; elsewhere each unit is a word.
+            var zh = ReadingComparer.LanguageOf(line.ReferenceText) == "zh";
+            var index = PinyinIndex.FromService(o._pinyin);
+            var sizes = zh ? index.Words(string.Concat(units.Select(u => u.Expected))).Select(w => w.Word.Length).ToList() : units.Select(_ => 1).ToList();
+            for (int i = 0, w = 0; i < units.Count && w < sizes.Count; i += sizes[w++])
             {
                 var u = units[i];
                 if (u.Expected is null) continue;
+                var group = units.GetRange(i, Math.Min(sizes[w], units.Count - i));
+                var word = string.Concat(group.Select(g => g.Expected));
                 var range = i < unitRanges.Count ? unitRanges[i] : null;
+                var last = i + group.Count - 1 < unitRanges.Count ? unitRanges[i + group.Count - 1] : null;
                 line.Words.Add(new WordBreakdownVm
                 {
-                    Word = u.Expected,
-                    Brush = new SolidColorBrush(u.Kind == AlignmentType.Match ? Microsoft.UI.Colors.SeaGreen : Microsoft.UI.Colors.IndianRed),
+                    Word = word,
+                    Pinyin = zh && index.TryGetReading(word, out var reading) ? reading : null,
+                    English = zh && o._cedict.TryGetGloss(word, out var gloss) ? gloss : null,
+                    Brush = new SolidColorBrush(group.All(g => g.Kind == AlignmentType.Match) ? Microsoft.UI.Colors.SeaGreen : Microsoft.UI.Colors.IndianRed),
                     UsesCharacterScript = TranscriptUsesCharacterScript,
                     AudioStart = range?.Start,
-                    AudioEnd = range?.End,
+                    AudioEnd = last?.End,
                 });
             }
         }

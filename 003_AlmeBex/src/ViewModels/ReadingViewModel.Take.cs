@@ -189,6 +189,7 @@ public partial class ReadingViewModel
         for (var i = 0; i < text.Length; i++)
             _readingChars.Add(new ReadingChar { Text = text[i].ToString(), IsLineBreak = text[i] == '\n', IsHighlightable = char.IsLetterOrDigit(text[i]), Index = i, Pinyin = pinyin?[i] });
         _vm.ReadingChars = _readingChars;
+        ClearEchoAid();
         CurrentPageIndex = value is null ? -1 : Pages.IndexOf(value);
         CurrentImageUrl = null;
         PageImageError = null;
@@ -271,6 +272,10 @@ public partial class ReadingViewModel
             {
                 _recordingSession = await _audio.StartRecordingAsync();
                 WriteUnfinishedSidecar(book, page, _recordingSession.FilePath);
+                // An echo take is the pass's capture of this page until it is saved.
+                if (Mode == ReadingMode.EchoGraded)
+                    (_echoPass ??= new EchoPass { Book = book, Language = book.Language, Unit = CurrentEchoUnit.ToString().ToLowerInvariant() })
+                        .Current = new EchoPageCapture { Page = page, Session = _recordingSession };
             }
         }
         catch (Exception ex)
@@ -441,6 +446,12 @@ public partial class ReadingViewModel
             _lastSessionId = result.SessionId;
             _lastAudioPersisted = audioPath is not null;
             saved = true;
+            if (Mode == ReadingMode.EchoGraded && _echoPass is { Current: { } capture } pass)
+            {
+                pass.Pages.Add(capture);
+                pass.Current = null;
+                OfferEchoReport(pass, pass.Pages.Count);
+            }
             RecordPageTakes(CompareResult!, audioPath, book?.Id);
             RecordingSaved = Ls.Str("saved");
             SetStatus(Ls.Str("saved"));
@@ -826,6 +837,8 @@ public partial class ReadingViewModel
     {
         ClearResult();
         HasWholeBookReport = false;
+        _echoPass = null;
+        EchoReadSummary = null;
         if (value == ReadingMode.WholeBook) StartWholeBookWalk();
         SyncKaraokeToEcho();
     }
@@ -939,6 +952,13 @@ public partial class ReadingViewModel
         Ui(() => SpeedIndex = Math.Clamp(_readAloud.SpeedIndex, 0, SpeedRates.Length - 1));
 
     private void OnReadAloudEchoChanged(object? sender, EventArgs e) => Ui(() => EchoUnit = EchoSetting.CoerceUnit(_readAloud.EchoUnit));
+
+    /// <summary>The page's Echo picker steers the unit the echo read takes, as the settings do.</summary>
+    partial void OnEchoUnitIndexChanged(int value) => EchoUnit = CurrentEchoUnit;
+
+    partial void OnShowPinyinAidChanged(bool value) => RefreshEchoAid();
+
+    partial void OnShowEnglishAidChanged(bool value) => RefreshEchoAid();
 
     private static class EchoSetting
     {
