@@ -1,5 +1,6 @@
 using AlmeBex.Core.Assistant.Actions;
 using AlmeBex.Core.CloudBackend.Auth;
+using AlmeBex.Core.CloudBackend.Composition;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Services;
@@ -40,6 +41,21 @@ public class CompositionTests
         Assert.Equal((suggested.Prompt.Key, suggested.Prompt.Title, hub.Language, hub.SchoolYear, auth.Uid),
             (attempt.PromptKey, attempt.PromptTitle, attempt.Language, attempt.SchoolYear, (Guid?)attempt.FamilyId));
         Assert.Equal(attempt.Id, Assert.Single(hub.Past).Id);
+    }
+
+    [Fact]
+    public async Task DismissedFindingStaysDismissedWhenTheCompositionIsReopened()
+    {
+        var (host, auth) = await SignedInAsync();
+        using var _ = host;
+        var compositions = host.Services.GetRequiredService<ICompositionRepository>();
+        var attemptId = await compositions.StartAsync(new CompositionAttempt { UserId = auth.CurrentUserId!.Value, PromptTitle = "My day" });
+        await compositions.RecordFindingsAsync(attemptId, CompositionAssessment.Empty with { Findings = [new CompositionFinding { Excerpt = "我" }] });
+        await compositions.SetFindingDismissedAsync(Assert.Single(await compositions.GetFindingsAsync(attemptId)).Id, true);
+
+        var page = host.Services.GetRequiredService<CompositionWriteViewModel>();
+        await page.LoadAsync(attemptId);
+        Assert.True(Assert.Single(page.Findings).IsDismissed);
     }
 
     [Fact]

@@ -11,8 +11,13 @@ public partial class CompositionWriteViewModel
 {
     /// <summary>One finding row plus the child-facing labels. We bind to the row (rather than
     /// to the entity) so the rest of the page doesn't depend on CompositionFinding's shape.</summary>
-    public sealed partial record FindingRow(CompositionFinding Finding) : Uno.Extensions.Equality.IKeyEquatable<FindingRow>
+    public sealed partial record FindingRow(CompositionFinding Finding) : Uno.Extensions.Equality.IKeyEquatable<FindingRow>, System.ComponentModel.INotifyPropertyChanged
     {
+        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+        /// <summary>Tells the screen that <see cref="IsDismissed"/> reads differently after a flip.</summary>
+        public void NotifyDismissed() => PropertyChanged?.Invoke(this, new(nameof(IsDismissed)));
+
         /// <summary>
         /// The criterion name from the finding is turned into a child-facing label by the catalog.
         /// </summary>

@@ -45,7 +45,7 @@ public partial class CompositionWriteViewModel
                 _attempt.PageBlobPaths = [.. _attempt.PageBlobPaths, uploadedPath];
                 await _compositions.UpdateAsync(_attempt, ct);
             }
-            PictureUris.Add(uploadedPath);
+            PictureUris.Add(await DisplayUriAsync(uploadedPath, ct));
             Pages.Add(new PendingPage(source, ordinal));
             RecountUnits();
         }
@@ -54,5 +54,12 @@ public partial class CompositionWriteViewModel
         // Set only after transcription returns, so the sidebar doesn't react while pictures are
         // still uploading.
         HasPictures = PictureUris.Count > 0;
+    }
+
+    /// <summary>The image cache's copy of a stored picture, as a file URI the image control takes.</summary>
+    private async Task<string> DisplayUriAsync(string blobPath, CancellationToken ct)
+    {
+        var uri = _imageCache is null ? null : await _imageCache.GetDisplayUriAsync(blobPath, ct);
+        return uri is not null && Path.IsPathRooted(uri) ? new Uri(uri).AbsoluteUri : uri ?? blobPath;
     }
 }

@@ -192,6 +192,7 @@ public partial class CompositionWriteViewModel
         var isDismissed = !row.Finding.DismissedByParent;
         // Optimistic UI: flip the local flag right away, save it upstream.
         row.Finding.DismissedByParent = isDismissed;
+        row.NotifyDismissed();
         // HasNoFindings depends on which findings are dismissed, so the screen re-reads it after
         // every flip.
         OnPropertyChanged(nameof(HasNoFindings));
@@ -205,6 +206,7 @@ public partial class CompositionWriteViewModel
             _logger.LogWarning(ex, "Couldn't toggle a finding");
             // Undo the optimistic flip — the upstream call failed.
             row.Finding.DismissedByParent = !isDismissed;
+            row.NotifyDismissed();
             OnPropertyChanged(nameof(HasNoFindings));
             Fail("Couldn't update that item — check the connection and try again.");
         }

@@ -253,7 +253,7 @@ public partial class CompositionWriteViewModel : ObservableObject
             Title = _attempt.PromptTitle ?? Title;
             Brief = _attempt.PromptText ?? string.Empty;
             PictureUris.Clear();
-            foreach (var path in _attempt.PageBlobPaths) PictureUris.Add(path);
+            foreach (var path in _attempt.PageBlobPaths) PictureUris.Add(await DisplayUriAsync(path, ct));
             HasPictures = PictureUris.Count > 0;
             Transcript = _attempt.Transcript ?? string.Empty;
             HasTranscript = !string.IsNullOrWhiteSpace(Transcript);

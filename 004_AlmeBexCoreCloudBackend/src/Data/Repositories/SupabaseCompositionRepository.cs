@@ -107,6 +107,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             await _supabase.From<SupabaseCompositionFindingRow>()
                 .Where(f => f.Id == findingId)
                 .Set(f => f.DismissedAt!, dismissed ? DateTimeOffset.UtcNow : null)
+                .Set(f => f.DismissedByParent, dismissed)
                 .Update(cancellationToken: ct);
     }
 
