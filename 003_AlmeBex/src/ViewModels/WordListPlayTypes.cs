@@ -309,13 +309,16 @@ public sealed class RecallSession
         var outcome = new RecallOutcome(q.Prompt, q.CorrectAnswer, chosen.Text, q.Direction);
         Answers.Add(outcome);
         Asked++;
-        AllCorrect = outcome.IsCorrect;
-        if (outcome.IsCorrect)
+        // With soft matching, an answer that differs only in case or whitespace counts as right.
+        AllCorrect = outcome.IsCorrect || SoftMatching && Loose(chosen.Text) == Loose(q.CorrectAnswer);
+        if (AllCorrect)
             Corrected++;
         else
             _missed.Add(outcome);
         Phase = RecallPhase.Revealed;
     }
+
+    static string Loose(string text) => string.Concat(text.Where(c => !char.IsWhiteSpace(c))).ToLowerInvariant();
 
     /// <summary>Moves to the next question; false once every question is done.</summary>
     public bool Next()
