@@ -175,8 +175,7 @@ public partial class CloudBookEditorViewModel
             book.CoverBlobPath = coverPath;
             await db.SaveChangesAsync();
         }
-        var uri = await _imageCache.GetDisplayUriAsync(coverPath);
-        CoverImageUrl = uri is not null && Path.IsPathRooted(uri) ? new Uri(uri).AbsoluteUri : uri;
+        CoverImageUrl = await _imageCache.GetImageSourceAsync(coverPath);
     }
 
     /// <summary>
@@ -245,8 +244,7 @@ public partial class CloudBookEditorViewModel
         if (page.BlobPath is null) return;
         try
         {
-            var uri = await _imageCache.GetDisplayUriAsync(page.BlobPath);
-            page.ImageUrl = uri is not null && Path.IsPathRooted(uri) ? new Uri(uri).AbsoluteUri : uri;
+            page.ImageUrl = await _imageCache.GetImageSourceAsync(page.BlobPath);
         }
         catch (Exception ex)
         {

@@ -243,9 +243,7 @@ public partial class CloudBookEditorViewModel
             if (CurrentBookId != bookId) return;
             try
             {
-                var uri = await _imageCache.GetDisplayUriAsync(item.BlobPath!);
-                // The cache answers a local file path; the image control takes it as a file URI.
-                item.ImageUrl = uri is not null && Path.IsPathRooted(uri) ? new Uri(uri).AbsoluteUri : uri;
+                item.ImageUrl = await _imageCache.GetImageSourceAsync(item.BlobPath!);
             }
             catch (Exception ex)
             {

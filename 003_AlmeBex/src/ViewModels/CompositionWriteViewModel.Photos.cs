@@ -5,6 +5,7 @@ using AlmeBex.Core.CloudBackend.Composition;
 using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.Composition;
+using AlmeBex.Helpers;
 
 namespace AlmeBex.ViewModels;
 
@@ -57,9 +58,6 @@ public partial class CompositionWriteViewModel
     }
 
     /// <summary>The image cache's copy of a stored picture, as a file URI the image control takes.</summary>
-    private async Task<string> DisplayUriAsync(string blobPath, CancellationToken ct)
-    {
-        var uri = _imageCache is null ? null : await _imageCache.GetDisplayUriAsync(blobPath, ct);
-        return uri is not null && Path.IsPathRooted(uri) ? new Uri(uri).AbsoluteUri : uri ?? blobPath;
-    }
+    private async Task<string> DisplayUriAsync(string blobPath, CancellationToken ct) =>
+        (_imageCache is null ? null : await _imageCache.GetImageSourceAsync(blobPath, ct)) ?? blobPath;
 }
