@@ -13,7 +13,7 @@ public sealed class DesktopFilePickerService(DesktopDevices devices) : IFilePick
     public Task<string[]?> PickFilesAsync(string[] extensions) => Task.FromResult<string[]?>(Pick(extensions));
 
     public Task<string?> SaveFileAsync(string defaultName, string[] extensions) =>
-        Task.FromResult<string?>(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), defaultName));
+        Task.FromResult<string?>(Path.Combine(PageExporter.Folder, defaultName));
 
     public Task<string[]> PickPdfsAsync() => Task.FromResult(Pick([".pdf"]));
 
