@@ -27,7 +27,12 @@ public sealed partial class JasAttachment : ObservableObject
     {
         FilePath = filePath;
         Size = size;
+        _thumbnail = new(() => Path.GetExtension(filePath).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg" or ".gif" or ".webp" or ".bmp"
+            ? new BitmapImage(new Uri(filePath))
+            : null);
     }
+
+    private readonly Lazy<BitmapImage?> _thumbnail;
 
     public string FilePath { get; }
 
@@ -35,10 +40,8 @@ public sealed partial class JasAttachment : ObservableObject
 
     public long Size { get; }
 
-    /// <summary>A picture attachment's picture; other files have none.</summary>
-    public BitmapImage? Thumbnail => Path.GetExtension(FilePath).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg" or ".gif" or ".webp" or ".bmp"
-        ? new BitmapImage(new Uri(FilePath))
-        : null;
+    /// <summary>A picture attachment's picture, made once when first shown; other files have none.</summary>
+    public BitmapImage? Thumbnail => _thumbnail.Value;
 
     [ObservableProperty] private JasAttachmentState state;
 
