@@ -20,6 +20,7 @@ using AlmeBex.Core.CloudBackend.Privacy;
 using AlmeBex.Core.Editing;
 using AlmeBex.Core.Library;
 using AlmeBex.Core.Navigation;
+using AlmeBex.Helpers;
 using AlmeBex.Services;
 using AlmeBex.Services.Editing;
 
@@ -363,8 +364,8 @@ public partial class CloudLibraryViewModel : ObservableObject
 			RebuildView();
 			RecallSelection();
 
-			// The reader keeps a copy of this data for viewing even when the device is offline.
-			_ = _imageCache.WarmAsync(_all.Select(x => x.Model.CoverBlobPath).OfType<string>().ToList());
+			// The reader keeps a copy of each cover for viewing even when the device is offline; each row shows that copy.
+			_ = ShowCoversAsync(_all.Where(x => x.Model.CoverBlobPath is not null).ToList());
 		}
 		finally
 		{
@@ -373,6 +374,12 @@ public partial class CloudLibraryViewModel : ObservableObject
 			StatusMessage = null;
 			IsLoading = false;
 		}
+	}
+
+	private async Task ShowCoversAsync(List<LibraryBookItem> rows)
+	{
+		foreach (LibraryBookItem row in rows)
+			row.CoverImageUrl = await _imageCache.GetImageSourceAsync(row.Model.CoverBlobPath!);
 	}
 
 	/// <summary>Mirrors the parents in the family into the uploader filter options, keeping the selection.</summary>
