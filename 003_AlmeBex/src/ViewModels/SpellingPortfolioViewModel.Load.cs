@@ -127,7 +127,8 @@ public sealed partial class SpellingPortfolioViewModel
             SelectedLanguage = LanguageChoices.FirstOrDefault(l => l.Code == _restore?.LanguageCode);
             SelectedSet = _sets.FirstOrDefault(s => s.BookId == _restore?.SetId);
             await LoadSectionsAsync();
-            SelectedSection = Sections.FirstOrDefault(s => s.SectionIndex == _restore?.SectionIndex && _restore?.SectionIndex is not null);
+            SelectedSection = Sections.FirstOrDefault(s => s.SectionIndex == _restore?.SectionIndex && _restore?.SectionIndex is not null)
+                ?? OnlySection;
         }
         catch (Exception ex)
         {
@@ -166,7 +167,7 @@ public sealed partial class SpellingPortfolioViewModel
         try
         {
             await LoadSectionsAsync();
-            SelectedSection = null;
+            SelectedSection = OnlySection;
         }
         finally
         {
@@ -174,6 +175,9 @@ public sealed partial class SpellingPortfolioViewModel
         }
         Reload();
     }
+
+    /// <summary>A list of one section has no picker: that section is the picked one.</summary>
+    private SectionOption? OnlySection => _sectionOptions is [var only] ? only : null;
 
     private async Task LoadSectionsAsync()
     {
