@@ -43,11 +43,13 @@ public sealed partial class WordListPortfolioViewModel
     private async Task LoadReaderAsync()
     {
         if (SelectedReader is not { } reader) { ShowNoLists = true; return; }
+        IReadOnlyList<Book> books = [];
         try
         {
             _cards = await _flashcards.QueryAsync(reader.Id, null);
             _played = await _games.QueryAsync(reader.Id, null);
             _taken = await _tests.GetHistoryAsync(reader.Id, null, CancellationToken.None);
+            books = await _books.GetForCurrentUserAsync();
         }
         catch (Exception ex)
         {
@@ -57,9 +59,11 @@ public sealed partial class WordListPortfolioViewModel
         _suppressReload = true;
         var previous = SelectedList?.BookId;
         Lists.Clear();
-        foreach (var (book, title) in _cards.Select(c => (c.BookId, c.BookTitleSnapshot)).Concat(_played.Select(g => (g.BookId, g.BookTitleSnapshot)))
-                     .Concat(_taken.Select(t => (t.BookId, t.BookTitleSnapshot))).Where(b => b.BookId is not null).DistinctBy(b => b.BookId))
-            Lists.Add(new ListOption(book!.Value, title ?? ""));
+        // A list is named by a row's title snapshot where one has it (flash-card rows carry none), else by its book.
+        foreach (var list in _cards.Select(c => (c.BookId, c.BookTitleSnapshot)).Concat(_played.Select(g => (g.BookId, g.BookTitleSnapshot)))
+                     .Concat(_taken.Select(t => (t.BookId, t.BookTitleSnapshot))).Where(b => b.BookId is not null).GroupBy(b => b.BookId!.Value))
+            Lists.Add(new ListOption(list.Key, list.Select(b => b.BookTitleSnapshot).FirstOrDefault(t => t is not null)
+                ?? books.FirstOrDefault(b => b.Id == list.Key)?.Title ?? ""));
         SelectedList = Lists.FirstOrDefault(l => l.BookId == previous) ?? Lists.FirstOrDefault();
         _suppressReload = false;
         ShowNoLists = Lists.Count == 0;
