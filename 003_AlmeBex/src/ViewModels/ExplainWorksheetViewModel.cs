@@ -580,7 +580,7 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         if (!value) _speakCts?.Cancel();
     }
 
-    /// <summary>Reads a tutor reply aloud in the device voice at the chosen rate, taking the 140 wpm default as the voice's natural pace.</summary>
+    /// <summary>Reads a tutor reply aloud in the cloud voice when chosen, else in the device voice at the chosen rate, taking the 140 wpm default as the voice's natural pace.</summary>
     private async Task SpeakReplyAsync(string reply)
     {
         _speakCts?.Cancel();
@@ -588,7 +588,10 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
         IsSpeaking = true;
         try
         {
-            await _tts.SpeakAsync(reply, _tutorVoiceId ?? string.Empty, SpeechRate / 140, cts.Token);
+            if (UseCloudVoice && _cloudTts.IsConfigured)
+                await _cloudAudio.PlayAsync(await _cloudTts.SynthesizeAsync(reply, _tutorVoiceId ?? string.Empty, cts.Token), cts.Token);
+            else
+                await _tts.SpeakAsync(reply, _tutorVoiceId ?? string.Empty, SpeechRate / 140, cts.Token);
         }
         catch (OperationCanceledException)
         {
