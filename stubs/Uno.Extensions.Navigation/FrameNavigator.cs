@@ -1,5 +1,6 @@
 // Stands in for Uno.Extensions.Navigation's region navigator, over a plain Frame.
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
 
@@ -8,6 +9,9 @@ namespace Uno.Extensions.Navigation;
 public sealed class FrameNavigator(Frame frame) : INavigator
 {
     private const string RootQualifier = "_RootNavigator/";
+
+    /// <summary>The result each page went back with, until its caller takes it.</summary>
+    private static readonly ConditionalWeakTable<object, object> Results = new();
 
     public Task<bool> NavigateRouteAsync(object sender, string route, object? data = null)
     {
@@ -43,7 +47,14 @@ public sealed class FrameNavigator(Frame frame) : INavigator
         }
         frame.Navigated += OnNavigated;
         await left.Task;
-        return new();
+        return new() { Result = Results.TryGetValue(opened!, out var back) && back is TResult result ? result : null };
+    }
+
+    public Task<bool> NavigateBackWithResultAsync(object sender, object? data = null)
+    {
+        if (data is not null && frame.Content is { } page)
+            Results.AddOrUpdate(page, data);
+        return NavigateRouteAsync(sender, "-");
     }
 
     /// <summary>The page type named <paramref name="route"/> or <paramref name="route"/>Page in the app's assembly (the entry assembly unless given).</summary>

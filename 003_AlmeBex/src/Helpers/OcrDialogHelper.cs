@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using AlmeBex.Services;
 using AlmeBex.Services.Editing;
 
 namespace AlmeBex.Helpers;
@@ -22,7 +23,13 @@ public static partial class OcrDialogHelper
             customRegenerateLabel ?? Booki18n.Label_GenerateOcr, customReuseLabel);
         if (choice == ContentDialogResult.Secondary) return app.CasualText;
         if (choice != ContentDialogResult.Primary || image.Length == 0) return null;
-        var result = await app.OcrRouter.RecognizeWithProviderAsync(image, "zh");
+        return await ReadPageAsync(app.OcrRouter, image);
+    }
+
+    /// <summary>Reads a page photo's text with the picked engine, asking nothing.</summary>
+    public static async Task<string> ReadPageAsync(IOcrRouter ocrRouter, byte[] image)
+    {
+        var result = await ocrRouter.RecognizeWithProviderAsync(image, "zh");
         if (result.Provider is null) throw new InvalidOperationException("No text recognition is available.");
         return result.Text;
     }
@@ -71,9 +78,7 @@ public static partial class OcrDialogHelper
         if (app.CloudOcr.IsConfigured
             && await app.CloudOcr.RecognizeAsync(image, null, "zh", listGrid: !spellingList, spellingList, CancellationToken.None) is { } read)
             return read.Text;
-        var result = await app.OcrRouter.RecognizeWithProviderAsync(image, "zh");
-        if (result.Provider is null) throw new InvalidOperationException("No text recognition is available.");
-        return result.Text;
+        return await ReadPageAsync(app.OcrRouter, image);
     }
 
     private static async Task<ContentDialogResult> AskAsync(EditorAppContext app, string title, object content, string primary, string? secondary)
