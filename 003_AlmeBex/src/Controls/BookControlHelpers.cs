@@ -11,12 +11,11 @@ public static class BookControlHelpers
 {
     public const double PageSectionGapPx = 12;
     public const double PageLineExtraLineSpacingPx = 0;
-    private const double BookTextFontSize = 18;
 
-    /// <summary>Gives a page text box or its gutter the one font size and padding they all share, so their lines match.</summary>
-    public static void ApplyUniformBookTextSetting(TextBox box)
+    /// <summary>Gives a page text box or its gutter the editor's font size and the padding they all share, so their lines match.</summary>
+    public static void ApplyUniformBookTextSetting(TextBox box, double fontSize)
     {
-        box.FontSize = BookTextFontSize;
+        box.FontSize = fontSize;
         box.Padding = new Thickness(8, 6, 8, 6);
     }
 

@@ -114,6 +114,8 @@ public sealed partial class CloudBookEditorPage : Page
     {
         if (e.PropertyName is nameof(CloudBookEditorViewModel.EditorImageHeight) or nameof(CloudBookEditorViewModel.IsWideList))
             ApplyImageHeight();
+        else if (e.PropertyName is nameof(CloudBookEditorViewModel.EditorFontSize))
+            RequestRelayout();
     }
 
     private void SetupLineGutters()
@@ -131,8 +133,8 @@ public sealed partial class CloudBookEditorPage : Page
     {
         void Recalc()
         {
-            AlmeBex.Controls.BookControlHelpers.ApplyUniformBookTextSetting(box);
-            AlmeBex.Controls.BookControlHelpers.ApplyUniformBookTextSetting(gutter);
+            AlmeBex.Controls.BookControlHelpers.ApplyUniformBookTextSetting(box, _vm.EditorFontSize);
+            AlmeBex.Controls.BookControlHelpers.ApplyUniformBookTextSetting(gutter, _vm.EditorFontSize);
             UpdateGutter(box, gutter);
             RequestRelayout();
         }
@@ -246,12 +248,12 @@ public sealed partial class CloudBookEditorPage : Page
         // after visual states update so pinyin/backdrop rows keep matching their text font.
         _ = DispatcherQueue?.TryEnqueue(() =>
         {
-            BookControlHelpers.ApplyUniformBookTextSetting(QuadChinese);
-            BookControlHelpers.ApplyUniformBookTextSetting(ChineseGutter);
-            BookControlHelpers.ApplyUniformBookTextSetting(QuadPinyin);
-            BookControlHelpers.ApplyUniformBookTextSetting(PinyinGutter);
-            BookControlHelpers.ApplyUniformBookTextSetting(QuadEnglish);
-            BookControlHelpers.ApplyUniformBookTextSetting(EnglishGutter);
+            BookControlHelpers.ApplyUniformBookTextSetting(QuadChinese, _vm.EditorFontSize);
+            BookControlHelpers.ApplyUniformBookTextSetting(ChineseGutter, _vm.EditorFontSize);
+            BookControlHelpers.ApplyUniformBookTextSetting(QuadPinyin, _vm.EditorFontSize);
+            BookControlHelpers.ApplyUniformBookTextSetting(PinyinGutter, _vm.EditorFontSize);
+            BookControlHelpers.ApplyUniformBookTextSetting(QuadEnglish, _vm.EditorFontSize);
+            BookControlHelpers.ApplyUniformBookTextSetting(EnglishGutter, _vm.EditorFontSize);
             UpdateAllGutters();
         });
     }
