@@ -4,9 +4,11 @@ using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.Models;
 using AlmeBex.Core.CloudBackend.Oral;
+using AlmeBex.Core.Models;
 using AlmeBex.Core.Text;
 using AlmeBex.Core.Text.Segmentation;
 using AlmeBex.Services;
+using AlmeBex.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -65,5 +67,49 @@ public class ReadingTests
         Assert.Equal(3, glossed);
         Assert.True(host.Services.GetRequiredService<ICedictService>().TryGetGloss("学习", out var gloss));
         Assert.Contains("to learn", gloss);
+    }
+
+    /// <summary>A voice that keeps each text it is handed and when, and is done with it at once.</summary>
+    private sealed class HeardVoice : IReadAloudSpeaker
+    {
+        private readonly Stopwatch _clock = Stopwatch.StartNew();
+        public List<(string Text, TimeSpan At)> Heard { get; } = [];
+        public bool HasSpeech => true;
+        public bool CanSpeakOnline => false;
+        public SpeechStatus Status => SpeechStatus.Idle;
+        public double PositionSeconds => 0;
+        public double TotalSeconds => 0;
+        public Task SpeakAsync(string text, string? resolvedVoiceId, double rate, CancellationToken ct)
+        {
+            Heard.Add((text, _clock.Elapsed));
+            return Task.CompletedTask;
+        }
+        public void Stop() { }
+        public void Pause() { }
+        public void Resume() { }
+    }
+
+    [Theory]
+    [InlineData(0, -1, new[] { "The cat sat, then ran.", " The dog sat." })]
+    [InlineData(1, -1, new[] { "The cat sat,", " then ran.", " The dog sat." })]
+    [InlineData(0, 6, new[] { " The dog sat." })]
+    public async Task AnEchoReadSpeaksThePagePartByPartWithTheGapAfterEach(int echoBy, int missedWord, string[] parts)
+    {
+        using var host = AppServices.Build();
+        TestAccounts.ActAsUiThread();
+        var voice = new HeardVoice();
+        var reading = ActivatorUtilities.CreateInstance<ReadingViewModel>(host.Services, (IReadAloudSpeaker)voice);
+        reading.CurrentPage = new Page { PageNumber = 1, ReferenceText = "The cat sat, then ran. The dog sat." };
+        reading.SetEchoReadModeCommand.Execute(null);
+        (reading.EchoUnitIndex, reading.EchoGapSeconds) = (echoBy, 0.5);
+        // The take on screen missed "dog": the stretch to echo.
+        if (missedWord >= 0) reading.Alignments.Add(new CharAlignment(AlignmentType.Missed, "dog", null, missedWord));
+
+        reading.PlayPauseCommand.Execute(null);
+        while (reading.CanStopReading) await Task.Delay(20);
+
+        Assert.Equal(parts, voice.Heard.Select(h => h.Text));
+        // The timer may wake a millisecond early.
+        Assert.All(voice.Heard.Zip(voice.Heard.Skip(1)), p => Assert.InRange((p.Second.At - p.First.At).TotalSeconds, 0.49, 2));
     }
 }

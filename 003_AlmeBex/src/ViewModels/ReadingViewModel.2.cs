@@ -92,7 +92,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         _readAloud = readAloud ?? new NoOpReadAloudSettings();
         // The default speaker must be built after _tts and _readAloud have their defaults, so that
         // it never receives null.
-        _speaker = new ReadAloudSession(speaker ?? new ReadAloudSpeaker(_tts)) { Progress = FollowVoice };
+        _speaker = new ReadAloudSession(speaker ?? new ReadAloudSpeaker(_tts)) { Progress = FollowVoice, EchoSegment = OnEchoSegmentChanged };
         _wholeBookSaver = wholeBookSaver ?? new NoOpWholeBookReadingSaver();
         _auth = auth!;
         _comprehension = comprehension ?? new NoOpComprehensionCheckService();
@@ -717,6 +717,8 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
             return;
         }
 
+        // Echo results waiting from an earlier pass take priority over the alignments on screen, read before the result is cleared.
+        var unitsForEcho = _pendingEchoResults ?? Alignments.ToList();
         ClearResult();
         _turnedDuringRead = false;
         NotifyAudioState();
@@ -737,13 +739,11 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         var sequence = new List<Page> { page };
         var nextInBook = IsSourceBook ? ListenSequence.NextPageInDescriptor(page, Books) : null;
         if (nextInBook is not null) sequence.Add(nextInBook);
-        var echo = ReadAloudMode == ReadAloudMode.EchoWord;
+        var echo = session.Echo = ReadAloudMode == ReadAloudMode.EchoWord;
         if (!echo)
             StatusMessage = ModeReason;
         else
             OnEchoSegmentChanged(page.ReferenceText);
-        // Echo results waiting from an earlier pass take priority over the alignments on screen.
-        var unitsForEcho = _pendingEchoResults ?? Alignments.ToList();
         // Outside echo mode there is no reference span, and the context gets 0 for both start and
         // end.
         var echoReference = echo
@@ -753,7 +753,8 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
             SpeechRateFor(_tts, session.Echo), IgnoredPageNumbers,
             _readAloud.WordColorArgb, _readAloud.WordHighlightWidth,
             (float)(echoReference?.Start ?? 0), (float)(echoReference?.End ?? 0),
-            null, EchoUnit: EchoUnit, richAudio: ReadAloudMode == ReadAloudMode.CharacterRead));
+            null, EchoUnit: EchoUnit, richAudio: ReadAloudMode == ReadAloudMode.CharacterRead,
+            EchoGapSeconds: EchoGapSeconds));
 
         _vm.IsPreparing = false;
         NotifyAudioState();

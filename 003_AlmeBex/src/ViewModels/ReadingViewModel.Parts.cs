@@ -237,7 +237,7 @@ public partial class ReadingViewModel
 
     private sealed record ReadAloudContext(double Rate, IReadOnlySet<int> IgnoredPages, uint WordColorArgb,
         double WordHighlightWidth, float EchoStart, float EchoEnd, string? VoiceId, EchoUnit EchoUnit = EchoUnit.Sentence,
-        bool richAudio = false);
+        bool richAudio = false, double EchoGapSeconds = 0);
 
     private sealed record EchoSessionInfo(bool Endless, DateTimeOffset StartedAt, int Total, int Saved, int SavedOnline);
 
@@ -324,6 +324,14 @@ public partial class ReadingViewModel
         /// <summary>Told the spoken share (0 to 1) of the page being read, as the voice goes.</summary>
         public Action<Page, double>? Progress { get; set; }
 
+        /// <summary>Told each part of an echo read as the voice starts it.</summary>
+        public Action<string?>? EchoSegment { get; set; }
+
+        /// <summary>
+        /// A plain read speaks each page whole. An echo read speaks it part by part (its sentences, or for phrases each
+        /// sentence cut again after its commas and clause marks), each followed by the echo gap; with a stretch to echo,
+        /// only the parts over that stretch.
+        /// </summary>
         public async Task StartAsync(IReadOnlyList<Page> pages, ReadAloudContext context)
         {
             _cts?.Cancel();
@@ -332,15 +340,28 @@ public partial class ReadingViewModel
             {
                 if (cts.IsCancellationRequested || context.IgnoredPages.Contains(page.PageNumber)) continue;
                 if (string.IsNullOrWhiteSpace(page.ReferenceText)) continue;
+                var text = page.ReferenceText;
+                IEnumerable<string> parts = !Echo ? [text] : PageRecording.SplitSentences(text).SelectMany(s => context.EchoUnit != EchoUnit.Phrase ? [s]
+                    : System.Text.RegularExpressions.Regex.Split(s, "(?<=[,，、;；])").Where(p => !string.IsNullOrWhiteSpace(p)));
+                var (at, unit) = (0, 0);
                 try
                 {
-                    var speaking = speaker.SpeakAsync(page.ReferenceText, null, context.Rate, cts.Token);
-                    while (!speaking.IsCompleted)
+                    foreach (var part in parts)
                     {
-                        if (speaker.TotalSeconds > 0) Progress?.Invoke(page, Math.Min(1, speaker.PositionSeconds / speaker.TotalSeconds));
-                        await Task.WhenAny(speaking, Task.Delay(50));
+                        var (start, first) = (text.IndexOf(part, at, StringComparison.Ordinal), unit);
+                        at = start + part.Length;
+                        unit += ReadingVmProperties.ReadingScoreCalculatorUnits(part);
+                        if (context.EchoEnd > context.EchoStart && (unit <= context.EchoStart || first >= context.EchoEnd)) continue;
+                        if (Echo) EchoSegment?.Invoke(part);
+                        var speaking = speaker.SpeakAsync(part, null, context.Rate, cts.Token);
+                        while (!speaking.IsCompleted)
+                        {
+                            if (speaker.TotalSeconds > 0) Progress?.Invoke(page, Math.Min(1, (start + part.Length * speaker.PositionSeconds / speaker.TotalSeconds) / text.Length));
+                            await Task.WhenAny(speaking, Task.Delay(50));
+                        }
+                        await speaking;
+                        if (Echo) await Task.Delay(TimeSpan.FromSeconds(context.EchoGapSeconds), cts.Token);
                     }
-                    await speaking;
                     if (!cts.IsCancellationRequested) Progress?.Invoke(page, 1);
                 }
                 catch (OperationCanceledException) { break; }
@@ -513,8 +534,8 @@ public partial class ReadingViewModel
 
         public void SyncKaraokeToEcho()
         {
-            if (IsEchoInForce) { o._karaokeBeforeEcho ??= o.KaraokeModeIndex; o.KaraokeModeIndex = 0; }
-            else if (o._karaokeBeforeEcho is { } before) { o.KaraokeModeIndex = before; o._karaokeBeforeEcho = null; }
+            if (IsEchoInForce) { o._karaokeBeforeEcho ??= o.FollowAlong; o.FollowAlong = false; }
+            else if (o._karaokeBeforeEcho is { } before) { o.FollowAlong = before; o._karaokeBeforeEcho = null; }
         }
 
         public void OnReadingCharTapped(ReadingChar c)
@@ -635,7 +656,7 @@ public partial class ReadingViewModel
 
         public void RefreshUnfinishedRecordings() => o.LoadUnfinishedRecording();
 
-        private static int ReadingScoreCalculatorUnits(string line) =>
+        internal static int ReadingScoreCalculatorUnits(string line) =>
             ReadingComparer.LanguageOf(line) == "en"
                 ? line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Count(w => w.Any(char.IsLetterOrDigit))
                 : line.Count(char.IsLetterOrDigit);

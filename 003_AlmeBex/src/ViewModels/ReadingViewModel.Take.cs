@@ -442,7 +442,7 @@ public partial class ReadingViewModel
                     await using var audio = File.OpenRead(audioPath);
                     await _sessions.AttachRecordingAsync(id, audio, "audio/wav", ct);
                 }, captureKind: Mode switch { ReadingMode.EchoGraded => "echo", ReadingMode.WholeBook => "whole-book", _ => null },
-                segments: TranscriptSegments);
+                segments: TranscriptSegments, echoUnit: _echoPass?.Unit);
             _lastSessionId = result.SessionId;
             _lastAudioPersisted = audioPath is not null;
             saved = true;
@@ -998,16 +998,13 @@ public partial class ReadingViewModel
 
     // ----- IReadAloudTransport ------------------------------------------
 
-    /// <summary>The transport's Follow toggle: the read-aloud highlight follows the voice (a karaoke mode other than Off).</summary>
-    public bool FollowAlong
-    {
-        get => KaraokeModeIndex > 0;
-        set => KaraokeModeIndex = value ? Math.Max(KaraokeModeIndex, 1) : 0;
-    }
+    /// <summary>The transport's Follow toggle: the read-aloud highlight follows the voice. On at first.</summary>
+    [ObservableProperty] private bool followAlong = true;
 
-    partial void OnKaraokeModeIndexChanged(int value) => OnPropertyChanged(nameof(FollowAlong));
-
-    /// <summary>Lights the character at the spoken share of the page and marks those before it spoken, while Follow is on.</summary>
+    /// <summary>
+    /// Lights the character at the spoken share of the page ("Characters + Words": with the rest of its word) and marks
+    /// those before it spoken, while Follow is on.
+    /// </summary>
     private void FollowVoice(Page page, double fraction)
     {
         PageProgress = fraction;
@@ -1016,11 +1013,29 @@ public partial class ReadingViewModel
         if (!FollowAlong || !ReferenceEquals(page, CurrentPage)) return;
         var readable = ReadingChars.Where(c => c.IsReadable).ToList();
         var at = Math.Min(readable.Count - 1, (int)(fraction * readable.Count));
+        var (start, end) = KaraokeModeIndex == 1 && at >= 0 ? WordAround(page.ReferenceText ?? "", readable[at].Index) : (0, 0);
         for (var i = 0; i < readable.Count; i++)
         {
-            readable[i].IsKaraokeHighlighted = i == at && fraction < 1;
+            readable[i].IsKaraokeHighlighted = (i == at || readable[i].Index >= start && readable[i].Index < end) && fraction < 1;
             readable[i].IsSpoken = i < at || fraction >= 1;
         }
+    }
+
+    /// <summary>
+    /// The span of the text's word that holds character <paramref name="at"/>: the letters between spaces, or in a run of
+    /// Chinese characters the dictionary word, as the page's pinyin and the result lines split it.
+    /// </summary>
+    private (int Start, int End) WordAround(string text, int at)
+    {
+        bool Han(int i) => !char.IsSurrogate(text[i]) && Scripts.IsHan(new Rune(text[i]));
+        bool Same(int i) => Han(at) ? Han(i) : !char.IsWhiteSpace(text[i]) && !Han(i);
+        var (start, end) = (at, at + 1);
+        while (start > 0 && Same(start - 1)) start--;
+        while (end < text.Length && Same(end)) end++;
+        if (!Han(at)) return (start, end);
+        foreach (var (word, _) in PinyinIndex.FromService(_pinyin).Words(text[start..end]))
+            if ((start += word.Length) > at) return (start - word.Length, start);
+        return (at, at + 1);
     }
 
     public bool HasBookProgress => ShowBookScrubber;

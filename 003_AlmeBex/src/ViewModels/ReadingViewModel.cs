@@ -347,16 +347,11 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     private readonly ObservableCollection<string> _echoUnitOptions = new();
     // 0 = sentence units, 1 = clause units.
     [ObservableProperty] private int echoUnitIndex;
-    // Auditory-level karaoke mode for Echo's audio-paced handoff — an independent
-    // lane from Speed/Gap. Index 0 = Off · 1 = Soft (current default) · 2 = Before
-    // setting (today's pre-004 behavior). Soft keeps this OFF: Echo's watch band is
-    // Play+reveal-only, so an Inline treatment would misframe its 2s play-then-hide
-    // pair. On Android a positive offset still WARMS the read path (samples decode
-    // ahead); the warming is enabled as a fallback for a genuine slow device, not to
-    // rescue Echo's karaoke.
+    // The highlight style while Follow is on — an independent lane from Speed/Gap.
+    // Index 0 = Characters (the spoken character) · 1 = Characters + Words (its whole word too).
     private readonly ObservableCollection<string> _karaokeModeOptions = new();
-    [ObservableProperty] private int karaokeModeIndex;  // 0 = Off · 1 = Soft · 2 = Before setting
-    private int? _karaokeBeforeEcho;                   // mode prior to the most recent Echo-driven Off; null when not restoring
+    [ObservableProperty] private int karaokeModeIndex;  // 0 = Characters · 1 = Characters + Words
+    private bool? _karaokeBeforeEcho;                  // Follow prior to the most recent Echo-driven hold; null when not restoring
     // ----- Selection / copy (adoption-playbook §3) ----------------------
     private int _selAnchor;      // one end of the live drag/shift range (char index)
     private bool _rangeOpen;     // true while anchored — the next sweep inside extends from here

@@ -33,6 +33,7 @@ namespace AlmeBex.Core.CloudBackend.Oral
         /// blocking the save.
         /// <paramref name="analysisAppVersion"/> is the scorer-specific version; when null the app version is used.
         /// <paramref name="captureKind"/> labels the session (e.g. "echo"); null for a plain reading.
+        /// <paramref name="echoUnit"/> is the unit an echo take's pass repeats at; null for other readings.
         /// <paramref name="segments"/> are the take's timed segments; without them the transcript is one untimed segment.
         /// </summary>
         public async Task<OralReadAloudResult> SaveReadAloudAsync(
@@ -48,7 +49,8 @@ namespace AlmeBex.Core.CloudBackend.Oral
             Func<Guid, CancellationToken, Task>? attachRecording = null,
             string? analysisAppVersion = null,
             string? captureKind = null,
-            IReadOnlyList<TranscriptSegment>? segments = null)
+            IReadOnlyList<TranscriptSegment>? segments = null,
+            string? echoUnit = null)
         {
             // Scoring runs before any save, so an exception from the calculator leaves nothing
             // stored.
@@ -59,7 +61,7 @@ namespace AlmeBex.Core.CloudBackend.Oral
             // The first save carries no analysis. Its only job is to obtain the server-minted id
             // that the recording and the analysis are both keyed to.
             var sessionId = await _sessions.StartAsync(
-                userId, bookId, SessionMode.ReadAloud, deviceName, appVersion, captureKind: captureKind, startedAt: startedAt, ct: ct);
+                userId, bookId, SessionMode.ReadAloud, deviceName, appVersion, captureKind: captureKind, echoUnit: echoUnit, startedAt: startedAt, ct: ct);
 
             // The recording can only attach once the session exists. Any exception it throws is
             // swallowed here.
