@@ -16,16 +16,27 @@ public sealed class EditorCloudSync(EditorStore db, IBookRepository books, IPage
     // Cloud pages the store has read, by book: only these are deleted in the cloud when the store drops them.
     private readonly Dictionary<Guid, HashSet<Guid>> _knownCloudPages = [];
 
+    // One sync at a time: two at once would send the same saved page twice, the second with a stale version.
+    private readonly SemaphoreSlim _syncing = new(1, 1);
+
     /// <summary>Sends the saved changes, then reads the open book's pages back; a full sync reads the books too.</summary>
     public async Task SyncAsync(bool forceFull = false, CancellationToken ct = default)
     {
-        await PushBooksAsync(ct);
-        if (openBookId() is { } bookId)
+        await _syncing.WaitAsync(ct);
+        try
         {
-            await PushPagesAsync(bookId, ct);
-            await PullPagesAsync(bookId, ct);
+            await PushBooksAsync(ct);
+            if (openBookId() is { } bookId)
+            {
+                await PushPagesAsync(bookId, ct);
+                await PullPagesAsync(bookId, ct);
+            }
+            if (forceFull) await PullBooksAsync(ct);
         }
-        if (forceFull) await PullBooksAsync(ct);
+        finally
+        {
+            _syncing.Release();
+        }
     }
 
     /// <summary>Reads the account's books into the store, keeping the editor's own fields, and returns them.</summary>

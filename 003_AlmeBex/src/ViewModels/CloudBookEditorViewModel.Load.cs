@@ -202,6 +202,7 @@ public partial class CloudBookEditorViewModel
         CurrentBookId = book?.Id;
         CurrentBook = book;
         BookId = book?.Id.ToString();
+        CoverImageUrl = null;
         if (book is null) return;
 
         _lastBookSettings.SetLastBookId(book.Id);
@@ -223,6 +224,7 @@ public partial class CloudBookEditorViewModel
         try
         {
             await LoadPagesAsync();
+            if (book.CoverBlobPath is { } cover) CoverImageUrl = await _imageCache.GetImageSourceAsync(cover);
             StatusMessage = null;
         }
         catch (Exception ex)
