@@ -771,16 +771,8 @@ public partial class ReadingViewModel
         string word;
         if (!char.IsSurrogate(text[index]) && Scripts.IsHan(new Rune(text[index])))
         {
-            var (start, end) = (index, index + 1);
-            while (start > 0 && !char.IsSurrogate(text[start - 1]) && Scripts.IsHan(new Rune(text[start - 1]))) start--;
-            while (end < text.Length && !char.IsSurrogate(text[end]) && Scripts.IsHan(new Rune(text[end]))) end++;
-            word = text[index].ToString();
-            var at = start;
-            foreach (var (w, _) in PinyinIndex.FromService(_pinyin).Words(text[start..end]))
-            {
-                if (index < at + w.Length) { word = w; break; }
-                at += w.Length;
-            }
+            var (start, end) = WordAround(text, index);
+            word = text[start..end];
         }
         else
         {
