@@ -24,6 +24,14 @@ public static class BookControlHelpers
     {
         var numbers = string.Join("\n", Enumerable.Range(1, Math.Max(1, lineCount)));
         if (gutter.Text != numbers) gutter.Text = numbers;
+        // A text box has no line height of its own, so the text block that draws its numbers takes the measured one:
+        // the digits' own line pitch is shorter than a line of Chinese characters.
+        if (ShellVisuals.FindDescendant<ScrollViewer>(gutter, "ContentElement") is { } content
+            && ShellVisuals.FindDescendant<TextBlock>(content) is { } lines)
+        {
+            lines.LineHeight = lineHeight + extraSpacing;
+            lines.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
+        }
         gutter.MinHeight = Math.Max(1, lineCount) * (lineHeight + extraSpacing) + gutter.Padding.Top + gutter.Padding.Bottom;
     }
 }
@@ -41,9 +49,10 @@ public static class TextLineMetrics
         measurer.FontWeight = weight;
         measurer.FontStyle = style;
         measurer.FontSize = fontSize;
-        measurer.Text = text.Length == 0 ? "X" : text.Split('\n')[0] is { Length: > 0 } first ? first : "X";
+        measurer.Text = text.Split(["\r\n", "\r", "\n"], StringSplitOptions.None)[0] is { Length: > 0 } first ? first : "X";
         measurer.Width = double.NaN;
         measurer.Height = double.NaN;
+        measurer.UseLayoutRounding = false;
         measurer.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
         return measurer.DesiredSize.Height;
     }

@@ -95,14 +95,25 @@ public partial class CloudBookEditorViewModel
     private async Task LoadBooksAsync()
     {
         var list = await cloud.PullBooksAsync();
+        // The picker shows a book's title as it was when the book was picked, so the open book is picked again from
+        // the new list (by its id). It is already open, so this goes through the field, which opens nothing.
+        var open = list.FirstOrDefault(b => b.Id == SelectedBook?.Id) ?? SelectedBook;
+        selectedBook = null;
+        OnPropertyChanged(nameof(SelectedBook));
         Books = new ObservableCollection<Book>(list);
         NoticeBooks = new ObservableCollection<Book>(list.Where(b => b.NeedsReview));
+        selectedBook = open;
+        OnPropertyChanged(nameof(SelectedBook));
     }
 
-    /// <summary>Opens the selected book again (listing it when it is new): its details and its pages.</summary>
+    /// <summary>Opens the selected book again (listing it, and so picking it, when it is new): its details and its pages.</summary>
     private Task LoadBookDataAsync()
     {
-        if (SelectedBook is { } book && !Books.Contains(book)) Books.Add(book);
+        if (SelectedBook is { } book && !Books.Contains(book))
+        {
+            Books.Add(book);
+            OnPropertyChanged(nameof(SelectedBook));
+        }
         return OpenBookAsync(SelectedBook);
     }
 

@@ -803,6 +803,8 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         SelectionStart = -1;
         SelectionEnd = -1;
         CurrentCharIndex = -1;
+        // The characters read keep their spoken mark, but none stays lit.
+        foreach (var c in ReadingChars) c.IsKaraokeHighlighted = false;
         SelectionWasRead = false;
         ShowReadingCard = false;
     }

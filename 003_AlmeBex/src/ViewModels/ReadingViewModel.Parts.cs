@@ -354,7 +354,7 @@ public partial class ReadingViewModel
                         if (context.EchoEnd > context.EchoStart && (unit <= context.EchoStart || first >= context.EchoEnd)) continue;
                         if (Echo) EchoSegment?.Invoke(part);
                         var speaking = speaker.SpeakAsync(part, null, context.Rate, cts.Token);
-                        while (!speaking.IsCompleted)
+                        while (!speaking.IsCompleted && !cts.IsCancellationRequested)
                         {
                             if (speaker.TotalSeconds > 0) Progress?.Invoke(page, Math.Min(1, (start + part.Length * speaker.PositionSeconds / speaker.TotalSeconds) / text.Length));
                             await Task.WhenAny(speaking, Task.Delay(50));

@@ -163,7 +163,7 @@ public sealed partial class CloudBookEditorPage : Page
             box.FontFamily,
             box.FontWeight,
             box.FontStyle,
-            Math.Max(16d, box.FontSize));
+            box.FontSize);
         // lineCount and lineHeight must come from the same text and font as the box, or gutter
         // numbers drift from the text lines.
         BookControlHelpers.UpdateTextGutter(gutter, lineCount, lineHeight, BookControlHelpers.PageLineExtraLineSpacingPx);
