@@ -196,6 +196,7 @@ public partial class CloudBookEditorViewModel
         await FlushAutoSaveAsync();
         StopReading();
         _autoSave.Reset();
+        AutoSaveStatus = null;
         foreach (var item in _pageItems) item.PropertyChanged -= OnPageItemChanged;
         _pageItems.Clear();
         SelectedPage = null;

@@ -721,6 +721,8 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         var unitsForEcho = _pendingEchoResults ?? Alignments.ToList();
         ClearResult();
         _turnedDuringRead = false;
+        // A new read starts uncut: only a Stop during it makes it incomplete.
+        cut = false;
         NotifyAudioState();
         if (ReadAloudMode == ReadAloudMode.EchoWord)
             ModeReason = Ls.Str("reasonEcho");
@@ -853,6 +855,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         // Books with a single page show no overall position.
         if (!ShowReadAloud || Pages.Count <= 1 || CurrentPage is not { } page) return;
         UpdateBookPosition(CurrentPageIndex, pageFraction);
+        BookProgress = pageFraction * (page.ReferenceText?.Length ?? 0);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -866,9 +869,12 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
 
     // Scrubber drag: restart the book read at that fraction's page.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SeekToBookFraction(double fraction)
+    public async void SeekToBookFraction(double fraction)
     {
         if (Pages.Count <= 1 || !ShowReadAloud) return;
+        // A read under way is stopped, and has ended, before the new one starts.
+        if (_speaker.IsActive) StopReading();
+        while (_speaker.IsActive) await Task.Delay(20);
         // Only the page index is used, so playback restarts at the beginning of that page.
         var (index, _) = BookSeek(fraction, IsSourceBook ? ListenSequence.Descriptor(Books) : [], Pages.Count);
         SelectedPage = Pages[index];

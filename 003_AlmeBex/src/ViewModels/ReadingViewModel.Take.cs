@@ -1000,6 +1000,7 @@ public partial class ReadingViewModel
     private void FollowVoice(Page page, double fraction)
     {
         PageProgress = fraction;
+        ReportProgress(fraction);
         // The run is under way: Pause and Stop apply from its first report.
         if (!IsReading) UpdatePlayPauseState();
         if (!FollowAlong || !ReferenceEquals(page, CurrentPage)) return;
@@ -1035,5 +1036,5 @@ public partial class ReadingViewModel
     public int BookSpanChars => Pages.Sum(p => p.ReferenceText?.Length ?? 0);
     public int ConsumedCharsBeforeCursor => Pages.Take(Math.Max(CurrentPageIndex, 0)).Sum(p => p.ReferenceText?.Length ?? 0);
     public string BookRemainingDisplay => BookPositionText ?? "";
-    public void SeekToBookProgress(double progress) => SeekToBookFraction(progress);
+    public void SeekToBookProgress(double progress) => SeekToBookFraction((ConsumedCharsBeforeCursor + progress) / Math.Max(1, BookSpanChars));
 }
