@@ -24,6 +24,9 @@ public sealed partial class ReadAloudTransport : UserControl
     public ReadAloudTransport()
     {
         InitializeComponent();
+        // The slider handles its own pointer events, so the drag guard is hooked for handled ones too.
+        BookSeekSlider.AddHandler(PointerPressedEvent, new PointerEventHandler(OnSeekPointerPressed), true);
+        BookSeekSlider.AddHandler(PointerReleasedEvent, new PointerEventHandler(OnSeekPointerReleased), true);
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
         DataContextChanged += (_, _) => Rebind();
@@ -73,10 +76,12 @@ public sealed partial class ReadAloudTransport : UserControl
         // gives a range of 0–1 rather than 0–0; span 5000 with 1200 consumed gives 3800.
         var remaining = Math.Max(1, bookSpan - consumed);
 
-        BookSeekSlider.Minimum = 0;
         // Range is set before any Value assignment below, so the new value is clamped against this
-        // range and not the old one.
+        // range and not the old one; the flag stops that clamp from reaching OnSeekValueChanged as a user seek.
+        _settingSliderFromCode = true;
+        BookSeekSlider.Minimum = 0;
         BookSeekSlider.Maximum = remaining;
+        _settingSliderFromCode = false;
 
         if (!_vm.HasBookProgress || _vm.TtsTotalChars == 0)
         {
