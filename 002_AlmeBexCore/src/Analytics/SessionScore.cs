@@ -88,5 +88,5 @@ public sealed record SessionScore(
     /// to drop it from the competitive lane than silently misgrade an echo read as a miss,
     /// since the competitive lane and the personal-best projection both build on this signal.
     /// </summary>
-    public bool CountsAsReading => CaptureKind is "word" or "free-read";
+    public bool CountsAsReading => CaptureKind is "word";
 }
