@@ -26,9 +26,9 @@ public static class PageRenumbering
 
         foreach (var page in remainingPages)
         {
-            // Example: indices 0,1,3,4 with the found Index 1 become 0,1,2,3. Pages at or below it
+            // Example: indices 0,1,3,4 with the found Index 3 become 0,1,2,3. Pages below it
             // keep their numbers.
-            if (page.Index > removedIndex) page.Index = page.Index - 1;
+            if (page.Index >= removedIndex) page.Index = page.Index - 1;
         }
     }
 
@@ -63,7 +63,7 @@ public static class PageRenumbering
                 var position = slot < passPages.Length
                     ? passPages[slot].Position : int.MaxValue;
                 foreach (var page in overviewPages
-                             .Where(page => page.Position >= position)
+                             .Where(page => page.Position < position)
                              .OrderBy(page => page.Position))
                 {
                     if (targetIndexByOverviewPage.ContainsKey(page)) continue;
@@ -85,7 +85,11 @@ public static class PageRenumbering
             // Within equal targets the later item gets the later index, so the
             // successive bumps keep the freshly moved pages above the rest.
             for (var index = 0; index < overview.Length; index++)
-                indexByPage[overview[index].Page] = overview[index].TargetIndex + index;
+                indexByPage[overview[index].Page] =
+                    Math.Min(overview[index].TargetIndex, passPages.Length) + index;
+            for (var index = 0; index < passPages.Length; index++)
+                indexByPage[passPages[index]] =
+                    index + overview.Count(item => item.TargetIndex <= index);
         }
 
         foreach (var page in pages)
