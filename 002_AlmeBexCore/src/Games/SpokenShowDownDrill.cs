@@ -145,6 +145,7 @@ public static class WordListActivityDetails
         [System.Text.Json.Serialization.JsonPropertyName("items")]
         public List<WordListItemOutcome> Items
         {
+            get => field;
             set => field = value;
         }
     }
