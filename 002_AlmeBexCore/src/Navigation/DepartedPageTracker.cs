@@ -29,7 +29,7 @@ public sealed class DepartedPageTracker
         // Null departures are ignored and never counted.
         if (departed is null) return;
         GC.ReRegisterForFinalize(departed);
-        _held.Add((departed, departed));
+        _held.Add((new WeakReference<object>(departed), new WeakReference(departed)));
     }
 
     internal void ReleaseAll() => _held.Clear();
