@@ -116,8 +116,8 @@ public sealed class SequentialScoreChain
     {
         try
         {
-            // If prior rethrew a cancellation, it surfaces here: this item skips its work and
-            // rethrows unless that token is its own and it is superseded.
+            // Prior never ends faulted or cancelled: every item reports or swallows its own
+            // failures, so awaiting it only orders this item after it.
             await prior.ConfigureAwait(false);
 
             if (item.IsSuperseded)
@@ -138,10 +138,10 @@ public sealed class SequentialScoreChain
             // Outside in Finalizer/crash reports — supersession is a routine outcome, so swallow only that.
             var superseded = cancellation.CancellationToken == item.Token;
             // A cancellation from another token, or one arriving while the item is still current,
-            // is rethrown.
+            // is reported like any other fault, so the next item still runs.
             if (!item.IsSuperseded || !superseded)
             {
-                throw;
+                ReportFault(cancellation);
             }
         }
         catch (Exception exception)
