@@ -163,7 +163,7 @@ public sealed class WholeBookPageAlignment
     /// <summary>
     /// Score of the <b>measured</b> portion.
     /// </summary>
-    public ReadingScoreSummary Score { get; }
+    public ReadingScoreSummary Score { get; init; }
 }
 
 /// <summary>The assembled result.</summary>
