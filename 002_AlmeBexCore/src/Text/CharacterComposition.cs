@@ -20,7 +20,7 @@ public sealed record CharacterComposition(
     IReadOnlyList<CharacterPart> Components)
 {
     /// <summary>The character occupies its full radical box — the seal 乙 radical 5 entry.</summary>
-    public bool IsWholeRadical => TotalStrokes is int total && total == Radical.Meaning.Length + ResidualStrokes;
+    public bool IsWholeRadical => TotalStrokes is int && ResidualStrokes == 0;
 
     /// <summary>
     /// An empty Components list means the character has no recorded components.
