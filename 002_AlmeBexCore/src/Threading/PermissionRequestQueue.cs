@@ -34,9 +34,16 @@ public sealed class PermissionRequestQueue
             // With nothing queued, a grant or denial has nothing to resolve or advance.
             if (actions.Count == 0)
                 return;
-            // A denial removes nothing here. A grant resolves every queued request for each named
+            // A denial resolves every queued request false and stops. A grant resolves every queued request for each named
             // permission, matched ignoring case, and re-reads the real state through isGranted
             // instead of assuming true.
+            if (!granted)
+            {
+                foreach (var a in actions)
+                    a.Result.TrySetResult(false);
+                actions.Clear();
+                return;
+            }
             if (granted)
                 foreach (var p in permissions)
                     for (var i = actions.Count - 1; i >= 0; i--)
@@ -63,7 +70,10 @@ public sealed class PermissionRequestQueue
 
         // A request whose launch returns false is dropped, and the next one is tried.
         while (actions.Count > 0 && !launch(actions[0].Permission))
+        {
+            actions[0].Result.TrySetResult(false);
             actions.RemoveAt(0);
+        }
     }
 
     private sealed class PendingRequest
