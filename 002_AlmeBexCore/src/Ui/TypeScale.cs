@@ -86,5 +86,6 @@ public static class TypeScale
         ("Title", NominalTitle),
         ("Headline", NominalHeadline),
         ("Display", NominalDisplay),
+        ("DisplayLarge", NominalDisplayLarge),
     };
 }
