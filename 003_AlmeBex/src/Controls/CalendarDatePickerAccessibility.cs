@@ -67,7 +67,7 @@ public static partial class CalendarDatePickerAccessibility
 
 			var root = GetExpandedContent(picker);
 			// A missing flyout root is treated like finding nothing and schedules another try.
-			bool anyNamed = root is not null && NameDescendantButtons(picker, root);
+			bool anyNamed = root is not null && NameDescendantButtons(root, root);
 
 			if (!anyNamed && ++tries < 10)
 			{
@@ -125,10 +125,10 @@ public static partial class CalendarDatePickerAccessibility
 			{
 				foreach (var command in FindElements<Button>(calendarView))
 				{
-					if (AutomationProperties.GetName(command) is not { Length: > 0 })
+					if (command.Name != "HeaderButton" && AutomationProperties.GetName(command) is not { Length: > 0 })
 					{
-						// Every button inside the calendar view gets this one label unless it
-						// already has a name.
+						// Every button inside the calendar view except the header gets this one
+						// label unless it already has a name.
 						AutomationProperties.SetName(command, "Next/Previous range");
 					}
 				}
@@ -136,7 +136,7 @@ public static partial class CalendarDatePickerAccessibility
 
 			// This is checked after naming, so a button named just above does not count as
 			// unnamed.
-			if (child is Button b && AutomationProperties.GetName(b) is not { Length: > 0 })
+			if (child is Button b && b.Name != "HeaderButton" && AutomationProperties.GetName(b) is not { Length: > 0 })
 			{
 				anyUnnamed = true;
 			}
