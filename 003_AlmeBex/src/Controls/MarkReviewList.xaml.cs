@@ -26,7 +26,7 @@ public sealed partial class MarkReviewList : UserControl
             {
                 // The note is looked up as the sanitized title plus ".md" in the quotes folder.
                 var filename = MarkReview.SanitizeFileName(title);
-                var file = await dq.GetFileAsync($"{filename}.md");
+                var file = await dq.TryGetItemAsync($"{filename}.md") as StorageFile;
                 if (file is not null)
                 {
                     await Windows.System.Launcher.LaunchFileAsync(file);
