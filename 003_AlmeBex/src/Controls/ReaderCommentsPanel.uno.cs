@@ -100,7 +100,16 @@ public sealed partial class ReaderCommentsPanel : UserControl
         row.UndoCountdown = string.Empty;
 
         // The restore call takes a collection of ids; this sends just this one row's id.
-        await ZenClient.RestoreCommentsAsync(readingId, [row.CommentId]);
+        try
+        {
+            await ZenClient.RestoreCommentsAsync(readingId, [row.CommentId]);
+        }
+        catch (Exception)
+        {
+            row.DeleteVisible = false;
+            row.RestoreVisible = true;
+            row.UndoCountdown = "Restore failed";
+        }
     }
 
     private void OnOpenReadingClick(object sender, RoutedEventArgs e)
