@@ -123,10 +123,13 @@ public sealed partial class ResizableTextBox : UserControl
         }
     }
 
+    // Floor of MinLines lines: the one-line floor plus one text line per extra line.
+    private double MinLinesHeight => LineHeight + Math.Max(0, MinLines - 1) * Math.Ceiling(Inner.FontSize * 1.2);
+
     private void ApplyMinHeight()
     {
-        // Default minimum height stays at the Entry-size floor (1 line) for short text.
-        Inner.MinHeight = LineHeight;
+        // Minimum height is MinLines lines; the default of 1 is the Entry-size floor for short text.
+        Inner.MinHeight = MinLinesHeight;
         GrowToFit();
     }
 
@@ -135,7 +138,7 @@ public sealed partial class ResizableTextBox : UserControl
     // one line) the box grows to show it — nothing is clipped.
     private void GrowToFit()
     {
-        var min = LineHeight;
+        var min = MinLinesHeight;
         // ActualHeight is 0 before the first layout pass, so an unmeasured box also takes the
         // floor. The 0.5 margin absorbs layout rounding.
         if (Inner.ActualHeight <= min + 0.5)
@@ -145,10 +148,9 @@ public sealed partial class ResizableTextBox : UserControl
             return;
         }
 
-        // More than one line: never shrink below what those lines need, so the text
-        // stays visible even if MinHeight/MinLines were raised. The user's drag wins
-        // (so shrinking down to a single line is always allowed).
-        Inner.MinHeight = _userSized ? min : Math.Max(min, Inner.ActualHeight);
+        // More than one line: keep only the floor, so the box sizes itself to the lines it
+        // holds and shrinks again when text is removed.
+        Inner.MinHeight = min;
     }
 
     // Row grows/shrinks with the grip; drag can not pass MaxDragHeight — content scrolls instead.
