@@ -14,7 +14,7 @@ public sealed partial class CharAlignmentColorConverter : IValueConverter
 	public object Convert(object value, Type targetType, object parameter, string language)
 	{
 		// Any non-string value, null included, falls back to the Leaf brand colour.
-		return value is string hexString ? HexToBrushConverter.ConvertHexToBrush(hexString) : BrandColours.Leaf;
+		return value is string hexString ? HexToBrushConverter.ConvertHexToBrush(hexString) : new Microsoft.UI.Xaml.Media.SolidColorBrush(BrandColours.Leaf);
 	}
 }
 
@@ -70,9 +70,9 @@ public sealed partial class ReadingCharSelectionBrushConverter : IValueConverter
     {
 	    // The light variants keep the highlight behind the foreground low in contrast.
 	    // Non-recorded or unrelated values get LeafLight.
-	    return value is ReadingBoxCharViewModel { IsRecorded: true }
+	    return new Microsoft.UI.Xaml.Media.SolidColorBrush(value is ReadingBoxCharViewModel { IsRecorded: true }
 		    ? BrandColours.GoldLight
-		    : BrandColours.LeafLight;
+		    : BrandColours.LeafLight);
     }
 }
 
