@@ -43,6 +43,6 @@ public partial class AppleSpeechAsrService : IAsrService, ILiveAsrService, IStat
     /// </summary>
     public bool IsOnline => _recognizer?.SupportsOnDeviceRecognition == true;
 
-    public bool SupportsLive => IsAvailable;
+    public bool SupportsLive => IsAvailable && IsOnline;
     public bool LiveProducesRecording => true;
 }
