@@ -8,7 +8,7 @@ using Dispatcher = UIKit.UIApplication;
 namespace AlmeBex.Platforms.iOS;
 
 /// <summary>
-/// Picks files with UIDocumentPickerViewController and copies each pick into the shared documents
+/// Picks files with UIDocumentPickerViewController and copies each pick into the app's documents
 /// folder, so callers get plain file-system paths.
 /// </summary>
 public class iOSFilePickerService : IFilePickerService
@@ -129,7 +129,7 @@ public class iOSFilePickerService : IFilePickerService
                     {
                         var readableUrl = new Foundation.NSUrl(url.Path!, false);
                         var localFilePath = Path.Combine(
-                            Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments),
+                            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                             Path.GetFileName(readableUrl.Path!));
 
                         if (File.Exists(localFilePath))
