@@ -90,8 +90,8 @@ public partial class iOSPdfImportService : IPdfImportService
 
                     if (ocrResult.Success)
                     {
-                        // OCR output goes only into OcrText; ExtractedText below joins Text alone,
-                        // so OCR-only pages are left out of it.
+                        // OCR output goes into OcrText; ExtractedText below uses it for pages
+                        // without native text.
                         pageData.OcrText = ocrResult.Text;
                         pageData.OcrConfidence = ocrResult.Confidence;
                         pageData.OcrProcessingTimeMs = ocrResult.DurationMs;
@@ -106,7 +106,7 @@ public partial class iOSPdfImportService : IPdfImportService
             return new PdfImportResult
             {
                 Success = true,
-                ExtractedText = string.Join("\n\n", pages.Where(p => !string.IsNullOrWhiteSpace(p.Text)).Select(p => p.Text)),
+                ExtractedText = string.Join("\n\n", pages.Select(p => p.HasText ? p.Text : p.OcrText).Where(t => !string.IsNullOrWhiteSpace(t))),
                 TotalPages = pageCount,
                 Pages = pages
             };
