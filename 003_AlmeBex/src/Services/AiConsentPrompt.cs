@@ -65,9 +65,9 @@ public sealed class AiConsentPrompt : IAiConsentPrompt
             // Enable is stored, so the next request proceeds without asking again.
             if (answer == AiExplainDialogResult.Enable)
                 await _consent.EnableBothAsync(ct);
-            // Open Settings counts as consent, the same as Enable. Not now or any other dismissal
+            // Only Enable counts as consent. Open Settings, Not now or any other dismissal
             // returns false.
-            return answer is AiExplainDialogResult.Enable or AiExplainDialogResult.OpenSettings;
+            return answer is AiExplainDialogResult.Enable;
         }
         catch (OperationCanceledException)
         {
