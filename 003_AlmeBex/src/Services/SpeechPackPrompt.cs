@@ -27,7 +27,20 @@ public sealed class SpeechPackPrompt : ISpeechPackPrompt
         // If there is no window dispatcher or it refuses the work, the answer is a refusal, and no
         // dialog is shown.
         if (dispatcher is null ||
-            !dispatcher.TryEnqueue(async () => tcs.TrySetResult(await AskForVoicePackAsync(language, ct))))
+            !dispatcher.TryEnqueue(async () =>
+            {
+                try
+                {
+                    tcs.TrySetResult(await AskForVoicePackAsync(language, ct));
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex,
+                        "Could not show the speech pack dialog for '{Language}'; treating it as a refusal",
+                        language);
+                    tcs.TrySetResult(false);
+                }
+            }))
         {
             return false;
         }
