@@ -131,7 +131,11 @@ public sealed class VideoCaptureService : IVideoCaptureService
 
         // This is registered only after presentation succeeds, so a picker that was never shown is
         // never dismissed.
-        using var cancellationRegistration = ct.Register(() => picker.DismissViewController(true, null));
+        using var cancellationRegistration = ct.Register(() =>
+        {
+            picker.DismissViewController(true, null);
+            done.TrySetResult(null);
+        });
         var resultPath = await done.Task;
 
         return string.IsNullOrEmpty(resultPath)
@@ -169,7 +173,7 @@ internal static class VisualRaster
         var encoder = await Windows.Graphics.Imaging.BitmapEncoder
             .CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, stream);
         encoder.SetPixelData(
-            Windows.Graphics.Imaging.BitmapPixelFormat.Rgba8,
+            Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
             Windows.Graphics.Imaging.BitmapAlphaMode.Straight,
             width,
             height,
