@@ -209,6 +209,6 @@ public partial class DashboardViewModel : ObservableObject
     {
         // Programmatic re-selection while re-syncing the filter list keeps the current load.
         if (_suppressReaderReload || value is null) return;
-        _ = RefreshAsync();
+        DispatchRefresh();
     }
 }
