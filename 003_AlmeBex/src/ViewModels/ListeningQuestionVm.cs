@@ -31,7 +31,9 @@ public partial class ListeningQuestionVm : ObservableObject
     /// <summary>
     /// -1 means no choice yet; IsAnswered relies on this sentinel.
     /// </summary>
-    [ObservableProperty] private int selectedIndex = -1;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsAnswered))]
+    private int selectedIndex = -1;
 
     public bool IsAnswered => SelectedIndex >= 0;
 }
