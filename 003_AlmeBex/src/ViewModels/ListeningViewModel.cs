@@ -353,8 +353,12 @@ public partial class ListeningViewModel : ObservableObject
 
     partial void OnSelectedPassageChanged(PassageOption? value)
     {
-        // Switching passage stops audio from the previous one.
+        // Switching passage stops audio from the previous one and re-checks the voice for its
+        // language.
         StopSpeaking();
+        _resolvedVoiceId = null;
+        // Not awaited; the check catches and logs its own failures.
+        _ = CheckVoiceAvailabilityAsync();
     }
 
     partial void OnPlaysUsedChanged(int value)
