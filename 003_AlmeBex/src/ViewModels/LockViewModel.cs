@@ -103,8 +103,8 @@ public partial class LockViewModel : ObservableObject
                 ? "Sign out and back in to reset your PIN."
                 : remaining <= 1
                     ? "Last attempt. Sign out and back in to reset." + hintText
-                    : $"{remaining - 1} attempts remaining.";
-            // With AttemptsRemaining 2 the hint shows and the text reads "1 attempts remaining". A
+                    : $"{remaining} attempts remaining.";
+            // With AttemptsRemaining 2 the hint shows and the text reads "2 attempts remaining". A
             // locked state never shows the hint.
             ShowForgotPinHint = remaining <= 2 && !locked;
         }
