@@ -51,6 +51,8 @@ public sealed partial class ReadingHistoryRow : ObservableObject
         this.hskText = hskText;
         this.wordCountText = wordCountText;
         this.correctnessText = correctnessText;
+        CanOpen = bookId is not null;
+        BookIsGone = bookId is null;
         IsGroup = true;
     }
 
