@@ -444,6 +444,8 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         if (_inputLevel.IsRunning)
         {
             var samples = _audio.DrainLevelSamples();
+            if (_audio.DrainLevelFailed())
+                _audioRestart.TriggerIfDue(RestartAudioCaptureAsync);
             if (samples.Count > 0)
             {
                 if (_echoVerdictGrace)
@@ -465,8 +467,6 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
                 // Tick period in seconds, used to weight each sample by how much of a tick it
                 // covers.
                 var period = (float)TimeSpan.FromTicks(_inputLevel.Interval.Ticks).TotalSeconds;
-                if (_audio.DrainLevelFailed())
-                    _audioRestart.TriggerIfDue(RestartAudioCaptureAsync);
 
                 foreach (var sample in samples)
                 {
@@ -863,7 +863,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     {
         if (Pages.Count <= 1) { BookPositionText = null; return; }
         var overall = OverallSpokenFraction(pageIndex, pageFraction, IsSourceBook ? ListenSequence.Descriptor(Books) : [], Pages.Count);
-        BookPositionText = Ls.Format(Ls.Str("readingOfBook"),
+        BookPositionText = Ls.Format("readingOfBook",
             (int)Math.Round(overall * 100));
     }
 
