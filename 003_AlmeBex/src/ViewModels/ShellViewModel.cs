@@ -198,8 +198,8 @@ namespace AlmeBex.ViewModels;
             _tier = services.GetRequiredService<AlmeBex.Core.Tiering.ITierService>();
             _termListStore = new AlmeBex.Services.LocalTermListNudgeStore();
             // Counts are read only on the UI thread; elsewhere they start at 0 until a refresh.
-            UnfinishedRecordingCount = _ui.HasThreadAccess ? RenderUnfinishedRecordings() : 0;
-            UnreadNotificationCount = _ui.HasThreadAccess ? RenderPackState() : 0;
+            UnfinishedRecordingCount = _ui?.HasThreadAccess == true ? RenderUnfinishedRecordings() : 0;
+            UnreadNotificationCount = _ui?.HasThreadAccess == true ? RenderPackState() : 0;
             RenderTrialEnding();
             RenderTermListNudge();
             var aiFallback = services.GetService<AlmeBex.Core.Ai.IAiSpendCapState>();
