@@ -301,7 +301,7 @@ public sealed partial class SpellingPortfolioViewModel : ObservableObject, Servi
 
 
     /// <summary>The scope is the whole set.</summary>
-    public bool IsSetScope => SelectedSet is not null;
+    public bool IsSetScope => SelectedSet is not null && SelectedSection is null;
 
     /// <summary>Your own completed activities awaiting a photo, to attach to the report.</summary>
     public ObservableCollection<AwaitingPhotoItem> AwaitingPhotos => _awaitingPhotos;
