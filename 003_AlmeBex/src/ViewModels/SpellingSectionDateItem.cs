@@ -53,16 +53,16 @@ public sealed partial class SpellingSectionDateItem : ObservableObject
         _ = _persist(SectionIndex, FromOffset(value));
     }
 
-    /// <summary>Maps the picker's <see cref="DateTimeOffset"/> (a calendar date pinned to
-    /// midnight UTC) to a <see cref="DateOnly"/>, and back.</summary>
+    /// <summary>Maps the picker's <see cref="DateTimeOffset"/> (a calendar date at
+    /// midnight in its own offset) to a <see cref="DateOnly"/>, and back.</summary>
     private static DateOnly? FromOffset(DateTimeOffset? value) => value is null
         ? null
-        : DateOnly.FromDateTime(value.Value.UtcDateTime);
+        : DateOnly.FromDateTime(value.Value.DateTime);
 
     /// <summary>
-    /// Offset zero keeps UtcDateTime on the same day, so ToOffset then FromOffset returns the
-    /// input. A picker value of 00:30 at +02:00 is 22:30 UTC on the previous day, so FromOffset
-    /// yields the earlier date.
+    /// Offset zero keeps DateTime on the same day, so ToOffset then FromOffset returns the
+    /// input. A picker value of 00:30 at +02:00 is read in its own offset, so FromOffset
+    /// yields that same calendar date.
     /// </summary>
     private static DateTimeOffset? ToOffset(DateOnly? value) => value is null
         ? null
