@@ -311,6 +311,10 @@ public sealed partial class CloudBookEditorPage : Page
         _imageResizeMoved = false;
         _resizeStartY = e.GetCurrentPoint(QuadImageResizer).Position.Y;
         _resizeStartHeight = _vm.IsWideList ? Model.CloudPageEditorState.ImageHeightWideList : _vm.ImageHeight;
+        if (_resizeStartHeight <= 0)
+        {
+            _resizeStartHeight = CalculateAutoImageHeight(_vm.IsWideList);
+        }
         e.Handled = true;
 
         _resizeMovedHandler = OnImageResizerPointerMoved;
