@@ -657,7 +657,7 @@ public sealed partial class HostedAssistantService : IHostedAssistantService
 
         // Accepts either {"messages":[...]} or a bare array. Any other shape throws from
         // EnumerateArray.
-        var messagesArray = doc.RootElement.TryGetProperty("messages", out var messagesEl)
+        var messagesArray = doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("messages", out var messagesEl)
             ? messagesEl
             : doc.RootElement;
 
