@@ -51,15 +51,16 @@ internal sealed partial class InferredObjectJsonConverter : JsonConverter<object
         // Uses the runtime type, not object, so the nested Serialize call does not re-enter this
         // converter.
         var contract = options.TypeInfoResolver?.GetTypeInfo(value.GetType(), options);
-        // Only converter-handled kinds such as strings or numbers are written. Objects, lists and
-        // dictionaries come out as null, and so does everything when no resolver is set.
-        if (contract?.Kind == JsonTypeInfoKind.None)
+        // Every runtime type is written through its own contract. A bare object has no members and
+        // comes out as an empty JSON object.
+        if (value.GetType() != typeof(object))
         {
             JsonSerializer.Serialize(writer, value, value.GetType(), options);
         }
         else
         {
-            writer.WriteNullValue();
+            writer.WriteStartObject();
+            writer.WriteEndObject();
         }
     }
 }
