@@ -209,10 +209,10 @@ public sealed partial class RealtimeConnectionGate : IRealtimeConnectionGate, ID
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnConnectivityChanged(object? sender, bool online)
     {
-        // Any connectivity transition invalidates the previous attempt's wait time.
+        // Coming online invalidates the previous attempt's wait time.
         // If we are still connected, resume immediately rather than blocking on the
         // normal backoff delay after transient offline->online flaps.
-        _connected.TrySetResult(online);
+        if (online) _connected.TrySetResult(true);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
