@@ -94,6 +94,7 @@ public sealed partial class SupabaseAssessmentMarkRepository : IAssessmentMarkRe
             var response = await _supabase
                 .From<SupabaseAssessmentMarkRow>()
                 .Filter("report_month", Constants.Operator.Equals, reportMonth.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))
+                .Filter("language", Constants.Operator.Equals, language)
                 .Get(ct);
 
             return response.Models.Select(MapAssessmentMark).ToList();
