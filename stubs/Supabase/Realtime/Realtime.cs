@@ -45,6 +45,9 @@ namespace Supabase.Realtime
         public void AddPostgresChangeHandler(PostgresChangesOptions.ListenType listenType, IRealtimeChannel.PostgresChangesHandler postgresChangeHandler) =>
             _handlers.Add((listenType, postgresChangeHandler));
 
+        public void RemovePostgresChangeHandler(PostgresChangesOptions.ListenType listenType, IRealtimeChannel.PostgresChangesHandler postgresChangeHandler) =>
+            _handlers.Remove((listenType, postgresChangeHandler));
+
         public Task<RealtimeChannel> Subscribe(int timeoutMs = 10000)
         {
             IsJoined = true;
@@ -74,6 +77,11 @@ namespace Supabase.Realtime
                 if (!_channels.TryGetValue(channelName, out var channel)) _channels[channelName] = channel = new RealtimeChannel(channelName);
                 return channel;
             }
+        }
+
+        public void Remove(RealtimeChannel channel)
+        {
+            lock (_channels) _channels.Remove(channel.Topic);
         }
 
         public async Task<RealtimeChannel> ChannelAsync(string channelName, PostgresChangesOptions binding,

@@ -103,6 +103,7 @@ public sealed class SupabaseNotificationRepository : INotificationRepository
     }
 
     private EventHandler<Notification>? _changed;
+    private RealtimeChannel? _channel;
     public event EventHandler<Notification>? Changed
     {
         // Only the first handler on an empty set starts a subscription, and it is not awaited.
@@ -112,7 +113,19 @@ public sealed class SupabaseNotificationRepository : INotificationRepository
             if (_changed is null) _ = SubscribeIfNeededAsync();
             _changed += value;
         }
-        remove => _changed -= value;
+        remove
+        {
+            _changed -= value;
+            // The last handler leaving releases the channel so a later add starts fresh.
+            if (_changed is null && _channel is not null)
+            {
+                _channel.RemovePostgresChangeHandler(
+                    PostgresChangesOptions.ListenType.Inserts,
+                    OnRealtimeInsert);
+                _supabase.Realtime.Remove(_channel);
+                _channel = null;
+            }
+        }
     }
 
     private async Task SubscribeIfNeededAsync()
@@ -127,6 +140,7 @@ public sealed class SupabaseNotificationRepository : INotificationRepository
         }
 
         var channel = _supabase.Realtime.Channel("notifications");
+        _channel = channel;
         // The user_id filter limits events to the current user's rows. Only inserts are listened
         // for, so dismissals and deletes never raise Changed.
         channel.Register(new PostgresChangesOptions(
