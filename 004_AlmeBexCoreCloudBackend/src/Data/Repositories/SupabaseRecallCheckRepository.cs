@@ -83,13 +83,13 @@ public sealed class SupabaseRecallCheckRepository :
             // No row limit here. Every run for the book is fetched, then sliced below.
             var byBook = await GetRunsByBookAsync(
                 userId, b, ct).ConfigureAwait(false);
-            // Keeps the last limit entries in GetRunsByBookAsync's newest-first order: with 8 runs
-            // and limit 5, it skips 3. int.MaxValue returns the list whole, and zero or a negative
-            // limit yields an empty list.
+            // Keeps the first limit entries (the newest) of GetRunsByBookAsync's newest-first list
+            // and returns them in chronological order. int.MaxValue returns the whole list
+            // chronologically, and zero or a negative limit yields an empty list.
             if (limit < int.MaxValue)
-                return byBook.Skip(Math.Max(0, byBook.Count -
-                    Math.Min(byBook.Count, limit))).ToList();
-            return byBook;
+                return byBook.Take(Math.Max(0, limit))
+                    .Reverse().ToList();
+            return byBook.Reverse().ToList();
         }
         // Book-independent history: query the user's recent runs.
         var rows = await _supabase.Postgrest
@@ -166,7 +166,7 @@ public sealed class SupabaseRecallCheckRepository :
 [Table("recall_check_runs")]
 internal sealed class SupabaseRecallCheckRunRow : BaseModel
 {
-    [PrimaryKey("id", shouldInsert: false)]
+    [PrimaryKey("id", shouldInsert: true)]
     public Guid Id { get; set; }
 
     [Column("user_id")]
