@@ -129,7 +129,7 @@ public sealed class SupabaseSchoolSpellingResultRepository : ISchoolSpellingResu
             TestDateRaw = result.TestDate.ToString("yyyy-MM-dd"),
             MarksAwarded = result.MarksAwarded,
             MarksTotal = result.MarksTotal,
-            PhotoBlobPath = null,
+            PhotoBlobPath = result.PhotoBlobPath,
             PhotoBlobPaths = result.PhotoBlobPaths.Count == 0 ? null : result.PhotoBlobPaths.ToList(),
             EntrySource = result.EntrySource.ToString(),
             AnalysedAt = result.AnalysedAt,
