@@ -141,9 +141,12 @@ public sealed class SupabaseUserRepository : IUserRepository
         var r = await _supabase.From<SupabasePublicUserRow>()
             .Where(u => u.Id == user.Id).Get(ct);
         var row = r.Models.FirstOrDefault();
-        // The caller's own non-empty display_name wins. An empty or null one falls back to the
-        // name on the families row for the caller's family.
-        return row?.DisplayName?.Length > 0 ? row.DisplayName : (await _supabase.From<SupabaseFamilyRow>()
+        // The non-empty display_name on the admin row of the caller's family wins. An empty or
+        // null one falls back to the name on the families row for the caller's family.
+        var admin = (await _supabase.From<SupabasePublicUserRow>()
+            .Filter("family_id", Supabase.Postgrest.Constants.Operator.Equals, row!.FamilyId.ToString())
+            .Filter("role", Supabase.Postgrest.Constants.Operator.Equals, "admin").Get(ct)).Models.FirstOrDefault();
+        return admin?.DisplayName?.Length > 0 ? admin.DisplayName : (await _supabase.From<SupabaseFamilyRow>()
             .Where(f => f.Id == row!.FamilyId).Get(ct)).Models.FirstOrDefault()?.Name;
     }
 
