@@ -42,13 +42,26 @@ public class SpellingTests
         await results.SaveAsync(new SchoolSpellingResult
         {
             Id = Guid.NewGuid(), ReaderId = reader, BookId = bookId, SectionIndex = 2, TestDate = new DateOnly(2026, 12, 11),
-            MarksAwarded = 8, MarksTotal = 10, RecordedBy = reader,
+            MarksAwarded = 8, MarksTotal = 10, RecordedBy = reader, PhotoBlobPath = $"{reader}/a.jpg",
         });
 
         var read = await results.GetAsync(reader, bookId, 2);
         Assert.NotNull(read);
         Assert.Equal((reader, auth.Uid!.Value, 8m, (Guid?)reader), (read.ReaderId, read.FamilyId, read.MarksAwarded, read.RecordedBy));
+        Assert.Equal([$"{reader}/a.jpg"], read.Photos);
         Assert.Single(await results.GetForReaderAsync(reader));
+    }
+
+    [Fact]
+    public void ASaidWordWhoseScoringTimesOutLeavesTheNextWordScored()
+    {
+        var faults = new List<Exception>();
+        var chain = new AlmeBex.Core.Services.SequentialScoreChain(onItemFaulted: faults.Add);
+        var scored = 0;
+        void TimesOut(AlmeBex.Core.Services.ScoreChainItem _) => throw new OperationCanceledException(new CancellationToken(true));
+        chain.Enqueue(TimesOut);
+        chain.Enqueue(_ => { scored++; });
+        Assert.Equal((1, 1), (scored, faults.Count));
     }
 
     [Fact]
