@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace AlmeBex.Licensing.Contracts;
 
-/// <summary>One row per JR-226 referral-source value seen. JR-234 analytics feed.</summary>
+/// <summary>One row per referral-source value seen, for the analytics feed.</summary>
 public sealed record ReferralSourceCountRow
 {
     /// <summary>
@@ -22,16 +22,16 @@ public sealed record ReferralOtherRow
     [JsonPropertyName("family_id")] public Guid FamilyId { get; init; }
     /// <summary>Null when the family has no Xero_Contact yet (free reader, no subscription).</summary>
     [JsonPropertyName("family_name")] public string? FamilyName { get; init; }
-    /// <summary>The free-text answer behind "other" (JR-109.04).</summary>
+    /// <summary>The free-text answer behind "other".</summary>
     [JsonPropertyName("detail")] public string Detail { get; init; }
     [JsonPropertyName("created_at")] public DateTimeOffset CreatedAt { get; init; }
 }
 
-/// <summary>JR-236 repeat-device trial-abuse report row, as returned by the
+/// <summary>Repeat-device trial-abuse report row, as returned by the
 /// almebex_licensing.repeat_device_trial_abuse() SQL function. The signal
 /// is a hardware device token reused across different families' trials --
 /// surfaced for admin review, never auto-acted on (admin revokes through the
-/// JR-65 console if the pattern is abusive).</summary>
+/// console if the pattern is abusive).</summary>
 public sealed record RepeatDeviceTrialRow
 {
     [JsonPropertyName("family_id")] public Guid FamilyId { get; init; }
@@ -45,7 +45,7 @@ public sealed record RepeatDeviceTrialRow
     [JsonPropertyName("prior_names")] public string[] PriorNames { get; init; }
 }
 
-/// <summary>Structured result of almebex_licensing.write_oss_event() (JR-11.03).</summary>
+/// <summary>Structured result of almebex_licensing.write_oss_event().</summary>
 public sealed record OssWriteResult
 {
     [JsonPropertyName("ok")] public bool Ok { get; init; }
@@ -59,7 +59,7 @@ public sealed record OssWriteResult
     [JsonPropertyName("id")] public Guid? Id { get; init; }
 }
 
-/// <summary>Canonical JR-226 referral source codes and their option label keys.
+/// <summary>Canonical referral source codes and their option label keys.
 /// Every locale resolves <see cref="ReferralSourceOption.LabelKey"/> from
 /// translations/*.json. The consent gate's DB half runs over its own hardcoded
 /// copy of these codes -- keep the three in step (this file,
@@ -92,7 +92,7 @@ public static class ReferralSources
     public const int MaxDetailLength = 200;
 }
 
-/// <summary>One row of almebex_licensing.search_query_daily_sync (JR-234.03).</summary>
+/// <summary>One row of almebex_licensing.search_query_daily_sync.</summary>
 public sealed record SearchQueryRow
 {
     [JsonPropertyName("engine")] public string Engine { get; init; }
@@ -108,7 +108,7 @@ public sealed record SearchQueryRow
     [JsonPropertyName("captured_at")] public DateTimeOffset CapturedAt { get; init; }
 }
 
-/// <summary>One row of almebex_licensing.search_daily_sync (JR-234.04).</summary>
+/// <summary>One row of almebex_licensing.search_daily_sync.</summary>
 public sealed record SearchDailyRow
 {
     [JsonPropertyName("engine")] public string Engine { get; init; }
@@ -125,7 +125,7 @@ public sealed record SearchDailyRow
     [JsonPropertyName("captured_at")] public DateTimeOffset CapturedAt { get; init; }
 }
 
-/// <summary>One row of almebex_licensing.eu_vat_rate_status (JR-109.06). The
+/// <summary>One row of almebex_licensing.eu_vat_rate_status. The
 /// structured-log fallback (EuVatRateRefreshService) ships the same shape via
 /// record_eu_vat_rate_sample; the row mapping lives in
 /// AlmeBex.Licensing.Db.Features.MachineDataJobs.EuVatRateRow.</summary>
@@ -142,7 +142,7 @@ public sealed record EuVatRateStatusRow
     [JsonPropertyName("source")] public string Source { get; init; }
 }
 
-/// <summary>One row of almebex_licensing.location_evidence_review (JR-109.06).
+/// <summary>One row of almebex_licensing.location_evidence_review.
 /// Identical shape under both keys since the EU pilot landed -- machine.sql's
 /// location_evidence_totals returns the same columns for the eu_* variants.</summary>
 public sealed record LocationEvidenceReviewRow

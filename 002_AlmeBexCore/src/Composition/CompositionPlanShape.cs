@@ -1,6 +1,6 @@
 namespace AlmeBex.Core.Composition;
 
-/// <summary>GBQ-14: the story-planning structure shown to a composing child.</summary>
+/// <summary>The story-planning structure shown to a composing child.</summary>
 public static class CompositionPlanShape
 {
     /// <summary>Stable persisted key for the "time and place" field. Persistence layers must store these keys, not copy labels.</summary>

@@ -1,6 +1,6 @@
 namespace AlmeBex.Core.Comprehension;
 
-/// <summary>GBQ-16: immutable running score for a comprehension session.</summary>
+/// <summary>Immutable running score for a comprehension session.</summary>
 /// <param name="Total">Fixed number of questions in the session.</param>
 /// <param name="Answered">How many have been answered so far; Answered == Total means the session is complete.</param>
 /// <param name="Correct">Correct count. Derived clamping: Correct &lt;= Answered &lt;= Total.</param>

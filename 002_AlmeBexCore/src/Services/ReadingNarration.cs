@@ -51,7 +51,7 @@ public sealed record ReadingMistake
     public bool PreferGerman { get; init; }
 }
 
-/// <summary>The narration of the passage read: the mistakes, plus how much of the page was hidden (ZR-553).</summary>
+/// <summary>The narration of the passage read: the mistakes, plus how much of the page was hidden.</summary>
 public sealed record ReadingNarration
 {
     public required IReadOnlyList<ReadingMistake> Mistakes { get; init; }

@@ -7,7 +7,7 @@ namespace AlmeBex.Core.Services;
 /// Summarizes an alignment against the book's captured OCR reference (the source of truth) into the
 /// score + error counts.
 /// </summary>
-[Obsolete("Use WholeBookAligner.Align — this ignores language, skipped pages and read spans (ZR-571).")]
+[Obsolete("Use WholeBookAligner.Align — this ignores language, skipped pages and read spans.")]
 public class ReadingScorer
 {
     public ReadingScoreSummary Summarize(IEnumerable<CharAlignment> alignments)

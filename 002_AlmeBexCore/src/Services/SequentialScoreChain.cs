@@ -2,16 +2,16 @@ namespace AlmeBex.Core.Services;
 
 /// <summary>
 /// A chain of "rescore expectation / align / load results" steps that run one at a time, in submission
-/// order, and cancel cleanly — the serialization ZR-482 gives every expectation-revealed reflow.
+/// order, and cancel cleanly — the serialization every expectation-revealed reflow gets.
 ///
 /// A lone <see cref="System.Threading.CancellationTokenSource"/> is not enough: cancel-then-create runs the
 /// new rescore concurrently with the cancelled one, and two work items racing the observable results
-/// collection showed up on device as a crash inside the UI view model (ZR-500). Two races in the lock-based
-/// predecessors (ZR-500/ZR-507): appending links outside the lock let a concurrent trimmer throw on a
+/// collection showed up on device as a crash inside the UI view model. Two races in the lock-based
+/// predecessors: appending links outside the lock let a concurrent trimmer throw on a
 /// half-linked tail and a benign wrap-around start a new root; and the "superseded" flag was a bare bool a
 /// newer item could reset before the older item reconciled. Appends now hold the lock, supersession is a
 /// monotonic WORK ITEM GENERATION tied to the cancellation token (a bool whose only writer is Cancel() would
-/// be a dead flag next to that token's IsCancellationRequested — ZR-511), and each item publishes its
+/// be a dead flag next to that token's IsCancellationRequested), and each item publishes its
 /// completion onto the link SYNCHRONOUSLY before completing the task handle a caller awaits, so no reader of
 /// the handle can observe an item as unfinished.
 /// </summary>
@@ -55,7 +55,7 @@ public sealed class SequentialScoreChain
         }
     }
 
-    /// <summary>Completions published so far, readable on any thread — the ZR-482 #28 expectation overlay reads
+    /// <summary>Completions published so far, readable on any thread — the expectation overlay reads
     /// this against <see cref="Generation"/> to decide whether the list still holds the newest expectation
     /// without asking the run scheduler.</summary>
     public int CompletedCount => Volatile.Read(ref completedCount);
@@ -69,7 +69,7 @@ public sealed class SequentialScoreChain
     public void Enqueue(Func<ScoreChainItem, Task> work)
     {
         // Capture-and-link atomically: reading Head then linking inside one lock stops a concurrent trimmer
-        // from throwing on the half-linked tail and a benign wrap-around from starting a new root (ZR-507). If no
+        // from throwing on the half-linked tail and a benign wrap-around from starting a new root. If no
         // one awaits the handle, a fault in work is the caller's to observe — never swallow it unawaited.
         lock (gate)
         {
@@ -151,9 +151,9 @@ public sealed class SequentialScoreChain
         }
         finally
         {
-            // ZR-511: publish onto the link BEFORE this task handle completes — the scheduler awaits the handle
+            // Publish onto the link BEFORE this task handle completes — the scheduler awaits the handle
             // then reads the ID list, and a handle that can complete ahead of the append is exactly the mutation
-            // race ZR-507 cannot repair by ordering anything after the await.
+            // race that cannot be repaired by ordering anything after the await.
             if (!item.IsSuperseded)
             {
                 // A non-superseded item reports even when it faulted: the rescore loop above applies every

@@ -397,7 +397,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     // ----- Unfinished (crashed) recording recovery ----------------------
 
     /// <summary>A crash-orphaned recording sits in the LastTake slot awaiting the
-    /// learner (ADR-0005). Offer it as the READ transcript (CLAUDE.md #10):
+    /// learner. Offer it as the READ transcript:
     /// rebuild from the manifest, transcribe remotely off the UI thread, and
     /// adopt the take exactly like a normal recording pass.</summary>
     private readonly IUnfinishedRecordingStore _recordings;
