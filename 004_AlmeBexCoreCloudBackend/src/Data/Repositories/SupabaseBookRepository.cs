@@ -1,164 +1,305 @@
-using System.Text.Json;
+using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
+using Supabase;
 using Supabase.Postgrest;
+using Supabase.Postgrest.Exceptions;
+using Supabase.Postgrest.Interfaces;
+using Supabase.Realtime.Interfaces;
+using Supabase.Realtime.PostgresChanges;
 using AlmeBex.Core.CloudBackend.Auth;
-using AlmeBex.Core.CloudBackend.Connectivity;
-using AlmeBex.Core.CloudBackend.Data.LocalMirror;
+using AlmeBex.Core.CloudBackend.Data.Blob;
 using AlmeBex.Core.CloudBackend.Models;
-using AlmeBex.Licensing.Contracts;
 
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 
 /// <summary>
-/// Thrown when a book update is rejected because the book changed
-/// since this client last synced it.
+/// Supabase-backed book repository. Structured metadata lives in
+/// the <c>books</c> table; the optional cover bytes are offloaded
+/// to the <c>book-covers</c> Storage bucket.
 /// </summary>
-public sealed class BookConcurrencyException : Exception
+public sealed class SupabaseBookRepository : IBookRepository
 {
-    private readonly Guid _bookId;
-    private readonly int _attempts;
+    /// <summary>
+    /// The Storage bucket holding offloaded cover bytes.
+    /// </summary>
+    private const string CoversBucket = "book-covers";
 
-    public Guid BookId => _bookId;
-    public int Attempts => _attempts;
-}
+    /// <summary>
+    /// Maximum number of attempts for a write that races with a concurrent
+    /// writer before the underlying failure surfaces to the caller.
+    /// </summary>
+    private const int MaxWriteAttempts = 3;
 
-/// <summary>
-/// Caching IBookRepository over an inner repository and the local mirror.
-/// When signed in and online the inner repository is asked and its
-/// Changed events are forwarded; otherwise the mirror is served.
-/// </summary>
-public sealed partial class CachedBookRepository : IBookRepository
-{
-    private readonly IBookRepository _inner;
-    private readonly ILocalMirror _mirror;
-    private readonly IConnectivity _conn;
+    private readonly Client _supabase;
     private readonly IAuthService _auth;
-    private readonly ILogger<CachedBookRepository> _logger;
+    private readonly IBlobStorageService _blobs;
+    private readonly ILogger<SupabaseBookRepository> _logger;
 
-    public CachedBookRepository(
-        IBookRepository inner,
-        ILocalMirror mirror,
-        IConnectivity conn,
+    public SupabaseBookRepository(
+        Client supabase,
         IAuthService auth,
-        ILogger<CachedBookRepository> logger)
+        IBlobStorageService blobs,
+        IRealtimeConnectionGate realtimeGate,
+        ILogger<SupabaseBookRepository> logger)
     {
-        _inner = inner;
-        _mirror = mirror;
-        _conn = conn;
+        ArgumentNullException.ThrowIfNull(supabase);
+        ArgumentNullException.ThrowIfNull(auth);
+        ArgumentNullException.ThrowIfNull(blobs);
+        ArgumentNullException.ThrowIfNull(realtimeGate);
+        ArgumentNullException.ThrowIfNull(logger);
+
+        _supabase = supabase;
         _auth = auth;
+        _blobs = blobs;
         _logger = logger;
 
-        // Re-raised with this repository as sender, so subscribers see the cache as the source
-        // whether the change came online or not.
-        _inner.Changed += (_, e) => Changed?.Invoke(this, e);
+        realtimeGate.SubscribeInBackground("books", () =>
+            _supabase.From<SupabaseBookRow>().On(PostgresChangesOptions.ListenType.All, HandleRealtime));
     }
 
     public event EventHandler<RepositoryChangedEventArgs<Book>>? Changed;
 
     /// <summary>
-    /// Both checks must pass; either one false sends reads to the local mirror.
+    /// Re-reads the changed row rather than trusting the Realtime payload
+    /// record.
     /// </summary>
-    private bool CanAskServer => _auth.IsAuthenticated && _conn.IsOnline;
-
-    // One place that turns "can't serve this write online" into the single
-    // catchable OperationCanceledException the ViewModel layer expects:
-    // unauthenticated and offline both mean the write can't be served.
-    private void RequireOnline()
-    {
-        // Sign-in is checked first, so a signed-out device that is also offline reports "Not
-        // signed in".
-        if (!_auth.IsAuthenticated)
-        {
-            throw new OperationCanceledException("Not signed in");
-        }
-        if (!_conn.IsOnline)
-        {
-            throw new OperationCanceledException("Device is offline");
-        }
-    }
-
-    public async Task<Book> GetByIdAsync(Guid bookId, CancellationToken ct = default) =>
-        CanAskServer ? await _inner.GetByIdAsync(bookId, ct) : await _mirror.GetBookAsync(bookId, ct);
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void HandleRealtime(
+        IRealtimeChannel sender,
+        PostgresChangesResponse change) =>
+        RealtimeDispatch.Dispatch(
+            change, BookDiff.Table, _logger, fetchByPostgresId: async pgId =>
+            {
+                // A row removed between the event and this read throws here instead of applying
+                // the payload record.
+                var r = await _supabase.From<SupabaseBookRow>().Where(x => x.PostgresId == pgId).Single();
+                if (r == null) throw new InvalidOperationException($"book pg_id={pgId} not found in realtime diff");
+                BookDiff.Apply(r);
+            }, deletePostgresId: pgId =>
+            {
+                BookDiff.ApplyDeleteByPgId(pgId);
+            });
 
     public async Task<IReadOnlyList<Book>> GetForCurrentUserAsync(BookFilter? filter = null, CancellationToken ct = default)
     {
-        if (CanAskServer) return await _inner.GetForCurrentUserAsync(filter, ct);
-        return (await MirrorBooksAsync(ct))
-            .Where(b => filter?.IncludeArchived == true || b.DeletedAt is null)
-            .Where(b => filter?.ContentType is not { } type || b.ContentType == type)
-            .ToList();
+        // Soft-deleted books belong to the Archive, not the library.
+        IPostgrestTable<SupabaseBookRow> query = _supabase.From<SupabaseBookRow>();
+        if (filter?.IncludeArchived != true) query = query.Where(x => x.DeletedAt == null);
+        if (filter?.ContentType is { } contentType) query = query.Where(x => x.ContentType == contentType);
+        var response = await query.Get(ct);
+        return response.Models.Select(row => row.ToDomain()).ToList();
     }
+
+    public Task<IReadOnlyList<Book>> SearchAsync(Guid familyId, BookFilter filter, CancellationToken ct = default) =>
+        GetForCurrentUserAsync(filter, ct);
+
+    public async Task<Book?> GetByIdAsync(Guid bookId, CancellationToken ct = default)
+    {
+        // Only the first matching row is used; no match yields null.
+        var response = await _supabase.From<SupabaseBookRow>().Where(x => x.Id == bookId).Get(ct);
+        return response.Models.FirstOrDefault() is { } row ? row.ToDomain() : null;
+    }
+
+    public async Task<Guid> CreateDraftAsync(NewBookDraft draft, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(draft);
+
+        // Returning the representation makes the server send back the inserted row, which is the
+        // only source of the generated Id.
+        var response = await _supabase.From<SupabaseBookRow>().Insert(SupabaseBookRow.FromDraft(draft), new QueryOptions { Returning = QueryOptions.ReturnType.Representation }, ct);
+        var id = response.Models.FirstOrDefault()?.Id ?? Guid.Empty;
+        // An empty Guid means no row came back, so the insert is treated as failed.
+        if (id != Guid.Empty) return id;
+
+        throw new InvalidOperationException("No row returned from insert books.");
+    }
+
+    public async Task<BookDeletionResult> DeleteAsync(Guid bookId, CancellationToken ct = default)
+    {
+        // The row is kept and only stamped with a UTC time; duplicate checks skip rows whose
+        // DeletedAt is set.
+        var deletedAt = DateTimeOffset.UtcNow;
+        var response = await _supabase.From<SupabaseBookRow>()
+            .Where(row => row.Id == bookId)
+            .Set(row => row.DeletedAt!, deletedAt)
+            .Update(cancellationToken: ct);
+        // A missing response or 204 No Content is taken to mean no row matched, and the result
+        // reports nothing deleted.
+        if (response.ResponseMessage is null || response.ResponseMessage.StatusCode == System.Net.HttpStatusCode.NoContent)
+        {
+            _logger.LogInformation("soft-delete of book {BookId} matched nothing; it is already gone", bookId);
+            return new BookDeletionResult(false, false);
+        }
+
+        return new BookDeletionResult(true, false);
+    }
+
+    public async Task UpdateMetadataAsync(Guid bookId, BookMetadataPatch patch, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(patch);
+
+        // The full row is read, patched in memory and written back whole, so fields outside the
+        // patch are sent with the values read here.
+        var current = await _supabase.From<SupabaseBookRow>().Where(x => x.Id == bookId).Get(ct);
+        var row = current.Models.FirstOrDefault();
+        if (row is null)
+        {
+            throw new InvalidOperationException($"Book not found: {bookId}");
+        }
+
+        ApplyPatch(row, patch);
+
+        await _supabase.From<SupabaseBookRow>()
+            .Update(row, cancellationToken: ct);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void ApplyPatch(SupabaseBookRow existing, BookMetadataPatch patch)
+    {
+        // A null patch field means leave unchanged, so this patch can never set a column back to
+        // null.
+        if (patch.LooksLikeIsbn is not null) existing.LooksLikeIsbn = patch.LooksLikeIsbn;
+        if (patch.IsbnLookupVetoed is not null) existing.IsbnLookupVetoed = patch.IsbnLookupVetoed.Value;
+        if (patch.LooksLikeRestricted is not null) existing.LooksLikeRestricted = patch.LooksLikeRestricted.Value;
+        if (patch.Isbn is not null) existing.Isbn = patch.Isbn;
+        if (patch.Extension is not null) existing.Extension = patch.Extension;
+        if (patch.TotalPagesInFile is not null) existing.TotalPagesInFile = patch.TotalPagesInFile;
+        if (patch.Title is not null) existing.Title = patch.Title;
+        if (patch.Author is not null) existing.Author = patch.Author;
+        if (patch.Summary is not null) existing.Summary = patch.Summary;
+        if (patch.TitleTranslated is not null) existing.TitleTranslated = patch.TitleTranslated;
+        if (patch.ContentType is not null) existing.ContentType = patch.ContentType.Value;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public async Task<DuplicateCheckResult> CheckDuplicateAsync(string? contentHash, string? coverPHash, CancellationToken ct = default)
+    {
+        // With neither hash there is nothing to compare, so no query is made and no duplicate is
+        // reported.
+        if (contentHash == null && coverPHash == null) return new DuplicateCheckResult(false, false);
+
+        var query = _supabase.From<SupabaseBookRow>()
+            .Where(r => r.DeletedAt == null);
+        // When both hashes are given, a row must match both to count.
+        if (contentHash != null) query = query.Where(r => r.ContentHash == contentHash);
+        if (coverPHash != null) query = query.Where(r => r.CoverPHash == coverPHash);
+
+        var match = (await query.Get(ct)).Models.FirstOrDefault();
+        // The second flag compares cover hashes exactly. For example, with only contentHash given
+        // and a match whose cover hash is non-null, the result is (true, false).
+        return match is null ? new DuplicateCheckResult(false, false) : new DuplicateCheckResult(true, match.CoverPHash == coverPHash);
+    }
+
+    public async Task UpdatePageTextAsync(Guid pageId, string referenceText, CancellationToken ct = default)
+    {
+        var response = await _supabase.From<SupabasePageRow>()
+            .Where(x => x.Id == pageId)
+            .Set(x => x.ReferenceText!, referenceText)
+            .Set(x => x.UpdatedAt, DateTimeOffset.UtcNow)
+            .Update(cancellationToken: ct);
+        if (response.Models.Count == 0) throw new InvalidOperationException($"Page not found: {pageId}");
+    }
+
+    public async Task<AtomicImportCreation> ImportAtomicAsync(AtomicBookImport import, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(import);
+        var metadata = import.InitialMetadata;
+        var response = await _supabase.Rpc("import_book_atomic", new Dictionary<string, object?>
+        {
+            ["p_book_id"] = import.BookId,
+            ["p_title"] = metadata.Title,
+            ["p_language"] = import.Language,
+            ["p_source_filename"] = metadata.SourceFilename,
+            ["p_extension"] = metadata.Extension,
+            ["p_looks_like_isbn"] = metadata.LooksLikeIsbn,
+            ["p_total_pages_in_file"] = import.PageCount,
+        });
+        // The function answers "created" or "existing".
+        var status = System.Text.Json.JsonSerializer.Deserialize<string>(response.Content ?? "null") == "existing"
+            ? ImportCreationStatus.Existing
+            : ImportCreationStatus.Created;
+        _logger.LogInformation("import book {BookId} {Status} phoneticAid={PhoneticAid}", import.BookId, status, import.HasPhoneticAid);
+        return new AtomicImportCreation(import.BookId, status);
+    }
+
+    public async Task FinishAtomicImportAsync(Guid bookId, int pageCount, CancellationToken ct = default)
+    {
+        await _supabase.Rpc("finish_book_import", new Dictionary<string, object?>
+        {
+            ["p_book_id"] = bookId,
+            ["p_page_count"] = pageCount,
+        });
+        Changed?.Invoke(this, RepositoryChangedEventArgs<Book>.Empty);
+    }
+
+    public async Task PublishAsync(Guid bookId, CancellationToken ct = default)
+    {
+        var now = DateTimeOffset.UtcNow;
+        await _supabase.From<SupabaseBookRow>()
+            .Where(x => x.Id == bookId)
+            .Set(x => x.Status, BookStatus.Published)
+            .Set(x => x.PublishedAt!, now)
+            .Set(x => x.UpdatedAt, now)
+            .Update(cancellationToken: ct);
+    }
+
+    public async Task<string> SetCoverAsync(Guid bookId, Stream coverImage, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(coverImage);
+        var row = await _supabase.From<SupabaseBookRow>().Where(x => x.Id == bookId).Single(ct)
+            ?? throw new InvalidOperationException($"Book not found: {bookId}");
+
+        var path = await _blobs.UploadAsync($"{CoversBucket}/{row.FamilyId}/{bookId}", coverImage, "image/jpeg", ct);
+        await _supabase.From<SupabaseBookRow>()
+            .Where(x => x.Id == bookId)
+            .Set(x => x.CoverBlobPath!, path)
+            .Set(x => x.CoverIsDefault, false)
+            .Set(x => x.UpdatedAt, DateTimeOffset.UtcNow)
+            .Update(cancellationToken: ct);
+        return path;
+    }
+
+    public async Task RestoreAsync(Guid bookId, CancellationToken ct = default) =>
+        await _supabase.From<SupabaseBookRow>()
+            .Where(x => x.Id == bookId && x.DeletedAt != null)
+            .Set(x => x.DeletedAt!, null)
+            .Set(x => x.UpdatedAt, DateTimeOffset.UtcNow)
+            .Update(cancellationToken: ct);
 
     public async Task<IReadOnlyList<Book>> GetArchivedForCurrentUserAsync(CancellationToken ct = default)
     {
-        if (CanAskServer) return await _inner.GetArchivedForCurrentUserAsync(ct);
-        return (await MirrorBooksAsync(ct)).Where(b => b.DeletedAt is not null).OrderByDescending(b => b.DeletedAt).ToList();
+        var response = await _supabase.From<SupabaseBookRow>()
+            .Where(x => x.DeletedAt != null)
+            .Order(x => x.DeletedAt!, Constants.Ordering.Descending)
+            .Get(ct);
+        return response.Models.Select(row => row.ToDomain()).ToList();
     }
 
-    /// <summary>The mirror holds only the family's own books, so offline there are no granted ones.</summary>
-    public async Task<IReadOnlyList<Book>> GetForGrantedReadersAsync(CancellationToken ct = default) =>
-        CanAskServer ? await _inner.GetForGrantedReadersAsync(ct) : [];
-
-    public Task<Guid> CreateDraftAsync(NewBookDraft draft, CancellationToken ct = default)
+    public async Task<IReadOnlyList<Book>> GetForGrantedReadersAsync(CancellationToken ct = default)
     {
-        RequireOnline();
-        return _inner.CreateDraftAsync(draft, ct);
+        var response = await _supabase.From<SupabaseGrantedBookRow>().Get(ct);
+        return response.Models.Select(row => row.ToDomain()).ToList();
     }
 
-    public Task UpdateMetadataAsync(Guid bookId, BookMetadataPatch patch, CancellationToken ct = default)
+    /// <summary>Where re-read book rows go: to the listeners of <see cref="Changed"/>.</summary>
+    private BookChanges BookDiff => new(this);
+
+    private readonly record struct BookChanges(SupabaseBookRepository Owner)
     {
-        RequireOnline();
-        return _inner.UpdateMetadataAsync(bookId, patch, ct);
-    }
+        public string Table => "books";
 
-    public Task UpdatePageTextAsync(Guid pageId, string referenceText, CancellationToken ct = default)
-    {
-        RequireOnline();
-        return _inner.UpdatePageTextAsync(pageId, referenceText, ct);
-    }
+        public void Apply(SupabaseBookRow row) =>
+            Owner.Changed?.Invoke(Owner, RepositoryChangedEventArgs<Book>.Update(row.Id, row.ToDomain()));
 
-    public Task<AtomicImportCreation> ImportAtomicAsync(AtomicBookImport import, CancellationToken ct = default)
-    {
-        RequireOnline();
-        return _inner.ImportAtomicAsync(import, ct);
+        /// <summary>A delete event names only the numeric id, so listeners re-query.</summary>
+        public void ApplyDeleteByPgId(long pgId) =>
+            Owner.Changed?.Invoke(Owner, RepositoryChangedEventArgs<Book>.Empty);
     }
-
-    public Task FinishAtomicImportAsync(Guid bookId, int pageCount, CancellationToken ct = default)
-    {
-        RequireOnline();
-        return _inner.FinishAtomicImportAsync(bookId, pageCount, ct);
-    }
-
-    public Task PublishAsync(Guid bookId, CancellationToken ct = default)
-    {
-        RequireOnline();
-        return _inner.PublishAsync(bookId, ct);
-    }
-
-    public Task<DuplicateCheckResult> CheckDuplicateAsync(string contentHash, string coverPHash, CancellationToken ct = default)
-    {
-        RequireOnline();
-        return _inner.CheckDuplicateAsync(contentHash, coverPHash, ct);
-    }
-
-    public Task<string> SetCoverAsync(Guid bookId, Stream coverImage, CancellationToken ct = default)
-    {
-        RequireOnline();
-        return _inner.SetCoverAsync(bookId, coverImage, ct);
-    }
-
-    public Task<BookDeletionResult> DeleteAsync(Guid bookId, CancellationToken ct = default)
-    {
-        RequireOnline();
-        return _inner.DeleteAsync(bookId, ct);
-    }
-
-    public Task RestoreAsync(Guid bookId, CancellationToken ct = default)
-    {
-        RequireOnline();
-        return _inner.RestoreAsync(bookId, ct);
-    }
-
-    private async Task<IReadOnlyList<Book>> MirrorBooksAsync(CancellationToken ct) =>
-        await _auth.GetFamilyIdAsync(ct) is { } familyId ? await _mirror.GetFamilyBooksAsync(familyId, ct) : [];
 }
+
+/// <summary>
+/// Rows of the <c>granted_reader_books</c> view: live books of the families whose readers the caller
+/// holds an active access grant for.
+/// </summary>
+[Supabase.Postgrest.Attributes.Table("granted_reader_books")]
+internal sealed class SupabaseGrantedBookRow : SupabaseBookRow;

@@ -1,7 +1,0 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-
-namespace AlmeBex.ViewModels;
-
-public partial class WordListPlayViewModel : ObservableObject
-{
-}
