@@ -6,10 +6,10 @@ namespace AlmeBex.Core.Analytics;
 
 /// <summary>
 /// One reading row as the Insights surface shows it — a single capture session or a
-/// contiguous capture group (one read/listen that ran across several captures, see issue
-/// #36-44). Counts and the headline figure come from here rather than from raw session
+/// contiguous capture group (one read/listen that ran across several captures).
+/// Counts and the headline figure come from here rather than from raw session
 /// counts so a 9-page group no longer reads as nine separate readings, nine-times inflating
-/// totals and nine entries in both personal bests (issue #44).
+/// totals and nine entries in both personal bests.
 ///
 /// Group-level metrics are derived from the pages at read time, never cached: rolling the
 /// totals up mutably would put a second copy of the truth in the engine that has to be kept

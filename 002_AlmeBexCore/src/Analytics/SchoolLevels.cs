@@ -3,17 +3,17 @@ using System.Collections.Generic;
 namespace AlmeBex.Core.Analytics;
 
 /// <summary>
-/// The closed set of DE school levels (Klasse 1–13 + Sek II notations Q1/Q2, ROADMAP v1.5),
+/// The closed set of DE school levels (Klasse 1–13 + Sek II notations Q1/Q2),
 /// in ascending order.
 ///
 /// Stored values are the lowercase codes (<c>"kl_1"</c> … <c>"kl_13"</c>, <c>"q1"</c>,
-/// <c>"q2"</c>) in <see cref="Settings.KeySchoolLevel"/>; display strings are NOT (issue
-/// #178) — the UI renders a level by its i18n key, translated by umgang
+/// <c>"q2"</c>) in <see cref="Settings.KeySchoolLevel"/>; display strings are NOT
+/// — the UI renders a level by its i18n key, translated by umgang
 /// <c>fenster.k5_6_1.nachspuren.{label}</c>. A future country adapter and locale can relabel
 /// the levels without touching stored data. Already-stored legacy labels ("Klasse 4", "Q1")
 /// are converted once by <c>ActivityStore.MigrateSchoolLevelToKeys</c> (schema v4). v1.4
-/// shipped the 13-item set; v1.5 append-only extends it with Q1/Q2
-/// (docs/decisions/005+006 / #104). The closed set is both the source of truth and the
+/// shipped the 13-item set; v1.5 append-only extends it with Q1/Q2.
+/// The closed set is both the source of truth and the
 /// default list; the user may narrow their own family's list at setup
 /// (<see cref="ActivityStore.UpdateSupportedSchoolLevels"/>).
 /// </summary>

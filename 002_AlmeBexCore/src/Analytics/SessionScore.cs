@@ -5,11 +5,11 @@ namespace AlmeBex.Core.Analytics;
 /// <summary>
 /// One reading session as the Insights projection and widget feed read it: the chain/book it
 /// belongs to, when it started, and — <c>true</c> only for a full attempt that produced a real
-/// score — the per-session percentage the visible headline is the mean of (ROADMAP v1.4.1).
+/// score — the per-session percentage the visible headline is the mean of.
 /// </summary>
 /// <remarks>
-/// An echo read is stored through the same pipeline but NEVER produces one of these rows
-/// (echo-label-scope decision, ROADMAP v1.7.1): it scores against an utterance group or single
+/// An echo read is stored through the same pipeline but NEVER produces one of these rows:
+/// it scores against an utterance group or single
 /// word, not the book, and the authoring tool is the source of truth for its page word count —
 /// so <c>EchoInsightService.BuildEntry</c> returns <c>null</c> outright rather than guessing a
 /// cognitive-load score whose only input is whatever words the engine happened to hear
@@ -30,11 +30,11 @@ public sealed record SessionScore(
     int? WordsExpected = null,
     DateTimeOffset? EndedAt = null,
     Guid? CaptureId = null,
-    // #64 (and a prerequisite this path had no equivalent for): the capture this session was
+    // The capture this session was
     // scored against — any kind — and that capture's kind, projected in the SAME row so the
     // local lane never has to query captures keyed by BookId directly. BookId's value was
     // always a CAPTURE id, not a book id — a dishonest cross-reference, and the whole reason
-    // the WPM lane had to gate on `capture_kind = 'book'` before #64. Both may be null for
+    // the WPM lane had to gate on `capture_kind = 'book'`. Both may be null for
     // legacy sessions recorded before the bridge migration; callers must not assume either is
     // set. See ActivityStore.SessionAccuracyRow/SessionAccuracyHistory.
     string? CaptureKind = null,
@@ -50,8 +50,8 @@ public sealed record SessionScore(
     public bool IsEchoRead => CaptureKind is "echo";
 
     /// <summary>
-    /// Word echo — one tap per countable note-frequency segment, scored as correct or incorrect
-    /// (story 2026-07-04). The engine classifies a counting segment as a hit iff its pitch sits
+    /// Word echo — one tap per countable note-frequency segment, scored as correct or incorrect.
+    /// The engine classifies a counting segment as a hit iff its pitch sits
     /// within ±1 semitone of the target and every breath margin (between the target and the
     /// neighboring targets) reads clearly unwatched: a segment completing past a sub-threshold
     /// mic stays <c>unheard</c> and scores as miss with the renshuu red pip (coarse interim
@@ -67,17 +67,17 @@ public sealed record SessionScore(
     ///
     /// True only for <c>free-read</c> — the Card Mode 4 dictation path.
     ///
-    /// Assemble and echo are intentionally excluded (ROADMAP v1.7.1, issue #61):
+    /// Assemble and echo are intentionally excluded:
     /// assemble scores correctness, not silence, so a learner who runs the sandstorm and
     /// finishes in 12 seconds would have their espressivo grade compressed if time_score
     /// counted silence as enunciation. Echo has no authoritative page word count and its
-    /// boolean per-segment outcome would dilute the metric — deferred to ROADMAP v1.7.1.
+    /// boolean per-segment outcome would dilute the metric — deferred.
     /// </summary>
     public bool IsOralRead => CaptureKind == "free-read";
 
     /// <summary>
-    /// Whether this row is a "reading bout" by the richer/poorer grammar (ROADMAP v1.7,
-    /// 3-archetype decision) — an attempt the learner could genuinely score as correct or
+    /// Whether this row is a "reading bout" by the richer/poorer grammar
+    /// — an attempt the learner could genuinely score as correct or
     /// incorrect, so it can be poor and sessions can compare across time without being
     /// artificially depressed by echo/oral tasks the user cannot fail.
     ///

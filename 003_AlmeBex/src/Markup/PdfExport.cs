@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 namespace AlmeBex.Markup;
 
 /// <summary>
-/// Attached "Markup Extension" properties for the XAML-to-PDF export (PRD issue 32, PURPOSE §11.7), applied per
+/// Attached "Markup Extension" properties for the XAML-to-PDF export, applied per
 /// element. XAML element IDs are NOT runtime identifiers in Uno (name resolution is compile-time), so these
 /// attached properties are the supported way to mark chrome that must not be rendered into the PDF.
 ///
@@ -30,8 +30,8 @@ namespace AlmeBex.Markup;
 ///     hard keep and never resolves an above-one-page conflict.
 ///
 /// Sizing (at paper width):
-///   * <c>FullWidth="True"</c> stretches that element to the render width (the image-wrapper behaviour,
-///     PURPOSE §11.7) instead of capping it to a maximum.
+///   * <c>FullWidth="True"</c> stretches that element to the render width (the image-wrapper behaviour)
+///     instead of capping it to a maximum.
 ///   * <c>HighResolution="True"</c> renders that element details at sheet scale, so small-but-sharp details stay
 ///     legible at paper width; the render is oversampled (and auto-downscaled) to stay drawable.
 ///   * <c>PrintAtSheetScale="True"</c> sizes that element as it would print on the sheet, e.g. a chart rendered

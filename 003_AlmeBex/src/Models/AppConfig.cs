@@ -8,12 +8,12 @@ namespace AlmeBex.Models;
 /// </summary>
 public record AppConfig
 {
-    /// <summary>The runtime environment, selecting which Cloud Backend project to connect to
-    /// (issue #18, spec §§3.2, 5.2): <c>Production</c>, <c>Testing</c>, or <c>Development</c>. Defaults to
+    /// <summary>The runtime environment, selecting which Cloud Backend project to connect to:
+    /// <c>Production</c>, <c>Testing</c>, or <c>Development</c>. Defaults to
     /// <c>Production</c>.</summary>
     public string Environment { get; init; } = "Production";
 
-    /// <summary>Cloud Backend connection settings, bound from the <c>CloudBackend</c> config section (spec §3).
+    /// <summary>Cloud Backend connection settings, bound from the <c>CloudBackend</c> config section.
     /// The settings blocks are selected by <see cref="Environment"/>.</summary>
     public CloudBackendOptions CloudBackend { get; init; } = new();
 }

@@ -16,8 +16,8 @@ namespace AlmeBex.Services;
 
 /// <summary>
 /// Renders Compose's live preview with the same shared header+description
-/// art family as the square design pages. The preview IS the product render (one authority,
-/// Phase 09.1 decision): C2 paper in Day and Night, DMO viewed off Night, the
+/// art family as the square design pages. The preview IS the product render (one authority):
+/// C2 paper in Day and Night, DMO viewed off Night, the
 /// [I] limit and the real request are inside the drawn header, the
 /// requirement column is the exact orange-on-Night allowlist geometry, and
 /// typography is the shipped embedded PDF faces (also the Night identity

@@ -1,6 +1,6 @@
 namespace AlmeBex.Services;
 
-/// <summary>Per-page data produced by <i>extracting</i> a PDF (issue #1070).</summary>
+/// <summary>Per-page data produced by <i>extracting</i> a PDF.</summary>
 public class PdfPageData
 {
     public int PageIndex { get; set; }
@@ -21,7 +21,7 @@ public class PdfPageData
     public string? TextSource { get; set; }
 }
 
-/// <summary>Result of <i>extracting</i> a PDF (issue #1070): each page's image and embedded text.</summary>
+/// <summary>Result of <i>extracting</i> a PDF: each page's image and embedded text.</summary>
 public class PdfImportResult
 {
     public int PageCount { get; set; }

@@ -22,7 +22,7 @@ using AlmeBex.Services;
 namespace AlmeBex.ViewModels;
 
 /// <summary>
-/// Drives Explain a Worksheet (Phase 3a): pick a photo, the model ASSESSES it first, and only then helps, following the child's level.
+/// Drives Explain a Worksheet: pick a photo, the model ASSESSES it first, and only then helps, following the child's level.
 /// </summary>
 public sealed partial class ExplainWorksheetViewModel : ObservableObject, IReleasablePreviewHost
 {
@@ -47,8 +47,8 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
     private readonly ICloudTranscriber _transcriber;
     private readonly IBlobStorageService _blobs;
 
-    // Narration voice (Phase 3d): the assistant's voice. Reads aloud on-device by default, or the cloud neural
-    // voice when parents allow it (Phase 3c-3).
+    // Narration voice: the assistant's voice. Reads aloud on-device by default, or the cloud neural
+    // voice when parents allow it.
     private readonly ICloudTtsService _cloudTts;
     private readonly ICloudAudioPlayer _cloudAudio;
     private readonly IAskJasSettings _voiceSettings;
@@ -82,7 +82,7 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
     [ObservableProperty]
     private bool _useCloudVoice;
 
-    // Speaking the child's own questions (Phase 3e): hold-to-talk, transcribed by the cloud AI.
+    // Speaking the child's own questions: hold-to-talk, transcribed by the cloud AI.
     private IRecordingSession? _recording;
 
     private IReadOnlyList<byte[]> _currentPageBytes;
@@ -112,7 +112,7 @@ public sealed partial class ExplainWorksheetViewModel : ObservableObject, IRelea
     [NotifyPropertyChangedFor(nameof(IsStartPanelVisible)), NotifyPropertyChangedFor(nameof(IsSessionPanelVisible)), NotifyPropertyChangedFor(nameof(IsStartOrTrayVisible))]
     [NotifyCanExecuteChangedFor(nameof(BeginAddPagesCommand))] [NotifyCanExecuteChangedFor(nameof(SendCommand))]
     private bool _hasActiveSession;
-    /// <summary>Whether the signed-in family owns the active session (Phase 5 B) — others see it as read-only.</summary>
+    /// <summary>Whether the signed-in family owns the active session — others see it as read-only.</summary>
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(BeginAddPagesCommand))]
     private bool _isSessionOwner;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SendCommand))]

@@ -225,8 +225,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     // rolling ~3s strip of mic level bars in the right rail, plus a "hearing sound"
     // signal while speaking and an escalating warning after ~5s of sustained
     // capture silence. WASAPI path only — Android's capture stream reports the
-    // level as unavailable, which reads as a steady flat line; see
-    // docs/product/live-transcription.md.
+    // level as unavailable, which reads as a steady flat line.
     public const int InputLevelBarCount = 60; // ~3 s at the 50 ms poll
     /// <summary>
     /// Sized by InputLevelBarCount so the meter's history matches the bar strip: 60 bars at the 50
@@ -266,7 +265,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     // Vertical-line practice: while the mic is live, switched pages are marked as
     // practiced (skipping the Echo teleprompter, and swipe Read-Aloud auditions
     // unless Echo's Prompt/Play-and-reveal prompt is on) so the learner gets a
-    // silent prompt in Practice (practice-rules.md §1). Set in StartRecordingAsync.
+    // silent prompt in Practice. Set in StartRecordingAsync.
     private bool _practiceRecording;
 
     // ----- Read-aloud-the-whole-book state (ReadBook user action) ---------
@@ -282,7 +281,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     // Stop/Back path can't ALSO consume it and start a second read-all from the same page
     // (the double-speaking race). Reset per book.
     private int? _readJumpTo;
-    // ----- Echo mode (pause-gap-echo reading; reading-modes.md §6 / line-level §6) -----
+    // ----- Echo mode (pause-gap-echo reading) -----
     // Ships OFF: the default reading mode must not be broken by an unfinished experiment,
     // so Echo never turns on for a fresh install — the learner switches it on (it persists).
     [NotifyPropertyChangedFor(nameof(ShowEchoSettingsInPanel))]
@@ -329,7 +328,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     [ObservableProperty] private int speedIndex;
     [ObservableProperty] private bool loopEnabled;
 
-    // --- Echo mode (pause-gap-echo reading; reading-modes.md §6 / line-level §6) ---
+    // --- Echo mode (pause-gap-echo reading) ---
     // Its own setting, INDEPENDENT of [Practice] (which Echo only clones): the two
     // Echo passes — read-along audio + gaps, then; the learner's mic + graded result,
     // then. Runs ONLY when the user invokes Read aloud in Echo mode; [Practice] runs
@@ -352,7 +351,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     private readonly ObservableCollection<string> _karaokeModeOptions = new();
     [ObservableProperty] private int karaokeModeIndex;  // 0 = Characters · 1 = Characters + Words
     private bool? _karaokeBeforeEcho;                  // Follow prior to the most recent Echo-driven hold; null when not restoring
-    // ----- Selection / copy (adoption-playbook §3) ----------------------
+    // ----- Selection / copy ----------------------
     private int _selAnchor;      // one end of the live drag/shift range (char index)
     private bool _rangeOpen;     // true while anchored — the next sweep inside extends from here
     /// <summary>
@@ -373,7 +372,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
     private readonly IAudioDecoder _decoder;
     private readonly MandarinToneAnalyzer _toneAnalyzer;
 
-    // ----- Reading level / text size (issue #41; adjust-view.md) --------
+    // ----- Reading level / text size --------
     private IReadingAppearanceSettings _appearance;
     /// <summary>
     /// Fixed at five entries, in ascending order from Beginner to Professional. Each row's first

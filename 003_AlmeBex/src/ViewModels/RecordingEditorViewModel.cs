@@ -13,7 +13,7 @@ using BackendAnalysis = AlmeBex.Core.CloudBackend.Models.Analysis;
 namespace AlmeBex.ViewModels;
 
 /// <summary>
-/// Marker editing for a session's original recording (#135). Loads the original WAV, builds the
+/// Marker editing for a session's original recording. Loads the original WAV, builds the
 /// waveform, lets the user mark remove-ranges and preview the result through the shared playback
 /// controller, then on Apply re-encodes, swaps it in for the session and re-times the snippets.
 /// </summary>

@@ -40,7 +40,7 @@ public sealed partial class ShellPage : Page
     /// Upper bound for the retry loop, measured from the moment polling starts.
     /// </summary>
     private const long MenuScrollCueRetryWindowMs = 30000;
-    // ── Menu-drawer scrim (issue #82 part 2) ──────────────────────────────
+    // ── Menu-drawer scrim ──────────────────────────────
     // When the pane is expanded it floats OVER the content (DisplayMode="Overlay")
     // rather than pushing it aside. The bug: the content still renders in the
     // status-bar/notch strip and the pane itself only starts BELOW that strip
@@ -58,8 +58,7 @@ public sealed partial class ShellPage : Page
     private const double DrawerScrimAlpha = 0.5; // token: overlays-alpha-menu-drawer-scrim
     // The ShellPage's original Background (header/footer/side strips) + a flag so
     // we can hand it back when the in-page reading playground drops its tan. The
-    // Background swap there is otherwise prop-fluent-ignored — the same fighting
-    // styles we log in ui-theming-backlog.md.
+    // Background swap there is otherwise prop-fluent-ignored.
     private Brush? _themePageBackground;
     /// <summary>
     /// Pre-loads the Whisper model in a low-priority background task after sign-in so
@@ -137,7 +136,7 @@ public sealed partial class ShellPage : Page
             try
             {
                 // Blocking stays on the thread pool and must not delay the
-                // first frame (#504).
+                // first frame.
                 var grants = ServiceLocator.GetRequiredService<AlmeBex.Core.CloudBackend.Data.Repositories.IReaderAccessGrantRepository>();
                 // The grant cache is refreshed when it is stale or lacks coverage. The refresh is
                 // queued onto the UI dispatcher and its task is discarded, so its failures are not
@@ -274,8 +273,7 @@ public sealed partial class ShellPage : Page
 
     // Bottom-drawer header for the current page: its menu title plus, for
     // drill-downs, a peeled nav.Back to the hub the page was opened from.
-    // Titles are lang-aware label keys (the menu prop convention) — the
-    // Settings page's hardcoded "Parent settings" is latent work for #79.
+    // Titles are lang-aware label keys (the menu prop convention).
     // The pane's compact-mode header hides inside the drawer, so this is the
     // only page title a ≤386px handset can see (a full title on a kid's phone
     // is exactly why the old in-page back/title header was deleted).
@@ -371,7 +369,7 @@ public sealed partial class ShellPage : Page
         NavView.PaneClosed += (_, _) => { UpdateSafeAreaScrim(); UpdateVersionFooterOrientation(); };
         ContentFrame.Navigated += OnContentFrameNavigated;
         _backStackRelease = new BackStackPageRelease(log: $"shell:{AlmeBex.Core.Logging.App.GroupTag(_logger)}");
-        // Box 2 (#484): a page that departed through a NO-BACKSTACK transition
+        // A page that departed through a NO-BACKSTACK transition
         // strands its still-live subscriptions and off-screen sign-in redirects
         // (LoginPage's mid-paint plant of a new account's cloud — the cross-
         // account learning-history leak). Release it once it has actually left.
@@ -386,8 +384,8 @@ public sealed partial class ShellPage : Page
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void AttachMenuScrollCue()
     {
-        // One Loaded event is the whole game (Uno/UWP CompositionCanvas trap,
-        // memory/project/findings.md): ScrollViewer.Loaded and
+        // One Loaded event is the whole game (Uno/UWP CompositionCanvas trap):
+        // ScrollViewer.Loaded and
         // NavigationView.PaneOpened both fire on an already-loaded shell, so
         // stacking handlers would double-attach and replay regardless of route.
         if (_menuScrollCueRetryHooked)
@@ -465,7 +463,7 @@ public sealed partial class ShellPage : Page
         UpdateVersionFooterOrientation();
     }
 
-    // Flat drawer footer (issue #95): the "AlmeBex" wordmark sits flat in the
+    // Flat drawer footer: the "AlmeBex" wordmark sits flat in the
     // menu: long edge vertical in portrait, and "perpendicular" (long edge
     // horizontal, so the wordmark names itself) when the phone rests sideways
     // or the drawer opens into the wide region.

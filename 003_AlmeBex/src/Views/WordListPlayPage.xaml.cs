@@ -59,7 +59,7 @@ public sealed partial class WordListPlayPage : Page
         ApplyLayout();
         SizeChanged += (_, _) => ApplyLayout();
 
-        // #176: at the write-practice turn flip the page over to the spelling page. The VM raises the request; the page
+        // At the write-practice turn flip the page over to the spelling page. The VM raises the request; the page
         // does the navigation because it owns the navigation context.
         _vm.WritePracticeRequested += OnWritePracticeRequested;
 
@@ -157,7 +157,7 @@ public sealed partial class WordListPlayPage : Page
                 showMode(FlashSide);
                 hide(CardBreakdownHeader);
                 break;
-            case "ungroup": // 5 or more words (#900).
+            case "ungroup": // 5 or more words.
                 showMode(FlashSide);
                 showCardBreakdown();
                 break;
@@ -182,7 +182,7 @@ public sealed partial class WordListPlayPage : Page
     // Place the words panel either beside the flash controls (wide) or stacked with them (narrow).
     private void PlaceWordsPanel(bool beside)
     {
-        // The caption sits above the two playing columns, spanning both in the side-by-side layout (#901).
+        // The caption sits above the two playing columns, spanning both in the side-by-side layout.
         BottomPanel.SetValue(Grid.ColumnSpanProperty, beside ? 2 : 1);
         BottomPanel.HorizontalAlignment = beside ? HorizontalAlignment.Stretch : HorizontalAlignment.Center;
 
@@ -200,7 +200,7 @@ public sealed partial class WordListPlayPage : Page
         Grid.SetRowSpan(WordsPanel, 1);
     }
 
-    // #176/#180: the VM asks for a write-practice session; the page shows the write session on the spelling page, and at its
+    // The VM asks for a write-practice session; the page shows the write session on the spelling page, and at its
     // end the practice flips back ("Back to writing").
     private void OnWritePracticeRequested(object sender, SpellingPlayRequest request)
     {
@@ -240,7 +240,7 @@ public sealed partial class WordListPlayPage : Page
     /// </summary>
     private void OnCardSlotClick(object sender, RoutedEventArgs e) => _vm.CardSlotClickCommand.Execute(((Button)sender).DataContext);
 
-    // Button handlers are async void: an escaping exception here surfaces as an unhandled UI exception (issue #665).
+    // Button handlers are async void: an escaping exception here surfaces as an unhandled UI exception.
     private async void OnCancelTestClick(object sender, RoutedEventArgs e)
     {
         try

@@ -29,7 +29,7 @@ internal class SupabaseLicenceEnvironmentRow : Supabase.Postgrest.Models.BaseMod
 /// on the keychain's async calls — <c>LoadSessionTask</c> runs on the thread pool, never the UI
 /// thread, so nothing is frozen.
 ///
-/// Goes through <see cref="SessionStoreLedger"/> (#318): a session is verified by the proxy before
+/// Goes through <see cref="SessionStoreLedger"/>: a session is verified by the proxy before
 /// it is stored, a store is verified by read-back, and a failed destroy is retried off the caller.
 /// </summary>
 public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfaces.IGotrueSessionPersistence<Session>
@@ -65,7 +65,7 @@ public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfa
     /// <summary>
     /// Keep the stored session across a gotrue-driven destroy (during <c>InitializeAsync</c>).
     ///
-    /// The ledger (#318) is the unconditional floor: its auth challenges — 401 from
+    /// The ledger is the unconditional floor: its auth challenges — 401 from
     /// <c>/auth/v1/user</c>, <c>invalid_grant</c> and friends on <c>/auth/v1/token</c> — are
     /// untouchabkle before any flag, present or future, can be consulted. The decoded exp date
     /// and the concurrent-foreign-writer probe are redundant with it.
@@ -73,7 +73,7 @@ public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfa
     /// This flag is retained unchanged because it blankets one more condition: any destroy gotrue
     /// decides on before the network is even up (during Supabase's InitializeAsync). That blanket
     /// is what knowingly covers the token endpoint's opaque responses for an unnamed ledger (a
-    /// 400/502 VALIDATION error); deciding it outside startup is #323, not here. A null result
+    /// 400/502 VALIDATION error); deciding it outside startup is not done here. A null result
     /// <i>during load</i> is not trusted from gotrue regardless — the ledger reads the row
     /// directly and repairs the key; see <see cref="GetSession"/>.
     /// </summary>
@@ -93,7 +93,7 @@ public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfa
     /// <summary>
     /// The ledger's last classification report. <see cref="SessionLoadOutcome.Blocked"/> means it
     /// refused the session and a destroy blesses it — which is what the composition root needs to
-    /// tell a genuine sign-out from a launch that could not establish proof (#318).
+    /// tell a genuine sign-out from a launch that could not establish proof.
     /// </summary>
     public SessionLaunchLoad LaunchLoad => _launchLoad ?? SessionLaunchLoad.Proven;
 
@@ -107,7 +107,7 @@ public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfa
         // A missing logger becomes NullLogger, so the logging calls below need no null checks.
         _logger = logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger<SupabaseSessionPersistence>.Instance;
 
-        // #318: the ledger's store-read is the single store-state source. Gotrue's use of this
+        // The ledger's store-read is the single store-state source. Gotrue's use of this
         // persistence is NEVER the reason the session ends up deleted — either a drive-initiated call
         // (a 401 we wanted, a sign-out we made) or an unexplained onAuthStateChanged (thrown away).
         _ledger = ledger ?? new SessionStoreLedger(store, TimeProvider.System, initialSession: ReadStoredSession);
@@ -167,7 +167,7 @@ public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfa
     /// <summary>
     /// A direct clear — reserved for proven terminal states: a definitive auth
     /// challenge (401 / invalid_grant / token-ref) and the confirmed identity-mismatch
-    /// cross-user clear. Never a gotrue put, torn edit or read error (#293/#318).
+    /// cross-user clear. Never a gotrue put, torn edit or read error.
     /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Clear()
@@ -182,7 +182,7 @@ public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfa
     /// Maintains the pre-Ledger <c>ark</c> half-state's launch half-state — which launches still had to run
     /// Session-only inference.
     ///
-    /// Before #318 this was an explicit "the broad path is gone" marker. The ledger is the
+    /// Before the ledger this was an explicit "the broad path is gone" marker. The ledger is the
     /// store-state source now and is never triggered by anything but its own store read, so there
     /// is no broad path to leave behind.
     /// </summary>
@@ -193,7 +193,7 @@ public sealed partial class SupabaseSessionPersistence : Supabase.Gotrue.Interfa
         _launchLoad = outcome.ToSessionLaunchLoad(_ledger.History);
         if (outcome == SessionLoadOutcome.Proven)
         {
-            // ark half-state (#296): a store from before this build may still carry the pre-Ledger
+            // ark half-state: a store from before this build may still carry the pre-Ledger
             // privileged-frame marker. Clear it once, now that the session is proven real on this
             // device — only ever alongside a real session, so the boundary cost is one launch.
             SessionStoreLedger.ClearLegacyPrivilegedMarker(_store, _logger);

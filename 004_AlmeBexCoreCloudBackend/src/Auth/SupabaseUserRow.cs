@@ -35,8 +35,8 @@ internal class SupabaseUserRow : BaseModel
 
     /// <summary>
     /// Reserved display identity — the profile picture the account carries. Read only: the picture
-    /// comes from the invitation it was accepted through (#308), the operator has no path to it,
-    /// and no device sets it (Q5).
+    /// comes from the invitation it was accepted through, the operator has no path to it,
+    /// and no device sets it.
     /// </summary>
     [Column("avatar_url")] public string? AvatarUrl { get; set; }
 

@@ -6,7 +6,7 @@ using AlmeBex.Core.Comprehension;
 namespace AlmeBex.Core.CloudBackend.Comprehension;
 
 /// <summary>
-/// Calls the `comprehension-check` Edge Function (#2644) - the
+/// Calls the `comprehension-check` Edge Function - the
 /// Native replica of AlmeBex's `editions/premium/reading/comprehension_service.py`,
 /// moved into Supabase so it does not depend on the LLM gateway's
 /// "voice gated until Ollama lands" placeholder body. Speaks JSON

@@ -52,7 +52,7 @@ public static class CloudRuntimeModeExtensions
 public class AssistantSettings
 {
     /// Base URL of AlmeBex.Core.Assistant.API. Defaults to the dev profile
-    /// port; Aspire overrides this from environment when wired. See #2126.
+    /// port; Aspire overrides this from environment when wired.
     public string BaseUrl { get; set; } = "http://localhost:5180";
 }
 

@@ -8,7 +8,7 @@ using Supabase.Postgrest.Models;
 namespace AlmeBex.Core.CloudBackend.Consent;
 
 /// <summary>
-/// Result of a single ASR-corpus consent call (#2507 / #2580). Mirrors a
+/// Result of a single ASR-corpus consent call. Mirrors a
 /// CorpusSovereignty.recordGrant / recordWithdrawal receipt, parsed from
 /// the RPC's JSONB return so the Settings page can show the counts.
 /// </summary>
@@ -29,7 +29,7 @@ public sealed class AsrCorpusConsentResult
 }
 
 /// <summary>
-/// Real ASR-corpus consent implementation (#2507 backend parity). Reads the
+/// Real ASR-corpus consent implementation (backend parity). Reads the
 /// reader's ledger row from <c>asr_corpus_consent</c> and writes through the
 /// <c>set_asr_corpus_consent</c> RPC - the only supported write path, since
 /// the underlying table denies direct table writes.
@@ -89,7 +89,7 @@ public sealed class AsrCorpusConsentService : IAsrCorpusConsentService
 }
 
 /// <summary>
-/// PostgREST model for <c>public.asr_corpus_consent</c> (#2507 / #2580).
+/// PostgREST model for <c>public.asr_corpus_consent</c>.
 /// One row per user; writes go through the <c>set_asr_corpus_consent</c> RPC
 /// because this table denies direct INSERT/UPDATE.
 /// </summary>

@@ -7,7 +7,7 @@ namespace AlmeBex.Core.CloudBackend.Models;
 ///
 /// Keyed by the user who graded it — NOT by family. Each user carries their own
 /// level, so two users with the same child can hold different levels without a
-/// shared timeline (B.1a, migrations V0.0.61 + V0.0.62). <see cref="Book"/> is
+/// shared timeline (migrations V0.0.61 + V0.0.62). <see cref="Book"/> is
 /// content-level (library-fixed across families), so its <c>ReadingGrade</c> /
 /// <c>HskBand</c> / <c>Complexity</c> are legacy columns that are no longer
 /// read or written by any query, and are dropped in B.1d.
@@ -16,7 +16,7 @@ namespace AlmeBex.Core.CloudBackend.Models;
 /// <c>Complexity</c> ⊂ {a..e, u, null}, orthogonal to the band.
 /// <c>ReadingGrade</c> is integer R0 in [0..999] (SLC-calibrated). The
 /// snapshot columns on <c>book_spans</c> copy these fields verbatim at
-/// span creation time (per the Slice 1.4 cutover).</para>
+/// span creation time.</para>
 /// </summary>
 public class BookReadingGrade
 {
@@ -44,8 +44,8 @@ public class BookReadingGrade
     public string? Complexity { get; set; }
 
     /// <summary>Per-lane scale id. Closed-enum string: 'R0' is the only
-    /// non-deprecated Phase 1A activation; 'PRACTICAL_STRAND' is deprecated
-    /// post-migration (migration scaffolding deleted in Phase 1F).</summary>
+    /// non-deprecated activation; 'PRACTICAL_STRAND' is deprecated
+    /// post-migration (migration scaffolding deleted).</summary>
     public string ScaleId { get; set; } = HskBandClassifier.ScaleIdHskBand;
 
     /// <summary>Syllabus id from the HSK 3.0 / SBC taxonomy (e.g. 'hsk30',

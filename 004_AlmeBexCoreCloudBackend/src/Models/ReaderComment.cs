@@ -4,7 +4,7 @@ using System;
 using AlmeBex.Core.Teaching;
 
 /// <summary>
-/// 朗讀回放留言 · 對應 cloud.reader_comments 表（Phase 14 D7）。
+/// 朗讀回放留言 · 對應 cloud.reader_comments 表。
 /// 不繼承 CloudEntity（無 RowVersion / SyncedAt · cheap insert · cascade tombstone）。
 /// 跨房間留言 reader_id + 姊妹共學（主+姊妹 session）模型見 A.4.1 引。
 /// </summary>

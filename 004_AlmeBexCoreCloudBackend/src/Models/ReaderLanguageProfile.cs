@@ -2,7 +2,7 @@ namespace AlmeBex.Core.CloudBackend.Models;
 
 using System;
 
-/// <summary>家長設定「呢位学生噉樣唸呢門語言」· 對應 cloud.reader_language_profile 表（Phase 11 D3）</summary>
+/// <summary>家長設定「呢位学生噉樣唸呢門語言」· 對應 cloud.reader_language_profile 表</summary>
 public class ReaderLanguageProfile
 {
     public Guid UserId { get; set; }

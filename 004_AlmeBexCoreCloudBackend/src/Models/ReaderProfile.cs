@@ -2,7 +2,7 @@ namespace AlmeBex.Core.CloudBackend.Models;
 
 using System;
 
-/// <summary>艾孩（孩子 reader）A.3 家庭設定 · 對應 cloud.reader_profile 表（Phase 13 D4）</summary>
+/// <summary>艾孩（孩子 reader）A.3 家庭設定 · 對應 cloud.reader_profile 表</summary>
 public class ReaderProfile
 {
     public Guid UserId { get; set; }

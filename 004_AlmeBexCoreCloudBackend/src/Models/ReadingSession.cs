@@ -7,7 +7,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 /// 閱讀 session · 對齊 cloud.reading_sessions 表。
 /// 沒有 RowVersion / SyncedAt 欄 · 朗讀 session 是 write-once（沒有編輯衝突需求）· 只 Added + Updated（補 ended_at）兩階段 push。
 ///
-/// Audit 場域（2026-05-07 schema audit Phase 1）：
+/// Audit 場域（2026-05-07 schema audit）：
 ///   - UpdatedAt 新增 · DB 寫 entity_sync_touch() trigger 全欄 now() · 跟 WritingSession 對齊
 ///   - StartedAt / EndedAt 由 AppDbContext DateTimeNowUtc converter 主軸已 UTC
 /// </summary>

@@ -7,7 +7,7 @@ using AlmeBex.Core.CloudBackend.Models;
 
 namespace AlmeBex.Services.Editing;
 
-/// <summary>Page-management service (issue #21, spec §7). Writes pages and book titles through the repositories,
+/// <summary>Page-management service. Writes pages and book titles through the repositories,
 /// and keeps page images for interpret-from-image (upload to the <c>book-pages</c> Storage bucket + optional local OCR).
 /// Usage is reported through telemetry.</summary>
 public sealed class PageManagementService

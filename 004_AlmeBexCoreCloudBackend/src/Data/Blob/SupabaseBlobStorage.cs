@@ -6,7 +6,7 @@ using Supabase.Storage.Exceptions;
 namespace AlmeBex.Core.CloudBackend.Data.Blob;
 
 /// <summary>
-/// ALPHA.20 (#2344 backend parity): production implementation of the shared
+/// Backend parity: production implementation of the shared
 /// `IBlobStorageService` contract against Supabase Storage. Blob paths take
 /// the form `{container}/{natural-key}`: the container segment selects the
 /// bucket and the remainder is the object name inside it.

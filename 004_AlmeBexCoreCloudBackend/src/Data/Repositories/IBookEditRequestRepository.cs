@@ -4,7 +4,7 @@ using AlmeBex.Core.CloudBackend.Models;
 namespace AlmeBex.Core.CloudBackend.Data.Repositories;
 
 /// <summary>
-/// Book-metadata edit-request queue (cloud approval-workflow Phase 3). A
+/// Book-metadata edit-request queue (cloud approval-workflow). A
 /// non-manager proposes a corrected title/author/level/category; the family's
 /// library manager approves (the book's metadata is corrected) or rejects.
 /// Mirrors PageEditRequestRepository.

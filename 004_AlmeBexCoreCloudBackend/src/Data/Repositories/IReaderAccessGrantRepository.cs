@@ -14,8 +14,8 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
     /// Invites, withdrawals and revocations email teachers (send_teacher_emails,
     /// via the pg_net drain); admit/deny emails students.
     ///
-    /// Every method marshals to the main thread (one shared Supabase client —
-    /// §3.6); call only from the UI thread. A repository is cheap —
+    /// Every method marshals to the main thread (one shared Supabase client);
+    /// call only from the UI thread. A repository is cheap —
     /// <see cref="CloudBackendServices.Get{TRepo}"/> builds a fresh one from the
     /// client's current (authenticated) state.
     /// </summary>
@@ -24,7 +24,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// <summary>
         /// The grants a student (<paramref name="readerId"/>) has with teachers
         /// — invites, withdrawn/denied/revoked ones, and every teacher's past
-        /// hour behind a temporary one (#625) included, so the student sees
+        /// hour behind a temporary one included, so the student sees
         /// them respond. Empty for a teacher session (RLS). Plain SELECT; no RPC.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -140,7 +140,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         /// <summary>
         /// The students whose work the calling TEACHER may read — the "Learners
-        /// you're connected to" section (#1732). Authorisation comes from
+        /// you're connected to" section. Authorisation comes from
         /// RLS-verified <c>can_access_reader_via_teacher_grant</c> calls from
         /// the reader-owned content tables (computed server-side in the RPC);
         /// the names/emails are the RPC's own deliberately-emasculated columns.

@@ -39,7 +39,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// a student's work via the <c>add_reader_comment</c> RPC — which
         /// defaults the audience to everyone and, for
         /// <see cref="CommentAudience.TeachersChosen"/> audiences, links the
-        /// lean teacher panel (#1552, v38; requires an active grant to each).
+        /// lean teacher panel (v38; requires an active grant to each).
         /// Returns the new comment id.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -6,7 +6,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 {
     /// <summary>
     /// One row per (reader, language) in the v36 per-language profile table
-    /// (#1369) — captured incrementally as surveys complete. Each language's
+    /// — captured incrementally as surveys complete. Each language's
     /// answers supersede the single questionnaire only when conditions hold;
     /// having a row doesn't change any resolver's behaviour by itself.
     /// Per-account RLS (student, teacher, admin), so no RPCs. Every method
@@ -26,7 +26,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// Insert or update one language's row (the <c>(user_id, language)</c>
         /// pair is the upsert identity). <see cref="Models.ReaderLanguageProfile.UpdatedAt"/>
         /// is always reset to client UTC — the sync conflict rule is newer-wins
-        /// per (reader, language) (#1369), independently of the family-level
+        /// per (reader, language), independently of the family-level
         /// single-profile stamp, so one language's edit never clobbers another's.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

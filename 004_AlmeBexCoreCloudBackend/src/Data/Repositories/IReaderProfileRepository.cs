@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace AlmeBex.Core.CloudBackend.Data.Repositories
 {
     /// <summary>
-    /// Per-account profile, one row per account (PK = auth UID; #1416/#1417).
+    /// Per-account profile, one row per account (PK = auth UID).
     /// Under RLS each account reads and writes only its own row, so there is
     /// no code-only migration and no switch-time relink here. Every method
     /// marshals to the main thread — call only from the UI thread. A
@@ -16,12 +16,12 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// <summary>
         /// Fetch the signed-in account's own profile row (auth UID =
         /// <paramref name="userId"/>), or null when none exists. RLS ensures
-        /// (under 849.1-C) a parent reads only their own account's row —
-        /// never children's or another account's (#1417).
-        /// <paramref name="language"/> (#1369) selects a dictionary language's
+        /// a parent reads only their own account's row —
+        /// never children's or another account's.
+        /// <paramref name="language"/> selects a dictionary language's
         /// row; null selects the implicit English questionnaire profile. No
         /// longer consults or seeds the per-device active registry — on a
-        /// multi-account platform an install IS one person (#1417, 849.1-F).
+        /// multi-account platform an install IS one person.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         Task<Models.ReaderProfile?> GetAsync(System.Guid userId, string? language = null,
@@ -29,7 +29,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         /// <summary>
         /// Like <see cref="GetAsync"/> but reports WHY there is no profile —
-        /// the teacher-invite share gate (#1464) needs to distinguish "student
+        /// the teacher-invite share gate needs to distinguish "student
         /// hasn't shared" from "no profile row at all". Same RLS authorisation
         /// as the profile get. Marshals to the main thread.
         /// </summary>
@@ -60,7 +60,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             System.Threading.CancellationToken ct = default);
 
         /// <summary>
-        /// The account holder's own birth date (v38, #1537) — the minimal
+        /// The account holder's own birth date (v38) — the minimal
         /// teacher↔student profile surface: a granted teacher reads it to
         /// compute the age band, nothing else of the family profile rides
         /// along (the RPC reports "no birthday on file" when unshared).
@@ -81,7 +81,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         /// <summary>
         /// Read the account's current school level and the month its school
-        /// year starts (v39, #1575) — the pair <see cref="SetCurrentSchoolLevelAsync"/>
+        /// year starts (v39) — the pair <see cref="SetCurrentSchoolLevelAsync"/>
         /// stores. Marshals to the main thread.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -89,7 +89,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             System.Threading.CancellationToken ct = default);
 
         /// <summary>
-        /// Mark the account's current school level (v39, #1575) — the reader
+        /// Mark the account's current school level (v39) — the reader
         /// declared they left their year level (e.g. year 5 turned 13); later
         /// spelling tests are then measured on the school-spelling track in
         /// the head's classes rather than the by-age band. Own-row UPDATE
@@ -102,13 +102,13 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         /// <summary>
         /// Read the family's spelling-school composition prompt language
-        /// (#1201) — which dictionary language every teacher-composed spelling
+        /// — which dictionary language every teacher-composed spelling
         /// test (Story A/B/C and the random book) is seeded in; the school-
         /// spelling-results tab stamps the current value on a new list.
         /// Returns 'en', or the given dictionary language. No own row / no
         /// value → 'en' (never null: 'en' is the convention). Family-wide
         /// setting: readable wherever the account can read the profile
-        /// (schools row included) — signature addition per #1307. Marshals
+        /// (schools row included). Marshals
         /// to the main thread.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -117,12 +117,12 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         /// <summary>
         /// Set the family's spelling-school composition prompt language
-        /// (#1201, #1490) — the COMPOSITION group only; the sound voice
-        /// setting is untouched (sound and composition are independent since
-        /// #1490). Callers pass 'en', or a dictionary language code.
+        /// — the COMPOSITION group only; the sound voice
+        /// setting is untouched (sound and composition are independent).
+        /// Callers pass 'en', or a dictionary language code.
         /// Own-row UPDATE under RLS (creates the row when absent).
         /// Family-wide setting: writable by a parent and by a teacher with
-        /// an ACTIVE grant — signature addition per #1307. Marshals to the
+        /// an ACTIVE grant. Marshals to the
         /// main thread.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -131,7 +131,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             System.Threading.CancellationToken ct = default);
 
         /// <summary>
-        /// Read the family's independent COMPOSITION group (#1490) — drives
+        /// Read the family's independent COMPOSITION group — drives
         /// the school-spelling registry language and stamps every newly
         /// composed test. 'en', or a dictionary language code. No own row →
         /// 'en' (never null: 'en' is the convention). Family-wide setting,
@@ -142,10 +142,10 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             System.Threading.CancellationToken ct = default);
 
         /// <summary>
-        /// Set the family's COMPOSITION group (#1490). Callers pass 'en', or
+        /// Set the family's COMPOSITION group. Callers pass 'en', or
         /// a dictionary language code. Own-row UPDATE under RLS (creates the
         /// row when absent); the sound group is untouched. Family-wide
-        /// settings policy (#1307/#1316): writable by a parent and by a
+        /// settings policy: writable by a parent and by a
         /// teacher with an ACTIVE grant; marshals to the main thread.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

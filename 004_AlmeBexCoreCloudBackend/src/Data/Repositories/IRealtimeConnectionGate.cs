@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace AlmeBex.Core.CloudBackend.Data.Repositories
 {
     /// <summary>
-    /// Holds callers until the realtime socket is connected (#846). The
+    /// Holds callers until the realtime socket is connected. The
     /// socket connects lazily, awaited at the tail of the first SignIn
     /// (AuthenticationManager.cs:328-332) — so any realtime-subscribing
     /// caller during an in-flight SignIn must wait its completion barrier

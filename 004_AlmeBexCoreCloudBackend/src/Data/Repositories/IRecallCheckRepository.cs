@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace AlmeBex.Core.CloudBackend.Data.Repositories
 {
     /// <summary>
-    /// One graded section check (#1078): scored on whichever device ran it
+    /// One graded section check: scored on whichever device ran it
     /// (e-ink or the cloud-backend-pointed RIOT emulator), stored as the
     /// card (mode/title/section/mark/max_marks) plus one row per word with
     /// its marks and typed rationale. <see cref="GetRunsForUserAsync"/> is the
@@ -52,7 +52,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// Delete a whole run — the card row; the per-word child rows cascade
         /// (schema v22). Parent-only: the DeleteRecallCheckRun RPC (SECURITY
         /// INVOKER) refuses a grant-gated teacher/admin session ("parent access
-        /// only"). Used by the audio-storage reclaim (#1072) for
+        /// only"). Used by the audio-storage reclaim for
         /// check runs older than a month — deleting the row cascades the
         /// clips it references for deletion.
         /// </summary>

@@ -6,14 +6,14 @@ using System.Threading.Tasks;
 namespace AlmeBex.Core.CloudBackend.Data.Repositories
 {
     /// <summary>
-    /// The school term-week schedule (#1248, v40): the family's current-
+    /// The school term-week schedule (v40): the family's current-
     /// week refresh dates — the rewrite of the former per-install term-start
     /// store as family-owned data. DOMAIN data, same pattern as the
-    /// composition prompt language (#1201) and the children: own-row
+    /// composition prompt language and the children: own-row
     /// UPDATES ON THE SCHOOLS ROW under RLS, family-wide settings policy
     /// (parent; teacher when a grant exists) propagated through the schools-
-    /// row family model (#1307). No RPCs — a 365-day future-dated auto-distance
-    /// cadence might need none either (#1358): the schools-row RLS guard rejects
+    /// row family model. No RPCs — a 365-day future-dated auto-distance
+    /// cadence might need none either: the schools-row RLS guard rejects
     /// a colleague's UPDATE — a teacher with no live grant to the
     /// family fails the WITH CHECK and the UPDATE silently matches zero
     /// rows, which the repository surfaces as a recorded internal failure
@@ -25,7 +25,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
     public interface ISchoolTermRepository
     {
         /// <summary>
-        /// The family's saved refresh dates (round 19: family-owned domain data;
+        /// The family's saved refresh dates (family-owned domain data;
         /// Monday-normalised already at save), UI thread. Empty when the
         /// family never chose any (the beat defaults from now) and on any
         /// error (logged, never thrown) — a saved nothing reads the same
@@ -35,7 +35,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         Task<IReadOnlyList<DateOnly>> GetTermStartsAsync(
             CancellationToken ct = default);
 
-        /// <summary>The edit-page read (#1286): term dates + saver identity in
+        /// <summary>The edit-page read: term dates + saver identity in
         /// one RLS-scoped clerk-schema read, UI thread. An empty setup with a
         /// null <see cref="SchoolTermSetup.SavedByName"/> when the family never
         /// chose dates (the edit precedent: a saved nothing reads the same as
@@ -45,7 +45,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             CancellationToken ct = default);
 
         /// <summary>
-        /// Save the family's refresh dates (round 19: family-owned domain data;
+        /// Save the family's refresh dates (family-owned domain data;
         /// Monday-normalise before calling — callers own the normalisation
         /// policy, the repository stores exactly what it's given, in order).
         /// UI thread (marshals to it internally). The write path

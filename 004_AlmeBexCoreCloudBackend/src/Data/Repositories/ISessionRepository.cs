@@ -68,8 +68,8 @@ public interface ISessionRepository
     /// Trims a completed session's recording to the block-alignment window, in place.
     /// The independence half of the Editor's multi-resolution editing fork: an edit
     /// mints a new session against an <em>independent copy</em> of the source
-    /// recording, so the source's text and its alignment never see a time change
-    /// (task-73 - lead-decided 2026-07-16). Every precondition that makes a session
+    /// recording, so the source's text and its alignment never see a time change.
+    /// Every precondition that makes a session
     /// editable is re-checked here, the block-index window is widened by
     /// <see cref="PlayableAudioEdit.TrimGuardSegments"/> before computing
     /// <c>trimOffsetSec</c>, and <c>audio_path</c>
@@ -77,10 +77,10 @@ public interface ISessionRepository
     /// bytes reported durable. No clock rebase, no signal rewrite, no
     /// <c>session_score</c> write - on a fresh session there is nothing to rebase
     /// and the score is measured on the aligned blocks, which a delta-zero trim
-    /// cannot move past the floor pin (task-34 §2.4). The source's dead blob is
+    /// cannot move past the floor pin. The source's dead blob is
     /// swept in the background and its daily count settled through
-    /// <see cref="IAnalysisUsageLimiter"/> - a consumed analysis is not refunded
-    /// (task-72 F6). Idempotent under retry: a second call against an
+    /// <see cref="IAnalysisUsageLimiter"/> - a consumed analysis is not refunded.
+    /// Idempotent under retry: a second call against an
     /// already-replaced blob filters empty and the settlement adds 0 because the
     /// origin blob is already marked.
     /// </summary>
@@ -88,14 +88,14 @@ public interface ISessionRepository
 
     /// <summary>
     /// Restores the audio a session launched with - the inverse of
-    /// <see cref="ReplaceRecordingAsync"/> (task-78). A trim is widened back to the
+    /// <see cref="ReplaceRecordingAsync"/>. A trim is widened back to the
     /// source words it was launched with, never recorded AM interior: the source
     /// alignment still carries the words an exercise earlier than the trim removed,
     /// so restoring only the audio would make the feedback blame a child for
     /// mispronouncing a word the route was never asked to play. The server splices
     /// the launch signal's slice back in FIRST, so a crash leaves the current audio
-    /// until every new upload is durable. The mark table is deliberately untouched
-    /// (task-73 F3): its words leave the reader-history number with the discarded
+    /// until every new upload is durable. The mark table is deliberately untouched:
+    /// its words leave the reader-history number with the discarded
     /// playback. The source's earlier trim - already spent, already settled - is
     /// never refunded.
     /// </summary>
@@ -112,8 +112,8 @@ public interface ISessionRepository
 
     /// <summary>
     /// Completed sessions' persisted <see cref="SessionScore"/>s (migration M017),
-    /// oldest first - the measures of AlmeBex's own improvement (task-14 §3.3). Kinds
-    /// and the age band are never compared in the arithmetic (lead decision 1, §4.2).
+    /// oldest first - the measures of AlmeBex's own improvement. Kinds
+    /// and the age band are never compared in the arithmetic.
     /// </summary>
     Task<IReadOnlyList<SessionScore>> GetScoresForUserAsync(
         Guid userId, DateTimeOffset from, DateTimeOffset? to = null, CancellationToken ct = default);
@@ -142,7 +142,7 @@ public interface ISessionRepository
     /// <summary>
     /// Replaces the session's mark overrides and re-projects its stored score from the
     /// mark list it was measured at, labelled partial (canonical default 41) - one
-    /// REST call, the single writer (decision 8, §4.4). Empty overrides restore the
+    /// REST call, the single writer. Empty overrides restore the
     /// shipped mark list's own score.
     /// </summary>
     Task SetMarkOverridesAsync(Guid sessionId, IReadOnlyList<MarkOverride> overrides,
@@ -157,7 +157,7 @@ public interface ISessionRepository
         Guid sessionId, CancellationToken ct = default);
 
     /// <summary>
-    /// Persists an edit to the evaluator's comprehension answers (task-54). The
+    /// Persists an edit to the evaluator's comprehension answers. The
     /// sequence is the evaluator's displayed order, so a stored confidence is never
     /// attributable to the wrong question. A completed session's score is re-projected
     /// from the recomputed per-book percentage: slider confidence does NOT affect
@@ -169,9 +169,9 @@ public interface ISessionRepository
     /// <summary>
     /// Writes the session's PREVIOUSLY-CHOSEN analysis back down from
     /// <see cref="GetAnalysisHistoryAsync"/> history, or clears the pin when spinbacks
-    /// run out (task-15 lead decision; task-14 §4.4, task #27). The rule lives in one
+    /// run out. The rule lives in one
     /// place, <see cref="AnalysisChoiceRules.SpinBack"/>, so the history evaluator
-    /// follows the same pointer (task-19). The targeted version is PASSED rather
+    /// follows the same pointer. The targeted version is PASSED rather
     /// than resolved here, and the write is a compare-and-set
     /// against that same retained version: if the newest retained analysis substituted
     /// between the evaluator resolving and this write landing, the guarded write is a
@@ -185,7 +185,7 @@ public interface ISessionRepository
 
     /// <summary>
     /// "Use the current page's signals": re-scores an edge-fork CHILD against
-    /// its OWN retained signal (lead decision, task-36). Unlike
+    /// its OWN retained signal. Unlike
     /// <see cref="RestorePreviousAnalysisAsync"/> it runs no selection rule - a
     /// child has no meaningful older pick to restore - and the guarded write
     /// substitutes ONLY when the page-scoped alignment judges the child the

@@ -33,7 +33,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
             System.Guid readerId, System.Guid bookId, CancellationToken ct = default);
 
         /// <summary>Pending books-created-this-month proposals for one book
-        /// (round 11 approval flow, schema v45): the teacher's unapproved
+        /// (approval flow, schema v45): the teacher's unapproved
         /// skip intent awaiting a parent's assent, which the queue simply
         /// doesn't honour until it's approved. Main thread only (marshals to
         /// it internally). Empty on error (logged).</summary>
@@ -43,9 +43,9 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         /// <summary>
         /// Insert-or-update a skip (upsert, PK = reader + book + word_key).
-        /// <paramref name="approved"/> (round 11, schema v45): a teacher's skip
+        /// <paramref name="approved"/> (schema v45): a teacher's skip
         /// lands unapproved (a "proposal") and the record is non-granular (the
-        /// whole list can be rejected in one action, per #1316 item 5); a
+        /// whole list can be rejected in one action); a
         /// parent's skip is already approved. UI thread; main thread only.
         /// Throws on error (hooked path never calls it).
         /// </summary>

@@ -11,7 +11,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
     /// the section work-pane marking UI (later hop) runs against. RLS scopes
     /// both tables to the family: the parent (and the kid on the same account)
     /// sees their family's sessions, submissions still on a retained session
-    /// (v31), and the calling user's own manual (reader-less) sessions (#1159) —
+    /// (v31), and the calling user's own manual (reader-less) sessions —
     /// admins see none; a granted teacher sees the family's sessions (v33, no
     /// submissions under the v31 purge-policy swap). Sessions are
     /// header/totals-only; per-word detail JSON lives on the submission — the
@@ -36,7 +36,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// this session's pages for wider retention when the UI can't
         /// reconstruct one of them from words (v20). When
         /// <paramref name="analysisAppVersion"/> is given it's stamped on
-        /// the session's submissions too (#1313/#1335) — treated as part
+        /// the session's submissions too — treated as part
         /// of the same write, not a second round trip.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         Task CompleteSessionAsync(System.Guid sessionId, double? overallMark,
@@ -62,7 +62,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// the own-account read above. PRESERVE flags only are selected
         /// (the sweep drops anything else client-side) — the sweep must
         /// never rm a blob another account still reads. v33 grant-gated
-        /// for the caller's account (#1233): teacher sessions are
+        /// for the caller's account: teacher sessions are
         /// invisible under family-only RLS. Main thread only.
         /// Best-effort: empty on error.
         /// </summary>
@@ -80,7 +80,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         /// <summary>Record the session's sheet paths (ordered) + flag it for
         /// wider retention in one UPDATE — the spellingdrafts flow records
-        /// WHICH paging layout it saved (#1217) so a later assembly need
+        /// WHICH paging layout it saved so a later assembly need
         /// doesn't re-run the full text-inclusive trace just to re-pick
         /// photos. Main thread only; best-effort: never throws (logged) —
         /// a failure leaves sheets unrecorded, the foreground's
@@ -97,7 +97,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         /// <summary>Append one page to the session's ordered sheet list
         /// (reclaim pass, {Get → append → Set} read-modify-write — safe
-        /// against the client's single coordination queue; PRINCIPLES 44:
+        /// against the client's single coordination queue;
         /// never one SQL per scan). Seeds submission-0's path when the
         /// list is null (the ListSheets/RetakeTo adoption pattern).
         /// Returns the new 0-based index. Main thread only.</summary>
@@ -117,9 +117,9 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// preserved, and restamp the session for the final mark (schema v26,
         /// SpellingSessionCompletion.pg_sql() zone) EXCEPT when the recorded
         /// analysis currency (embedded <c>appVersion</c>) is CURRENT: "Re-check
-        /// all" under current logic (#1694) recomputes the same mark, so the
-        /// column stays the original analysis moment's value (policy:
-        /// analysis_trust.md). Returns the fresh
+        /// all" under current logic recomputes the same mark, so the
+        /// column stays the original analysis moment's value.
+        /// Returns the fresh
         /// <c>reanalysed_session_at</c> value the new RPC returns — an
         /// absent/null response value is surfaced as a
         /// <see cref="SpellingSaveRevokedException"/> (unassigned book,
@@ -153,7 +153,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// Null when there is no prior marking (the button is then
         /// disabled — fail safely, no rm).
         /// <paramref name="appVersion"/> is the build restoring the
-        /// overwritten logic text (#1313); the server records the outgoing
+        /// overwritten logic text; the server records the outgoing
         /// current's embedded code when left null. UI thread.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         Task<SpellingSessionTotals?> RestorePreviousMarkingAsync(
@@ -188,7 +188,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
 
         /// <summary>
         /// Submissions for a set of sessions in one round trip — the
-        /// "assessments carousel" read (see the result-tab spec: the
+        /// "assessments carousel" read (the
         /// student's own tab renders from a single RLS-scoped SELECT).
         /// The caller owns the id set (list-view scope + any filters)
         /// and correlates rows via each submission's own session_id.
@@ -272,7 +272,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// <summary>Cache a submission's v20 photo crop window, and —
         /// <paramref name="anchor"/> given — its detected page anchor (x,y)
         /// plus the manual flag, in one UPDATE (no second round trip,
-        /// within the "no client SQL loops" discipline, PRINCIPLES 44).
+        /// within the "no client SQL loops" discipline).
         /// UI thread; best-effort caller.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         Task SetSubmissionCropWindowAsync(System.Guid submissionId,
@@ -303,7 +303,7 @@ namespace AlmeBex.Core.CloudBackend.Data.Repositories
         /// single-element list short-circuits to a no-op returning its
         /// index 0. Retake-ghost rows are rescued into v0 then purged, all
         /// under one session whose page logs have committed (SubmissionPageLog,
-        /// Race H6) — first by awaiting their uploads when github#1146
+        /// Race H6) — first by awaiting their uploads when
         /// checkpointed before the post completed (Race H7), then by
         /// restaging parked BLOB rows forward when their uploads RETRIED
         /// after the checkpoint (Race H8) — before the purge, so no
