@@ -26,7 +26,7 @@ public sealed partial class ReaderCommentsPanel : UserControl
     private ReaderCommentsSession? Sessions => Comments;
 
     /// <summary>Deletes and restores go through the session's repository.</summary>
-    private ReaderCommentsSession ZenClient => Comments!;
+    private ReaderCommentsSession CommentsSession => Comments!;
 
     /// <summary>The reading the comments are on; null when the panel has none.</summary>
     private Guid? OwnerReadingId => Comments?.ReadingId;

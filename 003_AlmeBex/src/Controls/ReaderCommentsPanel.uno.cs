@@ -81,7 +81,7 @@ public sealed partial class ReaderCommentsPanel : UserControl
 
         try
         {
-            await ZenClient.DeleteCommentAsync(readingId, row.CommentId);
+            await CommentsSession.DeleteCommentAsync(readingId, row.CommentId);
         }
         catch (Exception)
         {
@@ -102,7 +102,7 @@ public sealed partial class ReaderCommentsPanel : UserControl
         // The restore call takes a collection of ids; this sends just this one row's id.
         try
         {
-            await ZenClient.RestoreCommentsAsync(readingId, [row.CommentId]);
+            await CommentsSession.RestoreCommentsAsync(readingId, [row.CommentId]);
         }
         catch (Exception)
         {

@@ -52,7 +52,7 @@ public partial class ReadingViewModel
     [ObservableProperty] private IReadOnlyDictionary<Guid, PageRecording?> resultsByPageId = new Dictionary<Guid, PageRecording?>();
 
     private ReadingBackgroundWork BookBackgroundWork => field ??= new(this);
-    private SaveReadiness FoundSeedImportedLoop => field ??= new(this);
+    private SaveReadiness SaveReadinessCheck => field ??= new(this);
 
     /// <summary>A read-aloud run held at Prepare, waiting on an analysis.</summary>
     private bool IsAnalysisOnlyPlay => IsReading && IsPreparing;

@@ -253,7 +253,7 @@ public partial class ReadingViewModel : ObservableObject, IReadAloudTransport
         // A pairing is only saved once; wait for the seed's imports before asking, or the service may quietly run the full pipeline.
         _ = _dispatcher.RunAsync(async () =>
         {
-            if (CurrentPage == null || IsReading || await FoundSeedImportedLoop.AwaitSaveReadinessAsync(CurrentPage.Id))
+            if (CurrentPage == null || IsReading || await SaveReadinessCheck.AwaitSaveReadinessAsync(CurrentPage.Id))
                 return;
             // SELECT-only validity check, off the UI thread.
             string? analysisFile = null;
