@@ -44,14 +44,13 @@ public sealed class PermissionRequestQueue
                 actions.Clear();
                 return;
             }
-            if (granted)
-                foreach (var p in permissions)
-                    for (var i = actions.Count - 1; i >= 0; i--)
-                        if (string.Equals(actions[i].Permission, p, StringComparison.OrdinalIgnoreCase))
-                        {
-                            actions[i].Result.TrySetResult(isGranted(actions[i].Permission));
-                            actions.RemoveAt(i);
-                        }
+            foreach (var p in permissions)
+                for (var i = actions.Count - 1; i >= 0; i--)
+                    if (string.Equals(actions[i].Permission, p, StringComparison.OrdinalIgnoreCase))
+                    {
+                        actions[i].Result.TrySetResult(isGranted(actions[i].Permission));
+                        actions.RemoveAt(i);
+                    }
             // The next request is prompted only if the head has no start stamp or started less
             // than StaleAfter ago.
             if (actions.Count > 0 && (actions[0].StartedAt is not { } started || time.GetUtcNow() - started < StaleAfter))
