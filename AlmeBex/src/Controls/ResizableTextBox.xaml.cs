@@ -16,11 +16,6 @@ public sealed partial class ResizableTextBox : UserControl
     /// on the far side does not write the value back and loop.
     /// </summary>
     private bool _syncing;
-    /// <summary>
-    /// Set once the grip has been dragged. While true, GrowToFit lets the box drop to the one-line
-    /// floor instead of holding its measured height. A double-tap on the grip clears it.
-    /// </summary>
-    private bool _userSized;
 
     public static readonly DependencyProperty TextProperty =
         DependencyProperty.Register(nameof(Text), typeof(string), typeof(ResizableTextBox),
@@ -108,12 +103,14 @@ public sealed partial class ResizableTextBox : UserControl
         set => SetValue(FieldNameProperty, value);
     }
 
+    private double TextLineHeight => Math.Ceiling(Inner.FontSize * 1.2);
+
     private double LineHeight
     {
         get
         {
             // ~1.2 × font size is one text line; add the TextBox chrome so the floor is content + chrome.
-            var line = Math.Ceiling(Inner.FontSize * 1.2);
+            var line = TextLineHeight;
             // Example: FontSize 14 gives line = ceil(16.8) = 17. Padding 6+6 and border 1+1 give
             // chrome = 12 + 2 + 2 = 16, so the floor is 33.
             var chrome = Inner.Padding.Top + Inner.Padding.Bottom
@@ -124,7 +121,7 @@ public sealed partial class ResizableTextBox : UserControl
     }
 
     // Floor of MinLines lines: the one-line floor plus one text line per extra line.
-    private double MinLinesHeight => LineHeight + Math.Max(0, MinLines - 1) * Math.Ceiling(Inner.FontSize * 1.2);
+    private double MinLinesHeight => LineHeight + Math.Max(0, MinLines - 1) * TextLineHeight;
 
     private void ApplyMinHeight()
     {
@@ -156,7 +153,6 @@ public sealed partial class ResizableTextBox : UserControl
     // Row grows/shrinks with the grip; drag can not pass MaxDragHeight — content scrolls instead.
     private void OnGripDragDelta(object sender, DragDeltaEventArgs e)
     {
-        _userSized = true;
         // The result is clamped to [LineHeight, MaxDragHeight], and LineHeight wins if
         // MaxDragHeight is set below it. Example: ActualHeight 120 and a drag of +150 with the cap
         // at 200 gives 200.
@@ -166,8 +162,6 @@ public sealed partial class ResizableTextBox : UserControl
     // Return to the default Entry-size height (back to the floor).
     private void OnGripDoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
     {
-        // Clear the flag before ApplyMinHeight so GrowToFit applies the non-drag rule.
-        _userSized = false;
         ApplyMinHeight();
     }
 }
