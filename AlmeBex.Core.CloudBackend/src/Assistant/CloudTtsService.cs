@@ -57,6 +57,10 @@ public sealed class CloudTtsService : ICloudTtsService
         // Without a session no request is sent at all; the caller gets the same auth error as a
         // 401.
         var session = _supabase.Auth.CurrentSession ?? throw new AssistantAuthException();
+        // Nor is one sent without the account's recorded consent to cloud AI processing.
+        var consent = await _aiConsent.EnsureCloudProcessingAllowedAsync(
+            session.AccessToken, _options.Supabase.AnonKey, _options.Supabase.Url, ct);
+        if (!consent.IsAllowed) throw new AiConsentRequiredException(AiConsentPromptKind.CloudEndpoint, consent);
         // The body carries only the text; the voice argument never leaves the client.
         var request = new HttpRequestMessage(HttpMethod.Post, _options.TtsEdgeFunctionUri)
         {
