@@ -1,4 +1,6 @@
+using AlmeBex.Core.Ai;
 using AlmeBex.Core.Assistant.Actions;
+using AlmeBex.Core.CloudBackend.Assistant;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Composition;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
@@ -113,5 +115,12 @@ public class CompositionTests
 
         Assert.Equal((1, 0), (report.Succeeded, report.Failed));
         Assert.Equal("The Black Cat", (await books.GetByIdAsync(bookId)).Title);
+
+        // Jas greets from Jas's side of the chat, and the cloud voice speaks nothing before the family agrees to cloud AI.
+        TestAccounts.ActAsUiThread();
+        var greeting = host.Services.GetRequiredService<AskJasViewModel>().Messages[0];
+        Assert.False(greeting.IsUser);
+        await Assert.ThrowsAsync<AiConsentRequiredException>(() =>
+            host.Services.GetRequiredService<ICloudTtsService>().SynthesizeAsync(greeting.Text, "", default));
     }
 }

@@ -388,7 +388,7 @@ namespace AlmeBex.ViewModels
 
             // The greeting is added before any history is applied, so it sits first in Messages
             // ahead of every turn.
-            Messages.Add(JasChatBubble.FromUser(
+            Messages.Add(JasChatBubble.FromAssistant(
                 "Hi, I'm Jas, your AlmeBex assistant. Ask me a question! Here's an example: " +
                 "\"Who are you and what can you do for me?\""
             ));
