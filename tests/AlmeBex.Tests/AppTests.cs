@@ -1,3 +1,4 @@
+using AlmeBex.Core.Appearance;
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Data.Repositories;
 using AlmeBex.Core.CloudBackend.License;
@@ -37,6 +38,15 @@ public class AppTests
 
         Assert.False(services.GetRequiredService<IAuthService>().IsAuthenticated);
         Assert.IsType<CachedLicenseService>(services.GetRequiredService<ILicenseService>());
+    }
+
+    [Fact]
+    public void AReadingSchemePickedInSettingsIsStillPickedAfterARestart()
+    {
+        using (var host = AppServices.Build())
+            host.Services.GetRequiredService<IReadingAppearanceSettings>().SetScheme(ReadingSchemes.Night);
+        using var restarted = AppServices.Build();
+        Assert.Equal(ReadingSchemes.Night, restarted.Services.GetRequiredService<IReadingAppearanceSettings>().SchemeId);
     }
 
     [Fact]

@@ -94,8 +94,8 @@ public sealed class LocalReadingAppearanceSettings : IReadingAppearanceSettings
 
     private void Load()
     {
-        // The background scheme is device-level: not stored per account
-        // (_schemeId stays null → ReadingSchemes.Paper).
+        // The background scheme is device-level: it is kept on the default entry, not per account
+        // (none stored → ReadingSchemes.Paper).
 
         // Missing / unparseable file → defaults (an in-memory map holding only DefaultKey).
         try
@@ -128,6 +128,7 @@ public sealed class LocalReadingAppearanceSettings : IReadingAppearanceSettings
             {
                 _byUser[DefaultKey] = new UserPrefs();
             }
+            _schemeId = loaded.GetValueOrDefault(DefaultKey)?.SchemeId;
         }
         catch (Exception ex)
         {
@@ -142,6 +143,7 @@ public sealed class LocalReadingAppearanceSettings : IReadingAppearanceSettings
         try
         {
             Directory.CreateDirectory(Core.LocalPaths.Config);
+            _byUser[DefaultKey].SchemeId = _schemeId;
             var json = JsonSerializer.Serialize(_byUser, new JsonSerializerOptions { WriteIndented = true, IncludeFields = true });
             File.WriteAllText(_filePath, json);
         }
@@ -158,5 +160,6 @@ public sealed class LocalReadingAppearanceSettings : IReadingAppearanceSettings
         /// </summary>
         public string LevelId = ReadingTypeScales.Default.Id;
         public int SizeStep = 0;
+        public string? SchemeId;
     }
 }
