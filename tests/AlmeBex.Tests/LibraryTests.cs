@@ -98,6 +98,12 @@ public class LibraryTests
             NullLogger<SupabaseBookEditRequestRepository>.Instance);
         Assert.Equal(UserRole.Member, member.Auth.CurrentRole);
         await Requests(member).SubmitAsync(bookId, """{"Title":"Black Cats"}""", "the cover says so");
+        // Until it is decided, the member's inbox lists it as theirs, still open to withdrawal.
+        TestAccounts.ActAsUiThread();
+        var inbox = new EditRequestInboxViewModel(new SupabasePageEditRequestRepository(member.Client, member.Auth, member.Gate,
+            NullLogger<SupabasePageEditRequestRepository>.Instance), Requests(member), NullLogger<EditRequestInboxViewModel>.Instance);
+        await inbox.LoadAsync();
+        Assert.True(Assert.Single(inbox.Mine).IsPending);
         var request = Assert.Single(await Requests(parent).GetForReviewAsync());
         await Requests(parent).ApproveAsync(request.Id, "thanks");
         Assert.Equal("Black Cats", (await parent.Books.GetByIdAsync(bookId))!.Title);

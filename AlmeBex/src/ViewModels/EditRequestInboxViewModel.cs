@@ -256,9 +256,8 @@ public partial class EditRequestInboxViewModel : ObservableObject
 				Reason = r.Reason, SuggestedAt = r.SuggestedAt,
 			}).ToList());
 
-		// Mine: combine both request types, excluding still-pending rows
+		// Mine: combine both request types; the pending ones can still be withdrawn
 		var mineItems = mine
-			.Where(r => r.Status != EditRequestStatus.Pending)
 			.Select(r => new MyEditRequestItem
 			{
 				Id = r.Id,
@@ -274,7 +273,6 @@ public partial class EditRequestInboxViewModel : ObservableObject
 				IsPending = r.Status == EditRequestStatus.Pending,
 			})
 			.Concat(myBooks
-				.Where(r => r.Status != EditRequestStatus.Pending)
 				.Select(r => new MyEditRequestItem
 				{
 					Id = r.Id,
