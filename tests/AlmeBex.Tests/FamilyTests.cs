@@ -21,12 +21,12 @@ public class FamilyTests
     [Fact]
     public async Task AReaderCodeStoredByTheInviteFunctionIsJoinedByASecondAccount()
     {
-        var (parentClient, parent, _, _) = await TestAccounts.SignUpAsync("The Readers");
+        var (parentClient, parent, connectivity, _) = await TestAccounts.SignUpAsync("The Readers");
         var options = new CloudBackendOptions();
         options.Supabase.FunctionsUrl = await EdgeServer.UrlAsync();
         // The family page's "New reader code".
-        var invite = await new EdgeFunctionClient(parentClient, options, NullLogger<EdgeFunctionClient>.Instance)
-            .InviteDependantAsync(new InviteDependantRequest(UserRole.Student));
+        var functions = new EdgeFunctionClient(parentClient, options, NullLogger<EdgeFunctionClient>.Instance);
+        var invite = await functions.InviteDependantAsync(new InviteDependantRequest(UserRole.Student));
         Assert.True(invite.Ok);
 
         var (_, reader, _, _) = await TestAccounts.SignUpAsync(null);
@@ -35,6 +35,18 @@ public class FamilyTests
 
         Assert.Null(join.ErrorMessage);
         Assert.Equal(parent.Uid, reader.Uid);
+
+        // A second code waits on the family page; a revoke that fails there (the parent's session has ended) keeps it listed.
+        await functions.InviteDependantAsync(new InviteDependantRequest(UserRole.Student));
+        TestAccounts.ActAsUiThread();
+        using var gate = new RealtimeConnectionGate(parentClient, connectivity, NullLogger<RealtimeConnectionGate>.Instance);
+        var family = new FamilyInviteViewModel(parent, new SupabaseFamilyInviteRepository(parentClient, parent, gate,
+            NullLogger<SupabaseFamilyInviteRepository>.Instance), functions, NullLogger<FamilyInviteViewModel>.Instance);
+        await family.LoadOutstandingCommand.ExecuteAsync(null);
+        var waiting = Assert.Single(family.Outstanding);
+        await parent.SignOutAsync();
+        await family.RevokeAsync(waiting);
+        Assert.Equal([waiting], family.Outstanding);
     }
 
     [Fact]

@@ -177,10 +177,9 @@ public partial class FamilyInviteViewModel : ObservableObject
 
     public async Task RevokeAsync(FamilyInvite invite)
     {
-        try { await _auth.RevokeInviteAsync(invite.Id); }
+        // The row leaves the list only once the delete succeeded; a failure keeps it there.
+        try { await _auth.RevokeInviteAsync(invite.Id); Outstanding.Remove(invite); }
         catch (Exception ex) { _logger.LogError(ex, "Failed to revoke invite {Id}", invite.Id); }
-        // The row leaves the list whether or not the delete succeeded; a failure is only logged.
-        Outstanding.Remove(invite);
     }
 
     // --- "Generate a code": create an invite and surface its short code. ---
