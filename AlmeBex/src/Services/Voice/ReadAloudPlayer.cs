@@ -212,10 +212,7 @@ public sealed partial class ReadAloudPlayer
                 _highlightable[idx].IsKaraokeHighlighted = true;
             _lastHighlightIndex = idx;
         }
-        // Every chip at or before the spoken position is heard — kept lit exactly like the
-        // highlight (cumulative across echo segments, so "Heard" counts every char da nghe).
-        for (var i = 0; i <= idx && i < _highlightable.Count; i++)
-            if (_highlightable[i].IsReadable) _highlightable[i].IsSpoken = true;
+        // Heard marks are left to the range callbacks (OnUtteranceRangeSpoken).
         // A null sample reports a fraction of 0.
         Report(sample?.Fraction ?? 0);
     }
