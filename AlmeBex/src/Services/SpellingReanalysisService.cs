@@ -311,7 +311,7 @@ public sealed class SpellingReanalysisService : ISpellingReanalysisService
                        ? PracticeFrameStage.Classified
                        : null,
             strokeReferenceVersion: PracticeFrameStage.StrokeReferenceVersion,
-            dominantHitsById: toneCompare.DominantHits,
+            dominantHitsById: persistedToneHits,
             dominantShape: toneCompare.DominantShape,
             pitchVerdict: pitchClassification.Verdict,
             pitchStage: pitchClassification.Stage,
