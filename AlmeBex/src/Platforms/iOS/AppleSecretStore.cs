@@ -56,7 +56,7 @@ public sealed partial class AppleSecretStore : ISecretStore
         {
             Service = Service,
             Account = key,
-            Generic = NSData.FromArray(data),
+            ValueData = NSData.FromArray(data),
             Accessible = protection,
         };
         var status = SecKeyChain.Add(target);
