@@ -177,7 +177,7 @@ public partial class FamilyInviteViewModel : ObservableObject
 
     public async Task RevokeAsync(FamilyInvite invite)
     {
-        // The row leaves the list only once the delete succeeded; a failure keeps it there.
+        // The row leaves the list only once the revoke succeeded; a failure keeps it there.
         try { await _auth.RevokeInviteAsync(invite.Id); Outstanding.Remove(invite); }
         catch (Exception ex) { _logger.LogError(ex, "Failed to revoke invite {Id}", invite.Id); }
     }
