@@ -1,10 +1,12 @@
 using AlmeBex.Core.CloudBackend.Auth;
 using AlmeBex.Core.CloudBackend.Connectivity;
 using AlmeBex.Core.CloudBackend.License;
+using AlmeBex.Core.Editing;
 using AlmeBex.Core.Models;
 using AlmeBex.Core.Reading;
 using AlmeBex.Core.Spelling;
 using AlmeBex.Core.Text;
+using AlmeBex.Core.Threading;
 using AlmeBex.Licensing.Contracts;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -124,5 +126,38 @@ public class CoreTests
         var he = new CharacterCompositionService().Of("河")!;
 
         Assert.Equal(("水", "water", 85, 5, 8), (he.Radical.Glyph, he.Radical.Meaning, he.RadicalNumber, he.ResidualStrokes, he.TotalStrokes));
+    }
+
+    [Fact]
+    public async Task EditsMadeWhileTheirSavesAwaitAreSavedByTheNextFlushAndAThrowingSaveBlocksNoLaterOne()
+    {
+        var engine = new DebouncedSaveEngine<string>();
+        var (title, text, saved) = ("title 1", "text 1", new List<string>());
+        engine.Touched(() => (true, false), () => { }, () => { });
+        engine.Touched("page", () => { }, () => { });
+        // The book editor's autosave: the title and the page are typed on while their saves are on their way.
+        Task<FlushOutcome> FlushAsync() => engine.FlushAsync(
+            async () => { saved.Add(title); title = "title 2"; engine.Touched(() => (true, false), () => { }, () => { }); await Task.Yield(); return true; },
+            async page => { saved.Add(text); text = "text 2"; engine.Touched(page, () => { }, () => { }); await Task.Yield(); return true; },
+            () => { }, CancellationToken.None);
+
+        await FlushAsync();
+        await FlushAsync();
+        Assert.Equal(["title 1", "text 1", "title 2", "text 2"], saved);
+
+        // A save that throws (an IO error) leaves the next pass free to save.
+        await Assert.ThrowsAsync<IOException>(() => engine.FlushAsync(null, _ => throw new IOException(), () => { }, CancellationToken.None));
+        Assert.Equal(FlushOutcome.Saved, await engine.FlushAsync(() => Task.FromResult(true), _ => Task.FromResult(true), () => { }, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task ASingleFlightRunIsAwaitedWithItsFailure()
+    {
+        var (flight, done) = (new SingleFlight(), false);
+
+        await flight.RunAsync(async () => { await Task.Delay(50); done = true; });
+
+        Assert.True(done);
+        await Assert.ThrowsAsync<IOException>(() => flight.RunAsync(() => throw new IOException()));
     }
 }

@@ -171,37 +171,46 @@ public sealed partial class DebouncedSaveEngine<TItem> where TItem : class
 
         var headerSaved = true;
         var itemsSaved = true;
-        // The header also saves when the caller passes no item saver and no items are dirty, so a
-        // header-only caller's request is never dropped.
-        if (saveHeaderAsync is not null && (snapshot.headerCaptured
-            || (saveItemAsync is null && snapshot.items.Count == 0)))
+        try
         {
-            // ConfigureAwait(true) resumes on the captured context, so later steps and callbacks
-            // run on the calling thread.
-            headerSaved = await saveHeaderAsync().ConfigureAwait(true);
-        }
-        if (saveItemAsync is not null)
-        {
-            foreach (var item in snapshot.items)
+            // The header also saves when the caller passes no item saver and no items are dirty, so a
+            // header-only caller's request is never dropped.
+            if (saveHeaderAsync is not null && (snapshot.headerCaptured
+                || (saveItemAsync is null && snapshot.items.Count == 0)))
             {
-                if (cancellationToken.IsCancellationRequested)
-                    return this.ResolveAbandoned(startTimerIfDirty);
-
-                // A false result means that item's save settled itself (its
-                // file is gone for good, or its write did land) and left its
-                // dirty bit clear; the item is simply excluded from this
-                // flush's resolution below.
-                if (!await saveItemAsync(item).ConfigureAwait(true)) continue;
-
-                // A pass abandoned while its save was awaiting never advances
-                // the dirty set: its captured snapshot would drop an edit made
-                // (and re-dirtied) while the save ran.
-                if (cancellationToken.IsCancellationRequested)
-                    return this.ResolveAbandoned(startTimerIfDirty);
-
-                // Once this holds false, the short-circuit skips settling the remaining items.
-                itemsSaved = itemsSaved && this.ResolveSavedItem(item);
+                // ConfigureAwait(true) resumes on the captured context, so later steps and callbacks
+                // run on the calling thread.
+                headerSaved = await saveHeaderAsync().ConfigureAwait(true);
             }
+            if (saveItemAsync is not null)
+            {
+                foreach (var item in snapshot.items)
+                {
+                    if (cancellationToken.IsCancellationRequested)
+                        return this.ResolveAbandoned(startTimerIfDirty);
+
+                    // A false result means that item's save settled itself (its
+                    // file is gone for good, or its write did land) and left its
+                    // dirty bit clear; the item is simply excluded from this
+                    // flush's resolution below.
+                    if (!await saveItemAsync(item).ConfigureAwait(true)) continue;
+
+                    // A pass abandoned while its save was awaiting never advances
+                    // the dirty set: its captured snapshot would drop an edit made
+                    // (and re-dirtied) while the save ran.
+                    if (cancellationToken.IsCancellationRequested)
+                        return this.ResolveAbandoned(startTimerIfDirty);
+
+                    // Once this holds false, the short-circuit skips settling the remaining items.
+                    itemsSaved = itemsSaved && this.ResolveSavedItem(item);
+                }
+            }
+        }
+        catch
+        {
+            // A save that throws still releases the in-flight guard; its work stays owed.
+            this.ResolveAbandoned(startTimerIfDirty);
+            throw;
         }
 
         lock (this.lifecycleGate)
@@ -211,10 +220,12 @@ public sealed partial class DebouncedSaveEngine<TItem> where TItem : class
             if (cancellationToken.IsCancellationRequested)
                 return this.Decide(cancellationToken, startTimerIfDirty);
 
-            // A header that was not dirty at snapshot time keeps its current flag.
-            if (headerSaved && snapshot.headerCaptured) this.HeaderDirty = false;
-            // The session reads clean only when both the header and the items succeeded.
-            if (headerSaved && itemsSaved) this.IsClean = true;
+            // A header that was not dirty at snapshot time keeps its current flag, and so does one
+            // edited while the saves awaited (that edit raised the request again).
+            if (headerSaved && snapshot.headerCaptured && !this.saveRequested) this.HeaderDirty = false;
+            // The session reads clean only when both the header and the items succeeded and no
+            // edit arrived meanwhile.
+            if (headerSaved && itemsSaved && !this.saveRequested) this.IsClean = true;
         }
         return this.Decide(cancellationToken, startTimerIfDirty);
     }
@@ -229,7 +240,9 @@ public sealed partial class DebouncedSaveEngine<TItem> where TItem : class
         // count update.
         lock (this.lifecycleGate)
         {
-            this.dirtyItems.Remove(item);
+            // An edit made while the saves awaited raised the request again; the item may be the
+            // one it touched, so it stays owed to the next pass.
+            if (!this.saveRequested) this.dirtyItems.Remove(item);
             this.DirtyItemCount = this.dirtyItems.Count;
             return true;
         }

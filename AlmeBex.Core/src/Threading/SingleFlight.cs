@@ -16,18 +16,25 @@ public sealed class SingleFlight
         for (; ; )
         {
             Task current;
+            Task? started = null;
             lock (gate)
             {
-                // Only this caller starts the operation, and it returns without awaiting it.
+                // Only this caller starts the operation, and it awaits that run below.
                 // Callers that arrive later wait for this run and then loop.
                 if (task is null || task.IsCompleted)
                 {
-                    task = Start(operation);
-                    return;
+                    task = started = Start(operation);
                 }
 
                 // The task is captured under the lock and awaited outside it.
                 current = task;
+            }
+
+            // The starting caller returns when its run ends, with the run's exception.
+            if (started is not null)
+            {
+                await started.ConfigureAwait(false);
+                return;
             }
 
             // RunAsync callers never need synchronization context. Keep every loop wakeup on a thread-pool
