@@ -47,6 +47,10 @@ public class FamilyTests
         await parent.SignOutAsync();
         await family.RevokeAsync(waiting);
         Assert.Equal([waiting], family.Outstanding);
+        // An e-mail invite that the invite function refuses there says so.
+        family.InviteEmail = "gran@example.com";
+        await family.SendEmailInviteCommand.ExecuteAsync(null);
+        Assert.StartsWith("Sorry", family.InviteResultMessage);
     }
 
     [Fact]

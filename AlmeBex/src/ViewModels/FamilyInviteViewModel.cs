@@ -136,12 +136,20 @@ public partial class FamilyInviteViewModel : ObservableObject
         // message.
         if (InviteRoleIndex < 0 || InviteRoleIndex >= RoleValues.Length) return;
         var role = RoleValues[InviteRoleIndex];
-        var response = await _edgeFn.InviteDependantAsync(new InviteDependantRequest(
-            EmailInvite: InviteEmail,
-            IntendedRole: role));
-        InviteResultMessage = response.Ok
-            ? $"Invite e-mail sent to {InviteEmail}."
-            : "Sorry — that e‑mail could not be used for an invite.";
+        try
+        {
+            var response = await _edgeFn.InviteDependantAsync(new InviteDependantRequest(
+                EmailInvite: InviteEmail,
+                IntendedRole: role));
+            InviteResultMessage = response.Ok
+                ? $"Invite e-mail sent to {InviteEmail}."
+                : "Sorry — that e‑mail could not be used for an invite.";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to send the invite e-mail");
+            InviteResultMessage = "Sorry — the invite could not be sent. Check your connection and try again.";
+        }
     }
 
     // Shape check only; the endpoint does the authoritative validation.
