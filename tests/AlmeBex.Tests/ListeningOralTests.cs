@@ -77,9 +77,12 @@ public class ListeningOralTests
         await services.GetRequiredService<IPageRepository>().CreateAsync(bookId, 1, "Hello, how are you?", "");
         TestAccounts.ActAsUiThread();
         var vm = services.GetRequiredService<OralPracticeViewModel>();
+        var videoButtonsAsked = false;
+        vm.WatchedVideoCommand.CanExecuteChanged += (_, _) => videoButtonsAsked = vm.WatchedVideoCommand.CanExecute(null);
 
         vm.SelectedBook = await books.GetByIdAsync(bookId);
         while (vm.SelectedPage is null) await Task.Delay(50);
+        Assert.True(videoButtonsAsked);
         await vm.StartCommand.ExecuteAsync(null);
         await vm.TalkCommand.ExecuteAsync(null);
 

@@ -289,11 +289,12 @@ public partial class OralPracticeViewModel : ObservableObject
 
         // Every outcome other than a returned clip or a desktop refusal falls through to here: the
         // system picker is shown on the UI thread.
+        string? picked = null;
         await MainThread.InvokeOnMainThreadAsync(async () =>
         {
             try
             {
-                await _picker.PickVideoAsync();
+                picked = await _picker.PickVideoAsync();
             }
             catch (Exception ex)
             {
@@ -301,7 +302,12 @@ public partial class OralPracticeViewModel : ObservableObject
             }
         });
 
-        // This message is set after the picker closes, whatever the picker did.
+        // A picked file opens the form, titled after the file; with none, the message says the camera did not open.
+        if (picked is not null)
+        {
+            OpenImportForm(picked, recorded: false, pickedText: Path.GetFileName(picked), defaultTitle: Path.GetFileNameWithoutExtension(picked));
+            return;
+        }
         SafeSet(() => VideoMessage = OralVideoMessages.CameraDidNotOpen);
     }
 
@@ -1384,7 +1390,17 @@ public partial class OralPracticeViewModel : ObservableObject
     partial void OnIsBusyChanged(bool value)
     {
         RaiseTurnState();
+        RaiseCanManageVideos();
+    }
+
+    /// <summary>The video commands run on <see cref="CanManageVideos"/>, so they are re-queried with it.</summary>
+    private void RaiseCanManageVideos()
+    {
         OnPropertyChanged(nameof(CanManageVideos));
+        RecordVideoCommand.NotifyCanExecuteChanged();
+        OpenVideoSettingsCommand.NotifyCanExecuteChanged();
+        RemoveVideoCommand.NotifyCanExecuteChanged();
+        WatchedVideoCommand.NotifyCanExecuteChanged();
     }
 
     partial void OnErrorMessageChanged(string? value) => OnPropertyChanged(nameof(HasError));
@@ -1406,14 +1422,14 @@ public partial class OralPracticeViewModel : ObservableObject
     /// </summary>
     partial void OnSelectedBookChanged(Book? value)
     {
-        OnPropertyChanged(nameof(CanManageVideos));
+        RaiseCanManageVideos();
         if (value is not null)
         {
             _ = LoadPagesAsync(value);
         }
     }
 
-    partial void OnSelectedPageChanged(PageOption? value) => OnPropertyChanged(nameof(CanManageVideos));
+    partial void OnSelectedPageChanged(PageOption? value) => RaiseCanManageVideos();
 
     partial void OnRecordAvailabilityChanged(OralVideoRecordAvailability value) => OnPropertyChanged(nameof(ShowRecordButton));
 
