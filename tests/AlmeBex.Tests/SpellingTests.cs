@@ -190,7 +190,7 @@ public class SpellingTests
     {
         var sheet = Path.Combine(Directory.CreateTempSubdirectory("almebex-sheet-").FullName, "sheet.png");
         await File.WriteAllBytesAsync(sheet, Printed("cat"));
-        var (host, _) = await AppAsync("Re-check family", ("AlmeBex__Devices__CameraImage", sheet));
+        var (host, _) = await AppAsync("Re-check family", ("AlmeBex__Devices__PickFiles__0", sheet));
         using var __ = host;
         var sessions = host.Services.GetRequiredService<ISpellingSessionRepository>();
         var bookId = Guid.NewGuid();
@@ -204,7 +204,8 @@ public class SpellingTests
         var report = host.Services.GetRequiredService<SpellingSessionReportViewModel>();
         await report.LoadAsync(new SpellingSessionReportRequest(session.Id, bookId, 0, SpellingMode.Test, "Reader", "Week 1", null, "en",
             null, null, 1, 0));
-        // The corrected sheet, photographed on the report.
+        // The corrected sheet, picked from the files on a computer with no camera.
+        Assert.True(report.CanAddSheetPhoto);
         await report.AddSheetPhotoCommand.ExecuteAsync(null);
         await report.ReanalyseCommand.ExecuteAsync(null);
 
@@ -212,6 +213,30 @@ public class SpellingTests
         Assert.Equal((true, false, "cat", ""), (word.IsCorrect, word.NeedsParentReview, word.Transcription, word.Feedback));
         Assert.Equal("Right", Assert.Single(report.WordCards).StatusText);
         Assert.NotEqual(SpellingFlowText.English.ReportNeedsReview, report.HeadlineText);
+    }
+
+    [Fact]
+    public async Task ACommentEditedOnTheReportIsStoredOnceWithItsNewText()
+    {
+        var (host, auth) = await AppAsync("Comment family");
+        using var _ = host;
+        var session = await host.Services.GetRequiredService<ISpellingSessionRepository>().StartSessionAsync(Guid.NewGuid(), 0, SpellingMode.Test);
+        var report = host.Services.GetRequiredService<SpellingSessionReportViewModel>();
+        await report.LoadAsync(new SpellingSessionReportRequest(session.Id, null, 0, SpellingMode.Test, "Reader", "Week 1", null, "en",
+            null, null, 0, 0, ReaderId: auth.CurrentUserId));
+        var comments = report.Comments!;
+        comments.NewBody = "Neat letters";
+        await comments.SubmitCommand.ExecuteAsync(null);
+        await WaitForAsync(() => comments.Rows.Count == 1);
+
+        comments.BeginEdit(comments.Rows[0]);
+        comments.NewBody = "Very neat letters";
+        await comments.SubmitCommand.ExecuteAsync(null);
+        // The button pressed once more after the save.
+        await comments.SubmitCommand.ExecuteAsync(null);
+
+        var stored = await host.Services.GetRequiredService<IReaderCommentRepository>().ListForReaderAsync(auth.CurrentUserId!.Value);
+        Assert.Equal(["Very neat letters"], stored.Select(c => c.Body));
     }
 
     [Fact]

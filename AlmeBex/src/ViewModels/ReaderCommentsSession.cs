@@ -193,8 +193,9 @@ public sealed partial class ReaderCommentsSession : ObservableObject
             if (_editing is { } target)
             {
                 await _comments.EditAsync(target.Id, body);
-                // Edit mode ends only after the edit succeeds. On failure the text stays so the
-                // user can retry.
+                // Edit mode ends, and the composer is cleared, only after the edit succeeds. On
+                // failure the text stays so the user can retry.
+                NewBody = "";
                 BeginEditCleanup();
             }
             else

@@ -95,10 +95,10 @@ public sealed partial class SpellingSessionReportViewModel : ObservableObject
     }
     private void RefreshCanAddSheetPhoto()
     {
-        // A null request counts as not editable. Only camera support is checked here; webcam and
-        // import support play no part.
+        // A null request counts as not editable. Any of the camera, a webcam or file import can
+        // add the photo, as AddSheetPhotoAsync tries them in turn.
         var ready = _request?.CanEdit == true
-                    && SheetCameraSupported
+                    && (SheetCameraSupported || SheetWebcamSupported || SheetImportSupported)
                     && !IsAddingSheetPhoto
                     && !IsLoading
                     && !IsDeleting;
