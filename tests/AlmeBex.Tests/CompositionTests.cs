@@ -51,13 +51,18 @@ public class CompositionTests
         var (host, auth) = await SignedInAsync();
         using var _ = host;
         var compositions = host.Services.GetRequiredService<ICompositionRepository>();
-        var attemptId = await compositions.StartAsync(new CompositionAttempt { UserId = auth.CurrentUserId!.Value, PromptTitle = "My day" });
+        var attemptId = await compositions.StartAsync(new CompositionAttempt { UserId = auth.CurrentUserId!.Value, PromptTitle = "My day", FeedbackSummary = "Well told." });
         await compositions.RecordFindingsAsync(attemptId, CompositionAssessment.Empty with { Findings = [new CompositionFinding { Excerpt = "我" }] });
         await compositions.SetFindingDismissedAsync(Assert.Single(await compositions.GetFindingsAsync(attemptId)).Id, true);
 
         var page = host.Services.GetRequiredService<CompositionWriteViewModel>();
         await page.LoadAsync(attemptId);
         Assert.True(Assert.Single(page.Findings).IsDismissed);
+        Assert.True(page.HasNoFindings);
+
+        // Put back, the finding is one to look at again.
+        await page.ToggleDismissCommand.ExecuteAsync(page.Findings[0]);
+        Assert.False(page.HasNoFindings);
     }
 
     [Fact]

@@ -193,9 +193,9 @@ public partial class CompositionWriteViewModel
         // Optimistic UI: flip the local flag right away, save it upstream.
         row.Finding.DismissedByParent = isDismissed;
         row.NotifyDismissed();
-        // HasNoFindings depends on which findings are dismissed, so the screen re-reads it after
+        // HasNoFindings depends on which findings are dismissed, so it is worked out again after
         // every flip.
-        OnPropertyChanged(nameof(HasNoFindings));
+        HasNoFindings = HasFeedback && Findings.All(f => f.IsDismissed);
 
         try
         {
@@ -207,7 +207,7 @@ public partial class CompositionWriteViewModel
             // Undo the optimistic flip — the upstream call failed.
             row.Finding.DismissedByParent = !isDismissed;
             row.NotifyDismissed();
-            OnPropertyChanged(nameof(HasNoFindings));
+            HasNoFindings = HasFeedback && Findings.All(f => f.IsDismissed);
             Fail("Couldn't update that item — check the connection and try again.");
         }
     }
