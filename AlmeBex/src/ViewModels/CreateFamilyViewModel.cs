@@ -103,6 +103,7 @@ public partial class CreateFamilyViewModel : ObservableObject
     private bool guardianConsent;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsNotBusy))]
     private bool isBusy;
 
     [ObservableProperty]

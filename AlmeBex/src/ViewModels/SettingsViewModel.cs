@@ -444,12 +444,12 @@ public partial class SettingsViewModel : ObservableObject
 
         try
         {
-            AppLockConfigured = await _appLock.AreEnabledAsync().ConfigureAwait(false);
+            AppLockConfigured = await _appLock.AreEnabledAsync();
             AppLockNotConfigured = !AppLockConfigured;
             // The three probes run one after another. If any of them throws, the catch resets all
             // four flags, even a lock state already read as enabled.
-            BiometricAvailable = await _appLock.CanUseBiometricsAsync().ConfigureAwait(false);
-            BiometricsOnlyAvailable = await _appLock.IsBiometricsOnlyAvailableAsync().ConfigureAwait(false);
+            BiometricAvailable = await _appLock.CanUseBiometricsAsync();
+            BiometricsOnlyAvailable = await _appLock.IsBiometricsOnlyAvailableAsync();
         }
         catch (Exception ex)
         {
