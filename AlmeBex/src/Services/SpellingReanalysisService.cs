@@ -113,7 +113,7 @@ public sealed class SpellingReanalysisService : ISpellingReanalysisService
                     await using var recordingAudio =
                         await AudioFile.OpenLowMemoryStreamAsync(recordingPathForPitch);
                     await using var referenceAudio =
-                        await AudioFile.OpenLowMemoryStreamAsync(submission.BlobPath);
+                        await AudioFile.OpenLowMemoryStreamAsync(recordingPathForPitch);
                     var recordingAnalysis = await _pinyin.AnalyseWholeAsync(
                         preAnalysedTranscript!.Normalized,
                         referenceTextReport.Report,
