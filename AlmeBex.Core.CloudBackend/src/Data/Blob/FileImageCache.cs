@@ -103,13 +103,15 @@ public sealed partial class FileImageCache : IImageCache
 
         // Fast path before taking the gate: an already verified entry returns immediately.
         string local = System.IO.Path.Combine(_root, key);
+        if (VerifyIntegrity(local)) { Touch(local); return local; }
+
+        using var gate = await AcquireGateAsync(key, ct);
+        // A pending file left by an earlier, interrupted attempt is removed only under the gate,
+        // where no other download of this key can be publishing it.
         if (System.IO.File.Exists(WritePendingPath(local)))
         {
             try { System.IO.File.Delete(WritePendingPath(local)); } catch { }
         }
-        if (VerifyIntegrity(local)) { Touch(local); return local; }
-
-        using var gate = await AcquireGateAsync(key, ct);
         // Re-check after winning the gate: a prior holder may already have written this entry.
         if (VerifyIntegrity(local)) { Touch(local); return local; }
         // A fresh GUID per attempt keeps two downloads from sharing a temp file.
