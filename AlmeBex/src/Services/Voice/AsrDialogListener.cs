@@ -174,6 +174,13 @@ public sealed class AsrDialogListener : IDialogListener
 
         public async ValueTask DisposeAsync()
         {
+            // Disposing stops a recording that never finished and releases its file; a later
+            // FinishAsync then reports the disposal.
+            if (_recording is { } recording)
+            {
+                _recording = null;
+                await recording.DisposeAsync().ConfigureAwait(false);
+            }
         }
     }
 }
