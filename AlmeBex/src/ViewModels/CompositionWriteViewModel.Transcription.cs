@@ -183,6 +183,9 @@ public partial class CompositionWriteViewModel
 
     private bool CanToggleDismiss(FindingRow? row) => row is not null && !IsBusy && CanDismissFindings;
 
+    /// <summary>Nothing is left to look at once every finding of the feedback is dismissed.</summary>
+    private void RefreshHasNoFindings() => HasNoFindings = HasFeedback && Findings.All(f => f.IsDismissed);
+
     [RelayCommand(CanExecute = nameof(CanToggleDismiss))]
     private async Task ToggleDismissAsync(FindingRow row, CancellationToken ct)
     {
@@ -195,7 +198,7 @@ public partial class CompositionWriteViewModel
         row.NotifyDismissed();
         // HasNoFindings depends on which findings are dismissed, so it is worked out again after
         // every flip.
-        HasNoFindings = HasFeedback && Findings.All(f => f.IsDismissed);
+        RefreshHasNoFindings();
 
         try
         {
@@ -207,7 +210,7 @@ public partial class CompositionWriteViewModel
             // Undo the optimistic flip — the upstream call failed.
             row.Finding.DismissedByParent = !isDismissed;
             row.NotifyDismissed();
-            HasNoFindings = HasFeedback && Findings.All(f => f.IsDismissed);
+            RefreshHasNoFindings();
             Fail("Couldn't update that item — check the connection and try again.");
         }
     }

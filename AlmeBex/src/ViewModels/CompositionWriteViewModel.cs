@@ -264,7 +264,7 @@ public partial class CompositionWriteViewModel : ObservableObject
             foreach (var finding in await _compositions.GetFindingsAsync(attemptId, ct))
                 Findings.Add(new FindingRow(finding));
             HasFeedback = _attempt.HasFeedback;
-            HasNoFindings = HasFeedback && Findings.All(f => f.IsDismissed);
+            RefreshHasNoFindings();
             CanDismissFindings = IsConfirmed && HasFeedback;
             IsBusy = false;
         }
