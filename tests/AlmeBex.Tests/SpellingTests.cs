@@ -291,6 +291,24 @@ public class SpellingTests
         Assert.Equal(2, routes.Count(r => r == "SpellingHub"));
     }
 
+    [Fact]
+    public async Task TheWordButtonsFollowTheDictationAsItPlaysAndPauses()
+    {
+        var (host, auth) = await AppAsync("Dictation family");
+        using var _ = host;
+        var bookId = await ListAsync(host, auth, BookContentType.SpellingList, "cat dog");
+        TestAccounts.ActAsUiThread();
+        var play = host.Services.GetRequiredService<SpellingPlayViewModel>();
+        await play.InitializeAsync(new SpellingPlayRequest(SpellingMode.Test, bookId, 0, "en"));
+        var narrating = new List<bool>();
+        play.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(play.IsNarating)) narrating.Add(play.IsNarating); };
+
+        play.StartTestCommand.Execute(null);
+        Assert.True(narrating[^1]);
+        play.PauseDictationCommand.Execute(null);
+        Assert.False(narrating[^1]);
+    }
+
     /// <summary>The app's container against the edge-function server and the given settings, with a parent signed up into a new family and AI turned on.</summary>
     private static async Task<(IHost Host, IAuthService Auth)> AppAsync(string family, params (string Key, string Value)[] settings)
     {

@@ -42,7 +42,7 @@ public sealed partial class SpellingPlayViewModel
         nameof(Step), nameof(ErrorMessage), nameof(BlockedText), nameof(LessonTitle), nameof(ModeHeading),
         nameof(WriteInstructionText), nameof(SayProgressText), nameof(SaySummaryText), nameof(HeadlineText),
         nameof(OverallFeedback), nameof(PhotoInstructionText), nameof(PhotoCount), nameof(IsSaySpeaking),
-        nameof(IsDictationPaused), nameof(IsDictationAllRead), nameof(SayingSpeedText), nameof(PauseSeconds),
+        nameof(IsDictationPaused), nameof(IsDictationPlaying), nameof(IsDictationAllRead), nameof(SayingSpeedText), nameof(PauseSeconds),
         nameof(SelectedRepetitionOption), nameof(HasSubmittedPhotos), nameof(RepeatWordCount),
     ];
 

@@ -688,7 +688,9 @@ public sealed partial class SpellingPlayViewModel : ObservableObject, IReleasabl
 
     public string PauseSecondsText => $"{(int)PauseSeconds} seconds";
 
-    public bool IsDictationPlaying { get; private set; }
+    private bool _isDictationPlaying;
+
+    public bool IsDictationPlaying { get => _isDictationPlaying; private set => SetProperty(ref _isDictationPlaying, value); }
 
     private void RunDictationFrom(int index)
     {
