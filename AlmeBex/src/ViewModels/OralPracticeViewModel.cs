@@ -1081,15 +1081,18 @@ public partial class OralPracticeViewModel : ObservableObject
 
         await SaveTurnsAsync(turnIndex, message, reply.Message);
 
-        // Scoring runs unawaited, so the tutor starts speaking without waiting for the verdict.
+        // Scoring runs alongside, so the tutor starts speaking without waiting for the verdict.
         // Exam turns are never scored here.
+        var scoring = Task.CompletedTask;
         if (OralRung.BelongsToReading(_rung) && _rung != OralRung.Exam)
         {
-            _ = ScoreUserAnswerAsync(turnIndex, localRecording, message);
+            scoring = ScoreUserAnswerAsync(turnIndex, localRecording, message);
         }
 
         // The tutor speaks as soon as the reply is on screen (spec §16.2, §19.9).
         await SpeakReplyAsync(reply.Message);
+        // The caller deletes the recording once this returns, so scoring must be done with it.
+        await scoring;
     }
 
     /// <summary>Sends the captured clip only when we still have it — never live-preview text
